@@ -1,0 +1,37 @@
+using System;
+using System.ComponentModel;
+
+namespace Evvitor.Base.Framework
+{
+    /// <summary>
+    /// Flag values start at 65536, leaving the lower bits free.
+    /// </summary>
+    [Flags, TypeConverter(typeof(DiagramDisplayFlagsTypeConverter))]
+    public enum DiagramDisplayFlags
+    {
+        /// <summary>
+        /// Obsolete
+        /// </summary>
+        [Obsolete("Use ShowBackgroundPicture instead.")]
+        ShowBockgroundPicture = 65536,
+
+        /// <summary>
+        /// Shares the value of the obsolete misspelled member, so both names mean the same bit.
+        /// </summary>
+        ShowBackgroundPicture = 65536,
+
+        HideAssignmentSymbols = 131072,
+
+        AttributesOverlapShape = 262144,
+
+        AttributesResizeShape = 524288,
+
+        AttributesAutoLineBreak = 1048576,
+
+        AttributesShortened = 2097152,
+
+        ConnectionsOnlyVertical = 4194304,
+
+        ConnectionsAngular = 8388608
+    }
+}

@@ -1,0 +1,21 @@
+namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
+{
+    using Collections.Generic;
+    using Framework.Method;
+    using Configuration;
+    using Configuration.Rules;
+    using Utilities;
+    using Storage;
+
+    public class DocumentContentViewDataSource : ElementsDataSource
+    {
+        public DocumentContentViewDataSource(SettingsBase settings) : base(settings)
+        {
+        }
+
+        /// <summary>
+        /// Content is shown as a flat list.
+        /// </summary>
+        public override bool IsHierarchical => false;
+    }
+}

@@ -1,0 +1,28 @@
+using System.Linq;
+using Evvitor.Base.Framework.BusinessObjects;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Storage;
+
+namespace Evvitor.Base.Framework.FrameworkServices.Configuration
+{
+    public class EndInterfacesContext : DisplayedInterfacesContext
+    {
+        protected override bool FilterShape(ContextToken token, IShape shape, IItem contextItem)
+        {
+            return base.FilterShape(token, shape, contextItem) && IsEndShape(shape);
+        }
+        /// <summary>
+        /// Read-only, because the list is derived from the diagram and cannot be edited here.
+        /// </summary>
+        protected override bool IsReadOnlyInternal(ContextToken token, ProxyBase contextProxy)
+        {
+            return true;
+        }
+        /// <summary>
+        /// An end shape has no outgoing structure connection. It can still have outgoing
+        /// connections of other kinds.
+        /// </summary>
+        private bool IsEndShape(IShape shape) => !shape.GetTargetShapes().Any(x => x.IsStructureConnection());
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+using System.Xml.Serialization;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.Method;
+
+namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
+{
+    // A LaneType defines a personalized "Lane" for the method.
+
+    public sealed class LaneType : EntityType, ILaneType
+    {
+        private ReadOnlyDictionary<string, IShapeType> _shapeTypes;
+
+        [XmlAttribute("Kind")]
+        public LaneKind DefaultKind { get; }
+
+        public override string DefaultTextKey => string.Format("LaneType.{0}", this.Name);
+
+        // An array of shape references for the ShapeTypes property.
+        public TypeRef[] Shapes => _shapeTypes.Keys.Select(k => new TypeRef { Key = k }).ToArray();
+
+        [XmlIgnore] public ReadOnlyDictionary<string, IShapeType> ShapeTypes => _shapeTypes;
+
+        public override string StorableTypeName => "ILane";
+
+        /// <summary>
+        /// The base lane type is resolved before the shapes, following the same order as ItemType.
+        /// </summary>
+        public override void AfterSerialization(Method method)
+        {
+            var baseLaneType = String.IsNullOrWhiteSpace(this.BaseType) || !method.LaneTypes.ContainsKey(this.BaseType) ? null : method.LaneTypes[this.BaseType] as LaneType;
+            this.AfterSerialization(method, baseLaneType);
+
+            // Unknown shape keys are dropped; with case-insensitive methods, two names that differ
+            // only in case make ToDictionary throw.
+            this._shapeTypes =
+                    new ReadOnlyDictionary<string, IShapeType>(Shapes.Where(r => method.ShapeTypes.ContainsKey(r.Key))
+                            .Select(r => method.ShapeTypes[r.Key])
+                            .ToDictionary(s => s.Name,
+                                    method.IsCaseInsensitive ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal));
+        }
+    }
+}

@@ -1,0 +1,29 @@
+namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
+{
+	public class FacetViewFilterCandidate
+	{
+		public FacetViewFilterCandidate(string key, string title, string thumbnail)
+		{
+			Key = key;
+			Title = title;
+			Thumbnail = thumbnail;
+		}
+
+		/// <summary>
+		/// The key must also implement ILocalizedDisplayName, or the cast throws
+		/// InvalidCastException.
+		/// </summary>
+		public FacetViewFilterCandidate(IKey<string> key, IStorage storage, string thumbnail)
+		{
+			Key = key.Key;
+			Title = FrameworkServicesLocalizationUtility.GetLocalizedDisplayName((ILocalizedDisplayName)key, storage);
+			Thumbnail = thumbnail;
+		}
+
+		public string Key { get; }
+
+		public string Thumbnail { get; }
+
+		public string Title { get; }
+	}
+}

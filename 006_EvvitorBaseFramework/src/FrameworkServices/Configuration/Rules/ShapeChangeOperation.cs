@@ -1,0 +1,13 @@
+using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
+
+namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
+{
+	/// <summary>
+	/// Change that is applied to shapes.
+	/// </summary>
+	public enum ShapeChangeOperation
+	{
+		Deactivate,
+		ChangeType
+    }
+}

@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using Evvitor.Base.Framework.Method;
+
+namespace Evvitor.Base.Framework
+{
+    /// <summary>
+    /// Method to search for connected items, e.g. Used for a textmate to find senders and receivers.
+    /// </summary>
+    public interface IConnectedItemsArgs : ICommandArgs
+    {
+        /// <summary>
+        /// Item types and connection types used to filter connected items, searched in the given
+        /// direction.
+        /// </summary>
+        IEnumerable<string> ConnectedTypes { get; }
+
+        IEnumerable<string> ConnectionTypes { get; }
+
+        Direction Direction { get; }
+
+        IItem Item { get; }
+
+        /// <summary>
+        /// Limit for search results.
+        /// </summary>
+        int Limit { get; }
+
+        /// <summary>
+        /// Search result
+        /// </summary>
+        IEnumerable<IItem> SearchResult { get; set; }
+    }
+}

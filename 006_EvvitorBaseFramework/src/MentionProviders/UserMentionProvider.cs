@@ -1,0 +1,28 @@
+namespace Evvitor.Base.Framework.MentionProviders
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using FrameworkServices.Configuration.Editor;
+    using BusinessObjects;
+    using FrameworkServices;
+    using FrameworkServices.Utilities;
+    using Method;
+    using Model;
+    using Services;
+    using Storage;
+
+    public class UserMentionProvider : IMentionProvider
+    {
+        #region IMentionProvider Members
+
+        public IEnumerable<MentionCandidate> Get(Mention mention, string filter, ProxyBase proxy)
+        {
+            return mention.Context.Storage.FindEntities<IUser>(userTypes: null, agendaKeys: null, attributeTypeKeys: "ATX_PROFILE_EMAIL".YieldThis(), cultures: ExternalServices.GetDataCulture().YieldThis(), query: filter, permissionType: PermissionType.OpenElement).Select(u => ToEntry(mention, u));
+        }
+        #endregion
+        private MentionCandidate ToEntry(Mention mention, IUser user)
+        {
+            return new MentionCandidate(mention, user.OriginKey, user.Name, user.Name, "http://google.com", null);
+        }
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
+
+#pragma warning disable CS8618
+
+namespace Evvitor.Base.Framework.Serialization
+{
+    public class BinarySerializer : ISerializer
+    {
+        public object? Deserialize(string value, Type valueType)
+        {
+            if (value == null) return null;
+
+            byte[] valueBuffer = Encoding.ASCII.GetBytes(value);
+            if (valueBuffer == null) return null;
+            if (valueBuffer.IsEmpty<byte>()) return null;
+
+            BinaryFormatter formatter = new BinaryFormatter();
+
+            using (MemoryStream stream = new MemoryStream(valueBuffer))
+            {
+                try
+                {
+                    object obj = formatter.Deserialize(stream);
+                    return obj;
+                }
+                catch
+                {
+                    return null;
+                }
+            }
+        }
+
+        public T Deserialize<T>(string value)
+        {
+            return (T)this.Deserialize(value, typeof(T));
+        }
+
+        public string Serialize(object obj)
+        {
+            return PrivateSerialize(obj);
+        }
+
+        public string Serialize<T>(T obj)
+        {
+            return PrivateSerialize(obj);
+        }
+
+        private string PrivateSerialize(object obj)
+        {
+            if (obj == null) return null;
+
+            BinaryFormatter formatter = new BinaryFormatter();
+            Byte[] valueBuffer;
+
+            using (MemoryStream stream = new MemoryStream())
+            {
+                formatter.Serialize(stream, obj);
+
+                valueBuffer = stream.GetBuffer();
+
+                return Encoding.ASCII.GetString(valueBuffer);
+            }
+        }
+    }
+}

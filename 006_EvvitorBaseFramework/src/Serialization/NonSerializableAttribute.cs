@@ -1,0 +1,11 @@
+using System;
+
+#nullable disable
+
+namespace Evvitor.Base.Framework.Serialization
+{
+	[AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]
+	public class NonSerializableAttribute : Attribute
+	{
+	}
+}

@@ -1,0 +1,11 @@
+namespace Evvitor.Base.Rendering
+{
+    /// <summary>
+    /// Direction in which quadrants are arranged.
+    /// </summary>
+    public enum QuadrantOrientation
+    {
+        Horizontal,
+        Vertical
+    }
+}

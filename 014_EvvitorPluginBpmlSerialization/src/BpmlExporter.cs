@@ -1,0 +1,443 @@
+using Evvitor.Plugin.BpmlSerialization.Properties;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices;
+using Evvitor.Base.Framework.FrameworkServices.IO;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Services;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.OfficeUtilities;
+using Evvitor.Base.Serialization.Bpml.Bpml;
+using Evvitor.Base.WebUtilities;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Configuration;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml;
+using System.Xml.Serialization;
+using System.Xml.Xsl;
+
+namespace Evvitor.Plugin.BpmlSerialization
+{
+    /// <summary>
+    /// Exports each selected diagram as one BPMN file; multi-storage export is not supported, so
+    /// everything goes through the single context's file system.
+    /// </summary>
+    [DiscoverablePlugin("BpmlExporter")]
+    [LocalizedDisplayName("en", "Export to Bpml-file...")]
+    [LocalizedDisplayName("de", "Bpml-Datei exportieren...")]
+    [LicenseProvider(typeof(BpmlLicenseProvider))]
+    public class BpmlExporter : SimpleExporter
+    {
+        internal const string DEFAULT_EXPORT_TARGET_FILENAME_FORMAT = "{name}_{date}_{time}.bpmn";
+
+        public string BpmnDiagramLayout { get; set; } = "HorizontalBpmn";
+
+        public override string IconResourceString
+        {
+            get
+            {
+                return string.Format("/{0};component/Resources/{1}", Assembly.GetExecutingAssembly().GetName().Name, "EvvitorBpmlExport.png");
+            }
+        }
+
+        public override bool IsMultiStorageExportSupported
+        {
+            get
+            {
+                return false;
+            }
+        }
+
+        public string SvgRenderMode { get; set; } = "HorizontalSwimlane";
+
+        public BpmlExporter() : base()
+        {
+            this.ObjectFactory = new BpmlElementFactory(base.PluginOptions);
+        }
+
+        protected BpmlElementFactory ObjectFactory { get; set; }
+
+        /// <summary>
+        /// Built fresh for every diagram so one export cannot alter the settings seen by the next;
+        /// the values are item type keys and colours read through LegacyProperties.
+        /// </summary>
+        private static KeyValueConfigurationCollection CreateKeyValueConfig()
+        {
+            return new KeyValueConfigurationCollection
+            {
+                {
+                    "LaneRelevantItemTypes",
+                    "MTX_MAIN_PROCESS:CT_IS_TECH_RESP_1 OT_ORG_UNIT;MTX_SUB_PROCESS:CT_EXEC_2 OT_PERS_TYPE,CT_EXEC_2 OTX_PERS_TYPE_CONTAINER;MTX_CUSTOMER_JOURNEY_MAP_DIAGRAM:CTX_HAS_PERSONA OTX_PERSONA,CTX_HAS_PERSONA OTX_PERSONA_CONTAINER"
+                },
+                {
+                    "DiagramAttributeDisplay",
+                    ""
+                },
+                {
+                    "CharacterPerLineInDiagram",
+                    "0"
+                },
+                {
+                    "RemoveLineBreaks",
+                    bool.FalseString
+                },
+                {
+                    "OpenExtLinkIfExistByOnClick",
+                    bool.FalseString
+                },
+                {
+                    "MultiAssignmentPopupDisplayModelType",
+                    bool.TrueString
+                },
+                {
+                    "InactiveColor",
+                    "#D9D9D9"
+                },
+                {
+                    "InactiveFontColor",
+                    "#555555"
+                },
+                {
+                    "TailoringEnabled",
+                    bool.TrueString
+                },
+                {
+                    "TailoringAttributeName",
+                    "AT_STATE_1"
+                },
+                {
+                    "TailoringAttributeValue",
+                    "AVT_IN_PROC AVTX_EXPIRED AVTX_HIDE AVTX_READY_FOR_RELEASE"
+                },
+                {
+                    "TailoringEmptyModelWhitelist",
+                    "MT_ORG_CHRT MTX_MAIN_PROCESS"
+                },
+                {
+                    "InactiveBorderColor",
+                    "transparent"
+                }
+            };
+        }
+
+        /// <summary>
+        /// Whatever extension the pattern produced is replaced, so "Plan.xml" becomes "Plan.bpmn"
+        /// and a pattern without an extension still ends in ".bpmn".
+        /// </summary>
+        private static string EscapeFilename(string fileName, bool usesStrongerFileNameEscaping)
+        {
+            if (usesStrongerFileNameEscaping)
+            {
+                fileName = PathUtility.CleanFileNameUsingStrongerEscaping(fileName);
+            }
+            else
+            {
+                fileName = PathEx.SanitizeFileName(fileName);
+            }
+            return Path.GetFileNameWithoutExtension(fileName) + ".bpmn";
+        }
+
+        /// <summary>
+        /// Extension point for subclasses that turn the selection into more entities; by default
+        /// the selection is exported as it stands.
+        /// </summary>
+        public virtual IEnumerable<IEntity> ExpandSelection()
+        {
+            return base.Selection;
+        }
+
+        /// <summary>
+        /// The setting keys here must match those read back in TryGetSettings and listed in
+        /// SettingNames, or saved values are not found.
+        /// </summary>
+        public override string GetDefaultSettings()
+        {
+            SettingsBuilder settingsBuilder = new SettingsBuilder();
+            Setting setting = settingsBuilder.AddNewSetting("ExportTargetFolderPath");
+            setting.SetSettingType(SettingType.CreateFolderPathType(SettingType.WebHandlingType.Download));
+            setting.IsRequired = true;
+            setting.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
+            setting.DisplayName = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_ExportTargetFolderPathDisplayName;
+            setting.Description = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_ExportTargetFolderPathDescription;
+            Setting setting2 = settingsBuilder.AddNewSetting("ExportTargetFileNameFormat");
+            setting2.SetSettingType(SettingType.CreateTextType(false, null));
+            setting2.IsRequired = true;
+            setting2.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
+            setting2.DisplayName = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_ExportTargetFileNameFormatDisplayName;
+            // Same pattern as DEFAULT_EXPORT_TARGET_FILENAME_FORMAT; keep the two in step.
+            setting2.Value = "{name}_{date}_{time}.bpmn";
+            Setting setting3 = settingsBuilder.AddNewSetting("AdvancedSettings");
+            setting3.SetSettingType(SettingType.CreateSelectionType(true));
+            setting3.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
+            setting3.DisplayName = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.AdvancedSettingsCaption;
+            setting3.IsRequired = false;
+            // ExportEvvitorAttributes is an option under the AdvancedSettings selection, tied by
+            // that key.
+            SettingType settingType = SettingType.CreateOptionType("AdvancedSettings");
+            Setting setting4 = settingsBuilder.AddNewSetting("ExportEvvitorAttributes");
+            setting4.SetSettingType(settingType);
+            setting4.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
+            setting4.DisplayName = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.ExportEvvitorAttributesCaption;
+            setting4.IsRequired = false;
+            Setting setting5 = settingsBuilder.AddNewSetting("TransformationFilePath");
+            setting5.SetSettingType(SettingType.CreateFilePathType(false, null, "Xslt|*.xsl;*.xslt", SettingType.WebHandlingType.Upload));
+            setting5.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
+            setting5.DisplayName = @Evvitor.Base.Resources.Settings_TransformationFileName;
+            setting5.IsRequired = false;
+            return settingsBuilder.ToXml("BpmlExporterSettings");
+        }
+
+        /// <summary>
+        /// Placeholders are replaced in the order name, date, time, guid, so a name that itself
+        /// contains "{date}" also gets expanded. Example: "{name}_{date}_{time}.bpmn" for "Order"
+        /// at 14:05:09 on 3 March 2024 gives "Order_2024-03-03_14-05-09.bpmn". "{guid}" takes the
+        /// entity's OriginKey.
+        /// </summary>
+        internal static string GetExportFilename(IEntity entity, CultureInfo culture, string targetFileNameFormat, bool usesStrongerFileNameEscaping)
+        {
+            string text = targetFileNameFormat.Replace("{name}", Utilities.GetAttributeValueString(entity, "AT_NAME", culture));
+            DateTime now = DateTime.Now;
+            string text2 = text.Replace("{date}", string.Format("{0:yyyy}-{0:MM}-{0:dd}", now));
+            // The clock is read a second time for the time, so an export just past midnight can
+            // pair the old date with the new day's time.
+            now = DateTime.Now;
+            return BpmlExporter.EscapeFilename(text2.Replace("{time}", string.Format("{0:HH}-{0:mm}-{0:ss}", now)).Replace("{guid}", entity.OriginKey), usesStrongerFileNameEscaping);
+        }
+
+        /// <summary>
+        /// Returns true only when every diagram exported; a failure on one diagram is logged and
+        /// counted, and the loop goes on with the rest.
+        /// </summary>
+        protected override bool DoExport()
+        {
+            IContext context = base.ContextToken?.Context;
+            if (context == null)
+            {
+                return false;
+            }
+            base.LogInformation(@Evvitor.Plugin.BpmlSerialization.Properties.Resources.Info_StartingExport, Array.Empty<object>());
+            IFileSystemBehaviour fileSystemBehaviour = context.Behaviours.FileSystemBehaviour;
+            string path;
+            string targetFileNameFormat;
+            bool flag;
+            CultureInfo exportCulture;
+            string targetFolder;
+            // Despite their names, targetFolder holds the XSLT path (null when none is set) and
+            // path holds the export folder.
+            if (!TryGetSettings(fileSystemBehaviour, out path, out targetFileNameFormat, out flag, out exportCulture, out targetFolder))
+            {
+                return false;
+            }
+            int num = 0;
+            // Several selected items can lead to the same diagram; the primary key set makes sure
+            // each diagram is written only once.
+            HashSet<IPrimaryKey> hashSet = new HashSet<IPrimaryKey>();
+            IEnumerable<IEntity> enumerable = ExpandSelection();
+            foreach (IEntity entity in enumerable)
+            {
+                IDiagram diagram = GetDiagram(context, entity);
+                if (diagram != null && !hashSet.Contains(diagram.PrimaryKey))
+                {
+                    this.LogInformation(@Evvitor.Plugin.BpmlSerialization.Properties.Resources.Info_Exporting, new object[]
+                    {
+                        Utilities.GetAttributeValueString(entity, "AT_NAME", exportCulture)
+                    });
+                    // Marked before the attempt, so a diagram that fails is not tried again
+                    // through another selected item.
+                    hashSet.Add(diagram.PrimaryKey);
+                    try
+                    {
+                        KeyValueConfigurationCollection config = CreateKeyValueConfig();
+                        LegacyProperties legacyProperties = new LegacyProperties(() => context, () => config, () => exportCulture);
+                        IFileSystemBehaviour fileSystemBehaviour2 = context.Behaviours.FileSystemBehaviour;
+                        // Always uses the plain file name escaping, never the stronger one.
+                        string exportFilename = GetExportFilename(entity, exportCulture, targetFileNameFormat, false);
+                        BpmlDefinitions bpmlDefinitions = new BpmlDefinitions(this.ContextToken, base.PluginOptions, legacyProperties, this.ObjectFactory, diagram, exportCulture, flag, this.SvgRenderMode, this.BpmnDiagramLayout);
+                        XmlSerializer xmlSerializer = new XmlSerializer(typeof(BpmlDefinitions), this.ObjectFactory.GetXmlAttributeOverrides(), this.ObjectFactory.GetAllTypes().ToArray<Type>(), this.ObjectFactory.GetXmlRootAttribute(), this.ObjectFactory.GetDefaultNamesspace());
+                        using (MemoryStream memoryStream = new MemoryStream())
+                        {
+                            using (new StreamWriter(memoryStream))
+                            {
+                                xmlSerializer.Serialize(memoryStream, bpmlDefinitions);
+                                // Without an XSLT the serialized bytes are saved directly;
+                                // ToByteArray is called after Close, which MemoryStream allows for
+                                // reading its buffer.
+                                if (targetFolder == null)
+                                {
+                                    memoryStream.Close();
+                                    fileSystemBehaviour2.AddFileToFolder(path, StreamUtility.ToByteArray(memoryStream), exportFilename);
+                                }
+                                else
+                                {
+                                    // Rewound so the transformation reads the document from its
+                                    // start instead of from the end left by serialization.
+                                    memoryStream.Position = 0L;
+                                    MemoryStream memoryStream2 = this.ApplyTransformation(memoryStream, fileSystemBehaviour, targetFolder);
+                                    memoryStream.Close();
+                                    memoryStream2.Close();
+                                    fileSystemBehaviour2.AddFileToFolder(path, StreamUtility.ToByteArray(memoryStream2), exportFilename);
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        num++;
+                        this.LogError(@Evvitor.Plugin.BpmlSerialization.Properties.Resources.Error_ExportError, new object[]
+                        {
+                            Utilities.GetAttributeValueString(entity, "AT_NAME", exportCulture)
+                        });
+                        e.LogException(0, null, TraceEventType.Error, false);
+                    }
+                }
+            }
+            if (num == 0)
+            {
+                this.LogInformation(@Evvitor.Plugin.BpmlSerialization.Properties.Resources.Info_ExportSuccess, Array.Empty<object>());
+                return true;
+            }
+            this.LogWarning(@Evvitor.Plugin.BpmlSerialization.Properties.Resources.Warning_ExportErrors, new object[]
+            {
+                num
+            });
+            return false;
+        }
+
+        /// <summary>
+        /// The XSLT runs from a local temporary copy with document() and embedded script both
+        /// turned off. The result stream is rewound to zero for the caller.
+        /// </summary>
+        private MemoryStream ApplyTransformation(MemoryStream stream, IFileSystemBehaviour fileSystem, string transformationFilePath)
+        {
+            string path = fileSystem.CreateLocalTempCopy(transformationFilePath);
+            XslCompiledTransform xslCompiledTransform = new XslCompiledTransform();
+            xslCompiledTransform.Load(new Uri(path).ToString(), new XsltSettings(false, false), new XmlUrlResolver());
+            MemoryStream memoryStream = new MemoryStream();
+            xslCompiledTransform.Transform(XmlReader.Create(stream), XmlWriter.Create(memoryStream));
+            memoryStream.Position = 0L;
+            return memoryStream;
+        }
+
+        /// <summary>
+        /// A diagram is exported as it is; for an item the version entity for the current role and
+        /// user comes first, then the first linked diagram that is neither an association nor a
+        /// release cycle diagram. Anything else gives null and is skipped.
+        /// </summary>
+        private IDiagram GetDiagram(IContext context, IEntity entity)
+        {
+            if (entity is IDiagram)
+            {
+                return entity as IDiagram;
+            }
+            if (entity is IItem)
+            {
+                IEntity versionEntity = context.Behaviours.ReleaseBehaviour.GetVersionEntity(entity, (ContextToken != null) ? ContextToken.Role : DefaultRole, ContextToken?.User);
+                IDiagram diagram = versionEntity as IDiagram;
+                if (diagram == null)
+                {
+                    IItem item = entity as IItem;
+                    if (!(entity is IItem))
+                    {
+                        return null;
+                    }
+                    diagram = item.GetLinkedDiagrams().ExcludeAssociationDiagrams().ExcludeReleaseCycleDiagrams().FirstOrDefault<IDiagram>();
+                }
+                return diagram;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Outputs get defaults first, so a missing setting leaves an empty folder, an empty format
+        /// or false rather than failing. Only a required setting with a null value stops the
+        /// export.
+        /// </summary>
+        private bool TryGetSettings(IFileSystemBehaviour fileSystem, out string exportFolderPath, out string exportTargetFileNameFormat, out bool exportEvvitorAttributes, out CultureInfo exportCulture, out string transformationFilePath)
+        {
+            exportFolderPath = string.Empty;
+            exportTargetFileNameFormat = string.Empty;
+            exportEvvitorAttributes = false;
+            exportCulture = ExternalServices.GetDataCulture();
+            transformationFilePath = null;
+            SettingsBuilder settingsBuilder = new SettingsBuilder();
+            settingsBuilder.FromXml(base.Settings);
+            SettingCollection settingCollection = settingsBuilder.ToSettingCollection();
+            Setting setting = settingCollection.GetSetting("ExportTargetFolderPath");
+            if (setting != null)
+            {
+                if (setting.IsRequired && setting.Value == null)
+                {
+                    this.LogError(@Evvitor.Plugin.BpmlSerialization.Properties.Resources.Error_MissingRequiredSetting, new object[]
+                    {
+                        "ExportTargetFolderPath"
+                    });
+                    return false;
+                }
+                exportFolderPath = SettingType.DecodeFirstFilePath(setting.Value, false);
+            }
+            setting = settingCollection.GetSetting("ExportTargetFileNameFormat");
+            if (setting != null)
+            {
+                if (setting.IsRequired && setting.Value == null)
+                {
+                    this.LogError(@Evvitor.Plugin.BpmlSerialization.Properties.Resources.Error_MissingRequiredSetting, new object[]
+                    {
+                        "ExportTargetFileNameFormat"
+                    });
+                    return false;
+                }
+                // The default only applies when the setting is not required, as a required null
+                // has already returned.
+                exportTargetFileNameFormat = (setting.Value ?? "{name}_{date}_{time}.bpmn");
+            }
+            setting = settingCollection.GetSetting("ExportEvvitorAttributes");
+            // A value that does not parse leaves the flag false and is only an error when the
+            // setting is required.
+            if (setting != null && !bool.TryParse(setting.Value, out exportEvvitorAttributes) && setting.IsRequired)
+            {
+                this.LogError(@Evvitor.Plugin.BpmlSerialization.Properties.Resources.Error_MissingRequiredSetting, new object[]
+                {
+                    "ExportEvvitorAttributes"
+                });
+                return false;
+            }
+            Setting setting2 = settingCollection.GetSetting("TransformationFilePath");
+            // An empty value means no transformation; a value that is set but cannot be found
+            // stops the whole export.
+            if (setting2 != null && !string.IsNullOrEmpty(setting2.Value))
+            {
+                transformationFilePath = SettingType.DecodeFirstFilePath(setting2.Value, false);
+                if (string.IsNullOrEmpty(transformationFilePath) || !fileSystem.Exists(transformationFilePath))
+                {
+                    this.LogError(@Evvitor.Base.Resources.TransformationFileNotFound, new object[]
+                    {
+                        transformationFilePath
+                    });
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        private static class SettingNames
+        {
+            internal const string AdvancedSettings = "AdvancedSettings";
+
+            internal const string ExportEvvitorAttributes = "ExportEvvitorAttributes";
+
+            internal const string ExportTargetFileNameFormat = "ExportTargetFileNameFormat";
+
+            internal const string ExportTargetFolderPath = "ExportTargetFolderPath";
+
+            internal const string TransformationFilePath = "TransformationFilePath";
+        }
+    }
+}

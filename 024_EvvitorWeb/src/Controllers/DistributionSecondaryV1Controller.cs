@@ -1,0 +1,198 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading;
+using System.Web.Http;
+using System.Web.Http.ModelBinding;
+using NSwag.Annotations;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.BusinessObjects;
+using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Automation;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Logging;
+using Evvitor.Base.Framework.FrameworkServices.Serialization.Bpml.Bpmn;
+using Evvitor.Base.Framework.FrameworkServices.Serialization.Bpml.Bpmn.Models.Model.CollaborationElements;
+using Evvitor.Base.Framework.FrameworkServices.Services;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models;
+using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Logging;
+using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Services;
+using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Utilities;
+using Evvitor.Base.Framework.Serialization.Distribution;
+using Evvitor.Base.Framework.Services;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.Serialization.Bpml.Bpmn.Models.Definitions.ExtensionElements;
+using Evvitor.Web;
+using Evvitor.Web.Binders.Api;
+using Evvitor.Web.Models.Responses;
+using Evvitor.Base.Serialization.Jsonp;
+using Evvitor.Base.Framework.Services.Behaviours;
+using Evvitor.Base.Framework.Exceptions;
+using Newtonsoft.Json;
+using static Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Utilities.ProgressMessage;
+using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Services.Jobs;
+using Evvitor.Base.Framework.BusinessObjects.Jobs;
+using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Backgrounding;
+using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.AttributeProperties;
+using Evvitor.Base.Framework.Exceptions.Serialization.ProxyBaseSerialization.Models;
+using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Context;
+using Evvitor.Web.Models;
+using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.JsonNetWriter;
+using Evvitor.Base.Framework.Backgrounding;
+using Evvitor.Base.Framework.Utilities.Extensions;
+using Evvitor.Base.Framework.Utilities.General;
+using Evvitor.Base.Framework.Utilities.DataValidation;
+using Evvitor.Web.Helpers;
+
+namespace Evvitor.Web.Controllers
+{
+    [RoutePrefix("{storagecollection}/{tenant}/_api/v1/distribution/secondary")]
+    [JsonConfiguration]
+    [OpenApiTag("Distribution Secondary Api (Version 1)", Description = "Used for Distribution in Evvitor Business Manager.", AddToDocument = true)]
+    [OpenApiTag("SymbioworldInternalApi", AddToDocument = false)]
+    public partial class DistributionSecondaryV1Controller : ApiController
+    {
+        private static readonly Dictionary<string, DistributionStatus> _finishedPulledDistributionExports = new Dictionary<string, DistributionStatus>();
+
+        
+        [HttpPost]
+        [SwaggerResponse(HttpStatusCode.Accepted, Description = "Distribution in progress. Check the resource provided in the location header to get the status of the creation process.")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "Invalid request.")]
+        public async System.Threading.Tasks.Task<HttpResponseMessage> Distribute([OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))] IStorageContext context)
+        {
+            try
+            {
+                string folder = CreateWorkingFolder(context, out var folderId);
+
+                var contentDispositionToken = this.Request.Content == null ? null : this.Request.Content.Headers.ContentDisposition;
+                if (contentDispositionToken == null || contentDispositionToken.Name != "evvitor-distribution-token")
+                {
+                    return new HttpResponseMessage(HttpStatusCode.BadRequest) { ReasonPhrase = LocalizationTable.GetItemByKey("@API807").Text };
+                }
+
+                var streamProvider = await this.Request.Content.ReadAsMultipartAsync<MultipartMemoryStreamProvider>(new MultipartMemoryStreamProvider());
+                var distroStream = await streamProvider.Contents.Where(c => c.Headers.ContentDisposition.Name == "evvitor-distribution-token").Single().ReadAsStreamAsync();
+
+                AddProtocolMapping("Cache", folder);
+
+                var fullWorkingFolderName = "Cache://" + folder;
+                var workingFolderId = folderId;
+                context.Behaviours.FileSystemBehaviour.SaveTextFile(context.Storage.FileProtocols[fullWorkingFolderName], "distributionConfiguration.bpml", CompressionUtility.Unzip(distroStream).ReadToEnd(), StorageUtility.StorageDefaultEncoding);
+
+                try
+                {
+                    Tasks tasks = Tasks.Load(context.Storage);
+                    string userName = context.Storage.CurrentUserName;
+                    IUser userEntity = context.Storage.CurrentUserEntity;
+                    Role role = context.Storage.ContextRoleService.GetRole();
+
+                    this.RunBackgroundTask(
+                        $"PullDistribution-{workingFolderId}",
+                        0,
+                        TimeSpan.FromMilliseconds(-1),
+                        DateTime.UtcNow,
+                        CancellationToken.None,
+                        _ => Run(context, tasks, fullWorkingFolderName, workingFolderId, userName, userEntity, role),
+                        ProgressSettings.Success(user => new ProgressMessage().WithInformation(@$"Distributed '{context.Tenant.Settings.Name}'."))
+                    );
+                }
+                catch (Exception e)
+                {
+                    context.Behaviours.FileSystemBehaviour.Delete(context.Storage.FileProtocols[fullWorkingFolderName]);
+                    throw new BpmnSerializationException(@$"Failed to run import tasks for '{context.Tenant.Settings.Name}' with message {e.Message}", e);
+                }
+
+                return new HttpResponseMessage(HttpStatusCode.Accepted) { Headers = { { "Location", $"{context.Tenant.UrlToApi?.AbsoluteUri.TrimEnd('/') ?? ""}/v1/distribution/secondary/status/{workingFolderId}" } }, ReasonPhrase = LocalizationTable.GetRequiredItemByKey("@SERVICE0464").Text };
+            }
+            catch (Exception exception)
+            {
+                Logging.LogException(EventLogType.Error, exception);
+                return new HttpResponseMessage(HttpStatusCode.InternalServerError) { ReasonPhrase = LocalizationTable.GetRequiredItemByKey("@SERVICE0465", exception.Message).Text };
+            }
+        }
+
+        private static void Run(IContext context, Tasks tasks, string lastExportDownloadFolder, string workingFolderId, string currentUserName, IUser currentUserEntity, Role currentRole)
+        {
+            using (ThreadManager.CreateCurrentThreadContext())
+            {
+                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(currentUserName, currentUserEntity));
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => currentRole));
+
+                var eventLog = new TaskEventLog();
+                var reportLog = new Evvitor.Base.Framework.FrameworkServices.Logging.ReportLog();
+                _finishedPulledDistributionExports[workingFolderId] = new DistributionStatus {EventLog = eventLog};
+
+                if (tasks.Run(context, ref lastExportDownloadFolder, (eventLog, reportLog), new AutomationRunOptions(createTemporaryRoleContext: true)))
+                {
+                    var links = new LinksValue();
+                    if (!string.IsNullOrEmpty(lastExportDownloadFolder))
+                    {
+                        var cacheFiles = context.Behaviours.FileSystemBehaviour.GetFilesFromFolder(lastExportDownloadFolder);
+                        foreach (var cacheFile in cacheFiles)
+                        {
+                            links.AddLink<IFileProtocol>(cacheFile.Owner, cacheFile.Name, cacheFile.Key, GetContentType(cacheFile.Name));
+                        }
+                    }
+
+                    _finishedPulledDistributionExports[workingFolderId].Finished = true;
+
+                    if (links.Links.IsNotEmpty())
+                    {
+                        _finishedPulledDistributionExports[workingFolderId].Links = links;
+                    }
+                }
+                else
+                {
+                    _finishedPulledDistributionExports.TryRemove(workingFolderId);
+                }
+            }
+        }
+
+        private static string GetContentType(string fileName)
+        {
+            var type = "application/octet-stream";
+
+            try
+            {
+                var ext = System.IO.Path.GetExtension(fileName).ToLower();
+                var regKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(ext);
+                if (regKey != null && regKey.GetValue("Content Type") != null)
+                {
+                    type = regKey.GetValue("Content Type").ToString();
+                }
+            }
+            catch (System.Exception ex)
+            {
+                ex.LogException();
+            }
+
+            return type;
+        }
+
+
+        private string CreateWorkingFolder(IContext context, out string folderId)
+        {
+            // By default workingfolder is located in cache.
+            folderId = string.Empty;
+
+            if (context.FileProtocols.TryGetProtocol("Cache", out var cacheFileProtocol) && cacheFileProtocol.CanAdd)
+            {
+                folderId = Guid.NewGuid().ToString("N");
+                if (cacheFileProtocol.CreateFolder(folderId))
+                {
+                    return @"Cache://" + folderId;
+                }
+            }
+
+            return null;
+        }
+    }
+}

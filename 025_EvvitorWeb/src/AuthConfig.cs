@@ -1,0 +1,514 @@
+namespace Evvitor.Web
+{
+    using Kentor.AuthServices;
+    using Kentor.AuthServices.Configuration;
+    using Kentor.AuthServices.Owin;
+    using Kentor.AuthServices.Saml2P;
+    using Kentor.AuthServices.WebSso;
+    using Microsoft.IdentityModel.Protocols;
+    using Microsoft.IdentityModel.Protocols.OpenIdConnect;
+    using Microsoft.Owin;
+    using Microsoft.Owin.Extensions;
+    using Microsoft.Owin.Security;
+    using Microsoft.Owin.Security.Cookies;
+    using Microsoft.Owin.Security.MicrosoftAccount;
+    using Microsoft.Owin.Security.Notifications;
+    using Microsoft.Owin.Security.OpenIdConnect;
+    using Owin;
+    using Owin.Security.Providers.LinkedIn;
+    using Evvitor.Base.Framework;
+    using Evvitor.Base.Framework.FrameworkServices.Configuration;
+    using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+    using Evvitor.Base.Framework.FrameworkServices.Configuration.UserProfileMappings;
+    using Evvitor.Base.Framework.FrameworkServices.Logging;
+    using Evvitor.Base.Framework.FrameworkServices.Services;
+    using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
+    using Evvitor.Base.Framework.FrameworkServices.Utilities;
+    using Evvitor.Base.Framework.Security;
+    using Evvitor.Base.Framework.Services;
+    using Evvitor.Base.Framework.Services.Authentication;
+    using Evvitor.Base.Framework.Services.ContextService;
+    using Evvitor.Base.Framework.Utilities;
+    using Evvitor.Base.WebUtilities;
+    using Evvitor.Base.WebUtilities.Security;
+    using System;
+    using System.Collections.Concurrent;
+    using System.Collections.Generic;
+    using System.Configuration;
+    using System.Globalization;
+    using System.IdentityModel.Metadata;
+    using System.IdentityModel.Selectors;
+    using System.Linq;
+    using System.Net.Http;
+    using System.Reflection;
+    using System.Security.Claims;
+    using System.Security.Cryptography.X509Certificates;
+    using System.Security.Principal;
+    using System.Text;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using System.Web;
+    using System.Web.SessionState;
+
+    public static class AuthConfig
+    {
+        private const string CLIENT_ID_PLACEHOLDER = "__CLIENT_ID__";
+        private const string CLIENT_SECRET_PLACEHOLDER = "__CLIENT_SECRET__";
+        private const string EvvitorRedirectPath = "_EVVITOR_REDIRECT_PATH";
+        private const string EvvitorRedirectUrlQuery = "_EVVITOR_REDIRECT_URL_QUERY";
+
+        private static KentorAuthServicesAuthenticationOptions _authOptions;
+
+        public static bool AllowStandardAuthenticationFallback => string.Equals(ConfigurationManager.AppSettings.Get("AllowStandardAuthenticationFallback"), "true", StringComparison.OrdinalIgnoreCase);
+
+        public static IAuthenticationService GetFallbackAuthenticationService()
+        {
+            if (!AuthConfig.AllowStandardAuthenticationFallback)
+                return (IAuthenticationService)null;
+            if (((IEnumerable<AuthProviderData>)AuthenticationHelper.GetConfiguredAuthProviders(WebApplication.ContextService.Current, true, false)).ToList<AuthProviderData>().Count == 0)
+                return (IAuthenticationService)new StandardAuthentication();
+            return (IAuthenticationService)null;
+        }
+
+        public static IdentityProvider GetIdentityProvider(AuthProviderData authProvider, out SamlClaimsIdentityMapping claimsMapping) => AuthConfig.GetIdentityProvider((IContext)WebApplication.Current.StorageContext, authProvider, out claimsMapping);
+
+        public static Role GetSamlFallbackAppRole(AuthProviderData authProvider, out bool isDeactivated) => StorageUtility.GetHighestRole((IEntity)authProvider?.ConfigItem, out isDeactivated);
+
+        public static bool LoadMetadata(
+          IContext context,
+          AuthProviderData authProvider,
+          out byte[] metadataBytes,
+          out string redirectLocator)
+        {
+            metadataBytes = (byte[])null;
+            redirectLocator = (string)null;
+            if (context == null)
+                return false;
+            IItem configItem = authProvider?.ConfigItem;
+            if (configItem == null)
+                return false;
+            IContext cacheContext = (configItem as ItemProxy)?.Storage.Context ?? context;
+            object obj = cacheContext.Cache.GetOrAdd(configItem.GetMetadataCacheKey(), (Func<string, object>)(_ =>
+            {
+                ApplicationLayerStorage storage = cacheContext?.Storage;
+                IReadOnlyDictionary<string, FileProtocolSetting> settings = cacheContext?.FileProtocols?.Settings;
+                if (storage == null || settings == null)
+                    return (object)false;
+                LinksValue attributeValue = StorageUtility.GetAttributeValue<LinksValue>((IEntity)configItem, "ATX_SAML_IDP_METADATA", (CultureInfo)null);
+                if (attributeValue == null)
+                    return (object)false;
+                if (SamlState.IsSamlDeactivated(authProvider))
+                    return (object)false;
+                Link link = attributeValue.Links.FirstOrDefault<Link>();
+                if (string.IsNullOrWhiteSpace(link.Locator))
+                    return (object)false;
+                return !string.IsNullOrWhiteSpace(link.FileProtocolKey) ? (object)((IEnumerable<IFileProtocolFile>)attributeValue.Links.Select<Link, IFileProtocolFile>((Func<Link, IFileProtocolFile>)(i => { ProviderSetting<IFileProtocol> providerSetting = settings[i.FileProtocolKey]; if (providerSetting == null)
+                    return (IFileProtocolFile)null; IFileProtocol fileProtocol = providerSetting.GetInstance((IContext)null); if (fileProtocol == null)
+                    return (IFileProtocolFile)null; return fileProtocol.GetFile(i.Locator); })).CheckNull<IFileProtocolFile>().Select<IFileProtocolFile, byte[]>((Func<IFileProtocolFile, byte[]>)(i => i.Owner.GetAsBytes(i.Key))).FirstOrDefault<byte[]>() ?? new byte[0]) : (object)link.Locator;
+            }));
+            byte[] numArray;
+            if ((numArray = obj as byte[]) != null)
+            {
+                metadataBytes = numArray;
+                return true;
+            }
+            if (!(obj is string str))
+                return false;
+            redirectLocator = str;
+            return true;
+        }
+
+        public static X509Certificate2 LoadRequestSigningCertificate(IContext context, IItem item)
+        {
+            LinksValue attributeValue = item == null ? (LinksValue)null : item.GetAttributeValue<LinksValue>("ATX_SAML_AUTH_REQ_SIGN_CERT", (CultureInfo)null);
+            Link? nullable;
+            if (attributeValue == null)
+            {
+                nullable = new Link?();
+            }
+            else
+            {
+                Link link = attributeValue.Links.FirstOrDefault<Link>();
+                nullable = new Link?(link);
+            }
+            Link? link1 = nullable;
+            IReadOnlyDictionary<string, FileProtocolSetting> dictionary = context?.FileProtocols?.Settings;
+            if (link1.HasValue && link1.GetValueOrDefault().FileProtocolKey != null && dictionary != null)
+            {
+                IFileProtocolFile fileProtocolFile = dictionary[link1.GetValueOrDefault().FileProtocolKey]?.GetInstance((IContext)null)?.GetFile(link1.GetValueOrDefault().Locator);
+                byte[] bytes = fileProtocolFile?.Owner.GetAsBytes(fileProtocolFile.Key);
+                new CertManager().VerifyRequestSigningCertificate(bytes, out X509Certificate2 certificate, true);
+                return certificate;
+            }
+            return (X509Certificate2)null;
+        }
+
+        public static void RegisterAuth(IAppBuilder app)
+        {
+            Kentor.AuthServices.Configuration.Options.GlobalEnableSha256XmlSignatures();
+            app.MapWhen((Func<IOwinContext, bool>)(c =>
+            {
+                AuthProviderData authProvider = AuthenticationHelper.GetAuthProvider(c, (IContext)WebApplication.Current.StorageContext);
+                IContextService service = ServiceLocator.Current.GetService<IContextService>((Func<IContextService, bool>)null);
+                string str;
+                if (service == null)
+                {
+                    str = null;
+                }
+                else
+                {
+                    IContext current = service.Current;
+                    str = current == null ? null : current.GetEvvitorAuthenticationMode(authProvider);
+                }
+                return str == "OAuth" || c.Request.Uri.LocalPath.EndsWith("/signin-linkedin", StringComparison.OrdinalIgnoreCase) || c.Request.Uri.LocalPath.EndsWith("/signin-microsoft", StringComparison.OrdinalIgnoreCase);
+            }), (Action<IAppBuilder>)(a =>
+            {
+                a.SetDefaultSignInAsAuthenticationType("ExternalCookie");
+                a.UseCookieAuthentication(new CookieAuthenticationOptions()
+                {
+                    AuthenticationType = "ExternalCookie",
+                    AuthenticationMode = AuthenticationMode.Active,
+                    CookieName = ".AspNet.Evvitor.OAuth.ExternalCookies",
+                    ExpireTimeSpan = TimeSpan.FromMinutes(5.0)
+                });
+                LinkedInAuthenticationOptions options = new LinkedInAuthenticationOptions()
+                {
+                    AuthenticationMode = AuthenticationMode.Active,
+                    ClientId = CLIENT_ID_PLACEHOLDER,
+                    ClientSecret = CLIENT_SECRET_PLACEHOLDER,
+                    Provider = (ILinkedInAuthenticationProvider)new LinkedInAuthenticationProvider()
+                    {
+                        OnApplyRedirect = (Action<LinkedInApplyRedirectContext>)(context =>
+                        {
+                            AuthProviderData authProvider = AuthenticationHelper.GetAuthProvider(context.OwinContext, (IContext)WebApplication.Current.StorageContext);
+                            context.Response.Redirect(context.RedirectUri.Replace(CLIENT_ID_PLACEHOLDER, authProvider.GetOAuthClientId()).Replace(CLIENT_SECRET_PLACEHOLDER, authProvider.GetOAuthClientSecret()));
+                        }),
+                        OnAuthenticated = (Func<LinkedInAuthenticatedContext, Task>)((LinkedInAuthenticatedContext context) => Task.CompletedTask)
+                    },
+                    BackchannelHttpHandler = (HttpMessageHandler)new BackchannelHttpMessageHandler()
+                };
+                a.UseLinkedInAuthentication(options);
+                MicrosoftAccountAuthenticationOptions options1 = new MicrosoftAccountAuthenticationOptions()
+                {
+                    AuthenticationMode = AuthenticationMode.Active,
+                    ClientId = CLIENT_ID_PLACEHOLDER,
+                    ClientSecret = CLIENT_SECRET_PLACEHOLDER,
+                    Provider = (IMicrosoftAccountAuthenticationProvider)new MicrosoftAccountAuthenticationProvider()
+                    {
+                        OnApplyRedirect = (Action<MicrosoftAccountApplyRedirectContext>)(context =>
+                {
+                    AuthProviderData authProvider = AuthenticationHelper.GetAuthProvider(context.OwinContext, (IContext)WebApplication.Current.StorageContext);
+                    context.Response.Redirect(context.RedirectUri.Replace(CLIENT_ID_PLACEHOLDER, authProvider.GetOAuthClientId()).Replace(CLIENT_SECRET_PLACEHOLDER, authProvider.GetOAuthClientSecret()));
+                }),
+                        OnAuthenticated = (Func<MicrosoftAccountAuthenticatedContext, Task>)(context => Task.CompletedTask)
+                    },
+                    BackchannelHttpHandler = (HttpMessageHandler)new BackchannelHttpMessageHandler()
+                };
+                a.UseMicrosoftAccountAuthentication(options1);
+            }));
+            app.MapWhen((Func<IOwinContext, bool>)(c =>
+            {
+                AuthProviderData authProvider = AuthenticationHelper.GetAuthProvider(c, (IContext)WebApplication.Current.StorageContext);
+                IContextService service = ServiceLocator.Current.GetService<IContextService>((Func<IContextService, bool>)null);
+                string str;
+                if (service == null)
+                {
+                    str = null;
+                }
+                else
+                {
+                    IContext current = service.Current;
+                    str = current == null ? null : current.GetEvvitorAuthenticationMode(authProvider);
+                }
+                return str == "SAML" || c.Request.Uri.LocalPath.EndsWith("/AuthServices/Acs", StringComparison.OrdinalIgnoreCase);
+            }), (Action<IAppBuilder>)(a =>
+            {
+                a.SetDefaultSignInAsAuthenticationType("Cookies");
+                a.UseCookieAuthentication(new CookieAuthenticationOptions());
+                AuthConfig._authOptions = new KentorAuthServicesAuthenticationOptions(false)
+                {
+                    SPOptions = AuthConfig.CreateServiceProviderOptions((string)null, (string)null, (X509Certificate2)null),
+                    Notifications = new KentorAuthServicesNotifications()
+                    {
+                        SelectIdentityProvider = new Func<EntityId, IDictionary<string, string>, IdentityProvider>(AuthConfig.SelectIdentityProvider),
+                        AuthenticationRequestCreated = (Action<Saml2AuthenticationRequest, IdentityProvider, IDictionary<string, string>>)((authRequest, idp, dictionary) =>
+                        {
+                            Uri returnUrlDynamically = SPOptions_GetReturnUrlDynamically();
+                            if (returnUrlDynamically != (Uri)null)
+                            {
+                                UriBuilder uriBuilder = new UriBuilder(authRequest.AssertionConsumerServiceUrl)
+                                {
+                                    Scheme = returnUrlDynamically.Scheme,
+                                    Host = returnUrlDynamically.Host,
+                                    Port = returnUrlDynamically.Port
+                                };
+                                authRequest.AssertionConsumerServiceUrl = uriBuilder.Uri;
+                            }
+                            dictionary["_EVVITOR_REDIRECT_PATH"] = HttpContext.Current.Request.Path;
+                            dictionary["_EVVITOR_REDIRECT_URL_QUERY"] = HttpContext.Current.Request.Url.Query;
+                            dictionary["RedirectUri"] = HttpContext.Current.Request.Url.AbsoluteUri;
+                        }),
+                        SignInCommandResultCreated = (Action<CommandResult, IDictionary<string, string>>)((cmdResult, dictionary) => { }),
+                        AcsCommandResultCreated = (Action<CommandResult, Saml2Response>)((cmdResult, _) =>
+                {
+                    if ((cmdResult.RelayData?.ContainsKey("_EVVITOR_REDIRECT_PATH")).GetValueOrDefault())
+                        cmdResult.Location = new Uri(cmdResult.Location, cmdResult.RelayData["_EVVITOR_REDIRECT_PATH"] + cmdResult.RelayData["_EVVITOR_REDIRECT_URL_QUERY"]);
+                })
+                    }
+                };
+                a.UseKentorAuthServicesAuthentication(AuthConfig._authOptions);
+            }));
+            app.MapWhen((Func<IOwinContext, bool>)(c =>
+            {
+                AuthProviderData authProvider = AuthenticationHelper.GetAuthProvider(c, (IContext)WebApplication.Current.StorageContext);
+                IContextService service = ServiceLocator.Current.GetService<IContextService>((Func<IContextService, bool>)null);
+                string str;
+                if (service == null)
+                {
+                    str = null;
+                }
+                else
+                {
+                    IContext current = service.Current;
+                    str = current == null ? null : current.GetEvvitorAuthenticationMode(authProvider);
+                }
+                return str == "Evvitor" || c.Request.Uri.LocalPath.EndsWith("/signin-evvitor", StringComparison.OrdinalIgnoreCase);
+            }), (Action<IAppBuilder>)(a =>
+            {
+                a.SetDefaultSignInAsAuthenticationType("ExternalCookie");
+                a.UseCookieAuthentication(new CookieAuthenticationOptions()
+                {
+                    AuthenticationType = "ExternalCookie",
+                    AuthenticationMode = AuthenticationMode.Active,
+                    CookieName = ".AspNet.Evvitor.Oidc.ExternalCookies",
+                    ExpireTimeSpan = TimeSpan.FromMinutes(5.0)
+                });
+                a.UseOpenIdConnectAuthentication(new OpenIdConnectAuthenticationOptions()
+                {
+                    AuthenticationType = "Evvitor",
+                    AuthenticationMode = AuthenticationMode.Active,
+                    Authority = "https://vendor.example",
+                    ClientId = "evvitor",
+                    ResponseType = "id_token token",
+                    BackchannelHttpHandler = (HttpMessageHandler)new EvvitorBackchannelHttpMessageHandler(),
+                    Notifications = new OpenIdConnectAuthenticationNotifications()
+                    {
+                        RedirectToIdentityProvider = (Func<RedirectToIdentityProviderNotification<OpenIdConnectMessage, OpenIdConnectAuthenticationOptions>, Task>)(context =>
+                        {
+                            Evvitor.Base.WebUtilities.StorageContext storageContext = WebApplication.Current.StorageContext;
+                            AuthProviderData authProvider = AuthenticationHelper.GetAuthProvider(context.OwinContext, (IContext)storageContext);
+                            string oidcAuthority = authProvider.GetOidcAuthority();
+                            string oidcClientId = authProvider.GetOidcClientId();
+                            string oidcClientSecret = authProvider.GetOidcClientSecret();
+                            string requestBaseUri = AuthenticationHelper.GetRequestBaseUri(context.OwinContext);
+                            bool isOperatorAttempt = context.OwinContext.Request.Query["operator"] != null;
+                            string str = storageContext.EvvitorWebAppUrl.TrimEnd('/');
+                            if (isOperatorAttempt)
+                                str = "operator:" + str;
+                            context.ProtocolMessage.IssuerAddress = oidcAuthority + "/connect/authorize";
+                            context.ProtocolMessage.ClientId = oidcClientId;
+                            context.ProtocolMessage.ClientSecret = oidcClientSecret;
+                            context.ProtocolMessage.RedirectUri = requestBaseUri + "/signin-evvitor";
+                            context.ProtocolMessage.SetParameter("team", str);
+                            return Task.CompletedTask;
+                        }),
+                        SecurityTokenValidated = (Func<SecurityTokenValidatedNotification<OpenIdConnectMessage, OpenIdConnectAuthenticationOptions>, Task>)(notification =>
+                {
+                    ClaimsIdentity identity = notification.AuthenticationTicket.Identity;
+                    if (identity == null)
+                        return Task.CompletedTask;
+                    Claim any = identity.FindFirst("access_token");
+                    if (any != null)
+                        identity.RemoveClaim(any);
+                    identity.AddClaim(new Claim("access_token", notification.ProtocolMessage.AccessToken));
+                    HttpContext.Current.GetOwinContext().Authentication.AuthenticationResponseGrant = new AuthenticationResponseGrant(new ClaimsPrincipal((IIdentity)identity), new AuthenticationProperties()
+                    {
+                        IsPersistent = true
+                    });
+                    return Task.CompletedTask;
+                })
+                    }
+                });
+            }));
+        }
+
+        private static SPOptions CreateServiceProviderOptions(
+          string entityId,
+          string returnUrl,
+          X509Certificate2 requestSigningCertificate)
+        {
+            string company = typeof(AuthConfig).Assembly.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company;
+            LocalizedEntryCollection<LocalizedName> localizedEntryCollection = new LocalizedEntryCollection<LocalizedName>()
+            {
+                new LocalizedName(company, CultureInfo.InvariantCulture)
+            };
+            ContactPerson contactPerson = new ContactPerson(ContactType.Support)
+            {
+                Company = company
+            };
+            contactPerson.EmailAddresses.Add("support@vendor.example");
+            SPOptions options = new SPOptions()
+            {
+                EntityId = new EntityId(entityId ?? "http://vendor.example/web"),
+                EntityIdGetter = new Func<EntityId>(AuthConfig.SPOptions_GetEntityIdDynamically),
+                AuthenticateRequestSigningBehavior = requestSigningCertificate != null ? SigningBehavior.IfIdpWantAuthnRequestsSigned : SigningBehavior.Never,
+                ServiceCertificatesGetter = new Func<ServiceCertificateCollection>(AuthConfig.SPOptions_ServiceCertificatesGetter),
+                ReturnUrl = string.IsNullOrWhiteSpace(returnUrl) ? (Uri)null : new Uri(returnUrl),
+                ReturnUrlGetter = new Func<Uri>(AuthConfig.SPOptions_GetReturnUrlDynamically),
+                MetadataCacheDuration = new TimeSpan(0, 0, 42),
+                MetadataValidDuration = new TimeSpan?(new TimeSpan(7, 12, 0)),
+                WantAssertionsSigned = true,
+                Organization = new Organization(localizedEntryCollection, localizedEntryCollection, new LocalizedEntryCollection<LocalizedUri>()
+        {
+          new LocalizedUri(new Uri("http://vendor.example"), CultureInfo.InvariantCulture)
+        })
+            };
+            options.SystemIdentityModelIdentityConfiguration.AudienceRestriction.AudienceMode = AudienceUriMode.Never;
+            if (requestSigningCertificate != null)
+                options.ServiceCertificates.Add(requestSigningCertificate);
+            options.Contacts.Add((ContactPerson)contactPerson);
+            return options;
+        }
+
+        private static IdentityProvider GetIdentityProvider(
+          IContext context,
+          AuthProviderData authProvider,
+          out SamlClaimsIdentityMapping claimsMapping)
+        {
+            claimsMapping = (SamlClaimsIdentityMapping)null;
+            if (context == null || !context.IsValid)
+                return (IdentityProvider)null;
+            string storageId = (context as IStorageContext)?.StorageId ?? "_admin";
+            string storageCollectionId = (context as IStorageContext)?.StorageCollectionId ?? (context as IStorageCollectionContext)?.StorageCollectionId ?? "_sysadmin";
+            string str1 = "/" + storageCollectionId + "/" + storageId;
+            HttpRequest request = HttpContext.Current.Request;
+            string appDomainAppVirtualPath = HttpRuntime.AppDomainAppVirtualPath;
+            string str2 = request.Url.Scheme + "://" + request.Url.Authority + appDomainAppVirtualPath + str1;
+            IItem configItem = authProvider?.ConfigItem;
+            string attributeValue1 = configItem?.GetAttributeValue<string>("ATX_SAML_SP_ENTITY_ID", (CultureInfo)null);
+            string attributeValue2 = configItem?.GetAttributeValue<string>("ATX_SAML_IDP_ENTITY_ID", (CultureInfo)null);
+            string attributeValue3 = configItem?.GetAttributeValue<string>("ATX_SAML_IDP_SINGLESIGNONURL", (CultureInfo)null);
+            if (attributeValue3 == null)
+                attributeValue3 = attributeValue2;
+            string str3 = attributeValue3;
+            X509Certificate2 signingCertificate = AuthConfig.LoadRequestSigningCertificate(context, (IItem)configItem);
+            string str4 = str2 + "/";
+            if (string.IsNullOrWhiteSpace(attributeValue2) || string.IsNullOrWhiteSpace(str3))
+                return (IdentityProvider)null;
+            claimsMapping = AuthConfig.GetSamlClaimsIdentityMapping(context, authProvider);
+            IdentityProvider identityProvider = new IdentityProvider(new EntityId(attributeValue2), AuthConfig.CreateServiceProviderOptions(attributeValue1, str4, signingCertificate))
+            {
+                SingleSignOnServiceUrl = new Uri(str3),
+                Binding = Saml2BindingType.HttpRedirect,
+                AllowUnsolicitedAuthnResponse = true,
+                WantAuthnRequestsSigned = signingCertificate != null
+            };
+            using (new MonitoringScope("LoadMetadata - configured"))
+            {
+                byte[] metadataBytes;
+                string redirectLocator;
+                if (AuthConfig.LoadMetadata(context, authProvider, out metadataBytes, out redirectLocator) && metadataBytes != null)
+                {
+                    string base64String = Convert.ToBase64String(metadataBytes);
+                    identityProvider.MetadataLocation = "data:text/xml;base64," + base64String;
+                }
+                else
+                    identityProvider.MetadataLocation = redirectLocator;
+                identityProvider.WantAuthnRequestsSigned = signingCertificate != null;
+            }
+            return identityProvider;
+        }
+
+        private static SamlClaimsIdentityMapping GetSamlClaimsIdentityMapping(
+          IContext context,
+          AuthProviderData authProvider)
+        {
+            return context?.GetSamlClaimsIdentityMapping(authProvider) ?? context?.Storage?.GetObject<SamlClaimsIdentityMapping>() ?? SamlClaimsIdentityMapping.Default;
+        }
+
+        private static void GetStorageContextAndAuthProvider(
+          out Evvitor.Base.WebUtilities.StorageContext context,
+          out AuthProviderData authProvider)
+        {
+            context = WebApplication.Current?.StorageContext;
+            authProvider = System.Web.HttpContext.Current?.User is IEvvitorPrincipal user ? AuthenticationHelper.GetAuthProvider(user, (IContext)context) : null;
+            System.Web.HttpContext httpContext = System.Web.HttpContext.Current;
+            if (authProvider == null && httpContext != null)
+                authProvider = AuthenticationHelper.GetAuthProvider(httpContext.Session, (IContext)context, false) ?? AuthenticationHelper.GetAuthProvider(httpContext.Request.Cookies, (IContext)context, (HttpCookieCollection)null) ?? AuthenticationHelper.GetAuthProvider(httpContext.Session, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromyEvvitorAppUrl), false) ?? AuthenticationHelper.GetAuthProvider(httpContext.Request.Cookies, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromyEvvitorAppUrl), (HttpCookieCollection)null);
+        }
+
+        private static IdentityProvider SelectIdentityProvider(
+          EntityId entityId,
+          IDictionary<string, string> dictionary)
+        {
+            AuthProviderData user = System.Web.HttpContext.Current == null ? null : AuthenticationHelper.GetAuthProvider(System.Web.HttpContext.Current.Session, (IContext)WebApplication.Current?.StorageContext, false);
+            if (user == null)
+            {
+                HttpRequest request = System.Web.HttpContext.Current?.Request;
+                user = request == null ? null : AuthenticationHelper.GetAuthProvider(request.Cookies, (IContext)WebApplication.Current?.StorageContext, (HttpCookieCollection)null);
+            }
+            AuthProviderData user1 = user;
+            SamlClaimsIdentityMapping claimsMapping;
+            IdentityProvider identityProvider = AuthConfig.GetIdentityProvider(user1, out claimsMapping);
+            if (identityProvider == null)
+                return (IdentityProvider)null;
+            if (AuthConfig._authOptions != null)
+                AuthConfig._authOptions.IdentityProviders[identityProvider.EntityId] = identityProvider;
+            return identityProvider;
+        }
+
+        private static EntityId SPOptions_GetEntityIdDynamically()
+        {
+            AuthConfig.GetStorageContextAndAuthProvider(out Evvitor.Base.WebUtilities.StorageContext _, out AuthProviderData user);
+            string attributeValue = user?.ConfigItem?.GetAttributeValue<string>("ATX_SAML_SP_ENTITY_ID", (CultureInfo)null);
+            return attributeValue == null ? (EntityId)null : new EntityId(attributeValue);
+        }
+
+        private static Uri SPOptions_GetReturnUrlDynamically()
+        {
+            AuthConfig.GetStorageContextAndAuthProvider(out Evvitor.Base.WebUtilities.StorageContext context, out AuthProviderData user);
+            string returnUrl = user?.AuthenticationService.GetReturnUrl((IContext)context, user?.ConfigItem);
+            return string.IsNullOrWhiteSpace(returnUrl) ? (Uri)null : new Uri(returnUrl);
+        }
+
+        private static ServiceCertificateCollection SPOptions_ServiceCertificatesGetter()
+        {
+            AuthConfig.GetStorageContextAndAuthProvider(out Evvitor.Base.WebUtilities.StorageContext context, out AuthProviderData user);
+            X509Certificate2 signingCertificate = AuthConfig.LoadRequestSigningCertificate((IContext)context, (IItem)user?.ConfigItem);
+            if (signingCertificate == null)
+                return (ServiceCertificateCollection)null;
+            return new ServiceCertificateCollection() { signingCertificate };
+        }
+
+        private sealed class BackchannelHttpMessageHandler : HttpClientHandler
+        {
+            internal static IContext GetCurrentContextFromyEvvitorAppUrl(string evvitorAppUrl)
+            {
+                evvitorAppUrl = evvitorAppUrl?.TrimEnd('/');
+                string[] strArray = evvitorAppUrl?.Split('/');
+                if (strArray == null || strArray.Length < 2)
+                    return (IContext)null;
+                return WebApplication.GetWebApplication(strArray[strArray.Length - 2], strArray[strArray.Length - 1])?.StorageContext;
+            }
+
+            protected override async Task<HttpResponseMessage> SendAsync(
+              HttpRequestMessage request,
+              CancellationToken cancellationToken)
+            {
+                AuthProviderData user = HttpContext.Current?.Session == null ? null : AuthenticationHelper.GetAuthProvider(HttpContext.Current?.Session, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromyEvvitorAppUrl), false);
+                if (user == null)
+                {
+                    HttpRequest request1 = HttpContext.Current?.Request;
+                    user = request1?.Cookies == null ? null : AuthenticationHelper.GetAuthProvider(request1.Cookies, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromyEvvitorAppUrl), (HttpCookieCollection)null);
+                }
+                AuthProviderData authProvider = user;
+                if (request.Content != null)
+                {
+                    string s = (await request.Content.ReadAsStringAsync().ConfigureAwait(false)).Replace("__CLIENT_ID__", authProvider.GetOAuthClientId()).Replace("__CLIENT_SECRET__", authProvider.GetOAuthClientSecret());
+                    request.Content = (HttpContent)new StringContent(s, Encoding.UTF8, "application/x-www-form-urlencoded");
+                }
+                return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
+            }
+        }
+    }
+}

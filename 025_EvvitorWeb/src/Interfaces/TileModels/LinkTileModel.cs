@@ -1,0 +1,26 @@
+namespace Evvitor.Web.Interfaces.TileModels
+{
+    using System.Web;
+
+    public class LinkTileModel : ITileModel
+    {
+        const string _type = "LINK_TILE";
+
+        public LinkTileModel(TileItem item, string cssClass = "metro-1x1")
+        {
+            this.Item = item;
+            this.CssClass = cssClass;
+        }
+
+        public string CssClass { get; private set; }
+        public TileItem Item { get; private set; }
+
+        public string Type
+        {
+            get
+            {
+                return _type;
+            }
+        }
+    }
+}
