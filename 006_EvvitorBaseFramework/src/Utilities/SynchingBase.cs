@@ -1,5 +1,4 @@
 using Evvitor.Base.Framework.Exceptions;
-using Evvitor.Base.Framework.FrameworkServices.Notifications;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
