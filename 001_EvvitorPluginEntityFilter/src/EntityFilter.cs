@@ -5,7 +5,6 @@ using System.Linq;
 
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.Configuration.Items;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;

@@ -9,7 +9,6 @@ using System.ComponentModel;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Model.Entities;
 using static Evvitor.Base.Resources;
-using Evvitor.Base.Framework.PluginFramework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;

@@ -1,5 +1,4 @@
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.BusinessObjects.ProgressService;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.Method;

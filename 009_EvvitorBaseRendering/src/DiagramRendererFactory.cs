@@ -5,7 +5,6 @@ using System.Reflection;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
-using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 
 namespace Evvitor.Base.Rendering {

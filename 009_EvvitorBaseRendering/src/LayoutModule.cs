@@ -3,8 +3,6 @@ using Evvitor.Base.Framework.Canvas;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Services.Interfaces;
-using Evvitor.Base.Framework.FrameworkServices.Storage.Core;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;

@@ -10,7 +10,6 @@ using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.RegularExpressions.Compiler;
 
 namespace Evvitor.Base.Rendering
 {

@@ -7,9 +7,7 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Set;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Framework.Structure;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.RegularExpressions;
 

@@ -9,9 +9,7 @@ using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations;
-using Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.ItemTypes;
 
 #endregion
 

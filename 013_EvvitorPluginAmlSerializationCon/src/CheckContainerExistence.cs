@@ -1,6 +1,5 @@
 using System.Linq;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.Extensions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;

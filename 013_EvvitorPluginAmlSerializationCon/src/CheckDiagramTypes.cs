@@ -6,13 +6,8 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
-using Evvitor.Base.Framework.FrameworkServices.Databaseless.Storing;
-using Evvitor.Base.Framework.FrameworkServices.Extensions;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Plugin.AmlSerialization.Converter.XmlDocument.Legacy;
-using Evvitor.Plugin.AmlSerialization.Converter.XmlDocument.Legacy.Extension;
-using Evvitor.Plugin.AmlSerialization.Converter.XmlDocument.Legacy.Serializer;
 
 namespace Evvitor.Plugin.AmlSerialization.Converter {
     public class CheckDiagramTypes : CustomOperationBase {

@@ -6,7 +6,6 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.Utilities.StorageUtilityParser;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations;
 
 

@@ -1,7 +1,6 @@
 using System;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
-using Evvitor.Base.Framework.FrameworkServices.Utilities.StorageUtilityParser;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using System.Linq;

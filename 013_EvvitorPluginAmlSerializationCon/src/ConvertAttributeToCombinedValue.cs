@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.ALX_Deletion_Pool;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;

@@ -4,11 +4,9 @@ using System.Globalization;
 using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
-using Evvitor.Base.Framework.FrameworkServices.Utilities.StorageUtilityParser;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.Framework.Storage.Extensions.SimpleValueExtensions;
 
 
 namespace Evvitor.Plugin.AmlSerialization.Converter

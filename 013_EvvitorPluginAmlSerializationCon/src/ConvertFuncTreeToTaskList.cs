@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.ALX_Deletion_Pool;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
 using CS = Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;

@@ -2,18 +2,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Behaviors.Default;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Cleansing;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Migration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
-using Evvitor.Base.Framework.FrameworkServices.Storage.ActionBased;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
-using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Storage.DiagramsIntermediateStorage;
-using Evvitor.Base.Framework.FrameworkServices.Storage.Transaction;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Services.NumberToBaseTranformationService;
 
 namespace Evvitor.Plugin.AmlSerialization.Converter
 {

@@ -3,17 +3,13 @@ using System.Globalization;
 using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Behaviors.Default;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Migration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
-using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.ReleaseCycleService;
 
 namespace Evvitor.Plugin.AmlSerialization.Converter
 {

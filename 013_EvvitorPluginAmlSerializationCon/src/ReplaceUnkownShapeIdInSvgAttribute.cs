@@ -2,7 +2,6 @@ using System.Linq;
 
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.Data.RelatedFiles;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.RegularExpressions;

@@ -7,18 +7,13 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.Constants;
 using Evvitor.Base.Framework.Exceptions;
-using Evvitor.Base.Framework.Extensions;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Permissions;
 using Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.PlainText;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations;
-using Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations.BuildHierarchyInformationFromRuleSetTypes;
-using Evvitor.Base.Framework.FrameworkServices.Storage.MediaLibrary;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
@@ -26,8 +21,6 @@ using Evvitor.Base.RegularExpressions;
 using Evvitor.Plugin.DatabaseStorage.CacheImplementations;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;
 using Evvitor.Plugin.DatabaseStorage.SupportingTypes;
-using Evvitor.Plugin.DatabaseStorage.SupportingTypes.OneToManyEntityRelationManager;
-using Evvitor.Plugin.DatabaseStorage.SupportingTypes.SourceTargetRelationManager;
 
 namespace Evvitor.Plugin.DatabaseStorage
 {

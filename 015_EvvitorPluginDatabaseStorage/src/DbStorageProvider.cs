@@ -13,7 +13,6 @@ using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Framework.Type;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;
 using Evvitor.Plugin.DatabaseStorage.SupportingTypes;
 using Resources = Evvitor.Plugin.DatabaseStorage.Properties.Resources;

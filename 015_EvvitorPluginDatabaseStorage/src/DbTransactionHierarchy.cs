@@ -5,7 +5,6 @@ using System.Linq;
 
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices;
-using Evvitor.Base.Framework.FrameworkServices.Requests;
 using Evvitor.Base.Framework.FrameworkServices.Storage.Hierarchies;
 using Evvitor.Base.Framework.FrameworkServices.Storage.Hierarchies.HierarchyTree;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;

@@ -11,7 +11,6 @@ using Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Security;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;
-using Evvitor.Plugin.DatabaseStorage.SorageQueryAdapters;
 
 namespace Evvitor.Plugin.DatabaseStorage
 {

@@ -7,7 +7,6 @@ namespace Evvitor.Plugin.DatabaseStorage
     using Evvitor.Base.Framework.ComponentModel;
     using Evvitor.Base.Framework.FrameworkServices.Plugins;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
-    using Evvitor.Base.Framework.FrameworkServices.Utilities.Validation;
     using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlClient;
     using Evvitor.Plugin.DatabaseStorage.StorableTypes;
     using Evvitor.Plugin.DatabaseStorage.SupportingTypes;

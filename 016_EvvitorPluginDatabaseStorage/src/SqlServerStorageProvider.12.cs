@@ -1,7 +1,5 @@
 using Evvitor.Base.Framework.ComponentModel;
-using Evvitor.Base.Framework.FrameworkServices.Model;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
-using Evvitor.Plugin.DatabaseStorage.Contract.ReleaseCycle;
 using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlClient;
 using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;

@@ -13,7 +13,6 @@ using Evvitor.Base.Framework.FrameworkServices.Permissions;
 using Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.FrameworkUI;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;
 using Evvitor.Plugin.DatabaseStorage.SupportingTypes;
 using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlClient;

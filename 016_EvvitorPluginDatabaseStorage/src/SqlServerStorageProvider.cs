@@ -15,22 +15,15 @@ using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Permissions;
 using Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.Linq;
 using Evvitor.Base.Framework.FrameworkServices.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Reports;
-using Evvitor.Base.Framework.Resources;
 using Evvitor.Base.Framework.Security;
 using Evvitor.Base.Framework.Services;
-using Evvitor.Base.Framework.String;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.Framework.Versioning;
-using Evvitor.Plugin.DatabaseStorage.Reports;
 using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;
-using Evvitor.Base.Framework.View;
 
 namespace Evvitor.Plugin.DatabaseStorage
 {

@@ -8,7 +8,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Storage.Results;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;
 
 namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Security;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.Querying.QueryBaseTypes;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;

@@ -26,7 +26,6 @@ using Evvitor.Base.OfficeUtilities.WdFacade;
 using Evvitor.Base.OfficeUtilities;
 using Evvitor.Plugin.Document.Scapi;
 using static Evvitor.Plugin.Document.Scapi.Parser;
-using Evvitor.Plugin.Document.Scapi.Generated.ErrorHandler;
 using Evvitor.Plugin.Document.Properties;
 
 namespace Evvitor.Plugin.Document

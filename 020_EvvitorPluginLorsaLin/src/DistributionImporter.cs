@@ -21,7 +21,6 @@ using Evvitor.Base.Framework.Storage;
 using DatabaseStorageImporter = Evvitor.Plugin.GarleTo.StorageExporterImporter.DatabaseStorageImporter;
 using LastVersionStrategy = Evvitor.Base.Framework.Storage.LastVersionStrategy;
 #if !NETSTANDARD2_0 && !NETSTANDARD2_1
-using IContextToken = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.IContextToken;
 using ContextToken = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.ContextToken;
 #endif
 

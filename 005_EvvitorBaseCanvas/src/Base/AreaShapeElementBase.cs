@@ -1,6 +1,5 @@
 using System;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Canvas.Elements;
 using Evvitor.Base.Canvas.Utilities;
 using System.Drawing;
 using System.Drawing.Drawing2D;

@@ -1,7 +1,6 @@
 using System.Xml.XPath;
 using System;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Canvas.Elements;
 using Evvitor.Base.Canvas.Utilities;
 using System.Drawing.Drawing2D;
 namespace Evvitor.Base.Canvas.Base

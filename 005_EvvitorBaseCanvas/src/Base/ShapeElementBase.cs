@@ -5,7 +5,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Globalization;
 using System.Resources;
-using Evvitor.Base.Canvas.Elements.Shape;
 using Evvitor.Base.Canvas.Utilities;
 using Evvitor.Base.Framework;
 

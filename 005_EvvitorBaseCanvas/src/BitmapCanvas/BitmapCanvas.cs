@@ -9,7 +9,6 @@ using Evvitor.Base.Canvas.Utilities;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Canvas;
 using Evvitor.Base.Framework.FrameworkServices;
-using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 
 namespace Evvitor.Base.Canvas.BitmapCanvas

@@ -5,7 +5,6 @@ using com.mxgraph;
 using Evvitor.Base.Canvas.Base;
 using Evvitor.Base.Canvas.Utilities;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 
 namespace Evvitor.Base.Canvas.MxGraphCanvas

@@ -6,7 +6,6 @@ using System.Xml;
 using Evvitor.Base.Canvas.Base;
 using Evvitor.Base.Canvas.SvgCanvas;
 using Evvitor.Base.Canvas.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 
 namespace Evvitor.Base.Canvas.MxGraphCanvas

@@ -4,7 +4,6 @@ using System.Linq;
 using Evvitor.Base.Canvas.Base;
 using Evvitor.Base.Canvas.SvgCanvas;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 
 namespace Evvitor.Base.Canvas.MxGraphCanvas
 {

@@ -8,13 +8,11 @@ using System.Linq;
 using System.Text;
 using Evvitor.Base.Canvas.Base;
 using Evvitor.Base.Canvas.SvgCanvas;
-using Evvitor.Base.Diagnostics;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Canvas;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Other;
 using Evvitor.Base.Framework.Utilities;
 
 namespace Evvitor.Base.Canvas.MxGraphCanvas

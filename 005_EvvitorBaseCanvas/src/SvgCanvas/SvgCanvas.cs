@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Evvitor.Base.Canvas.Base;
-using Evvitor.Base.Canvas.Reaction;
 using Evvitor.Base.Canvas.Utilities;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Canvas;

@@ -4,7 +4,6 @@ namespace Evvitor
 	using System.Collections.Generic;
 	using System.Linq;
 	using Base.Framework;
-	using Base.Framework.FrameworkServices.ExternalServices;
 	using Base.Framework.FrameworkServices.Storage;
 	using Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 	using Base.Framework.FrameworkServices.Utilities;

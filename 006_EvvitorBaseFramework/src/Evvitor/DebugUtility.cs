@@ -2,7 +2,6 @@ namespace Evvitor
 {
 	using System;
 	using System.Diagnostics;
-	using Base.Framework.FrameworkServices.ExternalServices;
 
 	/// <summary>
 	/// Provides features for debugging DX-080 based add-ons.

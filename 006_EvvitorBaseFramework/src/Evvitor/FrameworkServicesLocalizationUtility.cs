@@ -1,6 +1,5 @@
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Exceptions;
-using Evvitor.Base.Framework.ExportSupport;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;

@@ -9,15 +9,9 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
-using Evvitor.Base.Framework.FrameworkServices.Storage.LocalFile;
-using Evvitor.Base.Framework.FrameworkServices.Storage.ModelLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Model;
-using Evvitor.Base.Serialisation;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.EnvironmentService;
-using Evvitor.Base.Framework.Services.Logging;
 using Evvitor.Base.Framework.Utilities;
 using System.Web;
 

@@ -5,7 +5,6 @@ namespace Evvitor.Base.Framework.FrameworkServices
     using System.Linq;
     using Evvitor.Base.Framework.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.Configuration;
-    using Evvitor.Base.Framework.FrameworkServices.Configuration.Method.Edit;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using Evvitor.Base.Framework.Method;

@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Evvitor.Base.Framework.Data;
 
 namespace Evvitor.Base.Framework.FrameworkServices
 {

@@ -1,5 +1,4 @@
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.FrameworkServices.Action;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;

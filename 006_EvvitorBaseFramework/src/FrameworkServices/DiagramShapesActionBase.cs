@@ -11,7 +11,6 @@ namespace Evvitor.Base.Framework.FrameworkServices
   using Evvitor.Base.Framework.FrameworkServices.Configuration;
   using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
   using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-  using Evvitor.Base.Framework.FrameworkServices.Configuration.Values;
   using Evvitor.Base.Framework.FrameworkServices.Utilities;
   using Evvitor.Base.Framework.Method;
   using Evvitor.Base.Framework.Services.ContextService;

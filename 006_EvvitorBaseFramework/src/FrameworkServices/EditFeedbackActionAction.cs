@@ -8,18 +8,13 @@ using System.Text;
 using System.Threading.Tasks;
  
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Localization;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.StorageService;
-using Evvitor.Base.Framework.Services.UserService.Filtering;
-using Evvitor.ExceptionHandlingUtility;
  
 using static Evvitor.ExceptionHandlingUtility.ExceptionHandlingUtility;
 using static Evvitor.FormatUtility;

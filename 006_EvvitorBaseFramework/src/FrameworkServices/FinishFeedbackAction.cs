@@ -1,10 +1,7 @@
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.FrameworkServices.BlockingChecks;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Exceptions;
-using Evvitor.Base.Framework.FrameworkServices.Properties;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using System.Collections.Generic;

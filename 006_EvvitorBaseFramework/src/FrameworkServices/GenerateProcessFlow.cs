@@ -7,22 +7,16 @@ namespace Evvitor.Base.Framework.FrameworkServices
 	using System.Web;
 	using Evvitor.Base.Framework.BusinessObjects;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration;
-	using Evvitor.Base.Framework.FrameworkServices.Configuration.Extensibility;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 	using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 	using Evvitor.Base.Framework.FrameworkServices.Utilities;
 	using Evvitor.Base.Framework.Method;
-	using Evvitor.Base.Framework.Method.BuiltInMethod;
 	using Evvitor.Base.Framework.Services;
 	using Evvitor.Base.Framework.Services.ContextService;
 	using Evvitor.Base.Framework.Services.OpenAiService;
 	using Evvitor.Base.Framework.Services.OpenAiService.Models;
-	using Evvitor.Base.Framework.Services.RenderService;
-	using Evvitor.Base.Framework.Storage.Data.Memory;
-	using Evvitor.Base.Framework.Storage.DataLayer;
 	using Evvitor.Base.Framework.Utilities;
-	using Evvitor.Base.Model.Models.Extensibility;
 	using Evvitor.Base.RegularExpressions;
 
 	/// <summary>

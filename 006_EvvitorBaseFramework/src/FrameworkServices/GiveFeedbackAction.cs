@@ -7,7 +7,6 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Serilog;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -6,7 +6,6 @@ namespace Evvitor.Base.Framework.FrameworkServices
 	using System.Globalization;
 	using System.IO;
 	using System.Linq;
-	using Evvitor.Base.Framework.FrameworkServices.Configuration.Extensibility;
 	using Evvitor.Base.Framework.FrameworkServices.Utilities;
 	using Evvitor.Base.Framework.Method;
 	using Evvitor.Base.Framework.Services;

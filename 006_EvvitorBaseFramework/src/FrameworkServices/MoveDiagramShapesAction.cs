@@ -3,7 +3,6 @@ using System.Linq;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Resources;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 
 namespace Evvitor.Base.Framework.FrameworkServices

@@ -6,12 +6,10 @@ using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Serilog;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using EntityType = Evvitor.Base.Framework.Storage.EntityType;
 
 namespace Evvitor.Base.Framework.FrameworkServices
 {

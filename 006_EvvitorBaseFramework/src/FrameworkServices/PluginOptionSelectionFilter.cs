@@ -6,7 +6,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Context;
 using Evvitor.Base.Framework.Services;
 
 namespace Evvitor.Base.Framework.FrameworkServices

@@ -8,7 +8,6 @@ namespace Evvitor.Base.Framework.FrameworkServices
 	using System.Threading.Tasks;
 	using Evvitor.Base.Framework.BusinessObjects;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration;
-	using Evvitor.Base.Framework.FrameworkServices.Configuration.Extensibility;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 	using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -16,11 +15,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 	using Evvitor.Base.Framework.Method;
 	using Evvitor.Base.Framework.Services;
 	using Evvitor.Base.Framework.Services.ContextService;
-	using Evvitor.Base.Framework.Services.RenderService;
-	using Evvitor.Base.Framework.Storage.Data.Memory;
-	using Evvitor.Base.Framework.Storage.DataLayer;
 	using Evvitor.Base.Framework.Utilities;
-	using Evvitor.Base.Model.Models.Extensibility;
 
 	/// <summary>
 	/// The <see cref="PublishSettingsAction"/> implements a view content action that publishes settings from a system setting contact.

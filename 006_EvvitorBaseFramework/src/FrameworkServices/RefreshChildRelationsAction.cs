@@ -12,7 +12,6 @@ namespace Evvitor.Base.Framework.FrameworkServices
     using Evvitor.Base.Framework.FrameworkServices.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-    using Evvitor.Base.Framework.FrameworkServices.Properties;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
 
     /// <summary>

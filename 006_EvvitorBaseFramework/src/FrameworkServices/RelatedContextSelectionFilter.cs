@@ -12,7 +12,6 @@ using Evvitor.Base.Framework.Services.ContextService;
 
 using static Evvitor.RuleSetHelper;
 using static Evvitor.FrameworkServicesLocalizationUtility;
-using FacetViewGroup = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.FacetViewGroup;
 using ContextToken = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.ContextToken;
 
 namespace Evvitor.Base.Framework.FrameworkServices

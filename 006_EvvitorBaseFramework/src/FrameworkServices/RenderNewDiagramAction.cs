@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.Diagrams;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;

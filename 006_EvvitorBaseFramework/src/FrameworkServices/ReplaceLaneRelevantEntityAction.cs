@@ -6,17 +6,12 @@ using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Services.StorageService.Query;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.Search;
-using Evvitor.LinqUtility;
 using Unity.Lifetime;
 using System;
-using Evvitor.Base.Framework.BusinessObjects.Archiving;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Remote;
 
 namespace Evvitor.Base.Framework.FrameworkServices
 {

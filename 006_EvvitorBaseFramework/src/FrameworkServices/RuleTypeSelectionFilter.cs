@@ -4,16 +4,12 @@ namespace Evvitor.Base.Framework.FrameworkServices
 	using System.Collections.ObjectModel;
 	using System.Linq;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration;
-	using Evvitor.Base.Framework.FrameworkServices.Configuration.Extensibility;
 	using Evvitor.Base.Framework.FrameworkServices.Services;
 	using Evvitor.Base.Framework.FrameworkServices.Utilities;
 	using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 	using Evvitor.Base.Framework.Method;
 	using Evvitor.Base.Framework.Services;
 	using Evvitor.Base.Framework.Services.ContextService;
-	using Evvitor.Base.Framework.Services.RenderService;
-	using Evvitor.Base.Framework.Storage.Data.Memory;
-	using Evvitor.Base.Framework.Storage.DataLayer;
 	using Evvitor.Base.Framework.Utilities;
 
 	/// <summary>

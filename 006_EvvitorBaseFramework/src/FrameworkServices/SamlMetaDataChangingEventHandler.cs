@@ -13,9 +13,7 @@ using System.IO.Compression;
 using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Evvitor.Base.Framework.Security.Util;
 using Evvitor.Base.Framework.Storage;
-using NotOnOrAfterCondition = Evvitor.Base.Framework.Security.NotOnOrAfterCondition;
 using X509Certificate2 = System.Security.Cryptography.X509Certificates.X509Certificate2;
 #pragma warning disable CS1591
 namespace Evvitor.Base.Framework.FrameworkServices

@@ -3,16 +3,11 @@ namespace Evvitor.Base.Framework.FrameworkServices
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Base.Framework.FrameworkServices.Mapping.Import;
     using Base.Framework.FrameworkServices.Configuration;
     using Base.Framework.FrameworkServices.Configuration.Method;
     using Base.Framework.FrameworkServices.Configuration.Rules;
     using Base.Framework.Services.ContextService;
-    using Base.Framework.Services.ConfigurationService;
-    using Base.Framework.FrameworkServices.ConnectorItemFilters;
-    using Base.Framework.FrameworkServices.Interfaces;
     using Base.Framework.FrameworkServices.Utilities;
-    using Base.Framework.Services.OperationResult;
     using Base.Framework.BusinessObjects;
 
     /// <summary>

@@ -5,7 +5,6 @@ namespace Evvitor.Base.Framework.MentionProviders
     using System.Linq;
     using FrameworkServices.Configuration.Editor;
     using BusinessObjects;
-    using Model;
     using FrameworkServices.Utilities;
     using Method;
     using Services.ContextService;

@@ -7,7 +7,6 @@ namespace Evvitor.Base.Framework.MentionProviders
     using FrameworkServices;
     using FrameworkServices.Utilities;
     using Method;
-    using Model;
     using Services;
     using Storage;
 

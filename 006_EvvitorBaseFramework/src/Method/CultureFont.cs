@@ -1,4 +1,3 @@
-using Evvitor.Base.Framework.Model;
 using Evvitor.Base.Framework.Utilities;
 using System;
 using System.ComponentModel;

@@ -7,14 +7,11 @@ using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.PreferenceSettingsHandler;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.UMT.Contract.Contracts;
-using IUserService = Evvitor.Base.Framework.FrameworkServices.Services.IUserService;
 
 namespace Evvitor.Base.Framework.Services {
 

@@ -14,7 +14,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
-using Evvitor.Base.Framework.FrameworkServices.Storage.Basic;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;

@@ -8,18 +8,14 @@ namespace Evvitor.Base.Framework.Services {
     using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
     using Evvitor.Base.Framework.FrameworkServices.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-    using Evvitor.Base.Framework.FrameworkServices.Diagnostics;
     using Evvitor.Base.Framework.FrameworkServices.Services;
     using Evvitor.Base.Framework.FrameworkServices.Storage;
     using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
-    using Evvitor.Base.Framework.FrameworkServices.UI.Web.ViewModels.Metadata;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using Evvitor.Base.Framework.Method;
     using Evvitor.Base.Framework.Services.AzureServiceBus;
     using Evvitor.Base.Framework.Services.ContextService;
     using Evvitor.Base.Framework.Storage;
-    using Evvitor.Base.Resources;
-    using Evvitor.Diagnostics.Trace;
     using DomainUtility = Evvitor.Base.Framework.FrameworkServices.Utilities.CommonUtility;
     public abstract partial class ReleaseCycleBehaviourBase : BehaviourBase
  {

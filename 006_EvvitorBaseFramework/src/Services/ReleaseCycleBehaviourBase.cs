@@ -6,27 +6,21 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 
-using Evvitor.Base.Framework.Semantics;
-using Evvitor.Base.Framework.Diagram;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Services.Hooks;
-using Evvitor.Base.Framework.FrameworkServices.Microsoft.Claims;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.Core;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.Framework.Serializer;
 using Evvitor.Base.Framework.Exceptions;
-using Evvitor.Base.Framework.Messages;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 
 namespace Evvitor.Base.Framework.Services

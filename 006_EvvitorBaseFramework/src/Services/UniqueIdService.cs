@@ -9,9 +9,7 @@ namespace Evvitor.Base.Framework.Services
     using System.Runtime.Serialization;
     using System.Runtime.Serialization.Json;
     using Evvitor.Base.Framework.BusinessObjects;
-    using Evvitor.Base.Framework.FrameworkServices.ArchiProxyService;
     using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
-    using Evvitor.Base.Framework.FrameworkServices.Caching;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
 

@@ -6,7 +6,6 @@ namespace Evvitor.Base.Framework.Utilities
     using System.IO;
     using System.Text;
 
-    using AntiVirus;
 
     #endregion
 

@@ -1,6 +1,5 @@
 namespace Evvitor.Base.OfficeUtilities.XlFacade {
     using Framework;
-    using Framework.Elements;
     using Framework.FrameworkServices.Utilities;
     using Framework.Method;
 

@@ -1,4 +1,3 @@
-using Evvitor.Base.Framework.Globalization;
 using System;
 using System.Reflection;
 

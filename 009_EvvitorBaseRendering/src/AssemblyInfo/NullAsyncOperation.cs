@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.Globalization;
 
 namespace Evvitor.Base.Rendering.AssemblyInfo
 {

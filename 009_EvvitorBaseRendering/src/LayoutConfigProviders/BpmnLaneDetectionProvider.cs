@@ -6,13 +6,9 @@ using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Dialogs;
-using Evvitor.Base.Framework.FrameworkServices.ExceptionHandling;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Method.Templates;
-using Evvitor.Base.Rendering.Layouter;
 
 namespace Evvitor.Base.Rendering.LayoutConfigProviders
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Evvitor.Base.Extensions;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;

@@ -5,7 +5,6 @@ using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Framework.Storage.Attributes;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

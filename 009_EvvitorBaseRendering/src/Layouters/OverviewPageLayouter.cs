@@ -1,5 +1,4 @@
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.Attributes.Variable;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;

@@ -4,7 +4,6 @@ using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.Framework.Canvas;
-using Evvitor.Base.Framework.Globalization;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Method;
 using System;

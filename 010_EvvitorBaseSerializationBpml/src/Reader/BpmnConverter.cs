@@ -7,7 +7,6 @@ using Evvitor.Base.Serialization.Bpml.Reader.Converter.Settings;
 using System;
 using System.IO;
 using System.Xml.Serialization;
-using Bpmn20;
 using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 namespace Evvitor.Base.Serialization.Bpml.Reader
 {
     using System;
-    using Bpmn20;
 
     public static class BpmnTypes
     {

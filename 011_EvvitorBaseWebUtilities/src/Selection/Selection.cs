@@ -10,7 +10,6 @@ using System.Text;
 using System.Web;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices;
-using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 
 namespace Evvitor.Base.WebUtilities.Selection

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Evvitor.Base.Framework.DataAccess;
 using Evvitor.Base.Framework.FrameworkServices;
 
 namespace Evvitor.Plugin.DatabaseStorage.CacheImplementations

@@ -5,7 +5,6 @@ namespace Evvitor.Plugin.DatabaseStorage.SupportingTypes
     using System.Linq;
     using Evvitor.Base.Framework;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
-    using On.EvvitorTypeDefinitions.Information;
 
     /// <summary>
     /// Manages a source to target bidirectional relations in-memory or on a transaction.

@@ -10,7 +10,6 @@ using System.Threading;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Exceptions;
-using Evvitor.Base.Framework.FrameworkServices.Components;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Storage;

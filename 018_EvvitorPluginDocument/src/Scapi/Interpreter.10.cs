@@ -7,8 +7,6 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
-using Evvitor.Base.Framework.FrameworkServices.Properties;
-using Evvitor.Base.Framework.FrameworkServices.Services.ImportExport;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
@@ -16,25 +14,15 @@ using rtp = Evvitor.Base.Framework.ComponentModel.EvvitorDocumentPropertyAttribu
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.ComponentModel;
-using Evvitor.Base.Framework.Services.DistributionService;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Plugin.Document.Utilities;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Framework.Collaboration;
-using Evvitor.Base.Framework.Storage.ApplicationLayer;
 using Evvitor.Plugin.Document.Properties;
-using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.Collaboration;
-using Evvitor.Base.Framework.Services.Changes;
-using Evvitor.BusinessObjects.UserDefinedFilters;
-using Evvitor.Base.Framework.FrameworkServices.Services.ChangeManagement.ImportExport;
-using Evvitor.Base.Framework.FrameworkServices.Services.ChangeManagement;
 using Evvitor.Base.Framework.FrameworkServices.Services;
-using Primitives = Evvitor.Base.Framework.Services.Primitives;
 using Evvitor.Base.Framework.Services;
 using System.Collections;
 using rtpPlugin = Evvitor.Plugin.Document.Scapi;
 using scapiUtility = Evvitor.Plugin.Document.Utilities;
-using Alm = Evvitor.BusinessObjects.AuditLogs.Model;
 
 namespace Evvitor.Plugin.Document.Scapi
 {

@@ -11,18 +11,11 @@ namespace Evvitor.Plugin.Document.Scapi
     using System.Text;
 
     using Evvitor.Base.Framework;
-    using Evvitor.Base.Framework.ConfigurationParsing;
-    using Evvitor.Base.Framework.ConfigurationParsing.Generated;
-    using Evvitor.Base.Framework.Conversion.Storage;
     using Evvitor.Base.Framework.FrameworkServices;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-    using Evvitor.Base.Framework.FrameworkServices.ExtensionHandler;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
-    using Evvitor.Base.Framework.Online.Charts;
-    using Evvitor.Base.Framework.Online.Charts.Chart;
     using Evvitor.Base.Framework.Services;
     using Evvitor.Base.Framework.Storage;
-    using Evvitor.Plugin.Document.Parser;
 
     /// <summary>Implements the Evvitor Configuration API (SCAPI) Interpreter.</summary>
     /// <remarks>Use the static Run method to execute a template.</remarks>

@@ -14,19 +14,12 @@ namespace Evvitor.Plugin.Document.Scapi
     using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
     using Evvitor.Base.Framework.FrameworkServices.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-    using Evvitor.Base.Framework.FrameworkServices.Connectivity;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
-    using Evvitor.Base.Framework.ModelSug.Utilities;
     using Evvitor.Base.Framework.Services;
     using Evvitor.Base.Framework.Services.ContextService;
-    using Evvitor.Base.Framework.Services.QueryEngine;
     using Evvitor.Base.Framework.Utilities;
     using Evvitor.Base.OfficeUtilities;
-    using Evvitor.Base.Rendering.Profiles.Analysis;
-    using Evvitor.Base.Rendering.Profiles.Shapes;
     using Evvitor.Base.Canvas;
-    using Evvitor.Base.Canvas.Definitions;
-    using BoldUtilities = Evvitor.Base.Framework.Utilities.BoldUtilities;
     using Document = DocumentFormat.OpenXml.Wordprocessing.Document;
     using Path = System.IO.Path;
 

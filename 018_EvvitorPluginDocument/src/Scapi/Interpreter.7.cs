@@ -9,13 +9,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using QUT.ShiftReduceParser;
-using Evvitor.Base.Base.Rendering.Export.Document;
-using Evvitor.Base.BasePlugins.AspNetApplication;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Parser;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Scanner;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 

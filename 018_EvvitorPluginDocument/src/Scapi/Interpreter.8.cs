@@ -6,25 +6,13 @@ using System.Linq;
 using System.Reflection;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Fields;
-using Evvitor.Base.Framework.FieldSpecifications;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.Utilities.Extensions;
-using Evvitor.Base.Framework.GraphicElementExport.DtoLayer;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Resources;
-using Evvitor.Base.Framework.Scapi;
-using Evvitor.Base.Framework.Scapi.DocumentGeneration.ObjectModel;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.Framework.Utilities.Compatibility;
-using Evvitor.Base.OfficeUtilities.Excel;
-using Evvitor.Base.OfficeUtilities.Excel.Spreadsheet;
-using Evvitor.Base.OfficeUtilities.Word;
-using Evvitor.Base.OfficeUtilities.Word.WordDoc;
 
 namespace Evvitor.Plugin.Document.Scapi
 {

@@ -6,16 +6,12 @@ using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
-using Evvitor.Base.Framework.FrameworkServices.Common;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Services.Interpreter;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Plugin.Document.Interfaces;
 using Evvitor.Plugin.Document.Properties;
-using Evvitor.Plugin.Document.RtfIntegrator;
 using Evvitor.Plugin.Document.Utilities;
 using ProxyBase = Evvitor.Base.Framework.BusinessObjects.ProxyBase;
 

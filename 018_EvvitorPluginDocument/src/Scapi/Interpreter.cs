@@ -10,26 +10,15 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using Evvitor.Plugin.Document.Enumerator;
-using Evvitor.Plugin.Document.Enumerator.Storages;
-using Evvitor.Plugin.Document.Parser.ParsedTemplate;
 using Evvitor.Plugin.Document.Utilities;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.ElementSystem.Reference;
-using Evvitor.Base.Framework.ElementSystem.Reference.Relation;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.Item;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.FrameworkServices.Storage.ElementStorage;
-using Evvitor.Base.Framework.FrameworkServices.Storage.ReleaseCycleStorage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Image;
-using Evvitor.Base.Framework.Filter.View;
-using Evvitor.Base.Framework.ElementSystem.Reference.Connection.Attribute.Relationship;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 
 namespace Evvitor.Plugin.Document.Scapi

@@ -6,7 +6,6 @@ using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Plugin.Document.Scapi.Generated.ErrorHandler;
 
 namespace Evvitor.Plugin.Document.Scapi
 {

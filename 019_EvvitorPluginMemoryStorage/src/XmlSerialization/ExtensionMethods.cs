@@ -6,7 +6,6 @@ namespace Evvitor.Plugin.MemoryStorage.XmlSerialization {
 	using System.Drawing.Drawing2D;
 	using System.Globalization;
 
-	using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 
 	using Evvitor.Base.Framework;
 

@@ -10,7 +10,6 @@ using System.Text;
 using System.Xml;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices;
-using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Plugin.MemoryStorage.Properties;
 

@@ -1,4 +1,3 @@
-using Evvitor.Base.Resources.Text;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
@@ -7,12 +6,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
-using Evvitor.Plugin.XlsSerialization.Base;
-using Evvitor.Plugin.XlsSerialization.Base.FileModels;
-using Evvitor.Plugin.XlsSerialization.Base.Import;
-using Evvitor.Plugin.XlsSerialization.Base.Import.Faults;
-using Evvitor.Plugin.XlsSerialization.Base.Plugin;
-using Evvitor.Plugin.XlsSerialization.Base.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

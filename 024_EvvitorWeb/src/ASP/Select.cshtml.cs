@@ -16,13 +16,6 @@ namespace ASP
     using System.Web.UI;
     using Microsoft.Owin.Security;
     using RazorGenerator.Mvc;
-    using Evvitor.Base.Framework.Configuration.CodeAccess;
-    using Evvitor.Base.Framework.Globalization;
-    using Evvitor.Base.Framework.Runtime.CodeAccess;
-    using Evvitor.Web.Configuration.EntityStorage;
-    using Evvitor.Web.Configuration.EntityStorage.Views;
-    using Evvitor.Web.Configuration.EntityStorage.Views.Auth;
-    using Evvitor.Web.Framework.Interfaces.Scoping;
     using Evvitor.Web.Models.Auth;
 
     
@@ -33,7 +26,6 @@ namespace ASP
     #line hidden
     
     #line 2 "..\..\Views\Auth\Select.cshtml"
-    using Evvitor.Base.Framework.Extensions;
     
     #line default
     #line hidden
@@ -51,20 +43,16 @@ namespace ASP
     #line hidden
     
     #line 6 "..\..\Views\Auth\Select.cshtml"
-    using Evvitor.Web.Configuration.EntityStorage.Auth;
     
     #line default
     #line hidden
     
     #line 3 "..\..\Views\Auth\Select.cshtml"
-    using Evvitor.Web.Framework.Interfaces;
     
     #line default
     #line hidden
     
     #line 5 "..\..\Views\Auth\Select.cshtml"
-    using Evvitor.Web.Utilities;
-    using Evvitor.Web.ViewModel.Scoping.Tiled;
     
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("RazorGenerator", "2.0.0.0")]

@@ -13,9 +13,6 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Method.Attributes;
-using Evvitor.Base.Framework.Models.Filters;
-using FilterOperator = Evvitor.Base.Framework.Models.Filters.AttributeFilter.FilterOperator;
 
 namespace Evvitor.Web.Binders
 {

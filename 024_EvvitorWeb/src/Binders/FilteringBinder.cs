@@ -8,7 +8,6 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.Identity;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Web.Helpers;
 

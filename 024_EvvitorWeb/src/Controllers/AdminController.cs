@@ -1,5 +1,4 @@
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Jobs.Internal.Plugin;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;

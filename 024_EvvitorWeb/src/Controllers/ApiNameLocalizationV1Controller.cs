@@ -4,8 +4,6 @@ using NSwag.Annotations;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.WebUtilities.ExceptionHandling;
-using Evvitor.Web.Attributes;
 using Evvitor.Web.Binders.Api;
 using System;
 using System.Collections.Generic;
@@ -13,7 +11,6 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Web.Http;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization.Strings;
 
 namespace Evvitor.Web.Controllers
 {

@@ -21,8 +21,6 @@ using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.WebUtilities;
 using static Evvitor.Base.WebUtilities.WebApplication;
-using Evvitor.Web.ActionResults;
-using Evvitor.Web.Configuration;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.Models.Auth;
 

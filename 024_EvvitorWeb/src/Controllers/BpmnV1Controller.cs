@@ -1,6 +1,5 @@
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Serialization.ProxyBaseSerialization;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models;
 using Evvitor.Base.Serialization.Bpml;

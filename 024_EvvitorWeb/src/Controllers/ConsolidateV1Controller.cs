@@ -1,7 +1,6 @@
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Serialization.ProxyBaseSerialization;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models;
 using Evvitor.Base.Framework.Services.ContextService;

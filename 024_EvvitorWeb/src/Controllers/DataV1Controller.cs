@@ -10,11 +10,8 @@ using System.Web.Http.Results;
 
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.BusinessObjects.Queries;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.ApiResourceConstraint;
-using Evvitor.Base.Framework.FrameworkServices.Storage.DataSources;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models;
@@ -27,8 +24,6 @@ using Element = Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Mode
 namespace Evvitor.Web.Controllers
 {
     using Base.Framework.FrameworkServices.Services;
-    using Base.Framework.FrameworkServices.Services.Memory.Caching;
-    using FrameworkFilters;
     using Helpers;
     using Models;
 

@@ -11,7 +11,6 @@ using NSwag.Annotations;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models;
 using Evvitor.Base.Framework.Services.ContextService;
@@ -20,7 +19,6 @@ using Evvitor.Web.Binders.Api;
 using Evvitor.Web.Helpers;
 using Evvitor.Web.Models;
 using Element = Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Element;
-using IStorage = Evvitor.Base.Framework.IStorage;
 
 namespace Evvitor.Web.Controllers
 {

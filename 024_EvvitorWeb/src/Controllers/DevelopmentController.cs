@@ -16,16 +16,10 @@ namespace Evvitor.Web.Controllers
     using Evvitor.Base.Framework.BusinessObjects;
     using Evvitor.Base.Framework.FrameworkServices;
     using Evvitor.Base.Framework.FrameworkServices.Configuration;
-    using Evvitor.Base.Framework.FrameworkServices.Services.Memory.Caching;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using Evvitor.Base.WebUtilities;
-    using Evvitor.Base.WebUtilities.Security.Membership;
     using Evvitor.Web.Interfaces;
-    using Evvitor.Web.Interfaces.Attribute;
-    using Evvitor.Web.Interfaces.Attribute.RuleSetLinker;
     using Evvitor.Web.Interfaces.Filters;
-    using Evvitor.Web.Interfaces.Renderer;
-    using Evvitor.Web.Interfaces.Renderer.FormRenderer;
 
     using Microsoft.ApplicationInsights;
     using Microsoft.Owin.Security.Cookies;

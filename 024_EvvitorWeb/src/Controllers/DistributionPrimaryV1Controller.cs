@@ -4,16 +4,13 @@ namespace Evvitor.Web.Controllers
   using Binders.Api;
   using Base.Framework;
   using Base.Framework.BusinessObjects;
-  using Base.Framework.Extensions;
   using Base.Framework.FrameworkServices;
   using Base.Framework.FrameworkServices.BusinessObjects;
   using Base.Framework.FrameworkServices.Configuration.Automation;
   using Base.Framework.FrameworkServices.Configuration.Rules;
-  using Base.Framework.FrameworkServices.Exceptions;
   using Base.Framework.FrameworkServices.Logging;
   using Base.Framework.FrameworkServices.Services;
   using Base.Framework.FrameworkServices.Utilities;
-  using Base.Framework.Linq;
   using Base.Framework.Serialization.Distribution;
   using Base.Framework.Services.ContextService;
   using Base.Framework.Utilities;
@@ -27,7 +24,6 @@ namespace Evvitor.Web.Controllers
   using System.Threading.Tasks;
   using System.Web;
   using System.Web.Http;
-  using Utilities;
 
   /// <summary>
   /// Routes carry storage collection and tenant, so every action here is scoped to one tenant of

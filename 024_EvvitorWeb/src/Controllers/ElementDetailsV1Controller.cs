@@ -3,11 +3,9 @@ namespace Evvitor.Web.Controllers
 {
   using Binders.Api;
   using Base.Framework.BusinessObjects;
-  using Base.Framework.Extensions;
   using Base.Framework.FrameworkServices.Configuration.Rules;
   using Base.Framework.FrameworkServices.Utilities;
   using Helpers;
-  using Models.ElementDetailsV1ControllerModels;
   using NSwag.Annotations;
   using System.Globalization;
   using System.Net;

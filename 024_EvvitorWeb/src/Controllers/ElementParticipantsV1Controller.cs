@@ -3,7 +3,6 @@ namespace Evvitor.Web.Controllers
 {
   using Binders.Api;
   using Base.Framework.BusinessObjects;
-  using Base.Framework.Extensions;
   using Base.Framework.FrameworkServices.Configuration.Rules;
   using Base.Framework.FrameworkServices.Utilities;
   using Helpers;

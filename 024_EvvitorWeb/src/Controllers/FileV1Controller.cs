@@ -12,7 +12,6 @@ using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Web.Binders.Api;
 using Evvitor.Web.Models;
-using Evvitor.Web.Utilities;
 
 namespace Evvitor.Web.Controllers
 {

@@ -13,20 +13,16 @@ namespace Evvitor.Web.Controllers
 	using Base.Framework.FrameworkServices.Configuration;
 	using Base.Framework.FrameworkServices.Configuration.Navigation;
 	using Base.Framework.FrameworkServices.Configuration.Rules;
-	using Base.Framework.FrameworkServices.ExternalServices;
 	using Base.Framework.FrameworkServices.Utilities;
 	using Base.Framework.Method;
 	using Base.Framework.Serialization;
 	using Base.Framework.Serialization.ProxyBaseSerialization;
 	using Base.Framework.Serialization.ProxyBaseSerialization.Models;
 	using Base.Framework.Services.ContextService;
-	using Base.Framework.SOA.Core.Utilities;
 	using Base.Framework.Storage;
 	using Base.Framework.Utilities;
 	using Binders.Api;
-	using Extensions;
 	using Helpers;
-	using Model;
 	using NSwag.Annotations;
 	using Evvitor.Base.Framework.Services;
 

@@ -1,5 +1,4 @@
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Web.ActionResults;
 using Evvitor.Web.Models;
 using Evvitor.Web.Interfaces;
 using System;
@@ -7,7 +6,6 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.SessionState;
-using Evvitor.Base.Framework.FrameworkServices.Authentication;
 using Evvitor.Web.Interfaces.Filters;
 using Evvitor.Base.Framework.Services.Authentication;
 

@@ -11,14 +11,10 @@ using System.Web.Http.ModelBinding;
 
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.DataItems;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Diagnostics;
-using Evvitor.Base.Framework.FrameworkServices.Resources;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Serialization.Configuration;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models;
 using Evvitor.Base.Framework.Storage;
@@ -30,23 +26,14 @@ using Evvitor.Base.Framework.Services;
 using Evvitor.Web.Binders;
 using Evvitor.Web.Binders.Api;
 using System.Collections.Concurrent;
-using Evvitor.Web.Models.WsFederation;
 using System.Web;
 using Evvitor.Base.WebUtilities.Security;
 using Evvitor.Base.Serialization.Bpml;
 using Evvitor.Base.Framework.Serialization;
-using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Resources;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.FrameworkServices.Entities;
-using Evvitor.Base.Framework.Services.EventDispatcherService;
 using Evvitor.Web.Services;
-using Evvitor.Base.Framework.Virtualization;
-using Evvitor.Base.Framework.WebServices;
-using Evvitor.Base.Framework.WebServices.DataItems;
-using Evvitor.Base.Framework.WebServices.Services;
-using Evvitor.Base.Framework.WebServices.Utilities;
 
 namespace Evvitor.Web.Controllers
 {

@@ -5,7 +5,6 @@ using System.Web.SessionState;
 using static Evvitor.Base.Resources;
 using Evvitor.Base.WebUtilities;
 using Evvitor.Web.PluginMangement;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Cache;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.Interfaces.Filters;
 using Evvitor.Web.Models;

@@ -11,7 +11,6 @@ using Evvitor.Base.WebUtilities;
 using System.Web.Http;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.Framework.Node;
 using Evvitor.Base.Framework.Storage.StorageCreation;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;

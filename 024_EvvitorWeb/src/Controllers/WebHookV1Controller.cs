@@ -1,9 +1,7 @@
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Web.Binders.Api;
-using Evvitor.Web.Config;
 using Evvitor.Web.Models;
-using Evvitor.Web.Utils;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.Method;
@@ -13,10 +11,8 @@ using System;
 using System.Net;
 using System.Web.Http;
 using System.Web.Http.ModelBinding;
-using Evvitor.Web.Interfaces.OpenApi;
 using NSwag.Annotations;
 using System.Linq;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Verifications;
 using System.Globalization;
 
 namespace Evvitor.Web.Controllers

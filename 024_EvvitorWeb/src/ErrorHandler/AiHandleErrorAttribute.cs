@@ -1,6 +1,5 @@
 using System.Web.Mvc;
 
-using Evvitor.Base.Framework.FrameworkServices.Services.ServiceLocator;
 
 namespace Evvitor.Web.ErrorHandler
 {

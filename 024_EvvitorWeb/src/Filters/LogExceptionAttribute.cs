@@ -2,7 +2,6 @@ using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.WebUtilities;
-using Evvitor.Web.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

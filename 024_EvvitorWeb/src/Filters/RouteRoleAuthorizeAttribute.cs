@@ -7,9 +7,7 @@ using System.Web.Mvc;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.WebUtilities.Security;
 using Evvitor.Web.Interfaces;
-using Evvitor.Web.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 
 namespace Evvitor.Web.Filters
 {

@@ -3,13 +3,11 @@ using System.Web;
 using System.Web.Mvc;
 
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.WebUtilities;
 using Evvitor.Base.WebUtilities.Security;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.Services;
-using Evvitor.Web.Utilities;
 
 namespace Evvitor.Web.Filters
 {

@@ -6,9 +6,6 @@ using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.Extensibility;
 
-using Evvitor.Base.Framework.Diagnostics;
-using Evvitor.Base.Framework.FrameworkServices.Services.ServiceLocator;
-using Evvitor.Web.Logging;
 
 namespace Evvitor.Web.Helpers
 {

@@ -9,7 +9,6 @@ using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.WebUtilities;
-using Evvitor.Web.Contracts;
 using Evvitor.Web.Models;
 using System;
 using System.Diagnostics;

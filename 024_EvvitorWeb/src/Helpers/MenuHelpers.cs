@@ -5,7 +5,6 @@ using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.SystemBase.DataContracts;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.WebUtilities;

@@ -2,13 +2,9 @@ using System.Linq;
 using System.Collections.Generic;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Internal;
-using Evvitor.Base.Framework.TypeMapper;
-using Evvitor.Base.Framework.Extensions;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models;
 using System.Collections;
-using Evvitor.Base.Framework.Transformation;
 
 namespace Evvitor.Web.Models
 {

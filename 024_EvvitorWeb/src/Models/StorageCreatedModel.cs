@@ -1,12 +1,9 @@
 using System.Linq;
 
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.Diagnostics;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Services.ServiceLocator;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Web.Logging;
 
 namespace Evvitor.Web.Models
 {

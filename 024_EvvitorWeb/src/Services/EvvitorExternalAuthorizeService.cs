@@ -6,7 +6,6 @@ using System.Web;
 using Serilog;
 using Evvitor.Api.Clients.OperationsService;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.Caching;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.Authentication;

@@ -16,7 +16,6 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using EvvitorContext = Evvitor.Base.WebUtilities.StorageContext;
 
 namespace Evvitor.Web.Services
 {

@@ -1,4 +1,3 @@
-using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.ClientResources;
 using Evvitor.Base.Framework.Services;
 using System.Web;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.ClientResources;
 using Evvitor.Base.Framework.Services;
 using System.Web;
 

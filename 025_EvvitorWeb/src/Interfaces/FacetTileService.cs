@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Exceptions;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Tiles;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;

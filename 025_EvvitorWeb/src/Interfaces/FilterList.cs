@@ -1,5 +1,4 @@
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.MultiTenant;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Evvitor.Base.WebUtilities.WebApplication;
 namespace Evvitor.Web.Interfaces {
     public interface IBreadcrumb {
         /// <summary>

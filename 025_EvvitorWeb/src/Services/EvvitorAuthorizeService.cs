@@ -5,18 +5,12 @@ using System.Web;
 using System.Web.Http;
 
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.FrameworkServices.ExtensionMethods;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Presentation;
 using Evvitor.Base.Framework.Security;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.Authentication;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.DataContractResolvers;
-using Evvitor.Base.Framework.Services.References;
 using Evvitor.Base.RegularExpressions;
-using Evvitor.Base.UI.ViewComponents;
-using Evvitor.Base.Rules;
 using Evvitor.Base.WebUtilities;
 using Evvitor.Base.WebUtilities.Security;
 using Evvitor.Web.Interfaces;

@@ -2,7 +2,6 @@
 
 namespace ASP
 {
-    using Evvitor.Base.Resources;
     using Evvitor.Web.Models.Menu;
     using System;
     using System.IO;

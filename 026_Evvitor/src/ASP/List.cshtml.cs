@@ -13,33 +13,13 @@ namespace ASP
     using System.Web.Security;
     using System.Web.UI;
     using System.Web.WebPages;
-    using Evvitor.Base.Authorization;
     using Evvitor.Base.Framework;
     using Evvitor.Base.Framework.FrameworkServices;
     using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
-    using Evvitor.Base.Framework.FrameworkViews;
-    using Evvitor.Base.ImageHandling;
-    using Evvitor.Base.Interfaces.Collections;
-    using Evvitor.Base.Localization;
-    using Evvitor.Base.MediaRepository;
-    using Evvitor.Base.ModelStateErrorHandling;
-    using Evvitor.Base.Parameter;
-    using Evvitor.Base.Parameter.ActionParameters;
     using Evvitor.Base.Rendering;
-    using Evvitor.Base.RenderResult;
-    using Evvitor.Base.Resources;
-    using Evvitor.Base.TempDataHandling;
-    using Evvitor.Base.UrlAnalysing;
-    using Evvitor.Base.UrlParsing;
     using Evvitor.Web.Plugin.Base;
     using Evvitor.Web.Plugin.Base.Areas.BasePlugin;
     using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
-    using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers.BaseController;
-    using Evvitor.Web.Plugin.Base.Lib;
-    using Evvitor.Web.Plugin.Extensions.PluginExtensions;
-    using Evvitor.Web.Plugin.Extensions.PluginExtensions.BusinessLogic;
-    using Evvitor.Web.Plugin.Extensions.WebExtensions;
-    using Evvitor.Web.Plugin.Extensions.WebExtensions.Network;
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("RazorGenerator", "2.0.0.0")]
     [System.Web.WebPages.PageVirtualPathAttribute("~/Areas/BasePlugin/Views/Facet/List.cshtml")]

@@ -15,12 +15,8 @@ namespace ASP
     using System.Web.Security;
     using System.Web.UI;
     using System.Web.WebPages;
-    using Evvitor.Web.FrameworkUtils;
     using Evvitor.Base.Framework;
     using Evvitor.Base.Framework.FrameworkServices;
-    using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.ViewData.Toolbar;
-    using Evvitor.Base.Framework.FrameworkUtils;
-    using Evvitor.Base.Framework.ObjectHandling;
 
     [System.CodeDom.Compiler.GeneratedCode("RazorGenerator", "2.0.0.0")]
     [System.Web.WebPages.PageVirtualPathAttribute("~/Areas/BasePlugin/Views/Facet/PropertyGrid.cshtml")]

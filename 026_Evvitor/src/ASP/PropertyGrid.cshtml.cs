@@ -2,8 +2,6 @@
 
 namespace ASP
 {
-    using Evvitor.Base.Resources;
-    using Evvitor.Web.Controls;
     using Evvitor.Web.Models.Menu;
     using System;
     using System.IO;

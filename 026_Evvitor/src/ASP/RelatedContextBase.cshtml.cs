@@ -4,7 +4,6 @@ namespace ASP
     using System.Linq;
     using Newtonsoft.Json; using Newtonsoft.Json.Serialization;using Evvitor.Base.Framework.Configuration;
     using Evvitor;
-    using Evvitor.Base.Framework.Extensions;
     using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
     using Evvitor.Base.Framework.FrameworkServices.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;

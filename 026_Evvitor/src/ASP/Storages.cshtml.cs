@@ -2,8 +2,6 @@
 
 namespace ASP
 {
-    using Evvitor.Web.Helpers.Extensions;
-    using Evvitor.Web.Helpers.Localization;
     using Evvitor.Base.Framework.Storage.StorageCreation;
     using System;
     using System.Linq;

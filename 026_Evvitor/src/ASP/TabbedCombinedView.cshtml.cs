@@ -54,7 +54,6 @@ namespace ASP
     #line hidden
     
     #line 9 "/Areas/BasePlugin/Views/Facet/TabbedCombinedView.cshtml"
-    using Evvitor.Base.Framework.Camelware;
     
     #line default
     #line hidden
@@ -73,7 +72,6 @@ namespace ASP
     using System.Web.WebPages.Html;
     
     #line 12 "/Areas/BasePlugin/Views/Facet/TabbedCombinedView.cshtml"
-    using Evvitor.Base.Rendering.Theming;
     
     #line default
     #line hidden
@@ -89,7 +87,6 @@ namespace ASP
     
     #line default
     #line hidden
-    using Evvitor.Base.WebUtilities.Extensions;
     
     #line 15 "/Areas/BasePlugin/Views/Facet/TabbedCombinedView.cshtml"
     using Evvitor.Base.WebUtilities.Security;
@@ -98,14 +95,12 @@ namespace ASP
     #line hidden
     
     #line 16 "/Areas/BasePlugin/Views/Facet/TabbedCombinedView.cshtml"
-    using Evvitor.Base.WebUtilities.Web;
     
     #line default
     #line hidden
     using Evvitor.Web.Interfaces;
     
     #line 17 "/Areas/BasePlugin/Views/Facet/TabbedCombinedView.cshtml"
-    using TypeDesc = Evvitor.Base.WebUtilities.TypeDesc;
     
     #line default
     #line hidden

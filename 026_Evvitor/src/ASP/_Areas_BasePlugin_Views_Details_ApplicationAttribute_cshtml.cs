@@ -14,7 +14,6 @@ namespace ASP
     using System.Web.WebPages;
     using Evvitor;
     using Evvitor.Base.Canvas;
-    using Evvitor.Base.Canvas.MessageBox;
     using Evvitor.Base.Framework;
     using Evvitor.Base.Framework.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.Configuration;
@@ -23,19 +22,7 @@ namespace ASP
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using Evvitor.Base.Framework.Method;
     using Evvitor.Base.Framework.Services;
-    using Evvitor.Base.Services.Base;
-    using Evvitor.Base.Web;
-    using Evvitor.Base.Web.Bundling;
-    using Evvitor.Base.Web.Caching;
     using Evvitor.Base.WebUtilities;
-    using Evvitor.Configuration;
-    using Evvitor.Framework;
-    using Evvitor.Framework.FrameworkServices;
-    using Evvitor.Framework.FrameworkServices.Configuration;
-    using Evvitor.Framework.FrameworkServices.Services;
-    using Evvitor.Framework.FrameworkServices.Services.Base;
-    using Evvitor.ServiceLayer;
-    using Evvitor.Services;
 
     [System.CodeDom.Compiler.GeneratedCodeAttribute("RazorGenerator", "2.0.0.0")]
     [System.Web.WebPages.PageVirtualPathAttribute("~/Areas/BasePlugin/Views/Details/ApplicationAttribute.cshtml")]

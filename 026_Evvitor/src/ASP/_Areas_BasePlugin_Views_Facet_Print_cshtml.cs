@@ -11,14 +11,11 @@ namespace ASP {
     using System.Web.UI;    
     
     #line 1 "..\..\Areas\BasePlugin\Views\Facet\Print.cshtml"
-    using Evvitor.Web.Base.Extensions;
     
     #line default
     #line hidden
-    using Evvitor.Web.Interfaces.Extensions;
     
     #line 2 "..\..\Areas\BasePlugin\Views\Facet\Print.cshtml"
-    using Evvitor.Web.Interfaces.Managers.Manifest;
     
     #line default
     #line hidden

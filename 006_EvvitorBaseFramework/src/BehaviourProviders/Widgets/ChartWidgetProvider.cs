@@ -11,7 +11,6 @@ using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.Model.ObjectManagement.ServerService;
 
 namespace Evvitor.Base.Framework.BehaviourProviders.Widgets;
 

@@ -3,7 +3,6 @@ using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Model.ObjectManagement.ServerService;
 
 namespace Evvitor.Base.Framework.BehaviourProviders.Widgets;
 

@@ -6,7 +6,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.Model.ObjectManagement.ServerService;
 
 namespace Evvitor.Base.Framework.BehaviourProviders.Widgets;
 

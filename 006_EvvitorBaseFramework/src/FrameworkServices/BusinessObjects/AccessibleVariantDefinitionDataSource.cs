@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Method.Base;
 using Evvitor.Base.Framework.Storage;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects;

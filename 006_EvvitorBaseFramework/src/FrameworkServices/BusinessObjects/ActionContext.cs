@@ -2,7 +2,6 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Services.WebService.Models;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {

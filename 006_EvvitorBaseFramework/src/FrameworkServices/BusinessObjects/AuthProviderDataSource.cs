@@ -2,11 +2,7 @@ using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
-using Evvitor.Base.Framework.Methods.Elements;
-using Evvitor.Base.Framework.PresentationServices.Utilities;
-using Evvitor.Base.Framework.Servicewrapper;
 using Evvitor.Base.Framework.Services.Authentication;
-using Evvitor.Base.Framework.Services.Edse;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {

@@ -5,7 +5,6 @@ using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Exceptions.Warnings;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;

@@ -1,20 +1,16 @@
-using Evvitor.Base.Framework.FrameworkServices.Filters;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Evvitor;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Commands;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Policies;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Security;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Resources;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Collections;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
@@ -14,12 +13,8 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
-using ShapeRef = Evvitor.Base.Framework.Method.ShapeRef;
 using Evvitor;
 using Evvitor.Base.Framework.FrameworkServices;
-using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewCreationInformation;
-using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewCreationInformation.ElementMappings;
-using Evvitor.Base.Framework.FrameworkServices.Transactions;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {

@@ -1,6 +1,5 @@
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {
-    using Collections.Generic;
     using Framework.Method;
     using Configuration;
     using Configuration.Rules;

@@ -1,17 +1,11 @@
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Settings;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.Utilities.Execution;
 using System;
 using System.Linq;
 using System.Threading;
 
-using Evvitor.Base.Framework.Algorithm;
-using Evvitor.Base.Framework.BindingModel;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Logging;
-using Evvitor.Base.Framework.Logging.Service;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
 

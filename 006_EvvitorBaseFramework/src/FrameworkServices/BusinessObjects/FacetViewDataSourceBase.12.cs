@@ -10,15 +10,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 	using Evvitor.Base.Framework.Configuration;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-	using Evvitor.Base.Framework.FrameworkServices.Services.Catalog.BusinessObjects;
 	using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 	using Evvitor.Base.Framework.FrameworkServices.Utilities;
 	using Evvitor.Base.Framework.Method;
-	using Evvitor.Base.Framework.Method.DataStructures;
 	using Evvitor.Base.Framework.Services;
 	using Evvitor.Base.Framework.Storage;
 	using Evvitor.Base.Framework.Utilities;
-	using Rule = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Rule;
 
 	/// <summary>
 	/// An <see cref="IFacetViewDataSource"/> for <see cref="ProxyBase"/>s that works with the proxies' primary entities.

@@ -5,31 +5,14 @@ using System.Linq;
 using System.Web.UI.WebControls;
 
 using Evvitor.Base;
-using Evvitor.Base.Framework.Analytics;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.BusinessObjects.Reports;
-using Evvitor.Base.Framework.Caching;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.ExpressionLanguage;
-using Evvitor.Base.Framework.ExpressionLanguage.Store;
-using Evvitor.Base.Framework.ExpressionLanguage.Store.ContextFacilities;
-using Evvitor.Base.Framework.ExpressionLanguage.Store.Enumeration;
 using Evvitor.Base.Framework.Exceptions;
-using Evvitor.Base.Framework.FrameworkServices.ChangeHistory;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Containers;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.MetaContext;
-using Evvitor.Base.Framework.MetaContext.Standard;
-using Evvitor.Base.Framework.Model;
-using Evvitor.Base.Framework.Properties;
 using Evvitor.Base.Framework.Services;
-using Evvitor.Base.Framework.Services.Exceptions;
-using Evvitor.Base.Framework.Services.UsageStatistics;
-using Evvitor.Base.Model;
-using Evvitor.Base.Services.Json;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects {
 	using Attribute = Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute;

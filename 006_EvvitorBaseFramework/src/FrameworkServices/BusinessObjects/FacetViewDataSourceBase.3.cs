@@ -1,17 +1,10 @@
 using Evvitor;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Data;
-using Evvitor.Base.Framework.Data.Query;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Properties;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.PlugIns;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Framework.Storage.Domain;
-using Evvitor.Base.Model;
-using Evvitor.Base.Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;

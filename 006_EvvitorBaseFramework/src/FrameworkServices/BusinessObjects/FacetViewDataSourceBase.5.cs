@@ -5,7 +5,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 	using System.Linq;
 
 	using Evvitor.Base.Framework.BusinessObjects;
-	using Evvitor.Base.Framework.Collections;
 	using Evvitor.Base.Framework.Configuration;
 	using Evvitor.Base.Framework.Exceptions;
 	using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.Base;

@@ -15,7 +15,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
     using FrameworkServices.Configuration;
     using FrameworkServices.Configuration.Rules;
     using FrameworkServices.Utilities;
-    using FrameworkServices.Utilities.PublicRegions;
     using Method;
     using Services.ContextService;
     using Storage;

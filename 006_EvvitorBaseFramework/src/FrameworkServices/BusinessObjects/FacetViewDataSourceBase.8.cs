@@ -9,11 +9,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
     using System.Diagnostics.CodeAnalysis;
     using System.Linq;
 
-    using Evvitor.Base.Framework.Business;
     using Evvitor.Base.Framework.BusinessObjects;
     using Evvitor.Base.Framework.Exceptions;
 
-    using Evvitor.Base.Framework.Diagnostics.Tracing;
     using Evvitor.Base.Framework.FrameworkServices.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;

@@ -1,16 +1,12 @@
 using Newtonsoft.Json;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.License;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.ActionCondition;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Entities;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Resources;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -18,7 +14,6 @@ using System.Collections.Immutable;
 using System.Runtime.Caching;
 using System.Linq;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Models.Core.Type;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {

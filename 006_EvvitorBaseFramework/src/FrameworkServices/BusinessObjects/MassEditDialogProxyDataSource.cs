@@ -12,28 +12,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using Evvitor.Base.Framework.Method;
-    using Evvitor.Base.Framework.Service;
-    using Evvitor.Base.Model;
-    using Evvitor.Base.Model.Shape.Diagram;
-    using Evvitor.Base.Resources;
-    using Evvitor.Base.Resources.Administration;
-    using Evvitor.Base.Resources.Administration.Search;
-    using Evvitor.Base.Resources.BusinessObjects;
-    using Evvitor.Base.Resources.Storage;
-    using Evvitor.Base.Resources.Storage.Search;
-    using Evvitor.Base.Model.Shape.Navigation;
-    using Evvitor.Base.Resources.Diagnostics;
-    using Evvitor.Base.Resources.Method;
     using System;
     using System.Globalization;
     using System.Linq.Expressions;
     using Evvitor.Base.Framework.FrameworkServices.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
     using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
-    using Evvitor.Base.Framework.FrameworkServices.Utilities.Expand;
-    using Evvitor.Base.Framework.FrameworkServices.ValueConverters;
-    using Evvitor.Base.Utility;
-    using Evvitor.Base.Framework.FrameworkServices.Configuration.ColumnWizard;
     using Evvitor.Base.Framework.FrameworkServices.Storage;
     using Evvitor.Base.Framework.Utilities;
 

@@ -5,7 +5,6 @@ using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Storage;
-using Filters = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Filters;
 using Evvitor.Base.Framework.Utilities;
 using System;
 using System.Collections.Generic;

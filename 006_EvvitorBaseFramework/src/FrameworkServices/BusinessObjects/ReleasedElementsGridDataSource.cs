@@ -1,15 +1,12 @@
 using System.Collections.Generic;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Common;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Framework.Storage.Tx;
 using ProxyBase = Evvitor.Base.Framework.BusinessObjects.ProxyBase;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects

@@ -8,7 +8,6 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
-using CommonUtility = Evvitor.Base.Framework.FrameworkServices.Utilities.CommonUtility;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {

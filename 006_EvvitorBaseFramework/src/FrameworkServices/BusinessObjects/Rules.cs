@@ -14,14 +14,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 	using Evvitor.Base.Framework.FrameworkServices.Storage;
 	using Evvitor.Base.Framework.FrameworkServices.Utilities;
 	using Evvitor.Base.Framework.Method;
-	using Evvitor.Base.Framework.Security.Cryptography;
 	using Evvitor.Base.Framework.Services.ContextService;
-	using Evvitor.Base.Framework.Services.LogService;
 	using Evvitor.Base.Framework.Storage;
 	using Evvitor.Base.Framework.Utilities;
 
 
-	using ElementTypeBase = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.ElementType;
 
 	using FacetTypeBase = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.FacetType;
 

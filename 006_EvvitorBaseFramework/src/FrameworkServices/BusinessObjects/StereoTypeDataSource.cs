@@ -10,7 +10,6 @@ using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Validation;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Properties;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects

@@ -2,7 +2,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {
     using Evvitor.Base.Framework.BusinessObjects;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-    using Evvitor.Base.Framework.Modeling;
     using Evvitor.Base.Framework.Services;
     using Evvitor.Base.Framework.Security;
     using System.Collections.Generic;

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
-using Evvitor.Base.Framework.FrameworkServices.Storage.DataAccess.Filters;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;

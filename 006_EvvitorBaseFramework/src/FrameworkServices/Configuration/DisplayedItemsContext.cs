@@ -6,20 +6,14 @@ using System.Collections.ObjectModel;
 
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.App;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
-using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Services.DynamicAuthorization;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Resources.Exceptions;
-using Evvitor.Base.Framework.Resources.Localizing;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.Authentication;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 
-using InvalidShapeRefRuleException = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.InvalidShapeRefRuleException;
 using MethodHelper = Evvitor.Base.Framework.FrameworkServices.Utilities.MethodHelper;
 using IShapeType = Evvitor.Base.Framework.Method.IShapeType;
 

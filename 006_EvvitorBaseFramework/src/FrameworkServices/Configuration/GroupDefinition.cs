@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Xml.Serialization;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Security;
-using Evvitor.Base.Framework.Security.Authorization.Projections;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 

@@ -6,9 +6,7 @@ using Evvitor.Base.Framework.Services.Customizations;
 using System.Collections.Generic;
 using Evvitor.Base.Framework.BusinessObjects;
 using System.Security;
-using Evvitor.Base.Framework.FrameworkServices.Security.Authorization.Projections;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Security;
 using Evvitor.Base.Framework.Security;
 using System.Diagnostics;
 

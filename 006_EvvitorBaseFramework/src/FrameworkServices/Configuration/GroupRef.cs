@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using System.Collections.Generic;
-using Evvitor.Base.Framework.FrameworkServices.Security.Authorization;
 using Evvitor.Base.Framework.Utilities;
 using System.Linq;
 

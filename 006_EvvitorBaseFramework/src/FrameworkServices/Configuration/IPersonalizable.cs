@@ -3,9 +3,6 @@ using System.Globalization;
 
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.FrameworkServices.Filter;
-using Evvitor.Base.Model;
-using Evvitor.Base.Model.Services;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 {

@@ -1,6 +1,5 @@
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.Model;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 {

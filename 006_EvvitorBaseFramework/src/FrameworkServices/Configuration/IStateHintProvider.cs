@@ -1,6 +1,5 @@
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Model;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 {

@@ -4,9 +4,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
   using System.Linq;
 
   using Evvitor.Base.Framework.BusinessObjects;
-  using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
   using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-  using Evvitor.Base.Framework.FrameworkServices.Properties;
   using Evvitor.Base.Framework.Method;
   using Evvitor.Base.Framework.Services;
   using Evvitor.Base.Framework.Storage;

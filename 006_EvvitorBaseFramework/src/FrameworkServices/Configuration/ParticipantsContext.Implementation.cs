@@ -1,16 +1,11 @@
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilters;
-using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.UIFramework;
-using Evvitor.Base.Framework.FrameworkServices.Model;
-using Evvitor.Base.Framework.FrameworkServices.Model.IntegrationService;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Services.Customizations;
-using Evvitor.Base.Framework.Services.Globalization;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

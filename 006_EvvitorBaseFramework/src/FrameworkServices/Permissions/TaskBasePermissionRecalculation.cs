@@ -3,10 +3,8 @@ using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Services.CachingService.BusinessObjects;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.Framework.Utilities.Diagnostics;
 using System.Collections.Generic;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Permissions

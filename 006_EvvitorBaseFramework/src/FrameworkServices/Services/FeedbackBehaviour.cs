@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Collections;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;

@@ -20,10 +20,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 	using System.Text.RegularExpressions;
 	using System.Threading;
 	using Converter = Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter.Converter;
-	using IAttributeType = Evvitor.Base.Framework.Method.IAttributeType;
 	using IEntityType = Evvitor.Base.Framework.Method.IEntityType;
-	using IItemType = Evvitor.Base.Framework.Method.IItemType;
-	using IMethod = Evvitor.Base.Framework.Method.IMethod;
 	using IUserService = Evvitor.Base.Framework.Services.IUserService;
 	using PluginConfiguration = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.PluginConfigurations.PluginConfiguration;
 

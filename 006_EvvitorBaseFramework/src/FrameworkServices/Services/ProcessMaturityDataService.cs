@@ -1,12 +1,9 @@
 using Serilog;
-using Evvitor.Base.Framework.Behaviour;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Services.ContextService;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
-using Evvitor.Base.Framework.Storage.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,13 +2,10 @@ using System;
 using System.Collections.Immutable;
 using System.Linq;
 
-using Evvitor.Base.Framework.Behaviour;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.Elements;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
-using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.Interfaces;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -16,7 +13,6 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Storage.Common;
 using Evvitor.Base.Framework.Utilities;
 using FrameworkServices = Evvitor.Base.Framework.FrameworkServices;
 

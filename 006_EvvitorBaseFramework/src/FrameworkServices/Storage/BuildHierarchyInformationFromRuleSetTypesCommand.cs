@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
-using Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations.BuildHierarchyInformationFromRuleSetTypes;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage
 {

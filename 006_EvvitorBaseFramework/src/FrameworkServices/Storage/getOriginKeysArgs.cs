@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Evvitor.Base.Framework.Storable;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Evvitor.Base.Framework.Storable;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage
 {

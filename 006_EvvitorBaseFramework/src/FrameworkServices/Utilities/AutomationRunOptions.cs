@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.Context;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.Services;
 

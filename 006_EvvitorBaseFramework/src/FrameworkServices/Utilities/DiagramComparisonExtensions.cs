@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.LinqUtility;
 
 
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities

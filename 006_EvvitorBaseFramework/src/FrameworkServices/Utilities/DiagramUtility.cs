@@ -5,17 +5,11 @@ using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
-using Evvitor.Base.Framework.FrameworkServices.Services.ContextDataLoaders;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Framework.Templating;
-using Evvitor.Base.Framework.Workflow;
-using Evvitor.Base.Services;
-using Evvitor.Base.Services.UniqueName;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Permissions;
-using Evvitor.Base.Framework.FrameworkServices.Permissions.TranslationHelpers;
 using Evvitor.Base.Framework.Utilities;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities

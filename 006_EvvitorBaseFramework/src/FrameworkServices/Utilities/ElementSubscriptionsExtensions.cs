@@ -4,7 +4,6 @@ using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.LinqUtility;
 
 
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities

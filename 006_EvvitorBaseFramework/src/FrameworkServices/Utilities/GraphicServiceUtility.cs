@@ -19,7 +19,6 @@ using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.UnityResolution;
 using Evvitor.Base.Framework.FrameworkServices.Logging;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.Method;

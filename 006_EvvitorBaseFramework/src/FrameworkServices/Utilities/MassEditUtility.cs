@@ -12,28 +12,17 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
     using System.Text.RegularExpressions;
     using Evvitor;
     using Evvitor.Base.Framework;
-    using Evvitor.Base.Framework.Account;
     using Evvitor.Base.Framework.BusinessObjects;
     using Evvitor.Base.Framework.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
     using Evvitor.Base.Framework.FrameworkServices.Configuration;
-    using Evvitor.Base.Framework.FrameworkServices.Configuration.Layouts;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-    using Evvitor.Base.Framework.FrameworkServices.ErrorHandling;
     using Evvitor.Base.Framework.FrameworkServices.Localization;
-    using Evvitor.Base.Framework.FrameworkServices.Service;
     using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
-    using Evvitor.Base.Framework.Jobs;
     using Evvitor.Base.Framework.Method;
-    using Evvitor.Base.Framework.Services.ActionService;
     using Evvitor.Base.Framework.Services.ContextService;
-    using Evvitor.Base.Framework.Services.MemoryManager;
     using Evvitor.Base.Framework.Storage;
-    using Evvitor.Base.Framework.UrlActions.Query;
-    using Evvitor.Base.Framework.UrlActions.Workflows;
-    using Evvitor.Base.Framework.Users;
     using Evvitor.Base.Framework.Utilities;
-    using Evvitor.Base.Framework.Workflows;
 
     public static class MassEditUtility
     {

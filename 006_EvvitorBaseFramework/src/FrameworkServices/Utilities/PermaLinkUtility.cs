@@ -7,15 +7,12 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.BusinessObjects.Dynamic;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Web;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Model.AttributeType;
-using Evvitor.Base.Framework.Model.DataProvider;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
 

@@ -6,17 +6,14 @@ using System.Threading;
 
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Exceptions;
-using Evvitor.Base.Framework.FrameworkServices.Caching;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Logging;
-using Evvitor.Base.Framework.FrameworkServices.Operations;
 using Evvitor.Base.Framework.FrameworkServices.Permissions;
 using Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
-using Evvitor.Base.Framework.Logging;
 using Evvitor.Base.Framework.Services.ContextService;
 using Facet = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Facet;
 

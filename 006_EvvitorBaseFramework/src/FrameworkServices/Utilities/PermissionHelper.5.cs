@@ -6,7 +6,6 @@ using System.Diagnostics.Contracts;
 using System.Globalization;
 using System.Linq;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Extensions;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
@@ -16,7 +15,6 @@ using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Model;
 using Evvitor;
 using Evvitor.Base.Framework.Exceptions;
 

@@ -7,20 +7,12 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Logging;
 using Evvitor.Base.Framework.FrameworkServices.Permissions;
 using Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.Services.PropertyValueProviderService;
 using Evvitor.Base.Framework.Security;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.ProjectService;
-using Evvitor.Base.Framework.Tasks;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.Services.PropertyValueProviderService.BusinessObjects;
-using Evvitor.Base.Framework.FrameworkServices.Tasks.Tasks;
 using Evvitor.Base.Framework.Exceptions;
-using Evvitor.Base.Framework.FrameworkServices.Permission;
-using Evvitor.Base.Framework.FrameworkServices.User.UserAssignmentSetups;
 using System.Globalization;
-using Evvitor.Base.Framework.ExternalServices;
 
 #pragma warning disable CS1591
 

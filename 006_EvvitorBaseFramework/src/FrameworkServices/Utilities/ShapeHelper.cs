@@ -5,7 +5,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.ReleaseCycleService;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,8 +1,5 @@
 using Evvitor.Base.Framework.Exceptions;
-using Evvitor.Base.Framework.FrameworkServices.Frame;
-using Evvitor.Base.Framework.FrameworkServices.Queries.Commands;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
-using Evvitor.Base.Framework.FrameworkServices.Utilities.Services;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Storage;
 using System;

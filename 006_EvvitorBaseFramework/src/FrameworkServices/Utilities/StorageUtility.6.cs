@@ -1,6 +1,4 @@
 using Evvitor.Base.RegularExpressions;
-using Evvitor.Base.Framework.Diagrams;
-using Evvitor.Base.Framework.Dynamics;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
@@ -9,11 +7,6 @@ using Evvitor.Base.Framework.FrameworkServices.Serialization;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations;
-using Evvitor.Base.Framework.FrameworkServices.Storage.DatabaseLayer;
-using Evvitor.Base.Framework.FrameworkServices.Storage.Data;
-using Evvitor.Base.Framework.FrameworkServices.Storage.SemanticLayer;
-using Evvitor.Base.Framework.FrameworkServices.Storage.VersionLayer;
-using Evvitor.Base.Framework.FrameworkServices.TransactionHandling;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Serialization.BasicXml;
 using Evvitor.Base.Framework.Services;
@@ -32,7 +25,6 @@ using System.Security.Cryptography;
 using System.Web;
 using HtmlAgilityPack;
 using Newtonsoft.Json;
-using Evvitor.Base.Framework.FrameworkServices.Integration;
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 {
 	public static class StorageUtility

@@ -11,24 +11,18 @@ using System.Xml.Schema;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Evvitor;
-using Evvitor.Base.Framework.Event;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.IO;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Model;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Model;
 using Evvitor.Base.RegularExpressions;
-using Evvitor.Base.Resources;
-using Evvitor.Base.Framework.BaseServices;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 {

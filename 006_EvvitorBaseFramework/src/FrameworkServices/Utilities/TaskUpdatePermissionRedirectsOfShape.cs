@@ -5,12 +5,7 @@ using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.FrameworkServices.Permissions;
-using Evvitor.Base.Framework.FrameworkServices.Permissions.TranslationHelpers;
-using Evvitor.Base.Framework.FrameworkServices.Client;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
-using Evvitor.Base.Framework.Security.Principal;
-using Evvitor.Base.Framework.Traits;
-using Evvitor.Base.Framework.Multilingual;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 {

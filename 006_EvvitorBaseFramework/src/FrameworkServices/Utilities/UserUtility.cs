@@ -1,5 +1,4 @@
 using CommonUtility = Evvitor.Base.Framework.Utilities.CommonUtility;
-using LoggingUtility = Evvitor.Base.Framework.Utilities.LoggingUtility;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 {

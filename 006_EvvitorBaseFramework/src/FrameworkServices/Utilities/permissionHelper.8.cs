@@ -1,19 +1,14 @@
 using System;
 
-using Evvitor.Base.Extensions;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Permissions;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
-using Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations.BuildHierarchyInformationFromRuleSetTypes;
-using Evvitor.Base.Framework.Interfaces;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Storable;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.RegularExpressions;
 
-using Attribute = Evvitor.Base.Framework.Storable.Attribute;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 {

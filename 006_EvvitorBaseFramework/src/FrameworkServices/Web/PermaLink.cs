@@ -3,7 +3,6 @@ using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Location;
 using Evvitor.Base.Framework.Services.ContextService;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 	using Evvitor.Base.Framework;
 	using Evvitor.Base.Framework.Configuration;
 	using Evvitor.Base.Framework.FrameworkServices.Utilities;
-	using Evvitor.Base.Framework.Properties;
 	using Evvitor.Base.Framework.Services.ContextService;
 
 	/// <summary>

@@ -8,7 +8,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Utilities;
 
 namespace Evvitor.Base.Framework.Method.ValueProviders
 {

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Storage.FileSystem;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Web;
 using Evvitor.Base.Framework.Services;

@@ -6,9 +6,7 @@ using System.Text;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using System.Diagnostics.CodeAnalysis;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.Utilities.Graphics;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Resources;
 
 namespace Evvitor.Base.Framework.Method.ValueProviders
 {

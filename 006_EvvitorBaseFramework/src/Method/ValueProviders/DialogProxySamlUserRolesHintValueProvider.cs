@@ -6,7 +6,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Utilities;
 
 namespace Evvitor.Base.Framework.Method.ValueProviders
 {

@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Resources;
 
 namespace Evvitor.Base.Framework.Method.ValueProviders
 {

@@ -11,7 +11,6 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Web;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.RegularExpressions;
-using Evvitor.Utilities;
 
 namespace Evvitor.Base.Framework.Method.ValueProviders
 {

@@ -6,7 +6,6 @@ using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using System.Diagnostics.CodeAnalysis;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Resources;
 
 namespace Evvitor.Base.Framework.Method.ValueProviders
 {

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.DatabaseAccessLayer;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
@@ -12,7 +11,6 @@ using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
 using System.Diagnostics.CodeAnalysis;
 using Evvitor.Base.Framework.Services.ContextService;
-using FrameworkServicesLocalizationUtility = Evvitor.Base.Framework.FrameworkServices.Utilities.LocalizationUtility;
 
 namespace Evvitor.Base.Framework.Method.ValueProviders
 {

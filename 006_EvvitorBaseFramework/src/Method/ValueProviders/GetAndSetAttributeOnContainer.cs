@@ -6,7 +6,6 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 	using Evvitor.Base.Framework;
 	using Evvitor.Base.Framework.Exceptions;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration;
-	using Evvitor.Base.Framework.FrameworkServices.Properties;
 	using Evvitor.Base.Framework.FrameworkServices.Utilities;
 	using Evvitor.Base.Framework.Services.ContextService;
 

@@ -1,6 +1,5 @@
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Models;
 using Evvitor.Base.Framework.Services.ContextService;
 using System.Collections.Generic;
 using System.Globalization;

@@ -4,7 +4,6 @@ using System.Globalization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Utilities;
 
 namespace Evvitor.Base.Framework.Method.ValueProviders
 {

@@ -1,5 +1,4 @@
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.DatabaseAccessLayer;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Services;

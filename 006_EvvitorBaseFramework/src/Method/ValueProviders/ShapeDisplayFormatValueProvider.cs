@@ -6,7 +6,6 @@ using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.Validation;
 using Evvitor.Base.Framework.Services.ContextService;
 
 namespace Evvitor.Base.Framework.Method.ValueProviders

@@ -5,7 +5,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.ReleaseCycle.ValueProvider.Methods;
 using System.Collections.Generic;
 
 namespace Evvitor.Base.Framework.Method.ValueProviders

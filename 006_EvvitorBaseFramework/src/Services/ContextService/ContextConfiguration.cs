@@ -9,7 +9,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Search;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.Utilities.Cache;
 
 namespace Evvitor.Base.Framework.Services.ContextService
 {

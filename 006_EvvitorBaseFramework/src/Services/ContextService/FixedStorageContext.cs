@@ -12,7 +12,6 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.OperationsService.Models;
 using Evvitor.Base.Framework.Storage.StorageCreation;
-using Evvitor.Base.Model;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,19 +1,15 @@
 namespace Evvitor.Base.Framework.Services.Customizations
 {
     using Method;
-    using Model;
-    using Model.Config;
     using Services.ContextService;
     using FrameworkServices.Configuration;
     using FrameworkServices.Configuration.Rules;
-    using FrameworkServices.Resources;
     using FrameworkServices.Utilities;
     using Storage;
     using System;
     using System.Collections.Generic;
     using System.Globalization;
     using System.Linq;
-    using Authorization;
 
     public class ChangeReleaseCycleCustomization : ConfigCustomizationBase
     {

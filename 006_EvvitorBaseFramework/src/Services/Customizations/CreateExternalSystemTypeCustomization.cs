@@ -12,19 +12,15 @@ using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Caching;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.ConstituentDefinitions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.ViewDataSources;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.RegularExpressions;
-using Evvitor.Common;
 
 using Attribute = Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute;
 using ExternalSystemType =

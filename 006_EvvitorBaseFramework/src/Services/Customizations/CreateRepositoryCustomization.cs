@@ -1,4 +1,3 @@
-using Faker;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation;
@@ -11,7 +10,6 @@ using System.ComponentModel;
 using System.Configuration;
 using System.Globalization;
 using System.Linq;
-using Evvitor.Base.Framework.FrameworkServices.Product;
 using Evvitor.Base.Framework.Method;
 
 namespace Evvitor.Base.Framework.Services.Customizations

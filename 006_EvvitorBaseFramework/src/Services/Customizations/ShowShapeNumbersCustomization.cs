@@ -6,7 +6,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Resources;
 using Evvitor.Base.Framework.Services.ContextService;
 using LoggingUtility = Evvitor.Base.Framework.FrameworkServices.Utilities.LoggingUtility;
 using StorageUtility = Evvitor.Base.Framework.FrameworkServices.Utilities.StorageUtility;

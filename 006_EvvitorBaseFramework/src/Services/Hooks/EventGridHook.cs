@@ -10,7 +10,6 @@ namespace Evvitor.Base.Framework.Services.Hooks
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using Evvitor.Base.Framework.Services.ContextService;
     using Evvitor.Base.Framework.Utilities;
-    using Evvitor.Internationalization;
 
     /// <summary>
     /// Sends a POST request to an Azure Event Grid Topic or Subscription.

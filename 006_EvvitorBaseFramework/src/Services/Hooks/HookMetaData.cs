@@ -11,7 +11,6 @@ namespace Evvitor.Base.Framework.Services.Hooks
     using Evvitor.Base.Framework.Method;
     using Evvitor.Base.Framework.Services.ContextService;
     using Evvitor.Base.Framework.Utilities;
-    using Evvitor.Internationalization;
 
     /// <summary>
     /// Defines an ETX_PT_ACTIONS or ETX_PT_WEBHOOKS item capable of invoking in a delayed fashion.

@@ -12,7 +12,6 @@ using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.PowerPlatformApi;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.Resources.Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Resources;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,12 +1,10 @@
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Cache;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Resources;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

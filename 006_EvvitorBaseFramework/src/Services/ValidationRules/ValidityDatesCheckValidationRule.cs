@@ -1,7 +1,6 @@
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Resources;
 using Evvitor;
 using System;
 using System.Collections.Generic;

@@ -1,12 +1,10 @@
 using Serilog;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.Configuration.StorageConverter;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.ExternalModel;
 using Evvitor.Base.Framework.FrameworkServices.Logging;
 using Evvitor.Base.Framework.FrameworkServices.Serialization;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -17,7 +15,6 @@ using Evvitor.Base.Framework.Security;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.Connector;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
 using System;
@@ -29,8 +26,6 @@ using System.Web.Configuration;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Evvitor.Base.Framework.Utilities.FileProtocol;
-using ILogger = Evvitor.Base.Framework.Services.Connector.ILogger;
 using System.Threading;
 
 namespace Evvitor.Base.Framework.Storage.StorageCreation

@@ -9,7 +9,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Search;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Localization;
 using Evvitor.Base.RegularExpressions;
 
 namespace Evvitor.Base.Framework.Utilities.Search

@@ -1,9 +1,7 @@
-using Bpmn20;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Storage.Access.Backing;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Serialization.Bpml.Reader.Converter.Settings;

@@ -1,8 +1,6 @@
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation;
-using Evvitor.Base.Framework.FrameworkServices.Metadata;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.Legal;
 using Evvitor.Web.Helpers;
 using Evvitor.Web.Interfaces;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Web.Models.ReportingV1.Extensions;
 
 namespace Evvitor.Web.Models.ReportingV1
 {

@@ -8,7 +8,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Web.Models.ReportingV1.Extensions;
 using Attribute = Evvitor.Web.Models.ReportingV1.Attribute;
 
 namespace Evvitor.Web.Models.ReportingV1

@@ -1,6 +1,5 @@
 using Evvitor.Api.Clients;
 using Evvitor.Api.Clients.Deepl;
-using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 using Evvitor.Base.Framework.Services;
 using System;
 using System.Collections.Generic;

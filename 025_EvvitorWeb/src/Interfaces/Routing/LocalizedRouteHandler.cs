@@ -3,10 +3,8 @@ namespace Evvitor.Web.Interfaces.Routing
     using System.Globalization;
     using System.Web;
     using System.Web.Routing;
-    using Evvitor.Web.Interfaces.Models.HelperModels;
 
     using Evvitor.Base.Framework.Services.ContextService;
-    using Evvitor.Web.Interfaces.Controllers;
     using Evvitor.Base.WebUtilities;
     using System.Web.Mvc;
 

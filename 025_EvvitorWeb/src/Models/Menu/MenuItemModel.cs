@@ -5,7 +5,6 @@ using System.Web.Mvc;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.WebUtilities;
-using Evvitor.Base.WebUtilities.Controllers;
 using Evvitor.Web.Helpers;
 using Evvitor.Web.Interfaces;
 

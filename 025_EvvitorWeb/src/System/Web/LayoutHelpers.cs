@@ -20,7 +20,6 @@ namespace System.Web
   using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
   using Evvitor.Base.Framework.FrameworkServices.Utilities;
   using Evvitor.Base.WebUtilities;
-  using WebPages;
   using ApplicationUtility = Evvitor.ApplicationUtility;
   using IContext = Evvitor.Base.Framework.Services.ContextService.IContext;
 

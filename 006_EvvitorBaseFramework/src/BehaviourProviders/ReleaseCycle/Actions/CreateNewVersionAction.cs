@@ -1,4 +1,3 @@
-using Evvitor.Base.Framework.Auditing;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
@@ -8,7 +7,6 @@ using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using StorageUtility = Evvitor.Base.Framework.FrameworkServices.Utilities.StorageUtility;
 
 namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 {

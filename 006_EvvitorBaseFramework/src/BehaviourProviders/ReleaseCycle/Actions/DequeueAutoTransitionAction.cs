@@ -3,15 +3,11 @@ using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Execution;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using CloudNative.CloudEvents;
 using Newtonsoft.Json;
-using Evvitor.Base.Framework.FrameworkServices.Server;
-using Evvitor.Base.Framework.FrameworkServices.Services.Json;
-using Evvitor.Base.Framework.Services.Logging;
 
 
 namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions

@@ -5,7 +5,6 @@ using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Security.Connections;
-using Evvitor.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -6,13 +6,10 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Extensions;
 using System.Linq;
 using System.Threading;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Plugins.Import;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Services.ReleaseCycle;
 using System.Collections.Generic;
 using System;
 

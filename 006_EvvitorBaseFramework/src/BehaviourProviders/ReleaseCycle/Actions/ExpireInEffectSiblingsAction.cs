@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Evvitor.Base.Framework.Services.Logging;
 using Evvitor.Base.Framework.Storage;
 
 namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions

@@ -4,7 +4,6 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 	using Configuration;
 	using Exceptions;
 	using FrameworkServices;
-	using Model;
 	using Services;
 
 	/// <summary>

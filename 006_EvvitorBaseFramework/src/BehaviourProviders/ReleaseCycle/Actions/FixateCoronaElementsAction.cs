@@ -1,6 +1,5 @@
 using System;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.Services.ReleaseCycle;
 
 namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 {

@@ -1,22 +1,15 @@
 using System;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.BusinessObjects.Extensions;
-using Evvitor.Base.Framework.Resources;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Diagrams.Gateways;
-using Evvitor.Base.Framework.FrameworkServices.Resources;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.GraphicServiceApi;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.Logging;
-using Evvitor.Base.Framework.Services.Macro;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Framework.FrameworkServices.Services.Json;
 using Evvitor.Base.Framework.Utilities;
 
 namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions

@@ -3,11 +3,9 @@ using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Extensions;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using Evvitor.Base.Framework.FrameworkServices;
-using Evvitor.Base.Framework.Services.ReleaseCycle;
 
 namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 {

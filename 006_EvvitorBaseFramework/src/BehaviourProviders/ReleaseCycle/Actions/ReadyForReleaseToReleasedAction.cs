@@ -2,7 +2,6 @@ using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Services.ReleaseCycle;
 using System;
 using System.Globalization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;

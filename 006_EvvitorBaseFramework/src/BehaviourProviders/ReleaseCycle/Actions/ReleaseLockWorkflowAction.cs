@@ -8,9 +8,7 @@ using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.FrameworkServices.UserLocks;
 using System;
-using Evvitor.Base.Framework.Services.Logging;
 
 namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 {

@@ -5,11 +5,9 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 	using Configuration;
 	using Exceptions;
 	using FrameworkServices;
-	using Model;
 	using Services;
 	using System.Collections.Generic;
 	using System.Linq;
-	using Evvitor.Extensions;
 
 	/// <summary>
 	///     Removes all implemented feedbacks from targetobject

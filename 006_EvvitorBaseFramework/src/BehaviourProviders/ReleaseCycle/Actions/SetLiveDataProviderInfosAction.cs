@@ -10,13 +10,9 @@ using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.Macro;
 using Evvitor.Base.Framework.Services.OperationsService.Models;
 using System;
 using Newtonsoft.Json;
-using Evvitor.Base.Framework.BusinessObjects.Extensions;
-using Evvitor.Base.Framework.FrameworkServices.Services.Json;
-using Evvitor.Base.Framework.Services.Logging;
 using Evvitor.Base.Framework.Storage;
 
 namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions

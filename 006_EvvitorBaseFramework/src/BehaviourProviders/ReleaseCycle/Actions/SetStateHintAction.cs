@@ -5,7 +5,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
-using Evvitor.Base.Framework.Services.Logging;
 using Evvitor.Base.Framework.Services.ContextService;
 using System.Linq;
 using System.Text;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Canvas;
-using Evvitor.Base.Model;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration
 {

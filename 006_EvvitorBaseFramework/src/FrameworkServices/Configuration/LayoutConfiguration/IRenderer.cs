@@ -5,10 +5,7 @@ using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Canvas;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Model;
-using Evvitor.Base.Framework.Shape;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Framework.StandardLibraries.ApplicationLayer;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration
 {

@@ -1,6 +1,5 @@
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Properties;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Serialization;
 using Evvitor.Base.Framework.Utilities;

@@ -1,4 +1,3 @@
-using Evvitor.Base.Framework.Collections;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Serialization;
 using Evvitor.Base.Framework.Utilities;

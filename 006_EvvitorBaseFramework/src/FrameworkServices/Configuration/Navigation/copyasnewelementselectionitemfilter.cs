@@ -1,6 +1,5 @@
 namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation {
     using Rules;
-    using Runtime;
     using Storage;
     using System;
     using System.Collections.Generic;
@@ -8,7 +7,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation {
     using BusinessObjects;
     using Framework.Configuration;
     using Services;
-    using Evvitor.Base.Framework.FrameworkServices.Extensions;
     using Utilities;
 
     /// <summary>

@@ -1,20 +1,15 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using Model;
 
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Editor.Node;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation;
-using Evvitor.Base.Framework.FrameworkServices.Filter;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Model;
-using Evvitor.Base.Model.Services;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
 {

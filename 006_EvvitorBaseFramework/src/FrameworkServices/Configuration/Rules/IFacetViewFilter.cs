@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using Evvitor.Base.Framework.FrameworkServices.Filter;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
 {

@@ -5,7 +5,6 @@ using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Runtime;
 using Evvitor.Base.Framework.Security;
 using Evvitor.Base.Framework.Serialization;
 using Evvitor.Base.Framework.Utilities;

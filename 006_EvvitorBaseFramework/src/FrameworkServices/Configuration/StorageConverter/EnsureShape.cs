@@ -1,4 +1,3 @@
-using Evvitor.Base.Framework.FrameworkServices.Storage.Cache;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Utilities;

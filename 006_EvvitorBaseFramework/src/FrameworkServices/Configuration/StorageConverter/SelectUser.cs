@@ -1,7 +1,5 @@
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Storage.Cache;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.Utilities.Extensions;
 using Evvitor.Base.Framework.Utilities;
 using System;
 using System.Collections.Generic;

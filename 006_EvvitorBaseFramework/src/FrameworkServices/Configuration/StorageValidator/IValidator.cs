@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Model;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 

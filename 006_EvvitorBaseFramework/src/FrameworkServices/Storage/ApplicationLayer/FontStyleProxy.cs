@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Evvitor.Base.Framework.Enumeration;
-using Evvitor.Base.Framework.FrameworkServices.ExtensionMethods;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Model;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 {

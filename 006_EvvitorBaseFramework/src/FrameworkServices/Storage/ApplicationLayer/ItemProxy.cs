@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Linq.Expressions;
-using Evvitor.Base.Framework.Enumeration;
-using Evvitor.Base.Framework.FrameworkServices.ExtensionMethods;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Model;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 {

@@ -1,9 +1,6 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Linq.Expressions;
-using Evvitor.Base.Framework.Enumeration;
-using Evvitor.Base.Framework.FrameworkServices.ExtensionMethods;
-using Evvitor.Base.Framework.Model;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 {

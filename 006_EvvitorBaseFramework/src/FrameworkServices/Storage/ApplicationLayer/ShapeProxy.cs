@@ -2,7 +2,6 @@
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 {
-    using Evvitor.Base.Framework.Entities;
     using Evvitor.Base.Framework.Exceptions;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using Evvitor.Base.Framework.Method;

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Xml.Serialization;
-using Evvitor.Base.Framework.FrameworkServices.Entities;
 using Evvitor.Base.Framework.Storage;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations

@@ -1,4 +1,3 @@
-using Evvitor.Base.Framework.FrameworkServices.Entities;
 using Evvitor.Base.Framework.Storage;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations

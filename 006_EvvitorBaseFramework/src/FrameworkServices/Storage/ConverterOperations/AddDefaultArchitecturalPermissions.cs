@@ -6,7 +6,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Permissions;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.Repositories;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 {

@@ -4,14 +4,10 @@ using System.Linq;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
-using Evvitor.Base.Framework.FrameworkServices.MashupAction;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Serialization.BasicXml;
 using Evvitor.Base.Framework.Services;
-using IConditional=Evvitor.Base.Framework.Serialization.BasicXml.IConditional;
-using IOperation=Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter.IOperation;
-using OperationBase=Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter.OperationBase;
 using OperationSetting=Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter.OperationSetting;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations

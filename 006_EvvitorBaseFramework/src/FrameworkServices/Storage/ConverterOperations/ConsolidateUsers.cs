@@ -9,7 +9,6 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Model;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 {

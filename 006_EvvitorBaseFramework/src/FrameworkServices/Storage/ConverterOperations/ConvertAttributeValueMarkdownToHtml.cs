@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
-using Evvitor.Base.Framework.FrameworkServices.Extension.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;

@@ -3,16 +3,12 @@ using System.Data.SqlClient;
 using System.Globalization;
 using Evvitor;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
-using Evvitor.Base.Framework.FrameworkServices.Storage.EntityListeners;
 
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 
-using Evvitor.Base.Framework.Reporting;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 
-using Evvitor.BusinessObjects;
-using Evvitor.Storage;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 {

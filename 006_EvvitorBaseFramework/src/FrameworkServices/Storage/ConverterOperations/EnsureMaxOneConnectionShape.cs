@@ -1,6 +1,5 @@
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Services.TokenService;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 {

@@ -8,7 +8,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Web;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.Repositories;
 using Evvitor.Base.Framework.Utilities;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations

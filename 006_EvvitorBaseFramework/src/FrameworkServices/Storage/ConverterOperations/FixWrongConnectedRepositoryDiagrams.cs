@@ -7,7 +7,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.Repositories;
 using Evvitor.Base.Framework.Utilities;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations

@@ -9,8 +9,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.BusinessObjects;
-using Evvitor.Storage;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 {

@@ -2,7 +2,6 @@ using System.Linq;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Method = Evvitor.Base.Framework.Method.IMethod;
-using ItemType = Evvitor.Base.Framework.Method.IItemType;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 {

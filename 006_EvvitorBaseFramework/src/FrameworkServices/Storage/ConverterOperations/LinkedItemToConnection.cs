@@ -3,20 +3,8 @@
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
-using Evvitor.Base.Framework.FrameworkServices.Exceptions;
-using Evvitor.Base.Framework.FrameworkServices.Properties;
-using Evvitor.Base.Framework.FrameworkServices.Services.MigrationService;
-using Evvitor.Base.Framework.FrameworkServices.Services.RuleService;
-using Evvitor.Base.Framework.FrameworkServices.Services.StorageMigrationHandler;
-using Evvitor.Base.Framework.FrameworkServices.Services.UpgradeService.Upgrades;
-using Evvitor.Base.Framework.FrameworkServices.Storage.Utility;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.ReleaseService;
-using Evvitor.Base.FrameworkServices.Services.UpgradeService;
-using Evvitor.Base.FrameworkServices.Utilities;
-using Evvitor.Base.Model.Configs.PackageDefinitions;
-using Evvitor.Base.ObjectModel;
 using System;
 using System.Linq;
 

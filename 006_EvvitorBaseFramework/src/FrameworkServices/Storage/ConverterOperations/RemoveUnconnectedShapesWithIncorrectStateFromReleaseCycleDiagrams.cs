@@ -7,16 +7,10 @@ using System.Globalization;
 using Evvitor;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
-using Evvitor.Base.Framework.FrameworkServices.Storage.EntityListeners;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Method.Settings;
-using Evvitor.Base.Framework.Reporting;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.BusinessObjects;
-using Evvitor.Storage;
-using Evvitor.BusinessObjects.Search;
 using Evvitor.Base.Framework.BusinessObjects;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations

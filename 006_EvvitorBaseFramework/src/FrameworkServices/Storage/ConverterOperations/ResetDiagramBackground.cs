@@ -4,7 +4,6 @@ using System.Linq;
 
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
-using Evvitor.Base.Framework.FrameworkServices.Extensions;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;

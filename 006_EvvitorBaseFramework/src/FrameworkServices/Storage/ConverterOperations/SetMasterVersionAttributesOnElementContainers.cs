@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Globalization;
-using Evvitor.Base.Framework.Entities;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;

@@ -5,7 +5,6 @@ using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Model;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 {

@@ -7,9 +7,7 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
-using Evvitor.Base.Framework.Services.ApplicationLayer.SearchService.Filtering;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Framework.Storage.Implementations.Database;
 using Evvitor.Base.Framework.Configuration;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations

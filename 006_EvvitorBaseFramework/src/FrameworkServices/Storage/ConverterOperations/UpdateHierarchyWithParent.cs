@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Configuration.Administration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.Services.ContextService;

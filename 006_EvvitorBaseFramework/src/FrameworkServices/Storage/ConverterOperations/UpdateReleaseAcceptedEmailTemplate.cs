@@ -1,5 +1,4 @@
 using System.Globalization;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization.Strings;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;

@@ -5,7 +5,6 @@ using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Metamodel.Utilities;
 using Evvitor.Base.Framework.Services;
 
 namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models

@@ -3,18 +3,13 @@ using DorlaNia.Common.AmlSerialization;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Err;
-using Evvitor.Base.Framework.FrameworkServices.Extensibility;
 using Evvitor.Base.Framework.FrameworkServices.Logging;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations;
-using Evvitor.Base.Framework.FrameworkServices.Storage.DataFiltering;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Plugin.AmlSerialization.Properties;
-using Schema = Evvitor.Base.Framework.Element.Schema;
-using FrameworkLocalization = Evvitor.Base.Framework.ObjectModel.Localization;
 
 
 

@@ -1,9 +1,6 @@
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.Collections;
-using Evvitor.Base.Framework.Comparison;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.PropertyCollection;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.UserProfileMappings;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -17,7 +14,6 @@ using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Services.Hooks;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.Framework.Utilities.Format;
 using Evvitor.Base.WebUtilities;
 using Evvitor.Base.WebUtilities.Security;
 

@@ -11,8 +11,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.RegularExpressions;
 using Evvitor.Web.Interfaces;
-using Evvitor.Web.Utilities.Builder;
-using Evvitor.Web.Extensions;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin;
 
 namespace Evvitor.Web.Plugin.Base

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Security.Principal;
 using System.Web;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.AttributeValues;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;

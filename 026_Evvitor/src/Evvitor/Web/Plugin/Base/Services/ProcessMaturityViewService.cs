@@ -1,8 +1,6 @@
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Services;
-using Evvitor.Base.Framework.Warnings;
-using Evvitor.Web.Plugin.Base.Services.ViewHelpers;
 
 namespace Evvitor.Web.Plugin.Base.Services
 {

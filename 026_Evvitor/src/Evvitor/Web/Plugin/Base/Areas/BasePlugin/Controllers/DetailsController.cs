@@ -15,7 +15,6 @@ using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Web.Helpers;
 using Evvitor.Web.Interfaces.Filters;
-using Evvitor.Web.Interfaces.Utilities;
 using Evvitor.Web.Models;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Helpers;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models;

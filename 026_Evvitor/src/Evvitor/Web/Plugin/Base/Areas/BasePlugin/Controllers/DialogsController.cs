@@ -19,13 +19,10 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers {
     using Evvitor.Base.Framework.Services.ContextService;
     using Evvitor.Base.Framework.Storage.StorageCreation;
     using Evvitor.Base.Rendering;
-    using Evvitor.Base.Rendering.WrapperObjects;
     using Evvitor.Base.WebUtilities;
-    using Evvitor.Base.WebUtilities.Exceptions;
     using Evvitor.Base.WebUtilities.Security;
     using Evvitor.Web.Helpers;
     using Evvitor.Web.Interfaces;
-    using Evvitor.Web.Interfaces.ActionResult;
     using Evvitor.Web.Interfaces.Filters;
     using Evvitor.Web.Models.Menu;
     using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models;

@@ -8,7 +8,6 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers {
     using System.Web.SessionState;
 
     using Evvitor.Base.WebUtilities;
-    using Evvitor.Base.WebUtilities.Exceptions;
     using Evvitor.Base.WebUtilities.Selection;
 
     [SessionState(SessionStateBehavior.ReadOnly)]

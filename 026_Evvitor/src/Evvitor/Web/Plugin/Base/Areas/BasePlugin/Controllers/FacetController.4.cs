@@ -4,7 +4,6 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
     using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
     using Evvitor.Base.Framework.FrameworkServices.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-    using Evvitor.Base.Framework.FrameworkServices.Interfaces;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using Resources = Evvitor.Base.Resources;
     using Evvitor.Web.Interfaces.Filters;

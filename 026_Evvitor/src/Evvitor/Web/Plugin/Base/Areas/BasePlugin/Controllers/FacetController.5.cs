@@ -3,24 +3,17 @@ using System.Collections.Generic;
 using System.Web.Mvc;
 using System.Web.Mvc.Filters;
 using System.Web.UI;
-using Evvitor.Base.CanvasSupport.Framework.FrameworkServices.Configuration.Rules.Relations;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Filters;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Relations;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
 using static Evvitor.Base.Resources;
 using Evvitor.Base.WebUtilities;
-using Evvitor.Base.WebUtilities.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.WebUtilities.FrameworkServices.Utilities;
 using Evvitor.Web.Interfaces;
-using Evvitor.Web.Interfaces.Configuration;
 using Evvitor.Web.Interfaces.Filters;
-using Evvitor.Web.Plugin.Base.Results;
 
 namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 {

@@ -14,18 +14,6 @@ using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Resources = Evvitor.Base.Resources;
-using Evvitor.Web.Interfaces.FrameworkServices;
-using Evvitor.Web.Interfaces.FrameworkServices.ORM.Queries;
-using Evvitor.Web.Interfaces.Linq;
-using Evvitor.Web.Interfaces.Querying;
-using Evvitor.Web.Interfaces.Services;
-using Evvitor.Web.Interfaces.UI.Utilities;
-using Evvitor.Web.Interfaces.Querying.Filters;
-using Evvitor.Web.Plugin.Base.Services.Implementations;
-using Evvitor.Web.Interfaces.Loader;
-using Evvitor.Web.Interfaces.Querying.Resolve;
-using Evvitor.Web.Interfaces.FrameworkServices.ORM.Queries.Expressions;
-using Evvitor.Web.Interfaces.FrameworkServices.Abstract;
 
 namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 {

@@ -16,12 +16,9 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers {
     using Evvitor.Base.Framework.Services.ContextService;
     using Evvitor.Base.Framework.Storage.StorageCreation;
     using Evvitor.Base.Rendering;
-    using Evvitor.Base.Rendering.WrapperObjects;
     using Evvitor.Base.WebUtilities;
-    using Evvitor.Base.WebUtilities.Exceptions;
     using Evvitor.Base.WebUtilities.Security;
     using Evvitor.Web.Interfaces;
-    using Evvitor.Web.Interfaces.ActionResult;
     using Evvitor.Web.Interfaces.Filters;
 
     [SessionState(SessionStateBehavior.ReadOnly)]

@@ -3,9 +3,6 @@ using System.Web.SessionState;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Web.Interfaces.Interfaces;
-using Evvitor.Web.Interfaces.Loader;
-using Evvitor.Web.Plugin.Base.Models;
 
 namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 {

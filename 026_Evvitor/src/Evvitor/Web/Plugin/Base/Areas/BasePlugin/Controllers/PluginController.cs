@@ -1,6 +1,5 @@
 namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 {
-    using Framework;
     using global::Evvitor.Base.Framework;
     using global::Evvitor.Base.Framework.Configuration;
     using global::Evvitor.Base.Framework.FrameworkServices.ProjectSetup;
@@ -8,7 +7,6 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
     using global::Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models;
     using global::Evvitor.Web.Plugin.Base.ModelBinder;
     using global::Evvitor.Web.Plugin.Base.Services;
-    using Lib;
     using System;
     using System.Collections.Generic;
     using System.IO;

@@ -15,7 +15,6 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization;
-using Evvitor.Base.Framework.Services.ReportingService;
 using Evvitor.Base.WebUtilities;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.Interfaces.Filters;

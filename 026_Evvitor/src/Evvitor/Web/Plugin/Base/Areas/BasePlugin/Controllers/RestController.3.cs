@@ -15,23 +15,15 @@ using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Config;
-using Evvitor.Base.Framework.FrameworkServices.Models;
 using Evvitor.Base.Framework.FrameworkServices.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Services;
-using Evvitor.Base.Framework.FrameworkServices.Services.MessagingService;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Serialization.PrintTemplate;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Services.ThreadService;
 using Evvitor.Base.Framework.Storage;
-using Evvitor.Base.Framework.Verifications;
 using Evvitor.Base.WebUtilities;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.Interfaces.Filters;
-using Evvitor.Web.Plugin.Base.Models;
-using Evvitor.Web.Plugin.Base.Models.RestApi.Form;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Search;
 
 namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers

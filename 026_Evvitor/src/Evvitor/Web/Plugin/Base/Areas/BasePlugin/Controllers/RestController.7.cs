@@ -3,25 +3,18 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 	using Evvitor.Base.Canvas;
 	using Evvitor.Base.Framework;
 	using Evvitor.Base.Framework.BusinessObjects;
-	using Evvitor.Base.Framework.Dashboard;
 	using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration;
-	using Evvitor.Base.Framework.FrameworkServices.Configuration.JsonNet;
 	using LayoutConfiguration = Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration.Search;
 	using Evvitor.Base.Framework.FrameworkServices.Utilities;
 	using Evvitor.Base.Framework.Method;
-	using Evvitor.Base.Framework.Serialization.JsonPatch;
 	using ProxyBaseSerialization = Evvitor.Base.Framework.Serialization.ProxyBaseSerialization;
-	using Evvitor.Base.Framework.Serialization.Rest;
 	using Evvitor.Base.Framework.Storage;
 	using Evvitor.Base.Framework.Utilities;
 	using Evvitor.Base.RegularExpressions;
 	using Evvitor.Base.Rendering;
-	using Evvitor.Base.WebUtilities.Dashboard;
-	using Evvitor.Base.WebUtilities.Dashboard.Configuration;
-	using Evvitor.Web.Helper.Results;
 	using Evvitor.Web.Interfaces;
 	using System;
 	using System.Collections.Generic;
@@ -35,8 +28,6 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 	using Newtonsoft.Json; 
 	using System.Web.Http;
 	using Evvitor.Base.Framework.Canvas;
-	using Evvitor.Base.Framework.Users;
-	using Evvitor.Base.Framework.Pipelines;
 	using Evvitor.Base.WebUtilities;
 	using System.Drawing.Imaging;
 	public partial class RestController : Controller

@@ -12,7 +12,6 @@ using System.Web;
 using System.Web.Script.Serialization;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
-using Evvitor.Base.Framework.Queries;
 using Evvitor.Base.Framework.Canvas;
 
 namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models

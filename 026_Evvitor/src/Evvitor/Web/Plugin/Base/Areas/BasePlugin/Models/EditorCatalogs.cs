@@ -14,7 +14,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Plugin.BasePlugin;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Rendering;
 using Evvitor.Base.WebUtilities;

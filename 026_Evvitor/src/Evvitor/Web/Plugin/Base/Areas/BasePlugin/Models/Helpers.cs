@@ -1,20 +1,11 @@
 using System.Globalization;
 using Evvitor.Base.Canvas;
-using Evvitor.Base.Canvas.AttributeValues;
-using Evvitor.Base.Canvas.Contexts;
-using Evvitor.Base.Canvas.Models;
-using Evvitor.Base.Canvas.Models.Diagram;
 using Evvitor.Base.Canvas.Utilities;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.AttributeValues;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Exceptions;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Collaboration;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Schema;
-using Evvitor.Base.Framework.Services.Relationship;
 using Evvitor.Base.Rendering;
-using Evvitor.Base.Resources.Extensions;
 using Evvitor.Base.WebUtilities;
 
 namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models

@@ -4,8 +4,6 @@ using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Security;
-using Evvitor.Base.Framework.FrameworkServices.Services.ReleaseCycle;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Security;
 using Evvitor.Base.Framework.Services.ContextService;

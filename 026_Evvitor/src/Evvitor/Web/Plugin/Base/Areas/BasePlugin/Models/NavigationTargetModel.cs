@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.EntityParts;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;

@@ -4,11 +4,9 @@ using System.Web.Mvc;
 
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.ContextExtensions;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Context;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;

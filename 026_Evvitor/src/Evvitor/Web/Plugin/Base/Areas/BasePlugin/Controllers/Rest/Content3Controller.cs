@@ -7,7 +7,6 @@ using Evvitor.Base.Framework.BusinessObjects;
 using System.Collections.Generic;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Adapters.Json;
 using System.Web.Mvc;
 
 namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers.Rest
