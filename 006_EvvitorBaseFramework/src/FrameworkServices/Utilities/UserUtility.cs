@@ -1,5 +1,3 @@
-using CommonUtility = Evvitor.Base.Framework.Utilities.CommonUtility;
-
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 {
     using System;

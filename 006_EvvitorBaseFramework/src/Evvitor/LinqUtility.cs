@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+
+namespace Evvitor
+{
+    /// <summary>
+    /// Null-tolerant helpers for sequences: a null sequence counts as empty.
+    /// </summary>
+    public static class LinqUtility
+    {
+        /// <summary>
+        /// The sequence itself, or an empty one for null, so callers can enumerate without a check.
+        /// </summary>
+        public static IEnumerable<T> CheckNull<T>(this IEnumerable<T> source)
+        {
+            return source ?? Enumerable.Empty<T>();
+        }
+
+        /// <summary>
+        /// True for null or a sequence without elements.
+        /// </summary>
+        public static bool IsEmpty<T>(this IEnumerable<T> source)
+        {
+            return source == null || !source.Any();
+        }
+
+        public static bool IsNotEmpty<T>(this IEnumerable<T> source)
+        {
+            return !IsEmpty(source);
+        }
+
+        /// <summary>
+        /// True if the sequence holds exactly one element; stops reading after the second.
+        /// </summary>
+        public static bool One<T>(this IEnumerable<T> source)
+        {
+            return source != null && source.Take(2).Count() == 1;
+        }
+
+        /// <summary>
+        /// True if exactly one element of the sequence matches the predicate.
+        /// </summary>
+        public static bool One<T>(this IEnumerable<T> source, Func<T, bool> predicate)
+        {
+            return source != null && source.Where(predicate).Take(2).Count() == 1;
+        }
+
+        /// <summary>
+        /// True for null, an empty sequence or one with a single element.
+        /// </summary>
+        public static bool OneOrEmpty<T>(this IEnumerable<T> source)
+        {
+            return source == null || source.Take(2).Count() < 2;
+        }
+
+        /// <summary>
+        /// The elements that are not null; a null sequence gives an empty one.
+        /// </summary>
+        public static IEnumerable<T> ExcludeNullValues<T>(this IEnumerable<T> source)
+        {
+            return source.CheckNull().Where(x => x != null);
+        }
+
+        public static HashSet<T> ToHashSet<T>(this IEnumerable<T> source)
+        {
+            return new HashSet<T>(source.CheckNull());
+        }
+
+        public static HashSet<T> ToHashSet<T>(this IEnumerable<T> source, IEqualityComparer<T> comparer)
+        {
+            return new HashSet<T>(source.CheckNull(), comparer);
+        }
+
+        /// <summary>
+        /// A read-only copy of the sequence; a null sequence gives an empty one.
+        /// </summary>
+        public static ReadOnlyCollection<T> AsReadOnly<T>(this IEnumerable<T> source)
+        {
+            return new ReadOnlyCollection<T>(source.CheckNull().ToList());
+        }
+
+        /// <summary>
+        /// A read-only view of the dictionary.
+        /// </summary>
+        public static ReadOnlyDictionary<TKey, TValue> AsReadOnly<TKey, TValue>(this IDictionary<TKey, TValue> dictionary)
+        {
+            return new ReadOnlyDictionary<TKey, TValue>(dictionary);
+        }
+    }
+}
