@@ -101,6 +101,19 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
     }
 
     /// <summary>
+    /// Creates a new instance as <see cref="GetInstance(IContext)"/> does and lets the caller
+    /// initialize it before it is returned.
+    /// </summary>
+    public T GetInstance(Action<T> initialize, IContext context = null) {
+      var instance = this.GetInstance(context);
+      if (instance != null) {
+        initialize?.Invoke(instance);
+      }
+
+      return instance;
+    }
+
+    /// <summary>
     /// Creates a new instance and returns it as <typeparamref name="TI"/>, or the default of TI
     /// when the implementation is none.
     /// </summary>
