@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices;
@@ -118,6 +119,37 @@ namespace Evvitor.Base.WebUtilities {
 
 				return context;
 			} );
+		}
+
+		public bool MaintainPool(IItem pool) {
+			if (pool == null) {
+				throw new ParameterException("pool", "MaintainPool");
+			}
+
+			try {
+				// Every created storage collection and tenant storage whose database lives in the
+				// pool gets its database maintained.
+				foreach (var storageCollection in StorageCollectionMetaData.Get(this).Where(c => c.IsCreated)) {
+					var storageCollectionContext = GetStorageCollectionContext(storageCollection.Id);
+					if (pool.OriginKey == storageCollection.PoolKey) {
+						storageCollectionContext.Storage.Maintain();
+					}
+
+					foreach (var storage in StorageMetaData.Get(storageCollectionContext).Where(s => s.IsCreated && pool.OriginKey == s.PoolKey)) {
+						storageCollectionContext.GetStorageContext(storage.Id).Storage.Maintain();
+					}
+				}
+			}
+			catch (Exception e) {
+				e.LogException();
+				return false;
+			}
+
+			return true;
+		}
+
+		public bool UpdateExternalSystem(IItem item) {
+			return ExternalSystemUtility.UpdateExternalSystem(this, item);
 		}
 
         /// <summary>

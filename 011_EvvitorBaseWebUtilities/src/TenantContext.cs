@@ -32,6 +32,25 @@ namespace Evvitor.Base.WebUtilities {
             Storage = tenantStorage.EnableApplicationLayerStorage(this);
         }
 
+        public Role CurrentRole {
+            get {
+                // The role of the current request's route.
+                return WebApplication.CurrentRole;
+            }
+        }
+
+        public IUser CurrentUserEntity {
+            get {
+                return Storage.CurrentUserEntity;
+            }
+        }
+
+        public string CurrentUserName {
+            get {
+                return Storage.CurrentUserName;
+            }
+        }
+
         public override string Id {
             get {
 				// Example: collection key "c1" with storage key "s2" gives Id "c1_s2".

@@ -7,6 +7,7 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
@@ -115,6 +116,21 @@ namespace Evvitor.Base.Framework.Services.ContextService
         /// Returns the Id of the company in the database in which this user has rights.
         /// </summary>
         public string CompanyId => _implementer.CompanyId;
+
+        /// <summary>
+        /// The role the current user works with, as the registered context service reports it.
+        /// </summary>
+        public Role CurrentRole => ServiceLocator.Current.GetService<IContextService>().CurrentRole;
+
+        /// <summary>
+        /// The user the storage works for.
+        /// </summary>
+        public IUser CurrentUserEntity => Storage.CurrentUserEntity;
+
+        /// <summary>
+        /// The name of the user the storage works for.
+        /// </summary>
+        public string CurrentUserName => Storage.CurrentUserName;
 
         /// <summary>
         /// Instance of the <see cref="ContextConfiguration"/> object, containing

@@ -21,6 +21,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Dynamic;
 using System.Globalization;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Evvitor.Base.Framework.Services.CollectionPresenterService;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
@@ -453,6 +454,47 @@ public sealed class FixedSysAdminContext : ISysAdminContext
             storageCollectionContext.Compile();
             return storageCollectionContext;
         });
+    }
+
+    /// <inheritdoc />
+    public bool MaintainPool(IItem pool)
+    {
+        if (pool == null)
+        {
+            throw new ParameterException(nameof(pool), nameof(MaintainPool));
+        }
+
+        try
+        {
+            // Every created storage collection and tenant storage whose database lives in the pool
+            // gets its database maintained.
+            foreach (var storageCollection in StorageCollectionMetaData.Get(this).Where(c => c.IsCreated))
+            {
+                var storageCollectionContext = GetStorageCollectionContext(storageCollection.Id);
+                if (pool.OriginKey == storageCollection.PoolKey)
+                {
+                    storageCollectionContext.Storage.Maintain();
+                }
+
+                foreach (var storage in StorageMetaData.Get(storageCollectionContext).Where(s => s.IsCreated && pool.OriginKey == s.PoolKey))
+                {
+                    storageCollectionContext.GetStorageContext(storage.Id).Storage.Maintain();
+                }
+            }
+        }
+        catch (Exception e)
+        {
+            e.LogException();
+            return false;
+        }
+
+        return true;
+    }
+
+    /// <inheritdoc />
+    public bool UpdateExternalSystem(IItem item)
+    {
+        return ExternalSystemUtility.UpdateExternalSystem(this, item);
     }
 
     /// <inheritdoc />

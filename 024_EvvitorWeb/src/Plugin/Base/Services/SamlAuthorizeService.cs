@@ -297,7 +297,7 @@ namespace Evvitor.Web.Plugin.Base.Services
             DoTriggerExternalAuthorizationServiceLoginEvent(
                 context, iuser, newUserWasCreated, authProvider);
           },
-          startNew: true,
+          startImmediately: true,
           threadName: nameof(TriggerExternalAuthorizationServiceLoginEvent));
       }
       else
