@@ -8,7 +8,6 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
-using QUT.ShiftReduceParser;
 using Evvitor.Base.Base.Rendering.Export.Document;
 using Evvitor.Base.BasePlugins.AspNetApplication;
 using Evvitor.Base.Framework;

@@ -1,7 +1,6 @@
 using CacheManager.Core;
 using HtmlAgilityPack;
 using Newtonsoft.Json;
-using PBKDF2.NET;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
