@@ -11,7 +11,7 @@ namespace Evvitor.Base.RegularExpressions
 		/// Initialize the <see cref="PropertyRegex"/> class instance.
 		/// </summary>
 		public PropertyRegex()
-			: base("{([^{]+)}", RegexOptions.None, InfiniteMatchTimeout)
+			: base("{(?<PROPERTY>[^{]+)}", RegexOptions.None, InfiniteMatchTimeout)
 		{
 		}
 

@@ -31,6 +31,7 @@ using Evvitor.Plugin.DatabaseStorage.Reports;
 using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;
 using Evvitor.Base.Framework.View;
+using LocalizedDisplayNameAttribute = Evvitor.Base.Framework.FrameworkServices.Plugins.LocalizedDisplayNameAttribute;
 
 namespace Evvitor.Plugin.DatabaseStorage
 {

@@ -3,7 +3,7 @@ using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.WebUtilities;
-using Evvitor.Web.PluginMangement;
+using Evvitor.Web.PluginManagement;
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -509,13 +509,6 @@ namespace Evvitor.Plugin.Document.Scapi
             return RtfEscape(RtfEscape(link));
         }
 
-        private enum Resolution
-        {
-            High,
-            Low,
-            FiftyPercentFromHigh,
-        }
-
         private static string StringToInvariant(string value)
         {
             int dotCount = 0, commaCount = 0;
@@ -555,7 +548,7 @@ namespace Evvitor.Plugin.Document.Scapi
             // The factor 3/2.88 is about 1.0417. At high resolution 100 px gives (int)(100 * 14.4
             // * 1.0417 + .49) = 1500 twips.
             var factor = 3 / 2.88;
-            if (resolution == Resolution.High)
+            if (resolution == Resolution.PostScript)
                 return (int) (dimensionPX * 14.4 * factor + .49);
             return (int) (dimensionPX * 14.454 * factor + .49);
         }

@@ -9,7 +9,7 @@ namespace Evvitor.Web.Controllers {
     using global::Evvitor.Web.Interfaces.Filters;
     using global::Evvitor.Base.WebUtilities;
     using global::Evvitor.Base.WebUtilities.Security;
-    using global::Evvitor.Web.PluginMangement;
+    using global::Evvitor.Web.PluginManagement;
     using System;
     using System.Collections.Generic;
     using System.Linq;

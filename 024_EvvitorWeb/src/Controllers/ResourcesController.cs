@@ -4,7 +4,7 @@ using System.Web.Mvc;
 using System.Web.SessionState;
 using static Evvitor.Base.Resources;
 using Evvitor.Base.WebUtilities;
-using Evvitor.Web.PluginMangement;
+using Evvitor.Web.PluginManagement;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Cache;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.Interfaces.Filters;

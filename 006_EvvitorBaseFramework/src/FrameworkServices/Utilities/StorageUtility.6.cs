@@ -35,7 +35,7 @@ using Newtonsoft.Json;
 using Evvitor.Base.Framework.FrameworkServices.Integration;
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 {
-	public static class StorageUtility
+	public static partial class StorageUtility
 	{
 		/// <summary>
 		/// Checks whether the key attribute values of the given entity identify exactly one entity

@@ -56,7 +56,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
     /// no action here can write session state.
     /// </summary>
     [SessionState(SessionStateBehavior.ReadOnly)]
-    public class FacetController : Controller
+    public partial class FacetController : Controller
     {
         private bool HasClientDisconnected => Response?.ClientDisconnectedToken.IsCancellationRequested ?? false;
 
