@@ -45,6 +45,9 @@ namespace Evvitor.Web
                 // FinalizeRegistration runs only after every web plugin is registered, and it gets
                 // the plugin manager's own assembly.
                 WebPluginManager.Current.FinalizeRegistration(typeof(WebPluginManager).Assembly);
+                // Plugin controllers (DialogsController) find the menu items through this delegate,
+                // since they cannot reach the web plugin manager of the host.
+                Helpers.MenuHelpers.GetMenuItems = WebPluginManager.Current.GetMenuItems;
                 SystemEventLog.LogEvent(WebPluginManager.Current, TraceEventType.Information, 0, "End of web plugin initialization");
             }
             catch (Exception ex)
