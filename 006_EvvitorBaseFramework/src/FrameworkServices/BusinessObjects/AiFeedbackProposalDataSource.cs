@@ -17,6 +17,7 @@ using System.Collections.Immutable;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.Caching;
+using Relation = Evvitor.Base.Framework.Services.OpenAiService.Models.Relation;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {

@@ -17,6 +17,7 @@ using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.OpenAiService;
 using Evvitor.Base.Framework.Services.OpenAiService.Models;
 using Evvitor.Base.Framework.Storage;
+using RelationMapping = Evvitor.Base.Framework.Services.OpenAiService.Models.RelationMapping;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {

@@ -19,6 +19,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 	using Evvitor.Base.Framework.Storage;
 	using Evvitor.Base.Framework.Utilities;
 	using Rule = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Rule;
+	using Attribute = Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute;
 
 	/// <summary>
 	/// An <see cref="IFacetViewDataSource"/> for <see cref="ProxyBase"/>s that works with the proxies' primary entities.

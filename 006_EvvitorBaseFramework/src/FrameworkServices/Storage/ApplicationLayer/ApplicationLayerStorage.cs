@@ -26,6 +26,7 @@ using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
+using SystemValueGenerator = Evvitor.Base.Framework.Method.SystemValueGenerator;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 {

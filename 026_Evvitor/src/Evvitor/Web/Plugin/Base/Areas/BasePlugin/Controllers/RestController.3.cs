@@ -33,6 +33,7 @@ using Evvitor.Web.Interfaces.Filters;
 using Evvitor.Web.Plugin.Base.Models;
 using Evvitor.Web.Plugin.Base.Models.RestApi.Form;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Search;
+using HttpVerbs = System.Web.Mvc.HttpVerbs;
 
 namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 {
