@@ -24,6 +24,7 @@ using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;
+using LocalizedDisplayNameAttribute = Evvitor.Base.Framework.FrameworkServices.Plugins.LocalizedDisplayNameAttribute;
 
 namespace Evvitor.Plugin.DatabaseStorage
 {

@@ -16,6 +16,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 	using Evvitor.Base.Framework.Services;
 	using Evvitor.Base.Framework.Storage;
 	using Evvitor.Base.Framework.Utilities;
+	using Attribute = Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute;
 
 	/// <summary>
 	/// An <see cref="IFacetViewDataSource"/> for <see cref="ProxyBase"/>s that works with the proxies' primary entities.
