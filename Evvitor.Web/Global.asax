@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="Evvitor.Web.MvcApplication" Language="C#" %>
