@@ -1,4 +1,3 @@
-using Evvitor.Base.Domain.Enums;
 using System.Collections.Immutable;
 
 namespace Evvitor.Base.Framework.Services.SubscriptionService.Models
