@@ -50,7 +50,7 @@ namespace Evvitor.Base.WebUtilities {
             /// filter created. The order still follows enumeration order within one list.
             /// </summary>
             private static int _maxOrder;
-            private readonly Plugin _plugin;
+            private readonly Framework.FrameworkServices.Plugins.Plugin _plugin;
 
             public StorageProviderSelectionValue(string storageProviderName) {
                 Name = storageProviderName;

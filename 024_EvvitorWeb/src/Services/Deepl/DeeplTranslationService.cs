@@ -4,6 +4,7 @@ using Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 using Evvitor.Base.Framework.Services;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
@@ -26,9 +27,9 @@ namespace Evvitor.Web.Services.Deepl
         {
             _deelpAuthorizationKey = deelpAuthorizationKey;
 
-            // The client targets the fixed API host. The key is passed with each call rather than
-            // held by the client.
-            _service = DeeplTranslationApiService.Create("https://api.deepl.com");
+            // The client targets the API host of the appSetting TranslationServiceDeepL.BaseAddress,
+            // else the public one. The key is passed with each call rather than held by the client.
+            _service = DeeplTranslationApiService.Create(ConfigurationManager.AppSettings["TranslationServiceDeepL.BaseAddress"] ?? "https://api.deepl.com");
         }
 
         #endregion Public Constructors
