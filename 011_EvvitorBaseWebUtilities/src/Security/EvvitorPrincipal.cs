@@ -31,7 +31,7 @@ namespace Evvitor.Base.WebUtilities.Security
         /// Captures name, type and password hash now, so IsValid can later detect changes to the
         /// stored user.
         /// </summary>
-        public EvvitorPrincipal(IContext context, IUser user, AuthProviderData authProvider)
+        public EvvitorPrincipal(IContext context, IUser user, AuthProviderData authProvider = null)
             : this()
         {
             if (user == null)
