@@ -192,7 +192,7 @@ namespace Evvitor.Web.PluginManagement
             return Plugins.Select(m => m.Value);
         }
 
-        public void RegisterPlugin(Plugin plugin)
+        public void RegisterPlugin(Evvitor.Base.Framework.FrameworkServices.Plugins.Plugin plugin)
         {
             // A name that is already registered is ignored, so its resources are not loaded twice.
             if (!Plugins.ContainsKey(plugin.Name))
