@@ -7,6 +7,7 @@ using Evvitor.Base.Serialization.Bpml.Reader.Converter.Settings;
 using System;
 using System.IO;
 using System.Xml.Serialization;
+using Evvitor.Base.Serialization.Bpml.Bpmn20;
 using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Collections.Generic;

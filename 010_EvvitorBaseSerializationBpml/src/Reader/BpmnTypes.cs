@@ -1,6 +1,7 @@
 namespace Evvitor.Base.Serialization.Bpml.Reader
 {
     using System;
+    using Bpmn20;
 
     public static class BpmnTypes
     {

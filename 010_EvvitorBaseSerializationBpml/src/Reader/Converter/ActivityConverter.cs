@@ -6,7 +6,7 @@ using Evvitor.Base.Framework.Method;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Bpmn20 = BpmnSchema.Bpmn20;
+using Bpmn20 = Evvitor.Base.Serialization.Bpml.Bpmn20;
 
 namespace Evvitor.Base.Serialization.Bpml.Reader.Converter
 {

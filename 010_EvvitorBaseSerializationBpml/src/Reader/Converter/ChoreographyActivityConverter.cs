@@ -1,6 +1,6 @@
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Bpmn20 = BpmnSchema.Bpmn20;
+using Bpmn20 = Evvitor.Base.Serialization.Bpml.Bpmn20;
 
 namespace Evvitor.Base.Serialization.Bpml.Reader.Converter
 {

@@ -3,7 +3,7 @@ using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using System.Collections.Generic;
 using System.Globalization;
-using Bpmn20 = BpmnSchema.Bpmn20;
+using Bpmn20 = Evvitor.Base.Serialization.Bpml.Bpmn20;
 
 namespace Evvitor.Base.Serialization.Bpml.Reader.Converter
 {

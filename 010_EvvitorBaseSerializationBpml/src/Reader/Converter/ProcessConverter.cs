@@ -1,3 +1,4 @@
+using Evvitor.Base.Serialization.Bpml.Bpmn20;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
@@ -350,7 +351,7 @@ namespace Evvitor.Base.Serialization.Bpml.Reader.Converter
 
             // Reference ids map to the store or object they point at. Duplicate reference ids make
             // ToDictionary throw.
-            Dictionary<string, string> dataStoreReferences = flowElements.Where(e => e is ataStoreReference).OfType<ataStoreReference>().ToDictionary(e => e.id, e => e.dataStoreRef?.Name);
+            Dictionary<string, string> dataStoreReferences = flowElements.Where(e => e is DataStoreReference).OfType<DataStoreReference>().ToDictionary(e => e.id, e => e.dataStoreRef?.Name);
             Dictionary<string, string> dataObjectReferences = flowElements.Where(e => e is DataObjectReference).OfType<DataObjectReference>().ToDictionary(e => e.id, e => e.dataObjectRef);
 
             IEnumerable<Activity> activities = flowElements.Where(e => e is Activity).OfType<Activity>();

@@ -1,0 +1,12 @@
+using System.Xml.Serialization;
+
+namespace Evvitor.Base.Serialization.Bpml.Bpmn20
+{
+    /// <summary>
+    /// A send task.
+    /// </summary>
+    [XmlType(Namespace = Namespaces.BPMN20)]
+    public class SendTask : Task
+    {
+    }
+}
