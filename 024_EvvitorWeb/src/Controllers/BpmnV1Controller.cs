@@ -86,7 +86,7 @@ namespace Evvitor.Web.Controllers
             using var transaction = new TransactionScope(context.Storage);
             try
             {
-                var converter = new BpmnConverter(contextToken, loggingService: FrameworkServices.ExternalServices.SystemEventLog);
+                var converter = new BpmnConverter(contextToken, null, FrameworkServices.ExternalServices.SystemEventLog);
                 using var reader = new StreamReader(Request.Content.ReadAsStreamAsync().Result);
                 var proxies = converter.ConvertBPMN(reader);
                 transaction.Commit();

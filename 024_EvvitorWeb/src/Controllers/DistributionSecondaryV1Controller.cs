@@ -24,6 +24,7 @@ using Evvitor.Base.Framework.Serialization.Distribution;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.Serialization.Bpml.Bpmn.Models.Definitions.ExtensionElements;
 using Evvitor.Web;
 using Evvitor.Web.Binders.Api;
 using Evvitor.Base.Framework.Exceptions;

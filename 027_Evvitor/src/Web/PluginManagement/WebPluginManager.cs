@@ -8,6 +8,7 @@ using System.Reflection;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Plugin.AmlSerialization;
 using DorlaNia.Common.AmlSerialization;
+using Evvitor.Plugin.BpmnSerialization;
 using Evvitor.Plugin.GarleTo.StorageExporterImporter;
 using Evvitor.Plugin.LorsaLin;
 using Evvitor.Plugin.EntityFilter;

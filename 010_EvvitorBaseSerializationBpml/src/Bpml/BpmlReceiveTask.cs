@@ -1,0 +1,29 @@
+using System.Globalization;
+using System.Xml.Serialization;
+using Evvitor.Base.Framework;
+
+namespace Evvitor.Base.Serialization.Bpml.Bpml
+{
+    /// <summary>
+    /// Receive task node; differs from other flow nodes only in its id prefix.
+    /// </summary>
+    public class BpmlReceiveTask : BpmlFlowNode
+    {
+        private const string _idPrefixDef = "ReceiveTask";
+
+        public BpmlReceiveTask()
+        {
+        }
+
+        public BpmlReceiveTask(BpmlDefinitions container, IItem item, CultureInfo culture, bool exportEvvitorAttributes)
+            : base(container, item, culture, exportEvvitorAttributes)
+        {
+        }
+
+        [XmlIgnore]
+        public override string IdPrefix
+        {
+            get { return _idPrefixDef; }
+        }
+    }
+}
