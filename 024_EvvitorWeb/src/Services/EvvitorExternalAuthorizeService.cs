@@ -110,7 +110,7 @@ namespace Evvitor.Web.Services
             var scope = "CompanyRead,InstanceRead";
             // Calls block on .Result, so this runs synchronously on the request thread; each
             // sign-in fetches a fresh interop token.
-            string? accessToken = _operationsServiceApi.CreateInteropTokenAsync(clientId, clientSecret, serverUrl, scope).Result;
+            string? accessToken = _operationsServiceApi.CreateInteropTokenAsync(clientId, clientSecret, serverUrl, scope).Result.Content;
             var authorizationHeader = $"Bearer {accessToken}";
             var evvitorUser = _operationsServiceApi.GetUser(userId!, authorizationHeader).Result.Content;
 
