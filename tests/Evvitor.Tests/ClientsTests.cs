@@ -3,8 +3,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using System.Linq;
 using Evvitor.Api.Clients.Deepl;
+using Evvitor.Api.Clients.OperationsService;
 using Evvitor.Service.UniqueIdClient;
+using Refit;
 using Xunit;
 
 namespace Evvitor.Tests
@@ -35,6 +38,7 @@ namespace Evvitor.Tests
                     Method = context.Request.HttpMethod;
                     RawUrl = context.Request.RawUrl;
                     Query = context.Request.QueryString;
+                    Authorization = context.Request.Headers["Authorization"];
                     var body = Encoding.UTF8.GetBytes(json);
                     context.Response.ContentType = "application/json";
                     context.Response.ContentLength64 = body.Length;
@@ -50,6 +54,8 @@ namespace Evvitor.Tests
             public string RawUrl { get; private set; }
 
             public System.Collections.Specialized.NameValueCollection Query { get; private set; }
+
+            public string Authorization { get; private set; }
 
             public void Dispose()
             {
@@ -74,6 +80,26 @@ namespace Evvitor.Tests
                 Assert.Equal("en", host.Query["target_lang"]);
                 Assert.Equal("Good morning", translation.Translations[0].Text);
                 Assert.Equal("DE", translation.Translations[0].DetectedLanguage);
+            }
+        }
+
+        // Every service address of a context (subscriptions, AI, live data, ...) is looked up this way.
+        [Fact]
+        public void OperationsGetServers_PostsProductAndToken_AndReadsServers()
+        {
+            using (var host = new LocalHost("[{\"id\":\"srv-1\",\"companyId\":\"c-7\",\"url\":\"http://127.0.0.1:9/subs\"}]"))
+            {
+                var api = RestService.For<IOperationsServiceApi>(host.Url);
+
+                var response = api.GetServers("inst-1", "service-subscriptions", "Bearer t-1").Result;
+
+                Assert.Equal("POST", host.Method);
+                Assert.Equal("/instances/inst-1/servers?serverProduct=service-subscriptions", host.RawUrl);
+                Assert.Equal("Bearer t-1", host.Authorization);
+                var server = response.Content.Single();
+                Assert.Equal("srv-1", server.Id);
+                Assert.Equal("c-7", server.CompanyId);
+                Assert.Equal("http://127.0.0.1:9/subs", server.Url);
             }
         }
 
