@@ -6,26 +6,21 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
-using Evvitor.Base.Framework.ExceptionHandling;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.DataStructures;
-using Evvitor.Base.Framework.FrameworkServices.DataValidation;
-using Evvitor.Base.Framework.FrameworkServices.Filter;
 using Evvitor.Base.Framework.FrameworkServices.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Services;
-using Evvitor.Base.Framework.FrameworkServices.Services.Hooks;
 using Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations;
-using Evvitor.Base.Framework.FrameworkServices.Styling;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
+using SystemValueGenerator = Evvitor.Base.Framework.Method.SystemValueGenerator;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 {
