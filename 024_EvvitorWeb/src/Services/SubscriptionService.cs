@@ -10,6 +10,7 @@ using Evvitor.Base.Framework.Services.SubscriptionService.Models.Requests;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.WebUtilities.Security;
 using System;
+using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -57,6 +58,50 @@ namespace Evvitor.Web.Services
             }
 
             return true;
+        }
+
+        public async Task<bool> ExportSubscriptionGroups(IContext context, IEnumerable<ExportSubscriptionGroupDto> subscriptionGroups)
+        {
+            var ssApi = CreateSubscriptionServiceApi(context);
+            var cacheKey = $"{SUBSCRIPTION_SERVICE_PRODUCT_ID}_{context.Key}";
+
+            // As in AddSubscription: without a cached ProductInstanceDto there is no company id,
+            // so nothing is sent and false is returned.
+            if (!context.Cache.TryGetValue(cacheKey, out var objInstance) || objInstance is not ProductInstanceDto instance)
+                return false;
+
+            var requestBody = new ExportSubscriptionGroupsRequestBody { SubscriptionGroups = subscriptionGroups.ToImmutableList() };
+            var response = await ssApi.ExportSubscriptionGroups(instance.CompanyId, context.Key, requestBody);
+
+            if (!response.IsSuccessStatusCode)
+            {
+                Log.Error(response.Error!, "Error exporting subscription groups.");
+                return false;
+            }
+
+            return true;
+        }
+
+        public async Task<SubscriptionGroupDto> GetSubscriptionGroup(IContext context, string subscriptionGroupId)
+        {
+            var ssApi = CreateSubscriptionServiceApi(context);
+            string? companyId = string.Empty;
+
+            var cacheKey = $"{SUBSCRIPTION_SERVICE_PRODUCT_ID}_{context.Key}";
+            if (context.Cache.TryGetValue(cacheKey, out var objInstance))
+            {
+                companyId = ((ProductInstanceDto)objInstance).CompanyId;
+            }
+
+            var response = await ssApi.GetSubscriptionGroup(companyId!, context.Key, subscriptionGroupId);
+
+            if (!response.IsSuccessStatusCode || response.Content is null)
+            {
+                Log.Error(response.Error!, "Error retrieving the subscription group.");
+                return null!;
+            }
+
+            return response.Content;
         }
 
         public async Task<ValueCollection<SubscriptionGroupDto>> GetSubscriptionGroups(IContext context, GetSubscriptionGroupsRequestBody requestBody)
