@@ -91,6 +91,14 @@ namespace Evvitor.Base.WebUtilities
 			StorageProvider = provider ?? throw new ParameterException(nameof(provider), ".ctor");
 		}
 
+		/// <summary> Initializes a new instance of the <see cref="StorageContext" /> class without a storage provider (the system administration context). </summary>
+		/// <remarks> Outside a request no base URL is known, so EvvitorWebAppUrl starts with the collection part, as for FixedContext. </remarks>
+		protected StorageContext()
+			: base(null)
+		{
+			_isCompilingChangeLock = new object();
+		}
+
 		#endregion Protected Constructors
 
 		#region Public Properties
