@@ -8,7 +8,6 @@ using System.Reflection;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Plugin.AmlSerialization;
 using DorlaNia.Common.AmlSerialization;
-using Evvitor.Plugin.BpmnSerialization;
 using Evvitor.Plugin.GarleTo.StorageExporterImporter;
 using Evvitor.Plugin.LorsaLin;
 using Evvitor.Plugin.EntityFilter;
@@ -193,7 +192,7 @@ namespace Evvitor.Web.PluginManagement
             return Plugins.Select(m => m.Value);
         }
 
-        public void RegisterPlugin(Plugin plugin)
+        public void RegisterPlugin(Evvitor.Base.Framework.FrameworkServices.Plugins.Plugin plugin)
         {
             // A name that is already registered is ignored, so its resources are not loaded twice.
             if (!Plugins.ContainsKey(plugin.Name))

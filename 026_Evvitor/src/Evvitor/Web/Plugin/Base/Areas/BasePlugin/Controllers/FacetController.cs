@@ -15,35 +15,16 @@ using System.Web.UI;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Entities;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Layers;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Installation;
-using Evvitor.Base.Framework.FrameworkServices.Scheduling;
 using Evvitor.Base.Rendering;
-using Evvitor.Base.Utility;
-using Evvitor.Base.WebUtilities.AdAgents;
-using Evvitor.Base.WebUtilities.DataSources;
-using Evvitor.Base.WebUtilities.Helpers;
-using Evvitor.Base.WebUtilities.Models.Entities;
-using Evvitor.Base.WebUtilities.Models.Master;
 using Evvitor.Base.WebUtilities.Security;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models;
-using DbUtility = Evvitor.Base.Framework.FrameworkServices.Configuration.DbUtility;
 using System.Xml.XPath;
-using Evvitor.Base.Framework.BusinessObjects.Filters;
-using Evvitor.Base.Framework.Entities;
 using Evvitor.Web.Interfaces.Filters;
-using Evvitor.Web.Interfaces.Helpers.ScopedSessionState;
-using Evvitor.Web.Interfaces.Services;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Helpers;
-using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models.Entities;
 using IOPath = System.IO.Path;
-using ConfigurationContext = Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models.ConfigurationContext;
-using Extensions = Evvitor.Base.Framework.Extensions;
 using Task = System.Threading.Tasks.Task;
-using LinqUtility = Evvitor.Base.Framework.LinqUtility;
 using Path = System.IO.Path;
 using UnicodeEncoding = System.Text.UnicodeEncoding;
 
@@ -56,7 +37,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
     /// no action here can write session state.
     /// </summary>
     [SessionState(SessionStateBehavior.ReadOnly)]
-    public class FacetController : Controller
+    public partial class FacetController : Controller
     {
         private bool HasClientDisconnected => Response?.ClientDisconnectedToken.IsCancellationRequested ?? false;
 
