@@ -1,5 +1,6 @@
 using System.IO;
 using Evvitor.Api.Clients.Deepl;
+using NHunspell;
 using Syncfusion.XlsIO;
 using Xunit;
 
@@ -42,6 +43,17 @@ namespace Evvitor.Tests
                 Assert.Equal("Sheet1!$A$1", workbook.Names["Header"].RefersToRange.AddressGlobal);
                 Assert.Equal("Export", workbook.BuiltInDocumentProperties.Title);
             }
+            File.Delete(path);
+        }
+
+        // Label wrapping (StringMeasurement via SpellCheckService.HyphenateParagraph) rests on the NHunspell
+        // stand-in hyphenating with a language's Liang patterns.
+        [Fact]
+        public void Hyphenation_FollowsThePatternFile()
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllLines(path, new[] { "UTF-8", "LEFTHYPHENMIN 2", "RIGHTHYPHENMIN 3", "hy3ph", "he2n", "hena4", "hen5at", "1na", "n2at", "1tio", "2io" });
+            Assert.Equal("hy=phen=ation", new Hyphen(path).Hyphenate("hyphenation").HyphenatedWord);
             File.Delete(path);
         }
     }
