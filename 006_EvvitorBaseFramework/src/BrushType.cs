@@ -30,6 +30,19 @@ namespace Evvitor.Base.Framework
         /// <summary>
         /// LinearGradientBrush.
         /// </summary>
-        LinearGradientBrush
+        LinearGradientBrush,
+
+        /// <summary>
+        /// No brush (nothing is painted).
+        /// </summary>
+        None = -1,
+
+        /// <summary>
+        /// The short names that BrushInfo, the storages and the AML serialization use.
+        /// </summary>
+        Solid = SolidBrush,
+        Hatch = HatchBrush,
+        Texture = TextureBrush,
+        LinearGradient = LinearGradientBrush
     }
 }
