@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
+using JetBrains.Annotations;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilters
 {

@@ -10,6 +10,7 @@ using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
+using JetBrains.Annotations;
 using static Evvitor.LinqUtility;
 using static Evvitor.StorageFindEntitiesUtility;
 
