@@ -27,7 +27,7 @@ using HtmlAgilityPack;
 using Newtonsoft.Json;
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 {
-	public static class StorageUtility
+	public static partial class StorageUtility
 	{
 		/// <summary>
 		/// Checks whether the key attribute values of the given entity identify exactly one entity

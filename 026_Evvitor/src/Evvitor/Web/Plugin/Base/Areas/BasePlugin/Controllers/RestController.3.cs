@@ -25,6 +25,7 @@ using Evvitor.Base.WebUtilities;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.Interfaces.Filters;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Search;
+using HttpVerbs = System.Web.Mvc.HttpVerbs;
 
 namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 {
