@@ -53,8 +53,9 @@ namespace Evvitor.Tests
         [Fact]
         public void SyncableLinkedList_AddAfterAnItemNotInTheList_Throws()
         {
-            var list = new SyncableLinkedList<string> { "a" };
+            var list = new SyncableLinkedList<string>();
             var lookup = list.CreateDictionary(s => s);
+            list.Add("a");
 
             Assert.Throws<ParameterException>(() => list.AddAfter("x", "b"));
             Assert.Equal(new[] { "a" }, list.ToArray());
