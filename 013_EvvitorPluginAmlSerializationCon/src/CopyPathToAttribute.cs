@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-using static LinqUtility;
+using static Evvitor.LinqUtility;
 
 namespace Evvitor.Plugin.AmlSerialization.Converter
 {

@@ -66,7 +66,7 @@ namespace Evvitor.Plugin.MemoryStorage
 
         [LocalizedDisplayName(typeof(Resources), "ValidationError")]
         [DataType(Evvitor.Base.Framework.Method.AttributeDataType.String)]
-        [SpecializedSinglelineTextDataType(SpecializedSinglelineTextDataTypeAttribute.Type.ReadOnly)]
+        [SpecializedSinglelineTextDataType(SpecializedSinglelineTextDataTypeAttribute.Type.Error)]
         public string ValidationError
         {
             get { return _validationError; }

@@ -12,7 +12,7 @@ namespace Evvitor.Plugin.MemoryStorage
     {
         [LocalizedDisplayName(typeof(Resources), "Directory")]
         [DataType(Evvitor.Base.Framework.Method.AttributeDataType.String)]
-        [SpecializedSinglelineTextDataType(SpecializedSinglelineTextDataTypeAttribute.Type.Directory)]
+        [SpecializedSinglelineTextDataType(SpecializedSinglelineTextDataTypeAttribute.Type.FolderSelection)]
         [UpdateSourceTrigger(UpdateSourceTriggerAttribute.Trigger.PropertyChanged)]
         public string Directory
         {

@@ -136,7 +136,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 LoggingUtility.LogException(e, 0);
                 return OperationResultUtility.SetOutput(OperationResultUtility.SetMessage(new OperationDataResult<ViewContentActionResult>(
                         output: new ViewContentActionResult(), type: OperationResultType.Warning),
-                        Resources.Resources.OpResult_ExceptionOccured),
+                        Resources.OpResult_ExceptionOccured),
                         OperationResultOutput.Dialog);
             }
 

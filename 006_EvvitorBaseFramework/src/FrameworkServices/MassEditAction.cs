@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using FS = Evvitor.Base.Framework.FrameworkServices;
 using SFF = Evvitor.Base.Framework.FrameworkServices;
-using Resources = Evvitor.Base.Framework.FrameworkServices.Configuration.Resources;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;

@@ -10,7 +10,7 @@ using System.Collections.Immutable;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
-using static Features;
+using static Evvitor.Base.Framework.Features;
 using static Evvitor.Base.Framework.FrameworkServices.Web.FavoriteLinkGroup;
 using static Evvitor.Base.Framework.FrameworkServices.Web.SubscriptionLinkGroup;
 using static Evvitor.FrameworkServicesLocalizationUtility;
