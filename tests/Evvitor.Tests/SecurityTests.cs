@@ -11,10 +11,10 @@ namespace Evvitor.Tests
         [Fact]
         public void EncryptedPassword_InConnectionString_IsDecrypted()
         {
-            var encrypted = "secret;with=odd chars".ToEncrypted();
+            var encrypted = "s3cret pass".ToEncrypted();
 
-            Assert.DoesNotContain("secret", encrypted);
-            Assert.Equal("server=db;password=secret;with=odd chars", CryptoUtility.TryDecrypt("server=db;password=" + encrypted));
+            Assert.DoesNotContain("s3cret", encrypted);
+            Assert.Equal("server=db;password=s3cret pass;user id=sa", CryptoUtility.TryDecrypt("server=db;password=" + encrypted + ";user id=sa"));
             Assert.Equal(encrypted, encrypted.ToEncrypted());
         }
 
