@@ -113,7 +113,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
         private static ISerializer CreateSerializer()
         {
-            var serializer = new AttributeBasedSerializer<DotNetFrameworkXmlSerializer>();
+            var serializer = new AttributeBasedSerializer<DotNetFrameworkXmlSerializerAttribute>();
             serializer.RegisterSerializer(SerializationBehaviourSerializer.IsSerializable, new SerializationBehaviourSerializer());
             return serializer;
         }
