@@ -2,10 +2,7 @@ using System;
 using System.Linq.Expressions;
 using System.Web;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.FrameworkServices.Classification;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Attributes;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.ConfigItems;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
@@ -31,7 +28,7 @@ namespace Evvitor.Base.WebUtilities.Security
         /// Captures name, type and password hash now, so IsValid can later detect changes to the
         /// stored user.
         /// </summary>
-        public EvvitorPrincipal(IContext context, IUser user, AuthProviderData authProvider)
+        public EvvitorPrincipal(IContext context, IUser user, AuthProviderData authProvider = null)
             : this()
         {
             if (user == null)

@@ -10,26 +10,15 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using Evvitor.Plugin.Document.Enumerator;
-using Evvitor.Plugin.Document.Enumerator.Storages;
-using Evvitor.Plugin.Document.Parser.ParsedTemplate;
 using Evvitor.Plugin.Document.Utilities;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.ElementSystem.Reference;
-using Evvitor.Base.Framework.ElementSystem.Reference.Relation;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.Item;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.FrameworkServices.Storage.ElementStorage;
-using Evvitor.Base.Framework.FrameworkServices.Storage.ReleaseCycleStorage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Image;
-using Evvitor.Base.Framework.Filter.View;
-using Evvitor.Base.Framework.ElementSystem.Reference.Connection.Attribute.Relationship;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 
 namespace Evvitor.Plugin.Document.Scapi
@@ -509,13 +498,6 @@ namespace Evvitor.Plugin.Document.Scapi
             return RtfEscape(RtfEscape(link));
         }
 
-        private enum Resolution
-        {
-            High,
-            Low,
-            FiftyPercentFromHigh,
-        }
-
         private static string StringToInvariant(string value)
         {
             int dotCount = 0, commaCount = 0;
@@ -555,7 +537,7 @@ namespace Evvitor.Plugin.Document.Scapi
             // The factor 3/2.88 is about 1.0417. At high resolution 100 px gives (int)(100 * 14.4
             // * 1.0417 + .49) = 1500 twips.
             var factor = 3 / 2.88;
-            if (resolution == Resolution.High)
+            if (resolution == Resolution.PostScript)
                 return (int) (dimensionPX * 14.4 * factor + .49);
             return (int) (dimensionPX * 14.454 * factor + .49);
         }

@@ -4,11 +4,9 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.Applications;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.ExtensionMethods;
 using Evvitor.Base.Framework.FrameworkServices.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Logging;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -17,6 +15,7 @@ using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.OpenAiService;
 using Evvitor.Base.Framework.Services.OpenAiService.Models;
 using Evvitor.Base.Framework.Storage;
+using RelationMapping = Evvitor.Base.Framework.Services.OpenAiService.Models.RelationMapping;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {

@@ -1,6 +1,3 @@
-using CommonUtility = Evvitor.Base.Framework.Utilities.CommonUtility;
-using LoggingUtility = Evvitor.Base.Framework.Utilities.LoggingUtility;
-
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 {
     using System;
