@@ -48,8 +48,7 @@ namespace Evvitor.Base.WebUtilities
 		private bool _isApplyingTemplate;
 		private bool _isCompiling;
 		/// <summary>
-		/// Never assigned in the code shown; Compile locks on it, and after Dispose it is null
-		/// again.
+		/// Compile locks on it; after Dispose it is null again.
 		/// </summary>
 		private object _isCompilingChangeLock;
 		private bool? _isValid;
@@ -60,6 +59,15 @@ namespace Evvitor.Base.WebUtilities
 		#endregion Private Fields
 
 		#region Protected Constructors
+
+		/// <summary>Initializes a new instance of the <see cref="StorageContext"/> class without a storage yet.</summary>
+		/// <remarks>The base URL of the request that creates the context is kept for work outside a request.</remarks>
+		protected StorageContext()
+			: base(HttpContext.Current is HttpContext context ? Helper.GetBaseUrl(context) : null)
+		{
+			_isCompilingChangeLock = new object();
+			Cache = new AppCache();
+		}
 
 		/// <summary>Initializes a new instance of the <see cref="StorageContext"/> class, using the specified storage connection.</summary>
 		/// <param name="baseContext"> The base context. </param>
