@@ -9,11 +9,11 @@ namespace Evvitor.Base.WebUtilities {
 		/// <summary>
 		/// Identifies the current storage collection context.
 		/// </summary>
-		protected abstract string CollectionIdUrlPart { get; }
+		protected abstract override string CollectionIdUrlPart { get; }
 
 		/// <summary>
 		/// Identifies the current storage context.
 		/// </summary>
-		protected abstract string StorageIdUrlPart { get; }
+		protected abstract override string StorageIdUrlPart { get; }
 	}
 }
