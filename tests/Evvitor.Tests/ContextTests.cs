@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Evvitor;
+using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
@@ -58,6 +60,26 @@ namespace Evvitor.Tests
                     Assert.NotNull(context.Behaviours);
                     Assert.NotNull(context.Rules);
                 }
+            }
+        }
+
+        // Token and automation lookups are cached per context; a lookup that found nothing is tried again.
+        [Fact]
+        public void TryGetCachedEntity_CachesOnlyFoundEntities()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            using (var context = new FixedContext(storage))
+            {
+                var lookups = 0;
+                Assert.False(context.TryGetCachedEntity("missing", () => { lookups++; return (IEntity)null; }, out _));
+                Assert.False(context.TryGetCachedEntity("missing", () => { lookups++; return (IEntity)null; }, out _));
+                var user = context.Storage.GetSystemUser();
+                Assert.True(context.TryGetCachedEntity("user", () => { lookups++; return user; }, out var first));
+                Assert.True(context.TryGetCachedEntity("user", () => { lookups++; return user; }, out var second));
+
+                Assert.Same(first, second);
+                Assert.Equal(3, lookups);
             }
         }
 
