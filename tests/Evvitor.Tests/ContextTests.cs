@@ -74,7 +74,7 @@ namespace Evvitor.Tests
                 var lookups = 0;
                 Assert.False(context.TryGetCachedEntity("missing", () => { lookups++; return (IEntity)null; }, out _));
                 Assert.False(context.TryGetCachedEntity("missing", () => { lookups++; return (IEntity)null; }, out _));
-                var user = context.Storage.GetSystemUser();
+                var user = new object();
                 Assert.True(context.TryGetCachedEntity("user", () => { lookups++; return user; }, out var first));
                 Assert.True(context.TryGetCachedEntity("user", () => { lookups++; return user; }, out var second));
 
