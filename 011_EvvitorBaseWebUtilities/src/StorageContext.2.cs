@@ -60,15 +60,6 @@ namespace Evvitor.Base.WebUtilities
 
 		#region Protected Constructors
 
-		/// <summary>Initializes a new instance of the <see cref="StorageContext"/> class without a storage yet.</summary>
-		/// <remarks>The base URL of the request that creates the context is kept for work outside a request.</remarks>
-		protected StorageContext()
-			: base(HttpContext.Current is HttpContext context ? Helper.GetBaseUrl(context) : null)
-		{
-			_isCompilingChangeLock = new object();
-			Cache = new AppCache();
-		}
-
 		/// <summary>Initializes a new instance of the <see cref="StorageContext"/> class, using the specified storage connection.</summary>
 		/// <param name="baseContext"> The base context. </param>
 		protected StorageContext(StorageContext baseContext)
@@ -105,6 +96,8 @@ namespace Evvitor.Base.WebUtilities
 			: base(null)
 		{
 			_isCompilingChangeLock = new object();
+			// Compile clears the cache at its end, so it has to exist before the first storage is set.
+			Cache = new AppCache();
 		}
 
 		#endregion Protected Constructors
