@@ -53,12 +53,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             // Automatic transitions into AVTX_FEEDBACK_DONE are switched to manual while the state
             // is written, so setting the attribute does not fire them. They are restored to Auto
             // afterwards.
-            var doneTransitions = configuration.ReleaseBehaviour.Transitions
+            var doneTransitions = configuration.ReleaseBehaviourSetting.Transitions
                 .Values.Where(t => t.TargetState == "AVTX_FEEDBACK_DONE" && t.ExecutionMode == ReleaseCycleTransitionExecutionMode.Auto).ToList();
 
             foreach (var doneTransition in doneTransitions)
             {
-                configuration.ReleaseBehaviour.Transitions[doneTransition.Key].ExecutionMode = ReleaseCycleTransitionExecutionMode.Manual;
+                configuration.ReleaseBehaviourSetting.Transitions[doneTransition.Key].ExecutionMode = ReleaseCycleTransitionExecutionMode.Manual;
             }
 
             // The changed configuration must be stored before any SetAttributeValue call, because
@@ -92,7 +92,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             // throws, the restore is skipped and they stay Manual.
             foreach (var doneTransition in doneTransitions)
             {
-                configuration.ReleaseBehaviour.Transitions[doneTransition.Key].ExecutionMode = ReleaseCycleTransitionExecutionMode.Auto;
+                configuration.ReleaseBehaviourSetting.Transitions[doneTransition.Key].ExecutionMode = ReleaseCycleTransitionExecutionMode.Auto;
             }
 
             currentContext.Storage.SetObject(configuration);
