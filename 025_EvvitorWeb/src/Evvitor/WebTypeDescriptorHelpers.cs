@@ -14,7 +14,7 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.Extensions;
-using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
+using static Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;

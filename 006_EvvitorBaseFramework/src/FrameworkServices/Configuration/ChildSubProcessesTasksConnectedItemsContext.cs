@@ -8,7 +8,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
     using Evvitor.Base.Framework.BusinessObjects;
     using Evvitor.Base.Framework.Exceptions;
     using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
-    using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
+    using static Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using Evvitor.Base.Framework.Services;

@@ -9,7 +9,7 @@ using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.Extensions;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
-using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
+using static Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;

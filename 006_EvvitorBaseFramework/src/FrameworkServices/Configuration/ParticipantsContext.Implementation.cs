@@ -1,6 +1,6 @@
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilters;
-using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
+using static Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.UIFramework;
 using Evvitor.Base.Framework.FrameworkServices.Model;

@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Xml.Serialization;
 using Evvitor.Base.Framework.BusinessObjects;
-using Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
+using static Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
