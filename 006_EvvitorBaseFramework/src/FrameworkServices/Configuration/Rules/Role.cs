@@ -15,6 +15,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
 		Approver      = 1 << 2,
 		Analyzer	  = 1 << 3,
 		Architect	  = 1 << 4,
-		Administrator = 1 << 5
+		Administrator = 1 << 5,
+		/// <summary>
+		/// No role: it restricts nothing, and nobody is in it.
+		/// </summary>
+		None		  = 1 << 6,
+		/// <summary>
+		/// The role is not known, e.g. without a user; it gets what a viewer gets.
+		/// </summary>
+		Unknown		  = 1 << 7
 	}
 }
