@@ -12,6 +12,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
 		ContainerToContainerConnection,
 		ContainerShape,
 		ContainerToItemConnection,
-		ItemToContainerConnection
+		ItemToContainerConnection,
+		/// <summary>
+		/// The relation is the binding to an external system; it has no entity type.
+		/// </summary>
+		ExternalSystemBinding,
+		/// <summary>
+		/// The relation is kept in an attribute type; it has no entity type.
+		/// </summary>
+		AttributeType
 	}
 }
