@@ -53,7 +53,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
         StorageUtility.YieldThis("OTX_AI_FEEDBACK_PROPOSAL"),
         new ViewAttributeFilter("application/x-attribute.ai-element-proposals", baseProxy.OriginKey,
           ViewAttributeFilter.ViewAttributeFilterOperator.Equals), token: selection.Token,
-        lastVersionStrategy: Storage.LastVersionStrategy.DetectFromRole,
+        lastVersionStrategy: Framework.Storage.LastVersionStrategy.DetectFromRole,
         access: PermissionType.OpenElement);
 
       foreach (var configuration in configurations)

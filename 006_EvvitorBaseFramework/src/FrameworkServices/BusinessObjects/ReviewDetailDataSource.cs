@@ -132,8 +132,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 // the role decides which version counts as last.
                 var lastVersionStrategy =
                     proxy.DefiningShape != null && !ShapeUtility.IsStructureBuilding(proxy.DefiningShape, token.Context.Method, false)
-                    ? Storage.LastVersionStrategy.Exclude
-                    : Storage.LastVersionStrategy.DetectFromRole;
+                    ? Framework.Storage.LastVersionStrategy.Exclude
+                    : Framework.Storage.LastVersionStrategy.DetectFromRole;
 
                 var lastVersionEntity = releaseBehaviour.GetLastVersionEntity(
                     proxy.PrimaryEntity, token.Role, token.User, lastVersionStrategy,

@@ -43,7 +43,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 (int)paging.TotalCount;
         }
 
-        protected override System.Collections.Generic.IEnumerable<ProxyBase> GetProxiesInternal(ContextToken token, ProxyBase proxy, Paging paging, System.Collections.Generic.IEnumerable<OrderByAttribute> sorting, ViewFilter filter, Storage.LastVersionStrategy lastVersionStrategy = Storage.LastVersionStrategy.DetectFromRole)
+        protected override System.Collections.Generic.IEnumerable<ProxyBase> GetProxiesInternal(ContextToken token, ProxyBase proxy, Paging paging, System.Collections.Generic.IEnumerable<OrderByAttribute> sorting, ViewFilter filter, Framework.Storage.LastVersionStrategy lastVersionStrategy = Framework.Storage.LastVersionStrategy.DetectFromRole)
         {
 
             var rcb =
@@ -80,7 +80,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                     .SelectMany(p => p.GetConnectedItems().Select(t => t.Item3))
                     .Where(i => _targetItemTypes.Contains(i.Type))
                     .Select(i => rcb.IsContainer(i) || rcb.IsVersionEntity(i)
-                        ? rcb.GetLastVersionEntity(i, token, Storage.LastVersionStrategy.DetectFromRole)
+                        ? rcb.GetLastVersionEntity(i, token, Framework.Storage.LastVersionStrategy.DetectFromRole)
                         : i)
                     .ExcludeNullValues()
                     .Select(e => ProxyBase.Get(token.Context, e))

@@ -81,7 +81,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         /// Only tasks with at least one visible process diagram are listed; paging, sorting, filter
         /// and the OpenElement permission are applied by storage, not in memory.
         /// </summary>
-        protected override IEnumerable<ProxyBase> GetProxiesInternal(ContextToken token, ProxyBase proxy, Paging paging, IEnumerable<OrderByAttribute> sorting, ViewFilter filter, Storage.LastVersionStrategy lastVersionStrategy = Storage.LastVersionStrategy.DetectFromRole)
+        protected override IEnumerable<ProxyBase> GetProxiesInternal(ContextToken token, ProxyBase proxy, Paging paging, IEnumerable<OrderByAttribute> sorting, ViewFilter filter, Framework.Storage.LastVersionStrategy lastVersionStrategy = Framework.Storage.LastVersionStrategy.DetectFromRole)
         {
             var taskProxiesByDisplayingDiagrams =
                 GetTaskProxiesOfSelectedRolesFilteredForVisibleProcesses(token);

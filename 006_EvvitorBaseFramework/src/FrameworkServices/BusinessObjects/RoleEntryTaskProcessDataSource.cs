@@ -28,7 +28,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 (int)paging.TotalCount;
         }
 
-        protected override System.Collections.Generic.IEnumerable<ProxyBase> GetProxiesInternal(ContextToken token, ProxyBase proxy, Paging paging, System.Collections.Generic.IEnumerable<OrderByAttribute> sorting, ViewFilter filter, Storage.LastVersionStrategy lastVersionStrategy = Storage.LastVersionStrategy.DetectFromRole)
+        protected override System.Collections.Generic.IEnumerable<ProxyBase> GetProxiesInternal(ContextToken token, ProxyBase proxy, Paging paging, System.Collections.Generic.IEnumerable<OrderByAttribute> sorting, ViewFilter filter, Framework.Storage.LastVersionStrategy lastVersionStrategy = Framework.Storage.LastVersionStrategy.DetectFromRole)
         {
             // Lists the visible processes that display tasks of the selected roles, not the tasks.
             var processProxies =

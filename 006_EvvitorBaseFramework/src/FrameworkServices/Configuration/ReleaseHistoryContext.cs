@@ -63,7 +63,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             {
                 // Only the last version visible to a viewer counts, so a user may see an older
                 // release than the newest one stored.
-                IEntity lastReleased = releaseBehaviour.GetLastVersionEntity(proxy.PrimaryEntity, Role.Viewer, token.User, Storage.LastVersionStrategy.DetectFromRole, false);
+                IEntity lastReleased = releaseBehaviour.GetLastVersionEntity(proxy.PrimaryEntity, Role.Viewer, token.User, Framework.Storage.LastVersionStrategy.DetectFromRole, false);
                 // With no released version to fall back to, the expired entity keeps its own view
                 // and origin key.
                 if (lastReleased != null)
