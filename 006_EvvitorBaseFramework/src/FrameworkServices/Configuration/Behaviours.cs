@@ -1,11 +1,11 @@
 using System;
 using System.Xml.Serialization;
-using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services;
 
-namespace Evvitor.Base.Framework.Services
+namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 {
 	/// <summary>
 	/// The behaviour settings of a storage (IContext.Behaviours) and the behaviours made from
