@@ -4,19 +4,15 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.FrameworkServices.Utilities.HttpClient;
-using Evvitor.Base.Framework.FrameworkServices.WorkContexts.OData;
 using Evvitor.Base.Framework.Services.OpenAiService;
 using Evvitor.Base.Framework.Services.OpenAiService.Models;
-using Evvitor.Configuration;
-using Evvitor.Consts;
-using Evvitor.StorageFindEntitiesUtility;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.Caching;
+using Relation = Evvitor.Base.Framework.Services.OpenAiService.Models.Relation;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {

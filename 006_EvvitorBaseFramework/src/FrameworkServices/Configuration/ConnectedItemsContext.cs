@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Exceptions;
-using Evvitor.Base.Framework.Extensions;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using static Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;

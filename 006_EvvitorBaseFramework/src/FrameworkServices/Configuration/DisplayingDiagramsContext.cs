@@ -8,7 +8,6 @@ using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using static Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Security.Authorization.Projections;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.Customizations;
 using Evvitor.Base.Framework.Storage;

@@ -9,7 +9,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using Evvitor.Base.Framework.Method;
-    using Evvitor.Base.Framework.Method.Enums;
     using Evvitor.Base.Framework.Services;
     using Evvitor.Base.Framework.Storage;
 

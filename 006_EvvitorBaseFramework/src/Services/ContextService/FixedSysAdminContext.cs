@@ -7,11 +7,9 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Logging;
-using Evvitor.Base.Framework.FrameworkServices.Security;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
-using Evvitor.Base.Framework.Services.ModelInfoService;
 using Evvitor.Base.Framework.Services.OperationsService.Models;
 using Evvitor.Base.Framework.Storage.StorageCreation;
 using Evvitor.Base.Framework.Utilities;
@@ -21,8 +19,8 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Dynamic;
 using System.Globalization;
+using System.Linq;
 using System.Runtime.CompilerServices;
-using Evvitor.Base.Framework.Services.CollectionPresenterService;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Configuration;
@@ -453,6 +451,47 @@ public sealed class FixedSysAdminContext : ISysAdminContext
             storageCollectionContext.Compile();
             return storageCollectionContext;
         });
+    }
+
+    /// <inheritdoc />
+    public bool MaintainPool(IItem pool)
+    {
+        if (pool == null)
+        {
+            throw new ParameterException(nameof(pool), nameof(MaintainPool));
+        }
+
+        try
+        {
+            // Every created storage collection and tenant storage whose database lives in the pool
+            // gets its database maintained.
+            foreach (var storageCollection in StorageCollectionMetaData.Get(this).Where(c => c.IsCreated))
+            {
+                var storageCollectionContext = GetStorageCollectionContext(storageCollection.Id);
+                if (pool.OriginKey == storageCollection.PoolKey)
+                {
+                    storageCollectionContext.Storage.Maintain();
+                }
+
+                foreach (var storage in StorageMetaData.Get(storageCollectionContext).Where(s => s.IsCreated && pool.OriginKey == s.PoolKey))
+                {
+                    storageCollectionContext.GetStorageContext(storage.Id).Storage.Maintain();
+                }
+            }
+        }
+        catch (Exception e)
+        {
+            e.LogException();
+            return false;
+        }
+
+        return true;
+    }
+
+    /// <inheritdoc />
+    public bool UpdateExternalSystem(IItem item)
+    {
+        return ExternalSystemUtility.UpdateExternalSystem(this, item);
     }
 
     /// <inheritdoc />
