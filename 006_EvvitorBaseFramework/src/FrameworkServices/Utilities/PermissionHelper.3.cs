@@ -15,7 +15,7 @@ using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.Services.ContextService;
-using Facet = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Facet;
+using Facet = Evvitor.Base.Framework.FrameworkServices.BusinessObjects.Facet;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 {
