@@ -4,6 +4,7 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Storage;
 using System.Collections.Generic;
 using System.Linq;
 
