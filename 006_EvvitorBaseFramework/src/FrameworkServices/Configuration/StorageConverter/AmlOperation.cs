@@ -65,9 +65,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             catch (Exception ex)
             {
                 if (entity != null)
-                    options?.EventLog?.LogException(ex, $"Entity name '{entity.TryGetDebuggingName()}', type '{entity.Type}', origin key {entity.OriginKey} and origin application {entity.OriginApp}.");
+                    options?.EventLog?.LogException(ex, 0, $"Entity name '{entity.TryGetDebuggingName()}', type '{entity.Type}', origin key {entity.OriginKey} and origin application {entity.OriginApp}.");
                 else
-                    options?.EventLog?.LogException(ex);
+                    options?.EventLog?.LogException(ex, 0);
                 options?.EventLog?.LogEvent(null, System.Diagnostics.TraceEventType.Error, 0, "{0} --- Converter id: {1} --- Converter implementation: {2}",
                     "Unable to run converter step",
                     string.IsNullOrWhiteSpace(Id) ? "[missing]" : Id,

@@ -60,7 +60,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             }
             catch (Exception ex)
             {
-                options?.EventLog?.LogException(ex);
+                options?.EventLog?.LogException(ex, 0);
                 return false;
             }
         }
