@@ -145,6 +145,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
             public IEnumerable<EntityAdapter> ChildAdapters { get; }
 
+            public int ChildAdaptersCount => this.ChildAdapters.Count();
+
             /// <summary>
             /// The proxies of a group's entries.
             /// </summary>

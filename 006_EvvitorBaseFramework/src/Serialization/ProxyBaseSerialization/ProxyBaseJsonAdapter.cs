@@ -296,7 +296,7 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization
             var releaseBehavior = ExpandedToken.Context.Behaviours.ReleaseBehaviour;
             var releaseCycleElementType = releaseBehavior.GetReleaseCycleElementType(Proxy.PrimaryEntity);
 
-            Type = (Proxy.ElementType ?? Proxy.PrimaryEntityType).GetApiName(ExpandedToken.Context.Storage);
+            Type = ((ILocalizedDisplayName)Proxy.ElementType ?? Proxy.PrimaryEntityType).GetApiName(ExpandedToken.Context.Storage);
             // A missing API name is logged rather than thrown, so serialization still goes on with
             // a null Type.
             if (Type == null)

@@ -152,7 +152,7 @@ namespace Evvitor.Web.Models.ReportingV1
 
             Facet = facetApiName;
             // Falls back to the primary entity type when the proxy has no element type.
-            Type = (proxy.ElementType ?? proxy.PrimaryEntityType).GetApiName(token.Context.Storage);
+            Type = ((ILocalizedDisplayName)proxy.ElementType ?? proxy.PrimaryEntityType).GetApiName(token.Context.Storage);
 
             ProxyBase stereotypeProxy = proxy.GetStereoType();
             if (stereotypeProxy != null)

@@ -86,6 +86,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
         [DefaultValue(false)]
         public bool IsCreationDisabled { get; set; }
 
+        /// <summary>
+        /// Hidden element types are not offered for insertion.
+        /// </summary>
+        [XmlAttribute("IsVisible")]
+        [DefaultValue(true)]
+        public bool IsVisible { get; set; } = true;
+
         [XmlAttribute("IsExportDisabled")]
         [DefaultValue(false)]
         public bool IsExportDisabled { get; set; }

@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Xml.Serialization;
 using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Utilities;
 
@@ -62,6 +63,24 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
         [XmlAttribute("ShowPersonalProxies")]
         [DefaultValue(false)]
         public bool ShowPersonalProxies { get; set; }
+
+        [XmlAttribute("IsExportable")]
+        [DefaultValue(false)]
+        public bool IsExportable { get; set; }
+
+        /// <summary>
+        /// Shown on the user information page.
+        /// </summary>
+        [XmlAttribute("ShowInUserInformation")]
+        [DefaultValue(false)]
+        public bool ShowInUserInformation { get; set; }
+
+        /// <summary>
+        /// Which keys of a selection the view takes over when the selection changes.
+        /// </summary>
+        [XmlAttribute("SelectionMode")]
+        [DefaultValue(FacetViewSelectionMode.All)]
+        public FacetViewSelectionMode FacetViewSelectionMode { get; set; }
 
         [XmlAttribute("ShowFallbackInEditorMode")]
         [DefaultValue(false)]
@@ -171,6 +190,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
         public string ApiName => this.GetApiName(this.FacetType?.Storage);
 
         /// <summary>
+        /// The view is offered in the menu when Menu is one of its locations.
+        /// </summary>
+        [XmlIgnore]
+        public bool ShowInMenu => this.Locations.Contains(LocationType.Menu);
+
+        /// <summary>
         /// A view shows a hierarchy when its type is hierarchical; combined views override this.
         /// </summary>
         [XmlIgnore]
@@ -229,6 +254,17 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
         }
 
         IEnumerable<RoleFilter> IRoleFilters.RoleFilters => this.RoleFilters;
+
+        /// <summary>
+        /// The filters of the view's filter set that the token's tags admit, in their configured
+        /// order.
+        /// </summary>
+        public IEnumerable<FacetViewFilterSetting> GetFacetViewFilters(ContextToken token)
+        {
+            var filters = this.FacetViewFilterSet?.OrderedTypes ?? Enumerable.Empty<FacetViewFilterSetting>();
+
+            return filters.GetValidByTags(token?.Filters);
+        }
 
         /// <summary>
         /// The element types of the facet whose primary type is one of the primary type filters,

@@ -44,19 +44,33 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
             public string PluginName { get; set; }
 
             /// <summary>
-            /// Groups of settings; the runners use the first group.
+            /// Key of the stored converter that is run over the entities an import with this
+            /// configuration created; null runs none.
+            /// </summary>
+            [XmlAttribute("ConverterScript")]
+            public string ConverterScript { get; set; }
+
+            /// <summary>
+            /// Groups of settings: one per entity type the plugin runs on, and one without type
+            /// for all other types.
             /// </summary>
             [XmlElement("Settings")]
-            public List<SettingGroup> Settings { get; } = new List<SettingGroup>();
-        }
+            public List<PluginSettings> Settings { get; } = new List<PluginSettings>();
 
-        /// <summary>
-        /// One group of plugin settings, each with its culture.
-        /// </summary>
-        public class SettingGroup
-        {
-            [XmlElement("Setting")]
-            public List<KeyValueSetting> Settings { get; } = new List<KeyValueSetting>();
+            /// <summary>
+            /// The plugin settings for the entities of one type, each setting with its culture.
+            /// </summary>
+            public class PluginSettings
+            {
+                /// <summary>
+                /// The entity type the settings are for; empty for all types.
+                /// </summary>
+                [XmlAttribute("Type")]
+                public string Type { get; set; }
+
+                [XmlElement("Setting")]
+                public List<KeyValueSetting> Settings { get; } = new List<KeyValueSetting>();
+            }
         }
     }
 }

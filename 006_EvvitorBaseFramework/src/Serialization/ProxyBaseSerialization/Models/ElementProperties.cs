@@ -63,7 +63,7 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models
 			{
 				return false;
 			}
-			if (!FrameworkServicesLocalizationUtility.TryGetApiName(proxy.ElementType ?? proxy.PrimaryEntityType, proxy.Storage, out var apiName2))
+			if (!FrameworkServicesLocalizationUtility.TryGetApiName((ILocalizedDisplayName)proxy.ElementType ?? proxy.PrimaryEntityType, proxy.Storage, out var apiName2))
 			{
 				return false;
 			}
