@@ -1,3 +1,4 @@
+using Evvitor.Web.Interfaces.App_Start;
 using System.Web;
 
 namespace Evvitor.Web
@@ -7,6 +8,16 @@ namespace Evvitor.Web
     /// </summary>
     public class MvcApplication : System.Web.HttpApplication
     {
+        /// <summary>
+        /// Runs the start classes once per application; the order follows their comments
+        /// </summary>
+        protected void Application_Start()
+        {
+            LogConfig.ConfigureLogging();
+            // The precompiled views of this assembly
+            RazorGeneratorMvcStart.Start();
+        }
+
         /// <summary>
         /// Output cache keys of the OutputCache attributes (VaryByCustom)
         /// </summary>
