@@ -189,7 +189,7 @@ namespace Evvitor.Plugin.LorsaLin
                 using (var value = new StringContent(token))
                 {
                     var tasks = CreateExportTask();
-                    form.Add(value, "lorsalin-token");
+                    form.Add(value, "evvitor-distribution-token");
 
                     var bytecontent = new ByteArrayContent(Encoding.BigEndianUnicode.GetBytes(tasks.ToXml()));
                     form.Add(bytecontent, "file", "tasks.xml");
@@ -212,7 +212,7 @@ namespace Evvitor.Plugin.LorsaLin
                     if (exportResultUri?.IsAbsoluteUri == true)
                     {
                         var requestMessage = new HttpRequestMessage(HttpMethod.Get, exportResultUri);
-                        requestMessage.Headers.Add("lorsalin-token", token);
+                        requestMessage.Headers.Add("evvitor-distribution-token", token);
                         var content = client.SendAsync(requestMessage).Result;
 
                         if (content?.StatusCode == HttpStatusCode.OK)
@@ -469,7 +469,7 @@ namespace Evvitor.Plugin.LorsaLin
                     try
                     {
                         var requestMessage = new HttpRequestMessage(HttpMethod.Get, location);
-                        requestMessage.Headers.Add("lorsalin-token", connectionTargetToken);
+                        requestMessage.Headers.Add("evvitor-distribution-token", connectionTargetToken);
                         var response = client.SendAsync(requestMessage).Result;
 
                         if (response.StatusCode == HttpStatusCode.Accepted)

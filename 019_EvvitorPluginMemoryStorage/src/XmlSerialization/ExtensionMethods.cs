@@ -14,7 +14,7 @@ namespace Evvitor.Plugin.MemoryStorage.XmlSerialization {
 	/// the same under any locale.
 	/// </summary>
 	internal static class ExtensionMethods {
-		public static Color DecodeColor(string s) {
+		public static Color DecodeColor(this string s) {
 			Color result;
 		    // This exact string is mapped to the named Transparent colour instead of an unnamed
 		    // ARGB value. Text that is not hexadecimal gives Color.Empty.
@@ -23,7 +23,7 @@ namespace Evvitor.Plugin.MemoryStorage.XmlSerialization {
 		    else result = Color.Empty;
 		    return result;
 		}
-		public static PointF DecodePointF(string s) {
+		public static PointF DecodePointF(this string s) {
 			PointF result;
 		    // The expected form is "x|y", for example "1.5|20" gives (1.5, 20). Anything malformed
 		    // gives PointF.Empty instead of throwing.
@@ -35,7 +35,7 @@ namespace Evvitor.Plugin.MemoryStorage.XmlSerialization {
 		    else result = PointF.Empty;
 		    return result;
 		}
-		public static PointF[] DecodePointFArray(string s) {
+		public static PointF[] DecodePointFArray(this string s) {
 		    List<PointF> pointList = new List<PointF>();
 
 		    // Points are separated by single spaces, for example "0|0 10|5" gives two points.
@@ -56,7 +56,7 @@ namespace Evvitor.Plugin.MemoryStorage.XmlSerialization {
 
 		    return pointList.ToArray();
 		}
-		public static SizeF DecodeSizeF(string s) {
+		public static SizeF DecodeSizeF(this string s) {
 			SizeF result;
 		    string[] widthHeightSplit = s.Split('|');
 
@@ -70,10 +70,10 @@ namespace Evvitor.Plugin.MemoryStorage.XmlSerialization {
 		/// <summary>
 		/// Writes AARRGGBB, for example opaque red is "FFFF0000", the form DecodeColor reads back.
 		/// </summary>
-		public static string Encode(Color c) {return String.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}{3:X2}", c.A, c.R, c.G, c.B);}
-		public static string Encode(PointF p) {return String.Format(CultureInfo.InvariantCulture, "{0}|{1}", p.X, p.Y);}
-		public static string Encode(SizeF s) {return String.Format(CultureInfo.InvariantCulture, "{0}|{1}", s.Width, s.Height);}
-		public static string Encode(PointF[] points) {
+		public static string Encode(this Color c) {return String.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}{3:X2}", c.A, c.R, c.G, c.B);}
+		public static string Encode(this PointF p) {return String.Format(CultureInfo.InvariantCulture, "{0}|{1}", p.X, p.Y);}
+		public static string Encode(this SizeF s) {return String.Format(CultureInfo.InvariantCulture, "{0}|{1}", s.Width, s.Height);}
+		public static string Encode(this PointF[] points) {
 			StringBuilder retval = new StringBuilder();
 
 			foreach (PointF p in points) {
@@ -89,17 +89,17 @@ namespace Evvitor.Plugin.MemoryStorage.XmlSerialization {
 		/// Enum.Parse throws on unknown names, unlike the number helpers here, which fall back to a
 		/// default.
 		/// </summary>
-		public static ArrowheadType ToArrowheadType(string s) {return (ArrowheadType) Enum.Parse(typeof(ArrowheadType), s);}
-		public static AttributeDisplayAlignment ToAttributeDisplayAlignment(string s) {return (AttributeDisplayAlignment) Enum.Parse(typeof(AttributeDisplayAlignment), s);}
-		public static AttributeDisplayFlags ToAttributeDisplayFlags(string s) {return (AttributeDisplayFlags) Enum.Parse(typeof(AttributeDisplayFlags), s);}
-		public static AttributeDisplayPort ToAttributeDisplayPort(string s) {return (AttributeDisplayPort) Enum.Parse(typeof(AttributeDisplayPort), s);}
-		public static BrushType ToBrushType(string s) {return (BrushType) Enum.Parse(typeof(BrushType), s);}
+		public static ArrowheadType ToArrowheadType(this string s) {return (ArrowheadType) Enum.Parse(typeof(ArrowheadType), s);}
+		public static AttributeDisplayAlignment ToAttributeDisplayAlignment(this string s) {return (AttributeDisplayAlignment) Enum.Parse(typeof(AttributeDisplayAlignment), s);}
+		public static AttributeDisplayFlags ToAttributeDisplayFlags(this string s) {return (AttributeDisplayFlags) Enum.Parse(typeof(AttributeDisplayFlags), s);}
+		public static AttributeDisplayPort ToAttributeDisplayPort(this string s) {return (AttributeDisplayPort) Enum.Parse(typeof(AttributeDisplayPort), s);}
+		public static BrushType ToBrushType(this string s) {return (BrushType) Enum.Parse(typeof(BrushType), s);}
 		/// <summary>
 		/// Text that is out of range or not a number gives 0.
 		/// </summary>
-		public static byte ToByte(string s) {return byte.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out byte b) ? b : (byte) 0;}
-		public static DashStyle ToDashStyle(string s) {return (DashStyle) Enum.Parse(typeof(DashStyle), s);}
-		public static DiagramDisplayFlags ToDiagramDisplayFlags(string s) {
+		public static byte ToByte(this string s) {return byte.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out byte b) ? b : (byte) 0;}
+		public static DashStyle ToDashStyle(this string s) {return (DashStyle) Enum.Parse(typeof(DashStyle), s);}
+		public static DiagramDisplayFlags ToDiagramDisplayFlags(this string s) {
 			DiagramDisplayFlags result = DiagramDisplayFlags.None;
 		    // Flags may be separated by commas, spaces or both, as in "A, B". Each name is parsed
 		    // on its own.
@@ -115,18 +115,18 @@ namespace Evvitor.Plugin.MemoryStorage.XmlSerialization {
 
 		    return result;
 		}
-		public static HatchStyle ToHatchStyle(string s) {return (HatchStyle) Enum.Parse(typeof(HatchStyle), s);}
+		public static HatchStyle ToHatchStyle(this string s) {return (HatchStyle) Enum.Parse(typeof(HatchStyle), s);}
 		/// <summary>
 		/// Text that is out of range or not a number gives 0.
 		/// </summary>
-		public static int ToInt32(string s) {return Int32.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : 0;}
-		public static ItemKind ToItemKind(string s) {return (ItemKind) Enum.Parse(typeof(ItemKind), s);}
-		public static LaneOrientation ToLaneOrientation(string s) {return (LaneOrientation) Enum.Parse(typeof(LaneOrientation), s);}
-		public static LinearGradientMode ToLinearGradientMode(string s) {return (LinearGradientMode) Enum.Parse(typeof(LinearGradientMode), s);}
+		public static int ToInt32(this string s) {return Int32.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : 0;}
+		public static ItemKind ToItemKind(this string s) {return (ItemKind) Enum.Parse(typeof(ItemKind), s);}
+		public static LaneOrientation ToLaneOrientation(this string s) {return (LaneOrientation) Enum.Parse(typeof(LaneOrientation), s);}
+		public static LinearGradientMode ToLinearGradientMode(this string s) {return (LinearGradientMode) Enum.Parse(typeof(LinearGradientMode), s);}
 		/// <summary>
 		/// Text that cannot be parsed gives NaN rather than 0, so a missing value can be told apart
 		/// from zero.
 		/// </summary>
-		public static float ToSingle(string s) {return Single.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : Single.NaN;}
+		public static float ToSingle(this string s) {return Single.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : Single.NaN;}
 	}
 }

@@ -63,7 +63,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
         {
             var settingsBuilder = new SettingsBuilder();
             // Common application processor settings
-            SelectionExporterImporter.Utilities.CreateCommonExportSettings(settingsBuilder);
+            Utilities.CreateCommonExportSettings(settingsBuilder);
 
             //Include Interfaces Depth Setting
             var interfaceDepthSetting = settingsBuilder.AddNewSetting(InterfaceDepth);
@@ -683,8 +683,8 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
             if (expandedSelection.ContainsKey(entity.PrimaryKey))
             {
                 var existingSelection = expandedSelection[entity.PrimaryKey];
-                var existingSelectionPriority = SelectionExporterImporter.Utilities.GetCrossStorageSelectionTypePriority(existingSelection.CrossStorageSelectionType);
-                var newSelectionPriority = SelectionExporterImporter.Utilities.GetCrossStorageSelectionTypePriority(crossStorageSelectionType);
+                var existingSelectionPriority = Utilities.GetCrossStorageSelectionTypePriority(existingSelection.CrossStorageSelectionType);
+                var newSelectionPriority = Utilities.GetCrossStorageSelectionTypePriority(crossStorageSelectionType);
 
                 // if the currentInterfaceDepth is higher then we have to collect entities again.
                 // for this, the CorssStorageSelectionTypePriority is compared.
