@@ -48,9 +48,17 @@ namespace Evvitor
         /// The optional flags are added only when true, so the provider sees its own defaults
         /// otherwise. Both are written in lower case, e.g. "nobackup=true". File stores are also
         /// served by MemoryStorageProvider and differ only in the filename setting.
+        /// A file opened to be imported or only read is a source: it is neither backed up nor
+        /// written back.
         /// </summary>
-        public static IStorage CreateFileStorage(string fullFilename, bool noBackup = false, bool withoutFileWriting = false)
+        public static IStorage CreateFileStorage(this string fullFilename, bool noBackup = false, bool withoutFileWriting = false, bool import = false, bool readOnly = false)
         {
+            if (import || readOnly)
+            {
+                noBackup = true;
+                withoutFileWriting = true;
+            }
+
             var parameter = new System.Collections.Generic.Dictionary<string, string>
             {
                 { "filename", fullFilename }

@@ -141,7 +141,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
             {
                 try
                 {
-                    sourceStorage = inputPath.CreateFileStorage(readOnly: true, checkMethodAssembly: true);
+                    sourceStorage = inputPath.CreateFileStorage(readOnly: true);
                 }
                 catch (Exception exception)
                 {

@@ -66,7 +66,7 @@ public sealed class DatabaseStorageImporter : SimpleImporter
                 {
                     // Opening the file storage may prompt for a password. A failure is logged and
                     // importStorage stays null, so the import is skipped and reported as failed.
-                    importStorage = PluginExtensions.CreateFileStorage(importFilePath, import: true, promptPassword: true);
+                    importStorage = PluginExtensions.CreateFileStorage(importFilePath, import: true);
                 }
                 catch (Exception ex)
                 {

@@ -69,7 +69,6 @@ namespace Evvitor.Web.PluginManagement
             PluginManager.RegisterPlugin(typeof(XmlImporter));
             PluginManager.RegisterPlugin(typeof(BpmlExporter));
             PluginManager.RegisterPlugin(typeof(DatabaseStorageExporter));
-            PluginManager.RegisterPlugin(typeof(DistributionExporter));
             PluginManager.RegisterPlugin(typeof(SelectionExporter));
             PluginManager.RegisterPlugin(typeof(EvvitorDocumentExporter));
             PluginManager.RegisterPlugin(typeof(XlsExporter));
