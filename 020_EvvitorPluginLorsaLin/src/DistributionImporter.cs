@@ -162,7 +162,7 @@ namespace Evvitor.Plugin.LorsaLin
 
             if (!reactivateInstance)
             {
-                entity.SetAttributeValue("application/x-attribute.readonly-context", ReadOnlyContext.AllowAll);
+                entity.SetAttributeValue("application/x-attribute.readonly-context", ReadOnlyContext.None);
                 entity.SetAttributeValue("application/x-attribute.is-not-deletable", false);
             }
         }
@@ -242,11 +242,11 @@ namespace Evvitor.Plugin.LorsaLin
             var masterConnectionSourceToken = GetMasterTokenFromSetting();
 
             var masterConnection = StorageFindEntitiesUtility.FindEntities(Storage,
-                                                                           StorageUtility.YieldThis(new OrderByAttribute("AT_ID", true, AttributeDataType.STRING, true)),
+                                                                           StorageUtility.YieldThis(new OrderByAttribute("AT_ID", true, AttributeDataType.SingleLineText, true)),
                                                                            -1,
                                                                            StorageUtility.YieldThis(typeof(IItem)).ToArray(),
                                                                            new[] { "OTX_MASTER_STORAGE" },
-                                                                           new ViewAttributeFilter("application/x-attribute.connection-source-token", masterConnectionSourceToken, ViewAttributeFilter.ViewAttributeFilterOperator.Equal),
+                                                                           new ViewAttributeFilter("application/x-attribute.connection-source-token", masterConnectionSourceToken, ViewAttributeFilter.ViewAttributeFilterOperator.Equals),
                                                                            null,
                                                                            null,
                                                                            null,
@@ -291,11 +291,11 @@ namespace Evvitor.Plugin.LorsaLin
                                                              .Concat(method.UserTypes.Select(t => t.Key));
 
                 Dictionary<string, IEntity> previousEntitiesFromMaster = StorageFindEntitiesUtility.FindEntities(Storage,
-                                                                                                                 StorageUtility.YieldThis(new OrderByAttribute("application/x-attribute.connection-master-entity", true, AttributeDataType.STRING, true)),
+                                                                                                                 StorageUtility.YieldThis(new OrderByAttribute("application/x-attribute.connection-master-entity", true, AttributeDataType.SingleLineText, true)),
                                                                                                                  -1,
                                                                                                                  Enumerable.Empty<Type>(),
                                                                                                                  allEntityPredicates,
-                                                                                                                 new ViewAttributeFilter("application/x-attribute.connection-master-entity", masterConnection.OriginKey, ViewAttributeFilter.ViewAttributeFilterOperator.Equal),
+                                                                                                                 new ViewAttributeFilter("application/x-attribute.connection-master-entity", masterConnection.OriginKey, ViewAttributeFilter.ViewAttributeFilterOperator.Equals),
                                                                                                                  CultureInfo.InvariantCulture,
                                                                                                                  null,
                                                                                                                  null,
@@ -315,7 +315,7 @@ namespace Evvitor.Plugin.LorsaLin
                     {
                         HandleUserGroup(entity, previousEntitiesFromMaster);
 
-                        entity.SetAttributeValue("application/x-attribute.readonly-context", ReadOnlyContext.C2Admin_C2Configuration_C2CM);
+                        entity.SetAttributeValue("application/x-attribute.readonly-context", ReadOnlyContext.All);
                         entity.SetAttributeValue("application/x-attribute.connection-master-entity", masterConnection.OriginKey);
 
                         entity.SetAttributeValue("application/x-attribute.is-not-deletable", true);
@@ -366,7 +366,7 @@ namespace Evvitor.Plugin.LorsaLin
                             // Delete shapes, that don't have counterpart in source model
                             // Delete arcs, that don't have counterpart in source model
                             if ((entity is IShape shape && !shape.Diagram.In(previousEntitiesFromMaster.Values)) ||
-                                (entity is IItem item && item.Kind == ItemKind.Arc &&
+                                (entity is IItem item && item.Kind == ItemKind.CXN &&
                                  !(item.GetSourceItems().All(i => i.In(previousEntitiesFromMaster.Values)) &&
                                    item.GetTargetItems().All(i => i.In(previousEntitiesFromMaster.Values)))))
                             {
@@ -379,7 +379,7 @@ namespace Evvitor.Plugin.LorsaLin
                         }
                         catch (Exception ex)
                         {
-                            LoggingUtility.LogException(ex, message: $"{nameof(DistributionImporter)}: Clean up: Error while processing entity {entity?.Type} with origin key {entity?.OriginKey}.");
+                            LoggingUtility.LogException(ex, exceptionInfo: $"{nameof(DistributionImporter)}: Clean up: Error while processing entity {entity?.Type} with origin key {entity?.OriginKey}.");
                         }
                     }
                     transaction.Commit();
@@ -389,7 +389,7 @@ namespace Evvitor.Plugin.LorsaLin
             }
             catch (Exception ex)
             {
-                LoggingUtility.LogException(ex, message: $"{nameof(DistributionImporter)}: Error while processing.");
+                LoggingUtility.LogException(ex, exceptionInfo: $"{nameof(DistributionImporter)}: Error while processing.");
             }
             finally
             {
@@ -437,7 +437,7 @@ namespace Evvitor.Plugin.LorsaLin
                     new KeyValuePluginSetting
                     {
                         Name = "itemkind-filter",
-                        Value = string.Format("{0} {1} {2} {3}", ItemKind.Arc, ItemKind.Diagram, ItemKind.Element, ItemKind.Relation)
+                        Value = string.Format("{0} {1} {2} {3}", ItemKind.CXN, ItemKind.VersionContainer, ItemKind.OBJ, ItemKind.ElementContainer)
                     },
                     new KeyValuePluginSetting
                     {

@@ -58,7 +58,7 @@ public sealed class DatabaseStorageExporter : SimpleExporter
                         // For containers, the entity is dropped only when none of its versions is
                         // released, expired or hidden. If there are no versions, All() is true, so
                         // the container is dropped.
-                        var versions = rcbb.GetVersionEntities(entity, Role.Tester, rcbb.GetCurrentUser(), null, false);
+                        var versions = rcbb.GetVersionEntities(entity, Role.Administrator, rcbb.GetCurrentUser(), null, false);
                         if (versions.All(v => !rcbb.IsInStateCategoryReleased(v) && !rcbb.IsInStateExpired(v) && !rcbb.IsInStateHide(v)))
                         {
                             return false;
@@ -88,7 +88,7 @@ public sealed class DatabaseStorageExporter : SimpleExporter
         }
         // A relation is kept only when both of its ends exist and pass the filter. A dangling
         // relation is dropped.
-        if (item != null && item.Kind == ItemKind.Relation)
+        if (item != null && item.Kind == ItemKind.CXN)
         {
             // The variable names are swapped against the calls, but both ends must pass, so the
             // result does not depend on which end is which.
@@ -223,7 +223,7 @@ public sealed class DatabaseStorageExporter : SimpleExporter
         // returns true.
         switch (result.Type)
         {
-            case OperationResultType.Cancellation:
+            case OperationResultType.Aborted:
             case OperationResultType.Error:
                 LogError(result.Message);
                 break;

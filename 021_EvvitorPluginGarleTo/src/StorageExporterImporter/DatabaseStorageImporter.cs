@@ -76,10 +76,10 @@ public sealed class DatabaseStorageImporter : SimpleImporter
                         s.Close(false);
                     });
                 }
-            }, forImport: true);
+            });
             if (importStorage != null)
             {
-                operationDataResult = StorageCopyUtility.Import(Storage, importStorage, PluginOptions.EventLog, onBeforeCopyEntity: OnBeforeCopyEntity);
+                operationDataResult = StorageCopyUtility.Import(Storage, importStorage, PluginOptions.EventLog, beforeCopyEntity: OnBeforeCopyEntity);
                 AddImportedEntities(operationDataResult.Data);
             }
 
