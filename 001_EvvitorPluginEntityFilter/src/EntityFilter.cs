@@ -322,7 +322,7 @@ namespace Evvitor.Plugin.EntityFilter
       if (type.VersionType == entity.Type)
       {
         // Versions are read as Engineer for the current user, and the entity itself is excluded.
-        var versions = _releaseBehaviour.GetVersionEntities(_releaseBehaviour.GetElementContainer(entity), Role.Engineer, ContextToken.User)
+        var versions = _releaseBehaviour.GetVersionEntities(_releaseBehaviour.GetElementContainer(entity), Role.Editor, ContextToken.User)
                                         .Except(entity.YieldThis())
                                         .ToList();
 

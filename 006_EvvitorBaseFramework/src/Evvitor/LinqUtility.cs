@@ -88,5 +88,20 @@ namespace Evvitor
         {
             return new ReadOnlyDictionary<TKey, TValue>(dictionary);
         }
+
+        /// <summary>
+        /// The elements with distinct keys, each key's first element in the order of the sequence.
+        /// </summary>
+        public static IEnumerable<T> DistinctBy<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector)
+        {
+            var seen = new HashSet<TKey>();
+            foreach (var item in source.CheckNull())
+            {
+                if (seen.Add(keySelector(item)))
+                {
+                    yield return item;
+                }
+            }
+        }
     }
 }

@@ -1933,5 +1933,26 @@ namespace Evvitor
 				return NullCompareResult.Continue;
 			}
 		}
+
+		/// <summary>
+		/// Runs a clean-up step on a storage that may be missing or already broken: nothing is done
+		/// without a storage, and an exception of the step is only logged.
+		/// </summary>
+		public static void Try(this IStorage storage, Action<IStorage> action)
+		{
+			if (storage == null)
+			{
+				return;
+			}
+
+			try
+			{
+				action(storage);
+			}
+			catch (Exception exception)
+			{
+				exception.LogException();
+			}
+		}
 	}
 }

@@ -155,6 +155,22 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			}
 		}
 
+		/// <summary>
+		/// Gets the entity's attributes of the given types (all types when null) in every culture.
+		/// </summary>
+		public static System.Collections.Generic.IEnumerable<IAttribute> GetAttributes(this IEntity entity, System.Collections.Generic.IEnumerable<string> types = null)
+		{
+			return entity.GetAttributes(types, null);
+		}
+
+		/// <summary>
+		/// Gets the shape's attribute displays of the given attribute types (all when null).
+		/// </summary>
+		public static System.Collections.Generic.IEnumerable<IAttributeDisplay> GetAttributeDisplays(this IShape shape)
+		{
+			return shape.GetAttributeDisplays(null);
+		}
+
 		private static string AdjustStringForLocalizeXmlOutput(string s, bool convertLinebreaks, System.Drawing.Graphics g, FontInfo? font, System.Drawing.SizeF pixelSizeLimit, bool forSvgDisplay)
 		{
 			if (string.IsNullOrEmpty(s))
