@@ -43,7 +43,7 @@ namespace Evvitor.Plugin.MemoryStorage
       _port = AttributeDisplayPort.South;
       _orderNum = 0;
       _alignment = AttributeDisplayAlignment.Center;
-      _displayFlags = AttributeDisplayFlags.ValueVisible;
+      _displayFlags = AttributeDisplayFlags.ValueAsText;
       _fontStyleKey = null;
       _offset = System.Drawing.PointF.Empty;
       _rotation = 0;

@@ -185,7 +185,7 @@ namespace Evvitor.Plugin.MemoryStorage
 
                     // A related item of Container kind is deleted together with this item. Other
                     // related items are only unlinked.
-                    if (item.Kind == ItemKind.Container)
+                    if (item.Kind == ItemKind.ElementContainer)
                     {
                         Storage.Delete(item.PrimaryKey);
                     }
@@ -197,7 +197,7 @@ namespace Evvitor.Plugin.MemoryStorage
                 {
                     RemoveTargetItem(item);
 
-                    if (item.Kind == ItemKind.Container)
+                    if (item.Kind == ItemKind.ElementContainer)
                     {
                         Storage.Delete(item.PrimaryKey);
                     }

@@ -55,7 +55,7 @@ namespace Evvitor.Plugin.MemoryStorage {
 		internal Lane(MemoryStorage storage, MemoryPrimaryKey primaryKey, bool isTransient, string originApp, string originKey): base(storage, primaryKey, isTransient, originApp, originKey) {
 			// Set field default values
 			this._diagramKey = null;
-			this._orientation = LaneOrientation.Horizontal;
+			this._orientation = LaneOrientation.RowLike;
 			this._position = PointF.Empty;
 			this._size = SizeF.Empty;
 			this._pen = PenInfo.Empty;

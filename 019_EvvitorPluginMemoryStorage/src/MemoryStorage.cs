@@ -393,7 +393,7 @@ namespace Evvitor.Plugin.MemoryStorage
 				{
 					return this.HoldedPackage.Lock;
 				}
-				return StorageLockState.NoLockable;
+				return StorageLockState.Unknown;
 			}
 		}
 
@@ -1658,7 +1658,7 @@ namespace Evvitor.Plugin.MemoryStorage
 				return false;
 			}
 
-			if (this.Lock != StorageLockState.Lockable)
+			if (this.Lock != StorageLockState.ReadWrite)
 			{
 				return false;
 			}
@@ -1835,7 +1835,7 @@ namespace Evvitor.Plugin.MemoryStorage
 
 			if (!this.IsInTransaction)
 			{
-				this.OnStorageChanged(new StorageChangedEventArgs(StorageChangedAction.Update, visitedDependencies.Values));
+				this.OnStorageChanged(new StorageChangedEventArgs(StorageChangedAction.Store, visitedDependencies.Values));
 			}
 		}
 
@@ -3370,7 +3370,7 @@ namespace Evvitor.Plugin.MemoryStorage
 				// No shapes
 				.Where(e => !(e is IShape))
 				// No file items
-				.Where(e => !(e is IItem) || ((e as IItem).Kind != ItemKind.File))
+				.Where(e => !(e is IItem) || ((e as IItem).Kind != ItemKind.OLE))
 				// No entities which are not relevant for relations
 				.Where(e => !(e is IFolder) && !(e is IFontStyle) && !(e is ILane))
 				.Select(u => u.OriginKey));
@@ -3704,7 +3704,7 @@ namespace Evvitor.Plugin.MemoryStorage
 			// "Proc.*ss.". Regex.Escape leaves double quotes alone, so a pattern wrapped in quotes
 			// is anchored here: "\"Order\"" becomes "^Order$". A lone quote is not treated as
 			// quoted.
-			if ((args.SearchPatternMode != SearchArgsFilterMode.NoFilterMode) && !string.IsNullOrEmpty(searchPattern) && searchPattern.StartsWith("\"", StringComparison.OrdinalIgnoreCase) && searchPattern.EndsWith("\"", StringComparison.OrdinalIgnoreCase) && searchPattern.Length > 1)
+			if ((args.SearchPatternMode != SearchArgsFilterMode.Ignore) && !string.IsNullOrEmpty(searchPattern) && searchPattern.StartsWith("\"", StringComparison.OrdinalIgnoreCase) && searchPattern.EndsWith("\"", StringComparison.OrdinalIgnoreCase) && searchPattern.Length > 1)
 			{
 				searchPattern = "^" + searchPattern.Substring(1, searchPattern.Length - 2) + "$";
 			}
@@ -3751,13 +3751,13 @@ namespace Evvitor.Plugin.MemoryStorage
 				// are read from the entity named by the latest-version origin key attribute, not
 				// from the entity itself. Mixing these kinds with other item kinds is accepted
 				// only while no attribute, culture or pattern filter is active.
-				if ((args.ItemKindFilterMode == SearchArgsFilterMode.Include) && args.ItemKindFilter.Any(ik => ik == ItemKind.Container || ik == ItemKind.Diagram))
+				if ((args.ItemKindFilterMode == SearchArgsFilterMode.Include) && args.ItemKindFilter.Any(ik => ik == ItemKind.ElementContainer || ik == ItemKind.VersionContainer))
 				{
-					if (args.ItemKindFilter.Any(ik => !(ik == ItemKind.Container || ik == ItemKind.Diagram)))
+					if (args.ItemKindFilter.Any(ik => !(ik == ItemKind.ElementContainer || ik == ItemKind.VersionContainer)))
 					{
-						if (args.AttributeTypeStringFilterMode != SearchArgsFilterMode.NoFilterMode ||
-							args.CultureFilterMode != SearchArgsFilterMode.NoFilterMode ||
-							args.SearchPatternMode != SearchArgsFilterMode.NoFilterMode)
+						if (args.AttributeTypeStringFilterMode != SearchArgsFilterMode.Ignore ||
+							args.CultureFilterMode != SearchArgsFilterMode.Ignore ||
+							args.SearchPatternMode != SearchArgsFilterMode.Ignore)
 						{
 							throw new InvalidOperationException("MemoryStorage.Search(ISearchArgs args) can not handle SearchArgs with mixing container and other item kinds.");
 						}
@@ -3794,7 +3794,7 @@ namespace Evvitor.Plugin.MemoryStorage
 							}
 
 							break;
-						case SearchArgsFilterMode.NoFilterMode:
+						case SearchArgsFilterMode.Ignore:
 							break;
 					}
 
@@ -3802,7 +3802,7 @@ namespace Evvitor.Plugin.MemoryStorage
 					{
 						switch (args.ItemKindFilterMode)
 						{
-							case SearchArgsFilterMode.NoFilterMode:
+							case SearchArgsFilterMode.Ignore:
 								break;
 							case SearchArgsFilterMode.Include:
 								if (!itemKindFilter.ContainsKey((ent as IItem).Kind))
@@ -3839,11 +3839,11 @@ namespace Evvitor.Plugin.MemoryStorage
 							}
 
 							break;
-						case SearchArgsFilterMode.NoFilterMode:
+						case SearchArgsFilterMode.Ignore:
 							break;
 					}
 
-					if (args.SearchPatternMode == SearchArgsFilterMode.NoFilterMode)
+					if (args.SearchPatternMode == SearchArgsFilterMode.Ignore)
 					{
 						filteredEntities.Add(ent);
 					}
@@ -4051,7 +4051,7 @@ namespace Evvitor.Plugin.MemoryStorage
 		private void TestLockState()
 		{
 			// This only logs and never stops the save.
-			if (this.Lock != StorageLockState.Lockable)
+			if (this.Lock != StorageLockState.ReadWrite)
 			{
 				LoggingUtility.LogError(ExternalServices.SystemEventLog, 0, Evvitor.Plugin.MemoryStorage.Properties.Resources.NoPermissionSave);
 			}
@@ -4518,7 +4518,7 @@ namespace Evvitor.Plugin.MemoryStorage
 			{
 				// Only a Lockable holder whose shared lock is still valid writes the unlocked
 				// state, and Lock itself is left unchanged.
-				if (this.Lock == StorageLockState.Lockable)
+				if (this.Lock == StorageLockState.ReadWrite)
 				{
 					try
 					{
@@ -4625,7 +4625,7 @@ namespace Evvitor.Plugin.MemoryStorage
 			internal Stream GetPartStream(Package package, Uri partUri, FileAccess fileAccess)
 			{
 				// Writes need the Lockable state, while reads are allowed in any state.
-				if (fileAccess == FileAccess.ReadWrite && this.Lock != StorageLockState.Lockable)
+				if (fileAccess == FileAccess.ReadWrite && this.Lock != StorageLockState.ReadWrite)
 				{
 					throw new StorageSaveException("A part of the file {0} cannot be saved because the storage state is ready to write", this.FilePath);
 				}
@@ -4696,7 +4696,7 @@ namespace Evvitor.Plugin.MemoryStorage
 								{
 									package.PackageProperties.Created = DateTime.UtcNow;
 									package.PackageProperties.ContentType = "application/x-evvitor-storage-v3";
-									this.Lock = StorageLockState.Lockable;
+									this.Lock = StorageLockState.ReadWrite;
 								}
 							}
 						}
@@ -4715,7 +4715,7 @@ namespace Evvitor.Plugin.MemoryStorage
 									}
 								}
 
-								this.Lock = StorageLockState.Lockable;
+								this.Lock = StorageLockState.ReadWrite;
 							}
 							catch (IOException)
 							{
@@ -4724,7 +4724,7 @@ namespace Evvitor.Plugin.MemoryStorage
 								{
 								}
 
-								this.Lock = StorageLockState.Locked;
+								this.Lock = StorageLockState.Read;
 							}
 							catch (UnauthorizedAccessException)
 							{
@@ -4733,7 +4733,7 @@ namespace Evvitor.Plugin.MemoryStorage
 								{
 								}
 
-								this.Lock = StorageLockState.Locked;
+								this.Lock = StorageLockState.Read;
 							}
 						}
 					}
@@ -4755,7 +4755,7 @@ namespace Evvitor.Plugin.MemoryStorage
 				}
 				else
 				{
-					this.Lock = StorageLockState.Lockable;
+					this.Lock = StorageLockState.ReadWrite;
 				}
 
 				// withoutfilewriting skips the shared file lock entirely.
@@ -4826,11 +4826,11 @@ namespace Evvitor.Plugin.MemoryStorage
 					this.FileLockInformation = this.ReadLockObject();
 					if (this.FileLockInformation == null || !this.FileLockInformation.CanGetLockShared(this))
 					{
-						this.Lock = StorageLockState.Locked;
+						this.Lock = StorageLockState.Read;
 					}
 				}
 
-				if (this.Lock == StorageLockState.Lockable)
+				if (this.Lock == StorageLockState.ReadWrite)
 				{
 					try
 					{
@@ -4846,12 +4846,12 @@ namespace Evvitor.Plugin.MemoryStorage
 						}
 						else
 						{
-							this.Lock = StorageLockState.Locked;
+							this.Lock = StorageLockState.Read;
 						}
 					}
 					catch (Exception)
 					{
-						this.Lock = StorageLockState.Locked;
+						this.Lock = StorageLockState.Read;
 					}
 
 					lock (this)
@@ -4862,7 +4862,7 @@ namespace Evvitor.Plugin.MemoryStorage
 					}
 				}
 
-				if (this.Lock == StorageLockState.Locked)
+				if (this.Lock == StorageLockState.Read)
 				{
 					// Close acts only on a Lockable holder, so here it writes nothing, and the
 					// owner found in the file lock is logged.
@@ -4965,7 +4965,7 @@ namespace Evvitor.Plugin.MemoryStorage
 					return false;
 				}
 
-				if (this.Lock != StorageLockState.Lockable)
+				if (this.Lock != StorageLockState.ReadWrite)
 				{
 					return false;
 				}

@@ -259,7 +259,7 @@ namespace Evvitor.Plugin.MemoryStorage
           }
         }
 
-        _storageChangedHandler(this, new StorageChangedEventArgs(StorageChangedAction.TransactionCommitted, storables.Values));
+        _storageChangedHandler(this, new StorageChangedEventArgs(StorageChangedAction.Commit, storables.Values));
       }
     }
 
@@ -268,7 +268,7 @@ namespace Evvitor.Plugin.MemoryStorage
       if (_storageChangedHandler != null)
       {
         // A rollback passes no list of affected storables.
-        _storageChangedHandler(this, new StorageChangedEventArgs(StorageChangedAction.TransactionRolledBack, null));
+        _storageChangedHandler(this, new StorageChangedEventArgs(StorageChangedAction.Rollback, null));
       }
     }
 

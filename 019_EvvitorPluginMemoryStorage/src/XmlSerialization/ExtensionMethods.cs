@@ -8,6 +8,7 @@ namespace Evvitor.Plugin.MemoryStorage.XmlSerialization {
 
 
 	using Evvitor.Base.Framework;
+	using Evvitor.Base.Framework.FrameworkServices;
 
 	/// <summary>
 	/// Text conversions for the XML form. Every number uses the invariant culture, so files read
@@ -100,7 +101,7 @@ namespace Evvitor.Plugin.MemoryStorage.XmlSerialization {
 		public static byte ToByte(this string s) {return byte.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out byte b) ? b : (byte) 0;}
 		public static DashStyle ToDashStyle(this string s) {return (DashStyle) Enum.Parse(typeof(DashStyle), s);}
 		public static DiagramDisplayFlags ToDiagramDisplayFlags(this string s) {
-			DiagramDisplayFlags result = DiagramDisplayFlags.None;
+			DiagramDisplayFlags result = default(DiagramDisplayFlags);
 		    // Flags may be separated by commas, spaces or both, as in "A, B". Each name is parsed
 		    // on its own.
 		    string[] flags = s.Split(new char[]{',', ' '}, StringSplitOptions.RemoveEmptyEntries);
@@ -109,7 +110,7 @@ namespace Evvitor.Plugin.MemoryStorage.XmlSerialization {
 		        try {
 		            result |= (DiagramDisplayFlags) Enum.Parse(typeof(DiagramDisplayFlags), flag);
 		        } catch (Exception ex) {
-		            SystemEventLog.LogEvent(typeof(ExtensionMethods), System.Diagnostics.TraceEventType.Warning, 0, "DiagramDisplayFlags parsing error: {0}", ex.Message);
+		            ExternalServices.SystemEventLog.LogEvent(typeof(ExtensionMethods), System.Diagnostics.TraceEventType.Warning, 0, "DiagramDisplayFlags parsing error: {0}", ex.Message);
 		        }
 		    }
 

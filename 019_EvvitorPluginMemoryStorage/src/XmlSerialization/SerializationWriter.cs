@@ -652,8 +652,8 @@ namespace Evvitor.Plugin.MemoryStorage.XmlSerialization
                 : base((IEnumerable<Type>) null, (IEnumerable<ItemKind>) null, (IEnumerable<String>) null,
                        (IEnumerable<String>) null, (IEnumerable<CultureInfo>) null, (String) null, (Paging) null,
                        (IContextToken) null, default(LastVersionStrategy),
-                       SearchArgsFilterMode.NA, SearchArgsFilterMode.NA, SearchArgsFilterMode.NA,
-                       SearchArgsFilterMode.NA, SearchArgsFilterMode.NA, SearchArgsFilterMode.NA,
+                       SearchArgsFilterMode.Ignore, SearchArgsFilterMode.Ignore, SearchArgsFilterMode.Ignore,
+                       SearchArgsFilterMode.Ignore, SearchArgsFilterMode.Ignore, SearchArgsFilterMode.Ignore,
                        null, default(PermissionType))
             {
                 // Nothing
