@@ -22,6 +22,14 @@ namespace Evvitor.Base.Framework
 			this._affectedStorables = affectedStorables;
 		}
 
+		/// <summary>
+		/// A change of one storable.
+		/// </summary>
+		public StorageChangedEventArgs(StorageChangedAction action, IStorable affectedStorable)
+			: this(action, new[] { affectedStorable })
+		{
+		}
+
 		public StorageChangedAction Action { get; }
 
 		public IEnumerable<IStorable> AffectedStorables

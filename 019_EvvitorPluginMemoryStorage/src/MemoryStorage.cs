@@ -129,10 +129,10 @@ namespace Evvitor.Plugin.MemoryStorage
 		/// Keys are origin keys folded to lower case, so they match regardless of case, in line
 		/// with _originKeys.
 		/// </summary>
-		private RedirectSlaveToMasters<string> _permissionRedirects = RedirectSlaveToMasters<string>.Create(foldToLower: true)
+		private RedirectSlaveToMasters<string> _permissionRedirects = RedirectSlaveToMasters<string>.Create(concurrent: true)
 																						.ApplyKeyConverter(k => k, k => k?.ToLower());
 		private IStorageHierarchy _genericHierarchy;
-		private EntityUserPermissions<string> _permissions = EntityUserPermissions<string>.Create(foldToLower: true)
+		private EntityUserPermissions<string> _permissions = EntityUserPermissions<string>.Create(concurrent: true)
 																						 .ApplyKeyConverter(k => k, k => k?.ToLower());
 		private ObjectPartMappings _objectPartMappings;
 		/// <summary>
@@ -1370,7 +1370,7 @@ namespace Evvitor.Plugin.MemoryStorage
 					if (this._permissions.TryGetValue(t, out var newUserPermissions))
 					{
 						finalpemrission = finalpemrission == null ?
-							newUserPermissions.AsReadOnlyWithFilter(userFilter).CreateMutableValueCopyLazy() :
+							newUserPermissions.AsReadOnlyWithFilter(userFilter).CreateMutableValueCopyLazy(false) :
 							finalpemrission.AggregateWith(newUserPermissions);
 					}
 				}
@@ -1384,6 +1384,23 @@ namespace Evvitor.Plugin.MemoryStorage
 			// A null result, not an empty table, means no specialized permissions exist for the
 			// entity or its masters.
 			return null;
+		}
+
+		/// <summary>
+		/// Gets the key of a loaded storable from the text of <see cref="IPrimaryKey.ToKeyString"/>
+		/// ("VolatileMemoryPrimaryKey:" and the 32 hex digits of its id); null for any other text or
+		/// an id this storage does not hold.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		public IPrimaryKey FromKeyString(string key)
+		{
+			const string prefix = "VolatileMemoryPrimaryKey:";
+			if (key == null || !key.StartsWith(prefix, StringComparison.Ordinal) || !Guid.TryParseExact(key.Substring(prefix.Length), "n", out var internalId))
+			{
+				return null;
+			}
+
+			return this._storables.Keys.FirstOrDefault(k => k.InternalId == internalId);
 		}
 
 		/// <summary>
@@ -1863,7 +1880,7 @@ namespace Evvitor.Plugin.MemoryStorage
 		/// <exception cref="System.ArgumentNullException">UpdateHierachyNode</exception>
 		public bool UpdateHierarchy(IEntity parent, IEntity child, string hierarchyName)
 		{
-			return this._genericHierarchy.UpdateHierarchy(parent?.PrimaryKey, child?.PrimaryKey, hierarchyName);
+			return this._genericHierarchy.UpdateHierarchy(parent?.PrimaryKey, child?.PrimaryKey, hierarchyName, null);
 		}
 
 		/// <summary>
@@ -1881,7 +1898,7 @@ namespace Evvitor.Plugin.MemoryStorage
 			{
 				// Every current user is reset to the default holder, and the redirect is set to
 				// the entity itself. Users created later have no entry.
-				var permsForEntity = this._permissions.GetOrAdd(entity.OriginKey, (_) => UserPermissions<string>.Create(foldToLower: true));
+				var permsForEntity = this._permissions.GetOrAdd(entity.OriginKey, (_) => UserPermissions<string>.Create(concurrent: true));
 				foreach (var user in StorageFindEntitiesUtility.GetAllUsers(this).Select(x => x.OriginKey))
 				{
 					// In this context we can simply overwrite everything!
@@ -3953,7 +3970,7 @@ namespace Evvitor.Plugin.MemoryStorage
 			this._permissionRedirects.AddRedirect(originKey, originKey);
 
 			// new in version 2
-			var userEntityPermissions = this._permissions.GetOrAdd(originKey, (_) => UserPermissions<string>.Create(foldToLower: true));
+			var userEntityPermissions = this._permissions.GetOrAdd(originKey, (_) => UserPermissions<string>.Create(concurrent: true));
 
 			// Missing permission lookups on a user fall back to default
 			IEnumerable<IPrimaryKey> userList = users;
@@ -4207,7 +4224,7 @@ namespace Evvitor.Plugin.MemoryStorage
 											{
 												// legacy
 												var tempperm = SerializationUtility.FromJson<ThreadsafeDictionary<string, ConcurrentHashSet<(string OriginKey, int PermissionType)>>>(reader.ReadToEnd());
-												var loadedPerms = EntityUserPermissions<string>.Create(foldToLower: true);
+												var loadedPerms = EntityUserPermissions<string>.Create(concurrent: true);
 												foreach (var kv in tempperm)
 												{
 													var currentEntityKey = kv.Key;
@@ -4219,7 +4236,7 @@ namespace Evvitor.Plugin.MemoryStorage
 
 													foreach (var grp in entityPermission)
 													{
-														var converted = grp.ConvertDataFromLegacyStructure()
+														var converted = PermissionHelper.ConvertDataFromLegacyStructure(grp)
 															.ApplyKeyConverter(
 																	pk => (pk.Load() as IEntity)?.OriginKey,
 																	ok => StorageUtility.LoadByOriginKey<IEntity>(this, ok)?.PrimaryKey);
@@ -4258,7 +4275,7 @@ namespace Evvitor.Plugin.MemoryStorage
 
 											stream = this.HoldedPackage.GetPartStream(package, PermissionRedirectUri, FileAccess.Read);
 											var reader = new StreamReader(stream);
-											var r = RedirectSlaveToMasters<string>.Create(foldToLower: true);
+											var r = RedirectSlaveToMasters<string>.Create(concurrent: true);
 											// The older redirect format is a set of (slave,
 											// master) key pairs.
 											foreach (var redirect in SerializationUtility.FromJson<ConcurrentHashSet<(string SlavePrimaryKey, string MasterPrimaryKey)>>(reader.ReadToEnd()))

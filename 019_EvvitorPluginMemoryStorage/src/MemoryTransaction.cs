@@ -268,7 +268,7 @@ namespace Evvitor.Plugin.MemoryStorage
       if (_storageChangedHandler != null)
       {
         // A rollback passes no list of affected storables.
-        _storageChangedHandler(this, new StorageChangedEventArgs(StorageChangedAction.Rollback, null));
+        _storageChangedHandler(this, new StorageChangedEventArgs(StorageChangedAction.Rollback, (IEnumerable<IStorable>)null));
       }
     }
 

@@ -4,6 +4,7 @@ namespace Evvitor.Plugin.MemoryStorage {
 	using System.Diagnostics;
 
 	using Evvitor.Base.Framework;
+	using Evvitor.Base.Framework.FrameworkServices.Utilities;
 
 	/// <summary>
 	/// An in-memory user entity. Name and Password are held as application properties, not fields.

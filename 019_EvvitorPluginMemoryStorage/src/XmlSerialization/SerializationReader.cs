@@ -530,7 +530,7 @@ public sealed class SerializationReader : IDisposable
     {
         using var subTreeReader = reader.ReadSubtree();
         subTreeReader.Read();
-        var file = _storage.CreateTransientFile(subTreeReader.GetAttribute("name"));
+        var file = _storage.CreateTransientFile(subTreeReader.GetAttribute("name"), null);
         _transientStorables.Add(file);
         file.MimeType = subTreeReader.GetAttribute("mimeType");
         file.Extension = subTreeReader.GetAttribute("extension");
