@@ -114,7 +114,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
                 var context = storage.GetFromApplicationLayerStorage(als => als.Context.Method);
                 // The link attribute types must be known before the selection is expanded, because
                 // EvaluateLinkAttributes reads them during expansion.
-                _linkAttributeTypes = context.AttributeTypes.Where(x => x.Value.DataType == 1).Select(x => x.Key).ToList();
+                _linkAttributeTypes = context.AttributeTypes.Where(x => x.Value.DataType == AttributeDataType.LinksValue).Select(x => x.Key).ToList();
 
                 var expandedSelection = this.ExpandSelection(nonSerializableEntities, interfaceDepth);
 
@@ -286,7 +286,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
                 // if the shape is an interface shape then we need to get the item and add it to the 
                 // selection list for now to later update/downgrade it to a process interface placeholder.
                 // the shape will be transformed into a process interface standalone shape or into a reference shape.
-                if (shape.IsInterfaceShape() && !shape.HasShapeRefType(ShapeRefType.ProcessInterface))
+                if (shape.IsInterfaceShape() && !shape.HasShapeRefType(ShapeRefType.Process | ShapeRefType.Interface))
                 {
 	                string processCrossStorageSelectionType;
 	                if (crossStorageSelectionType.StartsWith("direct/"))
@@ -345,7 +345,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
                         SelectEntity(shapeChild, expandedSelection,
                             shapeChild.IsCoronaShape() ? "indirect/corona" : "direct/hierarchy-down",
                             currentInterfaceDepth,
-                            shapeChild.IsInterfaceShape() && !shapeChild.HasShapeRefType(ShapeRefType.ProcessInterface));
+                            shapeChild.IsInterfaceShape() && !shapeChild.HasShapeRefType(ShapeRefType.Process | ShapeRefType.Interface));
                 }
             }
         }
@@ -364,18 +364,18 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
                 // Only application attributes, dynamic attributes and the link attribute types
                 // gathered in DoExport are examined. Other attributes cannot reference entities
                 // here.
-                if (!attribute.Type.IsApplicationAttribute() && !attribute.Type.IsDynamicAttribute() && !attribute.Type.In(_linkAttributeTypes))
+                if (!StorageAttributes.IsApplicationAttribute(attribute.Type) && !StorageAttributes.IsDynamicAttribute(attribute.Type) && !attribute.Type.In(_linkAttributeTypes))
                     continue;
 
                 var datatype = attribute.GetAttributeDataType();
 
                 switch (datatype)
                 {
-                    case AttributeDataType.ExternalLink:
-                    case AttributeDataType.InternalLink:
-                    case AttributeDataType.BinaryReference:
+                    case AttributeDataType.LinkedEntity:
+                    case AttributeDataType.Related:
+                    case AttributeDataType.OrderedRelated:
                         // Serialize origin keys
-                        var originKeys = entity.GetOriginKeys(attribute.Type, attribute.Culture);
+                        var originKeys = RelatedEntitiesContext.GetOriginKeys(entity, attribute.Type, attribute.Culture);
                         foreach (var key in originKeys)
                         {
                             IEntity related = null;
@@ -389,7 +389,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
                         }
                         break;
 
-                    case AttributeDataType.Links:
+                    case AttributeDataType.LinksValue:
 
                         // Serialize links
                         var links = attribute.Value as LinksValue;
@@ -403,11 +403,11 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
                                 // If directly, resolving file protocol failed, maybe a well known database file protocol key can used instead
                                 string protocolKey;
                                 IFileProtocol fileProtocol;
-                                if (!alib.IO.FileSystemUtility.TryGetFileProtocol(ContextToken.Context.FileProtocols, link.FileProtocolKey, out protocolKey, out fileProtocol))
+                                if (!FileSystemUtility.TryGetFileProtocol(ContextToken.Context.FileProtocols, link.FileProtocolKey, out protocolKey, out fileProtocol))
                                 {
                                     var tryAgainWithWellKnonwProtocol = link.FileProtocolKey + "://" + link.Locator;
                                     if (
-                                        !alib.IO.FileSystemUtility.TryGetFileProtocol(ContextToken.Context.FileProtocols,
+                                        !FileSystemUtility.TryGetFileProtocol(ContextToken.Context.FileProtocols,
                                             tryAgainWithWellKnonwProtocol, out protocolKey, out fileProtocol))
                                     {
                                         continue;
@@ -438,7 +438,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
             switch (result.Type)
             {
                 case OperationResultType.Error:
-                case OperationResultType.ExternalErrorAborted:
+                case OperationResultType.Aborted:
                     this.LogError(result.Message);
                     break;
 
@@ -446,7 +446,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
                     this.LogWarning(result.Message);
                     break;
 
-                case OperationResultType.OK:
+                case OperationResultType.Success:
                     success = true;
                     break;
             }
@@ -490,9 +490,9 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
             // without a direction is treated as a configuration error.
             switch (relationType.CxnDirection)
             {
-                case CxnDirection.Referring:
+                case CxnDirection.FromParentToChild:
                     return StorageUtility.GetConnectionItem(parent, child, mapping.EntityTypeString);
-                case CxnDirection.Referred:
+                case CxnDirection.FromChildToParent:
                     return StorageUtility.GetConnectionItem(child, parent, mapping.EntityTypeString);
 
                 default:
@@ -528,7 +528,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
 
                     switch (mappingType)
                     {
-                        case RelationMappingType.ItemOfContainerToChildProxyItem:
+                        case RelationMappingType.ContainerToItemConnection:
                             // Get Container for parent and item from child.
                             var parentContainer = behaviour.GetElementContainer(parent.PrimaryEntity);
                             var childItemFromChildProxy = child.GetMappedItem();
@@ -540,7 +540,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
 
                             break;
 
-                        case RelationMappingType.ParentProxyItemToChildItemOfContainer:
+                        case RelationMappingType.ItemToContainerConnection:
                             // Get item for parent and Container for child.
                             var parentItemFromParentProxy = parent.GetMappedItem();
                             var childContainer = behaviour.GetElementContainer(child.PrimaryEntity);
@@ -552,7 +552,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
 
                             break;
 
-                        case RelationMappingType.ContainersFromItems:
+                        case RelationMappingType.ContainerToContainerConnection:
                             // Get container for parent and container for child.
                             behaviour.EnsureContainers(child.PrimaryEntity);
 
@@ -566,7 +566,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
 
                             break;
 
-                        case RelationMappingType.ProxyItemsFromItems:
+                        case RelationMappingType.Item:
                             var parentItemFromProxy = parent.GetMappedItem();
                             var childItemFromProxy = child.GetMappedItem();
 
@@ -577,7 +577,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
 
                             break;
 
-                        case RelationMappingType.ShapesToShape:
+                        case RelationMappingType.Shape:
                             // Get shapes associated with parent entity that are referring to childItem
                             // and emit the shape.
                             var diagram = parent.GetMappedDiagram();
@@ -592,7 +592,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
 
                             break;
 
-                        case RelationMappingType.ShapesFromContainerToShape:
+                        case RelationMappingType.ContainerShape:
                             // Get shapes associated with parent entity that are referring to childItem
                             // and emit the shape.
                             var referredDiagram = parent.GetMappedDiagram();
@@ -629,7 +629,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
             if (item != null && expandedSelection[oldEntity.PrimaryKey].CrossStorageSelectionType == "indirect/interface")
             {
                 item.Type = "OTX_PROCESS_INTERFACE_PLACEHOLDER";
-                item.Kind = ItemKind.Primary;
+                item.Kind = ItemKind.OBJ;
 
                 // this change should be applied to the latest version, otherwise it will become unnoticeable
                 var lastVersion = this.ContextToken?.Context?.Behaviours?.ReleaseBehaviour?.GetLastVersionEntity(oldEntity, this.ContextToken)

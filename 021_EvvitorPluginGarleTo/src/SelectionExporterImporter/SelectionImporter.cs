@@ -14,10 +14,12 @@ using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
 using static Evvitor.Base.Resources;
+using ContextToken = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.ContextToken;
 
 namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter 
 {
@@ -163,7 +165,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
                         entity => BeforeCopyEntity(entity),
                         (old, @new) => OnEntityCopied(old, @new));
 
-                    if (copyStorageResult.Type == OperationResultType.Successful)
+                    if (copyStorageResult.Type == OperationResultType.Success)
                     {
                         IEnumerable<IEntity> entities = AfterImportCorrections(copyStorageResult.Data);
                         AddImportedEntities(entities);
@@ -178,7 +180,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
                         }
                     }
 
-                    if (copyStorageResult.Type == OperationResultType.Successful)
+                    if (copyStorageResult.Type == OperationResultType.Success)
                     {
                         LogInformation(Info_ImportSuccess);
                     }
@@ -374,7 +376,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
                     {
                         switch (dataType)
                         {
-                            case AttributeDataType.Links:
+                            case AttributeDataType.LinksValue:
 
                                 if (attribute.Value is LinksValue links)
                                 {
@@ -395,7 +397,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
                                 }
 
                                 break;
-                            case AttributeDataType.RequirementBindings:
+                            case AttributeDataType.Related:
                                 if (attribute.Value is string bindings  && !string.IsNullOrEmpty(bindings))
                                 {
                                     IEnumerable<string> result = RelatedEntitiesContext.GetOriginKeys(bindings)

@@ -153,7 +153,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			log.LogEvent(log.GetType(), TraceEventType.Error, eventId, messageTemplate, propertyValues);
 		}
 		
-		public static void LogException(this IEventLog log, Exception exception, int eventId, string exceptionInfo = null, TraceEventType eventType = TraceEventType.Error, bool skipDetails = false)
+		public static void LogException(this IEventLog log, Exception exception, int eventId = 0, string exceptionInfo = null, TraceEventType eventType = TraceEventType.Error, bool skipDetails = false)
 		{
 			if (log == null) throw new ParameterException("log", "LogException");
 
