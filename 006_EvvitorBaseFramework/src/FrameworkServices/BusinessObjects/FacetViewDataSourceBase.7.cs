@@ -16,7 +16,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
     using FrameworkServices.Configuration.Rules;
     using FrameworkServices.Utilities;
     using Method;
-    using Services.ContextService;
+    using Evvitor.Base.Framework.Services.ContextService;
     using Storage;
     using Attribute = FrameworkServices.Configuration.Attribute;
 

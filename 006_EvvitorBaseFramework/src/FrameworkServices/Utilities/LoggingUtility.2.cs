@@ -4,7 +4,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 	using Serilog;
 	using Serilog.Core;
 	using Serilog.Events;
-	using Services.ContextService;
+	using Evvitor.Base.Framework.Services.ContextService;
 	using Storage.ApplicationLayer;
 	using Evvitor.Base.Framework.Storage.StorageCreation;
 
