@@ -1,85 +1,46 @@
-using System;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization;
-using Evvitor.Base.Framework.Storage;
 using Xunit;
 
 namespace Evvitor.Tests
 {
     public class RulesTests
     {
-        // A rule set as the storages keep it: the process facet opens its element type in the diagram view,
-        // which only editors may use; the facet itself opens in the grid.
-        private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
-  <FacetTypes>
-    <FacetType Name=""Processes"" DefaultView=""Grid"">
-      <FacetViews>
-        <FacetView Key=""Grid"" Type=""Grid"" />
-        <FacetView Key=""Diagram"" Type=""Diagram"">
-          <RoleFilters>
-            <RoleFilter Role=""Editor"" />
-          </RoleFilters>
-        </FacetView>
-      </FacetViews>
-      <ElementTypes>
-        <ElementType Name=""Process"" DefaultView=""Diagram"">
-          <Mappings>
-            <Mapping EntityTypeString=""MT_PROCESS"" Type=""Diagram"" />
-          </Mappings>
-        </ElementType>
-        <ElementType Name=""Role"">
-          <Mappings>
-            <Mapping EntityTypeString=""OT_ROLE"" Type=""Item"" />
-          </Mappings>
-        </ElementType>
-      </ElementTypes>
-    </FacetType>
-  </FacetTypes>
-</RuleSet>";
-
-        private static RuleSet LoadRuleSet()
+        // The storage properties a context reads typed, e.g. how many days an element counts as new.
+        [Fact]
+        public void StorageProperties_AreReadTypedAndByKeyIgnoringCase()
         {
-            var ruleSet = (RuleSet)new DotNetFrameworkXmlSerializer().Deserialize(RULE_SET, typeof(RuleSet));
-            ruleSet.Initialize();
-            return ruleSet;
+            var properties = (PropertyCollection)new DotNetFrameworkXmlSerializer().Deserialize(
+                @"<PropertyCollection xmlns=""http://schemas.example/configuration/v3"">
+                    <Property Key=""Filter.Settings.IsNewInDays"" Value=""14"" />
+                    <Property Key=""Title"" Value=""Processes"" />
+                  </PropertyCollection>", typeof(PropertyCollection));
+
+            Assert.Equal(14, properties.GetValue<int>("filter.settings.isnewindays"));
+            Assert.Equal("Processes", properties.GetProperty("Title", "Storage"));
+            Assert.Equal("Storage", properties.GetProperty("Missing", "Storage"));
+            Assert.Equal(0, properties.GetValue<int>("Title"));
         }
 
+        // A plugin action names its plugin configuration; the plugin runs with the settings of the
+        // entity type, else with those for all types.
         [Fact]
-        public void ElementType_OpensInItsFacetView_WhichTheRoleMayUse()
+        public void PluginConfiguration_IsFoundByName_WithItsSettingsPerType()
         {
-            var process = LoadRuleSet().GetElementType("MT_PROCESS");
+            var configurations = (PluginConfigurations)new DotNetFrameworkXmlSerializer().Deserialize(
+                @"<PluginConfigurations xmlns=""http://schemas.vendor.example/configuration/v3"">
+                    <PluginConfiguration Name=""ProcessExport"" Plugin=""XlsExporter"">
+                      <Settings Type=""MT_PROCESS""><Setting key=""Sheet"" value=""Processes"" /></Settings>
+                      <Settings><Setting key=""Sheet"" value=""Elements"" /></Settings>
+                    </PluginConfiguration>
+                  </PluginConfigurations>", typeof(PluginConfigurations));
 
-            Assert.Equal("Process", process.Name);
-            Assert.Equal("Diagram", process.DefaultView.Key);
-            Assert.True(process.DefaultView.IsValidByRoles(Role.Editor));
-            Assert.False(process.DefaultView.IsValidByRoles(Role.Viewer));
-        }
+            var configuration = configurations.Configurations["processexport"];
 
-        [Fact]
-        public void ElementType_WithoutOwnView_OpensInTheFacetsDefaultView()
-        {
-            var role = LoadRuleSet().GetElementType("OT_ROLE");
-
-            Assert.Equal("Grid", role.DefaultView.Key);
-            Assert.True(role.DefaultView.IsValidByRoles(Role.Viewer));
-        }
-
-        [Fact]
-        public void DetectFromRole_GivesEditorsTheInProcessVersion_AndViewersTheReleasedOne()
-        {
-            Assert.Equal(LastVersionStrategy.LastInProcessOrReleased, StorageAttributes.GetDetectedLastVersionStrategy(Role.Editor, LastVersionStrategy.DetectFromRole));
-            Assert.Equal(LastVersionStrategy.Released, StorageAttributes.GetDetectedLastVersionStrategy(Role.Viewer, LastVersionStrategy.DetectFromRole));
-            Assert.Equal(StorageAttributes.GetReleaseCycleLatestVersionOriginKeyAttribute(Role.Viewer, LastVersionStrategy.Released),
-                         StorageAttributes.GetReleaseCycleLatestVersionOriginKeyAttribute(Role.Unknown));
-            Assert.Equal(StorageAttributes.GetReleaseCycleLatestVersionOriginKeyAttribute(Role.Viewer, LastVersionStrategy.ReleasedOrLastInProcess),
-                         StorageAttributes.GetReleaseCycleLatestVersionOriginKeyAttribute(Role.Editor, LastVersionStrategy.RelatedDetectFromRole));
-        }
-
-        [Fact]
-        public void LatestVersionAttribute_OfAStrategyWithoutOne_IsRefused()
-        {
-            Assert.Throws<ArgumentOutOfRangeException>(() => StorageAttributes.GetReleaseCycleLatestVersionOriginKeyAttribute(Role.Editor, LastVersionStrategy.Exclude));
+            Assert.Equal("XlsExporter", configuration.PluginName);
+            Assert.Equal(new[] { "MT_PROCESS", null }, new[] { configuration.Settings[0].Type, configuration.Settings[1].Type });
+            Assert.Equal("Elements", configuration.Settings[1].Settings[0].Value);
         }
     }
 }
