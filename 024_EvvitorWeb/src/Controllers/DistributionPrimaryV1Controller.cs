@@ -24,6 +24,7 @@ namespace Evvitor.Web.Controllers
   using System.Threading.Tasks;
   using System.Web;
   using System.Web.Http;
+  using System.Web.Http.ModelBinding;
 
   /// <summary>
   /// Routes carry storage collection and tenant, so every action here is scoped to one tenant of

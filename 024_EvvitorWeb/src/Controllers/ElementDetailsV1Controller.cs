@@ -11,6 +11,7 @@ namespace Evvitor.Web.Controllers
   using System.Net;
   using System.Web;
   using System.Web.Http;
+  using System.Web.Http.ModelBinding;
   using System.Web.Http.Description;
   using Base.Framework;
   using Base.Framework.FrameworkServices;

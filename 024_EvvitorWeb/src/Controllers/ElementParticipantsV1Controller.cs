@@ -10,6 +10,7 @@ namespace Evvitor.Web.Controllers
   using NSwag.Annotations;
   using System.Net;
   using System.Web.Http;
+  using System.Web.Http.ModelBinding;
   using System.Web.Http.Description;
   using System.Linq;
   using Base.Framework.FrameworkServices;

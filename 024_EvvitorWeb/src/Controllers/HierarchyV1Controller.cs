@@ -3,6 +3,7 @@ namespace Evvitor.Web.Controllers
     using System.Linq;
     using System.Threading.Tasks;
     using System.Web.Http;
+    using System.Web.Http.ModelBinding;
     using Evvitor.Base.Framework;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
     using Evvitor.Base.Framework.FrameworkServices.Storage;

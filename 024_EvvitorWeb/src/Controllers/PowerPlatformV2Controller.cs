@@ -4,6 +4,7 @@ namespace Evvitor.Web.Controllers
     using System.Globalization;
     using System.Linq;
     using System.Web.Http;
+    using System.Web.Http.ModelBinding;
     using Evvitor.Base.Framework;
     using Evvitor.Base.Framework.BusinessObjects;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;

@@ -9,6 +9,7 @@ using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.WebUtilities;
 using System.Web.Http;
+using System.Web.Http.ModelBinding;
 using Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.Framework.Storage.StorageCreation;
