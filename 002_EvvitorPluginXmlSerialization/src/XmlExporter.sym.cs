@@ -11,6 +11,7 @@ using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization.BasicXml;
 using Evvitor.Base.Model.Entities;
+using File = System.IO.File;
 using static Evvitor.Base.Resources;
 using Evvitor.Base.Framework.BusinessObjects;
 
@@ -192,7 +193,7 @@ namespace Evvitor.Plugin.XmlSerialization
                 facetTypes.AddRange(_selectedFacetView.FacetType.OrderedElementTypes.SelectMany(e => e.GetPrimaryMappedEntityType(ContextToken.Context).InheritanceHierarchy));
                 var selectionContextToken = new ContextToken(ContextToken.Context, ContextToken.Role, ContextToken.User, ContextToken.Context.Facets[_selectedFacetView.FacetType.Name], _selectedFacetView, facetTypes);
                 var rootEntityType = _selectedFacetView.FacetType.IsHierarchical ? _selectedFacetView.FacetType.Name : null;
-                var viewEntities = _selectedFacetView.DataSource.GetProxies(selectionContextToken).Select(p => p.PrimaryEntity);
+                var viewEntities = _selectedFacetView.DataSource.GetProxies(selectionContextToken, null).Select(p => p.PrimaryEntity);
                 var properties = _useSelectedFacetViewProperties ? _selectedFacetView.DataSource.GetProperties(selectionContextToken).Where(p => _ignoreIsExportDisabled || !p.GroupItem.IsExportDisabled).Select(p => p.GetAttributeType(selectionContextToken.Context)?.Key).ExcludeNullValues() : null;
                 return DataUtility.CreateInstance(viewEntities, cultures, properties, _expandSelection, rootEntityType);
             }

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Model.Entities;
+using File = System.IO.File;
 using static Evvitor.Base.Resources;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;

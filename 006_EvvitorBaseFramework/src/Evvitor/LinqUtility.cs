@@ -90,6 +90,14 @@ namespace Evvitor
         }
 
         /// <summary>
+        /// The first element that is a <typeparamref name="TResult"/>, or null.
+        /// </summary>
+        public static TResult FindFirst<T, TResult>(this IEnumerable<T> source) where TResult : class, T
+        {
+            return source.CheckNull().OfType<TResult>().FirstOrDefault();
+        }
+
+        /// <summary>
         /// The elements with distinct keys, each key's first element in the order of the sequence.
         /// </summary>
         public static IEnumerable<T> DistinctBy<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector)

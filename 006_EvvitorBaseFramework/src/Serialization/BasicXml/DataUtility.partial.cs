@@ -24,6 +24,7 @@ using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Serialization.BasicXml;
 using Evvitor.Base.Model.Entities;
+using Relation = Evvitor.Base.Model.Entities.Relation;
 
 namespace Evvitor.Base.Framework.Serialization.BasicXml
 {
@@ -249,8 +250,8 @@ namespace Evvitor.Base.Framework.Serialization.BasicXml
           {
            data.HierarchyRelations.Add(new HierarchyRelation
                                        {
-                                        ChildOriginKey = storageEntity.OriginKey,
-                                        ParentOriginKey = parentItem.OriginKey,
+                                        ChildKey = storageEntity.OriginKey,
+                                        ParentKey = parentItem.OriginKey,
                                         Name = includedHierarchy
                                        });
           }
@@ -1012,7 +1013,7 @@ foreach (var relation in data.Relations)
         }
        else if (attribute.Type == ApplicationAttributes.LANE_ORIENTATION)
         {
-         lane.Orientation = Enum.TryParse<LaneOrientation>(attribute.Value, out var o) ? o : LaneOrientation.Vertical;
+         lane.Orientation = Enum.TryParse<LaneOrientation>(attribute.Value, out var o) ? o : LaneOrientation.ColumnLike;
         }
        else if (attribute.Type == ApplicationAttributes.LANE_WIDTH)
         {
