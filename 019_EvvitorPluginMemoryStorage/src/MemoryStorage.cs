@@ -33,7 +33,7 @@ namespace Evvitor.Plugin.MemoryStorage
 	/// A implementation of a <see cref="IStorage"/> inside a memory that can handle changes made by different thread-id's in the same system as transaction.
 	/// </summary>
 	[Serializable]
-	internal sealed class MemoryStorage : IStorageHierarchySupport
+	internal sealed class MemoryStorage : IStorageHierarchySupport, IStorageSaving
 	{
 		/// <summary>
 		/// The URI for the mappings
