@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Evvitor;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Plugin.GarleTo.StorageExporterImporter;
+using Evvitor.Plugin.MemoryStorage;
+using Xunit;
+
+namespace Evvitor.Tests
+{
+    // .symx file storages (019) and their exchange through the registered plugins (021).
+    public class FileStorageTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "symx-tests-" + Guid.NewGuid().ToString("N"));
+
+        public FileStorageTests()
+        {
+            Directory.CreateDirectory(_folder);
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            PluginManager.RegisterPlugin(typeof(DatabaseStorageExporter));
+            PluginManager.RegisterPlugin(typeof(DatabaseStorageImporter));
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
+        }
+
+        // Items, a diagram with a shape of one item, and a file, saved to .symx and opened again.
+        [Fact]
+        public void FileStorage_SavedToSymx_ReopensWithItsContent()
+        {
+            var path = Path.Combine(_folder, "plant.symx");
+            var storage = PluginExtensions.CreateFileStorage(path, noBackup: true);
+            Fill(storage);
+            Assert.True(storage.Save());
+            storage.Dispose();
+
+            using (var reopened = PluginExtensions.CreateFileStorage(path))
+            {
+                AssertFilled(reopened);
+            }
+        }
+
+        // The exporter writes the source storage to a .symx; the importer copies that file into another storage.
+        [Fact]
+        public void DatabaseStorageExporter_ThenImporter_CopiesIntoAnotherStorage()
+        {
+            var symx = Path.Combine(_folder, "export.symx");
+            var source = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            var entities = Fill(source);
+            using (var context = new FixedContext(source))
+            {
+                var exporter = (IExporter)PluginManager.GetInstance().Plugins["DatabaseStorageExporter"].GetInstance();
+                var settings = WithFilePath(exporter, "TargetFilePath", symx);
+                Assert.True(exporter.Export(Token(context), settings, entities, new PluginOptions(new RecordingEventLog(), null)));
+            }
+            Assert.True(File.Exists(symx));
+
+            var target = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            using (var context = new FixedContext(target))
+            {
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["DatabaseStorageImporter"].GetInstance();
+                var settings = WithFilePath(importer, "ImportFilePath", symx);
+                Assert.True(importer.Import(Token(context), settings, target, new PluginOptions(new RecordingEventLog(), null)));
+                AssertFilled(target);
+            }
+        }
+
+        // ImportFilePath is required: left empty, the import is refused with its message.
+        [Fact]
+        public void DatabaseStorageImporter_WithoutImportFile_IsRefusedWithItsMessage()
+        {
+            var target = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            using (var context = new FixedContext(target))
+            {
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["DatabaseStorageImporter"].GetInstance();
+                var log = new RecordingEventLog();
+
+                Assert.False(importer.Import(Token(context), importer.GetDefaultSettings(), target, new PluginOptions(log, null)));
+                Assert.Contains(Base.Resources.Error_NoImportFilePath, log.Messages);
+                Assert.Empty(((SimpleImporter)importer).ImportedEntities);
+            }
+        }
+
+        private static List<IEntity> Fill(IStorage storage)
+        {
+            var order = storage.CreateTransientItem(ItemKind.OBJ);
+            order.Type = "OT_FUNC";
+            order.OriginKey = "order";
+            var invoice = storage.CreateTransientItem(ItemKind.OBJ);
+            invoice.Type = "OT_FUNC";
+            invoice.OriginKey = "invoice";
+            var diagram = storage.CreateTransientDiagram();
+            diagram.Type = "MT_EEPC";
+            diagram.OriginKey = "process";
+            var shape = storage.CreateTransientShape();
+            shape.Type = "ST_FUNC";
+            shape.OriginKey = "order-shape";
+            shape.Item = order;
+            shape.Diagram = diagram;
+            var file = storage.CreateTransientFile("note.txt", new byte[] { 1, 2, 3 });
+            file.OriginKey = "note";
+
+            var entities = new List<IEntity> { order, invoice, diagram, shape, file };
+            storage.StoreWithDependencies(entities.Cast<IStorable>().ToList());
+            return entities;
+        }
+
+        private static void AssertFilled(IStorage storage)
+        {
+            var order = storage.LoadByOriginKey<IItem>("order");
+            Assert.Equal("OT_FUNC", order.Type);
+            Assert.NotNull(storage.LoadByOriginKey<IItem>("invoice"));
+            var shape = Assert.Single(storage.LoadByOriginKey<IDiagram>("process").GetShapes());
+            Assert.Equal("order", shape.Item.OriginKey);
+            Assert.Equal(new byte[] { 1, 2, 3 }, storage.LoadByOriginKey<IFile>("note").GetData());
+        }
+
+        private static string WithFilePath(IPlugin plugin, string settingName, string path)
+        {
+            var builder = new SettingsBuilder();
+            builder.FromXml(plugin.GetDefaultSettings());
+            var settings = builder.ToSettingCollection();
+            settings.GetSetting(settingName).Value = path;
+            builder.FromSettingCollection(settings);
+            return builder.ToXml(plugin.GetPluginName());
+        }
+
+        private static ContextToken Token(IContext context)
+        {
+            var user = context.Storage.CreateTransientUser("tester");
+            context.Storage.StoreWithDependencies(user);
+            return new ContextToken(context, Role.Administrator, user, null, null);
+        }
+
+        private sealed class RecordingEventLog : IEventLog
+        {
+            public List<string> Messages { get; } = new List<string>();
+
+            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, string messageTemplate, params object[] propertyValues)
+            {
+                Messages.Add(messageTemplate);
+            }
+
+            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, Exception exception, string messageTemplate, params object[] propertyValues)
+            {
+                Messages.Add(messageTemplate);
+            }
+        }
+    }
+}
