@@ -26,6 +26,7 @@ using Evvitor.Base.OfficeUtilities.WdFacade;
 using Evvitor.Base.OfficeUtilities;
 using Evvitor.Plugin.Document.Scapi;
 using static Evvitor.Plugin.Document.Scapi.Parser;
+using static Evvitor.Plugin.Document.Scapi.Generated.ErrorHandler;
 using Evvitor.Plugin.Document.Properties;
 
 namespace Evvitor.Plugin.Document
@@ -1133,7 +1134,7 @@ namespace Evvitor.Plugin.Document
 			bool expandHierarchically = false)
 		{
 			// A template without a context class yields no entities and so exports nothing.
-			if (contextClass == ParsedTemplate.TemplateContextClass.None)
+			if (contextClass == ParsedTemplate.TemplateContextClass.Unknown)
 			{
 				return;
 			}

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using DALTEDOR.Fx.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;

@@ -16,6 +16,7 @@ namespace Evvitor.Plugin.Document.Scapi
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using Evvitor.Base.Framework.Services;
     using Evvitor.Base.Framework.Storage;
+    using static Evvitor.Plugin.Document.Scapi.Parser;
 
     /// <summary>Implements the Evvitor Configuration API (SCAPI) Interpreter.</summary>
     /// <remarks>Use the static Run method to execute a template.</remarks>

@@ -24,6 +24,7 @@ using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Rendering;
 using Evvitor.Plugin.Document.Properties;
 using Evvitor.Plugin.Document.Utilities;
+using static Evvitor.Plugin.Document.Scapi.Parser;
 
 namespace Evvitor.Plugin.Document.Scapi
 {

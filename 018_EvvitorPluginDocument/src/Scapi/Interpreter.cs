@@ -20,6 +20,7 @@ using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using static Evvitor.Plugin.Document.Scapi.Parser.ParsedTemplate;
 
 namespace Evvitor.Plugin.Document.Scapi
 {
