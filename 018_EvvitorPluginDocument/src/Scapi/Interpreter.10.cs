@@ -370,7 +370,7 @@ namespace Evvitor.Plugin.Document.Scapi
 				ifBlock.MarkMatchFound();
 				// Output follows the code block's output flag, so a taken branch inside a
 				// non-output code block still stays silent.
-				suppressOutput = _codeBlock.output;
+				suppressOutput = _codeBlock.codeBlock;
 				suppressParsing = false;
 			}
 			else
@@ -390,7 +390,7 @@ namespace Evvitor.Plugin.Document.Scapi
 			// The When block is already popped, so Peek returns the enclosing Choose, and its
 			// SkipContent decides whether parsing stays suppressed after this branch.
 			suppressParsing = _blockStack.Peek().SkipContent;  // '_blockStack.Push' has yet not be performed
-			suppressOutput = suppressParsing || _codeBlock.output;  // suppressing outer parsing implies suppressing output in the current context; the current context can be of type 'else' or 'otherwise' or 'switch'
+			suppressOutput = suppressParsing || _codeBlock.codeBlock;  // suppressing outer parsing implies suppressing output in the current context; the current context can be of type 'else' or 'otherwise' or 'switch'
 		}
 		#endregion when block
 
@@ -511,7 +511,7 @@ namespace Evvitor.Plugin.Document.Scapi
 			if (!ifBlock.MatchFound && !ifBlock.OuterSkipContent)
 			{
 				ifBlock.MarkMatchFound();
-				suppressOutput = _codeBlock.output;
+				suppressOutput = _codeBlock.codeBlock;
 				suppressParsing = false;
 			}
 			else

@@ -1,0 +1,141 @@
+using System;
+using System.Collections;
+
+namespace Evvitor.Plugin.Document.Scapi
+{
+    public sealed partial class Interpreter
+    {
+        #region choose and foreach blocks
+
+        /// <summary>
+        /// Opens a choose block. Its own content, outside its when and otherwise branches, is skipped;
+        /// the state before the block is kept in the block and restored by chooseend.
+        /// </summary>
+        /// <param name="callDepth">The call depth.</param>
+        /// <param name="suppressOutput">if set to <c>true</c> [suppress output].</param>
+        /// <param name="suppressParsing">if set to <c>true</c> [suppress parsing].</param>
+        /// <exception cref="System.InvalidOperationException"></exception>
+        private void __choose(int callDepth, ref bool suppressOutput, ref bool suppressParsing)
+        {
+            // Like its branches, a choose only stands at the top level of a tag.
+            if (callDepth > 0)
+            {
+                throw new InvalidOperationException();
+            }
+
+            this._blockStack.Push(new Choose(suppressParsing, this.CountChooseStatements++));
+            suppressParsing = this._blockStack.Peek().SkipContent;
+            suppressOutput = suppressParsing || this._codeBlock.codeBlock;
+        }
+
+        /// <summary>
+        /// Closes a choose block and returns to the state before it.
+        /// </summary>
+        /// <param name="callDepth">The call depth.</param>
+        /// <param name="suppressOutput">if set to <c>true</c> [suppress output].</param>
+        /// <param name="suppressParsing">if set to <c>true</c> [suppress parsing].</param>
+        /// <exception cref="System.InvalidOperationException"></exception>
+        private void __chooseend(int callDepth, ref bool suppressOutput, ref bool suppressParsing)
+        {
+            if (callDepth > 0)
+            {
+                throw new InvalidOperationException();
+            }
+
+            var poppedObj = this._blockStack.Pop();
+            if (!(poppedObj is Choose choose))
+            {
+                throw new InvalidOperationException(GetInvalidStackMessage("chooseend", "choose", poppedObj));
+            }
+
+            suppressParsing = choose.OuterSkipContent;
+            suppressOutput = suppressParsing || this._codeBlock.codeBlock;
+        }
+
+        /// <summary>
+        /// Opens a loop over the elements of the second parameter: the variable of the first parameter
+        /// takes the first element, and the content up to foreachend follows. An empty or missing list,
+        /// or a loop in skipped content, skips the content once.
+        /// </summary>
+        /// <param name="variableReference">The loop variable (first parameter).</param>
+        /// <param name="parameterValues">The parameter values; the second one is the list.</param>
+        /// <param name="callDepth">The call depth.</param>
+        /// <param name="currentPosition">The position of the foreach tag, where each further pass starts.</param>
+        /// <param name="suppressOutput">if set to <c>true</c> [suppress output].</param>
+        /// <param name="suppressParsing">if set to <c>true</c> [suppress parsing].</param>
+        /// <exception cref="System.InvalidOperationException"></exception>
+        /// <exception cref="System.ArgumentException">The number of arguments must be 2.</exception>
+        private void __foreach(
+            Parser.ParsedTemplate.VariableReference variableReference,
+            object[] parameterValues,
+            int callDepth,
+            int currentPosition,
+            ref bool suppressOutput,
+            ref bool suppressParsing)
+        {
+            if (callDepth > 0)
+            {
+                throw new InvalidOperationException();
+            }
+
+            if (parameterValues.Length != 2 || variableReference == null)
+            {
+                throw new ArgumentException("The number of arguments must be 2: a variable and a list. (foreach)");
+            }
+
+            // A text is a single value here, not a sequence of characters.
+            var elements = parameterValues[1] is string ? new[] { parameterValues[1] } : parameterValues[1] as IEnumerable;
+            var loop = new Loop(currentPosition, suppressParsing, variableReference.Name, elements ?? new object[0], this.CountLoopStatements++);
+            this._blockStack.Push(loop);
+            if (loop.MoveNext())
+            {
+                SetVariableValue(loop.ReferenceName, loop.Current);
+            }
+
+            suppressParsing = loop.SkipContent;
+            suppressOutput = suppressParsing || this._codeBlock.codeBlock;
+        }
+
+        /// <summary>
+        /// Ends a pass of the innermost loop: with a further element the template goes on after its
+        /// foreach tag, otherwise the loop is closed, its variable dropped and the enclosing state
+        /// restored.
+        /// </summary>
+        /// <param name="callDepth">The call depth.</param>
+        /// <param name="currentPosition">The position in the template; set back to the foreach tag for a further pass.</param>
+        /// <param name="suppressOutput">if set to <c>true</c> [suppress output].</param>
+        /// <param name="suppressParsing">if set to <c>true</c> [suppress parsing].</param>
+        /// <exception cref="System.InvalidOperationException"></exception>
+        private void __foreachend(int callDepth, ref int currentPosition, ref bool suppressOutput, ref bool suppressParsing)
+        {
+            if (callDepth > 0)
+            {
+                throw new InvalidOperationException();
+            }
+
+            var topObj = this._blockStack.Count > 0 ? this._blockStack.Peek() : null;
+            if (!(topObj is Loop loop))
+            {
+                throw new InvalidOperationException(GetInvalidStackMessage("foreachend", "foreach", topObj));
+            }
+
+            if (loop.MoveNext())
+            {
+                SetVariableValue(loop.ReferenceName, loop.Current);
+                // The interpreter moves on by one element, to the element after the foreach tag.
+                currentPosition = loop.StartPosition;
+                suppressParsing = loop.SkipContent;
+            }
+            else
+            {
+                this._blockStack.Pop();
+                DropVariable(loop.ReferenceName);
+                suppressParsing = this._blockStack.Count > 0 && this._blockStack.Peek().SkipContent;
+            }
+
+            suppressOutput = suppressParsing || this._codeBlock.codeBlock;
+        }
+
+        #endregion choose and foreach blocks
+    }
+}
