@@ -1,5 +1,10 @@
 using System;
 using System.Collections;
+using System.Linq;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.BusinessObjects;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Method;
 
 namespace Evvitor.Plugin.Document.Scapi
 {
@@ -137,5 +142,59 @@ namespace Evvitor.Plugin.Document.Scapi
         }
 
         #endregion choose and foreach blocks
+
+        #region attribute functions
+
+        /// <summary>
+        /// attribute(entity, attributeType[, default][, tableNestingLevel]): the value of the entity's
+        /// attribute (a proxy stands for its primary entity) in the interpreter culture, as it is
+        /// displayed; an empty value gives the default text (empty without one).
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>The display value of the attribute.</returns>
+        /// <exception cref="System.ArgumentException">The number of arguments must be at least 2.</exception>
+        private object __attribute(object[] parameterValues)
+        {
+            if (parameterValues.Length < 2)
+            {
+                throw new ArgumentException("The number of arguments must be at least 2. (" + "__attribute".Substring(2) + ")");
+            }
+
+            var entity = parameterValues[0] as IEntity ?? (parameterValues[0] as ProxyBase)?.PrimaryEntity;
+            if (entity == null)
+            {
+                throw new ArgumentException("First parameter is null or can't be converted to IEntity. (" + "__attribute".Substring(2) + ")");
+            }
+
+            var attributeTypeName = parameterValues[1] as string;
+            if (attributeTypeName == null)
+            {
+                throw new ArgumentException("Second parameter (attributeTypeName) is null or can't be converted to string. (" + "__attribute".Substring(2) + ")");
+            }
+
+            // As with property: a text third parameter is the default value; the first whole number
+            // after the attribute type is the table nesting level.
+            var defaultValue = parameterValues.Length > 2 ? parameterValues[2] as string ?? string.Empty : string.Empty;
+            var tableNestingLevel = parameterValues.Skip(2).OfType<int>().FirstOrDefault();
+
+            var method = FallbackMethod ?? entity.Storage.GetFromApplicationLayerStorage(als => als.Context.Method);
+            IAttributeType attributeType = null;
+            method?.AttributeTypes.TryGetValue(attributeTypeName, out attributeType);
+
+            object retVal = GetPropertyValueForDisplay(entity, attributeType, entity.GetAttributeValue(attributeTypeName, Culture), tableNestingLevel);
+            if (retVal == null || retVal is string && string.IsNullOrEmpty((string)retVal))
+            {
+                retVal = defaultValue;
+            }
+
+            if (retVal is string cast)
+            {
+                retVal = RtfReplaceForNonWesternCultures(cast, Culture);
+            }
+
+            return retVal;
+        }
+
+        #endregion attribute functions
     }
 }

@@ -1,0 +1,115 @@
+using System;
+using System.Collections;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Evvitor;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Plugin.Document;
+using Evvitor.Plugin.Document.Importer;
+using Evvitor.Plugin.Document.Scapi;
+using Evvitor.Plugin.MemoryStorage;
+using Xunit;
+
+namespace Evvitor.Tests
+{
+    // The Scapi parser and the interpreter's Run are internal to the web assembly; they are reached by name.
+    public class ScapiTests
+    {
+        private const string Template =
+            @"{\rtf1{\fonttbl{\f0 Arial;}}<% context($item, ""Item"") %>Name: {\b <%= $item %>}; " +
+            @"Description: <%= attribute($item, ""AT_DESC"", ""none"") rp %>\par " +
+            @"<% foreach($part, stringsplit(""a;b"", "";"")) %>[<%= $part %>]<% foreachend %>}";
+
+        private static readonly Assembly Web = typeof(Interpreter).Assembly;
+
+        // A template becomes raw RTF and tags; the context tag names the variable and class the exporter reads.
+        [Fact]
+        public void OwnTemplate_IsParsedIntoRawRtfAndTags()
+        {
+            var template = Parse(Template, out var errors);
+
+            Assert.Empty(errors);
+            Assert.Equal("$item", Get(template, "ContextName"));
+            Assert.Equal("Item", Get(template, "ContextClass").ToString());
+            var elements = ((IEnumerable)Get(template, "Elements")).Cast<object>().ToList();
+            Assert.Equal(
+                new[] { "RawRtf", "ExecTag", "RawRtf", "EchoTag", "RawRtf", "EchoTag", "RawRtf", "ExecTag", "RawRtf", "EchoTag", "RawRtf", "ExecTag", "RawRtf" },
+                elements.Select(e => e.GetType().Name));
+            Assert.Equal(@"attribute($item, ""AT_DESC"", ""none"") rp", Call(elements[5], "ToStringRepresentation"));
+            Assert.Equal(new[] { @"\f0 Arial;" }, (IEnumerable)Get(template, "FontTableEntries"));
+        }
+
+        // A tag that breaks off is refused; the error names the line and column of the token where it broke.
+        [Fact]
+        public void BrokenTag_IsRefusedWithItsPlace()
+        {
+            var template = Parse("{\\rtf1 a\n<% foo(1, %>}", out var errors);
+
+            Assert.Null(template);
+            var error = Assert.Single(errors.Cast<object>());
+            Assert.Equal(2, Get(error, "Line"));
+            Assert.Equal(10, Get(error, "Column"));
+            Assert.StartsWith("Syntax error, unexpected TagEnd", (string)Get(error, "Message"));
+        }
+
+        // The template run for an entity writes its name and an attribute, drops the flagged paragraph and repeats the loop.
+        [Fact]
+        public void OwnTemplate_IsInterpretedForAnEntity()
+        {
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            var item = storage.CreateTransientItem(ItemKind.Object);
+            item.Type = "OT_FUNC";
+            item.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, "Check order");
+            item.SetAttributeValue("AT_DESC", CultureInfo.InvariantCulture, "Checks the order");
+            storage.StoreWithDependencies(item);
+
+            var template = Parse(Template, out _);
+            var output = new MemoryStream();
+            using (var writer = new StreamWriter(output))
+            {
+                var run = typeof(Interpreter).GetMethods(BindingFlags.Static | BindingFlags.NonPublic)
+                    .Single(m => m.Name == "Run" && m.GetParameters().Any(p => p.ParameterType == typeof(StreamWriter)));
+                run.Invoke(null, new object[] { null, template, item, writer, new EvvitorDocumentExporter.ExportSettings(null), null });
+            }
+
+            var rtf = Encoding.UTF8.GetString(output.ToArray());
+            Assert.Contains(@"Name: {\b Check order}; Description: Checks the order[a][b]}", rtf);
+        }
+
+        // Both document plugins are created through the plugin registry, which refuses them without the "dx" and "di" features.
+        [Fact]
+        public void DocumentPlugins_AreRefusedWithoutLicence()
+        {
+            PluginManager.RegisterPlugin(typeof(EvvitorDocumentExporter));
+            PluginManager.RegisterPlugin(typeof(EvvitorDocumentImporter));
+
+            Assert.Null(PluginManager.GetInstance().Plugins["EvvitorDocumentExporter"].GetInstance());
+            Assert.Null(PluginManager.GetInstance().Plugins["EvvitorDocumentImporter"].GetInstance());
+        }
+
+        private static object Parse(string rtf, out IList errors)
+        {
+            var parse = Web.GetType("Evvitor.Plugin.Document.Scapi.Parser", true)
+                .GetMethods(BindingFlags.Static | BindingFlags.NonPublic)
+                .Single(m => m.Name == "ParseTemplate" && m.GetParameters()[0].ParameterType == typeof(Stream));
+            var arguments = new object[] { new MemoryStream(Encoding.ASCII.GetBytes(rtf)), "own.rtf", CultureInfo.InvariantCulture, null };
+            var template = parse.Invoke(null, arguments);
+            errors = (IList)arguments[3];
+            return template;
+        }
+
+        private static object Get(object target, string name) =>
+            target.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(target);
+
+        private static object Call(object target, string name) =>
+            target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(target, null);
+    }
+}
