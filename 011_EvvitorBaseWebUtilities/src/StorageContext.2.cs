@@ -48,8 +48,7 @@ namespace Evvitor.Base.WebUtilities
 		private bool _isApplyingTemplate;
 		private bool _isCompiling;
 		/// <summary>
-		/// Never assigned in the code shown; Compile locks on it, and after Dispose it is null
-		/// again.
+		/// Compile locks on it; after Dispose it is null again.
 		/// </summary>
 		private object _isCompilingChangeLock;
 		private bool? _isValid;
@@ -97,6 +96,8 @@ namespace Evvitor.Base.WebUtilities
 			: base(null)
 		{
 			_isCompilingChangeLock = new object();
+			// Compile clears the cache at its end, so it has to exist before the first storage is set.
+			Cache = new AppCache();
 		}
 
 		#endregion Protected Constructors

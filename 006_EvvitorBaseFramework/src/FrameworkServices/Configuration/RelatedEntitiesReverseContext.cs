@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Xml.Serialization;
 using Evvitor.Base.Framework.BusinessObjects;
+using static Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
