@@ -196,5 +196,57 @@ namespace Evvitor.Plugin.Document.Scapi
         }
 
         #endregion attribute functions
+
+        #region entity functions
+
+        /// <summary>
+        /// entity(originKey): the entity that entitykey gave the origin key of, loaded from the
+        /// template's storage in the version the run sees (<see cref="EnsureCorrectVersionEntity" />);
+        /// null for an unknown key.
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>The entity or null.</returns>
+        /// <exception cref="System.ArgumentException">The number of arguments must be 1.</exception>
+        private object __entity(object[] parameterValues)
+        {
+            if (parameterValues.Length != 1)
+            {
+                throw new ArgumentException($"The number of arguments must be 1. ({nameof(__entity).Substring(2)})");
+            }
+
+            var originKey = parameterValues[0] as string;
+            if (string.IsNullOrWhiteSpace(originKey))
+            {
+                throw new ArgumentException($"First parameter is null or can't be converted to string. ({nameof(__entity).Substring(2)})");
+            }
+
+            var entity = ContextStorage?.LoadByOriginKey<IEntity>(originKey);
+            return entity == null || this._releaseCycleBehaviour == null ? entity : EnsureCorrectVersionEntity(entity);
+        }
+
+        /// <summary>
+        /// entitypathentities(entity): the entities on the root path of the entity's proxy in the
+        /// facet view that applies to it (<see cref="EntityRootPathElements" />), in the order of that path.
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>The entities of the root path; empty without a facet view.</returns>
+        /// <exception cref="System.ArgumentException">The number of arguments must be 1.</exception>
+        private object __entitypathentities(object[] parameterValues)
+        {
+            if (parameterValues.Length != 1)
+            {
+                throw new ArgumentException($"The number of arguments must be 1. ({nameof(__entitypathentities).Substring(2)})");
+            }
+
+            var entity = parameterValues[0] as IEntity ?? (parameterValues[0] as ProxyBase)?.PrimaryEntity;
+            if (entity == null)
+            {
+                throw new ArgumentException($"First parameter is null or can't be converted to IEntity. ({nameof(__entitypathentities).Substring(2)})");
+            }
+
+            return new ArrayList(EntityRootPathElements(entity).Select(proxy => proxy.PrimaryEntity).ToList());
+        }
+
+        #endregion entity functions
     }
 }
