@@ -63,8 +63,8 @@ namespace Evvitor.Web.Controllers
         /// <response code="400">Invalid request.</response>
         [Route("")]
         [HttpGet]
-        [SwaggerResponse(HttpStatusCode.OK, Description = "All API names will be returned. The operation was successful.")]
-        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "Invalid request.")]
+        [SwaggerResponse(HttpStatusCode.OK, null, Description = "All API names will be returned. The operation was successful.")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid request.")]
         public IHttpActionResult Get([OpenApiIgnore, ModelBinder(typeof(ApiContextBinder))] IContext context)
         {
             // A null context and an invalid context both give 400.

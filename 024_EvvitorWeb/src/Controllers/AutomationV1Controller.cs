@@ -33,8 +33,8 @@ namespace Evvitor.Web.Controllers
         [HttpGet]
         [Route("{runId}/result")]
         [NSwag.Annotations.SwaggerResponse(HttpStatusCode.OK, typeof(Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Element), Description = "The results of the automation task run are returned. If the task is still running (see status in the result here or status endpoint), the results may be in an intermediate state.")]
-        [NSwag.Annotations.SwaggerResponse(HttpStatusCode.BadRequest, Description = "Invalid request. Either the storage is not valid or there is no run id.")]
-        [NSwag.Annotations.SwaggerResponse(HttpStatusCode.NotFound, Description = "Resource not found. An automation task run with the given id does not exist.")]
+        [NSwag.Annotations.SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid request. Either the storage is not valid or there is no run id.")]
+        [NSwag.Annotations.SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Resource not found. An automation task run with the given id does not exist.")]
         public IHttpActionResult GetResult([NSwag.Annotations.OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))] IContext context, string runId)
         {
             if (!(context?.IsValid ?? false))

@@ -53,7 +53,7 @@ namespace Evvitor.Web.Controllers
 		/// </remarks>
 		[Route("")]
 		[HttpGet]
-		[SwaggerResponse(HttpStatusCode.OK, Description = "OK.", Type = typeof(BasicCollection<BasicElement>))]
+		[SwaggerResponse(HttpStatusCode.OK, null, Description = "OK.", Type = typeof(BasicCollection<BasicElement>))]
 		public IHttpActionResult Get(
 			[OpenApiIgnore]
 			[ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token,
@@ -98,8 +98,8 @@ namespace Evvitor.Web.Controllers
 		/// <returns>The action result.</returns>
 		[Route("{id:int}")]
 		[HttpGet]
-		[SwaggerResponse(HttpStatusCode.OK, Description = "OK.", Type = typeof(BasicElement))]
-		[SwaggerResponse(HttpStatusCode.NotFound, Description = "Element not found.", Type = typeof(BasicElement))]
+		[SwaggerResponse(HttpStatusCode.OK, null, Description = "OK.", Type = typeof(BasicElement))]
+		[SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Element not found.", Type = typeof(BasicElement))]
 		public IHttpActionResult GetById(
 			[OpenApiIgnore]
 			[ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token,

@@ -37,7 +37,7 @@ namespace Evvitor.Web.Controllers
         [HttpGet]
         [Route("{id}")]
         [NSwag.Annotations.SwaggerResponse(HttpStatusCode.OK, typeof(string), Description = "BPMN crated.")]
-        [NSwag.Annotations.SwaggerResponse(HttpStatusCode.BadRequest, Description = "Unable get BPMN.")]
+        [NSwag.Annotations.SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Unable get BPMN.")]
         public IHttpActionResult Export([NSwag.Annotations.OpenApiIgnore][ModelBinder(typeof(Binders.Api.ApiContextBinder))] ContextService.IStorageContext context, string id, int lcid = 0)
         {
             var entity = context != null ? FrameworkServices.Utilities.StorageUtility.LoadByOriginKey<IDiagram>(context.Storage, id) : null;
@@ -69,7 +69,7 @@ namespace Evvitor.Web.Controllers
         [HttpPost]
         [Route("")]
         [NSwag.Annotations.SwaggerResponse(HttpStatusCode.OK, typeof(ModelCollection<Element>), Description = "Process imported.")]
-        [NSwag.Annotations.SwaggerResponse(HttpStatusCode.BadRequest, Description = "Unable to import BPMN.")]
+        [NSwag.Annotations.SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Unable to import BPMN.")]
         public IHttpActionResult Import([NSwag.Annotations.OpenApiIgnore][ModelBinder(typeof(Binders.Api.ApiContextBinder))] ContextService.IStorageContext context, int lcid = 0)
         {
             if (!context.Rules.Facets.TryGetValue("Processes", out Facet processesFacet))

@@ -48,8 +48,8 @@ namespace Evvitor.Web.Controllers
 
         [Route("{id}")]
         [HttpDelete]
-        [SwaggerResponse(HttpStatusCode.NoContent, Description = "Element successfully deleted.")]
-        [SwaggerResponse(HttpStatusCode.NotFound, Description = "Element not found.")]
+        [SwaggerResponse(HttpStatusCode.NoContent, null, Description = "Element successfully deleted.")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Element not found.")]
         public IHttpActionResult Delete([OpenApiIgnore, ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token, string id)
         {
             ProxyBase proxy = token.FacetView.DataSource.GetProxy(token, id);

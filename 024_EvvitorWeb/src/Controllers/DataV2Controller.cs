@@ -125,8 +125,8 @@ namespace Evvitor.Web.Controllers
         /// <response code="204">Element successfully deleted.</response>
         /// <response code="404">Element not found.</response>
         [Route("{id}"), HttpDelete]
-        [SwaggerResponse(HttpStatusCode.NoContent, Description = "Element successfully deleted.")]
-        [SwaggerResponse(HttpStatusCode.NotFound, Description = "Element not found.")]
+        [SwaggerResponse(HttpStatusCode.NoContent, null, Description = "Element successfully deleted.")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Element not found.")]
         [SuppressMessage("Microsoft.Design", "CA1062: Validate arguments of public methods", Justification = "The binder makes the context token argument always correct, no need to validate it for null.")]
         public IHttpActionResult Delete([OpenApiIgnore][ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token, string id)
         {

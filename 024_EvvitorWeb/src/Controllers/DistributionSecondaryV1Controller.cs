@@ -45,8 +45,8 @@ namespace Evvitor.Web.Controllers
 
         
         [HttpPost]
-        [SwaggerResponse(HttpStatusCode.Accepted, Description = "Distribution in progress. Check the resource provided in the location header to get the status of the creation process.")]
-        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "Invalid request.")]
+        [SwaggerResponse(HttpStatusCode.Accepted, null, Description = "Distribution in progress. Check the resource provided in the location header to get the status of the creation process.")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid request.")]
         public async System.Threading.Tasks.Task<HttpResponseMessage> Distribute([OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))] IStorageContext context)
         {
             try

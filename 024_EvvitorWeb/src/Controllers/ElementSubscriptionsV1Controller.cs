@@ -33,7 +33,7 @@ namespace Evvitor.Web.Controllers
         [Route("{id}")]
         [HttpGet]
         [SwaggerResponse(HttpStatusCode.OK, typeof(SubscriptionInformationModel), Description = "OK.")]
-        [SwaggerResponse(HttpStatusCode.NotFound, Description = "Element not found.")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Element not found.")]
         public IHttpActionResult GetSubscribersOfElement([OpenApiIgnore, ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token, string id)
         {
             IEntity element = StorageUtility.LoadByOriginKey<IEntity>(token.Context.Storage, id);

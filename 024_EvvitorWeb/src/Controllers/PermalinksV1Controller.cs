@@ -38,7 +38,7 @@ namespace Evvitor.Web.Controllers
         [Route("")]
         [HttpPost]
         [SwaggerResponse(HttpStatusCode.OK, typeof(PermaLinkInfoModel), Description = "OK.")]
-        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "Invalid selection data.")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid selection data.")]
         public IHttpActionResult GetOrCreatePermaLink(
             [OpenApiIgnore][ModelBinder(typeof(ApiFacetViewSelectionBinder))]FacetViewSelection selection,
             [FromBody]PermaLinkCreationModel model,
@@ -69,7 +69,7 @@ namespace Evvitor.Web.Controllers
         [Route("")]
         [HttpGet]
         [SwaggerResponse(HttpStatusCode.OK, typeof(PermaLinkInfoModel), Description = "OK.")]
-        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "Invalid selection data.")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid selection data.")]
         public IHttpActionResult GetPermaLinkInfo(
             [OpenApiIgnore][ModelBinder(typeof(ApiFacetViewSelectionBinder))]FacetViewSelection selection,
             [FromUri]string facet, [FromUri]string view

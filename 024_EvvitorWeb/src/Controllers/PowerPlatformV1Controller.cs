@@ -62,9 +62,9 @@ namespace Evvitor.Web.Controllers
 		/// <param name="parentId">ID of the parent to create the element under, if applicable.</param>
 		/// <returns>The action result.</returns>
 		[HttpPost]
-		[SwaggerResponse(HttpStatusCode.OK, Description = "OK.", Type = typeof(PowerPlatformElement))]
-		[SwaggerResponse(HttpStatusCode.BadRequest, Description = "Element can't be created.", Type = null)]
-		[SwaggerResponse(HttpStatusCode.NotFound, Description = "Parent element not found.", Type = null)]
+		[SwaggerResponse(HttpStatusCode.OK, null, Description = "OK.", Type = typeof(PowerPlatformElement))]
+		[SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Element can't be created.", Type = null)]
+		[SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Parent element not found.", Type = null)]
 		public IHttpActionResult Create(
 			[OpenApiIgnore]
 			[ModelBinder(typeof(ApiContextBinder))] IContext context,
@@ -126,9 +126,9 @@ namespace Evvitor.Web.Controllers
 		/// <returns>The action result.</returns>
 		[Route("{id}")]
 		[HttpDelete]
-		[SwaggerResponse(HttpStatusCode.OK, Description = "Element deleted.", Type = null)]
-		[SwaggerResponse(HttpStatusCode.BadRequest, Description = "WebHook Service unavailable.", Type = null)]
-		[SwaggerResponse(HttpStatusCode.NotFound, Description = "WebHook not found.", Type = null)]
+		[SwaggerResponse(HttpStatusCode.OK, null, Description = "Element deleted.", Type = null)]
+		[SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "WebHook Service unavailable.", Type = null)]
+		[SwaggerResponse(HttpStatusCode.NotFound, null, Description = "WebHook not found.", Type = null)]
 		public IHttpActionResult Delete(
 			[OpenApiIgnore]
 			[ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token,
@@ -175,7 +175,7 @@ namespace Evvitor.Web.Controllers
 		/// </remarks>
 		[Route("")]
 		[HttpGet]
-		[SwaggerResponse(HttpStatusCode.OK, Description = "OK.", Type = typeof(PowerPlatformCollection<PowerPlatformElement>))]
+		[SwaggerResponse(HttpStatusCode.OK, null, Description = "OK.", Type = typeof(PowerPlatformCollection<PowerPlatformElement>))]
 		public IHttpActionResult Get(
 			[OpenApiIgnore]
 			[ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token,
@@ -224,8 +224,8 @@ namespace Evvitor.Web.Controllers
 		/// <returns>The action result.</returns>
 		[Route("{id}")]
 		[HttpGet]
-		[SwaggerResponse(HttpStatusCode.OK, Description = "OK.", Type = typeof(PowerPlatformElement))]
-		[SwaggerResponse(HttpStatusCode.NotFound, Description = "Element not found.", Type = typeof(PowerPlatformElement))]
+		[SwaggerResponse(HttpStatusCode.OK, null, Description = "OK.", Type = typeof(PowerPlatformElement))]
+		[SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Element not found.", Type = typeof(PowerPlatformElement))]
 		public IHttpActionResult GetById(
 			[OpenApiIgnore]
 			[ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token,
@@ -259,9 +259,9 @@ namespace Evvitor.Web.Controllers
 		/// <returns>The action result.</returns>
 		[Route("{id}")]
 		[HttpPost]
-		[SwaggerResponse(HttpStatusCode.OK, Description = "Element attribute changed.", Type = null)]
-		[SwaggerResponse(HttpStatusCode.BadRequest, Description = "Element unavailable.", Type = null)]
-		[SwaggerResponse(HttpStatusCode.NotFound, Description = "Element not found.", Type = null)]
+		[SwaggerResponse(HttpStatusCode.OK, null, Description = "Element attribute changed.", Type = null)]
+		[SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Element unavailable.", Type = null)]
+		[SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Element not found.", Type = null)]
 		public IHttpActionResult SetElementAttribute(
 			[OpenApiIgnore]
 			[ModelBinder(typeof(ApiContextBinder))] IContext context,

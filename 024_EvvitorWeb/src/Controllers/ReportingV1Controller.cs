@@ -44,20 +44,20 @@ namespace Evvitor.Web.Controllers
     [RoutePrefix("{storagecollection}/{tenant}/_api/v1/reporting")]
     [JsonConfigurationAttribute]
     [OpenApiTag(
-        tagName: "Reporting Api (Version 1)",
+        name: "Reporting Api (Version 1)",
         Description = "By using this API you can get reporting-related data of elements in Evvitor, including variants.",
         DocumentationDescription = "Documentation",
         DocumentationUrl = "https://docs.example/developer/rest-api/overview/reporting-api/",
         AddToDocument = true)]
     [OpenApiTag(
-        tagName: "MinofenInternalApi",
+        name: "MinofenInternalApi",
         AddToDocument = false)]
     public class ReportingV1Controller : ApiController
     {
         [Route("")]
         [HttpGet]
         [SwaggerResponse(HttpStatusCode.OK, typeof(Models.ReportingV1.Result), Description = "OK.")]
-        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "Invalid selection data.")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid selection data.")]
         public async Task<IHttpActionResult> GetAsync([OpenApiIgnore][ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token
                                       , [FromUri] string facet
                                       , [FromUri] int page
@@ -109,8 +109,8 @@ namespace Evvitor.Web.Controllers
         [Route("{id}")]
         [HttpGet]
         [SwaggerResponse(HttpStatusCode.OK, typeof(Models.ReportingV1.Result), Description = "OK.")]
-        [SwaggerResponse(HttpStatusCode.NotFound, Description = "Unknown ID.")]
-        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "Invalid selection data.")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Unknown ID.")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid selection data.")]
         public async Task<IHttpActionResult> GetByIdAsync([OpenApiIgnore][ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token
                                           , string id
                                           , [FromUri] bool lastVersionsOnly = false

@@ -56,10 +56,10 @@ namespace Evvitor.Web.Controllers
         /// <param name="id">Unique selection identifier.</param>
         [Route("{id:string}")]
         [HttpDelete]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, Description = "Invalid authorization")]
-        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "Invalid request")]
-        [SwaggerResponse(HttpStatusCode.NotFound, Description = "Item not found")]
-        [SwaggerResponse(HttpStatusCode.NoContent, Description = "Success")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Invalid authorization")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid request")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Item not found")]
+        [SwaggerResponse(HttpStatusCode.NoContent, null, Description = "Success")]
         public IHttpActionResult DeleteSelectionInfoItem([ModelBinder(typeof(ApiContextBinder))][OpenApiIgnore] IContext context, string id)
         {
             // Only requests authenticated as a EvvitorPrincipal may touch the selection store.
@@ -95,9 +95,9 @@ namespace Evvitor.Web.Controllers
         /// <param name="parameters">Select</param>
         [Route("{id:string}")]
         [HttpGet]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, Description = "Invalid authorization")]
-        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "Invalid request")]
-        [SwaggerResponse(HttpStatusCode.NotFound, Description = "Item not found")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Invalid authorization")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid request")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Item not found")]
         [SwaggerResponse(HttpStatusCode.OK, typeof(Base.Framework.Serialization.ProxyBaseSerialization.Models.ModelCollection<Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Element>), Description = "Success")]
         public IHttpActionResult GetElementsFromSelectionInfoItem([ModelBinder(typeof(ApiContextBinder))][OpenApiIgnore] IContext context, 
                                                                                                             string id,

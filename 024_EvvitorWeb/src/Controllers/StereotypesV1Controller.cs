@@ -34,7 +34,7 @@ namespace Evvitor.Web.Controllers
         [HttpPost]
         [SwaggerResponse(HttpStatusCode.OK, typeof(StereotypeModel), Description = "Stereotype successfully updated.")]
         [SwaggerResponse(HttpStatusCode.Created, typeof(StereotypeModel), Description = "Stereotype created.")]
-        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "Unable to create or update stereotype.")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Unable to create or update stereotype.")]
         public IHttpActionResult CreateOrUpdate(
             [OpenApiIgnore][ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token,
             [FromBody] StereotypeModel stereotypeModel)
@@ -63,8 +63,8 @@ namespace Evvitor.Web.Controllers
         /// <returns></returns>
         [Route("{id:guid}")]
         [HttpDelete]
-        [SwaggerResponse(HttpStatusCode.NoContent, Description = "Stereotype successfully deleted.")]
-        [SwaggerResponse(HttpStatusCode.NotFound, Description = "Stereotype not found.")]
+        [SwaggerResponse(HttpStatusCode.NoContent, null, Description = "Stereotype successfully deleted.")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Stereotype not found.")]
         public IHttpActionResult Delete([OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))] Evvitor.Base.Framework.Services.ContextService.IContext context, string id)
         {
             var item = context.Storage.LoadByOriginKey<IEntity>(id);
@@ -102,7 +102,7 @@ namespace Evvitor.Web.Controllers
         [Route("{id}")]
         [HttpGet]
         [SwaggerResponse(HttpStatusCode.OK, typeof(StereotypeModel), Description = "OK.")]
-        [SwaggerResponse(HttpStatusCode.NotFound, Description = "Stereotype not found.")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Stereotype not found.")]
         public IHttpActionResult GetById([OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))] Evvitor.Base.Framework.Services.ContextService.IContext context, string id)
         {
             var correlationId = ControllerHelpers.GetCorrelationId(Request);

@@ -43,8 +43,8 @@ namespace Evvitor.Web.Controllers
         [Route("")]
         [HttpPost]
         [SwaggerResponse(HttpStatusCode.Created, typeof(CreateStorageModel), Description = "Storage created.")]
-        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "Unable to create storage.")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, Description = "Unauthorized to create a new storage.")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Unable to create storage.")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Unauthorized to create a new storage.")]
         public IHttpActionResult Create(
             [OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))] IStorageCollectionContext? context,
             [FromBody] CreateStorageModel? model)
@@ -132,7 +132,7 @@ namespace Evvitor.Web.Controllers
         [Route("")]
         [HttpGet]
         [SwaggerResponse(HttpStatusCode.OK, typeof(ModelCollection<StorageModel>), Description = "OK.")]
-        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "Unable to get all storages.")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Unable to get all storages.")]
         public IHttpActionResult Get([OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))] IStorageCollectionContext? context)
         {
             if (context?.IsValid == false)

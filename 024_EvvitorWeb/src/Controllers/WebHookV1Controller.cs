@@ -32,8 +32,8 @@ namespace Evvitor.Web.Controllers
         /// </summary>
         [HttpPost]
         [SwaggerResponse(HttpStatusCode.OK, typeof(WebHookCreationResponse), Description = "WebHook creations successful.")]
-        [SwaggerResponse(HttpStatusCode.NotFound, Description = "WebHook not found.")]
-        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "Incorrect parameters passed.")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "WebHook not found.")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Incorrect parameters passed.")]
         public IHttpActionResult CreateWebHook([OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))]IContext context, [FromBody]WebHookModel model)
         {
             if (model == null)
@@ -96,9 +96,9 @@ namespace Evvitor.Web.Controllers
         /// </summary>
         [HttpDelete]
         [Route("{id}")]
-        [SwaggerResponse(HttpStatusCode.NoContent, Description = "WebHook successfully deleted.")]
-        [SwaggerResponse(HttpStatusCode.BadRequest, Description = "WebHook Service unavailable.")]
-        [SwaggerResponse(HttpStatusCode.NotFound, Description = "WebHook not found.")]
+        [SwaggerResponse(HttpStatusCode.NoContent, null, Description = "WebHook successfully deleted.")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "WebHook Service unavailable.")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "WebHook not found.")]
         public IHttpActionResult Delete([OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))]IContext context, string id)
         {
             if (string.IsNullOrWhiteSpace(id))
