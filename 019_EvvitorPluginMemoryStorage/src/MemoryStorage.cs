@@ -1391,7 +1391,6 @@ namespace Evvitor.Plugin.MemoryStorage
 		/// ("VolatileMemoryPrimaryKey:" and the 32 hex digits of its id); null for any other text or
 		/// an id this storage does not hold.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.Synchronized)]
 		public IPrimaryKey FromKeyString(string key)
 		{
 			const string prefix = "VolatileMemoryPrimaryKey:";
@@ -1400,7 +1399,11 @@ namespace Evvitor.Plugin.MemoryStorage
 				return null;
 			}
 
-			return this._storables.Keys.FirstOrDefault(k => k.InternalId == internalId);
+			// Storables are added under this lock (AddStorable).
+			lock (this._storables)
+			{
+				return this._storables.Keys.FirstOrDefault(k => k.InternalId == internalId);
+			}
 		}
 
 		/// <summary>
