@@ -178,58 +178,56 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
                 return;
             }
 
-            var template = GetTemplate(GetMailType(_participantMailType).SettingKey);
-            var mail = PrepareEmail(feedbackProxy, feedbackProxy.PrimaryEntity, template, null, user, culture);
-            if (mail == null)
-            {
-                return;
-            }
-
-            var serviceUrl = WebConfigurationManager.AppSettings["EvvitorCloudMailServiceUrl"];
-            if (string.IsNullOrWhiteSpace(serviceUrl))
-            {
-                LoggingUtility.LogException(new InvalidOperationException("No cloud mail service is configured (EvvitorCloudMailServiceUrl)."), 0,
-                    $"The feedback mail to {mail.MailAddress} was not sent.");
-                return;
-            }
-
-            var item = new CloudMailItem
-            {
-                ClientId = WebConfigurationManager.AppSettings["EvvitorOpsServiceClientId"],
-                ClientSecret = WebConfigurationManager.AppSettings["EvvitorOpsServiceClientSecret"],
-                Data = new List<CloudMailData>
-                {
-                    new CloudMailData
-                    {
-                        Subject = mail.Subject,
-                        BodyHTML = mail.HtmlMessage,
-                        BodyPlaintext = mail.PlainTextMessage,
-                        Recipient = new CloudMailRecipient
-                        {
-                            EmailAddress = mail.MailAddress,
-                            Name = mail.RecipientName,
-                            PreferredDataCultureLCID = mail.PreferredCultureLcid
-                        }
-                    }
-                }
-            };
-
             try
             {
+                // Runs on its own task, so every failure, building the mail too, is logged here.
+                var template = GetTemplate(GetMailType(_participantMailType).SettingKey);
+                var mail = PrepareEmail(feedbackProxy, feedbackProxy.PrimaryEntity, template, null, user, culture);
+                if (mail == null)
+                {
+                    return;
+                }
+
+                var serviceUrl = WebConfigurationManager.AppSettings["EvvitorCloudMailServiceUrl"];
+                if (string.IsNullOrWhiteSpace(serviceUrl))
+                {
+                    throw new InvalidOperationException($"No cloud mail service is configured (EvvitorCloudMailServiceUrl); the mail to {mail.MailAddress} was not sent.");
+                }
+
+                var item = new CloudMailItem
+                {
+                    ClientId = WebConfigurationManager.AppSettings["EvvitorOpsServiceClientId"],
+                    ClientSecret = WebConfigurationManager.AppSettings["EvvitorOpsServiceClientSecret"],
+                    Data = new List<CloudMailData>
+                    {
+                        new CloudMailData
+                        {
+                            Subject = mail.Subject,
+                            BodyHTML = mail.HtmlMessage,
+                            BodyPlaintext = mail.PlainTextMessage,
+                            Recipient = new CloudMailRecipient
+                            {
+                                EmailAddress = mail.MailAddress,
+                                Name = mail.RecipientName,
+                                PreferredDataCultureLCID = mail.PreferredCultureLcid
+                            }
+                        }
+                    }
+                };
+
                 using (var client = new HttpClient())
                 using (var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(item), Encoding.UTF8, "application/json"))
                 {
                     var response = await client.PostAsync(serviceUrl, content).ConfigureAwait(false);
                     if (!response.IsSuccessStatusCode)
                     {
-                        LoggingUtility.LogException(new HttpRequestException($"The cloud mail service answered {(int)response.StatusCode} {response.ReasonPhrase}."), 0,
-                            $"The feedback mail to {mail.MailAddress} was not sent.");
+                        throw new HttpRequestException($"The cloud mail service answered {(int)response.StatusCode} {response.ReasonPhrase}; the mail to {mail.MailAddress} was not sent.");
                     }
                 }
             }
             catch (Exception ex)
             {
-                LoggingUtility.LogException(ex, 0, $"The feedback mail to {mail.MailAddress} was not sent.");
+                LoggingUtility.LogException(ex, 0, "A feedback mail could not be handed to the cloud mail service.");
             }
         }
 
@@ -449,8 +447,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
         }
 
         /// <summary>
-        /// Sends the mail over SMTP: the plain text as body and the HTML, with its inline
-        /// resources, as alternative view. Failures are logged and give false.
+        /// Sends the mail over SMTP with the plain text and the HTML as alternative views. Failures
+        /// are logged and give false.
         /// </summary>
         private bool Send(BaseMail mail)
         {
@@ -484,26 +482,23 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
                     message.To.Add(new MailAddress(mail.MailAddress, mail.RecipientName));
                     message.Subject = mail.Subject;
                     message.SubjectEncoding = Encoding.UTF8;
-                    message.BodyEncoding = Encoding.UTF8;
 
-                    if (string.IsNullOrWhiteSpace(mail.PlainTextMessage))
+                    // Both texts go as alternative views, the plain text first; the HTML carries
+                    // its inline resources.
+                    if (!string.IsNullOrWhiteSpace(mail.PlainTextMessage))
                     {
-                        message.Body = mail.HtmlMessage;
-                        message.IsBodyHtml = true;
+                        message.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(mail.PlainTextMessage, Encoding.UTF8, MediaTypeNames.Text.Plain));
                     }
-                    else
-                    {
-                        message.Body = mail.PlainTextMessage;
-                        if (!string.IsNullOrWhiteSpace(mail.HtmlMessage))
-                        {
-                            var htmlView = AlternateView.CreateAlternateViewFromString(mail.HtmlMessage, Encoding.UTF8, MediaTypeNames.Text.Html);
-                            foreach (var (contentId, mediaType, data) in mail.Resources)
-                            {
-                                htmlView.LinkedResources.Add(new LinkedResource(new System.IO.MemoryStream(data), mediaType) { ContentId = contentId });
-                            }
 
-                            message.AlternateViews.Add(htmlView);
+                    if (!string.IsNullOrWhiteSpace(mail.HtmlMessage))
+                    {
+                        var htmlView = AlternateView.CreateAlternateViewFromString(mail.HtmlMessage, Encoding.UTF8, MediaTypeNames.Text.Html);
+                        foreach (var (contentId, mediaType, data) in mail.Resources)
+                        {
+                            htmlView.LinkedResources.Add(new LinkedResource(new System.IO.MemoryStream(data), mediaType) { ContentId = contentId });
                         }
+
+                        message.AlternateViews.Add(htmlView);
                     }
 
                     client.Send(message);
