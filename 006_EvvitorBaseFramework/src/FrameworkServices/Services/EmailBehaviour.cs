@@ -241,10 +241,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
         private static string GetPlaceholder(string key) => key.StartsWith("[", StringComparison.Ordinal) ? key : "[" + key + "]";
 
         /// <summary>
-        /// Fills the placeholders the text uses, the element's own ones first, then the caller's,
-        /// which win over the element's; the element's values are HTML-encoded in HTML texts, the
-        /// caller's are taken as they come (links and lists are HTML already). Attribute
-        /// placeholders left ([AT_NAME], ...) take the element's attribute values.
+        /// Fills the placeholders the text uses, the caller's first, so they win over the
+        /// element's own ones; the element's values are HTML-encoded in HTML texts, the caller's
+        /// are taken as they come (links and lists are HTML already). Attribute placeholders left
+        /// ([AT_NAME], ...) take the element's attribute values.
         /// </summary>
         private static string Fill(string text, ProxyBase proxy, IDictionary<string, Func<CultureInfo, string>> ownReplacements,
             IDictionary<string, Func<CultureInfo, string>> additionalTextReplacements, CultureInfo culture, bool isHtml)
@@ -259,18 +259,21 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
                 text = XmlDeclaration.Replace(text, string.Empty);
             }
 
-            var replacements = new Dictionary<string, Func<CultureInfo, string>>();
-            foreach (var replacement in ownReplacements)
-            {
-                replacements[replacement.Key] = isHtml ? c => WebUtility.HtmlEncode(replacement.Value(c)) : replacement.Value;
-            }
-
+            // The caller's placeholders go first: a feature block keeps its literal key until it is
+            // replaced, and the element's placeholders inside the kept content are filled after it.
+            var replacements = new List<KeyValuePair<string, Func<CultureInfo, string>>>();
             if (additionalTextReplacements != null)
             {
                 foreach (var replacement in additionalTextReplacements)
                 {
-                    replacements[GetPlaceholder(replacement.Key)] = replacement.Value;
+                    replacements.Add(new KeyValuePair<string, Func<CultureInfo, string>>(GetPlaceholder(replacement.Key), replacement.Value));
                 }
+            }
+
+            foreach (var replacement in ownReplacements)
+            {
+                replacements.Add(new KeyValuePair<string, Func<CultureInfo, string>>(replacement.Key,
+                    isHtml ? c => WebUtility.HtmlEncode(replacement.Value(c)) : replacement.Value));
             }
 
             foreach (var replacement in replacements)
