@@ -16,7 +16,7 @@ namespace Evvitor.Plugin.MemoryStorage
         private string _validationError;
 
         [LocalizedDisplayName(typeof(Resources), "Filename")]
-        [DataType(Evvitor.Base.Framework.Method.AttributeDataType.String)]
+        [DataType(Evvitor.Base.Framework.Method.AttributeDataType.SingleLineText)]
         [UpdateSourceTrigger(UpdateSourceTriggerAttribute.Trigger.PropertyChanged)]
         public string Filename
         {
@@ -65,7 +65,7 @@ namespace Evvitor.Plugin.MemoryStorage
         }
 
         [LocalizedDisplayName(typeof(Resources), "ValidationError")]
-        [DataType(Evvitor.Base.Framework.Method.AttributeDataType.String)]
+        [DataType(Evvitor.Base.Framework.Method.AttributeDataType.SingleLineText)]
         [SpecializedSinglelineTextDataType(SpecializedSinglelineTextDataTypeAttribute.Type.Error)]
         public string ValidationError
         {

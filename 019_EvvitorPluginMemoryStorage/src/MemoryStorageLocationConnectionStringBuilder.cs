@@ -11,7 +11,7 @@ namespace Evvitor.Plugin.MemoryStorage
     public class MemoryStorageLocationConnectionStringBuilder : StorageConnectionStringBuilder
     {
         [LocalizedDisplayName(typeof(Resources), "Directory")]
-        [DataType(Evvitor.Base.Framework.Method.AttributeDataType.String)]
+        [DataType(Evvitor.Base.Framework.Method.AttributeDataType.SingleLineText)]
         [SpecializedSinglelineTextDataType(SpecializedSinglelineTextDataTypeAttribute.Type.FolderSelection)]
         [UpdateSourceTrigger(UpdateSourceTriggerAttribute.Trigger.PropertyChanged)]
         public string Directory
@@ -22,7 +22,7 @@ namespace Evvitor.Plugin.MemoryStorage
         }
 
         [LocalizedDisplayName(typeof(Resources), "Name")]
-        [DataType(Evvitor.Base.Framework.Method.AttributeDataType.String)]
+        [DataType(Evvitor.Base.Framework.Method.AttributeDataType.SingleLineText)]
         [UpdateSourceTrigger(UpdateSourceTriggerAttribute.Trigger.PropertyChanged)]
         public string Name
         {
