@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using Newtonsoft.Json;
-using Evvitor.Base.Framework.FrameworkServices.Logging;
 using Evvitor.Base.Framework.Utilities;
 
 namespace Evvitor.Base.Framework.Serialization.Distribution

@@ -3,7 +3,6 @@ using DorlaNia.Common.AmlSerialization;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Logging;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations;
