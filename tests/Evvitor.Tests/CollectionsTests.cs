@@ -33,6 +33,35 @@ namespace Evvitor.Tests
             Assert.Empty(byKey);
         }
 
+        public class OrderedConfiguration
+        {
+            public OrderedConfiguration()
+            {
+                ByName = Items.CreateDictionary(s => s);
+            }
+
+            [System.Xml.Serialization.XmlArray("Items")]
+            [System.Xml.Serialization.XmlArrayItem("Item")]
+            public SyncableLinkedList<string> Items { get; } = new SyncableLinkedList<string>();
+
+            [System.Xml.Serialization.XmlIgnore]
+            public System.Collections.ObjectModel.ReadOnlyDictionary<string, string> ByName { get; }
+        }
+
+        // The configuration XML (rule sets, views, method) fills the get-only ordered lists
+        // through Add; the dictionaries made in the constructor must see those items.
+        [Fact]
+        public void SyncableLinkedList_FilledByTheXmlSerializer_FillsItsDictionary()
+        {
+            var xml = "<OrderedConfiguration><Items><Item>Process</Item><Item>Function</Item></Items></OrderedConfiguration>";
+            var serializer = new System.Xml.Serialization.XmlSerializer(typeof(OrderedConfiguration));
+
+            var configuration = (OrderedConfiguration)serializer.Deserialize(new System.IO.StringReader(xml));
+
+            Assert.Equal(new[] { "Process", "Function" }, configuration.Items.ToArray());
+            Assert.True(configuration.ByName.ContainsKey("function"));
+        }
+
         // Customizations sort group items in with AddBefore/AddAfter and walk the nodes.
         [Fact]
         public void SyncableLinkedList_AddBeforeAndAfterKeepTheOrderSeenThroughTheNodes()
