@@ -48,8 +48,7 @@ namespace Evvitor.Base.WebUtilities
 		private bool _isApplyingTemplate;
 		private bool _isCompiling;
 		/// <summary>
-		/// Never assigned in the code shown; Compile locks on it, and after Dispose it is null
-		/// again.
+		/// Compile locks on it; after Dispose it is null again.
 		/// </summary>
 		private object _isCompilingChangeLock;
 		private bool? _isValid;
@@ -89,6 +88,16 @@ namespace Evvitor.Base.WebUtilities
 			: this()
 		{
 			StorageProvider = provider ?? throw new ParameterException(nameof(provider), ".ctor");
+		}
+
+		/// <summary> Initializes a new instance of the <see cref="StorageContext" /> class without a storage provider (the system administration context). </summary>
+		/// <remarks> Outside a request no base URL is known, so EvvitorWebAppUrl starts with the collection part, as for FixedContext. </remarks>
+		protected StorageContext()
+			: base(null)
+		{
+			_isCompilingChangeLock = new object();
+			// Compile clears the cache at its end, so it has to exist before the first storage is set.
+			Cache = new AppCache();
 		}
 
 		#endregion Protected Constructors

@@ -7,6 +7,7 @@ using System.Collections.ObjectModel;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
+using static Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
