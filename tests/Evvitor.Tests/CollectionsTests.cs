@@ -136,6 +136,19 @@ namespace Evvitor.Tests
             Assert.True(dictionary.ContainsKey(1));
         }
 
+        // The memory storage keeps its permission redirects as JSON of these collections.
+        [Fact]
+        public void ThreadsafeDictionaryOfConcurrentHashSets_ReadBackFromJson()
+        {
+            var permissions = new ThreadsafeDictionary<string, ConcurrentHashSet<(string OriginKey, int PermissionType)>>();
+            permissions.GetOrAdd("user", _ => new ConcurrentHashSet<(string, int)>()).Add(("e1", 2));
+
+            var json = Newtonsoft.Json.JsonConvert.SerializeObject(permissions);
+            var back = Newtonsoft.Json.JsonConvert.DeserializeObject<ThreadsafeDictionary<string, ConcurrentHashSet<(string OriginKey, int PermissionType)>>>(json);
+
+            Assert.Equal(("e1", 2), Assert.Single(back["user"]));
+        }
+
         [Fact]
         public void OrderedSet_KeepsTheFirstOrderAndDropsRepeats()
         {
