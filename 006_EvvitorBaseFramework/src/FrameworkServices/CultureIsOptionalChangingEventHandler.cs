@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using IEntity = Evvitor.Base.Framework.BusinessObjects.IEntity;
+using IEntity = Evvitor.Base.Framework.IEntity;
 
 namespace Evvitor.Base.Framework.FrameworkServices
 {

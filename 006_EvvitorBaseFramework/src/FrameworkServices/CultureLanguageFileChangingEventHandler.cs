@@ -8,7 +8,7 @@ using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Utilities;
 using IContext = Evvitor.Base.Framework.Services.ContextService.IContext;
 using IContextService = Evvitor.Base.Framework.Services.ContextService.IContextService;
-using IEntity = Evvitor.Base.Framework.BusinessObjects.IEntity;
+using IEntity = Evvitor.Base.Framework.IEntity;
 using Link = Evvitor.Base.Framework.Utilities.Link;
 using Strings = Evvitor.Base.Framework.FrameworkServices.Configuration.Localization.Strings;
 

@@ -11,7 +11,7 @@ using Evvitor.Base.Framework.Method;
 using IAttributeSelectionFilter = Evvitor.Base.Framework.Method.IAttributeSelectionFilter;
 using IContext = Evvitor.Base.Framework.Services.ContextService.IContext;
 using IContextService = Evvitor.Base.Framework.Services.ContextService.IContextService;
-using IEntity = Evvitor.Base.Framework.BusinessObjects.IEntity;
+using IEntity = Evvitor.Base.Framework.IEntity;
 using IEntityType = Evvitor.Base.Framework.Method.IEntityType;
 using Rules = Evvitor.Base.Framework.FrameworkServices.BusinessObjects.Rules;
 

@@ -16,7 +16,6 @@ using Evvitor.Base.Framework.FrameworkServices.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
  
-using static Evvitor.ExceptionHandlingUtility.ExceptionHandlingUtility;
 using static Evvitor.FormatUtility;
 using static System.String;
  

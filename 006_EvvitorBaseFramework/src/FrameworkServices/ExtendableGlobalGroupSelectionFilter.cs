@@ -1,5 +1,5 @@
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using IStorage = Evvitor.Base.Framework.Storage.IStorage;
+using IStorage = Evvitor.Base.Framework.IStorage;
 
 namespace Evvitor.Base.Framework.FrameworkServices
 {

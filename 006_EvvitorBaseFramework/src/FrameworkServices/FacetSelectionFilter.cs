@@ -13,7 +13,7 @@ using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
 
-using IEntity = Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer.IEntity;
+using IEntity = Evvitor.Base.Framework.IEntity;
 using ISelectableValue = Evvitor.Base.Framework.Method.ISelectableValue;
 
 namespace Evvitor.Base.Framework.FrameworkServices

@@ -9,7 +9,6 @@ using Evvitor.Base.Framework.Services.ContextService;
 using System;
 using System.Linq;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Attribute = Evvitor.Base.Framework.Method.Attribute;
 
 namespace Evvitor.Base.Framework.FrameworkServices
 {

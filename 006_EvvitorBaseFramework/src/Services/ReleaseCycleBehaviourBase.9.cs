@@ -16,7 +16,6 @@ using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
-using Context = Evvitor.Base.Framework.FrameworkServices.Context;
 
 namespace Evvitor.Base.Framework.Services
 {

@@ -73,6 +73,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
     /// this setting.
     /// </summary>
     public T GetInstance(IContext context = null) {
+      this.OnInstanceCreating();
       var type = this.GetImplementationType();
       if (type == null) {
         return default;
@@ -98,6 +99,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
         ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
         throw;
       }
+    }
+
+    /// <summary>
+    /// Called before each instance is created, so a derived setting can complete its settings first.
+    /// </summary>
+    protected virtual void OnInstanceCreating() {
     }
 
     /// <summary>

@@ -455,7 +455,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
     }
 
     /// <inheritdoc />
-    public override Method.KindType GetKind(Method.IMethod method, IEntity entity) {
+    public override Framework.Method.KindType GetKind(Framework.Method.IMethod method, IEntity entity) {
       var type = method.FindEntityType(entity);
       if (type == null) {
         return Kind;
@@ -639,7 +639,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
     }
 
     /// <inheritdoc />
-    public override bool IsOfKindType(Method.IMethod method, IEntity entity, Method.KindType kindType) {
+    public override bool IsOfKindType(Framework.Method.IMethod method, IEntity entity, Framework.Method.KindType kindType) {
       return method.ValidateAttributesOfKindType(entity, kindType, out _, null, RelationAttribute);
     }
 

@@ -24,7 +24,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 
 		#endregion
 
-		private Services.ContextService.IContext _context;
+		private Framework.Services.ContextService.IContext _context;
 		private IEntity _themeSettingsObject;
 		private IEntityType _themeSettingsType;
 
@@ -130,7 +130,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 		/// Must be called before values or files can be read; until then, or without a settings
 		/// record, every lookup yields the default.
 		/// </summary>
-		public void SetContext(Services.ContextService.IContext context)
+		public void SetContext(Framework.Services.ContextService.IContext context)
 		{
 			_context = context;
 			_themeSettingsObject = _context?.Storage?.LoadByOriginKey<IItem>(THEME_SETTINGS_ORIGINKEY);

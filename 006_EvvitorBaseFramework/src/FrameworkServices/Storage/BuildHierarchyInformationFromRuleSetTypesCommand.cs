@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using static Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations.BuildHierarchyInformationFromRuleSetTypes;
 
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage

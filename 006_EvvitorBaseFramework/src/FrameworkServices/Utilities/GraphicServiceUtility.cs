@@ -397,7 +397,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		/// <param name="diagram"> The diagram.</param>
 		/// <param name="requestedLayoutType"> Type of the requested layout.</param>
 		/// <returns> The already saved layout info or null; (In case of a utility error).</returns>
-		public static String GetSavedExternalLayout(IDiagram diagram, String requestedLayoutType, LayoutConfiguration.Orientation orientation)
+		public static String GetSavedExternalLayout(IDiagram diagram, String requestedLayoutType, Configuration.LayoutConfiguration.Orientation orientation)
 		{
 			if (diagram == null)
 				return null;

@@ -86,7 +86,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			return new EventLogForOriginKey(log, entityProxy.Storage.Context, entityProxy.OriginKey);
 		}
 
-		public static IEventLog ForContext(this IEventLog log, BusinessObjects.ProxyBase proxy)
+		public static IEventLog ForContext(this IEventLog log, Framework.BusinessObjects.ProxyBase proxy)
 		{
 			if (log == null) return null;
 

@@ -16,21 +16,7 @@ using Evvitor.Base.Framework.FrameworkServices.Storage;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Storage.Querying;
-using Evvitor.Base.Framework.Storage.Querying.Relational.ConstraintVisitors;
-using Evvitor.Base.Framework.Storage.Querying.Relational.ExpressionVisitors;
-using Evvitor.Base.Framework.Storage.Querying.Relational.Nodes;
-using Evvitor.Base.Framework.Storage.Querying.Relational.OrderNodes;
-using Evvitor.Base.Framework.Storage.Querying.Relational.OrderNodes.Visitors;
-using Evvitor.Base.Framework.Storage.Querying.Relational.Parsers;
-using Evvitor.Base.Framework.Storage.Querying.Relational.Queries;
-using Evvitor.Base.Framework.Storage.Querying.Relational.SelectNodes;
-using Evvitor.Base.Framework.Storage.Querying.Relational.Serialization;
-using Evvitor.Base.Framework.Storage.Querying.Relational.Tables;
-using Evvitor.Base.Framework.Storage.Querying.Relational.Visitors;
-using Evvitor.Base.Framework.Storage.Querying.Relational.WhereConstraintNodes;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Storage.Querying.Parsers;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities {
     /// <summary>

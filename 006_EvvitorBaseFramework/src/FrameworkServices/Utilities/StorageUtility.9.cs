@@ -323,7 +323,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             }
         }
 
-        public delegate bool SettingsProvider(Plugin plugin, ref string settings);
+        public delegate bool SettingsProvider(Plugins.Plugin plugin, ref string settings);
     }
 
     /// <summary>

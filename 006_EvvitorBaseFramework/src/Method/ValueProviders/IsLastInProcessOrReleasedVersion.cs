@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.Services;

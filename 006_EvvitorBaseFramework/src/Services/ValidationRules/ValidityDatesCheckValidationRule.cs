@@ -1,6 +1,7 @@
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor;
 using System;
 using System.Collections.Generic;

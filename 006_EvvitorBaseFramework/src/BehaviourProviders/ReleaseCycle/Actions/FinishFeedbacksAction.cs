@@ -4,6 +4,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 	using Configuration;
 	using Exceptions;
 	using FrameworkServices;
+	using FrameworkServices.Configuration;
 	using Services;
 
 	/// <summary>

@@ -5,6 +5,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 	using Configuration;
 	using Exceptions;
 	using FrameworkServices;
+	using FrameworkServices.Configuration;
 	using Services;
 	using System.Collections.Generic;
 	using System.Linq;

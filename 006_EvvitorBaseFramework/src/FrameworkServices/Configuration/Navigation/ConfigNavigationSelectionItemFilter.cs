@@ -2,6 +2,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation {
     using Rules;
     using Storage;
     using BusinessObjects;
+    using Framework.BusinessObjects;
     using Framework.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using System;

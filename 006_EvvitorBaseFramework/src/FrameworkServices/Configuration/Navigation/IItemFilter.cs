@@ -9,6 +9,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation
 	/// </summary>
 	public interface IItemFilter
 	{
-		IEnumerable<Scenario.Item> Filter( Scenario.Item item );
+		IEnumerable<Item> Filter( Item item );
 	}
 }

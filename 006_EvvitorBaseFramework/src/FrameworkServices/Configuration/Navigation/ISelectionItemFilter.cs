@@ -10,6 +10,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation
 	/// </summary>
 	public interface ISelectionItemFilter
 	{
-		IEnumerable<Scenario.Item> Filter( Scenario.Item item, FacetViewSelection selection );
+		IEnumerable<Item> Filter( Item item, FacetViewSelection selection );
 	}
 }

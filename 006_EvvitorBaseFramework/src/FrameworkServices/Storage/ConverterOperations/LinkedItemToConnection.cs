@@ -1,6 +1,7 @@
 #region
 
 using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.Method;
