@@ -161,9 +161,9 @@ namespace Evvitor.Base.Rendering.Converter
         /// Returns the layouts to render for the diagram: all available ones except the fixed
         /// layout, narrowed to the configured renderers when any are set.
         /// </summary>
-        private IDictionary<string, LayoutConfiguration.LayoutRef> GetRendererKeys(IDiagram diagram)
+        private IDictionary<string, Framework.FrameworkServices.Configuration.LayoutConfiguration.LayoutRef> GetRendererKeys(IDiagram diagram)
         {
-            var renderers = new Dictionary<string, LayoutConfiguration.LayoutRef>(
+            var renderers = new Dictionary<string, Framework.FrameworkServices.Configuration.LayoutConfiguration.LayoutRef>(
                 RenderingUtility.GetAvailableLayouts(diagram, _context));
 
             renderers.TryRemove(FIXED_RENDER_KEY);
@@ -197,7 +197,7 @@ namespace Evvitor.Base.Rendering.Converter
             var anythingConverted = false;
             foreach(var isInEditingMode in _allIsInEditingModes)
             foreach(CultureInfo culture in cultures)
-            foreach(LayoutConfiguration.LayoutRef rendererRef in this.GetRendererKeys(diagram).Values)
+            foreach(Framework.FrameworkServices.Configuration.LayoutConfiguration.LayoutRef rendererRef in this.GetRendererKeys(diagram).Values)
             {
                 string type = RenderingUtility.GetRelatedSvgAttributeType(rendererRef.Key, isInEditingMode);
                 string alreadyExistingValue = diagram.GetAttributeValue<string>(type, culture);

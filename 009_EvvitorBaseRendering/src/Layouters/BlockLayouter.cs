@@ -21,7 +21,7 @@ namespace Evvitor.Base.Rendering.Layouters
         private readonly int _spaceRight;
         private readonly int _spaceTop;
 
-        public BlockLayouter(FrameworkServices.Configuration.SettingsBase settings)
+        public BlockLayouter(Framework.FrameworkServices.Configuration.SettingsBase settings)
         {
             // Margins and gaps default to 60 left and top and 15 right and bottom when the setting
             // is absent.

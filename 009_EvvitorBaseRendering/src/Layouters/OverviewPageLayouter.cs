@@ -12,7 +12,7 @@ namespace Evvitor.Base.Rendering.Layouters
 {
     public class OverviewPageLayouter : IDiagramLayouter
     {
-        public OverviewPageLayouter(FrameworkServices.Configuration.SettingsBase settings) { }
+        public OverviewPageLayouter(Framework.FrameworkServices.Configuration.SettingsBase settings) { }
 
         /// <summary>
         /// Steps one cell to the right, wrapping to column 0 of the next row at columnCount.
