@@ -109,7 +109,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfigura
     /// <summary>
     /// Ties one Layout to a diagram type and adds per-type filters and role filters.
     /// </summary>
-    public class LayoutRef : TypeRef, ILocalizedDisplayName, IRoleFilters
+    public class LayoutRef : TypeRef, ILocalizedDisplayName, IRoleFilters, IFilters
     {
         [XmlAttribute("IsDefault")]
         [DefaultValue(false)]

@@ -1,0 +1,118 @@
+using System;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Evvitor.Base.Canvas;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Rendering;
+using Evvitor.Plugin.MemoryStorage;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Evvitor.Tests
+{
+    public class RenderingTests
+    {
+        // A diagram of a file storage: two shapes whose items are joined by a connection shape.
+        private sealed class Model
+        {
+            public FixedContext Context;
+            public IDiagram Diagram;
+            public IShape First;
+            public IShape Second;
+            public IShape Connection;
+        }
+
+        private static IShape AddShape(IStorage storage, IDiagram diagram, ItemKind kind, string itemType, PointF position, SizeF size)
+        {
+            var shape = storage.CreateTransientShape();
+            shape.Item = storage.CreateTransientItem(kind);
+            shape.Item.Type = itemType;
+            shape.Item.EnsureOriginKey();
+            shape.EnsureOriginKey();
+            shape.Diagram = diagram;
+            shape.Position = position;
+            shape.Size = size;
+            shape.IsVisible = true;
+            return shape;
+        }
+
+        private static Model BuildDiagram()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            var diagram = storage.CreateTransientDiagram();
+            diagram.Type = "MT_EEPC";
+            diagram.EnsureOriginKey();
+
+            var first = AddShape(storage, diagram, ItemKind.OBJ, "OT_FUNC", new PointF(100, 100), new SizeF(400, 200));
+            var second = AddShape(storage, diagram, ItemKind.OBJ, "OT_EVT", new PointF(100, 600), new SizeF(400, 200));
+            var connection = AddShape(storage, diagram, ItemKind.CXN, "CT_ACTIV_1", new PointF(300, 300), new SizeF(0, 300));
+            connection.Points = new[] { new PointF(300, 300), new PointF(300, 600) };
+            connection.AddSourceShape(first);
+            connection.AddTargetShape(second);
+
+            storage.StoreWithDependencies(new IStorable[] { diagram, first, second, connection });
+            return new Model { Context = new FixedContext(storage), Diagram = diagram, First = first, Second = second, Connection = connection };
+        }
+
+        // The way RestController.Render and EvvitorSvg render: LayoutingHelper.RenderToStream with the canvas of the extension.
+        private static string Render(Model model, string extension)
+        {
+            var token = new ContextToken(model.Context, Role.Viewer, null, null, null);
+            using (var stream = LayoutingHelper.RenderToStream(new LayoutingHelper.RenderParams
+            {
+                extension = extension,
+                diagram = model.Diagram,
+                culture = CultureInfo.InvariantCulture,
+                canvas = CanvasFactory.CreateCanvas(extension),
+                token = token,
+                usePrepare = false
+            }, model.Context.Method, out _))
+            {
+                Assert.NotNull(stream);
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
+
+        [Fact]
+        public void Diagram_RendersToSvg_WithItsShapesAndTheirConnection()
+        {
+            var model = BuildDiagram();
+
+            var svg = Render(model, "SVG");
+
+            Assert.StartsWith("<", svg.TrimStart());
+            Assert.Contains($"data-pz-shape-id=\"{model.First.OriginKey}\"", svg);
+            Assert.Contains($"data-pz-shape-id=\"{model.Second.OriginKey}\"", svg);
+            // The connection is drawn as a polyline through its own points.
+            Assert.Contains($"data-pz-shape-id=\"{model.Connection.OriginKey}\"", svg);
+            Assert.Contains("<polyline", svg);
+        }
+
+        [Fact]
+        public void Diagram_RendersToJson_WithItsShapes()
+        {
+            var model = BuildDiagram();
+
+            var json = JObject.Parse(Render(model, "JSON"));
+
+            Assert.Equal(model.Diagram.OriginKey, (string)json["key"]);
+            var itemIds = json["symbols"].Select(s => (string)s["ItemId"]).ToList();
+            Assert.Contains(model.First.Item.OriginKey, itemIds);
+            Assert.Contains(model.Second.Item.OriginKey, itemIds);
+        }
+
+        // A canvas name that is no known format falls back to the bitmap canvas.
+        [Fact]
+        public void UnknownFormat_GivesPngCanvas()
+        {
+            Assert.False(CanvasFactory.IsKnownFormat("XYZ"));
+            Assert.Equal("image/png", CanvasFactory.CreateCanvas("XYZ").ContentType);
+        }
+    }
+}
