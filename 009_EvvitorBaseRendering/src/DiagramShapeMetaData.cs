@@ -336,7 +336,7 @@ namespace Evvitor.Base.Rendering
             {
                 // Connectable objects and their containers get no metadata; shapes without an item
                 // are ignored.
-                if (shape?.Item == null || shape.Item.Kind.In(ItemKind.ConnectableObject, ItemKind.ConnectableObjectContainer))
+                if (shape?.Item == null || shape.Item.Kind.In(ItemKind.VersionContainer, ItemKind.ElementContainer))
                 {
                     return;
                 }

@@ -1702,7 +1702,7 @@ namespace Evvitor.Base.Rendering
                     #region render
                     switch (shape.Item.Kind)
                     {
-                        case ItemKind.Connection:
+                        case ItemKind.CXN:
                             ArrowheadInfo sourceArrow = shape.SourceArrow;
                             ArrowheadInfo targetArrow = shape.TargetArrow;
 
@@ -1714,7 +1714,7 @@ namespace Evvitor.Base.Rendering
                                 method, canvas, pens, rounding, diagram, forceDefaultMethodSymbols,
                                 shape.EnsureOriginKey().OriginKey);
                             break;
-                        case ItemKind.Shape:
+                        case ItemKind.GFX:
                             // Remove empty pens and brushes
                             pens = SanitizePens(pens, null, forceDefaultMethodSymbols);
 
@@ -1759,11 +1759,11 @@ namespace Evvitor.Base.Rendering
                                     break;
                             }
                             break;
-                        case ItemKind.Note:
+                        case ItemKind.TXT:
                             // Notes get a transparent box, so only their labels are visible.
                             symbol = canvas.CreateRectangle(shape.Position, shape.Size, SizeF.Empty, new PenInfo(null, 0f, Color.Transparent), new BrushInfo(null, null, Color.Transparent));
                             break;
-                        case ItemKind.Image:
+                        case ItemKind.OLE:
                             Metafile image = GetImage(shape);
 
                             if (image != null)

@@ -653,7 +653,7 @@ namespace Evvitor.Base.Rendering.Layouters
             foreach (var laneInfoKvp in lanes)
             {
                 var baseLane = renderDiagram.Storage.CreateTransientShape();
-                baseLane.Item = renderDiagram.Storage.CreateTransientItem(ItemKind.Shape);
+                baseLane.Item = renderDiagram.Storage.CreateTransientItem(ItemKind.GFX);
                 if (orientation == Orientation.Horizontal)
                 {
                     baseLane.Size = new SizeF(laneInfoKvp.Value.Width, dimension - 4);
@@ -697,7 +697,7 @@ namespace Evvitor.Base.Rendering.Layouters
                 temp12.Port = AttributeDisplayPort.Header;
                 temp12.FontStyle = MethodHelper.GetPersistentFontStyle(renderDiagram.Storage.GetFromApplicationLayerStorage((ApplicationLayerStorage als) => als.Context.Method), renderDiagram.Storage, "DarkOnLight");
                 var laneBackground = renderDiagram.Storage.CreateTransientShape();
-                laneBackground.Item = renderDiagram.Storage.CreateTransientItem(ItemKind.Shape);
+                laneBackground.Item = renderDiagram.Storage.CreateTransientItem(ItemKind.GFX);
                 laneBackground.Size = new SizeF(laneInfoKvp.Value.Size);
                 laneBackground.Position = new PointF(laneInfoKvp.Value.X, laneInfoKvp.Value.Y);
                 laneBackground.Pen = new PenInfo(DashStyle.Solid, 5, Color.White);
@@ -747,7 +747,7 @@ namespace Evvitor.Base.Rendering.Layouters
                 }
 
                 var primaryClusterShape = renderDiagram.Storage.CreateTransientShape();
-                primaryClusterShape.Item = renderDiagram.Storage.CreateTransientItem(ItemKind.Shape);
+                primaryClusterShape.Item = renderDiagram.Storage.CreateTransientItem(ItemKind.GFX);
                 // Band Z indices start at 5, above lane shapes and headers. The zIndexOffset keeps
                 // the diagram shapes above the bands.
                 primaryClusterShape.ZIndex = primaryClusterOffset + shapeNumber;
@@ -791,7 +791,7 @@ namespace Evvitor.Base.Rendering.Layouters
             // Only connections that join two clustered shapes are rerouted and kept.
             var connections = sortGraphicalShapes.Where(x =>
             {
-                if (x.Item.Kind == ItemKind.Connection)
+                if (x.Item.Kind == ItemKind.CXN)
                 {
                     if (x.GetSourceShapes().Any(y => shapeClusterInfos.ContainsKey(y.PrimaryKey)))
                     {

@@ -783,7 +783,7 @@ namespace Evvitor.Base.Rendering.Layouters
     private void CreateSimpleLane(ContextToken contextToken, IDiagramLayoutControlling diagram, LaneShape rowLane, RectangleF laneRect, int laneIndex, bool isHeader, Fixation fixation = Fixation.None)
     {
       var shape = diagram.Storage.CreateTransientShape();
-      shape.Item = diagram.Storage.CreateTransientItem(ItemKind.Lane).EnsureOriginKey();
+      shape.Item = diagram.Storage.CreateTransientItem(ItemKind.GFX).EnsureOriginKey();
       shape.Size = laneRect.Size;
       var evenColor = isHeader ? _headerLaneColor1 : _bodyLaneColor1;
       var oddColor = isHeader ? _headerLaneColor2 : _bodyLaneColor2;
