@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Logging;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization;
 using Evvitor.Base.Framework.Utilities;
@@ -336,7 +335,7 @@ namespace Evvitor.Base.Rendering
             {
                 // Connectable objects and their containers get no metadata; shapes without an item
                 // are ignored.
-                if (shape?.Item == null || shape.Item.Kind.In(ItemKind.ConnectableObject, ItemKind.ConnectableObjectContainer))
+                if (shape?.Item == null || shape.Item.Kind.In(ItemKind.VersionContainer, ItemKind.ElementContainer))
                 {
                     return;
                 }
