@@ -27,6 +27,7 @@ using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Services.Customizations;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
+using SystemValueGenerator = Evvitor.Base.Framework.Method.SystemValueGenerator;
 
 // ReSharper disable ArgumentsStyleLiteral
 // ReSharper disable PossibleMultipleEnumeration
@@ -1282,7 +1283,7 @@ namespace Evvitor
 				pluginOptions = new PluginOptions(context.EventLog ?? ExternalServices.SystemEventLog, null);
 			if (pluginOptions.EventLog == null)
 				pluginOptions.EventLog = context.EventLog ?? ExternalServices.SystemEventLog;
-			var fileBehaviour = context.Behaviours?.FileSystemBehaviour ?? new FileSystemBehaviour(context);
+			var fileBehaviour = context.Behaviours?.FileSystemBehaviour ?? new FileSystemBehaviour(context, null);
 
 			// When the path is a folder, the export is written to a file named by a random GUID
 			// and then added to the folder. A file protocol in the path keeps the temp file under
