@@ -180,7 +180,7 @@ namespace Evvitor.Base.Rendering
                     options["TailorIfModelIsEmpty"] = renderParams.properties.GetPropertyBoolean("TailorIfModelIsEmpty", true);
                 }
 
-                var renderer = layout?.Renderer?.GetInstance(context) ?? new StandardRenderer(null);
+                var renderer = layout?.Renderer?.GetInstance(context) ?? new StandardRenderer();
                 if (!renderer.Render(renderParams.canvas, renderParams.token, diagram, renderParams.culture, layout?.Renderer?.Providers, out layoutedDiagram, options))
                 {
                     return null;

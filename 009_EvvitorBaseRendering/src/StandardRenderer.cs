@@ -20,7 +20,7 @@ namespace Evvitor.Base.Rendering
     {
         readonly Dictionary<string, string> _options;
 
-        public StandardRenderer(Framework.FrameworkServices.Configuration.ProviderSetting<IRenderer> settings)
+        public StandardRenderer(Framework.FrameworkServices.Configuration.ProviderSetting<IRenderer> settings = null)
         {
             // Keys keep only the text after the "option." prefix. The prefix match ignores case,
             // so "Option.Foo" becomes "Foo". _options stays null when settings is null, and
