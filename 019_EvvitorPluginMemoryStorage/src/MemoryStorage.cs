@@ -33,7 +33,7 @@ namespace Evvitor.Plugin.MemoryStorage
 	/// A implementation of a <see cref="IStorage"/> inside a memory that can handle changes made by different thread-id's in the same system as transaction.
 	/// </summary>
 	[Serializable]
-	internal sealed class MemoryStorage : IStorageHierarchySupport
+	internal sealed class MemoryStorage : IStorageHierarchySupport, IStorageSaving
 	{
 		/// <summary>
 		/// The URI for the mappings
@@ -129,10 +129,10 @@ namespace Evvitor.Plugin.MemoryStorage
 		/// Keys are origin keys folded to lower case, so they match regardless of case, in line
 		/// with _originKeys.
 		/// </summary>
-		private RedirectSlaveToMasters<string> _permissionRedirects = RedirectSlaveToMasters<string>.Create(foldToLower: true)
+		private RedirectSlaveToMasters<string> _permissionRedirects = RedirectSlaveToMasters<string>.Create(concurrent: true)
 																						.ApplyKeyConverter(k => k, k => k?.ToLower());
 		private IStorageHierarchy _genericHierarchy;
-		private EntityUserPermissions<string> _permissions = EntityUserPermissions<string>.Create(foldToLower: true)
+		private EntityUserPermissions<string> _permissions = EntityUserPermissions<string>.Create(concurrent: true)
 																						 .ApplyKeyConverter(k => k, k => k?.ToLower());
 		private ObjectPartMappings _objectPartMappings;
 		/// <summary>
@@ -393,7 +393,7 @@ namespace Evvitor.Plugin.MemoryStorage
 				{
 					return this.HoldedPackage.Lock;
 				}
-				return StorageLockState.NoLockable;
+				return StorageLockState.Unknown;
 			}
 		}
 
@@ -1370,7 +1370,7 @@ namespace Evvitor.Plugin.MemoryStorage
 					if (this._permissions.TryGetValue(t, out var newUserPermissions))
 					{
 						finalpemrission = finalpemrission == null ?
-							newUserPermissions.AsReadOnlyWithFilter(userFilter).CreateMutableValueCopyLazy() :
+							newUserPermissions.AsReadOnlyWithFilter(userFilter).CreateMutableValueCopyLazy(false) :
 							finalpemrission.AggregateWith(newUserPermissions);
 					}
 				}
@@ -1384,6 +1384,26 @@ namespace Evvitor.Plugin.MemoryStorage
 			// A null result, not an empty table, means no specialized permissions exist for the
 			// entity or its masters.
 			return null;
+		}
+
+		/// <summary>
+		/// Gets the key of a loaded storable from the text of <see cref="IPrimaryKey.ToKeyString"/>
+		/// ("VolatileMemoryPrimaryKey:" and the 32 hex digits of its id); null for any other text or
+		/// an id this storage does not hold.
+		/// </summary>
+		public IPrimaryKey FromKeyString(string key)
+		{
+			const string prefix = "VolatileMemoryPrimaryKey:";
+			if (key == null || !key.StartsWith(prefix, StringComparison.Ordinal) || !Guid.TryParseExact(key.Substring(prefix.Length), "n", out var internalId))
+			{
+				return null;
+			}
+
+			// Storables are added under this lock (AddStorable).
+			lock (this._storables)
+			{
+				return this._storables.Keys.FirstOrDefault(k => k.InternalId == internalId);
+			}
 		}
 
 		/// <summary>
@@ -1658,7 +1678,7 @@ namespace Evvitor.Plugin.MemoryStorage
 				return false;
 			}
 
-			if (this.Lock != StorageLockState.Lockable)
+			if (this.Lock != StorageLockState.ReadWrite)
 			{
 				return false;
 			}
@@ -1835,7 +1855,7 @@ namespace Evvitor.Plugin.MemoryStorage
 
 			if (!this.IsInTransaction)
 			{
-				this.OnStorageChanged(new StorageChangedEventArgs(StorageChangedAction.Update, visitedDependencies.Values));
+				this.OnStorageChanged(new StorageChangedEventArgs(StorageChangedAction.Store, visitedDependencies.Values));
 			}
 		}
 
@@ -1863,7 +1883,7 @@ namespace Evvitor.Plugin.MemoryStorage
 		/// <exception cref="System.ArgumentNullException">UpdateHierachyNode</exception>
 		public bool UpdateHierarchy(IEntity parent, IEntity child, string hierarchyName)
 		{
-			return this._genericHierarchy.UpdateHierarchy(parent?.PrimaryKey, child?.PrimaryKey, hierarchyName);
+			return this._genericHierarchy.UpdateHierarchy(parent?.PrimaryKey, child?.PrimaryKey, hierarchyName, null);
 		}
 
 		/// <summary>
@@ -1881,7 +1901,7 @@ namespace Evvitor.Plugin.MemoryStorage
 			{
 				// Every current user is reset to the default holder, and the redirect is set to
 				// the entity itself. Users created later have no entry.
-				var permsForEntity = this._permissions.GetOrAdd(entity.OriginKey, (_) => UserPermissions<string>.Create(foldToLower: true));
+				var permsForEntity = this._permissions.GetOrAdd(entity.OriginKey, (_) => UserPermissions<string>.Create(concurrent: true));
 				foreach (var user in StorageFindEntitiesUtility.GetAllUsers(this).Select(x => x.OriginKey))
 				{
 					// In this context we can simply overwrite everything!
@@ -3370,7 +3390,7 @@ namespace Evvitor.Plugin.MemoryStorage
 				// No shapes
 				.Where(e => !(e is IShape))
 				// No file items
-				.Where(e => !(e is IItem) || ((e as IItem).Kind != ItemKind.File))
+				.Where(e => !(e is IItem) || ((e as IItem).Kind != ItemKind.OLE))
 				// No entities which are not relevant for relations
 				.Where(e => !(e is IFolder) && !(e is IFontStyle) && !(e is ILane))
 				.Select(u => u.OriginKey));
@@ -3704,7 +3724,7 @@ namespace Evvitor.Plugin.MemoryStorage
 			// "Proc.*ss.". Regex.Escape leaves double quotes alone, so a pattern wrapped in quotes
 			// is anchored here: "\"Order\"" becomes "^Order$". A lone quote is not treated as
 			// quoted.
-			if ((args.SearchPatternMode != SearchArgsFilterMode.NoFilterMode) && !string.IsNullOrEmpty(searchPattern) && searchPattern.StartsWith("\"", StringComparison.OrdinalIgnoreCase) && searchPattern.EndsWith("\"", StringComparison.OrdinalIgnoreCase) && searchPattern.Length > 1)
+			if ((args.SearchPatternMode != SearchArgsFilterMode.Ignore) && !string.IsNullOrEmpty(searchPattern) && searchPattern.StartsWith("\"", StringComparison.OrdinalIgnoreCase) && searchPattern.EndsWith("\"", StringComparison.OrdinalIgnoreCase) && searchPattern.Length > 1)
 			{
 				searchPattern = "^" + searchPattern.Substring(1, searchPattern.Length - 2) + "$";
 			}
@@ -3751,13 +3771,13 @@ namespace Evvitor.Plugin.MemoryStorage
 				// are read from the entity named by the latest-version origin key attribute, not
 				// from the entity itself. Mixing these kinds with other item kinds is accepted
 				// only while no attribute, culture or pattern filter is active.
-				if ((args.ItemKindFilterMode == SearchArgsFilterMode.Include) && args.ItemKindFilter.Any(ik => ik == ItemKind.Container || ik == ItemKind.Diagram))
+				if ((args.ItemKindFilterMode == SearchArgsFilterMode.Include) && args.ItemKindFilter.Any(ik => ik == ItemKind.ElementContainer || ik == ItemKind.VersionContainer))
 				{
-					if (args.ItemKindFilter.Any(ik => !(ik == ItemKind.Container || ik == ItemKind.Diagram)))
+					if (args.ItemKindFilter.Any(ik => !(ik == ItemKind.ElementContainer || ik == ItemKind.VersionContainer)))
 					{
-						if (args.AttributeTypeStringFilterMode != SearchArgsFilterMode.NoFilterMode ||
-							args.CultureFilterMode != SearchArgsFilterMode.NoFilterMode ||
-							args.SearchPatternMode != SearchArgsFilterMode.NoFilterMode)
+						if (args.AttributeTypeStringFilterMode != SearchArgsFilterMode.Ignore ||
+							args.CultureFilterMode != SearchArgsFilterMode.Ignore ||
+							args.SearchPatternMode != SearchArgsFilterMode.Ignore)
 						{
 							throw new InvalidOperationException("MemoryStorage.Search(ISearchArgs args) can not handle SearchArgs with mixing container and other item kinds.");
 						}
@@ -3794,7 +3814,7 @@ namespace Evvitor.Plugin.MemoryStorage
 							}
 
 							break;
-						case SearchArgsFilterMode.NoFilterMode:
+						case SearchArgsFilterMode.Ignore:
 							break;
 					}
 
@@ -3802,7 +3822,7 @@ namespace Evvitor.Plugin.MemoryStorage
 					{
 						switch (args.ItemKindFilterMode)
 						{
-							case SearchArgsFilterMode.NoFilterMode:
+							case SearchArgsFilterMode.Ignore:
 								break;
 							case SearchArgsFilterMode.Include:
 								if (!itemKindFilter.ContainsKey((ent as IItem).Kind))
@@ -3839,11 +3859,11 @@ namespace Evvitor.Plugin.MemoryStorage
 							}
 
 							break;
-						case SearchArgsFilterMode.NoFilterMode:
+						case SearchArgsFilterMode.Ignore:
 							break;
 					}
 
-					if (args.SearchPatternMode == SearchArgsFilterMode.NoFilterMode)
+					if (args.SearchPatternMode == SearchArgsFilterMode.Ignore)
 					{
 						filteredEntities.Add(ent);
 					}
@@ -3953,7 +3973,7 @@ namespace Evvitor.Plugin.MemoryStorage
 			this._permissionRedirects.AddRedirect(originKey, originKey);
 
 			// new in version 2
-			var userEntityPermissions = this._permissions.GetOrAdd(originKey, (_) => UserPermissions<string>.Create(foldToLower: true));
+			var userEntityPermissions = this._permissions.GetOrAdd(originKey, (_) => UserPermissions<string>.Create(concurrent: true));
 
 			// Missing permission lookups on a user fall back to default
 			IEnumerable<IPrimaryKey> userList = users;
@@ -4051,7 +4071,7 @@ namespace Evvitor.Plugin.MemoryStorage
 		private void TestLockState()
 		{
 			// This only logs and never stops the save.
-			if (this.Lock != StorageLockState.Lockable)
+			if (this.Lock != StorageLockState.ReadWrite)
 			{
 				LoggingUtility.LogError(ExternalServices.SystemEventLog, 0, Evvitor.Plugin.MemoryStorage.Properties.Resources.NoPermissionSave);
 			}
@@ -4207,7 +4227,7 @@ namespace Evvitor.Plugin.MemoryStorage
 											{
 												// legacy
 												var tempperm = SerializationUtility.FromJson<ThreadsafeDictionary<string, ConcurrentHashSet<(string OriginKey, int PermissionType)>>>(reader.ReadToEnd());
-												var loadedPerms = EntityUserPermissions<string>.Create(foldToLower: true);
+												var loadedPerms = EntityUserPermissions<string>.Create(concurrent: true);
 												foreach (var kv in tempperm)
 												{
 													var currentEntityKey = kv.Key;
@@ -4219,7 +4239,7 @@ namespace Evvitor.Plugin.MemoryStorage
 
 													foreach (var grp in entityPermission)
 													{
-														var converted = grp.ConvertDataFromLegacyStructure()
+														var converted = PermissionHelper.ConvertDataFromLegacyStructure(grp)
 															.ApplyKeyConverter(
 																	pk => (pk.Load() as IEntity)?.OriginKey,
 																	ok => StorageUtility.LoadByOriginKey<IEntity>(this, ok)?.PrimaryKey);
@@ -4258,7 +4278,7 @@ namespace Evvitor.Plugin.MemoryStorage
 
 											stream = this.HoldedPackage.GetPartStream(package, PermissionRedirectUri, FileAccess.Read);
 											var reader = new StreamReader(stream);
-											var r = RedirectSlaveToMasters<string>.Create(foldToLower: true);
+											var r = RedirectSlaveToMasters<string>.Create(concurrent: true);
 											// The older redirect format is a set of (slave,
 											// master) key pairs.
 											foreach (var redirect in SerializationUtility.FromJson<ConcurrentHashSet<(string SlavePrimaryKey, string MasterPrimaryKey)>>(reader.ReadToEnd()))
@@ -4518,7 +4538,7 @@ namespace Evvitor.Plugin.MemoryStorage
 			{
 				// Only a Lockable holder whose shared lock is still valid writes the unlocked
 				// state, and Lock itself is left unchanged.
-				if (this.Lock == StorageLockState.Lockable)
+				if (this.Lock == StorageLockState.ReadWrite)
 				{
 					try
 					{
@@ -4625,7 +4645,7 @@ namespace Evvitor.Plugin.MemoryStorage
 			internal Stream GetPartStream(Package package, Uri partUri, FileAccess fileAccess)
 			{
 				// Writes need the Lockable state, while reads are allowed in any state.
-				if (fileAccess == FileAccess.ReadWrite && this.Lock != StorageLockState.Lockable)
+				if (fileAccess == FileAccess.ReadWrite && this.Lock != StorageLockState.ReadWrite)
 				{
 					throw new StorageSaveException("A part of the file {0} cannot be saved because the storage state is ready to write", this.FilePath);
 				}
@@ -4696,7 +4716,7 @@ namespace Evvitor.Plugin.MemoryStorage
 								{
 									package.PackageProperties.Created = DateTime.UtcNow;
 									package.PackageProperties.ContentType = "application/x-evvitor-storage-v3";
-									this.Lock = StorageLockState.Lockable;
+									this.Lock = StorageLockState.ReadWrite;
 								}
 							}
 						}
@@ -4715,7 +4735,7 @@ namespace Evvitor.Plugin.MemoryStorage
 									}
 								}
 
-								this.Lock = StorageLockState.Lockable;
+								this.Lock = StorageLockState.ReadWrite;
 							}
 							catch (IOException)
 							{
@@ -4724,7 +4744,7 @@ namespace Evvitor.Plugin.MemoryStorage
 								{
 								}
 
-								this.Lock = StorageLockState.Locked;
+								this.Lock = StorageLockState.Read;
 							}
 							catch (UnauthorizedAccessException)
 							{
@@ -4733,7 +4753,7 @@ namespace Evvitor.Plugin.MemoryStorage
 								{
 								}
 
-								this.Lock = StorageLockState.Locked;
+								this.Lock = StorageLockState.Read;
 							}
 						}
 					}
@@ -4755,7 +4775,7 @@ namespace Evvitor.Plugin.MemoryStorage
 				}
 				else
 				{
-					this.Lock = StorageLockState.Lockable;
+					this.Lock = StorageLockState.ReadWrite;
 				}
 
 				// withoutfilewriting skips the shared file lock entirely.
@@ -4826,11 +4846,11 @@ namespace Evvitor.Plugin.MemoryStorage
 					this.FileLockInformation = this.ReadLockObject();
 					if (this.FileLockInformation == null || !this.FileLockInformation.CanGetLockShared(this))
 					{
-						this.Lock = StorageLockState.Locked;
+						this.Lock = StorageLockState.Read;
 					}
 				}
 
-				if (this.Lock == StorageLockState.Lockable)
+				if (this.Lock == StorageLockState.ReadWrite)
 				{
 					try
 					{
@@ -4846,12 +4866,12 @@ namespace Evvitor.Plugin.MemoryStorage
 						}
 						else
 						{
-							this.Lock = StorageLockState.Locked;
+							this.Lock = StorageLockState.Read;
 						}
 					}
 					catch (Exception)
 					{
-						this.Lock = StorageLockState.Locked;
+						this.Lock = StorageLockState.Read;
 					}
 
 					lock (this)
@@ -4862,7 +4882,7 @@ namespace Evvitor.Plugin.MemoryStorage
 					}
 				}
 
-				if (this.Lock == StorageLockState.Locked)
+				if (this.Lock == StorageLockState.Read)
 				{
 					// Close acts only on a Lockable holder, so here it writes nothing, and the
 					// owner found in the file lock is logged.
@@ -4965,7 +4985,7 @@ namespace Evvitor.Plugin.MemoryStorage
 					return false;
 				}
 
-				if (this.Lock != StorageLockState.Lockable)
+				if (this.Lock != StorageLockState.ReadWrite)
 				{
 					return false;
 				}
