@@ -124,5 +124,15 @@ namespace Evvitor
             // Returns false for a missing key; the removed value is not returned.
             return dictionary.Remove(key);
         }
+
+        /// <summary>
+        /// The value of the key, or the default value when the dictionary, the key or its entry is missing.
+        /// </summary>
+        public static TValue GetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key)
+        {
+            if (dictionary is null || key == null)
+                return default;
+            return dictionary.TryGetValue(key, out var value) ? value : default;
+        }
     }
 }

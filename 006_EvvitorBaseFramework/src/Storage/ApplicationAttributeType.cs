@@ -21,9 +21,10 @@ namespace Evvitor.Base.Framework.Storage
                                           float upperLimit = 0.0f,
                                           int maxTextLength = int.MaxValue,
                                           int precision = 4,
-                                          AttributeCopyMode copyMode = AttributeCopyMode.Allways,
+                                          AttributeCopyMode copyFlag = AttributeCopyMode.Allways,
                                           AttributeDataType dataType = AttributeDataType.Unknown,
-                                          bool searchable = false)
+                                          bool searchable = false,
+                                          bool isCopyable = false)
         {
             Name = attributeType;
             SystemType = type;
@@ -44,7 +45,8 @@ namespace Evvitor.Base.Framework.Storage
             MaximumTextLength = maxTextLength;
             Precision = precision;
             Searchable = searchable;
-            CopyMode = copyMode;
+            CopyMode = copyFlag;
+            IsCopyable = isCopyable;
             _definedDataType = dataType;
         }
         #region Implementation of IAttributeType
@@ -55,6 +57,11 @@ namespace Evvitor.Base.Framework.Storage
             => new ReadOnlyDictionary<string, ISelectableValue>(new Dictionary<string, ISelectableValue>());
 
         public AttributeCopyMode CopyMode { get; private set; }
+
+        /// <summary>
+        /// Marks the application attributes that are copied together with their entity.
+        /// </summary>
+        public bool IsCopyable { get; }
 
         /// <summary>
         /// Gets the data type of the attribute.

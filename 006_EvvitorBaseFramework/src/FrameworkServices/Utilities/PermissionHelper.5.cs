@@ -533,7 +533,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             RecalculatePermissionRedirectsForSlave(proxy, calculationContext, visitedOriginKeys);
         }
 
-        private static void SetPermissionSetAttribute(IEntity entity, IAttributeValueProvider provider, string attributeType, bool value)
+        private static void SetPermissionSetAttribute(this IEntity entity, IAttributeValueProvider provider, string attributeType, bool value)
         {
             if (entity == null)
             {

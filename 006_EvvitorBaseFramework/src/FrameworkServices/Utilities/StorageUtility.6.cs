@@ -700,5 +700,20 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		{
 			entity.SetInitialNamingAttributeValue(value, secondaryEntities, context);
 		}
+
+		/// <summary>
+		/// The origin keys that a relation attribute of the entity holds (see <see cref="RelatedEntitiesContext"/>).
+		/// </summary>
+		public static String GetOriginKey(this IEntity entity, String relationAttribute, CultureInfo culture = null) => RelatedEntitiesContext.GetOriginKey(entity, relationAttribute, culture);
+
+		public static IEnumerable<String> GetOriginKeys(this IEntity entity, String relationAttribute, CultureInfo culture = null) => RelatedEntitiesContext.GetOriginKeys(entity, relationAttribute, culture);
+
+		public static IEnumerable<String> GetOriginKeys(this String ids) => RelatedEntitiesContext.GetOriginKeys(ids);
+
+		public static void SetOriginKeys(this IEntity entity, String relationAttribute, params String[] originKeys) => RelatedEntitiesContext.SetOriginKeys(entity, relationAttribute, originKeys);
+
+		public static void SetOriginKeys(this IEntity entity, String relationAttribute, CultureInfo culture, params String[] originKeys) => RelatedEntitiesContext.SetOriginKeys(entity, relationAttribute, culture, originKeys);
+
+		public static void SetOriginKeys(this IEntity entity, String relationAttribute, IEnumerable<String> originKeys, CultureInfo culture = null) => RelatedEntitiesContext.SetOriginKeys(entity, relationAttribute, originKeys, culture);
 	}
 }

@@ -752,7 +752,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		/// <summary>
 		///     Gets the actual storage object behind the specified storage, including nested StorageBacking objects.
 		/// </summary>
-		private static IStorage GetRealStorage(IStorage storage)
+		private static IStorage GetRealStorage(this IStorage storage)
 		{
 			IStorage realStorage = storage;
 			// Nested backings are unwrapped until a storage that is not a backing is reached.
