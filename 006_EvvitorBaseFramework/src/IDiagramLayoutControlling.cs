@@ -7,5 +7,9 @@ namespace Evvitor.Base.Framework
     /// </summary>
     public interface IDiagramLayoutControlling : IDiagram
     {
+        /// <summary>
+        /// True once the shapes carry the calculated layout.
+        /// </summary>
+        bool IsLayouted { get; set; }
     }
 }

@@ -6,6 +6,7 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using static Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 
 namespace Evvitor.Base.Rendering {
     public class DiagramRendererFactory {

@@ -3,7 +3,6 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Security;
-using ILayouter = P_und_Z_CL32Lib.ILayouter;
 
 namespace Evvitor.Base.Rendering
 {
@@ -71,7 +70,7 @@ namespace Evvitor.Base.Rendering
         /// The native layouter licensed with the installed licence key, or null when the engine
         /// cannot be had: callers report that as a licence failure.
         /// </summary>
-        public static ILayouter CreateLayouter()
+        public static P_und_Z_CL32Lib.ILayouter CreateLayouter()
         {
             try
             {

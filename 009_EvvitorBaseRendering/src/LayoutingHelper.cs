@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Canvas;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
@@ -16,7 +15,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
-using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.RegularExpressions;
 using Evvitor.Base.WebUtilities;
 

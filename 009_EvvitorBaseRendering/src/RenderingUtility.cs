@@ -69,7 +69,9 @@ namespace Evvitor.Base.Rendering
         public static Stream RenderToStream(IDiagram diagram, string extension, CultureInfo culture, string layoutKey, bool isInEditingMode, bool usePrepare)
         {
             var context = ((IStorable)diagram).Storage.GetFromApplicationLayerStorage(als => als.Context);
-            var token = ContextToken.CreateContextToken(context.Rules.DetermineFacet(diagram), context, isInEditingMode ? Role.Editor : Role.Viewer);
+            var facet = context.Rules?.DetermineFacet(diagram);
+            var role = isInEditingMode ? Role.Editor : Role.Viewer;
+            var token = facet != null ? ContextToken.CreateContextToken(facet, context, role) : new ContextToken(context, role, null, null, null);
 
             return LayoutingHelper.RenderToStream(new LayoutingHelper.RenderParams
             {

@@ -435,7 +435,7 @@ namespace Evvitor.Base.Canvas.Base
         /// <param name="chrEndDelimiter1"></param>
         /// <param name="chrEndDelimiter2"></param>
         /// <returns></returns>
-        internal static string Substring(string strString, string strStartDelimiter1, char chrStartDelimiter2, char chrEndDelimiter1, char chrEndDelimiter2)
+        internal static string Substring(string strString, string strStartDelimiter1, char chrStartDelimiter2, char chrEndDelimiter1, char chrEndDelimiter2 = CHR_ZERO)
         {
             int numPos1 = 0;
             int numPos2 = 0;

@@ -10,6 +10,7 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Canvas;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using static Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 
 namespace Evvitor.Base.Canvas.BitmapCanvas
 {

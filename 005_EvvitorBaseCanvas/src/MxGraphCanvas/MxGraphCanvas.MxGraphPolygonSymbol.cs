@@ -4,6 +4,7 @@ using System.Linq;
 using Evvitor.Base.Canvas.Base;
 using Evvitor.Base.Canvas.SvgCanvas;
 using Evvitor.Base.Framework;
+using static Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 
 namespace Evvitor.Base.Canvas.MxGraphCanvas
 {

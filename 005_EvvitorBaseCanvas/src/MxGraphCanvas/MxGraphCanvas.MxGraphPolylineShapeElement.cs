@@ -4,6 +4,7 @@ using Evvitor.Base.Canvas.Base;
 using Evvitor.Base.Canvas.SvgCanvas;
 using Evvitor.Base.Canvas.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using static Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 
 namespace Evvitor.Base.Canvas.MxGraphCanvas
 {

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
+using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
