@@ -86,6 +86,16 @@ namespace P_und_Z_CL32Lib
 
     public interface ICoronaPosition
     {
+        dynamic CenterX { get; set; }
+
+        dynamic CenterY { get; set; }
+
+        dynamic CxnAnchor1 { get; set; }
+
+        dynamic CxnAnchor2 { get; set; }
+
+        dynamic CxnRatio { get; set; }
+
         dynamic ObjClass { get; set; }
     }
 
@@ -134,23 +144,23 @@ namespace P_und_Z_CL32Lib
 
     public interface IFlow
     {
-        dynamic AddAutomaticFlowEdges(object arg1);
+        dynamic AddAutomaticFlowEdges(object flowCfg, object lEntryOrientationMask = null);
 
         dynamic AddFlowNode(object arg1, object arg2, object arg3, object arg4, object arg5, object arg6, object arg7);
 
-        dynamic AddFlowNodePooled(object arg1, object arg2, object arg3, object arg4, object arg5, object arg6, object arg7, object arg8, object arg9);
+        dynamic AddFlowNodePooled(object x, object y, object width, object height, object nodeClass, object preList, object postList, object columnIDs, object rowIDs);
 
-        dynamic CalculateBasicLayout(object arg1);
+        dynamic CalculateBasicLayout(object flowCfg);
 
-        dynamic CalculateRealWorldCoordinates(object arg1);
+        dynamic CalculateRealWorldCoordinates(object flowCfg);
 
         dynamic CalculateSubPathDepth();
 
         dynamic CalculateSubPathDepthEx();
 
-        dynamic CompressHeight(object arg1);
+        dynamic CompressHeight(object flowCfg);
 
-        dynamic CompressWidth(object arg1);
+        dynamic CompressWidth(object flowCfg);
 
         dynamic CountFlowColumnPools();
 
@@ -168,7 +178,7 @@ namespace P_und_Z_CL32Lib
 
         dynamic FlowRowPoolList();
 
-        dynamic SortFlowNodeSuccessors(object arg1, object arg2);
+        dynamic SortFlowNodeSuccessors(object flowCfg, object lAscendingLaneconform);
 
         dynamic get_ColumnPoolRealWorldPosition(object arg1);
 
@@ -271,6 +281,10 @@ namespace P_und_Z_CL32Lib
         dynamic Column { get; set; }
 
         dynamic NodeName { get; set; }
+
+        dynamic RealWorldX(object flow);
+
+        dynamic RealWorldY(object flow);
 
         dynamic Row { get; set; }
     }

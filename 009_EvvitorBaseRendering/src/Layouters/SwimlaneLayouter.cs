@@ -345,7 +345,7 @@ namespace Evvitor.Base.Rendering.Layouters
 
 
       // A missing engine is reported as a licence failure.
-      ILayouter layouter = FlowCustomLayoutRenderer.CreateLayouter() ?? throw new System.ComponentModel.LicenseException(typeof(ILayouter));
+      P_und_Z_CL32Lib.ILayouter layouter = FlowCustomLayoutRenderer.CreateLayouter() ?? throw new System.ComponentModel.LicenseException(typeof(P_und_Z_CL32Lib.ILayouter));
       try
       {
         var flow = (IFlow)layouter.Flow();
@@ -1003,7 +1003,7 @@ namespace Evvitor.Base.Rendering.Layouters
       /// Maps the basic shape type to the engine's node class. Gateways and rules are treated as
       /// connectors.
       /// </summary>
-      public short GetNodeClass(ILayouter layouter)
+      public short GetNodeClass(P_und_Z_CL32Lib.ILayouter layouter)
       {
         try
         {
