@@ -33,6 +33,35 @@ namespace Evvitor.Tests
             Assert.Empty(byKey);
         }
 
+        public class OrderedConfiguration
+        {
+            public OrderedConfiguration()
+            {
+                ByName = Items.CreateDictionary(s => s);
+            }
+
+            [System.Xml.Serialization.XmlArray("Items")]
+            [System.Xml.Serialization.XmlArrayItem("Item")]
+            public SyncableLinkedList<string> Items { get; } = new SyncableLinkedList<string>();
+
+            [System.Xml.Serialization.XmlIgnore]
+            public System.Collections.ObjectModel.ReadOnlyDictionary<string, string> ByName { get; }
+        }
+
+        // The configuration XML (rule sets, views, method) fills the get-only ordered lists
+        // through Add; the dictionaries made in the constructor must see those items.
+        [Fact]
+        public void SyncableLinkedList_FilledByTheXmlSerializer_FillsItsDictionary()
+        {
+            var xml = "<OrderedConfiguration><Items><Item>Process</Item><Item>Function</Item></Items></OrderedConfiguration>";
+            var serializer = new System.Xml.Serialization.XmlSerializer(typeof(OrderedConfiguration));
+
+            var configuration = (OrderedConfiguration)serializer.Deserialize(new System.IO.StringReader(xml));
+
+            Assert.Equal(new[] { "Process", "Function" }, configuration.Items.ToArray());
+            Assert.True(configuration.ByName.ContainsKey("function"));
+        }
+
         // Customizations sort group items in with AddBefore/AddAfter and walk the nodes.
         [Fact]
         public void SyncableLinkedList_AddBeforeAndAfterKeepTheOrderSeenThroughTheNodes()
@@ -105,6 +134,19 @@ namespace Evvitor.Tests
             Assert.False(dictionary.ContainsKey(1));
             Assert.Null(dictionary.GetOrAdd(1, _ => null, true, true));
             Assert.True(dictionary.ContainsKey(1));
+        }
+
+        // The memory storage keeps its permission redirects as JSON of these collections.
+        [Fact]
+        public void ThreadsafeDictionaryOfConcurrentHashSets_ReadBackFromJson()
+        {
+            var permissions = new ThreadsafeDictionary<string, ConcurrentHashSet<(string OriginKey, int PermissionType)>>();
+            permissions.GetOrAdd("user", _ => new ConcurrentHashSet<(string, int)>()).Add(("e1", 2));
+
+            var json = Newtonsoft.Json.JsonConvert.SerializeObject(permissions);
+            var back = Newtonsoft.Json.JsonConvert.DeserializeObject<ThreadsafeDictionary<string, ConcurrentHashSet<(string OriginKey, int PermissionType)>>>(json);
+
+            Assert.Equal(("e1", 2), Assert.Single(back["user"]));
         }
 
         [Fact]
