@@ -109,6 +109,9 @@ namespace Evvitor.Base.Framework
     /// </summary>
     Ignore,
 
+    Positive = Include,
+    Negative = Exclude,
+    Undefined = Ignore,
   }
   #endregion
 }

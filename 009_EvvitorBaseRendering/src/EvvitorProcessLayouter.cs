@@ -1484,12 +1484,12 @@ namespace Evvitor.Base.Rendering
 
                 if (diagram != null)
                 {
-                    Evvitor.Base.Framework.LaneOrientation primaryLaneOrientation = Evvitor.Base.Framework.LaneOrientation.Vertical;
-                    Evvitor.Base.Framework.LaneOrientation secondaryLaneOrientation = Evvitor.Base.Framework.LaneOrientation.Horizontal;
+                    Evvitor.Base.Framework.LaneOrientation primaryLaneOrientation = Evvitor.Base.Framework.LaneOrientation.ColumnLike;
+                    Evvitor.Base.Framework.LaneOrientation secondaryLaneOrientation = Evvitor.Base.Framework.LaneOrientation.RowLike;
                     if (!isVerticalLayout)
                     {
-                        primaryLaneOrientation = Evvitor.Base.Framework.LaneOrientation.Horizontal;
-                        secondaryLaneOrientation = Evvitor.Base.Framework.LaneOrientation.Vertical;
+                        primaryLaneOrientation = Evvitor.Base.Framework.LaneOrientation.RowLike;
+                        secondaryLaneOrientation = Evvitor.Base.Framework.LaneOrientation.ColumnLike;
                     }
 
                     // Lanes that contain no flow node receive names here too. This lets them pick
@@ -1704,7 +1704,7 @@ namespace Evvitor.Base.Rendering
                     {
                         switch (lane.Orientation)
                         {
-                            case Evvitor.Base.Framework.LaneOrientation.Vertical:
+                            case Evvitor.Base.Framework.LaneOrientation.ColumnLike:
                                 // A vertical lane left at X 0 is widened to reach the nearest lane
                                 // that starts further right. The same is done for rows along Y.
                                 if (lane.Position.X == 0.0f)
@@ -1725,7 +1725,7 @@ namespace Evvitor.Base.Rendering
 
                                 break;
 
-                            case Evvitor.Base.Framework.LaneOrientation.Horizontal:
+                            case Evvitor.Base.Framework.LaneOrientation.RowLike:
                                 if (lane.Position.Y == 0.0f)
                                 {
                                     row = lane;

@@ -673,7 +673,7 @@ namespace Evvitor.Base.Rendering
             {
                 bool oldStyle = true;
                 RectangleF bounds = canvas.Bounds;
-                LaneOrientation laneOrientation = LaneOrientation.None;
+                LaneOrientation laneOrientation = LaneOrientation.Floating;
                 // Default-type lanes are cut off 200 units past the diagram bounds, so the picture
                 // does not keep empty lane space.
                 float range = 200;
@@ -684,12 +684,12 @@ namespace Evvitor.Base.Rendering
                     if (oldStyle)
                     {
                         // Is horizontal?
-                        if (lane.Orientation == LaneOrientation.Horizontal)
+                        if (lane.Orientation == LaneOrientation.RowLike)
                         {
                             // Lane width is layout specific
                             if (lane.Type == "LT_DEFAULT")
                             {
-                                laneOrientation = LaneOrientation.Vertical;
+                                laneOrientation = LaneOrientation.ColumnLike;
                             }
                             // A horizontal lane starting below the diagram bounds is skipped
                             // entirely.
@@ -699,12 +699,12 @@ namespace Evvitor.Base.Rendering
                             }
                         }
                         // Is vertical?
-                        else if (lane.Orientation == LaneOrientation.Vertical)
+                        else if (lane.Orientation == LaneOrientation.ColumnLike)
                         {
                             // Lane width is layout specific
                             if (lane.Type == "LT_DEFAULT")
                             {
-                                laneOrientation = LaneOrientation.Horizontal;
+                                laneOrientation = LaneOrientation.RowLike;
                             }
                             if (lane.Position.X > bounds.Right)
                             {
@@ -739,7 +739,7 @@ namespace Evvitor.Base.Rendering
 
                     if (oldStyle)
                     {
-                        if (laneOrientation == LaneOrientation.Vertical)
+                        if (laneOrientation == LaneOrientation.ColumnLike)
                         {
                             if (x.Position.Y + x.Size.Height > bounds.Bottom + range)
                             {
@@ -748,7 +748,7 @@ namespace Evvitor.Base.Rendering
                                 x.Size = new SizeF(x.Size.Width, bounds.Bottom + range - x.Position.Y);
                             }
                         }
-                        else if (laneOrientation == LaneOrientation.Horizontal)
+                        else if (laneOrientation == LaneOrientation.RowLike)
                         {
                             if (x.Position.X + x.Size.Width > bounds.Right + range)
                             {

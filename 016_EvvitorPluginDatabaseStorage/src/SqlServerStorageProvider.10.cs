@@ -152,7 +152,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 AddSearchArgsFilterModeParameter(cmd, "@typeStringFilterMode", typeStringFilterMode);
                 // In Neutral mode neither item-kind parameter is sent, so itemKindFilter is not
                 // enumerated at all.
-                if (itemKindFilterMode != SearchArgsFilterMode.Neutral)
+                if (itemKindFilterMode != SearchArgsFilterMode.Ignore)
                 {
                     AddStructuredParameter(cmd, "@itemKindFilter",
                                           new Plugin.DatabaseStorage.SqlServer.SqlClient.IntsMapper(itemKindFilter.Select(i => (int)i)));

@@ -156,13 +156,13 @@ namespace Evvitor.Plugin.DatabaseStorage
       bool? nullable;
       switch (mode)
       {
-        case SearchArgsFilterMode.Container:
+        case SearchArgsFilterMode.Include:
           nullable = new bool?(true);
           break;
-        case SearchArgsFilterMode.NotContainer:
+        case SearchArgsFilterMode.Exclude:
           nullable = new bool?(false);
           break;
-        case SearchArgsFilterMode.Both:
+        case SearchArgsFilterMode.Ignore:
           nullable = new bool?();
           break;
         default:

@@ -568,7 +568,7 @@ namespace Evvitor.Base.Canvas.Base
             {
                 // An embedded symbol replaces text measurement. Its size goes through ToPixel,
                 // rounded up, and is then passed through ToLoMetric below like measured text.
-                textSize = GraphicUtility.ToPixel(this.Symbol.Size, GraphicUtility.RoundingType.RoundTowardsPositiveInfinity);
+                textSize = GraphicUtility.ToPixel(this.Symbol.Size, GraphicUtility.RoundingType.Ceiling);
                 modifiedText = string.Empty;
             }
             else
@@ -576,7 +576,7 @@ namespace Evvitor.Base.Canvas.Base
                 // Use sizelimit if specified (removes option to calc 'infinite' single line text width/height)
                 if (!this.SizeLimit.IsEmpty && (this.SizeLimit.Width > 0 || this.SizeLimit.Height > 0))
                 {
-                    SizeF pixelSizeLimit = GraphicUtility.ToPixel(this.SizeLimit, GraphicUtility.RoundingType.RoundTowardsPositiveInfinity);
+                    SizeF pixelSizeLimit = GraphicUtility.ToPixel(this.SizeLimit, GraphicUtility.RoundingType.Ceiling);
                     textSize = StringMeasurement.MeasureString(g, PlainText, font, pixelSizeLimit, out modifiedText);
 
                     // Ports commonly use their label bounds to calc their port-bounds, so they need to return
@@ -798,7 +798,7 @@ namespace Evvitor.Base.Canvas.Base
             {
                 // An embedded symbol replaces text measurement. Its size goes through ToPixel,
                 // rounded up, and is then passed through ToLoMetric below like measured text.
-                textSize = GraphicUtility.ToPixel(this.Symbol.Size, GraphicUtility.RoundingType.RoundTowardsPositiveInfinity);
+                textSize = GraphicUtility.ToPixel(this.Symbol.Size, GraphicUtility.RoundingType.Ceiling);
                 modifiedText = string.Empty;
             }
             else
@@ -806,7 +806,7 @@ namespace Evvitor.Base.Canvas.Base
                 // Use sizelimit if specified (removes option to calc 'infinite' single line text width/height)
                 if (!this.SizeLimit.IsEmpty && (this.SizeLimit.Width > 0 || this.SizeLimit.Height > 0))
                 {
-                    SizeF pixelSizeLimit = GraphicUtility.ToPixel(this.SizeLimit, GraphicUtility.RoundingType.RoundTowardsPositiveInfinity);
+                    SizeF pixelSizeLimit = GraphicUtility.ToPixel(this.SizeLimit, GraphicUtility.RoundingType.Ceiling);
                     textSize = StringMeasurement.MeasureString(g, PlainText, font, pixelSizeLimit, out modifiedText);
 
                     // Ports commonly use their label bounds to calc their port-bounds, so they need to return

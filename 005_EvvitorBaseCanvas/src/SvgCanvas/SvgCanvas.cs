@@ -327,7 +327,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                 case ArrowheadType.Arrow4Bold:
                 case ArrowheadType.Arrow4BoldDashed:
                     {
-                        var lineThickness = 1f.ToPixel(GraphicUtility.RoundingType.Around);
+                        var lineThickness = 1f.ToPixel(GraphicUtility.RoundingType.RoundToDotZero);
                         defs = string.Format(CultureInfo.InvariantCulture, SvgPathMarkerBaseDef,
                             defNumber,
                             svgAngle,
@@ -351,7 +351,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                 case ArrowheadType.Arrow8Bold:
                 case ArrowheadType.Arrow8BoldDashed:
                     {
-                        var lineThickness = 1f.ToPixel(GraphicUtility.RoundingType.Around);
+                        var lineThickness = 1f.ToPixel(GraphicUtility.RoundingType.RoundToDotZero);
                         defs = string.Format(CultureInfo.InvariantCulture, SvgPathMarkerBaseDef,
                             defNumber,
                             svgAngle,
@@ -759,7 +759,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
             {
                 // A pen whose width rounds to 0 pixels is still drawn at 1, and any width below 1
                 // is written as 0.75pt further down.
-                penWidth = pen.Value.Width.ToPixel(GraphicUtility.RoundingType.Around);
+                penWidth = pen.Value.Width.ToPixel(GraphicUtility.RoundingType.RoundToDotZero);
                 if (penWidth == 0)
                 {
                     penWidth = 1;

@@ -67,7 +67,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                     scaledPoints[i] = new PointF(GraphicUtility.ToPixel(this.Points[i].X * scaling, GraphicUtility.RoundingType.Multiple), GraphicUtility.ToPixel(this.Points[i].Y * scaling, GraphicUtility.RoundingType.Multiple));
                 }
                 // Rounding size is rounded down after scaling so the corner radius cannot grow.
-                var roundingSize = new SizeF(GraphicUtility.ToPixel(this.Rounding.Width * scaling, GraphicUtility.RoundingType.Down), GraphicUtility.ToPixel(Rounding.Height * scaling, GraphicUtility.RoundingType.Down));
+                var roundingSize = new SizeF(GraphicUtility.ToPixel(this.Rounding.Width * scaling, GraphicUtility.RoundingType.Floor), GraphicUtility.ToPixel(Rounding.Height * scaling, GraphicUtility.RoundingType.Floor));
                 var curvedLinePoints = this.CalculateCurvedPath(scaledPoints, roundingSize);
                 foreach (var point in curvedLinePoints)
                 {

@@ -64,7 +64,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
             }
 
             float penWidth = ToPenWidth(penInfoTriple, PenWidthIndex, PenWidth);
-            float penWidthPixel = GraphicUtility.ToPixel(penWidth, GraphicUtility.RoundingType.Pixel0);
+            float penWidthPixel = GraphicUtility.ToPixel(penWidth, GraphicUtility.RoundingType.RoundToDotZero);
             // A nonzero pen that rounds to zero pixels is kept at 1 so thin lines do not vanish.
             if(penWidth > 0 && penWidthPixel == 0)
                 penWidthPixel = 1;

@@ -46,7 +46,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
             PointF[] points = Points(shapeDimension, pixelFactor);
 
             float penWidth = ToPenWidth(penInfoTriple, PenWidthIndex, PenWidth);
-            float penWidthPixel = GraphicUtility.ToPixel(penWidth, GraphicUtility.RoundingType.Pixel0);
+            float penWidthPixel = GraphicUtility.ToPixel(penWidth, GraphicUtility.RoundingType.RoundToDotZero);
             if(penWidth > 0 && penWidthPixel == 0)
                 penWidthPixel = 1;
 
@@ -74,7 +74,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                                                 brush2, _predefinedBrushOpacity2, out gradient);
 
             // The whole-pixel width is used only as a fallback below.
-            float width = GraphicUtility.Round(points[2].X, GraphicUtility.RoundingType.Pixel0);
+            float width = GraphicUtility.Round(points[2].X, GraphicUtility.RoundingType.RoundToDotZero);
             // The width is taken as round(left + width) - round(left), so the right edge lands on
             // the same three-decimal grid as x. For example, with left 1.0004 and width 2.0004
             // this gives 3.001 - 1.0 = 2.001.
@@ -84,7 +84,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
             if(width > 0 && widthActual == 0)
                 widthActual = width;
 
-            float height = GraphicUtility.Round(points[2].Y, GraphicUtility.RoundingType.Pixel0);
+            float height = GraphicUtility.Round(points[2].Y, GraphicUtility.RoundingType.RoundToDotZero);
             // The height follows the same rule as the width, measured from the rounded top.
             float heightActual = GraphicUtility.Round(points[2].Y + points[0].Y, GraphicUtility.RoundingType.Point3) - GraphicUtility.Round(points[0].Y, GraphicUtility.RoundingType.Point3);
             if(height > 0 && heightActual == 0)

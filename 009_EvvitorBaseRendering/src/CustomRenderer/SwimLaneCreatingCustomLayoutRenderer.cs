@@ -293,8 +293,8 @@ namespace Evvitor.Base.Rendering.CustomRenderer
             // the lane grid be a head cell or a body cell.
             SortedDictionary<string, LaneShape> laneShapes = new SortedDictionary<string, LaneShape>()
             {
-                { HeadLane   , new LaneShape(HeadLane   , isVerticalLayout ? LaneOrientation.Vertical : LaneOrientation.Horizontal) },
-                { BodyLane   , new LaneShape(BodyLane   , isVerticalLayout ? LaneOrientation.Vertical : LaneOrientation.Horizontal) },
+                { HeadLane   , new LaneShape(HeadLane   , isVerticalLayout ? LaneOrientation.ColumnLike : LaneOrientation.RowLike) },
+                { BodyLane   , new LaneShape(BodyLane   , isVerticalLayout ? LaneOrientation.ColumnLike : LaneOrientation.RowLike) },
             };
 
             var releaseBehaviour = renderingOptions?.ContextToken?.Context.Behaviours.ReleaseBehaviour;
@@ -478,7 +478,7 @@ namespace Evvitor.Base.Rendering.CustomRenderer
                     {
                         laneShapes.Add(
                             currentLaneSortKey,
-                            new LaneShape("Lane" + i.ToString(), isVerticalLayout ? LaneOrientation.Horizontal : LaneOrientation.Vertical)
+                            new LaneShape("Lane" + i.ToString(), isVerticalLayout ? LaneOrientation.RowLike : LaneOrientation.ColumnLike)
                             {
                                 RelevantItems = new List<IItem>(laneDefiningEntities.Values.Select(item => (releaseBehaviour?.GetLastVersionEntity(item, renderingOptions.ContextToken, LastVersionStrategy.Persistent) as IItem) ?? item))
                             });
@@ -1165,8 +1165,8 @@ namespace Evvitor.Base.Rendering.CustomRenderer
                 // body. Otherwise no lane bands are drawn.
                 if (laneShapes.Count > 2)
                 {
-                    List<LaneShape> bodyRows = new List<LaneShape>(laneShapes.Values.Where(l => l.Orientation == LaneOrientation.Vertical));
-                    List<LaneShape> bodyCols = new List<LaneShape>(laneShapes.Values.Where(l => l.Orientation == LaneOrientation.Horizontal));
+                    List<LaneShape> bodyRows = new List<LaneShape>(laneShapes.Values.Where(l => l.Orientation == LaneOrientation.ColumnLike));
+                    List<LaneShape> bodyCols = new List<LaneShape>(laneShapes.Values.Where(l => l.Orientation == LaneOrientation.RowLike));
 
                     // Lanes are ordered by their computed position, so the colour alternation
                     // follows the order on screen and not the order of the dictionary keys.

@@ -55,7 +55,7 @@ namespace Evvitor.Base.Rendering.Layouters
             {
                 using (var gr = System.Drawing.Graphics.FromImage(bitmap))
                 {
-                    SizeF pixel = ToPixel(sizeLimit, RoundingType.Up);
+                    SizeF pixel = ToPixel(sizeLimit, RoundingType.Ceiling);
                     using (var font = StorageUtility.GetCurrentCultureFontOrDefault(fontStyle).ToFont())
                     {
                         // Text is measured in pixels against a 1x1 bitmap and converted back to

@@ -262,8 +262,8 @@ namespace Evvitor.Base.Rendering.Layouters
       // is opposite to that of the lanes.
       var laneShapes = new SortedDictionary<string, LaneShape>
       {
-        [HEAD_LANE] = new(HEAD_LANE, isHorizontal ? LaneOrientation.Vertical : LaneOrientation.Horizontal, 0, null),
-        [BODY_LANE] = new(BODY_LANE, isHorizontal ? LaneOrientation.Vertical : LaneOrientation.Horizontal, 0, null)
+        [HEAD_LANE] = new(HEAD_LANE, isHorizontal ? LaneOrientation.ColumnLike : LaneOrientation.RowLike, 0, null),
+        [BODY_LANE] = new(BODY_LANE, isHorizontal ? LaneOrientation.ColumnLike : LaneOrientation.RowLike, 0, null)
       };
       var laneShapeCounter = 0;
       foreach (var objectShape in ordererdObjectShapes)
@@ -300,7 +300,7 @@ namespace Evvitor.Base.Rendering.Layouters
           if (!laneShapes.ContainsKey(key))
           {
             laneShapes.Add(key,
-              new LaneShape($"Lane{laneShapeCounter}", isHorizontal ? LaneOrientation.Horizontal : LaneOrientation.Vertical, laneShapeCounter, laneInfo.Key)
+              new LaneShape($"Lane{laneShapeCounter}", isHorizontal ? LaneOrientation.RowLike : LaneOrientation.ColumnLike, laneShapeCounter, laneInfo.Key)
               {
                 RelevantItems = new List<IEntity>(laneInfo.Key.Entities.Select(entity => releaseBehaviour?.GetLastVersionEntity(entity, contextToken) ?? entity))
               });
@@ -321,7 +321,7 @@ namespace Evvitor.Base.Rendering.Layouters
         if (!laneShapes.ContainsKey(key))
         {
           laneShapes.Add(key,
-            new LaneShape($"Lane{laneShapeCounter}", isHorizontal ? LaneOrientation.Horizontal : LaneOrientation.Vertical, laneShapeCounter, null)
+            new LaneShape($"Lane{laneShapeCounter}", isHorizontal ? LaneOrientation.RowLike : LaneOrientation.ColumnLike, laneShapeCounter, null)
             {
               RelevantItems = new List<IEntity>()
             });
@@ -747,8 +747,8 @@ namespace Evvitor.Base.Rendering.Layouters
       // More than two lanes means at least one real lane besides the head and body pools.
       if (_renderLanes && laneShapes.Count > 2)
       {
-        var verticalLanes = new List<LaneShape>(laneShapes.Values.Where(l => l.Orientation == LaneOrientation.Vertical));
-        var horizontalLanes = new List<LaneShape>(laneShapes.Values.Where(l => l.Orientation == LaneOrientation.Horizontal));
+        var verticalLanes = new List<LaneShape>(laneShapes.Values.Where(l => l.Orientation == LaneOrientation.ColumnLike));
+        var horizontalLanes = new List<LaneShape>(laneShapes.Values.Where(l => l.Orientation == LaneOrientation.RowLike));
         // Lanes are sorted by position so that neighbours alternate colours. The int cast
         // truncates the difference, so lanes less than one unit apart compare as equal.
         verticalLanes.Sort((left, right) => (int)(left.NewPosition.Y - right.NewPosition.Y));

@@ -113,6 +113,16 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                     return Convert.ToSingle(Math.Round(s - 0.5f)) + 0.5f;
                 case RoundingType.RoundToDotZero:
                     return Convert.ToSingle(Math.Round(s));
+                case RoundingType.Floor:
+                    return Convert.ToSingle(Math.Floor(s));
+                case RoundingType.Ceiling:
+                    return Convert.ToSingle(Math.Ceiling(s));
+                case RoundingType.UpToMax1Decimal:
+                    return Convert.ToSingle(Math.Ceiling(s * 10.0) / 10.0);
+                case RoundingType.UpToMax2Decimals:
+                    return Convert.ToSingle(Math.Ceiling(s * 100.0) / 100.0);
+                case RoundingType.Point3:
+                    return Convert.ToSingle(Math.Round(s, 3));
                 default:
                     return s;
             }
@@ -203,7 +213,19 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         {
             WithoutRounding = 0,
             RoundToDotFive = 1,
-            RoundToDotZero = 2
+            RoundToDotZero = 2,
+            Floor = 3,
+            Ceiling = 4,
+            UpToMax1Decimal = 5,
+            UpToMax2Decimals = 6,
+            // three decimal places
+            Point3 = 7,
+            None = WithoutRounding,
+            Round = RoundToDotZero,
+            RoundNearest = RoundToDotZero,
+            // positions go to pixel centres, sizes keep their fraction
+            Multiple = RoundToDotFive,
+            Fractional = WithoutRounding
         }
     }
 }

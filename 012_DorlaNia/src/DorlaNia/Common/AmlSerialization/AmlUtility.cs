@@ -710,9 +710,9 @@ namespace DorlaNia.Common.AmlSerialization {
         /// <returns>The corresponding aml lane orientation string.</returns>
         public static string FromLaneOrientation(LaneOrientation orientation) {
             switch (orientation) {
-                case LaneOrientation.Vertical:
+                case LaneOrientation.ColumnLike:
                     return "VERTICAL";
-                case LaneOrientation.Horizontal:
+                case LaneOrientation.RowLike:
                     return "HORIZONTAL";
             }
             return "HORIZONTAL";
@@ -1111,12 +1111,12 @@ namespace DorlaNia.Common.AmlSerialization {
         public static LaneOrientation ToLaneOrientation(string amlOrientationString) {
             switch (amlOrientationString) {
                 case "VERTICAL":
-                    return LaneOrientation.Vertical;
+                    return LaneOrientation.ColumnLike;
                 case "HORIZONTAL":
-                    return LaneOrientation.Horizontal;
+                    return LaneOrientation.RowLike;
             }
             // Unknown input gives None here, while the export direction maps None to HORIZONTAL.
-            return LaneOrientation.None;
+            return LaneOrientation.Floating;
         }
 
         private static void AddLanguageSettingOptions(SettingsBuilder builder) {

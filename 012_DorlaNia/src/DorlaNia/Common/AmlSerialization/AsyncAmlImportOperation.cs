@@ -1315,11 +1315,11 @@ namespace DorlaNia.Common.AmlSerialization
 					// orientations apply it to both axes through the utility.
 					switch ( resultLane.Orientation )
 					{
-						case LaneOrientation.Horizontal:
+						case LaneOrientation.RowLike:
 							resultLane.Position = new PointF( startBorder, 0 );
 							break;
 
-						case LaneOrientation.Vertical:
+						case LaneOrientation.ColumnLike:
 							resultLane.Position = new PointF( 0, startBorder );
 							break;
 
@@ -1339,11 +1339,11 @@ namespace DorlaNia.Common.AmlSerialization
 					float width = endBorder - startBorder;
 					switch ( resultLane.Orientation )
 					{
-						case LaneOrientation.Horizontal:
+						case LaneOrientation.RowLike:
 							resultLane.Size = new SizeF( width, 0 );
 							break;
 
-						case LaneOrientation.Vertical:
+						case LaneOrientation.ColumnLike:
 							resultLane.Size = new SizeF( 0, width );
 							break;
 
