@@ -542,10 +542,10 @@ namespace Evvitor.Base.Rendering
 				{
 					// For readers an unreleased interface is replaced by its latest released
 					// version; when there is none, no corona is added.
-					if (ContextToken?.Role == Role.Reader)
+					if (ContextToken?.Role == Role.Viewer)
 					{
 						//we need just plain Interfaces in that case - 526834 - Primary Mapping
-						entity = ContextToken?.Context?.Behaviours?.ReleaseBehaviour?.GetLatestReleasedVersionEntity(entity, ContextToken?.Role ?? Role.Reader, ContextToken?.User);
+						entity = ContextToken?.Context?.Behaviours?.ReleaseBehaviour?.GetLatestReleasedVersionEntity(entity, ContextToken?.Role ?? Role.Viewer, ContextToken?.User);
 						if (entity == null)
 							return renderShape;
 					}

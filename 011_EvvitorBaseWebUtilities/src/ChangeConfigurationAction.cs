@@ -25,7 +25,7 @@ namespace Evvitor.Base.WebUtilities
     public OperationDataResult<bool> CanExecute(FacetViewSelection selection)
     {
       //this modification method changes the configuration of the current storage, find out if this action is allowed for the selection
-      if (selection?.Token.Role == Role.Manage) { return false; } //if this is manage, this is not possible
+      if (selection?.Token.Role == Role.Administrator) { return false; } //if this is manage, this is not possible
 
       //get the context and item from the selection
       var context = selection.Token.Context;

@@ -42,7 +42,7 @@ namespace Evvitor.Base.WebUtilities
         public OperationDataResult<bool> CanExecute(FacetViewSelection selection)
         {
             // Presentation tokens never create storages, whatever the selected item is.
-            if (selection.Token.Role == Role.Presentation)
+            if (selection.Token.Role == Role.Viewer)
             {
                 return false;
             }

@@ -25,7 +25,7 @@ namespace Evvitor.Base.WebUtilities
         {
             // The null check here does not protect the lines below, which read selection directly.
             if (selection != null &&
-                selection.Token.Role == Role.Presentation)
+                selection.Token.Role == Role.Viewer)
             {
                 return false;
             }

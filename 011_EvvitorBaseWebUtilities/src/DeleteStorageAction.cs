@@ -36,7 +36,7 @@ namespace Evvitor.Base.WebUtilities
                 return false;
             }
 
-            if (selection.Token.Role == Role.Presentation)
+            if (selection.Token.Role == Role.Viewer)
             {
                 return false;
             }

@@ -245,7 +245,7 @@ namespace Evvitor.Base.WebUtilities
 				{
 					ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(systemUser.Name, systemUser));
 
-					ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(this, () => Role.Reader));
+					ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(this, () => Role.Viewer));
 					// While the template is applied, feature state changes must not trigger a
 					// recompile; the reset scope turns that behaviour back on even on an early
 					// return, but only for the owning compilation.
@@ -482,7 +482,7 @@ namespace Evvitor.Base.WebUtilities
 			ThreadManager.RunInNewThread(
 				() =>
 				{
-					ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Reader));
+					ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Viewer));
 
 					context.Storage = storage.EnableApplicationLayerStorage(context);
 					// Overwrites the value copied from the enabled storage with the raw storage's

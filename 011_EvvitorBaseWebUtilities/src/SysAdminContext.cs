@@ -173,7 +173,7 @@ namespace Evvitor.Base.WebUtilities {
             var localizedEvvitorPath = EvvitorWebAppUrl;
             var viewMode = EvvitorWebViewMode;
 			if( evvitorWebViewModeToken != null )
-				viewMode = evvitorWebViewModeToken.Role <= Role.DownloadPrepareChange ? "viewer" : "editor";
+				viewMode = evvitorWebViewModeToken.Role <= Role.Viewer ? "viewer" : "editor";
 
             return
                 string.Format(

@@ -129,7 +129,7 @@ namespace Evvitor.Base.WebUtilities {
 			var localizedEvvitorPath = EvvitorWebAppUrl;
 			var viewMode = EvvitorWebViewMode;
 			if( evvitorWebViewModeToken != null )
-				viewMode = evvitorWebViewModeToken.Role <= Role.DownloadPrepareChange ? "viewer" : "editor";
+				viewMode = evvitorWebViewModeToken.Role <= Role.Viewer ? "viewer" : "editor";
 
 			return
 				string.Format(
@@ -159,7 +159,7 @@ namespace Evvitor.Base.WebUtilities {
             ThreadManager.RunInNewThread(() => {
                 // Registers a context service fixed to this tenant with PermissionDetail role
                 // before opening, so code running during the open sees this context.
-                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.PermissionDetail), null);
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator), null);
                 if (context.IsClosed) {
                     context.Open();
                 }

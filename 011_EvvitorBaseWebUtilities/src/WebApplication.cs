@@ -98,7 +98,7 @@ namespace Evvitor.Base.WebUtilities
     /// </summary>
     /// <value>The current role.</value>
     public static Role CurrentRole =>
-      GetCurrentRouteData<string>("data").TryGet(v => ApplicationUtility.ParseRole(v), Role.viewer);
+      GetCurrentRouteData<string>("data").TryGet(v => ApplicationUtility.ParseRole(v), Role.Viewer);
 
     /// <summary>
     /// Gets the current role string.

@@ -120,7 +120,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 //------------------------------------------------------------------------------
                 // COLLECT SIBLINGS
                 var variants = _releaseBehaviour.GetVersionEntities(elementContainer,
-                                                                    Role.Read,
+                                                                    Role.Viewer,
                                                                     elementContainer.Storage is ApplicationLayerStorage applicationLayerStorage ? applicationLayerStorage.GetSystemUser() : _releaseBehaviour.GetCurrentUser());
 
                 foreach (var sibling in variants.ToList())

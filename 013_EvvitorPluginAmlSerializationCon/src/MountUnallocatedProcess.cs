@@ -54,9 +54,9 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             _currentUser = userService.CurrentUserEntity;
             // Both tokens use the Processes facet with the Evaluate role and differ only in the
             // facet view. A missing facet or view key fails construction.
-            _evaluateContextToken = new ContextToken(context, Role.Evaluate, _currentUser, context.Facets["Processes"],
+            _evaluateContextToken = new ContextToken(context, Role.Analyzer, _currentUser, context.Facets["Processes"],
                 context.Facets["Processes"].Type.FacetViews["Treelist"]);
-            _moveContextToken = new ContextToken(context, Role.Evaluate, _currentUser, context.Facets["Processes"],
+            _moveContextToken = new ContextToken(context, Role.Analyzer, _currentUser, context.Facets["Processes"],
                 context.Facets["Processes"].Type.FacetViews["UnassignedTree"]);
             _releaseBehaviour = context.Behaviours.ReleaseBehaviour;
             // Construction fails without a release behaviour because version containers cannot be
@@ -139,7 +139,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                     {
                         try
                         {
-                            var versionedItem = _releaseBehaviour.GetLastVersionEntity(linkedItem, Role.Evaluate, _currentUser);
+                            var versionedItem = _releaseBehaviour.GetLastVersionEntity(linkedItem, Role.Analyzer, _currentUser);
                             if (versionedItem is IItem item)
                             {
                                 itemToMountCandidate = item;
@@ -223,7 +223,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                             try
                             {
                                 var releasedVersion =
-                                    _releaseBehaviour.GetLastVersionEntity(linkedItem, Role.Evaluate, _currentUser);
+                                    _releaseBehaviour.GetLastVersionEntity(linkedItem, Role.Analyzer, _currentUser);
                                 if (releasedVersion is IItem item)
                                 {
                                     anchorDiagramLinkedItem = item;

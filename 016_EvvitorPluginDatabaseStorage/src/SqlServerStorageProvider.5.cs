@@ -339,7 +339,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                     // type depends on the caller's role (Basic if none) and on
                     // LastVersionStrategy.
                     var itemReleaseCycleAttributeTypeString = StorageAttributes.GetReleaseCycleLatestVersionOriginKeyAttribute(
-                        searchArgs?.ContextToken?.Role ?? Role.Basic, searchArgs.LastVersionStrategy);
+                        searchArgs?.ContextToken?.Role ?? Role.Unknown, searchArgs.LastVersionStrategy);
 
                     if (allAttributeTypeFilterInSearchableAttributes)
                     {

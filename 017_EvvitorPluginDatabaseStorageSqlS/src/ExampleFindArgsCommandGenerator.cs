@@ -185,7 +185,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                 //Generate the command
                 //arbitrary guids are defined as in the command actual tests '*.UnitTest'
                 FindArgsCommandBuilder.GetFindArgsSearchCommand(findArgsBase, variableGuid,
-                    dbCodes, memberID, true, memberGuid, containerID, Role.OWNER, out DbEntity _, out Boolean _, out Boolean _,
+                    dbCodes, memberID, true, memberGuid, containerID, Role.Administrator, out DbEntity _, out Boolean _, out Boolean _,
                     out String commandAsString);
 
                 //remove weird indentation from the interpolated multi-line string

@@ -150,7 +150,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                 //rather than iterating through permutations of bool, one field per bool suffices with a null check (4 interdependent case)
                 ViewArgsCommandBuilder.GetViewArgsSearchCommand(
                     new EntityViewQuery(orderBy, paging, entityTypes, null, filter, culture, itemKinds, null, default(LastVersionStrategy), permissionType, hierarchy),
-                    variableGuid, dbCodes, memberID, true, memberGuid, containerID, Role.OWNER, out DbEntity _, out Boolean _, out Boolean _,
+                    variableGuid, dbCodes, memberID, true, memberGuid, containerID, Role.Administrator, out DbEntity _, out Boolean _, out Boolean _,
                     out String commandAsString);
 
                 //remove weird indentation from the interpolated multi-line string

@@ -294,7 +294,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                                                         from
                                                             evvitor.Entity m1 with (NOLOCK)
                                                             "
-                                                            + (currentRole != Role.Consumer ? "" : @"left outer join evvitor.Entity m2 with (NOLOCK)
+                                                            + (currentRole != Role.Viewer ? "" : @"left outer join evvitor.Entity m2 with (NOLOCK)
                                                             on m1.Tenant = m2.Tenant and m2.EntityKey = m1.ReleaseVersionKey") +
                                                             @"
                                                             "
@@ -312,7 +312,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                                                             " + (viewArgs.TypeStringFilter.IsEmpty() ? "" : "and m1.Type in (" + typeStringFilterListQuoted + ")") + @"
                                                             " + (string.IsNullOrEmpty(itemKindStringFilterNonContainerList) ? "" : "and isnull(m1.Kind, -1) in (" + itemKindStringFilterNonContainerList + ")") + @"
                                                             " + (string.IsNullOrEmpty(itemKindStringFilterNonContainerList) & searchContainer ? $"and not m1.Kind in ({(int)ItemKind.Group}, {(int)ItemKind.Container})" : "" ) + @"
-                                                            " + (currentRole != Role.Consumer ? "" : $@"and ((m1.Is{releaseOrLifecycle} = 1 and m1.ElementContainerKey is not null) -- VERSIONS
+                                                            " + (currentRole != Role.Viewer ? "" : $@"and ((m1.Is{releaseOrLifecycle} = 1 and m1.ElementContainerKey is not null) -- VERSIONS
                                                             or ((m1.ReleaseVersionKey is null or m2.Tenant is not null) and m1.ElementContainerKey is null and isnull(m2.Is{releaseOrLifecycle}, 1) = 1)) -- Elements displayed/related to versions") + @"
                                                          group by
                                                             m1.Tenant,

@@ -659,7 +659,7 @@ namespace Evvitor.Plugin.XlsSerialization
 			}
 
 			IUser systemUser = ContextToken.Context.Storage.GetSystemUser();
-			foreach (IEntity entity in releaseBehaviour.GetVersionEntities(containerEntity, Role.Referenceable, systemUser).Concat(containerEntity.YieldThis()))
+			foreach (IEntity entity in releaseBehaviour.GetVersionEntities(containerEntity, Role.Editor, systemUser).Concat(containerEntity.YieldThis()))
 			{
 				// Shapes that build structure are ignored, except on association diagrams.
 				// Association diagrams are mapped to their owning entity, and skipped when none
@@ -1430,7 +1430,7 @@ namespace Evvitor.Plugin.XlsSerialization
 						// The state is set on the referenceable version, or on the entity itself
 						// when it has none. A failure for one entity is logged and the rest
 						// continue.
-						IEntity current = releaseBehaviour.GetVersionEntity(entity, Role.Referenceable, systemUser) ?? entity;
+						IEntity current = releaseBehaviour.GetVersionEntity(entity, Role.Editor, systemUser) ?? entity;
 						ReleaseCycleElementType releaseCycleType = releaseBehaviour.GetReleaseCycleElementType(current);
 						if (releaseBehaviour.IsInStateExpired(current))
 						{
@@ -1981,10 +1981,10 @@ namespace Evvitor.Plugin.XlsSerialization
 			// expired last version is versioned again first.
 			if (releaseBehaviour.GetReleaseCycleElementType(current)?.IsElementContainer(current) == true)
 			{
-				IItem newVersion = releaseBehaviour.GetVersionEntity(current, Role.Referenceable, ContextToken.Context.Storage.GetSystemUser()) as IItem;
+				IItem newVersion = releaseBehaviour.GetVersionEntity(current, Role.Editor, ContextToken.Context.Storage.GetSystemUser()) as IItem;
 				if (newVersion == null)
 				{
-					newVersion = releaseBehaviour.GetVersionEntities(current, Role.Referenceable, ContextToken.Context.Storage.GetSystemUser())
+					newVersion = releaseBehaviour.GetVersionEntities(current, Role.Editor, ContextToken.Context.Storage.GetSystemUser())
 						.LastOrDefault() as IItem;
 					if (newVersion != null && releaseBehaviour.IsInStateExpired(newVersion))
 					{
@@ -2168,7 +2168,7 @@ namespace Evvitor.Plugin.XlsSerialization
 						entity.OriginApp = _originApp;
 						if (releaseBehaviour.IsElementContainer(entity))
 						{
-							IEntity latestVersion = releaseBehaviour.GetVersionEntity(entity, Role.Referenceable, ContextToken.Context.Storage.GetSystemUser());
+							IEntity latestVersion = releaseBehaviour.GetVersionEntity(entity, Role.Editor, ContextToken.Context.Storage.GetSystemUser());
 							if (latestVersion != null)
 							{
 								latestVersion.OriginApp = _originApp;
@@ -2195,7 +2195,7 @@ namespace Evvitor.Plugin.XlsSerialization
 								.FirstOrDefault(x => type.IsElementContainer(x) || type.IsVersionEntity(x));
 							if (type.IsVersionEntity(itemType))
 							{
-								rtn = releaseBehaviour.GetVersionEntity(mappedContainer, Role.Referenceable,
+								rtn = releaseBehaviour.GetVersionEntity(mappedContainer, Role.Editor,
 									ContextToken.Context.Storage.GetSystemUser()) as IItem;
 							}
 							else if (type.IsElementContainer(itemType))
@@ -2245,7 +2245,7 @@ namespace Evvitor.Plugin.XlsSerialization
 				return entity;
 			}
 
-			IEnumerable<IEntity> versions = releaseBehaviour.GetVersionEntities(entity, Role.Referenceable, ContextToken.Context.Storage.GetSystemUser());
+			IEnumerable<IEntity> versions = releaseBehaviour.GetVersionEntities(entity, Role.Editor, ContextToken.Context.Storage.GetSystemUser());
 			int versionCount = versions.Count();
 			if (versionCount > 1)
 			{
@@ -2263,7 +2263,7 @@ namespace Evvitor.Plugin.XlsSerialization
 			user = user ?? ContextToken.Context.Storage.GetSystemUser();
 			if (releaseBehaviour.GetReleaseCycleElementType(item)?.HasElementContainerType ?? false)
 			{
-				return releaseBehaviour.GetVersionEntities(item, Role.Referenceable, user).LastOrDefault() as IItem;
+				return releaseBehaviour.GetVersionEntities(item, Role.Editor, user).LastOrDefault() as IItem;
 			}
 			return item;
 		}

@@ -29,7 +29,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 return new OperationDataResult<bool>(false, OperationResultType.Error, Resources.OpResult_NoElementSelected);
 
             // Guests and any role ranked below them cannot change states.
-            if (selection.Token.Role <= Role.Guest)
+            if (selection.Token.Role <= Role.Access)
                 return false;
 
             // In related views the selected related element is the target; otherwise the version

@@ -294,6 +294,26 @@ namespace Evvitor.Base.Framework.Method
 		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> that will generate an error if they contain a certain default value and updates after release version are disallowed.
 		/// </summary>
 		Error = 1 << 4 | 1 << 11,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> that Evvitor.Web always shows in its configuration view, even when it could be edited inline.
+		/// </summary>
+		ForceConfigurationView = 1 << 12,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> where a value has to be entered and that warns if it contains a certain default value.
+		/// </summary>
+		MandatoryWarning = Mandatory | Warning,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> where a value has to be entered and that generates an error if it contains a certain default value.
+		/// </summary>
+		MandatoryError = Mandatory | Error,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> whose value is secret and is not shown in the history.
+		/// </summary>
+		SecretAttributeInHistory = 1 << 13,
 	}
 
 	/// <summary>

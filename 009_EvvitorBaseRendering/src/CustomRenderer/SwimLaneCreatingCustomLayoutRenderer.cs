@@ -185,7 +185,7 @@ namespace Evvitor.Base.Rendering.CustomRenderer
         {
             // Editing mode renders labels for the modelling role. In every other case, including
             // when there are no options, the publishing role is used.
-            var role = (renderingOptions?.IsInEditingMode ?? false ? Role.Modeling : Role.Publishing);
+            var role = (renderingOptions?.IsInEditingMode ?? false ? Role.Editor : Role.Viewer);
 
             #region Set return value
 

@@ -107,7 +107,7 @@ namespace Evvitor.Base.WebUtilities.ConverterOperations
             ThreadManager.RunInNewThread(() =>
             {
                 ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(currentUserName, currentUserEntity));
-                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(storageContext, () => Role.Admin));
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(storageContext, () => Role.Administrator));
                 var validationResults = new List<OperationDataResult<Framework.FrameworkServices.Configuration.StorageValidator.IValidator>>();
                 // Validity is reset before the apply so that the template validation starts from a
                 // fresh state.

@@ -85,7 +85,7 @@ namespace Evvitor.Base.WebUtilities.Security
                 {
                     return false;
                 }
-                else if (UserUtility.IsInRole(user, Role.Public))
+                else if (UserUtility.IsInRole(user, Role.Access))
                 {
                     return false;
                 }

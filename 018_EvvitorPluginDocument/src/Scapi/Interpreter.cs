@@ -258,7 +258,7 @@ namespace Evvitor.Plugin.Document.Scapi
             // Release and config managers see entities as stored. Other roles get the last version
             // of element or version containers when that version has type TResult.
             if (
-                !token.Role.In(Role.ReleaseManager, Role.ConfigManager))
+                !token.Role.In(Role.Approver, Role.Architect))
             {
                 var releaseBehaviour = token.Context.Behaviours.ReleaseBehaviour;
                 list = list.Select(entity =>

@@ -72,7 +72,7 @@ namespace Evvitor.Web.Controllers {
         ) {
             OperationResult result = new OperationResult();
             if (token == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.Viewer);
             }
             var entity = EntityHelper.CreateDialogEntity(
                 new FacetViewSelection(
@@ -87,7 +87,7 @@ namespace Evvitor.Web.Controllers {
                 null
             );
             if (entity == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.Viewer);
             }
             token.Context.Storage.StoreWithDependencies(entity);
             var facetViewSelection = new FacetViewSelection(
@@ -143,21 +143,21 @@ namespace Evvitor.Web.Controllers {
             OperationResult result = new OperationResult();
 
             if (selection == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.Viewer);
             }
 
             IItem openedItem = selection.Token.Context.Storage.LoadByOriginKey<IItem>(id);
             if (openedItem == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.Viewer);
             }
 
             if (!selection.FacetView.DataSource.TryGetProxy(selection, out proxy)) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.Viewer);
             }
 
             Dictionary<string, IServiceHook> serviceHookServices = ServiceLocator.Current.GetAllServices<IServiceHook>().ToDictionary((IServiceHook s) => s.ConfigurationEntityType);
             if (serviceHookServices.IsEmpty()) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.Viewer);
             }
 
             IEnumerable<IItem> serviceHookEntities = serviceHookServices.ContainsKey(openedItem.Type) ?
@@ -187,7 +187,7 @@ namespace Evvitor.Web.Controllers {
                 "RunHooksOnNavigation"
             );
 
-            return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.FacetViewRefresh), Role.ReadOnly);
+            return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.FacetViewRefresh), Role.Viewer);
         }
 
         public ActionResult SelectionItemsFilter(string[] filter, string id, FacetViewSelection selection) {
@@ -195,7 +195,7 @@ namespace Evvitor.Web.Controllers {
 
             if (selection == null) {
                 result.SetType(OperationResultType.FacetViewRefresh);
-                return WebTypeDescriptorHelpers.SerializeToJson(result, Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result, Role.Viewer);
             }
 
             HashSet<string> filters = WebApplication.Current.StorageContext.GetFilters(this.ControllerContext.GetFilters(filter));
@@ -214,7 +214,7 @@ namespace Evvitor.Web.Controllers {
             }
 
             result.SetType(OperationResultType.ControllerError);
-            return WebTypeDescriptorHelpers.SerializeToJson(result, Role.ReadOnly);
+            return WebTypeDescriptorHelpers.SerializeToJson(result, Role.Viewer);
         }
 
         [CompressionAttribute]
@@ -246,7 +246,7 @@ namespace Evvitor.Web.Controllers {
             IEnumerable<string> combinedFilters = filter.CheckNull();
 
             if (selection == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError).AppendFormat(global::Evvitor.Base.Resources.OpResult_NoElementSelected), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError).AppendFormat(global::Evvitor.Base.Resources.OpResult_NoElementSelected), Role.Viewer);
             }
             else {
                 if (selection.FacetView.DataSource.MapToEditorMode) {

@@ -64,7 +64,7 @@ namespace Evvitor.Web.Controllers
 
             // Users who are not content managers are read as contributors, so the tokens are built
             // with one of these two roles only.
-            var role = user.User.IsInRole(Role.ContentManager) ? Role.ContentManager : Role.Contributor;
+            var role = user.User.IsInRole(Role.Approver) ? Role.Approver : Role.Editor;
             var token = ContextToken.CreateContextToken(inputOutputFacet, context, role, user.User, gridView);
             var detailToken = ContextToken.CreateContextToken(inputOutputFacet, context, role, user.User, detailView);
 

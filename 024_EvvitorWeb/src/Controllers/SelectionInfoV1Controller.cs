@@ -188,7 +188,7 @@ namespace Evvitor.Web.Controllers
             if (!foundFacetType.FacetViewsByApiName.TryGetValue(facetViewKey, out var foundFacetView)) return null;
 
             // Users in the senior role get that role; everyone else is treated as a basic user.
-            var role = UserUtility.IsInRole((IEntity) principal.User, Role.SeniorUser) ? Role.SeniorUser : Role.BasicUser;
+            var role = UserUtility.IsInRole((IEntity) principal.User, Role.Editor) ? Role.Editor : Role.Viewer;
             return new ContextToken(context, role, principal.User, foundFacet, foundFacetView, ContextUtility.GetFilters(context, ApiContextTokenBinder.GetFilters(actionContext)));
         }
     }

@@ -58,7 +58,7 @@ namespace Evvitor.Web.Controllers
                 return BadRequest("ServiceHooks unavailable");
             }
 
-            var token = ContextToken.CreateContextToken(facet, context, Role.Read, null, treeListView);
+            var token = ContextToken.CreateContextToken(facet, context, Role.Viewer, null, treeListView);
 
             var parent = token.FacetView.DataSource.GetProxy(token, PARENT_ID);
 
@@ -112,7 +112,7 @@ namespace Evvitor.Web.Controllers
                 return BadRequest("ServiceHooks unavailable");
             }
 
-            var token = ContextToken.CreateContextToken(facet, context, Role.Read, null, treeListView);
+            var token = ContextToken.CreateContextToken(facet, context, Role.Viewer, null, treeListView);
 
             var proxy = token.FacetView.DataSource.GetProxy(token, id);
 

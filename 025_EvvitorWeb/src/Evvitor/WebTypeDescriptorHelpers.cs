@@ -211,7 +211,7 @@ namespace Evvitor
                             // Every other role receives the list unchanged. This dereferences
                             // _token, so these settings must be built through ForContextToken with
                             // a non-null token.
-                            if (!_token.Role.In(Role.Viewer, Role.AdministratorViewer))
+                            if (!_token.Role.In(Role.Viewer, Role.Access))
                             {
                                 return v;
                             }

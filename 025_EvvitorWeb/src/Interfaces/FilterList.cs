@@ -49,7 +49,7 @@ namespace Evvitor.Web.Interfaces
 
         public FilterList AppendEditor()
         {
-            return AppendEnum(Base.Framework.FrameworkServices.Configuration.Rules.Role.PublishContent);
+            return AppendEnum(Base.Framework.FrameworkServices.Configuration.Rules.Role.Approver);
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace Evvitor.Web.Services
             // With no storage nothing is synced and the user keeps the roles already stored.
             if (storage == null) return;
             var isDeactivated = false;
-            var desiredHighestAppRole = Role.Incomplete;
+            var desiredHighestAppRole = Role.None;
             var highestAppRole = GetHighestAppRole(user, out var wasDeactivated);
             // Without group management enabled on the provider, roles and memberships are left
             // exactly as stored.

@@ -361,7 +361,7 @@ namespace Evvitor.Web.Services
 
       // Runs as the system user with the owner role, so creating a host record does not depend on
       // the caller's rights.
-      ContextToken contextToken = ContextToken.CreateContextToken(authTokenProxy.Context.Facets["Automation"], authTokenProxy.Context, Role.Owner, authTokenProxy.Context.Storage.GetSystemUser());
+      ContextToken contextToken = ContextToken.CreateContextToken(authTokenProxy.Context.Facets["Automation"], authTokenProxy.Context, Role.Administrator, authTokenProxy.Context.Storage.GetSystemUser());
       IEntity item = contextToken.FacetView.DataSource.Insert(contextToken, authTokenProxy, "AuthTokenHost", host).PrimaryEntity;
       item.SetAttributeValue("AT_ID", CultureInfo.InvariantCulture, host);
       // Auto transitions run before the count and time are set, so the new record starts in its
@@ -385,7 +385,7 @@ namespace Evvitor.Web.Services
 	      throw new ParameterException(nameof(authTokenProxy), nameof(FindAuthTokenHost));
       }
 
-      ContextToken contextToken = ContextToken.CreateContextToken(authTokenProxy.Context.Facets["Automation"], authTokenProxy.Context, Role.Owner, authTokenProxy.Context.Storage.GetSystemUser());
+      ContextToken contextToken = ContextToken.CreateContextToken(authTokenProxy.Context.Facets["Automation"], authTokenProxy.Context, Role.Administrator, authTokenProxy.Context.Storage.GetSystemUser());
       // Matches on an exact, case-sensitive host string and the type OTX_AUTH_TOKEN_HOST; the
       // first match is used.
       IEntity item = contextToken.FacetView.DataSource.GetProxies(contextToken, authTokenProxy).Select(proxy => proxy.PrimaryEntity).FirstOrDefault(ath => ath.GetAttributeValue<string>("AT_ID", CultureInfo.InvariantCulture) == host && (ath.Type == "OTX_AUTH_TOKEN_HOST"));

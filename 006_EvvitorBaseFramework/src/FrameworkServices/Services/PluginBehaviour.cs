@@ -956,7 +956,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 				var systemAccountsFacet = context.Facets["SystemAccounts"];
 				var contextToken = new ContextToken(
 					context,
-					ServiceLocator.Current.GetService<IContextService>()?.CurrentRole ?? Role.Designer,
+					ServiceLocator.Current.GetService<IContextService>()?.CurrentRole ?? Role.Unknown,
 					context.Storage.CurrentUserEntity,
 					systemAccountsFacet,
 					systemAccountsFacet.Type.DefaultView,

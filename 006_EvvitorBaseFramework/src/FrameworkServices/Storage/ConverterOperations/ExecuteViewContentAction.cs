@@ -131,9 +131,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             var secondaryKeys     = _secondaryKeys        ?.Select(x => x?.Replace(ORIGIN_KEY_REPLACEMENT, originKey));
             // Role defaults to TreeFiller and the user to the system user when the settings give
             // none.
-            var contextToken      = new ContextToken(_context, _role ?? Role.TreeFiller, _user ?? _context.Storage.GetSystemUser(), facet, facetView);
+            var contextToken      = new ContextToken(_context, _role ?? Role.Unknown, _user ?? _context.Storage.GetSystemUser(), facet, facetView);
             selection             = new FacetViewSelection(contextToken, contextKey, selectionKey, variantKey, versionKey, secondaryKeys);
-            var dialogSelectionToken = _dialogSelectionFacetView == null ? null : new ContextToken(_context, _role ?? Role.TreeFiller, _user ?? _context.Storage.GetSystemUser(), _dialogSelectionFacet, _dialogSelectionFacetView);
+            var dialogSelectionToken = _dialogSelectionFacetView == null ? null : new ContextToken(_context, _role ?? Role.Unknown, _user ?? _context.Storage.GetSystemUser(), _dialogSelectionFacet, _dialogSelectionFacetView);
             // Each dialog key becomes its own selection on the dialog facet view, with the
             // placeholder substituted like the other keys.
             dialogSelections      = _dialogSelectionFacetView == null ? null : _dialogSelectionKeys.CheckNull().Select(x => new FacetViewSelection(dialogSelectionToken, x     ?.Replace(ORIGIN_KEY_REPLACEMENT, originKey)));

@@ -2248,7 +2248,7 @@ namespace DorlaNia.Common.AmlSerialization
 					}
 					ServiceLocator.Current.RegisterInstance< IContextService >(
 						new FixedContextService( AsyncState as IContext,
-												 () => Role.Supervisor ) );
+												 () => Role.Administrator ) );
 				}
 
 				// do the import

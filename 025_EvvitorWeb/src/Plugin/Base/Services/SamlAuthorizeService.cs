@@ -149,7 +149,7 @@ namespace Evvitor.Web.Plugin.Base.Services
                 return;
 
             bool wasRoleDeactivated = false;
-            var highestAppRole = Role.View;
+            var highestAppRole = Role.Viewer;
             bool groupsChanged;
             // With SAML group management, claims are authoritative: memberships that are no longer
             // claimed are removed and claimed ones are added. Otherwise the existing groups are
@@ -249,7 +249,7 @@ namespace Evvitor.Web.Plugin.Base.Services
                 // A matched group whose ID is listed as an automation admin forces the
                 // Administrate role.
                 if (_automationAdminUsers.Contains(userId))
-                    highestAppRole = Role.Administrate;
+                    highestAppRole = Role.Administrator;
             }
             AddPermissionSets(samlIUser, permissionSets.Values);
 
@@ -312,7 +312,7 @@ namespace Evvitor.Web.Plugin.Base.Services
                     {
                         // Keep the administrator app role of the copied user, even though the transient
                         // SAML context does not know about its associations and attributes.
-                        overwriteAppRole = Role.Administrate;
+                        overwriteAppRole = Role.Administrator;
                     }
                 }
                 if (result == null)
@@ -353,13 +353,13 @@ namespace Evvitor.Web.Plugin.Base.Services
             using var transactionScope = new TransactionScope(context.Storage);
             Role? overwriteAppRole = null;
             if (_automationAdminUsers.Contains(upn))
-                overwriteAppRole = Role.Administrate;
+                overwriteAppRole = Role.Administrator;
             if (iuser == null)
             {
                 iuser = CreateSamlIUserFromBaseContextIfPossible(context, upn, isAdminAccess, ref overwriteAppRole);
                 if (iuser == null)
                 {
-                    if (overwriteAppRole == Role.Administrate)
+                    if (overwriteAppRole == Role.Administrator)
                         iuser = CreateSamlIUserAsAdministrator(context.Storage, upn, isAdminAccess);
                     else
                         iuser = CreateSamlIUserAsViewer(context.Storage, upn, isAdminAccess);
@@ -582,7 +582,7 @@ namespace Evvitor.Web.Plugin.Base.Services
                 // Register user and environment as services for the service hook.
                 ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(iuser?.Name, iuser));
                 ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context,
-                    () => Role.Administrate));
+                    () => Role.Administrator));
 
                 activity();
             }
@@ -637,11 +637,11 @@ namespace Evvitor.Web.Plugin.Base.Services
 
         private static IUser CreateSamlIUserAsAdministrator(ApplicationLayerStorage storage, string upn, bool isAdminAccess)
         {
-            return CreateSamlIUser(storage, upn, Role.Administrate, isAdminAccess);
+            return CreateSamlIUser(storage, upn, Role.Administrator, isAdminAccess);
         }
         private static IUser CreateSamlIUserAsViewer(ApplicationLayerStorage storage, string upn, bool isAdminAccess)
         {
-            return CreateSamlIUser(storage, upn, Role.View, isAdminAccess);
+            return CreateSamlIUser(storage, upn, Role.Viewer, isAdminAccess);
         }
 
         #endregion

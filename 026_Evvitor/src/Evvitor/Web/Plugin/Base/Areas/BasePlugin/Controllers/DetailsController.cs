@@ -96,7 +96,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             var opResult = new OperationResult();
             if (string.IsNullOrEmpty(locator))
             {
-                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Warning), selection, Role.Any);
+                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Warning), selection, Role.Access);
             }
             locator = locator.TrimEnd('/');
             if (string.IsNullOrEmpty(title))
@@ -152,7 +152,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             }
             proxy.SetAttributeValue(attributeName, linksValue);
 
-            return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Success), selection.Token, Role.Any);
+            return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Success), selection.Token, Role.Access);
         }
 
         /// <summary>
@@ -354,7 +354,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 return WebTypeDescriptorHelpers.SerializeToJson(
                     new OperationResult()
                         .SetType(OperationResultType.Error)
-                        .AppendFormat(Evvitor.Base.Resources.OpResult_NoElementSelected), Role.Any);
+                        .AppendFormat(Evvitor.Base.Resources.OpResult_NoElementSelected), Role.Access);
             }
 
             var dialogDisplayMode = selection.Token.FacetView.DataSource;
@@ -474,19 +474,19 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                                 proxy.PrimaryEntity.SetAttributeValue("application/x-attribute.is-in-creation", (Func<CultureInfo, object>)null);
                             }
                         }
-                        return WebTypeDescriptorHelpers.SerializeToJson(actionResult, selection.Token, Role.Any);
+                        return WebTypeDescriptorHelpers.SerializeToJson(actionResult, selection.Token, Role.Access);
                     }
                 }
 
                 return WebTypeDescriptorHelpers.SerializeToJson(
                     new OperationResult(OperationResultType.Warning,
-                        Evvitor.Base.Resources.OpResult_ActionCouldNotBePerformed), Role.Any);
+                        Evvitor.Base.Resources.OpResult_ActionCouldNotBePerformed), Role.Access);
             }
             catch (Exception ex)
             {
                 LoggingUtility.LogException(ex);
                 return WebTypeDescriptorHelpers.SerializeToJson(
-                    opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOccured), Role.Any);
+                    opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOccured), Role.Access);
             }
         }
 
@@ -557,12 +557,12 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
                 var opData = selection.Token.Context.TextEditorSettings.GetMentionCandidates(proxy, mentionKey, filter, 25);
 
-                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetData(opData).SetType(OperationResultType.Success), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetData(opData).SetType(OperationResultType.Success), Role.Viewer);
             }
             catch (Exception ex)
             {
                 LoggingUtility.LogException(ex);
-                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Exception).SetMessage(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Exception).SetMessage(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message), Role.Viewer);
             }
         }
 
@@ -874,7 +874,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             }
             proxy.SetAttributeValue(attributeName, linksValue);
 
-            return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Success), selection.Token, Role.Any);
+            return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Success), selection.Token, Role.Access);
         }
 
         /// <summary>
@@ -1002,7 +1002,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
             if (selection == null)
             {
-                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_NoElementSelected), Role.Any);
+                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_NoElementSelected), Role.Access);
             }
             var context = selection.Token.Context;
 
@@ -1073,7 +1073,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                         .All(i => i is RelatedContextBase r && !r.IsAlwaysEditable && r.IsReadOnly(selection.Token, proxy));
 
                     var isEmpty = false;
-                    if (invertCollapsed || (selection.Token.Role == Role.Any && isDetail) || hasOnlyReadonlyContexts || isReadOnly)
+                    if (invertCollapsed || (selection.Token.Role == Role.Access && isDetail) || hasOnlyReadonlyContexts || isReadOnly)
                     {
                         isEmpty = groupProperties.All(y => y.IsEmpty(proxy, allFiltersToken));
                     }
@@ -1115,7 +1115,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 {
                     if (g.IsEmpty && g.HasOnlyReadonlyContexts) return false; //Don't render empty groups with read only relatedContexts
                     if (g.IsEmpty && g.IsReadOnly) return false; //Don't render empty groups
-                    if (g.IsEmpty && selection.Token.Role == Role.Any && isDetail) return false; //Don't render empty groups
+                    if (g.IsEmpty && selection.Token.Role == Role.Access && isDetail) return false; //Don't render empty groups
                     if (g.HasOnlyNonMethodAttributes) return false;
                     return true;
                 });
@@ -1381,7 +1381,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
             return Content(
                     WebTypeDescriptorHelpers.SerializeToJson(result,
-                selection.FacetView.Type != FacetViewType.Header ? selection.Token.Role : Role.ReadOnly, allFiltersToken),
+                selection.FacetView.Type != FacetViewType.Header ? selection.Token.Role : Role.Viewer, allFiltersToken),
                     "application/json");
         }
 

@@ -60,7 +60,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
 				// Restricted users never edit; later branches may only turn editing off, except
 				// the related-item branch, which recomputes it.
-				c.enableCellEdit = selection.Token.Role != Role.RestrictedUsers && !p.IsReadOnly;
+				c.enableCellEdit = selection.Token.Role != Role.Viewer && !p.IsReadOnly;
 
 				c.enablePinning = true;
 				c.enableSorting = selection.FacetView.SortingEnabled;

@@ -106,10 +106,10 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             if (validatedContext.FileProtocols.TryGetProtocol(id, out fileProtocol))
             {
                 var result = new OperationDataResult<IEnumerable<IFileProtocolFile>>(fileProtocol.TryGet(f => f.GetAllFiles(), Enumerable.Empty<IFileProtocolFile>()), OperationResultType.Success);
-                return result.SerializeToJson(Role.AdministrativeLogin);
+                return result.SerializeToJson(Role.Administrator);
             }
 
-            return new OperationResult(OperationResultType.ValidationError).SerializeToJson(Role.AdministrativeLogin);
+            return new OperationResult(OperationResultType.ValidationError).SerializeToJson(Role.Administrator);
         }
 
         [OutputCache(CacheProfile = "NoCache")]
@@ -129,7 +129,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
                 if (file == null)
                 {
-                    return new OperationResult(OperationResultType.Error).AppendFormat(Resources.The_file_with_key_0_could_not_be_found_in_the_file_service, id).SerializeToJson(Role.AdministrativeLogin);
+                    return new OperationResult(OperationResultType.Error).AppendFormat(Resources.The_file_with_key_0_could_not_be_found_in_the_file_service, id).SerializeToJson(Role.Administrator);
                 }
 
                 var contentType = MimeTypeUtility.GetMIMEType(file.Name, out bool isInline, file.ContentType);
@@ -138,7 +138,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
                 if (fileAsBytes == null)
                 {
-                    return new OperationResult(OperationResultType.Error).AppendFormat(Resources.The_file_with_key_0_could_not_be_found_in_the_file_service, id).SerializeToJson(Role.AdministrativeLogin);
+                    return new OperationResult(OperationResultType.Error).AppendFormat(Resources.The_file_with_key_0_could_not_be_found_in_the_file_service, id).SerializeToJson(Role.Administrator);
                 }
 
                 if (fileAsBytes.Length > LARGE_FILE_LIMIT)
@@ -154,7 +154,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 return File(fileAsBytes, contentType, file.Name);
             }
 
-            return new OperationResult(OperationResultType.Error).AppendFormat(Resources.The_file_service_with_key_0_could_not_be_found, render).SerializeToJson(Role.AdministrativeLogin);
+            return new OperationResult(OperationResultType.Error).AppendFormat(Resources.The_file_service_with_key_0_could_not_be_found, render).SerializeToJson(Role.Administrator);
         }
 
         [HttpPost]
@@ -167,7 +167,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             var proxy = ds.GetProxy(selection);
             if (proxy == null)
             {
-                return result.SetType(OperationResultType.Error).SetMessage(Resources.OpResult_ActionCouldNotBePerformed).SerializeToJson(Role.AdministrativeLogin);
+                return result.SetType(OperationResultType.Error).SetMessage(Resources.OpResult_ActionCouldNotBePerformed).SerializeToJson(Role.Administrator);
             }
 
             var property = ds.GetProperty(ContextToken.CreateContextTokenWithExtendedFilters(selection.Token, proxy), attributeName);
@@ -176,19 +176,19 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             {
                 if (property.IsReadOnlyEnforced && property.IsReadOnly)
                 {
-                    return result.SetType(OperationResultType.Error).SetMessage(Resources.OpResult_ActionCouldNotBePerformed).SerializeToJson(Role.AdministrativeLogin);
+                    return result.SetType(OperationResultType.Error).SetMessage(Resources.OpResult_ActionCouldNotBePerformed).SerializeToJson(Role.Administrator);
                 }
             }
             else if (ds.IsReadOnly(selection.Token, proxy) || !proxy.PrimaryEntity.IsAttributePossible(attributeName))
             {
-                return result.SetType(OperationResultType.Error).SetMessage(Resources.OpResult_ActionCouldNotBePerformed).SerializeToJson(Role.AdministrativeLogin);
+                return result.SetType(OperationResultType.Error).SetMessage(Resources.OpResult_ActionCouldNotBePerformed).SerializeToJson(Role.Administrator);
             }
 
             context.FileProtocols.TryGetProtocol(fileProtocol, out IFileProtocol provider);
             context.FileProtocols.TryGetProtocol(oldFileProtocol, out IFileProtocol oldProvider);
             if (provider == null)
             {
-                return result.SetType(OperationResultType.Error).SerializeToJson(selection.Token, Role.AdministrativeLogin);
+                return result.SetType(OperationResultType.Error).SerializeToJson(selection.Token, Role.Administrator);
             }
 
             IFileProtocolFile mediaFile = null;
@@ -207,12 +207,12 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
                             if (!FileSecurityUtility.CheckFile(requestFile.InputStream))
                             {
-                                return result.SetType(OperationResultType.ValidationError).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, requestFile.FileName)).SerializeToJson(Role.AdministrativeLogin);
+                                return result.SetType(OperationResultType.ValidationError).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, requestFile.FileName)).SerializeToJson(Role.Administrator);
                             }
 
                             if (requestFile.ContentType == "application/x-zip-compressed" && !UpdatingZipArchive(requestFile, out forbiddenFile) || CheckIfFileIsExecutable(requestFile.FileName, requestFile.InputStream, out forbiddenFile))
                             {
-                                return result.SetType(OperationResultType.ValidationError).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, forbiddenFile)).SerializeToJson(Role.AdministrativeLogin);
+                                return result.SetType(OperationResultType.ValidationError).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, forbiddenFile)).SerializeToJson(Role.Administrator);
                             }
 
                             mediaFile = provider.Add(requestFile.FileName, requestFile.ContentType, requestFile.InputStream);
@@ -272,10 +272,10 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             }
             catch (Exception e)
             {
-                return result.SetType(OperationResultType.ValidationError).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, e.Message)).SerializeToJson(Role.AdministrativeLogin);
+                return result.SetType(OperationResultType.ValidationError).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, e.Message)).SerializeToJson(Role.Administrator);
             }
 
-            return result.SetType(OperationResultType.Error).SerializeToJson(selection.Token, Role.AdministrativeLogin);
+            return result.SetType(OperationResultType.Error).SerializeToJson(selection.Token, Role.Administrator);
         }
 
         [OutputCache(Duration = 86400, Location = OutputCacheLocation.ServerAndClient)]
@@ -285,7 +285,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             FileProtocolSetting setting;
             if (!validatedContext.FileProtocols.Settings.TryGetValue(render, out setting))
             {
-                return new OperationResult(OperationResultType.Error).AppendFormat(Resources.The_file_service_with_key_0_could_not_be_found, render).SerializeToJson(Role.AdministrativeLogin);
+                return new OperationResult(OperationResultType.Error).AppendFormat(Resources.The_file_service_with_key_0_could_not_be_found, render).SerializeToJson(Role.Administrator);
             }
 
             var provider = setting.GetInstance();
@@ -293,7 +293,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
             if (file == null)
             {
-                return new OperationResult(OperationResultType.Error).AppendFormat(Resources.The_file_with_key_0_could_not_be_found_in_the_file_service, id).SerializeToJson(Role.AdministrativeLogin);
+                return new OperationResult(OperationResultType.Error).AppendFormat(Resources.The_file_with_key_0_could_not_be_found_in_the_file_service, id).SerializeToJson(Role.Administrator);
             }
 
             var stream = provider.GetAsStream(file.Key);
@@ -326,7 +326,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 return HttpNotFound();
             }
 
-            return new OperationResult(OperationResultType.Error).AppendFormat(Resources.The_file_service_with_key_0_could_not_be_found, render).SerializeToJson(Role.AdministrativeLogin);
+            return new OperationResult(OperationResultType.Error).AppendFormat(Resources.The_file_service_with_key_0_could_not_be_found, render).SerializeToJson(Role.Administrator);
         }
 
         /// <summary>
@@ -355,7 +355,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             }
             catch (Exception)
             {
-                return new OperationResult(OperationResultType.ValidationError, Resources.OpResult_ActionCouldNotBePerformed).SerializeToJson(Role.AdministrativeLogin);
+                return new OperationResult(OperationResultType.ValidationError, Resources.OpResult_ActionCouldNotBePerformed).SerializeToJson(Role.Administrator);
             }
         }
 

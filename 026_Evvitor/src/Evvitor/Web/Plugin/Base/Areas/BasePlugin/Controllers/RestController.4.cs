@@ -162,7 +162,7 @@ public partial class RestController : Controller
     {
         // Authorization is checked before the error state and arguments, so an unauthorized caller
         // gets a bare 403 with no body and no details.
-        if (!(HttpContext.User is EvvitorPrincipal principal) || !principal.User!.IsInRole(Role.PERMISSIONS_EDITOR_ACCESS))
+        if (!(HttpContext.User is EvvitorPrincipal principal) || !principal.User!.IsInRole(Role.Administrator))
         {
             // Not authorized
             Response.StatusCode = 403;
@@ -210,7 +210,7 @@ public partial class RestController : Controller
     {
         // Same gate as the other permission tabs: only users with the permissions editor role get
         // past this point.
-        if (!(HttpContext.User is EvvitorPrincipal principal) || !principal.User!.IsInRole(Role.PERMISSIONS_EDITOR_ACCESS))
+        if (!(HttpContext.User is EvvitorPrincipal principal) || !principal.User!.IsInRole(Role.Administrator))
         {
             // Not authorized
             Response.StatusCode = 403;
@@ -260,7 +260,7 @@ public partial class RestController : Controller
     {
         // Same gate as the other permission tabs: only users with the permissions editor role get
         // past this point.
-        if (!(HttpContext.User is EvvitorPrincipal principal) || !principal.User!.IsInRole(Role.PERMISSIONS_EDITOR_ACCESS))
+        if (!(HttpContext.User is EvvitorPrincipal principal) || !principal.User!.IsInRole(Role.Administrator))
         {
             // Not authorized
             Response.StatusCode = 403;

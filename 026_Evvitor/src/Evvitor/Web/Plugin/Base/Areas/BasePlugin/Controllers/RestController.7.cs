@@ -38,7 +38,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 			{
 				var canvas = CanvasFactory.CreateCanvas(extension);
 
-				bool isPublicRequest = !CommonUtility.In<Role>(parameters.Token.Role, Role.Guest, Role.Unknown);
+				bool isPublicRequest = !CommonUtility.In<Role>(parameters.Token.Role, Role.Access, Role.Unknown);
 				if (layout.Key.Equals("Fixed", StringComparison.OrdinalIgnoreCase))
 				{
 					var graphicName = DiagramHelper.GetStringFromFileRelatedAttribute(diagram, "application/x-attribute.rendered-svg.related.Fixed", CultureInfo.CurrentUICulture);

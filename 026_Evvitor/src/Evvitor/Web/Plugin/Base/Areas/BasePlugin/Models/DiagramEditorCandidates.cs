@@ -820,7 +820,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
 
             //stop adding modelling candidates if user isn't a memeber of TenantAdmin role and stateModelling is deactivated
             //and allow modelling by default if state modelling is not defined.
-            if (!selection.Token.User.IsInRole(Role.TenantAdmin)
+            if (!selection.Token.User.IsInRole(Role.Administrator)
                     && _context.Method.GetAttributeTypeRef(_diagram, "ATX_EDITOR_CAN_INSERT") != null
                     && !_diagram.GetAttributeValue<bool>("ATX_EDITOR_CAN_INSERT", CultureInfo.InvariantCulture))
             {

@@ -51,10 +51,10 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
         /// filter targets ConfigManager, and the group passes its role check.
         /// </summary>
         public bool IsEditorDisabled =>
-            ApplicationRole != Role.ConfigManager && WebApplication.CurrentRole != Role.ConfigManager ||
+            ApplicationRole != Role.Architect && WebApplication.CurrentRole != Role.Architect ||
             Token.FacetView.DataSource.MapToEditorMode ||
             !Token.FacetView.Type.In(FacetViewType.ApprovedDocument, FacetViewType.ObsoleteDocument) ||
-            Token.FacetView.RoleFilters.Any(x => x.Role == Role.ConfigManager) ||
+            Token.FacetView.RoleFilters.Any(x => x.Role == Role.Architect) ||
             !(Group?.IsValidByRoles(Group?.RoleFilters?.Any(rf => rf.IsReadOnly) ?? false, false) ?? false);
 
         public ProxyBase Proxy { get; private set; }

@@ -34,7 +34,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
             IsDefault = layoutRef.IsDefault;
             // Modelling is disabled for the default role and for ConfigManager, whatever the
             // layout allows.
-            ModellingDisabled = token.Role.In(default(Role), Role.ConfigManager) || layout.ModellingDisabled;
+            ModellingDisabled = token.Role.In(default(Role), Role.Architect) || layout.ModellingDisabled;
             NavigationDisabled = layout.NavigationDisabled;
         }
 
