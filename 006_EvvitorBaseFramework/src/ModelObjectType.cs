@@ -57,7 +57,12 @@ namespace Evvitor.Base.Framework
         /// <summary>
         /// Show the attribute value as image.
         /// </summary>
-        Image = 16
+        Image = 16,
+
+        /// <summary>
+        /// Draw a separator line above the attribute value.
+        /// </summary>
+        SeparatorTop = 32
     }
 
     /// <summary>
@@ -158,6 +163,101 @@ namespace Evvitor.Base.Framework
         /// <summary>
         /// Free.
         /// </summary>
-        Free = 34
+        Free = 34,
+
+        /// <summary>
+        /// Top centre, second row of a label stack.
+        /// </summary>
+        TopCenter2 = 35,
+
+        /// <summary>
+        /// Bottom centre, second row of a label stack.
+        /// </summary>
+        BottomCenter2 = 36,
+
+        /// <summary>
+        /// Top left, second row of a label stack.
+        /// </summary>
+        TopLeft2 = 37,
+
+        /// <summary>
+        /// Right side, at the top.
+        /// </summary>
+        RightTop = 38,
+
+        /// <summary>
+        /// Right side, centred.
+        /// </summary>
+        RightCenter = 39,
+
+        /// <summary>
+        /// Right side, at the bottom.
+        /// </summary>
+        RightBottom = 40,
+
+        /// <summary>
+        /// Left side, centred.
+        /// </summary>
+        LeftCenter = 41,
+
+        /// <summary>
+        /// Left side, at the bottom.
+        /// </summary>
+        LeftBottom = 42,
+
+        /// <summary>
+        /// Above a connection, at its source end.
+        /// </summary>
+        TopSource = 43,
+
+        /// <summary>
+        /// Below a connection, at its source end.
+        /// </summary>
+        BottomSource = 44,
+
+        /// <summary>
+        /// Header of a chart or lane.
+        /// </summary>
+        Header = 45,
+
+        /// <summary>
+        /// On the symbol itself.
+        /// </summary>
+        Symbol = 46,
+
+        /// <summary>
+        /// Low band.
+        /// </summary>
+        Low = 47,
+
+        /// <summary>
+        /// High band.
+        /// </summary>
+        High = 48,
+
+        /// <summary>
+        /// Inside the symbol, right.
+        /// </summary>
+        InsideRight = 49,
+
+        /// <summary>
+        /// Inside the symbol, centre.
+        /// </summary>
+        InsideCenter = 50,
+
+        /// <summary>
+        /// Inside the symbol, right top.
+        /// </summary>
+        InsideTopRight = 51,
+
+        /// <summary>
+        /// Inside the symbol, right bottom.
+        /// </summary>
+        InsideBottomRight = 52,
+
+        /// <summary>
+        /// Ports above zero and below this one (the compass ports) lie outside the symbol's bounding box.
+        /// </summary>
+        SymbolBoundingBoxOffset = 16
     }
 }

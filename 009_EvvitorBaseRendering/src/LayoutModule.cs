@@ -31,8 +31,8 @@ namespace Evvitor.Base.Rendering
                 switch (label.Port)
                 {
                     case AttributeDisplayPort.InsideRight:
-                    case AttributeDisplayPort.BottomRight:
-                    case AttributeDisplayPort.TopRight:
+                    case AttributeDisplayPort.LowerRight:
+                    case AttributeDisplayPort.UpperRight:
                     case AttributeDisplayPort.Right:
                     case AttributeDisplayPort.InsideTopRight:
                     case AttributeDisplayPort.InsideCenter:

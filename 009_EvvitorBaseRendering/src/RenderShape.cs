@@ -653,10 +653,10 @@ namespace Evvitor.Base.Rendering
       {
         _shape = shape;
         Type = type;
-        Port = AttributeDisplayPort.Unset;
+        Port = AttributeDisplayPort.None;
         OrderNum = 0;
         Alignment = AttributeDisplayAlignment.LeftBottom;
-        DisplayFlags = AttributeDisplayFlags.AlwaysDisplayed;
+        DisplayFlags = AttributeDisplayFlags.ValueAsText;
         FontStyleKey = null;
         Offset = PointF.Empty;
         Rotation = 0f;

@@ -1403,7 +1403,7 @@ namespace Evvitor.Base.Rendering
 
             // We can only render pictures via labels
             #region
-            if ((attributeDisplay.DisplayFlags & AttributeDisplayFlags.IsImageLabel) == AttributeDisplayFlags.IsImageLabel)
+            if ((attributeDisplay.DisplayFlags & AttributeDisplayFlags.Image) == AttributeDisplayFlags.Image)
             {
                 if (value is Image image)
                 {
@@ -1415,42 +1415,42 @@ namespace Evvitor.Base.Rendering
                         // The image position comes from the port: left, centre or right
                         // horizontally and top, middle or bottom vertically. Ports that match no
                         // case leave 0.
-                        if (attributeDisplay2.Port == AttributeDisplayPort.BottomLeft ||
-                            attributeDisplay2.Port == AttributeDisplayPort.TopLeft ||
-                            attributeDisplay2.Port == AttributeDisplayPort.MiddleLeft)
+                        if (attributeDisplay2.Port == AttributeDisplayPort.LowerLeft ||
+                            attributeDisplay2.Port == AttributeDisplayPort.UpperLeft ||
+                            attributeDisplay2.Port == AttributeDisplayPort.Left)
                         {
                             x = shape.Position.X;
                         }
-                        if (attributeDisplay2.Port == AttributeDisplayPort.BottomMiddle ||
-                            attributeDisplay2.Port == AttributeDisplayPort.TopMiddle ||
-                            attributeDisplay2.Port == AttributeDisplayPort.Middle)
+                        if (attributeDisplay2.Port == AttributeDisplayPort.LowerMiddle ||
+                            attributeDisplay2.Port == AttributeDisplayPort.UpperMiddle ||
+                            attributeDisplay2.Port == AttributeDisplayPort.Center)
                         {
                             // Center align
                             x = shape.Position.X + (shape.Size.Width - attributeDisplay2.Size.Width) / 2;
                         }
-                        if (attributeDisplay2.Port == AttributeDisplayPort.BottomRight ||
-                            attributeDisplay2.Port == AttributeDisplayPort.TopRight ||
-                            attributeDisplay2.Port == AttributeDisplayPort.MiddleRight)
+                        if (attributeDisplay2.Port == AttributeDisplayPort.LowerRight ||
+                            attributeDisplay2.Port == AttributeDisplayPort.UpperRight ||
+                            attributeDisplay2.Port == AttributeDisplayPort.Right)
                         {
                             x = shape.Position.X + shape.Size.Width - attributeDisplay2.Size.Width;
                         }
 
-                        if (attributeDisplay2.Port == AttributeDisplayPort.BottomLeft ||
-                            attributeDisplay2.Port == AttributeDisplayPort.BottomRight ||
-                            attributeDisplay2.Port == AttributeDisplayPort.BottomMiddle)
+                        if (attributeDisplay2.Port == AttributeDisplayPort.LowerLeft ||
+                            attributeDisplay2.Port == AttributeDisplayPort.LowerRight ||
+                            attributeDisplay2.Port == AttributeDisplayPort.LowerMiddle)
                         {
                             y = shape.Position.Y + shape.Size.Height;
                         }
-                        if (attributeDisplay2.Port == AttributeDisplayPort.MiddleLeft ||
-                            attributeDisplay2.Port == AttributeDisplayPort.MiddleRight ||
-                            attributeDisplay2.Port == AttributeDisplayPort.Middle)
+                        if (attributeDisplay2.Port == AttributeDisplayPort.Left ||
+                            attributeDisplay2.Port == AttributeDisplayPort.Right ||
+                            attributeDisplay2.Port == AttributeDisplayPort.Center)
                         {
                             // Center align
                             y = shape.Position.Y + (shape.Size.Height - attributeDisplay2.Size.Height) / 2;
                         }
-                        if (attributeDisplay2.Port == AttributeDisplayPort.BottomRight ||
-                            attributeDisplay2.Port == AttributeDisplayPort.BottomLeft ||
-                            attributeDisplay2.Port == AttributeDisplayPort.BottomMiddle)
+                        if (attributeDisplay2.Port == AttributeDisplayPort.LowerRight ||
+                            attributeDisplay2.Port == AttributeDisplayPort.LowerLeft ||
+                            attributeDisplay2.Port == AttributeDisplayPort.LowerMiddle)
                         {
                             y = shape.Position.Y + shape.Size.Width - attributeDisplay2.Size.Width;
                         }
@@ -1469,7 +1469,7 @@ namespace Evvitor.Base.Rendering
             }
             #endregion
             // Symbols (Pictograms)
-            else if ((attributeDisplay.DisplayFlags & AttributeDisplayFlags.IsPictogram) == AttributeDisplayFlags.IsPictogram)
+            else if ((attributeDisplay.DisplayFlags & AttributeDisplayFlags.ValueAsSymbol) == AttributeDisplayFlags.ValueAsSymbol)
             {
                 ILabel label = symbol.CreateLabel();
                 label.Port = attributeDisplay.Port;
@@ -1492,8 +1492,8 @@ namespace Evvitor.Base.Rendering
                 // Empty text produces no label at all.
                 if (value is string content && !string.IsNullOrEmpty(content))
                 {
-                    bool displayAttributeName = (attributeDisplay.DisplayFlags & AttributeDisplayFlags.ShowAttributeName) == AttributeDisplayFlags.ShowAttributeName;
-                    bool noteStyle = (attributeDisplay.DisplayFlags & AttributeDisplayFlags.NoteStyle) == AttributeDisplayFlags.NoteStyle;
+                    bool displayAttributeName = (attributeDisplay.DisplayFlags & AttributeDisplayFlags.TypeName) == AttributeDisplayFlags.TypeName;
+                    bool noteStyle = (attributeDisplay.DisplayFlags & AttributeDisplayFlags.PostItNote) == AttributeDisplayFlags.PostItNote;
 
                     if (displayAttributeName)
                     {
@@ -1554,7 +1554,7 @@ namespace Evvitor.Base.Rendering
                             {
                                 // Without an explicit size, labels fit the symbol, except at the
                                 // bottom port.
-                                label.SizeLimit = ad.Size.IsEmpty && ad.Port != AttributeDisplayPort.Bottom
+                                label.SizeLimit = ad.Size.IsEmpty && ad.Port != AttributeDisplayPort.LowerMiddle
                                     ? symbol.Size
                                     : ad.Size;
                             }

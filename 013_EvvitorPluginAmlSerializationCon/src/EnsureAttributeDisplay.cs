@@ -38,7 +38,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                     : AttributeDisplayAlignment.TopLeft;
                 _displayFlags = settings.TryGetValue("DisplayFlags", out setting)
                     ? setting.ValueToEnum<AttributeDisplayFlags>()
-                    : AttributeDisplayFlags.ShowTitle;
+                    : AttributeDisplayFlags.TypeName;
                 _fontKey = settings.TryGetValue("FontKey", out setting) ? setting.Value : null;
                 _port = settings.TryGetValue("Port", out setting)
                     ? setting.ValueToEnum<AttributeDisplayPort>()

@@ -38,7 +38,7 @@ namespace Evvitor.Base.Canvas.Base
         {
             _canvas = canvas;
 
-            _port = AttributeDisplayPort.NA;
+            _port = AttributeDisplayPort.None;
             _offset = PointF.Empty;
             _plainText = string.Empty;
             Alignment = AttributeDisplayAlignment.Center;
@@ -363,7 +363,7 @@ namespace Evvitor.Base.Canvas.Base
             var labelBounds = GetLabelBounds(symbolPosition, symbolPoints, sourceSymbolBounds, targetSymbolBounds, g, out var modifiedText, out var portBoundsYOffset);
 
             // Those ports don't adjust port bounds.
-            if (currentBounds.IsEmpty || Port == AttributeDisplayPort.Centered)
+            if (currentBounds.IsEmpty || Port == AttributeDisplayPort.Center)
             {
                 return labelBounds;
             }
@@ -373,11 +373,11 @@ namespace Evvitor.Base.Canvas.Base
             switch (Port)
             {
                 case AttributeDisplayPort.TopCenter2:
-                case AttributeDisplayPort.TopRight:
-                case AttributeDisplayPort.BottomRight:
+                case AttributeDisplayPort.UpperRight:
+                case AttributeDisplayPort.LowerRight:
                 case AttributeDisplayPort.BottomCenter2:
-                case AttributeDisplayPort.BottomLeft:
-                case AttributeDisplayPort.TopLeft:
+                case AttributeDisplayPort.LowerLeft:
+                case AttributeDisplayPort.UpperLeft:
                     calcY = currentBounds.Y + portBoundsYOffset;
                     var calcLocation = new PointF(labelBounds.X < currentBounds.X ? labelBounds.X : currentBounds.X, calcY);
                     // Example: current (0,0,100,20), TopLeft label (-10,-15,50,15), offset -15.
@@ -385,7 +385,7 @@ namespace Evvitor.Base.Canvas.Base
                     var calcSize = new SizeF((labelBounds.Right > currentBounds.Right ? labelBounds.Right : currentBounds.Right) - calcLocation.X, currentBounds.Height + labelBounds.Height);
                     return new RectangleF(calcLocation, calcSize);
 
-                case AttributeDisplayPort.NA:
+                case AttributeDisplayPort.None:
                 case AttributeDisplayPort.TopSource:
                 case AttributeDisplayPort.Left:
                 case AttributeDisplayPort.Right:
@@ -413,7 +413,7 @@ namespace Evvitor.Base.Canvas.Base
             var labelBounds = GetLabelBounds(symbolSize, g, out var modifiedText);
 
             // Those ports don't adjust port bounds.
-            if (currentBounds.IsEmpty || Port == AttributeDisplayPort.Centered)
+            if (currentBounds.IsEmpty || Port == AttributeDisplayPort.Center)
             {
                 return labelBounds;
             }
@@ -423,24 +423,24 @@ namespace Evvitor.Base.Canvas.Base
             switch (Port)
             {
                 case AttributeDisplayPort.TopCenter2:
-                case AttributeDisplayPort.TopRight:
-                case AttributeDisplayPort.TopLeft:
+                case AttributeDisplayPort.UpperRight:
+                case AttributeDisplayPort.UpperLeft:
                 case AttributeDisplayPort.TopSource:
                 case AttributeDisplayPort.Left:
                 case AttributeDisplayPort.Right:
                     portBoundsYOffset = -labelBounds.Height;
                     break;
 
-                case AttributeDisplayPort.BottomRight:
+                case AttributeDisplayPort.LowerRight:
                 case AttributeDisplayPort.BottomCenter2:
-                case AttributeDisplayPort.BottomLeft:
+                case AttributeDisplayPort.LowerLeft:
                 case AttributeDisplayPort.BottomSource:
                 case AttributeDisplayPort.LeftBottom:
                 case AttributeDisplayPort.RightBottom:
                     portBoundsYOffset = 0f;
                     break;
 
-                case AttributeDisplayPort.NA:
+                case AttributeDisplayPort.None:
                 case AttributeDisplayPort.LeftCenter:
                 case AttributeDisplayPort.RightCenter:
                 default:
@@ -486,7 +486,7 @@ namespace Evvitor.Base.Canvas.Base
 
             // renderedPortHeight is the height already used by earlier labels of the same port.
             // Call this in stacking order, and start each port at 0.
-            if (portBounds.IsEmpty || Port == AttributeDisplayPort.Centered)
+            if (portBounds.IsEmpty || Port == AttributeDisplayPort.Center)
             {
                 // Absent ports and free placed symbols get ignored.
                 renderedPortHeight = 0;
@@ -581,7 +581,7 @@ namespace Evvitor.Base.Canvas.Base
 
                     // Ports commonly use their label bounds to calc their port-bounds, so they need to return
                     // pesky extra-width-for-whitespace to avoid clipping issues when grid display occurs
-                    if (this.Port == AttributeDisplayPort.Centered)
+                    if (this.Port == AttributeDisplayPort.Center)
                     {
                         // Any positive limit side replaces the measured side, so a Centered label
                         // spans the full limit even when its text is shorter.
@@ -619,7 +619,7 @@ namespace Evvitor.Base.Canvas.Base
                 // A horizontal first segment, or a diagonal one starting inside the source's
                 // vertical range, puts the label's bottom on the start point. Its left edge sits
                 // there when the line runs right, its right edge otherwise.
-                case AttributeDisplayPort.TopLeft:
+                case AttributeDisplayPort.UpperLeft:
                     {
                         if (firstSeg.IsHorizontal || (firstSeg.IsDiagonal && lastEndpointIsWithinSourceBounds))
                         {
@@ -669,7 +669,7 @@ namespace Evvitor.Base.Canvas.Base
                 // A horizontal last segment, or a diagonal one ending inside the target's vertical
                 // range, puts the label's bottom on the end point. Its left edge sits there when
                 // the line runs left, its right edge otherwise.
-                case AttributeDisplayPort.TopRight:
+                case AttributeDisplayPort.UpperRight:
                     {
                         if (lastSeg.IsHorizontal || (lastSeg.IsDiagonal && firstEndpointIsWithinTargetBounds))
                         {
@@ -692,7 +692,7 @@ namespace Evvitor.Base.Canvas.Base
                     }
 
                 // Like TopLeft, but the label's top sits on the start point.
-                case AttributeDisplayPort.BottomLeft:
+                case AttributeDisplayPort.LowerLeft:
                     {
                         if (firstSeg.IsHorizontal || (firstSeg.IsDiagonal && lastEndpointIsWithinSourceBounds))
                         {
@@ -741,7 +741,7 @@ namespace Evvitor.Base.Canvas.Base
                     }
 
                 // Like TopRight, but the label's top sits on the end point.
-                case AttributeDisplayPort.BottomRight:
+                case AttributeDisplayPort.LowerRight:
                     {
                         if (lastSeg.IsHorizontal || (lastSeg.IsDiagonal && firstEndpointIsWithinTargetBounds))
                         {
@@ -763,7 +763,7 @@ namespace Evvitor.Base.Canvas.Base
                         break;
                     }
 
-                case AttributeDisplayPort.Centered:
+                case AttributeDisplayPort.Center:
                     {
                         portBoundsYOffset = 0;
                         // Only the size of the line's bounds is used, so this anchor is half that
@@ -811,7 +811,7 @@ namespace Evvitor.Base.Canvas.Base
 
                     // Ports commonly use their label bounds to calc their port-bounds, so they need to return
                     // pesky extra-width-for-whitespace to avoid clipping issues when grid display occurs
-                    if (this.Port == AttributeDisplayPort.Centered)
+                    if (this.Port == AttributeDisplayPort.Center)
                     {
                         // Any positive limit side replaces the measured side, so a Centered label
                         // spans the full limit even when its text is shorter.
@@ -863,7 +863,7 @@ namespace Evvitor.Base.Canvas.Base
                     break;
 
                 // Centered in the symbol.
-                case AttributeDisplayPort.NA:
+                case AttributeDisplayPort.None:
                     shapePortAnchor = new PointF(symbolSize.Width / 2, symbolSize.Height / 2);
                     offsetFromShapePortAnchor = new PointF(-textSize.Width / 2, -textSize.Height / 2);
                     labelAnchorDirections = new AnchorDirections(AnchorDirection.Center, AnchorDirection.Center);
@@ -897,7 +897,7 @@ namespace Evvitor.Base.Canvas.Base
                     break;
 
                 // Entirely outside, above and left of the top-left corner.
-                case AttributeDisplayPort.TopLeft:
+                case AttributeDisplayPort.UpperLeft:
                     shapePortAnchor = new PointF(0, 0);
                     offsetFromShapePortAnchor = new PointF(-textSize.Width, -textSize.Height);
                     labelAnchorDirections = new AnchorDirections(AnchorDirection.Below, AnchorDirection.Below);
@@ -912,7 +912,7 @@ namespace Evvitor.Base.Canvas.Base
 
                 // Outside, below and left: the label's top-right corner touches the bottom-left
                 // corner.
-                case AttributeDisplayPort.BottomLeft:
+                case AttributeDisplayPort.LowerLeft:
                     shapePortAnchor = new PointF(0, symbolSize.Height);
                     offsetFromShapePortAnchor = new PointF(-textSize.Width, 0);
                     labelAnchorDirections = new AnchorDirections(AnchorDirection.Below, AnchorDirection.Above);
@@ -933,7 +933,7 @@ namespace Evvitor.Base.Canvas.Base
                     break;
 
                 // Outside, above and right of the top-right corner.
-                case AttributeDisplayPort.TopRight:
+                case AttributeDisplayPort.UpperRight:
                     shapePortAnchor = new PointF(symbolSize.Width, 0);
                     offsetFromShapePortAnchor = new PointF(0, -textSize.Height);
                     labelAnchorDirections = new AnchorDirections(AnchorDirection.Above, AnchorDirection.Below);
@@ -947,14 +947,14 @@ namespace Evvitor.Base.Canvas.Base
                     break;
 
                 // Outside, below and right of the bottom-right corner.
-                case AttributeDisplayPort.BottomRight:
+                case AttributeDisplayPort.LowerRight:
                     shapePortAnchor = new PointF(symbolSize.Width, symbolSize.Height);
                     offsetFromShapePortAnchor = new PointF(0, 0);
                     labelAnchorDirections = new AnchorDirections(AnchorDirection.Above, AnchorDirection.Above);
                     break;
 
                 // USNW mode free placed.
-                case AttributeDisplayPort.Centered:
+                case AttributeDisplayPort.Center:
                     shapePortAnchor = new PointF(symbolSize.Width / 2 + Offset.X, symbolSize.Height / 2 + Offset.Y);
                     offsetFromShapePortAnchor = new PointF(-textSize.Width / 2, -textSize.Height / 2);
                     labelAnchorDirections = new AnchorDirections(AnchorDirection.Center, AnchorDirection.Center);
@@ -1004,19 +1004,19 @@ namespace Evvitor.Base.Canvas.Base
                 case AttributeDisplayPort.LeftCenter:
                 case AttributeDisplayPort.LeftBottom:
                 case AttributeDisplayPort.TopSource:
-                case AttributeDisplayPort.NA:
+                case AttributeDisplayPort.None:
                 case AttributeDisplayPort.BottomSource:
                 case AttributeDisplayPort.Right:
                 case AttributeDisplayPort.RightCenter:
                 case AttributeDisplayPort.RightBottom:
-                case AttributeDisplayPort.TopLeft:
+                case AttributeDisplayPort.UpperLeft:
                 case AttributeDisplayPort.TopLeft2:
-                case AttributeDisplayPort.BottomLeft:
+                case AttributeDisplayPort.LowerLeft:
                 case AttributeDisplayPort.TopCenter2:
                 case AttributeDisplayPort.BottomCenter2:
-                case AttributeDisplayPort.TopRight:
+                case AttributeDisplayPort.UpperRight:
                 case AttributeDisplayPort.RightTop:
-                case AttributeDisplayPort.BottomRight:
+                case AttributeDisplayPort.LowerRight:
                     boundingBox.X += Offset.X;
                     boundingBox.Y += Offset.Y;
                     shapePortAnchor.X += Offset.X;

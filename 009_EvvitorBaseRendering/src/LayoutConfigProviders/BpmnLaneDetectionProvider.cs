@@ -237,7 +237,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
             // The display is transient and shows the AT_NAME attribute name outside the top-left
             // corner of the lane.
             var adsp = shape.Storage.CreateTransientAttributeDisplay(shape, "AT_NAME");
-            adsp.DisplayFlags = AttributeDisplayFlags.AttributeName;
+            adsp.DisplayFlags = AttributeDisplayFlags.TypeName;
             adsp.Alignment = AttributeDisplayAlignment.OutsideTopLeft;
             adsp.Port = AttributeDisplayPort.NorthWest;
 

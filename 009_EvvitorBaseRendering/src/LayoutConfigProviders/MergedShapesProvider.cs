@@ -622,7 +622,7 @@ public class MergedShapesProvider : IShapesProvider, IDiagramHash
         attributeDisplay.Port = AttributeDisplayPort.Center;
         attributeDisplay.OrderNum = 0;
         attributeDisplay.Alignment = AttributeDisplayAlignment.Lines;
-        attributeDisplay.DisplayFlags = AttributeDisplayFlags.UsePictures;
+        attributeDisplay.DisplayFlags = AttributeDisplayFlags.Image;
         attributeDisplay.FontStyleKey = null;
         attributeDisplay.Offset = new PointF(-25, 25);
         attributeDisplay.Size = new SizeF(96, 96);

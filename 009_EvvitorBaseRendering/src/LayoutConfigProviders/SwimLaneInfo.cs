@@ -79,9 +79,9 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
             IAttributeDisplay nameDisplay =
                             shape.Storage.CreateTransientAttributeDisplay(shape, "AT_NAME");
 
-            nameDisplay.DisplayFlags = AttributeDisplayFlags.IsVisible;
+            nameDisplay.DisplayFlags = AttributeDisplayFlags.ValueAsText;
             nameDisplay.Alignment = AttributeDisplayAlignment.Center;
-            nameDisplay.Port = AttributeDisplayPort.N;
+            nameDisplay.Port = AttributeDisplayPort.North;
 
             if (nameDisplay is IAttributeDisplay2 nameDisplayExtension)
                 nameDisplayExtension.Size = new SizeF(shape.Size.Width, shape.Size.Height);

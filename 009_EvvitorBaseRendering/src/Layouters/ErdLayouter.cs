@@ -264,9 +264,9 @@ namespace Evvitor.Base.Rendering.Layouters
                 IFontStyle fontStyle = method.GetPersistentFontStyle(storage, _defaultFontStyleKey);
                 shape.SetAttributeValue("application/x-attribute.keys", CultureInfo.CurrentCulture, keysText);
                 IAttributeDisplay textDisplay = shape.Storage.CreateTransientAttributeDisplay(shape, "application/x-attribute.keys");
-                textDisplay.DisplayFlags = AttributeDisplayFlags.ContextInfoOnly;
+                textDisplay.DisplayFlags = AttributeDisplayFlags.ValueAsText;
                 textDisplay.Alignment = AttributeDisplayAlignment.LeftTop;
-                textDisplay.Port = AttributeDisplayPort.Low | AttributeDisplayPort.Middle | AttributeDisplayPort.High;
+                textDisplay.Port = AttributeDisplayPort.Low | AttributeDisplayPort.Center | AttributeDisplayPort.High;
                 textDisplay.FontStyle = fontStyle;
                 SizeF textSize = CalculateTextSize(fontStyle, new SizeF(shape.Size.Width - basePadding.X, 0), keysText);
                 if (textDisplay is IAttributeDisplay2 textDisplayModern)

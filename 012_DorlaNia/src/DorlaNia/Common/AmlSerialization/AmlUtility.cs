@@ -396,48 +396,48 @@ namespace DorlaNia.Common.AmlSerialization {
         /// <remarks>From manual: "Please note, that it's suggested to leave ATTRNAME, ATTRNAME_AND_SYMBOL and SYMBOL set, even if
         /// no attribute name or symbol should be displayed directly. A proper de-featuring should be set via the attribute type."</remarks>
         public static string FromAttributeDisplayFlags(AttributeDisplayFlags displayFlags, bool asFFTextOccSymbolFlag) {
-            if (displayFlags == AttributeDisplayFlags.AttributeText) {
+            if (displayFlags == AttributeDisplayFlags.ValueAsText) {
                 return "TEXT";
             }
-            if (displayFlags == AttributeDisplayFlags.Symbol) {
+            if (displayFlags == AttributeDisplayFlags.ValueAsSymbol) {
                 return "SYMBOL";
             }
             // The aml name differs between the two targets. The non-FFText strings have no post-it
             // variant, so post-it combinations drop to their base string and lose the post-it bit
             // on a round trip.
-            if (displayFlags == (AttributeDisplayFlags.AttributeName | AttributeDisplayFlags.AttributeText)) {
+            if (displayFlags == (AttributeDisplayFlags.TypeName | AttributeDisplayFlags.ValueAsText)) {
                 if (!asFFTextOccSymbolFlag) {
                     return "WIDTH_ATTR_NAME";
                 }
                 return "ATTRNAME";
             }
-            if (displayFlags == (AttributeDisplayFlags.AttributeName | AttributeDisplayFlags.Symbol)) {
+            if (displayFlags == (AttributeDisplayFlags.TypeName | AttributeDisplayFlags.ValueAsSymbol)) {
                 if (!asFFTextOccSymbolFlag) {
                     return "ATTR_NAME_AND_SYMBOL";
                 }
                 return "ATTRNAME_AND_SYMBOL";
             }
-            if (displayFlags == (AttributeDisplayFlags.AttributeText | AttributeDisplayFlags.PostIt)) {
+            if (displayFlags == (AttributeDisplayFlags.ValueAsText | AttributeDisplayFlags.PostItNote)) {
                 if (!asFFTextOccSymbolFlag) {
                     return "TEXT";
                 }
                 return "POSTIT";
             }
-            if (displayFlags == (AttributeDisplayFlags.Symbol | AttributeDisplayFlags.PostIt)) {
+            if (displayFlags == (AttributeDisplayFlags.ValueAsSymbol | AttributeDisplayFlags.PostItNote)) {
                 if (!asFFTextOccSymbolFlag) {
                     return "SYMBOL";
                 }
                 return "SYMBOL_AND_POSTIT";
             }
-            if (displayFlags == (AttributeDisplayFlags.AttributeName |
-                AttributeDisplayFlags.AttributeText | AttributeDisplayFlags.PostIt)) {
+            if (displayFlags == (AttributeDisplayFlags.TypeName |
+                AttributeDisplayFlags.ValueAsText | AttributeDisplayFlags.PostItNote)) {
                 if (!asFFTextOccSymbolFlag) {
                     return "WIDTH_ATTR_NAME";
                 }
                 return "ATTRNAME_AND_POSTIT";
             }
-            if (displayFlags == (AttributeDisplayFlags.AttributeName |
-                AttributeDisplayFlags.Symbol | AttributeDisplayFlags.PostIt)) {
+            if (displayFlags == (AttributeDisplayFlags.TypeName |
+                AttributeDisplayFlags.ValueAsSymbol | AttributeDisplayFlags.PostItNote)) {
                 if (!asFFTextOccSymbolFlag) {
                     return "ATTR_NAME_AND_SYMBOL";
                 }
@@ -454,7 +454,7 @@ namespace DorlaNia.Common.AmlSerialization {
         /// <returns>The corresponding aml attribute port string.</returns>
         public static string FromAttributeDisplayPort(AttributeDisplayPort port) {
             switch (port) {
-                case AttributeDisplayPort.Centered:
+                case AttributeDisplayPort.Center:
                     return "CENTER";
                 case AttributeDisplayPort.North:
                     return "N";
@@ -474,9 +474,9 @@ namespace DorlaNia.Common.AmlSerialization {
                     return "NW";
                 case AttributeDisplayPort.None:
                     return "NONE";
-                case AttributeDisplayPort.Top:
+                case AttributeDisplayPort.UpperMiddle:
                     return "UPPER_MIDDLE";
-                case AttributeDisplayPort.Bottom:
+                case AttributeDisplayPort.LowerMiddle:
                     return "LOWER_MIDDLE";
                 case AttributeDisplayPort.Free:
                     return "PORT_FREE";
@@ -893,25 +893,25 @@ namespace DorlaNia.Common.AmlSerialization {
         public static AttributeDisplayFlags ToAttributeDisplayFlags(string amlSymbolFlagString) {
             switch (amlSymbolFlagString) {
                 case "TEXT":
-                    return AttributeDisplayFlags.AttributeText;
+                    return AttributeDisplayFlags.ValueAsText;
                 case "SYMBOL":
-                    return AttributeDisplayFlags.Symbol;
+                    return AttributeDisplayFlags.ValueAsSymbol;
                 case "ATTRNAME":
                 case "WIDTH_ATTR_NAME":
-                    return AttributeDisplayFlags.AttributeName | AttributeDisplayFlags.AttributeText;
+                    return AttributeDisplayFlags.TypeName | AttributeDisplayFlags.ValueAsText;
                 case "ATTRNAME_AND_SYMBOL":
                 case "ATTR_NAME_AND_SYMBOL":
-                    return AttributeDisplayFlags.AttributeName | AttributeDisplayFlags.Symbol;
+                    return AttributeDisplayFlags.TypeName | AttributeDisplayFlags.ValueAsSymbol;
                 case "POSTIT": 
-                    return AttributeDisplayFlags.AttributeText | AttributeDisplayFlags.PostIt;
+                    return AttributeDisplayFlags.ValueAsText | AttributeDisplayFlags.PostItNote;
                 case "SYMBOL_AND_POSTIT":
-                    return AttributeDisplayFlags.Symbol | AttributeDisplayFlags.PostIt;
+                    return AttributeDisplayFlags.ValueAsSymbol | AttributeDisplayFlags.PostItNote;
                 case "ATTRNAME_AND_POSTIT":
-                    return AttributeDisplayFlags.AttributeName | AttributeDisplayFlags.AttributeText | AttributeDisplayFlags.PostIt;
+                    return AttributeDisplayFlags.TypeName | AttributeDisplayFlags.ValueAsText | AttributeDisplayFlags.PostItNote;
                 case "ATTRNAME_AND_SYMBOL_AND_POSTIT":
-                    return AttributeDisplayFlags.AttributeName | AttributeDisplayFlags.Symbol | AttributeDisplayFlags.PostIt;
+                    return AttributeDisplayFlags.TypeName | AttributeDisplayFlags.ValueAsSymbol | AttributeDisplayFlags.PostItNote;
             }
-            return AttributeDisplayFlags.AttributeText;
+            return AttributeDisplayFlags.ValueAsText;
         }
 
         /// <summary>
@@ -923,7 +923,7 @@ namespace DorlaNia.Common.AmlSerialization {
         public static AttributeDisplayPort ToAttributeDisplayPort(string amlPortString) {
             switch (amlPortString) {
                 case "CENTER":
-                    return AttributeDisplayPort.Centered;
+                    return AttributeDisplayPort.Center;
                 case "N":
                     return AttributeDisplayPort.North;
                 case "NE":
@@ -943,13 +943,13 @@ namespace DorlaNia.Common.AmlSerialization {
                 case "NONE":
                     return AttributeDisplayPort.None;
                 case "UPPER_MIDDLE":
-                    return AttributeDisplayPort.Top;
+                    return AttributeDisplayPort.UpperMiddle;
                 case "LOWER_MIDDLE":
-                    return AttributeDisplayPort.Bottom;
+                    return AttributeDisplayPort.LowerMiddle;
                 case "PORT_FREE":
                     return AttributeDisplayPort.Free;
             }
-            return AttributeDisplayPort.Centered;
+            return AttributeDisplayPort.Center;
         }
 
         /// <summary>
