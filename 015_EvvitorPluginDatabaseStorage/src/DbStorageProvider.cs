@@ -216,7 +216,7 @@ namespace Evvitor.Plugin.DatabaseStorage
 
             // SELECT
             IEnumerable<DbEntity> entities = GetEntities(storage, entityKeys);
-            operationResult.Type = OperationResultType.Completed;
+            operationResult.Type = OperationResultType.Success;
             return operationResult.SetData(entities);
         }
 

@@ -107,7 +107,7 @@ namespace Evvitor.Web.Controllers
 			var role = ApplicationUtility.ParseRole(data);
 
 			// Zones are sorted by Container so the client gets them in a fixed order.
-			return OperationResultUtility.SetType(new OperationResult(), OperationResultType.InformationStatus).SerializeToJson(validatedContext.Navigation.OrderedItems.OfType<Zone>().OrderBy(z => z.Container), role);
+			return OperationResultUtility.SetType(new OperationResult(), OperationResultType.Success).SerializeToJson(validatedContext.Navigation.OrderedItems.OfType<Zone>().OrderBy(z => z.Container), role);
 		}
 	}
 }

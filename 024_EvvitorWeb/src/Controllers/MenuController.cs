@@ -72,7 +72,7 @@ namespace Evvitor.Web.Controllers {
         ) {
             OperationResult result = new OperationResult();
             if (token == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.Viewer);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Viewer);
             }
             var entity = EntityHelper.CreateDialogEntity(
                 new FacetViewSelection(
@@ -87,7 +87,7 @@ namespace Evvitor.Web.Controllers {
                 null
             );
             if (entity == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.Viewer);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Viewer);
             }
             token.Context.Storage.StoreWithDependencies(entity);
             var facetViewSelection = new FacetViewSelection(
@@ -143,21 +143,21 @@ namespace Evvitor.Web.Controllers {
             OperationResult result = new OperationResult();
 
             if (selection == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.Viewer);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Viewer);
             }
 
             IItem openedItem = selection.Token.Context.Storage.LoadByOriginKey<IItem>(id);
             if (openedItem == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.Viewer);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Viewer);
             }
 
             if (!selection.FacetView.DataSource.TryGetProxy(selection, out proxy)) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.Viewer);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Viewer);
             }
 
             Dictionary<string, IServiceHook> serviceHookServices = ServiceLocator.Current.GetAllServices<IServiceHook>().ToDictionary((IServiceHook s) => s.ConfigurationEntityType);
             if (serviceHookServices.IsEmpty()) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.Viewer);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Viewer);
             }
 
             IEnumerable<IItem> serviceHookEntities = serviceHookServices.ContainsKey(openedItem.Type) ?
@@ -213,7 +213,7 @@ namespace Evvitor.Web.Controllers {
                 }
             }
 
-            result.SetType(OperationResultType.ControllerError);
+            result.SetType(OperationResultType.Error);
             return WebTypeDescriptorHelpers.SerializeToJson(result, Role.Viewer);
         }
 
@@ -246,7 +246,7 @@ namespace Evvitor.Web.Controllers {
             IEnumerable<string> combinedFilters = filter.CheckNull();
 
             if (selection == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError).AppendFormat(global::Evvitor.Base.Resources.OpResult_NoElementSelected), Role.Viewer);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error).AppendFormat(global::Evvitor.Base.Resources.OpResult_NoElementSelected), Role.Viewer);
             }
             else {
                 if (selection.FacetView.DataSource.MapToEditorMode) {

@@ -92,11 +92,11 @@ namespace Evvitor.Web.Controllers
             var selection = token.FacetView.DataSource.GetSelection(token, storage);
 
             var result = new CreateStorageAction().Execute(selection);
-            if (result.Type.In(OperationResultType.Error, OperationResultType.Failure))
+            if (result.Type.In(OperationResultType.Error, OperationResultType.Critical))
             {
                 return DeleteStorageAndReturnActionResult(context, storage, BadRequest($"Unable to create storage. ({result.Message})"));
             }
-            if (result.Type == OperationResultType.Unauthorized)
+            if (result.Type == OperationResultType.UnAuthorized)
             {
                 return DeleteStorageAndReturnActionResult(context, storage, Unauthorized());
             }

@@ -103,7 +103,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             var result = GetRelatedContext(token, contextProxy)?.Configuration.Remove(token, contextProxy, workflowableToRemove);
             // A missing context or a missing result counts as Faulted, so this only reports true
             // on an explicit success.
-            return (result?.Type ?? OperationResultType.Faulted) == OperationResultType.Succeeded;
+            return (result?.Type ?? OperationResultType.Error) == OperationResultType.Success;
 
         }
         #endregion

@@ -15,6 +15,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 		NoChanges = 40,
 
 
-		Aborted = 100
+		Aborted = 100,
+		// The client refreshes the facet view.
+		FacetViewRefresh = 110,
+		// The client selects the returned elements again.
+		Reselect = 120,
+		// The data goes one way, to the client, without a change.
+		OneWay = 130,
+		// CanExecute was not evaluated, as it would run too long.
+		SkippedCanExecuteTooLongRunningAction = 140
     }
 }

@@ -37,7 +37,7 @@ namespace Evvitor.Web.Interfaces.Filters
         protected void SetError(ActionExecutingContext filterContext, bool isAuthenticated, bool isAuthorized)
         {            
             ActionResult result;
-            if (new OperationResult(OperationResultType.Unauthorized).AppendFormat(Message).TrySetError(filterContext, out result, isAuthenticated: isAuthenticated, isAuthorized: isAuthorized))
+            if (new OperationResult(OperationResultType.UnAuthorized).AppendFormat(Message).TrySetError(filterContext, out result, isAuthenticated: isAuthenticated, isAuthorized: isAuthorized))
             {                
                 filterContext.Result = result;
             }

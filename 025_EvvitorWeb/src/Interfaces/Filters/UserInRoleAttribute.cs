@@ -27,7 +27,7 @@ namespace Evvitor.Web.Interfaces.Filters {
             // at least one listed role; any other principal type is refused.
             if (!(Roles.Length == 0 || (user != null && Roles.Any(user.IsInRole)))) {
                 ActionResult result;
-                if (ControllerUtility.TrySetError(new OperationResult(OperationResultType.Unauthorized).AppendFormat("The request was not authorized"), filterContext, out result, HttpStatusCode.Unused, user != null, false)) {
+                if (ControllerUtility.TrySetError(new OperationResult(OperationResultType.UnAuthorized).AppendFormat("The request was not authorized"), filterContext, out result, HttpStatusCode.Unused, user != null, false)) {
                     filterContext.Result = result;
                 }
             } else {

@@ -122,7 +122,7 @@ namespace System.Web
 
                 switch (opResult.Type)
                 {
-                    case OperationResultType.UnexpectedError:
+                    case OperationResultType.Critical:
                         result = new RedirectToRouteResult(new RouteValueDictionary() {
                             {"area", ""},
                             {"controller", "Public"},
@@ -133,7 +133,7 @@ namespace System.Web
                         });
                         return true;
 
-                    case OperationResultType.Unauthorized:
+                    case OperationResultType.UnAuthorized:
                         if (isAuthenticated == true && isAuthorized == false && string.Equals(data, "Editor", StringComparison.OrdinalIgnoreCase))
                         {
                             var viewerrouteData = new RouteValueDictionary(routeData);
@@ -155,8 +155,8 @@ namespace System.Web
                  context.HttpContext.Request.IsApiRequest() ||
                  context.HttpContext.Request.Files.Count > 0)
                 &&
-                (opResult.Type == OperationResultType.Unauthorized ||
-                 opResult.Type == OperationResultType.UnexpectedError))
+                (opResult.Type == OperationResultType.UnAuthorized ||
+                 opResult.Type == OperationResultType.Critical))
             {
                 result = WebTypeDescriptorHelpers.SerializeToJson(opResult, roleData);
                 return true;
@@ -171,10 +171,10 @@ namespace System.Web
             {
                 switch (opResult.Type)
                 {
-                    case OperationResultType.UnexpectedError:
+                    case OperationResultType.Critical:
                         status = HttpStatusCode.InternalServerError;
                         break;
-                    case OperationResultType.Unauthorized:
+                    case OperationResultType.UnAuthorized:
                         status = HttpStatusCode.Unauthorized;
                         break;
                     default:

@@ -225,7 +225,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 LoggingUtility.LogException(ex);
                 return Json(new
                 {
-                    opResult = opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
+                    opResult = opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
                 });
             }
         }
@@ -332,7 +332,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 LoggingUtility.LogException(ex);
                 return Json(new
                 {
-                    opResult = opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
+                    opResult = opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
                 });
             }
         }
@@ -407,7 +407,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 catch (Exception ex)
                 {
                     LoggingUtility.LogException(ex);
-                    opResults.TryAdd(actionDefinitionImplementation, new OperationDataResult<bool>(false, OperationResultType.Exception, Evvitor.Base.Resources.OpResult_ExceptionOccured));
+                    opResults.TryAdd(actionDefinitionImplementation, new OperationDataResult<bool>(false, OperationResultType.Error, Evvitor.Base.Resources.OpResult_ExceptionOccured));
                 }
             }
             return Json(opResults);
@@ -486,7 +486,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             {
                 LoggingUtility.LogException(ex);
                 return WebTypeDescriptorHelpers.SerializeToJson(
-                    opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOccured), Role.Access);
+                    opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOccured), Role.Access);
             }
         }
 
@@ -562,7 +562,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             catch (Exception ex)
             {
                 LoggingUtility.LogException(ex);
-                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Exception).SetMessage(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message), Role.Viewer);
+                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Error).SetMessage(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message), Role.Viewer);
             }
         }
 
@@ -612,7 +612,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     LoggingUtility.LogException(ex);
                     return Json(new
                     {
-                        opResult = opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
+                        opResult = opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
                     });
                 }
             }
@@ -732,7 +732,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 LoggingUtility.LogException(ex);
                 return Json(new
                 {
-                    opResult = opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
+                    opResult = opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
                 });
             }
         }
@@ -830,7 +830,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 LoggingUtility.LogException(ex);
                 return Json(new
                 {
-                    opResult = opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
+                    opResult = opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
                 });
             }
         }
@@ -964,7 +964,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 LoggingUtility.LogException(ex);
                 return Json(new
                 {
-                    opResult = opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
+                    opResult = opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
                 });
             }
         }
@@ -1034,7 +1034,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 if (!(selection.Facet.Type.RoleFilters.Any(r => userService.IsCurrentUserInRole(r.Role))
                     || selection.Facet.Type.RoleFilters.IsEmpty()))
                 {
-                    return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.InsufficientRights), selection.Token.Role);
+                    return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.UnAuthorized), selection.Token.Role);
                 }
             }
 

@@ -52,7 +52,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // remaining lookups and serialization.
             if (HasClientDisconnected) {
                 return OperationResultUtility.SetType(result,
-                    OperationResultType.ErrorRequestTimeout)
+                    OperationResultType.Aborted)
                     .SerializeToJson(Role.Editor);
             }
 
@@ -62,7 +62,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
             if (HasClientDisconnected) {
                 return OperationResultUtility.SetType(result,
-                    OperationResultType.ErrorRequestTimeout)
+                    OperationResultType.Aborted)
                     .SerializeToJson(Role.Editor);
             }
 
@@ -74,14 +74,14 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     null;
             if (HasClientDisconnected) {
                 return OperationResultUtility.SetType(result,
-                    OperationResultType.ErrorRequestTimeout)
+                    OperationResultType.Aborted)
                     .SerializeToJson(Role.Editor);
             }
 
             var proxy = baseProxy ?? dataSource.GetProxy(selection);
             if (HasClientDisconnected) {
                 return OperationResultUtility.SetType(result,
-                    OperationResultType.ErrorRequestTimeout)
+                    OperationResultType.Aborted)
                     .SerializeToJson(Role.Editor);
             }
 
@@ -89,7 +89,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 .GetRootProxies(selection.Token, proxy, paging, sorting, filtering);
             if (HasClientDisconnected) {
                 return OperationResultUtility.SetType(result,
-                    OperationResultType.ErrorRequestTimeout)
+                    OperationResultType.Aborted)
                     .SerializeToJson(Role.Editor);
             }
 
@@ -110,7 +110,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
             if (HasClientDisconnected) {
                 return OperationResultUtility.SetType(result,
-                    OperationResultType.ErrorRequestTimeout)
+                    OperationResultType.Aborted)
                     .SerializeToJson(Role.Editor);
             }
 
@@ -197,7 +197,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // A missing data source yields ErrorInputParametrs here, whereas Data throws
             // ParameterException for the same condition.
             if (dataSource == null) {
-                return OperationResultUtility.SetType(result, OperationResultType.ErrorInputParametrs)
+                return OperationResultUtility.SetType(result, OperationResultType.Error)
                     .SerializeToJson(Role.Editor);
             }
             var proxy = dataSource.GetProxy(selection);

@@ -89,7 +89,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 				if (selection.FacetView.DataSource.CanRemove(selection) && selection.FacetView.DataSource.Remove(selection))
 					return OperationResultUtility.SetType(operationResult, OperationResultType.Success).SerializeToJson();
 
-				return OperationResultUtility.SetType(operationResult, OperationResultType.Failure).AppendLine(OpResult_ActionCouldNotBePerformed).SerializeToJson();
+				return OperationResultUtility.SetType(operationResult, OperationResultType.Error).AppendLine(OpResult_ActionCouldNotBePerformed).SerializeToJson();
 			}
 
 			// Each key gets its own single-key selection, so one refused object does not stop the
@@ -111,7 +111,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 			if (failedToRemove.IsEmpty())
 				return OperationResultUtility.SetType(operationResult, OperationResultType.Success).SerializeToJson();
 
-			return OperationResultUtility.SetType(operationResult, OperationResultType.Failure).AppendLine(OpResult_ActionCouldNotBePerformed).SerializeToJson();
+			return OperationResultUtility.SetType(operationResult, OperationResultType.Error).AppendLine(OpResult_ActionCouldNotBePerformed).SerializeToJson();
 		}
 
 		public ActionResult Report(ContextToken token)
@@ -160,7 +160,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
 				// The exception message is returned to the client after logging, and the result
 				// type is Exception, not Error.
-				return OperationResultUtility.SetType(operationResult, OperationResultType.Exception).AppendFormat(e.Message).SerializeToJson();
+				return OperationResultUtility.SetType(operationResult, OperationResultType.Error).AppendFormat(e.Message).SerializeToJson();
 			}
 		}
 

@@ -139,7 +139,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 return OperationResultUtility.SetType(result, OperationResultType.Success).SerializeToJson(Role.Unknown);
             }
             else
-                return OperationResultUtility.SetType(result, OperationResultType.Information).AppendLine(Evvitor.Base.Resources.OpResult_ActionCouldNotBePerformed).SerializeToJson(Role.Unknown);
+                return OperationResultUtility.SetType(result, OperationResultType.Success).AppendLine(Evvitor.Base.Resources.OpResult_ActionCouldNotBePerformed).SerializeToJson(Role.Unknown);
         }
 
 

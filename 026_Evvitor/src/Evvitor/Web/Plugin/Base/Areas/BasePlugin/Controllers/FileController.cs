@@ -109,7 +109,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 return result.SerializeToJson(Role.Administrator);
             }
 
-            return new OperationResult(OperationResultType.ValidationError).SerializeToJson(Role.Administrator);
+            return new OperationResult(OperationResultType.Error).SerializeToJson(Role.Administrator);
         }
 
         [OutputCache(CacheProfile = "NoCache")]
@@ -207,12 +207,12 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
                             if (!FileSecurityUtility.CheckFile(requestFile.InputStream))
                             {
-                                return result.SetType(OperationResultType.ValidationError).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, requestFile.FileName)).SerializeToJson(Role.Administrator);
+                                return result.SetType(OperationResultType.Error).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, requestFile.FileName)).SerializeToJson(Role.Administrator);
                             }
 
                             if (requestFile.ContentType == "application/x-zip-compressed" && !UpdatingZipArchive(requestFile, out forbiddenFile) || CheckIfFileIsExecutable(requestFile.FileName, requestFile.InputStream, out forbiddenFile))
                             {
-                                return result.SetType(OperationResultType.ValidationError).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, forbiddenFile)).SerializeToJson(Role.Administrator);
+                                return result.SetType(OperationResultType.Error).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, forbiddenFile)).SerializeToJson(Role.Administrator);
                             }
 
                             mediaFile = provider.Add(requestFile.FileName, requestFile.ContentType, requestFile.InputStream);
@@ -272,7 +272,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             }
             catch (Exception e)
             {
-                return result.SetType(OperationResultType.ValidationError).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, e.Message)).SerializeToJson(Role.Administrator);
+                return result.SetType(OperationResultType.Error).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, e.Message)).SerializeToJson(Role.Administrator);
             }
 
             return result.SetType(OperationResultType.Error).SerializeToJson(selection.Token, Role.Administrator);
@@ -355,7 +355,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             }
             catch (Exception)
             {
-                return new OperationResult(OperationResultType.ValidationError, Resources.OpResult_ActionCouldNotBePerformed).SerializeToJson(Role.Administrator);
+                return new OperationResult(OperationResultType.Error, Resources.OpResult_ActionCouldNotBePerformed).SerializeToJson(Role.Administrator);
             }
         }
 

@@ -63,7 +63,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
         private JsonNetResult CreateErrorResult(IEnumerable<OperationError> errors, string errorMessage = "Some errors occurred.")
         {
             var result = new JsonNetResult();
-            result.Data = new OperationDataResult<IEnumerable<OperationError>>(errors, OperationResultType.Failed, errorMessage);
+            result.Data = new OperationDataResult<IEnumerable<OperationError>>(errors, OperationResultType.Error, errorMessage);
 
             if (this.Response != null)
             {
@@ -88,7 +88,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     parameters.InputJson,
                     out proxies);
 
-                if (operationResult.Type != OperationResultType.Succeeded)
+                if (operationResult.Type != OperationResultType.Success)
                 {
                     this.Response.StatusCode = 400; // BadRequest HTTP status code 
                     this.Response.TrySkipIisCustomErrors = true;
@@ -164,7 +164,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     parameters.InputJson,
                     out proxies);
 
-                if (operationResult.Type != OperationResultType.Succeeded)
+                if (operationResult.Type != OperationResultType.Success)
                 {
                     this.Response.StatusCode = 400; // BadRequest HTTP status code 
                     this.Response.TrySkipIisCustomErrors = true;

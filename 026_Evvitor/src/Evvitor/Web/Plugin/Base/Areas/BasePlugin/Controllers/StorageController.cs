@@ -469,7 +469,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 }
             }
 
-            return operationResult.SetType(OperationResultType.None).SerializeToJson(candidates.Candidates);
+            return operationResult.SetType(OperationResultType.NoChanges).SerializeToJson(candidates.Candidates);
         }
 
         /// <summary>
@@ -588,7 +588,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
             itemdata.Diagram.SetOriginKeys(orderAttribute, updatedKeys);
 
-            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(selection.YieldThis(), selection.YieldThis())).SetType(OperationResultType.None).SerializeToJson();
+            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(selection.YieldThis(), selection.YieldThis())).SetType(OperationResultType.NoChanges).SerializeToJson();
         }
 
         /// <summary>

@@ -96,7 +96,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 }
             }
 
-            return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Failure), role);
+            return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), role);
         }
     }
 }
