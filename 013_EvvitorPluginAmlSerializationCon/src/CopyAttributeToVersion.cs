@@ -190,7 +190,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                     // For XHTML the utf-16 XML declaration is removed from the appended value so
                     // it does not appear inside the combined text. A format containing
                     // placeholders other than {0} and {1} throws FormatException here.
-                    string concatenatedValue = attributeType?.DataType != AttributeDataType.Xhtml ? string.Format(format, version.GetAttributeValue<string>(entityAttribute.Type, entityAttribute.Culture), entityAttribute.Value.ToString()) : string.Format(format, version.GetAttributeValue<string>(entityAttribute.Type, entityAttribute.Culture), entityAttribute.Value.ToString().Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", ""));
+                    string concatenatedValue = attributeType?.DataType != AttributeDataType.Html ? string.Format(format, version.GetAttributeValue<string>(entityAttribute.Type, entityAttribute.Culture), entityAttribute.Value.ToString()) : string.Format(format, version.GetAttributeValue<string>(entityAttribute.Type, entityAttribute.Culture), entityAttribute.Value.ToString().Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", ""));
 
                     version.SetAttributeValue(entityAttribute.Type, entityAttribute.Culture, concatenatedValue);
                     if (_logStringConcatenation)

@@ -112,23 +112,23 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                     // with a filter, and the default (5) has neither, which gives a baseline query
                     // with no filter and no ordering.
                     case 0:
-                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.AttributeArray, false).YieldThis();
+                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.SingleLineText, false).YieldThis();
                         filter = new ViewAttributeFilter("AT_NAME", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equal);
                         break;
                     case 1:
-                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.AttributeArray, false).YieldThis();
+                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.SingleLineText, false).YieldThis();
                         filter = new ViewAttributeFilter("AT_NAME", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNull);
                         break;
                     case 2:
-                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.AttributeArray, false).YieldThis();
+                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.MultiLineText, false).YieldThis();
                         filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equal);
                         break;
                     case 3:
-                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.AttributeArray, false).YieldThis();
+                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.MultiLineText, false).YieldThis();
                         filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNull);
                         break;
                     case 4:
-                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.AttributeArray, false).YieldThis();
+                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.SingleLineText, false).YieldThis();
                         // This is the only keyword filter. It shows up in the name as _AT_NAME
                         // through keywordState, not attributeState, which keeps it apart from case
                         // 0.

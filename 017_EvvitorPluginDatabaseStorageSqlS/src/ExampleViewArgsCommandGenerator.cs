@@ -108,19 +108,19 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                     // Cases 0 to 3 combine AT_NAME or MULTILINETEXT with Equal or IsNull. Digit 4
                     // falls to the default, which has no ordering and no filter.
                     case 0:
-                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.AttributeArray, false).YieldThis();
+                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.SingleLineText, false).YieldThis();
                         filter = new ViewAttributeFilter("AT_NAME", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equal);
                         break;
                     case 1:
-                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.AttributeArray, false).YieldThis();
+                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.SingleLineText, false).YieldThis();
                         filter = new ViewAttributeFilter("AT_NAME", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNull);
                         break;
                     case 2:
-                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.AttributeArray, false).YieldThis();
+                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.MultiLineText, false).YieldThis();
                         filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equal);
                         break;
                     case 3:
-                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.AttributeArray, false).YieldThis();
+                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.MultiLineText, false).YieldThis();
                         filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNull);
                         break;
                     default:

@@ -512,7 +512,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                 AttributeTypeBraced = '[' + EscapeBracketedIdentifier(t.Trim('[', ']')) + ']',
                 AttributeTypeQuoted = "N'" + t.Trim('[', ']').Replace("'", "''") + "'",
                 IsSearchable = default(bool?),
-                AttributeDataType = AttributeDataType.Undefined
+                AttributeDataType = AttributeDataType.Unknown
             });
             // Distinct is needed because a type listed twice in a pivot column list is an SQL
             // error.
@@ -930,13 +930,13 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                                 // dates and text. Dates use style 101, mm/dd/yyyy.
                                 dataType = "convert(int, isnull(" + columnName + ".Value, N'0'))";
                                 break;
-                            case AttributeDataType.Decimal:
+                            case AttributeDataType.Float:
                                 dataType = "convert(float, isnull(" + columnName + ".Value, N'0'))";
                                 break;
                             case AttributeDataType.Date:
                                 dataType = "convert(date, isnull(" + columnName + ".Value, N''), 101)";
                                 break;
-                            case AttributeDataType.DateTime:
+                            case AttributeDataType.Timestamp:
                             case AttributeDataType.DateTimeRange:
                                 dataType = "convert(datetime, isnull(" + columnName + ".Value, N''), 101)";
                                 break;

@@ -53,15 +53,15 @@ namespace Evvitor.Plugin.XlsSerialization
                 switch (dataType)
                 {
                     case AttributeDataType.Binary:
-                    case AttributeDataType.Reference:
+                    case AttributeDataType.LinkedEntity:
                         break;
                     // Inside a combined value or an inseparable value the cell holds the numeric
                     // part, so the text is parsed as a number rather than matched against display
                     // names.
-                    case AttributeDataType.Enumeration when isInseparableOrValuePartOfCombinedValue:
+                    case AttributeDataType.SelectionValue when isInseparableOrValuePartOfCombinedValue:
                         resultValue = float.Parse(relatedEntityNameSet, CultureInfo.InvariantCulture);
                         break;
-                    case AttributeDataType.Enumeration:
+                    case AttributeDataType.SelectionValue:
                         // Matches the localized display name exactly and case-sensitively; the
                         // first match wins, so duplicate display names always resolve to the first
                         // key enumerated.
@@ -93,7 +93,7 @@ namespace Evvitor.Plugin.XlsSerialization
                         break;
                     case AttributeDataType.Date:
                     case AttributeDataType.Time:
-                    case AttributeDataType.DateTime:
+                    case AttributeDataType.Timestamp:
                     {
                         // Cells store dates as OLE Automation serial numbers written with
                         // invariant culture, e.g. "45000.5" becomes noon of the day numbered
@@ -102,7 +102,7 @@ namespace Evvitor.Plugin.XlsSerialization
                         resultValue = resultDate;
                         break;
                     }
-                    case AttributeDataType.TimeSpan:
+                    case AttributeDataType.Timespan:
                     {
                         // Parsed with the current culture, unlike the numeric cases.
                         var resultTimeSpan = TimeSpan.Parse(relatedEntityNameSet);
@@ -251,7 +251,7 @@ namespace Evvitor.Plugin.XlsSerialization
                 return;
             }
 
-            if (attributeType?.DataType == AttributeDataType.Select &&
+            if (attributeType?.DataType == AttributeDataType.SelectionValue &&
                 inputValue is string inputStringSelectValue)
             {
                 // Falls back to the entity-dependent selectable values only when the attribute has
@@ -268,7 +268,7 @@ namespace Evvitor.Plugin.XlsSerialization
                 return;
             }
 
-            if (attributeType?.DataType == AttributeDataType.Reference &&
+            if (attributeType?.DataType == AttributeDataType.LinkedEntity &&
                 inputValue is string refOriginKey)
             {
                 // Without a display-name callback the entity is loaded from storage each time; a
@@ -324,7 +324,7 @@ namespace Evvitor.Plugin.XlsSerialization
                     case AttributeDataType.Time:
                         cellStyleIndex = isReadOnly ? styleIndexes.TimeLockedDataStyleIndex : styleIndexes.TimeStyleIndex;
                         break;
-                    case AttributeDataType.DateTime:
+                    case AttributeDataType.Timestamp:
                         cellStyleIndex = isReadOnly ? styleIndexes.DateTimeLockedDataStyleIndex : styleIndexes.DateTimeStyleIndex;
                         break;
                     default:
@@ -374,11 +374,11 @@ namespace Evvitor.Plugin.XlsSerialization
                     cellDataType = CellValues.Number;
                     cellStyleIndex = isReadOnly ? styleIndexes.TimeLockedDataStyleIndex : styleIndexes.TimeStyleIndex;
                     break;
-                case AttributeDataType.DateTime:
+                case AttributeDataType.Timestamp:
                     cellDataType = CellValues.Number;
                     cellStyleIndex = isReadOnly ? styleIndexes.DateTimeLockedDataStyleIndex : styleIndexes.DateTimeStyleIndex;
                     break;
-                case AttributeDataType.Enumeration:
+                case AttributeDataType.SelectionValue:
                 case AttributeDataType.Float:
                     cellDataType = CellValues.Number;
                     cellStyleIndex = isReadOnly ? styleIndexes.FloatLockedDataStyleIndex : styleIndexes.FloatStyleIndex;

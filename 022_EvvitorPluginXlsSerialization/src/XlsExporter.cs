@@ -802,7 +802,7 @@ namespace Evvitor.Plugin.XlsSerialization
 						var attribute = property.GetAttributeTypeRef(contextToken.Context.Method, proxy.PrimaryEntity);
 						bool isAvailable = !property.IsAttribute || attribute != null;
 						bool isSummary = attribute?.Kind == KindType.EntityCountSummary;
-						bool isLinksList = property.AttributeType?.DataType == AttributeDataType.LinksList;
+						bool isLinksList = property.AttributeType?.DataType == AttributeDataType.LinksValue;
 						bool isPropertyReadOnly = isReadOnly || !isAvailable || isSummary || isLinksList;
 						if (groupItem is RelatedContextBase relatedContextBase)
 						{
@@ -1146,7 +1146,7 @@ namespace Evvitor.Plugin.XlsSerialization
 
 						// Links lists in comma-separated format are exported as the locators
 						// joined by semicolons; other formats return the raw value.
-						if (attributeType.DataType == AttributeDataType.LinksList)
+						if (attributeType.DataType == AttributeDataType.LinksValue)
 						{
 							if (value is LinksValue linksValue)
 							{

@@ -150,6 +150,126 @@ namespace Evvitor.Base.Framework.Method
 		OrderedRelated = 27,
 
 		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A single selection whose values depend on the entity and its type.
+		/// </summary>
+		Select = 28,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A long text, shown as a block.
+		/// </summary>
+		LongText = 29,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is Binary content.
+		/// </summary>
+		Binary = 30,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A file.
+		/// </summary>
+		File = 31,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is An image.
+		/// </summary>
+		Image = 32,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A value kept by the system.
+		/// </summary>
+		System = 33,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A text in the local language.
+		/// </summary>
+		LocalLanguageString = 34,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A range of timestamps.
+		/// </summary>
+		DateTimeRange = 35,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A table definition.
+		/// </summary>
+		TableDefinition = 36,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is Table data.
+		/// </summary>
+		TableData = 37,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is An aggregation definition.
+		/// </summary>
+		AggregationDefinition = 38,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A unit of measure.
+		/// </summary>
+		UnitOfMeasure = 39,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A collection of entities.
+		/// </summary>
+		EntityCollection = 40,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A collection of proxies.
+		/// </summary>
+		ProxyCollection = 41,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A list.
+		/// </summary>
+		List = 42,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A certificate.
+		/// </summary>
+		Certificate = 43,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A location.
+		/// </summary>
+		Location = 44,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A primary value.
+		/// </summary>
+		Primary = 45,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A chain of conditions joined by and.
+		/// </summary>
+		AndChain = 46,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is The effective rights.
+		/// </summary>
+		EffectiveRights = 47,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A plain value.
+		/// </summary>
+		Value = 48,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A localized text.
+		/// </summary>
+		LocalizedString = 49,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A collection of strings.
+		/// </summary>
+		StringCollection = 50,
+
+		/// <summary>
+		/// Marks the end of the data types above.
+		/// </summary>
+		_End = 51,
+
+		/// <summary>
 		/// Represents an <see cref="IAttributeType"/> data type that is related.
 		/// </summary>
 		Related = 10001,

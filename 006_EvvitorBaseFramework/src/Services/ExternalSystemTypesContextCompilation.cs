@@ -90,7 +90,7 @@ namespace Evvitor.Base.Framework.Services
                                                                    tooltips,
                                                                    null,
                                                                    true,
-                                                                   allowMultiple ? AttributeDataType.Text_Multiple : AttributeDataType.Text,
+                                                                   allowMultiple ? AttributeDataType.MultiLineText : AttributeDataType.SingleLineText,
                                                                    null,
                                                                    null,
                                                                    null,

@@ -279,15 +279,15 @@ namespace Evvitor.Base.Framework.Services
 			switch (attributeType.DataType)
 			{
 				case AttributeDataType.Boolean:
-				case AttributeDataType.Counter:
-				case AttributeDataType.DateTime:
-				case AttributeDataType.SingleLine:
-				case AttributeDataType.MultiLine:
+				case AttributeDataType.Integer:
+				case AttributeDataType.Timestamp:
+				case AttributeDataType.SingleLineText:
+				case AttributeDataType.MultiLineText:
 				case AttributeDataType.SelectionValue:
-				case AttributeDataType.NumericValue:
-				case AttributeDataType.TimeValue:
-				case AttributeDataType.URI:
-				case AttributeDataType.RichText:
+				case AttributeDataType.Float:
+				case AttributeDataType.Time:
+				case AttributeDataType.LinksValue:
+				case AttributeDataType.Html:
 					return true;
 				default:
 					return false;

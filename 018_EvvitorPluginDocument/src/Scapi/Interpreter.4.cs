@@ -995,7 +995,7 @@ namespace Evvitor.Plugin.Document.Scapi
                 case AttributeDataType.List:
                 case AttributeDataType.ProxyCollection:
                 case AttributeDataType.EntityCollection:
-                case AttributeDataType.Hyperlink:
+                case AttributeDataType.LinksValue:
                 case AttributeDataType.UnitOfMeasure:
                 case AttributeDataType.Date:
                 case AttributeDataType.AggregationDefinition:
@@ -1011,7 +1011,7 @@ namespace Evvitor.Plugin.Document.Scapi
                         false,
                         int.MaxValue);
 
-                case AttributeDataType.Richtext:
+                case AttributeDataType.Html:
                     // Rich text goes through attribute formatting with the table nesting level,
                     // which may return a link instead of rendering nested content.
                     return this.__formatAttribute(string.Format("{0}", value), null, tableNestingLevel);

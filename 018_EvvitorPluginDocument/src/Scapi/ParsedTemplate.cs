@@ -144,8 +144,8 @@ namespace Evvitor.Plugin.Document.Scapi
                     return valueX.CompareTo(valueY);
                 }
             }
-            else if (dataType == AttributeDataType.Date || dataType == AttributeDataType.DateTime
-                     || dataType == AttributeDataType.Time || dataType == AttributeDataType.Week)
+            else if (dataType == AttributeDataType.Date || dataType == AttributeDataType.Timestamp
+                     || dataType == AttributeDataType.Time || dataType == AttributeDataType.Date)
             {
                 //Try to convert strings to dates 
                 DateTime valueX;

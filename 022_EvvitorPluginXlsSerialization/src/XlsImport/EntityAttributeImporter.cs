@@ -97,12 +97,12 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
 
 			// Long values: "a\r\nb\tc" equals "a\nb c", so line ending and tab differences from
 			// the spreadsheet do not count as edits.
-			if (exportedResultingDataValue != null && currentValueText != null && currentAttributeType.DataType == AttributeDataType.Long && (exportedResultingDataValue.ToString().Replace("\r\n", "\n").Replace("\t", " ") == currentValueText.Replace("\r\n", "\n").Replace("\t", " ")))
+			if (exportedResultingDataValue != null && currentValueText != null && currentAttributeType.DataType == AttributeDataType.Integer && (exportedResultingDataValue.ToString().Replace("\r\n", "\n").Replace("\t", " ") == currentValueText.Replace("\r\n", "\n").Replace("\t", " ")))
 			{
 				return true;
 			}
 
-			if (exportedResultingDataValue != null && currentValueText != null && currentAttributeType.DataType == AttributeDataType.Memo)
+			if (exportedResultingDataValue != null && currentValueText != null && currentAttributeType.DataType == AttributeDataType.MultiLineText)
 			{
 				// Memo values: any whitespace run collapses to one space, so "a \n\n b" equals "a
 				// b".
@@ -175,8 +175,8 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
 				troubleMessages.Add(message);
 			}
 
-			bool treatAsCombinedValue = attributeType.NotNull().DataType == AttributeDataType.Combined;
-			bool treatAsSelection = attributeType.NotNull().DataType == AttributeDataType.Selection;
+			bool treatAsCombinedValue = attributeType.NotNull().DataType == AttributeDataType.CombinedValue;
+			bool treatAsSelection = attributeType.NotNull().DataType == AttributeDataType.SelectionValue;
 
 			if (treatAsCombinedValue)
 			{

@@ -327,7 +327,7 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
       var getValueProperty = isAttributeProperty && entityAttribute != null;
       var isMultiValue = entityAttribute != null && entityAttribute.Kind == KindType.MultiValue;
 
-      var isMultiLineMultiValueAttribute = type?.DataType == AttributeDataType.MultilineText;
+      var isMultiLineMultiValueAttribute = type?.DataType == AttributeDataType.MultiLineText;
       // Attribute columns are read-only when the entity has no such attribute, or when it is
       // multi-value or multiline text.
       if (isAttributeProperty && (!getValueProperty || isMultiValue || isMultiLineMultiValueAttribute))

@@ -257,7 +257,7 @@ namespace Evvitor
                                         return $"{d:yyyy-MM-dd}";
                                     case AttributeDataType.Time:
                                         return $"{d:HH:mm:ss}";
-                                    case AttributeDataType.DateTime:
+                                    case AttributeDataType.Timestamp:
                                         // ISO-like local time without an offset, e.g.
                                         // 2020-03-05T14:07:09. Date gives 2020-03-05 and Time
                                         // gives 14:07:09.

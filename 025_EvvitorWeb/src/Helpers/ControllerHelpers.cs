@@ -49,7 +49,7 @@ namespace Evvitor.Web.Helpers
                     }
                     return null;
 
-                case AttributeDataType.Decimal:
+                case AttributeDataType.Float:
                     var decimalValue = 0.0;
                     if (StorageUtility.TryToDouble(ExternalServices.GetDataCulture(), attributeValue, out decimalValue))
                     {
@@ -79,7 +79,7 @@ namespace Evvitor.Web.Helpers
                     }
                     return null;
 
-                case AttributeDataType.DateTime:
+                case AttributeDataType.Timestamp:
                     DateTime utcDateTime;
                     // The format with an offset is tried first. "2024-03-01T10:00:00+02:00"
                     // matches it, and the same text without "+02:00" falls through to the next
@@ -96,10 +96,10 @@ namespace Evvitor.Web.Helpers
                     }
                     return null;
 
-                case AttributeDataType.Combined:
+                case AttributeDataType.CombinedValue:
                     return GetCombinedValue(attributeValue, attributeType, proxy, attributeOptions);
 
-                case AttributeDataType.Uri:
+                case AttributeDataType.LinksValue:
                     if (!string.IsNullOrWhiteSpace(attributeValue))
                     {
                         return attributeValue;

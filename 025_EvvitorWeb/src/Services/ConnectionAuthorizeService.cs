@@ -83,7 +83,7 @@ namespace Evvitor.Web.Services
 
                 // Any entity in either storage whose connection-target token equals the client
                 // token admits the request; all matches are fetched and only emptiness is checked.
-                var items = StorageFindEntitiesUtility.FindEntities(session, new OrderByAttribute("AT_ID", true, AttributeDataType.ID, true).YieldThis(), -1,
+                var items = StorageFindEntitiesUtility.FindEntities(session, new OrderByAttribute("AT_ID", true, AttributeDataType.SingleLineText, true).YieldThis(), -1,
                     typeof (IItem).YieldThis().ToArray(),
                     new[] {"OTX_MASTER_STORAGE", "OTX_SLAVE_STORAGE"},
                     new ViewAttributeFilter("application/x-attribute.connection-target-token", clientToken));

@@ -65,7 +65,7 @@ Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute attribute = Mod
         (attributeType.Name != releaseState || !context.Facet.UserCanEdit);
     int maximumTextLength = attributeType != null ? attributeType.MaximumTextLength > 0 ? attributeType.MaximumTextLength : 524288 : 524288;
 
-    if (attributeType != null && attributeType.DataType == Evvitor.Base.Framework.Method.AttributeDataType.Link && maximumTextLength == 81) {
+    if (attributeType != null && attributeType.DataType == Evvitor.Base.Framework.Method.AttributeDataType.LinksValue && maximumTextLength == 81) {
         maximumTextLength = int.MaxValue;
     }
 
@@ -80,9 +80,9 @@ Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute attribute = Mod
             : Evvitor.FrameworkServicesLocalizationUtility.GetLocalizedToolTip(Model, Evvitor.Base.WebUtilities.WebApplication.Current.StorageContext.Storage);
     var hintImageTag = string.IsNullOrWhiteSpace(toolTipText) ? string.Empty : @"<i class=""glyphicon glyphicon-info-sign"" title=""" + toolTipText + @"""></i>";
 
-    string classesAttributeContainer = attributeType != null && (attributeType.DataType == Evvitor.Base.Framework.Method.AttributeDataType.MultipleLine || 
+    string classesAttributeContainer = attributeType != null && (attributeType.DataType == Evvitor.Base.Framework.Method.AttributeDataType.MultiLineText || 
         attributeType.DataType == Evvitor.Base.Framework.Method.AttributeDataType.LongText || 
-        (attributeType.DataType == Evvitor.Base.Framework.Method.AttributeDataType.Combined && !propertyGridItemModel.IsEditorDisabled && !((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))) ? "ELROTIX-Details-Label-BlockDisplay" : string.Empty;
+        (attributeType.DataType == Evvitor.Base.Framework.Method.AttributeDataType.CombinedValue && !propertyGridItemModel.IsEditorDisabled && !((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))) ? "ELROTIX-Details-Label-BlockDisplay" : string.Empty;
     string dataBinding = propertyGridItemModel.IsEditorDisabled ? "editordisabledandnotempty" : "iseditorornotempty";
 
     Evvitor.Base.Framework.Configuration.DisplayFormat format = Model.Format;
@@ -339,7 +339,7 @@ WriteLiteral("\r\n");
             #line hidden
             
             #line 70 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-             case Evvitor.Base.Framework.Method.AttributeDataType.SingleLine:
+             case Evvitor.Base.Framework.Method.AttributeDataType.SingleLineText:
                 if ((int)attributeTypeRef.Kind == (int)Evvitor.Base.Framework.Method.KindType.SecretAttributeInHistory)
                 {
             
@@ -558,7 +558,7 @@ WriteLiteral(" ></input>\r\n");
             #line hidden
             
             #line 84 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-             case Evvitor.Base.Framework.Method.AttributeDataType.Bool:
+             case Evvitor.Base.Framework.Method.AttributeDataType.Boolean:
                 if (propertyGridItemModel.IsEditorDisabled || ((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))
                 {
             
@@ -712,7 +712,7 @@ WriteLiteral(" />\r\n");
             #line hidden
             
             #line 94 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-            case Evvitor.Base.Framework.Method.AttributeDataType.Number:
+            case Evvitor.Base.Framework.Method.AttributeDataType.Integer:
                 if (propertyGridItemModel.IsEditorDisabled || ((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))
                 {
             
@@ -833,7 +833,7 @@ WriteLiteral(" />\r\n");
             #line hidden
             
             #line 104 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-             case Evvitor.Base.Framework.Method.AttributeDataType.Currency:
+             case Evvitor.Base.Framework.Method.AttributeDataType.Float:
                 if (propertyGridItemModel.IsEditorDisabled || ((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))
                 {
             
@@ -1340,7 +1340,7 @@ WriteLiteral(" />\r\n");
             #line hidden
             
             #line 144 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-            case Evvitor.Base.Framework.Method.AttributeDataType.DateAndTime:
+            case Evvitor.Base.Framework.Method.AttributeDataType.Timestamp:
                 if (propertyGridItemModel.IsEditorDisabled || ((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))
                 {
             
@@ -1466,7 +1466,7 @@ WriteLiteral(" />\r\n");
             #line hidden
             
             #line 154 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-            case Evvitor.Base.Framework.Method.AttributeDataType.MultipleLine:
+            case Evvitor.Base.Framework.Method.AttributeDataType.MultiLineText:
                 if (propertyGridItemModel.IsEditorDisabled || ((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))
                 {
             
@@ -1587,7 +1587,7 @@ WriteLiteral("></textarea>\r\n");
             #line hidden
             
             #line 164 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-            case Evvitor.Base.Framework.Method.AttributeDataType.MultipleChoice:
+            case Evvitor.Base.Framework.Method.AttributeDataType.SelectionValue:
                 if (propertyGridItemModel.IsEditorDisabled || ((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))
                 {
             
@@ -1812,7 +1812,7 @@ WriteLiteral(">\r\n                </select>\r\n");
             #line hidden
             
             #line 189 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-            case Evvitor.Base.Framework.Method.AttributeDataType.DataSourceLink:
+            case Evvitor.Base.Framework.Method.AttributeDataType.MultiSelectionValue:
                 if (propertyGridItemModel.IsEditorDisabled || ((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))
                 {
             
@@ -1967,7 +1967,7 @@ WriteLiteral("></div>\r\n");
             #line hidden
             
             #line 200 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-            case Evvitor.Base.Framework.Method.AttributeDataType.Combined:
+            case Evvitor.Base.Framework.Method.AttributeDataType.CombinedValue:
                 string combinedCssClass = propertyGridItemModel.IsEditorDisabled || ((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView) ? "ELROTIX-Details-CombinedValue-Viewer" : string.Empty;
     
             
@@ -2437,7 +2437,7 @@ WriteLiteral(" />\r\n");
             #line hidden
             
             #line 247 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-            case Evvitor.Base.Framework.Method.AttributeDataType.Link:
+            case Evvitor.Base.Framework.Method.AttributeDataType.LinksValue:
                 WriteLiteral("            <span");
 
 WriteLiteral(" class=\"ELROTIX-Details-Value\"");
@@ -3017,7 +3017,7 @@ WriteLiteral(" />\r\n");
             #line hidden
             
             #line 289 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-            case Evvitor.Base.Framework.Method.AttributeDataType.Phone:
+            case Evvitor.Base.Framework.Method.AttributeDataType.PhoneNumber:
                 if (propertyGridItemModel.IsEditorDisabled || ((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))
                 {
             
@@ -3153,7 +3153,7 @@ WriteLiteral(" />\r\n");
             #line hidden
             
             #line 297 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-            case Evvitor.Base.Framework.Method.AttributeDataType.Fax:
+            case Evvitor.Base.Framework.Method.AttributeDataType.FaxNumber:
                 if (propertyGridItemModel.IsEditorDisabled || ((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))
                 {
             
@@ -3289,7 +3289,7 @@ WriteLiteral(" />\r\n");
             #line hidden
             
             #line 305 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-            case Evvitor.Base.Framework.Method.AttributeDataType.Skype:
+            case Evvitor.Base.Framework.Method.AttributeDataType.SkypeName:
                 if (propertyGridItemModel.IsEditorDisabled || ((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))
                 {
             
@@ -3416,7 +3416,7 @@ WriteLiteral(" />\r\n");
             #line hidden
             
             #line 313 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-            case Evvitor.Base.Framework.Method.AttributeDataType.Sip:
+            case Evvitor.Base.Framework.Method.AttributeDataType.SipAddress:
                 if (propertyGridItemModel.IsEditorDisabled || ((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))
                 {
             
@@ -3926,7 +3926,7 @@ WriteLiteral("></span></button>\r\n                                    </div>\r\
             #line hidden
             
             #line 383 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
-            case Evvitor.Base.Framework.Method.AttributeDataType.Undefined:
+            case Evvitor.Base.Framework.Method.AttributeDataType.Unknown:
             case Evvitor.Base.Framework.Method.AttributeDataType.Primary:
             case Evvitor.Base.Framework.Method.AttributeDataType.Location:
             case Evvitor.Base.Framework.Method.AttributeDataType._End:

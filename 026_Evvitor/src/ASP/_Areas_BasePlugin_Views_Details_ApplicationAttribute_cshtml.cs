@@ -46,7 +46,7 @@ namespace ASP
 
     var clazz=Model.Format==DisplayFormat.Full?"PZ-Details-Full-Width":string.Empty;
     var clazz2 = Model.GetApplicationAttributeDataType() == AttributeDataType.Html
-        || Model.GetApplicationAttributeDataType() == AttributeDataType.String
+        || Model.GetApplicationAttributeDataType() == AttributeDataType.MultiLineText
         || (Model.GetApplicationAttributeDataType() == AttributeDataType.CombinedValue 
         && model.MainModel.ApplicationRole != Role.Viewer) ? "PZ-Details-Label-BlockDisplay" : string.Empty;
 
@@ -177,7 +177,7 @@ namespace ASP
             #line 39 "..\..\Areas\BasePlugin\Views\Details\ApplicationAttribute.cshtml"
      switch (Model.GetApplicationAttributeDataType())
     {
-        case AttributeDataType.ShortString:
+        case AttributeDataType.SingleLineText:
             
             #line default
             #line hidden
@@ -1134,7 +1134,7 @@ namespace ASP
             #line hidden
             
             #line 95 "..\..\Areas\BasePlugin\Views\Details\ApplicationAttribute.cshtml"
-         case AttributeDataType.Datetime:
+         case AttributeDataType.Timestamp:
             
             #line default
             #line hidden
@@ -1288,7 +1288,7 @@ namespace ASP
             #line hidden
             
             #line 104 "..\..\Areas\BasePlugin\Views\Details\ApplicationAttribute.cshtml"
-         case AttributeDataType.String:
+         case AttributeDataType.MultiLineText:
             
             #line default
             #line hidden
@@ -1433,7 +1433,7 @@ namespace ASP
             #line hidden
             
             #line 113 "..\..\Areas\BasePlugin\Views\Details\ApplicationAttribute.cshtml"
-         case AttributeDataType.Selection:
+         case AttributeDataType.SelectionValue:
             
             #line default
             #line hidden
@@ -1902,7 +1902,7 @@ namespace ASP
             #line hidden
             
             #line 161 "..\..\Areas\BasePlugin\Views\Details\ApplicationAttribute.cshtml"
-         case AttributeDataType.Description:
+         case AttributeDataType.ConstNameReturn:
 
             
             #line default
@@ -2070,7 +2070,7 @@ namespace ASP
             #line hidden
             
             #line 170 "..\..\Areas\BasePlugin\Views\Details\ApplicationAttribute.cshtml"
-         case AttributeDataType.Link:
+         case AttributeDataType.LinksValue:
 
             
             #line default
@@ -2497,7 +2497,7 @@ namespace ASP
 
   
 
-        case AttributeDataType.EmailAddress:
+        case AttributeDataType.Email:
             
             #line default
             #line hidden
@@ -2653,7 +2653,7 @@ namespace ASP
             #line hidden
             
             #line 214 "..\..\Areas\BasePlugin\Views\Details\ApplicationAttribute.cshtml"
-         case AttributeDataType.Telephone:
+         case AttributeDataType.PhoneNumber:
             
             #line default
             #line hidden
@@ -2818,7 +2818,7 @@ namespace ASP
             #line hidden
             
             #line 223 "..\..\Areas\BasePlugin\Views\Details\ApplicationAttribute.cshtml"
-         case AttributeDataType.Fax:
+         case AttributeDataType.FaxNumber:
             
             #line default
             #line hidden
@@ -2976,7 +2976,7 @@ namespace ASP
             #line default
             #line hidden
 
-        case AttributeDataType.Skype:
+        case AttributeDataType.SkypeName:
             if (model.IsEditorDisabled)
             {
                 WriteLiteral("                <a");
@@ -3045,7 +3045,7 @@ namespace ASP
             }
             break;
 
-        case AttributeDataType.Sip:
+        case AttributeDataType.SipAddress:
             if (model.IsEditorDisabled)
             {
                 WriteLiteral("                <a");
@@ -3265,7 +3265,7 @@ namespace ASP
             #line hidden
             
             #line 243 "..\..\Areas\BasePlugin\Views\Details\ApplicationAttribute.cshtml"
-         case AttributeDataType.ObfuscatedString:
+         case AttributeDataType.MaskedText:
             
             #line default
             #line hidden
@@ -3606,7 +3606,7 @@ namespace ASP
             #line default
             #line hidden
 
-        case AttributeDataType.Custom:
+        case AttributeDataType.CustomData:
             break;
 
             

@@ -379,7 +379,7 @@ WriteLiteral(">{{row.branch.GetInfo(facetName, facetViewKey).Name}}</span>\r\n")
                     {
                         IAttributeType type;
                         if (item is Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute && storageContext.Method.AttributeTypes.TryGetValue(item.Key, out type)
-                            && type.DataType == AttributeDataType.Enumeration)
+                            && type.DataType == AttributeDataType.SelectionValue)
                         {
 
 #line default
@@ -420,7 +420,7 @@ WriteLiteral("></span>\r\n");
     #line 109 "..\..\Areas\BasePlugin\Views\Facet\TreeListTemplate.cshtml"
                         }
                         else if (item is Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute && storageContext.Method.AttributeTypes.TryGetValue(item.Key, out type)
-                            && type.DataType == AttributeDataType.MultiValueEnumeration)
+                            && type.DataType == AttributeDataType.MultiSelectionValue)
                         {
 
 #line default

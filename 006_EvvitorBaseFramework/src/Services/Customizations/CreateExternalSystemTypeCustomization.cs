@@ -478,7 +478,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
 				singleLineText.Strings.GetDescriptions(context),
 				singleLineText.Strings.GetToolTips(context), null,
 				singleLineText.LanguageIndependent,
-				AttributeDataType.String, singleLineText.MaxTextLength, null, null,
+				AttributeDataType.SingleLineText, singleLineText.MaxTextLength, null, null,
 				singleLineText.ApiName);
 		}
 
@@ -488,7 +488,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
 				multiLineText.Strings.GetDescriptions(context),
 				multiLineText.Strings.GetToolTips(context), null,
 				multiLineText.LanguageIndependent,
-				AttributeDataType.Text, multiLineText.MaxTextLength, null, null,
+				AttributeDataType.MultiLineText, multiLineText.MaxTextLength, null, null,
 				multiLineText.ApiName);
 		}
 
@@ -508,7 +508,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
 				selectionValue.Strings.GetDescriptions(context),
 				selectionValue.Strings.GetToolTips(context), null,
 				selectionValue.LanguageIndependent,
-				AttributeDataType.StringSelection, null, null, null, selectionValue.ApiName);
+				AttributeDataType.SelectionValue, null, null, null, selectionValue.ApiName);
 
 			CreateSelectionValues(context, attributeType.Name, selectionValue);
 
@@ -521,7 +521,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
 				multiSelectionValue.Strings.GetDescriptions(context),
 				multiSelectionValue.Strings.GetToolTips(context), null,
 				multiSelectionValue.LanguageIndependent,
-				AttributeDataType.StringMultiSelection, null, null, null, multiSelectionValue.ApiName);
+				AttributeDataType.MultiSelectionValue, null, null, null, multiSelectionValue.ApiName);
 
 			CreateSelectionValues(context, attributeType.Name, multiSelectionValue);
 
@@ -534,7 +534,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
 				note.Strings.GetDescriptions(context),
 				note.Strings.GetToolTips(context), null,
 				note.LanguageIndependent,
-				AttributeDataType.Note, null, null, null, note.ApiName);
+				AttributeDataType.MultiLineText, null, null, null, note.ApiName);
 		}
 
 		private AttributeType CreateAttribute(IContext context, string type, ExternalSystemTypes.MaskedText maskedText)

@@ -55,14 +55,14 @@ namespace Evvitor.Web.Models.ReportingV1
                         case AttributeDataType.CombinedValue:
                             ValuesByLcid.Add(dataCulture.LCID.ToString(), new CombinedValueHolder(token, ((CombinedValue)attributeValue)));
                             break;
-                        case AttributeDataType.Selection:
+                        case AttributeDataType.SelectionValue:
                             ValuesByLcid.Add(dataCulture.LCID.ToString(), GetApiNameOfSelectionValue(token, $"{attributeValue}"));
                             break;
-                        case AttributeDataType.MultiSelection:
+                        case AttributeDataType.MultiSelectionValue:
                             // A value that is not a string sequence is passed through unchanged.
                             ValuesByLcid.Add(dataCulture.LCID.ToString(), (attributeValue as IEnumerable<string>)?.Select(v => GetApiNameOfSelectionValue(token, v)) ?? attributeValue);
                             break;
-                        case AttributeDataType.Links:
+                        case AttributeDataType.LinksValue:
                             // Each link gets the same download URL template from the context.
                             ValuesByLcid.Add(dataCulture.LCID.ToString(), ((LinksValue)attributeValue).Links.Select(link => new LinkHolder(token.Context?.EvvitorWebFileProtocolDownloadUrl(token), link)));
                             break;
@@ -70,8 +70,8 @@ namespace Evvitor.Web.Models.ReportingV1
                             ValuesByLcid.Add(dataCulture.LCID.ToString(), token.ReplaceHtmlImages(options.ImageFileHandling, dataCulture.LCID, (string)attributeValue));
                             break;
                         case AttributeDataType.Date:
-                        case AttributeDataType.DateTime:
-                        case AttributeDataType.DateTimeCombined:
+                        case AttributeDataType.Timestamp:
+                        case AttributeDataType.Time:
                             // Stored values are taken as local to the context time zone and sent
                             // as UTC.
                             var dateValue = TimeZoneInfo.ConvertTimeToUtc((DateTime)attributeValue, token.Context.TimeZone);

@@ -2609,9 +2609,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                     break;
 
                 case SystemValueGeneratorType.CurrentDateTime:
-                    if (dataType == AttributeDataType.Text
+                    if (dataType == AttributeDataType.MultiLineText
                         || dataType == AttributeDataType.Date
-                        || dataType == AttributeDataType.DateTime
+                        || dataType == AttributeDataType.Timestamp
                         || dataType == AttributeDataType.Timestamp)
                     {
                         value = DateTime.UtcNow;
@@ -2659,9 +2659,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
             bool IsTextDataType(AttributeDataType type)
             {
-                return type == AttributeDataType.Text
+                return type == AttributeDataType.MultiLineText
                        || type == AttributeDataType.MultiLineText
-                       || type == AttributeDataType.FormattedText;
+                       || type == AttributeDataType.Html;
             }
         }
 

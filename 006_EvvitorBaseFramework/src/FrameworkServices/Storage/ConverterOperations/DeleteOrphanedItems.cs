@@ -121,8 +121,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                             attributeValue = item.GetAttributeValue<bool>(_attributeTypeSetting, retrievalCulture);
                             isMatch = IsMatch(boolSettingAttribute, attributeValue);
                             break;
-                        case AttributeDataType.Options:
-                        case AttributeDataType.String:
+                        case AttributeDataType.SelectionValue:
+                        case AttributeDataType.SingleLineText:
                             attributeValue = item.GetAttributeValue<string>(_attributeTypeSetting, retrievalCulture);
                             isMatch = IsMatch(_attributeValueSetting, attributeValue);
                             break;

@@ -116,7 +116,7 @@ namespace DorlaNia.Common.AmlSerialization {
 
             object retValue = null;
             switch (attributeType.DataType) {
-                case AttributeDataType.DateOnly:
+                case AttributeDataType.Date:
                     DateTime dateOnly;
                     // A failed parse is ignored and leaves DateTime.MinValue in the out value,
                     // which is returned as if it were a real date. NoCurrentDateDefault only
@@ -129,7 +129,7 @@ namespace DorlaNia.Common.AmlSerialization {
                         out dateOnly);
                     retValue = dateOnly;
                     break;
-                case AttributeDataType.TimeOnly:
+                case AttributeDataType.Time:
                     DateTime timeOnly;
                     // With no date in the format, the parsed time falls on today's date, because
                     // NoCurrentDateDefault is not given here.
@@ -141,7 +141,7 @@ namespace DorlaNia.Common.AmlSerialization {
                         out timeOnly);
                     retValue = timeOnly;
                     break;
-                case AttributeDataType.DateTime:
+                case AttributeDataType.Timestamp:
                     DateTime dateTime;
                     // The time part comes before the date part, separated by a semicolon, for
                     // example "14:05:09.123;03/27/2021". This must match the format used by
@@ -154,7 +154,7 @@ namespace DorlaNia.Common.AmlSerialization {
                         out dateTime);
                     retValue = dateTime;
                     break;
-                case AttributeDataType.RichTextHtml:
+                case AttributeDataType.Html:
                     // The text is escaped before line breaks are normalised, so the inserted <br
                     // /> tags stay as markup. Every CRLF or bare CR is first turned into LF, so
                     // each break becomes exactly one <br />.
@@ -192,19 +192,19 @@ namespace DorlaNia.Common.AmlSerialization {
             dataType = attributeType.DataType;
             switch (attributeType.DataType)
             {
-                case AttributeDataType.DateOnly:
+                case AttributeDataType.Date:
                     // The casts assume the value is a boxed DateTime; a null or any other type
                     // throws an InvalidCastException or NullReferenceException here.
                     return ((DateTime)attributeValue).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
-                case AttributeDataType.TimeOnly:
+                case AttributeDataType.Time:
                     // Export writes four fractional digits but import expects exactly three, so a
                     // value exported as TimeOnly does not parse back through ConvertFromAmlValue
                     // and is read as DateTime.MinValue.
                     return ((DateTime)attributeValue).ToString("HH:mm:ss.ffff", CultureInfo.InvariantCulture);
-                case AttributeDataType.DateTime:
+                case AttributeDataType.Timestamp:
                     return ((DateTime)attributeValue).ToString("HH:mm:ss.fff;MM/dd/yyyy", CultureInfo.InvariantCulture);
-                case AttributeDataType.RichTextHtml:
-                    dataType = AttributeDataType.CharacterString;
+                case AttributeDataType.Html:
+                    dataType = AttributeDataType.SingleLineText;
                     // Rich text is reduced to plain text, and the out data type is switched so the
                     // caller writes a character string attribute.
                     return HtmlUtility.HtmlToPlainText(attributeValue.ToString());

@@ -204,7 +204,7 @@ namespace Evvitor.Web.Plugin.Base.Services
             {
                 // One query covers both OAuth users and invitation items that match the email.
                 var query = new EntityViewQuery(
-                    new[] { new OrderByAttribute("ATX_PROFILE_EMAIL", true, AttributeDataType.String, true) },
+                    new[] { new OrderByAttribute("ATX_PROFILE_EMAIL", true, AttributeDataType.SingleLineText, true) },
                     null,
                     new[] { typeof(IUser), typeof(IItem) },
                     new[] { OAUTH_USER_TYPE, USER_INVITATION },

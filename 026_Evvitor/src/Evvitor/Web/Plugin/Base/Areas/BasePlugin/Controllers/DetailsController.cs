@@ -1198,7 +1198,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     if (prop != null)
                     {
                         var oldValue = $"{prop.Getter?.Invoke(p, selection.Token)}";
-                        if ((attributeType == null || attributeType.DataType != AttributeDataType.Link) && oldValue != oldAttributeValue)
+                        if ((attributeType == null || attributeType.DataType != AttributeDataType.LinksValue) && oldValue != oldAttributeValue)
                         {
                             return opResult.SetType(OperationResultType.Error).AppendLine(Evvitor.Base.Resources.OpResult_ValueCannotBeChanged);
                         }
@@ -1216,7 +1216,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 var newValueInInternalType = newAttributeValue
                     .ConvertFromWebUIValue(attributeType, p, attributeOptions);
 
-                if (attributeType.DataType != AttributeDataType.LinkCollection &&
+                if (attributeType.DataType != AttributeDataType.LinksValue &&
                     !attributeType.DataType.ValueEquals(
                         oldValueInInternalType,
                         currentValue))

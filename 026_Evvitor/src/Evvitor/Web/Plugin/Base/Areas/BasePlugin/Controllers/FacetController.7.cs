@@ -139,11 +139,11 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 					// Otherwise a missing attribute type falls to Undefined and the default
 					// branch.
 					bool transpose = p.IsAttribute(selection.Token.Context, out IAttributeType attributeType);
-					var attributeDataType = transpose || !(p.GroupItem is RelatedContextBase) ? (attributeType != null ? attributeType.DataType : AttributeDataType.Undefined) : AttributeDataType.CalculatedIndividualRelated;
+					var attributeDataType = transpose || !(p.GroupItem is RelatedContextBase) ? (attributeType != null ? attributeType.DataType : AttributeDataType.Unknown) : AttributeDataType.LinkedEntity;
 
 					switch (attributeDataType)
 					{
-						case AttributeDataType.Bool:
+						case AttributeDataType.Boolean:
 							c.type = "boolean";
 							c.cellTemplate = "<input disabled type=\"checkbox\" ng-checked=\"grid.getCellValue(row, col) == true\" />";
 							break;
@@ -155,10 +155,10 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 							c.cellFilter = string.Format("date: '{0}'", CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern);
 							break;
 						case AttributeDataType.Time:
-						case AttributeDataType.Duration:
+						case AttributeDataType.Timespan:
 							c.enableFiltering = false;
 							break;
-						case AttributeDataType.DateTime:
+						case AttributeDataType.Timestamp:
 							c.type = "date";
 							c.enableFiltering = false;
 							// The .NET "tt" designator is swapped for the Angular date filter's
@@ -166,7 +166,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 							c.cellFilter = string.Format("date: '{0} {1}'", CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern, CultureInfo.CurrentUICulture.DateTimeFormat.ShortTimePattern.Replace("tt", "a"));
 
 							break;
-						case AttributeDataType.String:
+						case AttributeDataType.SingleLineText:
 							c.type = "string";
 							c.editableCellTemplate = "<form name=\"inputForm\"><textarea type=\"INPUT_TYPE\" class=\"ui-grid-editor-textarea\" ng-class=\"'colt' + col.uid\" ui-grid-editor ng-model=\"MODEL_COL_FIELD\"></textarea></form>";
 							// With no proxy or entity the naming attributes of every ordered
@@ -189,12 +189,12 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 							}
 
 							break;
-						case AttributeDataType.MultiLineString:
+						case AttributeDataType.MultiLineText:
 						case AttributeDataType.LocalizedString:
 							c.type = "string";
 							break;
-						case AttributeDataType.Selection:
-						case AttributeDataType.MultiSelection:
+						case AttributeDataType.SelectionValue:
+						case AttributeDataType.MultiSelectionValue:
 							c.enableSorting = false;
 
 							c.editDropdownValueLabel = "displayName";
@@ -280,7 +280,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 								});
 							}
 
-							if (attributeDataType == AttributeDataType.MultiSelection)
+							if (attributeDataType == AttributeDataType.MultiSelectionValue)
 							{
 								c.type = "multiselection";
 								// Multi-selection cells are never edited inline; the dropdown
@@ -298,7 +298,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 								c.cellTemplate = "<div tabindex=\"-1\" class=\"ui-grid-cell-contents\">{{col.colDef.getLocalizedValue(row.entity[col.colDef.field]) || row.entity[col.colDef.field]}}</div>";
 							}
 							break;
-						case AttributeDataType.FloatSelection:
+						case AttributeDataType.CombinedValue:
 							c.enableFiltering = enableFiltering;
 							c.editDropdownValueLabel = "displayName";
 							c.editDropdownIdLabel = "value";
@@ -317,7 +317,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 							c.cellTemplate = "<div tabindex=\"-1\" class=\"ui-grid-cell-contents\" ng-bind-html=\"row.entity[col.colDef.field]\"></div>";
 							c.enableCellEdit = false;
 							break;
-						case AttributeDataType.HyperLink:
+						case AttributeDataType.LinksValue:
 							c.type = "link";
 							c.enableFiltering = enableFiltering;
 							c.enableSorting = false;
@@ -334,8 +334,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 							c.editableCellTemplate = "<div><form name=\"inputForm\"><input type=\"email\" ng-pattern=\"/^([a-zA-Z0-9_\\-\\.]+)@((\\[[0-9]{1,3}\\.[0-9]{1,3}\\.[0-9]{1,3}\\.)|(([a-zA-Z0-9\\-]+\\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})$/\" ng-class=\"'colt' + col.uid\" ui-grid-editor ng-model=\"MODEL_COL_FIELD\"/></form></div>";
 							c.cellTemplate = "<div tabindex=\"-1\" class=\"ui-grid-cell-contents\">{{row.entity[col.colDef.field]}}</div>";
 							break;
-						case AttributeDataType.IndividualRelated:
-						case AttributeDataType.CalculatedIndividualRelated:
+						case AttributeDataType.Related:
+						case AttributeDataType.LinkedEntity:
 							c.type = "related";
 							c.enableFiltering = enableFiltering;
 							c.enableSorting = false;
@@ -405,7 +405,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 								c.cellTemplate = "<div tabindex=\"-1\" class=\"ui-grid-cell-contents\"><ul class='PZ-Details-LinkList PZ-Details-LinkList-Root'><li ng-if='row.entity[col.colDef.field].ItemsSource.length > 0'><span ng-repeat='relatedItem in row.entity[col.colDef.field].ItemsSource' class='PZ-Details-LinkList-Text'>{{::$first ? '' : ', '}}{{relatedItem.ExtendedInfo}}</span></li></ul></div>";
 							}
 							break;
-						case AttributeDataType.CalculatedListRelished:
+						case AttributeDataType.OrderedRelated:
 							break;
 						case AttributeDataType.CustomData:
 							var customData = p.GroupItem as CustomData;

@@ -80,7 +80,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // The query matches AT_ID exactly against id using invariant culture. A null type puts
             // no restriction on entity type names.
             var eq = new Evvitor.Base.Framework.FrameworkServices.Storage.EntityViewQuery(
-                new[] { new Evvitor.Base.Framework.OrderByAttribute("AT_ID", true, Evvitor.Base.Framework.Method.AttributeDataType.Hyperlink, true) },
+                new[] { new Evvitor.Base.Framework.OrderByAttribute("AT_ID", true, Evvitor.Base.Framework.Method.AttributeDataType.LinksValue, true) },
                 null,
                 new[] { typeof(TEntity) },
                 type == null ? (System.Collections.Generic.IEnumerable<string>)null : new[] { type },
