@@ -202,7 +202,7 @@ namespace Evvitor.Base.Rendering
         {
             // Linkage containers are skipped; connectable objects are filtered later in
             // AddOrUpdate.
-            foreach (var rs in diagram.GetRenderShapes().Where(rs => rs.Item?.Kind != ItemKind.LinkageContainer))
+            foreach (var rs in diagram.GetRenderShapes().Where(rs => rs.Item?.Kind != ItemKind.ElementContainer))
             {
                 diagramDict.AddOrUpdate(rs, neverExpires);
             }

@@ -1180,7 +1180,7 @@ namespace Evvitor.Base.Rendering
                             MethodHelper.SetShapeFromShapeType(storage.Token.Context.Method, placeholderConnection, null);
                             placeholderConnection.AddSourceShape(placeholderIsTarget ? placeholder : centerShape);
                             placeholderConnection.AddTargetShape(placeholderIsTarget ? centerShape : placeholder);
-                            var placeholderItem = storage.CreateTransientItem(ItemKind.Root);
+                            var placeholderItem = storage.CreateTransientItem(ItemKind.OBJ);
                             placeholderItem.Type = directConnectionWithCenterShape.Item.Type;
                             placeholderConnection.Item = placeholderItem;
 

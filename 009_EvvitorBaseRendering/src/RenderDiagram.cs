@@ -511,7 +511,7 @@ namespace Evvitor.Base.Rendering
 			}
 
 			// Check if association is in collapsed corona -> no rendering needed
-			if (shape.Item?.Kind.Equals(ItemKind.Association) == true)
+			if (shape.Item?.Kind.Equals(ItemKind.CXN) == true)
 			{
 				var connectedShapes = shape.GetSourceShapes().Union(shape.GetTargetShapes());
 				if (connectedShapes.DistinctBy(s => s.OriginKey).Any(s => IgnoreInRendering(s, false)))
@@ -571,7 +571,7 @@ namespace Evvitor.Base.Rendering
 
 			// Retrieve corona
 			foreach (var corona in
-				associationDiagram.GetShapes().Where(s => s.Item?.Kind.Equals(ItemKind.Association) == true))
+				associationDiagram.GetShapes().Where(s => s.Item?.Kind.Equals(ItemKind.CXN) == true))
 			{
 				if (IgnoreInRendering(corona, true))
 				{
@@ -770,7 +770,7 @@ namespace Evvitor.Base.Rendering
 		{
 			// Associations are skipped; only active, visible shapes are checked, and a shape is
 			// deactivated when any node on its root path cannot be accessed by the context token.
-			foreach (var renderShape in _shapeMap.Values.Where(s => s.Item?.Kind != ItemKind.Association))
+			foreach (var renderShape in _shapeMap.Values.Where(s => s.Item?.Kind != ItemKind.CXN))
 			{
 				if (renderShape.IsActive && renderShape.IsVisible)
 				{

@@ -75,7 +75,7 @@ namespace Evvitor.Base.WebUtilities
       {
         // A new relation is stored before its type and source are set, so the storage holds it
         // when the template is linked.
-        connection = storageCollectionContext.Storage.CreateTransientItem(ItemKind.Relation);
+        connection = storageCollectionContext.Storage.CreateTransientItem(ItemKind.CXN);
         storageCollectionContext.Storage.StoreWithDependencies(connection);
         connection.Type = CONNECTION_TYPE_USE_TEMPLATE;
         connection.AddSourceItem(actualSelectionItem);

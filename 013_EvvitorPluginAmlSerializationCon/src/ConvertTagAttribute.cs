@@ -240,7 +240,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         private IItem CreateTag(IStorage storage, string name)
         {
             // Create new tag
-            var tag = storage.CreateTransientItem(ItemKind.FullStorable).EnsureOriginKey();
+            var tag = storage.CreateTransientItem(ItemKind.OBJ).EnsureOriginKey();
             if(tag == null)
             {
                 return null;

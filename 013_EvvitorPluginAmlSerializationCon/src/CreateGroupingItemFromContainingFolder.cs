@@ -65,7 +65,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             var productsItem = storage.LoadByOriginKey<IItem>(_rootElementOriginKey);
             if (productsItem == null)
             {
-                productsItem = storage.CreateTransientItem(ItemKind.Items);
+                productsItem = storage.CreateTransientItem(ItemKind.OBJ);
                 productsItem.OriginKey = _rootElementOriginKey;
                 productsItem.Type = _rootElementType;
                 storage.StoreWithDependencies(productsItem);
@@ -102,7 +102,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                     }
                     else
                     {
-                        folderItem = storage.CreateTransientItem(ItemKind.Items).EnsureOriginKey();
+                        folderItem = storage.CreateTransientItem(ItemKind.OBJ).EnsureOriginKey();
                         folderItem.Type = _groupingType;
                         // Every new grouping item starts in the shown state; a folder attribute of
                         // the same type and culture copied below overwrites it.

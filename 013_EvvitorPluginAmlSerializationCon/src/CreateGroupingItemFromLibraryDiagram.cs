@@ -97,14 +97,14 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             var productsItem = context.LoadByOriginKey<IItem>(_rootElementOriginKey);
             if (productsItem==null)
             {
-                productsItem = context.CreateTransientItem(ItemKind.Items);
+                productsItem = context.CreateTransientItem(ItemKind.OBJ);
                 productsItem.OriginKey= _rootElementOriginKey;
                 productsItem.Type = _rootElementType;
                 context.StoreWithDependencies(productsItem);
             }
             // Each run creates a new grouping item, so converting the same diagram twice yields
             // two groups.
-            var containerItem = context.CreateTransientItem(ItemKind.Items).EnsureOriginKey();
+            var containerItem = context.CreateTransientItem(ItemKind.OBJ).EnsureOriginKey();
             containerItem.Type = _groupingType;
             containerItem.SetAttributeValue("AT_STATE_1", CultureInfo.InvariantCulture, "AVTX_SHOW");
             foreach (var attribute in diagram.GetAttributes())

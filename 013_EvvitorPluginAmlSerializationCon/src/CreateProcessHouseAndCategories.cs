@@ -249,7 +249,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 {
                     // Only process items survive as sub-category entries. Everything else is
                     // unlinked and then deleted from storage, in that order.
-                    if (item.Kind != ItemKind.Process)
+                    if (item.Kind != ItemKind.OBJ)
                     {
                         // delete all items that are not process items
                         diagram.RemoveLinkedItem(item);
@@ -272,7 +272,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 // generate leading folder if there is no linked item
                 if (!hasItem)
                 {
-                    IItem categoryFolderItem = storage.CreateTransientItem(ItemKind.Process);
+                    IItem categoryFolderItem = storage.CreateTransientItem(ItemKind.OBJ);
                     categoryFolderItem.Type = OTX_SUB_CATEGORY;
                     categoryFolderItem.EnsureOriginKey();
                     categoryFolderItem.AddLinkedDiagram(diagram);

@@ -106,7 +106,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         {
             foreach (var itemType in method.ItemTypes)
             {
-                if (!itemType.Value.DefaultKind.In(ItemKind.None, ItemKind.BuildingBlock, ItemKind.Building)
+                if (!itemType.Value.DefaultKind.In(ItemKind.OBJ)
                     || !itemType.Value.DiagramMappings.TryGetValue(diagram.Type, out var diagramMapping))
                 {
                     continue;

@@ -145,7 +145,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             {
                 // With CxnAutomatic on, relationships ignore the type list and are deleted exactly
                 // when their first source or first target would be deleted.
-                if (entity is IItem item && item.Kind == ItemKind.Relationship)
+                if (entity is IItem item && item.Kind == ItemKind.CXN)
                 {
                     var sourceItem = item.GetSourceItems().FirstOrDefault();
                     var targetItem = item.GetTargetItems().FirstOrDefault();
@@ -154,7 +154,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
                 // Connection shapes follow the same rule through their first source and target
                 // shapes.
-                if (entity is IShape shape && shape.Item?.Kind == ItemKind.Relationship)
+                if (entity is IShape shape && shape.Item?.Kind == ItemKind.CXN)
                 {
                     var sourceShape = shape.GetSourceShapes().FirstOrDefault();
                     var targetShape = shape.GetTargetShapes().FirstOrDefault();

@@ -166,7 +166,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             ? entity?.TryGetDebuggingName(true).Trim()
             : "[missing]") + "'";
 
-        if (entity is IItem item && item.Kind == ItemKind.Connection)
+        if (entity is IItem item && item.Kind == ItemKind.CXN)
         {
           details += (item.GetSourceItems().IsNotEmpty()
               ? "; Source item type: '" + item.GetSourceItems().FirstOrDefault()?.Type + "'"
@@ -246,7 +246,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         // A non-connection item that is being dropped takes all its source and target items with
         // it. Distinct() keeps an item that is both source and target from being deleted twice.
         // Connection items do not delete their endpoints.
-        if (item.Kind != ItemKind.Connection)
+        if (item.Kind != ItemKind.CXN)
           foreach (var otherItem in item.GetTargetItems().Concat(item.GetSourceItems()).Distinct())
             _ = context.Delete(otherItem.PrimaryKey);
 
@@ -256,7 +256,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                         ? item?.TryGetDebuggingName(true).Trim()
                         : "[missing]") + "'";
 
-        if (item.Kind == ItemKind.Connection)
+        if (item.Kind == ItemKind.CXN)
           details += (item.GetSourceItems().IsNotEmpty()
               ? "; Source item type: '" + item.GetSourceItems().FirstOrDefault()?.Type + "'"
               : "") +

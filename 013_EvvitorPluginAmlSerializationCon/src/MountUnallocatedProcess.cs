@@ -354,7 +354,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 // The connection runs from the anchor item (source) to the item of the diagram
                 // being mounted (target). IsAlreadyConnected looks for this same direction and
                 // type.
-                var newTransientItem = storage.CreateTransientItem(ItemKind.Connection);
+                var newTransientItem = storage.CreateTransientItem(ItemKind.CXN);
                 newTransientItem.Type = ConnectionType;
                 newTransientItem.AddSourceItem(preferredAnchorDiagramLinkedItem);
                 newTransientItem.AddTargetItem(preferredItemToMountAndAnchorDiagramCandidatePair.Item1 );

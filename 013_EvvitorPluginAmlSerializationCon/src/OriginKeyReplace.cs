@@ -162,7 +162,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter {
         private void ReplaceOriginKeysInReferencingAttributes(IEntity entity, string oldOriginKey) {
             // Shapes, gallery items, folders, font styles and lanes still get a new key, but
             // references to their old key are not rewritten.
-            if (entity is IShape || entity is IItem galleryItem && galleryItem.Kind == ItemKind.Gallery || entity is IFolder || entity is IFontStyle || entity is ILane) { return; }
+            if (entity is IShape || entity is IItem galleryItem && galleryItem.Kind == ItemKind.GFX || entity is IFolder || entity is IFontStyle || entity is ILane) { return; }
 
             // The attribute snapshot is built once, on the first entity that gets here, and reused
             // for every later entity in this instance. Attributes created after that point are

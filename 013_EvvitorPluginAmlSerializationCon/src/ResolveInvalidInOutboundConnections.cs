@@ -132,7 +132,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 // The item kind comes from the configured item type and falls back to Regular when
                 // that type is unknown.
                 var item = storage.CreateTransientItem(
-                    MethodHelper.GetItemType(_method, _ruleItemType)?.DefaultKind ?? ItemKind.Regular);
+                    MethodHelper.GetItemType(_method, _ruleItemType)?.DefaultKind ?? ItemKind.OBJ);
                 item.Type = _ruleItemType;
                 storage.StoreWithDependencies(item);
 
@@ -163,7 +163,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 var target = targets.Single();
 
                 var item = storage.CreateTransientItem(
-                    MethodHelper.GetItemType(_method, _ruleItemType)?.DefaultKind ?? ItemKind.Regular);
+                    MethodHelper.GetItemType(_method, _ruleItemType)?.DefaultKind ?? ItemKind.OBJ);
                 item.Type = _ruleItemType;
                 storage.StoreWithDependencies(item);
 

@@ -29,7 +29,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 return false;
             }
 
-            var shapes = diagram.GetShapes().Where(s => s.Item.Kind != ItemKind.Structure);
+            var shapes = diagram.GetShapes().Where(s => s.Item.Kind != ItemKind.CXN);
 
             var sorter = new DiagramShapesPositionSorter(_optimizeVertical, _optimizeHorizontal);
             var orderedShapes = shapes.OrderBy(s => s, sorter);

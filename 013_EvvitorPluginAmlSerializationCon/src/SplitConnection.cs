@@ -51,7 +51,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 return false;
             }
 
-            if (shape.Item == null || shape.Item.Kind != ItemKind.Structure)
+            if (shape.Item == null || shape.Item.Kind != ItemKind.CXN)
             {
                 return false;
             }

@@ -1700,11 +1700,11 @@ namespace Evvitor.Plugin.DatabaseStorage
                 // Only connection items among the sources and targets are expanded, because a
                 // connection cannot exist without the item it joins; ordinary neighbouring items
                 // are left alone.
-                foreach (var entity in item.GetSourceItems().Where(i => i.Kind == ItemKind.Connection).OfType<DbItem>().SelectMany(i => ExpandForDelete(i)))
+                foreach (var entity in item.GetSourceItems().Where(i => i.Kind == ItemKind.CXN).OfType<DbItem>().SelectMany(i => ExpandForDelete(i)))
                 {
                     yield return entity;
                 }
-                foreach (var entity in item.GetTargetItems().Where(i => i.Kind == ItemKind.Connection).OfType<DbItem>().SelectMany(i => ExpandForDelete(i)))
+                foreach (var entity in item.GetTargetItems().Where(i => i.Kind == ItemKind.CXN).OfType<DbItem>().SelectMany(i => ExpandForDelete(i)))
                 {
                     yield return entity;
                 }

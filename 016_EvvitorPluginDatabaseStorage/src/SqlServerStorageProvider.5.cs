@@ -30,7 +30,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             var dic = new Dictionary<Guid, string>();
             additionalEntities = dic;
             var containerKinds = searchArgs.ItemKindFilter.IsNotEmpty() && searchArgs.ItemKindFilterMode == SearchArgsFilterMode.Positive
-                && searchArgs.ItemKindFilter.Any((ik) => ik == ItemKind.Layer || ik == ItemKind.Folder);
+                && searchArgs.ItemKindFilter.Any((ik) => ik == ItemKind.VersionContainer || ik == ItemKind.ElementContainer);
             var allAttributeTypeFilterInSearchableAttributes = searchArgs.AttributeTypeStringFilter.IsNotEmpty()
                 && searchArgs.AttributeTypeStringFilter.Select((k) => k.Trim('[', ']')).All(storage.SearchableAttributes.Contains);
             // Rights are enforced only for a known user who is neither permitted everywhere nor
@@ -112,7 +112,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             // kinds cannot share one statement with container kinds.
             if (containerKinds)
             {
-                if (searchArgs.ItemKindFilter.Any((ik) => ik != ItemKind.Layer && ik != ItemKind.Folder))
+                if (searchArgs.ItemKindFilter.Any((ik) => ik != ItemKind.VersionContainer && ik != ItemKind.ElementContainer))
                 {
                     throw new System.InvalidOperationException($"Sql Server Storage can not handle {nameof(SearchArgs)} with mixing container and other item kinds.");
                 }

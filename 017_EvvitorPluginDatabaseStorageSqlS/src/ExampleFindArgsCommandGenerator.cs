@@ -145,9 +145,9 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                 IEnumerable<ItemKind> itemKinds = new List<ItemKind?>
                 {
                     //three states (null = all without states for efficient paging, state = yes, state = no)
-                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 1) ? ItemKind.Valid : default(ItemKind?),
-                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 2) ? ItemKind.Deleted : default(ItemKind?),
-                    (typeNumber / FILE_COUNT) % ITEM_KIND_COUNT == 3 ? ItemKind.Structure : default(ItemKind?),
+                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 1) ? ItemKind.OBJ : default(ItemKind?),
+                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 2) ? ItemKind.TXT : default(ItemKind?),
+                    (typeNumber / FILE_COUNT) % ITEM_KIND_COUNT == 3 ? ItemKind.CXN : default(ItemKind?),
                 }.OfType<ItemKind>();
 
                 //page
@@ -171,7 +171,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
 
                 //hierarchy is not optional by itSELF and translates to IsStructure state, thus it can only be combined with null 
                 //tested in a switch function above to avoid redundancy
-                if (itemKinds.Contains(ItemKind.Structure))
+                if (itemKinds.Contains(ItemKind.CXN))
                 {
                     // A hierarchy is attached only for kind set 3, the Structure-only set. It is
                     // added after the builder chain because it depends on the computed item kinds.

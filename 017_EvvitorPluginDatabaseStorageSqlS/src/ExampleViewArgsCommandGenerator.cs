@@ -133,16 +133,16 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                 IEnumerable<ItemKind> itemKinds = new List<ItemKind?>
                 {
                     //three states (null = all without states for efficient paging, state = yes, state = no)
-                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 1) ? ItemKind.Valid : default(ItemKind?),
-                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 2) ? ItemKind.Deleted : default(ItemKind?),
-                    (typeNumber / FILE_COUNT) % ITEM_KIND_COUNT == 3 ? ItemKind.Structure : default(ItemKind?),
+                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 1) ? ItemKind.OBJ : default(ItemKind?),
+                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 2) ? ItemKind.TXT : default(ItemKind?),
+                    (typeNumber / FILE_COUNT) % ITEM_KIND_COUNT == 3 ? ItemKind.CXN : default(ItemKind?),
                 }.OfType<ItemKind>();
 
                 //page
                 Paging paging = new Paging() { Page = 2, PageSize = 50, };
 
                 //hierarchy translates to IsStructure state
-                Hierarchy hierarchy = itemKinds.Contains(ItemKind.Structure) ? new Hierarchy { Name = "Processes" } : null;
+                Hierarchy hierarchy = itemKinds.Contains(ItemKind.CXN) ? new Hierarchy { Name = "Processes" } : null;
 
                 //combine four build operations to a build query (Find): two of those are optional (culture, permissions), one mandatory (orderBy), and one bidirectional (filter, may be null) 
                 //(Get has none and Filter one mandatory) => API function builds view (unordered list of entities)

@@ -311,7 +311,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                                                             " + (viewArgs.EntityTypeFilter.IsEmpty() ? "" : "and m1.EntityType in (" + entityTypeFilterListQuoted + ")") + @"
                                                             " + (viewArgs.TypeStringFilter.IsEmpty() ? "" : "and m1.Type in (" + typeStringFilterListQuoted + ")") + @"
                                                             " + (string.IsNullOrEmpty(itemKindStringFilterNonContainerList) ? "" : "and isnull(m1.Kind, -1) in (" + itemKindStringFilterNonContainerList + ")") + @"
-                                                            " + (string.IsNullOrEmpty(itemKindStringFilterNonContainerList) & searchContainer ? $"and not m1.Kind in ({(int)ItemKind.Group}, {(int)ItemKind.Container})" : "" ) + @"
+                                                            " + (string.IsNullOrEmpty(itemKindStringFilterNonContainerList) & searchContainer ? $"and not m1.Kind in ({(int)ItemKind.VersionContainer}, {(int)ItemKind.ElementContainer})" : "" ) + @"
                                                             " + (currentRole != Role.Viewer ? "" : $@"and ((m1.Is{releaseOrLifecycle} = 1 and m1.ElementContainerKey is not null) -- VERSIONS
                                                             or ((m1.ReleaseVersionKey is null or m2.Tenant is not null) and m1.ElementContainerKey is null and isnull(m2.Is{releaseOrLifecycle}, 1) = 1)) -- Elements displayed/related to versions") + @"
                                                          group by
@@ -551,9 +551,9 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
             entityTypeFilterListQuoted = string.Join(", ", entityTypeFilter.Select(t => $"'{t.Name}'"));
             typeStringFilterListQuoted = string.Join(", ", typeStringFilter.Select(t => $"N'{t?.Replace("'", "''")}'"));
             itemKindStringFilterNonContainerList = string.Join(", ", itemKindFilter
-                .Where(ik => ik != ItemKind.Group && ik != ItemKind.Container).Select(t => $"{(int)t}"));
+                .Where(ik => ik != ItemKind.VersionContainer && ik != ItemKind.ElementContainer).Select(t => $"{(int)t}"));
             itemKindStringFilterContainerList = string.Join(", ", itemKindFilter
-                .Where(ik => ik == ItemKind.Group || ik == ItemKind.Container).Select(t => $"{(int)t}"));
+                .Where(ik => ik == ItemKind.VersionContainer || ik == ItemKind.ElementContainer).Select(t => $"{(int)t}"));
 
             if (!string.IsNullOrEmpty(itemKindStringFilterNonContainerList))
             {
@@ -568,9 +568,9 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
 
             // The plain entity part is needed for other entity types, for no kind filter, or for
             // any kind that is not a group or container.
-            searchNonContainer = entityTypeFilter.Any(t => t != typeof(IItem)) || itemKindFilter.IsEmpty() || itemKindFilter.Any(ik => ik != ItemKind.Group && ik != ItemKind.Container);
+            searchNonContainer = entityTypeFilter.Any(t => t != typeof(IItem)) || itemKindFilter.IsEmpty() || itemKindFilter.Any(ik => ik != ItemKind.VersionContainer && ik != ItemKind.ElementContainer);
             // The container part runs only when a group or container kind is explicitly asked for.
-            searchContainer = itemKindFilter.IsNotEmpty() && itemKindFilter.Any(ik => ik == ItemKind.Group || ik == ItemKind.Container);
+            searchContainer = itemKindFilter.IsNotEmpty() && itemKindFilter.Any(ik => ik == ItemKind.VersionContainer || ik == ItemKind.ElementContainer);
         }
 
         /// <summary>

@@ -282,7 +282,7 @@ namespace Evvitor.Plugin.Document
 
             // The document item is stored at once so later attribute writes and connections refer
             // to a persisted item.
-            documentItem = entity.Storage.CreateTransientItem(ItemKind.K);
+            documentItem = entity.Storage.CreateTransientItem(ItemKind.OBJ);
             documentItem.Type = "OTX_EvvitorDocument";
 			entity.Storage.StoreWithDependencies(documentItem);
             // The template culture's LCID is kept on the document item so the document's language
@@ -408,7 +408,7 @@ namespace Evvitor.Plugin.Document
 
 				// Only shapes whose item is of kind M or an object item take part; shapes without
 				// an item are skipped.
-				if (shape.Item.Kind == ItemKind.M ||
+				if (shape.Item.Kind == ItemKind.OBJ ||
 					StorageUtility.IsObjectItem(shape.Item))
 				{
 					if (IsAllowedType(shape.Type, contextWhiteTypeFilter) &&
@@ -433,7 +433,7 @@ namespace Evvitor.Plugin.Document
 					continue;
 				}
 
-				if (shape.Item.Kind == ItemKind.M ||
+				if (shape.Item.Kind == ItemKind.OBJ ||
 					StorageUtility.IsObjectItem(shape.Item))
 				{
 					if (IsAllowedType(shape.Type, contextWhiteTypeFilter) &&

@@ -2148,7 +2148,7 @@ namespace Evvitor.Plugin.XlsSerialization
 					rtn = null;
 					if (!string.IsNullOrEmpty(itemKind) && !string.IsNullOrEmpty(itemType))
 					{
-						rtn = Storage.CreateTransientItem(itemKind.Equals(@"OBJ", StringComparison.OrdinalIgnoreCase) ? ItemKind.Object : ItemKind.ConnectionObject);
+						rtn = Storage.CreateTransientItem(itemKind.Equals(@"OBJ", StringComparison.OrdinalIgnoreCase) ? ItemKind.OBJ : ItemKind.CXN);
 					}
 
 					if (rtn != null)

@@ -33,8 +33,8 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
 
             foreach (RenderShape shape in base.Apply(diagram, token).OfType<RenderShape>())
             {
-                if (shape.Item?.Kind == ItemKind.Entity ||
-                    shape.Item?.Kind == ItemKind.EntityRelationship)
+                if (shape.Item?.Kind == ItemKind.OBJ ||
+                    shape.Item?.Kind == ItemKind.CXN)
                 {
                     // A null Type compares as null, not false, so it is left unchanged. This check
                     // also stops a second "_BPMN" suffix from being added.

@@ -430,7 +430,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
             
             var allShapes = diagram.GetShapes()
                 .Where(s => s.Item != null)
-                .Where(s => s.Item.Kind != ItemKind.Frame)
+                .Where(s => s.Item.Kind != ItemKind.GFX)
                 .ToHashSet();
 
             // Shapes from association diagrams of global related types are pulled in only for

@@ -64,7 +64,7 @@ public class MergedShapesProvider : IShapesProvider, IDiagramHash
         foreach (var copiedShape in copiedShapes.ToList())
         {
             var renderShape = copiedShape.newShape;
-            if (renderShape.Item.Kind != ItemKind.Relationship)
+            if (renderShape.Item.Kind != ItemKind.CXN)
             {
                 continue;
             }
@@ -97,7 +97,7 @@ public class MergedShapesProvider : IShapesProvider, IDiagramHash
                      .Where(x => x.Item1 == null))
         {
             var renderShape = generatedEmptyRelationship.Item2;
-            if (renderShape.Item.Kind != ItemKind.Relationship)
+            if (renderShape.Item.Kind != ItemKind.CXN)
             {
                 continue;
             }
@@ -128,7 +128,7 @@ public class MergedShapesProvider : IShapesProvider, IDiagramHash
         // connections that share the same item, type and pen. A connection with many of both is
         // left unchanged, because no single opposite end can be picked for it.
         foreach (var shape in combinedShapesMap.Values
-                     .Where(x => x.Item2.Item.Kind == ItemKind.Relationship))
+                     .Where(x => x.Item2.Item.Kind == ItemKind.CXN))
         {
             var renderShape = shape.Item2;
             var sourceShapes = renderShape.GetSourceShapes();
@@ -422,8 +422,8 @@ public class MergedShapesProvider : IShapesProvider, IDiagramHash
     {
         // A path is only searched between non-relationship shapes, so a relationship at either end
         // yields no path.
-        if ( sourceShape.Item.Kind == ItemKind.Relationship
-          || targetShape.Item.Kind == ItemKind.Relationship )
+        if ( sourceShape.Item.Kind == ItemKind.CXN
+          || targetShape.Item.Kind == ItemKind.CXN )
         {
             return [];
         }
@@ -703,7 +703,7 @@ public class MergedShapesProvider : IShapesProvider, IDiagramHash
                 continue;
             }
 
-            if ( renderBaseShape.Item.Kind == ItemKind.Relationship )
+            if ( renderBaseShape.Item.Kind == ItemKind.CXN )
             {
                 continue;
             }

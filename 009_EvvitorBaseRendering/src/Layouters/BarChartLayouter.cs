@@ -675,7 +675,7 @@ namespace Evvitor.Base.Rendering.Layouters
                 baseLane.Pen = new PenInfo(DashStyle.Solid, 5, Color.White);
                 baseLane.Brush = new BrushInfo { Color = colors[flipColors ? 0 : 1] };
                 baseLane.ZIndex = 1;
-                var laneText = renderDiagram.Storage.CreateTransientItem(ItemKind.Text);
+                var laneText = renderDiagram.Storage.CreateTransientItem(ItemKind.TXT);
                 laneText.Type = "TEXT";
                 var laneBaseEntity = laneInfoKvp.Key.Entities.FirstOrDefault();
                 if (laneText is RenderItem textItem)
@@ -831,7 +831,7 @@ namespace Evvitor.Base.Rendering.Layouters
                 return;
             }
 
-            var PrimaryClusterText = primaryClusterShape.Storage.CreateTransientItem(ItemKind.Text);
+            var PrimaryClusterText = primaryClusterShape.Storage.CreateTransientItem(ItemKind.TXT);
             PrimaryClusterText.Type = "TEXT";
             if (PrimaryClusterText is RenderItem TextItem)
             {

@@ -109,7 +109,7 @@ namespace Evvitor.Base.Rendering.Layouters
     private static IItem CreateTextItem(ContextToken contextToken, IStorage storage, IEntity entity)
     {
       var entityItem = entity is null ? null : StorageUtility.GetItemOfEntity(entity);
-      var newItem = StorageUtility.EnsureOriginKey(storage.CreateTransientItem(ItemKind.Text));
+      var newItem = StorageUtility.EnsureOriginKey(storage.CreateTransientItem(ItemKind.TXT));
       newItem.Type = entityItem?.Type ?? "RECTANGLE";
       if (newItem is RenderItem notBlankItem && entity is not null)
       {

@@ -182,8 +182,8 @@ namespace Evvitor.Base.Rendering.ViewContentActions
 					// same goes for item types.
 					diagram.Type = selection.Token.Context.Method.DiagramTypes.Keys.FirstOrDefault() ?? string.Empty;
 
-					IItem item = selection.Token.Context.Storage.CreateTransientItem(ItemKind.Symbol);
-					item.Type = selection.Token.Context.Method.ItemTypes.FirstOrDefault(t => t.Value.DefaultKind == ItemKind.Symbol).Key ?? string.Empty;
+					IItem item = selection.Token.Context.Storage.CreateTransientItem(ItemKind.OBJ);
+					item.Type = selection.Token.Context.Method.ItemTypes.FirstOrDefault(t => t.Value.DefaultKind == ItemKind.OBJ).Key ?? string.Empty;
 
 					shape.Diagram = diagram;
 					shape.Item = item;

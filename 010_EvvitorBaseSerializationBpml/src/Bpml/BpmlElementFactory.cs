@@ -313,7 +313,7 @@ namespace Evvitor.Base.Serialization.Bpml.Bpml
         {
             IItem edgeItem = edgeShape.Item;
 
-            if (edgeItem.Kind != ItemKind.Connection)
+            if (edgeItem.Kind != ItemKind.CXN)
             {
                 this.PluginOptions?.EventLog?.LogEvent(this.GetType(), System.Diagnostics.TraceEventType.Error, 0, Properties.Resources.Error_UnderlayingItemForEdgeShape_0_IsNoConnection, edgeShape.OriginKey);
                 return null;

@@ -127,10 +127,10 @@ namespace Evvitor.Base.Serialization.Bpml.Bpml
             BpmnPlane plane = Container.ExportDiagram.Plane;
 
             List<IShape> shapes = diagram.GetShapes().Where(s => s.Item != null).ToList();
-            List<IShape> edgeShapes = shapes.Where(s => s.Item.Kind == ItemKind.Connection).ToList();
+            List<IShape> edgeShapes = shapes.Where(s => s.Item.Kind == ItemKind.CXN).ToList();
             var nodes = new Dictionary<IPrimaryKey, BpmlFlowNode>();
 
-            foreach (IShape shape in shapes.Where(s => s.Item.Kind != ItemKind.Connection))
+            foreach (IShape shape in shapes.Where(s => s.Item.Kind != ItemKind.CXN))
             {
                 BpmlFlowNode node = Container.ObjectFactory.TestAndCreateProcessStep(Container, shape, culture, exportEvvitorAttributes);
                 if (node == null)

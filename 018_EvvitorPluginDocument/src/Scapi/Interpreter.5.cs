@@ -231,7 +231,7 @@ namespace Evvitor.Plugin.Document.Scapi
                             bool hasOleImages = false;
                             foreach (var item in diagram.GetShapes().Select(s => s.Item))
                             {
-                                if (item != null && item.Kind == ItemKind.Ole)
+                                if (item != null && item.Kind == ItemKind.OLE)
                                 {
                                     hasOleImages = true;
                                     break;

@@ -390,7 +390,7 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
       }
       else
       {
-        bufferStorageCurrentEntity = _excelFileImportConfiguration.ToCopyDataStorage.CreateTransientItem(ItemKind.Default);
+        bufferStorageCurrentEntity = _excelFileImportConfiguration.ToCopyDataStorage.CreateTransientItem(ItemKind.OBJ);
         processingType = ItemProcessingResult.ItemAdded;
         // The new item receives its own origin key, which replaces the cell value as
         // currentOriginKey.

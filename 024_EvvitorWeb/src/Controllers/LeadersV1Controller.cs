@@ -175,7 +175,7 @@ namespace Evvitor.Web.Controllers
 				.AppendEntityType<IItem>()
 				.WithTypeStrings(ITEM_TYPE_ORGUNIT)
 				.Filter(new ViewAttributeFilter(ATTRIBUTE_TYPE_LEADER, "||" + user1.OriginKey + "||", ViewAttributeFilter.ViewAttributeFilterOperator.Contains))
-				.WithItemKinds(ItemKind.Entity);
+				.WithItemKinds(ItemKind.OBJ);
 			var items = loaderArgs.Execute().OfType<IItem>();
 
 			// Each org unit is mapped to its version for this role and user; units with no version

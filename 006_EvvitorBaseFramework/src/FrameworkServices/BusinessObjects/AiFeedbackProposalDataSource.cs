@@ -79,7 +79,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 var method = token.Context.Storage.GetFromApplicationLayerStorage<Method.IMethod>(als => als.Context.Method);
                 // Uses the method's default kind for the proposal type when the method or the type
                 // is missing, otherwise falls back to an important-decision item.
-                var itemKind = method?.GetItemType(AI_FEEDBACK_PROPOSAL_TYPE)?.DefaultKind ?? ItemKind.IMPORTANT_DECISION;
+                var itemKind = method?.GetItemType(AI_FEEDBACK_PROPOSAL_TYPE)?.DefaultKind ?? ItemKind.OBJ;
 
                 // Proposals with an empty title are skipped, so the result can hold fewer items
                 // than the response, or none.

@@ -76,7 +76,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                         var itemType = method?.GetItemType(AI_RELATION_PROPOSAL_TYPE);
                         // Falls back to a transient item when no method is available or the method
                         // does not define the proposal type.
-                        var itemKind = itemType?.DefaultKind ?? ItemKind.TransientItem;
+                        var itemKind = itemType?.DefaultKind ?? ItemKind.OBJ;
 
                         var entity = token
                             .Context

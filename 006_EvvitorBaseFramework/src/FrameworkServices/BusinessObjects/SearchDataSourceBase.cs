@@ -250,7 +250,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 return false;
 
             var itemType = t.GetPrimaryMappedEntityType(Context) as IItemType;
-            if (itemType != null && itemType.DefaultKind != ItemKind.NA)
+            if (itemType != null && itemType.DefaultKind != ItemKind.OBJ)
                 return false;
 
             return true;

@@ -341,7 +341,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                     if (mapping.EntityType == typeof(IItem))
                     {
                         var kind = selection.Token.Context.Method.ItemTypes.TryGetValue(mapping.EntityTypeString, out var itemType) ? 
-                            itemType.DefaultKind : ItemKind.BaseItem;
+                            itemType.DefaultKind : ItemKind.OBJ;
                         var item = selection.Token.Context.Storage.CreateTransientItem(kind);
                         item.OriginKey = originKey;
                         item.Type = mapping.EntityTypeString;

@@ -782,7 +782,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			{
 				// With no item type found, the item gets kind UNDEFINED and a null Type instead of
 				// failing.
-				item = storage.CreateTransientItem(itemType?.DefaultKind ?? ItemKind.UNDEFINED)
+				item = storage.CreateTransientItem(itemType?.DefaultKind ?? ItemKind.OBJ)
 							  .Set(i => i.Type = itemType?.Name);
 				yield return item;
 

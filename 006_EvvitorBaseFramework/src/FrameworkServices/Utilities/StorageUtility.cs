@@ -98,7 +98,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                             if (deletesCxnItems) item.Storage.Delete(item.PrimaryKey);
                             break;
                         case ItemKind.OBJ:
-                        case ItemKind.RPT:
+                        case ItemKind.TXT:
                             if (deletesObjItems) item.Storage.Delete(item.PrimaryKey);
                             break;
                     }

@@ -32,7 +32,7 @@ namespace Evvitor.Base.Serialization.Bpml.Reader.Converter
             // Picks the first connection item type whose mapping for this diagram type includes a
             // shape with this exact type code. Returns null when there is none.
             return method.ItemTypes.FirstOrDefault(
-                i => i.Value.DefaultKind == ItemKind.Connection
+                i => i.Value.DefaultKind == ItemKind.CXN
                      && i.Value.DiagramMappings.TryGetValue(diagramType, out var dm)
                      && dm.OrderedShapes.Any(s => (long)s.Type == 34359738880L)).Value;
         }

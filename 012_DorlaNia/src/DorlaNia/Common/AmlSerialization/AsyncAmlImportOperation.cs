@@ -90,9 +90,9 @@ namespace DorlaNia.Common.AmlSerialization
 			_deferStoredShapes         = new List< IStorable >();
 			_deferStoredAttributes       = new List< IStorable >();
 			_deferStoredAttributeDisplays = new List< IStorable >();
-			_unresolvedObjDef       = Storage.CreateTransientItem( ItemKind.ObjectDefinition );
-			_unresolvedCxnDef       = Storage.CreateTransientItem( ItemKind.ConnectionDefinition );
-			_defaultGfxObjItem      = Storage.CreateTransientItem( ItemKind.GraphicsObjectDefinition );
+			_unresolvedObjDef       = Storage.CreateTransientItem( ItemKind.OBJ );
+			_unresolvedCxnDef       = Storage.CreateTransientItem( ItemKind.CXN );
+			_defaultGfxObjItem      = Storage.CreateTransientItem( ItemKind.GFX );
 			_xmlLineInfo            = null;
 			_numberOfBytesAlreadyRead = 0;
 
@@ -661,7 +661,7 @@ namespace DorlaNia.Common.AmlSerialization
 			subtreeReader.Read();
 			using ( subtreeReader )
 			{
-				IItem resultItem = Storage.CreateTransientItem( ItemKind.ConnectionDefinition );
+				IItem resultItem = Storage.CreateTransientItem( ItemKind.CXN );
 				resultItem.OriginApp = "ARIS";
 				resultItem.AddSourceItem( sourceItem );
 				resultItem.Type = subtreeReader.GetAttribute( "CxnDef.Type" );
@@ -865,7 +865,7 @@ namespace DorlaNia.Common.AmlSerialization
 			subtreeReader.Read();
 			using ( subtreeReader )
 			{
-				IItem resultItem = Storage.CreateTransientItem( ItemKind.FreeText );
+				IItem resultItem = Storage.CreateTransientItem( ItemKind.TXT );
 				resultItem.OriginApp = "ARIS";
 				resultItem.Parent    = null;
 				resultItem.Type      = subtreeReader.GetAttribute( "IsModelAttr" ) ?? "TEXT";
@@ -1641,7 +1641,7 @@ namespace DorlaNia.Common.AmlSerialization
 			subtreeReader.Read();
 			using ( subtreeReader )
 			{
-				IItem resultItem = Storage.CreateTransientItem( ItemKind.ObjectDefinition );
+				IItem resultItem = Storage.CreateTransientItem( ItemKind.OBJ );
 				resultItem.OriginApp = "ARIS";
 				resultItem.Parent    = parentFolder;
 				resultItem.Type      = subtreeReader.GetAttribute( "TypeNum" );
@@ -1865,7 +1865,7 @@ namespace DorlaNia.Common.AmlSerialization
 			subtreeReader.Read();
 			using ( subtreeReader )
 			{
-				IItem resultItem = Storage.CreateTransientItem( ItemKind.OLEObject );
+				IItem resultItem = Storage.CreateTransientItem( ItemKind.OLE );
 				resultItem.OriginApp = "ARIS";
 
 				// attributes

@@ -65,7 +65,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             var entityType = proxy.PrimaryEntityType;
 
             // Handle dialog item: use the entity type of the base entity.
-            if (proxy.PrimaryEntity is IItem item && item.Kind == ItemKind.DialogItem
+            if (proxy.PrimaryEntity is IItem item && item.Kind == ItemKind.DialogProxy
                 && EntityHelper.GetBaseEntityFromDialogEntity(proxy.PrimaryEntity, out var dialogEntity, out var link))
             {
                 entityType = MethodHelper.FindEntityType(token.Context.Method, dialogEntity);
@@ -1045,7 +1045,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             var allFiltersToken = CreateContextTokenWithExtendedFilters(selection.Token, proxy);
 
             var sourceEntityType = primaryType;
-            if (proxy.PrimaryEntity is IItem item && item.Kind == ItemKind.DialogItem && EntityHelper.GetBaseEntityFromDialogEntity(item, out var dialogEntity, out var link))
+            if (proxy.PrimaryEntity is IItem item && item.Kind == ItemKind.DialogProxy && EntityHelper.GetBaseEntityFromDialogEntity(item, out var dialogEntity, out var link))
             {
                 sourceEntityType = $"{primaryType}.{dialogEntity.Type}";
             }

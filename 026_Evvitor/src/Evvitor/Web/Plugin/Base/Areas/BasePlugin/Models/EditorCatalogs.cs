@@ -342,7 +342,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
                         }
                     }
 
-                    if (shape.Item is { Kind: ItemKind.Object } && laneRelevantItemTypes.ContainsKey(diagram.Type) && relevantItemType.Item1.Equals(shape.Item.Type))
+                    if (shape.Item is { Kind: ItemKind.OBJ } && laneRelevantItemTypes.ContainsKey(diagram.Type) && relevantItemType.Item1.Equals(shape.Item.Type))
                     {
                         _ = laneRelevantInformation.Add(string.Join(", ", relevantItemType.Item1, relevantItemType.Item2, relevantItemType.Item3));
                     }
