@@ -32,6 +32,20 @@ namespace Evvitor.Base.Framework
 
         ConnectionsOnlyVertical = 4194304,
 
-        ConnectionsAngular = 8388608
+        ConnectionsAngular = 8388608,
+
+        NoShadowSymbols = 16777216,
+
+        /// <summary>
+        /// Label rendering: labels may overlap (see EnableNameLabelRendering; only one of the two is in effect).
+        /// </summary>
+        LabelRenderingDisplayOverlapping = 33554432,
+
+        /// <summary>
+        /// Label rendering: name labels are limited to the symbol's size.
+        /// </summary>
+        EnableNameLabelRendering = 67108864,
+
+        None = 0
     }
 }

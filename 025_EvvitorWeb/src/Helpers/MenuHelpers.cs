@@ -59,8 +59,8 @@ namespace Evvitor.Web.Helpers
         {
             switch (item.Command)
             {
-                case NavigationCommand.Facet:
-                case NavigationCommand.FacetView:
+                case NavigationCommand.NavigateToFacet:
+                case NavigationCommand.NavigateToFacetView:
                     return "Navigate";
                 default:
                     // Any other command is returned under its enum name, for example "Dashboard".
@@ -236,7 +236,7 @@ namespace Evvitor.Web.Helpers
             {
                 // Log-on and log-off URLs are never run through LayoutHelpers.Url.
                 shouldMakeAbsoluteUrl &= !item.Command.In(
-                    NavigationCommand.LogOff,
+                    NavigationCommand.SignOut,
                     NavigationCommand.LogOn);
 
                 // Branding and profile-picture items build their URL from the item's command. All
@@ -269,10 +269,10 @@ namespace Evvitor.Web.Helpers
 
             switch (item.Command)
             {
-                case NavigationCommand.Home:
+                case NavigationCommand.NavigateToHome:
                     url = "~/{storagecollection}/{tenant}/{data}/{lcid}/Home/Index";
                     break;
-                case NavigationCommand.Facet:
+                case NavigationCommand.NavigateToFacet:
                     // The facet view is lowercased in the fragment. With Facet "F" and view
                     // "Main", the URL ends in "F.html#/main".
                     url = item.GetSetting("FacetView") != null
@@ -280,7 +280,7 @@ namespace Evvitor.Web.Helpers
                             item.GetSetting("FacetView").ToLowerInvariant())
                         : string.Format("~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Index/{0}.html", item.GetSetting("Facet"));
                     break;
-                case NavigationCommand.FacetView:
+                case NavigationCommand.NavigateToFacetView:
 
                     var facetName = item.GetSetting("Facet");
                     var facetView = item.GetSetting("FacetView");
@@ -299,13 +299,13 @@ namespace Evvitor.Web.Helpers
                 case NavigationCommand.Governance:
                 case NavigationCommand.Plan:
                 case NavigationCommand.BulkOperation:
-                case NavigationCommand.Script:
+                case NavigationCommand.ClientScript:
                     url = item.GetSetting("Url");
                     break;
                 case NavigationCommand.Dashboard:
                     url = item.GetSetting("Url");
                     break;
-                case NavigationCommand.LogOff:
+                case NavigationCommand.SignOut:
                 case NavigationCommand.LogOn:
                     url = item.GetSetting("Url");
                     break;

@@ -326,19 +326,19 @@ namespace Evvitor.Web.Models.Menu
                     case MenuItemLocation.Main:
                         switch (item.Command)
                         {
-                            case NavigationCommand.Undefined:
+                            case NavigationCommand.None:
                                 break;
                             case NavigationCommand.Empty:
                                 break;
-                            case NavigationCommand.Home:
+                            case NavigationCommand.NavigateToHome:
                                 url = "~/{storagecollection}/{tenant}/{data}/{lcid}/Home/Index";
                                 break;
-                            case NavigationCommand.Facet:
+                            case NavigationCommand.NavigateToFacet:
                                 url = string.Format(
                                     "~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Index/{0}.html",
                                     item.GetSetting("Facet"));
                                 break;
-                            case NavigationCommand.FacetView:
+                            case NavigationCommand.NavigateToFacetView:
                                 // FacetView links are lowercased client-side fragments. Example: a
                                 // "FacetView" setting of "Orders" becomes "#/orders".
                                 url = string.Format(
@@ -351,28 +351,28 @@ namespace Evvitor.Web.Models.Menu
                     case MenuItemLocation.Context:
                         switch (item.Command)
                         {
-                            case NavigationCommand.Undefined: break;
+                            case NavigationCommand.None: break;
                             case NavigationCommand.Empty: break;
-                            case NavigationCommand.Home:
+                            case NavigationCommand.NavigateToHome:
                                 url = "~/{storagecollection}/{tenant}/{data}/{lcid}/Home/Index";
                                 break;
-                            case NavigationCommand.Facet:
+                            case NavigationCommand.NavigateToFacet:
                                 url = string.Format(
                                     "~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Index/{0}.html",
                                     item.GetSetting("Facet"));
                                 break;
-                            case NavigationCommand.FacetView:
+                            case NavigationCommand.NavigateToFacetView:
                                 url = string.Format(
                                     "#/{0}",
                                     item.GetSetting("FacetView")).ToLowerInvariant();
                                 break;
                             case NavigationCommand.Action:
-                            case NavigationCommand.Routing:
-                            case NavigationCommand.External:
+                            case NavigationCommand.NavigateToInternalUrl:
+                            case NavigationCommand.ExecuteUrl:
                                 url = item.GetSetting("Url");
                                 break;
 
-                            case NavigationCommand.Url:
+                            case NavigationCommand.NavigateToWebPage:
                             case NavigationCommand.Plugin:
                                 url = item.GetSetting("Url");
                                 isRelative = false;

@@ -26,5 +26,16 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation
         /// </summary>
         NavigateToWebPage = 100,
         NavigateFromFilterItem,
+        Empty,
+        LogOn,
+        Plugin,
+        Governance,
+        Plan,
+        BulkOperation,
+        Dashboard,
+        DropDown,
+        DropDownMenu,
+        Help,
+        UserProfile,
     }
 }

@@ -642,23 +642,23 @@ namespace DorlaNia.Common.AmlSerialization {
             string returnString = "";
             switch (flagsComponent) {
                 case DiagramDisplayFlagsComponent.AmlAttrHandling:
-                    DiagramDisplayFlags actual = DiagramDisplayFlags.AttributeHandlingOverlap |
-                        DiagramDisplayFlags.AttributeHandlingResizeSymbol |
-                        DiagramDisplayFlags.AttributeHandlingBreak |
-                        DiagramDisplayFlags.AttributeHandlingShorten;
+                    DiagramDisplayFlags actual = DiagramDisplayFlags.AttributesOverlapShape |
+                        DiagramDisplayFlags.AttributesResizeShape |
+                        DiagramDisplayFlags.AttributesAutoLineBreak |
+                        DiagramDisplayFlags.AttributesShortened;
                     // Only a single handling bit matches a case. No bit set, or several bits set,
                     // falls back to OVERLAP.
                     switch (displayFlags & actual) {
-                        case DiagramDisplayFlags.AttributeHandlingOverlap:
+                        case DiagramDisplayFlags.AttributesOverlapShape:
                             returnString = "OVERLAP";
                             break;
-                        case DiagramDisplayFlags.AttributeHandlingResizeSymbol:
+                        case DiagramDisplayFlags.AttributesResizeShape:
                             returnString = "RESIZESYM";
                             break;
-                        case DiagramDisplayFlags.AttributeHandlingBreak:
+                        case DiagramDisplayFlags.AttributesAutoLineBreak:
                             returnString = "BREAKATTR";
                             break;
-                        case DiagramDisplayFlags.AttributeHandlingShorten:
+                        case DiagramDisplayFlags.AttributesShortened:
                             returnString = "SHORTENATTR";
                             break;
                         default:
@@ -667,13 +667,13 @@ namespace DorlaNia.Common.AmlSerialization {
                     }
                     break;
                 case DiagramDisplayFlagsComponent.AmlCxnMode:
-                    DiagramDisplayFlags actual2 = DiagramDisplayFlags.CxnModeOnlyVertical | DiagramDisplayFlags.CxnModeAngular;
+                    DiagramDisplayFlags actual2 = DiagramDisplayFlags.ConnectionsOnlyVertical | DiagramDisplayFlags.ConnectionsAngular;
                     // Both bits set, or neither set, falls back to ONLYVERTICAL.
                     switch (displayFlags & actual2) {
-                        case DiagramDisplayFlags.CxnModeOnlyVertical:
+                        case DiagramDisplayFlags.ConnectionsOnlyVertical:
                             returnString = "ONLYVERTICAL";
                             break;
-                        case DiagramDisplayFlags.CxnModeAngular:
+                        case DiagramDisplayFlags.ConnectionsAngular:
                             returnString = "ANGULAR";
                             break;
                         default:
@@ -689,7 +689,7 @@ namespace DorlaNia.Common.AmlSerialization {
                     // added, and the two known bits below are only ever set, never cleared, so a
                     // bit already set in the base stays set.
                     AmlModelFlags modelFlag = (AmlModelFlags)baseModelFlagValue | AmlModelFlags.EmblemSymbolHideSymbolColors;
-                    if ((displayFlags & DiagramDisplayFlags.LogoImage) == DiagramDisplayFlags.LogoImage) {
+                    if ((displayFlags & DiagramDisplayFlags.ShowBackgroundPicture) == DiagramDisplayFlags.ShowBackgroundPicture) {
                         modelFlag |= AmlModelFlags.FillByLogo;
                     }
                     if ((displayFlags & DiagramDisplayFlags.NoShadowSymbols) == DiagramDisplayFlags.NoShadowSymbols) {
@@ -1054,34 +1054,34 @@ namespace DorlaNia.Common.AmlSerialization {
                 case DiagramDisplayFlagsComponent.AmlAttrHandling:
                     switch (amlString) {
                         case "OVERLAP":
-                            flags = DiagramDisplayFlags.AttributeHandlingOverlap;
+                            flags = DiagramDisplayFlags.AttributesOverlapShape;
                             break;
                         case "RESIZESYM":
-                            flags = DiagramDisplayFlags.AttributeHandlingResizeSymbol;
+                            flags = DiagramDisplayFlags.AttributesResizeShape;
                             break;
                         case "BREAKATTR":
-                            flags = DiagramDisplayFlags.AttributeHandlingBreak;
+                            flags = DiagramDisplayFlags.AttributesAutoLineBreak;
                             break;
                         case "SHORTENATTR":
-                            flags = DiagramDisplayFlags.AttributeHandlingShorten;
+                            flags = DiagramDisplayFlags.AttributesShortened;
                             break;
                         default:
                             // Unknown or null strings map to the same default that the export
                             // direction uses.
-                            flags = DiagramDisplayFlags.AttributeHandlingOverlap;
+                            flags = DiagramDisplayFlags.AttributesOverlapShape;
                             break;
                     }
                     return flags;
                 case DiagramDisplayFlagsComponent.AmlCxnMode:
                     switch (amlString) {
                         case "ONLYVERTICAL":
-                            flags = DiagramDisplayFlags.CxnModeOnlyVertical;
+                            flags = DiagramDisplayFlags.ConnectionsOnlyVertical;
                             break;
                         case "ANGULAR":
-                            flags = DiagramDisplayFlags.CxnModeAngular;
+                            flags = DiagramDisplayFlags.ConnectionsAngular;
                             break;
                         default:
-                            flags = DiagramDisplayFlags.CxnModeOnlyVertical;
+                            flags = DiagramDisplayFlags.ConnectionsOnlyVertical;
                             break;
                     }
                     return flags;
@@ -1092,7 +1092,7 @@ namespace DorlaNia.Common.AmlSerialization {
                     // be carried separately through the base flag when exporting.
                     int.TryParse(amlString, System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture, out modelFlag);
                     if ((modelFlag & (int)AmlModelFlags.FillByLogo) == (int)AmlModelFlags.FillByLogo) {
-                        flags |= DiagramDisplayFlags.LogoImage;
+                        flags |= DiagramDisplayFlags.ShowBackgroundPicture;
                     }
                     if ((modelFlag & (int)AmlModelFlags.HSymbolOff) == (int)AmlModelFlags.HSymbolOff) {
                         flags |= DiagramDisplayFlags.NoShadowSymbols;

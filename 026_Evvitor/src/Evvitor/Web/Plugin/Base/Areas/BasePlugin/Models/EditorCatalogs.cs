@@ -527,7 +527,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
             {
                 options["NoAssignmentSymbol"] = true;
 
-                if (diagram.DisplayFlags.HasFlag(DiagramDisplayFlags.DoNotRenderAssignmentSymbol))
+                if (diagram.DisplayFlags.HasFlag(DiagramDisplayFlags.HideAssignmentSymbols))
                 {
                     options["RelativeAssignmentSymbolPath"] = null;
                     options["AssignmentSymbolPixelSize"] = Size.Empty;
