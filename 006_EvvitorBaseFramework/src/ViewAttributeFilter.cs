@@ -43,6 +43,7 @@ namespace Evvitor.Base.Framework
             EndsWith = 3,
             IsNullOrWhitespace = 4,
             IsNotNullOrWhitespace = 5,
+            NotEqual = 6,
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace Evvitor.Base.Rendering
             // The token and strategy are fixed here and are later used to resolve the last
             // released version in GetAttribute.
             Token = storage.Token;
-            Strategy = LastVersionStrategy.IGNORE_CHECKEDOUT_TEMPLATEINSTANCES;
+            Strategy = LastVersionStrategy.Released;
         }
 
         public IEntity BaseEntity { get; set; }

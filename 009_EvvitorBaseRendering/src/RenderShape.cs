@@ -598,12 +598,12 @@ namespace Evvitor.Base.Rendering
     {
       if (shape.IsInterfaceShape())
       {
-        return LastVersionStrategy.ExplicitLastRelease;
+        return LastVersionStrategy.Released;
       }
 
       return shape.IsStructureBuilding(null, false)
-        ? LastVersionStrategy.ExplicitAlwaysNull
-        : LastVersionStrategy.AutoLastVersion;
+        ? LastVersionStrategy.Exclude
+        : LastVersionStrategy.DetectFromRole;
     }
 
     private string ParseModelAttribute(string attributeValue, string attributeType, CultureInfo culture, ref IEntity attributeEntity)

@@ -371,7 +371,7 @@ namespace Evvitor.Base.Rendering
 
             if (method.AttributeTypes.TryGetValue(attributeType, out IAttributeType at))
             {
-                return FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(at, storage, culture, CultureVariant.Any);
+                return FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(at, storage, culture, CultureVariant.Standard);
             }
             else
             {
@@ -2672,7 +2672,7 @@ namespace Evvitor.Base.Rendering
                     // shapes to their latest version. Without a release behaviour, or without a
                     // version, the shape's own item is used.
                     entity = releaseBehaviour?.GetLastVersionEntity(shape.Item, _token,
-                        shape.IsStructureBuilding() ? LastVersionStrategy.Released : LastVersionStrategy.Latest) ?? shape.Item;
+                        shape.IsStructureBuilding() ? LastVersionStrategy.Released : LastVersionStrategy.LastInProcessOrReleased) ?? shape.Item;
                 }
 
                 _token.Context.Rules.TryDetermineFacet(entity, out Facet facet);

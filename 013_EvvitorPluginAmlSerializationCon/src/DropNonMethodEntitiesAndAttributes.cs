@@ -476,13 +476,13 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
           // Item4 holds the attribute type. When it is null, the entry is reported as a dropped
           // entity.
           if (like.Key.Item4 == null)
-            options?.ReportLog?.Log(ReportLogType.BestPracticeMessage, GROUP__DROP_NON_METHOD_ENTITIES_AND_ATTRIBUTES,
+            options?.ReportLog?.Log(ReportLogType.Warning, GROUP__DROP_NON_METHOD_ENTITIES_AND_ATTRIBUTES,
               string.Format(MESSAGE__METHOD_VALIDATION__ENTITY,
                 like.Key.Item1,
                 string.IsNullOrWhiteSpace(like.Key.Item5) ? "" : "(" + like.Key.Item5 + ")",
                 counter + "./" + countMax), message.ToArray());
           else
-            options?.ReportLog?.Log(ReportLogType.BestPracticeMessage, GROUP__DROP_NON_METHOD_ENTITIES_AND_ATTRIBUTES,
+            options?.ReportLog?.Log(ReportLogType.Warning, GROUP__DROP_NON_METHOD_ENTITIES_AND_ATTRIBUTES,
               string.Format(MESSAGE__METHOD_VALIDATION__ATTRIBUTE,
                 like.Key.Item1,
                 like.Key.Item4,

@@ -359,7 +359,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 newTransientItem.AddSourceItem(preferredAnchorDiagramLinkedItem);
                 newTransientItem.AddTargetItem(preferredItemToMountAndAnchorDiagramCandidatePair.Item1 );
                 storage.StoreWithDependencies(newTransientItem);
-                options?.ReportLog?.Log(ReportLogType.Info,
+                options?.ReportLog?.Log(ReportLogType.Information,
                     GROUP__MOUNT_UNALLOCATED_PROCESS,
                     string.Format(
                         MESSAGE__SUCCESS_MOUNTING_UNALLOCATED_DIAGRAM_TO_SUPER_ORDINATED_DIAGRAM,

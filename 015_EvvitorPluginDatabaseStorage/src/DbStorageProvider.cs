@@ -732,7 +732,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                         viewArgs.Culture,
                         viewArgs.ItemKindFilter,
                         viewArgs.ContextToken,
-                        LastVersionStrategy.NoLastVersion,
+                        LastVersionStrategy.DoNotDetect,
                         viewArgs.PermissionType);
 
                     return entities.FindEntities(queryOptions).ToList();

@@ -387,7 +387,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                     return attributeName + " like '%" + value.Replace("'", "''").Replace("[", "[[]") + "'";
                 }
 
-                case ViewAttributeFilter.ViewAttributeFilterOperator.IsEmpty:
+                case ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace:
                 {
                     // Null values and values made only of spaces both count as empty.
                     return "ltrim(rtrim(isnull(" + attributeName + ",''))) = ''";
@@ -417,8 +417,8 @@ namespace Evvitor.Plugin.DatabaseStorage
             // the empty and notempty criteria must not be converted directly as they check for a flat string value this is
             // not the case for properties only the name of them. This name is the attribute key in the Item table.
             if (CommonUtility.In(filter.Operator,
-                    ViewAttributeFilter.ViewAttributeFilterOperator.IsEmpty,
-                    ViewAttributeFilter.ViewAttributeFilterOperator.NotEmpty))
+                    ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace,
+                    ViewAttributeFilter.ViewAttributeFilterOperator.IsNotNullOrWhitespace))
             {
                 // When null is returned, the caller's string concatenation treats it as empty. The
                 // inner condition then checks only the attribute type, and the value test is

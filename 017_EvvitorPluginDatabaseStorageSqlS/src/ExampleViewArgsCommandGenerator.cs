@@ -109,19 +109,19 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                     // falls to the default, which has no ordering and no filter.
                     case 0:
                         orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.SingleLineText, false).YieldThis();
-                        filter = new ViewAttributeFilter("AT_NAME", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equal);
+                        filter = new ViewAttributeFilter("AT_NAME", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equals);
                         break;
                     case 1:
                         orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.SingleLineText, false).YieldThis();
-                        filter = new ViewAttributeFilter("AT_NAME", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNull);
+                        filter = new ViewAttributeFilter("AT_NAME", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace);
                         break;
                     case 2:
                         orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.MultiLineText, false).YieldThis();
-                        filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equal);
+                        filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equals);
                         break;
                     case 3:
                         orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.MultiLineText, false).YieldThis();
-                        filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNull);
+                        filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace);
                         break;
                     default:
                         // The filter remains null, so the name has no order or filter suffix.

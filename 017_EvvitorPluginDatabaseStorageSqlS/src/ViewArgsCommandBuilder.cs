@@ -651,7 +651,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                         }
                     }
                 }
-                if (filter is ViewAttributeFilter attributeFilter && attributeFilter.Operator.In(ViewAttributeFilter.ViewAttributeFilterOperator.NullOrWhiteSpace, ViewAttributeFilter.ViewAttributeFilterOperator.NotNullOrWhiteSpace))
+                if (filter is ViewAttributeFilter attributeFilter && attributeFilter.Operator.In(ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace, ViewAttributeFilter.ViewAttributeFilterOperator.IsNotNullOrWhitespace))
                 {
                     return true;
                 }
@@ -692,7 +692,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
 
         private static string GetNewFilterValueForInnerAccess(ViewAttributeFilter k, object f, string currentUserOriginKey, string attributeName = null)
         {
-            if (k.Operator == ViewAttributeFilter.ViewAttributeFilterOperator.NullOrWhiteSpace)
+            if (k.Operator == ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace)
             {
                 // No value test here, so entities with an empty or missing value survive the inner
                 // join. The outer condition decides.
@@ -802,10 +802,10 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                     return string.IsNullOrEmpty(fstring) ? attributeName + " is not null" : attributeName + " like N'" + fstring.Replace("'", "''").Replace(@"[", @"[[]").Replace(@"%", @"[%]") + "%'";
                 case ViewAttributeFilter.ViewAttributeFilterOperator.EndsWith:
                     return string.IsNullOrEmpty(fstring) ? attributeName + " is not null" : attributeName + " like N'%" + fstring.Replace("'", "''").Replace(@"[", @"[[]").Replace(@"%", @"[%]") + "'";
-                case ViewAttributeFilter.ViewAttributeFilterOperator.NullOrWhiteSpace:
+                case ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace:
                     // Null and blank values are treated the same.
                     return $"ltrim(rtrim(isnull({attributeName},''))) = N''";
-                case ViewAttributeFilter.ViewAttributeFilterOperator.NotNullOrWhiteSpace:
+                case ViewAttributeFilter.ViewAttributeFilterOperator.IsNotNullOrWhitespace:
                     return $"ltrim(rtrim(isnull({attributeName},''))) <> N''";
 
                 default:

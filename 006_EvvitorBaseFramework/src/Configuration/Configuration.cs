@@ -114,6 +114,16 @@ namespace Evvitor.Base.Framework.Configuration
     /// The element or attribute is readonly for all users
     /// </summary>
     Never = 5,
+
+    /// <summary>
+    /// The element is read-only as a version of another.
+    /// </summary>
+    Version = 6,
+
+    /// <summary>
+    /// The element is read-only as a variant of another.
+    /// </summary>
+    Variant = 7,
   }
 
   /// <summary>
@@ -138,6 +148,16 @@ namespace Evvitor.Base.Framework.Configuration
     /// The element or attribute is readonly for all users
     /// </summary>
     Never = 5,
+
+    /// <summary>
+    /// The element is read-only as a version of another.
+    /// </summary>
+    Version = 6,
+
+    /// <summary>
+    /// The element is read-only as a variant of another.
+    /// </summary>
+    Variant = 7,
   }
 
   /// <summary>
@@ -338,6 +358,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
     /// Specifies that the <see cref="ILocalization.ShortKey" /> should be output.
     /// </summary>
     ShortKey = 16,
+    /// <summary>
+    /// Specifies that the wide label should be output.
+    /// </summary>
+    Wide = 17,
+    /// <summary>
+    /// Specifies that the wide summary label should be output.
+    /// </summary>
+    WideSummary = 18,
 
     /// <summary>
     /// Specifies that the <see cref="ILocalization.ApiName" /> should be output.

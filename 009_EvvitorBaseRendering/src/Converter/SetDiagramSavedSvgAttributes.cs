@@ -130,7 +130,7 @@ namespace Evvitor.Base.Rendering.Converter
         public override bool Run(IStorage context, ConverterOptions options)
         {
             var query = new EntityQuery(typeof(IDiagram).YieldThis(), null, _diagramTypes, null, null, null, null, null,
-                LastVersionStrategy.NoFilter, SearchArgsFilterMode.Include, SearchArgsFilterMode.Ignore,
+                LastVersionStrategy.DoNotDetect, SearchArgsFilterMode.Include, SearchArgsFilterMode.Ignore,
                 _diagramTypes.IsNotEmpty() ? SearchArgsFilterMode.Include : SearchArgsFilterMode.Ignore);
             IEnumerable<IEntity> allDiagrams = Enumerable.Empty<IEntity>();
             if(context.Execute(query))

@@ -480,7 +480,7 @@ namespace Evvitor.Base.Rendering.CustomRenderer
                             currentLaneSortKey,
                             new LaneShape("Lane" + i.ToString(), isVerticalLayout ? LaneOrientation.RowLike : LaneOrientation.ColumnLike)
                             {
-                                RelevantItems = new List<IItem>(laneDefiningEntities.Values.Select(item => (releaseBehaviour?.GetLastVersionEntity(item, renderingOptions.ContextToken, LastVersionStrategy.Persistent) as IItem) ?? item))
+                                RelevantItems = new List<IItem>(laneDefiningEntities.Values.Select(item => (releaseBehaviour?.GetLastVersionEntity(item, renderingOptions.ContextToken, LastVersionStrategy.DetectFromRole) as IItem) ?? item))
                             });
                         i++;
                     }

@@ -48,7 +48,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
 					// For ConnectedItemIsSource the connection runs from the center to the
 					// connected shape; any other relation type draws it from the connected shape
 					// to the center.
-					if (relationType == RelationTypes.ConnectedItemIsSource)
+					if (relationType == RelationTypes.Predecessor)
 					{
 						connectionShape.AddSourceShape(centerShape);
 						connectionShape.AddTargetShape(connectedShape);
@@ -78,7 +78,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
 				// counts, so an Out-only filter never yields a target relation.
 				if ((connection != null) && direction.In<Direction>(0, Direction.Out))
 				{
-					relationType = RelationTypes.ConnectedItemIsSource;
+					relationType = RelationTypes.Predecessor;
 					connectedItem = connectedItemVersion;
 					return connection;
 				}
@@ -86,7 +86,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
 				connection = connectedItemVersion.GetConnectionItem(contextItem, connectionType);
 				if ((connection != null) && direction.In<Direction>(0, Direction.In))
 				{
-					relationType = RelationTypes.ConnectedItemIsTarget;
+					relationType = RelationTypes.Successor;
 					connectedItem = connectedItemVersion;
 					return connection;
 				}
@@ -99,7 +99,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
 					connection = elementContainer.GetConnectionItem(connectedItemVersion, connectionType);
 					if ((connection != null) && direction.In<Direction>(0, Direction.Out))
 					{
-						relationType = RelationTypes.ConnectedItemIsSource;
+						relationType = RelationTypes.Predecessor;
 						connectedItem = connectedItemVersion;
 						return connection;
 					}
@@ -107,7 +107,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
 					connection = connectedItemVersion.GetConnectionItem(elementContainer, connectionType);
 					if ((connection != null) && direction.In<Direction>(0, Direction.In))
 					{
-						relationType = RelationTypes.ConnectedItemIsTarget;
+						relationType = RelationTypes.Successor;
 						connectedItem = connectedItemVersion;
 						return connection;
 					}

@@ -57,13 +57,13 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
 
                 // The connector points the same way as the relation: an incoming relation runs
                 // from the attribute into the entity.
-                if (type == RelationTypes.Incoming)
+                if (type == RelationTypes.Predecessor)
                 {
                     newShape.AddTargetShape(shape);
                     newShape.AddSourceShape(newShape2);
                 }
 
-                if (type == RelationTypes.Outgoing)
+                if (type == RelationTypes.Successor)
                 {
                     newShape.AddTargetShape(newShape2);
                     newShape.AddSourceShape(shape);
@@ -110,13 +110,13 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
                 var newShape = token.Context.Method.CreateNewShape(renderDiagram.Storage, shapeType, renderDiagram, 0, item);
                 newShape.IsVisible = false;
 
-                if (type == RelationTypes.Incoming)
+                if (type == RelationTypes.Predecessor)
                 {
                     newShape.AddTargetShape(shape);
                     newShape.AddSourceShape(shape2);
                 }
 
-                if (type == RelationTypes.Outgoing)
+                if (type == RelationTypes.Successor)
                 {
                     newShape.AddTargetShape(shape2);
                     newShape.AddSourceShape(shape);

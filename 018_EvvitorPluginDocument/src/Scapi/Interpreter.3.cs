@@ -499,7 +499,7 @@ namespace Evvitor.Plugin.Document.Scapi
                        entity,
                        this._contextToken.Role,
                        this._contextToken.User,
-                       LastVersionStrategy.CheckedInOrLatestDraft,
+                       LastVersionStrategy.ReleasedOrLastInProcess,
                        false) ?? entity;
         }
 

@@ -156,12 +156,12 @@ namespace Evvitor.Plugin.Document.Scapi
             var relPosition = Convert.ToInt32(parameterValues[positionCounter]);
             positionCounter++;
 
-            var relDirectionality = RelationTypes.ToPredecessor | RelationTypes.ToSuccessor;
+            var relDirectionality = RelationTypes.Predecessor | RelationTypes.Successor;
             if (parameterValues.Length > positionCounter && !(parameterValues[positionCounter] is String) && !(parameterValues[positionCounter] is ArrayList))
             {
                 var relDirValue = Convert.ToInt32(parameterValues[positionCounter]);
-                if (relDirValue < 0) relDirectionality = RelationTypes.ToPredecessor;
-                else if (relDirValue > 0) relDirectionality = RelationTypes.ToSuccessor;
+                if (relDirValue < 0) relDirectionality = RelationTypes.Predecessor;
+                else if (relDirValue > 0) relDirectionality = RelationTypes.Successor;
                 positionCounter++;
             }
 

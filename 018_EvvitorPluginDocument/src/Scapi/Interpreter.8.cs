@@ -334,11 +334,11 @@ namespace Evvitor.Plugin.Document.Scapi
             if (parameterValues.Length == 1)
             {
                 returnValue = releaseBehaviour.GetLastVersionEntity(entity, _contextToken,
-                    LastVersionStrategy.ReleaseCycleUserValidState);
+                    LastVersionStrategy.LastInProcessOrReleased);
             }
             else if (Convert.ToBoolean(parameterValues[1]))
             {
-                returnValue = releaseBehaviour.GetLastVersionEntity(entity, _contextToken.Role, _contextToken.User, LastVersionStrategy.ReleaseCycleUser, false);
+                returnValue = releaseBehaviour.GetLastVersionEntity(entity, _contextToken.Role, _contextToken.User, LastVersionStrategy.DetectFromRole, false);
 
                 if (releaseBehaviour.IsInStateCategoryReleased(returnValue))
                 {
@@ -347,7 +347,7 @@ namespace Evvitor.Plugin.Document.Scapi
             }
             else
             {
-                returnValue = releaseBehaviour.GetLastVersionEntity(entity, _contextToken.Role, _contextToken.User, LastVersionStrategy.ReleaseCycleOthersReleased, false);
+                returnValue = releaseBehaviour.GetLastVersionEntity(entity, _contextToken.Role, _contextToken.User, LastVersionStrategy.Released, false);
 
                 if (!releaseBehaviour.IsInStateCategoryReleased(returnValue))
                 {

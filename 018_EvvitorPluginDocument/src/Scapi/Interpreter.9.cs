@@ -452,11 +452,11 @@ namespace Evvitor.Plugin.Document.Scapi
 				var dir = Convert.ToInt32(parameterValues[paramCntr]);
 				if (dir < 0)
 				{
-					relTypes = RelationTypes.Incoming;
+					relTypes = RelationTypes.Predecessor;
 				}
 				else if (dir > 0)
 				{
-					relTypes = RelationTypes.Outgoing;
+					relTypes = RelationTypes.Successor;
 				}
 
 				paramCntr++;
@@ -496,7 +496,7 @@ namespace Evvitor.Plugin.Document.Scapi
 			// exist only in the newer version are included.
 			if (relBehaviour.IsElementContainer(item))
 			{
-				IEntity lastItemVersion = relBehaviour.GetLastVersionEntity(item, _contextToken, LastVersionStrategy.LastNonFrozenOrFreeze);
+				IEntity lastItemVersion = relBehaviour.GetLastVersionEntity(item, _contextToken, LastVersionStrategy.LastInProcessOrReleased);
 				if (lastItemVersion != null)
 				{
 					relEntities.AddRange(StorageUtility.GetRelatedEntities(lastItemVersion, relTypes, relTypeFilter, recursive));
@@ -512,8 +512,8 @@ namespace Evvitor.Plugin.Document.Scapi
 				{
 					if (StorageUtility.GetRelations(item, relEntity, relation => 
 					{
-						if (((relation.RelationType & RelationTypes.Incoming) == RelationTypes.Incoming) ||
-						    ((relation.RelationType & RelationTypes.Outgoing) == RelationTypes.Outgoing))
+						if (((relation.RelationType & RelationTypes.Predecessor) == RelationTypes.Predecessor) ||
+						    ((relation.RelationType & RelationTypes.Successor) == RelationTypes.Successor))
 						{
 							if (relation.IntermediateEntities != null && relation.IntermediateEntities.Length == 1)
 							{
@@ -558,7 +558,7 @@ namespace Evvitor.Plugin.Document.Scapi
 
 						if (elementType != null && elementType.VersionType == typeName && elementType.IsElementContainer(relEntity))
 						{
-							IEntity lastVersionRelEntity = relBehaviour.GetLastVersionEntity(relEntity, _contextToken.Role, _contextToken.User, LastVersionStrategy.LastNonFrozenOrFreeze, false);
+							IEntity lastVersionRelEntity = relBehaviour.GetLastVersionEntity(relEntity, _contextToken.Role, _contextToken.User, LastVersionStrategy.LastInProcessOrReleased, false);
 							if (lastVersionRelEntity != null && !released.Contains(lastVersionRelEntity))
 							{
 								released.Add(lastVersionRelEntity);
@@ -580,7 +580,7 @@ namespace Evvitor.Plugin.Document.Scapi
 			// Each result is replaced by its last version and a diagram by its element container,
 			// then duplicates and inaccessible elements are removed.
 			return Filter<IItem, IItem>(released.AsEnumerable<IItem>()
-				.Select(i => relBehaviour.GetLastVersionEntity(i, _contextToken, LastVersionStrategy.LastNonFrozenOrFreeze) ?? i)
+				.Select(i => relBehaviour.GetLastVersionEntity(i, _contextToken, LastVersionStrategy.LastInProcessOrReleased) ?? i)
 				.Select(e => e is IDiagram diagram ? relBehaviour.GetElementContainer(diagram) : e)
 				.OfType<IItem>().Distinct(), GetFacetElementProxyCanAccessPredicate<IItem>(), _contextToken);
 		}
@@ -685,7 +685,7 @@ namespace Evvitor.Plugin.Document.Scapi
 			if (relBehaviour.IsElementContainer(item1))
 			{
 				relContainerOfItem1 = item1;
-				item1InNewVersion = relBehaviour.GetLastVersionEntity(item1, _contextToken, LastVersionStrategy.LastNonFrozenOrFreeze);
+				item1InNewVersion = relBehaviour.GetLastVersionEntity(item1, _contextToken, LastVersionStrategy.LastInProcessOrReleased);
 			}
 			else
 			{

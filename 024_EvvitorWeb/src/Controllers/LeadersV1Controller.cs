@@ -151,7 +151,7 @@ namespace Evvitor.Web.Controllers
 				new[] { new OrderByAttribute(ATTRIBUTE_TYPE_ID) },
 				types: new[] { typeof(IUser) },
 				itemTypeStrings: ITEM_TYPES_USERS,
-				filter: new ViewAttributeFilter(ATTRIBUTE_TYPE_EMAIL, id, ViewAttributeFilter.ViewAttributeFilterOperator.EqualTo));
+				filter: new ViewAttributeFilter(ATTRIBUTE_TYPE_EMAIL, id, ViewAttributeFilter.ViewAttributeFilterOperator.Equals));
 			// An unknown e-mail yields an empty list, which makes every endpoint return an empty
 			// collection.
 			var user1 = users.FirstOrDefault();

@@ -72,7 +72,7 @@ namespace Evvitor.Web.Controllers
             // flags.
             var viewFilter = And.Combine(
                 new ViewAttributeFilter("ATX_STEREO_TYPE", "8E97F67C-71A9-41AB-8B3C-78906AF325E8"),
-                new ViewAttributeFilter("AT_ID", null, ViewAttributeFilter.ViewAttributeFilterOperator.Exists));
+                new ViewAttributeFilter("AT_ID", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNotNullOrWhitespace));
 
             // ReSharper disable once PossibleNullReferenceException
             var isInputForAppContext = (RelatedContextBase)detailToken.FacetView.DataSource.GetGroup("IsInputFor").Properties.First(p => p.GroupItem.Key == "IsInputForApp").GroupItem;

@@ -92,7 +92,7 @@ namespace Evvitor.Web.Helpers
             return facetType;
         }
 
-        public static string GetCurrentFacetTypeLocalizableKey(Item item, CultureVariant cultureVariant = CultureVariant.Default)
+        public static string GetCurrentFacetTypeLocalizableKey(Item item, CultureVariant cultureVariant = CultureVariant.Standard)
         {
             if (item == null)
             {

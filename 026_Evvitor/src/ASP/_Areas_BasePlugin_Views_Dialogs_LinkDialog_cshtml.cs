@@ -74,7 +74,7 @@ WriteLiteral(">");
 
             
             #line 14 "..\..\Areas\BasePlugin\Views\Dialogs\LinkDialog.cshtml"
-                                                                                                                                                                                                                                                                                                                                                     Write(Evvitor.FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(fileProtocol, Evvitor.Base.WebUtilities.WebApplication.Current.StorageContext.Storage, null, Evvitor.Base.Framework.FrameworkServices.Configuration.CultureVariant.User, null));
+                                                                                                                                                                                                                                                                                                                                                     Write(Evvitor.FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(fileProtocol, Evvitor.Base.WebUtilities.WebApplication.Current.StorageContext.Storage, null, Evvitor.Base.Framework.FrameworkServices.Configuration.CultureVariant.Standard, null));
 
             
             #line default

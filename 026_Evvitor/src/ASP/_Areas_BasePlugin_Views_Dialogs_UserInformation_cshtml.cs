@@ -156,7 +156,7 @@ WriteAttribute("index", Tuple.Create(" index=\"", 1285), Tuple.Create("\"", 1299
 WriteAttribute("heading", Tuple.Create(" heading=\"", 1300), Tuple.Create("\"", 1391)
             
             #line 19 "..\..\Areas\BasePlugin\Views\Dialogs\UserInformation.cshtml"
-, Tuple.Create(Tuple.Create("", 1310), Tuple.Create<System.Object, System.Int32>(Evvitor.FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(FacetView, ((Evvitor.Base.Framework.Services.ContextService.ContextBase)Evvitor.Base.WebUtilities.WebApplication.Current.StorageContext).Storage, (System.Globalization.CultureInfo)(null), Evvitor.Base.Framework.FrameworkServices.Configuration.CultureVariant.UserEdit, null)
+, Tuple.Create(Tuple.Create("", 1310), Tuple.Create<System.Object, System.Int32>(Evvitor.FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(FacetView, ((Evvitor.Base.Framework.Services.ContextService.ContextBase)Evvitor.Base.WebUtilities.WebApplication.Current.StorageContext).Storage, (System.Globalization.CultureInfo)(null), Evvitor.Base.Framework.FrameworkServices.Configuration.CultureVariant.Standard, null)
             
             #line default
             #line hidden

@@ -17,5 +17,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         Inferior = 1 << 3,         // 1000
         Container = 1 << 4,        // 0001 0000
         Content = 1 << 5,          // 0010 0000
+        None = 0,
+        Both = Predecessor | Successor,
     }
 }

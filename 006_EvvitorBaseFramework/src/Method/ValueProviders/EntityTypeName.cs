@@ -26,7 +26,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
                     && !string.IsNullOrWhiteSpace(keyValueSetting.Value)
                     && Enum.TryParse(keyValueSetting.Value, out _cultureVariant)
                         ? _cultureVariant
-                        : CultureVariant.Default;
+                        : CultureVariant.Standard;
         }
 
         #region IAttributeValueProvider Members

@@ -185,7 +185,7 @@ namespace Evvitor.Web.Models.Menu
         /// The key is chosen in this order: facet view, then facet type, then the item's own
         /// TextKey when there is no facet. A null item gives an empty string.
         /// </summary>
-        public string GetCurrentFacetTypeLocalizableKey(Item item, CultureVariant cultureVariant = CultureVariant.None)
+        public string GetCurrentFacetTypeLocalizableKey(Item item, CultureVariant cultureVariant = CultureVariant.Standard)
         {
             string localizableKey = string.Empty;
             if (item != null)
@@ -220,7 +220,7 @@ namespace Evvitor.Web.Models.Menu
             string localizableKey = string.Empty;
             if (item != null)
             {
-                localizableKey = GetCurrentFacetTypeLocalizableKey(item, CultureVariant.Both);
+                localizableKey = GetCurrentFacetTypeLocalizableKey(item, CultureVariant.Standard);
             }
 
             return localizableKey;

@@ -60,8 +60,8 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
         private void SetReadOnly(IItem contentEntity)
         {
             contentEntity.SetAttributeValue("application/x-attribute.is-not-deletable", _setState);
-            contentEntity.SetAttributeValue("application/x-attribute.readonly-context", _setState ? ReadOnlyContext.Deletion : ReadOnlyContext.None);
-            contentEntity.SetAttributeValue("application/x-attribute.readonly-collection-context", _setState ? ReadOnlyCollectionContext.Page : ReadOnlyCollectionContext.None);
+            contentEntity.SetAttributeValue("application/x-attribute.readonly-context", _setState ? ReadOnlyContext.All : ReadOnlyContext.None);
+            contentEntity.SetAttributeValue("application/x-attribute.readonly-collection-context", _setState ? ReadOnlyCollectionContext.All : ReadOnlyCollectionContext.None);
 
             var linkedItems = contentEntity.GetConnectedTargetItems(connectionType: CONNECTION_TYPE);
             foreach (var item in linkedItems)

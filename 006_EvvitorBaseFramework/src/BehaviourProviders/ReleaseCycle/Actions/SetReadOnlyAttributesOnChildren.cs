@@ -45,7 +45,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 
             // Defaults: deletion-only read-only, all collections locked, and not deletable unless
             // IsNotDeletable is given as false.
-            _readOnlyContext = settings.TryGetValue("ReadOnlyContext", out setting) ? setting.ValueToEnum<ReadOnlyContext>() : ReadOnlyContext.Deletion;
+            _readOnlyContext = settings.TryGetValue("ReadOnlyContext", out setting) ? setting.ValueToEnum<ReadOnlyContext>() : ReadOnlyContext.All;
             _readOnlyCollectionContext = settings.TryGetValue("ReadOnlyCollectionContext", out setting) ? setting.ValueToEnum<ReadOnlyCollectionContext>() : ReadOnlyCollectionContext.All;
             _isNotDeletable = !settings.TryGetValue("IsNotDeletable", out setting) || setting.ValueToBool();
         }

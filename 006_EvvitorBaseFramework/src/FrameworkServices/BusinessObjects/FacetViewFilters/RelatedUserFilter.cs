@@ -120,11 +120,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilt
 				string selectedValue = values.FirstOrDefault();
 				// The unassigned key turns into an IsEmpty test with an empty value rather than an
 				// equality match.
-				return new ViewAttributeFilter(_relationAttributeType, selectedValue == UNASSIGNED_USER_ORIGIN_KEY ? string.Empty : selectedValue, selectedValue == UNASSIGNED_USER_ORIGIN_KEY ? ViewAttributeFilter.ViewAttributeFilterOperator.IsEmpty : ViewAttributeFilter.ViewAttributeFilterOperator.Equals);
+				return new ViewAttributeFilter(_relationAttributeType, selectedValue == UNASSIGNED_USER_ORIGIN_KEY ? string.Empty : selectedValue, selectedValue == UNASSIGNED_USER_ORIGIN_KEY ? ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace : ViewAttributeFilter.ViewAttributeFilterOperator.Equals);
 			}
 			else
 			{
-				var filters = values.Select(v => new ViewAttributeFilter(_relationAttributeType, v == UNASSIGNED_USER_ORIGIN_KEY ? string.Empty : v, v == UNASSIGNED_USER_ORIGIN_KEY ? ViewAttributeFilter.ViewAttributeFilterOperator.IsEmpty : ViewAttributeFilter.ViewAttributeFilterOperator.Equals));
+				var filters = values.Select(v => new ViewAttributeFilter(_relationAttributeType, v == UNASSIGNED_USER_ORIGIN_KEY ? string.Empty : v, v == UNASSIGNED_USER_ORIGIN_KEY ? ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace : ViewAttributeFilter.ViewAttributeFilterOperator.Equals));
 
 				return new Or(filters);
 			}

@@ -89,7 +89,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
                     type: this.Type is null ? null : StorageUtility.YieldThis(this.Type),
                     viewFilter: new ViewAttributeFilter(this.AttributeType,
                         string.Empty,
-                        this.IsInverse ? ViewAttributeFilter.ViewAttributeFilterOperator.NotEqual : ViewAttributeFilter.ViewAttributeFilterOperator.Equal));
+                        this.IsInverse ? ViewAttributeFilter.ViewAttributeFilterOperator.NotEqual : ViewAttributeFilter.ViewAttributeFilterOperator.Equals));
             }
             else
             {

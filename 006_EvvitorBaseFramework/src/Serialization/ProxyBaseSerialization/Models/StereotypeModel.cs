@@ -158,8 +158,8 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models
             // Locking stores the calling user as the connection master and marks the proxy and its
             // collections read-only. A SetReadOnly value of null or false unlocks it.
             proxy.SetAttributeValue("application/x-attribute.connection-master-entity", System.Globalization.CultureInfo.InvariantCulture, stereotypeModel.SetReadOnly == true ? token.User.OriginKey : null);
-            proxy.ReadOnlyCollectionContext = stereotypeModel.SetReadOnly == true ? ReadOnlyCollectionContext.ReadOnly : ReadOnlyCollectionContext.None;
-            proxy.ReadOnlyContext = stereotypeModel.SetReadOnly == true ? ReadOnlyContext.ReadOnly : ReadOnlyContext.None;
+            proxy.ReadOnlyCollectionContext = stereotypeModel.SetReadOnly == true ? ReadOnlyCollectionContext.All : ReadOnlyCollectionContext.None;
+            proxy.ReadOnlyContext = stereotypeModel.SetReadOnly == true ? ReadOnlyContext.All : ReadOnlyContext.None;
             return proxy;
         }
     }

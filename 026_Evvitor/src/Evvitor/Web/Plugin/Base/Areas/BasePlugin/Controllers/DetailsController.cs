@@ -1357,7 +1357,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 additionalData = attributeValues.IsEmpty() || (groupIsReadonly
                     && attributeValues.Where(kvp => kvp.Key != "__Info").All(kvp2 => kvp2.Value == null)),
                 isReadOnly = isReadOnly,
-                readOnlyContext = isReadOnly ? Evvitor.Base.Framework.Configuration.ReadOnlyContext.EntireDisabled : proxy.ReadOnlyContext,
+                readOnlyContext = isReadOnly ? Evvitor.Base.Framework.Configuration.ReadOnlyContext.All : proxy.ReadOnlyContext,
                 readOnlyCollectionContext = proxy.PrimaryEntity.GetReadOnlyCollectionContext(),
                 limitedAttributes = properties
                     .Select(p => new { AttributeType = p.GetAttributeType(selection.Token.Context), IsReadonly = p.IsReadOnly || p.GroupItem is IEditorCanBeDisabled isDisabled && isDisabled.IsEditorDisabled })
@@ -1372,7 +1372,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                             {
                                 name = y.Name,
                                 localizedDisplayName = y.GetLocalizedDisplayName(selection.Token.Context.Storage),
-                                localizedDisplayNameEn = y.GetLocalizedDisplayName(selection.Token.Context.Storage, null, CultureVariant.English, y.GetLocalizedDisplayName(selection.Token.Context.Storage)),
+                                localizedDisplayNameEn = y.GetLocalizedDisplayName(selection.Token.Context.Storage, null, CultureVariant.Standard, y.GetLocalizedDisplayName(selection.Token.Context.Storage)),
                                 thumbnail = y is IThumbnail ? ((IThumbnail)y).Thumbnail : null
                             })
                     })

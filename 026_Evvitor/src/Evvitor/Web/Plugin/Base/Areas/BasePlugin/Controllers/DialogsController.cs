@@ -215,7 +215,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers {
             }
 
             var diagram = proxy.GetMappedDiagram();
-            if (diagram == null || diagram.GetReadOnlyCollectionContext().HasFlag(ReadOnlyCollectionContext.ContentAccess)) {
+            if (diagram == null || diagram.GetReadOnlyCollectionContext().HasFlag(ReadOnlyCollectionContext.All)) {
                 return this.PartialView();
             }
 

@@ -68,7 +68,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
                         {
                             var selectionMode=v.Type.ToString();
-                            var localizedName=v.GetLocalizedDisplayName(token.Context.Storage, null, CultureVariant.None);
+                            var localizedName=v.GetLocalizedDisplayName(token.Context.Storage, null, CultureVariant.Standard);
                             var externalDataSources=v.DataSource?.GetInsertableStaticTypes(token);
                             var viewToken=ContextToken.CreateFacetViewContextToken(token, v.Key);
 
@@ -123,10 +123,10 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                             {
                                 Key=t.Key,
                                 FilterType=t.GetInstance(null).FilterType,
-                                NarrowLabel=t.GetLocalizedDisplayName(viewToken.Context.Storage, null, CultureVariant.None),
+                                NarrowLabel=t.GetLocalizedDisplayName(viewToken.Context.Storage, null, CultureVariant.Standard),
                                 Label=t.GetLocalizedDisplayName(viewToken.Context.Storage, null, CultureVariant.Wide),
                                 SummaryLabel=t.GetLocalizedDisplayName(viewToken.Context.Storage, null, CultureVariant.WideSummary),
-                                SearchPlaceholder=(t.PlaceholderTextKey??"FilterSearchPlaceholder").AsLocalizable().GetLocalizedDisplayName(viewToken.Context.Storage, null, CultureVariant.None),
+                                SearchPlaceholder=(t.PlaceholderTextKey??"FilterSearchPlaceholder").AsLocalizable().GetLocalizedDisplayName(viewToken.Context.Storage, null, CultureVariant.Standard),
                                 Settings=t.Settings
                             });
 
@@ -176,13 +176,13 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 externalLayoutsResourceBaseUrl=WebConfigurationManager.AppSettings.Get("ExternalLayoutsResourceBaseUrl"),
                 macros=token.Context.TextEditorSettings.GetMacros(),
                 mentions=token.Context.TextEditorSettings.GetMentions(),
-                digitalDocumentCompatibleEntityTypes=facetType.OrderedElementTypes.Where(t=>t.DigitalDocumentEnabled).Select(t=>t.GetLocalizedDisplayName(token.Context.Storage, CultureInfo.InvariantCulture, CultureVariant.Expanded)),
-                facetTypeLabel=facetType.GetLocalizedDisplayName(token.Context.Storage, CultureInfo.InvariantCulture, CultureVariant.Expanded),
+                digitalDocumentCompatibleEntityTypes=facetType.OrderedElementTypes.Where(t=>t.DigitalDocumentEnabled).Select(t=>t.GetLocalizedDisplayName(token.Context.Storage, CultureInfo.InvariantCulture, CultureVariant.Standard)),
+                facetTypeLabel=facetType.GetLocalizedDisplayName(token.Context.Storage, CultureInfo.InvariantCulture, CultureVariant.Standard),
                 searchableKeys=token.Context.Configuration.Search.OrderedIndexAttributes.Select(i=>new
                 {
                     k=i.Key,
                     sh=i.ShortKey,
-                    l=token.Context.Method.AttributeTypes[i.Key].GetLocalizedDisplayName(token.Context.Storage, null, CultureVariant.None)
+                    l=token.Context.Method.AttributeTypes[i.Key].GetLocalizedDisplayName(token.Context.Storage, null, CultureVariant.Standard)
                 }),
 
                 filters = token.Filters

@@ -133,7 +133,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // a null guard. A missing display name is shown as "...".
             var label = selection
                 .FacetView
-                .GetLocalizedDisplayName(selection.Token.Context.Storage, null, CultureVariant.Facet)
+                .GetLocalizedDisplayName(selection.Token.Context.Storage, null, CultureVariant.Standard)
                 ?? "...";
             // A count of 0, or no data source, produces the bare label, for example "Tasks". A
             // count of 12 produces "Tasks (12)".

@@ -117,7 +117,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // an id it yields just that one proxy.
             if (String.IsNullOrWhiteSpace(parameters.Id))
             {
-                proxies = parameters.Token.FacetView.DataSource.GetProxies(parameters.Token, null, parameters.Paging, null, parameters.Filter, LastVersionStrategy.DontCare);
+                proxies = parameters.Token.FacetView.DataSource.GetProxies(parameters.Token, null, parameters.Paging, null, parameters.Filter, LastVersionStrategy.DoNotDetect);
             }
             else
             {
@@ -448,7 +448,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
             if (String.IsNullOrWhiteSpace(parameters.Id))
             {
-                proxies = parameters.Token.FacetView.DataSource.GetProxies(parameters.Token, null, parameters.Paging, null, parameters.Filter, LastVersionStrategy.DontCare);
+                proxies = parameters.Token.FacetView.DataSource.GetProxies(parameters.Token, null, parameters.Paging, null, parameters.Filter, LastVersionStrategy.DoNotDetect);
             }
             else
             {

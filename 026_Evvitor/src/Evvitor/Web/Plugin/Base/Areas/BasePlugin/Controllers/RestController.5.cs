@@ -99,7 +99,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     IncludeRootPath = !proxy.IsUnderVersionManagement && includeRootPath,
                     IncludeIsRootNode = !proxy.IsUnderVersionManagement && includeIsRootNode,
                     IncludeVersions = proxy.IsUnderVersionManagement,
-                    IncludeKnownVersionStrategies = includeLastVersions && proxy.IsUnderVersionManagement == true ? StorageUtility.Yield(LastVersionStrategy.ByTimestamp, LastVersionStrategy.ByFacetState, LastVersionStrategy.OnlyBranch) : Enumerable.Empty<LastVersionStrategy>(),
+                    IncludeKnownVersionStrategies = includeLastVersions && proxy.IsUnderVersionManagement == true ? StorageUtility.Yield(LastVersionStrategy.LastInProcessOrReleased, LastVersionStrategy.DetectFromRole, LastVersionStrategy.Released) : Enumerable.Empty<LastVersionStrategy>(),
                     ExpandChildren = false,
                     ExpandContent = true,
                     ExpandRelated = parameters.ExpandRelated,

@@ -121,7 +121,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             {
                 // The list is materialized so that Count and Items below read one snapshot instead
                 // of querying the data source twice.
-                proxies = parameters.Token.FacetView.DataSource.GetProxies(parameters.Token, null, parameters.Paging, null, parameters.Filter, LastVersionStrategy.TakeLastPublished).ToList();
+                proxies = parameters.Token.FacetView.DataSource.GetProxies(parameters.Token, null, parameters.Paging, null, parameters.Filter, LastVersionStrategy.Released).ToList();
             }
             else
             {
@@ -175,7 +175,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             {
                 // Without InputJson or Id, all elements are paged and filtered, taking the last
                 // published version of each.
-                proxies = parameters.Token.FacetView.DataSource.GetProxies(parameters.Token, null, parameters.Paging, null, parameters.Filter, LastVersionStrategy.TakeLastPublished);
+                proxies = parameters.Token.FacetView.DataSource.GetProxies(parameters.Token, null, parameters.Paging, null, parameters.Filter, LastVersionStrategy.Released);
             }
             else
             {

@@ -199,7 +199,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
             {
                 editorCatalog.Items.Add(new EditorCatalog.Item
                 {
-                    DisplayName = layout.GetLocalizedDisplayName(token.Context.Storage, null, CultureVariant._default),
+                    DisplayName = layout.GetLocalizedDisplayName(token.Context.Storage, null, CultureVariant.Standard),
                     ShapeId = $"{diagram.OriginKey}_{layout.Key}",
                     GraphXml = resultString,
                 });

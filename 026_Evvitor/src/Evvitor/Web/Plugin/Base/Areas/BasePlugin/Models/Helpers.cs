@@ -127,7 +127,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
                     var readOnlyContext = StorageUtility.GetAttributeValue<ReadOnlyContext>(e, "application/x-attribute.readonly-context", CultureInfo.InvariantCulture);
 
                     // If the current entity has already been locked, return information accordingly.
-                    if (readOnlyContext == ReadOnlyContext.Both || readOnlyContext == mainContext)
+                    if (readOnlyContext == ReadOnlyContext.All || readOnlyContext == mainContext)
                         information.CurrentIsReadOnlyStatus = true;
                     else
                         information.CurrentIsReadOnlyStatus = false;
@@ -141,7 +141,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
                     // Maps mainContext to the collection enum by member name. A name missing from
                     // ReadOnlyCollectionContext makes Enum.Parse throw ArgumentException.
                     if (readOnlyCollectionContext == (ReadOnlyCollectionContext)System.Enum.Parse(typeof(ReadOnlyCollectionContext), mainContext.ToString()) ||
-                        readOnlyCollectionContext == ReadOnlyCollectionContext.Both)
+                        readOnlyCollectionContext == ReadOnlyCollectionContext.All)
                     {
                         information.IsReadOnlyCollection = true;
                     }
@@ -169,7 +169,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
                 var e = key?.Load() as IEntity;
 
                 modelElementIsReadOnly = StorageUtility.IsAttributeValueIn<ReadOnlyContext>(e, "application/x-attribute.readonly-context",
-                        CultureInfo.InvariantCulture, ReadOnlyContext.Both, ReadOnlyContext.DiagramContext);
+                        CultureInfo.InvariantCulture, ReadOnlyContext.All, ReadOnlyContext.Diagram);
             }
 
             return modelElementIsReadOnly;
