@@ -225,13 +225,13 @@ namespace Evvitor.Web.Controllers {
 
             IEnumerable<MenuItemModel> pluginMenuItemModels = WebPluginManager
                 .Current
-                .GetMenuItems(this.ControllerContext, MenuItemLocations.FacetViewActions, null, filter)
+                .GetMenuItems(this.ControllerContext, MenuItemLocations.SidebarMenu, null, filter)
                 .Select((IMenuItem i) => new MenuItemModel(i));
             IEnumerable<MenuItemModel> navigationMenuItemModels = WebApplication
                 .ContextService
                 .Current
                 .Navigation
-                .GetMenuItems(MenuItemLocation.Sidebar, filters, WebApplication.ContextService.Current)
+                .GetMenuItems(MenuItemLocation.SidebarMenu, filters, WebApplication.ContextService.Current)
                 .Select((Item i) => new MenuItemModel(this.ControllerContext, i, filters, WebApplication.Current.StorageContext));
             IEnumerable<MenuItemModel> actions = pluginMenuItemModels.Union(navigationMenuItemModels).Distinct();
 
@@ -257,7 +257,7 @@ namespace Evvitor.Web.Controllers {
 
             IEnumerable<MenuItemModel> pluginMenuItemModels = WebPluginManager
                 .Current
-                .GetMenuItems(this.ControllerContext, MenuItemLocations.ToolbarActions, null, combinedFilters)
+                .GetMenuItems(this.ControllerContext, MenuItemLocations.Toolbar, null, combinedFilters)
                 .Select((IMenuItem i) => new MenuItemModel(i));
             IEnumerable<MenuItemModel> navigationMenuItemModels = WebApplication
                 .ContextService
@@ -278,10 +278,10 @@ namespace Evvitor.Web.Controllers {
             }
             MenuItemLocation menuItemLocation = locations switch
             {
-                MenuItemLocations.Navigation => MenuItemLocation.Topbar,
-                MenuItemLocations.Header => MenuItemLocation.HeaderBar,
-                MenuItemLocations.ToolbarActions => MenuItemLocation.Toolbar,
-                MenuItemLocations.FacetViewActions => MenuItemLocation.Sidebar,
+                MenuItemLocations.Navigation => MenuItemLocation.Navigation,
+                MenuItemLocations.Header => MenuItemLocation.Header,
+                MenuItemLocations.Toolbar => MenuItemLocation.Toolbar,
+                MenuItemLocations.SidebarMenu => MenuItemLocation.SidebarMenu,
                 _ => default(MenuItemLocation),
             };
             IEnumerable<IMenuItem> menuItems = WebPluginManager.Current.GetMenuItems(this.ControllerContext.ParentActionViewContext, locations, modelType, null);

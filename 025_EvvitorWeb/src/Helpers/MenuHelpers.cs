@@ -241,7 +241,7 @@ namespace Evvitor.Web.Helpers
 
                 // Branding and profile-picture items build their URL from the item's command. All
                 // other items format their "Url" setting with the context.
-                url = item.Location == MenuItemLocation.BrandingMenu || item.Location == MenuItemLocation.ProfilePictureMenu ?
+                url = item.Location == MenuItemLocation.Header || item.Location == MenuItemLocation.UserDialog ?
                     ResolveNavigationCommand(
                         item,
                         context) :

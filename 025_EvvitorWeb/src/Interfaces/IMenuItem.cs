@@ -65,6 +65,7 @@ namespace Evvitor.Web.Interfaces {
     }
 
     public enum MenuItemActionType {
+        None = 0,
         Navigate = 1,
         Dialog = 2,
         ClientScript = 4,

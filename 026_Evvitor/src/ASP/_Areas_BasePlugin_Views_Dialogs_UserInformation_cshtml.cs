@@ -722,7 +722,7 @@ WriteLiteral(">\r\n");
             #line 99 "..\..\Areas\BasePlugin\Views\Dialogs\UserInformation.cshtml"
                                                               switch (menuItem.Type)
                                                                 {
-                                                                    case Evvitor.Web.Interfaces.MenuItemType.TOOLBAR_MENUITEM:
+                                                                    case Evvitor.Web.Interfaces.MenuItemType.Button:
                                                                         string url = String.Empty;
                                                                         if (Model.ParentViewContext != null)
                                                                         {
@@ -820,7 +820,7 @@ WriteLiteral("</span>\r\n                                                       
             
             #line 113 "..\..\Areas\BasePlugin\Views\Dialogs\UserInformation.cshtml"
                                                                         break;
-                                                                    case Evvitor.Web.Interfaces.MenuItemType.SEPERATOR:
+                                                                    case Evvitor.Web.Interfaces.MenuItemType.Separator:
                                                                         
 
             

@@ -323,7 +323,7 @@ namespace Evvitor.Web.Models.Menu
             {
                 switch (item.Location)
                 {
-                    case MenuItemLocation.Main:
+                    case MenuItemLocation.Navigation:
                         switch (item.Command)
                         {
                             case NavigationCommand.None:
@@ -348,7 +348,7 @@ namespace Evvitor.Web.Models.Menu
                         }
 
                         break;
-                    case MenuItemLocation.Context:
+                    case MenuItemLocation.Details:
                         switch (item.Command)
                         {
                             case NavigationCommand.None: break;

@@ -221,7 +221,7 @@ namespace Evvitor.Web.Plugin.Base
                     null,
                     "ELROTIX.Sy.BasePlugin.FacetApp.canInsert($element, '$facetName', '$facetViewKey', 'table', '$scopeKey');",
                     null,
-                    MenuItemActionType.PublicPlugin,
+                    MenuItemActionType.ClientScript,
                     locations: MenuItemLocations.Toolbar,
                     order: 100,
                     tabOrder: 8,
@@ -241,7 +241,7 @@ namespace Evvitor.Web.Plugin.Base
                     null,
                     "ELROTIX.Sy.BasePlugin.FacetApp.canInsert($element, '$facetName', '$facetViewKey', 'grid', '$scopeKey');",
                     null,
-                    MenuItemActionType.PublicPlugin,
+                    MenuItemActionType.ClientScript,
                     locations: MenuItemLocations.Toolbar,
                     order: 100,
                     tabOrder: 8,
@@ -263,14 +263,14 @@ namespace Evvitor.Web.Plugin.Base
                     null,
                     "ELROTIX.Sy.BasePlugin.FacetApp.canInsert($element, '$facetName', '$facetViewKey', 'treelist', '$scopeKey');",
                     null,
-                    MenuItemActionType.PublicPlugin,
+                    MenuItemActionType.ClientScript,
                     locations: MenuItemLocations.Toolbar,
                     order: 100,
                     tabOrder: 8,
                     filter: _getFacetAppFilter().AppendEnum(FacetViewType.TreeList).AppendEditor(),
                     openDialogCssClass: "ELROTIX-ToolbarDropdownDialog",
                     languageKeyAccessKey: "InsertHierarchicalElementButtonAccessKey",
-                    dataContext: MenuItemDataContext.Parent
+                    dataContext: MenuItemDataContext.HierarchicalElement
                 );
 
                 // The search container sits in the navigation area, and tabOrder 10000 places it
@@ -282,7 +282,7 @@ namespace Evvitor.Web.Plugin.Base
                     "SearchFormTooltip",
                     MenuItemType.Container,
                     "SearchFormContainer",
-                    actionType: MenuItemActionType.PublicPlugin,
+                    actionType: MenuItemActionType.ClientScript,
                     locations: MenuItemLocations.Navigation,
                     tabOrder: 10000
                 );
@@ -311,8 +311,8 @@ namespace Evvitor.Web.Plugin.Base
                     MenuItemType.Button,
                     "MenuButtonRight EditIcon IconOnly",
                     "ELROTIX.Sy.Std.Navigation.changeMode('editor')",
-                    actionType: MenuItemActionType.PublicPlugin,
-                    locations: MenuItemLocations.RightArea,
+                    actionType: MenuItemActionType.ClientScript,
+                    locations: MenuItemLocations.Header,
                     tabOrder: 1903,
                     filter: _getFacetAppFilter().AppendViewer(),
                     viewModes: new[] { "editor" }
@@ -327,8 +327,8 @@ namespace Evvitor.Web.Plugin.Base
                     MenuItemType.Button,
                     "MenuButtonRight ViewIcon IconOnly",
                     String.Format(@"ELROTIX.Sy.Std.Navigation.changeMode('{0}')", Evvitor.Base.WebUtilities.WebApplication.ExportSubFolderName),
-                    actionType: MenuItemActionType.PublicPlugin,
-                    locations: MenuItemLocations.RightArea,
+                    actionType: MenuItemActionType.ClientScript,
+                    locations: MenuItemLocations.Header,
                     tabOrder: 1902,
                     filter: _getFacetAppFilter().AppendEditor(),
                     viewModes: new[] { Evvitor.Base.WebUtilities.WebApplication.ExportSubFolderName }
@@ -343,8 +343,8 @@ namespace Evvitor.Web.Plugin.Base
                     MenuItemType.Button,
                     "MenuButtonRight NotificationIcon IconOnly",
                     "javascript:ELROTIX.Sy.Std.Notification.toggleNotificationContainer(ELROTIX.Sy.Std.Notification.notificationItems);",
-                    actionType: MenuItemActionType.PublicPlugin,
-                    locations: MenuItemLocations.RightArea,
+                    actionType: MenuItemActionType.ClientScript,
+                    locations: MenuItemLocations.Header,
                     tabOrder: 1901
                 );
 
@@ -358,7 +358,7 @@ namespace Evvitor.Web.Plugin.Base
                     "MenuButtonRight CurrentUserIcon",
                     "~/{storagecollection}/{tenant}/{data}/{lcid}/BasePlugin/Dialogs/UserInformation.html",
                     actionType: MenuItemActionType.Dialog,
-                    locations: MenuItemLocations.RightArea,
+                    locations: MenuItemLocations.Header,
                     tabOrder: 1900,
                     filter: FilterList.Create().Append("IsAuthenticated"),
                     openDialogCssClass: "ELROTIX-UserInformationDialog",
@@ -376,8 +376,8 @@ namespace Evvitor.Web.Plugin.Base
                     MenuItemType.Button,
                     "MenuButtonRight HelpButtonIcon LabelOnly",
                     "ELROTIX.Sy.Std.HelpIndex.openHelp();",
-                    actionType: MenuItemActionType.PublicPlugin,
-                    locations: MenuItemLocations.RightArea,
+                    actionType: MenuItemActionType.ClientScript,
+                    locations: MenuItemLocations.Header,
                     tabOrder: 1899
                 );
 
@@ -390,7 +390,7 @@ namespace Evvitor.Web.Plugin.Base
                     MenuItemType.Button,
                     "MenuButtonRight AdminButtonIcon IconOnly",
                     "~/{storagecollection}/{tenant}/{data}/{lcid}/Admin/Index.html",
-                    locations: MenuItemLocations.RightArea,
+                    locations: MenuItemLocations.Header,
                     viewModes: FilterList.Create().AppendEnum(Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Role.Administrator));
 
                 // Evvitor icon
@@ -402,7 +402,7 @@ namespace Evvitor.Web.Plugin.Base
                     MenuItemType.Text,
                     "EvvitorIcon IconOnly",
                     "http://www.vendor-home.example",
-                    locations: MenuItemLocations.RightArea,
+                    locations: MenuItemLocations.Header,
                     tabOrder: 1
                 );
 
@@ -414,7 +414,7 @@ namespace Evvitor.Web.Plugin.Base
                     "EvvitorWebTooltip",
                     MenuItemType.Text,
                     "MenuButton",
-                    locations: MenuItemLocations.RightArea,
+                    locations: MenuItemLocations.Header,
                     tabOrder: 2
                 );
 
@@ -426,7 +426,7 @@ namespace Evvitor.Web.Plugin.Base
                     "FooterCopyrightTooltip",
                     MenuItemType.Text,
                     "ELROTIX-ToolbarDialogContentLabel",
-                    locations: MenuItemLocations.Dialog
+                    locations: MenuItemLocations.UserDialog
                 );
 
                 // int.MaxValue - 1 is the value passed to the resource manager service, so it is

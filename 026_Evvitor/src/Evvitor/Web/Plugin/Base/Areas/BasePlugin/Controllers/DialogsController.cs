@@ -163,7 +163,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers {
         public ActionResult ExternalUrl(string id) {
             var filters = WebApplication.Current.StorageContext.GetFilters(this.ControllerContext.GetFilters());
 
-            var item = WebApplication.ContextService.Current.Navigation.GetMenuItems(MenuItemLocation.CloudButtons, filters, WebApplication.ContextService.Current).FirstOrDefault(x => x.Key == id);
+            var item = WebApplication.ContextService.Current.Navigation.GetMenuItems(MenuItemLocation.Toolbar, filters, WebApplication.ContextService.Current).FirstOrDefault(x => x.Key == id);
 
             if (item != null) {
                 return this.PartialView(new MenuItemModel(this.ControllerContext, item, filters, WebApplication.Current.StorageContext));
@@ -254,7 +254,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers {
         public ActionResult PropertyGrid(string id) {
             var filters = WebApplication.Current.StorageContext.GetFilters(this.ControllerContext.GetFilters());
 
-            var item = WebApplication.ContextService.Current.Navigation.GetMenuItems(MenuItemLocation.CloudButtons, filters, WebApplication.ContextService.Current).FirstOrDefault(x => x.Key == id);
+            var item = WebApplication.ContextService.Current.Navigation.GetMenuItems(MenuItemLocation.Toolbar, filters, WebApplication.ContextService.Current).FirstOrDefault(x => x.Key == id);
 
             if (item != null) {
                 return this.PartialView(new MenuItemModel(this.ControllerContext, item, filters, WebApplication.Current.StorageContext));
@@ -302,7 +302,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers {
             }
 
             var controllerContext = this.ControllerContext.IsChildAction ? this.ControllerContext.ParentActionViewContext : this.ControllerContext;
-            var menuItems = MenuHelpers.GetMenuItems(controllerContext, MenuItemLocations.PrincipalButtons, modelType,  null);
+            var menuItems = MenuHelpers.GetMenuItems(controllerContext, MenuItemLocations.UserDialog, modelType,  null);
 
             var user = (this.HttpContext.User as IEvvitorPrincipal)?.User;
             if (userKey != null) {
