@@ -1168,7 +1168,7 @@ namespace Evvitor.Base.Rendering
 			// duplicates count toward the limit.
 			var connectedShapes = new List<IShape>();
 			// Direction.All runs both blocks, with incoming shapes added first.
-			if (CommonUtility.In(args.Direction, Direction.All, Direction.In))
+			if (CommonUtility.In(args.Direction, Direction.Both, Direction.Target))
 			{
 				// get all shapes pointing towards the original one
 				var sourceShapes = entity.GetSourceShapes(args.EdgeTypes);
@@ -1188,7 +1188,7 @@ namespace Evvitor.Base.Rendering
 				}
 			}
 
-			if (CommonUtility.In(args.Direction, Direction.All, Direction.Out))
+			if (CommonUtility.In(args.Direction, Direction.Both, Direction.Source))
 			{
 				// get all shapes originating from the original one
 				var targetShapes = entity.GetTargetShapes(args.EdgeTypes);

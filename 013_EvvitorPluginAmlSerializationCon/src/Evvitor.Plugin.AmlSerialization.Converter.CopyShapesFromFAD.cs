@@ -100,7 +100,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 							// connection type to a shape of this type holding the same item, so a
 							// repeated run adds no duplicates.
 							if (!shape.GetConnectedShapes(
-									Direction.Outgoing,
+									Direction.Source,
 									StorageUtility.YieldThis(connectedSourceShape.Type),
 									StorageUtility.YieldThis(connection.Type))
 								   .Any(s => s.Item.Equals(connectedSourceItem)))
@@ -142,7 +142,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 						{
 							// Mirror of the source case: an existing incoming connection to the
 							// same item means this target was already copied.
-							if (!shape.GetConnectedShapes(Direction.Incoming,
+							if (!shape.GetConnectedShapes(Direction.Target,
 									StorageUtility.YieldThis(connectedTargetShape.Type),
 									StorageUtility.YieldThis(connection.Type))
 								   .Any(s => s.Item.Equals(connectedTargetItem)))

@@ -46,7 +46,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 // not each direction.
                 command.CommandText = args.Direction switch
                 {
-                    Direction.Incoming => $@"
+                    Direction.Target => $@"
                             select {(args.Limit > 0 ? "top " + args.Limit : "")}
                                 s1.EntityKey as ConnectedKey,
                                 s2.EntityKey as EdgeKey
@@ -56,7 +56,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                 inner join evvitor.Entity s2 with (NOLOCK) on s2.Tenant = r1.Tenant and s2.EntityKey = r1.TargetKey {(args.EdgeTypes.IsEmpty() ? "" : $"and s2.Type in ({et})")} and s2.EntityType = 'IShape'
                                 inner join evvitor.ShapeRelation r2 with (NOLOCK) on r2.Tenant = s2.Tenant and r2.SourceKey = s2.EntityKey
                                 inner join evvitor.Entity s3 with (NOLOCK) on s3.Tenant = r2.Tenant and s3.EntityKey = r2.TargetKey and s3.EntityKey = @shapeKey and s3.EntityType = 'IShape'",
-                    Direction.Outgoing => $@"
+                    Direction.Source => $@"
                             select {(args.Limit > 0 ? "top " + args.Limit : "")}
                                 s3.EntityKey as ConnectedKey,
                                 s2.EntityKey as EdgeKey

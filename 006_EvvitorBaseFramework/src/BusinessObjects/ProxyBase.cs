@@ -1119,7 +1119,7 @@ namespace Evvitor.Base.Framework.BusinessObjects
 						{
 							continue;
 						}
-						StorageUtility.Connect(newPrimaryItem, item4.Item3, out IItem _, out IItem _, out IItem _, out IItemType _, (IItemType it) => it.Key.Equals(item4.Item2.Type), (item4.Item1 == RelationTypes.Predecessor) ? Direction.Up : Direction.Down, false);
+						StorageUtility.Connect(newPrimaryItem, item4.Item3, out IItem _, out IItem _, out IItem _, out IItemType _, (IItemType it) => it.Key.Equals(item4.Item2.Type), (item4.Item1 == RelationTypes.Predecessor) ? Direction.Target : Direction.Source, false);
 					}
 				}
 				return newProxy;

@@ -1201,7 +1201,7 @@ namespace Evvitor.Base.Rendering.CustomRenderer
                                 // keeps its reading direction in both layouts.
                                 if (simpleRectangle is IFixed)
                                 {
-                                    ((IFixed)simpleRectangle).Fixation = isVerticalLayout ? Fixation.Vertical : Fixation.UpsideDown;
+                                    ((IFixed)simpleRectangle).Fixation = isVerticalLayout ? Fixation.Vertical : Fixation.Horizontal;
                                 }
 
                                 ILabel label = simpleRectangle.CreateLabel();
@@ -1214,7 +1214,7 @@ namespace Evvitor.Base.Rendering.CustomRenderer
 
                                 if (label is IFixed)
                                 {
-                                    ((IFixed)label).Fixation = isVerticalLayout ? Fixation.Vertical : Fixation.UpsideDown;
+                                    ((IFixed)label).Fixation = isVerticalLayout ? Fixation.Vertical : Fixation.Horizontal;
                                 }
 
                                 // Header and body brushes alternate separately. For example, the

@@ -76,7 +76,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
 				IItem connection = contextItem.GetConnectionItem(connectedItemVersion, connectionType);
 				// A direction of 0 accepts either way; otherwise only the matching direction
 				// counts, so an Out-only filter never yields a target relation.
-				if ((connection != null) && direction.In<Direction>(0, Direction.Out))
+				if ((connection != null) && direction.In<Direction>(0, Direction.Source))
 				{
 					relationType = RelationTypes.Predecessor;
 					connectedItem = connectedItemVersion;
@@ -97,7 +97,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
 				{
 					IItem elementContainer = behaviour.GetElementContainer(contextItem);
 					connection = elementContainer.GetConnectionItem(connectedItemVersion, connectionType);
-					if ((connection != null) && direction.In<Direction>(0, Direction.Out))
+					if ((connection != null) && direction.In<Direction>(0, Direction.Source))
 					{
 						relationType = RelationTypes.Predecessor;
 						connectedItem = connectedItemVersion;

@@ -11,6 +11,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         None,
         Vertical,
         Horizontal,
-        Both
+        Both,
+        // Fixed shapes drawn above all others.
+        Foreground,
+        // Fixed shapes drawn below the others; Default sorts with them.
+        Background,
+        Default
     }
 }

@@ -62,7 +62,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
             _direction = settings.TryGetValue("Direction", out var keyValueSetting)
                 ? keyValueSetting.GetValue<Direction>()
-                : Method.Direction.Input;
+                : Method.Direction.Target;
 
             _mapToContainer = settings.TryGetValue("MapToContainer", out keyValueSetting) &&
                               keyValueSetting.ValueToBool();
