@@ -132,7 +132,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 // Loaded lazily on the first run rather than in the constructor, so that the
                 // storage of the first entity is the one searched.
                 _tags = storage.FindEntities<IItem>
-                    (null, "OTX_TAG".YieldThis(), null, null, null, null, PermissionType.READ | PermissionType.EXECUTE).ToList();
+                    (null, "OTX_TAG".YieldThis(), null, null, null, null, PermissionType.ShowElement | PermissionType.OpenElement).ToList();
                 if(_tags.IsNotEmpty())
                 {
                     options?.EventLog?.LogInformation(0, "{InfoMessage} {Tags}", INFO__RUN_WITH_EXISTING_TAGS,

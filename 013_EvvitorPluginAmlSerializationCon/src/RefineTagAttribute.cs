@@ -125,7 +125,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         {
             var changed = false;
             // Only the latest tag entries the caller may read are searched.
-            var entities = storage.FindEntities(StorageUtility.YieldThis("OTX_TAG"), null, LastVersionStrategy.DoNotDetect, PermissionType.Read);
+            var entities = storage.FindEntities(StorageUtility.YieldThis("OTX_TAG"), null, LastVersionStrategy.DoNotDetect, PermissionType.ShowElement);
             var defaultDataCulture = this._context?.DefaultDataCulture;
 
             foreach (var refinement in this._refinements)

@@ -95,7 +95,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
             {
                 // Even typeNumber gives Open and odd gives Read. This is the fastest-changing
                 // digit, so neighbouring files differ only in permission.
-                PermissionType permissionType = (typeNumber % PERMISSION_TYPE_COUNT) == 0 ? PermissionType.Open : PermissionType.Read;
+                PermissionType permissionType = (typeNumber % PERMISSION_TYPE_COUNT) == 0 ? PermissionType.OpenElement : PermissionType.ShowElement;
                 // The integer always round-trips through its string, so TryParse always succeeds.
                 // Only the parity of typeNumber / 2 decides: even gives IItem, odd leaves
                 // entityTypes null with no type restriction.
@@ -162,7 +162,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                 //but permissions and cultures only need a state of the common command variables (namely culture, state, entity) 
                 //yet they werent tested when type and kind state remains like page, filter
                 FindArgsBuilder findArgsBase = new FindArgsBuilder().OrderBy(orderBy)
-                    .WithPaging(permissionType == PermissionType.Read && (itemKinds.Count() == 1) ? paging : null)
+                    .WithPaging(permissionType == PermissionType.ShowElement && (itemKinds.Count() == 1) ? paging : null)
                     .AppendEntityTypes(entityTypes)
                     .Filter(filter)
                     .WithCulture(culture)

@@ -91,7 +91,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
             {
 
                 // Even typeNumber gives Open and odd gives Read.
-                PermissionType permissionType = (typeNumber % 2) == 0 ? PermissionType.Open : PermissionType.Read;
+                PermissionType permissionType = (typeNumber % 2) == 0 ? PermissionType.OpenElement : PermissionType.ShowElement;
                 // TryParse of an integer's own string always succeeds. Even typeNumber / 2 selects
                 // IItem, and odd leaves null with no type restriction.
                 IEnumerable<Type> entityTypes = Int32.TryParse(typeNumber / 2 + String.Empty, out var result) && ((result % 2) == 0)

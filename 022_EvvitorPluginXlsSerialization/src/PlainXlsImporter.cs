@@ -294,7 +294,7 @@ namespace Evvitor.Plugin.XlsSerialization
 						{
 							// Takes the first item of the root type that is readable. If several
 							// exist, the order returned by the search decides which one is used.
-							rootItem = StorageFindEntitiesUtility.FindEntities(Storage, new[] {rootItemType}, null, LastVersionStrategy.DoNotDetect, PermissionType.Read).OfType<IItem>().FirstOrDefault();
+							rootItem = StorageFindEntitiesUtility.FindEntities(Storage, new[] {rootItemType}, null, LastVersionStrategy.DoNotDetect, PermissionType.ShowElement).OfType<IItem>().FirstOrDefault();
 							if (rootItem == null)
 							{
 								LogWarning(Resources.MSG_NO_ROOT_ITEM_FOUND, rootItemType);

@@ -979,7 +979,7 @@ namespace Evvitor.Plugin.XlsSerialization
 			stopwatch.Start();
 
 			// For editor views the original token is used; other views use the adjusted token.
-			ContextToken contextToken = adjustedContextToken.FacetView.Type == FacetViewType.EDITOR ? originalContextToken : adjustedContextToken;	// Use the original context token in case of a historical facet view
+			ContextToken contextToken = adjustedContextToken.FacetView.Type == FacetViewType.DiagramEditor ? originalContextToken : adjustedContextToken;	// Use the original context token in case of a historical facet view
 
 			ProxyBase baseProxy = null;
 			var selectedEntity = Selection.FirstOrDefault();
@@ -1151,7 +1151,7 @@ namespace Evvitor.Plugin.XlsSerialization
 							if (value is LinksValue linksValue)
 							{
 								var groupItem = property.GroupItem as Attribute;
-								if (groupItem?.Format == DisplayFormat.COMMA_SEPARATED_LIST)
+								if (groupItem?.Format == DisplayFormat.CommaSeparatedList)
 								{
 									value = string.Join("; ", linksValue.Links.Select(l => l.Locator ?? ""));
 								}

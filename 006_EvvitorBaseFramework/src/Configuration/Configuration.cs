@@ -79,7 +79,15 @@ namespace Evvitor.Base.Framework.Configuration
     /// <summary>
     /// Shows the 2 fields for change of the user password.
     /// </summary>
-    ChangePassword = 6
+    ChangePassword = 6,
+
+    FullWidth = 7,
+
+    Grid = 8,
+
+    ImageLinkCollection = 9,
+
+    CommaSeparatedList = 10
   }
 
   public interface IAttributeComparerPlugin

@@ -364,7 +364,7 @@ namespace Evvitor.Plugin.Document.Importer
                 var diagramDisplayType = diagramObject.DisplayType;
                 var facet = token.Context.Rules.DetermineFacetByEntityType(diagramDisplayType);
                 var orphansFacetView = facet.Type.OrphansView;
-                var tableFacetView = facet.Type.FacetViewsByType[FacetViewType.Workbench].FirstOrDefault();
+                var tableFacetView = facet.Type.FacetViewsByType[FacetViewType.Table].FirstOrDefault();
                 var releaseBehaviour = token.Context.Behaviours.ReleaseBehaviour;
                 var cett = releaseBehaviour.GetReleaseCycleElementType(diagramDisplayType);
                 var content = cett.VersionType;

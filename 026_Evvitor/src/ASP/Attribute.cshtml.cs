@@ -2724,7 +2724,7 @@ WriteLiteral(" />\r\n");
             
             #line 267 "D:\GitAllProjects\base.plugin\Evvitor.Web.Plugin.Base\Areas\BasePlugin\Views\Details\Attribute.cshtml"
         
-                    if (format == Evvitor.Base.Framework.Configuration.DisplayFormat.Password)
+                    if (format == Evvitor.Base.Framework.Configuration.DisplayFormat.ChangePassword)
                     {
             
             #line default

@@ -44,7 +44,7 @@ namespace ASP
     var culture = WebApplication.Current.StorageContext.Method;
     var maxInputLength = 1024 * 512;
 
-    var clazz=Model.Format==DisplayFormat.Full?"PZ-Details-Full-Width":string.Empty;
+    var clazz=Model.Format==DisplayFormat.FullWidth?"PZ-Details-Full-Width":string.Empty;
     var clazz2 = Model.GetApplicationAttributeDataType() == AttributeDataType.Html
         || Model.GetApplicationAttributeDataType() == AttributeDataType.MultiLineText
         || (Model.GetApplicationAttributeDataType() == AttributeDataType.CombinedValue 
@@ -112,7 +112,7 @@ namespace ASP
 
             
             #line 34 "..\..\Areas\BasePlugin\Views\Details\ApplicationAttribute.cshtml"
-    if (format != DisplayFormat.Full)
+    if (format != DisplayFormat.FullWidth)
     {
 
             

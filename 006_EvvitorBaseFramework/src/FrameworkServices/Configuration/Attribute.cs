@@ -103,7 +103,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
         {
             // LabelValue prefixes the localized name; other formats return only the value, which
             // may be null or blank.
-            if (Format == DisplayFormat.LabelValue)
+            if (Format == DisplayFormat.TitleValue)
             {
                 var value = StorageUtility.GetAttributeValueForDisplay(proxy.PrimaryEntity, Key, null, null, AsPlainText, MaxLength);
                 return !string.IsNullOrWhiteSpace(value) ? $"{this.GetLocalizedDisplayName(proxy.Storage)}: {value}" : null;

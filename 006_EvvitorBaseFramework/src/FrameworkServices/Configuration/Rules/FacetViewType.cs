@@ -53,5 +53,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
 		Breadcrumb              = 1 << 23 | Hierarchical,
 		Blank					= 1 << 24 | SingleItem,
 		Document				= 1 << 25 | Hierarchical,
+		Header					= 1 << 26 | SingleItem,
+		AdvancedDialog			= 1 << 27 | SingleItem,
 	}
 }

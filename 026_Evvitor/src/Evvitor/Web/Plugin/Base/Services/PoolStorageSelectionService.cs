@@ -42,7 +42,7 @@ namespace Evvitor.Web.Plugin.Base.Services
             if (storageCollectionStorage == null || storageCollection == null || !storageCollection.IsValid)
                 return false;
 
-            IEnumerable<IItem> tenants = StorageFindEntitiesUtility.FindEntities<IItem>(storageCollectionStorage, null, new[] { "OTX_STORAGE" }, null, null, null, null, PermissionType.Read);
+            IEnumerable<IItem> tenants = StorageFindEntitiesUtility.FindEntities<IItem>(storageCollectionStorage, null, new[] { "OTX_STORAGE" }, null, null, null, null, PermissionType.ShowElement);
 
             foreach (var tenant in tenants)
             {

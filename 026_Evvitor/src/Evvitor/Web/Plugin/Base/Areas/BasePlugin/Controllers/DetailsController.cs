@@ -364,7 +364,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 {
                     continue;
                 }
-                if (selection.FacetView.Type == FacetViewType.Detail && dialogDisplayMode.MapToEditorMode && dialogDisplayMode.IsReadOnly(selection.Token, dialogDisplayMode.GetProxy(selection)))
+                if (selection.FacetView.Type == FacetViewType.PropertyGrid && dialogDisplayMode.MapToEditorMode && dialogDisplayMode.IsReadOnly(selection.Token, dialogDisplayMode.GetProxy(selection)))
                 {
                     opResults.TryAdd(actionDefinitionImplementation, new OperationDataResult<bool>(false, OperationResultType.Success));
                 }
@@ -1038,7 +1038,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 }
             }
 
-            var isDetail = selection?.FacetView.Type == FacetViewType.Detail;
+            var isDetail = selection?.FacetView.Type == FacetViewType.PropertyGrid;
 
             var differingGroupKeysSet = new HashSet<string>(differingGroupKeysEnumerable);
 

@@ -203,7 +203,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             var proxy = dataSource.GetProxy(selection);
             return OperationResultUtility.SetType(result, OperationResultType.Success)
                 .SerializeToJson(((IDictionary<string, object>)dataSource.GetValues(selection.Token, proxy,
-                    selection.FacetView.Type.In(FacetViewType.DiagramTreePicker, FacetViewType.DiagramDropdownPicker) ? "Intended unavailable group name" : null,
+                    selection.FacetView.Type.In(FacetViewType.SelectionTreeList, FacetViewType.List) ? "Intended unavailable group name" : null,
                     true)).YieldThis(), selection.Token);
         }
         #endregion

@@ -381,7 +381,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 							selectableElementTypes = selectableElementTypes.Trim(',');
 							selectableElementTypes = selectableElementTypes + "]";
 
-							string info = Enum.GetName(typeof(FacetViewType), FacetViewType.RelatedTableEditor);
+							string info = Enum.GetName(typeof(FacetViewType), FacetViewType.Related);
 							string facetName = selection.Facet.Type.Name;
 							string facetView = selection.FacetView.Key;
 
@@ -391,7 +391,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 							// information JSON; a null list serializes as null.
 							var jsonSerializerSettings = new JsonSerializerSettings() { ContractResolver = new CamelCasePropertyNamesContractResolver() };
 							string serializedAvailableFacetViews = JsonConvert.SerializeObject(availableFacetViews, jsonSerializerSettings);
-							if (selection.FacetView.Type == FacetViewType.RelatedItemsList)
+							if (selection.FacetView.Type == FacetViewType.Related)
 							{
 								string container = "<div ng-repeat-start='relatedItem in row.entity[col.colDef.field].ItemsSource'></div><span ng-if='relatedItem.ChildAdaptersCount == 0' class='PZ-Details-LinkList-Text'>{{relatedItem.ExtendedInfo}}</span><li ng-repeat='childItem in relatedItem.ChildAdapters'><span class='PZ-Details-LinkList-Text'>{{childItem.ExtendedInfo}}</span></li><div ng-repeat-end=''></div>";
 								c.cellTemplate = "<div tabindex=\"-1\" class=\"ui-grid-cell-contents\"><ul class='PZ-Details-LinkList PZ-Details-LinkList-Root'>" + container + "</ul></div>";

@@ -53,7 +53,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
         public bool IsEditorDisabled =>
             ApplicationRole != Role.Architect && WebApplication.CurrentRole != Role.Architect ||
             Token.FacetView.DataSource.MapToEditorMode ||
-            !Token.FacetView.Type.In(FacetViewType.ApprovedDocument, FacetViewType.ObsoleteDocument) ||
+            !Token.FacetView.Type.In(FacetViewType.Document) ||
             Token.FacetView.RoleFilters.Any(x => x.Role == Role.Architect) ||
             !(Group?.IsValidByRoles(Group?.RoleFilters?.Any(rf => rf.IsReadOnly) ?? false, false) ?? false);
 
