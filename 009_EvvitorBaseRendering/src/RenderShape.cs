@@ -655,7 +655,7 @@ namespace Evvitor.Base.Rendering
         Type = type;
         Port = AttributeDisplayPort.None;
         OrderNum = 0;
-        Alignment = AttributeDisplayAlignment.LeftBottom;
+        Alignment = AttributeDisplayAlignment.Left;
         DisplayFlags = AttributeDisplayFlags.ValueAsText;
         FontStyleKey = null;
         Offset = PointF.Empty;

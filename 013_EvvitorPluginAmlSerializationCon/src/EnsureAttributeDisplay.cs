@@ -35,7 +35,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 // null font key and type.
                 _alignment = settings.TryGetValue("Alignment", out var setting)
                     ? setting.ValueToEnum<AttributeDisplayAlignment>()
-                    : AttributeDisplayAlignment.TopLeft;
+                    : AttributeDisplayAlignment.Left;
                 _displayFlags = settings.TryGetValue("DisplayFlags", out setting)
                     ? setting.ValueToEnum<AttributeDisplayFlags>()
                     : AttributeDisplayFlags.TypeName;

@@ -76,7 +76,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 this._protocolGroup = operationSetting.TryGetValue("ProtocolGroup", out value) ? value.GetValue<string>() : "Check validity";
                 this._protocolClassification = operationSetting.TryGetValue("ProtocolClassification", out value) ? value.GetValue<string>() : "ProtocolEntity";
                 this._protocolPrefix = operationSetting.TryGetValue("ProtocolPrefix", out value) ? value.GetValue<string>() : string.Empty;
-                this._mode = operationSetting.TryGetValue("Mode", out value) ? value.ValueToEnum<ConversionMode>() : ConversionMode.Default;
+                this._mode = operationSetting.TryGetValue("Mode", out value) ? value.ValueToEnum<ConversionMode>() : ConversionMode.RunBeforeNestedOperations;
                 this._evaluationType = operationSetting.TryGetValue("EvaluationType", out value) ? value.GetValue<string>() : "LinkedShapes";
                 // A missing ItemTypes or ShapeTypes setting leaves the set null, and Run treats
                 // null the same as an empty set, meaning no filtering.
@@ -171,14 +171,14 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         {
             // In OR_Export mode a match suppresses the report, so only diagrams without any
             // relevant item are logged.
-            if (this._mode == ConversionMode.OR_Export && collection != null && !collection.IsEmpty())
+            if (this._mode == ConversionMode.RequireNestedOperationResults && collection != null && !collection.IsEmpty())
             {
                 return;
             }
 
             // In NOT_Export mode only diagrams with at least one relevant item are logged; any
             // other mode reports every diagram it reaches.
-            if (this._mode == ConversionMode.NOT_Export)
+            if (this._mode == ConversionMode.NoneNestedOperationResults)
             {
                 if (collection == null || collection.IsEmpty())
                 {
@@ -228,12 +228,12 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         {
             // This uses the same mode rules as the item check: OR_Export logs only when no
             // relevant shape exists, NOT_Export logs only when one does.
-            if (this._mode == ConversionMode.OR_Export && collection != null && !collection.IsEmpty())
+            if (this._mode == ConversionMode.RequireNestedOperationResults && collection != null && !collection.IsEmpty())
             {
                 return;
             }
 
-            if (this._mode == ConversionMode.NOT_Export)
+            if (this._mode == ConversionMode.NoneNestedOperationResults)
             {
                 if (collection == null || collection.IsEmpty())
                 {
@@ -281,12 +281,12 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         {
             // This uses the same mode rules as for diagrams, applied to the item's filtered
             // placements.
-            if (this._mode == ConversionMode.OR_Export && collection != null && !collection.IsEmpty())
+            if (this._mode == ConversionMode.RequireNestedOperationResults && collection != null && !collection.IsEmpty())
             {
                 return;
             }
 
-            if (this._mode == ConversionMode.NOT_Export)
+            if (this._mode == ConversionMode.NoneNestedOperationResults)
             {
                 if (collection == null || collection.IsEmpty())
                 {

@@ -1845,14 +1845,14 @@ namespace Evvitor.Plugin.XlsSerialization
 			ReleaseCycleBehaviourBase releaseBehaviour = ContextToken.Context.Behaviours.ReleaseBehaviour;
 			switch (mappingType)
 			{
-				case RelationMappingType.ContainerToContainer:
+				case RelationMappingType.ContainerToContainerConnection:
 					cxnSource = releaseBehaviour.GetElementContainer(source);
 					cxnTarget = releaseBehaviour.GetElementContainer(target);
 					break;
-				case RelationMappingType.ContainerToVersion:
+				case RelationMappingType.ContainerToItemConnection:
 					cxnSource = releaseBehaviour.GetElementContainer(source);
 					break;
-				case RelationMappingType.VersionToContainer:
+				case RelationMappingType.ItemToContainerConnection:
 					cxnTarget = releaseBehaviour.GetElementContainer(target);
 					break;
 			}

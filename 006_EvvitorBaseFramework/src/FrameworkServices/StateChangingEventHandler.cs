@@ -53,7 +53,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
             // Only an automatic-mode transition whose target state equals the input string is
             // accepted; a non-string input never matches.
-            var result = releaseCycle.GetUserTransitions(entity, user, ReleaseCycleTransitionExecutionMode.Automatic).FirstOrDefault(t => t.TargetState == inputValue as string);
+            var result = releaseCycle.GetUserTransitions(entity, user, ReleaseCycleTransitionExecutionMode.Auto).FirstOrDefault(t => t.TargetState == inputValue as string);
             if (result == null)
             {
                 return oldValue;

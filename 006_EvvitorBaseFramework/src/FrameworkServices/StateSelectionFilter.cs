@@ -51,7 +51,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             // None; Distinct lists a state shared by several transitions only once.
             var filteredKeys = releaseType.OrderedTransitions
                 .Select(t => releaseBehaviour.Transitions[t.Key])
-                .Where(t => t.ExecutionMode != ReleaseCycleTransitionExecutionMode.None)
+                .Where(t => t.ExecutionMode != ReleaseCycleTransitionExecutionMode.Manual)
                 .SelectMany(t => StorageUtility.Yield(t.SourceState, t.TargetState))
                 .Distinct();
 

@@ -434,6 +434,31 @@ namespace Evvitor.Base.Framework.Method
 		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> whose value is secret and is not shown in the history.
 		/// </summary>
 		SecretAttributeInHistory = 1 << 13,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> that holds a collection.
+		/// </summary>
+		Collection = 1 << 14,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> that holds a collection kept by the system.
+		/// </summary>
+		MechanicCollection = 1 << 15,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> whose kind is provided by the entity type's attribute kind provider.
+		/// </summary>
+		Custom = 1 << 16,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> that holds several values.
+		/// </summary>
+		MultiValue = 1 << 17,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> that summarizes the count of entities.
+		/// </summary>
+		EntityCountSummary = 1 << 18,
 	}
 
 	/// <summary>
@@ -570,6 +595,16 @@ namespace Evvitor.Base.Framework.Method
 		/// Represents an <see cref="IShapeType"/> that relates a <see cref="Connection"/> between <see cref="LaneRelevantCorona"/>s placed on different lanes.
 		/// </summary>
 		LaneRelevantCoronaConnection = Connection | 1ul << 35,
+
+		/// <summary>
+		/// Represents an <see cref="IShapeType"/> that stands for a connection coming into a lane from outside the diagram.
+		/// </summary>
+		VirtualConnectionIn = 1ul << 36,
+
+		/// <summary>
+		/// Represents an <see cref="IShapeType"/> that stands for a connection leaving a lane to outside the diagram.
+		/// </summary>
+		VirtualConnectionOut = 1ul << 37,
 	}
 
 	/// <summary>

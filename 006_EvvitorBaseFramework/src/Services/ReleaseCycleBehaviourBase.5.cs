@@ -60,7 +60,7 @@ namespace Evvitor.Base.Framework.Services
                 switch (t.ExecutionMode)
                 {
                     case ReleaseCycleTransitionExecutionMode.Manual:
-                    case ReleaseCycleTransitionExecutionMode.Automatic:
+                    case ReleaseCycleTransitionExecutionMode.Auto:
                         break;
                     default:
                         // Manual and automatic transitions are always offered; any other execution

@@ -1207,7 +1207,7 @@ namespace Evvitor.Base.Rendering.CustomRenderer
                                 ILabel label = simpleRectangle.CreateLabel();
 
                                 label.Port = AttributeDisplayPort.Center;
-                                label.Alignment = AttributeDisplayAlignment.C;
+                                label.Alignment = AttributeDisplayAlignment.Center;
                                 label.Rotation = 0;
                                 label.Font = _headerFont;
                                 label.PlainText = (isVerticalLayout ? col : row).GetDisplayName(culture, isVerticalLayout);

@@ -238,7 +238,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
             // corner of the lane.
             var adsp = shape.Storage.CreateTransientAttributeDisplay(shape, "AT_NAME");
             adsp.DisplayFlags = AttributeDisplayFlags.TypeName;
-            adsp.Alignment = AttributeDisplayAlignment.OutsideTopLeft;
+            adsp.Alignment = AttributeDisplayAlignment.Left;
             adsp.Port = AttributeDisplayPort.NorthWest;
 
             if (adsp is IAttributeDisplay2 adsp2)

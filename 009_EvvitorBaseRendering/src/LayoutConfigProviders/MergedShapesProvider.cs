@@ -621,7 +621,7 @@ public class MergedShapesProvider : IShapesProvider, IDiagramHash
             COMPARISON_SYMBOL_ATTRIBUTE_TYPE) as IAttributeDisplay2;
         attributeDisplay.Port = AttributeDisplayPort.Center;
         attributeDisplay.OrderNum = 0;
-        attributeDisplay.Alignment = AttributeDisplayAlignment.Lines;
+        attributeDisplay.Alignment = AttributeDisplayAlignment.Left;
         attributeDisplay.DisplayFlags = AttributeDisplayFlags.Image;
         attributeDisplay.FontStyleKey = null;
         attributeDisplay.Offset = new PointF(-25, 25);

@@ -265,7 +265,7 @@ namespace Evvitor.Base.Rendering.Layouters
                 shape.SetAttributeValue("application/x-attribute.keys", CultureInfo.CurrentCulture, keysText);
                 IAttributeDisplay textDisplay = shape.Storage.CreateTransientAttributeDisplay(shape, "application/x-attribute.keys");
                 textDisplay.DisplayFlags = AttributeDisplayFlags.ValueAsText;
-                textDisplay.Alignment = AttributeDisplayAlignment.LeftTop;
+                textDisplay.Alignment = AttributeDisplayAlignment.Left;
                 textDisplay.Port = AttributeDisplayPort.Low | AttributeDisplayPort.Center | AttributeDisplayPort.High;
                 textDisplay.FontStyle = fontStyle;
                 SizeF textSize = CalculateTextSize(fontStyle, new SizeF(shape.Size.Width - basePadding.X, 0), keysText);

@@ -159,8 +159,8 @@ namespace Evvitor.Base.Rendering.Layouters
       }
       else
       {
-        headerPlaneType = PlaneTypes.LaneHeader;
-        bodyPlaneType = PlaneTypes.LaneBody;
+        headerPlaneType = PlaneTypes.Header;
+        bodyPlaneType = PlaneTypes.Body;
       }
 
       shapeWithPlaneTypeProp.PlaneType = isHeader ? headerPlaneType : bodyPlaneType;

@@ -74,9 +74,9 @@ namespace Evvitor.Web.Services
                 _app = app;
                 // These callbacks fire on workflow threads, so State can change after Run has
                 // returned.
-                _app.Idle = (s) => State = WorkflowState.Waiting;
-                _app.Aborted = (s) => State = WorkflowState.Failed;
-                _app.Completed = (s) => State = WorkflowState.Successful;
+                _app.Idle = (s) => State = WorkflowState.Idle;
+                _app.Aborted = (s) => State = WorkflowState.Aborted;
+                _app.Completed = (s) => State = WorkflowState.Completed;
             }
 
             #endregion Public Constructors
@@ -137,7 +137,7 @@ namespace Evvitor.Web.Services
                 return app.State;
             }
             // Ids that this runtime did not start give Unknown.
-            return WorkflowState.Unknown;
+            return WorkflowState.Idle;
         }
 
         public string StartParallelWorkflow(params Action[] actions)

@@ -11,6 +11,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		DefaultHeader        = 0x04,
 		DefaultBody          = 0x08,
 		SupplementalHeader   = 0x10,
-		SupplementalBody     = 0x20
+		SupplementalBody     = 0x20,
+		PoolPlane            = 0x40,
+		ChoreographyPoolPlaneInfo = 0x80
 	}
 }

@@ -36,7 +36,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Constraints {
       _settings = settings;
       Base.Framework.Configuration.KeyValueSetting setting;
       // A missing or unparsable kind falls back to Entity.
-      _attributeKindType = (settings.TryGetValue("AttributeKindType", out setting) && KindType.TryParse(setting.Value, out KindType result)) ? result : KindType.Entity;
+      _attributeKindType = (settings.TryGetValue("AttributeKindType", out setting) && KindType.TryParse(setting.Value, out KindType result)) ? result : KindType.Mandatory;
     }
     #endregion
 

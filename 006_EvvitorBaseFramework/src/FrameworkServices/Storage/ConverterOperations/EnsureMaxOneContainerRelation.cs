@@ -45,7 +45,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                     ChildType = t.VersionType,
                     MappingType = MethodHelper.FindEntityType(Context.Method, t.VersionType) is IItemType
                         ? RelationMappingType.Item
-                        : RelationMappingType.Entity,
+                        : RelationMappingType.Item,
                     IsReverse = false,
                     MappingEntityType = Context.Behaviours.ReleaseBehaviour.ContainerRelationType
                 });
@@ -63,7 +63,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                     ChildType = t.VersionType,
                     MappingType = MethodHelper.FindEntityType(Context.Method, t.VersionType) is IItemType
                         ? RelationMappingType.Item
-                        : RelationMappingType.Entity,
+                        : RelationMappingType.Item,
                     IsReverse = false,
                     MappingEntityType = Context.Behaviours.ReleaseBehaviour.ContainerRelationType
                 });

@@ -343,7 +343,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
             // Only manual and scheduled transitions can be run here; one whose key is not among
             // them for the entity's current state is rejected.
-            var transition = validatedContext.Behaviours.ReleaseBehaviour.GetTransitions(entity, ReleaseCycleTransitionExecutionMode.Manual, ReleaseCycleTransitionExecutionMode.Scheduled).FirstOrDefault(t => t.Key == transitionKey);
+            var transition = validatedContext.Behaviours.ReleaseBehaviour.GetTransitions(entity, ReleaseCycleTransitionExecutionMode.Manual, ReleaseCycleTransitionExecutionMode.Auto).FirstOrDefault(t => t.Key == transitionKey);
             if (transition == null)
             {
                 return new JsonNetResult { Data = new OperationResult(OperationResultType.Error, "The transition is not valid for the current state of the element!") };

@@ -230,7 +230,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // instance or on a selection.
             IEntity selectedEntity = StorageUtility.LoadByOriginKey<IEntity>(validatedContext.Storage, selectedOriginKey);
 
-            IEnumerable<ReleaseCycleTransition> transitions = validatedContext.Behaviours.ReleaseBehaviour.GetTransitions(selectedEntity, ReleaseCycleTransitionExecutionMode.InteractiveSingleInstance, ReleaseCycleTransitionExecutionMode.InteractiveSelection);
+            IEnumerable<ReleaseCycleTransition> transitions = validatedContext.Behaviours.ReleaseBehaviour.GetTransitions(selectedEntity, ReleaseCycleTransitionExecutionMode.Internal);
             IMethod method = validatedContext.Method;
             var result = new JsonNetResult
             {

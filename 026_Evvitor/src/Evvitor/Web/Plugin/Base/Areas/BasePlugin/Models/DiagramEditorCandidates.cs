@@ -813,7 +813,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
             }
 
             //handle navigation candidates
-            if (planeInformation.PlaneType == PlaneTypes.DefaultPlane) //no candidates in hierarchy planes
+            if (planeInformation.PlaneType == PlaneTypes.DefaultBody) //no candidates in hierarchy planes
             {
                 candidates = HandleNavigation(selection, render, requestCulture, candidates);
             }
@@ -854,7 +854,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
 
             // Modelling and move-path actions are limited to the default plane. Hierarchy planes
             // offer only the lane-related entries added above.
-            if (planeInformation.PlaneType == PlaneTypes.DefaultPlane)
+            if (planeInformation.PlaneType == PlaneTypes.DefaultBody)
             {
                 AddModellingCandidates(render,
                                        selection,
