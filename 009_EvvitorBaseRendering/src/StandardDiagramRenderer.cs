@@ -1593,7 +1593,7 @@ namespace Evvitor.Base.Rendering
                 // Ensure standard symbols
                 List<IAttributeDisplay> attributeDisplays =
                     RenderingHelper.CreateAttributeDisplays(method, shape.Storage, shape,
-                        AttributeDisplayCreationMode.Standard).ToList();
+                        AttributeDisplayCreationMode.Default).ToList();
 
                 #region
                 // Add implicit condition attributes
@@ -2882,7 +2882,7 @@ namespace Evvitor.Base.Rendering
                                 // 50, symbol 20 px tall give y 125 minus half of 20 px in
                                 // LoMetric.
                                 float symbolX = args.Symbol.Position.X + args.Symbol.Size.Width + 10f;
-                                float symbolY = _currentRenderAssignmentSymbolPort != AssignmentSymbolPort.Right
+                                float symbolY = _currentRenderAssignmentSymbolPort != AssignmentSymbolPort.East
                                     ? args.Symbol.Position.Y + args.Symbol.Size.Height + 10f
                                     : args.Symbol.Position.Y + args.Symbol.Size.Height / 2f - GraphicUtility.ToLoMetric(_currentRenderAssignmentSymbolPixelSize.Height, GraphicUtility.RoundingType.Round) / 2f;
                                 PointF assignmentSymbolPosition = new PointF(symbolX, symbolY);

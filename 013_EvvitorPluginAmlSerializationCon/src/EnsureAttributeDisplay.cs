@@ -117,7 +117,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
             // An existing display is overwritten only when the defaults ask for AlwaysIfMissing
             // creation mode.
-            if (isNew || defaultAttributeDisplay.CreationMode == AttributeDisplayCreationMode.AlwaysIfMissing)
+            if (isNew || defaultAttributeDisplay.CreationMode == AttributeDisplayCreationMode.Force)
             {
                 SetAttributeDisplayFromDefault(method, storage, defaultAttributeDisplay, attr);
 

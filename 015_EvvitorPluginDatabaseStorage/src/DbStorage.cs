@@ -1477,7 +1477,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             foreach (var entity in persistedEntities.Values)
                 RemoveTransientEntity(entity);
 
-            OnStorageChanged(persistedEntities.Select(e => e.Value), StorageChangedAction.Update);
+            OnStorageChanged(persistedEntities.Select(e => e.Value), StorageChangedAction.Store);
         }
 
         /// <summary>
@@ -1791,7 +1791,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             return _cachedEntities.ContainsKey(entityKey);
         }
 
-        internal void OnStorageChanged(IEnumerable<DbEntity> entities, StorageChangedAction action = StorageChangedAction.Update)
+        internal void OnStorageChanged(IEnumerable<DbEntity> entities, StorageChangedAction action = StorageChangedAction.Store)
         {
             StorageChanged?.Invoke(this, new StorageChangedEventArgs(action, entities));
         }

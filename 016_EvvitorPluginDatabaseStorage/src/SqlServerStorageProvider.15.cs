@@ -144,7 +144,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             }
         }
 
-        private void UpdateSchemaIfNeeded(DbConfiguration configuration, DbConfiguration.Mode mode = DbConfiguration.Mode.Normal)
+        private void UpdateSchemaIfNeeded(DbConfiguration configuration, DbConfiguration.Mode mode = DbConfiguration.Mode.Open)
         {
             // Scripts are split into batches on "GO" at the start of a line, in any letter case,
             // because the server rejects GO inside a command. Empty pieces are skipped. Each batch

@@ -327,7 +327,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                     var dbConfig = storage.Configuration;
                     // If the schema cannot be applied, the storage is closed and null is returned.
                     // Callers such as DeleteStorage treat null as failure.
-                    UpdateSchemaIfNeeded(dbConfig, DbConfiguration.Mode.ApplyOnly);
+                    UpdateSchemaIfNeeded(dbConfig, DbConfiguration.Mode.InfoOnly);
                 }
                 catch (SqlException ex)
                 {

@@ -598,7 +598,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 var systemSpecificConnection = new DbConfiguration(
                     this,
                     connectionString,
-                    DbConfiguration.Mode.AllowModifications);
+                    DbConfiguration.Mode.Open);
 
                 using (new ImpersonationScope(
                     systemSpecificConnection.ImpersonationDomain,
@@ -744,7 +744,7 @@ namespace Evvitor.Plugin.DatabaseStorage
 
                 // The schema is created or upgraded only after the new database accepts
                 // connections.
-                this.UpdateSchemaIfNeeded(configuration, DbConfiguration.Mode.AllowSchemaUpgrade);
+                this.UpdateSchemaIfNeeded(configuration, DbConfiguration.Mode.Open);
                 return true;
             }
             catch (Exception exception)

@@ -363,15 +363,15 @@ namespace Evvitor.Plugin.XlsSerialization
                     // preference means "auto".
                     if (configuration.PreferChangesFrom == PreferChangesFrom.Storage)
                     {
-                        storageCopyOptions.OriginalStorageChangeMode = StorageCopyOptions.ChangeMode.Never;
+                        storageCopyOptions.OriginalStorageChangeMode = StorageCopyOptions.ChangeMode.PreferChangesInTargetStorage;
                     }
                     else if (configuration.PreferChangesFrom == PreferChangesFrom.Excel)
                     {
-                        storageCopyOptions.OriginalStorageChangeMode = StorageCopyOptions.ChangeMode.Always;
+                        storageCopyOptions.OriginalStorageChangeMode = StorageCopyOptions.ChangeMode.PreferChangesInSourceStorage;
                     }
                     else
                     {
-                        storageCopyOptions.OriginalStorageChangeMode = StorageCopyOptions.ChangeMode.Auto;
+                        storageCopyOptions.OriginalStorageChangeMode = StorageCopyOptions.ChangeMode.PreferChangesInSourceStorage;
                     }
                     LogInformation(BaseResources.Info_NumberOfEntitiesToUpdateAttributes, excelFileImportConfiguration.ChangedEntities.Values.Count);
                     StorageCopyUtility.CopyTo(excelFileImportConfiguration.ToCopyDataStorage, ContextToken.Context.Storage, storageCopyOptions);

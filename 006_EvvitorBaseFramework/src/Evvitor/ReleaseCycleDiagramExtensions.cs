@@ -112,7 +112,7 @@ namespace Evvitor
                 IShape? itemShape = null;
 
                 var constraintInItem = releaseCycleDiagram.Storage.CreateTransientItem(ItemKind.OBJ);
-                constraintInItem.Type = constraintOperator == ConstraintOperator.AND ? "OTX_RULE_AND_RCD" : "OTX_RULE_OR_RCD";
+                constraintInItem.Type = constraintOperator == ConstraintOperator.All ? "OTX_RULE_AND_RCD" : "OTX_RULE_OR_RCD";
                 constraintInItem.SetAttributeValue("application/x-attribute.readonly-context", ReadOnlyContext.All);
 
                 // The opening AND/OR rule is chained after the current leaf and takes layer max +
@@ -158,7 +158,7 @@ namespace Evvitor
                 // The closing rule has the same operator as the opening one. Because it is placed
                 // after the items, it gets the next layer above them.
                 var constraintOutItem = releaseCycleDiagram.Storage.CreateTransientItem(ItemKind.OBJ);
-                constraintOutItem.Type = constraintOperator == ConstraintOperator.AND ? "OTX_RULE_AND_RCD" : "OTX_RULE_OR_RCD";
+                constraintOutItem.Type = constraintOperator == ConstraintOperator.All ? "OTX_RULE_AND_RCD" : "OTX_RULE_OR_RCD";
                 constraintOutItem.SetAttributeValue("application/x-attribute.readonly-context", ReadOnlyContext.All);
 
                 if (AddReleaseCycleDiagramShape(releaseCycleDiagram, constraintOutItem, out constraintInShape))

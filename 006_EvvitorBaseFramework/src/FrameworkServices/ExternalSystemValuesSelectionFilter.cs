@@ -36,7 +36,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
             _endpointUrl = value.Value;
 
-            _endpointMethod = settings.TryGetValue("EndpointMethod", out value) ? value.ValueToEnum<HttpVerbs>() : HttpVerbs.POST;
+            _endpointMethod = settings.TryGetValue("EndpointMethod", out value) ? value.ValueToEnum<HttpVerbs>() : HttpVerbs.Post;
             _endpointHeaders = settings.TryGetValue("EndpointHeaders", out value) ? value.Value : null;
             _endpointBasicAuthUserName = settings.TryGetValue("EndpointBasicAuthUserName", out value) ? value.Value : null;
             _endpointBasicAuthPassword = settings.TryGetValue("EndpointBasicAuthPassword", out value) ? value.Value : null;

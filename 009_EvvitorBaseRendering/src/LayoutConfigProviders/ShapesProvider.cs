@@ -100,7 +100,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
                                         {
                                             // Attribute displays are created before they are read,
                                             // so the display values exist for hashing.
-                                            RenderingHelper.CreateAttributeDisplays(token.Context.Method, s.Storage, s, AttributeDisplayCreationMode.ContextRelevant);
+                                            RenderingHelper.CreateAttributeDisplays(token.Context.Method, s.Storage, s, AttributeDisplayCreationMode.Default);
 
                                             return s.GetAttributeDisplays(null);
                                         }).

@@ -25,7 +25,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
 
         #region Fields
 
-        private Orientation _orientation = Orientation.TopToBottom;
+        private Orientation _orientation = Orientation.Vertical;
         #endregion
 
         #region IDiagramHash Members

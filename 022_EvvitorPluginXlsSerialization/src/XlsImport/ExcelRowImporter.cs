@@ -157,7 +157,7 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
 
           // Only with PreferChangesFrom.ImportData does a link cell mark the item changed; any
           // other setting leaves processingType as it was.
-          if (!(storageChanged && _configuration.PreferChangesFrom == PreferChangesFrom.Storage) && (_configuration.PreferChangesFrom == PreferChangesFrom.ImportData) && (storageChanged || importdataChanged))
+          if (!(storageChanged && _configuration.PreferChangesFrom == PreferChangesFrom.Storage) && (_configuration.PreferChangesFrom == PreferChangesFrom.Excel) && (storageChanged || importdataChanged))
           {
             processingType = ItemProcessingResult.ItemAttributesChanged;
           }

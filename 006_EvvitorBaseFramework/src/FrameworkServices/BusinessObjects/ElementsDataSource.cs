@@ -282,7 +282,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             var releaseBehaviour = this.Context.Behaviours.ReleaseBehaviour;
             // Without a release behaviour the element counts as removable; with one, only
             // NoDeletion blocks it.
-            return releaseBehaviour == null || releaseBehaviour.CanDelete(token, proxy.PrimaryEntity) != ReleaseCycleBehaviourBase.DeletionMode.NoDeletion;
+            return releaseBehaviour == null || releaseBehaviour.CanDelete(token, proxy.PrimaryEntity) != ReleaseCycleBehaviourBase.DeletionMode.None;
         }
 
         /// <inheritdoc />

@@ -79,7 +79,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
                     //we must also remove versions of the element, because they are only contained by the container
                     toBeOrphanedProxies.UnionWith(
-                        releaseCycleBehaviour.GetVersionEntities(proxy.PrimaryEntity, Rules.Role.Editor, token.Context.Storage.GetSystemUser())
+                        releaseCycleBehaviour.GetVersionEntities(proxy.PrimaryEntity, Role.Editor, token.Context.Storage.GetSystemUser())
                             .Select(
                                 e => ProxyBase.Get(token.Context, e)).ToList());
                 }

@@ -29,7 +29,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         {
             _location = settings.TryGetValue("Location", out var keyValueSetting)
                 ? keyValueSetting.GetValue<ConnectedItemsContext.ShapeLocation>()
-                : ConnectedItemsContext.ShapeLocation.AllShapes;
+                : ConnectedItemsContext.ShapeLocation.Global;
         }
 
         protected override RelatedContextBase GetRelatedContextBase()

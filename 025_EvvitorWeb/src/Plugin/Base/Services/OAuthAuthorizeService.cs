@@ -154,7 +154,7 @@ namespace Evvitor.Web.Plugin.Base.Services
 
             switch (authProvider.GetOAuthProviderKey())
             {
-                case AuthenticationHelper.AuthProviderKey.Linkedin:
+                case AuthenticationHelper.AuthProviderKey.LinkedIn:
                     if (emailClaim?.Issuer != "LinkedIn")
                     {
                         return false;
@@ -162,7 +162,7 @@ namespace Evvitor.Web.Plugin.Base.Services
                     email = emailClaim.Value;
                     return true;
 
-                case AuthenticationHelper.AuthProviderKey.microsoft_account:
+                case AuthenticationHelper.AuthProviderKey.Microsoft:
                     if (emailClaim?.Issuer != "Microsoft")
                     {
                         return false;

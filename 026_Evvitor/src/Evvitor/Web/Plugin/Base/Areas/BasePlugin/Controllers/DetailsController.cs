@@ -692,7 +692,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                             if (releaseCycleElementType.IsVersionEntity(relatedEntity))
                             {
                                 // We are in HelperMode. The contextElement is also in helperMode (normal-mode content is the master selection)
-                                if (!configuration.CheckFilterAccessMode(relatedEntity.Type, FilterAccessMode.Helper, selection.Token.User))
+                                if (!configuration.CheckFilterAccessMode(relatedEntity.Type, FilterAccessMode.Read, selection.Token.User))
                                 {
                                     relatedProxy = ProxyBase.Get(selection.Token.Context, releaseBehaviour.GetElementContainer(relatedEntity));
                                 }
@@ -801,7 +801,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                                     if (releaseCycleElementType.IsVersionEntity(relatedProxy.PrimaryEntity))
                                     {
                                         // We are in HelperMode. The contextElement is also in helperMode (normal-mode content is the master selection)
-                                        if (!relatedContext.CheckFilterAccessMode(relatedProxy.PrimaryEntity.Type, FilterAccessMode.Helper, selection.Token.User))
+                                        if (!relatedContext.CheckFilterAccessMode(relatedProxy.PrimaryEntity.Type, FilterAccessMode.Read, selection.Token.User))
                                         {
                                             var opRes2 = relatedContext.Remove(selection.Token, proxy, ProxyBase.Get(selection.Token.Context, releaseBehaviour.GetElementContainer(relatedProxy.PrimaryEntity)));
                                             tempResults.Add(opRes2);
@@ -945,7 +945,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                             if (releaseCycleElementType.IsVersionEntity(relatedEntity))
                             {
                                 // We are in HelperMode. The contextElement is also in helperMode (normal-mode content is the master selection)
-                                if (!propContext.CheckFilterAccessMode(relatedEntity.Type, FilterAccessMode.Helper, selection.Token.User))
+                                if (!propContext.CheckFilterAccessMode(relatedEntity.Type, FilterAccessMode.Read, selection.Token.User))
                                 {
                                     relatedProxy = ProxyBase.Get(selection.Token.Context, releaseBehaviour.GetElementContainer(relatedEntity));
                                 }
@@ -1065,7 +1065,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     var isReadOnly = dataSource.IsReadOnly(selection.Token, proxy, group);
 
                     var relatedContexts = x.Items.Where(i => i is RelatedContextBase
-                        && !(i is ConnectedItemsContext connectedItemsContext && connectedItemsContext.Location == ConnectedItemsContext.ShapeLocation.FullyIntegrated));
+                        && !(i is ConnectedItemsContext connectedItemsContext && connectedItemsContext.Location == ConnectedItemsContext.ShapeLocation.Global));
                     var hasOnlyReadonlyRelatedContexts = relatedContexts
                         .All(i => i is RelatedContextBase r && !r.IsAlwaysEditable && r.IsReadOnly(selection.Token, proxy));
                     var hasOnlyReadonlyContexts = x.Items
@@ -1090,7 +1090,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     }
 
                     var hasCollectionAttribute = x.Items
-                        .Any(i => i is Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute attribute && attribute.RefreshMode == RefreshModes.CollectionMutators);
+                        .Any(i => i is Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute attribute && attribute.RefreshMode == RefreshModes.All);
 
                     return new
                     {

@@ -127,7 +127,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     ExpansionUriGenerator = (t, p, r) =>
                     {
                         // Versions get no expansion link.
-                        if (r == ProxyBaseSerialization.ProxyBaseJsonAdapter.Settings.ResourceType.Version)
+                        if (r == ProxyBaseSerialization.ProxyBaseJsonAdapter.Settings.ResourceType.Versions)
                             return null;
                         return t.Context.EvvitorWebApiBaseUrl + "rest/facets/" + (p.FacetType ?? proxy.FacetType).ApiName + "/reporting/" + p.PrimaryEntity.OriginKey;
                     },

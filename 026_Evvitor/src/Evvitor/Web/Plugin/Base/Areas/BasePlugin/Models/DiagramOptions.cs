@@ -46,7 +46,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
                 Notification = new ClientNotificationInfo
                     (Resources.OpResult_NumberOfShapesThresholdExceeded
                     , Resources.UI_Label_FurtherInformation, Resources.OpResult_NumberOfShapesThresholdExceeded_Url
-                    , 12000, NotificationType.Info);
+                    , 12000, NotificationType.Information);
 
                 WebApplication.Current?.EventLog?.LogEvent(GetType(), TraceEventType.Warning, 0
                     , Resources.OpResult_NumberOfShapesThresholdExceeded
