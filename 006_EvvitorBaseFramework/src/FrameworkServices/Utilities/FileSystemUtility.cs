@@ -1,6 +1,7 @@
 using System;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.Services;
+using Evvitor.Base.Framework.Utilities;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 {
@@ -33,6 +34,33 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
             locator = path.Substring(separator + ProtocolSeparator.Length);
             return true;
+        }
+
+        /// <summary>
+        /// The protocol path of a locator inside the given protocol, e.g. "Storage://&lt;origin key&gt;".
+        /// </summary>
+        public static string GetProtocolFilename(this IFileProtocol fileProtocol, string locator)
+        {
+            return fileProtocol.Key + ProtocolSeparator + locator;
+        }
+
+        /// <summary>
+        /// The protocol path of a link: its locator when it names no protocol, null without a link or
+        /// when its protocol is not registered.
+        /// </summary>
+        public static string GetProtocolFilename(this FileProtocols fileProtocols, Link link)
+        {
+            if (link == null)
+            {
+                return null;
+            }
+
+            if (string.IsNullOrWhiteSpace(link.FileProtocolKey))
+            {
+                return link.Locator;
+            }
+
+            return fileProtocols != null && fileProtocols.TryGetProtocol(link.FileProtocolKey, out var fileProtocol) ? fileProtocol.GetProtocolFilename(link.Locator) : null;
         }
     }
 }

@@ -678,6 +678,15 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         }
 
         /// <summary>
+        /// Whether the entity's invariant value of the attribute type equals the given value, e.g. a version's
+        /// state attribute and one state key.
+        /// </summary>
+        public static bool MatchEntityAttributeValues(this IEntity entity, string type, string value)
+        {
+            return string.Equals(entity.GetAttributeValue<string>(type), value, StringComparison.Ordinal);
+        }
+
+        /// <summary>
         /// Gets the attribute value for display.
         /// </summary>
         /// <param name="entity">The entity.</param>

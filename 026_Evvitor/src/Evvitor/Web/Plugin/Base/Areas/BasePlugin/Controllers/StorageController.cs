@@ -228,7 +228,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                                 .SerializeToJson();
                     }
 
-                    IShape sourceTargetShape = itemdata.Predictable == DiagramEditorCandidate.DiagramEditorPredictable.False ? itemdata.SourceShape: itemdata.TargetShape;
+                    IShape sourceTargetShape = itemdata.Predictable == DiagramEditorCandidate.PredictableShape.Source ? itemdata.SourceShape: itemdata.TargetShape;
                     ShapeHelper.CopyLaneRelevantCoronaShapes(sourceTargetShape, selection.Token.Context, selection.Token.Role, selection.Token.User, shapeAdded.HierarchicalShape);
                     ShapeHelper.CopyPoolRelevantInfos(sourceTargetShape, selection.Token, shapeAdded);
 
