@@ -45,16 +45,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         }
 
         /// <summary>
-        /// The protocol path of a link: its locator when it names no protocol, null without a link or
-        /// when its protocol is not registered.
+        /// The protocol path of a link: its locator when it names no protocol (null for the default link),
+        /// null when its protocol is not registered.
         /// </summary>
         public static string GetProtocolFilename(this FileProtocols fileProtocols, Link link)
         {
-            if (link == null)
-            {
-                return null;
-            }
-
             if (string.IsNullOrWhiteSpace(link.FileProtocolKey))
             {
                 return link.Locator;
