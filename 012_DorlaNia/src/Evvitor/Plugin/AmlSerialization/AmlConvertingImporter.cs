@@ -184,7 +184,7 @@ namespace Evvitor.Plugin.AmlSerialization
                     {
                         // The file is imported straight into the backing storage, with the same
                         // settings blob this importer received.
-                        var operation = amlImport.BeginImport(base.ContextToken, base.Settings, applicationLayerStorage.BackingStorage, base.PluginOptions, context: importContext);
+                        var operation = amlImport.BeginImport(base.ContextToken, base.Settings, applicationLayerStorage.BackingStorage, base.PluginOptions, null, importContext);
                         // Returning here skips conversion and saving, and finally still disposes
                         // the temp storage.
                         if (!amlImport.EndImport(operation)) return false;
