@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Evvitor;
 using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
