@@ -90,7 +90,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         /// </summary>
         private bool Convert(IStorage storage, IEnumerable<IEntity> entities, ConverterOptions options)
         {
-            List<IUser> users = storage.GetUsers().Where(u => _userType.Equals(u.Type ?? string.Empty)).ToList();
+            List<IUser> users = storage.FindEntities<IUser>().Where(u => _userType.Equals(u.Type ?? string.Empty)).ToList();
             List<IAttribute> firstLastNameAttributes = new List<IAttribute>();
 
             CreateUsersFromUserAttributeTypes(storage, _userType, _userAttributeTypes, _mailTypeMapping, entities, firstLastNameAttributes, options, users);
