@@ -103,7 +103,7 @@ namespace DorlaNia.Common.AmlSerialization {
 
         /// <summary>
         /// Returns an object representing the corresponding datatype for a given aml attribute value.<br />
-        /// E.g. returns a <see cref="DateTime"/> object for AttributeDataType.DateTime or a <see cref="string"/> object for AttributeDataType.CharacterString.
+        /// E.g. returns a <see cref="DateTime"/> object for AttributeDataType.Timestamp or a <see cref="string"/> object for AttributeDataType.MultiLineText.
         /// </summary>
         /// <param name="attributeType">The attribute type specifying the datatype of the <paramref name="attributeValue"/>.</param>
         /// <param name="attributeValue">The aml mime string representation of the value.</param>
@@ -116,7 +116,7 @@ namespace DorlaNia.Common.AmlSerialization {
 
             object retValue = null;
             switch (attributeType.DataType) {
-                case AttributeDataType.DateOnly:
+                case AttributeDataType.Date:
                     DateTime dateOnly;
                     // A failed parse is ignored and leaves DateTime.MinValue in the out value,
                     // which is returned as if it were a real date. NoCurrentDateDefault only
@@ -129,7 +129,7 @@ namespace DorlaNia.Common.AmlSerialization {
                         out dateOnly);
                     retValue = dateOnly;
                     break;
-                case AttributeDataType.TimeOnly:
+                case AttributeDataType.Time:
                     DateTime timeOnly;
                     // With no date in the format, the parsed time falls on today's date, because
                     // NoCurrentDateDefault is not given here.
@@ -141,7 +141,7 @@ namespace DorlaNia.Common.AmlSerialization {
                         out timeOnly);
                     retValue = timeOnly;
                     break;
-                case AttributeDataType.DateTime:
+                case AttributeDataType.Timestamp:
                     DateTime dateTime;
                     // The time part comes before the date part, separated by a semicolon, for
                     // example "14:05:09.123;03/27/2021". This must match the format used by
@@ -154,7 +154,7 @@ namespace DorlaNia.Common.AmlSerialization {
                         out dateTime);
                     retValue = dateTime;
                     break;
-                case AttributeDataType.RichTextHtml:
+                case AttributeDataType.Html:
                     // The text is escaped before line breaks are normalised, so the inserted <br
                     // /> tags stay as markup. Every CRLF or bare CR is first turned into LF, so
                     // each break becomes exactly one <br />.
@@ -192,19 +192,19 @@ namespace DorlaNia.Common.AmlSerialization {
             dataType = attributeType.DataType;
             switch (attributeType.DataType)
             {
-                case AttributeDataType.DateOnly:
+                case AttributeDataType.Date:
                     // The casts assume the value is a boxed DateTime; a null or any other type
                     // throws an InvalidCastException or NullReferenceException here.
                     return ((DateTime)attributeValue).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
-                case AttributeDataType.TimeOnly:
+                case AttributeDataType.Time:
                     // Export writes four fractional digits but import expects exactly three, so a
                     // value exported as TimeOnly does not parse back through ConvertFromAmlValue
                     // and is read as DateTime.MinValue.
                     return ((DateTime)attributeValue).ToString("HH:mm:ss.ffff", CultureInfo.InvariantCulture);
-                case AttributeDataType.DateTime:
+                case AttributeDataType.Timestamp:
                     return ((DateTime)attributeValue).ToString("HH:mm:ss.fff;MM/dd/yyyy", CultureInfo.InvariantCulture);
-                case AttributeDataType.RichTextHtml:
-                    dataType = AttributeDataType.CharacterString;
+                case AttributeDataType.Html:
+                    dataType = AttributeDataType.MultiLineText;
                     // Rich text is reduced to plain text, and the out data type is switched so the
                     // caller writes a character string attribute.
                     return HtmlUtility.HtmlToPlainText(attributeValue.ToString());
@@ -390,54 +390,54 @@ namespace DorlaNia.Common.AmlSerialization {
         /// </summary>
         /// <param name="displayFlags">The display flags to convert.</param>
         /// <param name="asFFTextOccSymbolFlag">Used to convert the value for use as attribute of type <c>FFTextOccSymbolFlag</c>.
-        /// Mostly the aml strings are identical but at least <see cref="AttributeDisplayFlags.AttributeName"/> has an
+        /// Mostly the aml strings are identical but at least <see cref="AttributeDisplayFlags.TypeName"/> has an
         /// exceptional representation.</param>
         /// <returns>The corresponding aml symbol flag string.</returns>
         /// <remarks>From manual: "Please note, that it's suggested to leave ATTRNAME, ATTRNAME_AND_SYMBOL and SYMBOL set, even if
         /// no attribute name or symbol should be displayed directly. A proper de-featuring should be set via the attribute type."</remarks>
         public static string FromAttributeDisplayFlags(AttributeDisplayFlags displayFlags, bool asFFTextOccSymbolFlag) {
-            if (displayFlags == AttributeDisplayFlags.AttributeText) {
+            if (displayFlags == AttributeDisplayFlags.ValueAsText) {
                 return "TEXT";
             }
-            if (displayFlags == AttributeDisplayFlags.Symbol) {
+            if (displayFlags == AttributeDisplayFlags.ValueAsSymbol) {
                 return "SYMBOL";
             }
             // The aml name differs between the two targets. The non-FFText strings have no post-it
             // variant, so post-it combinations drop to their base string and lose the post-it bit
             // on a round trip.
-            if (displayFlags == (AttributeDisplayFlags.AttributeName | AttributeDisplayFlags.AttributeText)) {
+            if (displayFlags == (AttributeDisplayFlags.TypeName | AttributeDisplayFlags.ValueAsText)) {
                 if (!asFFTextOccSymbolFlag) {
                     return "WIDTH_ATTR_NAME";
                 }
                 return "ATTRNAME";
             }
-            if (displayFlags == (AttributeDisplayFlags.AttributeName | AttributeDisplayFlags.Symbol)) {
+            if (displayFlags == (AttributeDisplayFlags.TypeName | AttributeDisplayFlags.ValueAsSymbol)) {
                 if (!asFFTextOccSymbolFlag) {
                     return "ATTR_NAME_AND_SYMBOL";
                 }
                 return "ATTRNAME_AND_SYMBOL";
             }
-            if (displayFlags == (AttributeDisplayFlags.AttributeText | AttributeDisplayFlags.PostIt)) {
+            if (displayFlags == (AttributeDisplayFlags.ValueAsText | AttributeDisplayFlags.PostItNote)) {
                 if (!asFFTextOccSymbolFlag) {
                     return "TEXT";
                 }
                 return "POSTIT";
             }
-            if (displayFlags == (AttributeDisplayFlags.Symbol | AttributeDisplayFlags.PostIt)) {
+            if (displayFlags == (AttributeDisplayFlags.ValueAsSymbol | AttributeDisplayFlags.PostItNote)) {
                 if (!asFFTextOccSymbolFlag) {
                     return "SYMBOL";
                 }
                 return "SYMBOL_AND_POSTIT";
             }
-            if (displayFlags == (AttributeDisplayFlags.AttributeName |
-                AttributeDisplayFlags.AttributeText | AttributeDisplayFlags.PostIt)) {
+            if (displayFlags == (AttributeDisplayFlags.TypeName |
+                AttributeDisplayFlags.ValueAsText | AttributeDisplayFlags.PostItNote)) {
                 if (!asFFTextOccSymbolFlag) {
                     return "WIDTH_ATTR_NAME";
                 }
                 return "ATTRNAME_AND_POSTIT";
             }
-            if (displayFlags == (AttributeDisplayFlags.AttributeName |
-                AttributeDisplayFlags.Symbol | AttributeDisplayFlags.PostIt)) {
+            if (displayFlags == (AttributeDisplayFlags.TypeName |
+                AttributeDisplayFlags.ValueAsSymbol | AttributeDisplayFlags.PostItNote)) {
                 if (!asFFTextOccSymbolFlag) {
                     return "ATTR_NAME_AND_SYMBOL";
                 }
@@ -454,7 +454,7 @@ namespace DorlaNia.Common.AmlSerialization {
         /// <returns>The corresponding aml attribute port string.</returns>
         public static string FromAttributeDisplayPort(AttributeDisplayPort port) {
             switch (port) {
-                case AttributeDisplayPort.Centered:
+                case AttributeDisplayPort.Center:
                     return "CENTER";
                 case AttributeDisplayPort.North:
                     return "N";
@@ -474,9 +474,9 @@ namespace DorlaNia.Common.AmlSerialization {
                     return "NW";
                 case AttributeDisplayPort.None:
                     return "NONE";
-                case AttributeDisplayPort.Top:
+                case AttributeDisplayPort.UpperMiddle:
                     return "UPPER_MIDDLE";
-                case AttributeDisplayPort.Bottom:
+                case AttributeDisplayPort.LowerMiddle:
                     return "LOWER_MIDDLE";
                 case AttributeDisplayPort.Free:
                     return "PORT_FREE";
@@ -642,23 +642,23 @@ namespace DorlaNia.Common.AmlSerialization {
             string returnString = "";
             switch (flagsComponent) {
                 case DiagramDisplayFlagsComponent.AmlAttrHandling:
-                    DiagramDisplayFlags actual = DiagramDisplayFlags.AttributeHandlingOverlap |
-                        DiagramDisplayFlags.AttributeHandlingResizeSymbol |
-                        DiagramDisplayFlags.AttributeHandlingBreak |
-                        DiagramDisplayFlags.AttributeHandlingShorten;
+                    DiagramDisplayFlags actual = DiagramDisplayFlags.AttributesOverlapShape |
+                        DiagramDisplayFlags.AttributesResizeShape |
+                        DiagramDisplayFlags.AttributesAutoLineBreak |
+                        DiagramDisplayFlags.AttributesShortened;
                     // Only a single handling bit matches a case. No bit set, or several bits set,
                     // falls back to OVERLAP.
                     switch (displayFlags & actual) {
-                        case DiagramDisplayFlags.AttributeHandlingOverlap:
+                        case DiagramDisplayFlags.AttributesOverlapShape:
                             returnString = "OVERLAP";
                             break;
-                        case DiagramDisplayFlags.AttributeHandlingResizeSymbol:
+                        case DiagramDisplayFlags.AttributesResizeShape:
                             returnString = "RESIZESYM";
                             break;
-                        case DiagramDisplayFlags.AttributeHandlingBreak:
+                        case DiagramDisplayFlags.AttributesAutoLineBreak:
                             returnString = "BREAKATTR";
                             break;
-                        case DiagramDisplayFlags.AttributeHandlingShorten:
+                        case DiagramDisplayFlags.AttributesShortened:
                             returnString = "SHORTENATTR";
                             break;
                         default:
@@ -667,13 +667,13 @@ namespace DorlaNia.Common.AmlSerialization {
                     }
                     break;
                 case DiagramDisplayFlagsComponent.AmlCxnMode:
-                    DiagramDisplayFlags actual2 = DiagramDisplayFlags.CxnModeOnlyVertical | DiagramDisplayFlags.CxnModeAngular;
+                    DiagramDisplayFlags actual2 = DiagramDisplayFlags.ConnectionsOnlyVertical | DiagramDisplayFlags.ConnectionsAngular;
                     // Both bits set, or neither set, falls back to ONLYVERTICAL.
                     switch (displayFlags & actual2) {
-                        case DiagramDisplayFlags.CxnModeOnlyVertical:
+                        case DiagramDisplayFlags.ConnectionsOnlyVertical:
                             returnString = "ONLYVERTICAL";
                             break;
-                        case DiagramDisplayFlags.CxnModeAngular:
+                        case DiagramDisplayFlags.ConnectionsAngular:
                             returnString = "ANGULAR";
                             break;
                         default:
@@ -689,10 +689,10 @@ namespace DorlaNia.Common.AmlSerialization {
                     // added, and the two known bits below are only ever set, never cleared, so a
                     // bit already set in the base stays set.
                     AmlModelFlags modelFlag = (AmlModelFlags)baseModelFlagValue | AmlModelFlags.EmblemSymbolHideSymbolColors;
-                    if ((displayFlags & DiagramDisplayFlags.LogoImage) == DiagramDisplayFlags.LogoImage) {
+                    if ((displayFlags & DiagramDisplayFlags.ShowBackgroundPicture) == DiagramDisplayFlags.ShowBackgroundPicture) {
                         modelFlag |= AmlModelFlags.FillByLogo;
                     }
-                    if ((displayFlags & DiagramDisplayFlags.NoShadowSymbols) == DiagramDisplayFlags.NoShadowSymbols) {
+                    if ((displayFlags & DiagramDisplayFlags.HideAssignmentSymbols) == DiagramDisplayFlags.HideAssignmentSymbols) {
                         modelFlag |= AmlModelFlags.HSymbolOff;
                     }
                     // The result is written as lowercase hex with no padding, which is the form
@@ -710,9 +710,9 @@ namespace DorlaNia.Common.AmlSerialization {
         /// <returns>The corresponding aml lane orientation string.</returns>
         public static string FromLaneOrientation(LaneOrientation orientation) {
             switch (orientation) {
-                case LaneOrientation.Vertical:
+                case LaneOrientation.RowLike:
                     return "VERTICAL";
-                case LaneOrientation.Horizontal:
+                case LaneOrientation.ColumnLike:
                     return "HORIZONTAL";
             }
             return "HORIZONTAL";
@@ -893,25 +893,25 @@ namespace DorlaNia.Common.AmlSerialization {
         public static AttributeDisplayFlags ToAttributeDisplayFlags(string amlSymbolFlagString) {
             switch (amlSymbolFlagString) {
                 case "TEXT":
-                    return AttributeDisplayFlags.AttributeText;
+                    return AttributeDisplayFlags.ValueAsText;
                 case "SYMBOL":
-                    return AttributeDisplayFlags.Symbol;
+                    return AttributeDisplayFlags.ValueAsSymbol;
                 case "ATTRNAME":
                 case "WIDTH_ATTR_NAME":
-                    return AttributeDisplayFlags.AttributeName | AttributeDisplayFlags.AttributeText;
+                    return AttributeDisplayFlags.TypeName | AttributeDisplayFlags.ValueAsText;
                 case "ATTRNAME_AND_SYMBOL":
                 case "ATTR_NAME_AND_SYMBOL":
-                    return AttributeDisplayFlags.AttributeName | AttributeDisplayFlags.Symbol;
+                    return AttributeDisplayFlags.TypeName | AttributeDisplayFlags.ValueAsSymbol;
                 case "POSTIT": 
-                    return AttributeDisplayFlags.AttributeText | AttributeDisplayFlags.PostIt;
+                    return AttributeDisplayFlags.ValueAsText | AttributeDisplayFlags.PostItNote;
                 case "SYMBOL_AND_POSTIT":
-                    return AttributeDisplayFlags.Symbol | AttributeDisplayFlags.PostIt;
+                    return AttributeDisplayFlags.ValueAsSymbol | AttributeDisplayFlags.PostItNote;
                 case "ATTRNAME_AND_POSTIT":
-                    return AttributeDisplayFlags.AttributeName | AttributeDisplayFlags.AttributeText | AttributeDisplayFlags.PostIt;
+                    return AttributeDisplayFlags.TypeName | AttributeDisplayFlags.ValueAsText | AttributeDisplayFlags.PostItNote;
                 case "ATTRNAME_AND_SYMBOL_AND_POSTIT":
-                    return AttributeDisplayFlags.AttributeName | AttributeDisplayFlags.Symbol | AttributeDisplayFlags.PostIt;
+                    return AttributeDisplayFlags.TypeName | AttributeDisplayFlags.ValueAsSymbol | AttributeDisplayFlags.PostItNote;
             }
-            return AttributeDisplayFlags.AttributeText;
+            return AttributeDisplayFlags.ValueAsText;
         }
 
         /// <summary>
@@ -923,7 +923,7 @@ namespace DorlaNia.Common.AmlSerialization {
         public static AttributeDisplayPort ToAttributeDisplayPort(string amlPortString) {
             switch (amlPortString) {
                 case "CENTER":
-                    return AttributeDisplayPort.Centered;
+                    return AttributeDisplayPort.Center;
                 case "N":
                     return AttributeDisplayPort.North;
                 case "NE":
@@ -943,13 +943,13 @@ namespace DorlaNia.Common.AmlSerialization {
                 case "NONE":
                     return AttributeDisplayPort.None;
                 case "UPPER_MIDDLE":
-                    return AttributeDisplayPort.Top;
+                    return AttributeDisplayPort.UpperMiddle;
                 case "LOWER_MIDDLE":
-                    return AttributeDisplayPort.Bottom;
+                    return AttributeDisplayPort.LowerMiddle;
                 case "PORT_FREE":
                     return AttributeDisplayPort.Free;
             }
-            return AttributeDisplayPort.Centered;
+            return AttributeDisplayPort.Center;
         }
 
         /// <summary>
@@ -1049,39 +1049,39 @@ namespace DorlaNia.Common.AmlSerialization {
         /// <param name="flagsComponent">The type of input component to convert from.</param>
         /// <returns>The corresponding <see cref="DiagramDisplayFlags"/> value.</returns>
         public static DiagramDisplayFlags ToDiagramDisplayFlags(string amlString, DiagramDisplayFlagsComponent flagsComponent) {
-            DiagramDisplayFlags flags = DiagramDisplayFlags.None;
+            DiagramDisplayFlags flags = (DiagramDisplayFlags)0;
             switch (flagsComponent) {
                 case DiagramDisplayFlagsComponent.AmlAttrHandling:
                     switch (amlString) {
                         case "OVERLAP":
-                            flags = DiagramDisplayFlags.AttributeHandlingOverlap;
+                            flags = DiagramDisplayFlags.AttributesOverlapShape;
                             break;
                         case "RESIZESYM":
-                            flags = DiagramDisplayFlags.AttributeHandlingResizeSymbol;
+                            flags = DiagramDisplayFlags.AttributesResizeShape;
                             break;
                         case "BREAKATTR":
-                            flags = DiagramDisplayFlags.AttributeHandlingBreak;
+                            flags = DiagramDisplayFlags.AttributesAutoLineBreak;
                             break;
                         case "SHORTENATTR":
-                            flags = DiagramDisplayFlags.AttributeHandlingShorten;
+                            flags = DiagramDisplayFlags.AttributesShortened;
                             break;
                         default:
                             // Unknown or null strings map to the same default that the export
                             // direction uses.
-                            flags = DiagramDisplayFlags.AttributeHandlingOverlap;
+                            flags = DiagramDisplayFlags.AttributesOverlapShape;
                             break;
                     }
                     return flags;
                 case DiagramDisplayFlagsComponent.AmlCxnMode:
                     switch (amlString) {
                         case "ONLYVERTICAL":
-                            flags = DiagramDisplayFlags.CxnModeOnlyVertical;
+                            flags = DiagramDisplayFlags.ConnectionsOnlyVertical;
                             break;
                         case "ANGULAR":
-                            flags = DiagramDisplayFlags.CxnModeAngular;
+                            flags = DiagramDisplayFlags.ConnectionsAngular;
                             break;
                         default:
-                            flags = DiagramDisplayFlags.CxnModeOnlyVertical;
+                            flags = DiagramDisplayFlags.ConnectionsOnlyVertical;
                             break;
                     }
                     return flags;
@@ -1092,10 +1092,10 @@ namespace DorlaNia.Common.AmlSerialization {
                     // be carried separately through the base flag when exporting.
                     int.TryParse(amlString, System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture, out modelFlag);
                     if ((modelFlag & (int)AmlModelFlags.FillByLogo) == (int)AmlModelFlags.FillByLogo) {
-                        flags |= DiagramDisplayFlags.LogoImage;
+                        flags |= DiagramDisplayFlags.ShowBackgroundPicture;
                     }
                     if ((modelFlag & (int)AmlModelFlags.HSymbolOff) == (int)AmlModelFlags.HSymbolOff) {
-                        flags |= DiagramDisplayFlags.NoShadowSymbols;
+                        flags |= DiagramDisplayFlags.HideAssignmentSymbols;
                     }
                     return flags;
             }
@@ -1111,12 +1111,12 @@ namespace DorlaNia.Common.AmlSerialization {
         public static LaneOrientation ToLaneOrientation(string amlOrientationString) {
             switch (amlOrientationString) {
                 case "VERTICAL":
-                    return LaneOrientation.Vertical;
+                    return LaneOrientation.RowLike;
                 case "HORIZONTAL":
-                    return LaneOrientation.Horizontal;
+                    return LaneOrientation.ColumnLike;
             }
             // Unknown input gives None here, while the export direction maps None to HORIZONTAL.
-            return LaneOrientation.None;
+            return LaneOrientation.Floating;
         }
 
         private static void AddLanguageSettingOptions(SettingsBuilder builder) {

@@ -90,9 +90,9 @@ namespace DorlaNia.Common.AmlSerialization
 			_deferStoredShapes         = new List< IStorable >();
 			_deferStoredAttributes       = new List< IStorable >();
 			_deferStoredAttributeDisplays = new List< IStorable >();
-			_unresolvedObjDef       = Storage.CreateTransientItem( ItemKind.ObjectDefinition );
-			_unresolvedCxnDef       = Storage.CreateTransientItem( ItemKind.ConnectionDefinition );
-			_defaultGfxObjItem      = Storage.CreateTransientItem( ItemKind.GraphicsObjectDefinition );
+			_unresolvedObjDef       = Storage.CreateTransientItem( ItemKind.OBJ );
+			_unresolvedCxnDef       = Storage.CreateTransientItem( ItemKind.CXN );
+			_defaultGfxObjItem      = Storage.CreateTransientItem( ItemKind.GFX );
 			_xmlLineInfo            = null;
 			_numberOfBytesAlreadyRead = 0;
 
@@ -472,12 +472,12 @@ namespace DorlaNia.Common.AmlSerialization
 				float offsetX = 0;
 				// Offsets are read only for the Symbol port. For every other port the offset stays
 				// (0, 0).
-				if ( resultAttributeDisplay.Port == AttributeDisplayPort.Symbol )
+				if ( resultAttributeDisplay.Port == AttributeDisplayPort.Free )
 				{
 					float.TryParse( subtreeReader.GetAttribute( "OffsetX" ), out offsetX );
 				}
 				float offsetY = 0;
-				if ( resultAttributeDisplay.Port == AttributeDisplayPort.Symbol )
+				if ( resultAttributeDisplay.Port == AttributeDisplayPort.Free )
 				{
 					float.TryParse( subtreeReader.GetAttribute( "OffsetY" ), out offsetY );
 				}
@@ -641,8 +641,8 @@ namespace DorlaNia.Common.AmlSerialization
 					resultBrush.Hatch = (HatchStyle)brushHatch;
 				}
 
-				Color color1 = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color" ) );
-				Color color2 = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color2" ) );
+				Color color1 = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color" ), false );
+				Color color2 = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color2" ), false );
 				BrushInfo.LinearGradient linearGradient;
 				BrushType? type = AmlUtility.ToBrushType( subtreeReader.GetAttribute( "BrushType" ), ref color1, ref color2, out linearGradient );
 				resultBrush.Color = color1;
@@ -661,7 +661,7 @@ namespace DorlaNia.Common.AmlSerialization
 			subtreeReader.Read();
 			using ( subtreeReader )
 			{
-				IItem resultItem = Storage.CreateTransientItem( ItemKind.ConnectionDefinition );
+				IItem resultItem = Storage.CreateTransientItem( ItemKind.CXN );
 				resultItem.OriginApp = "ARIS";
 				resultItem.AddSourceItem( sourceItem );
 				resultItem.Type = subtreeReader.GetAttribute( "CxnDef.Type" );
@@ -865,7 +865,7 @@ namespace DorlaNia.Common.AmlSerialization
 			subtreeReader.Read();
 			using ( subtreeReader )
 			{
-				IItem resultItem = Storage.CreateTransientItem( ItemKind.FreeText );
+				IItem resultItem = Storage.CreateTransientItem( ItemKind.TXT );
 				resultItem.OriginApp = "ARIS";
 				resultItem.Parent    = null;
 				resultItem.Type      = subtreeReader.GetAttribute( "IsModelAttr" ) ?? "TEXT";
@@ -953,7 +953,7 @@ namespace DorlaNia.Common.AmlSerialization
 					}
 
 				// mimic the character behaviour
-				resultAttributeDisplay.Port      = AttributeDisplayPort.Symbol;
+				resultAttributeDisplay.Port      = AttributeDisplayPort.Free;
 				resultAttributeDisplay.Alignment = AmlUtility.ToAttributeDisplayAlignment( subtreeReader.GetAttribute( "Alignment" ) );
 				resultAttributeDisplay.DisplayFlags = AmlUtility.ToAttributeDisplayFlags( subtreeReader.GetAttribute( "SymbolFlag" ) );
 				IPrimaryKey fontStylePk = GetElementIdMapping( subtreeReader.GetAttribute( "FontSS.IdRef" ) );
@@ -1038,7 +1038,7 @@ namespace DorlaNia.Common.AmlSerialization
 					resultFont.LogFont.Quality        = (byte)short.Parse( subtreeReader.GetAttribute( "Quality" ) );
 					resultFont.LogFont.PitchAndFamily = (byte)short.Parse( subtreeReader.GetAttribute( "PitchAndFamily" ) );
 					resultFont.LogFont.FaceName       = subtreeReader.GetAttribute( "FaceName" );
-					resultFont.Color                  = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color" ) );
+					resultFont.Color                  = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color" ), false );
 					fontStyle.SetCultureFont( culture, resultFont );
 				}
 				catch ( Exception exception )
@@ -1315,11 +1315,11 @@ namespace DorlaNia.Common.AmlSerialization
 					// orientations apply it to both axes through the utility.
 					switch ( resultLane.Orientation )
 					{
-						case LaneOrientation.Horizontal:
+						case LaneOrientation.ColumnLike:
 							resultLane.Position = new PointF( startBorder, 0 );
 							break;
 
-						case LaneOrientation.Vertical:
+						case LaneOrientation.RowLike:
 							resultLane.Position = new PointF( 0, startBorder );
 							break;
 
@@ -1339,11 +1339,11 @@ namespace DorlaNia.Common.AmlSerialization
 					float width = endBorder - startBorder;
 					switch ( resultLane.Orientation )
 					{
-						case LaneOrientation.Horizontal:
+						case LaneOrientation.ColumnLike:
 							resultLane.Size = new SizeF( width, 0 );
 							break;
 
-						case LaneOrientation.Vertical:
+						case LaneOrientation.RowLike:
 							resultLane.Size = new SizeF( 0, width );
 							break;
 
@@ -1641,7 +1641,7 @@ namespace DorlaNia.Common.AmlSerialization
 			subtreeReader.Read();
 			using ( subtreeReader )
 			{
-				IItem resultItem = Storage.CreateTransientItem( ItemKind.ObjectDefinition );
+				IItem resultItem = Storage.CreateTransientItem( ItemKind.OBJ );
 				resultItem.OriginApp = "ARIS";
 				resultItem.Parent    = parentFolder;
 				resultItem.Type      = subtreeReader.GetAttribute( "TypeNum" );
@@ -1865,7 +1865,7 @@ namespace DorlaNia.Common.AmlSerialization
 			subtreeReader.Read();
 			using ( subtreeReader )
 			{
-				IItem resultItem = Storage.CreateTransientItem( ItemKind.OLEObject );
+				IItem resultItem = Storage.CreateTransientItem( ItemKind.OLE );
 				resultItem.OriginApp = "ARIS";
 
 				// attributes
@@ -2004,7 +2004,7 @@ namespace DorlaNia.Common.AmlSerialization
 					resultPen.Width = penWidth;
 				}
 
-				resultPen.Color = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color" ) );
+				resultPen.Color = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color" ), false );
 
 				return resultPen;
 			}
@@ -2248,7 +2248,7 @@ namespace DorlaNia.Common.AmlSerialization
 					}
 					ServiceLocator.Current.RegisterInstance< IContextService >(
 						new FixedContextService( AsyncState as IContext,
-												 () => Role.Supervisor ) );
+												 () => Role.Administrator ) );
 				}
 
 				// do the import

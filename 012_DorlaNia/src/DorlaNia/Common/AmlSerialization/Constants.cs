@@ -88,7 +88,8 @@ namespace DorlaNia.Common.AmlSerialization
     DiagonalOccs = 0x80,
     SpecialGridMode = 0x100,
     CxnLayoutOnOpen = 0x200,
-    PrintLandscape = 0x400
+    PrintLandscape = 0x400,
+    EmblemSymbolHideSymbolColors = 0x800
   }
 
   /// <summary>
