@@ -190,7 +190,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
 					// Logged with the user name after any Name change, so the report shows the new
 					// name.
-					options?.ReportLog?.Log(ReportLogType.Info, "Augment user attributes", $"Augment user '{user.Name}' with {updateValues} attribute(s).",
+					options?.ReportLog?.Log(ReportLogType.Information, "Augment user attributes", $"Augment user '{user.Name}' with {updateValues} attribute(s).",
 						new ReportLogMessageProperty("Classification", "AugmentUserAttribute"),
 						new ReportLogMessageProperty("OriginKey", user.OriginKey),
 						new ReportLogMessageProperty("EntityType", user.Type),

@@ -77,7 +77,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
           // they stay distinct in the report.
           ctr++;
           // Master fields are logged as "[missing]" because the master may be null here.
-          options?.ReportLog?.Log(masterItem == null ? ReportLogType.Warning : ReportLogType.Info, GROUP__CHECK_CONSOLIDATABLE_LINKED_ITEMS, generalText, new ReportLogMessageProperty("Classification", masterItem == null
+          options?.ReportLog?.Log(masterItem == null ? ReportLogType.Warning : ReportLogType.Information, GROUP__CHECK_CONSOLIDATABLE_LINKED_ITEMS, generalText, new ReportLogMessageProperty("Classification", masterItem == null
               ? $"NoMaster_{ctr}"
               : $"Match_{ctr}"), new ReportLogMessageProperty("RunTimeType", StorageUtility.GetEntityTypeDebuggingName(diagram)), new ReportLogMessageProperty("EntityType", diagram.Type), new ReportLogMessageProperty("Kind", "[missing]"), new ReportLogMessageProperty("OriginKey", diagram.OriginKey), new ReportLogMessageProperty("OriginApp", diagram.OriginApp), new ReportLogMessageProperty("Name", StorageUtility.GetDebuggingName(diagram)), new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(diagram)), new ReportLogMessageProperty("MasterType", "[missing]"), new ReportLogMessageProperty("MasterKind", "[missing]"), new ReportLogMessageProperty("MasterOriginKey", "[missing]"), new ReportLogMessageProperty("MasterName", "[missing]"), new ReportLogMessageProperty("OmittedType", i.Type), new ReportLogMessageProperty("OmittedKind", i.Kind.ToString()), new ReportLogMessageProperty("OmittedOriginKey", i.OriginKey), new ReportLogMessageProperty("OmittedName", StorageUtility.TryGetDebuggingName(i)));
           }

@@ -128,7 +128,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
             // Null entries in the property list stand for properties that do not apply to this
             // entity kind, such as OriginApp for non-diagrams.
-            options?.ReportLog?.Log(ReportLogType.Info, GROUP__CONVERT_ATTRIBUTE_TO_COMBINED_VALUE, string.Format(MESSAGE__UNABLE_TO_PARSE,
+            options?.ReportLog?.Log(ReportLogType.Information, GROUP__CONVERT_ATTRIBUTE_TO_COMBINED_VALUE, string.Format(MESSAGE__UNABLE_TO_PARSE,
                 value, attribute.Type, attribute.Culture.LCID),
                 new ReportLogMessageProperty("Classification", "OverrideExistingValue"),
                 new ReportLogMessageProperty("RunTimeType", StorageUtility.GetEntityTypeDebuggingName(entity)),
@@ -162,7 +162,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
             // The format places the target type and its old value first, then the source attribute
             // and new value, then the culture's LCID.
-            options?.ReportLog?.Log(ReportLogType.Info, GROUP__CONVERT_ATTRIBUTE_TO_COMBINED_VALUE, string.Format(MESSAGE__OVERRIDE_ATTRIBUTE, 
+            options?.ReportLog?.Log(ReportLogType.Information, GROUP__CONVERT_ATTRIBUTE_TO_COMBINED_VALUE, string.Format(MESSAGE__OVERRIDE_ATTRIBUTE, 
                         toType, oldValue, attribute.Type, value, attribute.Culture.LCID),
                 new ReportLogMessageProperty("Classification", "OverrideExistingValue"),
                 new ReportLogMessageProperty("RunTimeType", StorageUtility.GetEntityTypeDebuggingName(entity)),

@@ -67,7 +67,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 {
                     if (s.Item != null)
                     {
-                        return s.Item.Kind != Base.Framework.ItemKind.Connection;
+                        return s.Item.Kind != Base.Framework.ItemKind.CXN;
                     }
                 }
                 return false;

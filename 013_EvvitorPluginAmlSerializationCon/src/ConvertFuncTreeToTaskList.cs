@@ -73,7 +73,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 {
                     if (s.Item != null)
                     {
-                        return s.Item.Kind != ItemKind.Connection;
+                        return s.Item.Kind != ItemKind.CXN;
                     }
                 }
 

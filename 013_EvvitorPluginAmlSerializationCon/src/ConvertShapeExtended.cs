@@ -89,7 +89,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 }
 
                 options.ReportLog?.Log(
-                    ReportLogType.Info,
+                    ReportLogType.Information,
                     !string.IsNullOrWhiteSpace(_protocolPrefix)
                         ? string.Concat(_protocolPrefix, GROUP__CONVERT_SHAPE_EXTENDED)
                         : GROUP__CONVERT_SHAPE_EXTENDED,

@@ -84,7 +84,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
             if (_reportSuccess)
             {
-                options?.ReportLog?.Log(ReportLogType.REPORT, (!string.IsNullOrWhiteSpace(_protocolPrefix) ? (_protocolPrefix + GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED) : GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED), string.Format(MESSAGE__USER_CREATED, user.Name, userType), new ReportLogMessageProperty("Classification", "CreateUser"), new ReportLogMessageProperty("OriginKey", user.OriginKey), new ReportLogMessageProperty("EntityType", userType), new ReportLogMessageProperty("Name", user.Name));
+                options?.ReportLog?.Log(ReportLogType.Information, (!string.IsNullOrWhiteSpace(_protocolPrefix) ? (_protocolPrefix + GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED) : GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED), string.Format(MESSAGE__USER_CREATED, user.Name, userType), new ReportLogMessageProperty("Classification", "CreateUser"), new ReportLogMessageProperty("OriginKey", user.OriginKey), new ReportLogMessageProperty("EntityType", userType), new ReportLogMessageProperty("Name", user.Name));
             }
 
             return user;
@@ -304,7 +304,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                             }
                             else if (_reportUserRecognized)
                             {
-                                options?.ReportLog?.Log(ReportLogType.REPORT, (!string.IsNullOrWhiteSpace(_protocolPrefix) ? (_protocolPrefix + GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED) : GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED), string.Format(MESSAGE__POSTPONED_USER_RECOGNIZED, user.Name, userType, firstLastName.Value), new ReportLogMessageProperty("Classification", "UserRecognized"), new ReportLogMessageProperty("OriginKey", user.OriginKey), new ReportLogMessageProperty("EntityType", userType), new ReportLogMessageProperty("Name", user.Name), new ReportLogMessageProperty("Details", "First name '" + firstName + "', last name '" + lastName + "' abbreviation '" + abbreviation + "'."));
+                                options?.ReportLog?.Log(ReportLogType.Information, (!string.IsNullOrWhiteSpace(_protocolPrefix) ? (_protocolPrefix + GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED) : GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED), string.Format(MESSAGE__POSTPONED_USER_RECOGNIZED, user.Name, userType, firstLastName.Value), new ReportLogMessageProperty("Classification", "UserRecognized"), new ReportLogMessageProperty("OriginKey", user.OriginKey), new ReportLogMessageProperty("EntityType", userType), new ReportLogMessageProperty("Name", user.Name), new ReportLogMessageProperty("Details", "First name '" + firstName + "', last name '" + lastName + "' abbreviation '" + abbreviation + "'."));
                             }
 
                             if (user != null)
@@ -408,7 +408,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
                                 if (_reportEnrichUser)
                                 {
-                                    options?.ReportLog?.Log(ReportLogType.REPORT, (!string.IsNullOrWhiteSpace(_protocolPrefix) ? (_protocolPrefix + GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED) : GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED), string.Format(MESSAGE__USER_ENRICHED, user.Name, userType), new ReportLogMessageProperty("Classification", "EnrichUser"), new ReportLogMessageProperty("OriginKey", user.OriginKey), new ReportLogMessageProperty("EntityType", userType), new ReportLogMessageProperty("Name", user.Name), new ReportLogMessageProperty("Details", "Add mail address '" + mail + "'. Source entity is '" + entity.TryGetDebuggingName() + "' if type '" + entity.Type + "' with origin key '" + entity.OriginKey + "'."));
+                                    options?.ReportLog?.Log(ReportLogType.Information, (!string.IsNullOrWhiteSpace(_protocolPrefix) ? (_protocolPrefix + GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED) : GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED), string.Format(MESSAGE__USER_ENRICHED, user.Name, userType), new ReportLogMessageProperty("Classification", "EnrichUser"), new ReportLogMessageProperty("OriginKey", user.OriginKey), new ReportLogMessageProperty("EntityType", userType), new ReportLogMessageProperty("Name", user.Name), new ReportLogMessageProperty("Details", "Add mail address '" + mail + "'. Source entity is '" + entity.TryGetDebuggingName() + "' if type '" + entity.Type + "' with origin key '" + entity.OriginKey + "'."));
                                 }
                             }
 
@@ -424,7 +424,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
                         if (_reportEnrichUser)
                         {
-                            options?.ReportLog?.Log(ReportLogType.REPORT, (!string.IsNullOrWhiteSpace(_protocolPrefix) ? (_protocolPrefix + GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED) : GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED), string.Format(MESSAGE__USER_ENRICHED, user.Name, userType), new ReportLogMessageProperty("Classification", "EnrichUser"), new ReportLogMessageProperty("OriginKey", user.OriginKey), new ReportLogMessageProperty("EntityType", userType), new ReportLogMessageProperty("Name", user.Name), new ReportLogMessageProperty("Details", string.Format("Last name refreshed/set to '{0}' for recognized last name '{1}'.", user.GetAttributeValue("ATX_LAST_NAME", System.Globalization.CultureInfo.InvariantCulture), firstLastName.Groups[0].Value) + " Source entity is '" + entity.TryGetDebuggingName() + "' if type '" + entity.Type + "' with origin key '" + entity.OriginKey + "'."));
+                            options?.ReportLog?.Log(ReportLogType.Information, (!string.IsNullOrWhiteSpace(_protocolPrefix) ? (_protocolPrefix + GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED) : GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED), string.Format(MESSAGE__USER_ENRICHED, user.Name, userType), new ReportLogMessageProperty("Classification", "EnrichUser"), new ReportLogMessageProperty("OriginKey", user.OriginKey), new ReportLogMessageProperty("EntityType", userType), new ReportLogMessageProperty("Name", user.Name), new ReportLogMessageProperty("Details", string.Format("Last name refreshed/set to '{0}' for recognized last name '{1}'.", user.GetAttributeValue("ATX_LAST_NAME", System.Globalization.CultureInfo.InvariantCulture), firstLastName.Groups[0].Value) + " Source entity is '" + entity.TryGetDebuggingName() + "' if type '" + entity.Type + "' with origin key '" + entity.OriginKey + "'."));
                         }
                     }
 
@@ -457,7 +457,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
                 if (_reportEnrichUser && options != null)
                 {
-                    options.ReportLog?.Log(ReportLogType.REPORT, (!string.IsNullOrWhiteSpace(_protocolPrefix) ? (_protocolPrefix + GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED) : GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED), string.Format(MESSAGE__USER_CREATION_POSTPONED, firstLastName.Groups[REGEX_GROUP_LASTNAME]?.Value ?? "[missing]", firstLastName.Groups[REGEX_GROUP_FIRSTNAME]?.Value ?? "[missing]", firstLastName.Groups[REGEX_GROUP_ABBREVIATION]?.Value ?? "[missing]"), new ReportLogMessageProperty("Classification", "EnrichUser"), new ReportLogMessageProperty("Details", " Source entity is '" + entity.TryGetDebuggingName() + "' if type '" + entity.Type + "' with origin key '" + entity.OriginKey + "'."));
+                    options.ReportLog?.Log(ReportLogType.Information, (!string.IsNullOrWhiteSpace(_protocolPrefix) ? (_protocolPrefix + GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED) : GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED), string.Format(MESSAGE__USER_CREATION_POSTPONED, firstLastName.Groups[REGEX_GROUP_LASTNAME]?.Value ?? "[missing]", firstLastName.Groups[REGEX_GROUP_FIRSTNAME]?.Value ?? "[missing]", firstLastName.Groups[REGEX_GROUP_ABBREVIATION]?.Value ?? "[missing]"), new ReportLogMessageProperty("Classification", "EnrichUser"), new ReportLogMessageProperty("Details", " Source entity is '" + entity.TryGetDebuggingName() + "' if type '" + entity.Type + "' with origin key '" + entity.OriginKey + "'."));
                 }
 
                 return;

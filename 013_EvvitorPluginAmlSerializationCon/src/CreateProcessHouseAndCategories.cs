@@ -225,7 +225,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
                 foreach (var diagram in importCategories)
                 {
-                    options?.ReportLog?.Log(ReportLogType.Info, GROUP__CREATE_PROCESS_HOUSE_AND_CATEGORIES, report,
+                    options?.ReportLog?.Log(ReportLogType.Information, GROUP__CREATE_PROCESS_HOUSE_AND_CATEGORIES, report,
                         new ReportLogMessageProperty("Classification", "RecognizeCategoryDiagram"),
                         new ReportLogMessageProperty("RunTimeType", diagram.GetEntityTypeDebuggingName()),
                         new ReportLogMessageProperty("EntityType", diagram.Type),
@@ -314,7 +314,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             if (importProcessHouse != null)
             {
                 options?.ReportLog?.Log(
-                    ReportLogType.Info, GROUP__CREATE_PROCESS_HOUSE_AND_CATEGORIES,
+                    ReportLogType.Information, GROUP__CREATE_PROCESS_HOUSE_AND_CATEGORIES,
                     string.Format(MESSAGE__PROCESS_HOUSE_DIAGRAM_FOUND,
                         importProcessHouse.TryGetDebuggingName(), importProcessHouse.Type,
                         RecognizeProcessHouseByAttributeType, RecognizeProcessHouseByAttributeValue),

@@ -166,7 +166,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             ? entity?.TryGetDebuggingName(true).Trim()
             : "[missing]") + "'";
 
-        if (entity is IItem item && item.Kind == ItemKind.Connection)
+        if (entity is IItem item && item.Kind == ItemKind.CXN)
         {
           details += (item.GetSourceItems().IsNotEmpty()
               ? "; Source item type: '" + item.GetSourceItems().FirstOrDefault()?.Type + "'"
@@ -197,7 +197,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         result = true;
         // Deleting happens after both logging calls, because they still read the entity's type,
         // name and origin key.
-        _ = context.Delete(entity.PrimaryKey);
+        context.Delete(entity.PrimaryKey);
       }
       else
       {
@@ -216,7 +216,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             {
               LogType(attribute, message);
               LogReport(entity, Id, attributeType, attribute, message);
-              _ = context.Delete(attribute.PrimaryKey);
+              context.Delete(attribute.PrimaryKey);
               result = true;
             }
             else if (attribute.Culture.LCID != CultureInfo.InvariantCulture.LCID
@@ -227,7 +227,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
               // The value is written under the invariant culture before the culture-specific
               // attribute is deleted. Reversing the order would lose the value.
               _ = entity.SetAttributeValue(attribute.Type, CultureInfo.InvariantCulture, attribute.Value);
-              _ = context.Delete(attribute.PrimaryKey);
+              context.Delete(attribute.PrimaryKey);
               result = true;
             }
         }
@@ -246,9 +246,9 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         // A non-connection item that is being dropped takes all its source and target items with
         // it. Distinct() keeps an item that is both source and target from being deleted twice.
         // Connection items do not delete their endpoints.
-        if (item.Kind != ItemKind.Connection)
+        if (item.Kind != ItemKind.CXN)
           foreach (var otherItem in item.GetTargetItems().Concat(item.GetSourceItems()).Distinct())
-            _ = context.Delete(otherItem.PrimaryKey);
+            context.Delete(otherItem.PrimaryKey);
 
         var message = "item type not part of the method";
         var details = "Item kind: '" + item.Kind.ToString() + "'; Item name: '" +
@@ -256,7 +256,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                         ? item?.TryGetDebuggingName(true).Trim()
                         : "[missing]") + "'";
 
-        if (item.Kind == ItemKind.Connection)
+        if (item.Kind == ItemKind.CXN)
           details += (item.GetSourceItems().IsNotEmpty()
               ? "; Source item type: '" + item.GetSourceItems().FirstOrDefault()?.Type + "'"
               : "") +
@@ -271,7 +271,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         LogReport(item, Id, type, null, message, details);
         result = true;
         // Deleting comes after logging, which reads the item's name, shapes and connections.
-        _ = context.Delete(entity.PrimaryKey);
+        context.Delete(entity.PrimaryKey);
       }
       else
       {
@@ -287,7 +287,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
               {
                 LogType(attribute, message);
                 LogReport(item, Id, attributeType, attribute, message);
-                _ = context.Delete(attribute.PrimaryKey);
+                context.Delete(attribute.PrimaryKey);
                 result = true;
               }
               else if (attribute.Culture.LCID != CultureInfo.InvariantCulture.LCID
@@ -298,7 +298,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 // Copy first, then delete, for the same reason as for other entities: the value
                 // survives only in the invariant-culture attribute.
                 _ = entity.SetAttributeValue(attribute.Type, CultureInfo.InvariantCulture, attribute.Value);
-                _ = context.Delete(attribute.PrimaryKey);
+                context.Delete(attribute.PrimaryKey);
                 result = true;
               }
         }
@@ -476,13 +476,13 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
           // Item4 holds the attribute type. When it is null, the entry is reported as a dropped
           // entity.
           if (like.Key.Item4 == null)
-            options?.ReportLog?.Log(ReportLogType.BestPracticeMessage, GROUP__DROP_NON_METHOD_ENTITIES_AND_ATTRIBUTES,
+            options?.ReportLog?.Log(ReportLogType.Warning, GROUP__DROP_NON_METHOD_ENTITIES_AND_ATTRIBUTES,
               string.Format(MESSAGE__METHOD_VALIDATION__ENTITY,
                 like.Key.Item1,
                 string.IsNullOrWhiteSpace(like.Key.Item5) ? "" : "(" + like.Key.Item5 + ")",
                 counter + "./" + countMax), message.ToArray());
           else
-            options?.ReportLog?.Log(ReportLogType.BestPracticeMessage, GROUP__DROP_NON_METHOD_ENTITIES_AND_ATTRIBUTES,
+            options?.ReportLog?.Log(ReportLogType.Warning, GROUP__DROP_NON_METHOD_ENTITIES_AND_ATTRIBUTES,
               string.Format(MESSAGE__METHOD_VALIDATION__ATTRIBUTE,
                 like.Key.Item1,
                 like.Key.Item4,

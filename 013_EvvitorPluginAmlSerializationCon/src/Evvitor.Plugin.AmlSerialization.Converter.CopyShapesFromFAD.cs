@@ -46,8 +46,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 			{
 				storage.GetEventLog()
 					.LogWarning(
-						logId: 0,
-						message: "No Method found in storage!");
+						eventId: 0,
+						messageTemplate: "No Method found in storage!");
 				return false;
 			}
 
@@ -74,9 +74,9 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 			{
 				storage.GetEventLog()
 					.LogWarning(
-						logId: 0,
-						message: "The item with key '{ItemKey}' has no shape in the linked allocation diagram '{DiagramKey}'",
-						parameter: new object[] { item.OriginKey, allocationDiagram.OriginKey });
+						eventId: 0,
+						messageTemplate: "The item with key '{ItemKey}' has no shape in the linked allocation diagram '{DiagramKey}'",
+						propertyValues: new object[] { item.OriginKey, allocationDiagram.OriginKey });
 				return false;
 			}
 

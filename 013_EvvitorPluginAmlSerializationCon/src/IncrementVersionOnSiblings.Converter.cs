@@ -99,14 +99,14 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                                                                         entity.TryGetDebuggingName(),
                                                                         entity.Type,
                                                                         entity.OriginKey),
-                                                          new ReportLogMessageProperty(labelIdentifier: "Classification", value: "NoElementContainer"),
-                                                          new ReportLogMessageProperty(labelIdentifier: "RunTimeType", value: StorageUtility.GetEntityTypeDebuggingName(entity)),
-                                                          new ReportLogMessageProperty(labelIdentifier: "EntityType", value: entity.Type),
-                                                          new ReportLogMessageProperty(labelIdentifier: "Kind", value: "[missing]"),
-                                                          new ReportLogMessageProperty(labelIdentifier: "OriginKey", value: entity.OriginKey),
-                                                          new ReportLogMessageProperty(labelIdentifier: "OriginApp", value: entity.OriginApp),
-                                                          new ReportLogMessageProperty(labelIdentifier: "Name", value: entity.GetDebuggingName()),
-                                                          new ReportLogMessageProperty(labelIdentifier: "Diagram path",
+                                                          new ReportLogMessageProperty(key: "Classification", value: "NoElementContainer"),
+                                                          new ReportLogMessageProperty(key: "RunTimeType", value: StorageUtility.GetEntityTypeDebuggingName(entity)),
+                                                          new ReportLogMessageProperty(key: "EntityType", value: entity.Type),
+                                                          new ReportLogMessageProperty(key: "Kind", value: "[missing]"),
+                                                          new ReportLogMessageProperty(key: "OriginKey", value: entity.OriginKey),
+                                                          new ReportLogMessageProperty(key: "OriginApp", value: entity.OriginApp),
+                                                          new ReportLogMessageProperty(key: "Name", value: entity.GetDebuggingName()),
+                                                          new ReportLogMessageProperty(key: "Diagram path",
                                                                                        value: entity is IDiagram Diagram ? Diagram.Path() : "")
                                                          );
 

@@ -354,12 +354,12 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 // The connection runs from the anchor item (source) to the item of the diagram
                 // being mounted (target). IsAlreadyConnected looks for this same direction and
                 // type.
-                var newTransientItem = storage.CreateTransientItem(ItemKind.Connection);
+                var newTransientItem = storage.CreateTransientItem(ItemKind.CXN);
                 newTransientItem.Type = ConnectionType;
                 newTransientItem.AddSourceItem(preferredAnchorDiagramLinkedItem);
                 newTransientItem.AddTargetItem(preferredItemToMountAndAnchorDiagramCandidatePair.Item1 );
                 storage.StoreWithDependencies(newTransientItem);
-                options?.ReportLog?.Log(ReportLogType.Info,
+                options?.ReportLog?.Log(ReportLogType.Information,
                     GROUP__MOUNT_UNALLOCATED_PROCESS,
                     string.Format(
                         MESSAGE__SUCCESS_MOUNTING_UNALLOCATED_DIAGRAM_TO_SUPER_ORDINATED_DIAGRAM,

@@ -79,7 +79,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                     {
                         // Diagram identity fields go into each entry so that entries can be
                         // grouped by diagram in the log.
-                        options.ReportLog?.Log(Base.Framework.ReportLogType.Info, GROUP__REPORT_SHAPES, message,
+                        options.ReportLog?.Log(Base.Framework.ReportLogType.Information, GROUP__REPORT_SHAPES, message,
                             new Base.Framework.ReportLogMessageProperty("Classification", "ShapesForDiagram"),
                             new Base.Framework.ReportLogMessageProperty("RunTimeType", diagram.GetEntityTypeDebuggingName()),
                             new Base.Framework.ReportLogMessageProperty("EntityType", diagram.Type),
@@ -109,7 +109,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 {
                     if (null != options)
                     {
-                        options.ReportLog?.Log(Base.Framework.ReportLogType.Info, GROUP__REPORT_SHAPES, message,
+                        options.ReportLog?.Log(Base.Framework.ReportLogType.Information, GROUP__REPORT_SHAPES, message,
                             new Base.Framework.ReportLogMessageProperty("Classification", "ShapesForItem"),
                             new Base.Framework.ReportLogMessageProperty("RunTimeType", shape.GetEntityTypeDebuggingName()),
                             new Base.Framework.ReportLogMessageProperty("ShapeType", shape.Type),
