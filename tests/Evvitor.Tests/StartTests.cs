@@ -11,7 +11,8 @@ namespace Evvitor.Tests
     public class StartTests
     {
         // The README's start command: Evvitor.Web/start builds and serves the program on 127.0.0.1:8080.
-        // No SQL Server runs here, so the answer to / comes from the program's own start error handling.
+        // An error in Application_Start (logging, views) would answer every request with a 500; once it has run,
+        // / (no route of its own) gets the application's 404.
         [Fact]
         public void Start_AnswersRootFromTheApplication()
         {
