@@ -439,7 +439,7 @@ namespace Evvitor.Base.Rendering
 				shapeOriginStorage = renderShape.GetOriginStorage();
 			}
 
-			var entity = shape.Item;
+			IEntity entity = shape.Item;
 
 			if (ContextToken == null || ContextToken.Context == null)
 			{
@@ -659,7 +659,7 @@ namespace Evvitor.Base.Rendering
 				// The note is inactive, so it is not treated as an accessible element.
 				noteShape.IsActive = false;
 
-				var item = Storage.CreateTransientItem();
+				var item = Storage.CreateTransientItem(ItemKind.TXT);
 				noteShape.Item = item;
 				item.Type = "OTX_DIAGRAM_NOTE";
 				item.OriginKey = NOTE_ITEM_ORIGIN_KEY;
