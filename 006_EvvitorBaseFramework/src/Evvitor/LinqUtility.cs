@@ -111,5 +111,84 @@ namespace Evvitor
                 }
             }
         }
+
+        /// <summary>
+        /// True when the sequence has elements and all of them match; an empty (or null) sequence gives false.
+        /// </summary>
+        public static bool AllExisting<T>(this IEnumerable<T> source, Func<T, bool> predicate)
+        {
+            var any = false;
+            foreach (var item in source.CheckNull())
+            {
+                if (!predicate(item))
+                {
+                    return false;
+                }
+                any = true;
+            }
+            return any;
+        }
+
+        /// <summary>
+        /// The first element that matches, if there is one.
+        /// </summary>
+        public static bool TryGetFirst<T>(this IEnumerable<T> source, Func<T, bool> predicate, out T first)
+        {
+            foreach (var item in source.CheckNull())
+            {
+                if (predicate(item))
+                {
+                    first = item;
+                    return true;
+                }
+            }
+            first = default;
+            return false;
+        }
+
+        /// <summary>
+        /// The values of the keys that the dictionary holds, in the order of the keys; missing keys are skipped.
+        /// </summary>
+        public static IEnumerable<TValue> TryGetValues<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, IEnumerable<TKey> keys)
+        {
+            if (dictionary == null)
+            {
+                yield break;
+            }
+            foreach (var key in keys.CheckNull())
+            {
+                if (key != null && dictionary.TryGetValue(key, out var value))
+                {
+                    yield return value;
+                }
+            }
+        }
+
+        public static IEnumerable<TValue> TryGetValues<TKey, TValue>(this IEnumerable<TKey> keys, IDictionary<TKey, TValue> dictionary)
+        {
+            return dictionary.TryGetValues(keys);
+        }
+
+        /// <summary>
+        /// The runs of elements between the separators (elements of type <typeparamref name="TSeparator"/>), which are
+        /// left out; empty runs are kept, so "a | | b" gives three runs.
+        /// </summary>
+        public static IEnumerable<IEnumerable<T>> Split<T, TSeparator>(this IEnumerable<T> source) where TSeparator : T
+        {
+            var run = new List<T>();
+            foreach (var item in source.CheckNull())
+            {
+                if (item is TSeparator)
+                {
+                    yield return run;
+                    run = new List<T>();
+                }
+                else
+                {
+                    run.Add(item);
+                }
+            }
+            yield return run;
+        }
     }
 }

@@ -15,10 +15,10 @@ namespace Evvitor.Base.Framework.Exceptions
 		{
 		}
 
-		public ParameterException( string parameterName, string methodName )
-			: base( string.Format( "The parameter '{0}' of '{1}' is invalid.", parameterName, methodName ), parameterName )
+		public ParameterException( string parameterName, string methodOrPropertyName )
+			: base( string.Format( "The parameter '{0}' of '{1}' is invalid.", parameterName, methodOrPropertyName ), parameterName )
 		{
-			MethodName = methodName ;
+			MethodName = methodOrPropertyName ;
 		}
 
 		public ParameterException( string parameterName, string message, string methodName )

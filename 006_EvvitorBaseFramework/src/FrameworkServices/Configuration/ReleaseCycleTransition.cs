@@ -225,14 +225,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
       entity.SetAttributeValue("application/x-attribute.is-not-deletable", readOnly);
       // For a variant that is not localized the context stays Full even on Remove, so unlocking
       // never opens content that is not localized.
-      entity.SetAttributeValue("application/x-attribute.readonly-context", readOnly ? ReadOnlyContext.Full : isVariant && !isLocalizedElement ? ReadOnlyContext.Full : ReadOnlyContext.None);
-      entity.SetAttributeValue("application/x-attribute.readonly-collection-context", readOnly ? ReadOnlyCollectionContext.Full : isVariant && !isLocalizedCxn ? ReadOnlyCollectionContext.Full : ReadOnlyCollectionContext.None);
+      entity.SetAttributeValue("application/x-attribute.readonly-context", readOnly ? ReadOnlyContext.All : isVariant && !isLocalizedElement ? ReadOnlyContext.All : ReadOnlyContext.None);
+      entity.SetAttributeValue("application/x-attribute.readonly-collection-context", readOnly ? ReadOnlyCollectionContext.All : isVariant && !isLocalizedCxn ? ReadOnlyCollectionContext.All : ReadOnlyCollectionContext.None);
 
       if (entity.TryGetAssociationDiagram(out IDiagram associationDiagram))
       {
         associationDiagram.SetAttributeValue("application/x-attribute.is-not-deletable", readOnly);
-        associationDiagram.SetAttributeValue("application/x-attribute.readonly-context", readOnly ? ReadOnlyContext.Full : isVariant && !isLocalizedElement ? ReadOnlyContext.Full : ReadOnlyContext.None);
-        associationDiagram.SetAttributeValue("application/x-attribute.readonly-collection-context", readOnly ? ReadOnlyCollectionContext.Full : isVariant && !isLocalizedCxn ? ReadOnlyCollectionContext.Full : ReadOnlyCollectionContext.None);
+        associationDiagram.SetAttributeValue("application/x-attribute.readonly-context", readOnly ? ReadOnlyContext.All : isVariant && !isLocalizedElement ? ReadOnlyContext.All : ReadOnlyContext.None);
+        associationDiagram.SetAttributeValue("application/x-attribute.readonly-collection-context", readOnly ? ReadOnlyCollectionContext.All : isVariant && !isLocalizedCxn ? ReadOnlyCollectionContext.All : ReadOnlyCollectionContext.None);
       }
 
       if (!(entity is IDiagram subDiagram))
@@ -253,8 +253,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
           var itemKind = releaseBehavior.GetReleaseCycleElementType(entity);
 
           childObject.SetAttributeValue("application/x-attribute.is-not-deletable", readOnly);
-          childObject.SetAttributeValue("application/x-attribute.readonly-context", readOnly ? ReadOnlyContext.Full : isVariant && !releaseBehavior.IsElementLocalized(childObject) ? ReadOnlyContext.Full : ReadOnlyContext.None);
-          childObject.SetAttributeValue("application/x-attribute.readonly-collection-context", readOnly ? ReadOnlyCollectionContext.Full : isVariant && !releaseBehavior.IsFlowLocalized(childObject) ? ReadOnlyCollectionContext.Full : ReadOnlyCollectionContext.None);
+          childObject.SetAttributeValue("application/x-attribute.readonly-context", readOnly ? ReadOnlyContext.All : isVariant && !releaseBehavior.IsElementLocalized(childObject) ? ReadOnlyContext.All : ReadOnlyContext.None);
+          childObject.SetAttributeValue("application/x-attribute.readonly-collection-context", readOnly ? ReadOnlyCollectionContext.All : isVariant && !releaseBehavior.IsFlowLocalized(childObject) ? ReadOnlyCollectionContext.All : ReadOnlyCollectionContext.None);
         }
       }
     }

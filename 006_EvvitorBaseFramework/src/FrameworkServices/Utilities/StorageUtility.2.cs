@@ -498,17 +498,17 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
         public static string GetCustomType(this IDiagram diagram)
         {
-            return diagram.GetAttributeValue("application/x-attribute.aml.type-guid", CultureInfo.InvariantCulture);
+            return diagram.GetAttributeValue<string>("application/x-attribute.aml.type-guid", CultureInfo.InvariantCulture);
         }
 
         public static string GetCustomType(this ILane lane)
         {
-            return lane.GetAttributeValue("application/x-attribute.lane-custom-type", CultureInfo.InvariantCulture);
+            return lane.GetAttributeValue<string>("application/x-attribute.lane-custom-type", CultureInfo.InvariantCulture);
         }
 
         public static string GetCustomType(this IItem item)
         {
-            return item.GetAttributeValue("application/x-attribute.item-custom-type", CultureInfo.InvariantCulture);
+            return item.GetAttributeValue<string>("application/x-attribute.item-custom-type", CultureInfo.InvariantCulture);
         }
 
         public static IEnumerable<CultureInfo> GetDataCultures(this IStorage storage)

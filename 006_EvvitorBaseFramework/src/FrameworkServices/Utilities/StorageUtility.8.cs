@@ -405,7 +405,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			return newStorables;
 		}
 
-		private static bool ContainsFolder(IFolder parent, IFolder child, out IEntity[] intermediateFolders, bool reversesOrder, bool includesParent, bool includesChild)
+		private static bool ContainsFolder(IFolder parent, IFolder child, out IEntity[] intermediateFolders, bool reversesOrder = false, bool includesParent = false, bool includesChild = false)
 		{
 			intermediateFolders = null;
 
@@ -644,7 +644,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			return false;
 		}
 
-		private static void GetDependencies(IStorable storable, System.Collections.Generic.Dictionary<IPrimaryKey, IStorable> parentDependencies, System.Collections.Generic.Dictionary<IPrimaryKey, IStorable> resultCollector, System.Predicate<IStorable> filter)
+		private static void GetDependencies(this IStorable storable, System.Collections.Generic.Dictionary<IPrimaryKey, IStorable> parentDependencies, System.Collections.Generic.Dictionary<IPrimaryKey, IStorable> resultCollector, System.Predicate<IStorable> filter)
 		{
 			if (storable == null)
 			{

@@ -16,7 +16,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
         private IItem _dynamicAttributeItem;
         private IItem _intermediaryItem;
 
-        public DynamicAttributeType(IItem dynamicAttributeItem, IItem intermediaryItem)
+        public DynamicAttributeType(IItem dynamicAttributeItem, IItem intermediaryItem = null)
         {
             if (dynamicAttributeItem == null)
             {
