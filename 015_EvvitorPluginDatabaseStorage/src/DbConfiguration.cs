@@ -117,7 +117,27 @@ namespace Evvitor.Plugin.DatabaseStorage {
             ///<summary>
             ///  The database is to be created.
             ///</summary>
-            Create
+            Create,
+
+            ///<summary>
+            ///  The schema of an existing database is brought up to date as usual.
+            ///</summary>
+            Normal,
+
+            ///<summary>
+            ///  The database is connected to with leave to change it.
+            ///</summary>
+            AllowModifications,
+
+            ///<summary>
+            ///  The schema of a newly created database is created or upgraded.
+            ///</summary>
+            AllowSchemaUpgrade,
+
+            ///<summary>
+            ///  The schema is only applied to a database that is being opened.
+            ///</summary>
+            ApplyOnly
         }
 
         /// <summary>

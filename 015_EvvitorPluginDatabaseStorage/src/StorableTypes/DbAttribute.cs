@@ -154,7 +154,7 @@ namespace Evvitor.Plugin.DatabaseStorage.StorableTypes
 
         #region Nested type: Key
 
-        private class Key : DbPrimaryKey<Key>
+        private class Key : DbPrimaryKey<Key>, IPrimaryKey
         {
             private readonly string _keyString;
             private readonly DbStorage _storage;
