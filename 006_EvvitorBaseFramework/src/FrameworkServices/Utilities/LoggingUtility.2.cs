@@ -86,7 +86,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			return new EventLogForOriginKey(log, entityProxy.Storage.Context, entityProxy.OriginKey);
 		}
 
-		public static IEventLog ForContext(this IEventLog log, BusinessObjects.ProxyBase proxy)
+		public static IEventLog ForContext(this IEventLog log, Framework.BusinessObjects.ProxyBase proxy)
 		{
 			if (log == null) return null;
 
@@ -153,7 +153,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			log.LogEvent(log.GetType(), TraceEventType.Error, eventId, messageTemplate, propertyValues);
 		}
 		
-		public static void LogException(this IEventLog log, Exception exception, int eventId, string exceptionInfo = null, TraceEventType eventType = TraceEventType.Error, bool skipDetails = false)
+		public static void LogException(this IEventLog log, Exception exception, int eventId = 0, string exceptionInfo = null, TraceEventType eventType = TraceEventType.Error, bool skipDetails = false)
 		{
 			if (log == null) throw new ParameterException("log", "LogException");
 
