@@ -318,6 +318,37 @@ namespace Evvitor.Plugin.DatabaseStorage
       }), WaitAndRetry.Common);
     }
 
+    /// <summary>
+    /// Runs the find command that the FindArgsCommandBuilder builds for the request; the rows come
+    /// back in the order of the request.
+    /// </summary>
+    protected override IEnumerable<Tuple<Guid, string>> SearchInStorage(
+      DbStorage storage,
+      IFindArgs findArgs,
+      out IDictionary<Guid, string> additionalEntities,
+      out int totalCount)
+    {
+      string tenant = SqlServerStorageProvider.GetTenant(storage.Configuration);
+      FindArgsCommandBuilder.GetFindArgsSearchCommand(storage, tenant, findArgs, storage.SearchableAttributes, out DbEntity _, out bool searchNonContainer, out bool searchContainer, out string commandText);
+      using (SqlCommand command = new SqlCommand(commandText) { CommandType = CommandType.Text })
+        return this.ExecuteIFindArgsCommand(storage, findArgs, command, searchNonContainer, searchContainer, out long _, out additionalEntities, out totalCount, out bool _).ToList();
+    }
+
+    /// <summary>
+    /// Runs the view command that the ViewArgsCommandBuilder builds for the request.
+    /// </summary>
+    protected override IEnumerable<Tuple<Guid, string>> SearchInStorage(
+      DbStorage storage,
+      IViewArgs viewArgs,
+      out IDictionary<Guid, string> additionalEntities,
+      out int totalCount)
+    {
+      string tenant = SqlServerStorageProvider.GetTenant(storage.Configuration);
+      ViewArgsCommandBuilder.GetViewArgsSearchCommand(storage, tenant, viewArgs, storage.SearchableAttributes, out DbEntity _, out bool searchNonContainer, out bool searchContainer, out string commandText);
+      using (SqlCommand command = new SqlCommand(commandText) { CommandType = CommandType.Text })
+        return this.ExecuteIViewArgsCommand(storage, viewArgs, command, searchNonContainer, searchContainer, out long _, out additionalEntities, out totalCount, out bool _).ToList();
+    }
+
     private IEnumerable<Tuple<Guid, string>> ExecuteIFindArgsCommand(
       DbStorage storage,
       IFindArgs findArgs,
