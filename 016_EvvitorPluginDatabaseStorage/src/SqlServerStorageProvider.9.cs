@@ -330,7 +330,7 @@ namespace Evvitor.Plugin.DatabaseStorage
     {
       string tenant = SqlServerStorageProvider.GetTenant(storage.Configuration);
       FindArgsCommandBuilder.GetFindArgsSearchCommand(storage, tenant, findArgs, storage.SearchableAttributes, out DbEntity _, out bool searchNonContainer, out bool searchContainer, out string commandText);
-      using (SqlCommand command = new SqlCommand(commandText) { CommandType = CommandType.Text })
+      using (SqlCommand command = this.CreateSearchCommand(commandText, tenant, findArgs.Hierarchy))
         return this.ExecuteIFindArgsCommand(storage, findArgs, command, searchNonContainer, searchContainer, out long _, out additionalEntities, out totalCount, out bool _).ToList();
     }
 
@@ -345,8 +345,24 @@ namespace Evvitor.Plugin.DatabaseStorage
     {
       string tenant = SqlServerStorageProvider.GetTenant(storage.Configuration);
       ViewArgsCommandBuilder.GetViewArgsSearchCommand(storage, tenant, viewArgs, storage.SearchableAttributes, out DbEntity _, out bool searchNonContainer, out bool searchContainer, out string commandText);
-      using (SqlCommand command = new SqlCommand(commandText) { CommandType = CommandType.Text })
+      using (SqlCommand command = this.CreateSearchCommand(commandText, tenant, viewArgs.Hierarchy))
         return this.ExecuteIViewArgsCommand(storage, viewArgs, command, searchNonContainer, searchContainer, out long _, out additionalEntities, out totalCount, out bool _).ToList();
+    }
+
+    /// <summary>
+    /// The command of a find or view text. The text embeds the tenant itself; its hierarchy join
+    /// reads the tenant, the hierarchy's name and its depth from parameters.
+    /// </summary>
+    public SqlCommand CreateSearchCommand(string commandText, string tenant, Hierarchy hierarchy)
+    {
+      SqlCommand command = new SqlCommand(commandText) { CommandType = CommandType.Text };
+      this.AddClassParameter<string>(command, "@tenant", tenant);
+      if (hierarchy != null)
+      {
+        this.AddClassParameter<string>(command, "@hierarchyName", hierarchy.Name);
+        this.AddStructParameter<int>(command, "@depth", hierarchy.Depth);
+      }
+      return command;
     }
 
     private IEnumerable<Tuple<Guid, string>> ExecuteIFindArgsCommand(
