@@ -255,10 +255,10 @@ namespace Evvitor.Plugin.DatabaseStorage
                                 if (ec.EntityType == "IShape")
                                 {
                                     SelectEntitiesReadRelated("ItemKey", reader,
-                                        (e, o) => dbStorage.ItemShapes.Add(relatedKey: o, entityKey: e, initialLoad: true), result, additionalEntitiesDict);
+                                        (e, o) => dbStorage.ItemShapes.Add(single: o, oneOfMany: e, isReadFromDb: true), result, additionalEntitiesDict);
 
                                     SelectEntitiesReadRelated("DiagramKey", reader,
-                                        (e, o) => dbStorage.DiagramShapes.Add(relatedKey: o, entityKey: e, initialLoad: true), result, additionalEntitiesDict);
+                                        (e, o) => dbStorage.DiagramShapes.Add(single: o, oneOfMany: e, isReadFromDb: true), result, additionalEntitiesDict);
                                 }
                                 break;
                             case 1:
@@ -358,9 +358,9 @@ namespace Evvitor.Plugin.DatabaseStorage
                                     (e, o) => {
                                         // The item's type is recorded alongside the link, so the
                                         // item is typed even before its own row is loaded.
-                                        dbStorage.Links.Add(relatedKey: o, entityKey: e, initialLoad: true);
+                                        dbStorage.Links.Add(source: o, target: e, isReadFromDb: true);
                                         var type = Get<string>(reader, "ItemType");
-                                        dbStorage.UpdateType(entityKey: o, entityType: type, typedKey: null);
+                                        dbStorage.UpdateType(entityKey: o, type: type, oldType: null);
                                     }, result, additionalEntitiesDict);
                                 break;
                             case 1:
@@ -371,9 +371,9 @@ namespace Evvitor.Plugin.DatabaseStorage
                                         // to the link case, so the diagram stays the relatedKey,
                                         // just as when a shape row is read in
                                         // SelectEntitiesEntity.
-                                        dbStorage.DiagramShapes.Add(relatedKey: e, entityKey: o, initialLoad: true);
+                                        dbStorage.DiagramShapes.Add(single: e, oneOfMany: o, isReadFromDb: true);
                                         var type = Get<string>(reader, "ShapeType");
-                                        dbStorage.UpdateType(entityKey: o, entityType: type, typedKey: null);
+                                        dbStorage.UpdateType(entityKey: o, type: type, oldType: null);
                                     }, result, additionalEntitiesDict);
                                 break;
                             default:

@@ -353,13 +353,14 @@ namespace Evvitor.Plugin.DatabaseStorage
                         inner join evvitor.ItemRelation r2 with (nolock) on r2.Tenant = i2.Tenant and r2.SourceKey = i2.EntityKey
                         inner join evvitor.Entity i3 with (nolock) on i3.Tenant = r2.Tenant and i3.EntityType = 'IItem' and i3.EntityKey = r2.TargetKey {connectedFilter("i3")}";
 
+            // Forward and Backward as the in-memory search of the DbStorageProvider reads them.
             string pairs;
             switch (args.Direction)
             {
-                case Direction.Source:
+                case Direction.Forward:
                     pairs = towards;
                     break;
-                case Direction.Target:
+                case Direction.Backward:
                     pairs = away;
                     break;
                 default:

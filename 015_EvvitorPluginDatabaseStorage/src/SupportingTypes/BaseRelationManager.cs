@@ -68,7 +68,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SupportingTypes
             return targetTypes.CheckNull().IsEmpty() ? _targets.Keys : _targets.Keys.Where(ek => _storage.IsEntityOfType(ek, targetTypes));
         }
 
-        public IEnumerable<Guid> GetSources(Guid target, IEnumerable<string> sourceTypes)
+        public IEnumerable<Guid> GetSources(Guid target, IEnumerable<string> sourceTypes = null)
         {
             if (!_targets.TryGetValue(target, out var sources))
             {
@@ -78,7 +78,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SupportingTypes
             return sourceTypes.CheckNull().IsEmpty() ? sources : sources.Where(ek => _storage.IsEntityOfType(ek, sourceTypes));
         }
 
-        public IEnumerable<Guid> GetTargets(Guid source, IEnumerable<string> targetTypes)
+        public IEnumerable<Guid> GetTargets(Guid source, IEnumerable<string> targetTypes = null)
         {
             if (!_sources.TryGetValue(source, out var targets))
             {

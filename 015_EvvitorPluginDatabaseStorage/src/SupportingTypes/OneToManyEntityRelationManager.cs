@@ -44,7 +44,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SupportingTypes
             _toOne.AddOrUpdate(oneOfMany, single, (g, o) => single);
         }
 
-        public IEnumerable<Guid> GetRelatedEntities(Guid single, IEnumerable<string> types)
+        public IEnumerable<Guid> GetRelatedEntities(Guid single, IEnumerable<string> types = null)
         {
             if (!_toMany.TryGetValue(single, out ConcurrentHashSet<Guid> targets))
             {
@@ -175,7 +175,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SupportingTypes
             _relations.Add(single, oneOfMany);
         }
 
-        public IEnumerable<Guid> GetRelatedEntities(Guid single, IEnumerable<string> types)
+        public IEnumerable<Guid> GetRelatedEntities(Guid single, IEnumerable<string> types = null)
         {
             var relatedEntities = _relations.GetRelatedEntities(single, types);
             var transaction = _storage.GetTransaction();

@@ -65,7 +65,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SupportingTypes
         /// <param name="target">The target.</param>
         /// <param name="sourceTypes">The source types.</param>
         /// <returns></returns>
-        public IEnumerable<Guid> GetSources(Guid target, IEnumerable<string> sourceTypes)
+        public IEnumerable<Guid> GetSources(Guid target, IEnumerable<string> sourceTypes = null)
         {
             IEnumerable<Guid> sources = this._relations.GetSources(target, sourceTypes);
 
@@ -94,7 +94,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SupportingTypes
         /// <param name="source">The source.</param>
         /// <param name="targetTypes">The target types.</param>
         /// <returns></returns>
-        public IEnumerable<Guid> GetTargets(Guid source, IEnumerable<string> targetTypes)
+        public IEnumerable<Guid> GetTargets(Guid source, IEnumerable<string> targetTypes = null)
         {
             IEnumerable<Guid> targets = this._relations.GetTargets(source, targetTypes);
 
