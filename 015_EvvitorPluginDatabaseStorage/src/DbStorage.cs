@@ -21,6 +21,8 @@ using Evvitor.Base.RegularExpressions;
 using Evvitor.Plugin.DatabaseStorage.CacheImplementations;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;
 using Evvitor.Plugin.DatabaseStorage.SupportingTypes;
+using static Evvitor.Plugin.DatabaseStorage.SupportingTypes.OneToManyEntityRelationManager;
+using static Evvitor.Plugin.DatabaseStorage.SupportingTypes.SourceTargetRelationManager;
 
 namespace Evvitor.Plugin.DatabaseStorage
 {
@@ -1477,7 +1479,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             foreach (var entity in persistedEntities.Values)
                 RemoveTransientEntity(entity);
 
-            OnStorageChanged(persistedEntities.Select(e => e.Value), StorageChangedAction.Update);
+            OnStorageChanged(persistedEntities.Select(e => e.Value), StorageChangedAction.Store);
         }
 
         /// <summary>
@@ -1791,7 +1793,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             return _cachedEntities.ContainsKey(entityKey);
         }
 
-        internal void OnStorageChanged(IEnumerable<DbEntity> entities, StorageChangedAction action = StorageChangedAction.Update)
+        internal void OnStorageChanged(IEnumerable<DbEntity> entities, StorageChangedAction action = StorageChangedAction.Store)
         {
             StorageChanged?.Invoke(this, new StorageChangedEventArgs(action, entities));
         }

@@ -16,6 +16,7 @@ using Evvitor.Base.Framework.Storage;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;
 using Evvitor.Plugin.DatabaseStorage.SupportingTypes;
 using Resources = Evvitor.Plugin.DatabaseStorage.Properties.Resources;
+using Method = Evvitor.Base.Framework.Method;
 
 namespace Evvitor.Plugin.DatabaseStorage
 {
@@ -1070,6 +1071,11 @@ namespace Evvitor.Plugin.DatabaseStorage
         public abstract IStorageHierarchy CreateHierarchy(DbStorage storage);
 
         public abstract StorageConnectionStringBuilder CreateLocationConnectionStringBuilder(string connectionString);
+
+        /// <summary>
+        /// Counts the stored entities that match the attribute filter and the entity and type filters.
+        /// </summary>
+        public abstract int GetCount(DbStorage storage, ViewFilter attributeFilter, System.Globalization.CultureInfo culture, IEnumerable<Type> entityTypeFilter, IEnumerable<string> typeStringFilter);
 
         /// <returns>
         /// Returns the name of the database.

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.ComponentModel;
 using Evvitor.Plugin.DatabaseStorage.Properties;
+using Method = Evvitor.Base.Framework.Method;
 
 namespace Evvitor.Plugin.DatabaseStorage
 {
@@ -26,7 +27,7 @@ namespace Evvitor.Plugin.DatabaseStorage
         /// </summary>
         [LocalizedDisplayName(typeof(Resources), "ImpersonationDomain")]
         [LocalizedCategory(typeof(Resources), "Impersonation")]
-        [DataType(Method.AttributeDataType.Text)]
+        [DataType(Method.AttributeDataType.SingleLineText)]
         [UpdateSourceTrigger(UpdateSourceTriggerAttribute.Trigger.PropertyChanged)]
         public string ImpersonationDomain
         {
@@ -41,7 +42,7 @@ namespace Evvitor.Plugin.DatabaseStorage
         /// </summary>
         [LocalizedDisplayName(typeof(Resources), "ImpersonationPassword")]
         [LocalizedCategory(typeof(Resources), "Impersonation")]
-        [DataType(Method.AttributeDataType.Text)]
+        [DataType(Method.AttributeDataType.SingleLineText)]
         [UpdateSourceTrigger(UpdateSourceTriggerAttribute.Trigger.PropertyChanged)]
         [PasswordPropertyText(true)]
         public string ImpersonationPassword
@@ -57,7 +58,7 @@ namespace Evvitor.Plugin.DatabaseStorage
         /// </summary>
         [LocalizedDisplayName(typeof(Resources), "ImpersonationUser")]
         [LocalizedCategory(typeof(Resources), "Impersonation")]
-        [DataType(Method.AttributeDataType.Text)]
+        [DataType(Method.AttributeDataType.SingleLineText)]
         [UpdateSourceTrigger(UpdateSourceTriggerAttribute.Trigger.PropertyChanged)]
         public string ImpersonationUser
         {
@@ -82,7 +83,7 @@ namespace Evvitor.Plugin.DatabaseStorage
         /// </summary>
         [LocalizedDisplayName(typeof(Resources), "Password")]
         [LocalizedCategory(typeof(Resources), "Credentials")]
-        [DataType(Method.AttributeDataType.Text)]
+        [DataType(Method.AttributeDataType.SingleLineText)]
         [UpdateSourceTrigger(UpdateSourceTriggerAttribute.Trigger.PropertyChanged)]
         [PasswordPropertyText(true)]
         public string Password
@@ -98,7 +99,7 @@ namespace Evvitor.Plugin.DatabaseStorage
         /// </summary>
         [LocalizedDisplayName(typeof(Resources), "Server")]
         [LocalizedCategory(typeof(Resources), "Connection")]
-        [DataType(Method.AttributeDataType.Text)]
+        [DataType(Method.AttributeDataType.SingleLineText)]
         [UpdateSourceTrigger(UpdateSourceTriggerAttribute.Trigger.PropertyChanged)]
         public string Server
         {
@@ -116,7 +117,7 @@ namespace Evvitor.Plugin.DatabaseStorage
         /// </summary>
         [LocalizedDisplayName(typeof(Resources), "Username")]
         [LocalizedCategory(typeof(Resources), "Credentials")]
-        [DataType(Method.AttributeDataType.Text)]
+        [DataType(Method.AttributeDataType.SingleLineText)]
         [UpdateSourceTrigger(UpdateSourceTriggerAttribute.Trigger.PropertyChanged)]
         public string Username
         {

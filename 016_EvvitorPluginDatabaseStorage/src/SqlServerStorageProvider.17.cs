@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Method;
+using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlClient;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;

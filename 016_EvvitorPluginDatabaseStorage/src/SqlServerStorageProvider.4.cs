@@ -122,7 +122,7 @@ namespace Evvitor.Plugin.DatabaseStorage
         }
 
         /// <inheritdoc />
-        protected override IEnumerable<(Guid RequestEntityKey, Guid EntityKey)> GetPermissionRedirectsOfMasterFromStorage(DbStorage storage, IEnumerable<DbEntity> entities)
+        protected override IEnumerable<(Guid slave, Guid master)> GetPermissionRedirectsOfMasterFromStorage(DbStorage storage, IEnumerable<DbEntity> entities)
         {
             string tenant = GetTenant(storage.Configuration);
 

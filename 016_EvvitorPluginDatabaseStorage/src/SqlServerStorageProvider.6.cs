@@ -5,6 +5,7 @@ using System.Linq;
 using System.Data.SqlClient;
 using Evvitor.Base.Framework;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;
+using Method = Evvitor.Base.Framework.Method;
 
 namespace Evvitor.Plugin.DatabaseStorage
 {

@@ -17,7 +17,6 @@ using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlClient;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;
 using Evvitor.Plugin.DatabaseStorage.SupportingTypes;
 using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators;
-using Entity = Evvitor.Base.Framework.Entity;
 using Task = System.Threading.Tasks.Task;
 
 namespace Evvitor.Plugin.DatabaseStorage

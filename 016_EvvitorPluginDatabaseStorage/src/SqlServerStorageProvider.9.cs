@@ -48,7 +48,7 @@ namespace Evvitor.Plugin.DatabaseStorage
     /// Withdraws the users' special permissions and returns the key and type of each entity the
     /// procedure reports.
     /// </summary>
-    protected override IEnumerable<(Guid EntityKey, string EntityType)> WithdrawAllSpecialPermissionsForUsersInStorage(
+    protected override IEnumerable<(Guid, string)> WithdrawAllSpecialPermissionsForUsersInStorage(
       DbStorage dbStorage,
       IEnumerable<DbUser> users)
     {

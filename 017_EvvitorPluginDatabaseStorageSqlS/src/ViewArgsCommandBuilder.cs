@@ -4,7 +4,6 @@ using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
-using Evvitor.Base.Framework.FrameworkServices.Storage.Querying.QueryBaseTypes;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
