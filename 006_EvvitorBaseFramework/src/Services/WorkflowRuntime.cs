@@ -12,6 +12,10 @@ namespace Evvitor.Base.Framework.Services
 		Aborted = 1,
 		Completed = 2,
 		Running = 3,
+		/// <summary>
+		/// The id names no workflow that the runtime started.
+		/// </summary>
+		Unknown = -1,
 	}
 
 	/// <summary>

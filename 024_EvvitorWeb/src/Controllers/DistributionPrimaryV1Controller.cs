@@ -86,6 +86,30 @@ namespace Evvitor.Web.Controllers
     }
 
     /// <summary>
+    /// Gives the status of a distribution run; an unknown run id (also a failed run, whose entry is
+    /// removed) is not found.
+    /// </summary>
+    [HttpGet]
+    [Route("{runId}/status")]
+    [NSwag.Annotations.SwaggerResponse(HttpStatusCode.OK, typeof(DistributionStatus), Description = "Status of the distribution run.")]
+    [NSwag.Annotations.SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid request.")]
+    [NSwag.Annotations.SwaggerResponse(HttpStatusCode.NotFound, null, Description = "No distribution run with this id.")]
+    public IHttpActionResult GetStatus([NSwag.Annotations.OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))] IStorageContext context, string runId)
+    {
+      if (context == null || string.IsNullOrEmpty(runId))
+      {
+        return BadRequest();
+      }
+
+      if (!_distributionStatus.TryGetValue(runId, out var status))
+      {
+        return NotFound();
+      }
+
+      return Ok(status);
+    }
+
+    /// <summary>
     /// Status per run id, shared by all requests and background runs.
     /// </summary>
     private static readonly Dictionary<string, DistributionStatus> _distributionStatus = new Dictionary<string, DistributionStatus>();

@@ -29,7 +29,6 @@ using Evvitor.Web;
 using Evvitor.Web.Binders.Api;
 using Evvitor.Base.Framework.Exceptions;
 using Newtonsoft.Json;
-using static Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Utilities.ProgressMessage;
 using Evvitor.Web.Models;
 using Evvitor.Web.Helpers;
 
@@ -75,15 +74,9 @@ namespace Evvitor.Web.Controllers
                     IUser userEntity = context.Storage.CurrentUserEntity;
                     Role role = context.Storage.ContextRoleService.GetRole();
 
-                    this.RunBackgroundTask(
-                        $"PullDistribution-{workingFolderId}",
-                        0,
-                        TimeSpan.FromMilliseconds(-1),
-                        DateTime.UtcNow,
-                        CancellationToken.None,
+                    TaskExtensions.QueueBackgroundWorkItem(
                         _ => Run(context, tasks, fullWorkingFolderName, workingFolderId, userName, userEntity, role),
-                        ProgressSettings.Success(user => new ProgressMessage().WithInformation(@$"Distributed '{context.Tenant.Settings.Name}'."))
-                    );
+                        new QueueBackgroundWorkParams($"POST: {Request.RequestUri}", userName, $"PullDistribution-{workingFolderId}", $"Idle tasks count ({TaskExtensions.GetCountIdle()})"));
                 }
                 catch (Exception e)
                 {

@@ -16,6 +16,7 @@ namespace Evvitor.Web.Controllers
   using Base.Framework;
   using Base.Framework.FrameworkServices;
   using Base.WebUtilities;
+  using static Evvitor.Web.Models.ElementDetailsV1ControllerModels;
 
   [RoutePrefix("{storagecollection}/{tenant}/_api/v1/details")]
   [JsonConfiguration]

@@ -139,7 +139,7 @@ namespace Evvitor.Web.Controllers
 		{
 			var user = context.Storage.CurrentUserEntity;
 			// Anyone who is not an administrator is treated as a reader.
-			var role = context.Storage.CurrentUserEntity.IsInRole(Role.Administrator) ? Role.Administrator : Role.Reader;
+			var role = context.Storage.CurrentUserEntity.IsInRole(Role.Administrator) ? Role.Administrator : Role.Viewer;
 			var facet = context.Facets[FACET_TYPE_ORGANIZATION];
 			var facetView = facet.Type.FacetViews[VIEW_TYPE_GRID];
 
@@ -194,7 +194,7 @@ namespace Evvitor.Web.Controllers
 			var facet = context.Facets[FACET_TYPE_ORGANIZATION];
 			var facetView = facet.Type.FacetViews[VIEW_TYPE_TREELIST];
 			var user = context.Storage.CurrentUserEntity;
-			var role = context.Storage.CurrentUserEntity.IsInRole(Role.Administrator) ? Role.Administrator : Role.Reader;
+			var role = context.Storage.CurrentUserEntity.IsInRole(Role.Administrator) ? Role.Administrator : Role.Viewer;
 			var contextToken = ContextToken.CreateContextToken(facet, context, role, user, facetView)
 				.CreateContextTokenWithExtendedFilters(ITEM_TYPE_POSITION); //// needed in the next query to retrieve positions via xyzrel
 
@@ -216,7 +216,7 @@ namespace Evvitor.Web.Controllers
 			var facet = context.Facets[FACET_TYPE_USERS];
 			var facetView = facet.Type.FacetViews[VIEW_TYPE_GRID];
 			var user = context.Storage.CurrentUserEntity;
-			var role = context.Storage.CurrentUserEntity.IsInRole(Role.Administrator) ? Role.Administrator : Role.Reader;
+			var role = context.Storage.CurrentUserEntity.IsInRole(Role.Administrator) ? Role.Administrator : Role.Viewer;
 			var contextToken = ContextToken.CreateContextToken(facet, context, role, user, facetView)
 				.CreateContextTokenWithExtendedFilters(this.ITEM_TYPES_USERS); //// needed in the next query to retrieve users via xyzrel
 

@@ -84,7 +84,7 @@ namespace Evvitor.Web.Controllers
 			if (!facetType.FacetViews.TryGetValue("FullData", out FacetView fullView))
 				return BadRequest($"No full view available for facet type {facetType.ApiName}.");
 
-			var token = ContextToken.CreateContextToken(facet, context, Role.ApiWriter, null, fullView);
+			var token = ContextToken.CreateContextToken(facet, context, Role.Editor, null, fullView);
 			token = ContextToken.CreateContextTokenWithExtendedFilters(token, RuleSetHelper.GetPrimaryMappedEntityType(elementType, context));
 
 			SetCulture(token, lcid);

@@ -74,9 +74,9 @@ namespace Evvitor.Web.Services
                 _app = app;
                 // These callbacks fire on workflow threads, so State can change after Run has
                 // returned.
-                _app.Idle = (s) => State = WorkflowState.Waiting;
-                _app.Aborted = (s) => State = WorkflowState.Failed;
-                _app.Completed = (s) => State = WorkflowState.Successful;
+                _app.Idle = (s) => State = WorkflowState.Idle;
+                _app.Aborted = (s) => State = WorkflowState.Aborted;
+                _app.Completed = (s) => State = WorkflowState.Completed;
             }
 
             #endregion Public Constructors
@@ -172,6 +172,33 @@ namespace Evvitor.Web.Services
                 sequential.Activities.Add(new DynamicActivity(action));
             }
             var app = new WF4Application(sequential);
+            var appId = app.Id;
+            if (_apps.TryAdd(appId, app))
+            {
+                app.Run();
+                return appId;
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// The definition is the activity type of that name (assembly-qualified unless it is in this
+        /// assembly); its constructor taking a string[] gets the selection, else the parameterless
+        /// one runs. An unknown name or a type that is no activity returns null.
+        /// </summary>
+        public string StartWorkflow(string workflowDefinitionName, params string[] selection)
+        {
+            var type = string.IsNullOrWhiteSpace(workflowDefinitionName) ? null : Type.GetType(workflowDefinitionName);
+            if (type == null || !typeof(Activity).IsAssignableFrom(type))
+            {
+                return null;
+            }
+
+            var definition = type.GetConstructor(new[] { typeof(string[]) }) != null
+                ? (Activity)Activator.CreateInstance(type, new object[] { selection })
+                : (Activity)Activator.CreateInstance(type);
+            var app = new WF4Application(definition);
             var appId = app.Id;
             if (_apps.TryAdd(appId, app))
             {

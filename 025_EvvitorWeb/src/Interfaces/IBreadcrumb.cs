@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using static Evvitor.Base.WebUtilities.WebApplication;
 namespace Evvitor.Web.Interfaces {
     public interface IBreadcrumb {
         /// <summary>

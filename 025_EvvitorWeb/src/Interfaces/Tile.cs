@@ -1,6 +1,7 @@
 using System;
 using System.Web.Mvc;
 using Evvitor.Base.Framework;
+using Evvitor.Web.Interfaces.TileModels;
 
 namespace Evvitor.Web.Interfaces
 {

@@ -75,7 +75,7 @@ namespace Evvitor.Web.Binders.Api
             return GetContextToken(actionContext, getValue);
         }
 
-        private ContextToken GetContextToken(HttpActionContext actionContext, Func<string, string> getValue)
+        protected ContextToken GetContextToken(HttpActionContext actionContext, Func<string, string> getValue)
         {
             var principal = HttpContext.Current.User as EvvitorPrincipal;
             if (principal == null)
@@ -128,7 +128,7 @@ namespace Evvitor.Web.Binders.Api
             }
 
             // Administrators get an administrator token, every other user a view token.
-            var requiredRole = principal.User.IsInRole(Role.Administrator) ? Role.Administrator : Role.View;
+            var requiredRole = principal.User.IsInRole(Role.Administrator) ? Role.Administrator : Role.Viewer;
             var filters = ContextUtility.GetFilters(context, GetFilters(actionContext));
 
             return new ContextToken(context, requiredRole, principal.User, facet, view, filters);

@@ -149,7 +149,7 @@ namespace Evvitor.Web.Plugin.Base.Services
                 return;
 
             bool wasRoleDeactivated = false;
-            var highestAppRole = Role.View;
+            var highestAppRole = Role.Viewer;
             bool groupsChanged;
             // With SAML group management, claims are authoritative: memberships that are no longer
             // claimed are removed and claimed ones are added. Otherwise the existing groups are
@@ -641,7 +641,7 @@ namespace Evvitor.Web.Plugin.Base.Services
         }
         private static IUser CreateSamlIUserAsViewer(ApplicationLayerStorage storage, string upn, bool isAdminAccess)
         {
-            return CreateSamlIUser(storage, upn, Role.View, isAdminAccess);
+            return CreateSamlIUser(storage, upn, Role.Viewer, isAdminAccess);
         }
 
         #endregion

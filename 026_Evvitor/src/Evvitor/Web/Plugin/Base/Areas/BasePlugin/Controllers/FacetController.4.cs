@@ -99,7 +99,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // nothing.
             if (!dataSource.CanInsert(selection.Token, parentProxy, type))
             {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Reader);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Viewer);
             }
 
             var proxy = dataSource.Insert(selection.Token, parentProxy, type, title);
@@ -134,7 +134,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
         // Called to swap element from Grid; One element can be moved up or down each time.
         [OutputCache(CacheProfile = "NoCache")]
         [HttpGet]
-        [UserInRole(Role.Admin)]
+        [UserInRole(Role.Administrator)]
         public ActionResult Move(MoveAction moveAction, FacetViewSelection selection)
         {
             OperationResult result = new OperationResult();
@@ -142,7 +142,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // an Error.
             if (selection.FacetView.DataSource == null)
             {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Warning).AppendLine(Resources.No_element_id_was_given_so_the_element_could_not_be_moved), Role.Reader);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Warning).AppendLine(Resources.No_element_id_was_given_so_the_element_could_not_be_moved), Role.Viewer);
             }
 
             var container = selection.FacetView.DataSource.GetProxy(selection);
@@ -158,7 +158,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             }
             else
             {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error).AppendLine(Resources.There_was_an_error_on_moving_element), Role.Reader);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error).AppendLine(Resources.There_was_an_error_on_moving_element), Role.Viewer);
             }
         }
 

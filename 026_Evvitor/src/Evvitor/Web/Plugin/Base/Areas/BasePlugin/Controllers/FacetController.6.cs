@@ -88,7 +88,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 			// is returned and no variants are queried.
 			if (ds.GetProxy(selection) == null)
 			{
-				return WebTypeDescriptorHelpers.SerializeToJson(mr.SetType(OperationResultType.Unmodified), Role.View);
+				return WebTypeDescriptorHelpers.SerializeToJson(mr.SetType(OperationResultType.Unmodified), Role.Viewer);
 			}
 			// The result is discarded; the call is made before reading variants, so keep it ahead
 			// of GetVariants.
@@ -109,7 +109,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 			// Same early exit as Variants: a missing proxy yields Unmodified.
 			if (ds.GetProxy(selection) == null)
 			{
-				return WebTypeDescriptorHelpers.SerializeToJson(mr.SetType(OperationResultType.Unmodified), Role.View);
+				return WebTypeDescriptorHelpers.SerializeToJson(mr.SetType(OperationResultType.Unmodified), Role.Viewer);
 			}
 			var versions = ds.GetVersions(selection);
 			// Versions carry AT_NAME the same way as variants.

@@ -27,7 +27,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 		/// in that order, as dynamic objects that serialize to the grid's camelCase-free column
 		/// keys. A null selection yields no columns.
 		/// </summary>
-		public IEnumerable<dynamic> GetColumns(Selection selection, IEnumerable<OrderByAttribute> sorting = null)
+		public IEnumerable<dynamic> GetColumns(FacetViewSelection selection, IEnumerable<OrderByAttribute> sorting = null)
 		{
 			if (selection == null) yield break;
 

@@ -2,10 +2,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 {
     using global::Evvitor.Base.Framework;
     using global::Evvitor.Base.Framework.Configuration;
-    using global::Evvitor.Base.Framework.FrameworkServices.ProjectSetup;
     using global::Evvitor.Base.WebUtilities;
     using global::Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models;
-    using global::Evvitor.Web.Plugin.Base.ModelBinder;
     using global::Evvitor.Web.Plugin.Base.Services;
     using System;
     using System.Collections.Generic;

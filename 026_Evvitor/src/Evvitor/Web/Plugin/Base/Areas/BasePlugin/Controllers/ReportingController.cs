@@ -3,10 +3,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
     using global::Evvitor.Base.Framework;
     using global::Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
     using global::Evvitor.Base.WebUtilities;
-    using global::Evvitor.Web.Plugin.Base.Adapters;
     using global::Evvitor.Web.Plugin.Base.Areas.BasePlugin;
     using global::Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models;
-    using global::Evvitor.Web.Plugin.Base.ViewEngines;
     using Evvitor.Base.Framework.BusinessObjects;
     using System;
     using System.Collections.Generic;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Web;
 using System.Web.Mvc;
+using System.Web.SessionState;
 using System.Web.UI;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;

@@ -1,0 +1,37 @@
+using System.Net;
+using System.Web.Http;
+using System.Web.Http.ModelBinding;
+using NSwag.Annotations;
+using Evvitor.Base.Framework.Serialization.Distribution;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Web.Binders.Api;
+
+namespace Evvitor.Web.Controllers
+{
+    public partial class DistributionSecondaryV1Controller
+    {
+        /// <summary>
+        /// Gives the status of a pulled distribution by its working folder id; a failed run has no
+        /// entry any more and is not found.
+        /// </summary>
+        [HttpGet]
+        [Route("{workingFolderId}/status")]
+        [SwaggerResponse(HttpStatusCode.OK, typeof(DistributionStatus), Description = "Status of the distribution.")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid request.")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "No distribution with this working folder id.")]
+        public IHttpActionResult GetStatus([OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))] IStorageContext context, string workingFolderId)
+        {
+            if (context == null || string.IsNullOrEmpty(workingFolderId))
+            {
+                return BadRequest();
+            }
+
+            if (!_finishedPulledDistributionExports.TryGetValue(workingFolderId, out var status))
+            {
+                return NotFound();
+            }
+
+            return Ok(status);
+        }
+    }
+}
