@@ -33,6 +33,7 @@ namespace Evvitor.Web
                 new
                 {
                     data = "Public",
+                    controller = "Public",
                     action = "GoToPermaLink"
                 },
                 new[] { typeof(PermaLinkGoController).Namespace });
@@ -93,7 +94,7 @@ namespace Evvitor.Web
                 routes,
                 "VariantsFix",
                 "{storagecollection}/{tenant}/Master/{*path}",
-                new { lcid = UrlParameter.Optional, data = "Public", action = "VariantsFixRedirect" },
+                new { lcid = UrlParameter.Optional, data = "Public", controller = "Public", action = "VariantsFixRedirect" },
                 new[] { typeof(PublicController).Namespace });
 
             // The extension routes go from most segments to fewest, with render before plain
