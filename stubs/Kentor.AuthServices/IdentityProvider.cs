@@ -21,6 +21,8 @@ namespace Kentor.AuthServices
 
         public Uri SingleSignOnServiceUrl { get; set; }
 
+        public Uri SingleLogoutServiceUrl { get; set; }
+
         public Saml2BindingType Binding { get; set; }
 
         public bool AllowUnsolicitedAuthnResponse { get; set; }
