@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Web;
@@ -116,6 +117,73 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             };
 
             return new JsonNetResult { Data = result };
+        }
+
+        /// <summary>
+        /// The permission sets and user groups of a user; a PATCH replaces each list the model
+        /// gives (a missing list stays as it is, unknown user groups are skipped).
+        /// </summary>
+        private static JsonNetResult HandlePermissionsRequest(IContext context, IUser user, bool isPatchRequest, UserPatchModel model)
+        {
+            if (isPatchRequest && model != null)
+            {
+                SetPermissionSets(user, model.PermissionSets);
+                if (model.UserGroups != null)
+                {
+                    var claimed = model.UserGroups.Select(context.Storage.LoadByOriginKey<IUserGroup>).ExcludeNullValues().ToList();
+                    foreach (var group in user.GetUserGroups().Where(g => claimed.All(c => c.OriginKey != g.OriginKey)).ToList())
+                    {
+                        user.RemoveUserGroup(group);
+                    }
+
+                    foreach (var group in claimed.Where(c => user.GetUserGroups().All(g => g.OriginKey != c.OriginKey)).ToList())
+                    {
+                        user.AddUserGroup(group);
+                    }
+                }
+            }
+
+            return new JsonNetResult
+            {
+                Data = new
+                {
+                    EntityOriginKey = user.OriginKey,
+                    PermissionSets = user.GetAssignedPermissionSets().ExcludeNullValues().Select(s => s.OriginKey),
+                    UserGroups = user.GetUserGroups().Select(g => g.OriginKey)
+                }
+            };
+        }
+
+        /// <summary>
+        /// The permission sets of a user group; a PATCH replaces them when the model gives a list.
+        /// </summary>
+        private static JsonNetResult HandlePermissionsRequest(IContext context, IUserGroup userGroup, bool isPatchRequest, UserGroupPatchModel model)
+        {
+            if (isPatchRequest && model != null)
+            {
+                SetPermissionSets(userGroup, model.PermissionSets);
+            }
+
+            return new JsonNetResult
+            {
+                Data = new
+                {
+                    EntityOriginKey = userGroup.OriginKey,
+                    PermissionSets = userGroup.GetAssignedPermissionSets().ExcludeNullValues().Select(s => s.OriginKey)
+                }
+            };
+        }
+
+        /// <summary>
+        /// Assigns the permission sets (culture invariant, as they are searched); a null list leaves
+        /// them unchanged.
+        /// </summary>
+        private static void SetPermissionSets(IEntity entity, string[] permissionSets)
+        {
+            if (permissionSets != null)
+            {
+                RelatedEntitiesContext.SetOriginKeys(entity, PermissionHelper.PERMISSIONSETS_ATTRIBUTE_TYPE, CultureInfo.InvariantCulture, permissionSets);
+            }
         }
 
         private static JsonNetResult ViewsV1(IContext context, FacetType facet)

@@ -197,6 +197,67 @@ public partial class RestController : Controller
     }
 
     /// <summary>
+    /// Gets the permission information of an element of a facet: whether it can carry its own
+    /// permissions, the master element they are kept on, and the permission set other users get.
+    /// </summary>
+    /// <param name="validatedContext">The validated context.</param>
+    /// <param name="facetName">The name or API name of the element's facet.</param>
+    /// <param name="selectedOriginKey">The selected origin key.</param>
+    /// <returns>The result.</returns>
+    [CheckCurrentContext]
+    [AcceptVerbs(HttpVerbs.Get)]
+    [Compression]
+    public JsonNetResult Permissions_Facets(IContext validatedContext, string facetName, string selectedOriginKey)
+    {
+        // Same gate as the other permission tabs.
+        if (!(HttpContext.User is EvvitorPrincipal principal) || !principal.User!.IsInRole(Role.PERMISSIONS_EDITOR_ACCESS))
+        {
+            // Not authorized
+            Response.StatusCode = 403;
+            return null;
+        }
+
+        if (this.IsError(out JsonNetResult errorResult))
+        {
+            return errorResult;
+        }
+
+        if (validatedContext == null)
+        {
+            throw new ArgumentNullException(nameof(validatedContext));
+        }
+
+        if (String.IsNullOrWhiteSpace(selectedOriginKey))
+        {
+            throw new ArgumentNullException(nameof(selectedOriginKey));
+        }
+
+        // Only an element of the named facet is accepted; anything else yields 400.
+        var selectedEntity = validatedContext.Storage.LoadByOriginKey<IEntity>(selectedOriginKey);
+        var facet = selectedEntity == null ? null : validatedContext.Rules.DetermineFacetByEntityType(selectedEntity.Type);
+        if (facet == null || !(String.Equals(facet.Type.Name, facetName, StringComparison.OrdinalIgnoreCase) ||
+                               String.Equals(facet.Type.GetApiName(validatedContext.Storage), facetName, StringComparison.OrdinalIgnoreCase)))
+        {
+            Response.StatusCode = 400;
+            return null;
+        }
+
+        var canHaveOwnPermissions = selectedEntity.CanHaveOwnPermissions(validatedContext, out var masterEntity, null);
+        selectedEntity.HasPermissionForOtherUserSetToSpecificPermissionSet(null, out var permissionSetForOtherUsers);
+
+        return new JsonNetResult
+        {
+            Data = new
+            {
+                EntityOriginKey = selectedEntity.OriginKey,
+                CanHaveOwnPermissions = canHaveOwnPermissions,
+                MasterOriginKey = masterEntity?.OriginKey,
+                PermissionSetForOtherUsers = permissionSetForOtherUsers?.OriginKey
+            }
+        };
+    }
+
+    /// <summary>
     /// Gets the content of the Usergroups tab.
     /// </summary>
     /// <param name="validatedContext">The validated context.</param>
