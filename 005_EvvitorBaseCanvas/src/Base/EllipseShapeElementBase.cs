@@ -95,7 +95,7 @@ namespace Evvitor.Base.Canvas.Base
             if (strFillType != "") this.ParseFillType(strFillType, out _fillType);
             // Gradient settings are read only for non-solid fills. The gradient centre needs both
             // fill-cx and fill-cy.
-            if (_fillType != BrushType.SolidBrush)
+            if (_fillType != FillType.SOLID)
             {
                 this.ParseFillMethod(strFillMethod, out _fillMethod);
                 this.ParseFillAngel(strFillAngle, out _fillAngle);

@@ -177,7 +177,7 @@ namespace Evvitor.Base.Canvas.Base
                 }
                 // Gradient settings (method, angle, second colour and opacity, centre) are read
                 // only for non-solid fills. With a solid fill they keep their current values.
-                if (_fillType != BrushType.SolidBrush)
+                if (_fillType != FillType.SOLID)
                 {
                     this.ParseFillMethod(strFillMethod, out _fillMethod);
                     this.ParseFillAngel(strFillAngle, out _fillAngle);

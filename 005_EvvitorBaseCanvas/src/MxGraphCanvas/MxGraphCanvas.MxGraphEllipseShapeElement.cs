@@ -60,7 +60,7 @@ namespace Evvitor.Base.Canvas.MxGraphCanvas
             // The cell is parented to the owning symbol, so its geometry must be relative to that
             // symbol.
             var cell = _mxGraphCanvas.MxCell(null, _mxGraphCanvas.NextId, newShapeDimension, true, parentSymbol.IdRecursive,
-                styleGenerator.ToStyle(), string.Empty, size: SizeF.Empty);
+                styleGenerator.ToStyle(), string.Empty, maxSize: SizeF.Empty);
             _mxGraphCanvas.MxGraphStreamWriter.WriteLine(cell);
         }
     }

@@ -56,7 +56,7 @@ namespace Evvitor.Base.Canvas.MxGraphCanvas
                 var relativeShapeDimension = MxGraphCanvas.ToRelative(
                     new RectangleF(newPositionX, newPositionY, _mxGraphCanvas.Scale(Size.Width), _mxGraphCanvas.Scale(Size.Height)), this);
                 var cell = _mxGraphCanvas.MxCell(null, _mxGraphCanvas.NextId, relativeShapeDimension, true, IdRecursive,
-                    styleGenerator.ToStyle(), string.Empty, size: SizeF.Empty);
+                    styleGenerator.ToStyle(), string.Empty, maxSize: SizeF.Empty);
                 _mxGraphCanvas.MxGraphStreamWriter.WriteLine(cell);
             }
         }

@@ -175,7 +175,7 @@ namespace Evvitor.Base.Canvas.MxGraphCanvas
                     var parentId = !(parentSymbol is LinesSymbolBase) ? parentSymbol.IdRecursive : 0;
                     var labelValueSource = MxGraphCanvas.GetDisplayValueSource(this);
                     var size = MxGraphCanvas.GetSize(this);
-                    var cell = _mxGraphCanvas.MxCell(labelValueSource, _mxGraphCanvas.NextId, relativeShapeDimension, true,parentId, styleGenerator.ToStyle(), contentEscaped, size: size); 
+                    var cell = _mxGraphCanvas.MxCell(labelValueSource, _mxGraphCanvas.NextId, relativeShapeDimension, true,parentId, styleGenerator.ToStyle(), contentEscaped, maxSize: size); 
                     _mxGraphCanvas.MxGraphStreamWriter.WriteLine(cell);
                 }
             }

@@ -645,7 +645,7 @@ namespace Evvitor.Base.Canvas.MxGraphCanvas
             MxGraphStreamWriter.Flush();
             symbolSavingAction.Invoke(new SymbolSavingArgs(
                MxGraphStreamWriter.BaseStream, false, Encoding.UTF8, Scaling, clipBounds, symbol,
-               SavingState.Complete, noAssignmentSymbol, isInEditingMode));
+               SavingState.Saved, noAssignmentSymbol, isInEditingMode));
          }
       }
 
@@ -665,7 +665,7 @@ namespace Evvitor.Base.Canvas.MxGraphCanvas
          {
             MxGraphStreamWriter.Flush();
             symbolSavingAction.Invoke(new SymbolSavingArgs(MxGraphStreamWriter.BaseStream, false, Encoding.UTF8,
-               Scaling, clipBounds, symbol, SavingState.Start, false));
+               Scaling, clipBounds, symbol, SavingState.Saving, false));
          }
 
          DrawSymbolWithLabels(symbol, measuringGraphics, clipBounds);
@@ -673,7 +673,7 @@ namespace Evvitor.Base.Canvas.MxGraphCanvas
          {
             MxGraphStreamWriter.Flush();
             symbolSavingAction.Invoke(new SymbolSavingArgs(MxGraphStreamWriter.BaseStream, false, Encoding.UTF8,
-               Scaling, clipBounds, symbol, SavingState.Complete, noAssignmentSymbol, isInEditingMode));
+               Scaling, clipBounds, symbol, SavingState.Saved, noAssignmentSymbol, isInEditingMode));
          }
 
          // Relative to the symbol itself, so the data cell's location becomes (0,0) within the

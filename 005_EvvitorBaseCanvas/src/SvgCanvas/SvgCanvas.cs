@@ -1140,7 +1140,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                             // still buffered in the writer would end up after the callback's bytes
                             // and break element order.
                             SvgStreamWriter.Flush();
-                            symbolSavingAction(new SymbolSavingArgs(SvgStreamWriter.BaseStream, true, Encoding, _scaling, clipBounds, symbol, SavingState.Prae, false));
+                            symbolSavingAction(new SymbolSavingArgs(SvgStreamWriter.BaseStream, true, Encoding, _scaling, clipBounds, symbol, SavingState.Saving, false));
                         }
 
                         DrawSymbolWithLabels(symbol, graphics, clipBounds);
@@ -1152,7 +1152,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                             // The flush is repeated for the same reason: the closing </g> must
                             // reach the stream before the Post callback appends to it.
                             SvgStreamWriter.Flush();
-                            symbolSavingAction(new SymbolSavingArgs(SvgStreamWriter.BaseStream, true, Encoding, _scaling, clipBounds, symbol, SavingState.Post, noAssignmentSymbol,
+                            symbolSavingAction(new SymbolSavingArgs(SvgStreamWriter.BaseStream, true, Encoding, _scaling, clipBounds, symbol, SavingState.Saved, noAssignmentSymbol,
                                 isInEditingMode));
                         }
                     }
