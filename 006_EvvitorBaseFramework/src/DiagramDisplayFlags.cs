@@ -10,6 +10,11 @@ namespace Evvitor.Base.Framework
     public enum DiagramDisplayFlags
     {
         /// <summary>
+        /// No flag set (the renderers' default for diagrams without display flags).
+        /// </summary>
+        None = 0,
+
+        /// <summary>
         /// Obsolete
         /// </summary>
         [Obsolete("Use ShowBackgroundPicture instead.")]
