@@ -405,7 +405,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			return newStorables;
 		}
 
-		private static bool ContainsFolder(IFolder parent, IFolder child, out IEntity[] intermediateFolders, bool reversesOrder, bool includesParent, bool includesChild)
+		private static bool ContainsFolder(IFolder parent, IFolder child, out IEntity[] intermediateFolders, bool reversesOrder = false, bool includesParent = false, bool includesChild = false)
 		{
 			intermediateFolders = null;
 
@@ -644,7 +644,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			return false;
 		}
 
-		private static void GetDependencies(IStorable storable, System.Collections.Generic.Dictionary<IPrimaryKey, IStorable> parentDependencies, System.Collections.Generic.Dictionary<IPrimaryKey, IStorable> resultCollector, System.Predicate<IStorable> filter)
+		private static void GetDependencies(this IStorable storable, System.Collections.Generic.Dictionary<IPrimaryKey, IStorable> parentDependencies, System.Collections.Generic.Dictionary<IPrimaryKey, IStorable> resultCollector, System.Predicate<IStorable> filter)
 		{
 			if (storable == null)
 			{
@@ -752,7 +752,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		/// <summary>
 		///     Gets the actual storage object behind the specified storage, including nested StorageBacking objects.
 		/// </summary>
-		private static IStorage GetRealStorage(IStorage storage)
+		private static IStorage GetRealStorage(this IStorage storage)
 		{
 			IStorage realStorage = storage;
 			// Nested backings are unwrapped until a storage that is not a backing is reached.
