@@ -20,7 +20,7 @@ namespace Evvitor.Base.Framework
     /// Changed nodes are written into the supplied dictionary, keyed by primary key, so the caller
     /// can apply them.
     /// </summary>
-    bool UpdateHierarchy(IPrimaryKey parentPrimaryKey, IPrimaryKey childPrimaryKey, string hierarchyName, Dictionary<IPrimaryKey, IHierarchyNode> changes);
+    bool UpdateHierarchy(IPrimaryKey parentPrimaryKey, IPrimaryKey childPrimaryKey, string hierarchyName, Dictionary<IPrimaryKey, IHierarchyNode> changes = null);
   }
 
   public interface IReadonlyStorageHierarchy : System.IDisposable

@@ -705,7 +705,8 @@ namespace Evvitor.Plugin.DatabaseStorage
 
             // Hits on entities the transaction has touched are discarded, since the in-memory
             // matches above already reflect their state inside the transaction.
-            foreach (var entity in SearchInStorage(storage, viewArgs, out var additionalEntities, out var totalCount).Where(e => storage.GetTransaction()?.IsUnderTransaction(e.Item1) != true))
+            var storageEntities = SearchInStorage(storage, viewArgs, out var additionalEntities, out var totalCount);
+            foreach (var entity in storageEntities.Where(e => storage.GetTransaction()?.IsUnderTransaction(e.Item1) != true))
             {
                 originallyFoundEntities.Add(entity.Item1);
             }
@@ -952,7 +953,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 // that case.
                 var allEntityKeys = entityKeys.Union((additionalEntities).CheckNull());
 
-                return GetEntities(storage, allEntityKeys, null, null, false)
+                return GetEntities(storage, allEntityKeys, (IEnumerable<string>)null, null, false)
                        .Where(x => entityKeys.Contains(x.EntityKey))
                        .OfType<IItem>();
             });
@@ -1736,7 +1737,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             bool lazy)
         {
             // Restore the found entities to a collection of Evvitor entity objects.
-            return GetEntities(storage, originallyFoundEntities.Union(additionallyFoundEntities).Where(x => !storage.IsDeleted(x).GetValueOrDefault()), null, transaction, lazy)
+            return GetEntities(storage, originallyFoundEntities.Union(additionallyFoundEntities).Where(x => !storage.IsDeleted(x).GetValueOrDefault()), (IEnumerable<string>)null, transaction, lazy)
                 // Filter the results to the original results, since we may have got more than requested.
                 .Where(x => originallyFoundEntities.Contains(x.EntityKey));
         }

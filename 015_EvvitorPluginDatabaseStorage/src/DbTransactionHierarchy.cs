@@ -390,7 +390,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             IPrimaryKey parentPrimaryKey,
             IPrimaryKey childPrimaryKey,
             string hierarchyName,
-            Dictionary<IPrimaryKey, IHierarchyNode> changes)
+            Dictionary<IPrimaryKey, IHierarchyNode> changes = null)
         {
             if (childPrimaryKey is null) { return false; }
             if (string.IsNullOrWhiteSpace(hierarchyName)) { return false; }

@@ -59,10 +59,10 @@ namespace Evvitor.Plugin.DatabaseStorage
                     // A timeout of 0 means no limit, because a bulk import can outlast the default
                     // 30 seconds.
                     command.CommandTimeout = 0;
-                    this.AddClassParameter<string>(the_command: command, the_name: "@tenant",
-                        the_value: tenant);
-                    this.AddClassParameter<string>(the_command: command, the_name: "@bulkImportId",
-                        the_value: importData.Id);
+                    this.AddClassParameter<string>(command, "@tenant",
+                        tenant);
+                    this.AddClassParameter<string>(command, "@bulkImportId",
+                        importData.Id);
 
                     try
                     {
@@ -170,9 +170,9 @@ namespace Evvitor.Plugin.DatabaseStorage
 
                 // The procedure returns only keys, so every key is paired with the requested
                 // entityType.
-                return ExecuteReader(storage: storage,
-                    the_command: cmd,
-                    select: reader => new Tuple<Guid, string>(Get<Guid>(the_reader: reader, column_name: "EntityKey"), entityType)
+                return ExecuteReader(storage,
+                    cmd,
+                    reader => new Tuple<Guid, string>(Get<Guid>(reader, "EntityKey"), entityType)
                 );
             }
         }
@@ -232,7 +232,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                     new SqlServer.SqlClient.GuidsMapper(entityKeys));
                 AddClassParameter(command, "@tenant", tenant);
                 ExecuteReader(dbStorage, command,
-                    select: (reader, resultSetIndex) =>
+                    (reader, resultSetIndex) =>
                     {
                         switch (resultSetIndex)
                         {
@@ -296,7 +296,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                 break;
                         }
                     },
-                    cleanup: () => result.Clear()
+                    () => result.Clear()
                 );
             }
         }
@@ -349,7 +349,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                        new SqlServer.SqlClient.GuidsMapper(diagramEntityKeys));
                 AddClassParameter(command, "@tenant", tenant);
                 ExecuteReader(dbStorage, command,
-                    select: (reader, resultSetIndex) =>
+                    (reader, resultSetIndex) =>
                     {
                         switch (resultSetIndex)
                         {
@@ -380,7 +380,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                 break;
                         }
                     },
-                    cleanup: () => { }
+                    () => { }
                 );
             }
         }
@@ -421,7 +421,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                     new SqlServer.SqlClient.GuidsMapper(fileEntityKeys));
                 AddClassParameter(command, "@tenant", tenant);
                 ExecuteReader(dbStorage, command,
-                    select: (reader, resultSetIndex) =>
+                    (reader, resultSetIndex) =>
                     {
                         // File rows are applied only to entities already registered and not loaded
                         // from cache. Files whose entity was not selected are skipped.
@@ -448,7 +448,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                             SelectEntitiesAddOrUpdateEntityCreationInformation(fileInfo, result, additionalEntitiesDict, requestedKeys.Entities, requestedKeys.OriginApps);
                         }
                     },
-                    cleanup: () => { }
+                    () => { }
                 );
             }
 

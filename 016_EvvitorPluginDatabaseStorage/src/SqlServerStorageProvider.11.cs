@@ -100,7 +100,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                             {
                                 dbStorage.ItemRelations.Add(source, target);
 
-                                var targetType = reader.Get<string>("TargetType");
+                                var targetType = Get<string>(reader, "TargetType");
                                 dbStorage.UpdateType(target, targetType);
                             }, result, additionalEntitiesDict);
                             break;
@@ -114,7 +114,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                 // ordered source then target.
                                 dbStorage.ItemRelations.Add(target, source);
 
-                                var sourceType = reader.Get<string>("SourceType");
+                                var sourceType = Get<string>(reader, "SourceType");
                                 // Here "target" is the related source item, so the type recorded
                                 // belongs to the entity named by SourceKey, not to the loaded key.
                                 dbStorage.UpdateType(target, sourceType);
@@ -129,7 +129,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                             {
                                 dbStorage.Links.Add(source, target);
 
-                                var diagramType = reader.Get<string>("DiagramType");
+                                var diagramType = Get<string>(reader, "DiagramType");
                                 dbStorage.UpdateType(target, diagramType);
                             }, result, additionalEntitiesDict);
                             break;
@@ -150,7 +150,7 @@ namespace Evvitor.Plugin.DatabaseStorage
 
                                 dbStorage.ItemShapes.Add(source, target);
 
-                                var shapeType = reader.Get<string>("ShapeType");
+                                var shapeType = Get<string>(reader, "ShapeType");
                                 dbStorage.UpdateType(target, shapeType);
                             }, result, additionalEntitiesDict);
                             break;
@@ -219,7 +219,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                             {
                                 dbStorage.ShapeRelations.Add(source, target);
 
-                                var targetType = reader.Get<string>("TargetType");
+                                var targetType = Get<string>(reader, "TargetType");
                                 dbStorage.UpdateType(target, targetType);
                             }, result, additionalEntitiesDict);
                             break;
@@ -233,7 +233,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                 // ordered source then target.
                                 dbStorage.ShapeRelations.Add(target, source);
 
-                                var sourceType = reader.Get<string>("SourceType");
+                                var sourceType = Get<string>(reader, "SourceType");
                                 dbStorage.UpdateType(target, sourceType);
                             }, result, additionalEntitiesDict);
                             break;

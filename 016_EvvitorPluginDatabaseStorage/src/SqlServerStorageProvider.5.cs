@@ -118,7 +118,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 }
             }
 
-            var tenant = this.GetTenant(storage.Configuration);
+            var tenant = GetTenant(storage.Configuration);
 
             // A null or blank compiled expression leaves only the "v.Value is not null" test in
             // the pattern condition.

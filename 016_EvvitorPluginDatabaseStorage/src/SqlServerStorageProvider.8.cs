@@ -18,6 +18,7 @@ using Evvitor.Plugin.DatabaseStorage.StorableTypes;
 using Evvitor.Plugin.DatabaseStorage.SupportingTypes;
 using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators;
 using Task = System.Threading.Tasks.Task;
+using static Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 
 namespace Evvitor.Plugin.DatabaseStorage
 {

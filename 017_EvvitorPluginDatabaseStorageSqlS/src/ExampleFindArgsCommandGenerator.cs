@@ -161,7 +161,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                 //entity types and item kinds have significant impact on permission commands, 
                 //but permissions and cultures only need a state of the common command variables (namely culture, state, entity) 
                 //yet they werent tested when type and kind state remains like page, filter
-                FindArgsBuilder findArgsBase = new FindArgsBuilder().OrderBy(orderBy)
+                FindArgsBuilder findArgsBase = new FindArgsBuilder(null).OrderBy(orderBy)
                     .WithPaging(permissionType == PermissionType.Read && (itemKinds.Count() == 1) ? paging : null)
                     .AppendEntityTypes(entityTypes)
                     .Filter(filter)

@@ -3,6 +3,7 @@ using System.Globalization;
 
 using Evvitor.Base.Framework;
 using Evvitor.Plugin.DatabaseStorage.SupportingTypes;
+using FrameworkServices = Evvitor.Base.Framework.FrameworkServices;
 
 namespace Evvitor.Plugin.DatabaseStorage.StorableTypes
 {

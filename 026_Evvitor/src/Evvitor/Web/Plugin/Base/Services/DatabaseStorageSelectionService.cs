@@ -64,7 +64,7 @@ namespace Evvitor.Web.Plugin.Base.Services
                     // A tenant with its own template file is applied as the template itself;
                     // otherwise the standard BPMN template is used by name.
                     var template = !string.IsNullOrWhiteSpace(tenant.Filename)
-                        ? tenant
+                        ? (IEvvitorConfigurationTemplate)tenant
                         : ExternalServices.GetEvvitorConfigurationTemplates().FirstOrDefault(t => t.Name == "Evvitor Web Standard (BPMN)");
                     var context = WebApplication.GetWebApplication(webContext, tenant.Id, newStorage)?.StorageContext;
                     if (template != null && context != null &&
