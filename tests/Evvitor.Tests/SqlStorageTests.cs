@@ -67,7 +67,7 @@ namespace Evvitor.Tests
 
             Assert.Equal(new[] { "OT_FUNC", "OT_EVT" }, rows.Select(r => r.GetString(0)));
             Assert.Equal("Type", rows[0].GetName(0));
-            Assert.Equal(255, rows[0].GetSqlMetaData(0).MaxLength);
+            Assert.Equal(255L, rows[0].GetSqlMetaData(0).MaxLength);
         }
 
         // Only the plain text goes out; blank text and the DataType/Value columns stay NULL.
