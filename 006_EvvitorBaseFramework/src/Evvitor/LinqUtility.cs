@@ -147,6 +147,14 @@ namespace Evvitor
         }
 
         /// <summary>
+        /// The first element, if the sequence has one.
+        /// </summary>
+        public static bool TryGetFirst<T>(this IEnumerable<T> source, out T first)
+        {
+            return source.TryGetFirst(_ => true, out first);
+        }
+
+        /// <summary>
         /// The values of the keys that the dictionary holds, in the order of the keys; missing keys are skipped.
         /// </summary>
         public static IEnumerable<TValue> TryGetValues<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, IEnumerable<TKey> keys)

@@ -56,6 +56,21 @@ namespace Evvitor
         }
 
         /// <summary>
+        /// As <see cref="GetMIMEType(string, string)"/>, and gives the extension (with its dot) that the type was found by.
+        /// </summary>
+        public static string GetMIMEType(string fileNameOrExtension, out string extension, string defaultMimeType = DEFAULT_MIME_TYPE)
+        {
+            var name = (fileNameOrExtension ?? string.Empty).Split('?', '#')[0].Trim();
+            extension = Path.GetExtension(name);
+            if (string.IsNullOrEmpty(extension) && name.Length > 0)
+            {
+                extension = "." + name.TrimStart('.');
+            }
+
+            return GetMIMEType(fileNameOrExtension, defaultMimeType);
+        }
+
+        /// <summary>
         /// The preferred extension (with its dot) of a MIME type, parameters ignored; null when none is known.
         /// </summary>
         public static string FindExtension(string mimeType)

@@ -412,11 +412,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 						case RelationMappingType.ContainerToItemConnection:
 							IItem pContainerItem = rb.GetElementContainer(parent.PrimaryEntity);
 							IItem cItem = child.GetMappedItem();
-							var containerToItemCreate = !testExisting || !this.ExistsItemMappedRelation(pContainerItem, cItem, relationType);
+							var containerToItemCreate = !testExisting || !ExistsItemMappedRelation(pContainerItem, cItem, relationType);
 							var containerToItemRemove = isContainerHierarchy && tryDeleteSecondaryToExpired && rb.IsInStateExpired(child.PrimaryEntity);
 							if (containerToItemCreate && !containerToItemRemove)
 							{
-								created = this.CreateItemMappedRelation(pContainerItem, cItem, relationType);
+								created = CreateItemMappedRelation(pContainerItem, cItem, relationType);
 								if (created && !isContainerHierarchy)
 								{
 									sourceEntity = pContainerItem;
@@ -425,18 +425,18 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 							}
 							if (containerToItemRemove)
 							{
-								this.RemoveChildRelationForItemMappedRelation(pContainerItem, cItem, relationType);
+								RemoveChildRelationForItemMappedRelation(pContainerItem, cItem, relationType);
 								removed = true;
 							}
 							break;
 						case RelationMappingType.ItemToContainerConnection:
 							IItem pItem = parent.GetMappedItem();
 							IItem cContainerItem = rb.GetElementContainer(child.PrimaryEntity);
-							var itemToContainerCreate = !testExisting || !this.ExistsItemMappedRelation(pItem, cContainerItem, relationType);
+							var itemToContainerCreate = !testExisting || !ExistsItemMappedRelation(pItem, cContainerItem, relationType);
 							var itemToContainerRemove = isContainerHierarchy && tryDeleteSecondaryToExpired && rb.IsInStateExpired(child.PrimaryEntity);
 							if (itemToContainerCreate && !itemToContainerRemove)
 							{
-								created = this.CreateItemMappedRelation(pItem, cContainerItem, relationType);
+								created = CreateItemMappedRelation(pItem, cContainerItem, relationType);
 								if (created && !isContainerHierarchy)
 								{
 									sourceEntity = parent.PrimaryEntity;
@@ -445,7 +445,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 							}
 							if (itemToContainerRemove)
 							{
-								this.RemoveChildRelationForItemMappedRelation(pItem, cContainerItem, relationType);
+								RemoveChildRelationForItemMappedRelation(pItem, cContainerItem, relationType);
 								removed = true;
 							}
 							break;
@@ -453,11 +453,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 							rb.EnsureContainers(child.PrimaryEntity);
 							IItem pTopItem = rb.GetElementContainer(parent.PrimaryEntity);
 							IItem cBottomItem = rb.GetElementContainer(child.PrimaryEntity);
-							var containerToContainerCreate = !testExisting || !this.ExistsItemMappedRelation(pTopItem, cBottomItem, relationType);
+							var containerToContainerCreate = !testExisting || !ExistsItemMappedRelation(pTopItem, cBottomItem, relationType);
 							var containerToContainerRemove = isContainerHierarchy && tryDeleteSecondaryToExpired && rb.IsInStateExpired(child.PrimaryEntity);
 							if (containerToContainerCreate && !containerToContainerRemove)
 							{
-								created = this.CreateItemMappedRelation(pTopItem, cBottomItem, relationType);
+								created = CreateItemMappedRelation(pTopItem, cBottomItem, relationType);
 								if (created && !isContainerHierarchy)
 								{
 									sourceEntity = pTopItem;
@@ -466,18 +466,18 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 							}
 							if (containerToContainerRemove)
 							{
-								this.RemoveChildRelationForItemMappedRelation(pTopItem, cBottomItem, relationType);
+								RemoveChildRelationForItemMappedRelation(pTopItem, cBottomItem, relationType);
 								removed = true;
 							}
 							break;
 						case RelationMappingType.Item:
 							IItem pItem2 = parent.GetMappedItem();
 							IItem cItem2 = child.GetMappedItem();
-							var itemToItemCreate = !testExisting || !this.ExistsItemMappedRelation(pItem2, cItem2, relationType);
+							var itemToItemCreate = !testExisting || !ExistsItemMappedRelation(pItem2, cItem2, relationType);
 							var itemToItemRemove = isContainerHierarchy && tryDeleteSecondaryToExpired && rb.IsInStateExpired(child.PrimaryEntity);
 							if (itemToItemCreate && !itemToItemRemove)
 							{
-								created = this.CreateItemMappedRelation(pItem2, cItem2, relationType);
+								created = CreateItemMappedRelation(pItem2, cItem2, relationType);
 								if (created && !isContainerHierarchy)
 								{
 									sourceEntity = parent.PrimaryEntity;
@@ -486,7 +486,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 							}
 							if (itemToItemRemove)
 							{
-								this.RemoveChildRelationForItemMappedRelation(pItem2, cItem2, relationType);
+								RemoveChildRelationForItemMappedRelation(pItem2, cItem2, relationType);
 								removed = true;
 							}
 							break;

@@ -248,7 +248,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 				return override_.Value;
 			}
 
-			if (!token.TryValidate(this.EditPermissionsRequired(token), false))
+			if (!token.TryValidate(EditPermissionsRequired(token), false))
 			{
 				return true;
 			}

@@ -413,7 +413,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 		{
 			return this.IsReadOnly(token, proxy, p =>
 			{
-				ReadOnlyCollectionContext context = this.GetReadOnlyCollectionContext(token, p.ReadOnlyCollectionContext);
+				ReadOnlyCollectionContext context = GetReadOnlyCollectionContext(token, p.ReadOnlyCollectionContext);
 				// The callback answers true for read-only, false for editable and null for no
 				// verdict; Never makes the collection editable at once.
 				if (context.In(ReadOnlyCollectionContext.Never))
@@ -441,7 +441,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 				}
 
 				// The proxy's own setting is checked first, then its element type's setting.
-				context = this.GetReadOnlyCollectionContext(token, p.ElementType.ReadOnlyCollectionContext);
+				context = GetReadOnlyCollectionContext(token, p.ElementType.ReadOnlyCollectionContext);
 				if (context.In(ReadOnlyCollectionContext.Architect, ReadOnlyCollectionContext.All))
 				{
 					return true;

@@ -424,7 +424,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         return false;
       }
 
-      if (!this.IsValidHierarchicalRelation(token.FacetView, newParentProxy, child))
+      if (!IsValidHierarchicalRelation(token.FacetView, newParentProxy, child))
       {
         return false;
       }
@@ -487,7 +487,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             IItem newParentItem = releaseBehaviour.GetElementContainer(newParentProxy.PrimaryEntity);
             hierarchyEntity = newParentItem;
             relatedEntity = child.PrimaryEntity;
-            if (!this.ChangeParentForItemMappedRelation(parentItem, child.GetMappedItem(), newParentItem,
+            if (!ChangeParentForItemMappedRelation(parentItem, child.GetMappedItem(), newParentItem,
               currentRelationType))
             {
               return false;
@@ -503,7 +503,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             IItem newContainer = releaseBehaviour.GetElementContainer(child.PrimaryEntity);
             hierarchyEntity = newParentProxy.PrimaryEntity;
             relatedEntity = newContainer;
-            if (!this.ChangeParentForItemMappedRelation(childItem, newContainer, newChildItem,
+            if (!ChangeParentForItemMappedRelation(childItem, newContainer, newChildItem,
               currentRelationType))
             {
               return false;
@@ -518,7 +518,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             IItem newTargetContainer = releaseBehaviour.GetElementContainer(newParentProxy.PrimaryEntity);
             hierarchyEntity = newTargetContainer;
             relatedEntity = movedContainer;
-            if (!this.ChangeParentForItemMappedRelation(oldContainer, movedContainer, newTargetContainer,
+            if (!ChangeParentForItemMappedRelation(oldContainer, movedContainer, newTargetContainer,
               currentRelationType))
             {
               return false;
@@ -533,7 +533,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             IItem newTargetItem = newParentProxy.GetMappedItem();
             hierarchyEntity = newParentProxy.PrimaryEntity;
             relatedEntity = child.PrimaryEntity;
-            if (!this.ChangeParentForItemMappedRelation(oldTargetItem, childTargetItem, newTargetItem,
+            if (!ChangeParentForItemMappedRelation(oldTargetItem, childTargetItem, newTargetItem,
               currentRelationType))
             {
               return false;

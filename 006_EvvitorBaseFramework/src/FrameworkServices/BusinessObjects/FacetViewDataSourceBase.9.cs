@@ -392,7 +392,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                         {
                             var parentItem = releaseBehaviour.GetElementContainer(parent.PrimaryEntity);
 
-                            if (!this.RemoveChildRelationForItemMappedRelation(parentItem, child.GetMappedItem(),
+                            if (!RemoveChildRelationForItemMappedRelation(parentItem, child.GetMappedItem(),
                                     relationType) && !isOnlySecondary)
                             {
                                 // Returning inside the using block leaves without Commit, so

@@ -26,7 +26,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
     ///   The text of the HTML without markup, scripts and styles; entities are decoded, block elements and line breaks
     ///   start a new line, runs of white space become one space. Null or empty input is returned as it is.
     /// </summary>
-    public static string HtmlToPlainText(string html)
+    public static string HtmlToPlainText(this string html)
     {
       if (string.IsNullOrEmpty(html)) return html;
 

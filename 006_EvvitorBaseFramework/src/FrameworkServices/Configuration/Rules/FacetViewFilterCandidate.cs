@@ -2,7 +2,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
 {
 	public class FacetViewFilterCandidate
 	{
-		public FacetViewFilterCandidate(string key, string title, string thumbnail)
+		public FacetViewFilterCandidate(string key, string title, string thumbnail = null)
 		{
 			Key = key;
 			Title = title;
@@ -13,7 +13,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
 		/// The key must also implement ILocalizedDisplayName, or the cast throws
 		/// InvalidCastException.
 		/// </summary>
-		public FacetViewFilterCandidate(IKey<string> key, IStorage storage, string thumbnail)
+		public FacetViewFilterCandidate(IKey<string> key, IStorage storage, string thumbnail = null)
 		{
 			Key = key.Key;
 			Title = FrameworkServicesLocalizationUtility.GetLocalizedDisplayName((ILocalizedDisplayName)key, storage);
