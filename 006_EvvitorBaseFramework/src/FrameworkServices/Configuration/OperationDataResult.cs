@@ -61,5 +61,28 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 		{
 			return new OperationDataResult<T>(data, type, message);
 		}
+
+		/// <summary>
+		/// A plain value stands for a successful result carrying it.
+		/// </summary>
+		public static implicit operator OperationDataResult<T>(T data)
+		{
+			return new OperationDataResult<T>(data);
+		}
+
+		/// <summary>
+		/// A typed result is handed on as an untyped one with the same type, message, exception and output.
+		/// </summary>
+		public static implicit operator OperationDataResult<object>(OperationDataResult<T> result)
+		{
+			if (result == null)
+			{
+				return null;
+			}
+			var untyped = new OperationDataResult<object>(result.Data, result.Type, result.Message);
+			untyped.Exception = result.Exception;
+			untyped.Output = result.Output;
+			return untyped;
+		}
 	}
 }
