@@ -1,4 +1,5 @@
 using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.ComponentModel;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices;
@@ -9,6 +10,7 @@ using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
+using Evvitor.Base.Framework.Services.ContextService;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -408,6 +410,66 @@ namespace Evvitor
             }
 
             return pluginInstance;
+        }
+            /// <summary>
+        /// Starts an export of the selection in the background (the plugin behaviour's stateful exporters); the
+        /// callback gets the exporter's operation, which <see cref="EndExport(IContext, IExporter, IAsyncOperation)"/>
+        /// ends. The selection is read when the export starts.
+        /// </summary>
+        public static IAsyncOperation BeginExport(this IContext context, ContextToken contextToken, IExporter exporter,
+            PluginConfigurations.PluginConfiguration configuration, string settings, Func<IEnumerable<IEntity>> getSelection,
+            PluginOptions options, Action started, AsyncCallback callback)
+        {
+            if (exporter == null) throw new ParameterException(nameof(exporter), nameof(BeginExport));
+            if (options?.EventLog == null) throw new ParameterException(nameof(options), nameof(BeginExport));
+
+            options.EventLog.LogInformation(0, "Export {Configuration} started", configuration?.Name ?? exporter.GetType().Name);
+            var operation = new AsyncOperationContext<IExporter>(exporter,
+                exporter.BeginExport(contextToken, settings ?? string.Empty, getSelection?.Invoke() ?? Enumerable.Empty<IEntity>(), options, callback, context));
+            started?.Invoke();
+            return operation;
+        }
+
+        /// <summary>
+        /// Waits for an export begun with <see cref="BeginExport(IContext, ContextToken, IExporter, PluginConfigurations.PluginConfiguration, string, Func{IEnumerable{IEntity}}, PluginOptions, Action, AsyncCallback)"/>
+        /// and returns whether it succeeded.
+        /// </summary>
+        public static bool EndExport(this IContext context, IExporter exporter, IAsyncOperation operation)
+        {
+            if (exporter == null) throw new ParameterException(nameof(exporter), nameof(EndExport));
+
+            return exporter.EndExport((operation as AsyncOperationContext<IExporter>)?.AsyncOperation ?? operation);
+        }
+
+        /// <summary>
+        /// Starts an import into the context's storage in the background (the plugin behaviour's stateful
+        /// importers); the callback gets the importer's operation, which
+        /// <see cref="EndImport(IContext, IImporter, IAsyncOperation, ProxyBase)"/> ends.
+        /// </summary>
+        public static IAsyncOperation BeginImport(this IContext context, ContextToken contextToken, IImporter importer,
+            PluginConfigurations.PluginConfiguration configuration, string settings, PluginOptions options, Action started,
+            AsyncCallback callback)
+        {
+            if (context == null) throw new ParameterException(nameof(context), nameof(BeginImport));
+            if (importer == null) throw new ParameterException(nameof(importer), nameof(BeginImport));
+            if (options?.EventLog == null) throw new ParameterException(nameof(options), nameof(BeginImport));
+
+            options.EventLog.LogInformation(0, "Import {Configuration} started", configuration?.Name ?? importer.GetType().Name);
+            var operation = new AsyncOperationContext<IImporter>(importer,
+                importer.BeginImport(contextToken, settings ?? string.Empty, context.Storage, options, callback, context));
+            started?.Invoke();
+            return operation;
+        }
+
+        /// <summary>
+        /// Waits for an import begun with <see cref="BeginImport(IContext, ContextToken, IImporter, PluginConfigurations.PluginConfiguration, string, PluginOptions, Action, AsyncCallback)"/>;
+        /// the task item, if given, receives what the importer attaches to it.
+        /// </summary>
+        public static bool EndImport(this IContext context, IImporter importer, IAsyncOperation operation, ProxyBase taskProxy = null)
+        {
+            if (importer == null) throw new ParameterException(nameof(importer), nameof(EndImport));
+
+            return importer.EndImport((operation as AsyncOperationContext<IImporter>)?.AsyncOperation ?? operation, taskProxy);
         }
     }
 }

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Help;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.Services.Authentication;
 using Evvitor.Base.Framework.Services.ContextService;
@@ -156,6 +159,24 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             var found = entity;
             cache?.GetOrAdd(key, _ => found);
             return true;
+        }
+
+        /// <summary>
+        /// The help entries of the context's help index in the user's language that the selection's
+        /// user may see (roles and filters of the entries), category by category; categories and
+        /// entries whose licence is missing are left out.
+        /// </summary>
+        public static IEnumerable<HelpEntry> GetHelp(this IContext context, FacetViewSelection selection)
+        {
+            var index = context?.GetHelpIndex(CultureInfo.CurrentUICulture);
+            if (index == null || !index.CheckLicense())
+            {
+                return Enumerable.Empty<HelpEntry>();
+            }
+
+            return index.OrderedHelpCategories.Where(c => c.CheckLicense())
+                        .SelectMany(c => c.OrderedEntries.Where(e => e.CheckLicense()))
+                        .GetValid(selection?.Token);
         }
     }
 }
