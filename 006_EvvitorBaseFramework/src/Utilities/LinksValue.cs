@@ -336,8 +336,8 @@ namespace Evvitor.Base.Framework.Utilities
                     }
                     catch(Exception ex2)
                     {
-                        LoggingUtility.LogException(ex, message: "serialized links value " + serializedValue + " could not be deserilized.");
-                        LoggingUtility.LogException(ex2, message: "serialized links value " + serializedValue + " could not be deserilized.");
+                        LoggingUtility.LogException(ex, exceptionInfo: "serialized links value " + serializedValue + " could not be deserilized.");
+                        LoggingUtility.LogException(ex2, exceptionInfo: "serialized links value " + serializedValue + " could not be deserilized.");
 
                         return false;
                     }
@@ -365,9 +365,9 @@ namespace Evvitor.Base.Framework.Utilities
                     }
                     catch(Exception ex2)
                     {
-                        LoggingUtility.LogException(ex2, message: "serialized links value " + serializedValue +
+                        LoggingUtility.LogException(ex2, exceptionInfo: "serialized links value " + serializedValue +
                                                                  " could not be deserilized.");
-                        LoggingUtility.LogException(ex, message: "serialized links value " + serializedValue +
+                        LoggingUtility.LogException(ex, exceptionInfo: "serialized links value " + serializedValue +
                                                                  " could not be deserilized.");
 
                         return false;

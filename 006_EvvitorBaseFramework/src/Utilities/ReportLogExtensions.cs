@@ -302,7 +302,7 @@ namespace Evvitor.Base.Framework.Utilities
                 {
                     LoggingUtility.LogException(
                         exception,
-                        message: "Writing of ReportLog to File " + (reportLogFile?.FilenameWithExtension ?? "Unkown.???") + " failed");
+                        exceptionInfo: "Writing of ReportLog to File " + (reportLogFile?.FilenameWithExtension ?? "Unkown.???") + " failed");
                 }
             }
 

@@ -417,7 +417,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			}
 			catch (Exception e)
 			{
-				e.LogException(message: "Diagram with orign key " + diagram.OriginKey + " has invalid layout Info. JSON could not be parsed");
+				e.LogException(exceptionInfo: "Diagram with orign key " + diagram.OriginKey + " has invalid layout Info. JSON could not be parsed");
 
 				return null;
 			}
@@ -454,7 +454,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			}
 			catch (Exception e)
 			{
-				e.LogException(message: "Diagram with orign key " + diagram.OriginKey + " has invalid layouts. JSON could not be extracted/parsed.");
+				e.LogException(exceptionInfo: "Diagram with orign key " + diagram.OriginKey + " has invalid layouts. JSON could not be extracted/parsed.");
 
 				return null;
 			}

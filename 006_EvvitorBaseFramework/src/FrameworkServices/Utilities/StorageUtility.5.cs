@@ -110,12 +110,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             }
             catch (TimeZoneNotFoundException exception)
             {
-                exception.LogException(traceEventType: TraceEventType.Error);
+                exception.LogException(eventType: TraceEventType.Error);
                 result = null;
             }
             catch (InvalidTimeZoneException exception)
             {
-                exception.LogException(traceEventType: TraceEventType.Error);
+                exception.LogException(eventType: TraceEventType.Error);
                 result = null;
             }
 

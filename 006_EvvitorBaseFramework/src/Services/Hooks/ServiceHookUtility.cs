@@ -166,7 +166,7 @@ namespace Evvitor.Base.Framework.Services.Hooks
         /// Returns false when nothing was attempted; true means hooks were dispatched, not that any
         /// matched or succeeded.
         /// </summary>
-        public static bool TryRunServiceHooks(this EntityProxy entity, string eventType, bool sync, Func<IServiceHook, HookMetaData, bool> filter = null)
+        public static bool TryRunServiceHooks(this EntityProxy entity, string eventType, bool sync = false, Func<IServiceHook, HookMetaData, bool> filter = null)
         {
             if (entity == null)
             {

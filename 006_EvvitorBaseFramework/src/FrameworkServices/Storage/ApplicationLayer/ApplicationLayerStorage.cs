@@ -117,7 +117,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                 LoggingUtility
                     .LogException(
                                    ex,
-                                   message: Resources.MethodNotReadable
+                                   exceptionInfo: Resources.MethodNotReadable
                                    );
             }
         }
@@ -332,7 +332,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
             // succeeds and only a warning is logged.
             if (_transactions.TryGetValue(transaction.Id, out TransactionProxy trans))
             {
-                LoggingUtility.LogWarning(Context.EventLog, levelOfDetail: 0, "BeginTransaction for a known transaction called. Possibly a mix of levels.");
+                LoggingUtility.LogWarning(Context.EventLog, eventId: 0, "BeginTransaction for a known transaction called. Possibly a mix of levels.");
             }
 
             return _transactions.GetOrAdd(
@@ -497,7 +497,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                                                 type,
                                                 culture
                                                 ),
-                    parentEntity: entity as EntityProxy
+                    entityProxy: entity as EntityProxy
                     );
         }
 
@@ -1845,7 +1845,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
             if (storable is IAttribute a)
             {
-                return new AttributeProxy(this, a, parentEntity: null);
+                return new AttributeProxy(this, a, entityProxy: null);
             }
 
             if (storable is IEntity e)
@@ -2418,7 +2418,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
             if (!_transactions.TryGetValue(originTransaction.Id, out TransactionProxy transaction))
             {
-                LoggingUtility.LogWarning(Context.EventLog, levelOfDetail: 0, "Unknown transaction requested. Possibly a mix of levels.");
+                LoggingUtility.LogWarning(Context.EventLog, eventId: 0, "Unknown transaction requested. Possibly a mix of levels.");
 
                 transaction = _transactions.GetOrAdd(
                     key: originTransaction.Id,

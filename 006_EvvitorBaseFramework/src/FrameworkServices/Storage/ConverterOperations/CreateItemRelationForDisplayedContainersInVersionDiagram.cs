@@ -48,7 +48,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             }
             catch (System.Exception ex)
             {
-                LoggingUtility.LogException(ex, message: $"CreateItemRelationForDisplayedContainersInVersionDiagram: Exception while GetElementContainer of diagram {diagram.GetDebuggingName(true)}...", eventType: TraceEventType.Error);
+                LoggingUtility.LogException(ex, exceptionInfo: $"CreateItemRelationForDisplayedContainersInVersionDiagram: Exception while GetElementContainer of diagram {diagram.GetDebuggingName(true)}...", eventType: TraceEventType.Error);
                 return false;
             }
 
