@@ -461,7 +461,7 @@ namespace Evvitor.Base.Rendering
         {
           // For invariant picture types only a ComparisonImageData provider gives the value
           // directly. Any other provider drops through to the normal display lookup.
-          if (attributeType.DataType == DataType.Picture)
+          if (attributeType.DataType == AttributeDataType.Picture)
           {
             IAttributeValueProvider provider = (iconCreatedByShape?.GetAttribute(type, attributeType.IsInvariantCulture ? CultureInfo.InvariantCulture : culture) as Framework.FrameworkServices.Storage.ApplicationLayer.CalculatedAttribute)?.GetValueProvider();
             if (provider is ComparisonImageData)
@@ -482,7 +482,7 @@ namespace Evvitor.Base.Rendering
             ?? this.FindAttributeValue(type, _renderDiagram.ContextToken.Context.DefaultDataCulture, role, _renderDiagram.ContextToken.Context, _renderDiagram.ContextToken.User, out attributeEntity);
         }
 
-        string value = iconCreatedByShape?.GetAttributeValueForDisplay(type, culture, _renderDiagram.ContextToken?.Context.DefaultDataCulture)
+        object value = iconCreatedByShape?.GetAttributeValueForDisplay(type, culture, _renderDiagram.ContextToken?.Context.DefaultDataCulture)
 
           // check if this is a aggregationAtt and not calculated acrosslevels
           ?? this.FindAttributeValue(type, culture, role, _renderDiagram.ContextToken.Context, _renderDiagram.ContextToken.User, out attributeEntity)
@@ -492,7 +492,7 @@ namespace Evvitor.Base.Rendering
 
         if (value != null)
         {
-          return ParseModelAttribute(value, type, culture, ref attributeEntity);
+          return ParseModelAttribute(string.Format("{0}", value), type, culture, ref attributeEntity);
         }
 
         return null;

@@ -117,7 +117,7 @@ namespace Evvitor.Base.Canvas.BitmapCanvas
             }
 
             // Height is scaled by the correction factor, then converted to LoMetric and floored.
-            modifiedFontInfo.LogFont.Height = (int)GraphicUtility.ToLoMetric( modifiedFontInfo.LogFont.Height * this.FenviraConformingFontSizeCorrectionFactor, GraphicUtility.RoundingType.Floor );
+            modifiedFontInfo.LogFont.Height = (int)GraphicUtility.ToLoMetric( modifiedFontInfo.LogFont.Height * ArisConformingFontSizeCorrectionFactor, GraphicUtility.RoundingType.Floor );
             renderingFont = modifiedFontInfo.ToFont();
         }
 

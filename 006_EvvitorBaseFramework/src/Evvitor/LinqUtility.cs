@@ -98,6 +98,45 @@ namespace Evvitor
         }
 
         /// <summary>
+        /// A dictionary of the elements by key; with <paramref name="overwriteDuplicates"/> a later
+        /// element replaces an earlier one of the same key, otherwise a repeated key throws.
+        /// </summary>
+        public static Dictionary<TKey, T> ToDictionary<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector, bool overwriteDuplicates)
+        {
+            return source.ToDictionary(keySelector, x => x, overwriteDuplicates);
+        }
+
+        public static Dictionary<TKey, TValue> ToDictionary<T, TKey, TValue>(this IEnumerable<T> source, Func<T, TKey> keySelector, Func<T, TValue> valueSelector, bool overwriteDuplicates)
+        {
+            var result = new Dictionary<TKey, TValue>();
+            foreach (var item in source.CheckNull())
+            {
+                if (overwriteDuplicates)
+                {
+                    result[keySelector(item)] = valueSelector(item);
+                }
+                else
+                {
+                    result.Add(keySelector(item), valueSelector(item));
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// A copy of the array with the element at the index replaced; a shorter (or null) array
+        /// is lengthened to hold it.
+        /// </summary>
+        public static T[] ReplaceAt<T>(this T[] source, int index, T value)
+        {
+            var result = new T[Math.Max(source?.Length ?? 0, index + 1)];
+            source?.CopyTo(result, 0);
+            result[index] = value;
+            return result;
+        }
+
+        /// <summary>
         /// The elements with distinct keys, each key's first element in the order of the sequence.
         /// </summary>
         public static IEnumerable<T> DistinctBy<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector)

@@ -51,7 +51,7 @@ namespace Evvitor.Base.Rendering.Converter
         {
             // Only entities whose attribute contains a link-click call are loaded, so diagrams
             // without one are never touched.
-            var result = storage.FindEntities(new OrderByAttribute(_attributeType, true).YieldThis(), containingAttributes: new ViewAttributeFilter(_attributeType, "javascript:parent.DiagramEditor_LinkClick",
+            var result = storage.FindEntities(new OrderByAttribute(_attributeType, true).YieldThis(), attributeFilter: new ViewAttributeFilter(_attributeType, "javascript:parent.DiagramEditor_LinkClick",
                 ViewAttributeFilter.ViewAttributeFilterOperator.Contains))
                 .ToList();
 

@@ -272,8 +272,8 @@ namespace Evvitor.Base.Rendering.CustomRenderer
             DiagramShapesSorter sorter = new DiagramShapesSorter(
                 diagram: diagram,
                 isVerticalLayout: isVerticalLayout,
-                hasOrigin: MethodHelper.HasPersistentLayout(method, diagram),
-                comparison: null
+                useGeometricalInformation: MethodHelper.HasPersistentLayout(method, diagram),
+                secondarySorting: null
             );
 
             // The list is rebuilt from the dictionary so that each primary key appears once, and

@@ -180,7 +180,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
                     // When the stored order no longer matches the number of real lanes it is
                     // cleared and the natural order is used, so a stale order is never applied in
                     // part.
-                    StorageUtility.SetAttributeValue(diagram, RenderingUtility.GetPlaneOrderAttributeType(_layoutKey), values : default);
+                    StorageUtility.SetAttributeValue(diagram, RenderingUtility.GetPlaneOrderAttributeType(_layoutKey), valueProvider : default);
                     return new DiagramLaneInfo(laneDictionary);
                 }
                 // go through the plane order keys
@@ -235,7 +235,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
                 {
                     // Any key that did not resolve to a distinct non-empty lane resets the stored
                     // order rather than showing a partial one.
-                    StorageUtility.SetAttributeValue(diagram, RenderingUtility.GetPlaneOrderAttributeType(_layoutKey), values: default);
+                    StorageUtility.SetAttributeValue(diagram, RenderingUtility.GetPlaneOrderAttributeType(_layoutKey), valueProvider: default);
                     // return default order
                     return new DiagramLaneInfo(laneDictionary);
                 }

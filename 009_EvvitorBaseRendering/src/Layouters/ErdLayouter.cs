@@ -25,6 +25,12 @@ namespace Evvitor.Base.Rendering.Layouters
     {
         #region Constants
 
+        private const string AT_NAME = "AT_NAME";
+        private const string CTX_ENTITY_HAS_FOREIGN_KEY = "CTX_ENTITY_HAS_FOREIGN_KEY";
+        private const string CTX_ENTITY_HAS_PRIMARY_KEY = "CTX_ENTITY_HAS_PRIMARY_KEY";
+        private const string CTX_ENTITY_IS_DESCRIBED_BY = "CTX_ENTITY_IS_DESCRIBED_BY";
+        private const string OTX_DATA_ATTRIBUTE_LOGICAL = "OTX_DATA_ATTRIBUTE_LOGICAL";
+        private const string OTX_DATA_ATTRIBUTE_PHYSICAL = "OTX_DATA_ATTRIBUTE_PHYSICAL";
         private readonly int _columnCount;
         private readonly string _defaultFontStyleKey;
         private readonly int _spaceBottom;
@@ -55,13 +61,13 @@ namespace Evvitor.Base.Rendering.Layouters
             {
                 using (var gr = System.Drawing.Graphics.FromImage(bitmap))
                 {
-                    SizeF pixel = ToPixel(sizeLimit, RoundingType.Ceiling);
+                    SizeF pixel = GraphicUtility.ToPixel(sizeLimit, RoundingType.Ceiling);
                     using (var font = StorageUtility.GetCurrentCultureFontOrDefault(fontStyle).ToFont())
                     {
                         // Text is measured in pixels against a 1x1 bitmap and converted back to
                         // LoMetric. A zero height limit is passed, so the wrapped height is not
                         // capped.
-                        result = ToLoMetric(StringMeasurement.MeasureString(gr, plainText, font, pixel, out string _), RoundingType.None);
+                        result = GraphicUtility.ToLoMetric(StringMeasurement.MeasureString(gr, plainText, font, pixel, out string _), RoundingType.None);
                     }
                 }
             }
@@ -242,9 +248,9 @@ namespace Evvitor.Base.Rendering.Layouters
                 IShapeType shapeType = method.GetShapeType(shape);
                 shape.Size = shapeType.DefaultSize;
                 IItem visualisation = shape.Item;
-                var primaryKeys = visualisation.GetConnectedItems(new[] { OTX_DATA_ATTRIBUTE_PHYSICAL, OTX_DATA_ATTRIBUTE_LOGICAL }, YieldThis(CTX_ENTITY_HAS_PRIMARY_KEY));
-                var foreignKeys = visualisation.GetConnectedItems(new[] { OTX_DATA_ATTRIBUTE_PHYSICAL, OTX_DATA_ATTRIBUTE_LOGICAL }, YieldThis(CTX_ENTITY_HAS_FOREIGN_KEY));
-                var attributes = visualisation.GetConnectedItems(new[] { OTX_DATA_ATTRIBUTE_PHYSICAL, OTX_DATA_ATTRIBUTE_LOGICAL }, YieldThis(CTX_ENTITY_IS_DESCRIBED_BY));
+                var primaryKeys = visualisation.GetConnectedItems(new[] { OTX_DATA_ATTRIBUTE_PHYSICAL, OTX_DATA_ATTRIBUTE_LOGICAL }, StorageUtility.YieldThis(CTX_ENTITY_HAS_PRIMARY_KEY));
+                var foreignKeys = visualisation.GetConnectedItems(new[] { OTX_DATA_ATTRIBUTE_PHYSICAL, OTX_DATA_ATTRIBUTE_LOGICAL }, StorageUtility.YieldThis(CTX_ENTITY_HAS_FOREIGN_KEY));
+                var attributes = visualisation.GetConnectedItems(new[] { OTX_DATA_ATTRIBUTE_PHYSICAL, OTX_DATA_ATTRIBUTE_LOGICAL }, StorageUtility.YieldThis(CTX_ENTITY_IS_DESCRIBED_BY));
                 StringBuilder keysSb = new StringBuilder();
                 // Lines are written in a fixed order: primary keys, then foreign keys, then
                 // described attributes indented with four spaces.

@@ -138,6 +138,22 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             return new RectangleF(rect.Location.Round(RoundingType.RoundToDotFive), rect.Size.Round(RoundingType.RoundToDotZero));
         }
 
+        /// <summary>
+        /// A new bitmap of the given size holding the image scaled to it.
+        /// </summary>
+        public static Bitmap ResizeImage(this Image image, int width, int height)
+        {
+            var result = new Bitmap(width, height);
+            result.SetResolution(image.HorizontalResolution, image.VerticalResolution);
+            using (var graphics = Graphics.FromImage(result))
+            {
+                graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                graphics.DrawImage(image, 0, 0, width, height);
+            }
+
+            return result;
+        }
+
         public static Color ToColor(this string colorString, Color fallback)
         {
             try
