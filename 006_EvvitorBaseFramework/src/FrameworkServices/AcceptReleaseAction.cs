@@ -103,7 +103,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             selection.Token.Context.Behaviours.TaskBehaviour.SetStateApproved(entity);
 
             return new OperationDataResult<ViewContentActionResult>(
-                new ViewContentActionResult(null, null, rowsToUpdate: StorageUtility.YieldThis(selection)),
+                new ViewContentActionResult(updates: StorageUtility.YieldThis(selection)),
                 OperationResultType.Success, null);
         }
     }

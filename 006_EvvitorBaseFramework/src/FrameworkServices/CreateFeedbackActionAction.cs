@@ -75,7 +75,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             if (dialogResult == null)
             {
                 return new OperationDataResult<ViewContentActionResult>(
-                    output: new ViewContentActionResult(), type: OperationResultType.Error);
+                    data: new ViewContentActionResult(), type: OperationResultType.Error);
             }
             // Only the first dialog selection is submitted; any further entries are ignored.
             var facetViewSelection = dialogResult.FirstOrDefault();
@@ -83,7 +83,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             if (proxy == null)
             {
                 return new OperationDataResult<ViewContentActionResult>(
-                    output: new ViewContentActionResult(), type: OperationResultType.Error);
+                    data: new ViewContentActionResult(), type: OperationResultType.Error);
             }
 
             var token = ContextToken.CreateContextTokenWithExtendedFilters(facetViewSelection.Token, proxy);
@@ -95,7 +95,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             if (!AllMandatoryFieldsFilled(proxy, token, allProperties))
             {
                 return OperationResultUtility.SetOutput(OperationResultUtility.SetMessage(new OperationDataResult<ViewContentActionResult>(
-                    output: new ViewContentActionResult(), type: OperationResultType.Warning),
+                    data: new ViewContentActionResult(), type: OperationResultType.Warning),
                     FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(MISSING_MANDATORY_HINT_TEXT_KEY.AsLocalizable(), proxy.Context.Storage)),
                     OperationResultOutput.Dialog);
             }
@@ -105,7 +105,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 HtmlUtility.HtmlToPlainText(description).Count() > MAX_MESSAGE_SIZE)
             {
                 return OperationResultUtility.SetOutput(OperationResultUtility.SetMessage(new OperationDataResult<ViewContentActionResult>(
-                    output: new ViewContentActionResult(), type: OperationResultType.Warning),
+                    data: new ViewContentActionResult(), type: OperationResultType.Warning),
                     FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(MAX_DESCRIPTION_SIZE_HINT_TEXT_KEY.AsLocalizable(), proxy.Context.Storage)),
                     OperationResultOutput.Dialog);
             }
@@ -125,7 +125,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 if (actionPushResult.Type != OperationResultType.Success)
                 {
                     return OperationResultUtility.SetOutput(OperationResultUtility.SetMessage(new OperationDataResult<ViewContentActionResult>(
-                        output: new ViewContentActionResult(), type: OperationResultType.Warning),
+                        data: new ViewContentActionResult(), type: OperationResultType.Warning),
                         actionPushResult.Message),
                         OperationResultOutput.Dialog);
                 }
@@ -135,7 +135,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 LoggingUtility.LogError(selection.Token.Context.EventLog, 0, "CreateFeedbackActionAction: Could not push action for " + selection.ContextKey + ".");
                 LoggingUtility.LogException(e, 0);
                 return OperationResultUtility.SetOutput(OperationResultUtility.SetMessage(new OperationDataResult<ViewContentActionResult>(
-                        output: new ViewContentActionResult(), type: OperationResultType.Warning),
+                        data: new ViewContentActionResult(), type: OperationResultType.Warning),
                         Resources.OpResult_ExceptionOccured),
                         OperationResultOutput.Dialog);
             }
@@ -148,7 +148,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             }
             // A null output means no view refresh is requested.
             return new OperationDataResult<ViewContentActionResult>(
-                output: null, type: OperationResultType.Success);
+                data: null, type: OperationResultType.Success);
         }
     }
 }

@@ -72,7 +72,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 // No added proxies means the variant was already created, so a warning is returned
                 // instead of an error.
                 if (addedProxies.IsEmpty())
-                    return new OperationDataResult<ViewContentActionResult>(resultType: OperationResultType.Warning, message: Resources.OpResult_CreationOfNewVariantAlreadyExecuted);
+                    return new OperationDataResult<ViewContentActionResult>(null, OperationResultType.Warning, message: Resources.OpResult_CreationOfNewVariantAlreadyExecuted);
 
                 // The chosen diagram is deleted only after its reason is no longer needed from
                 // storage; the reason is still read from the in-memory diagram below.
@@ -97,7 +97,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 // The result selects the variant found for the new entity, keyed by the new
                 // proxy's id; if no variant is found the id is null.
                 var newProxies = new FacetViewSelection(token, contextKey, id: releaseBehaviour.GetVariant(newProxy.PrimaryEntity)?.Id, keyItemId: id).YieldThis();
-                return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(newProxies, proposedSelections: newProxies), OperationResultType.Success, Resources.OpResult_CreateVariantSuccessfully);
+                return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(newProxies, inserts: newProxies), OperationResultType.Success, Resources.OpResult_CreateVariantSuccessfully);
             }
         }
     }

@@ -348,7 +348,7 @@ public class EditAttributesAction : ValidatingViewContentActionBase
 
         return new OperationDataResult<ViewContentActionResult>(
             new ViewContentActionResult(
-                newSelection: newSelection),
+                selections: newSelection),
             OperationResultType.Success);
     }
 }

@@ -147,7 +147,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 transaction.Commit();
 
                 return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(
-                    updatedSelections: selection.YieldThis()), OperationResultType.Success, null);
+                    updates: selection.YieldThis()), OperationResultType.Success, null);
             }
         }
     }

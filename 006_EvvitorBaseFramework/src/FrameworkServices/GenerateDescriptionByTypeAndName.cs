@@ -43,7 +43,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             if (!CanExecute(selection, out var proxy, out var descriptionProperty, out var name))
             {
                 return new OperationDataResult<ViewContentActionResult>(
-                    output: null, type: OperationResultType.Error);
+                    data: null, type: OperationResultType.Error);
             }
 
             // The type name is always localized in culture 1033, whatever the user's UI culture,
@@ -57,8 +57,8 @@ namespace Evvitor.Base.Framework.FrameworkServices
             descriptionProperty.Setter(proxy, selection.Token, description);
             
             return new OperationDataResult<ViewContentActionResult>(
-                output: new ViewContentActionResult(
-                    facetViewsToRefresh: StorageUtility.YieldThis(selection)),
+                data: new ViewContentActionResult(
+                    updates: StorageUtility.YieldThis(selection)),
                 type: OperationResultType.Success);
         }
 

@@ -133,7 +133,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 				transaction.Commit();
 
 				// Refreshing the selection makes the view show the newly drawn shapes.
-				return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(refreshSelection: selection.YieldThis()), OperationResultType.Success);
+				return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(updates: selection.YieldThis()), OperationResultType.Success);
 			}
 		}
 

@@ -87,7 +87,7 @@ namespace Evvitor.Base.Framework.FrameworkServices {
 
             Evvitor.Base.Framework.Services.ReleaseCycleBehaviourBase releaseBehaviour = selection.Token.Context.Behaviours.ReleaseBehaviour;
             releaseBehaviour.LocalizeElement(selection.Token, proxy);
-            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(selectionForFeedback: StorageUtility.YieldThis(selection)));
+            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(selections: StorageUtility.YieldThis(selection)));
         }
         #endregion
     }

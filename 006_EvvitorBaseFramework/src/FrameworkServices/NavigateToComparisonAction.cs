@@ -78,8 +78,8 @@ namespace Evvitor.Base.Framework.FrameworkServices
             var comparisonSelection = new ContextToken(selection.Token.Context, selection.Token.Role, selection.Token.User, selection.Facet, comparisonFacetView ?? selection.FacetView, selection.Token.CancellationToken);
             // Keeps the context, version and variant keys so the comparison opens on the same
             // element.
-            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(selection: new []{new FacetViewSelection(comparisonSelection, selection.ContextKey, versionKey: selection.VersionKey, variantKey: selection.VariantKey)},
-                                                                                                openEntity: true));
+            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(selections: new []{new FacetViewSelection(comparisonSelection, selection.ContextKey, versionKey: selection.VersionKey, variantKey: selection.VariantKey)},
+                                                                                                openInNewTab: true));
         }
 
         #endregion

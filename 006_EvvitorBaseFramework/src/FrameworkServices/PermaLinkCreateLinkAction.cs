@@ -272,7 +272,7 @@ namespace Evvitor.Base.Framework.FrameworkServices {
             // The link value is replaced, not appended to; it holds exactly one link.
             LinksValue linksValue = LinksValue.Create(new Link { Locator = permaLinkUrlString, Title = Resources.PermaLinkUrlTitle });
             proxy.SetAttributeValue(PermaLink.LinkValueAttributeType, linksValue);
-            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(selectionForFeedback: StorageUtility.YieldThis(selection)));
+            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(selections: StorageUtility.YieldThis(selection)));
         }
         #endregion
 

@@ -134,7 +134,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 			// saving this very update does not count as a newer change and re-enable the action.
 			proxy.PrimaryEntity.SetAttributeValue(ATTRIBUTE_TYPE_PUBLISHED_ON, CultureInfo.InvariantCulture, DateTime.Now.AddSeconds(3));
 
-			return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(refreshCurrentContent: true), OperationResultType.Success);
+			return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(updateAll: true), OperationResultType.Success);
 		}
 
 		/// <summary>

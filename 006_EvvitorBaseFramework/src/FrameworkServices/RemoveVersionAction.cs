@@ -71,7 +71,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
             // The parent is refreshed alongside the removed selection, so its child list drops the
             // removed item.
-            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(newSelection.YieldThis(), parentProxy != null ? new FacetViewSelection(selection.Token, parentProxy.Id).YieldThis() : null, selection.YieldThis(), previousSelections: previousSelection), OperationResultType.Success);
+            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(newSelection.YieldThis(), parentProxy != null ? new FacetViewSelection(selection.Token, parentProxy.Id).YieldThis() : null, selection.YieldThis(), inserts: previousSelection), OperationResultType.Success);
         }
 
         /// <summary>

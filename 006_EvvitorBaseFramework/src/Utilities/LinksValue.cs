@@ -118,7 +118,7 @@ namespace Evvitor.Base.Framework.Utilities
             return link;
         }
 
-        public Link AddLink(string title, string locator, string mimeType)
+        public Link AddLink(string title, string locator = null, string mimeType = null)
         {
             var link = new Link {FileProtocolKey = null, Locator = locator, Title = title, MimeType = mimeType};
             _links.Add(link);

@@ -43,7 +43,7 @@ public class ChartWidgetProvider : IWidgetProvider
                             // Each sub-category becomes one bar, its value being how many proxies
                             // the "TreeList" view returns beneath it.
                             var editToken = CreateContextToken(selection.Token, "Processes", "SubCategories");
-                            dataSeries = new DataSeries("ATX_WIDGET_CHART_DEFAULT_DATA", editToken.FacetView.DataSource.GetProxies(editToken).Select(p =>
+                            dataSeries = new DataSeries("ATX_WIDGET_CHART_DEFAULT_DATA", editToken.FacetView.DataSource.GetProxies(editToken, null).Select(p =>
                             {
                                 var containerToken = CreateContextToken(selection.Token, "Processes", "TreeList");
                                 var displayValue = StorageUtility.GetAttributeValue<string>(p.PrimaryEntity, "AT_NAME", ExternalServices.GetDataCulture());
@@ -72,7 +72,7 @@ public class ChartWidgetProvider : IWidgetProvider
                     case "AVTX_WIDGET_CHART_DEFAULT_PROCESSES_MATURITY":
                         {
                             var maturityToken = CreateContextToken(selection.Token, "Processes", "SubCategories");
-                            dataSeries = new DataSeries("ATX_WIDGET_CHART_DEFAULT_DATA", maturityToken.FacetView.DataSource.GetProxies(maturityToken).Select(p =>
+                            dataSeries = new DataSeries("ATX_WIDGET_CHART_DEFAULT_DATA", maturityToken.FacetView.DataSource.GetProxies(maturityToken, null).Select(p =>
                             {
                                 var displayValue = StorageUtility.GetAttributeValue<string>(p.PrimaryEntity, "AT_NAME", ExternalServices.GetDataCulture());
                                 // Reads a stored aggregate per sub-category rather than counting
@@ -100,7 +100,7 @@ public class ChartWidgetProvider : IWidgetProvider
                             var validityToken = CreateContextToken(selection.Token, "Processes", "Grid");
                             // Only grid rows whose element type is exactly "SubProcessDiagram"
                             // (ordinal, case-sensitive) are counted.
-                            dataSeries = new DataSeries("ATX_WIDGET_CHART_DEFAULT_DATA", validityToken.FacetView.DataSource.GetProxies(validityToken).Where(p =>
+                            dataSeries = new DataSeries("ATX_WIDGET_CHART_DEFAULT_DATA", validityToken.FacetView.DataSource.GetProxies(validityToken, null).Where(p =>
                                 StringComparer.Ordinal.Equals(p.ElementType?.Name, groupingElementType)).Select(p =>
                             {
                                 var validUntil = StorageUtility.GetAttributeValue<DateTime>(p.PrimaryEntity, "AT_VALID_UNTIL", null);

@@ -74,7 +74,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.Widgets
                     string key = facetViewObj.Settings.FirstOrDefault(s => s.Name.Equals("ClickTargetFacetViewKey"))?.Value;
                     if (maxItems == 0)
                     {
-                        foreach (var p in facetViewObj.DataSource.GetProxies(contextToken))
+                        foreach (var p in facetViewObj.DataSource.GetProxies(contextToken, null))
                         {
                             string info = p.GetInformation(false);
                             var name = info != null ? p.GetName(info, true) : p.Name;
