@@ -50,9 +50,9 @@ namespace Evvitor.Base.Framework.FrameworkServices
             return context.Configuration.GetStereoTypes(elementType)
                 .AsLocalizedSelectable(
                     t => t.OriginKey,
-                    (t, c) => t.GetName(name: null, fixedName: false, culture: c),
-                    (t, c) => t.GetName(name: null, fixedName: false, culture: c),
-                    (t, c) => t.GetName(name: null, fixedName: false, culture: c)
+                    (t, c) => t.GetName(info: null, evaluateVariantAttribute: false, culture: c),
+                    (t, c) => t.GetName(info: null, evaluateVariantAttribute: false, culture: c),
+                    (t, c) => t.GetName(info: null, evaluateVariantAttribute: false, culture: c)
                 ).ToDictionary(x => x.Key).AsReadOnly();
         }
 
@@ -92,9 +92,9 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 })
                 .AsLocalizedSelectable(
                     t => t.OriginKey,
-                    (t, c) => t.GetName(name: null, fixedName: false, culture: c),
-                    (t, c) => t.GetName(name: null, fixedName: false, culture: c),
-                    (t, c) => t.GetName(name: null, fixedName: false, culture: c)
+                    (t, c) => t.GetName(info: null, evaluateVariantAttribute: false, culture: c),
+                    (t, c) => t.GetName(info: null, evaluateVariantAttribute: false, culture: c),
+                    (t, c) => t.GetName(info: null, evaluateVariantAttribute: false, culture: c)
                 );
         }
     }

@@ -565,7 +565,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			entity.SetAttributeValue(type, null, value, null);
 		}
 
-		public static IEnumerable<IStorable> SetAttributeValue(this IEntity entity, String type, Object value)
+		public static IEnumerable<IStorable> SetAttributeValue(this IEntity entity, String type, Object value = null)
 		{
 			if (entity == null)
 			{

@@ -5,6 +5,7 @@ namespace Evvitor.Base.Framework.Services.ValidationRules
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using Evvitor.Base.Framework.Method;
     using Evvitor.Base.Framework.Services.ContextService;
+    using System;
     using System.Collections.Generic;
     using System.Linq;
 

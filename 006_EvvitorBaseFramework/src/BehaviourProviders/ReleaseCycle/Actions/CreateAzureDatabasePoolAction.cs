@@ -48,7 +48,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
       // returns false synchronously.
       if (!context.ActivatedFeatures.Contains("AzurePoolsFeature"))
       {
-        SetAttributeValue(entity, "application/x-attribute.pool-creation-failed", true);
+        StorageUtility.SetAttributeValue(entity, "application/x-attribute.pool-creation-failed", true);
         return false;
       }
 
@@ -66,12 +66,12 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
         {
           // Create a new storage from the release version to pool
           string srvConnectionString = WebConfigurationManager.AppSettings["EVVITOR_STORAGE_SETTINGS"];
-          IDictionary<string, string> settings = ParseConnectionString(srvConnectionString);
+          IDictionary<string, string> settings = CommonUtility.ParseConnectionString(srvConnectionString);
 
           // Database name example: AT_NAME "Sales Process" with origin key 42 gives
           // "Sales_Process-42". A null AT_NAME throws here and ends up in the failure branch.
-          var db_name = GetAttributeValue<string>(entity, "AT_NAME", CultureInfo.CurrentCulture).Replace(' ', '_') + "-" + entity.OriginKey;
-          var elasticPool = GetAttributeValue<string>(entity, "ATX_ELASTIC_POOL", CultureInfo.CurrentCulture);
+          var db_name = StorageUtility.GetAttributeValue<string>(entity, "AT_NAME", CultureInfo.CurrentCulture).Replace(' ', '_') + "-" + entity.OriginKey;
+          var elasticPool = StorageUtility.GetAttributeValue<string>(entity, "ATX_ELASTIC_POOL", CultureInfo.CurrentCulture);
           // Both common flags are read by the storage provider. They are removed before any
           // connection is opened directly.
           settings["common.sql.keep-empty-db"] = bool.TrueString;
@@ -88,7 +88,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
             settings["Initial Catalog"] = db_name;
           }
 
-          string version_connection_string = BuildConnectionString(settings);
+          string version_connection_string = CommonUtility.BuildConnectionString(settings);
 
           IStorageProvider provider = PluginExtensions.LoadStorageProvider(PROVIDER_KEY);
           IStorage version_storage = PluginExtensions.LoadStorage(provider, version_connection_string);
@@ -101,7 +101,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
           }
 
           //Delete settings specific for other providers like Elastic File System
-          version_connection_string = BuildConnectionString(settings.Where(x => !x.Key.StartsWith("common.")).ToDictionary(x => x.Key, x => x.Value));
+          version_connection_string = CommonUtility.BuildConnectionString(settings.Where(x => !x.Key.StartsWith("common.")).ToDictionary(x => x.Key, x => x.Value));
 
           // Pool assignment is optional; a blank ATX_ELASTIC_POOL leaves the database where it was
           // created.
@@ -114,7 +114,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
           CreateDatabaseUser(version_connection_string, entity.OriginKey, out string newUser, out string password);
 
           //Write new connection string to entity 
-          settings = ParseConnectionString(version_connection_string);
+          settings = CommonUtility.ParseConnectionString(version_connection_string);
           // Integrated Security is removed so that the stored string logs in with the new SQL
           // login instead of the server identity.
           if (settings.ContainsKey("Integrated Security"))
@@ -125,13 +125,13 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
           settings["User ID"] = newUser;
           settings["Password"] = password;
 
-          SetAttributeValue(entity, "ATX_CONNECTION_STRING", BuildConnectionString(settings));
-          SetAttributeValue(entity, "application/x-attribute.pool-created", true);
+          StorageUtility.SetAttributeValue(entity, "ATX_CONNECTION_STRING", CommonUtility.BuildConnectionString(settings));
+          StorageUtility.SetAttributeValue(entity, "application/x-attribute.pool-created", true);
         }
         catch (Exception ex)
         {
-          SetAttributeValue(entity, "application/x-attribute.pool-creation-failed", true);
-          LogException(ex);
+          StorageUtility.SetAttributeValue(entity, "application/x-attribute.pool-creation-failed", true);
+          FrameworkServices.ExternalServices.SystemEventLog.LogException(ex);
         }
 
         // Auto transitions run after both success and failure, so the attributes set above can

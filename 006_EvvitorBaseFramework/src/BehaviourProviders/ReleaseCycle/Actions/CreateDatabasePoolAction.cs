@@ -49,7 +49,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
         try
         {
           // Create a new storage from the release version to pool
-          string releaseCycleConnectionString = GetAttributeValue<string>(entity, "ATX_CONNECTION_STRING", CultureInfo.InvariantCulture);
+          string releaseCycleConnectionString = StorageUtility.GetAttributeValue<string>(entity, "ATX_CONNECTION_STRING", CultureInfo.InvariantCulture);
           // The target database comes only from the entity's ATX_CONNECTION_STRING, so a blank
           // value marks the entity as failed.
           if (string.IsNullOrWhiteSpace(releaseCycleConnectionString))
@@ -57,7 +57,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
             throw new InvalidOperationException("The connection string for the database pool is missing.");
           }
 
-          var connectionStringProperties = ParseConnectionString(releaseCycleConnectionString);
+          var connectionStringProperties = CommonUtility.ParseConnectionString(releaseCycleConnectionString);
           // The common.* keys are provider options that fix tenant and sizing. Each size, for
           // example "128MB", is passed as text to the provider.
           connectionStringProperties["common.tenant"] = "temp";
@@ -68,7 +68,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
           connectionStringProperties["common.logsize"] = "128MB";
           connectionStringProperties["common.datafilegrowth"] = "128MB";
           connectionStringProperties["common.logfilegrowth"] = "128MB";
-          releaseCycleConnectionString = BuildConnectionString(connectionStringProperties);
+          releaseCycleConnectionString = CommonUtility.BuildConnectionString(connectionStringProperties);
 
           IStorageProvider provider = PluginExtensions.LoadStorageProvider(PROVIDER_KEY);
           IStorage version_storage = PluginExtensions.LoadStorage(provider, releaseCycleConnectionString);
@@ -80,12 +80,12 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
             throw new InvalidOperationException("The database could not be created.");
           }
 
-          SetAttributeValue(entity, "application/x-attribute.pool-created", true);
+          StorageUtility.SetAttributeValue(entity, "application/x-attribute.pool-created", true);
         }
         catch (Exception ex)
         {
-          SetAttributeValue(entity, "application/x-attribute.pool-creation-failed", true);
-          LogException(ex);
+          StorageUtility.SetAttributeValue(entity, "application/x-attribute.pool-creation-failed", true);
+          FrameworkServices.ExternalServices.SystemEventLog.LogException(ex);
         }
 
         // Auto transitions run whether creation succeeded or not.
