@@ -147,6 +147,14 @@ namespace Evvitor
         }
 
         /// <summary>
+        /// The first element, or the given value for an empty (or null) sequence.
+        /// </summary>
+        public static T FirstOrDefault<T>(this IEnumerable<T> source, T defaultValue)
+        {
+            return source.TryGetFirst(out var first) ? first : defaultValue;
+        }
+
+        /// <summary>
         /// The first element, if the sequence has one.
         /// </summary>
         public static bool TryGetFirst<T>(this IEnumerable<T> source, out T first)

@@ -18,6 +18,7 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Services.Hooks;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
 using SystemValueGenerator = Evvitor.Base.Framework.Method.SystemValueGenerator;
