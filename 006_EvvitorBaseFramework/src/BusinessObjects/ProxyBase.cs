@@ -1818,7 +1818,7 @@ namespace Evvitor.Base.Framework.BusinessObjects
 				{
 					// A version entity reports its own version; any other entity reports the last
 					// version the current role and user may see.
-					IEntity versionEntity = (releaseBehaviour.IsVersionEntity(iEntity.Type, checkTypeHierarchy: false) ? iEntity : releaseBehaviour.GetLastVersionEntity(iEntity, _contextService.CurrentRole, releaseBehaviour.GetCurrentUser()));
+					IEntity versionEntity = (releaseBehaviour.IsVersionEntity(iEntity.Type) ? iEntity : releaseBehaviour.GetLastVersionEntity(iEntity, _contextService.CurrentRole, releaseBehaviour.GetCurrentUser()));
 					list.Add($"{releaseBehaviour.GetVersion(versionEntity ?? iEntity)}");
 					if (!CommonUtility.In(_contextService.CurrentRole, Role.Access, Role.Viewer) || showState)
 					{
