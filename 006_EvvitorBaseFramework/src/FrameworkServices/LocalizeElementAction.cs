@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
@@ -87,7 +88,7 @@ namespace Evvitor.Base.Framework.FrameworkServices {
 
             Evvitor.Base.Framework.Services.ReleaseCycleBehaviourBase releaseBehaviour = selection.Token.Context.Behaviours.ReleaseBehaviour;
             releaseBehaviour.LocalizeElement(selection.Token, proxy);
-            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(selectionForFeedback: StorageUtility.YieldThis(selection)));
+            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(selections: StorageUtility.YieldThis(selection)));
         }
         #endregion
     }
