@@ -68,7 +68,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             = new ConcurrentDictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
 
         private readonly EntityUserPermissions<IPrimaryKey> _permissions
-            = EntityUserPermissions<IPrimaryKey>.Create();
+            = EntityUserPermissions<IPrimaryKey>.Create(true);
 
         private readonly ThreadsafeDictionary<int, DbTransaction> _transactions
             = new ThreadsafeDictionary<int, DbTransaction>();
@@ -199,7 +199,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             if (slaveKey is null) throw new ArgumentNullException(nameof(slaveKey));
 
             return AddPermissionRedirects(RedirectSlaveToMasters<IPrimaryKey>
-                                             .Create(readOnly: false)
+                                             .Create(concurrent: true)
                                              .AddRedirect(slaveKey, masterKey));
         }
 
@@ -1075,7 +1075,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 // The first non-null master result seeds the accumulator. Later masters are
                 // aggregated into it. If every master returns null, the method returns null.
                 entityUserPermissions = entityUserPermissions?.AggregateWith(permissionsFromDictionaryOrDatabase)
-                                                             ?? permissionsFromDictionaryOrDatabase?.CreateMutableValueCopyLazy(createNewObject: false);
+                                                             ?? permissionsFromDictionaryOrDatabase?.CreateMutableValueCopyLazy(concurrent: false);
             }
 
             // The filter applies only when the caller named users. An empty list returns
@@ -1398,8 +1398,8 @@ namespace Evvitor.Plugin.DatabaseStorage
                     // left by ClearPermissions is replaced by a new map.
                     var refreshing = transaction.GrantedPermissions.AddOrUpdate(
                         entityPair.Key,
-                        _ => UserPermissions<IPrimaryKey>.Create(),
-                        (_, existing) => existing ?? UserPermissions<IPrimaryKey>.Create());
+                        _ => UserPermissions<IPrimaryKey>.Create(true),
+                        (_, existing) => existing ?? UserPermissions<IPrimaryKey>.Create(true));
                     RefreshEntityPermissions(users, entityPair.Value, refreshing);
                 }
 
@@ -1422,8 +1422,8 @@ namespace Evvitor.Plugin.DatabaseStorage
                 foreach (var resultPair in result)
                 {
                     var refreshing = _permissions.AddOrUpdate(resultPair.Key,
-                        _ => UserPermissions<IPrimaryKey>.Create(),
-                        (_, existingPermissions) => existingPermissions ?? UserPermissions<IPrimaryKey>.Create());
+                        _ => UserPermissions<IPrimaryKey>.Create(true),
+                        (_, existingPermissions) => existingPermissions ?? UserPermissions<IPrimaryKey>.Create(true));
                     RefreshEntityPermissions(users, resultPair.Value, refreshing);
                 }
 
@@ -1640,7 +1640,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 {
                     var entityUserPermissions = transaction.GrantedPermissions.GetOrAdd(
                         entityPrimaryKey,
-                        _ => UserPermissions<IPrimaryKey>.Create(readOnly: false));
+                        _ => UserPermissions<IPrimaryKey>.Create(concurrent: true));
                     foreach (var user in StorageFindEntitiesUtility.GetAllUsers(this))
                     {
                         _ = entityUserPermissions.SetPermissions(user.PrimaryKey, default);
@@ -1998,7 +1998,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 if (permissions.IsEmpty())
                     continue;
                 if (grantedPermissions.IsReadOnly)
-                    return CompleteUsers(grantedPermissions.CreateMutableValueCopyLazy(createNewObject: false), users);
+                    return CompleteUsers(grantedPermissions.CreateMutableValueCopyLazy(concurrent: false), users);
                 foreach (var missingUser in missingUsers)
                 {
                     if (permissions.TryGetValue(missingUser, out var userPermission))
@@ -2142,7 +2142,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             {
                 _ = _permissions.AddOrUpdate(entityPrimaryKey, a =>
                 {
-                    userPermissions = UserPermissions<IPrimaryKey>.Create();
+                    userPermissions = UserPermissions<IPrimaryKey>.Create(true);
                     _ = userPermissions.GetOrAdd(user.PrimaryKey,
                                                  _ => PermissionHelper.GetDefaultPermissions(user));
                     return userPermissions;
@@ -2210,7 +2210,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             // lands in the shared _permissions cache.
             if (transaction != null && transaction.GrantedPermissions
                     .TryGetValue(entityPrimaryKey, out var transactionPermissions))
-                return UpdateEntityPermissions(entityPermissions?.CreateMutableValueCopyLazy(createNewObject: false),
+                return UpdateEntityPermissions(entityPermissions?.CreateMutableValueCopyLazy(concurrent: false),
                                                transactionPermissions);
             return entityPermissions;
         }

@@ -118,7 +118,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             }
             catch (Exception exception)
             {
-                exception.LogException(resourceMessage: Resources.CannotCreate);
+                exception.LogException(exceptionInfo: Resources.CannotCreate);
                 return null;
             }
         }
@@ -173,7 +173,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             }
             catch (Exception exception)
             {
-                exception.LogException(resourceMessage: Resources.CannotOpen);
+                exception.LogException(exceptionInfo: Resources.CannotOpen);
                 return null;
             }
         }

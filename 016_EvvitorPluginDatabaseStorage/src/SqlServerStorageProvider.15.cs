@@ -149,7 +149,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             // Scripts are split into batches on "GO" at the start of a line, in any letter case,
             // because the server rejects GO inside a command. Empty pieces are skipped. Each batch
             // gets 3000 s. A failure is logged and rethrown, which stops the remaining batches.
-            Action<string, SqlConnection, SqlTransaction> executeAndLog = (sql, con, trans) => sql.Split(new[] { "\nGO", "\ngo", "\nGo", "\ngO" }, StringSplitOptions.RemoveEmptyEntries).ForEach(r =>
+            Action<string, SqlConnection, SqlTransaction> executeAndLog = (sql, con, trans) => sql.Split(new[] { "\nGO", "\ngo", "\nGo", "\ngO" }, StringSplitOptions.RemoveEmptyEntries).ToList().ForEach(r =>
             {
                 try
                 {
@@ -161,7 +161,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 }
                 catch (Exception e)
                 {
-                    ExternalServices.SystemEventLog.LogException(e, message: "Error on UpdateSchemaIfNeeded");
+                    ExternalServices.SystemEventLog.LogException(e, exceptionInfo: "Error on UpdateSchemaIfNeeded");
                     throw;
                 }
             });

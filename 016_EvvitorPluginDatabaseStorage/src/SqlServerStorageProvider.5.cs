@@ -114,7 +114,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             {
                 if (searchArgs.ItemKindFilter.Any((ik) => ik != ItemKind.Layer && ik != ItemKind.Folder))
                 {
-                    throw new System.InvalidOperationException($"Sql Server Storage can not handle {nameof(SearchArgs)} with mixing container and other item kinds.");
+                    throw new System.InvalidOperationException($"Sql Server Storage can not handle {nameof(ISearchArgs)} with mixing container and other item kinds.");
                 }
             }
 

@@ -125,6 +125,20 @@ namespace Evvitor
         }
 
         /// <summary>
+        /// The sequence with the item added at its end, unless the sequence already holds it.
+        /// </summary>
+        public static IEnumerable<T> AppendUnique<T>(this IEnumerable<T> source, T item)
+        {
+            var list = source.CheckNull().ToList();
+            if (!list.Contains(item))
+            {
+                list.Add(item);
+            }
+
+            return list;
+        }
+
+        /// <summary>
         /// A copy of the array with the element at the index replaced; a shorter (or null) array
         /// is lengthened to hold it.
         /// </summary>

@@ -403,7 +403,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             return items == null ? Enumerable.Empty<T>() : items.Cast<T>();
         }
 
-        public static IEnumerable<SqlParameter> AsEnumerable(SqlParameterCollection parameters)
+        public static IEnumerable<SqlParameter> AsEnumerable(this SqlParameterCollection parameters)
         {
             return AsEnumerable<SqlParameter>(parameters);
         }
@@ -541,7 +541,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         /// its retry count. With warningThreshold (milliseconds) a slower run is traced as a
         /// warning.
         /// </summary>
-        public static int ExecuteNonQuery(SqlCommand command, WaitAndRetry waitAndRetry, int? warningThreshold = null)
+        public static int ExecuteNonQuery(this SqlCommand command, WaitAndRetry waitAndRetry, int? warningThreshold = null)
         {
             if (command == null)
             {
@@ -555,7 +555,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         /// Reads every row of every result set through select, which gets the reader and the
         /// result set's index. The rows are read completely before they are returned.
         /// </summary>
-        public static IEnumerable<T> ExecuteReader<T>(SqlCommand command, Func<SqlDataReader, T> select, WaitAndRetry waitAndRetry)
+        public static IEnumerable<T> ExecuteReader<T>(this SqlCommand command, Func<SqlDataReader, T> select, WaitAndRetry waitAndRetry)
         {
             if (select == null)
             {
@@ -572,7 +572,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         /// Before a retry onRestartReaderMethod is called, so rows gathered by the failed attempt
         /// can be dropped.
         /// </summary>
-        public static void ExecuteReader(SqlCommand command, Action<SqlDataReader, int> readMethod, Action onRestartReaderMethod, WaitAndRetry waitAndRetry)
+        public static void ExecuteReader(this SqlCommand command, Action<SqlDataReader, int> readMethod, Action onRestartReaderMethod, WaitAndRetry waitAndRetry)
         {
             if (command == null)
             {
@@ -608,6 +608,26 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
                 return 0;
             });
+        }
+
+        /// <summary>
+        /// Runs the command under the wait-and-retry policy and returns the first column of the
+        /// first row (null when there is none).
+        /// </summary>
+        public static object ExecuteScalar(this SqlCommand command, WaitAndRetry waitAndRetry)
+        {
+            if (command == null)
+            {
+                throw new ParameterException(nameof(command), nameof(ExecuteScalar));
+            }
+
+            object result = null;
+            Execute(command, waitAndRetry, null, () =>
+            {
+                result = command.ExecuteScalar();
+                return 0;
+            });
+            return result;
         }
 
         private static int Execute(SqlCommand command, WaitAndRetry waitAndRetry, int? warningThreshold, Func<int> execute)

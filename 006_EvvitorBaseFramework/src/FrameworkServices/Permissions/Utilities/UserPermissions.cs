@@ -126,10 +126,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities
             AddOrUpdate(key, _ => default(PermissionsHolder), (_, existing) => PermissionsHolder.LimitTo(existing, value));
         }
 
-        public void SetPermissions(TKey key, PermissionsHolder value)
+        public PermissionsHolder SetPermissions(TKey key, PermissionsHolder value)
         {
             // Overwrites unconditionally, discarding any existing holder.
-            AddOrUpdate(key, _ => value, (_, __) => value);
+            return AddOrUpdate(key, _ => value, (_, __) => value);
         }
 		#endregion
 	} // class
