@@ -196,7 +196,7 @@ namespace Evvitor.Base.Rendering.Layouters
       {
         LayouterFactory.CreateLayouter(new LayoutingHelper.LayouterLicense(LicenseService.VirtualLicenseKey),
             LayoutingHelper.GetLayoutConfiguration(primaryDiagram, contextToken))
-          .LayoutProcessDiagram(diagram, orientation == Orientation.Horizontal);
+          .LayoutProcessDiagram(diagram, orientation == Orientation.Horizontal, (short)_flowCfgInfo.HorizontalCompressionLevels, (short)_flowCfgInfo.VerticalCompressionLevels);
 
         diagram.IsLayouted = true;
         return diagram;
