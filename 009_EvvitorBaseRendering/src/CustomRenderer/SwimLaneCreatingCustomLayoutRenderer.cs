@@ -1566,7 +1566,7 @@ namespace Evvitor.Base.Rendering.CustomRenderer
                                     : "\r\n");
                         }
 
-                        builder.Append(item.GetAttributeValue("AT_NAME", culture, retrieveFromParentIfNecessary: true, retrieveFromItemTypeIfNecessary: true) ?? "?");
+                        builder.Append(item.GetAttributeValue("AT_NAME", culture, removesLineBreaks: true, dehyphenize: true) ?? "?");
                     }
                 }
 
