@@ -598,12 +598,12 @@ namespace Evvitor.Base.Rendering
     {
       if (shape.IsInterfaceShape())
       {
-        return LastVersionStrategy.ExplicitLastRelease;
+        return LastVersionStrategy.Released;
       }
 
       return shape.IsStructureBuilding(null, false)
-        ? LastVersionStrategy.ExplicitAlwaysNull
-        : LastVersionStrategy.AutoLastVersion;
+        ? LastVersionStrategy.Exclude
+        : LastVersionStrategy.DetectFromRole;
     }
 
     private string ParseModelAttribute(string attributeValue, string attributeType, CultureInfo culture, ref IEntity attributeEntity)
@@ -653,10 +653,10 @@ namespace Evvitor.Base.Rendering
       {
         _shape = shape;
         Type = type;
-        Port = AttributeDisplayPort.Unset;
+        Port = AttributeDisplayPort.None;
         OrderNum = 0;
-        Alignment = AttributeDisplayAlignment.LeftBottom;
-        DisplayFlags = AttributeDisplayFlags.AlwaysDisplayed;
+        Alignment = AttributeDisplayAlignment.Left;
+        DisplayFlags = AttributeDisplayFlags.ValueAsText;
         FontStyleKey = null;
         Offset = PointF.Empty;
         Rotation = 0f;

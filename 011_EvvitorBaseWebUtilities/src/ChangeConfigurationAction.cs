@@ -25,7 +25,7 @@ namespace Evvitor.Base.WebUtilities
     public OperationDataResult<bool> CanExecute(FacetViewSelection selection)
     {
       //this modification method changes the configuration of the current storage, find out if this action is allowed for the selection
-      if (selection?.Token.Role == Role.Manage) { return false; } //if this is manage, this is not possible
+      if (selection?.Token.Role == Role.Administrator) { return false; } //if this is manage, this is not possible
 
       //get the context and item from the selection
       var context = selection.Token.Context;
@@ -75,7 +75,7 @@ namespace Evvitor.Base.WebUtilities
       {
         // A new relation is stored before its type and source are set, so the storage holds it
         // when the template is linked.
-        connection = storageCollectionContext.Storage.CreateTransientItem(ItemKind.Relation);
+        connection = storageCollectionContext.Storage.CreateTransientItem(ItemKind.CXN);
         storageCollectionContext.Storage.StoreWithDependencies(connection);
         connection.Type = CONNECTION_TYPE_USE_TEMPLATE;
         connection.AddSourceItem(actualSelectionItem);

@@ -802,7 +802,7 @@ namespace Evvitor.Plugin.XlsSerialization
 						var attribute = property.GetAttributeTypeRef(contextToken.Context.Method, proxy.PrimaryEntity);
 						bool isAvailable = !property.IsAttribute || attribute != null;
 						bool isSummary = attribute?.Kind == KindType.EntityCountSummary;
-						bool isLinksList = property.AttributeType?.DataType == AttributeDataType.LinksList;
+						bool isLinksList = property.AttributeType?.DataType == AttributeDataType.LinksValue;
 						bool isPropertyReadOnly = isReadOnly || !isAvailable || isSummary || isLinksList;
 						if (groupItem is RelatedContextBase relatedContextBase)
 						{
@@ -979,7 +979,7 @@ namespace Evvitor.Plugin.XlsSerialization
 			stopwatch.Start();
 
 			// For editor views the original token is used; other views use the adjusted token.
-			ContextToken contextToken = adjustedContextToken.FacetView.Type == FacetViewType.EDITOR ? originalContextToken : adjustedContextToken;	// Use the original context token in case of a historical facet view
+			ContextToken contextToken = adjustedContextToken.FacetView.Type == FacetViewType.DiagramEditor ? originalContextToken : adjustedContextToken;	// Use the original context token in case of a historical facet view
 
 			ProxyBase baseProxy = null;
 			var selectedEntity = Selection.FirstOrDefault();
@@ -1146,12 +1146,12 @@ namespace Evvitor.Plugin.XlsSerialization
 
 						// Links lists in comma-separated format are exported as the locators
 						// joined by semicolons; other formats return the raw value.
-						if (attributeType.DataType == AttributeDataType.LinksList)
+						if (attributeType.DataType == AttributeDataType.LinksValue)
 						{
 							if (value is LinksValue linksValue)
 							{
 								var groupItem = property.GroupItem as Attribute;
-								if (groupItem?.Format == DisplayFormat.COMMA_SEPARATED_LIST)
+								if (groupItem?.Format == DisplayFormat.CommaSeparatedList)
 								{
 									value = string.Join("; ", linksValue.Links.Select(l => l.Locator ?? ""));
 								}

@@ -150,6 +150,126 @@ namespace Evvitor.Base.Framework.Method
 		OrderedRelated = 27,
 
 		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A single selection whose values depend on the entity and its type.
+		/// </summary>
+		Select = 28,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A long text, shown as a block.
+		/// </summary>
+		LongText = 29,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is Binary content.
+		/// </summary>
+		Binary = 30,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A file.
+		/// </summary>
+		File = 31,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is An image.
+		/// </summary>
+		Image = 32,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A value kept by the system.
+		/// </summary>
+		System = 33,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A text in the local language.
+		/// </summary>
+		LocalLanguageString = 34,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A range of timestamps.
+		/// </summary>
+		DateTimeRange = 35,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A table definition.
+		/// </summary>
+		TableDefinition = 36,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is Table data.
+		/// </summary>
+		TableData = 37,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is An aggregation definition.
+		/// </summary>
+		AggregationDefinition = 38,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A unit of measure.
+		/// </summary>
+		UnitOfMeasure = 39,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A collection of entities.
+		/// </summary>
+		EntityCollection = 40,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A collection of proxies.
+		/// </summary>
+		ProxyCollection = 41,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A list.
+		/// </summary>
+		List = 42,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A certificate.
+		/// </summary>
+		Certificate = 43,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A location.
+		/// </summary>
+		Location = 44,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A primary value.
+		/// </summary>
+		Primary = 45,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A chain of conditions joined by and.
+		/// </summary>
+		AndChain = 46,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is The effective rights.
+		/// </summary>
+		EffectiveRights = 47,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A plain value.
+		/// </summary>
+		Value = 48,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A localized text.
+		/// </summary>
+		LocalizedString = 49,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A collection of strings.
+		/// </summary>
+		StringCollection = 50,
+
+		/// <summary>
+		/// Marks the end of the data types above.
+		/// </summary>
+		_End = 51,
+
+		/// <summary>
 		/// Represents an <see cref="IAttributeType"/> data type that is related.
 		/// </summary>
 		Related = 10001,
@@ -294,6 +414,51 @@ namespace Evvitor.Base.Framework.Method
 		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> that will generate an error if they contain a certain default value and updates after release version are disallowed.
 		/// </summary>
 		Error = 1 << 4 | 1 << 11,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> that Evvitor.Web always shows in its configuration view, even when it could be edited inline.
+		/// </summary>
+		ForceConfigurationView = 1 << 12,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> where a value has to be entered and that warns if it contains a certain default value.
+		/// </summary>
+		MandatoryWarning = Mandatory | Warning,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> where a value has to be entered and that generates an error if it contains a certain default value.
+		/// </summary>
+		MandatoryError = Mandatory | Error,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> whose value is secret and is not shown in the history.
+		/// </summary>
+		SecretAttributeInHistory = 1 << 13,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> that holds a collection.
+		/// </summary>
+		Collection = 1 << 14,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> that holds a collection kept by the system.
+		/// </summary>
+		MechanicCollection = 1 << 15,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> whose kind is provided by the entity type's attribute kind provider.
+		/// </summary>
+		Custom = 1 << 16,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> that holds several values.
+		/// </summary>
+		MultiValue = 1 << 17,
+
+		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> in an <see cref="IEntityType"/> that summarizes the count of entities.
+		/// </summary>
+		EntityCountSummary = 1 << 18,
 	}
 
 	/// <summary>
@@ -430,6 +595,16 @@ namespace Evvitor.Base.Framework.Method
 		/// Represents an <see cref="IShapeType"/> that relates a <see cref="Connection"/> between <see cref="LaneRelevantCorona"/>s placed on different lanes.
 		/// </summary>
 		LaneRelevantCoronaConnection = Connection | 1ul << 35,
+
+		/// <summary>
+		/// Represents an <see cref="IShapeType"/> that stands for a connection coming into a lane from outside the diagram.
+		/// </summary>
+		VirtualConnectionIn = 1ul << 36,
+
+		/// <summary>
+		/// Represents an <see cref="IShapeType"/> that stands for a connection leaving a lane to outside the diagram.
+		/// </summary>
+		VirtualConnectionOut = 1ul << 37,
 	}
 
 	/// <summary>

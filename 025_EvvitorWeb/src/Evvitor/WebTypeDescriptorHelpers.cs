@@ -211,7 +211,7 @@ namespace Evvitor
                             // Every other role receives the list unchanged. This dereferences
                             // _token, so these settings must be built through ForContextToken with
                             // a non-null token.
-                            if (!_token.Role.In(Role.Viewer, Role.AdministratorViewer))
+                            if (!_token.Role.In(Role.Viewer, Role.Access))
                             {
                                 return v;
                             }
@@ -257,7 +257,7 @@ namespace Evvitor
                                         return $"{d:yyyy-MM-dd}";
                                     case AttributeDataType.Time:
                                         return $"{d:HH:mm:ss}";
-                                    case AttributeDataType.DateTime:
+                                    case AttributeDataType.Timestamp:
                                         // ISO-like local time without an offset, e.g.
                                         // 2020-03-05T14:07:09. Date gives 2020-03-05 and Time
                                         // gives 14:07:09.

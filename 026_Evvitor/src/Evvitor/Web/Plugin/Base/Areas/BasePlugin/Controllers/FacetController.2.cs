@@ -46,7 +46,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // one filter, read-only filters included.
             if(!(facetType.RoleFilters.IsEmpty()||facetType.RoleFilters.Any(r=>inRoleFilterInternal(r, token))))
             {
-                var x=new OperationResult().SetType(OperationResultType.AccessDenied);
+                var x=new OperationResult().SetType(OperationResultType.UnAuthorized);
 
                 // The denial is still serialized as JSON rather than an HTTP error, so the client
                 // reads the result type to detect it.
@@ -68,7 +68,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
                         {
                             var selectionMode=v.Type.ToString();
-                            var localizedName=v.GetLocalizedDisplayName(token.Context.Storage, null, CultureVariant.None);
+                            var localizedName=v.GetLocalizedDisplayName(token.Context.Storage, null, CultureVariant.Standard);
                             var externalDataSources=v.DataSource?.GetInsertableStaticTypes(token);
                             var viewToken=ContextToken.CreateFacetViewContextToken(token, v.Key);
 
@@ -123,10 +123,10 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                             {
                                 Key=t.Key,
                                 FilterType=t.GetInstance(null).FilterType,
-                                NarrowLabel=t.GetLocalizedDisplayName(viewToken.Context.Storage, null, CultureVariant.None),
+                                NarrowLabel=t.GetLocalizedDisplayName(viewToken.Context.Storage, null, CultureVariant.Standard),
                                 Label=t.GetLocalizedDisplayName(viewToken.Context.Storage, null, CultureVariant.Wide),
                                 SummaryLabel=t.GetLocalizedDisplayName(viewToken.Context.Storage, null, CultureVariant.WideSummary),
-                                SearchPlaceholder=(t.PlaceholderTextKey??"FilterSearchPlaceholder").AsLocalizable().GetLocalizedDisplayName(viewToken.Context.Storage, null, CultureVariant.None),
+                                SearchPlaceholder=(t.PlaceholderTextKey??"FilterSearchPlaceholder").AsLocalizable().GetLocalizedDisplayName(viewToken.Context.Storage, null, CultureVariant.Standard),
                                 Settings=t.Settings
                             });
 
@@ -176,19 +176,19 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 externalLayoutsResourceBaseUrl=WebConfigurationManager.AppSettings.Get("ExternalLayoutsResourceBaseUrl"),
                 macros=token.Context.TextEditorSettings.GetMacros(),
                 mentions=token.Context.TextEditorSettings.GetMentions(),
-                digitalDocumentCompatibleEntityTypes=facetType.OrderedElementTypes.Where(t=>t.DigitalDocumentEnabled).Select(t=>t.GetLocalizedDisplayName(token.Context.Storage, CultureInfo.InvariantCulture, CultureVariant.Expanded)),
-                facetTypeLabel=facetType.GetLocalizedDisplayName(token.Context.Storage, CultureInfo.InvariantCulture, CultureVariant.Expanded),
+                digitalDocumentCompatibleEntityTypes=facetType.OrderedElementTypes.Where(t=>t.DigitalDocumentEnabled).Select(t=>t.GetLocalizedDisplayName(token.Context.Storage, CultureInfo.InvariantCulture, CultureVariant.Standard)),
+                facetTypeLabel=facetType.GetLocalizedDisplayName(token.Context.Storage, CultureInfo.InvariantCulture, CultureVariant.Standard),
                 searchableKeys=token.Context.Configuration.Search.OrderedIndexAttributes.Select(i=>new
                 {
                     k=i.Key,
                     sh=i.ShortKey,
-                    l=token.Context.Method.AttributeTypes[i.Key].GetLocalizedDisplayName(token.Context.Storage, null, CultureVariant.None)
+                    l=token.Context.Method.AttributeTypes[i.Key].GetLocalizedDisplayName(token.Context.Storage, null, CultureVariant.Standard)
                 }),
 
                 filters = token.Filters
             };
             
-            return Web.WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Successful), model, token);
+            return Web.WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Success), model, token);
         }
 
         [HttpGet]
@@ -212,19 +212,19 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             {
                 // With no selection there is no token, so only Role.None is available for
                 // serialization.
-                return Web.WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.EntityNotFound), Role.None);
+                return Web.WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.None);
             }
 
             var entity=EntityHelper.CreateDialogEntity(selection, baseFacetView);
 
             if(entity is null)
             {
-                return Web.WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.EntityNotFound), selection.Token.Context, Role.None);
+                return Web.WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), selection.Token.Context, Role.None);
             }
 
             // The client receives only the origin key, ensured before reading so a fresh dialog
             // item has one to return.
-            return Web.WebTypeDescriptorHelpers.SerializeToJson(result.SetData(entity.EnsureOriginKey().OriginKey).SetType(OperationResultType.Successful), selection.Token.Role);
+            return Web.WebTypeDescriptorHelpers.SerializeToJson(result.SetData(entity.EnsureOriginKey().OriginKey).SetType(OperationResultType.Success), selection.Token.Role);
         }
     }
 }

@@ -99,7 +99,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     IncludeRootPath = !proxy.IsUnderVersionManagement && includeRootPath,
                     IncludeIsRootNode = !proxy.IsUnderVersionManagement && includeIsRootNode,
                     IncludeVersions = proxy.IsUnderVersionManagement,
-                    IncludeKnownVersionStrategies = includeLastVersions && proxy.IsUnderVersionManagement == true ? StorageUtility.Yield(LastVersionStrategy.ByTimestamp, LastVersionStrategy.ByFacetState, LastVersionStrategy.OnlyBranch) : Enumerable.Empty<LastVersionStrategy>(),
+                    IncludeKnownVersionStrategies = includeLastVersions && proxy.IsUnderVersionManagement == true ? StorageUtility.Yield(LastVersionStrategy.LastInProcessOrReleased, LastVersionStrategy.DetectFromRole, LastVersionStrategy.Released) : Enumerable.Empty<LastVersionStrategy>(),
                     ExpandChildren = false,
                     ExpandContent = true,
                     ExpandRelated = parameters.ExpandRelated,
@@ -127,7 +127,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     ExpansionUriGenerator = (t, p, r) =>
                     {
                         // Versions get no expansion link.
-                        if (r == ProxyBaseSerialization.ProxyBaseJsonAdapter.Settings.ResourceType.Version)
+                        if (r == ProxyBaseSerialization.ProxyBaseJsonAdapter.Settings.ResourceType.Versions)
                             return null;
                         return t.Context.EvvitorWebApiBaseUrl + "rest/facets/" + (p.FacetType ?? proxy.FacetType).ApiName + "/reporting/" + p.PrimaryEntity.OriginKey;
                     },
@@ -230,7 +230,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // instance or on a selection.
             IEntity selectedEntity = StorageUtility.LoadByOriginKey<IEntity>(validatedContext.Storage, selectedOriginKey);
 
-            IEnumerable<ReleaseCycleTransition> transitions = validatedContext.Behaviours.ReleaseBehaviour.GetTransitions(selectedEntity, ReleaseCycleTransitionExecutionMode.InteractiveSingleInstance, ReleaseCycleTransitionExecutionMode.InteractiveSelection);
+            IEnumerable<ReleaseCycleTransition> transitions = validatedContext.Behaviours.ReleaseBehaviour.GetTransitions(selectedEntity, ReleaseCycleTransitionExecutionMode.Internal);
             IMethod method = validatedContext.Method;
             var result = new JsonNetResult
             {
