@@ -26,7 +26,9 @@ using Evvitor.Base.OfficeUtilities;
 using Evvitor.Base.OfficeUtilities.Configuration;
 using Evvitor.Base.OfficeUtilities.XlFacade;
 using Evvitor.Plugin.XlsSerialization.Properties;
+using Syncfusion.Licensing;
 using Syncfusion.XlsIO;
+using AttributeDataType = Evvitor.Base.Framework.Method.AttributeDataType;
 using BaseResources = Evvitor.Base.Resources;
 
 namespace Evvitor.Plugin.XlsSerialization
@@ -802,13 +804,13 @@ namespace Evvitor.Plugin.XlsSerialization
 			{
 				rtfGen.WriteStandard("");
 				SimpleRtfFileGenerator.SimpleRtfTableRow tableRow = new SimpleRtfFileGenerator.SimpleRtfTableRow(0, true, 70, -70);
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 1300, text: BaseResources.Tableheader_AuthorEMail, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 2600, text: BaseResources.Tableheader_UsingProcess, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 3900, text: BaseResources.Tableheader_Responsible, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 5200, text: BaseResources.Tableheader_ObjectType, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 6500, text: BaseResources.Tableheader_ObjectName, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 7800, text: BaseResources.Tableheader_OldObjectName, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 9100, text: BaseResources.Tableheader_ObjectStatus, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 1300, text: BaseResources.Tableheader_AuthorEMail, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 2600, text: BaseResources.Tableheader_UsingProcess, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 3900, text: BaseResources.Tableheader_Responsible, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 5200, text: BaseResources.Tableheader_ObjectType, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 6500, text: BaseResources.Tableheader_ObjectName, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 7800, text: BaseResources.Tableheader_OldObjectName, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 9100, text: BaseResources.Tableheader_ObjectStatus, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
 				rtfGen.WriteTableRow(tableRow);
 
 				foreach (Tuple<IEntity, IItem, ObjectStatusWrapper> tableEntry in tableEntries.Values)
@@ -850,13 +852,13 @@ namespace Evvitor.Plugin.XlsSerialization
 							break;
 					}
 					tableRow = new SimpleRtfFileGenerator.SimpleRtfTableRow(0, false, 70, -70);
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 1300, text: authorEMail));
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 2600, text: objectName));
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 3900, text: responsibleName));
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 5200, text: entityTypeName));
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 6500, text: name));
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 7800, text: oldName));
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 9100, text: status));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 1300, text: authorEMail));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 2600, text: objectName));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 3900, text: responsibleName));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 5200, text: entityTypeName));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 6500, text: name));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 7800, text: oldName));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 9100, text: status));
 					rtfGen.WriteTableRow(tableRow);
 				}
 			}
@@ -1575,7 +1577,7 @@ namespace Evvitor.Plugin.XlsSerialization
 						return false;
 					}
 
-					AddImportedEntity(connectionItem);
+					AddImportedEntities(new[] { connectionItem });
 				}
 			}
 			else
@@ -2026,7 +2028,7 @@ namespace Evvitor.Plugin.XlsSerialization
 				// if finalAttributeValue differs to Attribute value from previous version we update this attribute
 				else if (!(attrib.Value?.Equals(finalAttributeValue) ?? false) && attrib.GetAttributeDataType() != AttributeDataType.Xhtml &&
 					attrib.GetAttributeDataType() != AttributeDataType.DateTime
-					|| (attrib.GetAttributeDataType() == AttributeDataType.Xhtml && !attrib.Value.ToXhtml().Equals(finalAttributeValue))
+					|| (attrib.GetAttributeDataType() == AttributeDataType.Xhtml && !StorageUtility.ToXhtml(attrib.Value).Equals(finalAttributeValue))
 					|| (attrib.GetAttributeDataType() == AttributeDataType.DateTime && !((DateTime) attrib.Value).ToShortDateString().Equals(DateTime.Parse(finalAttributeValue.ToString()).ToShortDateString())))
 				{
 					current = GetNewVersion(releaseBehaviour, current, newVersionItems);

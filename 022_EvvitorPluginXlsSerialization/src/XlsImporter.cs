@@ -204,7 +204,7 @@ namespace Evvitor.Plugin.XlsSerialization
                 // Works on a local temporary copy, so the document is opened read-only and the
                 // original file is never locked or changed.
                 string localTempFileCopy = ContextToken.Context.Behaviours.FileSystemBehaviour.CreateLocalTempCopy(importFilePath);
-                if (string.IsNullOrEmpty(localTempFileCopy) || !File.Exists(localTempFileCopy))
+                if (string.IsNullOrEmpty(localTempFileCopy) || !System.IO.File.Exists(localTempFileCopy))
                 {
                     LogError("ERROR: Unable to import file '{ImportFilePath}'.", importFilePath);
                     allReadable = false;
@@ -627,10 +627,10 @@ namespace Evvitor.Plugin.XlsSerialization
                         // The same data is loaded twice: one copy keeps the exported state for
                         // comparison, the other receives the row edits and is later copied into
                         // the target.
-                        FixedContext originalDataContext = PrepareDataContext(this.CreateExportStorage(forImport: true), data, out Dictionary<string, IEntity> originalExportedEntities);
+                        FixedContext originalDataContext = PrepareDataContext(this.CreateExportStorage(), data, out Dictionary<string, IEntity> originalExportedEntities);
                         excelFileImportConfiguration.OriginalExportedEntities = originalExportedEntities;
                         excelFileImportConfiguration.OriginalDataStorage = originalDataContext.Storage;
-                        toCopyDataContext = PrepareDataContext(this.CreateExportStorage(forImport: true), data, out Dictionary<string, IEntity> changedEntities);
+                        toCopyDataContext = PrepareDataContext(this.CreateExportStorage(), data, out Dictionary<string, IEntity> changedEntities);
                         excelFileImportConfiguration.ChangedEntities = changedEntities;
                         excelFileImportConfiguration.ToCopyDataStorage = toCopyDataContext.Storage;
                     }
@@ -702,7 +702,7 @@ namespace Evvitor.Plugin.XlsSerialization
             FixedContext fixedContext = new FixedContext(storage);
             fixedContext.Storage.DisableForceValidation();
             ContextToken contextTokenWithData = ContextToken.CreateContextToken(ContextToken.Facet, fixedContext, ContextToken.Role);
-            containedEntities = DataUtility.CreateEntities(data, contextTokenWithData, (List<DataUtility.Notification>)null, requireValidation: false);
+            containedEntities = DataUtility.CreateEntities(data, contextTokenWithData, (List<DataUtility.Notification>)null);
             return fixedContext;
         }
 
@@ -729,17 +729,17 @@ namespace Evvitor.Plugin.XlsSerialization
                 column = i + 1;
                 if (column == 1)
                 {
-                    result.Add(column, new ColumnMetaData(column, "OrignKey", isReadOnly: true, 127, "OrignKey", "OrignKey"));
+                    result.Add(column, new ColumnMetaData(column, "OrignKey", ignoreForImport: true, 127, "OrignKey", "OrignKey"));
                     continue;
                 }
                 if (column == 2)
                 {
-                    result.Add(column, new ColumnMetaData(column, "Type", isReadOnly: true, 127, "Type", "Type"));
+                    result.Add(column, new ColumnMetaData(column, "Type", ignoreForImport: true, 127, "Type", "Type"));
                     continue;
                 }
                 if (column == 3)
                 {
-                    result.Add(column, new ColumnMetaData(column, "Variant", isReadOnly: true, 127, "Variant", "Variant"));
+                    result.Add(column, new ColumnMetaData(column, "Variant", ignoreForImport: true, 127, "Variant", "Variant"));
                     continue;
                 }
                 // 127 is the fallback LCID used when the column has no LCID metadata; a
@@ -756,7 +756,7 @@ namespace Evvitor.Plugin.XlsSerialization
                 }
                 if (titleCell.ExtensionList is not { ChildElements: { } })
                 {
-                    result.Add(column, new ColumnMetaData(column, "ColumnWithUndefinedPurpose", isReadOnly: true, lcid, "ColumnWithUndefinedPurpose", "ColumnWithUndefinedPurpose"));
+                    result.Add(column, new ColumnMetaData(column, "ColumnWithUndefinedPurpose", ignoreForImport: true, lcid, "ColumnWithUndefinedPurpose", "ColumnWithUndefinedPurpose"));
                     continue;
                 }
                 // Throws if the cell has extensions but none with a non-empty Evvitor namespace;
@@ -767,7 +767,7 @@ namespace Evvitor.Plugin.XlsSerialization
                 // property; the extension's Uri then holds the property's text key.
                 if (namespaceValue[namespaceValue.Length - 1] != "textkey")
                 {
-                    result.Add(column, new ColumnMetaData(column, "ColumnWithUndefinedPurpose", isReadOnly: true, lcid, "ColumnWithUndefinedPurpose", "ColumnWithUndefinedPurpose"));
+                    result.Add(column, new ColumnMetaData(column, "ColumnWithUndefinedPurpose", ignoreForImport: true, lcid, "ColumnWithUndefinedPurpose", "ColumnWithUndefinedPurpose"));
                     continue;
                 }
                 FacetViewProperty adjustedSourceFacetViewProperty = adjustedSourceFacetViewProperties.FirstOrDefault((FacetViewProperty p) => p.TextKey == (string)extension.Uri);
@@ -776,7 +776,7 @@ namespace Evvitor.Plugin.XlsSerialization
                 // read-only and without a purpose, so it is not imported.
                 if (adjustedSourceFacetViewProperty == null || adjustedTargetFacetViewProperty == null)
                 {
-                    result.Add(column, new ColumnMetaData(column, "ColumnWithUndefinedPurpose", isReadOnly: true, lcid, "ColumnWithUndefinedPurpose", "ColumnWithUndefinedPurpose"));
+                    result.Add(column, new ColumnMetaData(column, "ColumnWithUndefinedPurpose", ignoreForImport: true, lcid, "ColumnWithUndefinedPurpose", "ColumnWithUndefinedPurpose"));
                 }
                 else
                 {
@@ -839,22 +839,22 @@ namespace Evvitor.Plugin.XlsSerialization
                 return;
             }
             DateTime timeZoneNow = CommonUtility.TimeZoneNow(StorageUtility.GetStorageTimeZone(base.Storage));
-            using SimpleRtfFileGenerator rtfFileGenerator = new SimpleRtfFileGenerator(folderPath, timeZoneNow.ToString("yyyy-MM-dd_HH-mm-ss") + "_Excel-Import-Protocol");
+            using SimpleRtfFileGenerator rtfFileGenerator = new SimpleRtfFileGenerator(folderPath, timeZoneNow.ToString("yyyy-MM-dd_HH-mm-ss") + "_Excel-Import-Protocol", ".pdf");
             rtfFileGenerator.WriteTitle(BaseResources.Info_MassDataImport, 32);
             rtfFileGenerator.WriteHeader(BaseResources.Info_GeneralInformation, 28);
-            rtfFileGenerator.WriteStandard(string.Format(BaseResources.Info_Date, timeZoneNow.ToString("d")), add2IndentToCurrent: true);
-            rtfFileGenerator.WriteStandard(string.Format(BaseResources.Info_Time, timeZoneNow.ToShortTimeString()), add2IndentToCurrent: true);
+            rtfFileGenerator.WriteStandard(string.Format(BaseResources.Info_Date, timeZoneNow.ToString("d")));
+            rtfFileGenerator.WriteStandard(string.Format(BaseResources.Info_Time, timeZoneNow.ToShortTimeString()));
             if (base.Storage is ApplicationLayerStorage applicationLayerStorage)
             {
-                rtfFileGenerator.WriteStandard(string.Format(BaseResources.Info_User, applicationLayerStorage.CurrentUserEntity?.GetDisplayName()), add2IndentToCurrent: true);
-                rtfFileGenerator.WriteStandard(string.Format(BaseResources.Info_Storage, applicationLayerStorage.Context?.Name), add2IndentToCurrent: true);
+                rtfFileGenerator.WriteStandard(string.Format(BaseResources.Info_User, applicationLayerStorage.CurrentUserEntity?.GetDisplayName()));
+                rtfFileGenerator.WriteStandard(string.Format(BaseResources.Info_Storage, applicationLayerStorage.Context?.Name));
             }
             rtfFileGenerator.WriteHeader(BaseResources.Info_NewObject, 28);
             rtfFileGenerator.WriteLines(from x in newEntities
                                         select x.GetAttributeValue<string>("AT_NAME", importCulture));
             if (newEntities.IsEmpty())
             {
-                rtfFileGenerator.WriteStandard(BaseResources.Info_NoNewObjects, add2IndentToCurrent: true);
+                rtfFileGenerator.WriteStandard(BaseResources.Info_NoNewObjects);
             }
             rtfFileGenerator.WriteHeader(BaseResources.Info_UpdatedObjects, 28);
             foreach (IEntity entity in changedEntities)
@@ -874,7 +874,7 @@ namespace Evvitor.Plugin.XlsSerialization
             }
             if (changedEntities.IsEmpty())
             {
-                rtfFileGenerator.WriteStandard(BaseResources.Info_NoUpdatadObjects, add2IndentToCurrent: true);
+                rtfFileGenerator.WriteStandard(BaseResources.Info_NoUpdatadObjects);
             }
             // Removed entities whose shapes all build structure count as no longer in use; all the
             // others are listed as still in use.
@@ -884,7 +884,7 @@ namespace Evvitor.Plugin.XlsSerialization
                                         select x.GetAttributeValue<string>("AT_NAME", importCulture));
             if (notInUse.IsEmpty())
             {
-                rtfFileGenerator.WriteStandard(BaseResources.Info_NoOldObsoleteObjectsNoLongerInUse, add2IndentToCurrent: true);
+                rtfFileGenerator.WriteStandard(BaseResources.Info_NoOldObsoleteObjectsNoLongerInUse);
             }
             rtfFileGenerator.WriteHeader(BaseResources.Info_OldObsoleteObjectsStillInUse, 28);
             IEnumerable<IEntity> detachedOldEntities = removedEntities.Where((IEntity x) => !notInUse.Contains(x));
@@ -892,7 +892,7 @@ namespace Evvitor.Plugin.XlsSerialization
                                         select x.GetAttributeValue<string>("AT_NAME", importCulture));
             if (detachedOldEntities.IsEmpty())
             {
-                rtfFileGenerator.WriteStandard(BaseResources.Info_NoOldObsoleteObjectsStillInUse, add2IndentToCurrent: true);
+                rtfFileGenerator.WriteStandard(BaseResources.Info_NoOldObsoleteObjectsStillInUse);
             }
             // Each distinct trouble message is written once, on its own tab-indented line.
             LoggingUtility.LogInformation(ExternalServices.SystemEventLog, 0, "Trouble messages during import: \n\t{troubleMessages}", string.Join("\n\t", troubleMessages.Distinct()));

@@ -122,15 +122,15 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "and":
-                        returnValue = this.__and(parameters);
+                        returnValue = __and(parameters);
                         break;
 
                     case "appendcolumntext":
-                        this.__appendcolumntext(parameters);
+                        __appendcolumntext(parameters);
                         break;
 
                     case "asinteger":
-                        returnValue = this.__asinteger(parameters);
+                        returnValue = __asinteger(parameters);
                         break;
 
                     case "asdouble":
@@ -181,19 +181,19 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "bulletlistaddentry":
-                        returnValue = this.__bulletlistaddentry(parameters);
+                        returnValue = __bulletlistaddentry(parameters);
                         break;
 
                     case "bulletlistcreate":
-                        returnValue = this.__bulletlistcreate(parameters);
+                        returnValue = __bulletlistcreate(parameters);
                         break;
 
                     case "bulletlistwrite":
-                        returnValue = this.__bulletlistwrite(parameters);
+                        returnValue = __bulletlistwrite(parameters);
                         break;
 
                     case "externallink":
-                        returnValue = this.__externallink(parameters);
+                        returnValue = __externallink(parameters);
                         break;
 
                     case "calculateperfomancevalues":
@@ -201,11 +201,11 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "columnadd":
-                        returnValue = this.__columnadd(parameters);
+                        returnValue = __columnadd(parameters);
                         break;
 
                     case "columnbackground":
-                        returnValue = this.__columnbackground(parameters);
+                        returnValue = __columnbackground(parameters);
                         break;
 
                     case "configstringvalue":
@@ -217,7 +217,7 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "containedfolder":
-                        returnValue = this.__containedfolder(parameters);
+                        returnValue = __containedfolder(parameters);
                         break;
 
                     case "containeditems":
@@ -225,7 +225,7 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "containedshapes":
-                        returnValue = this.__containedshapes(parameters);
+                        returnValue = __containedshapes(parameters);
                         break;
 
                     case "conversion":
@@ -241,7 +241,7 @@ namespace Evvitor.Plugin.Document.Scapi
 
                     case "createdelegate":
                     case "imagerendererdelegate":
-                        returnValue = this.__imagerendererdelegate(parameters);
+                        returnValue = __imagerendererdelegate(parameters);
                         break;
 
                     case "colortableentries":
@@ -257,7 +257,7 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "colorcomponents":
-                        returnValue = this.__colorcomponents(parameters);
+                        returnValue = __colorcomponents(parameters);
                         break;
 
                     case "coverpage":
@@ -325,15 +325,15 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "entitykey":
-                        returnValue = this.__entitykey(parameters);
+                        returnValue = __entitykey(parameters);
                         break;
 
                     case "entitytype":
-                        returnValue = this.__entitytype(parameters);
+                        returnValue = __entitytype(parameters);
                         break;
 
                     case "entitytypepredicate":
-                        returnValue = this.__entitytypepredicate(parameters);
+                        returnValue = __entitytypepredicate(parameters);
                         break;
 
                     case "entityversioncontainer":
@@ -345,7 +345,7 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "equals":
-                        returnValue = this.__equals(parameters);
+                        returnValue = __equals(parameters);
                         break;
 
                     case "facetviewdata":
@@ -363,27 +363,27 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "format":
-                        returnValue = this.__format(parameters);
+                        returnValue = __format(parameters);
                         break;
 
                     case "getvalueordefault":
-                        returnValue = this.__getvalueordefault(parameters);
+                        returnValue = __getvalueordefault(parameters);
                         break;
 
                     case "stringleft":
-                        returnValue = this.__stringleft(parameters);
+                        returnValue = __stringleft(parameters);
                         break;
 
                     case "stringright":
-                        returnValue = this.__stringright(parameters);
+                        returnValue = __stringright(parameters);
                         break;
 
                     case "stringmid":
-                        returnValue = this.__stringmid(parameters);
+                        returnValue = __stringmid(parameters);
                         break;
 
                     case "ge":
-                        returnValue = this.__ge(parameters);
+                        returnValue = __ge(parameters);
                         break;
 
                     case "getchilddiagram":
@@ -423,11 +423,11 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "gt":
-                        returnValue = this.__gt(parameters);
+                        returnValue = __gt(parameters);
                         break;
 
                     case "if":
-                        returnValue = this.__if(parameters);
+                        returnValue = __if(parameters);
                         break;
 
                     case "image":
@@ -443,11 +443,11 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "intadd":
-                        returnValue = this.__intadd(parameters);
+                        returnValue = __intadd(parameters);
                         break;
 
                     case "itemkind":
-                        returnValue = this.__itemkind(parameters);
+                        returnValue = __itemkind(parameters);
                         break;
 
                     case "itemshapes":
@@ -459,15 +459,15 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "le":
-                        returnValue = this.__le(parameters);
+                        returnValue = __le(parameters);
                         break;
 
                     case "length":
-                        returnValue = this.__length(parameters);
+                        returnValue = __length(parameters);
                         break;
 
                     case "linebreak":
-                        returnValue = this.__linebreak(parameters);
+                        returnValue = __linebreak(parameters);
                         break;
 
                     case "linkeddiagrams":
@@ -479,84 +479,84 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "listadd":
-                        this.__listadd(parameters);
+                        __listadd(parameters);
                         break;
 
                     case "listaddunique":
-                        this.__listaddunique(parameters);
+                        __listaddunique(parameters);
                         break;
 
                     case "listcount":
-                        returnValue = this.__listcount(parameters);
+                        returnValue = __listcount(parameters);
                         break;
 
                     case "listcreate":
-                        returnValue = this.__listcreate(parameters);
+                        returnValue = __listcreate(parameters);
                         break;
 
                     case "listcomparer":
-                        returnValue = this.__listcomparer(parameters);
+                        returnValue = __listcomparer(parameters);
                         break;
 
                     case "listcontains":
-                        returnValue = this.__listcontains(parameters);
+                        returnValue = __listcontains(parameters);
                         break;
 
                     case "listelement":
-                        returnValue = this.__listelement(parameters);
+                        returnValue = __listelement(parameters);
                         break;
 
                     case "listelementtry":
-                        returnValue = this.__listelementtry(parameters);
+                        returnValue = __listelementtry(parameters);
                         break;
 
                     case "listempty":
-                        returnValue = this.__listempty(parameters);
+                        returnValue = __listempty(parameters);
                         break;
 
                     case "listfilter":
-                        returnValue = this.__listfilter(parameters);
+                        returnValue = __listfilter(parameters);
                         break;
 
                     case "listindex":
-                        returnValue = this.__listindex(parameters);
+                        returnValue = __listindex(parameters);
                         break;
 
                     case "listmerge":
-                        returnValue = this.__listmerge(parameters);
+                        returnValue = __listmerge(parameters);
                         break;
 
                     case "listsplice":
-                        returnValue = this.__listsplice(parameters);
+                        returnValue = __listsplice(parameters);
                         break;
 
                     case "listmerge_sublists":
                     case "listreorg_tuplelist":
-                        returnValue = this.__listreorg_tuplelist(parameters);
+                        returnValue = __listreorg_tuplelist(parameters);
                         break;
 
                     case "listremove":
-                        this.__listremove(parameters);
+                        __listremove(parameters);
                         break;
 
                     case "listsettry":
-                        this.__listsettry(parameters);
+                        __listsettry(parameters);
                         break;
 
                     case "listsort":
-                        this.__listsort(parameters);
+                        __listsort(parameters);
                         break;
 
                     case "listspartition":
-                        returnValue = this.__listspartition(parameters);
+                        returnValue = __listspartition(parameters);
                         break;
 
                     case "listunique":
-                        this.__listunique(parameters);
+                        __listunique(parameters);
                         break;
 
                     case "lt":
-                        returnValue = this.__lt(parameters);
+                        returnValue = __lt(parameters);
                         break;
 
                     case "mathadd":
@@ -584,7 +584,7 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "not":
-                        returnValue = this.__not(parameters);
+                        returnValue = __not(parameters);
                         break;
 
                     case "now":
@@ -597,23 +597,23 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "nullorempty":
-                        returnValue = this.__nullorempty(parameters);
+                        returnValue = __nullorempty(parameters);
                         break;
 
                     case "or":
-                        returnValue = this.__or(parameters);
+                        returnValue = __or(parameters);
                         break;
 
                     case "orderbysequencenumber":
-                        returnValue = this.__orderbysequencenumber(parameters);
+                        returnValue = __orderbysequencenumber(parameters);
                         break;
 
                     case "orderbyzindex":
-                        returnValue = this.__orderbyzindex(parameters);
+                        returnValue = __orderbyzindex(parameters);
                         break;
 
                     case "pagebreak":
-                        returnValue = this.__pagebreak(parameters);
+                        returnValue = __pagebreak(parameters);
                         break;
 
                     case "pathdirectory":
@@ -667,7 +667,7 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "relatedshapes":
-                        returnValue = this.__relatedshapes(parameters);
+                        returnValue = __relatedshapes(parameters);
                         break;
 
                     case "relationitems":
@@ -705,15 +705,15 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "remark":
-                        this.__remark(parameters);
+                        __remark(parameters);
                         break;
 
                     case "rowcreate":
-                        returnValue = this.__rowcreate(parameters);
+                        returnValue = __rowcreate(parameters);
                         break;
 
                     case "rowwrite":
-                        returnValue = this.__rowwrite(parameters);
+                        returnValue = __rowwrite(parameters);
                         break;
 
                     case "rtfembed":
@@ -725,11 +725,11 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "shapediagram":
-                        returnValue = this.__shapediagram(parameters);
+                        returnValue = __shapediagram(parameters);
                         break;
 
                     case "shapeheight_mm":
-                        returnValue = this.__shapeheight_mm(parameters);
+                        returnValue = __shapeheight_mm(parameters);
                         break;
 
                     case "shapeitem":
@@ -737,31 +737,31 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "shapessortx":
-                        returnValue = this.__shapessortx(parameters);
+                        returnValue = __shapessortx(parameters);
                         break;
 
                     case "shapessortxy":
-                        returnValue = this.__shapessortxy(parameters);
+                        returnValue = __shapessortxy(parameters);
                         break;
 
                     case "shapessorty":
-                        returnValue = this.__shapessorty(parameters);
+                        returnValue = __shapessorty(parameters);
                         break;
 
                     case "shapessortyx":
-                        returnValue = this.__shapessortyx(parameters);
+                        returnValue = __shapessortyx(parameters);
                         break;
 
                     case "shapewidth_mm":
-                        returnValue = this.__shapewidth_mm(parameters);
+                        returnValue = __shapewidth_mm(parameters);
                         break;
 
                     case "shapeposx_mm":
-                        returnValue = this.__shapeposx_mm(parameters);
+                        returnValue = __shapeposx_mm(parameters);
                         break;
 
                     case "shapeposy_mm":
-                        returnValue = this.__shapeposy_mm(parameters);
+                        returnValue = __shapeposy_mm(parameters);
                         break;
 
                     case "sorted_structure_shapes":
@@ -770,47 +770,47 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "stringconcat":
-                        returnValue = this.__stringconcat(parameters);
+                        returnValue = __stringconcat(parameters);
                         break;
 
                     case "stringcomparer":
-                        returnValue = this.__stringcomparer(parameters);
+                        returnValue = __stringcomparer(parameters);
                         break;
 
                     case "stringjoin":
-                        returnValue = this.__stringjoin(parameters);
+                        returnValue = __stringjoin(parameters);
                         break;
 
                     case "stringreplace":
-                        returnValue = this.__stringreplace(parameters);
+                        returnValue = __stringreplace(parameters);
                         break;
 
                     case "stringsplit":
-                        returnValue = this.__stringsplit(parameters);
+                        returnValue = __stringsplit(parameters);
                         break;
 
                     case "stringshort":
-                        returnValue = this.__stringshort(parameters);
+                        returnValue = __stringshort(parameters);
                         break;
 
                     case "stringtrim":
-                        returnValue = this.__stringtrim(parameters);
+                        returnValue = __stringtrim(parameters);
                         break;
 
                     case "stringtrimellipsis":
-                        returnValue = this.__stringtrimellipsis(parameters);
+                        returnValue = __stringtrimellipsis(parameters);
                         break;
 
                     case "sublistcontains":
-                        returnValue = this.__sublistcontains(parameters);
+                        returnValue = __sublistcontains(parameters);
                         break;
 
                     case "sublistindex":
-                        returnValue = this.__sublistindex(parameters);
+                        returnValue = __sublistindex(parameters);
                         break;
 
                     case "toc":
-                        returnValue = this.__toc(parameters);
+                        returnValue = __toc(parameters);
                         break;
 
                     case "trace":
@@ -818,11 +818,11 @@ namespace Evvitor.Plugin.Document.Scapi
                         break;
 
                     case "type":
-                        returnValue = this.__type(parameters);
+                        returnValue = __type(parameters);
                         break;
 
                     case "zindex":
-                        returnValue = this.__zindex(parameters);
+                        returnValue = __zindex(parameters);
                         break;
 
                     // Block keywords take the call depth and the suppression flags by reference so

@@ -392,7 +392,7 @@ namespace Evvitor.Plugin.Document.Scapi
                 throw new ArgumentException($"First parameter is null or can't be converted to IItem. ({nameof(__coverpage)})");
             }
             var entityFacet = _contextToken.Context.Rules.DetermineFacet(entity);
-            var context = ContextToken.CreateContextToken(entityFacet, _contextToken.Context, facetView: entityFacet.Type.FacetViews["DocumentContent"]);
+            var context = ContextToken.CreateContextToken(entityFacet, _contextToken.Context, view: entityFacet.Type.FacetViews["DocumentContent"]);
 
             var parentProxy = ProxyBase.Get(_contextToken.Context, entity);
             var coverPage = context.FacetView.DataSource.GetProxies(context, parentProxy).FirstOrDefault(x => x.PrimaryEntityType.Key == "OTX_DOC_CONTENT_COVER_PAGE");
@@ -420,7 +420,7 @@ namespace Evvitor.Plugin.Document.Scapi
             }
 
             var entityFacet = _contextToken.Context.Rules.DetermineFacet(entity);
-            var context = ContextToken.CreateContextToken(entityFacet, _contextToken.Context, facetView: entityFacet.Type.FacetViews["DocumentContent"]);
+            var context = ContextToken.CreateContextToken(entityFacet, _contextToken.Context, view: entityFacet.Type.FacetViews["DocumentContent"]);
             var entityProxy = ProxyBase.Get(_contextToken.Context, entity);
             
             //return value
@@ -459,7 +459,7 @@ namespace Evvitor.Plugin.Document.Scapi
                 throw new ArgumentException($"First parameter is null or can't be converted to IItem. ({nameof(__documentcontent)})");
             }
             var entityFacet = _contextToken.Context.Rules.DetermineFacet(entity);
-            var context = ContextToken.CreateContextToken(entityFacet, _contextToken.Context, facetView: entityFacet.Type.FacetViews["DocumentContent"]);
+            var context = ContextToken.CreateContextToken(entityFacet, _contextToken.Context, view: entityFacet.Type.FacetViews["DocumentContent"]);
             var entityProxy = ProxyBase.Get(_contextToken.Context, entity);
             var rootList = new ArrayList();
 
@@ -491,7 +491,7 @@ namespace Evvitor.Plugin.Document.Scapi
             }
 
             var entityFacet = _contextToken.Context.Rules.DetermineFacet(entity);
-            var context = ContextToken.CreateContextToken(entityFacet, _contextToken.Context, facetView: entityFacet.Type.FacetViews["DocumentContent"]);
+            var context = ContextToken.CreateContextToken(entityFacet, _contextToken.Context, view: entityFacet.Type.FacetViews["DocumentContent"]);
             var entityProxy = ProxyBase.Get(_contextToken.Context, entity);
 
             var row = __rowcreate(new object[0]);

@@ -525,6 +525,72 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
 			return;
 		}
 
+		/// <summary>
+		/// Any data type other than combined and selection values. A cell that still shows the exported
+		/// value (up to the whitespace the data type allows, or the same date and time to the second)
+		/// changes nothing; a changed cell is converted and written; a cleared cell queues the
+		/// attribute's deletion.
+		/// </summary>
+		void HandleOtherAttribute(string? currentValueText, ref CombinedValueProcessingResult combinedValueProcessingResult, ref ItemProcessingResult processingResult, IList<string> troubleMessages, IAttributeType currentAttributeType, CultureInfo localizedDisplayTextCulture, object? sourceEntityValue, object? exportedOriginalValue)
+		{
+			if (IsSemanticallyEquivalent(currentValueText, currentAttributeType, exportedOriginalValue) || (string.IsNullOrEmpty(currentValueText) && string.IsNullOrEmpty(exportedOriginalValue?.ToString())))
+			{
+				return;
+			}
+
+			object? newValue = null;
+
+			try
+			{
+				List<string> warnings = new List<string>();
+
+				if (!string.IsNullOrEmpty(currentValueText))
+				{
+					XlsDataConverter.ConvertValueFromXls(currentValueText, currentAttributeType, localizedDisplayTextCulture, this._configuration.SourceContextToken, this._columnMetaData.AdjustedSourceFacetViewProperty.NotNull(), this._sourceEntityProxy, this._configuration.TargetContextToken, this._targetStorageEntityProxy, true, warnings, out newValue);
+				}
+
+				foreach (string warning in warnings)
+				{
+					string message = string.Format("WARNING: Import file's row {0} column {1} value '{2}' prepared as '{3}'. {4} Continue anyway.", this._rowIndex, this._columnMetaData.ColumnIndex, currentValueText, newValue, warning);
+
+					this.LogWarning(message);
+					troubleMessages.Add(message);
+				}
+			}
+			catch (Exception ex) // eat exception, just return from this method
+			{
+				string message = string.Format("WARNING: Import file's row {0} column {1} value '{2}' can not be converted to {3}. Don't know how to import. Continue anyway. (Cause: {4})", this._rowIndex, this._columnMetaData.ColumnIndex, currentValueText, currentAttributeType.DataType, ex.Message);
+
+				this.LogWarning(message);
+				troubleMessages.Add(message);
+
+				return;
+			}
+
+			if (newValue != null && !string.IsNullOrEmpty(newValue.ToString()))
+			{
+				if (Equals(newValue, sourceEntityValue) || ((newValue is DateTime || newValue is TimeSpan) && CheckDateTimeEquality(newValue, sourceEntityValue)))
+				{
+					return;
+				}
+
+				StorageUtility.SetAttributeValue(this._currentEntity, currentAttributeType.Name, localizedDisplayTextCulture, newValue);
+				processingResult = ItemProcessingResult.ItemAttributesChanged;
+
+				return;
+			}
+
+			if (sourceEntityValue != null)
+			{
+				// mark for post processing
+				DictionaryUtility.TryAdd(this._configuration.DeleteAttributePostProcessingMap, this._targetStorageEntityProxy.PrimaryEntity.OriginKey, new DeleteAttributePostProcessing(this._targetStorageEntityProxy));
+
+				this._configuration.DeleteAttributePostProcessingMap[this._targetStorageEntityProxy.PrimaryEntity.OriginKey].DeleteAttributeMetaData.Add(new Tuple<string, CultureInfo>(currentAttributeType.Name, currentAttributeType.IsInvariantCulture ? CultureInfo.InvariantCulture : localizedDisplayTextCulture));
+
+				processingResult = ItemProcessingResult.ItemAttributesChanged;
+			}
+		}
+
 		void LogError(string troubleMessage)
 		{
 			this._log(TraceEventType.Error, troubleMessage, null);
