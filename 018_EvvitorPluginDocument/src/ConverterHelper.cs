@@ -32,7 +32,7 @@ namespace
 
         #region Internal
 
-        internal static bool ColEquals(Table table1, Table table2, int column) {
+        internal static bool ColEquals(this Table table1, Table table2, int column) {
             var rows1 = new List<DocumentFormat.OpenXml.OpenXmlElement>(table1.ChildElements.OfType<TableRow>());
             var rows2 = new List<DocumentFormat.OpenXml.OpenXmlElement>(table2.ChildElements.OfType<TableRow>());
 
@@ -77,7 +77,7 @@ namespace
             return false;
         }
 
-        internal static int GetCellCount(Table table, int row) {
+        internal static int GetCellCount(this Table table, int row) {
             // Returns 0 for a null table or an out-of-range row instead of throwing.
             if (table == null || table.ChildElements.Count(e => e is TableRow) <= row)
                 return 0;
@@ -90,7 +90,7 @@ namespace
             return 0;
         }
 
-        internal static List<DocumentFormat.OpenXml.OpenXmlElement> GetColumn(Table table, int column) {
+        internal static List<DocumentFormat.OpenXml.OpenXmlElement> GetColumn(this Table table, int column) {
             var rows = table.ChildElements.OfType<TableRow>();
             var columns = new List<DocumentFormat.OpenXml.OpenXmlElement>();
 
@@ -102,7 +102,7 @@ namespace
             return columns;
         }
 
-        internal static int GetRowCount(Table table) {
+        internal static int GetRowCount(this Table table) {
             return table.ChildElements.Count(e => e is TableRow);
         }
 
@@ -168,7 +168,7 @@ namespace
         }
 
         // compare two rows
-        internal static bool RowsEquals(Table table1, Table table2, int row) {
+        internal static bool RowsEquals(this Table table1, Table table2, int row) {
             // Throws if either table has no row at this index.
             var r1 = table1.ChildElements.OfType<TableRow>().ElementAt(row);
             var r2 = table2.ChildElements.OfType<TableRow>().ElementAt(row);

@@ -24,6 +24,7 @@ using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.OfficeUtilities.WdFacade;
 using Evvitor.Base.OfficeUtilities;
+using Evvitor.Base.Rendering;
 using Evvitor.Plugin.Document.Scapi;
 using static Evvitor.Plugin.Document.Scapi.Parser;
 using static Evvitor.Plugin.Document.Scapi.Generated.ErrorHandler;
@@ -719,7 +720,7 @@ namespace Evvitor.Plugin.Document
 				File.Move(tempRtfFilePathMono, tempRtfFilePathMono + ".rtf");
 				inputTemplateFilePath = tempRtfFilePathMono + ".rtf";
 
-				wdApp.ConvertFormat(templateFilePath, inputTemplateFilePath, showHostUi: false);
+				wdApp.ConvertFormat(templateFilePath, inputTemplateFilePath);
 			}
 			else
 			{
@@ -1254,7 +1255,7 @@ namespace Evvitor.Plugin.Document
 
 				// Structure blocks and ST_PRCS_IF shapes are not followed into their linked
 				// diagrams.
-				if ((ds.Type & DiagramShapeFlags.IsStructureBlock) != DiagramShapeFlags.IsStructureBlock &&
+				if (!ds.IsStructureBuilding &&
 					shape.Type != "ST_PRCS_IF")
 				{
 					var item = shape.Item;

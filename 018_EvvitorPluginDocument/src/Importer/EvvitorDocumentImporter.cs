@@ -412,7 +412,7 @@ namespace Evvitor.Plugin.Document.Importer
 
                 // This runs on every pass of the loop, but the result depends on no setting, so
                 // the last pass is the value that counts.
-                _importCulture = GetCultureSettings().FirstOrDefault(CultureInfo.CurrentUICulture);
+                _importCulture = GetCultureSettings().FirstOrDefault() ?? CultureInfo.CurrentUICulture;
             }
         }
     }

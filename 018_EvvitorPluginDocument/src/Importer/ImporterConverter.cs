@@ -225,7 +225,7 @@ namespace Evvitor.Plugin.Document.Importer
             }
             catch (Exception ex)
             {
-                ex.LogException(exceptionType: TraceEventType.Error);
+                ex.LogException(eventType: TraceEventType.Error);
                 throw new FileNotFoundException("The configurationfile could not be found.", configFilePath);
             }
         }
@@ -1159,6 +1159,18 @@ namespace Evvitor.Plugin.Document.Importer
             }
 
             return str.ToString();
+        }
+
+        /// <summary>
+        /// The emphasis marker that FORMATPATTERN puts on both sides of a run's text: "**" for bold,
+        /// "*" for italic, "***" for both, nothing for plain text.
+        /// </summary>
+        private static string GetFormatDeclaration(Run run)
+        {
+            var properties = run.RunProperties;
+            var bold = properties?.Bold != null && (properties.Bold.Val == null || properties.Bold.Val.Value);
+            var italic = properties?.Italic != null && (properties.Italic.Val == null || properties.Italic.Val.Value);
+            return (bold ? "**" : string.Empty) + (italic ? "*" : string.Empty);
         }
 
         /// <summary>

@@ -185,7 +185,7 @@ namespace Evvitor.Plugin.Document.Scapi
             {
                 if (relPosition == 2 && typeFilters != null && typeFilters.Count > 0 && checkRelationTypes)
                 {
-                    if ((shape.GetRelations(entity, (relation =>
+                    if ((StorageUtility.GetRelations(shape, entity, (relation =>
                     {
                         if ((relation.RelationType & RelationTypes.ToSuccessor) == RelationTypes.ToSuccessor ||
                             (relation.RelationType & RelationTypes.ToPredecessor) == RelationTypes.ToPredecessor)

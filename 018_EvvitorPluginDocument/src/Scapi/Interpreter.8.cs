@@ -13,6 +13,7 @@ using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.Rendering;
 
 namespace Evvitor.Plugin.Document.Scapi
 {

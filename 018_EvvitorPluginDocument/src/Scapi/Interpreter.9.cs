@@ -100,7 +100,7 @@ namespace Evvitor.Plugin.Document.Scapi
 
 			// The entity is added to the filters before the facet token is built, so the proxy
 			// lookup and the matrix both run in the entity's context.
-			ContextToken newContextToken = ContextToken.CreateFacetContextToken(ContextToken.CreateContextTokenWithExtendedFilters(_contextToken, entity), facet, facetView);
+			ContextToken newContextToken = ContextToken.CreateFacetContextToken(ContextToken.CreateContextTokenWithExtendedFilters(_contextToken, entity, null), facet, facetView);
 			ProxyBase proxy = newContextToken.FacetView.DataSource.GetProxy(newContextToken, entity.OriginKey);
 
 			// A missing proxy is logged and yields null rather than throwing, so one absent
@@ -175,7 +175,7 @@ namespace Evvitor.Plugin.Document.Scapi
 				throw new ArgumentException("The facet view '" + facetViewName + "' was not found in facet '" + facetName + "'. (" + "__properties_ext".Substring(2) + ")");
 			}
 
-			ContextToken newContextToken = ContextToken.CreateFacetContextToken(ContextToken.CreateContextTokenWithExtendedFilters(_contextToken, entity), facet, facetView);
+			ContextToken newContextToken = ContextToken.CreateFacetContextToken(ContextToken.CreateContextTokenWithExtendedFilters(_contextToken, entity, null), facet, facetView);
 			ProxyBase proxy = newContextToken.FacetView.DataSource.GetProxy(newContextToken, entity.OriginKey);
 
 			if (proxy == null)

@@ -12,6 +12,7 @@ using System.Text;
 using System.Threading;
 using Evvitor.Plugin.Document.Utilities;
 using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.Services;
@@ -244,6 +245,9 @@ namespace Evvitor.Plugin.Document.Scapi
             return left.CompareTo(right);
         }
 
+        private static ArrayList Filter<T>(IEnumerable<T> enumerable, Func<ContextToken, Predicate<T>> keep, ContextToken token) where T : IEntity =>
+            Filter<T, T>(enumerable, keep, token);
+
         private static ArrayList Filter<TParam, TResult>(
             IEnumerable<TParam> enumerable,
             Func<ContextToken, Predicate<TParam>> keep,
@@ -304,7 +308,7 @@ namespace Evvitor.Plugin.Document.Scapi
 
         private static Func<ContextToken, Predicate<T>> GetFacetElementProxyCanAccessPredicate<T>() where T : IEntity
         {
-            return token => entry => FacetElementProxy.CanAccessFacetElement(true, entry, token);
+            return token => entry => ProxyBase.GetOrCreate(token.Context, entry).CanAccess(token);
         }
 
         private static Pre GetImagePre(byte[] imageBytes, SizeF? sizeLimit, bool appendParagraph = true)
@@ -592,7 +596,7 @@ namespace Evvitor.Plugin.Document.Scapi
                 bool isImage;
                 // The name and content type decide whether the file counts as an image. Non-images
                 // fail with an error message, and no bytes are loaded.
-                file.Name.GetMIMEType(out isImage, file.ContentType);
+                isImage = MimeTypeUtility.IsImageMimeType(MimeTypeUtility.GetMIMEType(file.Name, file.ContentType));
                 if (isImage)
                 {
                     imgdata = fileProtocol.GetAsBytes(file.Key);

@@ -398,9 +398,17 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         /// <summary>
         /// The items of a non-generic collection as a typed sequence.
         /// </summary>
-        public static IEnumerable<T> AsEnumerable<T>(IEnumerable items)
+        public static IEnumerable<T> AsEnumerable<T>(this IEnumerable items)
         {
             return items == null ? Enumerable.Empty<T>() : items.Cast<T>();
+        }
+
+        /// <summary>
+        /// The items of a sequence as a non-generic list (the form the document templates work on).
+        /// </summary>
+        public static ArrayList ToArrayList<T>(this IEnumerable<T> items)
+        {
+            return items == null ? new ArrayList() : new ArrayList(items.ToList());
         }
 
         public static IEnumerable<SqlParameter> AsEnumerable(SqlParameterCollection parameters)

@@ -20,7 +20,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
         #region Public Constructors
 
-        public DiagramShapesSorter(List<IShape> shapes, bool isVerticalLayout, bool useGeometricalInformation, Comparison<IShape> secondarySorting = null)
+        public DiagramShapesSorter(List<IShape> shapes, bool isVerticalLayout = true, bool useGeometricalInformation = true, Comparison<IShape> secondarySorting = null)
         {
             Comparison<IShape> compareShapes = useGeometricalInformation ? compareShapesByPosition : compareShapesAndSorting;
 
@@ -78,7 +78,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             #endregion Local Methods
         }
 
-        public DiagramShapesSorter(IDiagram diagram, bool isVerticalLayout, bool useGeometricalInformation, Comparison<IShape> secondarySorting = null) : this(diagram != null ? [.. diagram.GetShapes()] : null, isVerticalLayout, useGeometricalInformation, secondarySorting)
+        public DiagramShapesSorter(IDiagram diagram, bool isVerticalLayout = true, bool useGeometricalInformation = true, Comparison<IShape> secondarySorting = null) : this(diagram != null ? [.. diagram.GetShapes()] : null, isVerticalLayout, useGeometricalInformation, secondarySorting)
         {
         }
 

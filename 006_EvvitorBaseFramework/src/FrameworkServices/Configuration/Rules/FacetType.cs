@@ -155,6 +155,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
         public ReadOnlyDictionary<string, FacetView> FacetViewsByApiName => this.OrderedFacetViews.GetDictionaryByCultureVariant(this.Storage);
 
         /// <summary>
+        /// Views grouped by their type, in the configured order.
+        /// </summary>
+        [XmlIgnore]
+        public ILookup<FacetViewType, FacetView> FacetViewsByType => this.OrderedFacetViews.ToLookup(v => v.Type);
+
+        /// <summary>
         /// The view named by DefaultView, else the first view.
         /// </summary>
         [XmlIgnore]
