@@ -54,7 +54,7 @@ namespace Evvitor.Base.WebUtilities
             {
                 // Storage entries of type OTX_STORAGE stand for the organisations that use this
                 // collection.
-                var organisations = storage.FindEntities<IItem>(attributeTypeNames: new[]
+                var organisations = storage.FindEntities<IItem>(typeStringFilter: new[]
                 {
                     "OTX_STORAGE"
                 });
@@ -107,7 +107,7 @@ namespace Evvitor.Base.WebUtilities
                     var organisation = selection.Token.Context.Storage.LoadByOriginKey<IEntity>(storageCollectionPoolKey);
                     // The attribute name is built from the collection key, e.g. key "abc" gives
                     // "application/x-attribute.used-by-storage-abc"; it is set with no value.
-                    organisation.SetAttributeValue("application/x-attribute.used-by-storage-" + storageCollectionKey);
+                    organisation.SetAttributeValue("application/x-attribute.used-by-storage-" + storageCollectionKey, (object)null);
                 }
 
                 // everything went fine, close dialog on web

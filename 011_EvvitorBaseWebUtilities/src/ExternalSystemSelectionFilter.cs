@@ -76,7 +76,7 @@ namespace Evvitor.Base.WebUtilities
             // Items are always loaded from the system administration storage, whatever context the
             // entity being edited belongs to.
             return WebApplication.SysAdminApplication.StorageContext.Storage
-                .FindEntities(typeof(IItem).YieldThis(), itemKinds: null, attributeTypeNames: types).Select(e => ProxyBase.Get(WebApplication.SysAdminApplication.StorageContext, e));
+                .FindEntities(typeof(IItem).YieldThis(), itemKindFilter: null, typeStringFilter: types).Select(e => ProxyBase.Get(WebApplication.SysAdminApplication.StorageContext, e));
         }
     }
 }

@@ -38,6 +38,12 @@ namespace Evvitor.Plugin.BpmlSerialization
     {
         internal const string DEFAULT_EXPORT_TARGET_FILENAME_FORMAT = "{name}_{date}_{time}.bpmn";
 
+        /// <summary>
+        /// The role whose versions are exported when the export runs without a context token, the
+        /// same fallback the storage queries use.
+        /// </summary>
+        internal const Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Role DefaultRole = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Role.Editor;
+
         public string BpmnDiagramLayout { get; set; } = "HorizontalBpmn";
 
         public override string IconResourceString

@@ -101,7 +101,7 @@ namespace Evvitor.Base.WebUtilities.ConverterOperations
         }
         private static void UpdateStorage(IStorageContext storageContext, StorageMetaData storageMetaData, StorageCollectionMetaData collectionMetaData, string currentUserName, IUser currentUserEntity, ConverterOptions options)
         {
-            LogInformation(options.EventLog, 0, "Start update of configuration for storage {StorageMetaData} in collection {CollectionMetaData}.", storageMetaData.Name, collectionMetaData.Name);
+            LoggingUtility.LogInformation(options.EventLog, 0, "Start update of configuration for storage {StorageMetaData} in collection {CollectionMetaData}.", storageMetaData.Name, collectionMetaData.Name);
             // Each storage is processed on its own thread. That thread registers a fixed user and
             // an admin context with the service locator before it touches the storage.
             ThreadManager.RunInNewThread(() =>
@@ -126,14 +126,14 @@ namespace Evvitor.Base.WebUtilities.ConverterOperations
                     var reportItem = EvvitorConfigurationTemplateUtility.GetReportItem(storageContext.StorageMetaData);
                     if (reportItem == null)
                     {
-                        LogError(options.EventLog, 0, "The configuration of storage {StorageMetaData} in collection {CollectionMetaData} has not been applied. No direct reasons could be found. Please check messages above.", storageMetaData.Name, collectionMetaData.Name);
+                        LoggingUtility.LogError(options.EventLog, 0, "The configuration of storage {StorageMetaData} in collection {CollectionMetaData} has not been applied. No direct reasons could be found. Please check messages above.", storageMetaData.Name, collectionMetaData.Name);
                     }
                     else
                     {
-                        LogError(options.EventLog, 0, "The configuration of storage {StorageMetaData} in collection {CollectionMetaData} has not been applied. See reasons below.", storageMetaData.Name, collectionMetaData.Name);
+                        LoggingUtility.LogError(options.EventLog, 0, "The configuration of storage {StorageMetaData} in collection {CollectionMetaData} has not been applied. See reasons below.", storageMetaData.Name, collectionMetaData.Name);
                         // The report text is passed as the message template, so any braces inside
                         // it are read as placeholders.
-                        LogError(options.EventLog, 0, GetAttributeValue<string>(reportItem, REPORT_ITEM_REPORT_HTML, CultureInfo.InvariantCulture), Array.Empty<object>());
+                        LoggingUtility.LogError(options.EventLog, 0, StorageUtility.GetAttributeValue<string>(reportItem, REPORT_ITEM_REPORT_HTML, CultureInfo.InvariantCulture), Array.Empty<object>());
                     }
                 }
                 else
@@ -142,7 +142,7 @@ namespace Evvitor.Base.WebUtilities.ConverterOperations
                     // storage compiled, so compilation sees the new configuration.
                     storageContext.ResetValidity();
                     storageContext.Compile();
-                    LogInformation(options.EventLog, 0, "The configuration of storage {StorageMetaData} in collection {CollectionMetaData} has been applied successfully.", storageMetaData.Name, collectionMetaData.Name);
+                    LoggingUtility.LogInformation(options.EventLog, 0, "The configuration of storage {StorageMetaData} in collection {CollectionMetaData} has been applied successfully.", storageMetaData.Name, collectionMetaData.Name);
                 }
             }, true);
         }

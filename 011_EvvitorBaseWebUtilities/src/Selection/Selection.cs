@@ -11,6 +11,7 @@ using System.Web;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using static Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 
 namespace Evvitor.Base.WebUtilities.Selection
 {
@@ -210,7 +211,7 @@ namespace Evvitor.Base.WebUtilities.Selection
         // out of storage, or already marked, when keys are resolved.
         if (WebApplication.Current.Properties.BeforeExportRemoveEmptyDiagrams)
         {
-          IEnumerable<IDiagram> diagrams = WebApplication.Current.StorageContext.Storage.GetAllDiagrams();
+          IEnumerable<IDiagram> diagrams = WebApplication.Current.StorageContext.Storage.GetAllDiagrams().OfType<IDiagram>();
           foreach (var diagram in diagrams)
           {
             if (diagram.GetShapes().IsEmpty())
@@ -223,7 +224,7 @@ namespace Evvitor.Base.WebUtilities.Selection
         {
           if (WebApplication.Current.Properties.HideEmptyDiagrams)
           {
-            IEnumerable<IDiagram> diagrams = WebApplication.Current.StorageContext.Storage.GetAllDiagrams();
+            IEnumerable<IDiagram> diagrams = WebApplication.Current.StorageContext.Storage.GetAllDiagrams().OfType<IDiagram>();
             foreach (var diagram in diagrams)
             {
               if (diagram.GetShapes().IsEmpty())

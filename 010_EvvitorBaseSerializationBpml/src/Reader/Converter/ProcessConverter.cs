@@ -97,7 +97,7 @@ namespace Evvitor.Base.Serialization.Bpml.Reader.Converter
 
             foreach (CultureInfo context in token.Context.DataCultures)
             {
-                IEntity element = shape.GetChildDiagram() ?? shape.Item;
+                IEntity element = (IEntity)shape.GetChildDiagram() ?? shape.Item;
 
                 string existingDescription = element.GetAttributeValue<string>("AT_DESC", context);
 
@@ -207,7 +207,7 @@ namespace Evvitor.Base.Serialization.Bpml.Reader.Converter
                 // Existing input or output connections to the same item are checked first.
                 // Transitive associations can name the same data object many times, and this keeps
                 // it to one connection per direction.
-                bool alreadyConnected = shape.GetConnectedShapes(elementTypeName: "ST_TECH_TERM", connectionTypeName: isInput ? "ETX_IS_INP_FOR" : "ETX_HAS_OUT").Where(s => s.Item.Equals(inputOutputContainerItem)).IsNotEmpty();
+                bool alreadyConnected = shape.GetConnectedShapes(shapeType: "ST_TECH_TERM", edgeType: isInput ? "ETX_IS_INP_FOR" : "ETX_HAS_OUT").Where(s => s.Item.Equals(inputOutputContainerItem)).IsNotEmpty();
                 if (alreadyConnected)
                 {
                     return;
@@ -233,7 +233,7 @@ namespace Evvitor.Base.Serialization.Bpml.Reader.Converter
             IItem systemContainerItem = systemContainerProxy?.GetMappedItem();
             if (systemContainerItem != null)
             {
-                bool alreadyConnected = shape.GetConnectedShapes(elementTypeName: "ST_APPL_SYS", connectionTypeName: "ETX_SUPP_3").Where(s => s.Item.Equals(systemContainerItem)).IsNotEmpty();
+                bool alreadyConnected = shape.GetConnectedShapes(shapeType: "ST_APPL_SYS", edgeType: "ETX_SUPP_3").Where(s => s.Item.Equals(systemContainerItem)).IsNotEmpty();
                 if (alreadyConnected)
                 {
                     return;
@@ -264,8 +264,8 @@ namespace Evvitor.Base.Serialization.Bpml.Reader.Converter
                 IItemType connectionTargetTypeConditional = method.GetPossibleConnection(diagram, conditionShape, targetShape) ?? method.GetItemType("CTX_INVALID");
                 IShape connectionSourceShapeConditional = method.CreateNewConnectionShape(storage, connectionSourceTypeConditional, diagram);
                 IShape connectionTargetShapeConditional = method.CreateNewConnectionShape(storage, connectionTargetTypeConditional, diagram);
-                method.ConnectShapes(connectionSourceShapeConditional, sourceShape, conditionShape);
-                method.ConnectShapes(connectionTargetShapeConditional, conditionShape, targetShape);
+                connectionSourceShapeConditional.ConnectShapes(sourceShape, conditionShape);
+                connectionTargetShapeConditional.ConnectShapes(conditionShape, targetShape);
 
                 // Only the first executing connection on the source is copied onto the condition,
                 // so the condition carries the same executor as the step before it.

@@ -251,7 +251,7 @@ namespace Evvitor.Web.PluginManagement
                     typeof(MenuItemActionType),
                     typeof(MenuItemDataContext),
                     typeof(MenuItemLocation),
-                    typeof(MenuItemType),
+                    typeof(Evvitor.Base.Framework.Services.MenuItemType),
                     typeof(NavigationCommand),
                     typeof(MoveAction),
                     typeof(Evvitor.Base.Framework.Configuration.ReadOnlyCollectionContext),
