@@ -398,7 +398,7 @@ namespace Evvitor.Plugin.Document.Importer
                 SetProxyAttributes(processProxy, importCulture, diagramObject, files);
                 readingObjectMapping.Add(diagramObject, processProxy);
 
-                var tableProxiesById = tableFacetView.DataSource.GetRootProxies(tableToken, processProxy).ToLookup(r => String.Format("{0}", r.GetAttributeValue("AT_ID")));
+                var tableProxiesById = tableFacetView.DataSource.GetRootProxies(tableToken, processProxy, null).ToLookup(r => String.Format("{0}", r.GetAttributeValue("AT_ID")));
                 var coronaInfos = new Dictionary<string, Tuple<FacetView, IFacetViewDataSource, ContextToken, ElementType, Dictionary<string, ProxyBase>>>();
                 foreach (var o in objects)
                 {

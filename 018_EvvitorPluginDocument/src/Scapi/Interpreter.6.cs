@@ -15,6 +15,7 @@ namespace Evvitor.Plugin.Document.Scapi
     using Evvitor.Base.Framework.FrameworkServices.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
+    using Evvitor.Base.Framework.Method;
     using Evvitor.Base.Framework.Services;
     using Evvitor.Base.Framework.Services.ContextService;
     using Evvitor.Base.Framework.Utilities;
