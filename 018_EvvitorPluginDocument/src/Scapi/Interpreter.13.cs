@@ -229,5 +229,51 @@ namespace Evvitor.Plugin.Document.Scapi
         }
 
         #endregion attribute and version functions
+
+        #region permalink parameters
+
+        /// <summary>
+        /// The permalink target: the first argument as an entity, a proxy or a shape; a shape links
+        /// its item as shown by that shape.
+        /// </summary>
+        private void GetPermalinkEntityAndProxy(object[] parameterValues, out IEntity linkEntity, out ProxyBase linkProxy)
+        {
+            switch (parameterValues[0])
+            {
+                case ProxyBase proxy:
+                    linkEntity = proxy.PrimaryEntity;
+                    linkProxy = proxy;
+                    break;
+                case IShape shape:
+                    linkEntity = shape;
+                    linkProxy = ProxyBase.Create(_contextToken.Context, shape.Item, shape);
+                    break;
+                case IEntity entity:
+                    linkEntity = entity;
+                    linkProxy = ProxyBase.Create(_contextToken.Context, entity);
+                    break;
+                default:
+                    throw new ArgumentException($"First parameter is null or can't be converted to IEntity or ProxyBase. ({nameof(__permalink).Substring(2)})");
+            }
+        }
+
+        /// <summary>
+        /// The optional second argument: whether the link points at this version rather than at the
+        /// element; no by default.
+        /// </summary>
+        private static void GetPermalinkOption(object[] parameterValues, out bool versionDependent)
+        {
+            versionDependent = parameterValues.Length > 1 && parameterValues[1] != null && Convert.ToBoolean(parameterValues[1]);
+        }
+
+        /// <summary>
+        /// The optional third argument: the format of the link text; null shows the name.
+        /// </summary>
+        private static void GetPermalinkDisplayTextFormat(object[] parameterValues, out string displayTextFormat)
+        {
+            displayTextFormat = parameterValues.Length > 2 ? parameterValues[2] as string : null;
+        }
+
+        #endregion permalink parameters
     }
 }
