@@ -59,10 +59,10 @@ namespace Evvitor.Plugin.DatabaseStorage
                     // A timeout of 0 means no limit, because a bulk import can outlast the default
                     // 30 seconds.
                     command.CommandTimeout = 0;
-                    this.AddClassParameter<string>(the_command: command, the_name: "@tenant",
-                        the_value: tenant);
-                    this.AddClassParameter<string>(the_command: command, the_name: "@bulkImportId",
-                        the_value: importData.Id);
+                    this.AddClassParameter<string>(command, "@tenant",
+                        tenant);
+                    this.AddClassParameter<string>(command, "@bulkImportId",
+                        importData.Id);
 
                     try
                     {
@@ -152,7 +152,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 AddSearchArgsFilterModeParameter(cmd, "@typeStringFilterMode", typeStringFilterMode);
                 // In Neutral mode neither item-kind parameter is sent, so itemKindFilter is not
                 // enumerated at all.
-                if (itemKindFilterMode != SearchArgsFilterMode.Neutral)
+                if (itemKindFilterMode != SearchArgsFilterMode.Ignore)
                 {
                     AddStructuredParameter(cmd, "@itemKindFilter",
                                           new Plugin.DatabaseStorage.SqlServer.SqlClient.IntsMapper(itemKindFilter.Select(i => (int)i)));
@@ -170,9 +170,9 @@ namespace Evvitor.Plugin.DatabaseStorage
 
                 // The procedure returns only keys, so every key is paired with the requested
                 // entityType.
-                return ExecuteReader(storage: storage,
-                    the_command: cmd,
-                    select: reader => new Tuple<Guid, string>(Get<Guid>(the_reader: reader, column_name: "EntityKey"), entityType)
+                return ExecuteReader(storage,
+                    cmd,
+                    reader => new Tuple<Guid, string>(Get<Guid>(reader, "EntityKey"), entityType)
                 );
             }
         }
@@ -232,7 +232,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                     new SqlServer.SqlClient.GuidsMapper(entityKeys));
                 AddClassParameter(command, "@tenant", tenant);
                 ExecuteReader(dbStorage, command,
-                    select: (reader, resultSetIndex) =>
+                    (reader, resultSetIndex) =>
                     {
                         switch (resultSetIndex)
                         {
@@ -255,10 +255,10 @@ namespace Evvitor.Plugin.DatabaseStorage
                                 if (ec.EntityType == "IShape")
                                 {
                                     SelectEntitiesReadRelated("ItemKey", reader,
-                                        (e, o) => dbStorage.ItemShapes.Add(relatedKey: o, entityKey: e, initialLoad: true), result, additionalEntitiesDict);
+                                        (e, o) => dbStorage.ItemShapes.Add(single: o, oneOfMany: e, isReadFromDb: true), result, additionalEntitiesDict);
 
                                     SelectEntitiesReadRelated("DiagramKey", reader,
-                                        (e, o) => dbStorage.DiagramShapes.Add(relatedKey: o, entityKey: e, initialLoad: true), result, additionalEntitiesDict);
+                                        (e, o) => dbStorage.DiagramShapes.Add(single: o, oneOfMany: e, isReadFromDb: true), result, additionalEntitiesDict);
                                 }
                                 break;
                             case 1:
@@ -296,7 +296,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                 break;
                         }
                     },
-                    cleanup: () => result.Clear()
+                    () => result.Clear()
                 );
             }
         }
@@ -349,7 +349,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                        new SqlServer.SqlClient.GuidsMapper(diagramEntityKeys));
                 AddClassParameter(command, "@tenant", tenant);
                 ExecuteReader(dbStorage, command,
-                    select: (reader, resultSetIndex) =>
+                    (reader, resultSetIndex) =>
                     {
                         switch (resultSetIndex)
                         {
@@ -358,9 +358,9 @@ namespace Evvitor.Plugin.DatabaseStorage
                                     (e, o) => {
                                         // The item's type is recorded alongside the link, so the
                                         // item is typed even before its own row is loaded.
-                                        dbStorage.Links.Add(relatedKey: o, entityKey: e, initialLoad: true);
+                                        dbStorage.Links.Add(source: o, target: e, isReadFromDb: true);
                                         var type = Get<string>(reader, "ItemType");
-                                        dbStorage.UpdateType(entityKey: o, entityType: type, typedKey: null);
+                                        dbStorage.UpdateType(entityKey: o, type: type, oldType: null);
                                     }, result, additionalEntitiesDict);
                                 break;
                             case 1:
@@ -371,16 +371,16 @@ namespace Evvitor.Plugin.DatabaseStorage
                                         // to the link case, so the diagram stays the relatedKey,
                                         // just as when a shape row is read in
                                         // SelectEntitiesEntity.
-                                        dbStorage.DiagramShapes.Add(relatedKey: e, entityKey: o, initialLoad: true);
+                                        dbStorage.DiagramShapes.Add(single: e, oneOfMany: o, isReadFromDb: true);
                                         var type = Get<string>(reader, "ShapeType");
-                                        dbStorage.UpdateType(entityKey: o, entityType: type, typedKey: null);
+                                        dbStorage.UpdateType(entityKey: o, type: type, oldType: null);
                                     }, result, additionalEntitiesDict);
                                 break;
                             default:
                                 break;
                         }
                     },
-                    cleanup: () => { }
+                    () => { }
                 );
             }
         }
@@ -421,7 +421,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                     new SqlServer.SqlClient.GuidsMapper(fileEntityKeys));
                 AddClassParameter(command, "@tenant", tenant);
                 ExecuteReader(dbStorage, command,
-                    select: (reader, resultSetIndex) =>
+                    (reader, resultSetIndex) =>
                     {
                         // File rows are applied only to entities already registered and not loaded
                         // from cache. Files whose entity was not selected are skipped.
@@ -448,7 +448,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                             SelectEntitiesAddOrUpdateEntityCreationInformation(fileInfo, result, additionalEntitiesDict, requestedKeys.Entities, requestedKeys.OriginApps);
                         }
                     },
-                    cleanup: () => { }
+                    () => { }
                 );
             }
 

@@ -327,7 +327,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                 case ArrowheadType.Arrow4Bold:
                 case ArrowheadType.Arrow4BoldDashed:
                     {
-                        var lineThickness = 1f.ToPixel(GraphicUtility.RoundingType.Around);
+                        var lineThickness = 1f.ToPixel(GraphicUtility.RoundingType.RoundToDotZero);
                         defs = string.Format(CultureInfo.InvariantCulture, SvgPathMarkerBaseDef,
                             defNumber,
                             svgAngle,
@@ -351,7 +351,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                 case ArrowheadType.Arrow8Bold:
                 case ArrowheadType.Arrow8BoldDashed:
                     {
-                        var lineThickness = 1f.ToPixel(GraphicUtility.RoundingType.Around);
+                        var lineThickness = 1f.ToPixel(GraphicUtility.RoundingType.RoundToDotZero);
                         defs = string.Format(CultureInfo.InvariantCulture, SvgPathMarkerBaseDef,
                             defNumber,
                             svgAngle,
@@ -759,7 +759,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
             {
                 // A pen whose width rounds to 0 pixels is still drawn at 1, and any width below 1
                 // is written as 0.75pt further down.
-                penWidth = pen.Value.Width.ToPixel(GraphicUtility.RoundingType.Around);
+                penWidth = pen.Value.Width.ToPixel(GraphicUtility.RoundingType.RoundToDotZero);
                 if (penWidth == 0)
                 {
                     penWidth = 1;
@@ -1140,7 +1140,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                             // still buffered in the writer would end up after the callback's bytes
                             // and break element order.
                             SvgStreamWriter.Flush();
-                            symbolSavingAction(new SymbolSavingArgs(SvgStreamWriter.BaseStream, true, Encoding, _scaling, clipBounds, symbol, SavingState.Prae, false));
+                            symbolSavingAction(new SymbolSavingArgs(SvgStreamWriter.BaseStream, true, Encoding, _scaling, clipBounds, symbol, SavingState.Saving, false));
                         }
 
                         DrawSymbolWithLabels(symbol, graphics, clipBounds);
@@ -1152,7 +1152,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                             // The flush is repeated for the same reason: the closing </g> must
                             // reach the stream before the Post callback appends to it.
                             SvgStreamWriter.Flush();
-                            symbolSavingAction(new SymbolSavingArgs(SvgStreamWriter.BaseStream, true, Encoding, _scaling, clipBounds, symbol, SavingState.Post, noAssignmentSymbol,
+                            symbolSavingAction(new SymbolSavingArgs(SvgStreamWriter.BaseStream, true, Encoding, _scaling, clipBounds, symbol, SavingState.Saved, noAssignmentSymbol,
                                 isInEditingMode));
                         }
                     }
