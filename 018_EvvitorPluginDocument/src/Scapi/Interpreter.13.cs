@@ -1,10 +1,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Utilities;
 
 namespace Evvitor.Plugin.Document.Scapi
 {
@@ -121,6 +123,27 @@ namespace Evvitor.Plugin.Document.Scapi
         }
 
         /// <summary>
+        /// getinnerdiagrams(diagram): the child diagrams of the diagram's shapes, each once, without the
+        /// diagram itself and without those the user may not see.
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>The inner diagrams.</returns>
+        /// <exception cref="System.ArgumentException">The number of arguments must be 1.</exception>
+        private object __getinnerdiagrams(object[] parameterValues)
+        {
+            if (parameterValues.Length != 1 || !(parameterValues[0] is IDiagram diagram))
+            {
+                throw new ArgumentException($"The number of arguments must be 1 and the first parameter an IDiagram. ({nameof(__getinnerdiagrams).Substring(2)})");
+            }
+
+            var innerDiagrams = diagram.GetShapes()
+                .Select(shape => shape.GetChildDiagram(null, _contextToken))
+                .Where(child => child != null && !child.Equals(diagram))
+                .Distinct();
+            return Filter(innerDiagrams, GetFacetElementProxyCanAccessPredicate<IDiagram>(), _contextToken);
+        }
+
+        /// <summary>
         /// getstandardprocesshierarchy(diagram): the process hierarchy below the diagram as a list of
         /// [diagram, level as text] entries, the diagram itself at level 0; each further level is
         /// taken by getstandardprocesshierarchy_nextlevel until a level adds no diagram.
@@ -177,6 +200,21 @@ namespace Evvitor.Plugin.Document.Scapi
         {
             var entity = GetEntityAttributeParameters(parameterValues, nameof(__attribute_ext), out var attributeTypeName);
             return Convert.ToString(entity.GetAttributeValue(attributeTypeName, Culture), Culture) ?? string.Empty;
+        }
+
+        /// <summary>
+        /// attribute_links(entity, attributeType): the links of the entity's links attribute, each as a
+        /// hyperlink showing its title (or its address without one); a link with a protocol points at
+        /// the web link address when one is configured.
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>The list of hyperlinks; empty without links.</returns>
+        /// <exception cref="System.ArgumentException">The number of arguments must be 2.</exception>
+        private object __attribute_links(object[] parameterValues)
+        {
+            var entity = GetEntityAttributeParameters(parameterValues, nameof(__attribute_links), out var attributeTypeName);
+            var links = entity.GetAttributeValue<LinksValue>(attributeTypeName, CultureInfo.InvariantCulture)?.Links ?? Enumerable.Empty<Link>();
+            return new ArrayList(links.Select(link => __externallink(new object[] { GetLinkLocator(link.Locator, link.FileProtocolKey), link.Title ?? string.Empty })).ToList());
         }
 
         /// <summary>
