@@ -88,7 +88,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                     .Where(f => f.Value.Type.Kind == FacetTypeKind.Business)
                     .All(f => f.Value.Type.FacetViews.TryGetValue(entityViewApiName, out entityFacetView)))
                 {
-                    return AsSelectable(entityFacetView.YieldThis());
+                    return MethodHelper.AsSelectable(entityFacetView.YieldThis());
                 }
             }
 
@@ -106,7 +106,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             }
 
             // ncrunch: no coverage start
-            return AsSelectable(facetType.FacetViewsByApiName.Values);
+            return MethodHelper.AsSelectable(facetType.FacetViewsByApiName.Values);
             // ncrunch: no coverage end
         }
         #endregion

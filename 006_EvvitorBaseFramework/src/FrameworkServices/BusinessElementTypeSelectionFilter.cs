@@ -80,16 +80,16 @@ namespace Evvitor.Base.Framework.FrameworkServices
             // Types whose entity type cannot be found are kept.
             IEnumerable<ElementType> selectedElementTypes = elementTypes
                 .Where(e => !(_context.Method.TryFindItemType(e.PrimaryMapping.EntityTypeString, out IItemType itemType) 
-                              && In(itemType.DefaultKind, ItemKind.ElementContainer, ItemKind.VersionContainer))
-                            && In(e.FacetType.Kind, FacetTypeKind.Business)
+                              && CommonUtility.In(itemType.DefaultKind, ItemKind.ElementContainer, ItemKind.VersionContainer))
+                            && CommonUtility.In(e.FacetType.Kind, FacetTypeKind.Business)
                             && Filter(_context, e));
 
-            IEnumerable<ISelectableValue> selectedElectableList = AsSelectable(
-                        selectedElementTypes.Select(e => (e.Key, $"{GetLocalizedDisplayName(e.FacetType, _context.Storage)} -> {GetLocalizedDisplayName(e, _context.Storage)}")),
+            IEnumerable<ISelectableValue> selectedElectableList = MethodHelper.AsSelectable(
+                        selectedElementTypes.Select(e => (e.Key, $"{FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(e.FacetType, _context.Storage)} -> {FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(e, _context.Storage)}")),
                     e => e.Item1 ?? "",
-                    e => e.Item2).OrderBy(e => GetLocalizedDisplayName(e, _context.Storage));
+                    e => e.Item2).OrderBy(e => FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(e, _context.Storage));
 
-            return GetAllUniqueSelectableValues(selectedElectableList ?? Enumerable.Empty<ISelectableValue>());
+            return AttributeSelectionFilterUtility.GetAllUniqueSelectableValues(selectedElectableList ?? Enumerable.Empty<ISelectableValue>());
         }
         #endregion
 

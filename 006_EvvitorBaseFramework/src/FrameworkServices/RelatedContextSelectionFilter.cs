@@ -111,7 +111,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             // defined on base types are also found; a null hierarchy is passed on unchanged when
             // the type has no primary mapped entity type.
             var typeHierarchy =
-                GetPrimaryMappedEntityType(elementTypeDef, _context)
+                RuleSetHelper.GetPrimaryMappedEntityType(elementTypeDef, _context)
                    ?.InheritanceHierarchy.Union(
                         StorageUtility.YieldThis("RelatedListWidget"));
 
@@ -125,9 +125,9 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 .Where(t => t.RelContext != null && !(t.RelContext is LinkedEntitiesContext))
                 .DistinctBy(t => t.RelContext)
                 .Select(t => (t.RelContext, t.Group,
-                    GetLocalizedDisplayName(t.Group, _context.Storage) + " - " +
-                    GetLocalizedDisplayName(t.RelContext, _context.Storage, null, CultureVariant.OverviewPage,
-                        GetLocalizedDisplayName(t.RelContext, _context.Storage))))
+                    FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(t.Group, _context.Storage) + " - " +
+                    FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(t.RelContext, _context.Storage, null, CultureVariant.OverviewPage,
+                        FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(t.RelContext, _context.Storage))))
                 .OrderBy(t => t.Item3)
                 .AsSelectable(t => t.RelContext.Key, t => t.Item3) ?? Enumerable.Empty<ISelectableValue>();
 
