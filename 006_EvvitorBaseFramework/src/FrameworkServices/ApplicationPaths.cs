@@ -84,12 +84,12 @@ namespace Evvitor.Base.Framework.FrameworkServices
                       {
                           // A failure to adjust rights is only logged; the created folder path is
                           // still returned.
-                          SystemEventLog.LogEvent(typeof(ApplicationPaths), TraceEventType.Warning, 0, "Error setting access rights of CommonAppDataFolderPath '{0}'.", location);
+                          ExternalServices.SystemEventLog.LogEvent(typeof(ApplicationPaths), TraceEventType.Warning, 0, "Error setting access rights of CommonAppDataFolderPath '{0}'.", location);
                       }
                   }
                   catch
                   {
-                      SystemEventLog.LogEvent(typeof(ApplicationPaths), TraceEventType.Warning, 0, "The directory '{0}' could not be created.", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), BaseFolderName));
+                      ExternalServices.SystemEventLog.LogEvent(typeof(ApplicationPaths), TraceEventType.Warning, 0, "The directory '{0}' could not be created.", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), BaseFolderName));
                       // Callers combining this path with a subfolder get an exception from
                       // Path.Combine, which their own catch turns into null.
                       location = null;

@@ -42,13 +42,13 @@ namespace Evvitor.Base.Framework.FrameworkServices
         return false;
       }
 
-      TaskBehaviour behaviour = context.Behaviours.TaskBehaviour;
+      Framework.Services.TaskBehaviourBase behaviour = context.Behaviours.TaskBehaviour;
       if (behaviour == null)
       {
         return false;
       }
 
-      ReleaseCycleBehaviourBase release = context.Behaviours.ReleaseBehaviour;
+      Framework.Services.ReleaseCycleBehaviourBase release = context.Behaviours.ReleaseBehaviour;
       if (release == null)
       {
         return false;
@@ -93,13 +93,13 @@ namespace Evvitor.Base.Framework.FrameworkServices
         return new OperationDataResult<ViewContentActionResult>(null, OperationResultType.Error, null);
       }
 
-      ReleaseCycleBehaviourBase release = selection.Token.Context.Behaviours.ReleaseBehaviour;
+      Framework.Services.ReleaseCycleBehaviourBase release = selection.Token.Context.Behaviours.ReleaseBehaviour;
       if (release == null)
       {
         return new OperationDataResult<ViewContentActionResult>(null, OperationResultType.Error, null);
       }
 
-      TaskBehaviour behaviour = selection.Token.Context.Behaviours.TaskBehaviour;
+      Framework.Services.TaskBehaviourBase behaviour = selection.Token.Context.Behaviours.TaskBehaviour;
       if (behaviour == null)
       {
         return new OperationDataResult<ViewContentActionResult>(null, OperationResultType.Error, null);
@@ -111,7 +111,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
           ? CultureInfo.InvariantCulture
           : ExternalServices.GetDataCulture();
 
-        string text = StorageUtility.GetAttributeValue<string>(result, behaviour.AttributeDescription, cultureInfo: cultureInfo);
+        string text = StorageUtility.GetAttributeValue<string>(result, behaviour.AttributeDescription, culture: cultureInfo);
 
         if (string.IsNullOrWhiteSpace(text))
         {

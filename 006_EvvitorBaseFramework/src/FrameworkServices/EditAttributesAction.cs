@@ -50,7 +50,7 @@ public class EditAttributesAction : ValidatingViewContentActionBase
             return new OperationDataResult<bool>(
                 false,
                 OperationResultType.Warning,
-                FrameworkServices.Resources.OpResult_ElementUnderExternalVersionManagement);
+                Resources.OpResult_ElementUnderExternalVersionManagement);
         }
 
         if (!releaseBehaviour.IsInStateCategoryReleased(selectionProxy.PrimaryEntity))
@@ -72,7 +72,7 @@ public class EditAttributesAction : ValidatingViewContentActionBase
             return new OperationDataResult<bool>(
                 false,
                 OperationResultType.Warning,
-                FrameworkServices.Resources.Modelling_NoEditPermissions);
+                Resources.Modelling_NoEditPermissions);
         }
 
         return true;
@@ -156,7 +156,7 @@ public class EditAttributesAction : ValidatingViewContentActionBase
             return new OperationDataResult<ViewContentActionResult>(
                 new ViewContentActionResult(),
                 OperationResultType.Error,
-                FrameworkServices.Resources.MissingProperties,
+                Resources.MissingProperties,
                 string.Join(
                     ", ",
                     missingProperties.Select(

@@ -41,15 +41,15 @@ namespace Evvitor.Base.Framework.FrameworkServices
             // Only existence matters here, so the search stops after one activated flag that lists
             // this one as a dependency.
             var activatedDependingFeatures = itemProxy.Context.Storage.FindEntities(
-                    orderingAttributes: new OrderByAttribute[0],
+                    orderByTypes: new OrderByAttribute[0],
                     limit: 1,
-                    entityTypes: typeof(IItem).YieldThis(),
-                    itemTypeKeys: itemProxy.Type.YieldThis(),
-                    filter: new And(new ViewAttributeFilter("ATX_FEATURE_ACTIVATION", "AVTX_FEATURE_ACTIVATION_ACTIVATED", ViewAttributeFilter.ViewAttributeFilterOperator.Equals),
+                    entityTypeFilter: typeof(IItem).YieldThis(),
+                    typeStringFilter: itemProxy.Type.YieldThis(),
+                    attributeFilter: new And(new ViewAttributeFilter("ATX_FEATURE_ACTIVATION", "AVTX_FEATURE_ACTIVATION_ACTIVATED", ViewAttributeFilter.ViewAttributeFilterOperator.Equals),
                         new ViewAttributeFilter("ATX_FEATURE_DEPENDS_ON", itemProxy.OriginKey, ViewAttributeFilter.ViewAttributeFilterOperator.Contains)),
                     culture: null,
                     lastVersionStrategy: Evvitor.Base.Framework.Storage.LastVersionStrategy.DetectFromRole,
-                    requiredPermissions: PermissionType.OpenElement);
+                    permissionType: PermissionType.OpenElement);
 
             // All returns true on an empty sequence, so a flag with no dependencies can always be
             // offered as activated unless it is obsolete.

@@ -37,11 +37,11 @@ namespace Evvitor.Base.Framework.FrameworkServices
         private IEnumerable<ISelectableValue> GetValues()
         {
             var entities = _context.Storage.FindEntities(
-                entityTypes: typeof(IItem).YieldThis(),
-                orderingAttributes: new OrderByAttribute[0],
-                itemTypeKeys: ("OTX_FEATURE_FLAG").YieldThis(),
+                entityTypeFilter: typeof(IItem).YieldThis(),
+                orderByTypes: new OrderByAttribute[0],
+                typeStringFilter: ("OTX_FEATURE_FLAG").YieldThis(),
                 lastVersionStrategy: Evvitor.Base.Framework.Storage.LastVersionStrategy.DetectFromRole,
-                requiredPermissions: PermissionType.OpenElement);
+                permissionType: PermissionType.OpenElement);
 
             // The key is read with the invariant culture so it is stable, while the display name
             // follows each requested culture.

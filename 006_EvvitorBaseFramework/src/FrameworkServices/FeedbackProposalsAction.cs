@@ -52,9 +52,9 @@ namespace Evvitor.Base.Framework.FrameworkServices
         StorageUtility.YieldThis(typeof(IItem)),
         StorageUtility.YieldThis("OTX_AI_FEEDBACK_PROPOSAL"),
         new ViewAttributeFilter("application/x-attribute.ai-element-proposals", baseProxy.OriginKey,
-          ViewAttributeFilter.ViewAttributeFilterOperator.Equals), token: selection.Token,
+          ViewAttributeFilter.ViewAttributeFilterOperator.Equals), contextToken: selection.Token,
         lastVersionStrategy: Framework.Storage.LastVersionStrategy.DetectFromRole,
-        access: PermissionType.OpenElement);
+        permissionType: PermissionType.OpenElement);
 
       foreach (var configuration in configurations)
       {

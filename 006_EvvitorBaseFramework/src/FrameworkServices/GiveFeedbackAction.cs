@@ -30,7 +30,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             _contextService = ServiceLocator.Current.GetService<IContextService>();
             IContext context = _contextService.Current;
 
-            TaskBehaviour taskBehaviour = context.Behaviours.TaskBehaviour;
+            TaskBehaviourBase taskBehaviour = context.Behaviours.TaskBehaviour;
             _feedbackText = taskBehaviour?.AttributeDescription ?? "AT_DESC";
         }
 

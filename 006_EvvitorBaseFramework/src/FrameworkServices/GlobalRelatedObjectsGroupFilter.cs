@@ -127,7 +127,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
         /// </summary>
         private bool TryGetViews(IStorage storage, out Configuration.Views views)
         {
-            views = storage.GetObject(typeof(Configuration.Views)) as Configuration.Views;
+            views = storage.GetObject(typeof(Configuration.Views), null) as Configuration.Views;
 
             return views != null;
         }

@@ -47,7 +47,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
             // Items under a parent in a read-only collection context, or under a parent flagged
             // read-only, must not be reordered.
-            if (parentProxy.ReadOnlyCollectionContext != Services.ReleaseCycleBehaviourBase.CollectionContext.None
+            if (parentProxy.ReadOnlyCollectionContext != Framework.Configuration.ReadOnlyCollectionContext.None
                 || parentProxy.PrimaryEntity.GetAttributeValue<bool>(READ_ONLY_ATTRIBUTE, CultureInfo.InvariantCulture))
             {
                 return false;

@@ -54,7 +54,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                     t =>
                         (t.relatedContext, t.group, name: FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(t.group, _context.Storage) + " -> " + FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(t.relatedContext, _context.Storage, null, CultureVariant.OverviewPage, FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(t.relatedContext, _context.Storage))))
                 .OrderBy(t => t.name)
-                .AsSelectable(t => t.name, t => t.group.Key + "|" + t.relatedContext.Key, t => t.name)
+                .AsSelectable(t => t.name, t => t.group.Key + "|" + t.relatedContext.Key)
                 ?? Enumerable.Empty<ISelectableValue>();
 
             // Labels are sorted first so the unique-value pass sees them in display order.
@@ -63,7 +63,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
         private bool TryGetViews(IStorage storage, out Views views)
         {
-            views = storage.GetObject(typeof(Views)) as Views;
+            views = storage.GetObject(typeof(Views), null) as Views;
             return (views != null);
         }
     }

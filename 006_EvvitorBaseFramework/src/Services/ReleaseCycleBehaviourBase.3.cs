@@ -39,7 +39,7 @@ namespace Evvitor.Base.Framework.Services {
       if (entity is IDiagram diagram) {
         // The diagram and its association diagram are handled as one set. entityOriginKeys then
         // marks connections that land on either of them.
-        var allDiagrams = Utilities.StorageUtility.Yield(entity, diagram.GetAssociationDiagram()).ToList();
+        var allDiagrams = StorageUtility.Yield(entity, diagram.GetAssociationDiagram()).ToList();
         var entityOriginKeys = allDiagrams.Select(e => e.OriginKey).ToHashSet();
         var freezableContainer = GetElementContainer(entity);
         Func<IEntity, IEnumerable<IShape>> shapeGetter = e => {
@@ -285,7 +285,7 @@ namespace Evvitor.Base.Framework.Services {
       }
 
       if (entity is IDiagram diagram) {
-        var allDiagrams = Utilities.StorageUtility.Yield(entity, diagram.GetAssociationDiagram()).ToList();
+        var allDiagrams = StorageUtility.Yield(entity, diagram.GetAssociationDiagram()).ToList();
         var entityOriginKeys = allDiagrams.Select(e => e.OriginKey).ToHashSet();
         var freezableContainer = GetElementContainer(entity);
         Func<IEntity, IEnumerable<IShape>> shapeGetter = e => {

@@ -132,13 +132,13 @@ namespace Evvitor.Base.Framework.Services.ContextService
 
     private ReadOnlyCollection<ProxyBase> LoadDocumentTemplates()
     {
-      return _context.Storage.FindEntities<IItem>(entityTypes:"OTX_EvvitorDocumentExportTemplate".YieldThis())
+      return _context.Storage.FindEntities<IItem>(typeStringFilter:"OTX_EvvitorDocumentExportTemplate".YieldThis())
         .Select(e => ProxyBase.Get(_context, e)).AsReadOnly();
     }
 
     private ReadOnlyCollection<ProxyBase> LoadElementPosters()
     {
-      return _context.Storage.FindEntities<IDiagram>(entityTypes: "MTX_ELEMENT_POSTER".YieldThis())
+      return _context.Storage.FindEntities<IDiagram>(typeStringFilter: "MTX_ELEMENT_POSTER".YieldThis())
         .Select(e => ProxyBase.Get(_context, e)).AsReadOnly();
     }
 
@@ -153,7 +153,7 @@ namespace Evvitor.Base.Framework.Services.ContextService
         return new ReadOnlyDictionary<string, ReadOnlyCollection<ProxyBase>>(new Dictionary<string, ReadOnlyCollection<ProxyBase>>());
       // Sorting by AT_NAME in the data culture before grouping keeps each element type's
       // stereotypes in name order.
-      return _context.Storage.FindEntities(orderBy: new OrderByAttribute("AT_NAME", true, Method.AttributeDataType.MultiLineText, false).YieldThis(), entityTypes: entityTypes, entityTypeStrings: entityTypeStrings, culture: ExternalServices.GetDataCulture()).Select(e => ProxyBase.Get(_context, e))
+      return _context.Storage.FindEntities(orderByTypes: new OrderByAttribute("AT_NAME", true, Method.AttributeDataType.MultiLineText, false).YieldThis(), entityTypeFilter: entityTypes, typeStringFilter: entityTypeStrings, culture: ExternalServices.GetDataCulture()).Select(e => ProxyBase.Get(_context, e))
         .GroupBy(x => x.ElementType.Name).
         ToDictionary(x => x.Key, x => x.AsReadOnly<ProxyBase>()).AsReadOnly<string, ReadOnlyCollection<ProxyBase>>();
     }
@@ -162,7 +162,7 @@ namespace Evvitor.Base.Framework.Services.ContextService
     {
       // When several configurations share one element type, only the first in ATX_UNIQUEID_FORMAT
       // order is kept.
-      return _context.Storage.FindEntities(orderBy:new OrderByAttribute("ATX_UNIQUEID_FORMAT", true, Method.AttributeDataType.MultiLineText, false).YieldThis(), entityTypes:typeof(IItem).YieldThis(), entityTypeStrings:"OTX_UNIQUEID_CONFIG".YieldThis(), culture:ExternalServices.GetDataCulture()).Select(e =>
+      return _context.Storage.FindEntities(orderByTypes: new OrderByAttribute("ATX_UNIQUEID_FORMAT", true, Method.AttributeDataType.MultiLineText, false).YieldThis(), entityTypeFilter: typeof(IItem).YieldThis(), typeStringFilter: "OTX_UNIQUEID_CONFIG".YieldThis(), culture:ExternalServices.GetDataCulture()).Select(e =>
           ProxyBase.Get(_context, e)).GroupBy(x => x.PrimaryEntity.GetAttributeValue<string>("ATX_VALID_FOR_ELEMENT_TYPE", CultureInfo.InvariantCulture))
         .ToDictionary(x => x.Key, x => x.First()).AsReadOnly<string, ProxyBase>();
     }

@@ -68,24 +68,24 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 			// first match: importer, stateless importer, exporter, stateless exporter.
 			if (thePlugin is IImporter importer)
 			{
-				return importer.Import(contextToken, settings, context.Storage, new PluginOptions(context.EventLog));
+				return importer.Import(contextToken, settings, context.Storage, new PluginOptions(context.EventLog, null));
 			}
 
 			if (thePlugin is IStatelessImporter statelessImporter)
 			{
 				// Blocks on the async call; only a Success result counts as true.
-				return statelessImporter.ImportAsync(contextToken, settings, new PluginOptions(context.EventLog)).Result.Type == OperationResultType.Success;
+				return statelessImporter.ImportAsync(contextToken, settings, new PluginOptions(context.EventLog, null)).Result.Type == OperationResultType.Success;
 			}
 
 			if (thePlugin is IExporter exporter)
 			{
 				// Exporters receive just this entity as a one-element sequence.
-				return exporter.Export(contextToken, settings, entity.YieldThis(), new PluginOptions(context.EventLog));
+				return exporter.Export(contextToken, settings, entity.YieldThis(), new PluginOptions(context.EventLog, null));
 			}
 
 			if (thePlugin is IStatelessExporter statelessExporter)
 			{
-				return statelessExporter.ExportAsync(contextToken, settings, entity.YieldThis(), new PluginOptions(context.EventLog)).Result.Type == OperationResultType.Success;
+				return statelessExporter.ExportAsync(contextToken, settings, entity.YieldThis(), new PluginOptions(context.EventLog, null)).Result.Type == OperationResultType.Success;
 			}
 
 			throw new WorkflowActionException($"The plugin '{plugin?.Name}' could not be found.");
