@@ -206,5 +206,27 @@ namespace Evvitor
             }
             yield return run;
         }
+
+        /// <summary>
+        /// The sequence followed by the item, unless the sequence already holds it (a null sequence gives the item alone).
+        /// </summary>
+        public static IEnumerable<T> AppendUnique<T>(this IEnumerable<T> source, T item)
+        {
+            var list = source.CheckNull().ToList();
+            if (!list.Contains(item))
+            {
+                list.Add(item);
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// Key and value of the pair, for <c>foreach (var (key, value) in dictionary)</c>.
+        /// </summary>
+        public static void Deconstruct<TKey, TValue>(this KeyValuePair<TKey, TValue> pair, out TKey key, out TValue value)
+        {
+            key = pair.Key;
+            value = pair.Value;
+        }
     }
 }

@@ -739,7 +739,7 @@ namespace Evvitor.Base.Framework.Storage
         /// </summary>
         /// <param name="type">A type string e.g. an attribute type</param>
         /// <returns>True if the type is an application attribute.</returns>
-        public static bool IsApplicationAttribute(string type)
+        public static bool IsApplicationAttribute(this string type)
         {
             // This checks the broad "application/" prefix, so property, x- and attribute keys all
             // count. A null type throws.

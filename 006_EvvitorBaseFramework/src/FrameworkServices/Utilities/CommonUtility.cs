@@ -327,13 +327,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         /// The value converted to T; null gives the default, enums are parsed from their names or
         /// numbers, and a Nullable target takes its underlying type.
         /// </summary>
-        public static T ChangeType<T>(object value)
+        public static T ChangeType<T>(this object value)
         {
             var result = ChangeType(value, typeof(T));
             return result == null ? default(T) : (T)result;
         }
 
-        public static object ChangeType(object value, Type type)
+        public static object ChangeType(this object value, Type type)
         {
             if (type == null)
             {

@@ -1038,7 +1038,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             {
                 // Shapes whose DiagramKey equals the empty primary key are not on any diagram and
                 // are skipped.
-                return item.GetShapes().Where(ctd => ctd.DiagramKey.Equals(AQConstants.EMPTY_PRIMARY_KEY) == false);
+                return item.GetShapes().Where(ctd => ctd.DiagramKey != null);
             }
 
             var shape = entity as IShape;

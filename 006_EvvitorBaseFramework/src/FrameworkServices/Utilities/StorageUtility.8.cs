@@ -265,11 +265,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				{
 					storage.GetEventLog()
 						.LogEvent(
-							trace: null,
+							eventSource: null,
 							eventType: System.Diagnostics.TraceEventType.Warning,
-							id: 0,
-							format: "No connection for {0} in method. (shape1={1}, shape2={2})",
-							args: new object[] { connectionType, shape.Type, connectedShape.Type });
+							eventId: 0,
+							messageTemplate: "No connection for {0} in method. (shape1={1}, shape2={2})",
+							propertyValues: new object[] { connectionType, shape.Type, connectedShape.Type });
 				}
 
 				// An existing connection item between biggerItem and this shape's item is reused.

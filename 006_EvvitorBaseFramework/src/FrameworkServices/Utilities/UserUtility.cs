@@ -368,12 +368,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             }
             catch (TimeZoneNotFoundException tzNfe)
             {
-                tzNfe.LogException<TimeZoneNotFoundException>(formatException: false);
+                tzNfe.LogException<TimeZoneNotFoundException>(skipDetails: true);
                 return null;
             }
             catch (InvalidTimeZoneException tziE)
             {
-                tziE.LogException<InvalidTimeZoneException>(formatException: false);
+                tziE.LogException<InvalidTimeZoneException>(skipDetails: true);
                 return null;
             }
         }
