@@ -16,7 +16,7 @@ namespace Evvitor.Base.Framework.MentionProviders
 
         public IEnumerable<MentionCandidate> Get(Mention mention, string filter, ProxyBase proxy)
         {
-            return mention.Context.Storage.FindEntities<IUser>(userTypes: null, agendaKeys: null, attributeTypeKeys: "ATX_PROFILE_EMAIL".YieldThis(), cultures: ExternalServices.GetDataCulture().YieldThis(), query: filter, permissionType: PermissionType.OpenElement).Select(u => ToEntry(mention, u));
+            return mention.Context.Storage.FindEntities<IUser>(attributeTypeStringFilter: "ATX_PROFILE_EMAIL".YieldThis(), cultureFilter: ExternalServices.GetDataCulture().YieldThis(), searchPattern: filter, permissionType: PermissionType.OpenElement).Select(u => ToEntry(mention, u));
         }
         #endregion
         private MentionCandidate ToEntry(Mention mention, IUser user)

@@ -206,7 +206,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 			return storage.FindEntities(
 				args,
 				entityTypes: entityTypes,
-				interfaceTypes: typeof(IItem).Yield(typeof(IDiagram)),
+				entityTypeFilter: typeof(IItem).Yield(typeof(IDiagram)),
 				filter: GetAttributeFilters(token, filter),
 				paging: paging,
 				itemKinds: [ ItemKind.ElementContainer, ItemKind.OBJ ], token: token, permissionType: PermissionType.OpenElement);

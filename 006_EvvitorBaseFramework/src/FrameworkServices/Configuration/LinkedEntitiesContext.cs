@@ -227,7 +227,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 			// The storage search runs before the diagram check, so a non-diagram entity still
 			// triggers the search but yields nothing.
 			var els = StorageFindEntitiesUtility.FindEntities<IItem>(ent.Storage,
-			                                                         entityType: OrderedRelatedFilters.Select(f => f.Key)
+			                                                         typeStringFilter: OrderedRelatedFilters.Select(f => f.Key)
 			                                                                                          .ToArray());
 			var dia = ent as IDiagram;
 			if (dia == null)

@@ -374,8 +374,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
         // Both invariant and data-culture values are searched, so matches on neutral and on
         // localized attributes are both found.
         candidates = token.Context.Storage.FindEntities(distinctSearchTypes,
-                                                         types2: adjustedTypes,
-                                                         cultures: StorageUtility.Yield(CultureInfo.InvariantCulture, dataCulture),
+                                                         typeStringFilter: adjustedTypes,
+                                                         cultureFilter: StorageUtility.Yield(CultureInfo.InvariantCulture, dataCulture),
                                                          filterText: filterText,
                                                          paging: limit <= 0
                                                                    ? null

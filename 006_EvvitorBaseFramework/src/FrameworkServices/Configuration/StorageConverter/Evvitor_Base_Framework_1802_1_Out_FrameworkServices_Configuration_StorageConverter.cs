@@ -132,7 +132,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
         {
             // Type narrows the storage search. FilterSelection checks it again together with the
             // other rules.
-            var selection = context.FindEntities(new[] { typeof(IShape) }, searchableTypeName: this.Type?.YieldThis().ToArray()).OfType<IShape>();
+            var selection = context.FindEntities(new[] { typeof(IShape) }, typeStringFilter: this.Type?.YieldThis().ToArray()).OfType<IShape>();
 
             selection = FilterSelection(selection);
 
@@ -358,7 +358,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
         {
             // Kind and Type narrow the storage search. FilterSelection then applies the remaining
             // rules to what the search returns.
-            var selection = context.FindEntities(new[] { typeof(IItem) }, kinds: this.KindN?.YieldThis().ToArray(), searchableTypeName: this.Type?.YieldThis().ToArray()).OfType<IItem>();
+            var selection = context.FindEntities(new[] { typeof(IItem) }, itemKindFilter: this.KindN?.YieldThis().ToArray(), typeStringFilter: this.Type?.YieldThis().ToArray()).OfType<IItem>();
 
             selection = FilterSelection(selection);
 

@@ -115,17 +115,17 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             IEnumerable<string> itemTypes = configType == null ? null : configType.YieldThis();
 
             var entities = storage.FindEntities(
-                entityTypes: entityTypes,
-                itemKinds: null,
-                itemTypes: itemTypes,
-                origins: null,
-                cultures: null,
-                dependenciesFrom: null,
+                entityTypeFilter: entityTypes,
+                itemKindFilter: null,
+                typeStringFilter: itemTypes,
+                attributeTypeStringFilter: null,
+                cultureFilter: null,
+                searchPattern: null,
                 paging: null,
-                routeContext: null,
-                resolveProxyAttributes: null,
-                LastVersionStrategy.DetectFromRole,
-                requiredPermissionType: PermissionType.None
+                contextToken: null,
+                prependWildcard: null,
+                lastVersionStrategy: LastVersionStrategy.DetectFromRole,
+                permissionType: PermissionType.None
                 ).OfType<IDiagram>();
 
             return Run(entities, options);

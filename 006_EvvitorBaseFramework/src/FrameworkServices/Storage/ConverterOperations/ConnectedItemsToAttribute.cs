@@ -158,7 +158,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         {
             // The results are filtered by type again, keeping only entities whose type is in the
             // configured list.
-            var entities = storage.FindEntities(_entityTypes, where: null, LastVersionStrategy.DetectFromRole, PermissionType.None)
+            var entities = storage.FindEntities(_entityTypes, filter: null, LastVersionStrategy.DetectFromRole, PermissionType.None)
                 .Where(e => e?.Type?.In(_entityTypes) ?? false);
 
             return base.Run(entities, options);

@@ -108,7 +108,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             var releasebehaviour = storage.GetFromApplicationLayerStorage<Configuration.Behaviours>(als => als.Context.Behaviours)?.ReleaseBehaviour;
             foreach (var attributeType in _rootAttributeTypes)
             {
-                var allFoundObjects = storage.FindEntities(attributeType, System.Globalization.CultureInfo.InvariantCulture, string.Empty, predicate: null, lastVersionStrategy: LastVersionStrategy.DetectFromRole, permissionType: PermissionType.None);
+                var allFoundObjects = storage.FindEntities(attributeType, System.Globalization.CultureInfo.InvariantCulture, string.Empty, filter: null, lastVersionStrategy: LastVersionStrategy.DetectFromRole, permissionType: PermissionType.None);
 
                 Dictionary<string, List<IEntity>> found = new Dictionary<string, List<IEntity>>();
                 foreach (var obj in allFoundObjects)
@@ -238,7 +238,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                             {
                                 var found222 = group.Storage.FindEntities(
                                     group.GetType().YieldThis(),
-                                    kinds: null,
+                                    itemKindFilter: null,
                                     type: group.Type.YieldThis(),
                                     name: attributeType.YieldThis(),
                                     culture: System.Globalization.CultureInfo.InvariantCulture.YieldThis(),

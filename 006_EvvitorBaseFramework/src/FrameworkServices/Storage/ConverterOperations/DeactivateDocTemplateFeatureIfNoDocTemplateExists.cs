@@ -28,9 +28,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 			// Deleted templates are not filtered out here, and only templates visible under
 			// OpenElement count.
 			var allDocTemplates = StorageFindEntitiesUtility.FindEntities<IItem>(storage,
-				itemTypes: new[] { "OTX_DOC_TEMPLATE" },
-				cultures: null,
-				query: null,
+				typeStringFilter: new[] { "OTX_DOC_TEMPLATE" },
+				cultureFilter: null,
+				searchPattern: null,
 				isDeleted: null,
 				permissionType: PermissionType.OpenElement);
 			// The feature flag is located by its ATX_FEATURE_ID value and cast to ItemProxy, which

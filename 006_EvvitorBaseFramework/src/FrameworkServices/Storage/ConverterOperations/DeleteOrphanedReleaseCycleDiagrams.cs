@@ -20,7 +20,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 		private const string MTX_RELEASE_CYCLE_STATE=nameof(MTX_RELEASE_CYCLE_STATE);
 		public override bool Run(IStorage storage, ConverterOptions options)
 		{
-			IEnumerable<IDiagram> releaseCycleDiagrams = storage.FindEntities<IDiagram>(null, new[] { MTX_RELEASE_CYCLE_STATE }, permission:PermissionType.OpenElement);
+			IEnumerable<IDiagram> releaseCycleDiagrams = storage.FindEntities<IDiagram>(null, new[] { MTX_RELEASE_CYCLE_STATE }, permissionType:PermissionType.OpenElement);
 
 			foreach (IDiagram diagram in releaseCycleDiagrams)
 			{

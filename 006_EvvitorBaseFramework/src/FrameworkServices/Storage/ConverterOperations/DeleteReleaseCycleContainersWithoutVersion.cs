@@ -66,7 +66,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 		{
 			var containers = storage.FindEntities<IItem>(new[] { ItemKind.ElementContainer, ItemKind.VersionContainer },
 															_containerTypes,
-															permission: PermissionType.OpenElement)
+															permissionType: PermissionType.OpenElement)
 									.ToList();
 
 			var result = new HashSet<IEntity>();

@@ -54,7 +54,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 			// the child.
 			IEnumerable<IEntity> getEntities(IEnumerable<string> types)
 			{
-				return context.FindEntities<IItem, IDiagram>(entityTypes: types);
+				return context.FindEntities<IItem, IDiagram>(typeStringFilter: types);
 			}
 
 			return Run(context, getEntities);

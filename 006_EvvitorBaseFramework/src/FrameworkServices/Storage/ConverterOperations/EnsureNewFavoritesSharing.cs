@@ -31,7 +31,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                 return false;
             }
 
-            var changeRestrictionByPermissionConfigurations = _context.Storage.FindEntities<IItem>(itemTypes: "OTX_CUSTOMIZATION_CHANGE_RESTRICTION_BY_PERMISSION".YieldThis(), permissionType: PermissionType.OpenElement);
+            var changeRestrictionByPermissionConfigurations = _context.Storage.FindEntities<IItem>(typeStringFilter: "OTX_CUSTOMIZATION_CHANGE_RESTRICTION_BY_PERMISSION".YieldThis(), permissionType: PermissionType.OpenElement);
 
             // A marker configuration written by an earlier run means the conversion has already
             // happened; it returns true without touching favourites again.
@@ -41,7 +41,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             }
 
             var facet = _context.Rules.Facets["Favorites"];
-            var favoriteGroupDiagrams = _context.Storage.FindEntities<IDiagram>(itemTypes: "MTX_FAVORITE_GROUP".YieldThis(), permissionType: PermissionType.OpenElement).Select(d => ProxyBase.Get(_context, d, null)).ToList();
+            var favoriteGroupDiagrams = _context.Storage.FindEntities<IDiagram>(typeStringFilter: "MTX_FAVORITE_GROUP".YieldThis(), permissionType: PermissionType.OpenElement).Select(d => ProxyBase.Get(_context, d, null)).ToList();
 
             foreach (var favoriteGroupDiagram in favoriteGroupDiagrams)
             {

@@ -17,7 +17,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 			// Only templates the current run may open are found, and the same list is walked for
 			// both the Spanish and French passes.
 			var templates = StorageFindEntitiesUtility.FindEntities<IItem>(storage,
-				itemTypes: new HashSet<string>() { "OTX_SYSSETTING_EMAIL_TEMPLATE" },
+				typeStringFilter: new HashSet<string>() { "OTX_SYSSETTING_EMAIL_TEMPLATE" },
 				permissionType: PermissionType.OpenElement);
 			FixSpanishText(templates);
 			FixFrenchText(templates);

@@ -84,11 +84,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 			}
 
 			var items = storage.FindEntities(new[] { typeof(IItem), typeof(IDiagram) },
-											typeIndexes: _versionTypes,
-											attributeTypes: new[] { StateAttribute },
-											cultures: new[] { CultureInfo.InvariantCulture },
+											typeStringFilter: _versionTypes,
+											attributeTypeStringFilter: new[] { StateAttribute },
+											cultureFilter: new[] { CultureInfo.InvariantCulture },
 											textAttributeValueSearch: _versionState,
-											permission: PermissionType.None);
+											permissionType: PermissionType.None);
 			foreach (var item in items) {
 				_context.Behaviours.ReleaseBehaviour.FixateCoronaObjects(item, _user, _mode.Value);
 			}

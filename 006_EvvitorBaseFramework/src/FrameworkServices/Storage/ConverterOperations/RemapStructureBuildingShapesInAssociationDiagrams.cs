@@ -66,7 +66,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 			if (_itemTypes.IsEmpty())
 				return false;
 
-			var items = storage.FindEntities(_itemTypes, where: null, LastVersionStrategy.DetectFromRole, PermissionType.OpenElement);
+			var items = storage.FindEntities(_itemTypes, filter: null, LastVersionStrategy.DetectFromRole, PermissionType.OpenElement);
 			return base.Run(items, options);
 		}
 	}

@@ -50,7 +50,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 				return false;
 
 			// Results are filtered on the type again after the search.
-			IEnumerable<IDiagram> releaseCycleDiagrams = storage.FindEntities<IDiagram>(null, "MTX_RELEASE_CYCLE_STATE".YieldThis(), permission: PermissionType.None).Where(e => e.Type.In("MTX_RELEASE_CYCLE_STATE".YieldThis()));
+			IEnumerable<IDiagram> releaseCycleDiagrams = storage.FindEntities<IDiagram>(null, "MTX_RELEASE_CYCLE_STATE".YieldThis(), permissionType: PermissionType.None).Where(e => e.Type.In("MTX_RELEASE_CYCLE_STATE".YieldThis()));
 
 
 

@@ -36,7 +36,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                 return false;
             }
 
-            var matchedEntities = context.FindEntities<IItem, IDiagram>(attributeTypes: _dateTimeAttributes);
+            var matchedEntities = context.FindEntities<IItem, IDiagram>(attributeTypeStringFilter: _dateTimeAttributes);
 
             foreach (var item in matchedEntities)
             {

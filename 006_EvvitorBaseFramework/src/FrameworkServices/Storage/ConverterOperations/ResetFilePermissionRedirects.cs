@@ -53,7 +53,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 											.Where(dt => dt.AttributeTypes.ContainsKey(PERMISSION_INHERIT_ATTRIBUTE_TYPE))
 											.Select(dt => dt.Key);
 
-			return Run(storage.FindEntities<IDiagram, IItem>(typeIndexes: itemIndexes.Concat(diagramIndexes), permission: PermissionType.OpenElement), options);
+			return Run(storage.FindEntities<IDiagram, IItem>(typeStringFilter: itemIndexes.Concat(diagramIndexes), permissionType: PermissionType.OpenElement), options);
 		}
 		#endregion
 

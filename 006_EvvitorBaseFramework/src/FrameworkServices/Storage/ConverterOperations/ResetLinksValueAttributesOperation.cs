@@ -41,7 +41,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
             var entitiesWithLinksValueAttribute = storage.FindEntities(
                 new[] { typeof(IItem), typeof(IDiagram), typeof(IShape), typeof(IUser), typeof(IUserGroup) },
-                attributeTypes: attributeTypes);
+                attributeTypeStringFilter: attributeTypes);
 
             if (LinqUtility.IsEmpty(entitiesWithLinksValueAttribute))
             {

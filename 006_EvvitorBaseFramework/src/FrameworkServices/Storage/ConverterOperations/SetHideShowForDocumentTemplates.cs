@@ -28,7 +28,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         {
             var templateContainerInstances = storage.FindEntities<IItem>(
                 PermissionType.OpenElement,
-                itemTypes: new[] { "OTX_DOC_TEMPLATE_CONTAINER" });
+                typeStringFilter: new[] { "OTX_DOC_TEMPLATE_CONTAINER" });
 
             ReleaseCycleBehaviourBase releaseBehaviour = _context.Behaviours.ReleaseBehaviour;
             ApplicationLayerStorage als = storage as ApplicationLayerStorage;

@@ -71,7 +71,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             }
 
             var types = _releaseBehaviour.Types.Select(t => t.Value.VersionType);
-            var entities = storage.FindEntities<IItem, IDiagram>(types: types);
+            var entities = storage.FindEntities<IItem, IDiagram>(typeStringFilter: types);
             // Entities are grouped by type so the element type lookup happens once per type.
             var entitiesPerType = entities.GroupBy((e) => e.Type);
 

@@ -92,7 +92,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             // searched, since the transition cannot run on the others.
             var lifeCycleTypes = _releaseBehaviour.Types.Where(x => x.Value.Transitions.ContainsKey(_transition)).Select(t => t.Value.ElementContainerType).ExcludeNullValues();
             // Passing null for isArchived includes archived containers as well as active ones.
-            var entities = storage.FindEntities([typeof(IItem)], [ItemKind.ElementContainer], typesStrings: lifeCycleTypes, isArchived: null);
+            var entities = storage.FindEntities([typeof(IItem)], [ItemKind.ElementContainer], typeStringFilter: lifeCycleTypes, isArchived: null);
 
             if (entities.IsEmpty())
             {

@@ -26,11 +26,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         {
             var storageCollections = storage.FindEntities<IItem>(
                 PermissionType.OpenElement,
-                itemTypes: StorageUtility.YieldThis("OTX_STORAGE_COLLECTION")).ToList();
+                typeStringFilter: StorageUtility.YieldThis("OTX_STORAGE_COLLECTION")).ToList();
 
             var storageInstances = storage.FindEntities<IItem>(
                 PermissionType.OpenElement,
-                itemTypes: StorageUtility.YieldThis("OTX_STORAGE")).ToList();
+                typeStringFilter: StorageUtility.YieldThis("OTX_STORAGE")).ToList();
 
             foreach (var sc in storageCollections)
             {

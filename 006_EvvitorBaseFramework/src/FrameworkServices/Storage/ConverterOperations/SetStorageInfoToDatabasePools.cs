@@ -51,7 +51,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
          }
 
          IEnumerable<IItem> storages = storage.FindEntities<IItem>(attributeFilters: null,
-                                                                   typeNames: "OTX_STORAGE".Yield("OTX_STORAGE_COLLECTION"));
+                                                                   typeStringFilter: "OTX_STORAGE".Yield("OTX_STORAGE_COLLECTION"));
 
          // Only storages already marked as created are registered; storages without that flag are
          // skipped.

@@ -63,7 +63,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 				options.EventLog?.LogInformation(0, "Starting calculation for favorite data in converter {Converter}", nameof(TransmitFavoritesToService));
 				favoriteData = [];
 				var favoriteGroups = storage
-					.FindEntities<IDiagram>(types: StorageUtility.Yield(FavoriteLinkGroup.GroupDiagramType, SubscriptionLinkGroup.DiagramType), permissionType: PermissionType.OpenElement)
+					.FindEntities<IDiagram>(typeStringFilter: StorageUtility.Yield(FavoriteLinkGroup.GroupDiagramType, SubscriptionLinkGroup.DiagramType), permissionType: PermissionType.OpenElement)
 					.Where(g => GetOwner(g) != null && (g.Type == FavoriteLinkGroup.GroupDiagramType || g.GetShapes().IsNotEmpty())).ToList();
 				var favoritesSummary = favoriteGroups
 					.ConvertAll(fg =>
@@ -85,7 +85,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 				
 				// Users of type UTX_AUTH_TOKEN are excluded. The rest need a non-empty email and
 				// must not be flagged inactive.
-				var users = storage.FindEntities<IUser>(types: als.Context.Method.UserTypes.Keys.Except(StorageUtility.YieldThis("UTX_AUTH_TOKEN")), permissionType: PermissionType.OpenElement)
+				var users = storage.FindEntities<IUser>(typeStringFilter: als.Context.Method.UserTypes.Keys.Except(StorageUtility.YieldThis("UTX_AUTH_TOKEN")), permissionType: PermissionType.OpenElement)
 					.Where(u => !u.GetAttribute("ATX_PROFILE_EMAIL", CultureInfo.InvariantCulture).IsEmpty()
 						&& !u.GetAttributeValue<bool>("ATX_ROLE_INACTIVE", CultureInfo.InvariantCulture)).ToList();
 				var userGroups = storage.GetAllUserGroups().ToList();

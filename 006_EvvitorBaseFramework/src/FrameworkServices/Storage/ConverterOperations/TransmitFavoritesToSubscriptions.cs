@@ -51,7 +51,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
 			// Only groups with an owner and not yet flagged are taken; subscription-link groups
 			// must also have shapes, while favourite groups are kept even when empty.
-			var remainingGroups = storage.FindEntities<IDiagram>(types: StorageUtility.Yield(GroupDiagramType, SubscriptionLinkGroup.DiagramType), itemKinds: null)
+			var remainingGroups = storage.FindEntities<IDiagram>(typeStringFilter: StorageUtility.Yield(GroupDiagramType, SubscriptionLinkGroup.DiagramType), itemKindFilter: null)
 							.Where(g => GetOwner(g) is not null &&
 										(g.Type == GroupDiagramType || g.GetShapes().IsNotEmpty())
 										&& !StorageUtility.GetAttributeValue<bool>(g, "application/x-attribute.group-transferred-to-subscription-service", false))
@@ -86,7 +86,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
 			// Token users are excluded, and users without an e-mail address or marked inactive
 			// cannot own or share a group.
-			var validUsers = storage.FindEntities<IUser>(types: storageAdapter.Context.Method.UserTypes.Keys.Except("UTX_AUTH_TOKEN".YieldThis()))
+			var validUsers = storage.FindEntities<IUser>(typeStringFilter: storageAdapter.Context.Method.UserTypes.Keys.Except("UTX_AUTH_TOKEN".YieldThis()))
 			    .Where(u => !u.GetAttribute("ATX_PROFILE_EMAIL", CultureInfo.InvariantCulture).IsEmpty() && !StorageUtility.GetAttributeValue<bool>(u, "ATX_ROLE_INACTIVE", CultureInfo.InvariantCulture))
 			    .ToList();
 			// Left lazy, so each Contains call re-enumerates the user list.
