@@ -197,7 +197,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         result = true;
         // Deleting happens after both logging calls, because they still read the entity's type,
         // name and origin key.
-        _ = context.Delete(entity.PrimaryKey);
+        context.Delete(entity.PrimaryKey);
       }
       else
       {
@@ -216,7 +216,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             {
               LogType(attribute, message);
               LogReport(entity, Id, attributeType, attribute, message);
-              _ = context.Delete(attribute.PrimaryKey);
+              context.Delete(attribute.PrimaryKey);
               result = true;
             }
             else if (attribute.Culture.LCID != CultureInfo.InvariantCulture.LCID
@@ -227,7 +227,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
               // The value is written under the invariant culture before the culture-specific
               // attribute is deleted. Reversing the order would lose the value.
               _ = entity.SetAttributeValue(attribute.Type, CultureInfo.InvariantCulture, attribute.Value);
-              _ = context.Delete(attribute.PrimaryKey);
+              context.Delete(attribute.PrimaryKey);
               result = true;
             }
         }
@@ -248,7 +248,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         // Connection items do not delete their endpoints.
         if (item.Kind != ItemKind.CXN)
           foreach (var otherItem in item.GetTargetItems().Concat(item.GetSourceItems()).Distinct())
-            _ = context.Delete(otherItem.PrimaryKey);
+            context.Delete(otherItem.PrimaryKey);
 
         var message = "item type not part of the method";
         var details = "Item kind: '" + item.Kind.ToString() + "'; Item name: '" +
@@ -271,7 +271,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         LogReport(item, Id, type, null, message, details);
         result = true;
         // Deleting comes after logging, which reads the item's name, shapes and connections.
-        _ = context.Delete(entity.PrimaryKey);
+        context.Delete(entity.PrimaryKey);
       }
       else
       {
@@ -287,7 +287,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
               {
                 LogType(attribute, message);
                 LogReport(item, Id, attributeType, attribute, message);
-                _ = context.Delete(attribute.PrimaryKey);
+                context.Delete(attribute.PrimaryKey);
                 result = true;
               }
               else if (attribute.Culture.LCID != CultureInfo.InvariantCulture.LCID
@@ -298,7 +298,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 // Copy first, then delete, for the same reason as for other entities: the value
                 // survives only in the invariant-culture attribute.
                 _ = entity.SetAttributeValue(attribute.Type, CultureInfo.InvariantCulture, attribute.Value);
-                _ = context.Delete(attribute.PrimaryKey);
+                context.Delete(attribute.PrimaryKey);
                 result = true;
               }
         }

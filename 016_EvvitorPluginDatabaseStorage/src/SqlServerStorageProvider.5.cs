@@ -114,11 +114,11 @@ namespace Evvitor.Plugin.DatabaseStorage
             {
                 if (searchArgs.ItemKindFilter.Any((ik) => ik != ItemKind.VersionContainer && ik != ItemKind.ElementContainer))
                 {
-                    throw new System.InvalidOperationException($"Sql Server Storage can not handle {nameof(SearchArgs)} with mixing container and other item kinds.");
+                    throw new System.InvalidOperationException($"Sql Server Storage can not handle {nameof(ISearchArgs)} with mixing container and other item kinds.");
                 }
             }
 
-            var tenant = this.GetTenant(storage.Configuration);
+            var tenant = GetTenant(storage.Configuration);
 
             // A null or blank compiled expression leaves only the "v.Value is not null" test in
             // the pattern condition.

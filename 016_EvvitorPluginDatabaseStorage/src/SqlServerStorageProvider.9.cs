@@ -48,7 +48,7 @@ namespace Evvitor.Plugin.DatabaseStorage
     /// Withdraws the users' special permissions and returns the key and type of each entity the
     /// procedure reports.
     /// </summary>
-    protected override IEnumerable<(Guid EntityKey, string EntityType)> WithdrawAllSpecialPermissionsForUsersInStorage(
+    protected override IEnumerable<(Guid, string)> WithdrawAllSpecialPermissionsForUsersInStorage(
       DbStorage dbStorage,
       IEnumerable<DbUser> users)
     {
@@ -316,6 +316,53 @@ namespace Evvitor.Plugin.DatabaseStorage
         string entityType = SqlServerStorageProvider.Get<string>(reader, "EntityType");
         return Tuple.Create<Guid, string>(key, entityType);
       }), WaitAndRetry.Common);
+    }
+
+    /// <summary>
+    /// Runs the find command that the FindArgsCommandBuilder builds for the request; the rows come
+    /// back in the order of the request.
+    /// </summary>
+    protected override IEnumerable<Tuple<Guid, string>> SearchInStorage(
+      DbStorage storage,
+      IFindArgs findArgs,
+      out IDictionary<Guid, string> additionalEntities,
+      out int totalCount)
+    {
+      string tenant = SqlServerStorageProvider.GetTenant(storage.Configuration);
+      FindArgsCommandBuilder.GetFindArgsSearchCommand(storage, tenant, findArgs, storage.SearchableAttributes, out DbEntity _, out bool searchNonContainer, out bool searchContainer, out string commandText);
+      using (SqlCommand command = this.CreateSearchCommand(commandText, tenant, findArgs.Hierarchy))
+        return this.ExecuteIFindArgsCommand(storage, findArgs, command, searchNonContainer, searchContainer, out long _, out additionalEntities, out totalCount, out bool _).ToList();
+    }
+
+    /// <summary>
+    /// Runs the view command that the ViewArgsCommandBuilder builds for the request.
+    /// </summary>
+    protected override IEnumerable<Tuple<Guid, string>> SearchInStorage(
+      DbStorage storage,
+      IViewArgs viewArgs,
+      out IDictionary<Guid, string> additionalEntities,
+      out int totalCount)
+    {
+      string tenant = SqlServerStorageProvider.GetTenant(storage.Configuration);
+      ViewArgsCommandBuilder.GetViewArgsSearchCommand(storage, tenant, viewArgs, storage.SearchableAttributes, out DbEntity _, out bool searchNonContainer, out bool searchContainer, out string commandText);
+      using (SqlCommand command = this.CreateSearchCommand(commandText, tenant, viewArgs.Hierarchy))
+        return this.ExecuteIViewArgsCommand(storage, viewArgs, command, searchNonContainer, searchContainer, out long _, out additionalEntities, out totalCount, out bool _).ToList();
+    }
+
+    /// <summary>
+    /// The command of a find or view text. The text embeds the tenant itself; its hierarchy join
+    /// reads the tenant, the hierarchy's name and its depth from parameters.
+    /// </summary>
+    public SqlCommand CreateSearchCommand(string commandText, string tenant, Hierarchy hierarchy)
+    {
+      SqlCommand command = new SqlCommand(commandText) { CommandType = CommandType.Text };
+      this.AddClassParameter<string>(command, "@tenant", tenant);
+      if (hierarchy != null)
+      {
+        this.AddClassParameter<string>(command, "@hierarchyName", hierarchy.Name);
+        this.AddStructParameter<int>(command, "@depth", hierarchy.Depth);
+      }
+      return command;
     }
 
     private IEnumerable<Tuple<Guid, string>> ExecuteIFindArgsCommand(

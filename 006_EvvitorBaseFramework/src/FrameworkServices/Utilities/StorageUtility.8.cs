@@ -265,11 +265,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				{
 					storage.GetEventLog()
 						.LogEvent(
-							trace: null,
+							eventSource: null,
 							eventType: System.Diagnostics.TraceEventType.Warning,
-							id: 0,
-							format: "No connection for {0} in method. (shape1={1}, shape2={2})",
-							args: new object[] { connectionType, shape.Type, connectedShape.Type });
+							eventId: 0,
+							messageTemplate: "No connection for {0} in method. (shape1={1}, shape2={2})",
+							propertyValues: new object[] { connectionType, shape.Type, connectedShape.Type });
 				}
 
 				// An existing connection item between biggerItem and this shape's item is reused.
@@ -405,7 +405,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			return newStorables;
 		}
 
-		private static bool ContainsFolder(IFolder parent, IFolder child, out IEntity[] intermediateFolders, bool reversesOrder, bool includesParent, bool includesChild)
+		private static bool ContainsFolder(IFolder parent, IFolder child, out IEntity[] intermediateFolders, bool reversesOrder = false, bool includesParent = false, bool includesChild = false)
 		{
 			intermediateFolders = null;
 
@@ -644,7 +644,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			return false;
 		}
 
-		private static void GetDependencies(IStorable storable, System.Collections.Generic.Dictionary<IPrimaryKey, IStorable> parentDependencies, System.Collections.Generic.Dictionary<IPrimaryKey, IStorable> resultCollector, System.Predicate<IStorable> filter)
+		private static void GetDependencies(this IStorable storable, System.Collections.Generic.Dictionary<IPrimaryKey, IStorable> parentDependencies, System.Collections.Generic.Dictionary<IPrimaryKey, IStorable> resultCollector, System.Predicate<IStorable> filter)
 		{
 			if (storable == null)
 			{

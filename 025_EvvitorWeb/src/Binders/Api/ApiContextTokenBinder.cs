@@ -75,7 +75,7 @@ namespace Evvitor.Web.Binders.Api
             return GetContextToken(actionContext, getValue);
         }
 
-        private ContextToken GetContextToken(HttpActionContext actionContext, Func<string, string> getValue)
+        protected ContextToken GetContextToken(HttpActionContext actionContext, Func<string, string> getValue)
         {
             var principal = HttpContext.Current.User as EvvitorPrincipal;
             if (principal == null)

@@ -103,7 +103,7 @@ namespace DorlaNia.Common.AmlSerialization {
 
         /// <summary>
         /// Returns an object representing the corresponding datatype for a given aml attribute value.<br />
-        /// E.g. returns a <see cref="DateTime"/> object for AttributeDataType.DateTime or a <see cref="string"/> object for AttributeDataType.CharacterString.
+        /// E.g. returns a <see cref="DateTime"/> object for AttributeDataType.Timestamp or a <see cref="string"/> object for AttributeDataType.MultiLineText.
         /// </summary>
         /// <param name="attributeType">The attribute type specifying the datatype of the <paramref name="attributeValue"/>.</param>
         /// <param name="attributeValue">The aml mime string representation of the value.</param>
@@ -204,7 +204,7 @@ namespace DorlaNia.Common.AmlSerialization {
                 case AttributeDataType.Timestamp:
                     return ((DateTime)attributeValue).ToString("HH:mm:ss.fff;MM/dd/yyyy", CultureInfo.InvariantCulture);
                 case AttributeDataType.Html:
-                    dataType = AttributeDataType.SingleLineText;
+                    dataType = AttributeDataType.MultiLineText;
                     // Rich text is reduced to plain text, and the out data type is switched so the
                     // caller writes a character string attribute.
                     return HtmlUtility.HtmlToPlainText(attributeValue.ToString());
@@ -390,7 +390,7 @@ namespace DorlaNia.Common.AmlSerialization {
         /// </summary>
         /// <param name="displayFlags">The display flags to convert.</param>
         /// <param name="asFFTextOccSymbolFlag">Used to convert the value for use as attribute of type <c>FFTextOccSymbolFlag</c>.
-        /// Mostly the aml strings are identical but at least <see cref="AttributeDisplayFlags.AttributeName"/> has an
+        /// Mostly the aml strings are identical but at least <see cref="AttributeDisplayFlags.TypeName"/> has an
         /// exceptional representation.</param>
         /// <returns>The corresponding aml symbol flag string.</returns>
         /// <remarks>From manual: "Please note, that it's suggested to leave ATTRNAME, ATTRNAME_AND_SYMBOL and SYMBOL set, even if
@@ -692,7 +692,7 @@ namespace DorlaNia.Common.AmlSerialization {
                     if ((displayFlags & DiagramDisplayFlags.ShowBackgroundPicture) == DiagramDisplayFlags.ShowBackgroundPicture) {
                         modelFlag |= AmlModelFlags.FillByLogo;
                     }
-                    if ((displayFlags & DiagramDisplayFlags.NoShadowSymbols) == DiagramDisplayFlags.NoShadowSymbols) {
+                    if ((displayFlags & DiagramDisplayFlags.HideAssignmentSymbols) == DiagramDisplayFlags.HideAssignmentSymbols) {
                         modelFlag |= AmlModelFlags.HSymbolOff;
                     }
                     // The result is written as lowercase hex with no padding, which is the form
@@ -710,9 +710,9 @@ namespace DorlaNia.Common.AmlSerialization {
         /// <returns>The corresponding aml lane orientation string.</returns>
         public static string FromLaneOrientation(LaneOrientation orientation) {
             switch (orientation) {
-                case LaneOrientation.ColumnLike:
-                    return "VERTICAL";
                 case LaneOrientation.RowLike:
+                    return "VERTICAL";
+                case LaneOrientation.ColumnLike:
                     return "HORIZONTAL";
             }
             return "HORIZONTAL";
@@ -1049,7 +1049,7 @@ namespace DorlaNia.Common.AmlSerialization {
         /// <param name="flagsComponent">The type of input component to convert from.</param>
         /// <returns>The corresponding <see cref="DiagramDisplayFlags"/> value.</returns>
         public static DiagramDisplayFlags ToDiagramDisplayFlags(string amlString, DiagramDisplayFlagsComponent flagsComponent) {
-            DiagramDisplayFlags flags = DiagramDisplayFlags.None;
+            DiagramDisplayFlags flags = (DiagramDisplayFlags)0;
             switch (flagsComponent) {
                 case DiagramDisplayFlagsComponent.AmlAttrHandling:
                     switch (amlString) {
@@ -1095,7 +1095,7 @@ namespace DorlaNia.Common.AmlSerialization {
                         flags |= DiagramDisplayFlags.ShowBackgroundPicture;
                     }
                     if ((modelFlag & (int)AmlModelFlags.HSymbolOff) == (int)AmlModelFlags.HSymbolOff) {
-                        flags |= DiagramDisplayFlags.NoShadowSymbols;
+                        flags |= DiagramDisplayFlags.HideAssignmentSymbols;
                     }
                     return flags;
             }
@@ -1111,9 +1111,9 @@ namespace DorlaNia.Common.AmlSerialization {
         public static LaneOrientation ToLaneOrientation(string amlOrientationString) {
             switch (amlOrientationString) {
                 case "VERTICAL":
-                    return LaneOrientation.ColumnLike;
-                case "HORIZONTAL":
                     return LaneOrientation.RowLike;
+                case "HORIZONTAL":
+                    return LaneOrientation.ColumnLike;
             }
             // Unknown input gives None here, while the export direction maps None to HORIZONTAL.
             return LaneOrientation.Floating;

@@ -472,12 +472,12 @@ namespace DorlaNia.Common.AmlSerialization
 				float offsetX = 0;
 				// Offsets are read only for the Symbol port. For every other port the offset stays
 				// (0, 0).
-				if ( resultAttributeDisplay.Port == AttributeDisplayPort.Symbol )
+				if ( resultAttributeDisplay.Port == AttributeDisplayPort.Free )
 				{
 					float.TryParse( subtreeReader.GetAttribute( "OffsetX" ), out offsetX );
 				}
 				float offsetY = 0;
-				if ( resultAttributeDisplay.Port == AttributeDisplayPort.Symbol )
+				if ( resultAttributeDisplay.Port == AttributeDisplayPort.Free )
 				{
 					float.TryParse( subtreeReader.GetAttribute( "OffsetY" ), out offsetY );
 				}
@@ -641,8 +641,8 @@ namespace DorlaNia.Common.AmlSerialization
 					resultBrush.Hatch = (HatchStyle)brushHatch;
 				}
 
-				Color color1 = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color" ) );
-				Color color2 = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color2" ) );
+				Color color1 = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color" ), false );
+				Color color2 = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color2" ), false );
 				BrushInfo.LinearGradient linearGradient;
 				BrushType? type = AmlUtility.ToBrushType( subtreeReader.GetAttribute( "BrushType" ), ref color1, ref color2, out linearGradient );
 				resultBrush.Color = color1;
@@ -953,7 +953,7 @@ namespace DorlaNia.Common.AmlSerialization
 					}
 
 				// mimic the character behaviour
-				resultAttributeDisplay.Port      = AttributeDisplayPort.Symbol;
+				resultAttributeDisplay.Port      = AttributeDisplayPort.Free;
 				resultAttributeDisplay.Alignment = AmlUtility.ToAttributeDisplayAlignment( subtreeReader.GetAttribute( "Alignment" ) );
 				resultAttributeDisplay.DisplayFlags = AmlUtility.ToAttributeDisplayFlags( subtreeReader.GetAttribute( "SymbolFlag" ) );
 				IPrimaryKey fontStylePk = GetElementIdMapping( subtreeReader.GetAttribute( "FontSS.IdRef" ) );
@@ -1038,7 +1038,7 @@ namespace DorlaNia.Common.AmlSerialization
 					resultFont.LogFont.Quality        = (byte)short.Parse( subtreeReader.GetAttribute( "Quality" ) );
 					resultFont.LogFont.PitchAndFamily = (byte)short.Parse( subtreeReader.GetAttribute( "PitchAndFamily" ) );
 					resultFont.LogFont.FaceName       = subtreeReader.GetAttribute( "FaceName" );
-					resultFont.Color                  = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color" ) );
+					resultFont.Color                  = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color" ), false );
 					fontStyle.SetCultureFont( culture, resultFont );
 				}
 				catch ( Exception exception )
@@ -1315,11 +1315,11 @@ namespace DorlaNia.Common.AmlSerialization
 					// orientations apply it to both axes through the utility.
 					switch ( resultLane.Orientation )
 					{
-						case LaneOrientation.RowLike:
+						case LaneOrientation.ColumnLike:
 							resultLane.Position = new PointF( startBorder, 0 );
 							break;
 
-						case LaneOrientation.ColumnLike:
+						case LaneOrientation.RowLike:
 							resultLane.Position = new PointF( 0, startBorder );
 							break;
 
@@ -1339,11 +1339,11 @@ namespace DorlaNia.Common.AmlSerialization
 					float width = endBorder - startBorder;
 					switch ( resultLane.Orientation )
 					{
-						case LaneOrientation.RowLike:
+						case LaneOrientation.ColumnLike:
 							resultLane.Size = new SizeF( width, 0 );
 							break;
 
-						case LaneOrientation.ColumnLike:
+						case LaneOrientation.RowLike:
 							resultLane.Size = new SizeF( 0, width );
 							break;
 
@@ -2004,7 +2004,7 @@ namespace DorlaNia.Common.AmlSerialization
 					resultPen.Width = penWidth;
 				}
 
-				resultPen.Color = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color" ) );
+				resultPen.Color = AmlUtility.ToColor( subtreeReader.GetAttribute( "Color" ), false );
 
 				return resultPen;
 			}
