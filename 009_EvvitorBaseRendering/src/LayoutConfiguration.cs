@@ -96,7 +96,7 @@ namespace Evvitor.Base.Rendering
                     // Managers and above with ExpandedDetailedLayoutFeature active get 64,
                     // whatever the attribute says. Everyone else gets the attribute value, or 8
                     // when it is missing or unparsable.
-                    if (token != null && token.Role >= Role.Manager && 
+                    if (token != null && token.Role >= Role.Approver && 
                         token.Context.ActivatedFeatures.Contains("ExpandedDetailedLayoutFeature"))
                     {
                         MaxObjectsInCoronaLane = 64;

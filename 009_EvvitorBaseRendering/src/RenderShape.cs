@@ -461,7 +461,7 @@ namespace Evvitor.Base.Rendering
         {
           // For invariant picture types only a ComparisonImageData provider gives the value
           // directly. Any other provider drops through to the normal display lookup.
-          if (attributeType.DataType == AttributeDataType.Picture)
+          if (attributeType.DataType == AttributeDataType.Image)
           {
             IAttributeValueProvider provider = (iconCreatedByShape?.GetAttribute(type, attributeType.IsInvariantCulture ? CultureInfo.InvariantCulture : culture) as Framework.FrameworkServices.Storage.ApplicationLayer.CalculatedAttribute)?.GetValueProvider();
             if (provider is ComparisonImageData)

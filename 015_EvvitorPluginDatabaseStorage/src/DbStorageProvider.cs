@@ -897,7 +897,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 && storage.IsInCache(item1.EntityKey)
                 && storage.IsInCache(item2.EntityKey))
             {
-                if (args.Direction.In(Method.Direction.Forward, Method.Direction.Both))
+                if (args.Direction.In(Method.Direction.Source, Method.Direction.Both))
                 {
                     entityKeys.UnionWith(storage.ItemRelations
                                                 .GetSources(item1.EntityKey, args.ConnectionTypes)
@@ -905,7 +905,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                                                    .Contains(item2.EntityKey)));
                 }
 
-                if (args.Direction.In(Method.Direction.Backward, Method.Direction.Both))
+                if (args.Direction.In(Method.Direction.Target, Method.Direction.Both))
                 {
                     entityKeys.UnionWith(storage.ItemRelations
                                                 .GetTargets(item1.EntityKey, args.ConnectionTypes)
@@ -1456,7 +1456,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             if (!storage.IsInCache(itemKey))
                 return false;
 
-            if (args.Direction.In(Method.Direction.Forward, Method.Direction.Both))
+            if (args.Direction.In(Method.Direction.Source, Method.Direction.Both))
             {
                 var sources = storage.ItemRelations.GetSources(itemKey, args.ConnectionTypes);
                 if (sources.Any(x => !storage.IsInCache(x)))
@@ -1472,7 +1472,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                     return true;
             }
 
-            if (args.Direction.In(Method.Direction.Backward, Method.Direction.Both))
+            if (args.Direction.In(Method.Direction.Target, Method.Direction.Both))
             {
                 var targets = storage.ItemRelations.GetTargets(itemKey, args.ConnectionTypes);
                 if (targets.Any(x => !storage.IsInCache(x)))
@@ -1506,7 +1506,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             if (!storage.IsInCache(itemKey))
                 return false;
 
-            if (args.Direction.In(Method.Direction.Forward, Method.Direction.Both))
+            if (args.Direction.In(Method.Direction.Source, Method.Direction.Both))
             {
                 var sources = storage.ItemRelations.GetSources(itemKey, args.ConnectionTypes);
                 if (sources.Any(x => !storage.IsInCache(x)))
@@ -1516,7 +1516,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                     return true;
             }
 
-            if (args.Direction.In(Method.Direction.Backward, Method.Direction.Both))
+            if (args.Direction.In(Method.Direction.Target, Method.Direction.Both))
             {
                 var targets = storage.ItemRelations.GetTargets(itemKey, args.ConnectionTypes);
                 if (targets.Any(x => !storage.IsInCache(x)))
@@ -1556,7 +1556,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             if (relatedShapeKeys.Any(x => !storage.IsInCache(x.ShapeKey))) // Not all shapes are in cache? Stop here!
                 return false;
 
-            if (args.Direction.In(Method.Direction.Forward, Method.Direction.Both))
+            if (args.Direction.In(Method.Direction.Source, Method.Direction.Both))
             {
                 var connectionKeys = relatedShapeKeys
                                      .SelectMany(s =>
@@ -1596,7 +1596,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 entityKeys.UnionWith(connectedKeys.Where(x => x.Item.HasValue).Select(x => x.Item.Value));
             }
 
-            if (args.Direction.In(Method.Direction.Backward, Method.Direction.Both))
+            if (args.Direction.In(Method.Direction.Target, Method.Direction.Both))
             {
                 var connectionKeys = relatedShapeKeys
                                      .SelectMany(s =>
@@ -1651,7 +1651,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             if (!storage.IsInCache(shapeKey))
                 return false;
 
-            if (args.Direction.In(Method.Direction.Forward, Method.Direction.Both))
+            if (args.Direction.In(Method.Direction.Source, Method.Direction.Both))
             {
                 var sources = storage.ShapeRelations.GetSources(shapeKey, args.EdgeTypes);
                 if (sources.Any(x => !storage.IsInCache(x)))
@@ -1661,7 +1661,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                     return true;
             }
 
-            if (args.Direction.In(Method.Direction.Backward, Method.Direction.Both))
+            if (args.Direction.In(Method.Direction.Target, Method.Direction.Both))
             {
                 var targets = storage.ShapeRelations.GetTargets(shapeKey, args.EdgeTypes);
                 if (targets.Any(x => !storage.IsInCache(x)))

@@ -358,10 +358,10 @@ namespace Evvitor.Plugin.DatabaseStorage
             string pairs;
             switch (args.Direction)
             {
-                case Direction.Forward:
+                case Direction.Source:
                     pairs = towards;
                     break;
-                case Direction.Backward:
+                case Direction.Target:
                     pairs = away;
                     break;
                 default:

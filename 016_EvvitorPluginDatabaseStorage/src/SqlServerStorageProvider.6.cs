@@ -43,7 +43,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 {
                     // Outgoing: the relations run from the found item (i1) to the connection item
                     // (i2), then from i2 to the given item (i3).
-                    case Method.Direction.Outgoing:
+                    case Method.Direction.Source:
                         cmd.CommandText = $@"
                             select {(args.Limit <= 0 ? "" : "top " + args.Limit.ToString())}
                                 i1.EntityKey as ConnectedKey,
@@ -57,7 +57,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                         break;
                     // Incoming: the relations run from the given item (i1) to the connection item
                     // (i2), then from i2 to the found item (i3).
-                    case Method.Direction.Incomming:
+                    case Method.Direction.Target:
                         cmd.CommandText = $@"
                             select {(args.Limit <= 0 ? "" : "top " + args.Limit.ToString())}
                                 i3.EntityKey as ConnectedKey,
@@ -143,7 +143,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 // returned once.
                 switch (args.Direction)
                 {
-                    case Method.Direction.Outgoing:
+                    case Method.Direction.Source:
                         cmd.CommandText =
                             $@"
                             select
@@ -153,7 +153,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                 inner join evvitor.ItemRelation rl1 with (NOLOCK) on i1.Tenant=@tenant and i1.EntityType = 'IItem' and rl1.Tenant=@tenant and i1.EntityKey=rl1.TargetKey and rl1.SourceKey=@{nameof(item1)}Key {(args.ConnectionTypes.IsEmpty() ? "" : $"and i1.Type in ({connectionTypes})")}
                                 inner join evvitor.ItemRelation rl2 with (NOLOCK) on i1.Tenant=@tenant and rl2.Tenant=@tenant and i1.EntityKey=rl2.SourceKey and rl2.TargetKey=@{nameof(item2)}Key";
                         break;
-                    case Method.Direction.Incomming:
+                    case Method.Direction.Target:
                         cmd.CommandText =
                             $@"
                             select
@@ -236,7 +236,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 // Outgoing chain: the found item's shape (s3) is the source of a relation to the
                 // edge shape (s2), and s2 is the source of a relation to the given item's shape
                 // (s1).
-                if (args.Direction != Method.Direction.Incomming)
+                if (args.Direction != Method.Direction.Target)
                     outgoing =
                         $@"
                         select
@@ -265,7 +265,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 var incoming = string.Empty;
                 // Incoming chain: the given item's shape (s1) -> edge shape (s2) -> found item's
                 // shape (s3).
-                if (args.Direction != Method.Direction.Outgoing)
+                if (args.Direction != Method.Direction.Source)
                     incoming =
                         $@"
                         select

@@ -2026,10 +2026,10 @@ namespace Evvitor.Plugin.XlsSerialization
 						.GetOrAdd(attributeCulture, _ => new List<string>()).Add(string.Format(@"{0}", finalAttributeValue));
 				}
 				// if finalAttributeValue differs to Attribute value from previous version we update this attribute
-				else if (!(attrib.Value?.Equals(finalAttributeValue) ?? false) && attrib.GetAttributeDataType() != AttributeDataType.Xhtml &&
-					attrib.GetAttributeDataType() != AttributeDataType.DateTime
-					|| (attrib.GetAttributeDataType() == AttributeDataType.Xhtml && !StorageUtility.ToXhtml(attrib.Value).Equals(finalAttributeValue))
-					|| (attrib.GetAttributeDataType() == AttributeDataType.DateTime && !((DateTime) attrib.Value).ToShortDateString().Equals(DateTime.Parse(finalAttributeValue.ToString()).ToShortDateString())))
+				else if (!(attrib.Value?.Equals(finalAttributeValue) ?? false) && attrib.GetAttributeDataType() != AttributeDataType.Html &&
+					attrib.GetAttributeDataType() != AttributeDataType.Timestamp
+					|| (attrib.GetAttributeDataType() == AttributeDataType.Html && !StorageUtility.ToXhtml(attrib.Value).Equals(finalAttributeValue))
+					|| (attrib.GetAttributeDataType() == AttributeDataType.Timestamp && !((DateTime) attrib.Value).ToShortDateString().Equals(DateTime.Parse(finalAttributeValue.ToString()).ToShortDateString())))
 				{
 					current = GetNewVersion(releaseBehaviour, current, newVersionItems);
 					attrib = current.GetAttribute(importColumnInfo.AttributeType, attributeCulture) ?? Storage.CreateTransientAttribute(current, importColumnInfo.AttributeType, attributeCulture);

@@ -265,9 +265,14 @@ namespace Evvitor.Base.Framework.Method
 		StringCollection = 50,
 
 		/// <summary>
+		/// Represents an <see cref="IAttributeType"/> data type that is A globally unique identifier.
+		/// </summary>
+		Guid = 51,
+
+		/// <summary>
 		/// Marks the end of the data types above.
 		/// </summary>
-		_End = 51,
+		_End = 52,
 
 		/// <summary>
 		/// Represents an <see cref="IAttributeType"/> data type that is related.

@@ -274,11 +274,11 @@ namespace Evvitor.Plugin.Document.Scapi
             {
                 switch (attributeType.DataType)
                 {
-                    case AttributeDataType.Bool:
-                    case AttributeDataType.String:
-                    case AttributeDataType.DateTime:
+                    case AttributeDataType.Boolean:
+                    case AttributeDataType.SingleLineText:
+                    case AttributeDataType.Timestamp:
                     case AttributeDataType.Float:
-                    case AttributeDataType.Int:
+                    case AttributeDataType.Integer:
                     case AttributeDataType.Guid:
                         return __attribute_ext(new object[] { relatedEntity, attributeType.Name });
                     default:

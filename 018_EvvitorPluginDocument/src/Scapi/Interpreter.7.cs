@@ -187,8 +187,8 @@ namespace Evvitor.Plugin.Document.Scapi
                 {
                     if ((StorageUtility.GetRelations(shape, entity, (relation =>
                     {
-                        if ((relation.RelationType & RelationTypes.ToSuccessor) == RelationTypes.ToSuccessor ||
-                            (relation.RelationType & RelationTypes.ToPredecessor) == RelationTypes.ToPredecessor)
+                        if ((relation.RelationType & RelationTypes.Successor) == RelationTypes.Successor ||
+                            (relation.RelationType & RelationTypes.Predecessor) == RelationTypes.Predecessor)
                         {
                             if (relation.IntermediateEntities != null && relation.IntermediateEntities.Length == 1)
                             {

@@ -222,7 +222,7 @@ namespace Evvitor.Web.Plugin.Base.Services
 
             // A collection is removed only while none of its tenants is marked as created.
             if (!TryGetStorageCollection(storageCollection, out IStorage storage) ||
-                StorageFindEntitiesUtility.FindEntities<IItem>(storage, null, new[] { "OTX_STORAGE" }, null, null, null, null, PermissionType.Read)
+                StorageFindEntitiesUtility.FindEntities<IItem>(storage, null, new[] { "OTX_STORAGE" }, null, null, null, null, PermissionType.ShowElement)
                                           .Any(t => t.GetAttributeValue<bool>("ATX_STORAGE_CREATED")))
                 return false;
 

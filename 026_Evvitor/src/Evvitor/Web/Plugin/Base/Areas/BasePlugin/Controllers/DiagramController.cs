@@ -89,7 +89,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
 				using (var reader = new StreamReader(outputStream))
 				{
-					return GetSVGImage(!CommonUtility.In<Role>(selection.Token.Role, Role.Guest, Role.Unknown), reader.ReadToEnd(), canvas.ContentType, CultureInfo.CurrentUICulture, diagram, selection.Token);
+					return GetSVGImage(!CommonUtility.In<Role>(selection.Token.Role, Role.Access, Role.Unknown), reader.ReadToEnd(), canvas.ContentType, CultureInfo.CurrentUICulture, diagram, selection.Token);
 				}
 			}
 		}

@@ -210,7 +210,7 @@ public partial class RestController : Controller
     public JsonNetResult Permissions_Facets(IContext validatedContext, string facetName, string selectedOriginKey)
     {
         // Same gate as the other permission tabs.
-        if (!(HttpContext.User is EvvitorPrincipal principal) || !principal.User!.IsInRole(Role.PERMISSIONS_EDITOR_ACCESS))
+        if (!(HttpContext.User is EvvitorPrincipal principal) || !principal.User!.IsInRole(Role.Administrator))
         {
             // Not authorized
             Response.StatusCode = 403;
