@@ -153,7 +153,7 @@ namespace Evvitor.Web.Binders
                 selectionKey: getValue?.Invoke("selectionKey"),
                 variantKey: getValue?.Invoke("variantKey"),
                 versionKey: getValue?.Invoke("versionKey"),
-                selectionKeys: getCollectionValue?.Invoke("selectionKeys"),
+                secondaryKeys: getCollectionValue?.Invoke("selectionKeys"),
                 routeData: getRouteInformation?.Invoke("routeData"));
 
             // The data source decides the final selection and may return something other than what

@@ -121,7 +121,7 @@ namespace Evvitor.Web.Controllers
                 {
                     // Each collection entry reports tenant "_admin", and its URL is built from the
                     // route values with the collection id.
-                    return Json(new { currentStorageCollection = "_sysadmin", tenant = "_admin", dataUrl = new UriBuilder(Request.Url) { Path = LayoutHelpers.Url(ControllerContext, "~/{storagecollection}/{tenant}/{data}/{lcid}") }.ToString(), storageCollections = StorageCollectionMetaData.Get(validatedContext).Select(c => new { id = c.Id, tenant = "_admin", name = c.Name, displayName = c.GetDisplayName(), description = c.GetDescription(), url = new UriBuilder(Request.Url) { Path = LayoutHelpers.Url(ControllerContext, new { id = c.Id }) }.ToString() }) }, JsonRequestBehavior.AllowGet);
+                    return Json(new { currentStorageCollection = "_sysadmin", tenant = "_admin", dataUrl = new UriBuilder(Request.Url) { Path = LayoutHelpers.Url(ControllerContext, "~/{storagecollection}/{tenant}/{data}/{lcid}") }.ToString(), storageCollections = StorageCollectionMetaData.Get(validatedContext).Select(c => new { id = c.Id, tenant = "_admin", name = c.Name, displayName = c.GetDisplayName(System.Globalization.CultureInfo.CurrentUICulture), description = c.GetDescription(System.Globalization.CultureInfo.CurrentUICulture), url = new UriBuilder(Request.Url) { Path = LayoutHelpers.Url(ControllerContext, new { id = c.Id }) }.ToString() }) }, JsonRequestBehavior.AllowGet);
                 }
 
                 // Each tenant URL replaces the collection and tenant placeholders with the actual

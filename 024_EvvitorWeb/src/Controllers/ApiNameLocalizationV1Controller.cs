@@ -25,7 +25,7 @@ namespace Evvitor.Web.Controllers
         /// Only invariant strings whose keys end with "." plus API_NAME are treated as API names;
         /// the suffix is cut off to get the property key.
         /// </summary>
-        private static string _apiNameSuffix = $".{CultureVariant.API_NAME}";
+        private static string _apiNameSuffix = $".{CultureVariant.ApiName}";
 
         private static ApiNameLocalization.Localization GetLocalization(IContext context, string key, CultureInfo culture)
         {

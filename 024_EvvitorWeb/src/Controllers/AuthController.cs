@@ -35,7 +35,7 @@ namespace Evvitor.Web.Controllers
             if (context == null) return HttpNotFound();
 
             var tuple = AuthenticationHelper
-                .GetConfiguredAuthProviders(context, thatAreDisplayedInLoginPage: true)
+                .GetConfiguredAuthProviders(context, onlyEnabled: false, onlyVisible: true)
                 .FirstOrDefault(tuple => tuple.AuthenticationService.GetId(context, tuple.ConfigItem) == id);
             var configItem = tuple?.ConfigItem;
             // An id that matches no displayed provider, including a null id, leads to the fallback
@@ -76,7 +76,7 @@ namespace Evvitor.Web.Controllers
             ActionResult DefaultResult() => File(Resources.LoginDefaultIcon, "image/png");
 
             var tuple = AuthenticationHelper
-                .GetConfiguredAuthProviders(context, thatAreDisplayedInLoginPage: true)
+                .GetConfiguredAuthProviders(context, onlyEnabled: false, onlyVisible: true)
                 .FirstOrDefault(tuple => tuple.AuthenticationService.GetId(context, tuple.ConfigItem) == id);
             var configItem = tuple?.ConfigItem;
             var authenticationService = tuple?.AuthenticationService ?? AuthConfig.GetFallbackAuthenticationService();
@@ -113,7 +113,7 @@ namespace Evvitor.Web.Controllers
             if (context == null) return HttpNotFound();
 
             var configAsList = AuthenticationHelper
-                .GetConfiguredAuthProviders(context, thatAreDisplayedInLoginPage: true, granted: true)
+                .GetConfiguredAuthProviders(context, onlyEnabled: true, onlyVisible: true)
                 .ToList();
             // When exactly one granted provider is shown and the session is not flagged as having
             // an inactive role, the picker is skipped and that provider's flow starts directly. A
@@ -165,7 +165,7 @@ namespace Evvitor.Web.Controllers
 
             var configAsList = IsUnauthorized
                 ? Enumerable.Empty<AuthProviderData>()
-                : AuthenticationHelper.GetConfiguredAuthProviders(context, thatAreDisplayedInLoginPage: true, granted: true);
+                : AuthenticationHelper.GetConfiguredAuthProviders(context, onlyEnabled: true, onlyVisible: true);
             // Applies only when the feature is active and the context is a storage context whose
             // validity has expired. This expiry remark takes precedence over the provider's
             // configured failure remark.
@@ -197,7 +197,7 @@ namespace Evvitor.Web.Controllers
             if (context == null) return HttpNotFound();
 
             var tuple = AuthenticationHelper
-                .GetConfiguredAuthProviders(context, thatAreDisplayedInLoginPage: true)
+                .GetConfiguredAuthProviders(context, onlyEnabled: false, onlyVisible: true)
                 .FirstOrDefault(tuple => tuple.AuthenticationService.GetId(context, tuple.ConfigItem) == id);
 
             var entityID = tuple?.ConfigItem?.GetAttributeValue<string>("ATX_SAML_SP_ENTITY_ID");

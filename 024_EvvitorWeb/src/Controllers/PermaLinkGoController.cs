@@ -26,11 +26,11 @@ namespace Evvitor.Web.Controllers {
                     return this.Redirect(linkObj.GetExpandedLinkUrlString(baseUrl, currentStorageCollection, currentTenant, user, context, queryStrings));
                 }
                 else {
-                    return this.ControllerContext.RedirectToError("UnknownPermaLinkTarget");
+                    return this.ControllerContext.RedirectToError("UnknownPermaLinkTarget", null, null);
                 }
             }
             else {
-                return this.ControllerContext.RedirectToError("UnknownPermaLinkId");
+                return this.ControllerContext.RedirectToError("UnknownPermaLinkId", null, null);
             }
         }
     }

@@ -85,7 +85,7 @@ namespace Evvitor.Web.Controllers
 				return BadRequest($"No full view available for facet type {facetType.ApiName}.");
 
 			var token = ContextToken.CreateContextToken(facet, context, Role.Editor, null, fullView);
-			token = ContextToken.CreateContextTokenWithExtendedFilters(token, RuleSetHelper.GetPrimaryMappedEntityType(elementType, context));
+			token = ContextToken.CreateContextTokenWithExtendedFilters(token, RuleSetHelper.GetPrimaryMappedEntityType(elementType, context)?.Key);
 
 			SetCulture(token, lcid);
 

@@ -91,7 +91,7 @@ namespace Evvitor.Web.Controllers
             storage.PrimaryEntity.SetAttributeValue("AT_DESC", _ => model.Description);
             var selection = token.FacetView.DataSource.GetSelection(token, storage);
 
-            var result = new CreateStorageAction().Execute(selection);
+            var result = new CreateStorageAction().Execute(selection, null);
             if (result.Type.In(OperationResultType.Error, OperationResultType.Failure))
             {
                 return DeleteStorageAndReturnActionResult(context, storage, BadRequest($"Unable to create storage. ({result.Message})"));

@@ -428,11 +428,11 @@ namespace System.Web
     /// <param name="name">The name.</param>
     /// <param name="url">The URL.</param>
     /// <param name="defaults">The defaults.</param>
-    /// <param name="namespaces">The namespaces.</param>
+    /// <param name="controllerNamespaces">The namespaces.</param>
     /// <returns>The registered route.</returns>
-    public static Route MapApplicationRoute(this AreaRegistrationContext context, string name, string url, object defaults, params string[] namespaces)
+    public static Route MapApplicationRoute(this AreaRegistrationContext context, string name, string url, object defaults, params string[] controllerNamespaces)
     {
-      var route = context.MapRoute(name, url, defaults, namespaces);
+      var route = context.MapRoute(name, url, defaults, controllerNamespaces);
       route.RouteHandler = new Evvitor.Web.Interfaces.Routing.LocalizedRouteHandler();
       route.DataTokens["UseNamespaceFallback"] = false;
       route.DataTokens["RouteName"] = name;

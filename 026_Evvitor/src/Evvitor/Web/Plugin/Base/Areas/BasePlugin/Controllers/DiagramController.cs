@@ -70,9 +70,9 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 					render = string.IsNullOrWhiteSpace(renderMode) ? null : renderMode,
 					token = selection.Token,
 					usePrepare = false,
-					saveImage = WebApplication.Current?.SaveImage,
-					properties = WebApplication.Current?.Properties,
-					eventLog = WebApplication.Current?.EventLog
+					saveImage = WebApplication.Current.SaveImage,
+					properties = WebApplication.Current.Properties,
+					eventLog = WebApplication.Current.EventLog
 				},
 				selection.Token.Context.Method,
 				out var _))
@@ -89,7 +89,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
 				using (var reader = new StreamReader(outputStream))
 				{
-					return GetSVGImage(!CommonUtility.In<Role>(selection.Token.Role, Role.Guest, Role.Unknown), reader.ReadToEnd(), canvas.ContentType, CultureInfo.CurrentUICulture, diagram, selection.Token);
+					// Only a request of an unknown role (no user) is not public.
+					return GetSVGImage(selection.Token.Role != Role.Unknown, reader.ReadToEnd(), canvas.ContentType, CultureInfo.CurrentUICulture, diagram, selection.Token);
 				}
 			}
 		}
