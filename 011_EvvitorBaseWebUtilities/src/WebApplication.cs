@@ -460,7 +460,7 @@ namespace Evvitor.Base.WebUtilities
         options["TailoringAttributeType"] = Current.Properties.GetProperty("TailoringAttributeName", "AT_STATE_1");
         options["TailoringAttributeValue"] = Current.Properties.GetProperty("TailoringAttributeValue", "AVT_IN_PROC");
         options["InactiveColor"] = Current.Properties.InactiveColor;
-        options["TailorIfModelIsEmpty"] = Current.Properties.GetPropertyBoolean("TailorIfModelIsEmpty", defaultValue: true);
+        options["TailorIfModelIsEmpty"] = Current.Properties.GetPropertyBoolean("TailorIfModelIsEmpty", fallback: true);
       }
 
       // A diagram counts as selected only when it is non-null and its origin key passes

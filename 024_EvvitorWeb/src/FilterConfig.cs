@@ -56,8 +56,8 @@ namespace Evvitor.Web
 
             // The two route role filters always come last in the numbered sequence: first the
             // export folder, then the editor area.
-            filters.Add(new RouteRoleAuthorizeAttribute(Base.WebUtilities.WebApplication.ExportSubFolderName, skipOptions: false) { Order = order++ });
-            filters.Add(new RouteRoleAuthorizeAttribute("editor", skipOptions: false) { Order = order++ });
+            filters.Add(new RouteRoleAuthorizeAttribute(Base.WebUtilities.WebApplication.ExportSubFolderName) { Order = order++ });
+            filters.Add(new RouteRoleAuthorizeAttribute("editor") { Order = order++ });
         }
     }
 }

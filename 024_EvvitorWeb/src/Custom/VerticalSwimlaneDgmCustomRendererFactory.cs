@@ -26,7 +26,7 @@ namespace Evvitor.Web.Custom
                 true,
                 options,
                 !(diagramContainsLaneRelevantInformation),
-                WebApplication.Current.Properties.GetPropertyBoolean("UseLaneDetection", defaultValue: false));
+                WebApplication.Current.Properties.GetPropertyBoolean("UseLaneDetection", fallback: false));
         }
     }
 }

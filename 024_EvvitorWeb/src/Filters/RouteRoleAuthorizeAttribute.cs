@@ -88,7 +88,7 @@ namespace Evvitor.Web.Filters
         {
             // Not written to the event log. The filter result is set only when TrySetError
             // succeeds.
-            if (ControllerUtility.TrySetError(OperationResultUtility.AppendFormat(new OperationResult(OperationResultType.Authorization), "The request was not authorized!"), filterContext, out var result, isUnauthenticated: filterContext.HttpContext.User is EvvitorPrincipal, logToEventLog: false))
+            if (ControllerUtility.TrySetError(OperationResultUtility.AppendFormat(new OperationResult(OperationResultType.Authorization), "The request was not authorized!"), filterContext, out var result, isAuthenticated: filterContext.HttpContext.User is EvvitorPrincipal, isAuthorized: false))
             {
                 filterContext.Result = result;
             }

@@ -65,7 +65,7 @@ namespace Evvitor.Web.Filters
         /// <param name="filterContext">The filter context.</param>
         protected override void HandleUnauthorizedRequest(AuthorizationContext filterContext)
         {
-            if(ControllerUtility.TrySetError(OperationResultUtility.AppendFormat(new OperationResult(OperationResultType.Authorization), "The request was not authorized"),filterContext,out var result, isUnauthenticated: filterContext.HttpContext.User is EvvitorPrincipal, logToEventLog: false))
+            if(ControllerUtility.TrySetError(OperationResultUtility.AppendFormat(new OperationResult(OperationResultType.Authorization), "The request was not authorized"),filterContext,out var result, isAuthenticated: filterContext.HttpContext.User is EvvitorPrincipal, isAuthorized: false))
             {
                 filterContext.Result = result;
 

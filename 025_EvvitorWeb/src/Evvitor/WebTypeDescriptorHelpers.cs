@@ -119,6 +119,31 @@ namespace Evvitor
             return buffer.ToString();
         }
 
+        /// <summary>
+        /// Writes the model as an object of its described properties; each value goes through the
+        /// settings of the token (one kept per token), so the converters see the token's role and
+        /// view. Null values are left out, as the settings leave them out.
+        /// </summary>
+        private static void SerializeToJson(PropertyDescriptorCollection descriptors, object model, Role role, ContextToken token, JsonWriter writer)
+        {
+            var serializer = JsonSerializer.Create(CustomJsonSerializerSettings.ForContextToken(token));
+
+            writer.WriteStartObject();
+            foreach (PropertyDescriptor descriptor in descriptors)
+            {
+                var value = descriptor.GetValue(model);
+                if (value == null)
+                {
+                    continue;
+                }
+
+                writer.WritePropertyName(descriptor.Name);
+                serializer.Serialize(writer, value);
+            }
+
+            writer.WriteEndObject();
+        }
+
         private static ContentResult CreateContentResult(string content)
         {
             return new ContentResult() { Content = content, ContentType = "application/json" };

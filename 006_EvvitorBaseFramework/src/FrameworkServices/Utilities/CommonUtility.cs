@@ -398,7 +398,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         /// <summary>
         /// The items of a non-generic collection as a typed sequence.
         /// </summary>
-        public static IEnumerable<T> AsEnumerable<T>(IEnumerable items)
+        public static IEnumerable<T> AsEnumerable<T>(this IEnumerable items)
         {
             return items == null ? Enumerable.Empty<T>() : items.Cast<T>();
         }

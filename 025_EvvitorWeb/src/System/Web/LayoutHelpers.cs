@@ -315,8 +315,9 @@ namespace System.Web
     /// <param name="url">The URL.</param>
     /// <param name="defaults">The defaults.</param>
     /// <param name="withSessionState">if set to <c>true</c> [with session state].</param>
+    /// <param name="logStatistics">Marks the route (data token "LogStatistics") for request statistics.</param>
     /// <returns>Route.</returns>
-    public static Route MapApplicationHttpRoute<TApiController>(this RouteCollection routes, string url, object defaults = null, bool withSessionState = false) where TApiController : IHttpController
+    public static Route MapApplicationHttpRoute<TApiController>(this RouteCollection routes, string url, object defaults = null, bool withSessionState = false, bool logStatistics = false) where TApiController : IHttpController
     {
       string controllerName = typeof(TApiController).Name.Replace("Controller", string.Empty);
       string routeName = "API_" + controllerName + "_" + Evvitor.Base.Framework.FrameworkServices.Utilities.CommonUtility.GetMD5Hash(url);
@@ -333,6 +334,7 @@ namespace System.Web
                                            typeof(TApiController).Namespace
                                          };
       route.DataTokens["ControllerType"] = typeof(TApiController);
+      route.DataTokens["LogStatistics"] = logStatistics;
 
       if (route.Defaults == null)
       {
