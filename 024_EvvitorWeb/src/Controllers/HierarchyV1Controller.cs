@@ -102,10 +102,10 @@ namespace Evvitor.Web.Controllers
             for (var temp = actual; temp.IsNotEmpty(); temp = next)
             {
                 next = new Dictionary<IPrimaryKey, BasicHierarchyNode>();
-                foreach (var (key, api) in temp.ToList())
+                foreach (var entry in temp.ToList())
                 {
-                    var storageKey = key;
-                    var apiModel = api;
+                    var storageKey = entry.Key;
+                    var apiModel = entry.Value;
                     var values = children.GetValue(storageKey);
                     if (values.IsEmpty())
                     {

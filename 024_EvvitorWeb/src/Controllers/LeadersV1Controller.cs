@@ -72,7 +72,7 @@ namespace Evvitor.Web.Controllers
 			// empty collection.
 			if (employees.IsEmpty())
 			{
-				LoggingUtility.LogInformation(SystemEventLog.Instance, 0, "LeadersV1Controller.GetEmployees. Correlation id: " + correlationId + ": No employees found for " + email);
+				LoggingUtility.LogInformation(global::Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog, 0, "LeadersV1Controller.GetEmployees. Correlation id: " + correlationId + ": No employees found for " + email);
 			}
 
 			var elementSettings = new ElementSettings()
@@ -165,7 +165,7 @@ namespace Evvitor.Web.Controllers
 			// ATTRIBUTE_TYPE_ID order is used.
 			if (users.Count() > 1)
 			{
-				LoggingUtility.LogWarning(SystemEventLog.Instance, 0, "Multiple users found. Using first user.");
+				LoggingUtility.LogWarning(global::Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog, 0, "Multiple users found. Using first user.");
 			}
 
 			// The leader attribute holds keys wrapped in "||", so Contains on "||key||" matches

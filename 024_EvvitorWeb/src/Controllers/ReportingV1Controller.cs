@@ -247,7 +247,7 @@ namespace Evvitor.Web.Controllers
                     imageFileHandlingEnum = ImageFileHandling.Embedded;
                     break;
                 case "imagecache" :
-                    imageFileHandlingEnum = ImageFileHandling.ImageCache;
+                    imageFileHandlingEnum = ImageFileHandling.Imagecache;
                     break;
                 default:
                     imageFileHandlingEnum = ImageFileHandling.Default;
