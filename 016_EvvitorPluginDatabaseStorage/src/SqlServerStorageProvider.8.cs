@@ -17,8 +17,8 @@ using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlClient;
 using Evvitor.Plugin.DatabaseStorage.StorableTypes;
 using Evvitor.Plugin.DatabaseStorage.SupportingTypes;
 using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators;
-using Entity = Evvitor.Base.Framework.Entity;
 using Task = System.Threading.Tasks.Task;
+using static Evvitor.Base.Framework.FrameworkServices.ExternalServices;
 
 namespace Evvitor.Plugin.DatabaseStorage
 {

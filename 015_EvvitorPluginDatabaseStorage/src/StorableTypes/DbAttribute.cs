@@ -3,6 +3,7 @@ using System.Globalization;
 
 using Evvitor.Base.Framework;
 using Evvitor.Plugin.DatabaseStorage.SupportingTypes;
+using FrameworkServices = Evvitor.Base.Framework.FrameworkServices;
 
 namespace Evvitor.Plugin.DatabaseStorage.StorableTypes
 {
@@ -154,7 +155,7 @@ namespace Evvitor.Plugin.DatabaseStorage.StorableTypes
 
         #region Nested type: Key
 
-        private class Key : DbPrimaryKey<Key>
+        private class Key : DbPrimaryKey<Key>, IPrimaryKey
         {
             private readonly string _keyString;
             private readonly DbStorage _storage;
