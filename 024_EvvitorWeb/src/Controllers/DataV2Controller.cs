@@ -214,7 +214,7 @@ namespace Evvitor.Web.Controllers
 
             // parent: default asks for root proxies. The filter, order and paging computed above
             // are all applied by the data source.
-            var proxies = token.FacetView.DataSource.GetRootProxies(token, parent: default, paging, orderBy, viewFilter);
+            var proxies = token.FacetView.DataSource.GetRootProxies(token, proxy: default, paging, orderBy, viewFilter);
 
             var elements = LinqUtility.CheckNull(proxies)
                 .Select(p => Element.FromProxy(token, p, settings));

@@ -116,9 +116,9 @@ namespace Evvitor.Web.Controllers
                     // children.
                     var childNodes = values.ToDictionary(x => x.Key, x => new BasicHierarchyNode() { Key = storageToApi[x.Key] });
                     apiModel.Children = childNodes.Values;
-                    foreach (var (nodeKey, node) in childNodes)
+                    foreach (var childNode in childNodes)
                     {
-                        next[nodeKey] = node;
+                        next[childNode.Key] = childNode.Value;
                     }
                 }
             }

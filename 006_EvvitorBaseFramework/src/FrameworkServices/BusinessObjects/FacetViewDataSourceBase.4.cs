@@ -387,7 +387,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         /// <param name="token">The token.</param>
         /// <param name="proxy">The proxy to show children.</param>
         /// <returns>The children.</returns>
-        public IEnumerable<ProxyBase> GetProxies(ContextToken token, ProxyBase proxy)
+        public IEnumerable<ProxyBase> GetProxies(ContextToken token, ProxyBase proxy = null)
         {
             // Distinct removes repeated proxies that several relations can yield; the
             // null-conditional passes a null result on to Select unchanged.
@@ -473,7 +473,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         /// <param name="proxy">The result proxy.</param>
         /// <param name="paging">The current paging of the proxies.</param>
         /// <returns>The sorted and paged proxies of the root level of the data source.</returns>
-        public virtual IEnumerable<ProxyBase> GetRootProxies(ContextToken token, ProxyBase proxy, Paging paging)
+        public virtual IEnumerable<ProxyBase> GetRootProxies(ContextToken token, ProxyBase proxy = null, Paging paging = null)
         {
             return GetProxies(token, null, paging);
         }

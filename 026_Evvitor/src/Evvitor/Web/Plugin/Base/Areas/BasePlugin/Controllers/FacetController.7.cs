@@ -38,7 +38,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 			// Explicit sorting wins over the view's stored OrderBy only when it has at least one
 			// entry; an empty list falls back to the view. Keys compare case-insensitively, and a
 			// duplicate attribute key makes ToDictionary throw.
-			IDictionary<string, object> srt = (LinqUtility.IsNotEmpty(sorting) ? sorting : selection.FacetView.OrderBy).ToDictionary<OrderByAttribute, string, object>(x => x.AttributeKey, x => new { Value = x.IsDesc ? OrderState.Desc : OrderState.Asc, Priority = 1 }, StringComparer.OrdinalIgnoreCase);
+			IDictionary<string, object> srt = (LinqUtility.IsNotEmpty(sorting) ? sorting : selection.FacetView.OrderBy).ToDictionary<OrderByAttribute, string, object>(x => x.AttributeType, x => new { Value = !x.Ascending ? OrderState.Desc : OrderState.Asc, Priority = 1 }, StringComparer.OrdinalIgnoreCase);
 
 			int columnIndex = 0;
 

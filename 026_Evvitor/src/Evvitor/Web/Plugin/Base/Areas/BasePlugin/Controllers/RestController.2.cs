@@ -34,7 +34,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                         .OfType<RelatedContextBase>()
                     select new
                     {
-                        relatedContextProperty.ApiName,
+                        ApiName = relatedContextProperty.GetApiName(token.Context.Storage),
                         RelatedContext = relatedContextProperty
                     }
                     into wrapper
@@ -79,6 +79,25 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     ? relatedFacetView.GetApiName(token.Context.Storage)
                     : null,
             };
+        }
+
+        /// <summary>
+        /// The items of one related context of the proxy; they carry their attributes only when
+        /// the request expands related items, as the related items of the element resources do.
+        /// </summary>
+        private static IEnumerable<ProxyBaseJsonAdapter> GetRelatedContextItems(RestParameters parameters, RelatedContextBase relatedContext, ProxyBase proxy)
+        {
+            var settings = new ProxyBaseJsonAdapter.Settings
+            {
+                CurrentResourceType = ProxyBaseJsonAdapter.Settings.ResourceType.Related,
+                ExpandRelated = parameters.ExpandRelated,
+                Select = parameters.Select,
+                IncludeAttributes = parameters.ExpandRelated != null
+            };
+
+            return relatedContext.Get(parameters.Token, proxy)
+                .Select(relatedProxy => new ProxyBaseJsonAdapter(parameters.Token, relatedProxy, settings))
+                .ToList();
         }
 
         private static JsonNetResult GetResult(OperationDataResult<IEnumerable<OperationError>> opResult)

@@ -141,7 +141,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             {
                 HttpContext.Session["LastClickedElementShapeId"] = string.Empty;
 
-                LoggingUtility.LogException(ex, message: "An unexpected error has occurred on StorageController.Add method");
+                LoggingUtility.LogException(ex, exceptionInfo: "An unexpected error has occurred on StorageController.Add method");
                 result.SetType(OperationResultType.Error).AppendFormat(OpResult_ShapeCannotBeAdded);
             }
 
@@ -199,7 +199,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     var shapeAdded = selection.FacetView.DataSource.Insert(
                         selection.Token,
                         proxy,
-                        itemdata.ShapeTypeName);
+                        itemdata.ShapeTypeName,
+                        null);
 
                     if (shapeAdded == null)
                     {
@@ -269,7 +270,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             }
             catch (Exception ex)
             {
-                LoggingUtility.LogException(ex, message: "An unexpected error has occurred on StorageController.AddBetween method");
+                LoggingUtility.LogException(ex, exceptionInfo: "An unexpected error has occurred on StorageController.AddBetween method");
                 return
                     result.SetType(OperationResultType.Error).AppendFormat(LocalizationHelpers.Localize("UnexpectedError")).SerializeToJson();
             }
@@ -346,7 +347,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             }
             catch (Exception ex)
             {
-                LoggingUtility.LogException(ex, message: "An unexpected error has occurred on StorageController.AddConnection method");
+                LoggingUtility.LogException(ex, exceptionInfo: "An unexpected error has occurred on StorageController.AddConnection method");
                 return
                     result.SetType(OperationResultType.Error).AppendFormat(LocalizationHelpers.Localize("UnexpectedError")).SerializeToJson();
             }
@@ -696,7 +697,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     var shapeAdded = selection.FacetView.DataSource.Insert(
                         selection.Token,
                         proxy,
-                        itemdata.ShapeTypeName);
+                        itemdata.ShapeTypeName,
+                        null);
 
                     if (predecessor)
                     {
@@ -739,7 +741,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             }
             catch (Exception ex)
             {
-                LoggingUtility.LogException(ex, message: "An unexpected error has occurred on StorageController." + (predecessor ? "AddPredecessor" : "AddSuccessor") + " method");
+                LoggingUtility.LogException(ex, exceptionInfo: "An unexpected error has occurred on StorageController." + (predecessor ? "AddPredecessor" : "AddSuccessor") + " method");
                 return
                     result.SetType(OperationResultType.Error).AppendFormat(LocalizationHelpers.Localize("UnexpectedError")).SerializeToJson();
             }
