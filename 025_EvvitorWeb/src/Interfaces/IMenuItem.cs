@@ -65,13 +65,15 @@ namespace Evvitor.Web.Interfaces {
     }
 
     public enum MenuItemActionType {
+        None = 0,
         Navigate = 1,
         Dialog = 2,
         ClientScript = 4,
         OnDemandInContentTab = 8,
         OpenInNewWindow = 16,
         Clipboard = 32,
-        ModalDialogWindow = 64
+        ModalDialogWindow = 64,
+        PublicPlugin = 128
     }
 
     public enum MenuItemType {
@@ -80,6 +82,8 @@ namespace Evvitor.Web.Interfaces {
         TextForm = 2,
         DropDown = 3,
         Label = 4,
-        Separator = 5
+        Separator = 5,
+        Text = 6,
+        Container = 7
     }
 }

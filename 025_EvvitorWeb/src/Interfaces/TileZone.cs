@@ -13,7 +13,7 @@ namespace Evvitor.Web.Interfaces
     {
         private Func<string> _url;
 
-        public TileZone(string zoneId, string titleKey, int order, int startPageColumn = -1, Func<string> url = null)
+        public TileZone(string zoneId, string titleKey, int order = 0, int startPageColumn = -1, Func<string> url = null)
         {
             ZoneId = zoneId;
             TitleKey = titleKey;

@@ -17,6 +17,7 @@ using Evvitor.Base.WebUtilities;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.PluginManagement.Parser;
 using MenuItemDataContext = Evvitor.Web.Interfaces.MenuItemDataContext;
+using MenuItemType = Evvitor.Web.Interfaces.MenuItemType;
 
 namespace Evvitor.Web.PluginManagement
 {

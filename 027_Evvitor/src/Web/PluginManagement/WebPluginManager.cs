@@ -166,9 +166,9 @@ namespace Evvitor.Web.PluginManagement
                 var addedDivider = true;
                 foreach (var item in services)
                 {
-                    if (!addedDivider || item.Type != MenuItemType.Divider)
+                    if (!addedDivider || item.Type != MenuItemType.Separator)
                         result.Add(item);
-                    addedDivider = item.Type == MenuItemType.Divider;
+                    addedDivider = item.Type == MenuItemType.Separator;
                 }
                 return result;
             }

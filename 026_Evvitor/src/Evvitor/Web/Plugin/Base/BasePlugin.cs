@@ -11,6 +11,7 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.RegularExpressions;
 using Evvitor.Web.Interfaces;
+using MenuItemType = Evvitor.Web.Interfaces.MenuItemType;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin;
 
 namespace Evvitor.Web.Plugin.Base
