@@ -72,7 +72,8 @@ namespace Evvitor.Web.Interfaces {
         OnDemandInContentTab = 8,
         OpenInNewWindow = 16,
         Clipboard = 32,
-        ModalDialogWindow = 64
+        ModalDialogWindow = 64,
+        PublicPlugin = 128
     }
 
     public enum MenuItemType {
@@ -81,6 +82,8 @@ namespace Evvitor.Web.Interfaces {
         TextForm = 2,
         DropDown = 3,
         Label = 4,
-        Separator = 5
+        Separator = 5,
+        Text = 6,
+        Container = 7
     }
 }
