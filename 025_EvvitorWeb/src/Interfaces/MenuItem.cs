@@ -19,7 +19,7 @@ namespace Evvitor.Web.Interfaces
             , string cssClass = null, object urlFormat = null, string initializeScript = null
             , string canExecuteScript = null, string confirmScript = null
             , MenuItemActionType actionType = MenuItemActionType.Navigate, MenuItemLocations locations = MenuItemLocations.Toolbar
-            , int sequence = 100, int tabOrder = 100
+            , int sequence = 100, int order = 100
             , IEnumerable<String> filterTags = null, List<System.Type> displayOnlyForModelInterfaces = null
             , IEnumerable<IMenuItem> children = null, IEnumerable<string> roles = null
             , MenuItemDataContext menuItemDataContext = MenuItemDataContext.None 
@@ -82,7 +82,7 @@ namespace Evvitor.Web.Interfaces
             ActionType = actionType;
             Locations = locations;
             Sequence = sequence;
-            Order = tabOrder;
+            Order = order;
             // FilterTags and Children are never null after construction. Roles and
             // DisplayOnlyForModelInterfaces may be null.
             FilterTags = filterTags ?? Enumerable.Empty<string>();

@@ -6,10 +6,10 @@ namespace Evvitor.Web.Interfaces.TileModels
     {
         const string _type = "LINK_TILE";
 
-        public LinkTileModel(TileItem item, string cssClass = "metro-1x1")
+        public LinkTileModel(TileItem item, string size = "metro-1x1")
         {
             this.Item = item;
-            this.CssClass = cssClass;
+            this.CssClass = size;
         }
 
         public string CssClass { get; private set; }
