@@ -95,7 +95,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
             {
                 // Even typeNumber gives Open and odd gives Read. This is the fastest-changing
                 // digit, so neighbouring files differ only in permission.
-                PermissionType permissionType = (typeNumber % PERMISSION_TYPE_COUNT) == 0 ? PermissionType.Open : PermissionType.Read;
+                PermissionType permissionType = (typeNumber % PERMISSION_TYPE_COUNT) == 0 ? PermissionType.OpenElement : PermissionType.ShowElement;
                 // The integer always round-trips through its string, so TryParse always succeeds.
                 // Only the parity of typeNumber / 2 decides: even gives IItem, odd leaves
                 // entityTypes null with no type restriction.
@@ -112,23 +112,23 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                     // with a filter, and the default (5) has neither, which gives a baseline query
                     // with no filter and no ordering.
                     case 0:
-                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.AttributeArray, false).YieldThis();
-                        filter = new ViewAttributeFilter("AT_NAME", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equal);
+                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.SingleLineText, false).YieldThis();
+                        filter = new ViewAttributeFilter("AT_NAME", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equals);
                         break;
                     case 1:
-                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.AttributeArray, false).YieldThis();
-                        filter = new ViewAttributeFilter("AT_NAME", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNull);
+                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.SingleLineText, false).YieldThis();
+                        filter = new ViewAttributeFilter("AT_NAME", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace);
                         break;
                     case 2:
-                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.AttributeArray, false).YieldThis();
-                        filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equal);
+                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.MultiLineText, false).YieldThis();
+                        filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equals);
                         break;
                     case 3:
-                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.AttributeArray, false).YieldThis();
-                        filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNull);
+                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.MultiLineText, false).YieldThis();
+                        filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace);
                         break;
                     case 4:
-                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.AttributeArray, false).YieldThis();
+                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.SingleLineText, false).YieldThis();
                         // This is the only keyword filter. It shows up in the name as _AT_NAME
                         // through keywordState, not attributeState, which keeps it apart from case
                         // 0.
@@ -145,9 +145,9 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                 IEnumerable<ItemKind> itemKinds = new List<ItemKind?>
                 {
                     //three states (null = all without states for efficient paging, state = yes, state = no)
-                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 1) ? ItemKind.Valid : default(ItemKind?),
-                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 2) ? ItemKind.Deleted : default(ItemKind?),
-                    (typeNumber / FILE_COUNT) % ITEM_KIND_COUNT == 3 ? ItemKind.Structure : default(ItemKind?),
+                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 1) ? ItemKind.OBJ : default(ItemKind?),
+                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 2) ? ItemKind.TXT : default(ItemKind?),
+                    (typeNumber / FILE_COUNT) % ITEM_KIND_COUNT == 3 ? ItemKind.CXN : default(ItemKind?),
                 }.OfType<ItemKind>();
 
                 //page
@@ -162,7 +162,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                 //but permissions and cultures only need a state of the common command variables (namely culture, state, entity) 
                 //yet they werent tested when type and kind state remains like page, filter
                 FindArgsBuilder findArgsBase = new FindArgsBuilder(null).OrderBy(orderBy)
-                    .WithPaging(permissionType == PermissionType.Read && (itemKinds.Count() == 1) ? paging : null)
+                    .WithPaging(permissionType == PermissionType.ShowElement && (itemKinds.Count() == 1) ? paging : null)
                     .AppendEntityTypes(entityTypes)
                     .Filter(filter)
                     .WithCulture(culture)
@@ -171,7 +171,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
 
                 //hierarchy is not optional by itSELF and translates to IsStructure state, thus it can only be combined with null 
                 //tested in a switch function above to avoid redundancy
-                if (itemKinds.Contains(ItemKind.Structure))
+                if (itemKinds.Contains(ItemKind.CXN))
                 {
                     // A hierarchy is attached only for kind set 3, the Structure-only set. It is
                     // added after the builder chain because it depends on the computed item kinds.
@@ -185,7 +185,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                 //Generate the command
                 //arbitrary guids are defined as in the command actual tests '*.UnitTest'
                 FindArgsCommandBuilder.GetFindArgsSearchCommand(findArgsBase, variableGuid,
-                    dbCodes, memberID, true, memberGuid, containerID, Role.OWNER, out DbEntity _, out Boolean _, out Boolean _,
+                    dbCodes, memberID, true, memberGuid, containerID, Role.Administrator, out DbEntity _, out Boolean _, out Boolean _,
                     out String commandAsString);
 
                 //remove weird indentation from the interpolated multi-line string

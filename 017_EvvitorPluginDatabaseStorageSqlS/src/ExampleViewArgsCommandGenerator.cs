@@ -91,7 +91,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
             {
 
                 // Even typeNumber gives Open and odd gives Read.
-                PermissionType permissionType = (typeNumber % 2) == 0 ? PermissionType.Open : PermissionType.Read;
+                PermissionType permissionType = (typeNumber % 2) == 0 ? PermissionType.OpenElement : PermissionType.ShowElement;
                 // TryParse of an integer's own string always succeeds. Even typeNumber / 2 selects
                 // IItem, and odd leaves null with no type restriction.
                 IEnumerable<Type> entityTypes = Int32.TryParse(typeNumber / 2 + String.Empty, out var result) && ((result % 2) == 0)
@@ -108,20 +108,20 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                     // Cases 0 to 3 combine AT_NAME or MULTILINETEXT with Equal or IsNull. Digit 4
                     // falls to the default, which has no ordering and no filter.
                     case 0:
-                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.AttributeArray, false).YieldThis();
-                        filter = new ViewAttributeFilter("AT_NAME", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equal);
+                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.SingleLineText, false).YieldThis();
+                        filter = new ViewAttributeFilter("AT_NAME", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equals);
                         break;
                     case 1:
-                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.AttributeArray, false).YieldThis();
-                        filter = new ViewAttributeFilter("AT_NAME", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNull);
+                        orderBy = new OrderByAttribute("AT_NAME", true, AttributeDataType.SingleLineText, false).YieldThis();
+                        filter = new ViewAttributeFilter("AT_NAME", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace);
                         break;
                     case 2:
-                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.AttributeArray, false).YieldThis();
-                        filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equal);
+                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.MultiLineText, false).YieldThis();
+                        filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", "example", ViewAttributeFilter.ViewAttributeFilterOperator.Equals);
                         break;
                     case 3:
-                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.AttributeArray, false).YieldThis();
-                        filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNull);
+                        orderBy = new OrderByAttribute("ATX_VALUE_MULTILINETEXT", true, AttributeDataType.MultiLineText, false).YieldThis();
+                        filter = new ViewAttributeFilter("ATX_VALUE_MULTILINETEXT", null, ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace);
                         break;
                     default:
                         // The filter remains null, so the name has no order or filter suffix.
@@ -133,16 +133,16 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                 IEnumerable<ItemKind> itemKinds = new List<ItemKind?>
                 {
                     //three states (null = all without states for efficient paging, state = yes, state = no)
-                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 1) ? ItemKind.Valid : default(ItemKind?),
-                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 2) ? ItemKind.Deleted : default(ItemKind?),
-                    (typeNumber / FILE_COUNT) % ITEM_KIND_COUNT == 3 ? ItemKind.Structure : default(ItemKind?),
+                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 1) ? ItemKind.OBJ : default(ItemKind?),
+                    ((typeNumber / FILE_COUNT) % ITEM_KIND_COUNT).In(0, 2) ? ItemKind.TXT : default(ItemKind?),
+                    (typeNumber / FILE_COUNT) % ITEM_KIND_COUNT == 3 ? ItemKind.CXN : default(ItemKind?),
                 }.OfType<ItemKind>();
 
                 //page
                 Paging paging = new Paging() { Page = 2, PageSize = 50, };
 
                 //hierarchy translates to IsStructure state
-                Hierarchy hierarchy = itemKinds.Contains(ItemKind.Structure) ? new Hierarchy { Name = "Processes" } : null;
+                Hierarchy hierarchy = itemKinds.Contains(ItemKind.CXN) ? new Hierarchy { Name = "Processes" } : null;
 
                 //combine four build operations to a build query (Find): two of those are optional (culture, permissions), one mandatory (orderBy), and one bidirectional (filter, may be null) 
                 //(Get has none and Filter one mandatory) => API function builds view (unordered list of entities)
@@ -150,7 +150,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                 //rather than iterating through permutations of bool, one field per bool suffices with a null check (4 interdependent case)
                 ViewArgsCommandBuilder.GetViewArgsSearchCommand(
                     new EntityViewQuery(orderBy, paging, entityTypes, null, filter, culture, itemKinds, null, default(LastVersionStrategy), permissionType, hierarchy),
-                    variableGuid, dbCodes, memberID, true, memberGuid, containerID, Role.OWNER, out DbEntity _, out Boolean _, out Boolean _,
+                    variableGuid, dbCodes, memberID, true, memberGuid, containerID, Role.Administrator, out DbEntity _, out Boolean _, out Boolean _,
                     out String commandAsString);
 
                 //remove weird indentation from the interpolated multi-line string

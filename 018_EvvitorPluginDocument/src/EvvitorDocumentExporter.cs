@@ -24,6 +24,7 @@ using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.OfficeUtilities.WdFacade;
 using Evvitor.Base.OfficeUtilities;
+using Evvitor.Base.Rendering;
 using Evvitor.Plugin.Document.Scapi;
 using static Evvitor.Plugin.Document.Scapi.Parser;
 using static Evvitor.Plugin.Document.Scapi.Generated.ErrorHandler;
@@ -282,7 +283,7 @@ namespace Evvitor.Plugin.Document
 
             // The document item is stored at once so later attribute writes and connections refer
             // to a persisted item.
-            documentItem = entity.Storage.CreateTransientItem(ItemKind.K);
+            documentItem = entity.Storage.CreateTransientItem(ItemKind.OBJ);
             documentItem.Type = "OTX_EvvitorDocument";
 			entity.Storage.StoreWithDependencies(documentItem);
             // The template culture's LCID is kept on the document item so the document's language
@@ -408,7 +409,7 @@ namespace Evvitor.Plugin.Document
 
 				// Only shapes whose item is of kind M or an object item take part; shapes without
 				// an item are skipped.
-				if (shape.Item.Kind == ItemKind.M ||
+				if (shape.Item.Kind == ItemKind.OBJ ||
 					StorageUtility.IsObjectItem(shape.Item))
 				{
 					if (IsAllowedType(shape.Type, contextWhiteTypeFilter) &&
@@ -433,7 +434,7 @@ namespace Evvitor.Plugin.Document
 					continue;
 				}
 
-				if (shape.Item.Kind == ItemKind.M ||
+				if (shape.Item.Kind == ItemKind.OBJ ||
 					StorageUtility.IsObjectItem(shape.Item))
 				{
 					if (IsAllowedType(shape.Type, contextWhiteTypeFilter) &&
@@ -719,7 +720,7 @@ namespace Evvitor.Plugin.Document
 				File.Move(tempRtfFilePathMono, tempRtfFilePathMono + ".rtf");
 				inputTemplateFilePath = tempRtfFilePathMono + ".rtf";
 
-				wdApp.ConvertFormat(templateFilePath, inputTemplateFilePath, showHostUi: false);
+				wdApp.ConvertFormat(templateFilePath, inputTemplateFilePath);
 			}
 			else
 			{
@@ -1254,7 +1255,7 @@ namespace Evvitor.Plugin.Document
 
 				// Structure blocks and ST_PRCS_IF shapes are not followed into their linked
 				// diagrams.
-				if ((ds.Type & DiagramShapeFlags.IsStructureBlock) != DiagramShapeFlags.IsStructureBlock &&
+				if (!ds.IsStructureBuilding &&
 					shape.Type != "ST_PRCS_IF")
 				{
 					var item = shape.Item;

@@ -26,7 +26,9 @@ using Evvitor.Base.OfficeUtilities;
 using Evvitor.Base.OfficeUtilities.Configuration;
 using Evvitor.Base.OfficeUtilities.XlFacade;
 using Evvitor.Plugin.XlsSerialization.Properties;
+using Syncfusion.Licensing;
 using Syncfusion.XlsIO;
+using AttributeDataType = Evvitor.Base.Framework.Method.AttributeDataType;
 using BaseResources = Evvitor.Base.Resources;
 
 namespace Evvitor.Plugin.XlsSerialization
@@ -294,7 +296,7 @@ namespace Evvitor.Plugin.XlsSerialization
 						{
 							// Takes the first item of the root type that is readable. If several
 							// exist, the order returned by the search decides which one is used.
-							rootItem = StorageFindEntitiesUtility.FindEntities(Storage, new[] {rootItemType}, null, LastVersionStrategy.All, PermissionType.Read).OfType<IItem>().FirstOrDefault();
+							rootItem = StorageFindEntitiesUtility.FindEntities(Storage, new[] {rootItemType}, null, LastVersionStrategy.DoNotDetect, PermissionType.ShowElement).OfType<IItem>().FirstOrDefault();
 							if (rootItem == null)
 							{
 								LogWarning(Resources.MSG_NO_ROOT_ITEM_FOUND, rootItemType);
@@ -659,7 +661,7 @@ namespace Evvitor.Plugin.XlsSerialization
 			}
 
 			IUser systemUser = ContextToken.Context.Storage.GetSystemUser();
-			foreach (IEntity entity in releaseBehaviour.GetVersionEntities(containerEntity, Role.Referenceable, systemUser).Concat(containerEntity.YieldThis()))
+			foreach (IEntity entity in releaseBehaviour.GetVersionEntities(containerEntity, Role.Editor, systemUser).Concat(containerEntity.YieldThis()))
 			{
 				// Shapes that build structure are ignored, except on association diagrams.
 				// Association diagrams are mapped to their owning entity, and skipped when none
@@ -802,13 +804,13 @@ namespace Evvitor.Plugin.XlsSerialization
 			{
 				rtfGen.WriteStandard("");
 				SimpleRtfFileGenerator.SimpleRtfTableRow tableRow = new SimpleRtfFileGenerator.SimpleRtfTableRow(0, true, 70, -70);
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 1300, text: BaseResources.Tableheader_AuthorEMail, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 2600, text: BaseResources.Tableheader_UsingProcess, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 3900, text: BaseResources.Tableheader_Responsible, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 5200, text: BaseResources.Tableheader_ObjectType, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 6500, text: BaseResources.Tableheader_ObjectName, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 7800, text: BaseResources.Tableheader_OldObjectName, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
-				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 9100, text: BaseResources.Tableheader_ObjectStatus, fontStyle: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 1300, text: BaseResources.Tableheader_AuthorEMail, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 2600, text: BaseResources.Tableheader_UsingProcess, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 3900, text: BaseResources.Tableheader_Responsible, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 5200, text: BaseResources.Tableheader_ObjectType, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 6500, text: BaseResources.Tableheader_ObjectName, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 7800, text: BaseResources.Tableheader_OldObjectName, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
+				tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 9100, text: BaseResources.Tableheader_ObjectStatus, fontStyleType: SimpleRtfFileGenerator.FontStyleType.Bold));
 				rtfGen.WriteTableRow(tableRow);
 
 				foreach (Tuple<IEntity, IItem, ObjectStatusWrapper> tableEntry in tableEntries.Values)
@@ -850,13 +852,13 @@ namespace Evvitor.Plugin.XlsSerialization
 							break;
 					}
 					tableRow = new SimpleRtfFileGenerator.SimpleRtfTableRow(0, false, 70, -70);
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 1300, text: authorEMail));
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 2600, text: objectName));
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 3900, text: responsibleName));
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 5200, text: entityTypeName));
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 6500, text: name));
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 7800, text: oldName));
-					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(cellWidth: 9100, text: status));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 1300, text: authorEMail));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 2600, text: objectName));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 3900, text: responsibleName));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 5200, text: entityTypeName));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 6500, text: name));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 7800, text: oldName));
+					tableRow.Cells.Add(new SimpleRtfFileGenerator.SimpleRtfTableCell(columnRightInTwips: 9100, text: status));
 					rtfGen.WriteTableRow(tableRow);
 				}
 			}
@@ -1430,7 +1432,7 @@ namespace Evvitor.Plugin.XlsSerialization
 						// The state is set on the referenceable version, or on the entity itself
 						// when it has none. A failure for one entity is logged and the rest
 						// continue.
-						IEntity current = releaseBehaviour.GetVersionEntity(entity, Role.Referenceable, systemUser) ?? entity;
+						IEntity current = releaseBehaviour.GetVersionEntity(entity, Role.Editor, systemUser) ?? entity;
 						ReleaseCycleElementType releaseCycleType = releaseBehaviour.GetReleaseCycleElementType(current);
 						if (releaseBehaviour.IsInStateExpired(current))
 						{
@@ -1575,7 +1577,7 @@ namespace Evvitor.Plugin.XlsSerialization
 						return false;
 					}
 
-					AddImportedEntity(connectionItem);
+					AddImportedEntities(new[] { connectionItem });
 				}
 			}
 			else
@@ -1845,14 +1847,14 @@ namespace Evvitor.Plugin.XlsSerialization
 			ReleaseCycleBehaviourBase releaseBehaviour = ContextToken.Context.Behaviours.ReleaseBehaviour;
 			switch (mappingType)
 			{
-				case RelationMappingType.ContainerToContainer:
+				case RelationMappingType.ContainerToContainerConnection:
 					cxnSource = releaseBehaviour.GetElementContainer(source);
 					cxnTarget = releaseBehaviour.GetElementContainer(target);
 					break;
-				case RelationMappingType.ContainerToVersion:
+				case RelationMappingType.ContainerToItemConnection:
 					cxnSource = releaseBehaviour.GetElementContainer(source);
 					break;
-				case RelationMappingType.VersionToContainer:
+				case RelationMappingType.ItemToContainerConnection:
 					cxnTarget = releaseBehaviour.GetElementContainer(target);
 					break;
 			}
@@ -1981,10 +1983,10 @@ namespace Evvitor.Plugin.XlsSerialization
 			// expired last version is versioned again first.
 			if (releaseBehaviour.GetReleaseCycleElementType(current)?.IsElementContainer(current) == true)
 			{
-				IItem newVersion = releaseBehaviour.GetVersionEntity(current, Role.Referenceable, ContextToken.Context.Storage.GetSystemUser()) as IItem;
+				IItem newVersion = releaseBehaviour.GetVersionEntity(current, Role.Editor, ContextToken.Context.Storage.GetSystemUser()) as IItem;
 				if (newVersion == null)
 				{
-					newVersion = releaseBehaviour.GetVersionEntities(current, Role.Referenceable, ContextToken.Context.Storage.GetSystemUser())
+					newVersion = releaseBehaviour.GetVersionEntities(current, Role.Editor, ContextToken.Context.Storage.GetSystemUser())
 						.LastOrDefault() as IItem;
 					if (newVersion != null && releaseBehaviour.IsInStateExpired(newVersion))
 					{
@@ -2026,7 +2028,7 @@ namespace Evvitor.Plugin.XlsSerialization
 				// if finalAttributeValue differs to Attribute value from previous version we update this attribute
 				else if (!(attrib.Value?.Equals(finalAttributeValue) ?? false) && attrib.GetAttributeDataType() != AttributeDataType.Xhtml &&
 					attrib.GetAttributeDataType() != AttributeDataType.DateTime
-					|| (attrib.GetAttributeDataType() == AttributeDataType.Xhtml && !attrib.Value.ToXhtml().Equals(finalAttributeValue))
+					|| (attrib.GetAttributeDataType() == AttributeDataType.Xhtml && !StorageUtility.ToXhtml(attrib.Value).Equals(finalAttributeValue))
 					|| (attrib.GetAttributeDataType() == AttributeDataType.DateTime && !((DateTime) attrib.Value).ToShortDateString().Equals(DateTime.Parse(finalAttributeValue.ToString()).ToShortDateString())))
 				{
 					current = GetNewVersion(releaseBehaviour, current, newVersionItems);
@@ -2148,7 +2150,7 @@ namespace Evvitor.Plugin.XlsSerialization
 					rtn = null;
 					if (!string.IsNullOrEmpty(itemKind) && !string.IsNullOrEmpty(itemType))
 					{
-						rtn = Storage.CreateTransientItem(itemKind.Equals(@"OBJ", StringComparison.OrdinalIgnoreCase) ? ItemKind.Object : ItemKind.ConnectionObject);
+						rtn = Storage.CreateTransientItem(itemKind.Equals(@"OBJ", StringComparison.OrdinalIgnoreCase) ? ItemKind.OBJ : ItemKind.CXN);
 					}
 
 					if (rtn != null)
@@ -2168,7 +2170,7 @@ namespace Evvitor.Plugin.XlsSerialization
 						entity.OriginApp = _originApp;
 						if (releaseBehaviour.IsElementContainer(entity))
 						{
-							IEntity latestVersion = releaseBehaviour.GetVersionEntity(entity, Role.Referenceable, ContextToken.Context.Storage.GetSystemUser());
+							IEntity latestVersion = releaseBehaviour.GetVersionEntity(entity, Role.Editor, ContextToken.Context.Storage.GetSystemUser());
 							if (latestVersion != null)
 							{
 								latestVersion.OriginApp = _originApp;
@@ -2195,7 +2197,7 @@ namespace Evvitor.Plugin.XlsSerialization
 								.FirstOrDefault(x => type.IsElementContainer(x) || type.IsVersionEntity(x));
 							if (type.IsVersionEntity(itemType))
 							{
-								rtn = releaseBehaviour.GetVersionEntity(mappedContainer, Role.Referenceable,
+								rtn = releaseBehaviour.GetVersionEntity(mappedContainer, Role.Editor,
 									ContextToken.Context.Storage.GetSystemUser()) as IItem;
 							}
 							else if (type.IsElementContainer(itemType))
@@ -2245,7 +2247,7 @@ namespace Evvitor.Plugin.XlsSerialization
 				return entity;
 			}
 
-			IEnumerable<IEntity> versions = releaseBehaviour.GetVersionEntities(entity, Role.Referenceable, ContextToken.Context.Storage.GetSystemUser());
+			IEnumerable<IEntity> versions = releaseBehaviour.GetVersionEntities(entity, Role.Editor, ContextToken.Context.Storage.GetSystemUser());
 			int versionCount = versions.Count();
 			if (versionCount > 1)
 			{
@@ -2263,7 +2265,7 @@ namespace Evvitor.Plugin.XlsSerialization
 			user = user ?? ContextToken.Context.Storage.GetSystemUser();
 			if (releaseBehaviour.GetReleaseCycleElementType(item)?.HasElementContainerType ?? false)
 			{
-				return releaseBehaviour.GetVersionEntities(item, Role.Referenceable, user).LastOrDefault() as IItem;
+				return releaseBehaviour.GetVersionEntities(item, Role.Editor, user).LastOrDefault() as IItem;
 			}
 			return item;
 		}

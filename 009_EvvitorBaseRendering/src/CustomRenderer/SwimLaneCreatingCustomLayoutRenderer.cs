@@ -185,7 +185,7 @@ namespace Evvitor.Base.Rendering.CustomRenderer
         {
             // Editing mode renders labels for the modelling role. In every other case, including
             // when there are no options, the publishing role is used.
-            var role = (renderingOptions?.IsInEditingMode ?? false ? Role.Modeling : Role.Publishing);
+            var role = (renderingOptions?.IsInEditingMode ?? false ? Role.Editor : Role.Viewer);
 
             #region Set return value
 
@@ -272,8 +272,8 @@ namespace Evvitor.Base.Rendering.CustomRenderer
             DiagramShapesSorter sorter = new DiagramShapesSorter(
                 diagram: diagram,
                 isVerticalLayout: isVerticalLayout,
-                hasOrigin: MethodHelper.HasPersistentLayout(method, diagram),
-                comparison: null
+                useGeometricalInformation: MethodHelper.HasPersistentLayout(method, diagram),
+                secondarySorting: null
             );
 
             // The list is rebuilt from the dictionary so that each primary key appears once, and
@@ -480,7 +480,7 @@ namespace Evvitor.Base.Rendering.CustomRenderer
                             currentLaneSortKey,
                             new LaneShape("Lane" + i.ToString(), isVerticalLayout ? LaneOrientation.RowLike : LaneOrientation.ColumnLike)
                             {
-                                RelevantItems = new List<IItem>(laneDefiningEntities.Values.Select(item => (releaseBehaviour?.GetLastVersionEntity(item, renderingOptions.ContextToken, LastVersionStrategy.Persistent) as IItem) ?? item))
+                                RelevantItems = new List<IItem>(laneDefiningEntities.Values.Select(item => (releaseBehaviour?.GetLastVersionEntity(item, renderingOptions.ContextToken, LastVersionStrategy.DetectFromRole) as IItem) ?? item))
                             });
                         i++;
                     }
@@ -1201,20 +1201,20 @@ namespace Evvitor.Base.Rendering.CustomRenderer
                                 // keeps its reading direction in both layouts.
                                 if (simpleRectangle is IFixed)
                                 {
-                                    ((IFixed)simpleRectangle).Fixation = isVerticalLayout ? Fixation.Vertical : Fixation.UpsideDown;
+                                    ((IFixed)simpleRectangle).Fixation = isVerticalLayout ? Fixation.Vertical : Fixation.Horizontal;
                                 }
 
                                 ILabel label = simpleRectangle.CreateLabel();
 
                                 label.Port = AttributeDisplayPort.Center;
-                                label.Alignment = AttributeDisplayAlignment.C;
+                                label.Alignment = AttributeDisplayAlignment.Center;
                                 label.Rotation = 0;
                                 label.Font = _headerFont;
                                 label.PlainText = (isVerticalLayout ? col : row).GetDisplayName(culture, isVerticalLayout);
 
                                 if (label is IFixed)
                                 {
-                                    ((IFixed)label).Fixation = isVerticalLayout ? Fixation.Vertical : Fixation.UpsideDown;
+                                    ((IFixed)label).Fixation = isVerticalLayout ? Fixation.Vertical : Fixation.Horizontal;
                                 }
 
                                 // Header and body brushes alternate separately. For example, the
@@ -1566,7 +1566,7 @@ namespace Evvitor.Base.Rendering.CustomRenderer
                                     : "\r\n");
                         }
 
-                        builder.Append(item.GetAttributeValue("AT_NAME", culture, retrieveFromParentIfNecessary: true, retrieveFromItemTypeIfNecessary: true) ?? "?");
+                        builder.Append(item.GetAttributeValue("AT_NAME", culture, removesLineBreaks: true, dehyphenize: true) ?? "?");
                     }
                 }
 

@@ -237,8 +237,8 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
             // The display is transient and shows the AT_NAME attribute name outside the top-left
             // corner of the lane.
             var adsp = shape.Storage.CreateTransientAttributeDisplay(shape, "AT_NAME");
-            adsp.DisplayFlags = AttributeDisplayFlags.AttributeName;
-            adsp.Alignment = AttributeDisplayAlignment.OutsideTopLeft;
+            adsp.DisplayFlags = AttributeDisplayFlags.TypeName;
+            adsp.Alignment = AttributeDisplayAlignment.Left;
             adsp.Port = AttributeDisplayPort.NorthWest;
 
             if (adsp is IAttributeDisplay2 adsp2)

@@ -29,7 +29,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         {
             _location = settings.TryGetValue("Location", out var keyValueSetting)
                 ? keyValueSetting.GetValue<ConnectedItemsContext.ShapeLocation>()
-                : ConnectedItemsContext.ShapeLocation.AllShapes;
+                : ConnectedItemsContext.ShapeLocation.Global;
         }
 
         protected override RelatedContextBase GetRelatedContextBase()
@@ -62,7 +62,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
             _direction = settings.TryGetValue("Direction", out var keyValueSetting)
                 ? keyValueSetting.GetValue<Direction>()
-                : Method.Direction.Input;
+                : Method.Direction.Target;
 
             _mapToContainer = settings.TryGetValue("MapToContainer", out keyValueSetting) &&
                               keyValueSetting.ValueToBool();
@@ -158,7 +158,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         {
             // The results are filtered by type again, keeping only entities whose type is in the
             // configured list.
-            var entities = storage.FindEntities(_entityTypes, where: null, LastVersionStrategy.DetectFromRole, PermissionType.None)
+            var entities = storage.FindEntities(_entityTypes, filter: null, LastVersionStrategy.DetectFromRole, PermissionType.None)
                 .Where(e => e?.Type?.In(_entityTypes) ?? false);
 
             return base.Run(entities, options);

@@ -52,7 +52,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // remaining lookups and serialization.
             if (HasClientDisconnected) {
                 return OperationResultUtility.SetType(result,
-                    OperationResultType.ErrorRequestTimeout)
+                    OperationResultType.Aborted)
                     .SerializeToJson(Role.Editor);
             }
 
@@ -62,7 +62,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
             if (HasClientDisconnected) {
                 return OperationResultUtility.SetType(result,
-                    OperationResultType.ErrorRequestTimeout)
+                    OperationResultType.Aborted)
                     .SerializeToJson(Role.Editor);
             }
 
@@ -74,14 +74,14 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     null;
             if (HasClientDisconnected) {
                 return OperationResultUtility.SetType(result,
-                    OperationResultType.ErrorRequestTimeout)
+                    OperationResultType.Aborted)
                     .SerializeToJson(Role.Editor);
             }
 
             var proxy = baseProxy ?? dataSource.GetProxy(selection);
             if (HasClientDisconnected) {
                 return OperationResultUtility.SetType(result,
-                    OperationResultType.ErrorRequestTimeout)
+                    OperationResultType.Aborted)
                     .SerializeToJson(Role.Editor);
             }
 
@@ -89,7 +89,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 .GetRootProxies(selection.Token, proxy, paging, sorting, filtering);
             if (HasClientDisconnected) {
                 return OperationResultUtility.SetType(result,
-                    OperationResultType.ErrorRequestTimeout)
+                    OperationResultType.Aborted)
                     .SerializeToJson(Role.Editor);
             }
 
@@ -110,7 +110,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
             if (HasClientDisconnected) {
                 return OperationResultUtility.SetType(result,
-                    OperationResultType.ErrorRequestTimeout)
+                    OperationResultType.Aborted)
                     .SerializeToJson(Role.Editor);
             }
 
@@ -133,7 +133,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // a null guard. A missing display name is shown as "...".
             var label = selection
                 .FacetView
-                .GetLocalizedDisplayName(selection.Token.Context.Storage, null, CultureVariant.Facet)
+                .GetLocalizedDisplayName(selection.Token.Context.Storage, null, CultureVariant.Standard)
                 ?? "...";
             // A count of 0, or no data source, produces the bare label, for example "Tasks". A
             // count of 12 produces "Tasks (12)".
@@ -197,13 +197,13 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // A missing data source yields ErrorInputParametrs here, whereas Data throws
             // ParameterException for the same condition.
             if (dataSource == null) {
-                return OperationResultUtility.SetType(result, OperationResultType.ErrorInputParametrs)
+                return OperationResultUtility.SetType(result, OperationResultType.Error)
                     .SerializeToJson(Role.Editor);
             }
             var proxy = dataSource.GetProxy(selection);
             return OperationResultUtility.SetType(result, OperationResultType.Success)
                 .SerializeToJson(((IDictionary<string, object>)dataSource.GetValues(selection.Token, proxy,
-                    selection.FacetView.Type.In(FacetViewType.DiagramTreePicker, FacetViewType.DiagramDropdownPicker) ? "Intended unavailable group name" : null,
+                    selection.FacetView.Type.In(FacetViewType.SelectionTreeList, FacetViewType.List) ? "Intended unavailable group name" : null,
                     true)).YieldThis(), selection.Token);
         }
         #endregion

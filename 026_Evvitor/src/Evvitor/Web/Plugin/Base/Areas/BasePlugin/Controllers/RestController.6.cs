@@ -63,7 +63,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
         private JsonNetResult CreateErrorResult(IEnumerable<OperationError> errors, string errorMessage = "Some errors occurred.")
         {
             var result = new JsonNetResult();
-            result.Data = new OperationDataResult<IEnumerable<OperationError>>(errors, OperationResultType.Failed, errorMessage);
+            result.Data = new OperationDataResult<IEnumerable<OperationError>>(errors, OperationResultType.Error, errorMessage);
 
             if (this.Response != null)
             {
@@ -88,7 +88,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     parameters.InputJson,
                     out proxies);
 
-                if (operationResult.Type != OperationResultType.Succeeded)
+                if (operationResult.Type != OperationResultType.Success)
                 {
                     this.Response.StatusCode = 400; // BadRequest HTTP status code 
                     this.Response.TrySkipIisCustomErrors = true;
@@ -121,7 +121,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             {
                 // The list is materialized so that Count and Items below read one snapshot instead
                 // of querying the data source twice.
-                proxies = parameters.Token.FacetView.DataSource.GetProxies(parameters.Token, null, parameters.Paging, null, parameters.Filter, LastVersionStrategy.TakeLastPublished).ToList();
+                proxies = parameters.Token.FacetView.DataSource.GetProxies(parameters.Token, null, parameters.Paging, null, parameters.Filter, LastVersionStrategy.Released).ToList();
             }
             else
             {
@@ -164,7 +164,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     parameters.InputJson,
                     out proxies);
 
-                if (operationResult.Type != OperationResultType.Succeeded)
+                if (operationResult.Type != OperationResultType.Success)
                 {
                     this.Response.StatusCode = 400; // BadRequest HTTP status code 
                     this.Response.TrySkipIisCustomErrors = true;
@@ -175,7 +175,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             {
                 // Without InputJson or Id, all elements are paged and filtered, taking the last
                 // published version of each.
-                proxies = parameters.Token.FacetView.DataSource.GetProxies(parameters.Token, null, parameters.Paging, null, parameters.Filter, LastVersionStrategy.TakeLastPublished);
+                proxies = parameters.Token.FacetView.DataSource.GetProxies(parameters.Token, null, parameters.Paging, null, parameters.Filter, LastVersionStrategy.Released);
             }
             else
             {

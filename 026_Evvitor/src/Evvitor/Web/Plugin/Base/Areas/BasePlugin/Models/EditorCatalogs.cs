@@ -199,7 +199,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
             {
                 editorCatalog.Items.Add(new EditorCatalog.Item
                 {
-                    DisplayName = layout.GetLocalizedDisplayName(token.Context.Storage, null, CultureVariant._default),
+                    DisplayName = layout.GetLocalizedDisplayName(token.Context.Storage, null, CultureVariant.Standard),
                     ShapeId = $"{diagram.OriginKey}_{layout.Key}",
                     GraphXml = resultString,
                 });
@@ -342,7 +342,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
                         }
                     }
 
-                    if (shape.Item is { Kind: ItemKind.Object } && laneRelevantItemTypes.ContainsKey(diagram.Type) && relevantItemType.Item1.Equals(shape.Item.Type))
+                    if (shape.Item is { Kind: ItemKind.OBJ } && laneRelevantItemTypes.ContainsKey(diagram.Type) && relevantItemType.Item1.Equals(shape.Item.Type))
                     {
                         _ = laneRelevantInformation.Add(string.Join(", ", relevantItemType.Item1, relevantItemType.Item2, relevantItemType.Item3));
                     }
@@ -527,7 +527,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
             {
                 options["NoAssignmentSymbol"] = true;
 
-                if (diagram.DisplayFlags.HasFlag(DiagramDisplayFlags.DoNotRenderAssignmentSymbol))
+                if (diagram.DisplayFlags.HasFlag(DiagramDisplayFlags.HideAssignmentSymbols))
                 {
                     options["RelativeAssignmentSymbolPath"] = null;
                     options["AssignmentSymbolPixelSize"] = Size.Empty;
