@@ -102,10 +102,10 @@ namespace Evvitor.Web.Controllers
             for (var temp = actual; temp.IsNotEmpty(); temp = next)
             {
                 next = new Dictionary<IPrimaryKey, BasicHierarchyNode>();
-                foreach (var entry in temp.ToList())
+                foreach (var (key, api) in temp.ToList())
                 {
-                    var storageKey = entry.Key;
-                    var apiModel = entry.Value;
+                    var storageKey = key;
+                    var apiModel = api;
                     var values = children.GetValue(storageKey);
                     if (values.IsEmpty())
                     {
@@ -116,9 +116,9 @@ namespace Evvitor.Web.Controllers
                     // children.
                     var childNodes = values.ToDictionary(x => x.Key, x => new BasicHierarchyNode() { Key = storageToApi[x.Key] });
                     apiModel.Children = childNodes.Values;
-                    foreach (var childNode in childNodes)
+                    foreach (var (nodeKey, node) in childNodes)
                     {
-                        next[childNode.Key] = childNode.Value;
+                        next[nodeKey] = node;
                     }
                 }
             }
