@@ -135,7 +135,7 @@ namespace Evvitor.Base.Framework.Method
 		/// <summary>
 		/// Selectable values after entity-specific completion for the given entity type and entity.
 		/// </summary>
-		ReadOnlyDictionary<string, ISelectableValue> CompleteSelectableValues(IEntityType entityType, IEntity entity);
+		ReadOnlyDictionary<string, ISelectableValue> CompleteSelectableValues(IEntityType entityType, IEntity entity = null);
 
 		string GetLocalizedFormatString(CultureInfo culture);
 

@@ -347,7 +347,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Permissions
 			}
 		}
 
-		internal static PermissionCalculationQueueItemBase EnqueueTask(TaskBasePermissionRecalculation calculationTask, bool runSynchronously, int maxSyncRetries)
+		internal static PermissionCalculationQueueItemBase EnqueueTask(TaskBasePermissionRecalculation calculationTask, bool runSynchronously, int maxSyncRetries = -1)
 		{
 			if (calculationTask == null)
 			{

@@ -790,7 +790,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				// the naming attribute shared by item type and shape type, or the fallback from
 				// GetDefaultAttributeType.
 				string attributeType = shapeType.GetDefaultAttributeType(itemType);
-				foreach (var storable in ((IEntity)item).SetTransientAttributeValue(attributeType, cultureInfo: null,
+				foreach (var storable in ((IEntity)item).SetTransientAttributeValue(attributeType, culture: null,
 					value: shapeType.GetLocalizedDisplayName(storage, CultureInfo.CurrentUICulture)))
 				{
 					yield return storable;
@@ -3074,7 +3074,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
 			var expectedAttributeRefs = entityType.OrderedAttributeTypes.Where(a =>   (onlyAttributeType == null || a.Key.Equals(onlyAttributeType, StringComparison.OrdinalIgnoreCase))
 																					&& a.Kind.HasFlag(kindType))
-													.ToHashSet(new TypeRefComparer());
+													.ToHashSet<AttributeTypeRef>(new TypeRefComparer());
 
 			// Exclude all attributes that are declared 'Overridable', if they currently have sufficient kind, meaning they are mandatory
 			var overridableKindProvider = entityType.AttributeKindProvider;

@@ -396,7 +396,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
             if (HasOwnPermissionSettingsMaintained(facetConfigItem, permissionCalculationToken, out var controls, out var userGroups))
             {
-                if (permissionCalculationToken.Context.ActivatedFeatures.Contains(nameof(Model.Plugin.FrameworkServices.Features.PermissionsMaintenanceExtensionFeature)))
+                if (permissionCalculationToken.Context.ActivatedFeatures.Contains("PermissionsMaintenanceExtensionFeature"))
                     return CalculatePermissionsLocallyFromControls(permissionCalculationToken, facetConfigItem, GetPermissionsFromUserPermissionSets(permissionCalculationToken, users), controls, users);
                 else
                     return CalculatePermissionsLocally(permissionCalculationToken, null, facetConfigItem, userGroups, users);
@@ -428,7 +428,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         }
 
         [CanBeNull]
-        private static ProxyBase GetPermissionParent([CanBeNull] ProxyBase proxy, [NotNull] ContextToken permissionCalculationToken)
+        private static ProxyBase GetPermissionParent([CanBeNull] this ProxyBase proxy, [NotNull] ContextToken permissionCalculationToken)
         {
             if (proxy == null)
                 return null;
@@ -439,14 +439,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             var permissionTargetEntity = GetPermissionEditableEntity(proxy.PrimaryEntity, permissionCalculationToken) ?? proxy.PrimaryEntity;
 
             var inheritsFromParent =
-                proxy.Context.ActivatedFeatures.Contains(nameof(Model.Plugin.FrameworkServices.Features.PermissionsMaintenanceExtensionFeature))
+                proxy.Context.ActivatedFeatures.Contains("PermissionsMaintenanceExtensionFeature")
                     ? PERMISSION_INHERIT_MODE_INHERIT_PARENT.Equals(StorageUtility.GetAttributeValue(permissionTargetEntity, PERMISSION_INHERIT_MODE_ATTRIBUTE_TYPE, CultureInfo.InvariantCulture))
                     : StorageUtility.GetAttributeValue<Boolean>(permissionTargetEntity, PERMISSION_INHERIT_ATTRIBUTE_TYPE);
 
             if (inheritsFromParent)
                 return GetSuperordinatedRegardingPermissions(permissionCalculationToken, proxy);
 
-            var facetProxy = proxy.Context.ActivatedFeatures.Contains(nameof(Model.Plugin.ShapeBehaviours.Features.FacetPermissionsFeature))
+            var facetProxy = proxy.Context.ActivatedFeatures.Contains("FacetPermissionsFeature")
                 ? permissionCalculationToken.GetFacetConfigProxy()
                 : null;
 
@@ -485,7 +485,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         }
 
         [NotNull]
-        private static UserPermissions<IPrimaryKey> GetPermissionsToInheritFrom([NotNull] PermissionCalculationContext calculationContext, [NotNull] IEntity permissionEditableEntity, [CanBeNull] IPrimaryKey redirectTarget, [CanBeNull] [ItemNotNull] IEnumerable<IUser> users = null)
+        private static UserPermissions<IPrimaryKey> GetPermissionsToInheritFrom([NotNull] this PermissionCalculationContext calculationContext, [NotNull] IEntity permissionEditableEntity, [CanBeNull] IPrimaryKey redirectTarget, [CanBeNull] [ItemNotNull] IEnumerable<IUser> users = null)
         {
             UserPermissions<IPrimaryKey> permissionsToInheritFrom = null;
 

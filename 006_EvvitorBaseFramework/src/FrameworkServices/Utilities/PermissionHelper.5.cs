@@ -162,7 +162,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         /// Starts the slave walk from the defining shape when there is one, otherwise from the
         /// primary entity, together with the hierarchical shape. Null entries are dropped.
         /// </summary>
-        private static void RecalculatePermissionRedirectsForSlave(ProxyBase proxy, PermissionCalculationContext calculationContext, Dictionary<string, HashSet<string>> visitedOriginKeys)
+        private static void RecalculatePermissionRedirectsForSlave(this ProxyBase proxy, PermissionCalculationContext calculationContext, Dictionary<string, HashSet<string>> visitedOriginKeys)
         {
             if (proxy == null)
             {
@@ -423,7 +423,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             }
         }
 
-        private static void SetPermissionForOtherUserTo(IEntity entity, IItem permissionSet, ContextToken permissionCalculationToken)
+        private static void SetPermissionForOtherUserTo(this IEntity entity, IItem permissionSet, ContextToken permissionCalculationToken)
         {
             var permissionsEntity = GetPermissionEditableEntity(entity, permissionCalculationToken);
             permissionsEntity.SetOriginKeys(PERMISSION_FOR_OTHER_USER_TYPE, CultureInfo.InvariantCulture, permissionSet.OriginKey);
@@ -435,7 +435,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             permissionsEntity.SetOriginKeys(PERMISSION_FOR_OTHER_USER_TYPE, CultureInfo.InvariantCulture, PERMISSION_FOR_OTHER_USER_NO_PERMISSIONS_STD_PERMISSION_SET_ORIGIN_KEY);
         }
 
-        private static void SetPermissionForOtherUserToUnchanged(IEntity entity, ContextToken permissionCalculationToken)
+        private static void SetPermissionForOtherUserToUnchanged(this IEntity entity, ContextToken permissionCalculationToken)
         {
             var permissionsEntity = GetPermissionEditableEntity(entity, permissionCalculationToken);
             // Passing no origin keys clears the setting for other users, so it is left unchanged.
@@ -633,7 +633,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             return PermissionCalculationQueue.GetAllManagedThreadIds();
         }
 
-        internal static IEntity GetPermissionEditableEntity(IEntity entity, ContextToken permissionCalculationToken)
+        internal static IEntity GetPermissionEditableEntity(this IEntity entity, ContextToken permissionCalculationToken)
         {
             if (entity == null)
             {

@@ -119,7 +119,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             RecalculatePermissionRedirects(proxy, newContext);
           }
         } catch (Exception e) {
-          LoggingUtility.LogException(e, LoggingUtility.LogCategories.PermissionHandling, "An Exception was thrown in PermissionHelper.RecalculateAllPermissions_Internal at proxy with OriginKey " + proxy.OriginKey + ". The permissions of this proxy and all its children may be incorrect!");
+          LoggingUtility.LogException(e, 0, "An Exception was thrown in PermissionHelper.RecalculateAllPermissions_Internal at proxy with OriginKey " + proxy.OriginKey + ". The permissions of this proxy and all its children may be incorrect!");
           var pk = GetPermissionBasePrimaryKey(proxy);
           var entry = new PermissionRecalculationDictEntry(proxy.PrimaryEntity, e);
           newContext.PermissionDict[pk] = entry;
@@ -202,7 +202,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
       // Keys whose entity can no longer be loaded produce no proxy and are dropped.
       var finalProxies = calculationContext.PermissionDict.Keys
-                            .Select(pk => ProxyBase.Get(context, pk.Load()))
+                            .Select(pk => ProxyBase.Get(context, pk.Load() as IEntity))
                             .ExcludeNullValues();
 
       // Clearing the failure timestamp after the commit marks these objects as successfully

@@ -150,7 +150,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                         if (t.IsCreatedTransaction)
                             LogVerbose("Committed: Writing permission string for users");
                     }
-                }, isGUI: false, inBackground: true, logError: false, permCalcToken: null, tokenNameForLogging: nameof(RecalculatePermissionsForUser_Internal));
+                }, setApartmentStateManually: false, isBackground: true, threadName: nameof(RecalculatePermissionsForUser_Internal));
             }
             // In the restrictable path these are the destinations being recalculated, not yet
             // finished.
@@ -277,7 +277,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             return ContextToken.CreatePrivilegedContextToken(context, context.Storage.GetSystemUser(), facet, facetView);
         }
 
-        internal static IEnumerable<ProxyBase> cte(ContextToken t, ProxyBase p)
+        internal static IEnumerable<ProxyBase> CalculationBaseProxies(ContextToken t, ProxyBase p)
         {
             // Keeps child proxies whose default atomic view matches the token's view, and whose
             // facet type matches the token's facet type. Names are compared case-insensitively and

@@ -445,7 +445,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
     /// <summary>
     /// Determines a connected shape for the given shape, which may have a given shapeType and edgeType (item type of the connection)
     /// </summary>
-    public static IShape GetConnectedShape(this IShape shape, String shapeType, String edgeType, Int32 limit = 0)
+    public static IShape GetConnectedShape(this IShape shape, String shapeType = null, String edgeType = null, Int32 limit = 0)
     {
       // YieldThis turns a single type into a sequence for the filter. How a null type is treated
       // depends on ConnectedShapesQuery.

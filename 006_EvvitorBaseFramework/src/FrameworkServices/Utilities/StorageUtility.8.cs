@@ -156,6 +156,16 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		}
 
 		/// <summary>
+		/// Runs the setter on the object and returns the object, so new transient storables can be
+		/// filled in one chain (storage.CreateTransientItem(kind).Set(i => i.Type = name)).
+		/// </summary>
+		public static T Set<T>(this T obj, System.Action<T> setter)
+		{
+			setter(obj);
+			return obj;
+		}
+
+		/// <summary>
 		/// Gets the entity's attributes of the given types (all types when null) in every culture.
 		/// </summary>
 		public static System.Collections.Generic.IEnumerable<IAttribute> GetAttributes(this IEntity entity, System.Collections.Generic.IEnumerable<string> types = null)
@@ -350,7 +360,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 						shape.Diagram).Name;
 				}
 
-				System.Collections.Generic.IEnumerable<IStorable> newStorables2 = MethodHelper.CreateTransientNewShape(method: method, storage: storage, shapeType: method.ShapeTypes[shapeType1], diagram: shape.Diagram, nesting: 0, predecessorItem: biggerItem).ToList();
+				System.Collections.Generic.IEnumerable<IStorable> newStorables2 = MethodHelper.CreateTransientNewShape(method: method, storage: storage, shapeType: method.ShapeTypes[shapeType1], diagram: shape.Diagram, zIndex: 0, item: biggerItem).ToList();
 				foreach (IStorable newStorable in newStorables2)
 				{
 					newStorables.Add(newStorable);
@@ -545,7 +555,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			}
 			else
 			{
-				IItem connectedItem = item.GetConnectedItem(linkItemType: itemConnection.Key, bigItemType: itemConnection.Value);
+				IItem connectedItem = item.GetConnectedItem(connectedItemType: itemConnection.Value, connectionItemType: itemConnection.Key);
 				if (connectedItem != null)
 				{
 					IShape connectedShape = connectedItem.GetShapes().FirstOrDefault(x => x.Diagram.Equals(shape.Diagram) &&

@@ -490,6 +490,18 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         }
 
         /// <summary>
+        /// The free texts (OTX_TEXT items) bound to the diagram through their origin key attribute,
+        /// as a diagram's fixed drawing places them; false for other entities or when there are none.
+        /// </summary>
+        public static bool TryGetFreeTextElements(this IEntity entity, out IEnumerable<IEntity> freeTextElements)
+        {
+            freeTextElements = entity is IDiagram diagram && !String.IsNullOrWhiteSpace(diagram.OriginKey)
+                ? diagram.Storage.FindEntities<IEntity>("OTX_TEXT", new[] { "application/x-attribute.originkey" }, CultureInfo.InvariantCulture, diagram.OriginKey).ToList()
+                : null;
+            return freeTextElements.IsNotEmpty();
+        }
+
+        /// <summary>
         /// Finds references to free texts in the given XML content in the storage.
         /// </summary>
         /// <param name="storage">The storage that is queried.</param>

@@ -97,7 +97,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities
             return new UserPermissionsReadOnlyWithFilterWrapper<TKey>(this, userFilter);
         }
 
-        public UserPermissions<TKey> CreateMutableValueCopyLazy(bool concurrent)
+        public UserPermissions<TKey> CreateMutableValueCopyLazy(bool concurrent = false)
         {
             return new UserPermissionsMutableLazyCopy<TKey>(this, concurrent);
         }
