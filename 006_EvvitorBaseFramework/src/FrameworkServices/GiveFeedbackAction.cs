@@ -119,7 +119,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                                                           selection.Token.Role,
                                                           selection.Token.User,
                                                           LastVersionStrategy.DetectFromRole,
-                                                          areLastVersionsWritable: false);
+                                                          returnInvisibleEntity: false);
                 }
 
                 if (sourceEntity == null)
@@ -212,7 +212,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                                                               selection.Token.Role,
                                                               selection.Token.User,
                                                               LastVersionStrategy.DetectFromRole,
-                                                              areLastVersionsWritable: false);
+                                                              returnInvisibleEntity: false);
                     }
 
                     if (sourceEntity == null)

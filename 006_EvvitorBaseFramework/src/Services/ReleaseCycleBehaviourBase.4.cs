@@ -308,7 +308,7 @@ namespace Evvitor.Base.Framework.Services
 		/// <returns>Die letzte Version oder null falls kein Prozess (<see cref="entity"/> ist keine Versionsartefakt) oder keine Version gesetzt ist</returns>
 		public IEntity GetLastVersionEntity(IEntity entity, ContextToken token, LastVersionStrategy strategy = LastVersionStrategy.DetectFromRole)
 		{
-			return GetLastVersionEntity(entity, token.Role, token.User, strategy: strategy);
+			return GetLastVersionEntity(entity, token.Role, token.User, strategy);
 		}
 
 		/// <summary>
@@ -323,7 +323,7 @@ namespace Evvitor.Base.Framework.Services
 		public IEntity GetLastVersionEntity(IEntity entity, Role role, IUser user,
 			LastVersionStrategy strategy = LastVersionStrategy.DetectFromRole, bool returnInvisibleEntity = false)
 		{
-			return GetLastVersionEntity(entity, role, user, isValidationEnabled: true, strategy: strategy, returnInvisibleEntity: returnInvisibleEntity);
+			return GetLastVersionEntity(entity, role, user, updateAttributesIfMissing: true, strategy: strategy, returnInvisibleEntity: returnInvisibleEntity);
 		}
 
 		/// <summary>
@@ -361,7 +361,7 @@ namespace Evvitor.Base.Framework.Services
 			if (type == null) return null;
 			// The caller's role is ignored and Viewer is always used, so the result is the
 			// released version even for editors.
-			return GetLastVersionEntity(entity, Role.Viewer, user, strategy: LastVersionStrategy.DetectFromRole);
+			return GetLastVersionEntity(entity, Role.Viewer, user, LastVersionStrategy.DetectFromRole);
 		}
 
 		/// <summary>
@@ -470,11 +470,11 @@ namespace Evvitor.Base.Framework.Services
 				// still linked to the element container but not reached through version
 				// containers.
 				entities.UnionWith(
-					elementContainer.GetConnectedTargetItems(typeFilter: type.VersionContainerType, relationType: ContainerRelationType)
+					elementContainer.GetConnectedTargetItems(connectedItemType: type.VersionContainerType, connectionItemType: ContainerRelationType)
 						.SelectMany(i => i.GetSourceItems(ContainerRelationType)));
 
 				entities.UnionWith(
-					elementContainer.GetConnectedTargetItems(typeFilter: type.VersionType, relationType: ContainerRelationType)
+					elementContainer.GetConnectedTargetItems(connectedItemType: type.VersionType, connectionItemType: ContainerRelationType)
 						.SelectMany(i => i.GetSourceItems(ContainerRelationType)));
 			}
 

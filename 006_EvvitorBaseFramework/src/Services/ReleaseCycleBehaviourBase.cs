@@ -487,7 +487,7 @@ namespace Evvitor.Base.Framework.Services
 			// Missing edit rights are tolerated only for architectural element types while
 			// ArchitecturalPermissionsFeature is active.
 			if (elementType != null &&
-				!UserUtility.IsValidByRoles(elementType, user, onlyWithEditRole: true))
+				!UserUtility.IsValidByRoles(elementType, user, editPermissionsRequired: true))
 			{
 				if (!(Context.ActivatedFeatures.Contains("ArchitecturalPermissionsFeature") && elementType.IsArchitectural))
 				{

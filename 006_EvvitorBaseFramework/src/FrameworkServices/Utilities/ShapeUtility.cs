@@ -491,7 +491,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
     /// <param name="shape">Shape to start the query with.</param>
     /// <param name="connectedShapeFilter"></param>
     /// <returns>Connected shapes to the shape.</returns>
-    public static IEnumerable<IShape> GetConnectedShapes(this IShape shape, Func<IShape, Boolean> connectedShapeFilter)
+    public static IEnumerable<IShape> GetConnectedShapes(this IShape shape, Func<IShape, Boolean> connectedShapeFilter = null)
     {
       return shape.GetConnectedShapes(Direction.Both, null, null).Where(s => connectedShapeFilter == null || connectedShapeFilter(s));
     }

@@ -11,6 +11,7 @@ using System.Configuration;
 using System.Globalization;
 using System.Linq;
 using Evvitor.Base.Framework.Method;
+using Evvitor.Base.Framework.Utilities;
 
 namespace Evvitor.Base.Framework.Services.Customizations
 {

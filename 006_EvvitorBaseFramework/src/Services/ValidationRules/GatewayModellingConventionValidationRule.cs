@@ -52,7 +52,7 @@ namespace Evvitor.Base.Framework.Services.ValidationRules
 
             // An empty list becomes a single Success result, so the caller always gets at least
             // one result.
-            return results.IsEmpty() ? this.YieldThis(new OperationDataResult<IValidationRule>(this, OperationResultType.Success)) : results;
+            return results.IsEmpty() ? StorageUtility.YieldThis(new OperationDataResult<IValidationRule>(this, OperationResultType.Success)) : results;
         }
     }
 }

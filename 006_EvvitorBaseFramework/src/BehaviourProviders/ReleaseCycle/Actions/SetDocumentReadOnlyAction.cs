@@ -63,7 +63,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
             contentEntity.SetAttributeValue("application/x-attribute.readonly-context", _setState ? ReadOnlyContext.Deletion : ReadOnlyContext.None);
             contentEntity.SetAttributeValue("application/x-attribute.readonly-collection-context", _setState ? ReadOnlyCollectionContext.Page : ReadOnlyCollectionContext.None);
 
-            var linkedItems = contentEntity.GetConnectedTargetItems(connectionType: CONNECTION_TYPE);
+            var linkedItems = contentEntity.GetConnectedTargetItems(connectionItemType: CONNECTION_TYPE);
             foreach (var item in linkedItems)
             {
                 SetReadOnly(item);
