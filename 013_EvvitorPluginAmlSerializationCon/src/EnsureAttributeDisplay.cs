@@ -35,10 +35,10 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 // null font key and type.
                 _alignment = settings.TryGetValue("Alignment", out var setting)
                     ? setting.ValueToEnum<AttributeDisplayAlignment>()
-                    : AttributeDisplayAlignment.TopLeft;
+                    : AttributeDisplayAlignment.Left;
                 _displayFlags = settings.TryGetValue("DisplayFlags", out setting)
                     ? setting.ValueToEnum<AttributeDisplayFlags>()
-                    : AttributeDisplayFlags.ShowTitle;
+                    : AttributeDisplayFlags.TypeName;
                 _fontKey = settings.TryGetValue("FontKey", out setting) ? setting.Value : null;
                 _port = settings.TryGetValue("Port", out setting)
                     ? setting.ValueToEnum<AttributeDisplayPort>()
@@ -117,7 +117,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
             // An existing display is overwritten only when the defaults ask for AlwaysIfMissing
             // creation mode.
-            if (isNew || defaultAttributeDisplay.CreationMode == AttributeDisplayCreationMode.AlwaysIfMissing)
+            if (isNew || defaultAttributeDisplay.CreationMode == AttributeDisplayCreationMode.Force)
             {
                 SetAttributeDisplayFromDefault(method, storage, defaultAttributeDisplay, attr);
 

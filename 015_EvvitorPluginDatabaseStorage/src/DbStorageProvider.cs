@@ -118,7 +118,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             }
             catch (Exception exception)
             {
-                exception.LogException(resourceMessage: Resources.CannotCreate);
+                exception.LogException(exceptionInfo: Resources.CannotCreate);
                 return null;
             }
         }
@@ -173,7 +173,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             }
             catch (Exception exception)
             {
-                exception.LogException(resourceMessage: Resources.CannotOpen);
+                exception.LogException(exceptionInfo: Resources.CannotOpen);
                 return null;
             }
         }
@@ -217,7 +217,7 @@ namespace Evvitor.Plugin.DatabaseStorage
 
             // SELECT
             IEnumerable<DbEntity> entities = GetEntities(storage, entityKeys);
-            operationResult.Type = OperationResultType.Completed;
+            operationResult.Type = OperationResultType.Success;
             return operationResult.SetData(entities);
         }
 
@@ -734,7 +734,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                         viewArgs.Culture,
                         viewArgs.ItemKindFilter,
                         viewArgs.ContextToken,
-                        LastVersionStrategy.NoLastVersion,
+                        LastVersionStrategy.DoNotDetect,
                         viewArgs.PermissionType);
 
                     return entities.FindEntities(queryOptions).ToList();
@@ -1707,11 +1707,11 @@ namespace Evvitor.Plugin.DatabaseStorage
                 // Only connection items among the sources and targets are expanded, because a
                 // connection cannot exist without the item it joins; ordinary neighbouring items
                 // are left alone.
-                foreach (var entity in item.GetSourceItems().Where(i => i.Kind == ItemKind.Connection).OfType<DbItem>().SelectMany(i => ExpandForDelete(i)))
+                foreach (var entity in item.GetSourceItems().Where(i => i.Kind == ItemKind.CXN).OfType<DbItem>().SelectMany(i => ExpandForDelete(i)))
                 {
                     yield return entity;
                 }
-                foreach (var entity in item.GetTargetItems().Where(i => i.Kind == ItemKind.Connection).OfType<DbItem>().SelectMany(i => ExpandForDelete(i)))
+                foreach (var entity in item.GetTargetItems().Where(i => i.Kind == ItemKind.CXN).OfType<DbItem>().SelectMany(i => ExpandForDelete(i)))
                 {
                     yield return entity;
                 }

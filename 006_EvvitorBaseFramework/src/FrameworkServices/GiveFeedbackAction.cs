@@ -30,7 +30,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             _contextService = ServiceLocator.Current.GetService<IContextService>();
             IContext context = _contextService.Current;
 
-            TaskBehaviour taskBehaviour = context.Behaviours.TaskBehaviour;
+            TaskBehaviourBase taskBehaviour = context.Behaviours.TaskBehaviour;
             _feedbackText = taskBehaviour?.AttributeDescription ?? "AT_DESC";
         }
 
@@ -119,7 +119,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                                                           selection.Token.Role,
                                                           selection.Token.User,
                                                           LastVersionStrategy.DetectFromRole,
-                                                          areLastVersionsWritable: false);
+                                                          returnInvisibleEntity: false);
                 }
 
                 if (sourceEntity == null)
@@ -212,7 +212,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                                                               selection.Token.Role,
                                                               selection.Token.User,
                                                               LastVersionStrategy.DetectFromRole,
-                                                              areLastVersionsWritable: false);
+                                                              returnInvisibleEntity: false);
                     }
 
                     if (sourceEntity == null)

@@ -225,7 +225,7 @@ namespace Evvitor.Plugin.Document.Importer
             }
             catch (Exception ex)
             {
-                ex.LogException(exceptionType: TraceEventType.Error);
+                ex.LogException(eventType: TraceEventType.Error);
                 throw new FileNotFoundException("The configurationfile could not be found.", configFilePath);
             }
         }
@@ -364,7 +364,7 @@ namespace Evvitor.Plugin.Document.Importer
                 var diagramDisplayType = diagramObject.DisplayType;
                 var facet = token.Context.Rules.DetermineFacetByEntityType(diagramDisplayType);
                 var orphansFacetView = facet.Type.OrphansView;
-                var tableFacetView = facet.Type.FacetViewsByType[FacetViewType.Workbench].FirstOrDefault();
+                var tableFacetView = facet.Type.FacetViewsByType[FacetViewType.Table].FirstOrDefault();
                 var releaseBehaviour = token.Context.Behaviours.ReleaseBehaviour;
                 var cett = releaseBehaviour.GetReleaseCycleElementType(diagramDisplayType);
                 var content = cett.VersionType;
@@ -398,7 +398,7 @@ namespace Evvitor.Plugin.Document.Importer
                 SetProxyAttributes(processProxy, importCulture, diagramObject, files);
                 readingObjectMapping.Add(diagramObject, processProxy);
 
-                var tableProxiesById = tableFacetView.DataSource.GetRootProxies(tableToken, processProxy).ToLookup(r => String.Format("{0}", r.GetAttributeValue("AT_ID")));
+                var tableProxiesById = tableFacetView.DataSource.GetRootProxies(tableToken, processProxy, null).ToLookup(r => String.Format("{0}", r.GetAttributeValue("AT_ID")));
                 var coronaInfos = new Dictionary<string, Tuple<FacetView, IFacetViewDataSource, ContextToken, ElementType, Dictionary<string, ProxyBase>>>();
                 foreach (var o in objects)
                 {
@@ -1159,6 +1159,18 @@ namespace Evvitor.Plugin.Document.Importer
             }
 
             return str.ToString();
+        }
+
+        /// <summary>
+        /// The emphasis marker that FORMATPATTERN puts on both sides of a run's text: "**" for bold,
+        /// "*" for italic, "***" for both, nothing for plain text.
+        /// </summary>
+        private static string GetFormatDeclaration(Run run)
+        {
+            var properties = run.RunProperties;
+            var bold = properties?.Bold != null && (properties.Bold.Val == null || properties.Bold.Val.Value);
+            var italic = properties?.Italic != null && (properties.Italic.Val == null || properties.Italic.Val.Value);
+            return (bold ? "**" : string.Empty) + (italic ? "*" : string.Empty);
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.Rendering;
 
 namespace Evvitor.Plugin.Document.Scapi
 {
@@ -334,11 +335,11 @@ namespace Evvitor.Plugin.Document.Scapi
             if (parameterValues.Length == 1)
             {
                 returnValue = releaseBehaviour.GetLastVersionEntity(entity, _contextToken,
-                    LastVersionStrategy.ReleaseCycleUserValidState);
+                    LastVersionStrategy.LastInProcessOrReleased);
             }
             else if (Convert.ToBoolean(parameterValues[1]))
             {
-                returnValue = releaseBehaviour.GetLastVersionEntity(entity, _contextToken.Role, _contextToken.User, LastVersionStrategy.ReleaseCycleUser, false);
+                returnValue = releaseBehaviour.GetLastVersionEntity(entity, _contextToken.Role, _contextToken.User, LastVersionStrategy.DetectFromRole, false);
 
                 if (releaseBehaviour.IsInStateCategoryReleased(returnValue))
                 {
@@ -347,7 +348,7 @@ namespace Evvitor.Plugin.Document.Scapi
             }
             else
             {
-                returnValue = releaseBehaviour.GetLastVersionEntity(entity, _contextToken.Role, _contextToken.User, LastVersionStrategy.ReleaseCycleOthersReleased, false);
+                returnValue = releaseBehaviour.GetLastVersionEntity(entity, _contextToken.Role, _contextToken.User, LastVersionStrategy.Released, false);
 
                 if (!releaseBehaviour.IsInStateCategoryReleased(returnValue))
                 {

@@ -72,7 +72,7 @@ namespace Evvitor.Web.Controllers
 			// empty collection.
 			if (employees.IsEmpty())
 			{
-				LoggingUtility.LogInformation(SystemEventLog.Instance, 0, "LeadersV1Controller.GetEmployees. Correlation id: " + correlationId + ": No employees found for " + email);
+				LoggingUtility.LogInformation(global::Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog, 0, "LeadersV1Controller.GetEmployees. Correlation id: " + correlationId + ": No employees found for " + email);
 			}
 
 			var elementSettings = new ElementSettings()
@@ -151,7 +151,7 @@ namespace Evvitor.Web.Controllers
 				new[] { new OrderByAttribute(ATTRIBUTE_TYPE_ID) },
 				types: new[] { typeof(IUser) },
 				itemTypeStrings: ITEM_TYPES_USERS,
-				filter: new ViewAttributeFilter(ATTRIBUTE_TYPE_EMAIL, id, ViewAttributeFilter.ViewAttributeFilterOperator.EqualTo));
+				filter: new ViewAttributeFilter(ATTRIBUTE_TYPE_EMAIL, id, ViewAttributeFilter.ViewAttributeFilterOperator.Equals));
 			// An unknown e-mail yields an empty list, which makes every endpoint return an empty
 			// collection.
 			var user1 = users.FirstOrDefault();
@@ -165,7 +165,7 @@ namespace Evvitor.Web.Controllers
 			// ATTRIBUTE_TYPE_ID order is used.
 			if (users.Count() > 1)
 			{
-				LoggingUtility.LogWarning(SystemEventLog.Instance, 0, "Multiple users found. Using first user.");
+				LoggingUtility.LogWarning(global::Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog, 0, "Multiple users found. Using first user.");
 			}
 
 			// The leader attribute holds keys wrapped in "||", so Contains on "||key||" matches
@@ -175,7 +175,7 @@ namespace Evvitor.Web.Controllers
 				.AppendEntityType<IItem>()
 				.WithTypeStrings(ITEM_TYPE_ORGUNIT)
 				.Filter(new ViewAttributeFilter(ATTRIBUTE_TYPE_LEADER, "||" + user1.OriginKey + "||", ViewAttributeFilter.ViewAttributeFilterOperator.Contains))
-				.WithItemKinds(ItemKind.Entity);
+				.WithItemKinds(ItemKind.OBJ);
 			var items = loaderArgs.Execute().OfType<IItem>();
 
 			// Each org unit is mapped to its version for this role and user; units with no version

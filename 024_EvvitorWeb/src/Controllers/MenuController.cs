@@ -72,7 +72,7 @@ namespace Evvitor.Web.Controllers {
         ) {
             OperationResult result = new OperationResult();
             if (token == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Viewer);
             }
             var entity = EntityHelper.CreateDialogEntity(
                 new FacetViewSelection(
@@ -87,7 +87,7 @@ namespace Evvitor.Web.Controllers {
                 null
             );
             if (entity == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Viewer);
             }
             token.Context.Storage.StoreWithDependencies(entity);
             var facetViewSelection = new FacetViewSelection(
@@ -143,21 +143,21 @@ namespace Evvitor.Web.Controllers {
             OperationResult result = new OperationResult();
 
             if (selection == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Viewer);
             }
 
             IItem openedItem = selection.Token.Context.Storage.LoadByOriginKey<IItem>(id);
             if (openedItem == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Viewer);
             }
 
             if (!selection.FacetView.DataSource.TryGetProxy(selection, out proxy)) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Viewer);
             }
 
             Dictionary<string, IServiceHook> serviceHookServices = ServiceLocator.Current.GetAllServices<IServiceHook>().ToDictionary((IServiceHook s) => s.ConfigurationEntityType);
             if (serviceHookServices.IsEmpty()) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.Viewer);
             }
 
             IEnumerable<IItem> serviceHookEntities = serviceHookServices.ContainsKey(openedItem.Type) ?
@@ -187,7 +187,7 @@ namespace Evvitor.Web.Controllers {
                 "RunHooksOnNavigation"
             );
 
-            return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.FacetViewRefresh), Role.ReadOnly);
+            return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.FacetViewRefresh), Role.Viewer);
         }
 
         public ActionResult SelectionItemsFilter(string[] filter, string id, FacetViewSelection selection) {
@@ -195,7 +195,7 @@ namespace Evvitor.Web.Controllers {
 
             if (selection == null) {
                 result.SetType(OperationResultType.FacetViewRefresh);
-                return WebTypeDescriptorHelpers.SerializeToJson(result, Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result, Role.Viewer);
             }
 
             HashSet<string> filters = WebApplication.Current.StorageContext.GetFilters(this.ControllerContext.GetFilters(filter));
@@ -213,8 +213,8 @@ namespace Evvitor.Web.Controllers {
                 }
             }
 
-            result.SetType(OperationResultType.ControllerError);
-            return WebTypeDescriptorHelpers.SerializeToJson(result, Role.ReadOnly);
+            result.SetType(OperationResultType.Error);
+            return WebTypeDescriptorHelpers.SerializeToJson(result, Role.Viewer);
         }
 
         [CompressionAttribute]
@@ -225,13 +225,13 @@ namespace Evvitor.Web.Controllers {
 
             IEnumerable<MenuItemModel> pluginMenuItemModels = WebPluginManager
                 .Current
-                .GetMenuItems(this.ControllerContext, MenuItemLocations.FacetViewActions, null, filter)
+                .GetMenuItems(this.ControllerContext, MenuItemLocations.SidebarMenu, null, filter)
                 .Select((IMenuItem i) => new MenuItemModel(i));
             IEnumerable<MenuItemModel> navigationMenuItemModels = WebApplication
                 .ContextService
                 .Current
                 .Navigation
-                .GetMenuItems(MenuItemLocation.Sidebar, filters, WebApplication.ContextService.Current)
+                .GetMenuItems(MenuItemLocation.SidebarMenu, filters, WebApplication.ContextService.Current)
                 .Select((Item i) => new MenuItemModel(this.ControllerContext, i, filters, WebApplication.Current.StorageContext));
             IEnumerable<MenuItemModel> actions = pluginMenuItemModels.Union(navigationMenuItemModels).Distinct();
 
@@ -246,7 +246,7 @@ namespace Evvitor.Web.Controllers {
             IEnumerable<string> combinedFilters = filter.CheckNull();
 
             if (selection == null) {
-                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.ControllerError).AppendFormat(global::Evvitor.Base.Resources.OpResult_NoElementSelected), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error).AppendFormat(global::Evvitor.Base.Resources.OpResult_NoElementSelected), Role.Viewer);
             }
             else {
                 if (selection.FacetView.DataSource.MapToEditorMode) {
@@ -257,7 +257,7 @@ namespace Evvitor.Web.Controllers {
 
             IEnumerable<MenuItemModel> pluginMenuItemModels = WebPluginManager
                 .Current
-                .GetMenuItems(this.ControllerContext, MenuItemLocations.ToolbarActions, null, combinedFilters)
+                .GetMenuItems(this.ControllerContext, MenuItemLocations.Toolbar, null, combinedFilters)
                 .Select((IMenuItem i) => new MenuItemModel(i));
             IEnumerable<MenuItemModel> navigationMenuItemModels = WebApplication
                 .ContextService
@@ -278,10 +278,10 @@ namespace Evvitor.Web.Controllers {
             }
             MenuItemLocation menuItemLocation = locations switch
             {
-                MenuItemLocations.Navigation => MenuItemLocation.Topbar,
-                MenuItemLocations.Header => MenuItemLocation.HeaderBar,
-                MenuItemLocations.ToolbarActions => MenuItemLocation.Toolbar,
-                MenuItemLocations.FacetViewActions => MenuItemLocation.Sidebar,
+                MenuItemLocations.Navigation => MenuItemLocation.Navigation,
+                MenuItemLocations.Header => MenuItemLocation.Header,
+                MenuItemLocations.Toolbar => MenuItemLocation.Toolbar,
+                MenuItemLocations.SidebarMenu => MenuItemLocation.SidebarMenu,
                 _ => default(MenuItemLocation),
             };
             IEnumerable<IMenuItem> menuItems = WebPluginManager.Current.GetMenuItems(this.ControllerContext.ParentActionViewContext, locations, modelType, null);

@@ -91,12 +91,12 @@ namespace Evvitor.Web.Controllers
             storage.PrimaryEntity.SetAttributeValue("AT_DESC", _ => model.Description);
             var selection = token.FacetView.DataSource.GetSelection(token, storage);
 
-            var result = new CreateStorageAction().Execute(selection);
-            if (result.Type.In(OperationResultType.Error, OperationResultType.Failure))
+            var result = new CreateStorageAction().Execute(selection, null);
+            if (result.Type.In(OperationResultType.Error, OperationResultType.Critical))
             {
                 return DeleteStorageAndReturnActionResult(context, storage, BadRequest($"Unable to create storage. ({result.Message})"));
             }
-            if (result.Type == OperationResultType.Unauthorized)
+            if (result.Type == OperationResultType.UnAuthorized)
             {
                 return DeleteStorageAndReturnActionResult(context, storage, Unauthorized());
             }

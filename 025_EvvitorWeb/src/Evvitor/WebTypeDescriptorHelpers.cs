@@ -119,6 +119,31 @@ namespace Evvitor
             return buffer.ToString();
         }
 
+        /// <summary>
+        /// Writes the model as an object of its described properties; each value goes through the
+        /// settings of the token (one kept per token), so the converters see the token's role and
+        /// view. Null values are left out, as the settings leave them out.
+        /// </summary>
+        private static void SerializeToJson(PropertyDescriptorCollection descriptors, object model, Role role, ContextToken token, JsonWriter writer)
+        {
+            var serializer = JsonSerializer.Create(CustomJsonSerializerSettings.ForContextToken(token));
+
+            writer.WriteStartObject();
+            foreach (PropertyDescriptor descriptor in descriptors)
+            {
+                var value = descriptor.GetValue(model);
+                if (value == null)
+                {
+                    continue;
+                }
+
+                writer.WritePropertyName(descriptor.Name);
+                serializer.Serialize(writer, value);
+            }
+
+            writer.WriteEndObject();
+        }
+
         private static ContentResult CreateContentResult(string content)
         {
             return new ContentResult() { Content = content, ContentType = "application/json" };
@@ -211,7 +236,7 @@ namespace Evvitor
                             // Every other role receives the list unchanged. This dereferences
                             // _token, so these settings must be built through ForContextToken with
                             // a non-null token.
-                            if (!_token.Role.In(Role.Viewer, Role.AdministratorViewer))
+                            if (!_token.Role.In(Role.Viewer, Role.Access))
                             {
                                 return v;
                             }
@@ -257,7 +282,7 @@ namespace Evvitor
                                         return $"{d:yyyy-MM-dd}";
                                     case AttributeDataType.Time:
                                         return $"{d:HH:mm:ss}";
-                                    case AttributeDataType.DateTime:
+                                    case AttributeDataType.Timestamp:
                                         // ISO-like local time without an offset, e.g.
                                         // 2020-03-05T14:07:09. Date gives 2020-03-05 and Time
                                         // gives 14:07:09.

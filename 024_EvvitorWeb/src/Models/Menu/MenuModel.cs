@@ -185,7 +185,7 @@ namespace Evvitor.Web.Models.Menu
         /// The key is chosen in this order: facet view, then facet type, then the item's own
         /// TextKey when there is no facet. A null item gives an empty string.
         /// </summary>
-        public string GetCurrentFacetTypeLocalizableKey(Item item, CultureVariant cultureVariant = CultureVariant.None)
+        public string GetCurrentFacetTypeLocalizableKey(Item item, CultureVariant cultureVariant = CultureVariant.Standard)
         {
             string localizableKey = string.Empty;
             if (item != null)
@@ -220,7 +220,7 @@ namespace Evvitor.Web.Models.Menu
             string localizableKey = string.Empty;
             if (item != null)
             {
-                localizableKey = GetCurrentFacetTypeLocalizableKey(item, CultureVariant.Both);
+                localizableKey = GetCurrentFacetTypeLocalizableKey(item, CultureVariant.Standard);
             }
 
             return localizableKey;
@@ -323,22 +323,22 @@ namespace Evvitor.Web.Models.Menu
             {
                 switch (item.Location)
                 {
-                    case MenuItemLocation.Main:
+                    case MenuItemLocation.Navigation:
                         switch (item.Command)
                         {
-                            case NavigationCommand.Undefined:
+                            case NavigationCommand.None:
                                 break;
                             case NavigationCommand.Empty:
                                 break;
-                            case NavigationCommand.Home:
+                            case NavigationCommand.NavigateToHome:
                                 url = "~/{storagecollection}/{tenant}/{data}/{lcid}/Home/Index";
                                 break;
-                            case NavigationCommand.Facet:
+                            case NavigationCommand.NavigateToFacet:
                                 url = string.Format(
                                     "~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Index/{0}.html",
                                     item.GetSetting("Facet"));
                                 break;
-                            case NavigationCommand.FacetView:
+                            case NavigationCommand.NavigateToFacetView:
                                 // FacetView links are lowercased client-side fragments. Example: a
                                 // "FacetView" setting of "Orders" becomes "#/orders".
                                 url = string.Format(
@@ -348,31 +348,31 @@ namespace Evvitor.Web.Models.Menu
                         }
 
                         break;
-                    case MenuItemLocation.Context:
+                    case MenuItemLocation.Details:
                         switch (item.Command)
                         {
-                            case NavigationCommand.Undefined: break;
+                            case NavigationCommand.None: break;
                             case NavigationCommand.Empty: break;
-                            case NavigationCommand.Home:
+                            case NavigationCommand.NavigateToHome:
                                 url = "~/{storagecollection}/{tenant}/{data}/{lcid}/Home/Index";
                                 break;
-                            case NavigationCommand.Facet:
+                            case NavigationCommand.NavigateToFacet:
                                 url = string.Format(
                                     "~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Index/{0}.html",
                                     item.GetSetting("Facet"));
                                 break;
-                            case NavigationCommand.FacetView:
+                            case NavigationCommand.NavigateToFacetView:
                                 url = string.Format(
                                     "#/{0}",
                                     item.GetSetting("FacetView")).ToLowerInvariant();
                                 break;
                             case NavigationCommand.Action:
-                            case NavigationCommand.Routing:
-                            case NavigationCommand.External:
+                            case NavigationCommand.NavigateToInternalUrl:
+                            case NavigationCommand.ExecuteUrl:
                                 url = item.GetSetting("Url");
                                 break;
 
-                            case NavigationCommand.Url:
+                            case NavigationCommand.NavigateToWebPage:
                             case NavigationCommand.Plugin:
                                 url = item.GetSetting("Url");
                                 isRelative = false;

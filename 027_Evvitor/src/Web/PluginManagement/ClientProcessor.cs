@@ -17,6 +17,7 @@ using Evvitor.Base.WebUtilities;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.PluginManagement.Parser;
 using MenuItemDataContext = Evvitor.Web.Interfaces.MenuItemDataContext;
+using MenuItemType = Evvitor.Web.Interfaces.MenuItemType;
 
 namespace Evvitor.Web.PluginManagement
 {
@@ -251,7 +252,7 @@ namespace Evvitor.Web.PluginManagement
                     typeof(MenuItemActionType),
                     typeof(MenuItemDataContext),
                     typeof(MenuItemLocation),
-                    typeof(MenuItemType),
+                    typeof(Evvitor.Base.Framework.Services.MenuItemType),
                     typeof(NavigationCommand),
                     typeof(MoveAction),
                     typeof(Evvitor.Base.Framework.Configuration.ReadOnlyCollectionContext),

@@ -2610,9 +2610,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                     break;
 
                 case SystemValueGeneratorType.CurrentDateTime:
-                    if (dataType == AttributeDataType.Text
+                    if (dataType == AttributeDataType.MultiLineText
                         || dataType == AttributeDataType.Date
-                        || dataType == AttributeDataType.DateTime
+                        || dataType == AttributeDataType.Timestamp
                         || dataType == AttributeDataType.Timestamp)
                     {
                         value = DateTime.UtcNow;
@@ -2660,9 +2660,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
             bool IsTextDataType(AttributeDataType type)
             {
-                return type == AttributeDataType.Text
+                return type == AttributeDataType.MultiLineText
                        || type == AttributeDataType.MultiLineText
-                       || type == AttributeDataType.FormattedText;
+                       || type == AttributeDataType.Html;
             }
         }
 

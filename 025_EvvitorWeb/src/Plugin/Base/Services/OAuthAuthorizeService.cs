@@ -154,7 +154,7 @@ namespace Evvitor.Web.Plugin.Base.Services
 
             switch (authProvider.GetOAuthProviderKey())
             {
-                case AuthenticationHelper.AuthProviderKey.Linkedin:
+                case AuthenticationHelper.AuthProviderKey.LinkedIn:
                     if (emailClaim?.Issuer != "LinkedIn")
                     {
                         return false;
@@ -162,7 +162,7 @@ namespace Evvitor.Web.Plugin.Base.Services
                     email = emailClaim.Value;
                     return true;
 
-                case AuthenticationHelper.AuthProviderKey.microsoft_account:
+                case AuthenticationHelper.AuthProviderKey.Microsoft:
                     if (emailClaim?.Issuer != "Microsoft")
                     {
                         return false;
@@ -204,7 +204,7 @@ namespace Evvitor.Web.Plugin.Base.Services
             {
                 // One query covers both OAuth users and invitation items that match the email.
                 var query = new EntityViewQuery(
-                    new[] { new OrderByAttribute("ATX_PROFILE_EMAIL", true, AttributeDataType.String, true) },
+                    new[] { new OrderByAttribute("ATX_PROFILE_EMAIL", true, AttributeDataType.SingleLineText, true) },
                     null,
                     new[] { typeof(IUser), typeof(IItem) },
                     new[] { OAUTH_USER_TYPE, USER_INVITATION },

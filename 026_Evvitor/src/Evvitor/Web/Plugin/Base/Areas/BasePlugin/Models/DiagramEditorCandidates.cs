@@ -813,14 +813,14 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
             }
 
             //handle navigation candidates
-            if (planeInformation.PlaneType == PlaneTypes.DefaultPlane) //no candidates in hierarchy planes
+            if (planeInformation.PlaneType == PlaneTypes.DefaultBody) //no candidates in hierarchy planes
             {
                 candidates = HandleNavigation(selection, render, requestCulture, candidates);
             }
 
             //stop adding modelling candidates if user isn't a memeber of TenantAdmin role and stateModelling is deactivated
             //and allow modelling by default if state modelling is not defined.
-            if (!selection.Token.User.IsInRole(Role.TenantAdmin)
+            if (!selection.Token.User.IsInRole(Role.Administrator)
                     && _context.Method.GetAttributeTypeRef(_diagram, "ATX_EDITOR_CAN_INSERT") != null
                     && !_diagram.GetAttributeValue<bool>("ATX_EDITOR_CAN_INSERT", CultureInfo.InvariantCulture))
             {
@@ -854,7 +854,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
 
             // Modelling and move-path actions are limited to the default plane. Hierarchy planes
             // offer only the lane-related entries added above.
-            if (planeInformation.PlaneType == PlaneTypes.DefaultPlane)
+            if (planeInformation.PlaneType == PlaneTypes.DefaultBody)
             {
                 AddModellingCandidates(render,
                                        selection,
