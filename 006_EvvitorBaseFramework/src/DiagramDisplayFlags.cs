@@ -49,8 +49,6 @@ namespace Evvitor.Base.Framework
         /// <summary>
         /// Label rendering: name labels are limited to the symbol's size.
         /// </summary>
-        EnableNameLabelRendering = 67108864,
-
-        None = 0
+        EnableNameLabelRendering = 67108864
     }
 }

@@ -261,19 +261,6 @@ namespace Evvitor
         }
 
         /// <summary>
-        /// The sequence followed by the item, unless the sequence already holds it (a null sequence gives the item alone).
-        /// </summary>
-        public static IEnumerable<T> AppendUnique<T>(this IEnumerable<T> source, T item)
-        {
-            var list = source.CheckNull().ToList();
-            if (!list.Contains(item))
-            {
-                list.Add(item);
-            }
-            return list;
-        }
-
-        /// <summary>
         /// Key and value of the pair, for <c>foreach (var (key, value) in dictionary)</c>.
         /// </summary>
         public static void Deconstruct<TKey, TValue>(this KeyValuePair<TKey, TValue> pair, out TKey key, out TValue value)
