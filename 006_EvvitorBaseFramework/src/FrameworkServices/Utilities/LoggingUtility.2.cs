@@ -180,6 +180,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			log.LogEvent(log.GetType(), TraceEventType.Information, eventId, messageTemplate, propertyValues);
 		}
 		
+		/// <summary>
+		/// Information without an event id (0), as converters and validators write it.
+		/// </summary>
+		public static void LogInformation(this IEventLog log, string messageTemplate, params object[] propertyValues)
+		{
+			log.LogInformation(0, messageTemplate, propertyValues);
+		}
+
 		public static void LogVerbose(this IEventLog log, int eventId, string messageTemplate, params object[] propertyValues)
 		{
 			if (log == null) throw new ParameterException("log", "LogVerbose");
@@ -190,6 +198,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		{
 			if (log == null) throw new ParameterException("log", "LogWarning");
 			log.LogEvent(log.GetType(), TraceEventType.Warning, eventId, messageTemplate, propertyValues);
+		}
+
+		/// <summary>
+		/// A warning without an event id (0).
+		/// </summary>
+		public static void LogWarning(this IEventLog log, string messageTemplate, params object[] propertyValues)
+		{
+			log.LogWarning(0, messageTemplate, propertyValues);
 		}
 
 		[SuppressMessage("Style", "IDE1006:Naming Styles", Justification = "Used to mimic a class.")]

@@ -17,7 +17,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
     /// primary one), the view it opens in, and how it may be created, copied, moved and edited.
     /// RuleSet.Initialize sets FacetType.
     /// </summary>
-    public class ElementType : IType, IGroupableType, IRoleFilters, ITypeColor
+    public class ElementType : IType, IGroupableType, IRoleFilters, IFilters, ITypeColor
     {
         public ElementType()
         {
@@ -152,6 +152,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
         [XmlArrayItem("RoleFilter")]
         public SyncableLinkedList<RoleFilter> RoleFilters { get; set; } = new SyncableLinkedList<RoleFilter>();
 
+        /// <summary>
+        /// The tags the element type is valid for (UserUtility.GetValid); none means valid for all.
+        /// </summary>
+        [XmlArray("Filters", Order = 2)]
+        [XmlArrayItem("Filter")]
+        public SyncableLinkedList<Filter> Filters { get; set; } = new SyncableLinkedList<Filter>();
+
         [XmlIgnore]
         public Guid InstanceId { get; } = Guid.NewGuid();
 
@@ -197,6 +204,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
         public ElementType StereoType => string.IsNullOrWhiteSpace(this.StereoTypeName) ? null : this.FacetType?.RuleSet?.GetElementType(this.StereoTypeName);
 
         IEnumerable<RoleFilter> IRoleFilters.RoleFilters => this.RoleFilters;
+
+        IEnumerable<Filter> IFilters.Filters => this.Filters;
 
         /// <summary>
         /// Creates an element type that is generated from the method rather than configured.

@@ -1756,7 +1756,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
         /// </summary>
         internal IEnumerable<IStorable> CreateAttributes(
             IEntity entity,
-            bool isCreation,
+            bool isCreation = false,
             bool continueOnError = false,
             string currentUserName = null,
             IUser currentUser = null
