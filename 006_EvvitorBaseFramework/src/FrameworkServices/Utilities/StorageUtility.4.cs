@@ -33,7 +33,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         /// range.</exception>
         /// <seealso cref="IEntity" />
         /// <seealso cref="RelationTypes" />
-        public static List<IEntity> GetRelatedEntities(this IEntity entity, RelationTypes relationTypes, int relationDepth, bool excludesItemsWithoutShapes)
+        public static List<IEntity> GetRelatedEntities(this IEntity entity, RelationTypes relationTypes, int relationDepth, bool excludesItemsWithoutShapes = false)
         {
             if (entity == null)
             {

@@ -166,11 +166,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		}
 
 		/// <summary>
-		/// Gets the entity's attributes of the given types (all types when null) in every culture.
+		/// Gets the entity's attributes of the given types (all types when null) in the given cultures
+		/// (every culture when null).
 		/// </summary>
-		public static System.Collections.Generic.IEnumerable<IAttribute> GetAttributes(this IEntity entity, System.Collections.Generic.IEnumerable<string> types = null)
+		public static System.Collections.Generic.IEnumerable<IAttribute> GetAttributes(this IEntity entity, System.Collections.Generic.IEnumerable<string> types = null, System.Collections.Generic.IEnumerable<System.Globalization.CultureInfo> cultures = null)
 		{
-			return entity.GetAttributes(types, null);
+			return entity.GetAttributes(types, cultures);
 		}
 
 		/// <summary>

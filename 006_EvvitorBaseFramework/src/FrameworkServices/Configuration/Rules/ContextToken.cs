@@ -579,7 +579,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
                                                                .Union(additionalFilters.CheckNull().ExcludeNullValues())
                                                                .ToHashSet(StringComparer.OrdinalIgnoreCase));
 
-        public ViewFilter GetPersonalizedFilter(ViewFilter viewFilter)
+        public ViewFilter GetPersonalizedFilter(ViewFilter viewFilter = null)
         {
             var personalizableFilters = _lazyUserFilters.Value;
 

@@ -1,3 +1,4 @@
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.Storage;
 using System.Collections.Generic;
