@@ -1,6 +1,7 @@
 using Serilog;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Services.ContextService;
 using System;
 using System.Collections.Generic;

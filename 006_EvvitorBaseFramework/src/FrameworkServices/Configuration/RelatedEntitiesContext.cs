@@ -376,7 +376,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
         candidates = token.Context.Storage.FindEntities(distinctSearchTypes,
                                                          typeStringFilter: adjustedTypes,
                                                          cultureFilter: StorageUtility.Yield(CultureInfo.InvariantCulture, dataCulture),
-                                                         filterText: filterText,
+                                                         searchPattern: filterText,
                                                          paging: limit <= 0
                                                                    ? null
                                                                    : new Paging { PageSize = limit },
@@ -468,7 +468,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
                                                               StringComparison.OrdinalIgnoreCase));
       // For an overridable attribute, the kind given for this entity wins, and the declared kind
       // is the fallback.
-      if (attrTypeRef != null && attrTypeRef.Kind.HasFlag(Method.KindType.Overridable)) {
+      if (attrTypeRef != null && attrTypeRef.Kind.HasFlag(KindType.Overridable)) {
         var kind = type.AttributeKindProvider?.GetAttributeKinds(method, entity)
                        .FirstOrDefault(a => a.Key.Key.Equals(RelationAttribute,
                                                              StringComparison.OrdinalIgnoreCase));
@@ -803,7 +803,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
       SetOriginKeys(contextProxy, GetOriginKeys(contextProxy).Union(relatedProxy.OriginKey.YieldThis()));
       // A plain relation is stored on both ends. Each side gets the other's key, so both sides
       // list the link.
-      if (Direction == RelationalDirection.Plain) {
+      if (Direction == Direction.Both) {
         SetOriginKeys(relatedProxy, GetOriginKeys(relatedProxy).Union(contextProxy.OriginKey.YieldThis()));
       }
 
@@ -837,7 +837,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
       SetOriginKeys(contextProxy, GetOriginKeys(contextProxy).Except(relatedProxy.PrimaryEntity.OriginKey.YieldThis()));
       // A plain relation also removes the back link from the related item, which keeps both sides
       // in step.
-      if (Direction == RelationalDirection.Plain) {
+      if (Direction == Direction.Both) {
         SetOriginKeys(relatedProxy, GetOriginKeys(relatedProxy).Except(contextProxy.OriginKey.YieldThis()));
       }
 

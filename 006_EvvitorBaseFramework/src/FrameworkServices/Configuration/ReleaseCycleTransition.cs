@@ -249,7 +249,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
           // The child diagram takes the flags when one exists, otherwise the shape's item does;
           // the localization checks run against that same object.
           var childDiagram = childShape.GetChildDiagram(null, context, user);
-          var childObject = childDiagram ?? childShape.Item;
+          var childObject = (IEntity)childDiagram ?? childShape.Item;
           var itemKind = releaseBehavior.GetReleaseCycleElementType(entity);
 
           childObject.SetAttributeValue("application/x-attribute.is-not-deletable", readOnly);

@@ -135,7 +135,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             {
                 // Other roles query without a variant restriction.
                 versionEntities = releaseBehaviour.GetVersionEntities(contextProxy.PrimaryEntity, token.Role, token.User, 
-                    variant: null, shortlist: false);
+                    variant: null, releasedEntitiesOnly: false);
             }
 
             // A HashSet keeps the current proxy from appearing twice when it is already among the

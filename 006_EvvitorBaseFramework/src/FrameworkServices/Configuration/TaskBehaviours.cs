@@ -19,7 +19,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
     /// default is configured.
     /// </summary>
     [XmlIgnore]
-    public TaskBehaviourBase Default => DefaultSetting?.GetInstance<TaskBehaviourBase>();
+    public TaskBehaviourBase Default => DefaultSetting?.GetInstance<TaskBehaviourBase>(null);
 
     /// <summary>Gets or sets the default setting for the task behaviour.</summary>
     /// <value>The default setting for the task behaviour.</value>

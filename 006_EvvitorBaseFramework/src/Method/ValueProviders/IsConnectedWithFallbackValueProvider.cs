@@ -79,7 +79,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 		{
 			// Connected means at least one item of the configured type is connected; entities that
 			// are not items are never connected.
-			return entity is IItem connectedProxy && connectedProxy.GetConnectedItem(_connectedType) != null;
+			return entity is IItem connectedProxy && connectedProxy.GetConnectedItem(_connectedType, null) != null;
 		}
 	}
 }

@@ -51,7 +51,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
                 return null;
             }
 
-            if (!entity.TryGetAssociationDiagram(out Evvitor.Base.Framework.FrameworkServices.BusinessObjects.IDiagram diagram))
+            if (!entity.TryGetAssociationDiagram(out IDiagram diagram))
             {
                 return null;
             }

@@ -38,7 +38,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
             // The filter state is read through a user detail view token in the viewer role;
             // without a token there is nothing to describe, so the value is null.
-            var contextToken = ContextToken.CreateUserDetailViewContextToken(context, Role.Viewer, user);
+            var contextToken = ContextToken.CreateUserDetailViewContextToken(context, Role.Viewer, user, null);
 
             if(contextToken == null)
             {

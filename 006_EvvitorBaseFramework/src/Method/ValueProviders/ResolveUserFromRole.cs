@@ -58,7 +58,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 			}
 
 			// detect a role-independent/no view context token that will be returned
-			ContextToken ctx = new ContextToken(context, Role.Viewer, context.Storage.CurrentUserEntity, null);
+			ContextToken ctx = new ContextToken(context, Role.Viewer, context.Storage.CurrentUserEntity, null, null);
 
 			// ConnectedItemType may list several types separated by spaces, e.g. "A B" gives two
 			// types.

@@ -198,11 +198,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Automation
             // RunAsViewer forces the Viewer role in place of the current one. The facet and view
             // indexers are given the configured names directly.
             return new FrameworkServices.Configuration.Rules.ContextToken(context: context,
-                                applicationRole: RunAsViewer ? Rules.Role.Viewer : contextService.CurrentRole,
-                                currentUser: context.Storage.CurrentUserEntity,
-                                currentFacet: context.Facets[FacetName],
-                                currentFacetView: FacetName != null ? context.Facets[FacetName].Type.FacetViews[FacetViewName] : null,
-                                cancellation: default(System.Threading.CancellationToken));
+                                role: RunAsViewer ? Rules.Role.Viewer : contextService.CurrentRole,
+                                user: context.Storage.CurrentUserEntity,
+                                facet: context.Facets[FacetName],
+                                facetView: FacetName != null ? context.Facets[FacetName].Type.FacetViews[FacetViewName] : null,
+                                cancellationToken: default(System.Threading.CancellationToken));
         }
 
     }

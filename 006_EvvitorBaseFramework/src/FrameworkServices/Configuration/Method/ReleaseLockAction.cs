@@ -1,3 +1,4 @@
+using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
@@ -35,7 +36,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
             // Selection keys are stripped so the proxy resolves to the element itself.
             selection = FacetViewDataSourceUtility.GetSelectionWithoutSelectionKeys(selection);
 
-            BusinessObjects.ProxyBase proxy = selection.FacetView.DataSource.GetProxy(selection);
+            ProxyBase proxy = selection.FacetView.DataSource.GetProxy(selection);
             if (proxy == null)
             {
                 return new OperationDataResult<bool>(false, OperationResultType.Error);

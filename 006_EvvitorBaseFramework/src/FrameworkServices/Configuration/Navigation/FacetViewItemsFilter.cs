@@ -72,7 +72,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation
             var dataSource = facetView.DataSource;
             var contextToken = new ContextToken(_context, _contextService.CurrentRole,
                 _context.Storage.CurrentUserEntity, facet, facetView);
-            var proxies = dataSource.GetProxies(contextToken);
+            var proxies = dataSource.GetProxies(contextToken, null);
 
             // Grouping element logic
             // If we want to hide a typed root element item from the navigation plugin we look

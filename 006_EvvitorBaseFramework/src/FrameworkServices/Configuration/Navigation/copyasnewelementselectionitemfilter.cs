@@ -6,6 +6,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation {
     using System.Linq;
     using BusinessObjects;
     using Framework.Configuration;
+    using Framework.Services;
     using Services;
     using Utilities;
 

@@ -82,7 +82,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             }
 
             // Groups are found by From here, so the storage path only reaches groups of that type.
-            IEnumerable<IUserGroup> selection = context.FindEntities<IUserGroup>(type: StorageUtility.YieldThis(this.From));
+            IEnumerable<IUserGroup> selection = context.FindEntities<IUserGroup>(typeStringFilter: StorageUtility.YieldThis(this.From));
 
             if (selection.IsEmpty())
             {

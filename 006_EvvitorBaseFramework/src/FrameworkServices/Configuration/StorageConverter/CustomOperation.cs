@@ -62,7 +62,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             {
                 // The entity's name, type and origin are added to the logged exception so the
                 // failing item can be found in the repository.
-                options?.EventLog?.LogException(ex, $"Entity name '{context.TryGetDebuggingName()}', type '{context?.Type}', origin key {context.OriginKey} and origin application {context.OriginApp}.");
+                options?.EventLog?.LogException(ex, exceptionInfo: $"Entity name '{context.TryGetDebuggingName()}', type '{context?.Type}', origin key {context.OriginKey} and origin application {context.OriginApp}.");
                 options?.EventLog?.LogEvent(null, System.Diagnostics.TraceEventType.Error, 0, "{0} --- Converter id: {1} --- Converter implementation: {2}",
                     "Unable to run converter step",
                     string.IsNullOrWhiteSpace(Id) ? "[missing]" : Id,
