@@ -69,7 +69,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 			{
 				var link = linksValue.Links.First();
 				mimeType = link.MimeType;
-				if (_context != null && _context.FileProtocols.TryGetProtocol(link.FileProtocolKey, out Services.IFileProtocol fileProtocol))
+				if (_context != null && _context.FileProtocols.TryGetProtocol(link.FileProtocolKey, out Framework.Services.IFileProtocol fileProtocol))
 				{
 					return fileProtocol.GetAsBytes(link.Locator);
 				}

@@ -55,7 +55,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
             if (releaseCycleBehaviour.IsElementLocalized(proxy.PrimaryEntity))
             {
-                return LocalizationUtility.AsLocalizable(DIAGRAM_NOTE_ELEMENT_LOCALIZED_KEY).GetLocalizedDisplayName(token.Context.Storage, culture);
+                return FrameworkServicesLocalizationUtility.AsLocalizable(DIAGRAM_NOTE_ELEMENT_LOCALIZED_KEY).GetLocalizedDisplayName(token.Context.Storage, culture);
             }
 
             return null;
@@ -73,7 +73,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
             if (releaseCycleBehaviour.IsFlowLocalized(proxy))
             {
-                return LocalizationUtility.AsLocalizable(DIAGRAM_NOTE_FLOW_LOCALIZED_KEY).GetLocalizedDisplayName(token.Context.Storage, culture);
+                return FrameworkServicesLocalizationUtility.AsLocalizable(DIAGRAM_NOTE_FLOW_LOCALIZED_KEY).GetLocalizedDisplayName(token.Context.Storage, culture);
             }
 
             return null;

@@ -8,6 +8,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
     using Evvitor.Base.Framework.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
+    using Evvitor.Base.Framework.Method;
     using Evvitor.Base.Framework.Utilities;
 
     /// <summary>
@@ -93,7 +94,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
 
                 if (linkedItem is not null)
                 {
-                    IShapeType shapeType = StorageUtility.GetFromApplicationLayerStorage<Method.IMethod>(storage, (ApplicationLayerStorage als) => als.Context.Method).FindShapeType(linkedItem, diagram);
+                    IShapeType shapeType = StorageUtility.GetFromApplicationLayerStorage<IMethod>(storage, (ApplicationLayerStorage als) => als.Context.Method).FindShapeType(linkedItem, diagram);
 
                     if (shapeType is not null)
                     {
@@ -102,7 +103,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
                         // shapes at 1 and 4 the next gets 5.
                         int shapeZIndex = shapesZindex.IsEmpty() ? 1 : shapesZindex.Max() + 1;
 
-                        IEnumerable<IStorable> depends = StorageUtility.GetFromApplicationLayerStorage<Method.IMethod>(storage, (ApplicationLayerStorage als) => als.Context.Method).CreateTransientNewShape(storage, shapeType, diagram, shapeZIndex, linkedItem);
+                        IEnumerable<IStorable> depends = StorageUtility.GetFromApplicationLayerStorage<IMethod>(storage, (ApplicationLayerStorage als) => als.Context.Method).CreateTransientNewShape(storage, shapeType, diagram, shapeZIndex, linkedItem);
 
                         diagram.Storage.StoreWithDependencies(depends);
                     }
