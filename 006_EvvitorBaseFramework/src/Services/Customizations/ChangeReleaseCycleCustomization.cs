@@ -296,7 +296,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
                     // are off it is left as it was.
                     if (approverChange)
                     {
-                        this.Show(userGroup.Filters);
+                        this.Show(userGroup.Filters, false);
                     }
                 }
             }

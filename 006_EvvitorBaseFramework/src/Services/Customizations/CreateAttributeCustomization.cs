@@ -47,9 +47,9 @@ namespace Evvitor.Base.Framework.Services.Customizations
         // Names and descriptions are keyed by culture; a duplicate culture makes ToDictionary
         // throw, which is logged and returns false.
         CustomizationUtility.CreateAttribute(this, context, attributeId,
-                                             name: entity.GetAttributes("AT_NAME")
+                                             name: entity.GetAttributes("AT_NAME".YieldThis())
                                                          .ToDictionary(a => a.Culture, a => $"{a.Value}"),
-                                             description: entity.GetAttributes("AT_DESC")
+                                             description: entity.GetAttributes("AT_DESC".YieldThis())
                                                                 .ToDictionary(a => a.Culture, a => $"{a.Value}"),
                                              languageIndependent: StorageUtility.GetAttributeValue(
                                                                     entity, "ATX_ATTRIBUTE_LANGUAGE_INDEPENDENT",

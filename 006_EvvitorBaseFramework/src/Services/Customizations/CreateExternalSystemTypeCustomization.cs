@@ -462,7 +462,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
 
 					// Called once more after the file defaults, since the config-file attribute
 					// references may have been added here.
-					_ = itemType.AfterSerialization(method);
+					itemType.AfterSerialization(method);
 				});
 			}
 			catch (Exception ex)
@@ -683,7 +683,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
 			// Rebinds the detail content to the group definitions just added or changed, before
 			// the facet view data source is initialized from them.
 			detailContentDefinition.AfterDeserialization(context.Views.GroupDefinitions);
-			_ = itemType.AfterSerialization(method);
+			itemType.AfterSerialization(method);
 
 			FacetView externalSystemDetailFacetView = externalSystemFacetType.FacetViews["Detail"];
 			externalSystemDetailFacetView.DataSource.Initialize(context, externalSystemDetailFacetView);
@@ -694,7 +694,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
 
 			// Called again because the defaults step may add attribute references to the item type
 			// after the earlier call.
-			_ = itemType.AfterSerialization(method);
+			itemType.AfterSerialization(method);
 
 			return attributeMappings;
 		}

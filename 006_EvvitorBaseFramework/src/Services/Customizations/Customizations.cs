@@ -99,14 +99,14 @@ namespace Evvitor.Base.Framework.Services.Customizations
                         name,
                         names: CustomizationUtility.GetNames(this, entity),
                         descriptions: CustomizationUtility.GetDescriptions(this, entity),
-                        toolTips: CustomizationUtility.GetToolTips(this, entity),
+                        tooltips: CustomizationUtility.GetToolTips(this, entity),
                         shortKeys: CustomizationUtility.GetShortKeys(this, entity),
-                        languageIndependent: StorageUtility.GetAttributeValue(entity, "ATX_ATTRIBUTE_LANGUAGE_INDEPENDENT", false, CultureInfo.InvariantCulture),
+                        isInvariantCulture: StorageUtility.GetAttributeValue(entity, "ATX_ATTRIBUTE_LANGUAGE_INDEPENDENT", false, CultureInfo.InvariantCulture),
                         dataType: GetAttributeDataType(context, entity),
-                        maxTextLength: StorageUtility.GetAttributeValue(entity, "ATX_ATTRIBUTE_MAXIMUM_TEXT_LENGTH", this.DefaultMaximumTextLength, CultureInfo.InvariantCulture),
+                        maximumTextLength: StorageUtility.GetAttributeValue(entity, "ATX_ATTRIBUTE_MAXIMUM_TEXT_LENGTH", this.DefaultMaximumTextLength, CultureInfo.InvariantCulture),
                         lowerLimit: StorageUtility.GetAttributeValue(entity, "ATX_ATTRIBUTE_LOWER_LIMIT", int.MinValue, CultureInfo.InvariantCulture),
                         upperLimit: StorageUtility.GetAttributeValue(entity, "ATX_ATTRIBUTE_UPPER_LIMIT", int.MaxValue, CultureInfo.InvariantCulture),
-                        baseElementAttributeId: addAttributeToReporting ? "custom" + CommonUtility.ToPascalCase(name) : null);
+                        apiName: addAttributeToReporting ? "custom" + CommonUtility.ToPascalCase(name) : null);
 
                 attributeType.EditableInReleasedStateGroup = StorageUtility.GetAttributeValue<bool>(entity,
                      "ATX_ATTRIBUTE_IS_EDITABLE_IN_RELEASED_STATE_GROUP",
@@ -322,7 +322,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
             }
 
             var editAttributesAttributeTypeRef =
-                CustomizationUtility.CreateAttributeTypeReference(this, context, "OTX_EDIT_ATTRIBUTES", type, valueProviderName: "DialogProxyValueProvider");
+                CustomizationUtility.CreateAttributeTypeReference(this, context, "OTX_EDIT_ATTRIBUTES", type, valueProvider: "DialogProxyValueProvider");
             if (editAttributesAttributeTypeRef != null)
             {
                 this.OnAttributeRefCreated(attributeType, editAttributesAttributeTypeRef, context, entity);

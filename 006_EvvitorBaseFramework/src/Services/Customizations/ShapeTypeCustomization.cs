@@ -67,7 +67,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
 
         // ToDictionary throws on a duplicate culture; the catch below then logs it and returns
         // false before any shape type is touched.
-        foreach (var kvp in entity.GetAttributes("AT_NAME").ToDictionary(a => a.Culture, a => a.Value as string))
+        foreach (var kvp in entity.GetAttributes("AT_NAME".YieldThis()).ToDictionary(a => a.Culture, a => a.Value as string))
         {
           var strings = context.GetStrings(kvp.Key);
 
