@@ -293,7 +293,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                                                         from
                                                             evvitor.Entity m1 with (NOLOCK)
                                                             "
-                                                            + (currentRole != Role.Consumer ? "" : @"left outer join evvitor.Entity m2 with (NOLOCK)
+                                                            + (currentRole != Role.Viewer ? "" : @"left outer join evvitor.Entity m2 with (NOLOCK)
                                                             on m1.Tenant = m2.Tenant and m2.EntityKey = m1.ReleaseVersionKey") +
                                                             @"
                                                             "
@@ -310,8 +310,8 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                                                             " + (viewArgs.EntityTypeFilter.IsEmpty() ? "" : "and m1.EntityType in (" + entityTypeFilterListQuoted + ")") + @"
                                                             " + (viewArgs.TypeStringFilter.IsEmpty() ? "" : "and m1.Type in (" + typeStringFilterListQuoted + ")") + @"
                                                             " + (string.IsNullOrEmpty(itemKindStringFilterNonContainerList) ? "" : "and isnull(m1.Kind, -1) in (" + itemKindStringFilterNonContainerList + ")") + @"
-                                                            " + (string.IsNullOrEmpty(itemKindStringFilterNonContainerList) & searchContainer ? $"and not m1.Kind in ({(int)ItemKind.Group}, {(int)ItemKind.Container})" : "" ) + @"
-                                                            " + (currentRole != Role.Consumer ? "" : $@"and ((m1.Is{releaseOrLifecycle} = 1 and m1.ElementContainerKey is not null) -- VERSIONS
+                                                            " + (string.IsNullOrEmpty(itemKindStringFilterNonContainerList) & searchContainer ? $"and not m1.Kind in ({(int)ItemKind.VersionContainer}, {(int)ItemKind.ElementContainer})" : "" ) + @"
+                                                            " + (currentRole != Role.Viewer ? "" : $@"and ((m1.Is{releaseOrLifecycle} = 1 and m1.ElementContainerKey is not null) -- VERSIONS
                                                             or ((m1.ReleaseVersionKey is null or m2.Tenant is not null) and m1.ElementContainerKey is null and isnull(m2.Is{releaseOrLifecycle}, 1) = 1)) -- Elements displayed/related to versions") + @"
                                                          group by
                                                             m1.Tenant,
@@ -511,7 +511,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                 AttributeTypeBraced = '[' + EscapeBracketedIdentifier(t.Trim('[', ']')) + ']',
                 AttributeTypeQuoted = "N'" + t.Trim('[', ']').Replace("'", "''") + "'",
                 IsSearchable = default(bool?),
-                AttributeDataType = AttributeDataType.Undefined
+                AttributeDataType = AttributeDataType.Unknown
             });
             // Distinct is needed because a type listed twice in a pivot column list is an SQL
             // error.
@@ -550,9 +550,9 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
             entityTypeFilterListQuoted = string.Join(", ", entityTypeFilter.Select(t => $"'{t.Name}'"));
             typeStringFilterListQuoted = string.Join(", ", typeStringFilter.Select(t => $"N'{t?.Replace("'", "''")}'"));
             itemKindStringFilterNonContainerList = string.Join(", ", itemKindFilter
-                .Where(ik => ik != ItemKind.Group && ik != ItemKind.Container).Select(t => $"{(int)t}"));
+                .Where(ik => ik != ItemKind.VersionContainer && ik != ItemKind.ElementContainer).Select(t => $"{(int)t}"));
             itemKindStringFilterContainerList = string.Join(", ", itemKindFilter
-                .Where(ik => ik == ItemKind.Group || ik == ItemKind.Container).Select(t => $"{(int)t}"));
+                .Where(ik => ik == ItemKind.VersionContainer || ik == ItemKind.ElementContainer).Select(t => $"{(int)t}"));
 
             if (!string.IsNullOrEmpty(itemKindStringFilterNonContainerList))
             {
@@ -567,9 +567,9 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
 
             // The plain entity part is needed for other entity types, for no kind filter, or for
             // any kind that is not a group or container.
-            searchNonContainer = entityTypeFilter.Any(t => t != typeof(IItem)) || itemKindFilter.IsEmpty() || itemKindFilter.Any(ik => ik != ItemKind.Group && ik != ItemKind.Container);
+            searchNonContainer = entityTypeFilter.Any(t => t != typeof(IItem)) || itemKindFilter.IsEmpty() || itemKindFilter.Any(ik => ik != ItemKind.VersionContainer && ik != ItemKind.ElementContainer);
             // The container part runs only when a group or container kind is explicitly asked for.
-            searchContainer = itemKindFilter.IsNotEmpty() && itemKindFilter.Any(ik => ik == ItemKind.Group || ik == ItemKind.Container);
+            searchContainer = itemKindFilter.IsNotEmpty() && itemKindFilter.Any(ik => ik == ItemKind.VersionContainer || ik == ItemKind.ElementContainer);
         }
 
         /// <summary>
@@ -650,7 +650,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                         }
                     }
                 }
-                if (filter is ViewAttributeFilter attributeFilter && attributeFilter.Operator.In(ViewAttributeFilter.ViewAttributeFilterOperator.NullOrWhiteSpace, ViewAttributeFilter.ViewAttributeFilterOperator.NotNullOrWhiteSpace))
+                if (filter is ViewAttributeFilter attributeFilter && attributeFilter.Operator.In(ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace, ViewAttributeFilter.ViewAttributeFilterOperator.IsNotNullOrWhitespace))
                 {
                     return true;
                 }
@@ -691,7 +691,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
 
         private static string GetNewFilterValueForInnerAccess(ViewAttributeFilter k, object f, string currentUserOriginKey, string attributeName = null)
         {
-            if (k.Operator == ViewAttributeFilter.ViewAttributeFilterOperator.NullOrWhiteSpace)
+            if (k.Operator == ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace)
             {
                 // No value test here, so entities with an empty or missing value survive the inner
                 // join. The outer condition decides.
@@ -801,10 +801,10 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                     return string.IsNullOrEmpty(fstring) ? attributeName + " is not null" : attributeName + " like N'" + fstring.Replace("'", "''").Replace(@"[", @"[[]").Replace(@"%", @"[%]") + "%'";
                 case ViewAttributeFilter.ViewAttributeFilterOperator.EndsWith:
                     return string.IsNullOrEmpty(fstring) ? attributeName + " is not null" : attributeName + " like N'%" + fstring.Replace("'", "''").Replace(@"[", @"[[]").Replace(@"%", @"[%]") + "'";
-                case ViewAttributeFilter.ViewAttributeFilterOperator.NullOrWhiteSpace:
+                case ViewAttributeFilter.ViewAttributeFilterOperator.IsNullOrWhitespace:
                     // Null and blank values are treated the same.
                     return $"ltrim(rtrim(isnull({attributeName},''))) = N''";
-                case ViewAttributeFilter.ViewAttributeFilterOperator.NotNullOrWhiteSpace:
+                case ViewAttributeFilter.ViewAttributeFilterOperator.IsNotNullOrWhitespace:
                     return $"ltrim(rtrim(isnull({attributeName},''))) <> N''";
 
                 default:
@@ -929,13 +929,13 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                                 // dates and text. Dates use style 101, mm/dd/yyyy.
                                 dataType = "convert(int, isnull(" + columnName + ".Value, N'0'))";
                                 break;
-                            case AttributeDataType.Decimal:
+                            case AttributeDataType.Float:
                                 dataType = "convert(float, isnull(" + columnName + ".Value, N'0'))";
                                 break;
                             case AttributeDataType.Date:
                                 dataType = "convert(date, isnull(" + columnName + ".Value, N''), 101)";
                                 break;
-                            case AttributeDataType.DateTime:
+                            case AttributeDataType.Timestamp:
                             case AttributeDataType.DateTimeRange:
                                 dataType = "convert(datetime, isnull(" + columnName + ".Value, N''), 101)";
                                 break;

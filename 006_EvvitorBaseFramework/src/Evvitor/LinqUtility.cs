@@ -98,6 +98,59 @@ namespace Evvitor
         }
 
         /// <summary>
+        /// A dictionary of the elements by key; with <paramref name="overwriteDuplicates"/> a later
+        /// element replaces an earlier one of the same key, otherwise a repeated key throws.
+        /// </summary>
+        public static Dictionary<TKey, T> ToDictionary<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector, bool overwriteDuplicates)
+        {
+            return source.ToDictionary(keySelector, x => x, overwriteDuplicates);
+        }
+
+        public static Dictionary<TKey, TValue> ToDictionary<T, TKey, TValue>(this IEnumerable<T> source, Func<T, TKey> keySelector, Func<T, TValue> valueSelector, bool overwriteDuplicates)
+        {
+            var result = new Dictionary<TKey, TValue>();
+            foreach (var item in source.CheckNull())
+            {
+                if (overwriteDuplicates)
+                {
+                    result[keySelector(item)] = valueSelector(item);
+                }
+                else
+                {
+                    result.Add(keySelector(item), valueSelector(item));
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// The sequence with the item added at its end, unless the sequence already holds it.
+        /// </summary>
+        public static IEnumerable<T> AppendUnique<T>(this IEnumerable<T> source, T item)
+        {
+            var list = source.CheckNull().ToList();
+            if (!list.Contains(item))
+            {
+                list.Add(item);
+            }
+
+            return list;
+        }
+
+        /// <summary>
+        /// A copy of the array with the element at the index replaced; a shorter (or null) array
+        /// is lengthened to hold it.
+        /// </summary>
+        public static T[] ReplaceAt<T>(this T[] source, int index, T value)
+        {
+            var result = new T[Math.Max(source?.Length ?? 0, index + 1)];
+            source?.CopyTo(result, 0);
+            result[index] = value;
+            return result;
+        }
+
+        /// <summary>
         /// The elements with distinct keys, each key's first element in the order of the sequence.
         /// </summary>
         public static IEnumerable<T> DistinctBy<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector)
@@ -144,6 +197,14 @@ namespace Evvitor
             }
             first = default;
             return false;
+        }
+
+        /// <summary>
+        /// The first element, or the given value for an empty (or null) sequence.
+        /// </summary>
+        public static T FirstOrDefault<T>(this IEnumerable<T> source, T defaultValue)
+        {
+            return source.TryGetFirst(out var first) ? first : defaultValue;
         }
 
         /// <summary>
@@ -197,6 +258,28 @@ namespace Evvitor
                 }
             }
             yield return run;
+        }
+
+        /// <summary>
+        /// The sequence followed by the item, unless the sequence already holds it (a null sequence gives the item alone).
+        /// </summary>
+        public static IEnumerable<T> AppendUnique<T>(this IEnumerable<T> source, T item)
+        {
+            var list = source.CheckNull().ToList();
+            if (!list.Contains(item))
+            {
+                list.Add(item);
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// Key and value of the pair, for <c>foreach (var (key, value) in dictionary)</c>.
+        /// </summary>
+        public static void Deconstruct<TKey, TValue>(this KeyValuePair<TKey, TValue> pair, out TKey key, out TValue value)
+        {
+            key = pair.Key;
+            value = pair.Value;
         }
     }
 }

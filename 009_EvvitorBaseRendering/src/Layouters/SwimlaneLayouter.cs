@@ -109,7 +109,7 @@ namespace Evvitor.Base.Rendering.Layouters
     private static IItem CreateTextItem(ContextToken contextToken, IStorage storage, IEntity entity)
     {
       var entityItem = entity is null ? null : StorageUtility.GetItemOfEntity(entity);
-      var newItem = StorageUtility.EnsureOriginKey(storage.CreateTransientItem(ItemKind.Text));
+      var newItem = StorageUtility.EnsureOriginKey(storage.CreateTransientItem(ItemKind.TXT));
       newItem.Type = entityItem?.Type ?? "RECTANGLE";
       if (newItem is RenderItem notBlankItem && entity is not null)
       {
@@ -159,8 +159,8 @@ namespace Evvitor.Base.Rendering.Layouters
       }
       else
       {
-        headerPlaneType = PlaneTypes.LaneHeader;
-        bodyPlaneType = PlaneTypes.LaneBody;
+        headerPlaneType = PlaneTypes.Header;
+        bodyPlaneType = PlaneTypes.Body;
       }
 
       shapeWithPlaneTypeProp.PlaneType = isHeader ? headerPlaneType : bodyPlaneType;
@@ -196,7 +196,7 @@ namespace Evvitor.Base.Rendering.Layouters
       {
         LayouterFactory.CreateLayouter(new LayoutingHelper.LayouterLicense(LicenseService.VirtualLicenseKey),
             LayoutingHelper.GetLayoutConfiguration(primaryDiagram, contextToken))
-          .LayoutProcessDiagram(diagram, orientation == Orientation.Horizontal);
+          .LayoutProcessDiagram(diagram, orientation == Orientation.Horizontal, (short)_flowCfgInfo.HorizontalCompressionLevels, (short)_flowCfgInfo.VerticalCompressionLevels);
 
         diagram.IsLayouted = true;
         return diagram;

@@ -157,7 +157,7 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
 
           // Only with PreferChangesFrom.ImportData does a link cell mark the item changed; any
           // other setting leaves processingType as it was.
-          if (!(storageChanged && _configuration.PreferChangesFrom == PreferChangesFrom.Storage) && (_configuration.PreferChangesFrom == PreferChangesFrom.ImportData) && (storageChanged || importdataChanged))
+          if (!(storageChanged && _configuration.PreferChangesFrom == PreferChangesFrom.Storage) && (_configuration.PreferChangesFrom == PreferChangesFrom.Excel) && (storageChanged || importdataChanged))
           {
             processingType = ItemProcessingResult.ItemAttributesChanged;
           }
@@ -327,7 +327,7 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
       var getValueProperty = isAttributeProperty && entityAttribute != null;
       var isMultiValue = entityAttribute != null && entityAttribute.Kind == KindType.MultiValue;
 
-      var isMultiLineMultiValueAttribute = type?.DataType == AttributeDataType.MultilineText;
+      var isMultiLineMultiValueAttribute = type?.DataType == AttributeDataType.MultiLineText;
       // Attribute columns are read-only when the entity has no such attribute, or when it is
       // multi-value or multiline text.
       if (isAttributeProperty && (!getValueProperty || isMultiValue || isMultiLineMultiValueAttribute))
@@ -390,7 +390,7 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
       }
       else
       {
-        bufferStorageCurrentEntity = _excelFileImportConfiguration.ToCopyDataStorage.CreateTransientItem(ItemKind.Default);
+        bufferStorageCurrentEntity = _excelFileImportConfiguration.ToCopyDataStorage.CreateTransientItem(ItemKind.OBJ);
         processingType = ItemProcessingResult.ItemAdded;
         // The new item receives its own origin key, which replaces the cell value as
         // currentOriginKey.

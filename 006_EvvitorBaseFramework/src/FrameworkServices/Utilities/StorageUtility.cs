@@ -98,7 +98,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                             if (deletesCxnItems) item.Storage.Delete(item.PrimaryKey);
                             break;
                         case ItemKind.OBJ:
-                        case ItemKind.RPT:
+                        case ItemKind.TXT:
                             if (deletesObjItems) item.Storage.Delete(item.PrimaryKey);
                             break;
                     }
@@ -487,6 +487,18 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             // of type OTX_TEXT whose origin key attribute equals the given key are returned.
             allRefers.UnionWith(storage.FindEntities<IEntity>("OTX_TEXT", new[] { "application/x-attribute.originkey" }, CultureInfo.InvariantCulture, originKey).Select(e => e.OriginKey));
             return allRefers;
+        }
+
+        /// <summary>
+        /// The free texts (OTX_TEXT items) bound to the diagram through their origin key attribute,
+        /// as a diagram's fixed drawing places them; false for other entities or when there are none.
+        /// </summary>
+        public static bool TryGetFreeTextElements(this IEntity entity, out IEnumerable<IEntity> freeTextElements)
+        {
+            freeTextElements = entity is IDiagram diagram && !String.IsNullOrWhiteSpace(diagram.OriginKey)
+                ? diagram.Storage.FindEntities<IEntity>("OTX_TEXT", new[] { "application/x-attribute.originkey" }, CultureInfo.InvariantCulture, diagram.OriginKey).ToList()
+                : null;
+            return freeTextElements.IsNotEmpty();
         }
 
         /// <summary>

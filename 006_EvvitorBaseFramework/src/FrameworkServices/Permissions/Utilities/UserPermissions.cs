@@ -97,7 +97,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities
             return new UserPermissionsReadOnlyWithFilterWrapper<TKey>(this, userFilter);
         }
 
-        public UserPermissions<TKey> CreateMutableValueCopyLazy(bool concurrent)
+        public UserPermissions<TKey> CreateMutableValueCopyLazy(bool concurrent = false)
         {
             return new UserPermissionsMutableLazyCopy<TKey>(this, concurrent);
         }
@@ -126,10 +126,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities
             AddOrUpdate(key, _ => default(PermissionsHolder), (_, existing) => PermissionsHolder.LimitTo(existing, value));
         }
 
-        public void SetPermissions(TKey key, PermissionsHolder value)
+        public PermissionsHolder SetPermissions(TKey key, PermissionsHolder value)
         {
             // Overwrites unconditionally, discarding any existing holder.
-            AddOrUpdate(key, _ => value, (_, __) => value);
+            return AddOrUpdate(key, _ => value, (_, __) => value);
         }
 		#endregion
 	} // class

@@ -18,6 +18,7 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Services.Hooks;
 using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
 using SystemValueGenerator = Evvitor.Base.Framework.Method.SystemValueGenerator;
@@ -2609,9 +2610,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                     break;
 
                 case SystemValueGeneratorType.CurrentDateTime:
-                    if (dataType == AttributeDataType.Text
+                    if (dataType == AttributeDataType.MultiLineText
                         || dataType == AttributeDataType.Date
-                        || dataType == AttributeDataType.DateTime
+                        || dataType == AttributeDataType.Timestamp
                         || dataType == AttributeDataType.Timestamp)
                     {
                         value = DateTime.UtcNow;
@@ -2659,9 +2660,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
             bool IsTextDataType(AttributeDataType type)
             {
-                return type == AttributeDataType.Text
+                return type == AttributeDataType.MultiLineText
                        || type == AttributeDataType.MultiLineText
-                       || type == AttributeDataType.FormattedText;
+                       || type == AttributeDataType.Html;
             }
         }
 

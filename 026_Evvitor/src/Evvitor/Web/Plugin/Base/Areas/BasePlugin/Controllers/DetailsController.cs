@@ -65,7 +65,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             var entityType = proxy.PrimaryEntityType;
 
             // Handle dialog item: use the entity type of the base entity.
-            if (proxy.PrimaryEntity is IItem item && item.Kind == ItemKind.DialogItem
+            if (proxy.PrimaryEntity is IItem item && item.Kind == ItemKind.DialogProxy
                 && EntityHelper.GetBaseEntityFromDialogEntity(proxy.PrimaryEntity, out var dialogEntity, out var link))
             {
                 entityType = MethodHelper.FindEntityType(token.Context.Method, dialogEntity);
@@ -96,7 +96,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             var opResult = new OperationResult();
             if (string.IsNullOrEmpty(locator))
             {
-                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Warning), selection, Role.Any);
+                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Warning), selection, Role.Access);
             }
             locator = locator.TrimEnd('/');
             if (string.IsNullOrEmpty(title))
@@ -152,7 +152,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             }
             proxy.SetAttributeValue(attributeName, linksValue);
 
-            return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Success), selection.Token, Role.Any);
+            return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Success), selection.Token, Role.Access);
         }
 
         /// <summary>
@@ -225,7 +225,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 LoggingUtility.LogException(ex);
                 return Json(new
                 {
-                    opResult = opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
+                    opResult = opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
                 });
             }
         }
@@ -332,7 +332,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 LoggingUtility.LogException(ex);
                 return Json(new
                 {
-                    opResult = opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
+                    opResult = opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
                 });
             }
         }
@@ -354,7 +354,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 return WebTypeDescriptorHelpers.SerializeToJson(
                     new OperationResult()
                         .SetType(OperationResultType.Error)
-                        .AppendFormat(Evvitor.Base.Resources.OpResult_NoElementSelected), Role.Any);
+                        .AppendFormat(Evvitor.Base.Resources.OpResult_NoElementSelected), Role.Access);
             }
 
             var dialogDisplayMode = selection.Token.FacetView.DataSource;
@@ -364,7 +364,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 {
                     continue;
                 }
-                if (selection.FacetView.Type == FacetViewType.Detail && dialogDisplayMode.MapToEditorMode && dialogDisplayMode.IsReadOnly(selection.Token, dialogDisplayMode.GetProxy(selection)))
+                if (selection.FacetView.Type == FacetViewType.PropertyGrid && dialogDisplayMode.MapToEditorMode && dialogDisplayMode.IsReadOnly(selection.Token, dialogDisplayMode.GetProxy(selection)))
                 {
                     opResults.TryAdd(actionDefinitionImplementation, new OperationDataResult<bool>(false, OperationResultType.Success));
                 }
@@ -407,7 +407,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 catch (Exception ex)
                 {
                     LoggingUtility.LogException(ex);
-                    opResults.TryAdd(actionDefinitionImplementation, new OperationDataResult<bool>(false, OperationResultType.Exception, Evvitor.Base.Resources.OpResult_ExceptionOccured));
+                    opResults.TryAdd(actionDefinitionImplementation, new OperationDataResult<bool>(false, OperationResultType.Error, Evvitor.Base.Resources.OpResult_ExceptionOccured));
                 }
             }
             return Json(opResults);
@@ -474,19 +474,19 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                                 proxy.PrimaryEntity.SetAttributeValue("application/x-attribute.is-in-creation", (Func<CultureInfo, object>)null);
                             }
                         }
-                        return WebTypeDescriptorHelpers.SerializeToJson(actionResult, selection.Token, Role.Any);
+                        return WebTypeDescriptorHelpers.SerializeToJson(actionResult, selection.Token, Role.Access);
                     }
                 }
 
                 return WebTypeDescriptorHelpers.SerializeToJson(
                     new OperationResult(OperationResultType.Warning,
-                        Evvitor.Base.Resources.OpResult_ActionCouldNotBePerformed), Role.Any);
+                        Evvitor.Base.Resources.OpResult_ActionCouldNotBePerformed), Role.Access);
             }
             catch (Exception ex)
             {
                 LoggingUtility.LogException(ex);
                 return WebTypeDescriptorHelpers.SerializeToJson(
-                    opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOccured), Role.Any);
+                    opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOccured), Role.Access);
             }
         }
 
@@ -557,12 +557,12 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
                 var opData = selection.Token.Context.TextEditorSettings.GetMentionCandidates(proxy, mentionKey, filter, 25);
 
-                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetData(opData).SetType(OperationResultType.Success), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetData(opData).SetType(OperationResultType.Success), Role.Viewer);
             }
             catch (Exception ex)
             {
                 LoggingUtility.LogException(ex);
-                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Exception).SetMessage(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message), Role.ReadOnly);
+                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Error).SetMessage(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message), Role.Viewer);
             }
         }
 
@@ -612,7 +612,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     LoggingUtility.LogException(ex);
                     return Json(new
                     {
-                        opResult = opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
+                        opResult = opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
                     });
                 }
             }
@@ -692,7 +692,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                             if (releaseCycleElementType.IsVersionEntity(relatedEntity))
                             {
                                 // We are in HelperMode. The contextElement is also in helperMode (normal-mode content is the master selection)
-                                if (!configuration.CheckFilterAccessMode(relatedEntity.Type, FilterAccessMode.Helper, selection.Token.User))
+                                if (!configuration.CheckFilterAccessMode(relatedEntity.Type, FilterAccessMode.Read, selection.Token.User))
                                 {
                                     relatedProxy = ProxyBase.Get(selection.Token.Context, releaseBehaviour.GetElementContainer(relatedEntity));
                                 }
@@ -732,7 +732,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 LoggingUtility.LogException(ex);
                 return Json(new
                 {
-                    opResult = opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
+                    opResult = opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
                 });
             }
         }
@@ -801,7 +801,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                                     if (releaseCycleElementType.IsVersionEntity(relatedProxy.PrimaryEntity))
                                     {
                                         // We are in HelperMode. The contextElement is also in helperMode (normal-mode content is the master selection)
-                                        if (!relatedContext.CheckFilterAccessMode(relatedProxy.PrimaryEntity.Type, FilterAccessMode.Helper, selection.Token.User))
+                                        if (!relatedContext.CheckFilterAccessMode(relatedProxy.PrimaryEntity.Type, FilterAccessMode.Read, selection.Token.User))
                                         {
                                             var opRes2 = relatedContext.Remove(selection.Token, proxy, ProxyBase.Get(selection.Token.Context, releaseBehaviour.GetElementContainer(relatedProxy.PrimaryEntity)));
                                             tempResults.Add(opRes2);
@@ -830,7 +830,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 LoggingUtility.LogException(ex);
                 return Json(new
                 {
-                    opResult = opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
+                    opResult = opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
                 });
             }
         }
@@ -874,7 +874,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             }
             proxy.SetAttributeValue(attributeName, linksValue);
 
-            return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Success), selection.Token, Role.Any);
+            return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Success), selection.Token, Role.Access);
         }
 
         /// <summary>
@@ -945,7 +945,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                             if (releaseCycleElementType.IsVersionEntity(relatedEntity))
                             {
                                 // We are in HelperMode. The contextElement is also in helperMode (normal-mode content is the master selection)
-                                if (!propContext.CheckFilterAccessMode(relatedEntity.Type, FilterAccessMode.Helper, selection.Token.User))
+                                if (!propContext.CheckFilterAccessMode(relatedEntity.Type, FilterAccessMode.Read, selection.Token.User))
                                 {
                                     relatedProxy = ProxyBase.Get(selection.Token.Context, releaseBehaviour.GetElementContainer(relatedEntity));
                                 }
@@ -964,7 +964,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 LoggingUtility.LogException(ex);
                 return Json(new
                 {
-                    opResult = opResult.SetType(OperationResultType.Exception).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
+                    opResult = opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_ExceptionOfTypeOccured, ex.GetType().Name, ex.Message)
                 });
             }
         }
@@ -1002,7 +1002,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
             if (selection == null)
             {
-                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_NoElementSelected), Role.Any);
+                return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.Error).AppendFormat(Evvitor.Base.Resources.OpResult_NoElementSelected), Role.Access);
             }
             var context = selection.Token.Context;
 
@@ -1034,18 +1034,18 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 if (!(selection.Facet.Type.RoleFilters.Any(r => userService.IsCurrentUserInRole(r.Role))
                     || selection.Facet.Type.RoleFilters.IsEmpty()))
                 {
-                    return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.InsufficientRights), selection.Token.Role);
+                    return WebTypeDescriptorHelpers.SerializeToJson(opResult.SetType(OperationResultType.UnAuthorized), selection.Token.Role);
                 }
             }
 
-            var isDetail = selection?.FacetView.Type == FacetViewType.Detail;
+            var isDetail = selection?.FacetView.Type == FacetViewType.PropertyGrid;
 
             var differingGroupKeysSet = new HashSet<string>(differingGroupKeysEnumerable);
 
             var allFiltersToken = CreateContextTokenWithExtendedFilters(selection.Token, proxy);
 
             var sourceEntityType = primaryType;
-            if (proxy.PrimaryEntity is IItem item && item.Kind == ItemKind.DialogItem && EntityHelper.GetBaseEntityFromDialogEntity(item, out var dialogEntity, out var link))
+            if (proxy.PrimaryEntity is IItem item && item.Kind == ItemKind.DialogProxy && EntityHelper.GetBaseEntityFromDialogEntity(item, out var dialogEntity, out var link))
             {
                 sourceEntityType = $"{primaryType}.{dialogEntity.Type}";
             }
@@ -1065,7 +1065,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     var isReadOnly = dataSource.IsReadOnly(selection.Token, proxy, group);
 
                     var relatedContexts = x.Items.Where(i => i is RelatedContextBase
-                        && !(i is ConnectedItemsContext connectedItemsContext && connectedItemsContext.Location == ConnectedItemsContext.ShapeLocation.FullyIntegrated));
+                        && !(i is ConnectedItemsContext connectedItemsContext && connectedItemsContext.Location == ConnectedItemsContext.ShapeLocation.Global));
                     var hasOnlyReadonlyRelatedContexts = relatedContexts
                         .All(i => i is RelatedContextBase r && !r.IsAlwaysEditable && r.IsReadOnly(selection.Token, proxy));
                     var hasOnlyReadonlyContexts = x.Items
@@ -1073,7 +1073,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                         .All(i => i is RelatedContextBase r && !r.IsAlwaysEditable && r.IsReadOnly(selection.Token, proxy));
 
                     var isEmpty = false;
-                    if (invertCollapsed || (selection.Token.Role == Role.Any && isDetail) || hasOnlyReadonlyContexts || isReadOnly)
+                    if (invertCollapsed || (selection.Token.Role == Role.Access && isDetail) || hasOnlyReadonlyContexts || isReadOnly)
                     {
                         isEmpty = groupProperties.All(y => y.IsEmpty(proxy, allFiltersToken));
                     }
@@ -1090,7 +1090,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     }
 
                     var hasCollectionAttribute = x.Items
-                        .Any(i => i is Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute attribute && attribute.RefreshMode == RefreshModes.CollectionMutators);
+                        .Any(i => i is Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute attribute && attribute.RefreshMode == RefreshModes.All);
 
                     return new
                     {
@@ -1115,7 +1115,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 {
                     if (g.IsEmpty && g.HasOnlyReadonlyContexts) return false; //Don't render empty groups with read only relatedContexts
                     if (g.IsEmpty && g.IsReadOnly) return false; //Don't render empty groups
-                    if (g.IsEmpty && selection.Token.Role == Role.Any && isDetail) return false; //Don't render empty groups
+                    if (g.IsEmpty && selection.Token.Role == Role.Access && isDetail) return false; //Don't render empty groups
                     if (g.HasOnlyNonMethodAttributes) return false;
                     return true;
                 });
@@ -1198,7 +1198,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     if (prop != null)
                     {
                         var oldValue = $"{prop.Getter?.Invoke(p, selection.Token)}";
-                        if ((attributeType == null || attributeType.DataType != AttributeDataType.Link) && oldValue != oldAttributeValue)
+                        if ((attributeType == null || attributeType.DataType != AttributeDataType.LinksValue) && oldValue != oldAttributeValue)
                         {
                             return opResult.SetType(OperationResultType.Error).AppendLine(Evvitor.Base.Resources.OpResult_ValueCannotBeChanged);
                         }
@@ -1216,7 +1216,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 var newValueInInternalType = newAttributeValue
                     .ConvertFromWebUIValue(attributeType, p, attributeOptions);
 
-                if (attributeType.DataType != AttributeDataType.LinkCollection &&
+                if (attributeType.DataType != AttributeDataType.LinksValue &&
                     !attributeType.DataType.ValueEquals(
                         oldValueInInternalType,
                         currentValue))
@@ -1357,7 +1357,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 additionalData = attributeValues.IsEmpty() || (groupIsReadonly
                     && attributeValues.Where(kvp => kvp.Key != "__Info").All(kvp2 => kvp2.Value == null)),
                 isReadOnly = isReadOnly,
-                readOnlyContext = isReadOnly ? Evvitor.Base.Framework.Configuration.ReadOnlyContext.EntireDisabled : proxy.ReadOnlyContext,
+                readOnlyContext = isReadOnly ? Evvitor.Base.Framework.Configuration.ReadOnlyContext.All : proxy.ReadOnlyContext,
                 readOnlyCollectionContext = proxy.PrimaryEntity.GetReadOnlyCollectionContext(),
                 limitedAttributes = properties
                     .Select(p => new { AttributeType = p.GetAttributeType(selection.Token.Context), IsReadonly = p.IsReadOnly || p.GroupItem is IEditorCanBeDisabled isDisabled && isDisabled.IsEditorDisabled })
@@ -1372,7 +1372,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                             {
                                 name = y.Name,
                                 localizedDisplayName = y.GetLocalizedDisplayName(selection.Token.Context.Storage),
-                                localizedDisplayNameEn = y.GetLocalizedDisplayName(selection.Token.Context.Storage, null, CultureVariant.English, y.GetLocalizedDisplayName(selection.Token.Context.Storage)),
+                                localizedDisplayNameEn = y.GetLocalizedDisplayName(selection.Token.Context.Storage, null, CultureVariant.Standard, y.GetLocalizedDisplayName(selection.Token.Context.Storage)),
                                 thumbnail = y is IThumbnail ? ((IThumbnail)y).Thumbnail : null
                             })
                     })
@@ -1381,7 +1381,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
             return Content(
                     WebTypeDescriptorHelpers.SerializeToJson(result,
-                selection.FacetView.Type != FacetViewType.Header ? selection.Token.Role : Role.ReadOnly, allFiltersToken),
+                selection.FacetView.Type != FacetViewType.Header ? selection.Token.Role : Role.Viewer, allFiltersToken),
                     "application/json");
         }
 
