@@ -50,7 +50,5 @@ namespace Evvitor.Base.Framework
         /// Label rendering: name labels are limited to the symbol's size.
         /// </summary>
         EnableNameLabelRendering = 67108864,
-
-        None = 0
     }
 }

@@ -216,6 +216,24 @@ namespace Evvitor
         }
 
         /// <summary>
+        /// The position of the first element equal to the value, if the sequence holds one; -1 otherwise.
+        /// </summary>
+        public static bool TryGetIndex<T>(this IEnumerable<T> source, T value, out int index)
+        {
+            index = 0;
+            foreach (var item in source)
+            {
+                if (EqualityComparer<T>.Default.Equals(item, value))
+                {
+                    return true;
+                }
+                index++;
+            }
+            index = -1;
+            return false;
+        }
+
+        /// <summary>
         /// The values of the keys that the dictionary holds, in the order of the keys; missing keys are skipped.
         /// </summary>
         public static IEnumerable<TValue> TryGetValues<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, IEnumerable<TKey> keys)
@@ -258,19 +276,6 @@ namespace Evvitor
                 }
             }
             yield return run;
-        }
-
-        /// <summary>
-        /// The sequence followed by the item, unless the sequence already holds it (a null sequence gives the item alone).
-        /// </summary>
-        public static IEnumerable<T> AppendUnique<T>(this IEnumerable<T> source, T item)
-        {
-            var list = source.CheckNull().ToList();
-            if (!list.Contains(item))
-            {
-                list.Add(item);
-            }
-            return list;
         }
 
         /// <summary>
