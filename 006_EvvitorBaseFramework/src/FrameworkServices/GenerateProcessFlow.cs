@@ -9,6 +9,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 	using Evvitor.Base.Framework.FrameworkServices.Configuration;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+	using Evvitor.Base.Framework.FrameworkServices.Services;
 	using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 	using Evvitor.Base.Framework.FrameworkServices.Utilities;
 	using Evvitor.Base.Framework.Method;

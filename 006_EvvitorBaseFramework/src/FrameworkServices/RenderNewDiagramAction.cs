@@ -63,7 +63,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
         {
             // Roles below editor share the viewer hash, for example render mode "x" with a viewer
             // role gives "application/x-attribute.hash.svg.x.Viewer".
-            return "application/x-attribute.hash.svg." + selection.RouteData.RenderMode + ("." + ((selection.Token.Role < ContextService.Role.Editor) ? "Viewer" : "Editor"));
+            return "application/x-attribute.hash.svg." + selection.RouteData.RenderMode + ("." + ((selection.Token.Role < Role.Editor) ? "Viewer" : "Editor"));
         }
     }
 }

@@ -46,7 +46,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
             // Culture-specific attributes are written in every data culture, not only the culture
             // being edited.
-            _cultures = !attributeTypeDefinition.IsInvariantCulture ? context.DataCultures : YieldThis(CultureInfo.InvariantCulture);
+            _cultures = !attributeTypeDefinition.IsInvariantCulture ? context.DataCultures : Utilities.StorageUtility.YieldThis(CultureInfo.InvariantCulture);
         }
 
         /// <inheritdoc />
@@ -55,7 +55,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
         {
             foreach (var currentCulture in _cultures)
             {
-                SetAttributeValue(entity, _attributeType, currentCulture, _targetValue ?? inputValue);
+                Utilities.StorageUtility.SetAttributeValue(entity, _attributeType, currentCulture, _targetValue ?? inputValue);
             }
             // The input is returned unchanged, so the edited attribute keeps the value the user
             // entered.

@@ -47,17 +47,17 @@ namespace Evvitor.Base.Framework.Services.Customizations
         // Names and descriptions are keyed by culture; a duplicate culture makes ToDictionary
         // throw, which is logged and returns false.
         CustomizationUtility.CreateAttribute(this, context, attributeId,
-                                             name: entity.GetAttributes("AT_NAME".YieldThis())
+                                             names: entity.GetAttributes("AT_NAME".YieldThis())
                                                          .ToDictionary(a => a.Culture, a => $"{a.Value}"),
-                                             description: entity.GetAttributes("AT_DESC".YieldThis())
+                                             descriptions: entity.GetAttributes("AT_DESC".YieldThis())
                                                                 .ToDictionary(a => a.Culture, a => $"{a.Value}"),
-                                             languageIndependent: StorageUtility.GetAttributeValue(
+                                             isInvariantCulture: StorageUtility.GetAttributeValue(
                                                                     entity, "ATX_ATTRIBUTE_LANGUAGE_INDEPENDENT",
                                                                     true, CultureInfo.InvariantCulture),
-                                             type: StorageUtility.GetAttributeValue(entity, "ATX_ATTRIBUTE_DATA_TYPE",
+                                             dataType: StorageUtility.GetAttributeValue(entity, "ATX_ATTRIBUTE_DATA_TYPE",
                                                                                     AttributeDataType.MultiLineText,
                                                                                     CultureInfo.InvariantCulture),
-                                             maxTextLength: StorageUtility.GetAttributeValue(
+                                             maximumTextLength: StorageUtility.GetAttributeValue(
                                                               entity,
                                                               "ATX_ATTRIBUTE_MAXIMUM_TEXT_LENGTH", 255,
                                                               CultureInfo.InvariantCulture),

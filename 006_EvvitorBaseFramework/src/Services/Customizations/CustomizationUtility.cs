@@ -57,7 +57,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
             }
         }
 
-        public static AttributeType CreateAttribute(this IConfigCustomization cc, Services.ContextService.IContext context, string typeSuffix, IDictionary<CultureInfo, string> names, IDictionary<CultureInfo, string> descriptions, IDictionary<CultureInfo, string> tooltips, IDictionary<CultureInfo, string> shortKeys = null,
+        public static AttributeType CreateAttribute(this IConfigCustomization cc, Services.ContextService.IContext context, string typeSuffix, IDictionary<CultureInfo, string> names, IDictionary<CultureInfo, string> descriptions, IDictionary<CultureInfo, string> tooltips = null, IDictionary<CultureInfo, string> shortKeys = null,
             bool isInvariantCulture = false, AttributeDataType dataType = AttributeDataType.SingleLineText,
             int? maximumTextLength = null, int? lowerLimit = null, int? upperLimit = null, string apiName = null)
         {

@@ -41,9 +41,9 @@ namespace Evvitor.Base.Framework.Services.ValidationRules
 			// ATX_SORT_ORDER. That sort order fixes the order of the returned violation groups.
 			var configurationItems = context.Storage.FindEntities(
 				new[] { new OrderByAttribute("ATX_SORT_ORDER", true, AttributeDataType.Integer, true) },
-				types: new[] { typeof(IItem) },
-				definitionNames: validationRules.Keys.Distinct(),
-				filter: new ViewAttributeFilter("ATX_ENABLED", true),
+				entityTypeFilter: new[] { typeof(IItem) },
+				typeStringFilter: validationRules.Keys.Distinct(),
+				attributeFilter: new ViewAttributeFilter("ATX_ENABLED", true),
 				lastVersionStrategy: LastVersionStrategy.DetectFromRole,
 				permissionType: PermissionType.OpenElement).OfType<IItem>();
 
