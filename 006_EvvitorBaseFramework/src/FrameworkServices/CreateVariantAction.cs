@@ -96,7 +96,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 var id = newProxy.Id;
                 // The result selects the variant found for the new entity, keyed by the new
                 // proxy's id; if no variant is found the id is null.
-                var newProxies = new FacetViewSelection(token, contextKey, id: releaseBehaviour.GetVariant(newProxy.PrimaryEntity)?.Id, keyItemId: id).YieldThis();
+                var newProxies = new FacetViewSelection(token, contextKey, variantKey: releaseBehaviour.GetVariant(newProxy.PrimaryEntity)?.Id, selectionKey: id).YieldThis();
                 return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(newProxies, inserts: newProxies), OperationResultType.Success, Resources.OpResult_CreateVariantSuccessfully);
             }
         }

@@ -205,7 +205,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             }
  
             comment = FormatUtility.FormatAttributeValue(editFeedbackActionProxy.PrimaryEntity, newToken.Context.Method,
-                FEEDBACK_ACTION_NOTE_ATTRIBUTE_TYPE, comment);
+                FEEDBACK_ACTION_NOTE_ATTRIBUTE_TYPE, comment, dataCulture);
  
             var changes = GetChangesFromChangedValues(feedbackActionProxy, editFeedbackActionProxy, newToken, dataCulture,
                 changedValues.Where(kvp => !(kvp.Key.Key == FEEDBACK_ACTION_NOTE_ATTRIBUTE_TYPE || kvp.Key.Key == stateAttributeType))

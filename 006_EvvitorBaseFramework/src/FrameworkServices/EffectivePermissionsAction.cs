@@ -19,7 +19,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
       // Only administrators can execute; a missing proxy yields false with Success.
       if (!selection.Token.User.IsInRole(Role.Administrator))
         return false;
-      bool hasOwnPermissions = PermissionHelper.CanHaveOwnPermission(target);
+      bool hasOwnPermissions = PermissionHelper.CanHaveOwnPermission(target, null);
       if (!hasOwnPermissions)
         return false;
       bool isFacetInstance = target.PrimaryEntity.Type == "OTX_CONFIGURATION_FACET";

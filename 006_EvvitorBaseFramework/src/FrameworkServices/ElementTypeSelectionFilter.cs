@@ -58,7 +58,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
         {
             return _context.RuleSet.ElementTypes.Values
                 .Where(FilterElementType)
-                .OrderBy(e => e.GetLocalizedDisplayName(_context.Storage, culture: CultureVariant.Standard))
+                .OrderBy(e => e.GetLocalizedDisplayName(_context.Storage, variant: CultureVariant.Standard))
                 .AsSelectable(e => e.Key, e => e.TextKey)
                 .ToDictionary(s => s.Key)
                 .AsReadOnly();
@@ -85,9 +85,9 @@ namespace Evvitor.Base.Framework.FrameworkServices
                     .AsSelectable(e => e.Key, e => e.TextKey) ?? Enumerable.Empty<ISelectableValue>()
                 : ft.ElementTypes.Values
                     .Where(FilterElementType)
-                    .Select(e => (e.Key, e.GetLocalizedDisplayName(_context.Storage, culture: CultureVariant.Standard)))
+                    .Select(e => (e.Key, e.GetLocalizedDisplayName(_context.Storage, variant: CultureVariant.Standard)))
                     .AsSelectable(e => e.Item1 ?? "", e => e.Item2)
-                    .OrderBy(e => e.GetLocalizedDisplayName(_context.Storage, culture: CultureVariant.Standard)) ?? Enumerable.Empty<ISelectableValue>();
+                    .OrderBy(e => e.GetLocalizedDisplayName(_context.Storage, variant: CultureVariant.Standard)) ?? Enumerable.Empty<ISelectableValue>();
 
             return selection.GetAllUniqueSelectableValues();
         }

@@ -91,7 +91,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 				}
 				// A shape's child diagram is preferred over its item, so nested diagrams carry the
 				// flags too.
-				var en = ShapeUtility.GetChildDiagram(item, null, context, user) ?? item.Item;
+				var en = (IEntity)ShapeUtility.GetChildDiagram(item, null, context, user) ?? item.Item;
 
 				var etype = rcb.GetReleaseCycleElementType(entity);
 				#pragma warning disable CS0618
