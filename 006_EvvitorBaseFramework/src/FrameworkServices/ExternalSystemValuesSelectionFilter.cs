@@ -90,7 +90,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             var userName = entity.Format(_endpointBasicAuthUserName, context);
             var password = entity.Format(_endpointBasicAuthPassword, context);
 
-            if (!rootProxy.Context.CreateEventHttpRequest<IEnumerable<Value>>(url, "selectionListValuesRequest", out var response, body, _endpointMethod, headers, userName, password))
+            if (!rootProxy.Context.CreateEventHttpRequest<IEnumerable<Value>>(url, "selectionListValuesRequest", out var response, body, _endpointMethod.ToString().ToUpperInvariant(), headers, userName, password))
             {
                 return Enumerable.Empty<ISelectableValue>()
                                  .AddExistingValueAsFallbackIfEmpty(entity, type);

@@ -98,7 +98,7 @@ namespace Evvitor.Base.Framework.FrameworkServices {
         private GetSubscriptionGroupsRequestBody GetSubscriptionGroupPageRequestBody(int page, int pageSize) {
             return new GetSubscriptionGroupsRequestBody {
                 CultureName = CultureInfo.CurrentCulture.Name,
-                Paging = new Paging {
+                Paging = new Framework.Services.SubscriptionService.Models.Paging {
                     Page = page,
                     PageSize = pageSize
                 },

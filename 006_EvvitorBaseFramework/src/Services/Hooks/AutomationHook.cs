@@ -45,7 +45,7 @@ namespace Evvitor.Base.Framework.Services.Hooks
 			{
 				if (AutomationUtility.CanRunAutomation(context, automation))
 				{
-					var result = AutomationUtility.RunAutomation(context, automation, new AutomationRunOptions(copyGlobalAttributes: false, createInfoTask: createTaskInsteadOfImmediateExecution), proxy.PrimaryEntity.YieldThis<IEntity>());
+					var result = AutomationUtility.RunAutomation(context, automation, new AutomationRunOptions(createInfoTask: createTaskInsteadOfImmediateExecution), proxy.PrimaryEntity.YieldThis<IEntity>());
 
 					return result.Type == FrameworkServices.Configuration.OperationResultType.Success;
 				}
