@@ -99,7 +99,7 @@ namespace Evvitor.Base.Framework.Services {
             // Prefers the newest version in the in-process state; when none exists, falls back to
             // the newest version of any state, so this is null only when the container has no
             // visible versions.
-            lastInProcessOrReleased = versionEntities.LastOrDefault((e) => StorageUtility.MatchEntityAttributeValues(e, type.StateAttribute, type.StateInProcess))
+            lastInProcessOrReleased = versionEntities.LastOrDefault((e) => StorageUtility.MatchEntityAttributeValues(e, type.StateAttribute, StateInProcess))
                 ?? versionEntities.LastOrDefault();
 
             StorageUtility.SetAttributeValue(container, "application/x-attribute.release-cycle.version-originkey-released", released?.OriginKey);

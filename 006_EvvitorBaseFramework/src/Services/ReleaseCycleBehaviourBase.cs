@@ -575,7 +575,7 @@ namespace Evvitor.Base.Framework.Services
 			// Variants are matched by the origin key of their variant definition, which makes the
 			// call idempotent. An existing match returns its last version instead of creating a
 			// copy.
-			var stateOfExistingVariant = oldVersionContainers.FirstOrDefault(vc => token.Context.Storage.GetConnectedVariant(vc)?.Key == variantDefinition.OriginKey);
+			var stateOfExistingVariant = oldVersionContainers.FirstOrDefault(vc => VariantMetaData.GetConnectedVariant(token.Context.Storage, vc)?.Key == variantDefinition.OriginKey);
 			if (stateOfExistingVariant != null)
 			{
 				// If there already is a variant with the same settings return it.

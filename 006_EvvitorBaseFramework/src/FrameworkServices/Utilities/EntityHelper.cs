@@ -450,7 +450,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             return baseEntity != null;
         }
 
-        public static bool RemoveLinkedDocuments(IEntity entity)
+        public static bool RemoveLinkedDocuments(this IEntity entity)
         {
             var documents = Enumerable.Empty<IItem>();
             var diagram = entity as IDiagram;

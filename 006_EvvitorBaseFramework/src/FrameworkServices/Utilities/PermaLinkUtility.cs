@@ -862,7 +862,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         /// <param name="proxy">The proxy.</param>
         /// <param name="permaLink">The permaLink.</param>
         /// <returns></returns>
-        public static bool TryCreatePermaLink(ProxyBase proxy, out PermaLink permaLink, bool isVersioned = true)
+        public static bool TryCreatePermaLink(this ProxyBase proxy, out PermaLink permaLink, bool isVersioned = true)
         {
             permaLink = null;
             if (proxy == null)

@@ -674,6 +674,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             return (TValue)value.ChangeType(typeof(TValue));
         }
 
+        /// <summary>
+        /// Whether the entity's (invariant) value of the attribute is one of the given values.
+        /// </summary>
+        public static bool MatchEntityAttributeValues(this IEntity entity, string type, params string[] values)
+        {
+            return values.Contains(entity.GetAttributeValue<string>(type));
+        }
+
         public static TValue GetAttributeValue<TValue>(this IEntity entity, string type, TValue defaultValue, CultureInfo culture = null)
         {
             // Parameters checkup.
