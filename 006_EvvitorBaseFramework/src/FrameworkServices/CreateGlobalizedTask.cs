@@ -4,6 +4,7 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
+using Evvitor.Base.Framework.Method;
 using System.Collections.Generic;
 
 namespace Evvitor.Base.Framework.FrameworkServices

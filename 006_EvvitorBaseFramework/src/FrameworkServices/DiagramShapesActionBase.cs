@@ -467,7 +467,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
       // not the diagram being viewed. Attributes with the Fixed prefix are passed separately to
       // the storage call.
       if (targetDiagram.OriginKey != selection.ContextKey)
-        Storage.StorageAttributes.DeleteAllDiagramAttributeWithPrefix(targetDiagram, "application/x-attribute.rendered-svg.related.", "application/x-attribute.rendered-svg.related.Fixed");
+        Framework.Storage.StorageAttributes.DeleteAllDiagramAttributeWithPrefix(targetDiagram, "application/x-attribute.rendered-svg.related.", "application/x-attribute.rendered-svg.related.Fixed");
 
       return new OperationDataResult<ViewContentActionResult>(  
               new ViewContentActionResult(newSelection.YieldThis().ToList(), newSelection.YieldThis().ToList()),

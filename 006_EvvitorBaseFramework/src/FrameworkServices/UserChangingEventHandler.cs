@@ -5,6 +5,7 @@ using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
+using Evvitor.Base.Framework.Services;
 using System.Collections.Generic;
 using System.Globalization;
 
