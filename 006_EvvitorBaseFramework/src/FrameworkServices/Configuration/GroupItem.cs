@@ -156,5 +156,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
         /// Shown by DebuggerDisplay as the type name with the key, e.g. "DynamicContent (Owners)".
         /// </summary>
         private string Debug => this.GetType().Name + " (" + this.Key + ")";
+
+        /// <summary>
+        /// A shallow copy; lists, dictionaries and filters are shared with the original.
+        /// </summary>
+        public GroupItem Clone()
+        {
+            return (GroupItem)MemberwiseClone();
+        }
     }
 }

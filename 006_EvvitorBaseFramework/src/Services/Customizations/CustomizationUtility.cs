@@ -534,7 +534,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
                 {
                     Name = elementTypeName
                 };
-                method.OrderedValueTypes.Add(v);
+                method.OrderedValueTypes.Add((SelectableValue)v);
             }
 
             foreach (var kvp in names)
@@ -585,7 +585,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
                 {
                     Name = selectionValueName
                 };
-                method.OrderedValueTypes.Add(v);
+                method.OrderedValueTypes.Add((SelectableValue)v);
             }
 
             var typeRef = new TypeRef
