@@ -103,6 +103,11 @@ namespace Evvitor.Base.Framework.Configuration
       return GetValue<int>();
     }
 
+    public int? ValueToNullableInt()
+    {
+      return string.IsNullOrWhiteSpace(Value) ? (int?)null : GetValue<int>();
+    }
+
     public T ValueToEnum<T>()
       where T : struct
     {
