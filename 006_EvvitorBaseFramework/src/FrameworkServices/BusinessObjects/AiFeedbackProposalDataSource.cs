@@ -6,6 +6,7 @@ using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.OpenAiService;
 using Evvitor.Base.Framework.Services.OpenAiService.Models;
+using Evvitor.Consts;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

@@ -11,6 +11,7 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
+using Evvitor.Consts;
 using static Evvitor.FormatUtility;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
