@@ -122,7 +122,7 @@ namespace Evvitor.Base.Framework.Utilities
 			// hide remaining versions. addEmptyCycle: false keeps a placeholder cycle from making
 			// an empty container look occupied.
 			if (versionContainer != null && !deletedKeys.Contains(versionContainer.PrimaryKey)
-				&& releaseBehaviour.GetVersionEntities(versionContainer, Role.Administrator, systemUser, addEmptyCycle: false).IsEmpty())
+				&& releaseBehaviour.GetVersionEntities(versionContainer, Role.Administrator, systemUser).IsEmpty())
 			{
 				exceptions.Add(new InvalidOperationException($"Version Diagram {diagram.PrimaryKey?.ToKeyString()} is deleted keeping an empty version container"));
 			}
@@ -130,7 +130,7 @@ namespace Evvitor.Base.Framework.Utilities
 			var elementContainerOriginKey = diagram.GetAttributeValue<string>("application/x-attribute.release-cycle.element-container-originkey");
 			var elementContainer = diagram.Storage.LoadByOriginKey<IItem>(elementContainerOriginKey);
 			if (elementContainer != null && !deletedKeys.Contains(elementContainer.PrimaryKey)
-				&& releaseBehaviour.GetVersionEntities(elementContainer, Role.Administrator, systemUser, addEmptyCycle: false).IsEmpty())
+				&& releaseBehaviour.GetVersionEntities(elementContainer, Role.Administrator, systemUser).IsEmpty())
 			{
 				exceptions.Add(new InvalidOperationException($"Version Diagram {diagram.PrimaryKey?.ToKeyString()} is deleted keeping an empty element container"));
 			}
@@ -219,7 +219,7 @@ namespace Evvitor.Base.Framework.Utilities
 			var elementContainerOriginKey = item.GetAttributeValue<string>("application/x-attribute.release-cycle.element-container-originkey");
 			var elementContainer = item.Storage.LoadByOriginKey<IItem>(elementContainerOriginKey);
 			if (elementContainer != null && !deletedKeys.Contains(elementContainer.PrimaryKey)
-				&& releaseBehaviour.GetVersionEntities(elementContainer, Role.Administrator, systemUser, addEmptyCycle: false).IsEmpty())
+				&& releaseBehaviour.GetVersionEntities(elementContainer, Role.Administrator, systemUser).IsEmpty())
 			{
 				exceptions.Add(new InvalidOperationException($"Version Container Item {item.PrimaryKey?.ToKeyString()} is deleted keeping an empty element container"));
 			}
@@ -242,7 +242,7 @@ namespace Evvitor.Base.Framework.Utilities
 			var elementContainerOriginKey = item.GetAttributeValue<string>("application/x-attribute.release-cycle.element-container-originkey");
 			var elementContainer = item.Storage.LoadByOriginKey<IItem>(elementContainerOriginKey);
 			if (elementContainer != null && !deletedKeys.Contains(elementContainer.PrimaryKey)
-				&& releaseBehaviour.GetVersionEntities(elementContainer, Role.Administrator, systemUser, addEmptyCycle: false).IsEmpty())
+				&& releaseBehaviour.GetVersionEntities(elementContainer, Role.Administrator, systemUser).IsEmpty())
 			{
 				exceptions.Add(new InvalidOperationException($"Version Item {item.PrimaryKey?.ToKeyString()} is deleted keeping an empty element container"));
 			}

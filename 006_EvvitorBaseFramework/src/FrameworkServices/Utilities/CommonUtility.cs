@@ -324,6 +324,24 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         }
 
         /// <summary>
+        /// The value rounded to the nearest int and held within the int range, so the open limits
+        /// of an attribute type (float.MinValue, float.MaxValue) give int.MinValue and int.MaxValue.
+        /// </summary>
+        public static int ToInt(this float value)
+        {
+            if (value <= int.MinValue)
+            {
+                return int.MinValue;
+            }
+            if (value >= int.MaxValue)
+            {
+                return int.MaxValue;
+            }
+
+            return (int)Math.Round(value);
+        }
+
+        /// <summary>
         /// The value converted to T; null gives the default, enums are parsed from their names or
         /// numbers, and a Nullable target takes its underlying type.
         /// </summary>

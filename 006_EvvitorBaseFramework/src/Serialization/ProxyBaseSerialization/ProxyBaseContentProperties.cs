@@ -18,11 +18,11 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization
             {
                 // Predecessors is lazy: the filter, the version lookup and the proxy creation run
                 // each time it is enumerated, which during serialization happens once per write.
-                this.Predecessors = shape.GetConnectedSourceShapes(roleKeyOfLink: null, linkTypeName: null)
-                    .Where((IShape targetShape) => targetShape.IsStructureBuilding(method: null, ignoreConnectors: false))
+                this.Predecessors = shape.GetConnectedSourceShapes(shapeType: null, edgeType: null)
+                    .Where((IShape targetShape) => targetShape.IsStructureBuilding(method: null))
                     .Select((IShape sourceShape) =>
                     {
-                        var item = sourceShape.Item;
+                        IEntity item = sourceShape.Item;
                         var releaseBehaviour = adapter.ExpandedToken.Context.Behaviours.ReleaseBehaviour;
                         // A shape under version management that is not itself the version entity
                         // is swapped for the version entity seen by the token's role and user.
@@ -37,8 +37,8 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization
                             token: adapter.OriginalToken,
                             proxy: ProxyBase.Get(
                                 context: adapter.OriginalToken.Context,
-                                item: item,
-                                definingShape: sourceShape),
+                                entity: item,
+                                givenShape: sourceShape),
                             settings: adapter.EmptySettings,
                             resolveProperties: (ProxyBaseJsonAdapter p) => new ProxyBaseShapeProperties(p));
                     });

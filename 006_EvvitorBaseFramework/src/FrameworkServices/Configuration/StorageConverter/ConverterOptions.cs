@@ -10,7 +10,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
         /// <summary>
         /// Parameters may be null, so readers must check before use.
         /// </summary>
-        public ConverterOptions(IEventLog eventLog, IReportLog reportLog, Dictionary<string, string> parameters = null)
+        public ConverterOptions(IEventLog eventLog, IReportLog reportLog = null, Dictionary<string, string> parameters = null)
         {
             EventLog = eventLog;
             ReportLog = reportLog;

@@ -166,9 +166,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                             // Exactly one shape of the source item must lie in the same diagram.
                             // None or several make the end ambiguous, so the connection shape is
                             // deleted.
-                            if (sitem.GetShapes(s => s.Diagram.Equals(shape.Diagram)).Count() == 1)
+                            if (sitem.GetShapes().Where(s => s.Diagram.Equals(shape.Diagram)).Count() == 1)
                             {
-                                IShape sShape = sitem.GetShapes(s => s.Diagram.Equals(shape.Diagram)).FirstOrDefault();
+                                IShape sShape = sitem.GetShapes().Where(s => s.Diagram.Equals(shape.Diagram)).FirstOrDefault();
                                 LoggingUtility.LogInformation(log,0, "Connection Source ergänzt. Origin Key: {0} ({1} in {2})", shape.OriginKey, StorageUtility.GetDebuggingName(shape, true), StorageUtility.GetDebuggingName(shape.Diagram, true));
 
                                 shape.AddSourceShape(sShape);
@@ -193,9 +193,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                         if (item.GetTargetItems().Count() == 1)
                         {
                             IItem sitem = item.GetTargetItems().FirstOrDefault();
-                            if (sitem.GetShapes(s => s.Diagram.Equals(shape.Diagram)).Count() == 1)
+                            if (sitem.GetShapes().Where(s => s.Diagram.Equals(shape.Diagram)).Count() == 1)
                             {
-                                IShape sShape = sitem.GetShapes(s => s.Diagram.Equals(shape.Diagram)).FirstOrDefault();
+                                IShape sShape = sitem.GetShapes().Where(s => s.Diagram.Equals(shape.Diagram)).FirstOrDefault();
                                 LoggingUtility.LogInformation(log,0, "Connection Target ergänzt. Origin Key: {0} ({1} in {2})", shape.OriginKey, StorageUtility.GetDebuggingName(shape, true), StorageUtility.GetDebuggingName(shape.Diagram, true));
 
                                 shape.AddTargetShape(sShape);
