@@ -18,7 +18,7 @@ namespace Evvitor.Base.Framework
         /// </summary>
         private static OrderByAttributeComparer _comparer = new OrderByAttributeComparer();
 
-        public OrderByAttribute(string attributeType, bool ascending, AttributeDataType dataType = AttributeDataType.Unknown, bool isInvariantCulture = false)
+        public OrderByAttribute(string attributeType, bool ascending = true, AttributeDataType dataType = AttributeDataType.Unknown, bool isInvariantCulture = false)
         {
             AttributeType = attributeType;
             Ascending = ascending;

@@ -47,7 +47,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
             // The related entity is located through the origin key stored in the task behaviour's
             // related-entity attribute. A blank key means there is nothing to link.
-            string originKey = RelatedEntitiesContext.GetOriginKey(entity, context.Behaviours.TaskBehaviour.AttributeRelatedEntity, args: null);
+            string originKey = RelatedEntitiesContext.GetOriginKey(entity, context.Behaviours.TaskBehaviour.AttributeRelatedEntity);
             if (string.IsNullOrWhiteSpace(originKey))
             {
                 return null;

@@ -60,7 +60,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
             }
 
             // A null key returns null. An empty key is passed on to the load.
-            var originKey = RelatedEntitiesContext.GetOriginKey(entity, _attributeType, args: null);
+            var originKey = RelatedEntitiesContext.GetOriginKey(entity, _attributeType);
             if (originKey == null)
             {
                 return null;
@@ -82,7 +82,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
         public bool IsEmpty([AllowNull] IContext? context, [AllowNull] IEntity? entity, CultureInfo culture, string type)
         {
-            var originKey = RelatedEntitiesContext.GetOriginKey(entity, _attributeType, args: null);
+            var originKey = RelatedEntitiesContext.GetOriginKey(entity, _attributeType);
             if (originKey == null)
             {
                 return true;

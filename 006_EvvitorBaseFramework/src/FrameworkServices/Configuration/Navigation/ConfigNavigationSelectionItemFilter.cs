@@ -4,6 +4,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation {
     using BusinessObjects;
     using Framework.BusinessObjects;
     using Framework.Configuration;
+    using Framework.Services;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
     using System;
     using System.Collections.Generic;

@@ -8,6 +8,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation {
     using Framework.Configuration;
     using Services;
     using Utilities;
+    using Framework.Services;
 
     /// <summary>
     /// Offers "copy as new element" only for SubProcessDiagram proxies, and only when the

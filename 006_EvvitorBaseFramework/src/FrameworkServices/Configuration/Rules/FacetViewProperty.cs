@@ -14,7 +14,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
     [DebuggerDisplay("{Debug}")]
     public class FacetViewProperty : ILocalizedDisplayName
     {
-        public FacetViewProperty(GroupItem groupItem, Func<ProxyBase, ContextToken, object> getter, Action<ProxyBase, ContextToken, object> setter, Func<ProxyBase, ContextToken, bool> isEmptyCheck, GroupDefinition group)
+        public FacetViewProperty(GroupItem groupItem, Func<ProxyBase, ContextToken, object> getter, Action<ProxyBase, ContextToken, object> setter = null, Func<ProxyBase, ContextToken, bool> isEmptyCheck = null, GroupDefinition group = null)
         {
             this.GroupItem = groupItem;
             this.Getter = getter;

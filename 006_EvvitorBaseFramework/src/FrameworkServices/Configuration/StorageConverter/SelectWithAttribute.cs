@@ -86,14 +86,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
                 // Equal to empty selects entities without a value and NotEqual those with one, so
                 // IsInverse flips the operator.
                 selection = storage.FindEntities(StorageUtility.YieldThis(new OrderByAttribute(this.AttributeType)),
-                    type: this.Type is null ? null : StorageUtility.YieldThis(this.Type),
-                    viewFilter: new ViewAttributeFilter(this.AttributeType,
+                    typeStringFilter: this.Type is null ? null : StorageUtility.YieldThis(this.Type),
+                    attributeFilter: new ViewAttributeFilter(this.AttributeType,
                         string.Empty,
                         this.IsInverse ? ViewAttributeFilter.ViewAttributeFilterOperator.NotEqual : ViewAttributeFilter.ViewAttributeFilterOperator.Equals));
             }
             else
             {
-                selection = storage.FindEntities(StorageUtility.YieldThis(new OrderByAttribute(this.AttributeType)), type: this.Type is null ? null : StorageUtility.YieldThis(this.Type));
+                selection = storage.FindEntities(StorageUtility.YieldThis(new OrderByAttribute(this.AttributeType)), typeStringFilter: this.Type is null ? null : StorageUtility.YieldThis(this.Type));
                 selection = this.FilterSelection(selection);
             }
 

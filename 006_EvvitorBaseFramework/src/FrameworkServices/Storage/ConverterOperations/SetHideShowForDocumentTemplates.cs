@@ -27,7 +27,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         public override bool Run(IStorage storage, ConverterOptions options)
         {
             var templateContainerInstances = storage.FindEntities<IItem>(
-                PermissionType.OpenElement,
+                permissionType: PermissionType.OpenElement,
                 typeStringFilter: new[] { "OTX_DOC_TEMPLATE_CONTAINER" });
 
             ReleaseCycleBehaviourBase releaseBehaviour = _context.Behaviours.ReleaseBehaviour;

@@ -25,11 +25,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         public override bool Run(IStorage storage, ConverterOptions options)
         {
             var storageCollections = storage.FindEntities<IItem>(
-                PermissionType.OpenElement,
+                permissionType: PermissionType.OpenElement,
                 typeStringFilter: StorageUtility.YieldThis("OTX_STORAGE_COLLECTION")).ToList();
 
             var storageInstances = storage.FindEntities<IItem>(
-                PermissionType.OpenElement,
+                permissionType: PermissionType.OpenElement,
                 typeStringFilter: StorageUtility.YieldThis("OTX_STORAGE")).ToList();
 
             foreach (var sc in storageCollections)
