@@ -277,14 +277,5 @@ namespace Evvitor
             }
             yield return run;
         }
-
-        /// <summary>
-        /// Key and value of the pair, for <c>foreach (var (key, value) in dictionary)</c>.
-        /// </summary>
-        public static void Deconstruct<TKey, TValue>(this KeyValuePair<TKey, TValue> pair, out TKey key, out TValue value)
-        {
-            key = pair.Key;
-            value = pair.Value;
-        }
     }
 }
