@@ -207,7 +207,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             // The permission comes from the view's NeededAccessPermission, not from a parameter,
             // so it matches what the view requires.
             return entities.FindEntities(new EntityViewQuery(token.FacetView.OrderBy,
-                                                             token: token,
+                                                             contextToken: token,
                                                              attributeFilter: GetAttributeFilters(token, filter),
                                                              culture: ExternalServices.GetDataCulture(), 
                                                              permissionType: FacetView.NeededAccessPermission));
@@ -390,7 +390,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         /// <param name="token">The context token containing the facet.</param>
         /// <param name="proxy">The proxy element whose child entities should be returned.</param>
         /// <returns>The child entities.</returns>
-        protected virtual IEnumerable<IEntity> GetChildEntities(ContextToken token, ProxyBase proxy, Paging paging, ViewFilter filter = null)
+        protected virtual IEnumerable<IEntity> GetChildEntities(ContextToken token, ProxyBase proxy, Paging paging = null, ViewFilter filter = null)
         {
             var releaseBehaviour = token.Context.Behaviours.ReleaseBehaviour;
             // When the element lives in a release container, children are read from the container
@@ -449,7 +449,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         /// <summary>
         /// Returns the child entities of a given element proxy paired with the relation type.
         /// </summary>
-        protected IEnumerable<EntityWithRelation> GetChildEntitiesWithRelations(ContextToken token, ProxyBase proxy, Paging paging)
+        protected IEnumerable<EntityWithRelation> GetChildEntitiesWithRelations(ContextToken token, ProxyBase proxy, Paging paging = null)
         {
             ValidateToken(token, false, false);
 

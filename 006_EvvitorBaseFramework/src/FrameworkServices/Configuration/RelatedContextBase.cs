@@ -996,11 +996,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             return StorageFindEntitiesUtility.FindEntities(
                 entities,
                 new EntityViewQuery(
-                    orderByAttributes: token.FacetView.OrderBy,
-                    filter: personalizedViewFilter,
-                    types: new[] { ItemKind.ElementContainer, ItemKind.VersionContainer, ItemKind.OBJ },
-                    token: token, lastVersionStrategy: LastVersionStrategy.DetectFromRole,
-                    permission: PermissionType.OpenElement
+                    orderByTypes: token.FacetView.OrderBy,
+                    attributeFilter: personalizedViewFilter,
+                    itemKindFilter: new[] { ItemKind.ElementContainer, ItemKind.VersionContainer, ItemKind.OBJ },
+                    contextToken: token, lastVersionStrategy: LastVersionStrategy.DetectFromRole,
+                    permissionType: PermissionType.OpenElement
                 ));
         }
 
@@ -1021,12 +1021,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             // the connection and the connected item pass the filter.
             var entities = StorageFindEntitiesUtility.FindEntities(
                 entities: connectionsAndTheirConnectedItems.SelectMany(x => StorageUtility.Yield<IItem>(x.Connection, x.Connected)),
-                query: new EntityViewQuery(
-                    orderByAttributes: token.FacetView.OrderBy,
-                    filter: personalizedViewFilter,
-                    types: new[] { ItemKind.ElementContainer, ItemKind.VersionContainer, ItemKind.OBJ, ItemKind.CXN },
-                    token: token, lastVersionStrategy: LastVersionStrategy.DetectFromRole,
-                    permission: PermissionType.OpenElement
+                args: new EntityViewQuery(
+                    orderByTypes: token.FacetView.OrderBy,
+                    attributeFilter: personalizedViewFilter,
+                    itemKindFilter: new[] { ItemKind.ElementContainer, ItemKind.VersionContainer, ItemKind.OBJ, ItemKind.CXN },
+                    contextToken: token, lastVersionStrategy: LastVersionStrategy.DetectFromRole,
+                    permissionType: PermissionType.OpenElement
                 ));
 
             var foundEntities = entities.Select(x => x.PrimaryKey).ToHashSet();

@@ -593,7 +593,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                     {
                         // Reads clamp with the same limits as writes, so a value stored before the
                         // limits changed is returned within the current range.
-                        int intValue = StorageUtility.ToInteger(value: value);
+                        int intValue = StorageUtility.ToInteger(culture: CultureInfo.InvariantCulture, value: value);
                         if (Storage.ForceValidation)
                         {
                             intValue = Math.Max(_attributeType.LowerLimit.ToInt(), intValue);
@@ -604,7 +604,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
                 case AttributeDataType.Float:
                     {
-                        double floatValue = StorageUtility.ToDouble(value: value);
+                        double floatValue = StorageUtility.ToDouble(culture: CultureInfo.InvariantCulture, value: value);
                         if (Storage.ForceValidation)
                         {
                             floatValue = Math.Max(_attributeType.LowerLimit, floatValue);
@@ -619,13 +619,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                         // Stored dates are UTC. Converting to the storage zone before taking .Date
                         // matters: for example, 2024-03-10 23:30 UTC read in a UTC+2 zone becomes
                         // 2024-03-11.
-                        var dateValue = TimeZoneInfo.ConvertTime(StorageUtility.ToDate(value: value), _storage.TimeZone);
+                        var dateValue = TimeZoneInfo.ConvertTime(StorageUtility.ToDate(culture: CultureInfo.InvariantCulture, value: value), _storage.TimeZone);
                         return dateValue.Date;
                     }
 
                 case AttributeDataType.Time:
                     {
-                        var timeValue = TimeZoneInfo.ConvertTime(StorageUtility.ToTime(value: value), _storage.TimeZone);
+                        var timeValue = TimeZoneInfo.ConvertTime(StorageUtility.ToTime(culture: CultureInfo.InvariantCulture, value: value), _storage.TimeZone);
                         return timeValue;
                     }
 
@@ -637,7 +637,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
                 case AttributeDataType.Timestamp:
                     {
-                        var timestamp = TimeZoneInfo.ConvertTime(StorageUtility.ToTimeStamp(value: value), _storage.TimeZone);
+                        var timestamp = TimeZoneInfo.ConvertTime(StorageUtility.ToTimeStamp(culture: CultureInfo.InvariantCulture, value: value), _storage.TimeZone);
                         return timestamp;
                     }
 
@@ -705,7 +705,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
                 case AttributeDataType.CombinedValue:
                     {
-                        var combinedValue = StorageUtility.ToCombinedValue(value: value);
+                        var combinedValue = StorageUtility.ToCombinedValue(culture: CultureInfo.InvariantCulture, value: value);
                         return combinedValue;
                     }
 
