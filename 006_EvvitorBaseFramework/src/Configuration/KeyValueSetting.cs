@@ -88,6 +88,16 @@ namespace Evvitor.Base.Framework.Configuration
       return new HashSet<string>(SplitValue());
     }
 
+    /// <summary>
+    /// Splits the value into its list entries and each entry at its first colon into a pair,
+    /// e.g. "AT_A:AT_B" gives (AT_A, AT_B); entries without a colon are skipped.
+    /// </summary>
+    public HashSet<Tuple<string, string>> SplitValueToHashSetOfTuple()
+    {
+      return new HashSet<Tuple<string, string>>(SplitValue().Select(v => v.Split(new[] { ':' }, 2))
+        .Where(p => p.Length == 2).Select(p => Tuple.Create(p[0], p[1])));
+    }
+
     public bool ValueToBool()
     {
       return GetValue<bool>();
