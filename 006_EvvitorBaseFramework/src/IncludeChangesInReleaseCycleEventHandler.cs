@@ -70,7 +70,7 @@ namespace Evvitor.Base.Framework
         {
             // The defining shape is preferred over the primary entity when looking up the release
             // version.
-            var releaseVersionEntity = (contextProxy.DefiningShape ?? contextProxy.PrimaryEntity).DetermineReleaseVersionEntity(token.Context.Behaviours.ReleaseBehaviour, token.Context.Method);
+            var releaseVersionEntity = ReleaseVersionEntityExtensions.DetermineReleaseVersionEntity(contextProxy.DefiningShape ?? contextProxy.PrimaryEntity, token.Context.Behaviours.ReleaseBehaviour, token.Context.Method);
             if (releaseVersionEntity == null)
             {
                 return;
@@ -121,7 +121,7 @@ namespace Evvitor.Base.Framework
             changes.AddOldProperty(changedProperty.GroupItem, changedProperty, oldRelatedContext);
             changes.AddNewProperty(changedProperty.GroupItem, changedProperty, newRelatedContext);
 
-            var diffHtml = changes.GenerateDiffHtml(false);
+            var diffHtml = MassEditUtility.GenerateDiffHtml(changes, false);
 
             // If there is no visible difference, nothing is written to history.
             if (string.IsNullOrEmpty(diffHtml))

@@ -14,6 +14,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
     [XmlAttribute("ShowInDialog"), DefaultValue(false)]
     public Boolean ShowInDialog { get; set; }
 
+    [XmlAttribute("IsSingleton"), DefaultValue(false)]
+    public Boolean IsSingleton { get; set; }
+
     public String TextKey {
       // Localization key built from the protocol key, for example "FileProtocol.share".
       get { return $"FileProtocol.{this.Key}"; }

@@ -56,7 +56,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
       }
 
       foreach (var setting in OrderedSettings) {
-        var role = TryGet(setting.Settings.FirstOrDefault(s => "Role" == s.Name), s => ParseRole(s.Value), Rules.Role.Viewer);
+        var role = setting.Settings.FirstOrDefault(s => "Role" == s.Name).TryGet(s => s.Value.ParseRole(), Rules.Role.Viewer);
         if (filter(role)) {
           yield return setting;
         }

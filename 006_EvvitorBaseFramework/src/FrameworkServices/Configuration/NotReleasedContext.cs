@@ -36,10 +36,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
       var isDialogItem = context is IItem && ((IItem)context).Kind == ItemKind.DialogProxy;
       // Dialog proxies stand in for another entity, so the origin key and facet come from the
       // entity behind the base-key attribute.
-      var contextItemOriginKey = isDialogItem ? GetBaseEntities(context, "application/x-attribute.base-key")?.OriginKey : context?.OriginKey;
+      var contextItemOriginKey = isDialogItem ? context.GetBaseEntities("application/x-attribute.base-key")?.OriginKey : context?.OriginKey;
 
       var entityOriginKey = proxy.OriginKey;
-      var facet = token.Context.Rules.DetermineFacet(isDialogItem ? GetBaseEntities(context, "application/x-attribute.base-key") : context);
+      var facet = token.Context.Rules.DetermineFacet(isDialogItem ? context.GetBaseEntities("application/x-attribute.base-key") : context);
 
       if (facet == null) {
         return GetPropertyGridSelection(token, proxy, null, entityAdapter);
@@ -76,15 +76,15 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
       }
 
       if (entity as IItem is { Kind: ItemKind.DialogProxy }) {
-        entity = GetBaseEntities(entity, "application/x-attribute.base-key");
+        entity = entity.GetBaseEntities("application/x-attribute.base-key");
       }
 
       if (entity == null) {
         return Enumerable.Empty<ProxyBase>();
       }
 
-      var diagram = GetDiagramOfEntity(entity);
-      var item = GetItemOfEntity(entity);
+      var diagram = entity.GetDiagramOfEntity();
+      var item = entity.GetItemOfEntity();
 
       if (token.Role.In(Role.Access, Role.Viewer)) {
         return Enumerable.Empty<ProxyBase>();

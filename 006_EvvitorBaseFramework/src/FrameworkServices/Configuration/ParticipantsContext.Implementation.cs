@@ -216,9 +216,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             }
 
             return new FacetViewSelection(
-              context: new ContextToken(proxy.Context, token.Role, token.User, facet, facetView,
+              token: new ContextToken(proxy.Context, token.Role, token.User, facet, facetView,
                 token.CancellationToken),
-              existingParticipant: entityAdapter.EntityOriginKey);
+              contextKey: entityAdapter.EntityOriginKey);
           }
         default:
           return GetPropertyGridSelection(token, proxy, parentEntityAdapter, entityAdapter);
@@ -233,7 +233,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 
     public override bool IsOfKindType(IMethod method, IEntity entity, KindType kindType)
     {
-      var result = MethodHelper.ValidateAttributesOfKindType(method, entity, kindType, out _, attributeKey: RelationAttribute);
+      var result = MethodHelper.ValidateAttributesOfKindType(method, entity, kindType, out _, onlyAttributeType: RelationAttribute);
       return result;
     }
 

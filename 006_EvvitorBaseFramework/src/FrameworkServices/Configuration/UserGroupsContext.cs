@@ -70,7 +70,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 			// Current groups are loaded first so they can be left out of the candidate list.
 			var existingUserGroups = Get(token, contextProxy);
 
-			var viewFilter = BusinessObjects.FacetViewFilters.FacetViewFilterUtility.CreateOrAddNamingFilters(token, _userGroupSearchAttributes.Select(s => new IndexAttribute { Key = s }), filterText);
+			var viewFilter = BusinessObjects.FacetViewFilters.FacetViewFilterUtility.CreateOrAddNamingFilters(token, _userGroupSearchAttributes.Select(s => new IndexAttribute { Key = s }), filterText, null);
 
 			// Candidates are limited to the entity types named by the related filters; unknown
 			// type names are dropped and duplicates removed by name.
@@ -155,7 +155,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 
 		public override bool IsOfKindType(IMethod method, IEntity entity, KindType kindType)
 		{
-			return MethodHelper.ValidateAttributesOfKindType(method, entity, kindType, out _, relationAttribute: RelationAttribute);
+			return MethodHelper.ValidateAttributesOfKindType(method, entity, kindType, out _, onlyAttributeType: RelationAttribute);
 		}
 
 		#endregion Overrides

@@ -29,7 +29,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
 			// including while the XML is read.
 			set
 			{
-				if (!value.IsAssociationDiagramType())
+				if (!AssociationDiagramExtensions.IsAssociationDiagramType(value))
 					throw new ArgumentException("The given association diagram type was invalid.", nameof(value));
 				_associationDiagram = value;
 			}

@@ -42,7 +42,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
             get => _associationDiagram;
             set
             {
-                if (!value.IsAssociationDiagramType())
+                if (!AssociationDiagramExtensions.IsAssociationDiagramType(value))
                     throw new ArgumentException("The given association diagram type was invalid.", nameof(value));
                 _associationDiagram = value;
             }

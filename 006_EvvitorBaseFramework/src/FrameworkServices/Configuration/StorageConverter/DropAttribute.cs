@@ -172,21 +172,19 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             // The type comes from EntityType. When EntityType is empty, entityTypeMode below
             // switches this filter off.
             var entityType = FrameworkServices.Utilities.MethodHelper.GetEntityTypeFromName(this.EntityType).YieldThis();
-            var lookupData = new FrameworkServices.Storage.EntityQuery(entityTypes: entityType,
-                itemKinds: this.ItemKindN?.YieldThis(),
+            var lookupData = new FrameworkServices.Storage.EntityQuery(entityTypeFilter: entityType,
+                itemKindFilter: this.ItemKindN?.YieldThis(),
                 // entityTypeStrings:
                 this.EntityTypeString.YieldThis(),
-                attributeTypes: this.Type.YieldThis(),
-                languages: null, localizedSearchStrings: null, filteredClassifiables: null, attributeMatchers: null,
+                attributeTypeStringFilter: this.Type.YieldThis(),
+                cultureFilter: null, searchPattern: null,
                 lastVersionStrategy: Evvitor.Base.Framework.Storage.LastVersionStrategy.DetectFromRole,
-                entityTypeMode: (String.IsNullOrEmpty(this.EntityType) ? SearchArgsFilterMode.Ignore : SearchArgsFilterMode.Include),
-                itemKindMode: (ItemKindSpecified ? SearchArgsFilterMode.Include : SearchArgsFilterMode.Ignore),
-                entityTypeStringMode: (String.IsNullOrEmpty(this.EntityTypeString) ? SearchArgsFilterMode.Ignore : SearchArgsFilterMode.Include),
-                languageMode: SearchArgsFilterMode.Include,
-                searchStringMode: SearchArgsFilterMode.Ignore,
-                classifiableMode: SearchArgsFilterMode.Ignore,
-                hideDeletedItems: true,
-                accessLevel: PermissionType.None);
+                entityTypeFilterMode: (String.IsNullOrEmpty(this.EntityType) ? SearchArgsFilterMode.Ignore : SearchArgsFilterMode.Include),
+                itemKindFilterMode: (ItemKindSpecified ? SearchArgsFilterMode.Include : SearchArgsFilterMode.Ignore),
+                typeStringFilterMode: (String.IsNullOrEmpty(this.EntityTypeString) ? SearchArgsFilterMode.Ignore : SearchArgsFilterMode.Include),
+                cultureFilterMode: SearchArgsFilterMode.Include,
+                searchPatternMode: SearchArgsFilterMode.Ignore,
+                permissionType: PermissionType.None);
 
             // The result must be non-null before it is passed on as an entity.
             return storage.Execute(lookupData) && (lookupData.SearchResult != null) && this.Run(lookupData.SearchResult, options);

@@ -288,7 +288,7 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Gra
         ResolveRelated = false,
         ResolveChildren = false,
         ResolveContent = false,
-        Lcids = root.GetLcids().ToHashSet<int>(),
+        Lcids = GraphicServiceUtility.GetLcids(root).ToHashSet<int>(),
         IncludeRootPath = false,
         Select = new HashSet<string>()
         {
@@ -428,7 +428,7 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Gra
         ResolveRelated = false,
         ResolveChildren = false,
         ResolveContent = false,
-        Lcids = root.GetLcids().ToHashSet<int>(),
+        Lcids = GraphicServiceUtility.GetLcids(root).ToHashSet<int>(),
         IncludeRootPath = false,
         Select = new HashSet<string>()
         {
@@ -459,7 +459,7 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Gra
         ResolveRelated = true,
         ResolveChildren = false,
         ResolveContent = false,
-        Lcids = root.GetLcids().ToHashSet<int>(),
+        Lcids = GraphicServiceUtility.GetLcids(root).ToHashSet<int>(),
         IncludeRootPath = false,
         Select = new HashSet<string>()
         {
@@ -549,7 +549,7 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Gra
         ResolveRelated = false,
         ResolveChildren = false,
         ResolveContent = false,
-        Lcids = root.GetLcids().ToHashSet<int>(),
+        Lcids = GraphicServiceUtility.GetLcids(root).ToHashSet<int>(),
         IncludeRootPath = false,
         Select = new HashSet<string>()
         {
@@ -561,7 +561,7 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Gra
       // Pools are sent only when the BPMN pools feature is active. Otherwise the list is empty.
       if (!root.Token.Context.ActivatedFeatures.Contains("BpmnPoolsFeature"))
         return (IEnumerable<GraphicServiceElement>) serviceElementList;
-      var poolsContext = root.Token.GetPoolsContext(root.Proxy);
+      var poolsContext = ShapeHelper.GetPoolsContext(root.Token, root.Proxy);
       switch (poolsContext)
       {
         case null:
