@@ -11,6 +11,8 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 {
     public partial class TileImage : IAttributeValueProvider
     {
+        private readonly string _imageAsBase64;
+
         /// <summary>
         /// Reads an optional "Base64" setting used as the image when neither the entity, its
         /// diagram rendering nor its facet configuration supply one. A null settings object leaves

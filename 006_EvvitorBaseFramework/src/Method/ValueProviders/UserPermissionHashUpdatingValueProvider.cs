@@ -1,3 +1,4 @@
+using Evvitor.Base.Framework.FrameworkServices.Permissions;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
@@ -64,6 +65,18 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
             this.UpdateUserPermissionHash(context, entity, type, value, oldValue);
 
             return changedEntities;
+        }
+
+        /// <summary>
+        /// The written attribute can change what the user behind the proxy may do, so the user's
+        /// permission fingerprint is calculated anew from the stored values.
+        /// </summary>
+        private void UpdateUserPermissionHash(IContext context, IEntity entity, string type, object value, object oldValue)
+        {
+            if (entity is EntityProxy { OriginEntity: IUser user })
+            {
+                user.HandleUserChanges(context);
+            }
         }
     }
 }
