@@ -8,6 +8,7 @@ namespace Evvitor.Web.Controllers
   using Base.Framework.FrameworkServices.BusinessObjects;
   using Base.Framework.FrameworkServices.Configuration.Automation;
   using Base.Framework.FrameworkServices.Configuration.Rules;
+  using Base.Framework.FrameworkServices.Logging;
   using Base.Framework.FrameworkServices.Services;
   using Base.Framework.FrameworkServices.Utilities;
   using Base.Framework.Serialization.Distribution;

@@ -5,6 +5,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 	using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration;
 	using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+	using Evvitor.Base.Framework.FrameworkServices.Logging;
 	using Evvitor.Base.Framework.FrameworkServices.Plugins;
 	using Evvitor.Base.Framework.FrameworkServices.Utilities;
 	using Evvitor.Base.Framework.Method;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Evvitor.Base.Framework
+namespace Evvitor.Base.Framework.FrameworkServices.Logging
 {
 	/// <summary>
 	/// Collects the report messages of one plugin or automation run in the order they are

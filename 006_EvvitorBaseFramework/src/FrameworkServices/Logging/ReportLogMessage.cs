@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Evvitor.Base.Framework
+namespace Evvitor.Base.Framework.FrameworkServices.Logging
 {
 	/// <summary>
 	/// One message of a <see cref="ReportLog"/>: its type, group, text and extra properties.
