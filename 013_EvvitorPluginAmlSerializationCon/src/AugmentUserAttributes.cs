@@ -118,7 +118,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 		{
 			var result = false;
 
-			var users = storage.FindEntities<IUser>(permissions: PermissionType.EditElement);
+			var users = storage.FindEntities<IUser>(permissionType: PermissionType.EditElement);
 
 			foreach (var augmentation in _augmentations)
 			{

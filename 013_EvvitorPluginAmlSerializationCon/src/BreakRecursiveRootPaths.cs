@@ -34,7 +34,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 				return false;
 			}
 
-			var diagrams = storage.FindEntities<IDiagram>(types: _diagramTypes);
+			var diagrams = storage.FindEntities<IDiagram>(typeStringFilter: _diagramTypes);
 
 			var method = storage.GetFromApplicationLayerStorage(als => als.Context.Method);
 

@@ -140,8 +140,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 								new ReportLogMessageProperty("OriginKey", entity.OriginKey),
 								entity is IDiagram ? new ReportLogMessageProperty(nameof(entity.OriginApp), entity.OriginApp) : null,
 								new ReportLogMessageProperty("Name", entity.TryGetDebuggingName()),
-								entity is IDiagram ? new ReportLogMessageProperty("Diagram path", (entity as IDiagram).Path()) : null,
-								shape?.Diagram is { } ? new ReportLogMessageProperty("Diagram path", shape.Diagram.Path()) : null,
+								entity is IDiagram ? new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(entity as IDiagram)) : null,
+								shape?.Diagram is { } ? new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(shape.Diagram)) : null,
 								new ReportLogMessageProperty("AttributeValue", textValue));
 						}
 					}

@@ -128,7 +128,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter {
             // given.
             if (!string.IsNullOrWhiteSpace(Id) && options != null)
             {
-                options.EventLog?.LogInformation("{Name} ({Count}): {Id}",
+                options.EventLog?.LogInformation(0, "{Name} ({Count}): {Id}",
                     nameof(CheckDiagramTypes), ents.Count, Id);
             }
 

@@ -69,8 +69,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                             new ReportLogMessageProperty("OriginKey", entity.OriginKey),
                             (entity is IDiagram) ? new ReportLogMessageProperty("OriginApp", entity.OriginApp) : null,
                             new ReportLogMessageProperty("Name", entity.TryGetDebuggingName()),
-                            (entity is IDiagram) ? new ReportLogMessageProperty("Diagram path", Evvitor.Base.Framework.FrameworkServices.Utilities.StorageUtilityParser.MountUnallocatedProcess.Path(entity as IDiagram)) : null,
-                            (diagram != null) ? new ReportLogMessageProperty("Diagram path", Evvitor.Base.Framework.FrameworkServices.Utilities.StorageUtilityParser.MountUnallocatedProcess.Path(diagram)) : null,
+                            (entity is IDiagram) ? new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(entity as IDiagram)) : null,
+                            (diagram != null) ? new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(diagram)) : null,
                             new ReportLogMessageProperty("AttributeType", _to),
                             new ReportLogMessageProperty("AttributeValue", attrValueTo)
                         );

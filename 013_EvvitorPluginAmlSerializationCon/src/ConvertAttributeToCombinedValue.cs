@@ -136,8 +136,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 new ReportLogMessageProperty("OriginKey", entity.OriginKey),
                 entity is IDiagram ? new ReportLogMessageProperty("OriginApp", entity.OriginApp) : null,
                 new ReportLogMessageProperty("Name", StorageUtility.TryGetDebuggingName(entity, true)),
-                entity is IDiagram ? new ReportLogMessageProperty("Diagram path", (entity as IDiagram).Path()) : null,
-                shape?.Diagram != null ? new ReportLogMessageProperty("Diagram path", shape.Diagram.Path()) : null);
+                entity is IDiagram ? new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(entity as IDiagram)) : null,
+                shape?.Diagram != null ? new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(shape.Diagram)) : null);
         }
 
         #endregion
@@ -170,8 +170,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 new ReportLogMessageProperty("OriginKey", entity.OriginKey),
                 entity is IDiagram ? new ReportLogMessageProperty("OriginApp", entity.OriginApp) : null,
                 new ReportLogMessageProperty("Name", StorageUtility.TryGetDebuggingName(entity, true)),
-                entity is IDiagram ? new ReportLogMessageProperty("Diagram path", (entity as IDiagram).Path()) : null,
-                shape?.Diagram != null ? new ReportLogMessageProperty("Diagram path", shape.Diagram.Path()) : null,
+                entity is IDiagram ? new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(entity as IDiagram)) : null,
+                shape?.Diagram != null ? new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(shape.Diagram)) : null,
                 new ReportLogMessageProperty("AttributeType", toType),
                 new ReportLogMessageProperty("AttributeValue", oldValue));
         }

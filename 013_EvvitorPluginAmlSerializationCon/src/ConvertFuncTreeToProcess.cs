@@ -132,7 +132,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
                 var connectionShp = meth.CreateNewConnectionShape(dgms, itemType, diagram);
                 //create connection shape
-                meth.ConnectShapes(connectionShp, shapes[i], shapes[i + 1]);
+                MethodHelper.ConnectShapes(connectionShp, shapes[i], shapes[i + 1]);
             }
 
 

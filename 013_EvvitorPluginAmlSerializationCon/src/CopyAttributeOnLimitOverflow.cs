@@ -109,7 +109,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 // The attributes are copied into a list first because the loop writes attribute
                 // values on the same entity.
                 var attributes = entity.GetAttributes(this._attributeType.YieldThis(), null).ToArrayList();
-                foreach (var attribute in attributes)
+                foreach (IAttribute attribute in attributes)
                 {
                     try
                     {

@@ -34,7 +34,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 _cultures = names != null ? names.Select(s => int.TryParse(s, out var lcid) ? lcid : default(int?)).OfType<int>().Select(CultureInfo.GetCultureInfo) : null;
 
                 // With no usable language, only the neutral culture is written.
-                if (IsEmpty(_cultures)) { _cultures = CheckNull(_cultures).AppendUnique(CultureInfo.InvariantCulture); }
+                if (_cultures.IsEmpty()) { _cultures = _cultures.CheckNull().AppendUnique(CultureInfo.InvariantCulture); }
             }
         }
 
@@ -43,7 +43,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             // Only diagrams are changed, and the result tells whether this entity was handled.
             if (entity is IDiagram)
             {
-                foreach (var culture in _cultures) entity.SetAttributeValue(_to, culture, (entity as IDiagram).Path());
+                foreach (var culture in _cultures) entity.SetAttributeValue(_to, culture, MountUnallocatedProcess.Path(entity as IDiagram));
 
                 return true;
             }

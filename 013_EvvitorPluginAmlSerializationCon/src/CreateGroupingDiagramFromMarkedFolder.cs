@@ -191,7 +191,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 				                    });
 
 			// create a grouping diagram item as a transient
-			catDgmItem = storage.CreateTransientItem().EnsureOriginKey();
+			catDgmItem = storage.CreateTransientItem(ItemKind.OBJ).EnsureOriginKey();
 			catDgmItem.Type = _groupingItemType;
 
 			// fill it with some entity attributes of the grouping diagram consistent with the item type
@@ -247,7 +247,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 				// filled with the allowed attributes of the diagram and stored before mounting.
 				if (elementItem == null)
 				{
-					elementItem = storage.CreateTransientItem().EnsureOriginKey();
+					elementItem = storage.CreateTransientItem(ItemKind.OBJ).EnsureOriginKey();
 					elementItem.AddLinkedDiagram(dgm);
 					elementItem.Type = elementContainerType;
 					foreach (IAttribute attribute in dgm.GetAttributes())

@@ -75,12 +75,12 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             var diagram = entity as IDiagram;
             if (diagram == null)
             {
-                LoggingUtility.LogError(SystemEventLog.Current, 0, "entity is not an IDiagram!");
+                LoggingUtility.LogError(Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog, 0, "entity is not an IDiagram!");
                 return false;
             }
             if (!(entity.Storage is ApplicationLayerStorage context))
             {
-                LoggingUtility.LogError(SystemEventLog.Current, 0, "entity is not part of an ApplicationLayerStorage!");
+                LoggingUtility.LogError(Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog, 0, "entity is not part of an ApplicationLayerStorage!");
                 return false;
             }
             // Distinct keeps an item that appears in several shapes from being connected more than

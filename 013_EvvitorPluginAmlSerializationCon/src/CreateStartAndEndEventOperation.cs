@@ -114,11 +114,11 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
                 if (string.IsNullOrEmpty(_startShapeType))
                 {
-                    _startShapeType = diagramMapping.OrderedShapes.Where(s => s.Type == ShapePrototypeType.StartEvent).FirstOrDefault()?.Key;
+                    _startShapeType = diagramMapping.OrderedShapes.Where(s => s.Type == ShapeRefType.StartEvent).FirstOrDefault()?.Key;
                 }
                 if (string.IsNullOrEmpty(_endShapeType))
                 {
-                    _endShapeType = diagramMapping.OrderedShapes.Where(s => s.Type == ShapePrototypeType.EndEvent).FirstOrDefault()?.Key;
+                    _endShapeType = diagramMapping.OrderedShapes.Where(s => s.Type == ShapeRefType.EndEvent).FirstOrDefault()?.Key;
                 }
                 if (!string.IsNullOrEmpty(_startShapeType) && !string.IsNullOrEmpty(_endShapeType))
                 {

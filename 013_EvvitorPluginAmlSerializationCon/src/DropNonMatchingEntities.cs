@@ -109,7 +109,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 // empty set, so none of their entities counts as a root.
                 if (facetView.DataSource.IsHierarchical)
                 {
-                    var token = ContextToken.CreateContextToken(facet, _context, datasource: facetView).CreatePrivilegedContextToken();
+                    var token = ContextToken.CreatePrivilegedContextToken(ContextToken.CreateContextToken(facet, _context, view: facetView));
                     // For a combined view the first hierarchical sub-view supplies the roots; if
                     // none is hierarchical the combined view itself is used.
                     if (facetView is CombinedFacetView combinedView)

@@ -114,7 +114,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 										parentDiagram);
 								// Keeps the allocation diagram's direction: the copied source
 								// shape connects into this shape.
-								method.ConnectShapes(connectionShape, shapeOfLinkedItem, shape);
+								MethodHelper.ConnectShapes(connectionShape, shapeOfLinkedItem, shape);
 								// Only attributes the new connection item's type allows are
 								// copied; others are dropped.
 								foreach (IAttribute attribute in connection.Item.GetAttributes())
@@ -161,7 +161,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 										parentDiagram);
 								// Here this shape is the source and the copied target shape is the
 								// end.
-								method.ConnectShapes(connectionShape, shape, shapeOfLinkedItem);
+								MethodHelper.ConnectShapes(connectionShape, shape, shapeOfLinkedItem);
 								foreach (IAttribute attribute in connection.Item.GetAttributes())
 								{
 									if (connectionShape.Item.IsAttributePossible(attribute.Type))

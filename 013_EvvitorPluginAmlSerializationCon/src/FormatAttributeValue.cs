@@ -98,7 +98,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter {
                         new ReportLogMessageProperty("OriginKey", entity.OriginKey),
                         entity is IDiagram ? new ReportLogMessageProperty("OriginApp", entity.OriginApp) : null,
                         new ReportLogMessageProperty("Name", entity.TryGetDebuggingName()),
-                        entity is IDiagram ? new ReportLogMessageProperty("Diagram path", (entity as IDiagram).Path()) : null,
+                        entity is IDiagram ? new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(entity as IDiagram)) : null,
                         new ReportLogMessageProperty("AttributeType", _attributeType),
                         new ReportLogMessageProperty("AttributeValue", attributeValue));
                     }
@@ -121,7 +121,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter {
                         new ReportLogMessageProperty("OriginKey", entity.OriginKey),
                         entity is IDiagram ? new ReportLogMessageProperty("OriginApp", entity.OriginApp) : null,
                         new ReportLogMessageProperty("Name", entity.TryGetDebuggingName()),
-                        entity is IDiagram ? new ReportLogMessageProperty("Diagram path", (entity as IDiagram).Path()) : null,
+                        entity is IDiagram ? new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(entity as IDiagram)) : null,
                         new ReportLogMessageProperty("AttributeType", _attributeType),
                         new ReportLogMessageProperty("AttributeValue", attributeValue));
                     }

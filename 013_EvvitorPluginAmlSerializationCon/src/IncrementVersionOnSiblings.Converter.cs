@@ -107,7 +107,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                                                           new ReportLogMessageProperty(key: "OriginApp", value: entity.OriginApp),
                                                           new ReportLogMessageProperty(key: "Name", value: entity.GetDebuggingName()),
                                                           new ReportLogMessageProperty(key: "Diagram path",
-                                                                                       value: entity is IDiagram Diagram ? Diagram.Path() : "")
+                                                                                       value: entity is IDiagram Diagram ? MountUnallocatedProcess.Path(Diagram) : "")
                                                          );
 
                 // Logged as an error but the method still reports no change, so the converter goes

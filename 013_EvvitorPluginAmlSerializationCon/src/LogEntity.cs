@@ -93,7 +93,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         new ReportLogMessageProperty("OriginKey", diagram.OriginKey),
         new ReportLogMessageProperty("OriginApp", diagram.OriginApp),
         new ReportLogMessageProperty("Name", diagram.TryGetDebuggingName(true)),
-        new ReportLogMessageProperty("Diagram path", diagram.Path()),
+        new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(diagram)),
         new ReportLogMessageProperty("ItemType", firstLinkedItem != null ? firstLinkedItem.Type : "Diagram path"),
         new ReportLogMessageProperty("ItemKind", firstLinkedItem != null ? firstLinkedItem.Kind.ToString() : "Diagram path"));
 
@@ -137,7 +137,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         firstLinkedDiagram != null ? new ReportLogMessageProperty("LinkedDiagramOriginKey", firstLinkedDiagram.OriginKey) : null,
         firstLinkedDiagram != null ? new ReportLogMessageProperty("LinkedDiagramOriginApp", firstLinkedDiagram.OriginApp) : null,
         firstLinkedDiagram != null ? new ReportLogMessageProperty("LinkedDiagramName", firstLinkedDiagram.TryGetDebuggingName(true)) : null,
-        firstLinkedDiagram != null ? new ReportLogMessageProperty("LinkedDiagram path", firstLinkedDiagram.Path()) : null);
+        firstLinkedDiagram != null ? new ReportLogMessageProperty("LinkedDiagram path", MountUnallocatedProcess.Path(firstLinkedDiagram)) : null);
     }
   }
 }

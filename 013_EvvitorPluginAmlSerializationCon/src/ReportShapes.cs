@@ -86,7 +86,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                             new Base.Framework.ReportLogMessageProperty("OriginKey", diagram.OriginKey),
                             new Base.Framework.ReportLogMessageProperty("OriginApp", diagram.OriginApp),
                             new Base.Framework.ReportLogMessageProperty("Name", diagram.TryGetDebuggingName(true)),
-                            new Base.Framework.ReportLogMessageProperty("Diagram path", diagram.Path()),
+                            new Base.Framework.ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(diagram)),
                             new Base.Framework.ReportLogMessageProperty("ShapeType", shape.Type),
                             new Base.Framework.ReportLogMessageProperty("ItemType", shape.Item?.Type),
                             new Base.Framework.ReportLogMessageProperty("ItemKind", shape.Item?.Kind.ToString()),

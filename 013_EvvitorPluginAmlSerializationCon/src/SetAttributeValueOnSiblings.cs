@@ -104,7 +104,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                     new ReportLogMessageProperty("Name", entity.GetDebuggingName()),
                     new ReportLogMessageProperty(
                         "Diagram path",
-                        entity is IDiagram diagram ? diagram.Path() : string.Empty));
+                        entity is IDiagram diagram ? MountUnallocatedProcess.Path(diagram) : string.Empty));
 
                 return false;
             }

@@ -8,7 +8,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
     /// Resolves the operations of the AML import converters, looking in the AML converter
     /// namespace by default. The operations take the storage's context and this setting.
     /// </summary>
-    public class AmlOperationSetting : ProviderSetting<CustomOperationBase>
+    public class AmlOperationSetting : OperationSetting
     {
         [XmlIgnore]
         protected override string DefaultNamespace => "Evvitor.Plugin.AmlSerialization.Converter";
