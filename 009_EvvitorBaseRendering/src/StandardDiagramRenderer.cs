@@ -111,7 +111,7 @@ namespace Evvitor.Base.Rendering
         /// <summary>
         /// Gets the role used to retrieve the items.
         /// </summary>
-        private Role Role => (Options?.IsInEditingMode ?? false) ? Role.Author : Role.Release;
+        private Role Role => (Options?.IsInEditingMode ?? false) ? Role.Editor : Role.Viewer;
 
         public static bool Render(ICanvas canvas, IDiagram diagram, IMethod method, FontInfo font, CultureInfo culture, bool isVerticalLayout, RenderingOptions options, Stream stream, ImageFormat format, Encoding encoding, float scaling, SizeF? inflation, out System.Drawing.RectangleF canvasPixelBounds)
         {
@@ -603,7 +603,7 @@ namespace Evvitor.Base.Rendering
 
             // Only outdoor and release roles see elements without a released version as inactive.
             // Authors always see them as active.
-            if (!token.Role.In(Role.Outdoor, Role.Release))
+            if (!token.Role.In(Role.Access, Role.Viewer))
             {
                 return false;
             }
@@ -2845,7 +2845,7 @@ namespace Evvitor.Base.Rendering
                             // diagram.
                             if (releaseBehaviour != null && string.IsNullOrWhiteSpace(childDiagramKey))
                             {
-                                Role role = args.IsInEditingMode ? Role.Author : Role.Release;
+                                Role role = args.IsInEditingMode ? Role.Editor : Role.Viewer;
                                 if (releaseBehaviour.GetVersionEntity(shape, role, _token.User) is IDiagram versionDiagram)
                                 {
                                     childDiagramKey = versionDiagram.OriginKey;

@@ -84,7 +84,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
 				}
 
 				connection = connectedItemVersion.GetConnectionItem(contextItem, connectionType);
-				if ((connection != null) && direction.In<Direction>(0, Direction.In))
+				if ((connection != null) && direction.In<Direction>(0, Direction.Target))
 				{
 					relationType = RelationTypes.Successor;
 					connectedItem = connectedItemVersion;
@@ -105,7 +105,7 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
 					}
 
 					connection = connectedItemVersion.GetConnectionItem(elementContainer, connectionType);
-					if ((connection != null) && direction.In<Direction>(0, Direction.In))
+					if ((connection != null) && direction.In<Direction>(0, Direction.Target))
 					{
 						relationType = RelationTypes.Successor;
 						connectedItem = connectedItemVersion;

@@ -84,7 +84,7 @@ namespace Evvitor.Base.Rendering.Layouters
             // visibility.
             IEnumerable<RenderShape> connectionsToSort = layoutedDiagram
                 .GetShapes()
-                .Where(c => c.IsRelationship(DomainAccessor.RelationSchemeAlwaysValid) && c.GetSourceShapes().All(orderedShapes.Contains) && c.GetTargetShapes().All(orderedShapes.Contains));
+                .Where(c => c.Item?.Kind == ItemKind.CXN && c.GetSourceShapes().All(orderedShapes.Contains) && c.GetTargetShapes().All(orderedShapes.Contains));
             Dictionary<IShape, List<(IShape Shape, IShape target)>> connectionShapesBySource = new Dictionary<IShape, List<(IShape, IShape)>>();
             Dictionary<IShape, List<(IShape, IShape)>> connectionShapesByTarget = new Dictionary<IShape, List<(IShape, IShape)>>();
             foreach (RenderShape connection in connectionsToSort)
