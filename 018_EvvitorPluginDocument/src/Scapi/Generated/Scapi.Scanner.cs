@@ -1311,7 +1311,7 @@ internal ErrorHandler Handler { get; set; }
             if (IsLatin1(stream))
             {
                 stream.Seek(0, SeekOrigin.Begin);
-                return Encoding.Latin1;
+                return Encoding.GetEncoding(28591);
             }
 #endif
             stream.Seek(0, SeekOrigin.Begin);
