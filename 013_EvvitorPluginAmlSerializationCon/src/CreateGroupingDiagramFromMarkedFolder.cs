@@ -62,10 +62,10 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 				return;
 			}
 
-			IShape[] newShapeMap = parentDiagram.MountWithEditingDone(++nMaxMountUID, parentToCatDgmShapeType, catDgmItem);
+			IShape[] newShapeMap = method.CreateTransientNewShape(storage, parentToCatDgmShapeType, parentDiagram, ++nMaxMountUID, catDgmItem).OfType<IShape>().ToArray();
 			// The new shapes and the changed parent are stored together, so the parent keeps its
 			// reference to its new shapes.
-			storage.StoreWithDependencies(newShapeMap.Union(parentDiagram.YieldThis()));
+			storage.StoreWithDependencies(newShapeMap.Union<IStorable>(parentDiagram.YieldThis()));
 		}
 
 		private static void ReportDiagramToMount(ConverterOptions options, IFolder folder, IDiagram catDiagram, IDiagram childDgm, bool rejectToPreventMultipleAnchors)
@@ -289,8 +289,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 					IShape alreadyMountedShape = elementItem.GetShapes(catDiagramToChildItemShapeType.Name).FirstOrDefault(s => s.Diagram.OriginKey == catDiagram.OriginKey);
 					if (alreadyMountedShape == null)
 					{
-						IShape[] newShapeMap = catDiagram.MountWithEditingDone(++nMaxMountUID, catDiagramToChildItemShapeType, elementItem);
-						storage.StoreWithDependencies(newShapeMap.Union(catDiagram.YieldThis()));
+						IShape[] newShapeMap = method.CreateTransientNewShape(storage, catDiagramToChildItemShapeType, catDiagram, ++nMaxMountUID, elementItem).OfType<IShape>().ToArray();
+						storage.StoreWithDependencies(newShapeMap.Union<IStorable>(catDiagram.YieldThis()));
 					}
 				}
 			}
