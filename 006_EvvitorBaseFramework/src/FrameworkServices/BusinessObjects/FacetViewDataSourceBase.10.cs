@@ -372,7 +372,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 			}
 		}
 
-		private bool AddOrRefreshChildRelation(ContextToken token, ProxyBase parent, ProxyBase child, out bool created, out bool removed, bool testExisting, bool tryDeleteSecondaryToExpired, bool forceCreation, bool executeServiceHooks)
+		private bool AddOrRefreshChildRelation(ContextToken token, ProxyBase parent, ProxyBase child, out bool created, out bool removed, bool testExisting, bool tryDeleteSecondaryToExpired, bool forceCreation, bool executeServiceHooks = false)
 		{
 			if (parent == null)
 			{

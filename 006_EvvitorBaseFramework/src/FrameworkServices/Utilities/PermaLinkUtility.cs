@@ -1033,7 +1033,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         /// <param name="newTarget">The new target.</param>
         /// <param name="isVersioned">If set to <c>true</c> [is versioned].</param>
         /// <returns></returns>
-        public static bool TryUpdateTarget(ContextToken token, ProxyBase target, ProxyBase newTarget, bool isVersioned)
+        public static bool TryUpdateTarget(ContextToken token, ProxyBase target, ProxyBase newTarget, bool isVersioned = false)
         {
             if (target == null)
             {

@@ -222,7 +222,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         /// <param name="proxy">Specifies the proxy whom wrapps the potential permission carrying entity.</param>
         /// <param name="permissionCalculationToken">Specifies the permission calculation context.</param>
         /// <returns>true, if the entity can have own permissions, false otherwise.</returns>
-        public static bool CanHaveOwnPermission(this ProxyBase proxy, ContextToken permissionCalculationToken)
+        public static bool CanHaveOwnPermission(this ProxyBase proxy, ContextToken permissionCalculationToken = null)
         {
             if (proxy == null || proxy.PrimaryEntity == null)
             {
