@@ -260,9 +260,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 {
                     // Selection values are formatted without the plain-text option. Other
                     // attributes honour the item's AsPlainText setting.
-                    return proxy.PrimaryEntity.GetAttributeValueForDisplay(item.Key, attributeType.IsInvariantCulture ? CultureInfo.InvariantCulture : ExternalServices.GetDataCulture(), maxStringLength: int.MaxValue);
+                    return proxy.PrimaryEntity.GetAttributeValueForDisplay(item.Key, attributeType.IsInvariantCulture ? CultureInfo.InvariantCulture : ExternalServices.GetDataCulture(), maxLength: int.MaxValue);
                 }
-                return proxy.PrimaryEntity.GetAttributeValueForDisplay(item.Key, attributeType.IsInvariantCulture ? CultureInfo.InvariantCulture : ExternalServices.GetDataCulture(), asPlainText: attr.AsPlainText, maxStringLength: int.MaxValue);
+                return proxy.PrimaryEntity.GetAttributeValueForDisplay(item.Key, attributeType.IsInvariantCulture ? CultureInfo.InvariantCulture : ExternalServices.GetDataCulture(), asPlainText: attr.AsPlainText, maxLength: int.MaxValue);
             }
             // Items that are not attributes, or whose type is unknown, are read raw without
             // display formatting.

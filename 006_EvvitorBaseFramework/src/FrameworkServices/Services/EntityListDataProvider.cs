@@ -10,6 +10,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 	/// </summary>
 	class EntityListDataProvider : IEntityListDataProvider
 	{
-		public IEnumerable<IEntity> GetData(IEntity entity) => YieldThis(entity);
+		public IEnumerable<IEntity> GetData(IEntity entity) => entity.YieldThis();
 	}
 }

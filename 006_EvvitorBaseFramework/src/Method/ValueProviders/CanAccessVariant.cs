@@ -17,7 +17,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
             return false;
         }
 
-        public object GetValue(IContext context, IEntity entity, CultureInfo culture, string type)
+        public object GetValue(IContext context, IEntity entity, CultureInfo culture = null, string type = null)
         {
             if (entity is IItem item)
             {
