@@ -14,6 +14,5 @@ namespace Evvitor.Base.RegularExpressions
             : base("\\[(?<attributeType>ATX?_[A-Z0-9_]+):(?<originKey>[a-fA-F0-9\\-]+)\\]", RegexOptions.None)
         {
         }
-
     }
 }
