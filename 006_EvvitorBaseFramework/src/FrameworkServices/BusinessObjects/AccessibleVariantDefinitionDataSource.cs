@@ -26,7 +26,7 @@ protected override IEnumerable<ProxyBase> GetProxiesInternal(
   var proxies = base.GetProxiesInternal(token, proxy, paging, sorting, filter, lastVersionStrategy);
 
   // Only a result of exactly true keeps a proxy; false, null or a null proxy drops it.
-  return proxies.Where(p => _vp.GetValue(Context, p?.PrimaryEntity) is true);
+  return proxies.Where(p => _vp.GetValue(Context, p?.PrimaryEntity, null, null) is true);
 }
 
 protected override ProxyBase? GetProxyInternal(
@@ -36,7 +36,7 @@ protected override ProxyBase? GetProxyInternal(
 
   // A missing proxy or a non-true access result both lead to null, so callers cannot tell the two
   // cases apart.
-  var isAccesible = _vp.GetValue(Context, proxy?.PrimaryEntity) is true;
+  var isAccesible = _vp.GetValue(Context, proxy?.PrimaryEntity, null, null) is true;
 
   return isAccesible ? proxy : null;
 }

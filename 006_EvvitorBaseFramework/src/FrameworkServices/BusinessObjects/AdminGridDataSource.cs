@@ -321,7 +321,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 return false;
             }
 
-            if (!TryValidateToken(token, EditPermissionsRequired(token), validateConsolidationPermissions: false))
+            if (!TryValidateToken(token, EditPermissionsRequired(token)))
             {
                 return false;
             }
@@ -379,7 +379,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             if (releaseBehaviour != null)
             {
                 // Any result other than NoPermission allows the removal.
-                return releaseBehaviour.CanDelete(token, proxy.PrimaryEntity) != ReleaseBehaviourAccessCheckResult.NoPermission;
+                return releaseBehaviour.CanDelete(token, proxy.PrimaryEntity) != ReleaseCycleBehaviourBase.DeletionMode.None;
             }
 
             return true;
@@ -530,7 +530,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         /// </summary>
         private IEnumerable<IEntity> GetChildEntitiesRecursive(ContextToken token, IEntity entity)
         {
-            var children = base.GetChildEntities(token, ProxyBase.Get(token.Context, entity));
+            var children = base.GetChildEntities(token, ProxyBase.Get(token.Context, entity), null);
 
             foreach (var child in children)
             {

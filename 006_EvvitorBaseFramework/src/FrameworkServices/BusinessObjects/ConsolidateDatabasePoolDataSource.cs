@@ -66,7 +66,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             connection.InfoMessage += (sender, e) =>
             {
                 if (e.Errors.Count > 0)
-                    LoggingUtility.LogError(ExternalServices.SystemEventLog, SbNotification.Xpd_CA_GeneralInformation, e.Message);
+                    LoggingUtility.LogError(ExternalServices.SystemEventLog, 0, e.Message);
             };
             return connection;
         }

@@ -212,7 +212,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects {
 				return true;
 			}
 
-			return entity.EvaluateViewFilter(CultureInfo.CurrentUICulture, e => entity, viewFilter);
+			return StorageFindEntitiesUtility.EvaluateViewFilter(entity, CultureInfo.CurrentUICulture, e => entity, viewFilter);
 		}
 
 		private static bool IsValidProperty(ContextToken token, FacetViewProperty property) {
@@ -427,7 +427,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects {
 		/// <param name="token"> The current context token. </param>
 		/// <param name="proxy"> The proxy that should be checked. </param>
 		public bool CanNavigate(ContextToken token, ProxyBase proxy) {
-			if (!TryValidateToken(token, checkFacet: false, checkProperties: false)) {
+			if (!TryValidateToken(token)) {
 				return false;
 			}
 
@@ -544,7 +544,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects {
 
 			// Permissions are recalculated only after a successful move, because inherited
 			// permissions depend on the new parent.
-			if (result && proxy.CanHaveOwnPermission()) {
+			if (result && proxy.CanHaveOwnPermission(null)) {
 				// Re-calculate permission of moved elements
 				proxy.RecalculatePermission(token.Facet);
 			}
@@ -614,7 +614,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects {
 			foreach (var slaveProxy in slaveProxies) {
 				// Permalinks are retargeted before the transaction opens, so they are not part of
 				// the rollback if a later step fails.
-				PermaLinkUtility.TryUpdateTarget(masterToken, slaveProxy, masterProxy);
+				PermaLinkUtility.TryUpdateTarget(masterToken, slaveProxy, masterProxy, false);
 			}
 
 			using (var transaction = new TransactionScope(masterToken.Context.Storage)) {

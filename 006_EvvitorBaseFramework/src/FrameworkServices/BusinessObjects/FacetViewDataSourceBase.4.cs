@@ -231,7 +231,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
                                     if (proxy.PrimaryEntity is IItem item)
                                     {
-                                        linkedItemFunc = () => item.GetLinkedItems();
+                                        linkedItemFunc = () => item.GetLinkedDiagrams();
                                     }
                                     else if (proxy.PrimaryEntity is IDiagram diagram)
                                     {
@@ -582,7 +582,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                     {
                         LoggingUtility.LogWarning(
                             token.Context.EventLog,
-                            default(EventId),
+                            default(int),
                             "Infinite Loop in GetRootPath() at proxy {ParentId} (started from {Id}).",
                             parent.Id,
                             proxy.Id);

@@ -207,7 +207,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             // The permission comes from the view's NeededAccessPermission, not from a parameter,
             // so it matches what the view requires.
             return entities.FindEntities(new EntityViewQuery(token.FacetView.OrderBy,
-                                                             token: token,
+                                                             contextToken: token,
                                                              attributeFilter: GetAttributeFilters(token, filter),
                                                              culture: ExternalServices.GetDataCulture(), 
                                                              permissionType: FacetView.NeededAccessPermission));

@@ -332,7 +332,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         {
             // tryDeleteSecondaryToExpired is not passed on; true is always used.
             return this.AddOrRefreshChildRelation(token, parent, child, out created, out removed, true, true,
-                forceCreation: forceCreation);
+                forceCreation: forceCreation, executeServiceHooks: false);
         }
 
         protected bool RemoveChildRelation(ContextToken token, ProxyBase parent, ProxyBase child,
@@ -501,7 +501,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                             // do not run while the storage query is still being enumerated.
                             var shapesToExclude =
                                 from relation in parentDiagram.GetShapes().ToList()
-                                where relation.RepresentedObject == childItem
+                                where relation.Item == childItem
                                 select relation;
 
                             foreach (var shape in shapesToExclude.ToList())
@@ -585,7 +585,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             if (executeServiceHooks)
             {
                 ServiceHookUtility.RunServiceHooks(token.Context, token.User, child, PARENT_CHANGED_SERVICE_HOOK_EVENT,
-                    cleanupJobsImmediately: false);
+                    sync: false);
             }
 
             return true;

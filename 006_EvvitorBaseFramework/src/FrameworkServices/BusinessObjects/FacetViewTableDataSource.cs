@@ -69,7 +69,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                     .Where(x => x.DataType.In(AttributeDataType.SelectionValue, AttributeDataType.MultiSelectionValue))
                     .SelectMany(x => x.AllSelectableValues.Values.Select(y => (x, y)))
                     .GroupBy(x => (x.y.Key, x.y.TextKey))
-                    .Select(x => new FacetViewProperty(CreateGroupItem(x.Key.Key, x.Key.TextKey), (p, _) => GetInvertedAttributeValue(x, p), groupDef: _groupDef)),
+                    .Select(x => new FacetViewProperty(CreateGroupItem(x.Key.Key, x.Key.TextKey), (p, _) => GetInvertedAttributeValue(x, p), setter: null, isEmptyCheck: null, group: _groupDef)),
                 _groupDef);
 
             // The inverted group is always appended after the base groups, even when it has no

@@ -369,7 +369,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
             var releaseCycleBehaviour = Context.Behaviours.ReleaseBehaviour;
             // With no release behaviour, deletion is allowed once the proxy reports IsDeletable.
-            return releaseCycleBehaviour?.CanDelete(token, proxy.PrimaryEntity) ?? true;
+            return releaseCycleBehaviour == null || releaseCycleBehaviour.CanDelete(token, proxy.PrimaryEntity) != ReleaseCycleBehaviourBase.DeletionMode.None;
         }
 
         protected override bool CanRemoveValidate(ContextToken token)
@@ -380,7 +380,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         protected override ProxyBase CopyInternal(ContextToken token, ProxyBase proxy, ProxyBase newParentProxy)
         {
             //will fail if user has no access to copy-entities or the facet -> proxy will also be Null
-            ValidateToken(token, requiresEditPermissions: false);
+            ValidateToken(token, editPermissionsRequired: false);
 
             if (proxy == null)
             {
@@ -534,7 +534,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                              select facetType.ElementTypesByPrimaryType[t.ChildPrimaryType]).Where(
                                  x => x.IsVisible && facetPermissionsPredicate(x))
                             .GetValid(token, editPermissionsRequired, creationPermissionsRequired,
-                                enableArchitecturalFilter: token.Context.ActivatedFeatures.Contains("ArchitecturalPermissionsFeature")).Distinct().OfType<IType>());
+                                skipValidByRoles: token.Context.ActivatedFeatures.Contains("ArchitecturalPermissionsFeature")).Distinct().OfType<IType>());
 
             }
 
@@ -550,7 +550,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             var elementTypes = FacetView.GetElementTypes();
             var allowedTypes =
                 elementTypes.Where(x => !x.IsCreationDisabled)
-                    .GetValid(token, editPermissionsRequired, creationPermissionsRequired, enableArchitecturalFilter:false)
+                    .GetValid(token, editPermissionsRequired, creationPermissionsRequired, skipValidByRoles: false)
                     .ToList()
                     .OfType<IType>();
 

@@ -66,7 +66,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
         public void ClearCache()
         {
-            _cache.Clear();
+            _cache.Trim(100);
         }
 
         public override IEnumerable<FacetViewProperty> GetProperties(ContextToken token, string groupKey)
@@ -208,7 +208,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             if (!ProxyBase.IsDialogProxy(proxy, out ItemProxy _, out EntityProxy senderProxy))
             {
                 throw new InvalidOperationException(
-                    $"{nameof(DialogProxyValueProvider)} can only be used with items of kind {ItemKind.DialogProxy}.");
+                    $"{nameof(Evvitor.Base.Framework.Method.ValueProviders.DialogProxyValueProvider)} can only be used with items of kind {ItemKind.DialogProxy}.");
             }
 
             if (senderProxy == null)
@@ -232,7 +232,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             }
 
             var senderToken = ContextToken.CreateContextToken(senderFacet, token.Context, token.Role, token.User, senderFacetView, token.CancellationToken);
-            var senderEntities = proxy.PrimaryEntity.GetSelectionEntities(token, out _);
+            var senderEntities = MassEditUtility.GetSelectionEntities(proxy.PrimaryEntity, token, out _);
 
             // The dialog is writable as soon as any selected element, or the sender itself, is
             // writable in the sender's facet view; otherwise the base rule decides.
@@ -478,7 +478,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 return new Dictionary<string, IAttributeType>();
             }
 
-            var senderEntities = entity.GetSelectionEntities(token, out _);
+            var senderEntities = MassEditUtility.GetSelectionEntities(entity, token, out _);
             entities = senderEntities;
             if (entities.IsEmpty())
             {

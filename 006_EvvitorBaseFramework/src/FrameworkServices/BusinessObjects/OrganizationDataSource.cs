@@ -164,7 +164,7 @@ public class OrganizationDataSource : LegacyElementsDataSource
 
         // Any message other than the default from CanDelete allows removal outright, skipping the
         // checks below.
-        if (releaseBehaviour.CanDelete(token, proxy.PrimaryEntity) != default(DeleteReleaseCycleElementMessageBehaviour))
+        if (releaseBehaviour.CanDelete(token, proxy.PrimaryEntity) != default(ReleaseCycleBehaviourBase.DeletionMode))
             return true;
 
         // Only privileged users may remove an element container.

@@ -164,7 +164,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                         .Select(g => new FacetViewGroup(g.Group.OrderedItems.Select(i => new FacetViewProperty(
                                                               new CustomItem(i.TextKey) { Key = i.Key },
                                                               (p, t) => this.GetGroupParentAttributeValue(t, p, i),
-                                                              group: g.Group)),
+                                                              setter: null, isEmptyCheck: null, group: g.Group)),
                                                         g.Group,
                                                         g.GroupRef)) ?? Enumerable.Empty<FacetViewGroup>();
                     foreach (var parentgroup in parentgroups)
@@ -225,12 +225,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             yield return new FacetViewProperty(
                        new CustomItem("Views.ApplicationAttribute.RelatedName") { Key = "RelatedName" },
                             (p, t) => p.Name,
-                            group: this._groupDef);
+                            setter: null, isEmptyCheck: null, group: this._groupDef);
 
             yield return new FacetViewProperty(
                 new CustomItem("Views.ApplicationAttribute.RelatedType") { Key = "RelatedType" },
                     (p, t) => p.ElementType?.GetLocalizedDisplayName(Context.Storage, ExternalServices.GetDataCulture()),
-                    group: this._groupDef);
+                    setter: null, isEmptyCheck: null, group: this._groupDef);
 
         }
         private readonly GroupDefinition _groupDef;
@@ -260,9 +260,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 {
                     // Selection values are formatted without the plain-text option. Other
                     // attributes honour the item's AsPlainText setting.
-                    return proxy.PrimaryEntity.GetAttributeValueForDisplay(item.Key, attributeType.IsInvariantCulture ? CultureInfo.InvariantCulture : ExternalServices.GetDataCulture(), maxStringLength: int.MaxValue);
+                    return proxy.PrimaryEntity.GetAttributeValueForDisplay(item.Key, attributeType.IsInvariantCulture ? CultureInfo.InvariantCulture : ExternalServices.GetDataCulture(), maxLength: int.MaxValue);
                 }
-                return proxy.PrimaryEntity.GetAttributeValueForDisplay(item.Key, attributeType.IsInvariantCulture ? CultureInfo.InvariantCulture : ExternalServices.GetDataCulture(), asPlainText: attr.AsPlainText, maxStringLength: int.MaxValue);
+                return proxy.PrimaryEntity.GetAttributeValueForDisplay(item.Key, attributeType.IsInvariantCulture ? CultureInfo.InvariantCulture : ExternalServices.GetDataCulture(), asPlainText: attr.AsPlainText, maxLength: int.MaxValue);
             }
             // Items that are not attributes, or whose type is unknown, are read raw without
             // display formatting.

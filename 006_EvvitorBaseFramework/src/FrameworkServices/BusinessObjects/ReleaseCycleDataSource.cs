@@ -205,11 +205,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
 			return storage.FindEntities(
 				args,
-				entityTypes: entityTypes,
+				typeStringFilter: entityTypes,
 				entityTypeFilter: typeof(IItem).Yield(typeof(IDiagram)),
-				filter: GetAttributeFilters(token, filter),
+				attributeFilter: GetAttributeFilters(token, filter),
 				paging: paging,
-				itemKinds: [ ItemKind.ElementContainer, ItemKind.OBJ ], token: token, permissionType: PermissionType.OpenElement);
+				itemKindFilter: [ ItemKind.ElementContainer, ItemKind.OBJ ], contextToken: token, permissionType: PermissionType.OpenElement);
 		}
     }
 }

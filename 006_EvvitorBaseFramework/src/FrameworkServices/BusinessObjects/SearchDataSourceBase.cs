@@ -234,7 +234,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             if (t.FacetType != null && _searchConfig.ExcludedFacets.ContainsKey(t.FacetType.Name))
                 return false;
 
-            if (t.FacetType != null && !Context.RuleSet.FacetTypes.ContainsKey(Context, t.FacetType.Name))
+            if (t.FacetType != null && !Context.RuleSet.FacetTypes.ContainsKey(t.FacetType.Name))
                 return false;
 
             if (Context.RuleSet.IsRootElementOnlyElementType(t.Name))

@@ -59,7 +59,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
             // Any connected item of a version-container type counts as a variant and blocks
             // removal.
-            var variants = StorageUtility.GetConnectedItems(variantDefinition, token.Context.Behaviours.ReleaseBehaviour.VersionContainerTypes);
+            var variants = StorageUtility.GetConnectedItems(variantDefinition, token.Context.Behaviours.ReleaseBehaviour.VersionContainerTypes, Enumerable.Empty<string>());
             return !variants.IsNotEmpty();
         }
     }

@@ -83,6 +83,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
         public IStorage Storage { get; private set; }
 
+        /// <summary>
+        /// The user groups whose origin keys the variant item holds in its user groups attribute;
+        /// keys that load no group are skipped.
+        /// </summary>
+        public IEnumerable<IUserGroup> UserGroups => Configuration.RelatedEntitiesContext.GetOriginKeys(Item, USER_GROUPS_ATTRIBUTE, null)
+            .Select(k => StorageUtility.LoadByOriginKey<IUserGroup>(Storage, k))
+            .Where(g => g != null);
+
         public string Title => Name;
 
         /// <summary>

@@ -70,7 +70,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilt
 				.Where((IAttribute a) => a?.Value != null)
 				.DistinctBy((IAttribute a) => a.Value.ToString()))
 			{
-				list.Add(new FacetViewFilterCandidate(item.Value.ToString(), StorageUtility.GetAttributeValueForDisplay(item.Entity, item.Type, null, null, useKeyForEntityType: true)));
+				list.Add(new FacetViewFilterCandidate(item.Value.ToString(), StorageUtility.GetAttributeValueForDisplay(item.Entity, item.Type, null, null)));
 			}
 			return list.OrderBy((FacetViewFilterCandidate r) => r.Title);
 		}

@@ -64,7 +64,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilt
 			{
 				return null;
 			}
-			bool versionTypeRequired = token.IsVersionTypeRequired();
+			bool versionTypeRequired = FacetViewFilterUtility.IsVersionTypeRequired(token);
 			List<string> list = new List<string>();
 			// Empty pieces are dropped here, so "a,,b" yields two keys.
 			string[] array = value.Split(new string[1] { "," }, StringSplitOptions.RemoveEmptyEntries);
