@@ -530,7 +530,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         /// </summary>
         private IEnumerable<IEntity> GetChildEntitiesRecursive(ContextToken token, IEntity entity)
         {
-            var children = base.GetChildEntities(token, ProxyBase.Get(token.Context, entity), null);
+            var children = base.GetChildEntities(token, ProxyBase.Get(token.Context, entity));
 
             foreach (var child in children)
             {

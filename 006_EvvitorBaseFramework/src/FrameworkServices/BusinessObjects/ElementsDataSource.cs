@@ -76,7 +76,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                         // Each child is offered to the parent of the removed element before the
                         // removal, so one level of the hierarchy is collapsed instead of the
                         // children being left without a parent.
-                        var children = this.GetChildEntities(token, proxy, null).Select(e => ProxyBase.Get(token.Context, e));
+                        var children = this.GetChildEntities(token, proxy).Select(e => ProxyBase.Get(token.Context, e));
                         foreach (var child in children)
                         {
                             this.TryMoveToParent(token, child, proxy, parent);

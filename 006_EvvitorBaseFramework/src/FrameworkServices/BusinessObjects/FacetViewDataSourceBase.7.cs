@@ -466,7 +466,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             // Results follow the facet type's order of relation types. An entity linked by several
             // relation types appears once for each type.
             return from r in FacetView.FacetType.OrderedHierarchicalElementRelationTypes
-                   from entity in storage.GetChildEntities(proxy.PrimaryEntity, hierarchyName, r, paging: paging)
+                   from entity in GetRelatedEntities(token, proxy, releaseBehaviour, storage, hierarchyName, r).Select(er => er.Entity)
                                          .Select(e => releaseBehaviour.GetLastVersionEntity(e, token) ?? (releaseBehaviour.IsContainer(e) ? null : e))
                                          .ExcludeNullValues()
                    select new EntityWithRelation(entity, r);

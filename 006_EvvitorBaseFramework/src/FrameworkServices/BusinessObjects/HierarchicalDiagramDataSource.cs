@@ -83,7 +83,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
       // With more than one mapping the first is skipped; with three mappings only the last two are
       // checked. A child is kept if its element container or the child itself has a connection
       // item to the parent's item. It is yielded once per matching mapping.
-      IEnumerable<IEntity> source = from relEnt in GetChildEntitiesWithRelations(token, proxy, null)
+      IEnumerable<IEntity> source = from relEnt in GetChildEntitiesWithRelations(token, proxy)
                                     select (relEnt.Entity, relEnt.Relation.Mappings.Count <= 1 ? (IEnumerable<RelationMapping>) relEnt.Relation.Mappings : relEnt.Relation.Mappings.Skip(1)) into ent
                                     select (ent.Item1, ent.Item2.Select((RelationMapping m) => m.EntityTypeString)) into x
                                     from m in x.Item2
@@ -95,7 +95,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
     /// A relation is removable when it maps to this proxy's key and has no role filters, or the
     /// user holds at least one of its roles that is not read-only.
     /// </summary>
-    private IEnumerable<FacetViewDataSourceBase.EntityWithRelation> GetRemovableChildRelations(ContextToken token, ProxyBase proxy, ProxyBase parent) => from t in GetChildEntitiesWithRelations(token, parent, null)
+    private IEnumerable<FacetViewDataSourceBase.EntityWithRelation> GetRemovableChildRelations(ContextToken token, ProxyBase proxy, ProxyBase parent) => from t in GetChildEntitiesWithRelations(token, parent)
                                                                                                                                                          where proxy.IsMappedEntityKey(t.Entity.PrimaryKey) && (t.Relation.RoleFilters.IsEmpty() || t.Relation.RoleFilters.Any((RoleFilter f) => UserUtility.IsInRole(token.User, f.Role) && !f.IsReadOnly))
                                                                                                                                                          select t;
   }
