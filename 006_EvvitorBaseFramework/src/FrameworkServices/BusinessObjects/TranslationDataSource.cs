@@ -9,6 +9,7 @@ using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
+using Evvitor.Consts;
 
 namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 {

@@ -99,6 +99,48 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilt
 			return candidates;
 		}
 
+		/// <summary>
+		/// Offers the current user and "unassigned" first, then the users linked most often to the
+		/// listed items through the relation attribute, at most as many as the suggestion limit.
+		/// </summary>
+		public IEnumerable<FacetViewFilterCandidate> GetSuggestions(FacetViewSelection selection)
+		{
+			if (selection == null || _relationAttributeType == null)
+			{
+				return Enumerable.Empty<FacetViewFilterCandidate>();
+			}
+			var storage = selection.Token.Context.Storage;
+			string myOriginKey = selection.Token.User.OriginKey;
+			var suggestions = new List<FacetViewFilterCandidate>
+			{
+				new FacetViewFilterCandidate(myOriginKey, ME_TEXT_KEY.AsLocalizable().GetLocalizedDisplayName(storage)),
+				new FacetViewFilterCandidate(UNASSIGNED_USER_ORIGIN_KEY, UNASSIGNED_TEXT_KEY.AsLocalizable().GetLocalizedDisplayName(storage))
+			};
+			IEnumerable<ElementType> elementTypes = selection.FacetView.DataSource.GetInitialFilterableElementTypes(selection.Token);
+			if (elementTypes.IsEmpty())
+			{
+				return suggestions;
+			}
+			HashSet<string> elementTypesNames = elementTypes.Select(t => t.PrimaryMapping.EntityTypeString).ToHashSet();
+			Type[] facetElementTypeEntityTypes = elementTypes.SelectMany(t => t.OrderedMappings).Select(m => m.EntityType).Distinct().ToArray();
+			EntityGroupQuery pq = new EntityGroupQuery(facetElementTypeEntityTypes, elementTypesNames, _relationAttributeType, null, null, CultureInfo.InvariantCulture, true);
+			if (!storage.Execute(pq))
+			{
+				return suggestions;
+			}
+			// Group keys are trimmed of '|' as in GetCandidates; the current user is already listed.
+			suggestions.AddRange(pq.Result
+				.OrderByDescending(t => t.Item2)
+				.Select(t => (t.Item1 as string)?.Trim('|'))
+				.Where(s => !string.IsNullOrEmpty(s) && s != myOriginKey)
+				.Distinct()
+				.Take(_numberOfSuggestions)
+				.Select(k => StorageUtility.LoadByOriginKey<Evvitor.Base.Framework.IUser>(storage, k))
+				.Where(u => u != null)
+				.Select(u => new FacetViewFilterCandidate(u.OriginKey, StorageUtility.GetDisplayName(u, null), StorageUtility.GetUserProfileImageUrl(u, 24))));
+			return suggestions;
+		}
+
 		public ViewFilter GetViewFilter(ContextToken token, string value)
 		{
 			if (token == null)
