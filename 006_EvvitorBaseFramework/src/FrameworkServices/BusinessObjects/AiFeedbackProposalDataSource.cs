@@ -42,7 +42,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
             var entities = token.Context.Storage
                 .FindEntities(
-                    sort: sorting.IsNotEmpty() ? sorting : LocationCatalog.FacetView.OrderBy,
+                    sort: sorting.IsNotEmpty() ? sorting : FacetView.OrderBy,
                     limit: -1,
                     objClassifier: typeof(IItem).YieldThis(),
                     attrName: AI_FEEDBACK_PROPOSAL_TYPE.YieldThis(),

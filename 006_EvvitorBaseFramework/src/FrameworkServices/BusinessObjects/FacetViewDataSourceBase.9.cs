@@ -332,7 +332,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         {
             // tryDeleteSecondaryToExpired is not passed on; true is always used.
             return this.AddOrRefreshChildRelation(token, parent, child, out created, out removed, true, true,
-                forceCreation: forceCreation, executeServiceHooks: false);
+                forceCreation: forceCreation);
         }
 
         protected bool RemoveChildRelation(ContextToken token, ProxyBase parent, ProxyBase child,
