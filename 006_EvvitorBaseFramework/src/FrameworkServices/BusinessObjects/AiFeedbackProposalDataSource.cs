@@ -42,15 +42,15 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
             var entities = token.Context.Storage
                 .FindEntities(
-                    sort: sorting.IsNotEmpty() ? sorting : FacetView.OrderBy,
+                    orderByTypes: sorting.IsNotEmpty() ? sorting : FacetView.OrderBy,
                     limit: -1,
-                    objClassifier: typeof(IItem).YieldThis(),
-                    attrName: AI_FEEDBACK_PROPOSAL_TYPE.YieldThis(),
-                    viewFilter: new ViewAttributeFilter("application/x-attribute.ai-element-proposals", proxy.OriginKey, ViewAttributeFilter.ViewAttributeFilterOperator.Equals),
+                    entityTypeFilter: typeof(IItem).YieldThis(),
+                    typeStringFilter: AI_FEEDBACK_PROPOSAL_TYPE.YieldThis(),
+                    attributeFilter: new ViewAttributeFilter("application/x-attribute.ai-element-proposals", proxy.OriginKey, ViewAttributeFilter.ViewAttributeFilterOperator.Equals),
                     culture: null,
                     paging: paging,
-                    itemKinds: null,
-                    token: token);
+                    itemKindFilter: null,
+                    contextToken: token);
 
             // Stored proposals linked to this element win, so the AI service is called only while
             // none are stored. Paging and sorting apply only to the stored lookup; generated
