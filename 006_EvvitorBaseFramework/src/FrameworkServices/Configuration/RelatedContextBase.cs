@@ -640,7 +640,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             IEnumerable<GroupItem> orderedItems = OrderedItems.Where(o => o.IsValidByTags(token.Filters));
             if (orderedItems.IsEmpty())
             {
-                return proxy.GetName(null, false, context: token);
+                return proxy.GetName(null, false, contextToken: token);
             }
 
             var titleBuilder = new StringBuilder();
