@@ -1,5 +1,6 @@
 using Evvitor.Base.WebUtilities;
 using Evvitor.Web.Controllers;
+using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using static System.Web.LayoutHelpers;
@@ -26,7 +27,7 @@ namespace Evvitor.Web
 
             // MVC picks the first route that matches, so the specific patterns must come before
             // the generic default routes at the end.
-            MapApplicationRoute(
+            LayoutHelpers.MapApplicationRoute(
               routes,
                 "PermaLink-GO",
                 "{storagecollection}/{tenant}/go/{id}",
@@ -40,7 +41,7 @@ namespace Evvitor.Web
 
             // ResourcesCssId must come before ResourcesCss and the generic Resources route;
             // otherwise a path such as Resources/CssFile/abc.css would keep ".css" inside id.
-            MapApplicationRoute(
+            LayoutHelpers.MapApplicationRoute(
               routes,
                 "ResourcesCssId",
                 "{storagecollection}/{tenant}/Resources/{action}/{id}.css",
@@ -52,14 +53,14 @@ namespace Evvitor.Web
                 },
                 new[] { typeof(ResourcesController).Namespace });
 
-            MapApplicationRoute(
+            LayoutHelpers.MapApplicationRoute(
               routes,
                 "ResourcesCss",
                 "{storagecollection}/{tenant}/Resources/{action}.css",
                 new { data = "Resources", action = "CssFile" },
                 new[] { typeof(ResourcesController).Namespace });
 
-            MapApplicationRoute(
+            LayoutHelpers.MapApplicationRoute(
               routes,
                 "ResourcesJs",
                 "{storagecollection}/{tenant}/Resources/{action}.js",
@@ -68,7 +69,7 @@ namespace Evvitor.Web
 
             // The render segment sits between id and the fixed .png, for example
             // Resources/AutoImage/42.small.png gives id 42 and render small.
-            MapApplicationRoute(
+            LayoutHelpers.MapApplicationRoute(
                 routes,
                 "ResourcesAutoImage",
                 "{storagecollection}/{tenant}/Resources/{action}/{id}.{render}.png",
@@ -77,20 +78,20 @@ namespace Evvitor.Web
 
             // This is the fallback for resource paths without an extension; it has to stay after
             // the extension routes above.
-            MapApplicationRoute(
+            LayoutHelpers.MapApplicationRoute(
                  routes,
                 "Resources",
                 "{storagecollection}/{tenant}/Resources/{action}/{id}",
                 new { data = "Resources", action = "CssFile", id = UrlParameter.Optional },
                 new[] { typeof(ResourcesController).Namespace });
 
-            MapRedirectToHomeApplicationRoute(
+            LayoutHelpers.MapRedirectToHomeApplicationRoute(
                 routes,
                 new[] { typeof(HomeController).Namespace });
 
             // The catch-all {*path} takes every path below Master, so no later route can match a
             // Master URL.
-            MapApplicationRoute(
+            LayoutHelpers.MapApplicationRoute(
                 routes,
                 "VariantsFix",
                 "{storagecollection}/{tenant}/Master/{*path}",
@@ -100,28 +101,28 @@ namespace Evvitor.Web
             // The extension routes go from most segments to fewest, with render before plain
             // extension, so that a dotted id is split into id, render and extension and not read
             // as a single id.
-            MapApplicationRoute(
+            LayoutHelpers.MapApplicationRoute(
                 routes,
                 "default_render_extension",
                 "{storagecollection}/{tenant}/{data}/{lcid}/{controller}/{action}/{id}.{render}.{extension}",
                 new { data = WebApplication.ExportSubFolderName, controller = "Home", action = "Index", id = UrlParameter.Optional },
                 new[] { typeof(ResourcesController).Namespace });
 
-            MapApplicationRoute(
+            LayoutHelpers.MapApplicationRoute(
               routes,
                 "default_main_render_extension",
                 "{storagecollection}/{tenant}/{data}/{lcid}/{controller}/{action}.{render}.{extension}",
                 new { data = WebApplication.ExportSubFolderName, controller = "Home", action = "Index" },
                 new[] { typeof(ResourcesController).Namespace });
 
-            MapApplicationRoute(
+            LayoutHelpers.MapApplicationRoute(
                routes,
                 "default_extension",
                 "{storagecollection}/{tenant}/{data}/{lcid}/{controller}/{action}/{id}.{extension}",
                 new { data = WebApplication.ExportSubFolderName, controller = "Home", action = "Index" },
                 new[] { typeof(ResourcesController).Namespace });
 
-            MapApplicationRoute(
+            LayoutHelpers.MapApplicationRoute(
                 routes,
                 "default_main_extension",
                 "{storagecollection}/{tenant}/{data}/{lcid}/{controller}/{action}.{extension}",
@@ -130,7 +131,7 @@ namespace Evvitor.Web
 
             // This is the most general route and must stay last; every page URL that no earlier
             // route matched ends here.
-            MapApplicationRoute(
+            LayoutHelpers.MapApplicationRoute(
                 routes,
                 "default",
                 "{storagecollection}/{tenant}/{data}/{lcid}/{controller}/{action}/{id}",
@@ -146,25 +147,25 @@ namespace Evvitor.Web
         {
             // These API routes are added before the plugins and the page routes, so _api paths are
             // matched as HTTP routes first.
-            MapApplicationHttpRoute<BasicV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<BasicV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/basic/elements",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<BasicV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<BasicV1Controller>(
               routes,
               "{storagecollection}/{tenant}/_api/v1/basic/elements/{id}",
               defaults: null,
               logStatistics: false);
 
-            MapApplicationHttpRoute<PowerPlatformV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<PowerPlatformV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/powerplatform/elements",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<PowerPlatformV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<PowerPlatformV1Controller>(
               routes,
               "{storagecollection}/{tenant}/_api/v1/powerplatform/elements/{id}",
               defaults: null,
@@ -172,19 +173,19 @@ namespace Evvitor.Web
 
             // The children and parent routes name their actions, and each has a fixed tail after
             // {id}, so they do not clash with elements/{id}.
-            MapApplicationHttpRoute<PowerPlatformV2Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<PowerPlatformV2Controller>(
               routes,
               "{storagecollection}/{tenant}/_api/v2/powerplatform/elements/{id}/children",
               defaults: new { action = "GetChildren" },
               logStatistics: false);
 
-            MapApplicationHttpRoute<PowerPlatformV2Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<PowerPlatformV2Controller>(
               routes,
               "{storagecollection}/{tenant}/_api/v2/powerplatform/elements/{id}/parent",
               defaults: new { action = "GetParent" },
               logStatistics: false);
 
-            MapApplicationHttpRoute<DataV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<DataV1Controller>(
                routes,
                "{storagecollection}/{tenant}/_api/v1/data/elements",
                defaults: null,
@@ -192,25 +193,25 @@ namespace Evvitor.Web
 
             // GetById is named only for v1 data; v2 data/elements/{id} picks its action from the
             // HTTP method.
-            MapApplicationHttpRoute<DataV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<DataV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/data/elements/{id}",
                 defaults: new { action = "GetById" },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<DataV2Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<DataV2Controller>(
                routes,
                "{storagecollection}/{tenant}/_api/v2/data/elements",
                defaults: null,
                logStatistics: false);
 
-            MapApplicationHttpRoute<DataV2Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<DataV2Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v2/data/elements/{id}",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<GraphicV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<GraphicV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/graphic/{id}",
                 defaults: new { action = nameof(GraphicV1Controller.GetGraphicRequest) },
@@ -218,69 +219,69 @@ namespace Evvitor.Web
 
             // A GET on the stereotypes collection gets expand=full unless the query string sets
             // it.
-            MapApplicationHttpRoute<StereotypesV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<StereotypesV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/stereotypes",
                 defaults: new { controller = "stereotypes", expand = "full" },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<StereotypesV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<StereotypesV1Controller>(
               routes,
               "{storagecollection}/{tenant}/_api/v1/stereotypes/{id}",
               null,
               false);
 
             // Statistics are logged only for this route and the selectioninfo collection route.
-            MapApplicationHttpRoute<PermalinksV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<PermalinksV1Controller>(
               routes,
               "{storagecollection}/{tenant}/_api/v1/permalinks",
               defaults: new { controller = (string)null, expand = (string)null },
               logStatistics: true);
 
             // These defaults give top 0 and skip 100 when the query leaves them out.
-            MapApplicationHttpRoute<ReportingV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<ReportingV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/reporting",
                 defaults: new { controller = (string)null, top = 0, skip = 100 },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<ReportingV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<ReportingV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/reporting/{id}",
                 null,
                 false);
 
-            MapApplicationHttpRoute<HierarchyV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<HierarchyV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/hierarchy/{facet}",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<ApiNameLocalizationV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<ApiNameLocalizationV1Controller>(
               routes,
               "{storagecollection}/{tenant}/_api/v1/apiname",
               defaults: new { action = nameof(ApiNameLocalizationV1Controller.Get) },
               logStatistics: false);
 
-            MapApplicationHttpRoute<ElementParticipantsV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<ElementParticipantsV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/participants/{id}",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<ElementSubscriptionsV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<ElementSubscriptionsV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/subscriptions/{id}",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<FileV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<FileV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/file",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<FileV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<FileV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/file/{id}",
                 defaults: null,
@@ -288,31 +289,31 @@ namespace Evvitor.Web
 
             // The result and status routes each have a fixed segment after {runId}, so they do not
             // clash with automation/{id}, which goes to Run.
-            MapApplicationHttpRoute<AutomationV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<AutomationV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/automation/{runId}/result",
                 defaults: new { action = nameof(AutomationV1Controller.GetResult) },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<AutomationV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<AutomationV1Controller>(
                routes,
                "{storagecollection}/{tenant}/_api/v1/automation/{runId}/status",
                defaults: new { action = nameof(AutomationV1Controller.GetStatus) },
                logStatistics: false);
 
-            MapApplicationHttpRoute<AutomationV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<AutomationV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/automation/{id}",
                 defaults: new { action = nameof(AutomationV1Controller.Run) },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<FeatureFlagsV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<FeatureFlagsV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/featureflags",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<DistributionPrimaryV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<DistributionPrimaryV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/distribution/primary",
                 defaults: null,
@@ -320,31 +321,31 @@ namespace Evvitor.Web
 
             // distribution/primary/distribute is a fixed path with no id, so it does not clash
             // with the {runId}/status route.
-            MapApplicationHttpRoute<DistributionPrimaryV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<DistributionPrimaryV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/distribution/primary/{runId}/status",
                 defaults: new { action = nameof(DistributionPrimaryV1Controller.GetStatus) },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<DistributionPrimaryV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<DistributionPrimaryV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/distribution/primary/distribute",
                 defaults: new { action = nameof(DistributionPrimaryV1Controller.Distribute) },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<DistributionSecondaryV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<DistributionSecondaryV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/distribution/secondary",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<DistributionSecondaryV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<DistributionSecondaryV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/distribution/secondary/{workingFolderId}/status",
                 defaults: new { action = nameof(DistributionSecondaryV1Controller.GetStatus) },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<DistributionSecondaryV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<DistributionSecondaryV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/distribution/secondary/{workingFolderId}/distribute",
                 defaults: new { action = nameof(DistributionSecondaryV1Controller.Distribute) },
@@ -352,7 +353,7 @@ namespace Evvitor.Web
 
             // Secondary distribution can be called with or without a working folder; both routes
             // go to Distribute, and the one without a working folder has no workingFolderId value.
-            MapApplicationHttpRoute<DistributionSecondaryV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<DistributionSecondaryV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/distribution/secondary/distribute",
                 defaults: new { action = nameof(DistributionSecondaryV1Controller.Distribute) },
@@ -360,111 +361,111 @@ namespace Evvitor.Web
 
             // The storage routes use the literal _admin segment in place of {tenant}, and the
             // tenant default makes the tenant value _admin for the controller.
-            MapApplicationHttpRoute<StoragesV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<StoragesV1Controller>(
                 routes,
                 "{storagecollection}/_admin/_api/v1/storages",
                 defaults: new { tenant = "_admin" },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<StoragesV2Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<StoragesV2Controller>(
                 routes,
                 "{storagecollection}/_admin/_api/v2/storages",
                 defaults: new { tenant = "_admin" },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<StoragesV2Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<StoragesV2Controller>(
                 routes,
                 "{storagecollection}/_admin/_api/v2/storages/{id}/creationstatus",
                 defaults: new { tenant = "_admin", action = nameof(StoragesV2Controller.GetCreationStatus) },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<ElementDetailsV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<ElementDetailsV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/details/{id}",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<BpmnV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<BpmnV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/bpmn",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<BpmnV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<BpmnV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/bpmn/{id}",
                 defaults: null,
                 logStatistics: false);
 
             // The email is a path segment, so the address must be URL-encoded in the request.
-            MapApplicationHttpRoute<LeadersV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<LeadersV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/leaders/{email}/orgunits",
                 defaults: new { action = nameof(LeadersV1Controller.GetOrgUnits) },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<LeadersV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<LeadersV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/leaders/{email}/positions",
                 defaults: new { action = nameof(LeadersV1Controller.GetPositions) },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<LeadersV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<LeadersV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/leaders/{email}/employees",
                 defaults: new { action = nameof(LeadersV1Controller.GetEmployees) },
                 logStatistics: false);
 
             // A GET on the webhooks collection gets expand=detail unless the query string sets it.
-            MapApplicationHttpRoute<WebHookV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<WebHookV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/webhooks",
                 defaults: new { controller = "serviceHooks", expand = "detail" },
                 logStatistics: false);
 
-            MapApplicationHttpRoute<WebHookV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<WebHookV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/webhooks/{id}",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<SelectionInfoV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<SelectionInfoV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/selectioninfo",
                 defaults: null,
                 logStatistics: true);
 
-            MapApplicationHttpRoute<SelectionInfoV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<SelectionInfoV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/selectioninfo/{id}",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<FacetsV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<FacetsV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/facets",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<FacetsV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<FacetsV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/facets/{id}",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<ConsolidateV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<ConsolidateV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/consolidate/{targetId}",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<UsersV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<UsersV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/users",
                 defaults: null,
                 logStatistics: false);
 
-            MapApplicationHttpRoute<UsersV1Controller>(
+            LayoutHelpers.MapApplicationHttpRoute<UsersV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/users/{id}",
                 defaults: null,

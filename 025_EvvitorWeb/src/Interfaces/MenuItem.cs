@@ -19,12 +19,12 @@ namespace Evvitor.Web.Interfaces
             , string cssClass = null, object urlFormat = null, string initializeScript = null
             , string canExecuteScript = null, string confirmScript = null
             , MenuItemActionType actionType = MenuItemActionType.Navigate, MenuItemLocations locations = MenuItemLocations.Toolbar
-            , int sequence = 100, int order = 100
-            , IEnumerable<String> filterTags = null, List<System.Type> displayOnlyForModelInterfaces = null
-            , IEnumerable<IMenuItem> children = null, IEnumerable<string> roles = null
-            , MenuItemDataContext menuItemDataContext = MenuItemDataContext.None 
-            , string dialogCssClass = ""
-            , string accessKey = ""
+            , int order = 100, int tabOrder = 100
+            , IEnumerable<String> filter = null, List<System.Type> displayOnlyForModelInterfaces = null
+            , IEnumerable<IMenuItem> children = null, IEnumerable<string> viewModes = null
+            , MenuItemDataContext dataContext = MenuItemDataContext.None 
+            , string openDialogCssClass = ""
+            , string languageKeyAccessKey = ""
             , string imageUrl = "")
         {
             // A null or empty title or description key throws ArgumentNullException, including the
@@ -49,7 +49,7 @@ namespace Evvitor.Web.Interfaces
             TitleKey = titleKey;
             DescriptionKey = descriptionKey;
             Type = menuItemType;
-            DataContext = menuItemDataContext;
+            DataContext = dataContext;
             CssClass = cssClass;
 
             if (urlFormat == null)
@@ -81,16 +81,16 @@ namespace Evvitor.Web.Interfaces
 
             ActionType = actionType;
             Locations = locations;
-            Sequence = sequence;
-            Order = order;
+            Sequence = order;
+            Order = tabOrder;
             // FilterTags and Children are never null after construction. Roles and
             // DisplayOnlyForModelInterfaces may be null.
-            FilterTags = filterTags ?? Enumerable.Empty<string>();
+            FilterTags = filter ?? Enumerable.Empty<string>();
             DisplayOnlyForModelInterfaces = displayOnlyForModelInterfaces;
             Children = children ?? Enumerable.Empty<IMenuItem>();
-            Roles = roles;
-            DialogCssClass = dialogCssClass;
-            AccessKey = accessKey;
+            Roles = viewModes;
+            DialogCssClass = openDialogCssClass;
+            AccessKey = languageKeyAccessKey;
             ImageUrl = imageUrl;
         }
 

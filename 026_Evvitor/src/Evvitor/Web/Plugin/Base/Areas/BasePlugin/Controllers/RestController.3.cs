@@ -228,7 +228,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             {
                 this.Response.StatusCode = (int)HttpStatusCode.BadRequest;
                 this.Response.TrySkipIisCustomErrors = true;
-                return this.GetResult(new OperationDataResult<IEnumerable<OperationError>>(null, OperationResultType.Error, "The element type with api name " + type + " was not available in this storage"));
+                return GetResult(new OperationDataResult<IEnumerable<OperationError>>(null, OperationResultType.Error, "The element type with api name " + type + " was not available in this storage"));
             }
 
             var releaseBehaviour = token.Context.Behaviours.ReleaseBehaviour;
@@ -412,10 +412,10 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             /* Use rest api: Api version 1 method */
             if (apiVersion.ApiVersion.Major < 4)
             {
-                return this.FacetsV1(apiVersion.Context);
+                return FacetsV1(apiVersion.Context);
             }
 
-            return this.FacetsV4(apiVersion.Context);
+            return FacetsV4(apiVersion.Context);
         }
 
         /// <summary>

@@ -94,7 +94,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     this.Response.TrySkipIisCustomErrors = true;
                     // Parse failures return the operation result itself with status 400, not the
                     // OperationError list built by CreateErrorResult.
-                    return this.GetResult(operationResult);
+                    return GetResult(operationResult);
                 }
 
                 var result = new JsonNetResult
@@ -168,7 +168,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 {
                     this.Response.StatusCode = 400; // BadRequest HTTP status code 
                     this.Response.TrySkipIisCustomErrors = true;
-                    return this.GetResult(operationResult);
+                    return GetResult(operationResult);
                 }
             }
             else if (string.IsNullOrWhiteSpace(parameters.Id))

@@ -25,7 +25,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // the URL segment. The rest are sorted by API name, not by their configured order.
             var fts = context.RuleSet.OrderedFacetTypes
                 .Select(facet => new {
-                    ApiName = Evvitor.Base.Framework.FrameworkServices.Localization.LocalizationUtility.GetApiName(facet, context.Storage),
+                    ApiName = FrameworkServicesLocalizationUtility.GetApiName(facet, context.Storage),
                     FacetType = facet
                 })
                 .Where(wrapper => !string.IsNullOrWhiteSpace(wrapper.ApiName))
@@ -41,7 +41,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     Values = fts.Select(wrapper => new
                     {
                         Id = wrapper.ApiName,
-                        DisplayName = Evvitor.Base.Framework.FrameworkServices.Localization.LocalizationUtility.GetLocalizedDisplayName(wrapper.FacetType, context.Storage),
+                        DisplayName = FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(wrapper.FacetType, context.Storage),
                         Url = context.EvvitorWebApiBaseUrl + "rest/facets/" + wrapper.ApiName + "/views"
                     })
                 }
@@ -52,7 +52,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
         {
             var fts = context.RuleSet.OrderedFacetTypes
                 .Select(facet => new {
-                    ApiName = Evvitor.Base.Framework.FrameworkServices.Localization.LocalizationUtility.GetApiName(facet, context.Storage),
+                    ApiName = FrameworkServicesLocalizationUtility.GetApiName(facet, context.Storage),
                     FacetType = facet
                 })
                 .Where(wrapper => !string.IsNullOrWhiteSpace(wrapper.ApiName))
@@ -68,7 +68,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                         Id = wrapper.ApiName,
                         DisplayNames = wrapper.FacetType.WithAllCultureVariants().ToDictionary(
                             c => c.Lcid,
-                            c => Evvitor.Base.Framework.FrameworkServices.Localization.LocalizationUtility.GetLocalizedDisplayName(wrapper.FacetType, context.Storage, c.Culture))
+                            c => FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(wrapper.FacetType, context.Storage, c.Culture))
                     })
                 }
             };
@@ -108,7 +108,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 .OfType<Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute>()
                 .Select(attribute => new
                 {
-                    ApiName = Evvitor.Base.Framework.FrameworkServices.Localization.LocalizationUtility.GetApiName(attribute, token.Context.Storage),
+                    ApiName = FrameworkServicesLocalizationUtility.GetApiName(attribute, token.Context.Storage),
                     attribute.Key,
                     Attribute = attribute
                 })
@@ -132,7 +132,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.ElementType elementType,
             System.Collections.Generic.IEnumerable<System.Globalization.CultureInfo> dataCultures, bool includeDescriptions, bool includeTooltips, System.Collections.Generic.HashSet<string> searchableAttributes)
         {
-            var apiName = Evvitor.Base.Framework.FrameworkServices.Localization.LocalizationUtility.GetApiName(elementType, token.Context.Storage);
+            var apiName = FrameworkServicesLocalizationUtility.GetApiName(elementType, token.Context.Storage);
 
             // Element types without an API name return null and cannot be addressed through the
             // API.
@@ -166,14 +166,14 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             var label = apiName;
             // dataCultures is keyed by LCID, so duplicate cultures make ToDictionary throw. The
             // same rule applies to every map built from dataCultures below.
-            var displayNames = dataCultures.ToDictionary(c => c.LCID, c => Evvitor.Base.Framework.FrameworkServices.Localization.LocalizationUtility.GetLocalizedDisplayName(elementType, token.Context.Storage, c));
-            var descriptions = dataCultures.ToDictionary(c => c.LCID, c => Evvitor.Base.Framework.FrameworkServices.Localization.LocalizationUtility.GetLocalizedDescription(elementType, token.Context.Storage, c));
+            var displayNames = dataCultures.ToDictionary(c => c.LCID, c => FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(elementType, token.Context.Storage, c));
+            var descriptions = dataCultures.ToDictionary(c => c.LCID, c => FrameworkServicesLocalizationUtility.GetLocalizedDescription(elementType, token.Context.Storage, c));
 
             // This query stays lazy, so group help is built only when the result is serialized.
             var groups = extendedToken.FacetView.DataSource.GetApiProperties(extendedToken).Select(p => new
             {
                 label = p.Key,
-                displayNames = dataCultures.ToDictionary(c => c.LCID, c => Evvitor.Base.Framework.FrameworkServices.Localization.LocalizationUtility.GetLocalizedDisplayName(p.Value.GroupItem, extendedToken.Context.Storage, c)),
+                displayNames = dataCultures.ToDictionary(c => c.LCID, c => FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(p.Value.GroupItem, extendedToken.Context.Storage, c)),
                 descriptions = GetLocalizedDescriptions(p.Value.GroupItem, dataCultures, extendedToken.Context.Storage, includeDescriptions),
                 tooltips = GetLocalizedTooltips(p.Value.GroupItem, dataCultures, extendedToken.Context.Storage, includeTooltips),
                 attributes = GetAttributeHelp(extendedToken, primaryEntityType, p, dataCultures, includeDescriptions, includeTooltips, searchableAttributes),
@@ -191,8 +191,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 var layout = token.Context.LayoutConfig.Layouts[k];
                 return new
                 {
-                    Key = Evvitor.Base.Framework.FrameworkServices.Localization.LocalizationUtility.GetApiName(layout, token.Context.Storage),
-                    displayNames = dataCultures.ToDictionary(c => c.LCID, c => Evvitor.Base.Framework.FrameworkServices.Localization.LocalizationUtility.GetLocalizedDisplayName(layout, token.Context.Storage, c))
+                    Key = FrameworkServicesLocalizationUtility.GetApiName(layout, token.Context.Storage),
+                    displayNames = dataCultures.ToDictionary(c => c.LCID, c => FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(layout, token.Context.Storage, c))
                 };
             })
             .Where(l => !string.IsNullOrWhiteSpace(l.Key));
@@ -229,13 +229,13 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
         {
             // When include is false the result is null rather than empty, so the field serializes
             // as null.
-            return include ? dataCultures.ToDictionary(c => c.LCID, c => Evvitor.Base.Framework.FrameworkServices.Localization.LocalizationUtility.GetLocalizedDescription(localizedDisplayName, storage, c)) : (System.Collections.Generic.IDictionary<int, string>)null;
+            return include ? dataCultures.ToDictionary(c => c.LCID, c => FrameworkServicesLocalizationUtility.GetLocalizedDescription(localizedDisplayName, storage, c)) : (System.Collections.Generic.IDictionary<int, string>)null;
         }
 
         private static System.Collections.Generic.IDictionary<int, string> GetLocalizedTooltips(Evvitor.Base.Framework.ILocalizedDisplayName localizedDisplayName,
             System.Collections.Generic.IEnumerable<System.Globalization.CultureInfo> dataCultures, Evvitor.Base.Framework.IStorage storage, bool include)
         {
-            return include ? dataCultures.ToDictionary(c => c.LCID, c => Evvitor.Base.Framework.FrameworkServices.Localization.LocalizationUtility.GetLocalizedDisplayName(localizedDisplayName, storage, c)) : (System.Collections.Generic.IDictionary<int, string>)null;
+            return include ? dataCultures.ToDictionary(c => c.LCID, c => FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(localizedDisplayName, storage, c)) : (System.Collections.Generic.IDictionary<int, string>)null;
         }
 
         #endregion
