@@ -147,7 +147,7 @@ namespace Evvitor.Web.Controllers
                 default:
                     Session.Abandon();
                     ControllerContext.HttpContext.User = null;
-                    return new RedirectResult(Url(ControllerContext, "~/{storagecollection}/{tenant}/{data}/{lcid}"));
+                    return new RedirectResult(ControllerContext.Url("~/{storagecollection}/{tenant}/{data}/{lcid}"));
             }
         }
 
@@ -254,7 +254,7 @@ namespace Evvitor.Web.Controllers
             // The redirect stored in the session takes precedence over the home page as the place
             // to return after login.
             var returnUrl = AuthenticationHelper.GetAuthRedirectValue(Session)
-                            ?? Url(ControllerContext, new { controller = "Home", action = "Index" });
+                            ?? ControllerContext.Url(new { controller = "Home", action = "Index" });
             return new ChallengeResult(providerType, returnUrl);
         }
 
@@ -293,7 +293,7 @@ namespace Evvitor.Web.Controllers
         public ActionResult StartSamlLogin()
         {
             return Redirect(AuthenticationHelper.GetAuthRedirectValue(Session)
-                            ?? Url(ControllerContext, new { controller = "Home", action = "Index" }));
+                            ?? ControllerContext.Url(new { controller = "Home", action = "Index" }));
         }
 
         [OutputCache(CacheProfile = "NoCache")]
@@ -334,7 +334,7 @@ namespace Evvitor.Web.Controllers
                 (authProvider?.ConfigItem != null || AuthConfig.AllowStandardAuthenticationFallback);
 
             ViewBag.RedirectUrl = AuthenticationHelper.GetAuthRedirectValue(Session)
-                                  ?? Url(ControllerContext, new { controller = "Home", action = "Index" });
+                                  ?? ControllerContext.Url(new { controller = "Home", action = "Index" });
 
             var deactivateLoginPageIfSamlIsInUse = string.Equals(
                 System.Web.Configuration.WebConfigurationManager.AppSettings["Evvitor.DeactivateLoginPageIfSamlIsInUse"],
@@ -351,7 +351,7 @@ namespace Evvitor.Web.Controllers
         public ActionResult StartEvvitorLogin()
         {
             var returnUrl = AuthenticationHelper.GetAuthRedirectValue(Session)
-                            ?? Url(ControllerContext, new { controller = "Home", action = "Index" });
+                            ?? ControllerContext.Url(new { controller = "Home", action = "Index" });
             // The challenge is issued against the authentication type named "Evvitor".
             return new ChallengeResult("Evvitor", returnUrl);
         }

@@ -76,13 +76,13 @@ namespace Evvitor.Web.Models.Menu
             {
                 var hasSearchApp = false;
 
-                if (NavigationItems.FirstOrDefault(n => n.Type == MenuItemType.SearchResult) == null)
+                if (NavigationItems.FirstOrDefault(n => n.Type == Evvitor.Base.Framework.Services.MenuItemType.Search) == null)
                 {
                     foreach (Item childItem in NavigationItems)
                     {
                         foreach (Item innerChildItem in childItem.GetFilteredChildren(Context, Filters))
                         {
-                            if (innerChildItem.Type == MenuItemType.SearchResult)
+                            if (innerChildItem.Type == Evvitor.Base.Framework.Services.MenuItemType.Search)
                             {
                                 hasSearchApp = true;
                                 return hasSearchApp;

@@ -86,6 +86,22 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
         [DefaultValue(false)]
         public bool ShowFallbackInEditorMode { get; set; }
 
+        [XmlAttribute("ShowColumnIndizes")]
+        [DefaultValue(false)]
+        public bool ShowColumnIndizes { get; set; }
+
+        [XmlAttribute("SortingEnabled")]
+        [DefaultValue(true)]
+        public bool SortingEnabled { get; set; } = true;
+
+        [XmlAttribute("FilteringEnabled")]
+        [DefaultValue(true)]
+        public bool FilteringEnabled { get; set; } = true;
+
+        [XmlAttribute("NavigateOnNameClick")]
+        [DefaultValue(true)]
+        public bool NavigateOnNameClick { get; set; } = true;
+
         /// <summary>
         /// The permission a user needs on an element to see it in this view.
         /// </summary>

@@ -50,7 +50,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
                 // The denial is still serialized as JSON rather than an HTTP error, so the client
                 // reads the result type to detect it.
-                return Web.WebTypeDescriptorHelpers.SerializeToJson(x, token.Role, token);
+                return WebTypeDescriptorHelpers.SerializeToJson(x, token.Role, token);
             }
 
             // Write access needs a matching filter that is not read-only, so an area with no role
@@ -188,7 +188,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 filters = token.Filters
             };
             
-            return Web.WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Success), model, token);
+            return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Success), model, token);
         }
 
         [HttpGet]
@@ -212,19 +212,19 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             {
                 // With no selection there is no token, so only Role.None is available for
                 // serialization.
-                return Web.WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.None);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), Role.None);
             }
 
             var entity=EntityHelper.CreateDialogEntity(selection, baseFacetView);
 
             if(entity is null)
             {
-                return Web.WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), selection.Token.Context, Role.None);
+                return WebTypeDescriptorHelpers.SerializeToJson(result.SetType(OperationResultType.Error), selection.Token.Context, Role.None);
             }
 
             // The client receives only the origin key, ensured before reading so a fresh dialog
             // item has one to return.
-            return Web.WebTypeDescriptorHelpers.SerializeToJson(result.SetData(entity.EnsureOriginKey().OriginKey).SetType(OperationResultType.Success), selection.Token.Role);
+            return WebTypeDescriptorHelpers.SerializeToJson(result.SetData(entity.EnsureOriginKey().OriginKey).SetType(OperationResultType.Success), selection.Token.Role);
         }
     }
 }

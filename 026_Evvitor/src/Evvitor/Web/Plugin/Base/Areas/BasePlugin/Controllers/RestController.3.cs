@@ -443,7 +443,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             {
                 // When a JSON body is given, the proxies are built from it and that outcome is
                 // returned at once; id, paging and filter are not used in that case.
-                return this.GetResult(ProxyBaseSerializationUtility.ProxiesFromJson(parameters.Token, parameters.InputJson, out proxies));
+                return GetResult(ProxyBaseSerializationUtility.ProxiesFromJson(parameters.Token, parameters.InputJson, out proxies));
             }
 
             if (String.IsNullOrWhiteSpace(parameters.Id))

@@ -184,8 +184,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
             {
                 IsReadOnly = false;
                 IsReadOnlyCollection = false;
-                CurrentMainContext = ReadOnlyContext.Neither;
-                ReadOnlyContext = ReadOnlyContext.Neither;
+                CurrentMainContext = ReadOnlyContext.None;
+                ReadOnlyContext = ReadOnlyContext.None;
                 CurrentIsReadOnlyStatus = false;
             }
 
@@ -193,7 +193,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
 
             public ReadOnlyContext CurrentMainContext { get; set; }
 
-            public bool IsCreationFromDiagramContext => CurrentMainContext == ReadOnlyContext.DiagramContext;
+            public bool IsCreationFromDiagramContext => CurrentMainContext == ReadOnlyContext.Diagram;
 
             public bool IsReadOnly { get; set; }
 
@@ -226,13 +226,13 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
 
                         // When both are Neither this also counts as read-only, so a default
                         // instance in editing mode yields false.
-                        if (ReadOnlyContext == CurrentMainContext || ReadOnlyContext == ReadOnlyContext.Both)
+                        if (ReadOnlyContext == CurrentMainContext || ReadOnlyContext == ReadOnlyContext.All)
                         {
                             isInEditableMode = false;
                         }
 
 
-                        if (CurrentMainContext == ReadOnlyContext.DiagramContext)
+                        if (CurrentMainContext == ReadOnlyContext.Diagram)
                         {
 
                             isInEditableMode = !CurrentIsReadOnlyStatus;

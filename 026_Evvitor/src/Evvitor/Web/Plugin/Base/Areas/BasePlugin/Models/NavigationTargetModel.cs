@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices;
