@@ -64,7 +64,7 @@ namespace Evvitor.Web
                 // so two failures in the same second share one file.
                 using (var writer = new StreamWriter(Path.Combine(HostingEnvironment.MapPath("~/"), "log", string.Format("Evvitor_Web_InitializePlugins_{0:yyyyMMddHHmmss}.log", DateTime.Now)), true))
                 {
-                    LoggingUtility.LogException(ex, additionalInfo: "Error on initializing plugins. Could not load specific types.");
+                    LoggingUtility.LogException(ex, exceptionInfo: "Error on initializing plugins. Could not load specific types.");
                     writer.WriteLine("Error on initialize plugins. Could not load specific types.");
                     writer.WriteLine(ex.ToString());
 

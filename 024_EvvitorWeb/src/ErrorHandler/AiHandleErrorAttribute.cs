@@ -1,3 +1,4 @@
+using Evvitor.Base.Framework.FrameworkServices.Services;
 using System.Web.Mvc;
 
 

@@ -146,6 +146,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			return null;
 		}
 
+		/// <summary>Writes an event of the given source into the thread's event log, if the thread has one.</summary>
+		public static void LogEvent(this object eventSource, TraceEventType eventType, int eventId, string messageTemplate, params object[] propertyValues)
+		{
+			GetThreadSpecificEventLog()?.LogEvent(eventSource.GetType(), eventType, eventId, messageTemplate, propertyValues);
+		}
+
 		public static void LogError(this IEventLog log, int eventId, string messageTemplate, params object[] propertyValues)
 		{
 			if (log == null) throw new ParameterException("log", "LogError");

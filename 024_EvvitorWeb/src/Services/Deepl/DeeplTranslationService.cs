@@ -1,5 +1,6 @@
 using Evvitor.Api.Clients;
 using Evvitor.Api.Clients.Deepl;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using System;
 using System.Collections.Generic;

@@ -13,7 +13,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
         /// The theme property overrides the default color; the fallback applies when it is not
         /// configured.
         /// </summary>
-        public override string Color => WebApplication.Current.Properties.GetProperty<string>("Theme.Color.ChartPrimary", "#106ebe");
+        public override string Color => WebApplication.Current.Properties.GetProperty("Theme.Color.ChartPrimary", "#106ebe");
 
         /// <inheritdoc cref="GaugeTileModel.DisplayValue" />
         public override int DisplayValue => GetAllChildDiagramsFromElementType("ProcessHouse").Where(d => "AVT_IN_PROC".Equals(StorageUtility.GetAttributeValue<string>(d, "AT_STATE_1", "AVT_IN_PROC"))).Count();
