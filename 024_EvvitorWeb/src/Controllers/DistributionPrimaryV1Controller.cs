@@ -11,6 +11,7 @@ namespace Evvitor.Web.Controllers
   using Base.Framework.FrameworkServices.Services;
   using Base.Framework.FrameworkServices.Utilities;
   using Base.Framework.Serialization.Distribution;
+  using Base.Framework.Services;
   using Base.Framework.Services.ContextService;
   using Base.Framework.Utilities;
   using Base.WebUtilities;
