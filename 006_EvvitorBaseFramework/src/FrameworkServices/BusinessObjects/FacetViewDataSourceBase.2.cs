@@ -544,7 +544,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects {
 
 			// Permissions are recalculated only after a successful move, because inherited
 			// permissions depend on the new parent.
-			if (result && proxy.CanHaveOwnPermission(null)) {
+			if (result && proxy.CanHaveOwnPermission()) {
 				// Re-calculate permission of moved elements
 				proxy.RecalculatePermission(token.Facet);
 			}
@@ -614,7 +614,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects {
 			foreach (var slaveProxy in slaveProxies) {
 				// Permalinks are retargeted before the transaction opens, so they are not part of
 				// the rollback if a later step fails.
-				PermaLinkUtility.TryUpdateTarget(masterToken, slaveProxy, masterProxy, false);
+				PermaLinkUtility.TryUpdateTarget(masterToken, slaveProxy, masterProxy);
 			}
 
 			using (var transaction = new TransactionScope(masterToken.Context.Storage)) {
