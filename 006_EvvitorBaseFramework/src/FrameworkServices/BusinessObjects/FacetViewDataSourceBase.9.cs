@@ -501,7 +501,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                             // do not run while the storage query is still being enumerated.
                             var shapesToExclude =
                                 from relation in parentDiagram.GetShapes().ToList()
-                                where relation.RepresentedObject == childItem
+                                where relation.Item == childItem
                                 select relation;
 
                             foreach (var shape in shapesToExclude.ToList())
@@ -585,7 +585,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             if (executeServiceHooks)
             {
                 ServiceHookUtility.RunServiceHooks(token.Context, token.User, child, PARENT_CHANGED_SERVICE_HOOK_EVENT,
-                    cleanupJobsImmediately: false);
+                    sync: false);
             }
 
             return true;
