@@ -53,6 +53,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Serialization
 
             return null;
         }
+
+        public string Serialize<T>(T obj)
+        {
+            return Serialize((object)obj);
+        }
     }
     
 }
