@@ -33,7 +33,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             if (token.Facet.Type.ElementTypesByPrimaryType.TryGetValue(relationType.ChildPrimaryType, out childElementType))
             {
                 // If we cannot use the child element type
-                if (!UserUtility.IsValid(childElementType, token, filterForNoCode: false, checkInternalSecurity: false))
+                if (!UserUtility.IsValid(childElementType, token))
                 {
                     // Access is checked on the child element type only, not per entity, so an
                     // unusable type yields nothing at all.

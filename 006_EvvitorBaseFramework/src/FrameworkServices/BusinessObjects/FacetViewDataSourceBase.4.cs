@@ -582,7 +582,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                     {
                         LoggingUtility.LogWarning(
                             token.Context.EventLog,
-                            default(EventId),
+                            0,
                             "Infinite Loop in GetRootPath() at proxy {ParentId} (started from {Id}).",
                             parent.Id,
                             proxy.Id);

@@ -501,7 +501,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                             // do not run while the storage query is still being enumerated.
                             var shapesToExclude =
                                 from relation in parentDiagram.GetShapes().ToList()
-                                where relation.RepresentedObject == childItem
+                                where relation.Item == childItem
                                 select relation;
 
                             foreach (var shape in shapesToExclude.ToList())
