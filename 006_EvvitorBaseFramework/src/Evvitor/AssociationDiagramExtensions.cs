@@ -404,7 +404,7 @@ namespace Evvitor
 							var centerShapeType = mapping.OrderedShapes.FirstOrDefault ( x => x.IsStructureBuilding );
 							// The mapping must contain a structure-building shape type; otherwise
 							// centerShapeType is null and reading Key throws inside the scope.
-							var shape = method.CreateNewShape ( associationDiagram.Storage, centerShapeType.Key, associationDiagram, linkedItem: item );
+							var shape = method.CreateNewShape ( associationDiagram.Storage, centerShapeType.Key, associationDiagram, item: item );
 							shape.ReleaseVersionEntity = item;
 							item.Storage.StoreWithDependencies ( associationDiagram, shape );
 
@@ -494,7 +494,7 @@ namespace Evvitor
 
 							// Fill the center item with data.
 							var centerShapeType = mapping.OrderedShapes.FirstOrDefault ( x => x.IsStructureBuilding );
-							var shape = method.CreateNewShape ( associationDiagram.Storage, centerShapeType.Key, associationDiagram, linkedItem: item );
+							var shape = method.CreateNewShape ( associationDiagram.Storage, centerShapeType.Key, associationDiagram, item: item );
 							shape.ReleaseVersionEntity = diagram;
 							diagram.Storage.StoreWithDependencies ( associationDiagram, shape );
 

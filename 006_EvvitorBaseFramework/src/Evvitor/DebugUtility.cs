@@ -79,7 +79,7 @@ namespace Evvitor
 				if ( this.IsRunning ) this.Stop ();
 				// This is logged at Verbose level, so it appears only if the event log lets that
 				// level through.
-				SystemEventLog.LogEvent ( this, TraceEventType.Verbose, 0, "{0}: {1} milliseconds", this._caption, this.ElapsedMilliseconds );
+				Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog.LogEvent ( this, TraceEventType.Verbose, 0, "{0}: {1} milliseconds", this._caption, this.ElapsedMilliseconds );
 			}
 		}
 	}

@@ -313,7 +313,7 @@ namespace Evvitor
             {
                 // Falls back to a new file system behaviour when the context or its behaviours are
                 // null.
-                var fileSystem = context?.Behaviours?.FileSystemBehaviour ?? new FileSystemBehaviour(context);
+                var fileSystem = context?.Behaviours?.FileSystemBehaviour ?? new FileSystemBehaviour(context, null);
                 return fileSystem.Open(filename);
             }
 

@@ -608,7 +608,7 @@ namespace Evvitor
                 return linksValue;
             }
 
-            return StorageUtility.GetAttributeValueForDisplayFromValue(value, attributeType, culture, proxy.PrimaryEntity);
+            return StorageUtility.GetAttributeValueForDisplayFromValue(value, attributeType, culture, proxy.PrimaryEntity, false);
         }
 
         private static Regex _formatter=new FormatterRegex();

@@ -464,7 +464,7 @@ namespace Evvitor
 
                             // The history entry is written inside the same transaction as the new
                             // diagram.
-                            releaseBehaviour?.AppendStateToWorkflowHistory(entity);
+                            releaseBehaviour?.AppendStateToWorkflowHistory(entity, null);
 
                             // Service hooks run only after the commit, so they see the stored
                             // diagram.

@@ -27,7 +27,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             // Only the first selected proxy is used; any further selection is ignored.
             ProxyBase proxy = selection.GetAllSelectedProxys().FirstOrDefault();
 
-            if (proxy == null || proxy.ReadOnlyContext != ReadOnlyContext.Editable)
+            if (proxy == null || proxy.ReadOnlyContext != ReadOnlyContext.None)
             {
                 return false;
             }

@@ -175,10 +175,9 @@ public class DiagramWidgetRenderModeSelectionFilter : IAttributeSelectionFilter
             return Enumerable.Empty<RenderModeSelectableValue>();
         }
 
-        token = ContextToken.CreateContextToken(_context.Rules
+        token = ContextToken.CreateContextTokenWithExtendedFilters(ContextToken.CreateContextToken(_context.Rules
                     .DetermineFacetByEntityType(diagramTypeString),
-                _context)
-            .CreateContextTokenWithExtendedFilters();
+                _context));
 
         // Layouts are validated against a token for the diagram's facet, those missing from the
         // layout table or marked external are dropped, and the rest are sorted by localized name.

@@ -78,7 +78,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             var facet = _context.Rules.DetermineFacet(entity);
             var root = ContextToken.CreateContextToken(facet, _context);
 
-            var proxy = root.FacetView.DataSource.GetRootProxies(root, ProxyBase.Get(_context, entity)).FirstOrDefault();
+            var proxy = root.FacetView.DataSource.GetRootProxies(root, ProxyBase.Get(_context, entity), null).FirstOrDefault();
             var name = proxy.PrimaryEntity.GetAttributeValue<string>("ATX_VALID_FOR_ELEMENT_TYPE", CultureInfo.InvariantCulture);
             if (!string.IsNullOrEmpty(name) && _context.RuleSet.TryGetElementType(name, out var elementType))
             {

@@ -56,7 +56,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 				.RenameableStrings
 				.GetRenameableValues(Format)
                 .AsLocalizedSelectable(e => e, (e, c) => e.AsLocalizable().GetLocalizedDisplayName(storage, c) + " (" + e + ")")
-                .OrderBy(e => (e as IDisplayName).GetDisplayName()); // Only reason why this can't be set as selectionMode is, that we need to have context for the localization
+                .OrderBy(e => (e as IDisplayName).GetDisplayName(ExternalServices.GetDataCulture())); // Only reason why this can't be set as selectionMode is, that we need to have context for the localization
 		}
 
         #endregion

@@ -82,7 +82,7 @@ internal class StartDistributionAction : IViewContentAction
         var token = new ContextToken(context, role, context.Storage.GetSystemUser(),
             facet, facetView);
         var distEx =
-            dataSource.Insert(token, null, "DistributionExporterSetting");
+            dataSource.Insert(token, null, "DistributionExporterSetting", null);
         var selectionProxies = selection.GetAllSelectedProxys();
 
         try

@@ -26,7 +26,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.Widgets
 
 			// The widget's own entity carries the origin key of the referenced element; without it
 			// there is nothing to show.
-			var originKey = RelatedEntitiesContext.GetOriginKey(proxy.PrimaryEntity);
+			var originKey = RelatedEntitiesContext.GetOriginKey(proxy.PrimaryEntity, "application/x-attribute.originkey");
 			if (originKey == null)
 			{
 				return new OperationDataResult<object>(null, OperationResultType.Error, Resources.OpResult_NoElementSelected);

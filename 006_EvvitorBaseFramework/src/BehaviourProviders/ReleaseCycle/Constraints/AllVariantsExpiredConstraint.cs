@@ -42,7 +42,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Constraints {
         var versions = releaseBehaviour.GetVersionEntities(vc, Role.Editor, _context.Storage.GetSystemUser())
           .Where(v => !releaseBehaviour.IsInStateExpired(v));
         if (versions.Any()) {
-          invalidVariants.Add(releaseBehaviour.GetVariant(vc).GetDisplayName());
+          invalidVariants.Add(releaseBehaviour.GetVariant(vc).GetDisplayName(null));
         }
       }
 
