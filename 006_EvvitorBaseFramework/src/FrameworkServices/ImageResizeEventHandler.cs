@@ -67,9 +67,9 @@ namespace Evvitor.Base.Framework.FrameworkServices
 					// thumbnail file.
 					value.UpdateLink(link, x =>
 					{
-						x.Title = link.Title;
+						x.Title = link.Value.Title;
 						x.Locator = newFile.Key;
-						x.FileProtocolKey = link.FileProtocolKey;
+						x.FileProtocolKey = link.Value.FileProtocolKey;
 
 						return x;
 					});
