@@ -35,7 +35,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
       /// </summary>
       static void AddRelationProposalsAsRelatedToBaseProxy(FacetViewSelection selection, ProxyBase baseProxy, ContextToken tokenProposals, List<RelatedContextBase> relatedContexts, ContextToken baseToken, List<ProxyBase> selectedProposals)
       {
-         using var transaction = new Evvitor.Base.Framework.Extension.TransactionScope(selection.Token.Context.Storage);
+         using var transaction = new Evvitor.Base.Framework.TransactionScope(selection.Token.Context.Storage);
 
          // Load all persisted Proposal Entities
          IEnumerable<IEntity> persistedProposals = selection.Token.Context.Storage.FindEntities(selection.FacetView.OrderBy, -1, typeof(IItem).YieldThis(),

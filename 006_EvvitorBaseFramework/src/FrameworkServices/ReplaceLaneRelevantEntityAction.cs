@@ -105,8 +105,8 @@ namespace Evvitor.Base.Framework.FrameworkServices
                                                      StringComparison.OrdinalIgnoreCase));
 
             // If there are no base entities to replace with, do nothing.
-            var oldDialogProxies = oldProxy.PrimaryEntity
-                .GetBaseEntitiesFromDialogEntity("application/x-attribute.base-selection-keys")
+            var oldDialogProxies = LaneEditUtility
+                .GetBaseEntitiesFromDialogEntity(oldProxy.PrimaryEntity, "application/x-attribute.base-selection-keys")
                 .Select(e => selection.Token.FacetView.DataSource.GetProxy(selection.Token, e.OriginKey));
             if (oldDialogProxies.IsEmpty())
             {

@@ -44,7 +44,7 @@ namespace Evvitor.Base.Framework.Services
         {
             // Ids are only generated for proxies in the Working occurrence context. A null proxy
             // or token returns false instead of throwing.
-            if (proxy == null || token == null || proxy.ReadOnlyContext != OccurrenceContext.Working)
+            if (proxy == null || token == null || proxy.ReadOnlyContext != ReadOnlyContext.None)
             {
                 return false;
             }

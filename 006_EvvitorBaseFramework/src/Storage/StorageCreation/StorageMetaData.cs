@@ -26,6 +26,7 @@ using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Threading;
+using Converter = Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter.Converter;
 
 namespace Evvitor.Base.Framework.Storage.StorageCreation
 {

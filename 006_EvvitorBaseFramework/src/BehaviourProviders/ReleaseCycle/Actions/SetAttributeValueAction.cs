@@ -30,7 +30,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
             _attribute = setting.Value;
             // The name is resolved as an application attribute first and then through the method
             // configuration.
-            _attributeType = _attribute.GetApplicationAttributeType();
+            _attributeType = StorageAttributes.GetApplicationAttributeType(_attribute);
             if (_attributeType == null)
             {
                 context.Method.TryGetAttributeType(_attribute, out _attributeType);
