@@ -103,7 +103,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
         /// </summary>
         public static StorageAttribute GetStorageAttribute(string type)
         {
-            return ServiceLocator.Current.GetService<IContextService>()?.Current?.Storage?.BackingStorage?.RegisterAttributes()?.FirstOrDefault(a => a.Name == type);
+            return (ServiceLocator.Current.GetService<IContextService>()?.Current?.Storage?.BackingStorage as IStorageAttributeProvider)?.RegisterAttributes()?.FirstOrDefault(a => a.Name == type);
         }
 
         public static void SetFallbackPropertyProvider(Func<string, string> fallbackPropertyProvider)

@@ -65,7 +65,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
 					// The link keeps its title and protocol key and now points to the new
 					// thumbnail file.
-					value.UpdateLink(link, x =>
+					value.UpdateLink(link.Value, x =>
 					{
 						x.Title = link.Value.Title;
 						x.Locator = newFile.Key;

@@ -44,7 +44,7 @@ namespace Evvitor.Base.Framework.Services
         {
             // Ids are only generated for proxies in the Working occurrence context. A null proxy
             // or token returns false instead of throwing.
-            if (proxy == null || token == null || proxy.ReadOnlyContext != ReadOnlyContext.None)
+            if (proxy == null || token == null || proxy.ReadOnlyContext != Evvitor.Base.Framework.Configuration.ReadOnlyContext.None)
             {
                 return false;
             }

@@ -46,7 +46,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         private static readonly IEqualityComparer<FacetViewProperty> _facetViewPropertyComparer = GenericEqualityComparer<Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.FacetViewProperty>.Create(f => MassEditUtility.GetFacetViewPropertyKey(f), StringComparison.OrdinalIgnoreCase);
 
         public static string GenerateDiffHtml(
-            Evvitor.Base.Framework.FrameworkServices.BusinessObjects.ChangeInformation changeInformation,
+            this Evvitor.Base.Framework.FrameworkServices.BusinessObjects.ChangeInformation changeInformation,
             bool includeUpdatedProxyName)
         {
             if (changeInformation == null)

@@ -185,12 +185,12 @@ namespace Evvitor.Base.Framework.Services.Customizations
 
                     var entityTypes = slaveAttributeTypes.TryGetValues(context.Method.EntityTypesByAttributeType).SelectMany(x => x).ToList();
                     var typeKeys = entityTypes.Select(x => x.Key).ToHashSet();
-                    var types = entityTypes.Select(x => x.StorableTypeName).Distinct().Select(x => x.GetEntityTypeFromName()).ToHashSet();
+                    var types = entityTypes.Select(x => x.StorableTypeName).Distinct().Select(x => MethodHelper.GetEntityTypeFromName(x)).ToHashSet();
                     // The Contains filter only narrows the search; ConvertEntity still checks for
                     // an exact match before rewriting.
                     var targets = context.Storage.UseFindArgs().WithTypeStrings(typeKeys).AppendEntityTypes(types).Filter(Or.Combine(slaveAttributeTypes.Select(x => new ViewAttributeFilter(x, slaveSelectionValueName, ViewAttributeFilter.ViewAttributeFilterOperator.Contains)))).Execute().Select(x => (x, context.Method.FindEntityType(x))).Where(x => x.Item2 != null).ToList();
 
-                    targets.RunParallel(x => ConvertEntity(x.Item1, x.Item2, masterSelectionValueName, slaveSelectionValueName, slaveAttributeTypes), name: nameof(ConsolidateInternal));
+                    ThreadManager.RunParallel(targets, x => ConvertEntity(x.Item1, x.Item2, masterSelectionValueName, slaveSelectionValueName, slaveAttributeTypes), name: nameof(ConsolidateInternal));
 
                     attributeTypes.UnionWith(slaveAttributeTypes);
 

@@ -54,6 +54,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
         [DefaultValue(null)]
         public string Thumbnail { get; set; }
 
+        /// <summary>
+        /// Feature that must be activated for the facet to be offered; none means always.
+        /// </summary>
+        [XmlAttribute("FeatureId")]
+        [DefaultValue(null)]
+        public string FeatureId { get; set; }
+
         [XmlAttribute("HidePageTitle")]
         [DefaultValue(false)]
         public bool HidePageTitle { get; set; }
