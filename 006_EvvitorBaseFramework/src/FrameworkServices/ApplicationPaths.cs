@@ -7,6 +7,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
     using System.Runtime.CompilerServices;
     using System.Security.AccessControl;
     using System.Security.Principal;
+    using Evvitor.Base.Framework.Properties;
 
     /// <summary />
     public static class ApplicationPaths
