@@ -101,7 +101,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
               // Filter by given target state e.g. InProcess
               _relatedEntityTargetStates.IsEmpty() || _relatedEntityTargetStates.Contains(s.Item.State.Name))
             .Where(s => s.Item.Type.StartsWith("OTX_SYSTASK", System.StringComparison.OrdinalIgnoreCase))
-            .Where(s => releaseBehaviour.IsInState(s.Item, taskBehaviour.StateToDone))
+            .Where(s => releaseBehaviour.IsInState(s.Item, taskBehaviour.StateDone))
             .Where(s => !StorageUtility.GetAttributeValue<bool>(s, "application/x-attribute.release-cycle.task-notified"))
             .GroupBy(s => s, new DiagramItem.AssignedEqualityComparer(taskBehaviour.AttributeAssignedTo))
             .SelectMany(g => g.First().FollowAssignedLinksToEntities(taskBehaviour.AttributeAssignedTo))
@@ -130,7 +130,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
       }
 
       // The notification also should be send directly to the main entity downloader and the related entity (SysActions !) downloaders can also be retrieved with FindRelations(entity)
-      var downloaders = taskBehaviour.AttributeAssignedTo.IsNullOrEmpty()
+      var downloaders = string.IsNullOrEmpty(taskBehaviour.AttributeAssignedTo)
         ? releaseBehaviour.FindInProcessDownloaders(entity, _relatedEntityTargetStates)
         : taskBehaviour.AttributeAssignedTo.SelectMany(entity.FollowAssignedLinksToEntities).GroupBy(u => u.OriginKey).Select(g => g.First()); ;
       // Downloaders already notified in the first phase are filtered out by the shared set.
