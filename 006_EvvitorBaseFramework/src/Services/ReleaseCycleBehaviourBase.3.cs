@@ -425,7 +425,7 @@ namespace Evvitor.Base.Framework.Services {
       // The base is the last version that meets one of two conditions. Either it is older and
       // released, or it is a major version (Minor == 0) that has expired. The entity itself is
       // always excluded. Example: for 2.3, a released 2.1 qualifies, and so does an expired 1.0.
-      return GetVersionEntities(entity, token.Role, token.User, archived: false).LastOrDefault(v => (GetVersion(v) < GetVersion(entity) && IsInStateCategoryReleased(v) && v.OriginKey != entity.OriginKey) ||
+      return GetVersionEntities(entity, token.Role, token.User).LastOrDefault(v => (GetVersion(v) < GetVersion(entity) && IsInStateCategoryReleased(v) && v.OriginKey != entity.OriginKey) ||
                                                                                                     (GetVersion(v).Minor == 0 && IsInStateExpired(v) && v.OriginKey != entity.OriginKey));
     }
 

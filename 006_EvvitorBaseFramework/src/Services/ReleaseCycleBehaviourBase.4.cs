@@ -224,7 +224,7 @@ namespace Evvitor.Base.Framework.Services
 			{
 				// sei die letzte Version in Prozess
 				// das darf aber nicht expired (ready to release änderungsversion sein)
-				return GetVersionEntities(e, Role.Editor, user, variant, includeMaster: false).LastOrDefault(lastEntity => !IsInStateExpired(lastEntity) && !IsInStateReleased(lastEntity))
+				return GetVersionEntities(e, Role.Editor, user, variant).LastOrDefault(lastEntity => !IsInStateExpired(lastEntity) && !IsInStateReleased(lastEntity))
 				// ansonst auf die letzte Release-Version heben
 					   ?? GetReleasedOrDefault(user, variant, e);
 			});
