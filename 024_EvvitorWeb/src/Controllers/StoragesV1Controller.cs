@@ -144,7 +144,7 @@ namespace Evvitor.Web.Controllers
                                           .Where(x => x.IsValid)
                                           .Select(x => WebApplication.GetWebApplication(context!.StorageCollectionId, x.Id).StorageContext)
                                           .Where(x => x.IsValid)
-                                          .Select(x => new StorageModel(x));
+                                          .Select(x => new StorageModel((IStorageContext)x));
 
             var model = new ModelCollection<StorageModel>(storages);
             return Ok(model);

@@ -136,9 +136,9 @@ namespace Evvitor.Web.Models.Menu
 
                 if (_navigationMemberItem != null)
                 {
-                    return _navigationMemberItem
+                    return Navigation.GetMenuItems(_navigationMemberItem
                         .GetFilteredChildren(_context, _filters)
-                        .GetMenuItems(_navigationMemberItem.Location, _filters, _context)
+                        , _navigationMemberItem.Location, _filters, _context)
                         .Select(i => new MenuItemModel(_controllerContext, i, _filters, _context))
                         .ToList();
                 }
@@ -176,7 +176,7 @@ namespace Evvitor.Web.Models.Menu
 
                 if (_navigationMemberItem != null)
                 {
-                    return _navigationMemberItem.GetLocalizedDescription();
+                    return _navigationMemberItem.GetLocalizedDescription(_context.Storage);
                 }
 
                 return string.Empty;
@@ -289,7 +289,7 @@ namespace Evvitor.Web.Models.Menu
 
                 if (_navigationMemberItem != null)
                 {
-                    return _navigationMemberItem.GetLocalizedDisplayName();
+                    return _navigationMemberItem.GetLocalizedDisplayName(_context.Storage);
                 }
 
                 return string.Empty;
@@ -311,7 +311,7 @@ namespace Evvitor.Web.Models.Menu
 
                 if (_navigationMemberItem != null)
                 {
-                    return _navigationMemberItem.GetLocalizedToolTip();
+                    return _navigationMemberItem.GetLocalizedToolTip(_context.Storage);
                 }
 
                 return string.Empty;

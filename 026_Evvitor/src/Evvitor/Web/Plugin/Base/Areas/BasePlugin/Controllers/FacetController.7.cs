@@ -228,14 +228,14 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 								// States are those of self-referencing transitions (from equals
 								// to). Both sides of the Union read the same setting, so the
 								// result equals either side alone.
-								var states = LinqUtility.ToHashSet(releaseCycleBehaviourSetting.Transitions.Where(x => !string.IsNullOrWhiteSpace(x.Value.FromStateKey) && x.Value.ToStateKey == x.Value.FromStateKey).Select(x => x.Value.FromStateKey).Union(selection.Token.Context.Behaviours.ReleaseBehaviourSetting.Transitions.Where(x => !string.IsNullOrWhiteSpace(x.Value.FromStateKey) && x.Value.ToStateKey == x.Value.FromStateKey).Select(x => x.Value.FromStateKey)));
+								var states = LinqUtility.ToHashSet(releaseCycleBehaviourSetting.Transitions.Where(x => !string.IsNullOrWhiteSpace(x.Value.SourceState) && x.Value.TargetState == x.Value.SourceState).Select(x => x.Value.SourceState).Union(selection.Token.Context.Behaviours.ReleaseBehaviourSetting.Transitions.Where(x => !string.IsNullOrWhiteSpace(x.Value.SourceState) && x.Value.TargetState == x.Value.SourceState).Select(x => x.Value.SourceState)));
 
 								c.editDropdownOptionsArray = attributeType.AllSelectableValues.Where(x =>
 								{
 									// An element with no release state is treated as being in its
 									// type's initial state. The filter runs lazily each time the
 									// options are enumerated.
-									var key = string.IsNullOrWhiteSpace(proxy.ReleaseState) ? releaseCycleElementType.InitialStateKey : proxy.ReleaseState;
+									var key = string.IsNullOrWhiteSpace(releaseCycleBehaviour.GetCurrentState(proxy.PrimaryEntity)) ? releaseCycleElementType.InitialState : releaseCycleBehaviour.GetCurrentState(proxy.PrimaryEntity);
 
 									if (transitionRefKeys.Contains(key))
 									{
@@ -251,7 +251,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 											// key.
 											var transition = releaseCycleBehaviourSetting.Transitions[key];
 
-											return transition.ToStateKey == x.Key;
+											return transition.TargetState == x.Key;
 										}
 									}
 
