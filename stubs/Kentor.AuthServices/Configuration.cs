@@ -59,7 +59,7 @@ namespace Kentor.AuthServices.Configuration
 
         public TimeSpan MetadataCacheDuration { get; set; }
 
-        public TimeSpan MetadataValidDuration { get; set; }
+        public TimeSpan? MetadataValidDuration { get; set; }
 
         public bool WantAssertionsSigned { get; set; }
 

@@ -2,6 +2,7 @@
 namespace Evvitor.Web.Controllers
 {
   using Binders.Api;
+  using Base.Framework;
   using Base.Framework.BusinessObjects;
   using Base.Framework.FrameworkServices.Configuration.Rules;
   using Base.Framework.FrameworkServices.Utilities;

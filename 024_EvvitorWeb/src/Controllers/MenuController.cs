@@ -162,7 +162,7 @@ namespace Evvitor.Web.Controllers {
 
             IEnumerable<IItem> serviceHookEntities = serviceHookServices.ContainsKey(openedItem.Type) ?
                 openedItem.YieldThis() :
-                openedItem.GetConnectedItems(serviceHookServices.Keys.ToHashSet());
+                openedItem.GetConnectedItems(serviceHookServices.Keys.ToHashSet(), null);
 
             ThreadManager.RunInNewThread(
                 () => {

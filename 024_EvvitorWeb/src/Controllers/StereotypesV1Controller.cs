@@ -87,7 +87,7 @@ namespace Evvitor.Web.Controllers
         [SwaggerResponse(HttpStatusCode.OK, typeof(ModelCollection<StereotypeModel>), Description = "OK.")]
         public IHttpActionResult Get([OpenApiIgnore][ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token)
         {
-            var proxies = token.FacetView.DataSource.GetRootProxies(token, null);
+            var proxies = token.FacetView.DataSource.GetRootProxies(token, null, null);
             var models = proxies.CheckNull().Select(p => StereotypeModel.FromProxy(token.Context, p));
             var modelCollection = new ModelCollection<StereotypeModel>(models);
             return Ok(modelCollection);

@@ -4,6 +4,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
+using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;

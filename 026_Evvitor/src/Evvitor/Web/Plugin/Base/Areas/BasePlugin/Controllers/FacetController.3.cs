@@ -137,7 +137,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 ?? "...";
             // A count of 0, or no data source, produces the bare label, for example "Tasks". A
             // count of 12 produces "Tasks (12)".
-            var count = selection?.FacetView?.DataSource?.GetCount(selection.Token) ?? 0;
+            var count = selection?.FacetView?.DataSource?.GetCount(selection.Token, null) ?? 0;
             var result = OperationResultUtility.SetType(new OperationResult(), OperationResultType.Success);
             if (count == 0) {
                 // The label is passed as the format string itself, so it is treated as a format

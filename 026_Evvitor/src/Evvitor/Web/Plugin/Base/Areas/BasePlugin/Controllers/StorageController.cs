@@ -420,7 +420,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilters.FacetViewFilterUtility.CreateOrAddNamingFilters(
                         scenarioToken,
                         context.Configuration.Search.OrderedIndexAttributes,
-                        search));
+                        search, null));
 
             ContextToken treeToken = ContextToken.CreateFacetViewContextToken(scenarioToken, "SingleColumnTree");
 

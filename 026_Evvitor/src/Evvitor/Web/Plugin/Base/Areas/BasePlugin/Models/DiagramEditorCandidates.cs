@@ -250,10 +250,10 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
 
             // The display name falls back to the selected item's name when the linked entity has
             // no name in this culture.
-            var candidateName = StorageUtility.GetAttributeValue(candidateEntity, "AT_NAME", culture);
+            var candidateName = StorageUtility.GetAttributeValue<string>(candidateEntity, "AT_NAME", culture);
             if (string.IsNullOrWhiteSpace(candidateName))
             {
-                candidateName = StorageUtility.GetAttributeValue(selectedItem, "AT_NAME", culture);
+                candidateName = StorageUtility.GetAttributeValue<string>(selectedItem, "AT_NAME", culture);
             }
 
             // The NavigateDiagramId check keeps one go-to entry per target diagram, so a repeated
