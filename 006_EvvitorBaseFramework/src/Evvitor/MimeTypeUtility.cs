@@ -56,18 +56,14 @@ namespace Evvitor
         }
 
         /// <summary>
-        /// As <see cref="GetMIMEType(string, string)"/>, and gives the extension (with its dot) that the type was found by.
+        /// As <see cref="GetMIMEType(string, string)"/>, and tells whether the type was found by the name (true) rather
+        /// than being the default (false).
         /// </summary>
-        public static string GetMIMEType(string fileNameOrExtension, out string extension, string defaultMimeType = DEFAULT_MIME_TYPE)
+        public static string GetMIMEType(string fileNameOrExtension, out bool exactMatch, string defaultMimeType = DEFAULT_MIME_TYPE)
         {
-            var name = (fileNameOrExtension ?? string.Empty).Split('?', '#')[0].Trim();
-            extension = Path.GetExtension(name);
-            if (string.IsNullOrEmpty(extension) && name.Length > 0)
-            {
-                extension = "." + name.TrimStart('.');
-            }
-
-            return GetMIMEType(fileNameOrExtension, defaultMimeType);
+            var mimeType = GetMIMEType(fileNameOrExtension, (string)null);
+            exactMatch = mimeType != null;
+            return mimeType ?? defaultMimeType;
         }
 
         /// <summary>

@@ -23,6 +23,7 @@ using Evvitor.Base.WebUtilities;
 using static Evvitor.Base.WebUtilities.WebApplication;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.Models.Auth;
+using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
 
 namespace Evvitor.Web.Controllers
 {
@@ -172,7 +173,7 @@ namespace Evvitor.Web.Controllers
             var samlFailureRemark = context.ActivatedFeatures.Contains("EvvitorForFreeFeature")
                                     && context is IStorageContext storageContext
                                     && storageContext.StorageMetaData.ValidUntil < DateTime.Now
-                ? Localize("StorageNoLongerValidLogInFailureRemark", context, WebApplication.Current.CurrentCulture)
+                ? "StorageNoLongerValidLogInFailureRemark".Localize(context, WebApplication.Current.CurrentCulture)
                 : null;
             var model = new SelectModel(context, configAsList)
             {

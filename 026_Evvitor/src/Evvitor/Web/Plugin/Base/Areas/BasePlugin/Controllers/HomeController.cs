@@ -3,6 +3,7 @@ using System.Web.SessionState;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Web.Models;
 
 namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 {

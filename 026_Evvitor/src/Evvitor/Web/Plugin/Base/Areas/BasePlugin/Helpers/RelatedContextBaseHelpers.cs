@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using static System.Web.LocalizationHelpers;
 
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
