@@ -64,7 +64,7 @@ namespace Evvitor.Web.Controllers
         // extended with filters for this element.
         token.Context.Rules.Facets.TryGetValue(facetName, out var responsibleFacet);
         tokenWithProjectViewOfUser = ContextToken.CreateContextTokenWithExtendedFilters(
-          ContextToken.CreateContextToken(responsibleFacet, token.Context, facetView: responsibleFacet.Type.FacetViews["FullData"]), elementProxy);
+          ContextToken.CreateContextToken(responsibleFacet, token.Context, view: responsibleFacet.Type.FacetViews["FullData"]), elementProxy);
       }
 
       return Ok(new ParticipantsInformationModel(tokenWithProjectViewOfUser, elementInformation));

@@ -468,7 +468,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // The token is built for writing on the "Detail" view and cancels when the client
             // disconnects; outside a request it uses CancellationToken.None.
             var token = ContextToken.CreateContextToken(facet, validatedContext, Role.Editor,
-                facetView: facet.Type.FacetViews.GetValue("Detail"),
+                view: facet.Type.FacetViews.GetValue("Detail"),
                 cancellationToken: Response?.ClientDisconnectedToken ?? CancellationToken.None);
 
             var extendedToken = ContextToken.CreateContextTokenWithExtendedFilters(token, proxy, validatedContext.GetFilters());
