@@ -145,13 +145,13 @@ namespace Evvitor.Web.Controllers
 
 			// The token is built before the user lookup because the org unit query below relies on
 			// its extended filters.
-			token = ContextToken.CreateContextToken(facet, context, role, user, facetView)
-				.CreateContextTokenWithExtendedFilters(ITEM_TYPE_ORGUNIT); //// needed in the next query to retrieve orgunits via xyzrel
+			token = ContextToken.CreateContextTokenWithExtendedFilters(ContextToken.CreateContextToken(facet, context, role, user, facetView),
+				ITEM_TYPE_ORGUNIT); //// needed in the next query to retrieve orgunits via xyzrel
 			var users = context.Storage.FindEntities(
 				new[] { new OrderByAttribute(ATTRIBUTE_TYPE_ID) },
-				types: new[] { typeof(IUser) },
-				itemTypeStrings: ITEM_TYPES_USERS,
-				filter: new ViewAttributeFilter(ATTRIBUTE_TYPE_EMAIL, id, ViewAttributeFilter.ViewAttributeFilterOperator.Equals));
+				entityTypeFilter: new[] { typeof(IUser) },
+				typeStringFilter: ITEM_TYPES_USERS,
+				attributeFilter: new ViewAttributeFilter(ATTRIBUTE_TYPE_EMAIL, id, ViewAttributeFilter.ViewAttributeFilterOperator.Equals));
 			// An unknown e-mail yields an empty list, which makes every endpoint return an empty
 			// collection.
 			var user1 = users.FirstOrDefault();
@@ -195,8 +195,8 @@ namespace Evvitor.Web.Controllers
 			var facetView = facet.Type.FacetViews[VIEW_TYPE_TREELIST];
 			var user = context.Storage.CurrentUserEntity;
 			var role = context.Storage.CurrentUserEntity.IsInRole(Role.Administrator) ? Role.Administrator : Role.Viewer;
-			var contextToken = ContextToken.CreateContextToken(facet, context, role, user, facetView)
-				.CreateContextTokenWithExtendedFilters(ITEM_TYPE_POSITION); //// needed in the next query to retrieve positions via xyzrel
+			var contextToken = ContextToken.CreateContextTokenWithExtendedFilters(ContextToken.CreateContextToken(facet, context, role, user, facetView),
+				ITEM_TYPE_POSITION); //// needed in the next query to retrieve positions via xyzrel
 
 			token = contextToken;
 			// A position under more than one given org unit appears once for each.
@@ -217,8 +217,8 @@ namespace Evvitor.Web.Controllers
 			var facetView = facet.Type.FacetViews[VIEW_TYPE_GRID];
 			var user = context.Storage.CurrentUserEntity;
 			var role = context.Storage.CurrentUserEntity.IsInRole(Role.Administrator) ? Role.Administrator : Role.Viewer;
-			var contextToken = ContextToken.CreateContextToken(facet, context, role, user, facetView)
-				.CreateContextTokenWithExtendedFilters(this.ITEM_TYPES_USERS); //// needed in the next query to retrieve users via xyzrel
+			var contextToken = ContextToken.CreateContextTokenWithExtendedFilters(ContextToken.CreateContextToken(facet, context, role, user, facetView),
+				this.ITEM_TYPES_USERS); //// needed in the next query to retrieve users via xyzrel
 
 			token = contextToken;
 
