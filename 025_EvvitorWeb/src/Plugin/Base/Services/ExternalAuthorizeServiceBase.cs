@@ -30,7 +30,7 @@ namespace Evvitor.Web.Plugin.Base.Services
         /// </summary>
         internal static bool IsAlreadyAuthenticated(HttpContextBase httpContext, out IEvvitorPrincipal evvitorPrincipal)
         {
-            var cachedPrincipal = httpContext.GetEvvitorPrincipal();
+            var cachedPrincipal = EvvitorAuthorizeService.GetEvvitorPrincipal(httpContext);
 
             evvitorPrincipal = cachedPrincipal?.User is not null && cachedPrincipal.IsValid ? cachedPrincipal : null;
             return evvitorPrincipal is not null;
