@@ -332,7 +332,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
                     {
                         foreach (var childShape in associationDiagram.GetShapes())
                         {
-                            if (childShape.Item != null && childShape.Item.Kind is ItemKind.Object && relevantItemType.Item1.Equals(childShape.Item.Type))
+                            if (childShape.Item != null && childShape.Item.Kind is ItemKind.OBJ && relevantItemType.Item1.Equals(childShape.Item.Type))
                             {
                                 // Each entry is written as its three parts joined with ", ", for
                                 // example "T1, A, 3". The hash set stores a type only once, no
