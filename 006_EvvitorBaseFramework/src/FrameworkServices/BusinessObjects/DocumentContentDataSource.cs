@@ -8,6 +8,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
     using Configuration;
     using Configuration.Rules;
     using Storage;
+    using Utilities;
 
     public class DocumentContentDataSource : DocumentTemplateDataSource
     {

@@ -6,6 +6,7 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using System;
 using System.Linq;
 
