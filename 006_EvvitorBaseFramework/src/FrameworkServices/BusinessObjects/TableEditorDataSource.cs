@@ -295,16 +295,16 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             // Lanes are reached through their connection shapes: each incoming connection, unless
             // its type is ETX_INVALID, leads to its first source shape. Only structure-building
             // shapes count.
-            var sourceLanes = parentShape.GetSourceShapes().Where(c => c.Type != "ETX_INVALID").Select(c => c.GetSourceShapes().FirstOrDefault()).ExcludeNullValues().Where(s => IsStructureBuildingShape(token.Context.Method, s)).ToList();
+            var sourceLanes = parentShape.GetSourceShapes().Where(c => c.Type != "ETX_INVALID").Select(c => c.GetSourceShapes().FirstOrDefault()).ExcludeNullValues().Where(s => MethodHelper.IsStructureBuildingShape(token.Context.Method, s)).ToList();
             var inboundCount = sourceLanes.Count;
 
             // Outgoing lanes are found the same way, from each outgoing connection's first target
             // shape.
-            var targetLanes = parentShape.GetTargetShapes().Where(c => c.Type != "ETX_INVALID").Select(c => c.GetTargetShapes().FirstOrDefault()).ExcludeNullValues().Where(s => IsStructureBuildingShape(token.Context.Method, s)).ToList();
+            var targetLanes = parentShape.GetTargetShapes().Where(c => c.Type != "ETX_INVALID").Select(c => c.GetTargetShapes().FirstOrDefault()).ExcludeNullValues().Where(s => MethodHelper.IsStructureBuildingShape(token.Context.Method, s)).ToList();
             var outboundCount = targetLanes.Count;
 
             // Candidates are offered only if this lane may still take another outgoing connection.
-            if (AreOutboundConnectionsPossible(token.Context.Method, proxy.DefiningShape, outboundCount - 1, inboundCount - 1))
+            if (MethodHelper.AreOutboundConnectionsPossible(token.Context.Method, proxy.DefiningShape, outboundCount - 1, inboundCount - 1))
             {
                 // This Lane allows potentially outgoing connection, get all Target Lanes
                 var allowedTargetLanes = lane.TargetItemTypes.Values;
@@ -472,14 +472,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             var targetSources = GetConnectedSourceShapes(target);
 
             // Both ends must still have room under the method's connection limits.
-            if (!AreOutboundConnectionsPossible(method, source) || !AreInboundConnectionsPossible(method, target))
+            if (!MethodHelper.AreOutboundConnectionsPossible(method, source) || !MethodHelper.AreInboundConnectionsPossible(method, target))
             {
                 return false;
             }
 
             using (var transaction = new TransactionScope(storage))
             {
-                var cxnType = GetPossibleConnection(method, source.Diagram, source, target);
+                var cxnType = MethodHelper.GetPossibleConnection(method, source.Diagram, source, target);
                 if (cxnType != null)
                 {
                     // check if another connection of the same type with the source already exists
@@ -547,21 +547,21 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                                                     .Where(s => s.IsStructureBuilding())
                                                     .ToList();
 
-            var outboundLaneConnectionType = GetPossibleConnection(method, source.Diagram, source, target);
+            var outboundLaneConnectionType = MethodHelper.GetPossibleConnection(method, source.Diagram, source, target);
             // The target must be able to connect onward to the source's current first successor.
-            var inboundLaneConnectionType = GetPossibleConnection(method, source.Diagram, target, inbounds.FirstOrDefault());
+            var inboundLaneConnectionType = MethodHelper.GetPossibleConnection(method, source.Diagram, target, inbounds.FirstOrDefault());
 
             if (outboundLaneConnectionType == null || inboundLaneConnectionType == null)
             {
                 return false;
             }
 
-            if (!AreOutboundConnectionsPossible(method, source, inbounds.Count - 1))
+            if (!MethodHelper.AreOutboundConnectionsPossible(method, source, inbounds.Count - 1))
             {
                 return false;
             }
 
-            if (!AreInboundConnectionsPossible(method, target, outbounds.Count - 1))
+            if (!MethodHelper.AreInboundConnectionsPossible(method, target, outbounds.Count - 1))
             {
                 return false;
             }
