@@ -50,7 +50,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 		{
 			// The text key is looked up in the storage's resources, so the label follows the
 			// caller's culture.
-			return AsLocalizable(TextKey).GetLocalizedDisplayName(_storage, culture);
+			return FrameworkServicesLocalizationUtility.AsLocalizable(TextKey).GetLocalizedDisplayName(_storage, culture);
 		}
 	}
 }

@@ -23,7 +23,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders {
 
             // Returns the description text of the reporting-note attribute type, localized to the
             // given culture.
-            return GetLocalizedDisplayName(AsLocalizable("AttributeType.ATX_CUSTOMIZATION_ADD_ATTRIBUTE_TO_REPORTING_NOTE.Description"), context.Storage, culture, CultureVariant.Standard);
+            return FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(FrameworkServicesLocalizationUtility.AsLocalizable("AttributeType.ATX_CUSTOMIZATION_ADD_ATTRIBUTE_TO_REPORTING_NOTE.Description"), context.Storage, culture, CultureVariant.Standard);
         }
 
         public bool IsEmpty(IContext context, IEntity entity, CultureInfo culture, string type) {

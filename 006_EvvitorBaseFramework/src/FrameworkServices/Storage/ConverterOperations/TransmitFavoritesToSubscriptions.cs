@@ -192,7 +192,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 			// name; favourite groups use their stored names per culture.
 			if (entity.Type == SubscriptionLinkGroup.DiagramType)
 			{
-				context.DataCultures.ToList().ForEach(x => names.Add(x.Name, AsLocalizable("FacetType.Users.RelatedUserSubscriptionsTable").GetLocalizedDisplayName(context.Storage, x, Configuration.CultureVariant.Standard, StorageUtility.GetAttributeValue<string>(entity, "AT_NAME", x))));
+				context.DataCultures.ToList().ForEach(x => names.Add(x.Name, FrameworkServicesLocalizationUtility.AsLocalizable("FacetType.Users.RelatedUserSubscriptionsTable").GetLocalizedDisplayName(context.Storage, x, Configuration.CultureVariant.Standard, StorageUtility.GetAttributeValue<string>(entity, "AT_NAME", x))));
 				return names;
 			}
 			// Dictionary.Add throws if two values share a culture name.
