@@ -163,12 +163,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                         // To be able to use RetrieveCheckedOutReleaseableObjectsPolicy later on we have to use EntityViewQuery with EntityTypeStrings set prior execution
                         // the user must be specifically provided as the ViewAttributeFilter is fixed to be executed in the context of the application user
                         EntityViewQuery query = new EntityViewQuery(
-                            preferredViews: null, topIds: null,
-                            includedAdditionalProperties: null,
-                            entityTypeStrings: StorageUtility.YieldThis(relationType.ChildPrimaryType),
-                            filter: new ViewAttributeFilter(relationType.PrimaryMapping.EntityTypeString, proxy.Id, ViewAttributeFilter.ViewAttributeFilterOperator.Equals), culture: CultureInfo.InvariantCulture,
-                            paging: null, user: token, lastVersionStrategy: LastVersionStrategy.DetectFromRole,
-                            PermissionType.ShowElement, new Hierarchy { Parent = proxy.PrimaryEntity, Name = hierarchyName });
+                            orderByTypes: null,
+                            typeStringFilter: StorageUtility.YieldThis(relationType.ChildPrimaryType),
+                            attributeFilter: new ViewAttributeFilter(relationType.PrimaryMapping.EntityTypeString, proxy.Id, ViewAttributeFilter.ViewAttributeFilterOperator.Equals), culture: CultureInfo.InvariantCulture,
+                            paging: null, contextToken: token, lastVersionStrategy: LastVersionStrategy.DetectFromRole,
+                            permissionType: PermissionType.ShowElement, hierarchy: new Hierarchy { Parent = proxy.PrimaryEntity, Name = hierarchyName });
                         // If the query cannot be executed, the direct hierarchy children are used
                         // instead, without the type filter or the checked-out policy.
                         if (token.Context.Storage.Execute(query))
