@@ -62,10 +62,10 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 				return;
 			}
 
-			IShape[] newShapeMap = parentDiagram.MountWithEditingDone(++nMaxMountUID, parentToCatDgmShapeType, catDgmItem);
+			IShape[] newShapeMap = method.CreateTransientNewShape(storage, parentToCatDgmShapeType, parentDiagram, ++nMaxMountUID, catDgmItem).OfType<IShape>().ToArray();
 			// The new shapes and the changed parent are stored together, so the parent keeps its
 			// reference to its new shapes.
-			storage.StoreWithDependencies(newShapeMap.Union(parentDiagram.YieldThis()));
+			storage.StoreWithDependencies(newShapeMap.Union<IStorable>(parentDiagram.YieldThis()));
 		}
 
 		private static void ReportDiagramToMount(ConverterOptions options, IFolder folder, IDiagram catDiagram, IDiagram childDgm, bool rejectToPreventMultipleAnchors)
@@ -191,7 +191,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 				                    });
 
 			// create a grouping diagram item as a transient
-			catDgmItem = storage.CreateTransientItem().EnsureOriginKey();
+			catDgmItem = storage.CreateTransientItem(ItemKind.OBJ).EnsureOriginKey();
 			catDgmItem.Type = _groupingItemType;
 
 			// fill it with some entity attributes of the grouping diagram consistent with the item type
@@ -247,7 +247,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 				// filled with the allowed attributes of the diagram and stored before mounting.
 				if (elementItem == null)
 				{
-					elementItem = storage.CreateTransientItem().EnsureOriginKey();
+					elementItem = storage.CreateTransientItem(ItemKind.OBJ).EnsureOriginKey();
 					elementItem.AddLinkedDiagram(dgm);
 					elementItem.Type = elementContainerType;
 					foreach (IAttribute attribute in dgm.GetAttributes())
@@ -289,8 +289,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 					IShape alreadyMountedShape = elementItem.GetShapes(catDiagramToChildItemShapeType.Name).FirstOrDefault(s => s.Diagram.OriginKey == catDiagram.OriginKey);
 					if (alreadyMountedShape == null)
 					{
-						IShape[] newShapeMap = catDiagram.MountWithEditingDone(++nMaxMountUID, catDiagramToChildItemShapeType, elementItem);
-						storage.StoreWithDependencies(newShapeMap.Union(catDiagram.YieldThis()));
+						IShape[] newShapeMap = method.CreateTransientNewShape(storage, catDiagramToChildItemShapeType, catDiagram, ++nMaxMountUID, elementItem).OfType<IShape>().ToArray();
+						storage.StoreWithDependencies(newShapeMap.Union<IStorable>(catDiagram.YieldThis()));
 					}
 				}
 			}

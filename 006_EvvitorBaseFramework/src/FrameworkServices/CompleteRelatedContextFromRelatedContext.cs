@@ -1,4 +1,5 @@
 using Evvitor.Base.Framework.BusinessObjects;
+using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
@@ -26,7 +27,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             // Only the first selected proxy is used; any further selection is ignored.
             ProxyBase proxy = selection.GetAllSelectedProxys().FirstOrDefault();
 
-            if (proxy == null || proxy.ReadOnlyContext != ReadOnlyContext.Editable)
+            if (proxy == null || proxy.ReadOnlyContext != ReadOnlyContext.None)
             {
                 return false;
             }

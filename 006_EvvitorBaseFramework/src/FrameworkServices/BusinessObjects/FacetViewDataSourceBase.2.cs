@@ -212,7 +212,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects {
 				return true;
 			}
 
-			return entity.EvaluateViewFilter(CultureInfo.CurrentUICulture, e => entity, viewFilter);
+			return StorageFindEntitiesUtility.EvaluateViewFilter(entity, CultureInfo.CurrentUICulture, e => entity, viewFilter);
 		}
 
 		private static bool IsValidProperty(ContextToken token, FacetViewProperty property) {
@@ -427,7 +427,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects {
 		/// <param name="token"> The current context token. </param>
 		/// <param name="proxy"> The proxy that should be checked. </param>
 		public bool CanNavigate(ContextToken token, ProxyBase proxy) {
-			if (!TryValidateToken(token, checkFacet: false, checkProperties: false)) {
+			if (!TryValidateToken(token)) {
 				return false;
 			}
 

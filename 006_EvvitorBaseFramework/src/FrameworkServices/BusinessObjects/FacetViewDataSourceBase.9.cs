@@ -585,7 +585,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             if (executeServiceHooks)
             {
                 ServiceHookUtility.RunServiceHooks(token.Context, token.User, child, PARENT_CHANGED_SERVICE_HOOK_EVENT,
-                    cleanupJobsImmediately: false);
+                    sync: false);
             }
 
             return true;

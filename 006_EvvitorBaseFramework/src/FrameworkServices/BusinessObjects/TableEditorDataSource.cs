@@ -143,7 +143,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                     ShapeHelper.CopyLaneRelevantCoronaShapes(proxy.DefiningShape, token.Context, token.Role, token.User, newProxy.DefiningShape);
                 }
 
-                SetPermissionRedirectForNewProxy(newProxy);
+                PermissionHelper.SetPermissionRedirectForNewProxy(newProxy);
 
                 // This runs after the connections are made, so the recomputed order includes the
                 // new shape.
@@ -285,7 +285,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 return base.GetInsertableDynamicTypesInternal(token, proxy);
             }
 
-            var lane = FindItemType(method, parentShape.Type);
+            var lane = MethodHelper.FindItemType(method, parentShape.Type);
             var diagramType = method.DiagramTypes[parentDiagram.Type];
             var diagramShapes = parentDiagram.GetShapes();
 
@@ -365,7 +365,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             // permissions feature is active and the type is architectural.
             foreach (var elementType in this.Facet.Type.ElementTypesByPrimaryType)
             {
-                if (IsValidByRoles(elementType.Value, token, true, true) ||
+                if (UserUtility.IsValidByRoles(elementType.Value, token, true, true) ||
                     token.Context.ActivatedFeatures.Contains("ArchitecturalPermissionsFeature") && elementType.Value.IsArchitectural)
                 {
                     string primaryType = elementType.Key;
@@ -422,7 +422,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 return null;
             }
 
-            var entity = LoadByOriginKey<IEntity>(this.Context.Storage, id);
+            var entity = StorageUtility.LoadByOriginKey<IEntity>(this.Context.Storage, id);
             if (entity == null)
             {
                 return null;
@@ -454,7 +454,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             // Null shapes, or a pair that is already connected, are refused.
             if (source == null ||
                 target == null ||
-                GetConnectedShapes(source).Any(s => s.PrimaryKey.Equals(target.PrimaryKey)))
+                ShapeUtility.GetConnectedShapes(source).Any(s => s.PrimaryKey.Equals(target.PrimaryKey)))
             {
                 return false;
             }
@@ -468,8 +468,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             var storage = source.Storage;
             var method = source.Storage.GetFromApplicationLayerStorage(als => als.Context.Method);
 
-            var sourceTargets = GetConnectedTargetShapes(source);
-            var targetSources = GetConnectedSourceShapes(target);
+            var sourceTargets = ShapeUtility.GetConnectedTargetShapes(source);
+            var targetSources = ShapeUtility.GetConnectedSourceShapes(target);
 
             // Both ends must still have room under the method's connection limits.
             if (!MethodHelper.AreOutboundConnectionsPossible(method, source) || !MethodHelper.AreInboundConnectionsPossible(method, target))
@@ -519,7 +519,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         {
             if (source == null ||
                 target == null ||
-                GetConnectedShapes(source).Any(s => s.PrimaryKey.Equals(target.PrimaryKey)))
+                ShapeUtility.GetConnectedShapes(source).Any(s => s.PrimaryKey.Equals(target.PrimaryKey)))
             {
                 return false;
             }

@@ -674,6 +674,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             return (TValue)value.ChangeType(typeof(TValue));
         }
 
+        /// <summary>
+        /// Whether the entity's (invariant) value of the attribute is one of the given values.
+        /// </summary>
+        public static bool MatchEntityAttributeValues(this IEntity entity, string type, params string[] values)
+        {
+            return values.Contains(entity.GetAttributeValue<string>(type));
+        }
+
         public static TValue GetAttributeValue<TValue>(this IEntity entity, string type, TValue defaultValue, CultureInfo culture = null)
         {
             // Parameters checkup.
@@ -687,6 +695,15 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             if (attribute == null || attribute.Value == null) return defaultValue;
 
             return attribute.Value.ChangeType<TValue>();
+        }
+
+        /// <summary>
+        /// Whether the entity's invariant value of the attribute type equals the given value, e.g. a version's
+        /// state attribute and one state key.
+        /// </summary>
+        public static bool MatchEntityAttributeValues(this IEntity entity, string type, string value)
+        {
+            return string.Equals(entity.GetAttributeValue<string>(type), value, StringComparison.Ordinal);
         }
 
         /// <summary>

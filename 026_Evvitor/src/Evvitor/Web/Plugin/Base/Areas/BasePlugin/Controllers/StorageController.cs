@@ -11,6 +11,7 @@ using System.Web.UI;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Exceptions;
+using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
@@ -230,7 +231,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                                 .SerializeToJson();
                     }
 
-                    IShape sourceTargetShape = itemdata.Predictable == DiagramEditorCandidate.DiagramEditorPredictable.False ? itemdata.SourceShape: itemdata.TargetShape;
+                    IShape sourceTargetShape = itemdata.Predictable == DiagramEditorCandidate.PredictableShape.Source ? itemdata.SourceShape: itemdata.TargetShape;
                     ShapeHelper.CopyLaneRelevantCoronaShapes(sourceTargetShape, selection.Token.Context, selection.Token.Role, selection.Token.User, shapeAdded.HierarchicalShape);
                     ShapeHelper.CopyPoolRelevantInfos(sourceTargetShape, selection.Token, shapeAdded);
 
