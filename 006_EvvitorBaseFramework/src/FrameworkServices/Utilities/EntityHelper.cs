@@ -399,7 +399,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             var variantContainer = releaseCycleElementType?.SupportsVariants == true ? releaseBehaviour.GetVersionContainer(proxy.PrimaryEntity) : null;
             // When there is a variant container, versions are read from it rather than from the
             // element container.
-            var versions = container != null || variantContainer != null ? releaseBehaviour.GetVersionEntities(variantContainer ?? container, token.Role, token.User, includeContainer: false) : null;
+            var versions = container != null || variantContainer != null ? releaseBehaviour.GetVersionEntities(variantContainer ?? container, token.Role, token.User) : null;
             if (container != null)
             {
                 entities.Add(container);

@@ -706,6 +706,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		/// </summary>
 		public static String GetOriginKey(this IEntity entity, String relationAttribute, CultureInfo culture = null) => RelatedEntitiesContext.GetOriginKey(entity, relationAttribute, culture);
 
+		public static void AddOriginKey(this IEntity entity, String relationAttribute, String originKey, CultureInfo culture = null) => RelatedEntitiesContext.AddOriginKey(entity, relationAttribute, originKey, culture);
+
 		public static IEnumerable<String> GetOriginKeys(this IEntity entity, String relationAttribute, CultureInfo culture = null) => RelatedEntitiesContext.GetOriginKeys(entity, relationAttribute, culture);
 
 		public static IEnumerable<String> GetOriginKeys(this String ids) => RelatedEntitiesContext.GetOriginKeys(ids);

@@ -67,7 +67,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
         private static void RunUpdatePermissionRedirectsOfShape(IShape shape, IDiagram oldDiagram, IContext context)
         {                
-            PermissionHelper.RunUpdatePermissionRedirectsOfShape(shape, oldDiagram, context, contextToken: null);            
+            PermissionHelper.RunUpdatePermissionRedirectsOfShape(shape, oldDiagram, context, permissionCalculationToken: null);            
         }
 
         private static void RunUpdatePermissionRedirectsOfShape(IShape shape, IItem oldItem, IContext context)
