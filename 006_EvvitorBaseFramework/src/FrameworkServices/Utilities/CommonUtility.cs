@@ -383,7 +383,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         /// The type of the (assembly-qualified or full) name, searched in the loaded assemblies
         /// too; null if there is none.
         /// </summary>
-        public static Type LoadType(string typeName)
+        public static Type LoadType(this string typeName)
         {
             TryGetType(typeName, out var type, false);
             return type;
