@@ -102,7 +102,7 @@ namespace Evvitor.Web
                 Link link = attributeValue.Links.FirstOrDefault<Link>();
                 if (string.IsNullOrWhiteSpace(link.Locator))
                     return (object)false;
-                return !string.IsNullOrWhiteSpace(link.FileProtocolKey) ? (object)((IEnumerable<IFileProtocolFile>)attributeValue.Links.Select<Link, IFileProtocolFile>((Func<Link, IFileProtocolFile>)(i => { ProviderSetting<IFileProtocol> providerSetting = settings[i.FileProtocolKey]; if (providerSetting == null)
+                return !string.IsNullOrWhiteSpace(link.FileProtocolKey) ? (object)(attributeValue.Links.Select<Link, IFileProtocolFile>((Func<Link, IFileProtocolFile>)(i => { ProviderSetting<IFileProtocol> providerSetting = settings[i.FileProtocolKey]; if (providerSetting == null)
                     return (IFileProtocolFile)null; IFileProtocol fileProtocol = providerSetting.GetInstance((IContext)null); if (fileProtocol == null)
                     return (IFileProtocolFile)null; return fileProtocol.GetFile(i.Locator); })).CheckNull<IFileProtocolFile>().Select<IFileProtocolFile, byte[]>((Func<IFileProtocolFile, byte[]>)(i => i.Owner.GetAsBytes(i.Key))).FirstOrDefault<byte[]>() ?? new byte[0]) : (object)link.Locator;
             }));

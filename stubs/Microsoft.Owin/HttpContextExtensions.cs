@@ -7,5 +7,7 @@ namespace System.Web
     public static class HttpContextExtensions
     {
         public static IOwinContext GetOwinContext(this HttpContext context) => new OwinContext(new HttpContextWrapper(context));
+
+        public static IOwinContext GetOwinContext(this HttpContextBase context) => new OwinContext(context);
     }
 }

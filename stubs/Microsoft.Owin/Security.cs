@@ -1,6 +1,6 @@
 // Stands in for Microsoft.Owin.Security (not served, see Owin/IAppBuilder.cs): the authentication types that
-// AuthConfig uses. The authentication manager keeps the sign-in grant of the request; with it the signed-in
-// principal becomes the request's user.
+// AuthConfig uses. The authentication manager keeps the sign-in grant of the request (with it the signed-in
+// principal becomes the request's user) and the login challenge a sign-in action sets (ChallengeResult).
 using System;
 using System.Collections.Generic;
 using System.Security.Claims;
@@ -31,6 +31,25 @@ namespace Microsoft.Owin.Security
         public IDictionary<string, string> Dictionary { get; } = new Dictionary<string, string>(StringComparer.Ordinal);
 
         public bool IsPersistent { get; set; }
+
+        public string RedirectUri
+        {
+            get => Dictionary.TryGetValue(".redirect", out var value) ? value : null;
+            set => Dictionary[".redirect"] = value;
+        }
+    }
+
+    public class AuthenticationResponseChallenge
+    {
+        public AuthenticationResponseChallenge(string[] authenticationTypes, AuthenticationProperties properties)
+        {
+            AuthenticationTypes = authenticationTypes;
+            Properties = properties;
+        }
+
+        public string[] AuthenticationTypes { get; }
+
+        public AuthenticationProperties Properties { get; }
     }
 
     public class AuthenticationTicket
@@ -62,10 +81,15 @@ namespace Microsoft.Owin.Security
     public interface IAuthenticationManager
     {
         AuthenticationResponseGrant AuthenticationResponseGrant { get; set; }
+
+        AuthenticationResponseChallenge AuthenticationResponseChallenge { get; }
+
+        void Challenge(AuthenticationProperties properties, params string[] authenticationTypes);
     }
 
     public class AuthenticationManager : IAuthenticationManager
     {
+        private const string ChallengeKey = "security.AuthenticationResponseChallenge";
         private const string GrantKey = "security.AuthenticationResponseGrant";
         private readonly HttpContextBase _httpContext;
 
@@ -84,5 +108,10 @@ namespace Microsoft.Owin.Security
                     _httpContext.User = value.Principal;
             }
         }
+
+        public AuthenticationResponseChallenge AuthenticationResponseChallenge => _httpContext.Items[ChallengeKey] as AuthenticationResponseChallenge;
+
+        public void Challenge(AuthenticationProperties properties, params string[] authenticationTypes)
+            => _httpContext.Items[ChallengeKey] = new AuthenticationResponseChallenge(authenticationTypes, properties ?? new AuthenticationProperties());
     }
 }

@@ -115,16 +115,27 @@ namespace Microsoft.Owin.Security.MicrosoftAccount
 
         public string ClientSecret { get; set; }
 
-        public MicrosoftAccountAuthenticationProvider Provider { get; set; }
+        public IMicrosoftAccountAuthenticationProvider Provider { get; set; }
 
         public HttpMessageHandler BackchannelHttpHandler { get; set; }
     }
 
-    public class MicrosoftAccountAuthenticationProvider
+    public interface IMicrosoftAccountAuthenticationProvider
+    {
+        void ApplyRedirect(MicrosoftAccountApplyRedirectContext context);
+
+        Task Authenticated(MicrosoftAccountAuthenticatedContext context);
+    }
+
+    public class MicrosoftAccountAuthenticationProvider : IMicrosoftAccountAuthenticationProvider
     {
         public Action<MicrosoftAccountApplyRedirectContext> OnApplyRedirect { get; set; }
 
         public Func<MicrosoftAccountAuthenticatedContext, Task> OnAuthenticated { get; set; }
+
+        public virtual void ApplyRedirect(MicrosoftAccountApplyRedirectContext context) => OnApplyRedirect?.Invoke(context);
+
+        public virtual Task Authenticated(MicrosoftAccountAuthenticatedContext context) => OnAuthenticated?.Invoke(context) ?? Task.CompletedTask;
     }
 
     public class MicrosoftAccountApplyRedirectContext : BaseContext

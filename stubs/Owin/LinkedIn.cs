@@ -18,16 +18,27 @@ namespace Owin.Security.Providers.LinkedIn
 
         public string ClientSecret { get; set; }
 
-        public LinkedInAuthenticationProvider Provider { get; set; }
+        public ILinkedInAuthenticationProvider Provider { get; set; }
 
         public HttpMessageHandler BackchannelHttpHandler { get; set; }
     }
 
-    public class LinkedInAuthenticationProvider
+    public interface ILinkedInAuthenticationProvider
+    {
+        void ApplyRedirect(LinkedInApplyRedirectContext context);
+
+        Task Authenticated(LinkedInAuthenticatedContext context);
+    }
+
+    public class LinkedInAuthenticationProvider : ILinkedInAuthenticationProvider
     {
         public Action<LinkedInApplyRedirectContext> OnApplyRedirect { get; set; }
 
         public Func<LinkedInAuthenticatedContext, Task> OnAuthenticated { get; set; }
+
+        public virtual void ApplyRedirect(LinkedInApplyRedirectContext context) => OnApplyRedirect?.Invoke(context);
+
+        public virtual Task Authenticated(LinkedInAuthenticatedContext context) => OnAuthenticated?.Invoke(context) ?? Task.CompletedTask;
     }
 
     public class LinkedInApplyRedirectContext : BaseContext

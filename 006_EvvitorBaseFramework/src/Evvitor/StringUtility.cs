@@ -20,5 +20,12 @@ namespace Evvitor
 
             return source.IndexOf(value, comparisonType) >= 0;
         }
+
+        /// <summary>
+        /// The format string filled with the arguments (string.Format as an extension of the
+        /// format, with the current culture).
+        /// </summary>
+        public static string FormatWith(this string format, params object[] args)
+            => string.Format(format, args);
     }
 }

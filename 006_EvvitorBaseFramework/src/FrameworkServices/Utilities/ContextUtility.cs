@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Help;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.UserProfileMappings;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.Services.Authentication;
 using Evvitor.Base.Framework.Services.ContextService;
@@ -111,6 +112,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
             return AuthenticationModes.TryGetValue(authenticationService.GetType().Name, out var mode) ? mode : null;
         }
+
+        /// <summary>
+        /// The claims mapping of a SAML provider: the mapping the storage keeps under the key of the
+        /// provider's configuration item; null when there is none.
+        /// </summary>
+        public static SamlClaimsIdentityMapping GetSamlClaimsIdentityMapping(this IContext context, AuthProviderData authProvider)
+            => authProvider?.ConfigItem == null ? null : context?.Storage?.GetObject<SamlClaimsIdentityMapping>(authProvider.ConfigItem.OriginKey);
 
         /// <summary>
         /// The given filters together with the features activated in the context.

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Linq;
 using System.Security.Principal;
 using System.Web;
@@ -35,6 +37,18 @@ namespace Evvitor.Web.Plugin.Base.Services
             evvitorPrincipal = cachedPrincipal?.User is not null && cachedPrincipal.IsValid ? cachedPrincipal : null;
             return evvitorPrincipal is not null;
         }
+
+        /// <summary>
+        /// The permission sets the user holds (ATX_PERMISSION_SETS), each with the id (AT_ID) that
+        /// group claims name. Sets without an id can't be claimed and are left out, so they stay
+        /// with the user.
+        /// </summary>
+        internal static IEnumerable<(string Id, IItem PermissionSet)> GetPermissionSets(IUser user)
+            => user.GetOriginKeys("ATX_PERMISSION_SETS")
+                   .Select(key => user.Storage.LoadByOriginKey<IItem>(key))
+                   .Where(ps => ps != null)
+                   .Select(ps => (Id: ps.GetAttributeValue<string>("AT_ID", CultureInfo.InvariantCulture), PermissionSet: ps))
+                   .Where(ps => !string.IsNullOrEmpty(ps.Id));
 
         internal static void PrepareAndSetEvvitorPrincipal(HttpContextBase httpContext, IContext context, AuthProviderData authProvider, IUser user)
         {
