@@ -5,10 +5,10 @@ namespace Evvitor.Base.Framework.Services.Authentication
     /// </summary>
     public static class AttrKK
     {
-        public const string ATX_AUTH_ADMINISTRATIVE = nameof(ATX_AUTH_ADMINISTRATIVE);
-        public const string ATX_AUTH_ENABLED = nameof(ATX_AUTH_ENABLED);
         public const string ATX_AUTH_INHERITANCE = nameof(ATX_AUTH_INHERITANCE);
-        public const string ATX_AUTH_VISIBLE = nameof(ATX_AUTH_VISIBLE);
+        public const string ATX_ENABLED = nameof(ATX_ENABLED);
+        public const string ATX_IS_ADMIN_ACCESS = nameof(ATX_IS_ADMIN_ACCESS);
+        public const string ATX_IS_VISIBLE = nameof(ATX_IS_VISIBLE);
         public const string ATX_OAUTH_CLIENT_ID = nameof(ATX_OAUTH_CLIENT_ID);
         public const string ATX_OAUTH_CLIENT_SECRET = nameof(ATX_OAUTH_CLIENT_SECRET);
         public const string ATX_OAUTH_PROVIDER_KEY = nameof(ATX_OAUTH_PROVIDER_KEY);

@@ -6,9 +6,10 @@ namespace Evvitor.Base.Framework.Services.Authentication
 {
     /// <summary>
     /// The settings every login provider reads from its configuration item: the provider is
-    /// identified by the item, and the item's flags switch it on, show it in the provider picker
-    /// and keep it usable for administrators. Without an item (the standard login fallback) no
-    /// flag is set.
+    /// identified by the item, and the item's flags switch it on (ATX_ENABLED), show it in the
+    /// provider picker (ATX_IS_VISIBLE) and mark it as the administrators' access
+    /// (ATX_IS_ADMIN_ACCESS, the one left when a storage is no longer valid). Without an item
+    /// (the standard login fallback) no flag is set.
     /// </summary>
     public abstract class AuthenticationServiceBase : IAuthenticationService
     {
@@ -24,10 +25,10 @@ namespace Evvitor.Base.Framework.Services.Authentication
             => null;
 
         public virtual bool IsAdministrative(IContext context, IItem configurationItem)
-            => configurationItem != null && configurationItem.GetAttributeValue<bool>(AttrKK.ATX_AUTH_ADMINISTRATIVE, CultureInfo.InvariantCulture);
+            => configurationItem != null && configurationItem.GetAttributeValue<bool>(AttrKK.ATX_IS_ADMIN_ACCESS, CultureInfo.InvariantCulture);
 
         public virtual bool IsEnabled(IContext context, IItem configurationItem)
-            => configurationItem != null && configurationItem.GetAttributeValue<bool>(AttrKK.ATX_AUTH_ENABLED, CultureInfo.InvariantCulture);
+            => configurationItem != null && configurationItem.GetAttributeValue<bool>(AttrKK.ATX_ENABLED, CultureInfo.InvariantCulture);
 
         /// <summary>
         /// A provider is valid when its item carries every setting its sign-in flow needs.
@@ -35,6 +36,6 @@ namespace Evvitor.Base.Framework.Services.Authentication
         public abstract bool IsValid(IContext context, IItem configurationItem);
 
         public virtual bool IsVisible(IContext context, IItem configurationItem)
-            => configurationItem != null && configurationItem.GetAttributeValue<bool>(AttrKK.ATX_AUTH_VISIBLE, CultureInfo.InvariantCulture);
+            => configurationItem != null && configurationItem.GetAttributeValue<bool>(AttrKK.ATX_IS_VISIBLE, CultureInfo.InvariantCulture);
     }
 }
