@@ -91,8 +91,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                 {
                     // Recalculation runs only if something changed. Plain re-enabling of flags on
                     // sets that already exist does not trigger it.
-                    PermissionHelper.RecalculatePermission(sysEditPermissionSet);
-                    PermissionHelper.RecalculatePermission(sysApprovePermissionSet);
+                    PermissionHelper.RecalculatePermission(sysEditPermissionSet, null);
+                    PermissionHelper.RecalculatePermission(sysApprovePermissionSet, null);
                 }
 
                 transaction.Commit();

@@ -548,7 +548,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                 var childType = GetChildType(relation.RelationType);
                 var children = storage.FindEntities(
                     childType.YieldThis(),
-                    onlyLastVersion: LastVersionStrategy.DetectFromRole);
+                    lastVersionStrategy: LastVersionStrategy.DetectFromRole);
 
                 foreach (var child in children)
                 {

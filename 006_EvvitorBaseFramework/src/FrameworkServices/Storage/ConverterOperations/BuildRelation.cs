@@ -44,7 +44,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
       // the lookup returns for it, which is then used directly.
       var source = StorageUtility.LoadByOriginKey<IEntity>(context, _sourceKey);
       var target = StorageUtility.LoadByOriginKey<IEntity>(context, _targetKey);
-      source.AddRelation(target);
+      DataUtility.AddRelation(source, target);
       return true;
     }
   }

@@ -68,7 +68,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                     var shapes = lookupByTaskName[bpTask.Key];
                     foreach (var funcShape in shapes)
                     {
-                        var connectedShapes = funcShape.GetConnectedShapes("ST_BEST_PRACTICE_TASK");
+                        var connectedShapes = funcShape.GetConnectedShapes("ST_BEST_PRACTICE_TASK", null);
                         // Shapes that already have a best-practice connection are left alone, so
                         // running this again adds no duplicate links.
                         if (connectedShapes.IsEmpty())

@@ -108,7 +108,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
                 foreach (var relationFilterKey in _relationFilterKeys)
                 {
-                    _relatedContext.OrderedRelationFilters.Add((TypeRef)relationFilterKey);
+                    _relatedContext.OrderedRelationFilters.Add(new TypeRef { Key = relationFilterKey });
                 }
             }
 

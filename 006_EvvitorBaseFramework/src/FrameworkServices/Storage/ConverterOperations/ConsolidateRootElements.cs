@@ -239,13 +239,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                                 var found222 = group.Storage.FindEntities(
                                     group.GetType().YieldThis(),
                                     itemKindFilter: null,
-                                    type: group.Type.YieldThis(),
-                                    name: attributeType.YieldThis(),
-                                    culture: System.Globalization.CultureInfo.InvariantCulture.YieldThis(),
-                                    nameRegEx: key,
+                                    typeStringFilter: group.Type.YieldThis(),
+                                    attributeTypeStringFilter: attributeType.YieldThis(),
+                                    cultureFilter: System.Globalization.CultureInfo.InvariantCulture.YieldThis(),
+                                    searchPattern: key,
                                     paging: null,
-                                    tokens: null,
-                                    unique: null,
+                                    contextToken: null,
+                                    prependWildcard: null,
                                     lastVersionStrategy: LastVersionStrategy.DetectFromRole,
                                     permissionType: PermissionType.None);
                                 // One or no match means there is nothing to merge.

@@ -43,7 +43,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
         public override bool Run(IStorage context, ConverterOptions options)
         {
-            EntityQuery query = new EntityQuery(querySearchAttributeTypes: _linkAttributeTypes.Keys.ToList());
+            EntityQuery query = new EntityQuery(attributeTypeStringFilter: _linkAttributeTypes.Keys.ToList(), attributeTypeStringFilterMode: SearchArgsFilterMode.Include);
             
             if (!context.Execute(query))
             {

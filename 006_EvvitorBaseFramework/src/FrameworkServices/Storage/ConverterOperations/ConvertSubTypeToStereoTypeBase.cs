@@ -56,7 +56,7 @@ public abstract class ConvertSubTypeToStereoTypeBase : CustomOperationBase {
         // a null protocol.
         context.FileProtocols.TryGetProtocol("Data", out var fileProtocol);
         // NOTE the image has to match the filename in the context storage folder!
-        links.AddLink(fileProtocol, mapping.StereoType, $"{IMAGE_FOLDER}__{mapping.ImageFileName}");
+        links.AddLink(fileProtocol, mapping.StereoType, $"{IMAGE_FOLDER}__{mapping.ImageFileName}", null);
         item.SetAttributeValue(IMAGE_LINK_ATTRIBUTE, links);
     }
 

@@ -46,7 +46,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
             var storables = new List<IStorable>();
 
-            foreach (var (direction, connectionItem, connectedItem) in item.GetConnectedItemTuples(_itemTypes.ToHashSet()))
+            foreach (var (direction, connectionItem, connectedItem) in item.GetConnectedItemTuples(_itemTypes.ToHashSet(), null))
             {
                 // Container relations link versions rather than process elements and never get a
                 // drawn connection.

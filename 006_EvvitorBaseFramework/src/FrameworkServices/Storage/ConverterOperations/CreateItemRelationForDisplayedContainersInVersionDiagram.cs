@@ -69,7 +69,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                 {
                     // A failed connection is logged as a warning and the loop goes on with the
                     // next shape.
-                    LoggingUtility.LogWarning(context.GetEventLog(), message: "Connection between {ObjectItem} and {Item} with type {ConnectionType} is not possible!", values: new object[] { containingItem.GetDebuggingName(true), containedItem.GetDebuggingName(true), _connectionType });
+                    LoggingUtility.LogWarning(context.GetEventLog(), messageTemplate: "Connection between {ObjectItem} and {Item} with type {ConnectionType} is not possible!", propertyValues: new object[] { containingItem.GetDebuggingName(true), containedItem.GetDebuggingName(true), _connectionType });
                 }
             }
 

@@ -31,7 +31,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 				typeStringFilter: new[] { "OTX_DOC_TEMPLATE" },
 				cultureFilter: null,
 				searchPattern: null,
-				isDeleted: null,
 				permissionType: PermissionType.OpenElement);
 			// The feature flag is located by its ATX_FEATURE_ID value and cast to ItemProxy, which
 			// gives null for any other implementation.

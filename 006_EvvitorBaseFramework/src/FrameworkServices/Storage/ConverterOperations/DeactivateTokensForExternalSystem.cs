@@ -32,7 +32,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             _externalSystem = _sysAdminContext.Storage.LoadByOriginKey<IItem>(externalSystemKey);
             if (_externalSystem == null)
             {
-                throw new ArgumentException("The setting \"ExternalSystemKey\" has an invalid origin key. ({0})".Formatted(nameof(DeactivateTokensForExternalSystem)));
+                throw new ArgumentException(string.Format("The setting \"ExternalSystemKey\" has an invalid origin key. ({0})", nameof(DeactivateTokensForExternalSystem)));
             }
         }
 

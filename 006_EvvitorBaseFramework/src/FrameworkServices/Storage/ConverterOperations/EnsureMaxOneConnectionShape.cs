@@ -78,7 +78,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 					{
 						// Replaced shapes are made visible and active; only a non-null replacement
 						// counts as a conversion.
-						var newShape = ShapeUtility.ReplaceShape(shape, item.Storage, shape.Type, force: true, touchItem: true);
+						var newShape = ShapeUtility.ReplaceShape(shape, item.Storage, shape.Type);
 						if (newShape != null)
 						{
 							converted = true;

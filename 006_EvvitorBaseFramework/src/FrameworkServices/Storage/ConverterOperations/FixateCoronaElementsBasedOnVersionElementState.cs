@@ -87,7 +87,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 											typeStringFilter: _versionTypes,
 											attributeTypeStringFilter: new[] { StateAttribute },
 											cultureFilter: new[] { CultureInfo.InvariantCulture },
-											textAttributeValueSearch: _versionState,
+											searchPattern: _versionState,
 											permissionType: PermissionType.None);
 			foreach (var item in items) {
 				_context.Behaviours.ReleaseBehaviour.FixateCoronaObjects(item, _user, _mode.Value);

@@ -74,7 +74,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 							: $"{attribute.Value}";
 
 				var newSvg = _permaLinkRegex.Replace(svg, match => {
-					return new PermaLink(match.Groups[1].Value).ToString();
+					return $"{match.Groups["pre"].Value}=\"{new PermaLink { Id = match.Groups["id"].Value }.GetPermaLinkUrlString()}\"";
 				});
 
 				// Writes back only when a replacement changed the text, so unchanged attributes

@@ -37,7 +37,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             if (_itemTypes.IsNotEmpty() && !_itemTypes.Contains(item.Type))
                 return false;
 
-            if (!TryGetAssociationDiagram(entity, out var associationDiagram))
+            if (!entity.TryGetAssociationDiagram(out var associationDiagram))
                 return false;
 
             var itemType = _method.ItemTypes[item.Type];

@@ -31,7 +31,7 @@ public class RemoveInEffectStateHint : CustomStorageOperationBase
             return false;
         }
         var inEffectEntities = _context.Storage.UseFindArgs()
-            .AppendEntityTypes(typeof(IItem), typeof(IDiagram))
+            .AppendEntityTypes(new[] { typeof(IItem), typeof(IDiagram) })
             .WithTypeStrings(releaseBehaviour.Types.Select(x => x.Value).Select(x => (string)x.VersionType))
             .WithCulture(CultureInfo.InvariantCulture)
             .Filter(new ViewAttributeFilter(

@@ -21,7 +21,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 				return false;
 			}
 
-			var reportPool = GetAttributeValue<string>(StorageMetaData.Get(storageCollectionLevel, storageContext.StorageId).Item, "ATX_ODS_REPORT_POOL", CultureInfo.InvariantCulture);
+			var reportPool = StorageUtility.GetAttributeValue<string>(StorageMetaData.Get(storageCollectionLevel, storageContext.StorageId).Item, "ATX_ODS_REPORT_POOL", CultureInfo.InvariantCulture);
 
 			var hasReportPool = !string.IsNullOrWhiteSpace(reportPool);
 
@@ -30,7 +30,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 			// A pool key that loads an item of another type counts as unavailable.
 			var isReportPoolAvailable = loadedPoolObject?.Type == "OTX_ODS_REPORT_POOL";
 
-			var viewQuery = new EntityViewQuery(types: typeof(IItem).YieldThis(), itemKinds: new []{"OTX_REPORT_HOOK"},attributeFilter: new ViewAttributeFilter("application/x-attribute.tenant-key", storageContext.StorageMetaData.Key, ViewAttributeFilter.ViewAttributeFilterOperator.Equals));
+			var viewQuery = new EntityViewQuery(null, entityTypeFilter: typeof(IItem).YieldThis(), typeStringFilter: new []{"OTX_REPORT_HOOK"},attributeFilter: new ViewAttributeFilter("application/x-attribute.tenant-key", storageContext.StorageMetaData.Key, ViewAttributeFilter.ViewAttributeFilterOperator.Equals));
 
 			// A failed query counts as no change.
 			if (!storageContext.Storage.Execute(viewQuery))

@@ -51,7 +51,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
          }
 
          // Diagrams are grouped by origin key; groups of one are left alone.
-         ILookup<string, IDiagram> diagramPerOriginKey = storage.FindEntities<IDiagram>(typeStringFilter: associationDiagramTypes, attributeFilters: null)
+         ILookup<string, IDiagram> diagramPerOriginKey = storage.FindEntities<IDiagram>(typeStringFilter: associationDiagramTypes)
                                                           .ToLookup(diagram => diagram.GetAttributeValue<string>("application/x-attribute.originkey"));
 
          foreach (IGrouping<string, IDiagram> grouping in diagramPerOriginKey)

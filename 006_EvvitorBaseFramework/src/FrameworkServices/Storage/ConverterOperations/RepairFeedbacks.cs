@@ -176,7 +176,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             }
             catch (Exception ex)
             {
-                LoggingUtility.LogException(ex, 0, null, TraceEventType.Error, displayUserMessage: false);
+                LoggingUtility.LogException(ex, 0, null, TraceEventType.Error, false);
 
                 return false;
             }

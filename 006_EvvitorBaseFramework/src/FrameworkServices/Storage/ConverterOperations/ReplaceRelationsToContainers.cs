@@ -229,7 +229,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                     .Select(x => x.ParentPrimaryType);
 
             // First we deal with the shapeless parent connections.
-            if (item.GetConnectedItems(new HashSet<string>(hierarchicalParentTypes)).IsNotEmpty())
+            if (item.GetConnectedItems(new HashSet<string>(hierarchicalParentTypes), null).IsNotEmpty())
             {
                 // Only connections with no shapes are deleted, so relations that still appear on
                 // some diagram are kept.

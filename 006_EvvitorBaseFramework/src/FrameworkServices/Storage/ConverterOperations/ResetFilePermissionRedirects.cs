@@ -63,7 +63,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 			// Entities that cannot have their own permissions are skipped; the result is true only
 			// if at least one was recalculated.
 			var proxies = entities
-							.Where(e => e.CanHaveOwnPermissions(_context, out _))
+							.Where(e => e.CanHaveOwnPermissions(_context, out _, null))
 							.Select(e => ProxyBase.Get(_context, e))
 							.ToList();
 

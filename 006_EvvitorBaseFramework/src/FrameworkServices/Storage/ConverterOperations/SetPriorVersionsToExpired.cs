@@ -91,8 +91,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             // Only container types whose life cycle defines the configured transition are
             // searched, since the transition cannot run on the others.
             var lifeCycleTypes = _releaseBehaviour.Types.Where(x => x.Value.Transitions.ContainsKey(_transition)).Select(t => t.Value.ElementContainerType).ExcludeNullValues();
-            // Passing null for isArchived includes archived containers as well as active ones.
-            var entities = storage.FindEntities([typeof(IItem)], [ItemKind.ElementContainer], typeStringFilter: lifeCycleTypes, isArchived: null);
+            var entities = storage.FindEntities([typeof(IItem)], [ItemKind.ElementContainer], typeStringFilter: lifeCycleTypes);
 
             if (entities.IsEmpty())
             {

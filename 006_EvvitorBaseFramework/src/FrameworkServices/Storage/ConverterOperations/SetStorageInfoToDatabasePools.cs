@@ -50,8 +50,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             return false;
          }
 
-         IEnumerable<IItem> storages = storage.FindEntities<IItem>(attributeFilters: null,
-                                                                   typeStringFilter: "OTX_STORAGE".Yield("OTX_STORAGE_COLLECTION"));
+         IEnumerable<IItem> storages = storage.FindEntities<IItem>(typeStringFilter: "OTX_STORAGE".Yield("OTX_STORAGE_COLLECTION"));
 
          // Only storages already marked as created are registered; storages without that flag are
          // skipped.

@@ -16,7 +16,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 		{
 			// Loads users together with the invariant-culture related-entities attribute that is
 			// read below.
-			IEnumerable<IUser> enumerable = storage.FindEntities<IUser>(null, null, new string[1] { SubscriptionLinkGroup.UserRelatedEntitiesAttributeType }.ToList(), new System.Globalization.CultureInfo[1] { System.Globalization.CultureInfo.InvariantCulture }.ToList(), null, default(bool?), Evvitor.Base.Framework.Method.PermissionType.OpenElement);
+			IEnumerable<IUser> enumerable = storage.FindEntities<IUser>(null, null, new string[1] { SubscriptionLinkGroup.UserRelatedEntitiesAttributeType }.ToList(), new System.Globalization.CultureInfo[1] { System.Globalization.CultureInfo.InvariantCulture }.ToList(), null, default(bool?), Evvitor.Base.Framework.PermissionType.OpenElement);
 			foreach (IUser item in enumerable)
 			{
 				IAttribute attribute = item.GetAttribute(SubscriptionLinkGroup.UserRelatedEntitiesAttributeType, System.Globalization.CultureInfo.InvariantCulture);

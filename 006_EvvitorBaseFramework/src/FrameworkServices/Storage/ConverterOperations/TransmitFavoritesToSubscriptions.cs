@@ -149,7 +149,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 			// next line then throws.
 			var featureItemStorageProxy = storage.FindEntity<IItem>("ATX_FEATURE_ID", "SubscriptionServiceFeature", PermissionType.None, new[] { "OTX_FEATURE_FLAG" }) as ItemProxy;
 			featureItemStorageProxy.OriginItem.SetAttributeValue("ATX_FEATURE_ACTIVATION", CultureInfo.InvariantCulture, "AVTX_FEATURE_ACTIVATION_DISABLED");
-			RunConverter(context, featureItemStorageProxy, FlagState.Disabled);
+			Features.RunConverter(context, featureItemStorageProxy, FlagState.Disabled);
 		}
 
 		private List<ExportSubscriptionGroupDto> GenerateSubscriptionGroups(IContext context, List<(IDiagram fg, List<IEntity> originKeys)> favoriteGroups, IEnumerable<string> validUserKeys)
@@ -235,6 +235,16 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 			{
 				group.SetAttributeValue("application/x-attribute.group-transferred-to-subscription-service", true);
 			}
+		}
+
+		private static List<List<T>> Chunk<T>(List<T> source, int size)
+		{
+			var chunks = new List<List<T>>();
+			for (var index = 0; index < source.Count; index += size)
+			{
+				chunks.Add(source.GetRange(index, Math.Min(size, source.Count - index)));
+			}
+			return chunks;
 		}
 	}
 }

@@ -48,7 +48,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             {
                 diagram.SetStringToFileRelatedAttribute(
                     "application/x-attribute.related.editor-xml", CultureInfo.InvariantCulture,
-                    editorXml.UpdateEditorGraphicNameDisplayReferences(context),
+                    DiagramHelper.UpdateEditorGraphicNameDisplayReferences(editorXml, context),
                     "xml");
             }
 
@@ -57,7 +57,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             {
                 diagram.SetStringToFileRelatedAttribute(
                     "application/x-attribute.rendered-svg.related.Fixed", CultureInfo.InvariantCulture,
-                    svgFile.UpdateEditorGraphicNameDisplayReferences(context),
+                    DiagramHelper.UpdateEditorGraphicNameDisplayReferences(svgFile, context),
                     "svg");
             }
 

@@ -92,7 +92,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             }
 
             _releaseBehaviour.AppendToWorkflowHistory(entity, _eventItemType,
-                e => { SetReleaseCycleEventAttributes(e, changedItems); }, triggerEvents: true);
+                e => { SetReleaseCycleEventAttributes(e, changedItems); });
             return true;
         }
 
@@ -108,9 +108,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             }
 
             return base.Run(storage.FindEntities(
-                orderByAttributes: StorageUtility.YieldThis(new OrderByAttribute(_stateAttribute, true, AttributeDataType.SelectionValue, true)),
-                searchWhat: _entityTypeStringFilter,
-                searchFilter: new Or(_entityStateFilter.Select(f => new ViewAttributeFilter(_stateAttribute, f, ViewAttributeFilter.ViewAttributeFilterOperator.Equals))), userInterfaceCulture: CultureInfo.InvariantCulture, lastVersionStrategy: LastVersionStrategy.DetectFromRole).ToList(),
+                orderByTypes: StorageUtility.YieldThis(new OrderByAttribute(_stateAttribute, true, AttributeDataType.SelectionValue, true)),
+                typeStringFilter: _entityTypeStringFilter,
+                attributeFilter: new Or(_entityStateFilter.Select(f => new ViewAttributeFilter(_stateAttribute, f, ViewAttributeFilter.ViewAttributeFilterOperator.Equals))), culture: CultureInfo.InvariantCulture, lastVersionStrategy: LastVersionStrategy.DetectFromRole).ToList(),
                 options);
         }
 

@@ -10,6 +10,7 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Storage;
 
@@ -98,7 +99,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             {
                 // The last non-null event is kept, but it is not read afterwards.
                 lastEventEntity = _releaseBehaviour.AppendToWorkflowHistory(e, _eventItemType,
-                    eventEntity => { SetReleaseCycleEventAttributes(eventEntity, entity); }, triggerEvents: true) ??
+                    eventEntity => { SetReleaseCycleEventAttributes(eventEntity, entity); }) ??
                                   lastEventEntity;
             }
 
@@ -145,11 +146,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         {
             var entityToProcess = storage
                 .FindEntities(
-                    orderByAttributes: StorageUtility.YieldThis(new OrderByAttribute("AT_STATE_1", true,
-                        AttributeDataType.SelectionValue, true)), searchWhat: _releaseBehaviour.Types.Values
+                    orderByTypes: StorageUtility.YieldThis(new OrderByAttribute("AT_STATE_1", true,
+                        AttributeDataType.SelectionValue, true)), typeStringFilter: _releaseBehaviour.Types.Values
                         .Where(t => t.HasElementContainerType)
                         .Select(t => t.VersionType),
-                    searchFilter: new ViewAttributeFilter("AT_STATE_1",
+                    attributeFilter: new ViewAttributeFilter("AT_STATE_1",
                         _releaseBehaviour.StateReleased, ViewAttributeFilter.ViewAttributeFilterOperator.Equals)).ToList();
             return base.Run(entityToProcess, options);
         }

@@ -29,9 +29,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                 // configured are not touched.
                 if (method.ShapeTypes.TryGetValue(shape.Type ?? "", out var shapeType))
                 {
-                    // Only default displays whose creation mode is at least CreateOnImport are
-                    // kept. A null default list keeps none.
-                    var defaultAttributeDisplays = new HashSet<string>(shapeType.DefaultAttributeDisplay?.Where(ad => (int)ad.CreationMode >= (int)CreationMode.CreateOnImport).Select(ad => ad.Type) ?? Enumerable.Empty<string>());
+                    // Only default displays whose creation mode is at least Default (an import
+                    // creates every one of them) are kept. A null default list keeps none.
+                    var defaultAttributeDisplays = new HashSet<string>(shapeType.DefaultAttributeDisplay?.Where(ad => (int)ad.CreationMode >= (int)AttributeDisplayCreationMode.Default).Select(ad => ad.Type) ?? Enumerable.Empty<string>());
 
                     // ToList takes a snapshot, so deleting displays does not disturb the
                     // enumeration.
