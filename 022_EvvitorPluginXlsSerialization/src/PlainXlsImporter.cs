@@ -1532,6 +1532,255 @@ namespace Evvitor.Plugin.XlsSerialization
 
 		#region ImportRow
 
+		/// <summary>
+		/// Imports one data row. The columns are read by their header names (several names joined by
+		/// ';' are put into the Scheme as {0}, {1}...), cut by their ValueFilter and, for SELECTION
+		/// columns, translated through the ATTRIBUTEVALUEREF list. The first column of the predecessor,
+		/// successor and self (UnderlayingItem, SELF by default) finds or creates that item when it is
+		/// an identity column; the other columns are written to their item. A CXN self is the
+		/// connection of predecessor and successor, found or created; a hierarchy relation only
+		/// records the successor as child of the predecessor. Last, the root item is connected.
+		/// Returns false when the row is skipped; the reason is logged and listed as trouble.
+		/// </summary>
+		private bool ImportRow(IWorksheet worksheet, int headerRow, int rowCounter, Configuration config, IEnumerable<CultureInfo> cultures,
+								RootItemInfo rootItemInfo, ItemRelationInfo itemRelationInfo, List<ImportColumnInfo> columnInfos,
+								List<IItem> newItems, List<IItem> newVersionItems, List<IItem> updatedItems, List<string> troubleItems,
+								List<ObjCxnObjTriple> connectionTriples, ReleaseCycleBehaviourBase releaseBehaviour, Dictionary<IPrimaryKey, IPrimaryKey> hierarchyRelationsDict)
+		{
+			bool Skip(string message, ImportColumnInfo column = null)
+			{
+				string text = string.Format(Resources.MSG_IMPORT_CONFIGURATION, config.Name) + " " + message
+							  + (column == null ? string.Empty : " " + Resources.MSG_AFFECTED_IMPORT_COLUMN_IS + " '" + column.EntryName + "'.")
+							  + " " + string.Format(Resources.MSG_AFFECTED_IMPORT_ROW_IS, rowCounter);
+				LogError(text);
+				troubleItems.Add(text);
+				return false;
+			}
+
+			IMethod method = StorageUtility.GetFromApplicationLayerStorage(Storage, als => als.Context.Method);
+			CultureInfo displayCulture = cultures.First();
+			Dictionary<ImportColumnInfo, object> values = new Dictionary<ImportColumnInfo, object>();
+			foreach (ImportColumnInfo column in columnInfos)
+			{
+				if (string.IsNullOrEmpty(column.AttributeType))
+				{
+					return Skip(Resources.MSG_ATTRIBUTE_TYPE_MUST_NOT_BE_UNSET, column);
+				}
+
+				IAttributeType attributeType = null;
+				if (!method.AttributeTypes.TryGetValue(column.AttributeType, out attributeType) && !column.AttributeType.StartsWith(@"application/", StringComparison.Ordinal))
+				{
+					return Skip(Resources.MSG_ATTRIBUTE_TYPE_NOT_SUPPORTED, column);
+				}
+
+				List<string> cellValues = new List<string>();
+				foreach (string columnName in column.AttributeValueColumns.Split(';'))
+				{
+					int columnIndex = FindColumnByName(worksheet, headerRow, columnName);
+					if (columnIndex < 0)
+					{
+						if (column.IsRequiredForImport)
+						{
+							return Skip(Resources.MSG_REQUIRED_ATTRIBUTE_UNDISCOVERABLE + " '" + columnName.Trim() + "'.", column);
+						}
+
+						cellValues.Add(string.Empty);
+						continue;
+					}
+
+					cellValues.Add(ReadCellValue(worksheet.Range[rowCounter, columnIndex], column.ValueSource));
+				}
+
+				string value;
+				try
+				{
+					value = cellValues.All(string.IsNullOrEmpty) ? string.Empty : string.Format(CultureInfo.InvariantCulture, column.AttributeValueFormat, cellValues.Cast<object>().ToArray()).Trim();
+				}
+				catch (FormatException)
+				{
+					return Skip(Resources.MSG_UNABLE_TO_DETERMINE_CFGVALUE + " 'COLUMNS//" + column.EntryName + "//Scheme'.", column);
+				}
+
+				if (!string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(column.ValueFilter))
+				{
+					TryParseRegex(value, column.ValueFilter, out value);
+				}
+
+				if (string.IsNullOrEmpty(value))
+				{
+					if (column.IsRequiredForImport)
+					{
+						return Skip(Resources.MSG_REQUIRED_ATTRIBUTE_MISSING, column);
+					}
+
+					continue;
+				}
+
+				object finalValue = value;
+				if (column.AttributeKind.Equals(SettingNames.SELECTION, StringComparison.OrdinalIgnoreCase))
+				{
+					finalValue = TranslateDisplayTextToAttributeValueRef(value, displayCulture.LCID, config.GetSection(SettingNames.ATTRIBUTEVALUEREF_SECTION), column.SelectionValues);
+				}
+				else if (attributeType != null)
+				{
+					finalValue = AttributeProxy.ConvertToStorageValue(attributeType.DataType, attributeType, displayCulture, Storage as ApplicationLayerStorage, value, null, null);
+				}
+
+				values[column] = finalValue;
+			}
+
+			// The items of the row, in the order they are found: predecessor (source), successor (target), self.
+			string[] indicators = { SettingNames.PREDECESSOR, SettingNames.SUCCESSOR, SettingNames.SELF };
+			IItem[] items = new IItem[3];
+			bool[] firstAccesses = new bool[3];
+			bool[] created = new bool[3];
+			ImportColumnInfo[] identityColumns = new ImportColumnInfo[3];
+			for (int i = 0; i < indicators.Length; i++)
+			{
+				List<ImportColumnInfo> itemColumns = columnInfos.Where(c => GetUnderlayingItem(c) == indicators[i]).ToList();
+				ImportColumnInfo misplaced = itemColumns.Skip(1).FirstOrDefault(c => c.IsIdentityAttribute);
+				if (misplaced != null)
+				{
+					return Skip(Resources.MSG_ATTRIBUTE_TYPE_CAN_NOT_BE_IDENTITY_IF_NOT_THE_FIRST, misplaced);
+				}
+
+				ImportColumnInfo identity = itemColumns.FirstOrDefault(c => c.IsIdentityAttribute);
+				if (identity == null || !values.TryGetValue(identity, out object identityValue))
+				{
+					continue;
+				}
+
+				string itemKind = i == 0 ? itemRelationInfo.PredecessorItemKind : i == 1 ? itemRelationInfo.SuccessorItemKind : itemRelationInfo.SelfItemKind;
+				string itemType = i == 0 ? itemRelationInfo.PredecessorItemType : i == 1 ? itemRelationInfo.SuccessorItemType : itemRelationInfo.SelfItemType;
+				if (i < 2 && !SettingNames.ITEM_KIND_OBJ.Equals(itemKind, StringComparison.OrdinalIgnoreCase))
+				{
+					return Skip(Resources.MSG_CURRENTLY_ONLY_OBJ_SUPPORTED + " '" + indicators[i] + "'.", identity);
+				}
+
+				items[i] = GetCurrentItem(itemKind, itemType, identityValue, identity.AttributeType, updatedItems, newItems, ref firstAccesses[i], ref created[i], releaseBehaviour);
+				if (items[i] == null)
+				{
+					return Skip(Resources.MSG_NO_ITEMS_FOUND + " '" + indicators[i] + "'.", identity);
+				}
+
+				identityColumns[i] = identity;
+			}
+
+			IItem source = items[0];
+			IItem target = items[1];
+			IItem self = items[2];
+			if (itemRelationInfo.IsHierarchyRelation)
+			{
+				if (source != null && target != null)
+				{
+					hierarchyRelationsDict[target.PrimaryKey] = source.PrimaryKey;
+				}
+			}
+			else if (source != null && target != null)
+			{
+				if (self == null && itemRelationInfo.SelfItemKind.Equals(SettingNames.ITEM_KIND_CXN, StringComparison.OrdinalIgnoreCase))
+				{
+					// The connection of the two ends made in an earlier run (or row) is the self of this row.
+					GetConnectionSourceAndTarget(source, target, out IItem cxnSource, out IItem cxnTarget, itemRelationInfo.SelfItemType);
+					self = cxnSource.GetConnectionItem(cxnTarget, itemRelationInfo.SelfItemType);
+					if (self != null && !updatedItems.Contains(self) && !newItems.Contains(self))
+					{
+						updatedItems.Add(self);
+						firstAccesses[2] = true;
+					}
+				}
+
+				IItem existingSelf = self;
+				if (!EnsureSelfExists(rowCounter, config, itemRelationInfo, troubleItems, connectionTriples, releaseBehaviour, source, target, ref self))
+				{
+					return false;
+				}
+
+				if (self != null && existingSelf == null)
+				{
+					newItems.Add(self);
+					created[2] = true;
+				}
+
+				if (self != null && itemRelationInfo.SelfItemKind.Equals(SettingNames.ITEM_KIND_CXN, StringComparison.OrdinalIgnoreCase) && !connectionTriples.Any(t => t.Connection.Equals(self)))
+				{
+					connectionTriples.Add(new ObjCxnObjTriple(source, self, target));
+				}
+			}
+
+			items[2] = self;
+			for (int i = 0; i < indicators.Length; i++)
+			{
+				if (items[i] == null)
+				{
+					continue;
+				}
+
+				foreach (ImportColumnInfo column in columnInfos.Where(c => GetUnderlayingItem(c) == indicators[i] && values.ContainsKey(c)))
+				{
+					// A found item keeps its identity value; a new one gets it like any other value.
+					if (column == identityColumns[i] && !created[i])
+					{
+						continue;
+					}
+
+					CultureInfo attributeCulture = GetAttributeCulture(method, column);
+					foreach (CultureInfo culture in attributeCulture.Equals(CultureInfo.InvariantCulture) ? new[] { CultureInfo.InvariantCulture } : cultures)
+					{
+						SetAttributeValue(items[i], column, culture, firstAccesses[i], values[column], releaseBehaviour, newVersionItems);
+					}
+				}
+			}
+
+			if (self != null && source != null && target != null && itemRelationInfo.SelfItemKind.Equals(SettingNames.ITEM_KIND_CXN, StringComparison.OrdinalIgnoreCase))
+			{
+				StoreWithDependencies(created[0], created[1], source, target, self);
+			}
+			else
+			{
+				foreach (IItem item in items.Where((item, i) => item != null && created[i]))
+				{
+					Storage.StoreWithDependencies(item);
+					foreach (IAttribute attrib in item.GetAttributes())
+					{
+						Storage.StoreWithDependencies(attrib);
+					}
+				}
+			}
+
+			return rootItemInfo.Item == null || BuildRootConnection(rootItemInfo, source, target, self, rowCounter, connectionTriples, itemRelationInfo, troubleItems);
+		}
+
+		/// <summary>
+		/// The item a column belongs to: PREDECESSOR, SUCCESSOR or SELF (also when unset).
+		/// </summary>
+		private static string GetUnderlayingItem(ImportColumnInfo column)
+		{
+			string indicator = column.CurrentItemIndicator?.Trim().ToUpperInvariant();
+			return indicator == SettingNames.PREDECESSOR || indicator == SettingNames.SUCCESSOR ? indicator : SettingNames.SELF;
+		}
+
+		/// <summary>
+		/// The part of the cell that ValueSource names: FORMULA the formula (or the value without
+		/// one), HYPERLINKADDRESS and HYPERLINKNAME the address and the shown text of the cell's first
+		/// hyperlink, otherwise (VALUE) the value, calculated for a formula.
+		/// </summary>
+		private static string ReadCellValue(IRange cell, string valueSource)
+		{
+			switch (valueSource?.Trim().ToUpperInvariant())
+			{
+				case SettingNames.VALUE_SOURCE_FORMULA:
+					return cell.Value?.Trim() ?? string.Empty;
+				case SettingNames.VALUE_SOURCE_HYPERLINKADDRESS:
+					return cell.Hyperlinks.Count > 0 ? cell.Hyperlinks[0].Address?.Trim() ?? string.Empty : string.Empty;
+				case SettingNames.VALUE_SOURCE_HYPERLINKNAME:
+					return cell.Hyperlinks.Count > 0 ? cell.Hyperlinks[0].TextToDisplay?.Trim() ?? string.Empty : string.Empty;
+				default:
+					string value = cell.Value ?? string.Empty;
+					return (value.StartsWith("=", StringComparison.Ordinal) ? cell.CalculatedValue ?? string.Empty : value).Trim();
+			}
+		}
+
 		#region BuildRootConnection
 		/// <summary>
 		/// Connects the root item to the predecessor, successor or self of the row, as chosen by

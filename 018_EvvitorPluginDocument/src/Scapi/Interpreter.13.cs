@@ -1,12 +1,17 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Utilities;
+using Evvitor.Plugin.Document.Properties;
+using Evvitor.Plugin.Document.Utilities;
 
 namespace Evvitor.Plugin.Document.Scapi
 {
@@ -313,5 +318,259 @@ namespace Evvitor.Plugin.Document.Scapi
         }
 
         #endregion permalink parameters
+
+        #region attribute functions
+
+        /// <summary>
+        /// attribute_multiselect(entity, attributeType): the display texts of the values selected in
+        /// the entity's multi-selection attribute, in the interpreter culture; empty when nothing is
+        /// selected.
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>The list of the selected values' texts.</returns>
+        /// <exception cref="System.ArgumentException">The number of arguments must be 2.</exception>
+        private object __attribute_multiselect(object[] parameterValues)
+        {
+            var entity = GetEntityAttributeParameters(parameterValues, nameof(__attribute_multiselect), out var attributeTypeName);
+            var method = FallbackMethod ?? entity.Storage.GetFromApplicationLayerStorage(als => als.Context.Method);
+            IAttributeType attributeType = null;
+            if (method == null || !method.AttributeTypes.TryGetValue(attributeTypeName, out attributeType) || attributeType.DataType != AttributeDataType.MultiSelectionValue)
+            {
+                throw new ArgumentException($"Second parameter (attributeTypeName) is no multi-selection attribute type. ({nameof(__attribute_multiselect).Substring(2)})");
+            }
+
+            var keys = entity.GetAttributeValue(attributeTypeName, CultureInfo.InvariantCulture) as IEnumerable ?? Enumerable.Empty<string>();
+            return new ArrayList(keys.OfType<string>()
+                .Select(key => StorageUtility.GetAttributeValueForDisplayFromValue(new[] { key }, attributeType, Culture, entity, true))
+                .Where(text => !string.IsNullOrEmpty(text))
+                .ToList());
+        }
+
+        /// <summary>
+        /// attributesofkey(entity, attributeType): the values of the entity's attribute of this key in
+        /// each data culture of its storage that holds one, in the order of the data cultures.
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>The list of the attribute values.</returns>
+        /// <exception cref="System.ArgumentException">The number of arguments must be 2.</exception>
+        private object __attributesofkey(object[] parameterValues)
+        {
+            var entity = GetEntityAttributeParameters(parameterValues, nameof(__attributesofkey), out var attributeTypeName);
+            var cultures = entity.Storage.GetDataCultures().ToList();
+            return new ArrayList(entity.GetAttributes(new[] { attributeTypeName }, cultures)
+                .Where(attribute => attribute.Value != null)
+                .OrderBy(attribute => cultures.IndexOf(attribute.Culture))
+                .Select(attribute => attribute.Value)
+                .ToList());
+        }
+
+        /// <summary>
+        /// Formats an attribute text for the document: rich text (HTML) becomes RTF, plain text is
+        /// escaped (<see cref="HtmlToRtf" />).
+        /// </summary>
+        /// <param name="value">The attribute text.</param>
+        /// <param name="attributeTypeKey">The attribute type the text comes from, named in warnings; may be null.</param>
+        /// <param name="tableNestingLevel">The table depth the text is written at; tables of the text
+        /// become real table rows only outside of tables.</param>
+        /// <returns>The preformatted RTF.</returns>
+        private object __formatAttribute(string value, string attributeTypeKey, int tableNestingLevel)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return string.Empty;
+            }
+
+            return new Pre(HtmlToRtf(value, attributeTypeKey ?? "UNKNOWN", tableNestingLevel));
+        }
+
+        #endregion attribute functions
+
+        #region category functions
+
+        /// <summary>
+        /// diagramcategory(diagram): the category name of the diagram's type in the method; empty
+        /// without one.
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>The category name.</returns>
+        /// <exception cref="System.ArgumentException">The number of arguments must be 1.</exception>
+        private object __diagramcategory(object[] parameterValues)
+        {
+            if (parameterValues.Length != 1 || !(parameterValues[0] is IDiagram diagram))
+            {
+                throw new ArgumentException($"The number of arguments must be 1 and the first parameter an IDiagram. ({nameof(__diagramcategory).Substring(2)})");
+            }
+
+            var method = FallbackMethod ?? diagram.Storage.GetFromApplicationLayerStorage(als => als.Context.Method);
+            IDiagramType diagramType = null;
+            method?.DiagramTypes.TryGetValue(diagram.Type, out diagramType);
+            return diagramType?.CategoryName ?? string.Empty;
+        }
+
+        /// <summary>
+        /// entitycategory(entity): the category name of the entity's item or diagram type in the
+        /// method; empty for other entities and types without one.
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>The category name.</returns>
+        /// <exception cref="System.ArgumentException">The number of arguments must be 1.</exception>
+        private object __entitycategory(object[] parameterValues)
+        {
+            var entity = GetEntityParameter(parameterValues, nameof(__entitycategory));
+            var method = FallbackMethod ?? entity.Storage.GetFromApplicationLayerStorage(als => als.Context.Method);
+            return (method?.FindEntityType(entity) as ICategorized)?.CategoryName ?? string.Empty;
+        }
+
+        #endregion category functions
+
+        #region configuration functions
+
+        /// <summary>
+        /// configstringvalue(key[, fallback]): the configured (localized) string of the key in the
+        /// interpreter culture; an unknown key is reported and gives the fallback, or the key itself
+        /// without one.
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>The configured string.</returns>
+        /// <exception cref="System.ArgumentException">The number of arguments must be 1 or 2.</exception>
+        private object __configstringvalue(object[] parameterValues)
+        {
+            if (parameterValues.Length < 1 || parameterValues.Length > 2)
+            {
+                throw new ArgumentException($"The number of arguments must be 1 or 2. ({nameof(__configstringvalue).Substring(2)})");
+            }
+
+            var key = parameterValues[0] as string;
+            if (string.IsNullOrWhiteSpace(key))
+            {
+                throw new ArgumentException($"First parameter (key) is null or can't be converted to string. ({nameof(__configstringvalue).Substring(2)})");
+            }
+
+            var strings = ContextStorage.GetFromApplicationLayerStorage(als => als.Context.GetStrings(Culture));
+            if (strings.AllStrings.ContainsKey(key))
+            {
+                return strings.Localize(key);
+            }
+
+            if (parameterValues.Length > 1 && parameterValues[1] != null)
+            {
+                LogEvent(TraceEventType.Warning, 0, Resources.Warning_LocalizationKeyNotFoundFallback, key);
+                return Convert.ToString(parameterValues[1], Culture);
+            }
+
+            LogEvent(TraceEventType.Warning, 0, Resources.Warning_LocalizationKeyNotFound, key);
+            return key;
+        }
+
+        #endregion configuration functions
+
+        #region facet view functions
+
+        /// <summary>
+        /// facetviewdata(entity[, facetName][, facetViewName][, tableNestingLevel]): the child
+        /// elements of the entity in the facet view (default "Processes" / "DocumentExportProperties")
+        /// as a matrix: the header row, then the rows of the children with their property values as
+        /// attribute gives them.
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>The matrix [header, rows]; null when the entity is not in the facet view.</returns>
+        /// <exception cref="System.ArgumentException">The number of arguments must be 1 to 4.</exception>
+        private object __facetviewdata(object[] parameterValues)
+        {
+            if (parameterValues.Length < 1 || parameterValues.Length > 4)
+            {
+                throw new ArgumentException($"The number of arguments must be 1 to 4. ({nameof(__facetviewdata).Substring(2)})");
+            }
+
+            var entity = parameterValues[0] as IEntity ?? (parameterValues[0] as ProxyBase)?.PrimaryEntity
+                ?? throw new ArgumentException($"First parameter (entity) is null or can't be converted to IEntity. ({nameof(__facetviewdata).Substring(2)})");
+            var facetName = parameterValues.Length > 1 ? parameterValues[1] as string ?? "Processes" : "Processes";
+            var facetViewName = parameterValues.Length > 2 ? parameterValues[2] as string ?? "DocumentExportProperties" : "DocumentExportProperties";
+            // As with properties: the fourth parameter, or a number in the last place, is the table
+            // nesting level.
+            var tableNestingLevel = parameterValues.Length > 3 ? Convert.ToInt32(parameterValues[3])
+                : parameterValues.Length > 1 && parameterValues[parameterValues.Length - 1] is float level ? Convert.ToInt32(level) : 0;
+
+            if (!_contextToken.Context.Facets.TryGetValue(facetName, out var facet) || !facet.Type.FacetViews.TryGetValue(facetViewName, out var facetView))
+            {
+                throw new ArgumentException($"The facet view '{facetViewName}' was not found in facet '{facetName}'. ({nameof(__facetviewdata).Substring(2)})");
+            }
+
+            var newContextToken = ContextToken.CreateFacetContextToken(ContextToken.CreateContextTokenWithExtendedFilters(_contextToken, entity, null), facet, facetView);
+            var proxy = newContextToken.FacetView.DataSource.GetProxy(newContextToken, entity.OriginKey);
+            if (proxy == null)
+            {
+                LogEvent(TraceEventType.Error, 0, Resources.Message_ErrorInExpression, "__facetviewdata", "The proxy with id " + entity.OriginKey + " was not found in facet view '" + facetViewName + "' in facet '" + facetName + "'. (__facetviewdata)");
+                return null;
+            }
+
+            return ConversionUtility.ToMatrix(ContextToken.CreateContextTokenWithExtendedFilters(newContextToken, proxy), proxy, true, (value, attributeType) => __attribute(new object[] { value, attributeType, tableNestingLevel }));
+        }
+
+        /// <summary>
+        /// getChildren(entity): the entities below the entity's proxy in the facet view that applies
+        /// to it (the hierarchical view, else the default view; as for entitypathentities), without
+        /// those the user may not see.
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>The child entities; empty without a facet view.</returns>
+        /// <exception cref="System.ArgumentException">The number of arguments must be 1.</exception>
+        private object __getChildren(object[] parameterValues)
+        {
+            var entity = GetEntityParameter(parameterValues, nameof(__getChildren));
+            var facet = _contextToken?.Context?.Rules?.DetermineFacet(entity);
+            var facetView = facet?.Type?.HierarchicalView ?? facet?.Type?.DefaultView;
+            if (facetView?.DataSource == null)
+            {
+                return new ArrayList();
+            }
+
+            var localContextToken = new ContextToken(_contextToken.Context, _contextToken.Role, _contextToken.User, facet, facetView);
+            var proxy = facetView.DataSource.GetProxy(localContextToken, entity.OriginKey);
+            if (proxy == null)
+            {
+                return new ArrayList();
+            }
+
+            var children = facetView.DataSource.GetProxies(localContextToken, proxy).Select(child => child.PrimaryEntity);
+            return Filter(children, GetFacetElementProxyCanAccessPredicate<IEntity>(), _contextToken);
+        }
+
+        #endregion facet view functions
+
+        #region release functions
+
+        /// <summary>
+        /// getreleasehistory(entity): the released and expired versions of the entity, as the release
+        /// history lists them, without those the user may not see; empty without a release cycle.
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>The version entities of the release history.</returns>
+        /// <exception cref="System.ArgumentException">The number of arguments must be 1.</exception>
+        private object __getreleasehistory(object[] parameterValues)
+        {
+            var entity = GetEntityParameter(parameterValues, nameof(__getreleasehistory));
+            if (_releaseCycleBehaviour == null)
+            {
+                return new ArrayList();
+            }
+
+            var history = _releaseCycleBehaviour.GetReleaseCycleHistoryInfos(_contextToken, entity, Culture).Select(info => info.Entity);
+            return Filter(history, GetFacetElementProxyCanAccessPredicate<IEntity>(), _contextToken);
+        }
+
+        /// <summary>
+        /// calculateperfomancevalues: a keyword of the template language whose calculation is not part
+        /// of this plugin; a template that uses it fails like one with an unknown keyword.
+        /// </summary>
+        /// <param name="parameterValues">The parameter values.</param>
+        /// <returns>Never returns.</returns>
+        /// <exception cref="System.NotSupportedException">Always.</exception>
+        private object __calculateperfomancevalues(object[] parameterValues)
+        {
+            throw new NotSupportedException($"The keyword '{nameof(__calculateperfomancevalues).Substring(2)}' is not supported by this document exporter.");
+        }
+
+        #endregion release functions
     }
 }

@@ -93,6 +93,9 @@ namespace Syncfusion.XlsIO
         /// <summary>The value of the first cell as the file holds it (the cached result for a formula).</summary>
         public string CalculatedValue => First?.Value;
 
+        /// <summary>The hyperlink of the first cell: none or one.</summary>
+        public IHyperLinks Hyperlinks => new IHyperLinks(First?.HyperlinkAddress == null ? new IHyperLink[0] : new[] { new IHyperLink(First.HyperlinkAddress, First.HyperlinkText) });
+
         public string FormulaStringValue => First?.Formula != null ? First.Value : null;
 
         public double FormulaNumberValue

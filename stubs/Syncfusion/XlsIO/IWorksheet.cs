@@ -97,6 +97,10 @@ namespace Syncfusion.XlsIO
 
         public bool IsText { get; set; }
 
+        public string HyperlinkAddress { get; set; }
+
+        public string HyperlinkText { get; set; }
+
         public string NumberFormat { get; set; } = "General";
 
         public bool IsEmpty => string.IsNullOrEmpty(Value) && string.IsNullOrEmpty(Formula);

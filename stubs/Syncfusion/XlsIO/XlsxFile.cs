@@ -1,6 +1,6 @@
 // Reads and writes the workbook model of the XlsIO stand-in (see ExcelEngine.cs) as an Open XML spreadsheet through
 // DocumentFormat.OpenXml: sheets, cells (shared, inline and typed values, formulas with their cached results,
-// number formats), hidden rows and row heights, defined names, protection flags, and the built-in and custom
+// number formats, hyperlinks), hidden rows and row heights, defined names, protection flags, and the built-in and custom
 // document properties. Date cells are read as dates in the current culture.
 using System;
 using System.Collections.Generic;
@@ -47,6 +47,18 @@ namespace Syncfusion.XlsIO
                             sheet.RowHeights[(int)row.RowIndex.Value] = row.Height.Value;
                         foreach (var cell in row.Elements<Cell>())
                             ReadCell(sheet, cell, sharedStrings, formats);
+                    }
+                    // A hyperlink keeps its address (outside target or place in the workbook) and shown text on its cell.
+                    foreach (var link in worksheet.Descendants<Hyperlink>())
+                    {
+                        var range = sheet.Range[link.Reference?.Value];
+                        if (range == null)
+                            continue;
+                        var cell = sheet.GetCell(range.Row, range.Column, true);
+                        cell.HyperlinkAddress = link.Id?.Value != null
+                            ? worksheet.WorksheetPart.HyperlinkRelationships.FirstOrDefault(r => r.Id == link.Id.Value)?.Uri.OriginalString
+                            : link.Location?.Value;
+                        cell.HyperlinkText = link.Display?.Value ?? cell.Value;
                     }
                 }
                 foreach (var definedName in workbookPart.Workbook.DefinedNames?.Elements<DefinedName>() ?? Enumerable.Empty<DefinedName>())
