@@ -1709,6 +1709,7 @@ namespace Evvitor.Plugin.XlsSerialization
 			}
 
 			items[2] = self;
+			int newVersionCount = newVersionItems.Count;
 			for (int i = 0; i < indicators.Length; i++)
 			{
 				if (items[i] == null)
@@ -1736,15 +1737,19 @@ namespace Evvitor.Plugin.XlsSerialization
 			{
 				StoreWithDependencies(created[0], created[1], source, target, self);
 			}
-			else
+
+			// The items of the row and the versions made for them in this row are stored with the
+			// attributes that are new on them.
+			foreach (IItem item in items.Concat(newVersionItems.Skip(newVersionCount)).Where(x => x != null).Distinct())
 			{
-				foreach (IItem item in items.Where((item, i) => item != null && created[i]))
+				if (item.IsTransient)
 				{
 					Storage.StoreWithDependencies(item);
-					foreach (IAttribute attrib in item.GetAttributes())
-					{
-						Storage.StoreWithDependencies(attrib);
-					}
+				}
+
+				foreach (IAttribute attrib in item.GetAttributes().Where(a => a.IsTransient))
+				{
+					Storage.StoreWithDependencies(attrib);
 				}
 			}
 

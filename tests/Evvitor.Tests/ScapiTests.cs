@@ -95,6 +95,50 @@ namespace Evvitor.Tests
             Assert.Null(PluginManager.GetInstance().Plugins["EvvitorDocumentImporter"].GetInstance());
         }
 
+        // Rich text of an attribute becomes RTF: inline formats as groups, list entries as indented paragraphs with their bullet.
+        [Fact]
+        public void RichTextAttribute_IsWrittenAsRtf()
+        {
+            var rtf = FormatAttribute("<p>Checks <b>the</b> order</p><ul><li>one</li><li>two</li></ul>", 0);
+
+            Assert.Equal(@"Checks {\b the} order\par {\fi-284\li284 \'95\tab one\par}{\fi-284\li284 \'95\tab two\par}", rtf);
+        }
+
+        // A table in rich text becomes table rows only outside the document's own tables; inside one its cells are separated by tabs.
+        [Fact]
+        public void RichTextTable_InsideATable_IsNotNested()
+        {
+            const string table = "<table><tr><td>a</td><td>b</td></tr></table>";
+
+            Assert.Contains(@"\pard\intbl a\cell \pard\intbl b\cell \row", FormatAttribute(table, 0));
+            var nested = FormatAttribute(table, 1);
+            Assert.Contains(@"a\tab b", nested);
+            Assert.DoesNotContain(@"\trowd", nested);
+        }
+
+        // configstringvalue needs a text key; a template that passes anything else fails with the keyword named.
+        [Fact]
+        public void ConfigStringValue_WithoutTextKey_IsRefused()
+        {
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
+            var interpreter = Interpreter.PrepareForUnitTest(null, CultureInfo.InvariantCulture, null, null, out _);
+            var call = interpreter.CreateFunctionCallForUnitTest("configstringvalue", 1);
+            int position = 0;
+            bool suppressOutput = false, suppressParsing = false;
+
+            var error = Assert.Throws<ArgumentException>(() => interpreter.ExecuteFunctionCallForUnitTest(call, 0, ref position, ref suppressOutput, ref suppressParsing));
+            Assert.Contains("(configstringvalue)", error.Message);
+        }
+
+        private static string FormatAttribute(string html, int tableNestingLevel)
+        {
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
+            var interpreter = Interpreter.PrepareForUnitTest(null, CultureInfo.InvariantCulture, null, null, out _);
+            var pre = typeof(Interpreter).GetMethod("__formatAttribute", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(interpreter, new object[] { html, "AT_DESC", tableNestingLevel });
+            return (string)Get(pre, "Preformatted");
+        }
+
         private static object Parse(string rtf, out IList errors)
         {
             var parse = Web.GetType("Evvitor.Plugin.Document.Scapi.Parser", true)

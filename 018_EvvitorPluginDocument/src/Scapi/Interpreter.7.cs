@@ -699,16 +699,19 @@ namespace Evvitor.Plugin.Document.Scapi
             try
             {
                 var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, ConformanceLevel = ConformanceLevel.Auto, IgnoreComments = true, IgnoreProcessingInstructions = true };
-                using (var reader = XmlReader.Create(new StringReader(StorageUtility.ToXhtml(html)), settings))
+                // Named HTML entities (&nbsp; ...) are no XML; they are read as the characters they stand for.
+                var xhtml = Regex.Replace(StorageUtility.ToXhtml(html), @"&(\w+);",
+                    m => HtmlAgilityPack.HtmlEntity.EntityValue.TryGetValue(m.Groups[1].Value, out var code) ? "&#" + code + ";" : m.Value);
+                using (var reader = XmlReader.Create(new StringReader(xhtml), settings))
                 {
                     while (reader.Read())
                     {
                         var current = output.Peek();
                         var name = reader.LocalName.ToLowerInvariant();
                         if (reader.NodeType == XmlNodeType.Text || reader.NodeType == XmlNodeType.CDATA || reader.NodeType == XmlNodeType.SignificantWhitespace
-                            || (reader.NodeType == XmlNodeType.Whitespace && preformatted > 0))
+                            || reader.NodeType == XmlNodeType.Whitespace)
                         {
-                            var text = preformatted > 0 ? reader.Value : Regex.Replace(reader.Value, @"\s+", " ");
+                            var text = preformatted > 0 ? reader.Value : Regex.Replace(reader.Value, @"[ \t\r\n]+", " ");
                             if (linkText != null)
                             {
                                 linkText.Append(text);
