@@ -339,16 +339,17 @@ namespace Evvitor.Plugin.Document.Scapi
                 throw new ArgumentException($"Second parameter (attributeTypeName) is no multi-selection attribute type. ({nameof(__attribute_multiselect).Substring(2)})");
             }
 
-            var keys = entity.GetAttributeValue(attributeTypeName, CultureInfo.InvariantCulture) as IEnumerable ?? Enumerable.Empty<string>();
-            return new ArrayList(keys.OfType<string>()
-                .Select(key => StorageUtility.GetAttributeValueForDisplayFromValue(new[] { key }, attributeType, Culture, entity, true))
+            var selected = entity.GetAttributeValue(attributeTypeName, attributeType.IsInvariantCulture ? CultureInfo.InvariantCulture : Culture) as IEnumerable ?? Enumerable.Empty<string>();
+            // Each value is shown on its own, whether it is stored as a key or as a selectable value.
+            return new ArrayList(selected.Cast<object>()
+                .Select(value => StorageUtility.GetAttributeValueForDisplayFromValue(value is ISelectableValue selectable ? (object)new[] { selectable } : new[] { Convert.ToString(value, CultureInfo.InvariantCulture) }, attributeType, Culture, entity, true))
                 .Where(text => !string.IsNullOrEmpty(text))
                 .ToList());
         }
 
         /// <summary>
         /// attributesofkey(entity, attributeType): the values of the entity's attribute of this key in
-        /// each data culture of its storage that holds one, in the order of the data cultures.
+        /// each culture that holds one: the invariant culture, then the data cultures of its storage.
         /// </summary>
         /// <param name="parameterValues">The parameter values.</param>
         /// <returns>The list of the attribute values.</returns>
@@ -356,7 +357,7 @@ namespace Evvitor.Plugin.Document.Scapi
         private object __attributesofkey(object[] parameterValues)
         {
             var entity = GetEntityAttributeParameters(parameterValues, nameof(__attributesofkey), out var attributeTypeName);
-            var cultures = entity.Storage.GetDataCultures().ToList();
+            var cultures = new[] { CultureInfo.InvariantCulture }.Concat(entity.Storage.GetDataCultures()).ToList();
             return new ArrayList(entity.GetAttributes(new[] { attributeTypeName }, cultures)
                 .Where(attribute => attribute.Value != null)
                 .OrderBy(attribute => cultures.IndexOf(attribute.Culture))
