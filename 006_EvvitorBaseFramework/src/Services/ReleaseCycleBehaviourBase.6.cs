@@ -601,20 +601,22 @@ namespace Evvitor.Base.Framework.Services
 
             visitedEntities.Add(entity.PrimaryKey);
 
-            // This records every incomplete item in the shared collection with the states set
-            // marker, so callers can list what blocks the release.
+            var method = entity.Storage.GetFromApplicationLayerStorage<IMethod>(als => als.Context.Method);
+
+            // This records every incomplete item in the shared collection with its naming
+            // attribute, so callers can list what blocks the release.
             bool ValidateAddingShape(IItem shapeItem)
             {
                 if (IsIncomplete(shapeItem))
                 {
-                    missingAssociatedReleasableElements.Add(new Tuple<IEntityType, IEntity, string>(shapeItem.ToEntityType(), shapeItem, StatesSet));
+                    var type = method.FindEntityType(shapeItem);
+                    missingAssociatedReleasableElements.Add(new Tuple<IEntityType, IEntity, string>(type, shapeItem, type?.GetNamingAttributeType()?.Name));
                     return false; // immediately return for all incomplete elements
                 }
 
                 return true;
             }
 
-            var method = entity.Storage.GetFromApplicationLayerStorage<IMethod>(als => als.Context.Method);
             if (entity is IDiagram diagram)
             {
                 // The diagram and its association diagram are checked together. Duplicates by
@@ -725,6 +727,12 @@ namespace Evvitor.Base.Framework.Services
         }
 
         #region private methods
+
+        /// <summary>
+        /// A freezable item is incomplete as long as no released version of it exists, so it
+        /// cannot be frozen to one.
+        /// </summary>
+        private bool IsIncomplete(IItem item) => IsFreezableType(item) && GetLatestReleasedVersionEntity(item, Role.Editor, GetCurrentUser()) == null;
 
         /// <summary>
         /// Gets the version entity or a corrected entity if the input version entity is no version entity.

@@ -224,14 +224,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                                         return null;
                                     }
 
-                                    // Items and diagrams expose GetLinkedItems separately, so the
+                                    // Items expose GetLinkedDiagrams and diagrams GetLinkedItems, so the
                                     // call is picked by runtime type; any other primary entity has
                                     // no link parent.
                                     Func<IEnumerable<IEntity>> linkedItemFunc = null;
 
                                     if (proxy.PrimaryEntity is IItem item)
                                     {
-                                        linkedItemFunc = () => item.GetLinkedItems();
+                                        linkedItemFunc = () => item.GetLinkedDiagrams();
                                     }
                                     else if (proxy.PrimaryEntity is IDiagram diagram)
                                     {

@@ -38,6 +38,19 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             return !rcb.IsInStateExpired(d) && (!rcb.IsVariant(d) || rcb.IsOfMasterVariant(d));
         }
 
+        /// <summary>
+        /// The roles are the items named by the token's "OriginKey:" filters, which the role entry
+        /// adds for the role it shows; keys that no longer load an item are left out.
+        /// </summary>
+        private static IEnumerable<IItem> GetSelectedRoles(ContextToken token)
+        {
+            return
+                token.Filters
+                    .Where(f => f.StartsWith("OriginKey:"))
+                    .Select(f => token.Context.Storage.LoadByOriginKey<IItem>(f.Substring("OriginKey:".Length)))
+                    .ExcludeNullValues();
+        }
+
         #endregion Private Methods
 
         #region Public Methods

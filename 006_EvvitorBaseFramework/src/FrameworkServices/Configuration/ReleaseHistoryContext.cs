@@ -95,10 +95,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             // token while role, user and cancellation stay the same.
             return new FacetViewSelection(
                 new ContextToken(proxy.Context, token.Role, token.User, facet, view, token.CancellationToken),
-                originKeyOfRepresentedElement: originKeyOfRepresentedElement,
-                relatedId: null,
-                keepAreaWidth: null,
-                representedElementWithoutAutoDetectOriginKey: representedElementWithoutAutoDetectOriginKey);
+                originKeyOfRepresentedElement);
         }
 
         ///<inheritdoc/>

@@ -552,10 +552,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                 {
                     var user2 = user ?? Storage.CurrentUserEntity;
                     var userName = user2?.Name ?? Storage.CurrentUserName;
-                    _storage.CreateAttributes(Entity, updateChangeds: false, updateIndex: false, userName: userName, user: user2);
+                    _storage.CreateAttributes(Entity, currentUserName: userName, currentUser: user2);
 
                     foreach (var ce in changedEntitiesForCall)
-                        _storage.CreateAttributes(ce, updateChangeds: false, updateIndex: false, userName: userName, user: user2);
+                        _storage.CreateAttributes(ce, currentUserName: userName, currentUser: user2);
                 }
 
                 changedEntities?.UnionWith(changedEntitiesForCall);

@@ -461,7 +461,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
             if (diagram is not null)
             {
-                this.Storage.CreateAttributes(diagram, asAutoUpdate: true);
+                this.Storage.CreateAttributes(diagram, continueOnError: true);
             }
         }
     }
