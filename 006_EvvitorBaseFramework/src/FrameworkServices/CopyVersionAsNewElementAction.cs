@@ -294,6 +294,46 @@ namespace Evvitor.Base.Framework.FrameworkServices
             return true;
         }
 
+        /// <summary>
+        /// The item counterpart of <see cref="ReplaceVersionDiagrams"/>: the copied version item
+        /// leaves its own containers for those of the inserted element, whose version item is then
+        /// deleted with its connections.
+        /// </summary>
+        private bool ReplaceVersionItems(IContext context, ReleaseCycleElementType process, ProxyBase baseItemProxy, ProxyBase newVersionItemProxy)
+        {
+            var service = context.Behaviours.ReleaseBehaviour;
+            var baseItem = (IItem)baseItemProxy.PrimaryEntity;
+            var newVersionItem = (IItem)newVersionItemProxy.PrimaryEntity;
+            var baseElementContainer = service.GetElementContainer(baseItem);
+            var baseVersionContainer = service.GetVersionContainer(baseItem);
+
+            this.UpdateDetailProperties(context, baseItem, newVersionItem);
+
+            // replace the container connections
+            var oldContainerConnections = newVersionItem.GetSourceItems().Union(newVersionItem.GetTargetItems())
+                .Where(c => c.Kind == ItemKind.CXN && c.Type == service.ContainerRelationType)
+                .Where(c => c.GetSourceItems().Union(c.GetTargetItems()).Any(i => i.Type == process.ElementContainerType || i.Type == process.VersionContainerType))
+                .ToList();
+            context.Storage.Delete(oldContainerConnections);
+            foreach (var container in new[] { baseVersionContainer, baseElementContainer }.ExcludeNullValues())
+            {
+                container.Connect(newVersionItem, out _, out _, out _, out _, x => x.Key == service.ContainerRelationType, Direction.Both, false);
+            }
+
+            newVersionItem.SetAttributeValue("application/x-attribute.release-cycle.version-container-originkey", baseVersionContainer?.OriginKey);
+            newVersionItem.SetAttributeValue("application/x-attribute.release-cycle.element-container-originkey", baseElementContainer.OriginKey);
+
+            // remove old version
+            baseItem.DeleteWithConnections();
+
+            EnsureInitialState(newVersionItemProxy);
+            service.UpdateLatestVersionAttributes(newVersionItem);
+
+            // As for diagrams, the moved item must now be the element's last version.
+            var last = service.GetLastVersionEntity(baseElementContainer, Role.Editor, service.GetCurrentUser());
+            return last?.OriginKey == newVersionItem.OriginKey;
+        }
+
         private void UpdateDetailProperties(IContext context, IEntity defaultAttributesVersion, IEntity newVersion)
         {
 

@@ -94,7 +94,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                     return new { Group = x, Property = y, DisplayName = FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(y, _context.Storage) };
                 }))
                 .OrderBy(x => x.DisplayName)
-                .AsLocalizedSelectable(x => x.DisplayName, x => x.Property.GroupItem.Key, (x, _) => x.DisplayName + $" ({x.Group.Group.Key})");
+                .AsLocalizedSelectable(x => x.Property.GroupItem.Key, (x, _) => x.DisplayName + $" ({x.Group.Group.Key})");
         }
     }
 }

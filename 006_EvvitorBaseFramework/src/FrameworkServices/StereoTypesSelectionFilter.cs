@@ -164,7 +164,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             return GetReleaseCycleElementTypes(elementTypes, releaseBehaviour)
                 .SelectMany(rcet => rcet.OrderedTransitions
                     .Select(t => releaseBehaviour.Transitions[t.Key])
-                    .Where(t => t.ExecutionMode != ServiceExecutionModes.DISABLED)
+                    .Where(t => t.ExecutionMode != Configuration.ReleaseCycleTransitionExecutionMode.Disabled)
                     .SelectMany(t => StorageUtility.Yield(t.SourceState, t.TargetState))).Distinct()
                 .Select(s => (ISelectableValue)_context.Method.ValueTypes[s]);
         }

@@ -22,6 +22,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
         /// <summary>
         /// This transition will be executed from another contained transition
         /// </summary>
-        External
+        External,
+        /// <summary>
+        /// This transition is switched off: it is never offered and its states are not listed
+        /// </summary>
+        Disabled
     }
 }

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
@@ -56,6 +58,34 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
         public bool CanWrite(IContext context, IEntity entity, CultureInfo culture, string type) => false;
 
+        /// <summary>
+        /// Direct gives the maturity of the entity itself. Children gives the rounded average over
+        /// the entity's children in its facet; children marked as not relevant are left out, and
+        /// without any child the result is 0.
+        /// </summary>
+        public object GetValue(IContext context, IEntity entity, CultureInfo culture, string type)
+        {
+            if (_outputType == OutputType.Direct)
+            {
+                return GetMaturity(entity);
+            }
+
+            var proxy = ProxyBase.Get(context, entity);
+            if (proxy == null)
+            {
+                return 0;
+            }
+
+            var token = ContextToken.CreateContextToken(context.Rules.Facets[proxy.FacetType.Name], context);
+            var maturities = token.FacetView.DataSource.GetProxies(token, proxy)
+                .Select(p => p.PrimaryEntity)
+                .Where(e => !_valueAttributes.Any(a => ATTRIBUTE_VALUE_IRRELEVANT.Equals(e.GetAttributeValue<string>(a, CultureInfo.InvariantCulture))))
+                .Select(GetMaturity)
+                .ToList();
+
+            return maturities.IsEmpty() ? 0 : (int)Math.Round(maturities.Average());
+        }
+
         public bool IsEmpty(IContext context, IEntity entity, CultureInfo culture, string type) => false;
 
         /// <summary>
@@ -95,6 +125,22 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
             }
 
             return intValue;
+        }
+
+        /// <summary>
+        /// The value attributes are evaluated one after another against the mapping. When none of
+        /// them holds a value, the integer in the value attribute named by "ValueAttributeName" is
+        /// taken as it is.
+        /// </summary>
+        private int GetMaturity(IEntity entity)
+        {
+            var values = _valueAttributes.Select(a => entity.GetAttributeValue<string>(a, CultureInfo.InvariantCulture)).ToList();
+            if (values.All(string.IsNullOrWhiteSpace) && !string.IsNullOrWhiteSpace(_valueAttributeName))
+            {
+                return entity.GetAttributeValue<int>(_valueAttributeName, CultureInfo.InvariantCulture);
+            }
+
+            return values.Aggregate(0, (intValue, attributeValue) => EvaluateValueMatch(attributeValue, intValue));
         }
 
         private enum OutputType

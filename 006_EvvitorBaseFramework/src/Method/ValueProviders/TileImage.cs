@@ -11,6 +11,17 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 {
     public partial class TileImage : IAttributeValueProvider
     {
+        /// <summary>
+        /// The file link of the tile image, on the entity as on the facet's config item; the image
+        /// URL provider reads the same attribute.
+        /// </summary>
+        private const string CONFIG_ATTR_TYPE = "ATX_TILE_IMAGE_CONFIG";
+
+        /// <summary>
+        /// The method's built-in default thumbnail, for elements that supply no image at all.
+        /// </summary>
+        private static readonly string DEFAULT_BASE64 = Convert.ToBase64String(MethodHelper.GetThumbnail((IThumbnail)null));
+
         private readonly string _imageAsBase64;
 
         /// <summary>
