@@ -113,6 +113,18 @@ namespace Evvitor.Base.Framework.Services {
     public IEntity FindVersionEntity(IEntity entity) => FindVersionEntity(entity, new HashSet<IPrimaryKey>());
 
     /// <summary>
+    /// The users who work on the element: the process owners of its versions that are in one of
+    /// the given states, or in process when no state is given. Each user is returned once.
+    /// </summary>
+    public IEnumerable<IUser> FindInProcessDownloaders(IEntity entity, IEnumerable<string> states) {
+      var inStates = states != null && states.IsNotEmpty() ? states : StateInProcess.YieldThis();
+      return GetVersionEntities(entity, Role.Editor, GetCurrentUser())
+        .Where(v => IsInStates(v, inStates))
+        .SelectMany(v => v.ResolveUsers(AttributeProcessOwner.YieldThis()))
+        .DistinctBy(u => u.OriginKey);
+    }
+
+    /// <summary>
     /// Swaps linked objects either for their latest released version (Freeze) or for their element
     /// container (Thaw). Any object with no replacement is left as it is.
     /// </summary>

@@ -99,12 +99,12 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
           foreach (IUser notificationUser in relatedActions
             .Where(s =>
               // Filter by given target state e.g. InProcess
-              _relatedEntityTargetStates.IsEmpty() || _relatedEntityTargetStates.Contains(s.Item.State.Name))
+              _relatedEntityTargetStates.IsEmpty() || _relatedEntityTargetStates.Contains(releaseBehaviour.GetCurrentState(s.Item)))
             .Where(s => s.Item.Type.StartsWith("OTX_SYSTASK", System.StringComparison.OrdinalIgnoreCase))
             .Where(s => releaseBehaviour.IsInState(s.Item, taskBehaviour.StateDone))
             .Where(s => !StorageUtility.GetAttributeValue<bool>(s, "application/x-attribute.release-cycle.task-notified"))
-            .GroupBy(s => s, new DiagramItem.AssignedEqualityComparer(taskBehaviour.AttributeAssignedTo))
-            .SelectMany(g => g.First().FollowAssignedLinksToEntities(taskBehaviour.AttributeAssignedTo))
+            .GroupBy(s => RelatedEntitiesContext.GetOriginKey(s.Item, taskBehaviour.AttributeAssignedTo))
+            .SelectMany(g => g.First().Item.ResolveUsers(taskBehaviour.AttributeAssignedTo.YieldThis()))
             .Where(u => notifiedUsers.Add(u)))
           {
             // The acting user never gets a task for their own transition. They are still counted
@@ -132,7 +132,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
       // The notification also should be send directly to the main entity downloader and the related entity (SysActions !) downloaders can also be retrieved with FindRelations(entity)
       var downloaders = string.IsNullOrEmpty(taskBehaviour.AttributeAssignedTo)
         ? releaseBehaviour.FindInProcessDownloaders(entity, _relatedEntityTargetStates)
-        : taskBehaviour.AttributeAssignedTo.SelectMany(entity.FollowAssignedLinksToEntities).GroupBy(u => u.OriginKey).Select(g => g.First()); ;
+        : entity.ResolveUsers(taskBehaviour.AttributeAssignedTo.YieldThis()).GroupBy(u => u.OriginKey).Select(g => g.First()); ;
       // Downloaders already notified in the first phase are filtered out by the shared set.
       foreach (IUser notificationUser in downloaders.Where(u => notifiedUsers.Add(u)))
       {
@@ -142,11 +142,22 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
         }
 
         var attributesToSet = GetStorageAttributesToSet();
-        // Only these tasks carry the transition key. Tasks from the first phase pass null.
-        _ = taskBehaviour.CreateTask(entity, _taskType, notificationUser, transition?.Key, attributesToSet);
+        // Like the tasks of the first phase, these tasks have no origin task.
+        _ = taskBehaviour.CreateTask(entity, _taskType, notificationUser, null, attributesToSet);
       }
 
       return true;
+    }
+
+    /// <summary>
+    /// The shapes of the entity's release cycle diagram whose items are assigned to someone, such
+    /// as the tasks of its approval.
+    /// </summary>
+    private static IEnumerable<IShape> GetRelatedEntity(IEntity entity, string attributeAssignedTo)
+    {
+      return entity.GetReleaseCycleDiagram()?.GetShapes()
+        .Where(s => s.Item != null && !string.IsNullOrWhiteSpace(RelatedEntitiesContext.GetOriginKey(s.Item, attributeAssignedTo)))
+        ?? Enumerable.Empty<IShape>();
     }
 
     private Dictionary<string, object> GetStorageAttributesToSet()
