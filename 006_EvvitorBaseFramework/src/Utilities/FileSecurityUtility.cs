@@ -6,6 +6,7 @@ namespace Evvitor.Base.Framework.Utilities
     using System.IO;
     using System.Text;
 
+    using AntiVirus;
 
     #endregion
 

@@ -91,16 +91,16 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				return new OperationDataResult<AutomationRunResult>(null, OperationResultType.Error, Resources.OpResult_InvalidOperation);
 			}
 
-			if (!context.FileProtocols.Settings.TryGetValue(link.FileProtocolKey, out var fileProtocolSetting))
+			if (!context.FileProtocols.Settings.TryGetValue(link.Value.FileProtocolKey, out var fileProtocolSetting))
 			{
 				return new OperationDataResult<AutomationRunResult>(null, OperationResultType.Error, Resources.OpResult_InvalidOperation);
 			}
 
 			var fileProtocol = fileProtocolSetting.GetInstance();
-			var fileProtocolFile = fileProtocol.GetFile(link.Locator);
+			var fileProtocolFile = fileProtocol.GetFile(link.Value.Locator);
 			if (fileProtocolFile == null)
 			{
-				return new OperationDataResult<AutomationRunResult>(null, OperationResultType.Error).AppendFormat(Resources.The_file_with_key_0_could_not_be_found_in_the_file_service, link.Locator);
+				return new OperationDataResult<AutomationRunResult>(null, OperationResultType.Error).AppendFormat(Resources.The_file_with_key_0_could_not_be_found_in_the_file_service, link.Value.Locator);
 			}
 
 			// This stream is only read far enough to find the root element name; the chosen
@@ -185,7 +185,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
 			// The info task is created already flagged as in progress; without CreateInfoTask
 			// taskProxy stays null and every later use of it is null-guarded.
-			var taskProxy = options.CreateInfoTask ? context.Behaviours.TaskBehaviour.CreateTask(currentUserEntity, "AutomationInfoTask", currentUserEntity, attributesAndValues: finalAttributesAndValues) : null;
+			var taskProxy = options.CreateInfoTask ? context.Behaviours.TaskBehaviour.CreateTask(currentUserEntity, "AutomationInfoTask", currentUserEntity, storageAttributesToSet: finalAttributesAndValues) : null;
 
 			var reportLog = new ReportLog();
 
@@ -231,7 +231,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				// "started"; the background thread later overwrites its type, message and data on
 				// that same object, so callers must not treat the returned state as final.
 				AsyncOperation asynOp = new(
-					dependencies: null,
+					asyncCallback: null,
 					context,
 					new ThreadStart(infoLogic),
 					name: "EVVITOR: AUTOMATION TASK: " + callerMemberName);

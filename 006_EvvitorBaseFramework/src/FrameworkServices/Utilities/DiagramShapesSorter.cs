@@ -322,7 +322,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             }
             catch (Exception exception)
             {
-                _ = exception.LogException();
+                exception.LogException();
             }
 
             // Shapes still at zero, such as ones missed after a logged failure or ones unreachable

@@ -42,9 +42,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             }
             catch (Exception e)
             {
-                // Any parse or edit failure returns the input unchanged; the exception is passed
-                // on without logging.
-                e.LogException(logging: false);
+                // Any parse or edit failure returns the input unchanged; the exception is logged
+                // at verbose level only.
+                e.LogException(eventType: System.Diagnostics.TraceEventType.Verbose);
                 return svg;
             }
         }

@@ -176,6 +176,15 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             return true;
         }
 
+        /// <summary>
+        /// Resolves ClassString to an entity interface by its short name (IDiagram, IItem, ...),
+        /// else to a type by its assembly-qualified name; unresolved leaves the cache null.
+        /// </summary>
+        private void EvaluateClassString()
+        {
+            _class = MethodHelper.GetEntityTypeFromName(this.ClassString) ?? System.Type.GetType(this.ClassString, false);
+        }
+
         private bool IsClassMatch(IEntity entity)
         {
             return true;
@@ -220,7 +229,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                 // decides the result, so an earlier exclude wins over a later include.
                 foreach (var symbolFilter in this.SymbolFilters)
                 {
-                    if (symbolFilter.FilterMode == FilterModeEnum.Include)
+                    if (symbolFilter.FilterMode == SymbolFilter.FilterModeEnum.Include)
                         atLeastOneInclude = true;
 
                     foreach (var shape in shapesToCheck)
@@ -233,7 +242,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                          */
                         if (result)
                         {
-                            if (symbolFilter.FilterMode == FilterModeEnum.Include)
+                            if (symbolFilter.FilterMode == SymbolFilter.FilterModeEnum.Include)
                             {
                                 resultValue = true;
                                 break;

@@ -572,7 +572,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			}
 
 			// Is Feature enabled?
-			if (selection.Token.Context.ActivatedFeatures.Contains(nameof(ActivatedFeatures.ExternalLayoutingFeature)) == false) {
+			if (selection.Token.Context.ActivatedFeatures.Contains(Features.GRAPHIC_SERVICE_EXTERNAL_LAYOUTING_FEATURE) == false) {
 				return null;
 			}
 
@@ -633,7 +633,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		private static GraphicServiceElement Create(ContextToken token, ProxyBase shapeProxy, ElementSettings elementSettings)
 		{
 			// Id differs, so compute it.
-			var id = ModelUtility.GetId(shapeProxy, token.Context.Behaviours.ReleaseBehaviour);
+			var id = ModelUtility.GetId(shapeProxy, token.Context.Behaviours.ReleaseBehaviour, false);
 
 			// Create an empty model element, which must be filled.
 			var element = new GraphicServiceElement(token, shapeProxy, elementSettings, id);
@@ -643,7 +643,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			var culture = elementSettings.Lcids.IsEmpty() ? shapeProxy.Context.DefaultDataCulture : CultureInfo.GetCultureInfo(elementSettings.Lcids.First());
 			// The "@@" prefix marks types that have no API name. The check below depends on this
 			// same prefix.
-			if (!element.Properties.ReadFromProxy(shapeProxy, token.Role, token.User, culture, settingsFolderPrefix: "@@"))
+			if (!element.Properties.ReadFromProxy(shapeProxy, token.Role, token.User, culture, createTypeNameFallbackWithPrefix: "@@"))
 				return null;
 
 			// Connections are left out of the warning. Any other element whose type still carries

@@ -567,7 +567,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             var entityAttributeTypeRefs = entities.SelectMany(e =>
                 token.Context.Method.FindEntityType(e.Type).AttributeTypeRefs);
 
-            return attributeProperties
+            return LinqUtility.ToHashSet(attributeProperties
                 .Where(fvp =>
                     {
                         var groupItem = fvp.GroupItem;
@@ -586,8 +586,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                         }
 
                         return true;
-                    })
-                .ToHashSet();
+                    }));
         }
 
         private static void GetLinksValueChanges(ProxyBase oldProxy, ContextToken oldToken, LinksValue oldValue, ProxyBase newProxy, ContextToken newToken, LinksValue newValue, out IEnumerable<Link> unchanged, out IEnumerable<Link> added, out IEnumerable<Link> removed)

@@ -496,7 +496,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
       return shape.GetConnectedShapes(Direction.Both, null, null).Where(s => connectedShapeFilter == null || connectedShapeFilter(s));
     }
 
-    public static IEnumerable<IShape> GetConnectedShapes(this IShape shape, String shapeType, String edgeType)
+    public static IEnumerable<IShape> GetConnectedShapes(this IShape shape, String shapeType, String edgeType = null)
     {
       return shape.GetConnectedShapes(Direction.Both, shapeType.YieldThis(), edgeType.YieldThis());
     }

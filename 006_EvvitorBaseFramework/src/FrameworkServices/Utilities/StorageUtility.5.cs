@@ -645,7 +645,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             var diagramLayout = new BpmnParser().ReconstructLayout(diagram, scanPattern);
             // The layout must hold a vertex for every item plus one more; any other count means
             // items were not placed, and nothing is healed or returned.
-            if (diagram.Items.Count() + 1 != diagramLayout.VertexCount)
+            if (diagram.GetShapes().Count() + 1 != diagramLayout.VertexCount)
             {
                 // The diagram layout does not contain all items and can therefore not be analysed or healed
                 yield break;
@@ -717,7 +717,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                 {
                     // Each pool candidate is reported as a location change before its containers
                     // are bound.
-                    yield return new LocationChange { Diagram = diagram, Shape = poolCandidate.Shape, ItemType = poolCandidate.Shape.ItemType };
+                    yield return new LocationChange { Diagram = diagram, Shape = poolCandidate.Shape, ItemType = poolCandidate.Shape.Item.Type };
 
                     // (2) ... horizontal parent binding, note the order is not unimportant. Moreover, the order is undetermined and cannot be derived from diagramLayout.VerticesOfType
                     foreach (var containerCandidate in containerCandidatesByPath)
@@ -799,7 +799,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             // Searches items and diagrams carrying any of these attribute types and yields their
             // attributes lazily.
             var attributes = storage
-                .FindEntities<IItem, IDiagram>(attributeTypes: attributeTypes)
+                .FindEntities<IItem, IDiagram>(attributeTypeStringFilter: attributeTypes)
                 .SelectMany(entity => entity.GetAttributes(attributeTypes));
 
             foreach (var attribute in attributes)

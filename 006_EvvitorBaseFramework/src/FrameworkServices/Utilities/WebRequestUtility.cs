@@ -2,12 +2,14 @@ using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using CloudEventsSpecVersion = CloudNative.CloudEvents.CloudEventsSpecVersion;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 {
@@ -43,6 +45,42 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			var password = configuration.GetAttributeValue<string>(passwordAttributeType, CultureInfo.InvariantCulture);
 
 			return proxy.Context.CreateEventHttpRequest<object>(url, eventType, out _, serializedData, method, headers, userName, password, false);
+		}
+
+		/// <summary>
+		/// Wraps the JSON data into a CloudEvent of the context and returns it as a JSON object. With
+		/// <see cref="CloudEventsSpecVersion.V1_0"/> the event has the attributes of CloudEvents 1.0;
+		/// with null (CloudNative.CloudEvents 2 knows no older version) it is the project's
+		/// <see cref="CloudEvent"/> of CloudEvents 0.1. The content type of the data is given back.
+		/// </summary>
+		public static JObject SerializeCloudEvent(IContext context, string eventType, string jsonData, CloudEventsSpecVersion specVersion, out string dataContentType)
+		{
+			dataContentType = JSON_CONTENT_TYPE;
+			if (specVersion == null)
+			{
+				var legacyEvent = new CloudEvent(context, eventType, jsonData);
+				dataContentType = legacyEvent.ContentType;
+				return JObject.FromObject(legacyEvent);
+			}
+
+			var cloudEvent = new CloudNative.CloudEvents.CloudEvent(specVersion)
+			{
+				Id = Guid.NewGuid().ToShortGuidString(),
+				Type = eventType,
+				Source = new Uri(context.EvvitorWebApiBaseUrl, UriKind.RelativeOrAbsolute),
+				Time = DateTimeOffset.UtcNow,
+				DataContentType = JSON_CONTENT_TYPE,
+			};
+			var result = new JObject { [CloudEventsSpecVersion.SpecVersionAttribute.Name] = specVersion.VersionId };
+			foreach (var attribute in cloudEvent.GetPopulatedAttributes())
+			{
+				result[attribute.Key.Name] = attribute.Key.Format(attribute.Value);
+			}
+			if (jsonData != null)
+			{
+				result["data"] = new JRaw(jsonData);
+			}
+			return result;
 		}
 
 		/// <summary>

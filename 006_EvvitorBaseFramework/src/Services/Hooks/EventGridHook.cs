@@ -268,7 +268,7 @@ namespace Evvitor.Base.Framework.Services.Hooks
             }
             else
             {
-                var payload = WebRequestUtility.SerializeCloudEvent(context, fwbHookEventType, json, CloudEventsSpecVersion.V0_1, out var dataContentType);
+                var payload = WebRequestUtility.SerializeCloudEvent(context, fwbHookEventType, json, null, out var dataContentType);
                 eventGridEvent = new EventGridEvent(GetEventGridSubject(proxy), fwbHookEventType, dataContentType, payload, subject);
             }
 
