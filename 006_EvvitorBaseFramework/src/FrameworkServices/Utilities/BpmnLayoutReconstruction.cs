@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 
-namespace Evvitor.Base.Framework.FrameworkServices.Utilities
+namespace Evvitor.Base.Framework.FrameworkServices.Utilities.BpmnLayout
 {
     /// <summary>The BPMN 2.0 type names of the scan patterns and layout vertices.</summary>
     public static class Definitions

@@ -25,6 +25,7 @@ using System.Dynamic;
 using System.Threading.Tasks;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.Framework.FrameworkServices.Utilities.BpmnLayout;
 using System.Globalization;
 using System.Resources;
 
