@@ -52,7 +52,7 @@ namespace Evvitor.Web.Controllers
         {
           // Each part must be XML that deserializes to Tasks; malformed XML throws here rather
           // than reaching the null check.
-          tasks = (Tasks)new System.Xml.Serialization.XmlSerializer(typeof(Tasks)).Deserialize(XmlReaderFactory.Create(stream));
+          tasks = (Tasks)new System.Xml.Serialization.XmlSerializer(typeof(Tasks)).Deserialize(System.Xml.XmlReader.Create(stream));
         }
 
         if (tasks == null)

@@ -24,7 +24,6 @@ using Evvitor.Base.Framework.Serialization.Distribution;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.Serialization.Bpml.Bpmn.Models.Definitions.ExtensionElements;
 using Evvitor.Web;
 using Evvitor.Web.Binders.Api;
 using Evvitor.Base.Framework.Exceptions;
@@ -55,24 +54,30 @@ namespace Evvitor.Web.Controllers
                 var contentDispositionToken = this.Request.Content == null ? null : this.Request.Content.Headers.ContentDisposition;
                 if (contentDispositionToken == null || contentDispositionToken.Name != "evvitor-distribution-token")
                 {
-                    return new HttpResponseMessage(HttpStatusCode.BadRequest) { ReasonPhrase = LocalizationTable.GetItemByKey("@API807").Text };
+                    return new HttpResponseMessage(HttpStatusCode.BadRequest) { ReasonPhrase = "Missing distribution token." };
                 }
 
                 var streamProvider = await this.Request.Content.ReadAsMultipartAsync<MultipartMemoryStreamProvider>(new MultipartMemoryStreamProvider());
                 var distroStream = await streamProvider.Contents.Where(c => c.Headers.ContentDisposition.Name == "evvitor-distribution-token").Single().ReadAsStreamAsync();
 
-                AddProtocolMapping("Cache", folder);
-
-                var fullWorkingFolderName = "Cache://" + folder;
+                // The working folder already carries its protocol ("Cache://<id>"); the token part
+                // is a zip archive whose first entry is the distribution configuration.
+                var fullWorkingFolderName = folder;
                 var workingFolderId = folderId;
-                context.Behaviours.FileSystemBehaviour.SaveTextFile(context.Storage.FileProtocols[fullWorkingFolderName], "distributionConfiguration.bpml", CompressionUtility.Unzip(distroStream).ReadToEnd(), StorageUtility.StorageDefaultEncoding);
+                using (var archive = new System.IO.Compression.ZipArchive(distroStream, System.IO.Compression.ZipArchiveMode.Read))
+                using (var entry = new MemoryStream())
+                {
+                    archive.Entries.First().Open().CopyTo(entry);
+                    context.Behaviours.FileSystemBehaviour.AddFileToFolder(fullWorkingFolderName, entry.ToArray(), "distributionConfiguration.bpml");
+                }
 
                 try
                 {
-                    Tasks tasks = Tasks.Load(context.Storage);
+                    // The import tasks come in the other part, as in the primary distribution.
+                    Tasks tasks = ControllerHelpers.GetTasks(await streamProvider.Contents.First(c => c.Headers.ContentDisposition.Name != "evvitor-distribution-token").ReadAsStreamAsync());
                     string userName = context.Storage.CurrentUserName;
                     IUser userEntity = context.Storage.CurrentUserEntity;
-                    Role role = context.Storage.ContextRoleService.GetRole();
+                    Role role = context.CurrentRole;
 
                     TaskExtensions.QueueBackgroundWorkItem(
                         _ => Run(context, tasks, fullWorkingFolderName, workingFolderId, userName, userEntity, role),
@@ -80,16 +85,16 @@ namespace Evvitor.Web.Controllers
                 }
                 catch (Exception e)
                 {
-                    context.Behaviours.FileSystemBehaviour.Delete(context.Storage.FileProtocols[fullWorkingFolderName]);
-                    throw new BpmnSerializationException(@$"Failed to run import tasks for '{context.Tenant.Settings.Name}' with message {e.Message}", e);
+                    context.Behaviours.FileSystemBehaviour.DeleteFolder(fullWorkingFolderName);
+                    throw new BpmnSerializationException(@$"Failed to run import tasks for '{context.Name}' with message {e.Message}", e);
                 }
 
-                return new HttpResponseMessage(HttpStatusCode.Accepted) { Headers = { { "Location", $"{context.Tenant.UrlToApi?.AbsoluteUri.TrimEnd('/') ?? ""}/v1/distribution/secondary/status/{workingFolderId}" } }, ReasonPhrase = LocalizationTable.GetRequiredItemByKey("@SERVICE0464").Text };
+                return new HttpResponseMessage(HttpStatusCode.Accepted) { Headers = { { "Location", $"{context.EvvitorWebApiBaseUrl?.TrimEnd('/') ?? ""}/v1/distribution/secondary/{workingFolderId}/status" } }, ReasonPhrase = "Distribution in progress." };
             }
             catch (Exception exception)
             {
-                Logging.LogException(EventLogType.Error, exception);
-                return new HttpResponseMessage(HttpStatusCode.InternalServerError) { ReasonPhrase = LocalizationTable.GetRequiredItemByKey("@SERVICE0465", exception.Message).Text };
+                exception.LogException();
+                return new HttpResponseMessage(HttpStatusCode.InternalServerError) { ReasonPhrase = $"Distribution failed: {exception.Message}" };
             }
         }
 
@@ -100,11 +105,11 @@ namespace Evvitor.Web.Controllers
                 ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(currentUserName, currentUserEntity));
                 ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => currentRole));
 
-                var eventLog = new TaskEventLog();
+                var eventLog = new TaskEventLog(null);
                 var reportLog = new Evvitor.Base.Framework.FrameworkServices.Logging.ReportLog();
                 _finishedPulledDistributionExports[workingFolderId] = new DistributionStatus {EventLog = eventLog};
 
-                if (tasks.Run(context, ref lastExportDownloadFolder, (eventLog, reportLog), new AutomationRunOptions(createTemporaryRoleContext: true)))
+                if (tasks.Run(context, ref lastExportDownloadFolder, (eventLog, reportLog), new AutomationRunOptions()))
                 {
                     var links = new LinksValue();
                     if (!string.IsNullOrEmpty(lastExportDownloadFolder))

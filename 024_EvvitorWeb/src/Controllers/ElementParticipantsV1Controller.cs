@@ -42,7 +42,7 @@ namespace Evvitor.Web.Controllers
       }
 
       var elementProxy = ProxyBase.Get(token.Context, element);
-      var elementInformation = elementProxy.GetElementParticipantsInformation();
+      var elementInformation = ElementParticipantsExtensions.GetElementParticipantsInformation(elementProxy);
 
       if (elementInformation.Responsible is null)
       {

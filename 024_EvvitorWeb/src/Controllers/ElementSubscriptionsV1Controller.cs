@@ -42,7 +42,7 @@ namespace Evvitor.Web.Controllers
                 return this.NotFound();
             }
 
-            Base.Framework.FrameworkServices.Utilities.ElementSubscriptionsExtensions.ElementSubscriptionsInformation subscriptionInformation = element.GetElementSubscriptionsInformation(token.Context);
+            Base.Framework.FrameworkServices.Utilities.ElementSubscriptionsExtensions.ElementSubscriptionsInformation subscriptionInformation = Base.Framework.FrameworkServices.Utilities.ElementSubscriptionsExtensions.GetElementSubscriptionsInformation(element, token.Context);
             token = ContextToken.CreateUserDetailViewContextToken(token.Context, token.Role, token.User,
                 subscriptionInformation.Users.Select(p => p.PrimaryEntityType.Name));
             SubscriptionInformationModel data = new SubscriptionInformationModel(token, subscriptionInformation);

@@ -170,13 +170,13 @@ namespace Evvitor.Web.Controllers
 
 			// The leader attribute holds keys wrapped in "||", so Contains on "||key||" matches
 			// whole keys and not a key that only contains this user's key.
-			var loaderArgs = context.Storage.CreateQueryArgsBuilder()
-				.WithContextToken(token) // important for facet preferences
-				.AppendEntityType<IItem>()
-				.WithTypeStrings(ITEM_TYPE_ORGUNIT)
-				.Filter(new ViewAttributeFilter(ATTRIBUTE_TYPE_LEADER, "||" + user1.OriginKey + "||", ViewAttributeFilter.ViewAttributeFilterOperator.Contains))
-				.WithItemKinds(ItemKind.OBJ);
-			var items = loaderArgs.Execute().OfType<IItem>();
+			var items = context.Storage.FindEntities(
+				Enumerable.Empty<OrderByAttribute>(),
+				entityTypeFilter: new[] { typeof(IItem) },
+				typeStringFilter: new[] { ITEM_TYPE_ORGUNIT },
+				attributeFilter: new ViewAttributeFilter(ATTRIBUTE_TYPE_LEADER, "||" + user1.OriginKey + "||", ViewAttributeFilter.ViewAttributeFilterOperator.Contains),
+				itemKindFilter: new[] { ItemKind.OBJ },
+				contextToken: token).OfType<IItem>(); // the token is important for facet preferences
 
 			// Each org unit is mapped to its version for this role and user; units with no version
 			// are dropped.

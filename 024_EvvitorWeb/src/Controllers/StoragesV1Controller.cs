@@ -217,11 +217,11 @@ namespace Evvitor.Web.Controllers
 
                 if (cultureConfigItem != null)
                 {
-                    cultureConfigItem.SetAttributeValue(nameof(DataModelConstants.AT_NAME), CultureInfo.GetCultureInfo(model.DefaultDataCulture), culture.EnglishName);
-                    cultureConfigItem.SetAttributeValue(nameof(DataModelConstants.AT_NAME), culture, culture.NativeName);
-                    cultureConfigItem.SetAttributeValue(nameof(DataModelConstants.ATX_CULTURE_IS_DEFAULT), CultureInfo.InvariantCulture, culture.LCID == model.DefaultDataCulture);
-                    cultureConfigItem.SetAttributeValue(nameof(DataModelConstants.ATX_IS_OPTIONAL), CultureInfo.InvariantCulture, !mandatoryCultures.Contains(culture));
-                    cultureConfigItem.SetAttributeValue(nameof(DataModelConstants.ATX_LCID), CultureInfo.InvariantCulture, culture.LCID);
+                    cultureConfigItem.SetAttributeValue("AT_NAME", CultureInfo.GetCultureInfo(model.DefaultDataCulture), culture.EnglishName);
+                    cultureConfigItem.SetAttributeValue("AT_NAME", culture, culture.NativeName);
+                    cultureConfigItem.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, culture.LCID == model.DefaultDataCulture);
+                    cultureConfigItem.SetAttributeValue("ATX_IS_OPTIONAL", CultureInfo.InvariantCulture, !mandatoryCultures.Contains(culture));
+                    cultureConfigItem.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, culture.LCID);
                     cultureConfigItems.TryRemove(culture);
                 }
             }

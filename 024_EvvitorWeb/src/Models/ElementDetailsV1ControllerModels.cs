@@ -224,7 +224,7 @@ namespace Evvitor.Web.Models
 
                 private RelatedElements GetRelatedElements(ProxyBase proxy, string facetName, string facetViewKey, string groupKey)
                 {
-                    var entities = proxy.GetRelatedElements(facetName, facetViewKey, groupKey, out string shortKey);
+                    var entities = ElementParticipantsExtensions.GetRelatedElements(proxy, facetName, facetViewKey, groupKey, out string shortKey);
                     // Null entries from the relation query are filtered out before wrapping.
                     return new RelatedElements(entities.CheckNull<ProxyBase>(), shortKey);
                 }

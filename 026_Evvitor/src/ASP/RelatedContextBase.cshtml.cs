@@ -8,6 +8,7 @@ namespace ASP
     using Evvitor.Base.Framework.FrameworkServices.Configuration;
     using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
+    using Evvitor.Base.Framework.Method;
     using Evvitor.Base.Framework.Services.ContextService;
     using Evvitor.Base.WebUtilities;
     using Evvitor.Web.Helpers;

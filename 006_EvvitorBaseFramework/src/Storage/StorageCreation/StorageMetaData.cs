@@ -510,7 +510,7 @@ namespace Evvitor.Base.Framework.Storage.StorageCreation
             return $"{Item.GetAttributeValue(_descAttribute, culture)}";
         }
 
-        public string GetDisplayName(CultureInfo culture)
+        public string GetDisplayName(CultureInfo culture = null)
         {
             // Display form is the name followed by the id in brackets, for example "Acme (t01)".
             return $"{Item.GetAttributeValue(_nameAttribute, culture)} ({Id})";

@@ -336,7 +336,7 @@ namespace Evvitor.Web.Models.Menu
                 {
                     // Passes null as the first argument and resolves the link through the stored
                     // context.
-                    return _navigationMemberItem.ResolveNavigationCommand(null, _context);
+                    return MenuHelpers.ResolveNavigationCommand(_navigationMemberItem, null, _context);
                 }
 
                 return string.Empty;

@@ -920,9 +920,9 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
                                                                                          selectedShape,
                                                                                          _targetDirection,
                                                                                          string.Format(LocalizationHelpers.Localize("DiagramEditorCloseConnection"),
-                                                                                                       existingShape.GetLocalizedDisplayName(_context.Method,
+                                                                                                       _context.Method.GetLocalizedDisplayName(existingShape,
                                                                                                                                              requestCulture),
-                                                                                                       selectedShape.GetLocalizedDisplayName(_context.Method,
+                                                                                                       _context.Method.GetLocalizedDisplayName(selectedShape,
                                                                                                                                              requestCulture)),
                                                                                          null,
                                                                                          $"~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Storage/Icon/{possibleSourceConnection.Name}.png"));

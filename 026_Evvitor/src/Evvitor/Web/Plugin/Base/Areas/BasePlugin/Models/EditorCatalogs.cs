@@ -432,13 +432,10 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
         /// </summary>
         private static string CalculateMxGraphString(ContextToken token, IShape shape)
         {
-            // prepare image
-            var canvas = CanvasFactory.CreateCanvas("MXS");
-
             var singleShapeMap = new RenderDiagram(shape.Diagram, token.Context.Method, shape.Diagram.Type, null, s =>
             {
                 return s.OriginKey.Equals(shape.OriginKey) ? LayoutingHelper.RenderShapePredicate.Process : LayoutingHelper.RenderShapePredicate.Ignore;
-            }, isIconRelevantShapeOption: true);
+            });
 
             var baseShape = singleShapeMap.GetShapes().FirstOrDefault();
 
@@ -457,8 +454,31 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
             baseShape.Position = new PointF(0, 0);
             singleShapeMap.IsLayouted = true;
 
+            return RenderMxGraphString(token, singleShapeMap);
+        }
+
+        /// <summary>
+        /// Renders the diagram as laid out by the given layout to diagram XML, the template of a
+        /// layouted-diagram item.
+        /// </summary>
+        private static string CalculateMxGraphString(ContextToken token, IDiagram diagram, Layout layout)
+        {
+            var layouter = layout.Layouter.GetInstance(token.Context);
+
+            return RenderMxGraphString(token, layouter.Layout(diagram, token, layout.Layouter.Providers));
+        }
+
+        /// <summary>
+        /// Renders the given diagram in editing mode onto an MXS canvas and returns the canvas
+        /// text.
+        /// </summary>
+        private static string RenderMxGraphString(ContextToken token, IDiagram diagram)
+        {
+            // prepare image
+            var canvas = CanvasFactory.CreateCanvas("MXS");
+
             // calculate image and map
-            var renderingOptions = CreateRenderingOptions(singleShapeMap, token);
+            var renderingOptions = CreateRenderingOptions(diagram, token);
             renderingOptions["IsInEditingMode"] = true;
 
             FontInfo fontInfo;
@@ -471,13 +491,13 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
 
             var renderer = DiagramRendererFactory.CreateDiagramRenderer(null, _ => true, renderingOptions);
 
-            renderer.Render(canvas, singleShapeMap, token.Context.Method, fontInfo, WebApplication.Current.CurrentCulture, true, out _, false, false);
+            renderer.Render(canvas, diagram, token.Context.Method, fontInfo, WebApplication.Current.CurrentCulture, true, out _, false, false);
 
             // The canvas writes the image as text into the stream. The position is reset to zero
             // before reading it back, because otherwise the reader would start at the end and
             // return nothing.
             var memoryStream = new System.IO.MemoryStream();
-            canvas.SaveImage(memoryStream, 1f, canvas.Bounds, null, true, false, singleShapeMap);
+            canvas.SaveImage(memoryStream, 1f, canvas.Bounds, null, true, false, diagram);
             memoryStream.Position = 0;
             var reader = new System.IO.StreamReader(memoryStream);
             var mxGraphString = reader.ReadToEnd();
