@@ -23,9 +23,11 @@ namespace Evvitor.Base.WebUtilities
 	using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 	using Evvitor.Base.Framework.FrameworkServices.Utilities;
 	using Evvitor.Base.Framework.Method;
+	using Evvitor.Base.Framework.Security.Connections;
 	using Evvitor.Base.Framework.Services;
 	using Evvitor.Base.Framework.Services.ContextService;
 	using Evvitor.Base.Framework.Services.Hooks;
+	using Evvitor.Base.Framework.Storage;
 	using Evvitor.Base.Framework.Storage.StorageCreation;
 	using Evvitor.Base.Framework.Utilities;
 
@@ -343,6 +345,48 @@ namespace Evvitor.Base.WebUtilities
 					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// Takes a connection request of another system: a new element of the requested target type
+		/// keeps the request, the requesting address (AT_ID, where the answer goes) and a token of
+		/// its own side.
+		/// </summary>
+		public ConnectionRequestResponse Request(ConnectionRequest request)
+		{
+			using (var transactionScope = new TransactionScope(Storage))
+			{
+				var item = Storage.CreateTransientItem(ItemKind.OBJ);
+				item.Type = request.TargetType;
+				item.SetAttributeValue("AT_ID", CultureInfo.InvariantCulture, request.SourceUrl);
+				item.SetAttributeValue(StorageAttributes.CONNECTION_REQUEST_REQUEST, request);
+				item.SetAttributeValue(StorageAttributes.CONNECTION_TARGET_TOKEN, item.CreateToken());
+				transactionScope.Commit();
+			}
+
+			return new ConnectionRequestResponse { RequestKey = request.RequestKey };
+		}
+
+		/// <summary>
+		/// Takes the answer to a connection request sent from here. Only the requesting element,
+		/// proven by the source token it sent, keeps the answer; otherwise the result is null.
+		/// </summary>
+		public ConnectionRespondResponse Respond(ConnectionRespond respond)
+		{
+			var entity = Storage.LoadByOriginKey<IEntity>(respond.SourceKey);
+			if (entity == null || respond.SourceToken == null || respond.SourceToken != entity.GetAttributeValue<string>(StorageAttributes.CONNECTION_SOURCE_TOKEN))
+			{
+				return null;
+			}
+
+			using (var transactionScope = new TransactionScope(Storage))
+			{
+				entity.SetAttributeValue(StorageAttributes.CONNECTION_REQUEST_RESPONSE, respond);
+				entity.SetAttributeValue(respond.IsAccepted ? StorageAttributes.CONNECTION_REQUEST_ACCEPTED : StorageAttributes.CONNECTION_REQUEST_DECLINED, true);
+				transactionScope.Commit();
+			}
+
+			return new ConnectionRespondResponse { SourceKey = respond.SourceKey };
 		}
 
 		/// <summary> Compares the two objects based on their storage connection string.</summary>

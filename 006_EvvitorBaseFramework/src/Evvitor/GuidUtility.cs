@@ -13,6 +13,18 @@ namespace Evvitor
         }
 
         /// <summary>
+        /// The short GUID string of the MD5 hash of the UTF-8 text: a stable key of 22 characters
+        /// that does not show the text (e.g. of a connection string).
+        /// </summary>
+        public static string ToShortGuidStringFromMD5Hash(this string value)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+            {
+                return new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(value ?? string.Empty))).ToShortGuidString();
+            }
+        }
+
+        /// <summary>
         /// The GUID of a short GUID string; a text that is no short GUID throws a <see cref="FormatException"/>.
         /// </summary>
         public static Guid FromShortGuidString(string shortGuid)

@@ -54,6 +54,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
 		[DefaultValue(false)]
 		public bool IsRestricted { get; set; }
 
+		/// <summary>
+		/// 1 when elements of this type change state without transitions: the keys of its
+		/// transition references are then offered as states directly.
+		/// </summary>
+		[XmlAttribute("IsTransitionless")]
+		[DefaultValue(0)]
+		public int IsTransitionless { get; set; }
+
 		[XmlAttribute("Key")] public string Key { get; set; }
 
 		[XmlAttribute("MasterTypeColor")]

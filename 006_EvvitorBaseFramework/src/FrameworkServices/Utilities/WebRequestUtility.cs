@@ -1,5 +1,9 @@
 using Evvitor.Base.Framework.BusinessObjects;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.Security.Connections;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Utilities;
 using Newtonsoft.Json;
 using System;
@@ -43,6 +47,28 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			var password = configuration.GetAttributeValue<string>(passwordAttributeType, CultureInfo.InvariantCulture);
 
 			return proxy.Context.CreateEventHttpRequest<object>(url, eventType, out _, serializedData, method, headers, userName, password, false);
+		}
+
+		/// <summary>
+		/// The connection request that the selected element received, when it has the given key:
+		/// who asks (source element, type and address) and for which target type; the source's
+		/// secret token is left out. Readers get no request information.
+		/// </summary>
+		public static OperationResult GetRequestInfo(FacetViewSelection selection, string requestKey, Role role)
+		{
+			if (role.In(Role.Access, Role.Viewer))
+			{
+				return new OperationResult().SetType(OperationResultType.UnAuthorized);
+			}
+
+			var request = selection?.FacetView.DataSource.GetProxy(selection)?.PrimaryEntity
+				.GetAttributeValue<ConnectionRequest>(StorageAttributes.CONNECTION_REQUEST_REQUEST);
+			if (request == null || string.IsNullOrEmpty(requestKey) || request.RequestKey != requestKey)
+			{
+				return new OperationResult().SetType(OperationResultType.NoChanges);
+			}
+
+			return new OperationDataResult<object>(new { request.RequestKey, request.SourceKey, request.SourceType, request.SourceUrl, request.TargetType }, OperationResultType.Success);
 		}
 
 		/// <summary>

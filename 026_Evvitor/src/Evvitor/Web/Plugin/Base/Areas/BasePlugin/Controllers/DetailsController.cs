@@ -148,7 +148,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             {
                 //Create new link
                 selection.Token.Context.FileProtocols.TryGetProtocol(fileProtocol, out var fileProtocolObject);
-                linksValue.AddLink(fileProtocolObject, title, locator);
+                linksValue.AddLink(fileProtocolObject, title, locator, null);
             }
             proxy.SetAttributeValue(attributeName, linksValue);
 
@@ -819,7 +819,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                         // Refresh the UI, to avoid removed form the dialog in GUI  
                         // Needed for RelatedContexts when UpdateContextOnChanges = true               
                         return relatedContext.UpdateContextOnChanges
-                            ? new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(outputDataSelections: selection.YieldThis()), OperationResultType.Success, Evvitor.Base.Resources.OpResult_RemoveAllSucceeded)
+                            ? new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(updates: selection.YieldThis()), OperationResultType.Success, Evvitor.Base.Resources.OpResult_RemoveAllSucceeded)
                             : opResult.SetType(OperationResultType.Success).AppendFormat(Evvitor.Base.Resources.OpResult_RemoveAllSucceeded);
                     }
                     return opResult.SetType(OperationResultType.Warning).AppendFormat(Evvitor.Base.Resources.OpResult_RemoveAllFailed);

@@ -224,7 +224,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 								// are off.
 								c.enableCellEdit = false;
 
-								var transitionRefKeys = LinqUtility.ToHashSet(releaseCycleBehaviourSetting.TypesByTypeString.Where(x => x.Value.IsTransitionless == 1).SelectMany(x => x.Value.TransitionRefs).Select(x => x.TransitionRefKey));
+								var transitionRefKeys = LinqUtility.ToHashSet(releaseCycleBehaviourSetting.TypesByTypeString.Where(x => x.Value.IsTransitionless == 1).SelectMany(x => x.Value.OrderedTransitions).Select(x => x.Key));
 								// States are those of self-referencing transitions (from equals
 								// to). Both sides of the Union read the same setting, so the
 								// result equals either side alone.
@@ -243,7 +243,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 									}
 									else if (states.Contains(key))
 									{
-										if (releaseCycleBehaviour.GetReleaseCycleElementTypeByKey(key) != null)
+										if (releaseCycleBehaviourSetting.Types.GetValue(key) != null)
 											return true;
 										else
 										{
@@ -259,7 +259,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 								}).Select(x => new
 								{
 									value = x.Key,
-									displayName = x.Value.DisplayName
+									displayName = x.Value.GetLocalizedDisplayName(selection.Token.Context.Storage)
 								});
 							}
 							else
@@ -271,12 +271,12 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 								// this key; the first occurrence of each value key is kept.
 								if (LinqUtility.IsEmpty(values))
 								{
-									values = selection.FacetView.DataSource.GetAllFilterableElementTypes(selection.Token).Select(x => x.GetPrimaryMappedEntityType(selection.Token.Context)).Select(x => new { EntityType = x, AttributeType = x.GetAttributeType(p.GroupItem.Key) }).Where(x => x.AttributeType != null).SelectMany(x => x.AttributeType.AllSelectableValues).DistinctBy(x => x.Key).ToDictionary(x => x.Key, x => x.Value).AsReadOnly();
+									values = selection.FacetView.DataSource.GetAllFilterableElementTypes(selection.Token).Select(x => x.GetPrimaryMappedEntityType(selection.Token.Context)).Select(x => new { EntityType = x, AttributeType = x.AttributeTypes.GetValue(p.GroupItem.Key) }).Where(x => x.AttributeType != null).SelectMany(x => x.AttributeType.AllSelectableValues).DistinctBy(x => x.Key).ToDictionary(x => x.Key, x => x.Value).AsReadOnly();
 								}
 								c.editDropdownOptionsArray = values.Select(x => new
 								{
 									value = x.Key,
-									displayName = x.Value.DisplayName
+									displayName = x.Value.GetLocalizedDisplayName(selection.Token.Context.Storage)
 								});
 							}
 
@@ -305,7 +305,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 							c.editDropdownOptionsArray = attributeType.AllSelectableValues.Select(x => new
 							{
 								value = x.Key,
-								displayName = x.Value.DisplayName
+								displayName = x.Value.GetLocalizedDisplayName(selection.Token.Context.Storage)
 							});
 							c.cellTemplate = "<div tabindex=\"-1\" class=\"ui-grid-cell-contents\">{{row.entity[col.colDef.field].FloatPart}}&nbsp;{{col.colDef.getLocalizedValue(row.entity[col.colDef.field].SelectionValuePart)}}</div>";
 							break;
@@ -352,11 +352,13 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 							if (p.GroupItem is RelatedContextBase rc)
 							{
 								relatedContext = rc;
-								ElementType filterOrderedElementType = selection.Token.Context.RuleSet.OrderedElementTypes.FirstOrDefault(x => x.ElementTypeString == relatedContext.FilterChildElement);
+								IEnumerable<string> relatedFilterTypes = relatedContext.OrderedRelatedFilters != null && relatedContext.OrderedRelatedFilters.Count > 0 ? relatedContext.OrderedRelatedFilters.Select(x => x.Key) : Enumerable.Empty<string>();
+
+								// The facet of the first element type that maps one of the related
+								// filter types holds the selectable element types.
+								ElementType filterOrderedElementType = selection.Token.Context.RuleSet.OrderedElementTypes.FirstOrDefault(x => x.OrderedMappings.Any(m => relatedFilterTypes.Contains(m.EntityTypeString)));
 								if (filterOrderedElementType != null)
 									filterChildFacetType = filterOrderedElementType.FacetType;
-
-								IEnumerable<string> relatedFilterTypes = relatedContext.OrderedRelatedFilters != null && relatedContext.OrderedRelatedFilters.Count > 0 ? relatedContext.OrderedRelatedFilters.Select(x => x.ElementTypeString) : Enumerable.Empty<string>();
 
 								if (filterChildFacetType != null)
 								{
@@ -385,7 +387,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 							string facetName = selection.Facet.Type.Name;
 							string facetView = selection.FacetView.Key;
 
-							var availableFacetViews = relatedContext != null ? RelatedContextBaseHelpers.GetAvailableViews(relatedContext, selection.Token) : null;
+							var availableFacetViews = relatedContext != null ? RelatedContextBaseHelpers.GetAvailableViews(relatedContext, selection.Token, selection.FacetView.DataSource.GetProxy(selection)) : null;
 
 							// Available views are camelCased to match the other keys in the dialog
 							// information JSON; a null list serializes as null.

@@ -62,14 +62,14 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
             var layoutConfig = token.Context.LayoutConfig;
 
-            // Collects every layout that defines a renderer for any element type in the facet,
-            // matching mappings on both Type and Id. DistinctBy keeps the first reference per
+            // Collects every layout that the layout configuration names for the entity types the
+            // element types of the facet map to. DistinctBy keeps the first reference per
             // layout key, so a layout used by several elements yields one entry.
             var byKeyUniqueRefsForElementsInFacet = facetType.OrderedElementTypes
-                   .SelectMany(e => layoutConfig.ElementMappings
-                           .Where(mapping => mapping.Element.Type == e.Type && mapping.Element.Id == e.Id))
-                   .Select(mapping => mapping.RenderWith)
-                   .SelectMany(layoutType => layoutType.DefinedIn)
+                   .SelectMany(e => e.OrderedMappings)
+                   .Select(mapping => layoutConfig.Types.GetValue(mapping.EntityTypeString))
+                   .ExcludeNullValues()
+                   .SelectMany(layoutType => layoutType.OrderedLayouts)
                    .DistinctBy(lr => lr.Key);
 
             foreach (var layoutRef in byKeyUniqueRefsForElementsInFacet)
@@ -92,7 +92,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
         {
             if (selection == null) yield break;
 
-            foreach (var item in selection.DataSource.GetValues(selection.Token, selection.Selection, sorting))
+            foreach (var item in selection.FacetView.DataSource.GetValues(selection))
                 yield return item;
         }
 

@@ -30,7 +30,7 @@ public partial class RestController : Controller
         // The proxy list is materialized, but the Select stays deferred. The adapters are
         // therefore built once for the count and again when the result is serialized.
         IEnumerable<ProxyBaseJsonAdapter> proxyAdapters = (String.IsNullOrWhiteSpace(parameters.Id)
-                ? parameters.Token.FacetView.DataSource.GetProxies(parameters.Token).ToList()
+                ? parameters.Token.FacetView.DataSource.GetProxies(parameters.Token, null).ToList()
                 : parameters.Token.FacetView.DataSource.GetProxy(parameters.Token, parameters.Id).YieldThis()
                     .ToList())
             .Select(
@@ -53,6 +53,19 @@ public partial class RestController : Controller
         int count = proxyAdapters.SelectMany(x => Yield(x)).Count();
 
         return new JsonNetResult { Data = new { count, result = proxyAdapters } };
+    }
+
+    /// <summary>
+    /// The adapter followed by all its resolved children, depth first.
+    /// </summary>
+    private static IEnumerable<ProxyBaseJsonAdapter> Yield(ProxyBaseJsonAdapter adapter)
+    {
+        yield return adapter;
+
+        foreach (var child in adapter.Children.CheckNull().SelectMany(Yield))
+        {
+            yield return child;
+        }
     }
 
     /// <summary>

@@ -66,9 +66,9 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     Values = fts.Select(wrapper => new
                     {
                         Id = wrapper.ApiName,
-                        DisplayNames = wrapper.FacetType.WithAllCultureVariants().ToDictionary(
-                            c => c.Lcid,
-                            c => FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(wrapper.FacetType, context.Storage, c.Culture))
+                        DisplayNames = context.DataCultures.ToDictionary(
+                            c => c.LCID,
+                            c => FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(wrapper.FacetType, context.Storage, c))
                     })
                 }
             };
@@ -222,6 +222,41 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             // serialized JSON text without parsing it again.
             return proxies.IsEmpty() ? null : new Newtonsoft.Json.Linq.JRaw(Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.ProxyBaseSerializationUtility.JsonFromProxies(
                 token, proxies, null, null, false, false, false, false, false, false, true, true, true, true));
+        }
+
+        /// <summary>
+        /// The help of an attribute group item: its data type, whether the element type demands it,
+        /// whether it is searchable or read-only, and its selectable values; null for any other
+        /// group item.
+        /// </summary>
+        private static object GetAttributeHelp(Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.ContextToken token,
+            Evvitor.Base.Framework.Method.IEntityType primaryEntityType,
+            System.Collections.Generic.KeyValuePair<string, Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.FacetViewProperty> p,
+            System.Collections.Generic.IEnumerable<System.Globalization.CultureInfo> dataCultures, bool includeDescriptions, bool includeTooltips, System.Collections.Generic.HashSet<string> searchableAttributes)
+        {
+            if (!p.Value.IsAttribute(token.Context, out var attributeType))
+            {
+                return null;
+            }
+
+            var storage = token.Context.Storage;
+
+            return new
+            {
+                label = FrameworkServicesLocalizationUtility.GetApiName(attributeType, storage),
+                dataType = attributeType.DataType.ToString(),
+                kind = primaryEntityType.AttributeTypeRefs.GetValue(attributeType.Key)?.Kind.ToString(),
+                isSearchable = searchableAttributes.Contains(attributeType.Key),
+                isReadOnly = p.Value.IsReadOnly,
+                isInvariantCulture = attributeType.IsInvariantCulture,
+                descriptions = GetLocalizedDescriptions(attributeType, dataCultures, storage, includeDescriptions),
+                tooltips = GetLocalizedTooltips(attributeType, dataCultures, storage, includeTooltips),
+                values = attributeType.AllSelectableValues.Select(v => new
+                {
+                    label = v.Key,
+                    displayNames = dataCultures.ToDictionary(c => c.LCID, c => FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(v.Value, storage, c))
+                })
+            };
         }
 
         private static System.Collections.Generic.IDictionary<int, string> GetLocalizedDescriptions(Evvitor.Base.Framework.ILocalizedDisplayName localizedDisplayName,
