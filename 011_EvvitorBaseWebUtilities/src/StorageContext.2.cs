@@ -356,11 +356,12 @@ namespace Evvitor.Base.WebUtilities
 		{
 			using (var transactionScope = new TransactionScope(Storage))
 			{
-				var item = Storage.CreateTransientItem(ItemKind.OBJ);
+				var item = Storage.CreateTransientItem(ItemKind.OBJ).EnsureOriginKey();
 				item.Type = request.TargetType;
 				item.SetAttributeValue("AT_ID", CultureInfo.InvariantCulture, request.SourceUrl);
 				item.SetAttributeValue(StorageAttributes.CONNECTION_REQUEST_REQUEST, request);
 				item.SetAttributeValue(StorageAttributes.CONNECTION_TARGET_TOKEN, item.CreateToken());
+				Storage.StoreWithDependencies(item);
 				transactionScope.Commit();
 			}
 
