@@ -1,9 +1,12 @@
+using Microsoft.Owin;
 using Owin;
+
+[assembly: OwinStartup(typeof(Evvitor.Web.Startup))]
 
 namespace Evvitor.Web
 {
     /// <summary>
-    /// OWIN startup (found by its name: class Startup in the assembly's namespace): the sign-in pipelines (OAuth, SAML, Evvitor OpenID Connect)
+    /// OWIN startup: the sign-in pipelines (OAuth, SAML, Evvitor OpenID Connect)
     /// </summary>
     public class Startup
     {
