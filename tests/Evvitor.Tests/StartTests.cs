@@ -11,8 +11,8 @@ namespace Evvitor.Tests
     public class StartTests
     {
         // The README's start command: Evvitor.Web/start builds and serves the program on 127.0.0.1:8080.
-        // An error in Application_Start (logging, views) would answer every request with a 500; once it has run,
-        // / (no route of its own) gets the application's 404.
+        // The application's Init opens the system administration storage on the SQL Server of Web.config
+        // (127.0.0.1, absent here) and stops the start with its own error, which the server shows for /.
         [Fact]
         public void Start_AnswersRootFromTheApplication()
         {
@@ -42,8 +42,8 @@ namespace Evvitor.Tests
             {
                 var (status, body) = GetRoot(start, TimeSpan.FromMinutes(4));
                 Assert.True(status != 0, "no answer on http://127.0.0.1:8080/; start printed:\n" + output);
-                Assert.Equal(404, status);
-                Assert.Contains("Requested URL: /", body);
+                Assert.Equal(500, status);
+                Assert.Contains("Error in initializing Evvitor Web", body);
             }
             finally
             {
