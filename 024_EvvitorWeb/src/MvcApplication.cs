@@ -4,7 +4,6 @@ using Evvitor.Web.Helpers;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.Interfaces.App_Start;
 using Evvitor.Web.PluginManagement;
-using System;
 using System.Web;
 using System.Web.Http.WebHost;
 using System.Web.Mvc;
