@@ -9,6 +9,7 @@ using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Utilities;
 using Evvitor.Plugin.Document.Importer;
 using Evvitor.Plugin.GarleTo.StorageExporterImporter;
 using Evvitor.Plugin.MemoryStorage;

@@ -65,7 +65,7 @@ namespace Evvitor.Tests
             Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
             PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
             var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
-            var item = storage.CreateTransientItem(ItemKind.Object);
+            var item = storage.CreateTransientItem(ItemKind.OBJ);
             item.Type = "OT_FUNC";
             item.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, "Check order");
             item.SetAttributeValue("AT_DESC", CultureInfo.InvariantCulture, "Checks the order");

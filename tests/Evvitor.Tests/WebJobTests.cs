@@ -69,7 +69,7 @@ namespace Evvitor.Tests
         {
             var runtime = new WF4Runtime();
 
-            var id = runtime.StartWorkflow(typeof(System.Activities.Sequence).AssemblyQualifiedName);
+            var id = runtime.StartWorkflow(typeof(System.Activities.Statements.Sequence).AssemblyQualifiedName);
             for (var i = 0; i < 100 && runtime.GetState(id) != WorkflowState.Completed; i++)
             {
                 Thread.Sleep(20);
