@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using Evvitor;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Method;
+using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Plugin.XlsSerialization;
+using Xunit;
+
+namespace Evvitor.Tests
+{
+    // Excel exchange (022): a facet view exported to .xlsx and read back, and the plain Excel import.
+    public class XlsTests : IDisposable
+    {
+        // A method with functions that carry a name and a description ...
+        private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
+  <AttributeTypes>
+    <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""AT_DESC"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+  </AttributeTypes>
+  <ItemTypes>
+    <ItemType Key=""OT_FUNC"" Kind=""OBJ"">
+      <AttributeTypes>
+        <AttributeType Key=""AT_NAME"" />
+        <AttributeType Key=""AT_DESC"" />
+      </AttributeTypes>
+    </ItemType>
+  </ItemTypes>
+</MXML>";
+
+        // ... a facet of functions with a grid ...
+        private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <FacetTypes>
+    <FacetType Name=""Functions"" DefaultView=""Grid"">
+      <FacetViews>
+        <FacetView Key=""Grid"" Type=""Grid"" />
+      </FacetViews>
+      <ElementTypes>
+        <ElementType Name=""Function"">
+          <Mappings>
+            <Mapping EntityTypeString=""OT_FUNC"" Type=""Item"" />
+          </Mappings>
+        </ElementType>
+      </ElementTypes>
+    </FacetType>
+  </FacetTypes>
+</RuleSet>";
+
+        // ... whose columns are both attributes.
+        private const string VIEWS = @"<Views xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <ViewDefinitions>
+    <ViewDefinition Key=""Grid"">
+      <ContentDefinitions>
+        <ContentDefinition Key=""Functions"">
+          <Groups>
+            <Group Key=""General"">
+              <Attribute Key=""AT_NAME"" />
+              <Attribute Key=""AT_DESC"" />
+            </Group>
+          </Groups>
+        </ContentDefinition>
+      </ContentDefinitions>
+    </ViewDefinition>
+  </ViewDefinitions>
+</Views>";
+
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "xls-tests-" + Guid.NewGuid().ToString("N"));
+
+        public XlsTests()
+        {
+            Directory.CreateDirectory(_folder);
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            PluginManager.RegisterPlugin(typeof(XlsExporter));
+            PluginManager.RegisterPlugin(typeof(XlsImporter));
+            PluginManager.RegisterPlugin(typeof(PlainXlsImporter));
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
+        }
+
+        // The grid of a file storage goes to .xlsx; a description changed in the workbook comes back into the storage.
+        [Fact]
+        public void FacetView_ExportedToXlsx_ReimportsAChangedCell()
+        {
+            var storage = CreateConfiguredStorage();
+            var order = storage.CreateTransientItem(ItemKind.OBJ);
+            order.Type = "OT_FUNC";
+            order.OriginKey = "order";
+            order.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, "Check order");
+            order.SetAttributeValue("AT_DESC", CultureInfo.InvariantCulture, "Checks the order");
+            storage.StoreWithDependencies(order);
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var token = GridToken(context);
+
+                var exporter = (IExporter)PluginManager.GetInstance().Plugins["XlsExporter"].GetInstance();
+                var exportSettings = Settings(exporter, ("SelectedFacetView", "Grid"), ("ExportDirectory", _folder));
+                Assert.True(exporter.Export(token, exportSettings, Enumerable.Empty<IEntity>(), new PluginOptions(new RecordingEventLog(), null)));
+                var workbook = Assert.Single(Directory.GetFiles(_folder, "*.xlsx"));
+
+                ChangeCell(workbook, "order", "Checks the order twice");
+
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["XlsImporter"].GetInstance();
+                var importSettings = Settings(importer, ("IMPORTFILEPATHS", workbook), ("ATPX_IMPORT_SOURCE_EXCEL", bool.TrueString));
+                var log = new RecordingEventLog();
+                Assert.True(importer.Import(token, importSettings, context.Storage, new PluginOptions(log, null)), string.Join("\n", log.Messages));
+
+                Assert.Equal("Checks the order twice", context.Storage.LoadByOriginKey<IItem>("order").GetAttributeValue<string>("AT_DESC", CultureInfo.InvariantCulture));
+            }
+        }
+
+        private IStorage CreateConfiguredStorage()
+        {
+            var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "functions.symx"), noBackup: true);
+            var serializer = new DotNetFrameworkXmlSerializer();
+            storage.SetObject<IMethod>((Method)serializer.Deserialize(METHOD, typeof(Method)));
+            storage.SetObject((RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet)));
+            storage.SetObject((Views)serializer.Deserialize(VIEWS, typeof(Views)));
+            return storage;
+        }
+
+        private static ContextToken GridToken(IContext context)
+        {
+            var facet = context.Facets["Functions"];
+            return new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), facet, facet.Type.FacetViews["Grid"]);
+        }
+
+        // The description cell of the row of the given origin key gets a new text, as a user typing into it.
+        private static void ChangeCell(string workbook, string originKey, string text)
+        {
+            using (var document = SpreadsheetDocument.Open(workbook, true))
+            {
+                var workbookPart = document.WorkbookPart;
+                var strings = workbookPart.SharedStringTablePart.SharedStringTable;
+                string Text(Cell c) => c.DataType?.Value == CellValues.SharedString ? XlsImporter.GetSharedString(strings, c.CellValue.Text) : c.CellValue?.Text;
+                var rows = workbookPart.WorksheetParts.Select(w => w.Worksheet.GetFirstChild<SheetData>()).SelectMany(s => s.Elements<Row>()).ToList();
+                var row = rows.First(r => r.RowIndex.Value > 2 && Text(r.Elements<Cell>().First()) == originKey);
+                // Origin key, type and variant come first, then the view's columns: name, description.
+                var cell = row.Elements<Cell>().ElementAt(4);
+                cell.DataType = CellValues.String;
+                cell.CellValue = new CellValue(text);
+            }
+        }
+
+        private static string Settings(IPlugin plugin, params (string Name, string Value)[] values)
+        {
+            var builder = new SettingsBuilder();
+            builder.FromXml(plugin.GetDefaultSettings());
+            var settings = builder.ToSettingCollection();
+            foreach (var (name, value) in values)
+            {
+                settings.GetSetting(name).Value = value;
+            }
+            builder.FromSettingCollection(settings);
+            return builder.ToXml(plugin.GetPluginName());
+        }
+
+        private sealed class RecordingEventLog : IEventLog
+        {
+            public List<string> Messages { get; } = new List<string>();
+
+            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, string messageTemplate, params object[] propertyValues)
+            {
+                lock (Messages)
+                {
+                    Messages.Add(eventType + ": " + messageTemplate + " " + string.Join(", ", propertyValues ?? new object[0]));
+                }
+            }
+
+            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, Exception exception, string messageTemplate, params object[] propertyValues)
+            {
+                LogEvent(eventSource, eventType, eventId, messageTemplate + " " + exception, propertyValues);
+            }
+        }
+    }
+}
