@@ -10,6 +10,7 @@ using Evvitor;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
@@ -17,6 +18,7 @@ using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Plugin.MemoryStorage;
@@ -80,19 +82,34 @@ namespace Evvitor.Tests
   </ViewDefinitions>
 </Views>";
 
+        // The API names that the method and the rules are listed by.
+        private const string STRINGS = @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"">
+  <String Key=""AttributeType.AT_NAME.ApiName"">name</String>
+  <String Key=""AttributeType.AT_DESC.ApiName"">description</String>
+  <String Key=""ItemType.OT_FUNC.ApiName"">function</String>
+  <String Key=""FacetType.Functions.ApiName"">functions</String>
+  <String Key=""ElementType.Function.ApiName"">function</String>
+  <String Key=""FacetView.Grid.ApiName"">grid</String>
+</Strings>";
+
+        private IStorage _storage;
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "xls-tests-" + Guid.NewGuid().ToString("N"));
 
         public XlsTests()
         {
+            Serilog.Log.Logger = new Serilog.LoggerConfiguration().MinimumLevel.Verbose().WriteTo.Sink(new DebugSink()).CreateLogger(); // DEBUG
             Directory.CreateDirectory(_folder);
             PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
             PluginManager.RegisterPlugin(typeof(XlsExporter));
             PluginManager.RegisterPlugin(typeof(XlsImporter));
             PluginManager.RegisterPlugin(typeof(PlainXlsImporter));
+            // As ServicesConfig registers it at start: compiling a context initializes the data sources of its facet views.
+            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
         }
 
         public void Dispose()
         {
+            _storage?.Dispose();
             try { Directory.Delete(_folder, true); } catch (IOException) { }
         }
 
@@ -109,22 +126,28 @@ namespace Evvitor.Tests
             storage.StoreWithDependencies(order);
 
             using (ThreadManager.CreateCurrentThreadContext())
-            using (var context = new FixedContext(storage))
             {
+                var context = new FixedContext(storage);
                 ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var user = context.Storage.GetSystemUser();
+                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
                 var token = GridToken(context);
 
                 var exporter = (IExporter)PluginManager.GetInstance().Plugins["XlsExporter"].GetInstance();
                 var exportSettings = Settings(exporter, ("SelectedFacetView", "Grid"), ("ExportDirectory", _folder));
-                Assert.True(exporter.Export(token, exportSettings, Enumerable.Empty<IEntity>(), new PluginOptions(new RecordingEventLog(), null)));
+                var exportLog = new RecordingEventLog();
+                Assert.True(exporter.Export(token, exportSettings, Enumerable.Empty<IEntity>(), new PluginOptions(exportLog, null)), string.Join("\n", exportLog.Messages));
                 var workbook = Assert.Single(Directory.GetFiles(_folder, "*.xlsx"));
 
+                File.Copy(workbook, "/tmp/t-xls-export.xlsx", true); // DEBUG
                 ChangeCell(workbook, "order", "Checks the order twice");
 
                 var importer = (IImporter)PluginManager.GetInstance().Plugins["XlsImporter"].GetInstance();
                 var importSettings = Settings(importer, ("IMPORTFILEPATHS", workbook), ("ATPX_IMPORT_SOURCE_EXCEL", bool.TrueString));
                 var log = new RecordingEventLog();
-                Assert.True(importer.Import(token, importSettings, context.Storage, new PluginOptions(log, null)), string.Join("\n", log.Messages));
+                // As PluginBehaviour.StartImport runs it: begun in the context, which hands its user and role to the import thread.
+                var operation = context.BeginImport(token, importer, null, importSettings, new PluginOptions(log, null), null, null);
+                Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
 
                 Assert.Equal("Checks the order twice", context.Storage.LoadByOriginKey<IItem>("order").GetAttributeValue<string>("AT_DESC", CultureInfo.InvariantCulture));
             }
@@ -132,11 +155,13 @@ namespace Evvitor.Tests
 
         private IStorage CreateConfiguredStorage()
         {
-            var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "functions.symx"), noBackup: true);
+            _storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "functions.symx"), noBackup: true);
+            var storage = _storage;
             var serializer = new DotNetFrameworkXmlSerializer();
             storage.SetObject<IMethod>((Method)serializer.Deserialize(METHOD, typeof(Method)));
             storage.SetObject((RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet)));
             storage.SetObject((Views)serializer.Deserialize(VIEWS, typeof(Views)));
+            storage.SetObject(CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
             return storage;
         }
 
@@ -155,7 +180,7 @@ namespace Evvitor.Tests
                 var strings = workbookPart.SharedStringTablePart.SharedStringTable;
                 string Text(Cell c) => c.DataType?.Value == CellValues.SharedString ? XlsImporter.GetSharedString(strings, c.CellValue.Text) : c.CellValue?.Text;
                 var rows = workbookPart.WorksheetParts.Select(w => w.Worksheet.GetFirstChild<SheetData>()).SelectMany(s => s.Elements<Row>()).ToList();
-                var row = rows.First(r => r.RowIndex.Value > 2 && Text(r.Elements<Cell>().First()) == originKey);
+                var row = rows.First(r => r.RowIndex.Value > 2 && r.Elements<Cell>().Any() && Text(r.Elements<Cell>().First()) == originKey);
                 // Origin key, type and variant come first, then the view's columns: name, description.
                 var cell = row.Elements<Cell>().ElementAt(4);
                 cell.DataType = CellValues.String;
@@ -174,6 +199,14 @@ namespace Evvitor.Tests
             }
             builder.FromSettingCollection(settings);
             return builder.ToXml(plugin.GetPluginName());
+        }
+
+        private sealed class DebugSink : Serilog.Core.ILogEventSink // DEBUG
+        {
+            public void Emit(Serilog.Events.LogEvent e)
+            {
+                if (e.Exception != null) File.AppendAllText("/tmp/t-xls-debug.log", e.RenderMessage() + "\n" + e.Exception + "\n\n");
+            }
         }
 
         private sealed class RecordingEventLog : IEventLog
