@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Evvitor;
@@ -30,11 +31,12 @@ namespace Evvitor.Tests
     // Excel exchange (022): a facet view exported to .xlsx and read back, and the plain Excel import.
     public class XlsTests : IDisposable
     {
-        // A method with functions that carry a name and a description ...
+        // A method with functions that carry a name and a description (and the links every method has) ...
         private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
   <AttributeTypes>
     <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
     <AttributeType Key=""AT_DESC"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""AT_LINKS"" DataType=""LinksValue"" LanguageIndependent=""true"" />
   </AttributeTypes>
   <ItemTypes>
     <ItemType Key=""OT_FUNC"" Kind=""OBJ"">
@@ -49,7 +51,7 @@ namespace Evvitor.Tests
         // ... a facet of functions with a grid ...
         private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
   <FacetTypes>
-    <FacetType Name=""Functions"" DefaultView=""Grid"">
+    <FacetType Name=""Functions"" DefaultView=""Grid"" OrphansView=""Grid"">
       <FacetViews>
         <FacetView Key=""Grid"" Type=""Grid"" />
       </FacetViews>
@@ -86,6 +88,7 @@ namespace Evvitor.Tests
         private const string STRINGS = @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"">
   <String Key=""AttributeType.AT_NAME.ApiName"">name</String>
   <String Key=""AttributeType.AT_DESC.ApiName"">description</String>
+  <String Key=""AttributeType.AT_LINKS.ApiName"">links</String>
   <String Key=""ItemType.OT_FUNC.ApiName"">function</String>
   <String Key=""FacetType.Functions.ApiName"">functions</String>
   <String Key=""ElementType.Function.ApiName"">function</String>
@@ -97,7 +100,6 @@ namespace Evvitor.Tests
 
         public XlsTests()
         {
-            Serilog.Log.Logger = new Serilog.LoggerConfiguration().MinimumLevel.Verbose().WriteTo.Sink(new DebugSink()).CreateLogger(); // DEBUG
             Directory.CreateDirectory(_folder);
             PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
             PluginManager.RegisterPlugin(typeof(XlsExporter));
@@ -126,8 +128,8 @@ namespace Evvitor.Tests
             storage.StoreWithDependencies(order);
 
             using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
             {
-                var context = new FixedContext(storage);
                 ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
                 var user = context.Storage.GetSystemUser();
                 ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
@@ -136,21 +138,103 @@ namespace Evvitor.Tests
                 var exporter = (IExporter)PluginManager.GetInstance().Plugins["XlsExporter"].GetInstance();
                 var exportSettings = Settings(exporter, ("SelectedFacetView", "Grid"), ("ExportDirectory", _folder));
                 var exportLog = new RecordingEventLog();
-                Assert.True(exporter.Export(token, exportSettings, Enumerable.Empty<IEntity>(), new PluginOptions(exportLog, null)), string.Join("\n", exportLog.Messages));
+                // Begun in the context as PluginBehaviour.StartExport and StartImport do, which hand their user and role to the plugin's thread.
+                var export = context.BeginExport(token, exporter, null, exportSettings, Enumerable.Empty<IEntity>, new PluginOptions(exportLog, null), null, null);
+                Assert.True(context.EndExport(exporter, export), string.Join("\n", exportLog.Messages));
                 var workbook = Assert.Single(Directory.GetFiles(_folder, "*.xlsx"));
 
-                File.Copy(workbook, "/tmp/t-xls-export.xlsx", true); // DEBUG
                 ChangeCell(workbook, "order", "Checks the order twice");
 
                 var importer = (IImporter)PluginManager.GetInstance().Plugins["XlsImporter"].GetInstance();
                 var importSettings = Settings(importer, ("IMPORTFILEPATHS", workbook), ("ATPX_IMPORT_SOURCE_EXCEL", bool.TrueString));
                 var log = new RecordingEventLog();
-                // As PluginBehaviour.StartImport runs it: begun in the context, which hands its user and role to the import thread.
                 var operation = context.BeginImport(token, importer, null, importSettings, new PluginOptions(log, null), null, null);
                 Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
 
                 Assert.Equal("Checks the order twice", context.Storage.LoadByOriginKey<IItem>("order").GetAttributeValue<string>("AT_DESC", CultureInfo.InvariantCulture));
             }
+        }
+
+        // A configuration workbook of our own maps the columns of a plain sheet onto functions, the name being their
+        // identity: a known function gets the new description, an unknown one is created.
+        [Fact]
+        public void PlainXlsImporter_WithOwnConfiguration_UpdatesAndCreatesFunctions()
+        {
+            var storage = CreateConfiguredStorage();
+            var english = storage.CreateTransientItem(ItemKind.OBJ);
+            english.Type = "OTX_CONFIG_CULTURE";
+            english.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
+            english.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
+            var order = storage.CreateTransientItem(ItemKind.OBJ);
+            order.Type = "OT_FUNC";
+            order.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, "Check order");
+            order.SetAttributeValue("AT_DESC", CultureInfo.InvariantCulture, "old text");
+            storage.StoreWithDependencies(new IStorable[] { english, order });
+
+            var configuration = WriteWorkbook("configuration.xlsx", new[]
+            {
+                new[] { "", "[BOF]" },
+                new[] { "", "[GLOBAL]", "TheValue" },
+                new[] { "", "Version", "5.8" },
+                new[] { "", "ImportName", "Function list" },
+                new[] { "", "DataSheet", "1" },
+                new[] { "", "HeaderRow", "1" },
+                new[] { "", "FirstDataRow", "2" },
+                new[] { "", "ReleaseImportedElements", "false" },
+                new[] { "", "ExpireOldElements", "false" },
+                new[] { "", "[SELECTIONFILTER]", "TheValue" },
+                new[] { "", "ItemClass", "IItem" },
+                new[] { "", "ItemKind", "OBJ" },
+                new[] { "", "ItemType", "OT_FUNC" },
+                new[] { "", "PredecessorItemKind", "OBJ" },
+                new[] { "", "PredecessorItemType", "OT_FUNC" },
+                new[] { "", "SuccessorItemKind", "OBJ" },
+                new[] { "", "SuccessorItemType", "OT_FUNC" },
+                new[] { "", "[COLUMNS]", "ColumnName", "Scheme", "Identity", "RequiredForImport", "AttributeType", "FirstAccessBehaviour", "AdditionalAccessBehaviour" },
+                new[] { "", "Name", "Function", "{0}", "1", "1", "AT_NAME", "OVERRIDE", "OVERRIDE" },
+                new[] { "", "Description", "Description", "{0}", "0", "0", "AT_DESC", "OVERRIDE", "OVERRIDE" },
+                new[] { "", "[EOF]" }
+            });
+            var data = WriteWorkbook("functions.xlsx", new[]
+            {
+                new[] { "Function", "Description" },
+                new[] { "Check order", "Checks the order" },
+                new[] { "Ship goods", "Ships the goods" }
+            });
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var user = context.Storage.GetSystemUser();
+                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
+
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["PlainXlsImporter"].GetInstance();
+                var settings = Settings(importer, ("PlainXlsImportConfigFilePath", configuration), ("ImportFilePath", data));
+                var log = new RecordingEventLog();
+                var operation = context.BeginImport(GridToken(context), importer, null, settings, new PluginOptions(log, null), null, null);
+                Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
+
+                var functions = context.Storage.FindEntities<IItem>(null, new[] { "OT_FUNC" }, null)
+                    .ToDictionary(f => f.GetAttributeValue<string>("AT_NAME"), f => f.GetAttributeValue<string>("AT_DESC"));
+                Assert.Equal(new Dictionary<string, string> { ["Check order"] = "Checks the order", ["Ship goods"] = "Ships the goods" }, functions);
+            }
+        }
+
+        // A workbook of one sheet with the given rows as texts.
+        private string WriteWorkbook(string name, string[][] rows)
+        {
+            var path = Path.Combine(_folder, name);
+            using (var document = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook))
+            {
+                var workbookPart = document.AddWorkbookPart();
+                workbookPart.Workbook = new Workbook(new Sheets());
+                var worksheetPart = workbookPart.AddNewPart<WorksheetPart>();
+                worksheetPart.Worksheet = new Worksheet(new SheetData(rows.Select((cells, r) => new Row(cells.Select(text =>
+                    new Cell { DataType = CellValues.InlineString, InlineString = new InlineString(new Text(text)) })) { RowIndex = (uint)r + 1 })));
+                workbookPart.Workbook.Sheets.AppendChild(new Sheet { Id = workbookPart.GetIdOfPart(worksheetPart), SheetId = 1, Name = "Sheet1" });
+            }
+            return path;
         }
 
         private IStorage CreateConfiguredStorage()
@@ -199,14 +283,6 @@ namespace Evvitor.Tests
             }
             builder.FromSettingCollection(settings);
             return builder.ToXml(plugin.GetPluginName());
-        }
-
-        private sealed class DebugSink : Serilog.Core.ILogEventSink // DEBUG
-        {
-            public void Emit(Serilog.Events.LogEvent e)
-            {
-                if (e.Exception != null) File.AppendAllText("/tmp/t-xls-debug.log", e.RenderMessage() + "\n" + e.Exception + "\n\n");
-            }
         }
 
         private sealed class RecordingEventLog : IEventLog

@@ -39,14 +39,18 @@ namespace Syncfusion.XlsIO
                     sheet.CodeName = worksheet.SheetProperties?.CodeName?.Value ?? sheet.CodeName;
                     if (worksheet.GetFirstChild<SheetProtection>()?.Sheet?.Value == true)
                         sheet.MarkProtected();
+                    var rowNumber = 0;
                     foreach (var row in worksheet.Descendants<Row>())
                     {
+                        // A row or cell without its reference follows the one before it, as the format allows.
+                        rowNumber = (int?)row.RowIndex?.Value ?? rowNumber + 1;
+                        var column = 0;
                         if (row.Hidden?.Value == true)
-                            sheet.RowHeights[(int)row.RowIndex.Value] = 0;
+                            sheet.RowHeights[rowNumber] = 0;
                         else if (row.Height != null)
-                            sheet.RowHeights[(int)row.RowIndex.Value] = row.Height.Value;
+                            sheet.RowHeights[rowNumber] = row.Height.Value;
                         foreach (var cell in row.Elements<Cell>())
-                            ReadCell(sheet, cell, sharedStrings, formats);
+                            column = ReadCell(sheet, rowNumber, column + 1, cell, sharedStrings, formats);
                     }
                     // A hyperlink keeps its address (outside target or place in the workbook) and shown text on its cell.
                     foreach (var link in worksheet.Descendants<Hyperlink>())
@@ -123,12 +127,12 @@ namespace Syncfusion.XlsIO
             }
         }
 
-        private static void ReadCell(IWorksheet sheet, Cell cell, List<string> sharedStrings, Dictionary<uint, string> formats)
+        private static int ReadCell(IWorksheet sheet, int row, int column, Cell cell, List<string> sharedStrings, Dictionary<uint, string> formats)
         {
             var reference = cell.CellReference?.Value;
-            var address = reference != null ? sheet.Range[reference] : null;
+            var address = reference != null ? sheet.Range[reference] : sheet.Range[row, column];
             if (address == null)
-                return;
+                return column;
             var target = sheet.GetCell(address.Row, address.Column, true);
             var text = cell.CellValue?.Text ?? "";
             var type = cell.DataType?.Value;
@@ -148,6 +152,7 @@ namespace Syncfusion.XlsIO
                 target.Value = text;
             if (cell.CellFormula != null && !string.IsNullOrEmpty(cell.CellFormula.Text))
                 target.Formula = "=" + cell.CellFormula.Text;
+            return address.Column;
         }
 
         private static Cell WriteCell(int row, int column, XlsCell source, List<string> styles)
