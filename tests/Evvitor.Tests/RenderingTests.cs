@@ -7,8 +7,11 @@ using Evvitor.Base.Canvas;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.Rendering;
 using Evvitor.Plugin.MemoryStorage;
 using Newtonsoft.Json.Linq;
@@ -61,22 +64,28 @@ namespace Evvitor.Tests
             return new Model { Context = new FixedContext(storage), Diagram = diagram, First = first, Second = second, Connection = connection };
         }
 
-        // The way RestController.Render and EvvitorSvg render: LayoutingHelper.RenderToStream with the canvas of the extension.
+        // The way RestController.Render and EvvitorSvg render: LayoutingHelper.RenderToStream with the canvas of the extension,
+        // under a token of the current user, whom the user service reports (as BackgroundRenderingManager registers it).
         private static string Render(Model model, string extension)
         {
-            var token = new ContextToken(model.Context, Role.Viewer, null, null, null);
-            using (var stream = LayoutingHelper.RenderToStream(new LayoutingHelper.RenderParams
+            var user = model.Context.Storage.GetSystemUser();
+            using (ThreadManager.CreateCurrentThreadContext())
             {
-                extension = extension,
-                diagram = model.Diagram,
-                culture = CultureInfo.InvariantCulture,
-                canvas = CanvasFactory.CreateCanvas(extension),
-                token = token,
-                usePrepare = false
-            }, model.Context.Method, out _))
-            {
-                Assert.NotNull(stream);
-                return new StreamReader(stream).ReadToEnd();
+                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
+                var token = new ContextToken(model.Context, Role.Viewer, user, null, null);
+                using (var stream = LayoutingHelper.RenderToStream(new LayoutingHelper.RenderParams
+                {
+                    extension = extension,
+                    diagram = model.Diagram,
+                    culture = CultureInfo.InvariantCulture,
+                    canvas = CanvasFactory.CreateCanvas(extension),
+                    token = token,
+                    usePrepare = false
+                }, model.Context.Method, out _))
+                {
+                    Assert.NotNull(stream);
+                    return new StreamReader(stream).ReadToEnd();
+                }
             }
         }
 

@@ -7,6 +7,7 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Storage.StorageCreation;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web.Controllers;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
@@ -48,7 +49,11 @@ namespace Evvitor.Tests
         [Fact]
         public void DistributionStatus_OfUnknownRun_IsNotFound()
         {
-            Assert.IsType<NotFoundResult>(new DistributionPrimaryV1Controller().GetStatus((IStorageContext)_context, Guid.NewGuid().ToString()));
+            // The API binds the tenant's storage context, as FixedCollectionContext.GetStorageContext builds it.
+            using (var storageContext = new FixedStorageContext(null, StorageMetaData.Empty, _context.Storage))
+            {
+                Assert.IsType<NotFoundResult>(new DistributionPrimaryV1Controller().GetStatus(storageContext, Guid.NewGuid().ToString()));
+            }
         }
 
         // Diagram graphics: an SVG goes out as SVG; an empty graphic is no image.

@@ -137,7 +137,7 @@ namespace Evvitor.Web.Services
                 return app.State;
             }
             // Ids that this runtime did not start give Unknown.
-            return WorkflowState.Idle;
+            return WorkflowState.Unknown;
         }
 
         public string StartParallelWorkflow(params Action[] actions)
