@@ -116,7 +116,7 @@ namespace Evvitor.Base.Rendering
             var layouter = layout?.Layouter?.GetInstance(token.Context);
 
             return layouter?.Layout(diagram, token, layout.Layouter.Providers)
-                   ?? new RenderDiagram(diagram, token.Context.Method, diagram.Type, token);
+                   ?? new RenderDiagram(diagram, token.Context.Method, diagram.Type, token, isLayouted: true);
         }
 
         /// <summary>

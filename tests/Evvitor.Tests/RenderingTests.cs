@@ -5,10 +5,13 @@ using System.IO;
 using System.Linq;
 using Evvitor.Base.Canvas;
 using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
@@ -31,9 +34,40 @@ namespace Evvitor.Tests
             public IShape Connection;
         }
 
-        private static IShape AddShape(IStorage storage, IDiagram diagram, ItemKind kind, string itemType, PointF position, SizeF size)
+        // The storage's method, as the program's storages carry one from their configuration template: the diagram
+        // type, a symbol for each object type and the structure-building shapes the object types take in the diagram.
+        private static Method CreateMethod()
+        {
+            var method = new Method();
+            method.OrderedDiagramTypes.Add(new DiagramType { Name = "MT_EEPC" });
+            foreach (var (itemTypeName, shapeTypeName) in new[] { ("OT_FUNC", "ST_FUNC"), ("OT_EVT", "ST_EV") })
+            {
+                method.OrderedShapeTypes.Add(new ShapeType { Name = shapeTypeName, LocalGeometry = "<rect x=\"0\" y=\"0\" width=\"100\" height=\"100\" />" });
+                var mapping = new DiagramMapping { DiagramKey = "MT_EEPC" };
+                mapping.OrderedShapes.Add(new ShapeRef { Key = shapeTypeName, IsStructureBuilding = true });
+                var itemType = new ItemType { Name = itemTypeName, LocalDefaultKind = ItemKind.OBJ };
+                itemType.OrderedDiagramMappings.Add(mapping);
+                method.OrderedItemTypes.Add(itemType);
+            }
+            method.OrderedItemTypes.Add(new ItemType { Name = "CT_ACTIV_1", LocalDefaultKind = ItemKind.CXN });
+            return method;
+        }
+
+        // The API name of each method type, which the method looks up in the invariant strings of its storage.
+        private static Strings CreateApiNames(Method method)
+        {
+            var strings = new Strings();
+            foreach (MethodEntry entry in method.OrderedDiagramTypes.Cast<MethodEntry>().Concat(method.OrderedShapeTypes).Concat(method.OrderedItemTypes))
+            {
+                strings.TryAddString(entry.TextKey + ".ApiName", entry.Name);
+            }
+            return strings;
+        }
+
+        private static IShape AddShape(IStorage storage, IDiagram diagram, ItemKind kind, string itemType, string shapeType, PointF position, SizeF size)
         {
             var shape = storage.CreateTransientShape();
+            shape.Type = shapeType;
             shape.Item = storage.CreateTransientItem(kind);
             shape.Item.Type = itemType;
             shape.Item.EnsureOriginKey();
@@ -53,15 +87,22 @@ namespace Evvitor.Tests
             diagram.Type = "MT_EEPC";
             diagram.EnsureOriginKey();
 
-            var first = AddShape(storage, diagram, ItemKind.OBJ, "OT_FUNC", new PointF(100, 100), new SizeF(400, 200));
-            var second = AddShape(storage, diagram, ItemKind.OBJ, "OT_EVT", new PointF(100, 600), new SizeF(400, 200));
-            var connection = AddShape(storage, diagram, ItemKind.CXN, "CT_ACTIV_1", new PointF(300, 300), new SizeF(0, 300));
+            var first = AddShape(storage, diagram, ItemKind.OBJ, "OT_FUNC", "ST_FUNC", new PointF(100, 100), new SizeF(400, 200));
+            var second = AddShape(storage, diagram, ItemKind.OBJ, "OT_EVT", "ST_EV", new PointF(100, 600), new SizeF(400, 200));
+            var connection = AddShape(storage, diagram, ItemKind.CXN, "CT_ACTIV_1", null, new PointF(300, 300), new SizeF(0, 300));
             connection.Points = new[] { new PointF(300, 300), new PointF(300, 600) };
             connection.AddSourceShape(first);
             connection.AddTargetShape(second);
 
             storage.StoreWithDependencies(new IStorable[] { diagram, first, second, connection });
-            return new Model { Context = new FixedContext(storage), Diagram = diagram, First = first, Second = second, Connection = connection };
+            // The configuration that a storage carries: its method with the API names of its types, and a rule set.
+            var method = CreateMethod();
+            storage.SetObject(CultureInfo.InvariantCulture.TwoLetterISOLanguageName, CreateApiNames(method));
+            storage.SetObject<IMethod>(method);
+            storage.SetObject(new RuleSet());
+            // The program renders the stored diagram as its context's storage gives it.
+            var context = new FixedContext(storage);
+            return new Model { Context = context, Diagram = context.Storage.LoadByOriginKey<IDiagram>(diagram.OriginKey), First = first, Second = second, Connection = connection };
         }
 
         // The way RestController.Render and EvvitorSvg render: LayoutingHelper.RenderToStream with the canvas of the extension,

@@ -115,6 +115,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
         {
             var serializer = new AttributeBasedSerializer<DotNetFrameworkXmlSerializerAttribute>();
             serializer.RegisterSerializer(SerializationBehaviourSerializer.IsSerializable, new SerializationBehaviourSerializer());
+            serializer.RegisterSerializer(t => typeof(Method.IMethod).IsAssignableFrom(t), new FrameworkServices.Serialization.MethodSerializer());
             return serializer;
         }
     }
