@@ -71,7 +71,7 @@ namespace Evvitor.Base.Rendering
             var context = ((IStorable)diagram).Storage.GetFromApplicationLayerStorage(als => als.Context);
             var facet = context.Rules?.DetermineFacet(diagram);
             var role = isInEditingMode ? Role.Editor : Role.Viewer;
-            var token = facet != null ? ContextToken.CreateContextToken(facet, context, role) : new ContextToken(context, role, null, null, null);
+            var token = facet != null ? ContextToken.CreateContextToken(facet, context, role) : new ContextToken(context, role, context.Storage.CurrentUserEntity, null, null);
 
             return LayoutingHelper.RenderToStream(new LayoutingHelper.RenderParams
             {
