@@ -9,8 +9,10 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Utilities;
 using Evvitor.Plugin.AmlSerialization;
 using Evvitor.Plugin.MemoryStorage;
 using Xunit;
@@ -64,6 +66,7 @@ namespace Evvitor.Tests
         public void AmlFile_ReadIntoFileStorage_GivesItemsDiagramAndShapes()
         {
             var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "aml.symx"), noBackup: true);
+            using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
                 Assert.True(new AmlImporter((License)null).Import(Token(context), AmlUtility.CreateImporterSettings(Write("model.aml", Aml)), storage, Options()));
@@ -83,6 +86,7 @@ namespace Evvitor.Tests
         public void AmlFile_OfUnsupportedVersion_FailsTheImport()
         {
             var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "old.symx"), noBackup: true);
+            using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
                 var settings = AmlUtility.CreateImporterSettings(Write("old.aml", Aml.Replace("ArisExeVersion=\"100\"", "ArisExeVersion=\"50\"")));
@@ -94,6 +98,7 @@ namespace Evvitor.Tests
         public void ConvertingImport_RunsTheConverterConfigurationBeforeCopying()
         {
             var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "converted.symx"), noBackup: true);
+            using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
                 var importer = new AmlConvertingImporter((License)null);
@@ -128,6 +133,8 @@ namespace Evvitor.Tests
         {
             var user = context.Storage.CreateTransientUser("tester");
             context.Storage.StoreWithDependencies(user);
+            // As the program's background operations do: the import runs under a context service for its context.
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
             return new ContextToken(context, Role.Administrator, user, null, null);
         }
 

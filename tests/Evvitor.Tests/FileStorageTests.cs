@@ -8,8 +8,10 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Utilities;
 using Evvitor.Plugin.GarleTo.StorageExporterImporter;
 using Evvitor.Plugin.MemoryStorage;
 using Xunit;
@@ -57,6 +59,7 @@ namespace Evvitor.Tests
             var symx = Path.Combine(_folder, "export.symx");
             var source = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
             var entities = Fill(source);
+            using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(source))
             {
                 var exporter = (IExporter)PluginManager.GetInstance().Plugins["DatabaseStorageExporter"].GetInstance();
@@ -66,6 +69,7 @@ namespace Evvitor.Tests
             Assert.True(File.Exists(symx));
 
             var target = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(target))
             {
                 var importer = (IImporter)PluginManager.GetInstance().Plugins["DatabaseStorageImporter"].GetInstance();
@@ -80,6 +84,7 @@ namespace Evvitor.Tests
         public void DatabaseStorageImporter_WithoutImportFile_IsRefusedWithItsMessage()
         {
             var target = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(target))
             {
                 var importer = (IImporter)PluginManager.GetInstance().Plugins["DatabaseStorageImporter"].GetInstance();
@@ -139,6 +144,8 @@ namespace Evvitor.Tests
         {
             var user = context.Storage.CreateTransientUser("tester");
             context.Storage.StoreWithDependencies(user);
+            // As the program's background operations do: the plugin runs under a context service for its context.
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
             return new ContextToken(context, Role.Administrator, user, null, null);
         }
 

@@ -7,9 +7,11 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization.BasicXml;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Utilities;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Plugin.XmlSerialization;
 using Xunit;
@@ -60,8 +62,10 @@ namespace Evvitor.Tests
             File.WriteAllText(xslt, Stylesheet);
 
             var target = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(target))
             {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
                 var importer = (IImporter)PluginManager.GetInstance().Plugins["XmlImporter"].GetInstance();
                 var builder = new SettingsBuilder();
                 builder.FromXml(importer.GetDefaultSettings());
