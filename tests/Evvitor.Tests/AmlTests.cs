@@ -69,7 +69,7 @@ namespace Evvitor.Tests
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
-                Assert.True(new AmlImporter((License)null).Import(Token(context), AmlUtility.CreateImporterSettings(Write("model.aml", Aml)), storage, Options()));
+                Assert.True(Import(context, new AmlImporter((License)null), AmlUtility.CreateImporterSettings(Write("model.aml", Aml))));
 
                 Assert.Equal("OT_FUNC", storage.LoadByOriginKey<IItem>(FuncKey).Type);
                 Assert.Equal("OT_EVT", storage.LoadByOriginKey<IItem>(EventKey).Type);
@@ -90,7 +90,7 @@ namespace Evvitor.Tests
             using (var context = new FixedContext(storage))
             {
                 var settings = AmlUtility.CreateImporterSettings(Write("old.aml", Aml.Replace("ArisExeVersion=\"100\"", "ArisExeVersion=\"50\"")));
-                Assert.Throws<AmlImporterException>(() => new AmlImporter((License)null).Import(Token(context), settings, storage, Options()));
+                Assert.Throws<AmlImporterException>(() => Import(context, new AmlImporter((License)null), settings));
             }
         }
 
@@ -109,7 +109,7 @@ namespace Evvitor.Tests
                 settings.GetSetting("ConverterConfigFilePath").Value = SettingType.EncodeFilePaths(new[] { Write("converter.xml", Configuration) });
                 builder.FromSettingCollection(settings);
 
-                Assert.True(importer.Import(Token(context), builder.ToXml(importer.GetPluginName()), storage, Options()));
+                Assert.True(Import(context, importer, builder.ToXml(importer.GetPluginName())));
                 Assert.Equal("AML-TEST", storage.LoadByOriginKey<IItem>(FuncKey).OriginApp);
                 Assert.Equal("ARIS", storage.LoadByOriginKey<IItem>(EventKey).OriginApp);
             }
@@ -127,6 +127,12 @@ namespace Evvitor.Tests
             var path = Path.Combine(_folder, name);
             File.WriteAllText(path, content);
             return path;
+        }
+
+        // As the plugin behaviour runs an importer: begun on the context, whose thread then runs against that context.
+        private static bool Import(FixedContext context, IImporter importer, string settings)
+        {
+            return context.EndImport(importer, context.BeginImport(Token(context), importer, null, settings, Options(), null, null));
         }
 
         private static ContextToken Token(FixedContext context)

@@ -58,10 +58,11 @@ namespace Evvitor.Tests
         {
             var symx = Path.Combine(_folder, "export.symx");
             var source = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
-            var entities = Fill(source);
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(source))
             {
+                // The selection comes from the context's storage, as the program's selections do.
+                var entities = Fill(context.Storage);
                 var exporter = (IExporter)PluginManager.GetInstance().Plugins["DatabaseStorageExporter"].GetInstance();
                 var settings = WithFilePath(exporter, "TargetFilePath", symx);
                 Assert.True(exporter.Export(Token(context), settings, entities, new PluginOptions(new RecordingEventLog(), null)));

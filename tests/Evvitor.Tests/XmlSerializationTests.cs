@@ -88,10 +88,12 @@ namespace Evvitor.Tests
         {
             public void LogEvent(object eventSource, TraceEventType eventType, int eventId, string messageTemplate, params object[] propertyValues)
             {
+                File.AppendAllText("/tmp/t-imp-dbg.txt", eventType + " " + messageTemplate + " " + string.Join("|", propertyValues ?? new object[0]) + "\n");
             }
 
             public void LogEvent(object eventSource, TraceEventType eventType, int eventId, Exception exception, string messageTemplate, params object[] propertyValues)
             {
+                File.AppendAllText("/tmp/t-imp-dbg.txt", eventType + " " + messageTemplate + " " + exception + "\n");
             }
         }
     }
