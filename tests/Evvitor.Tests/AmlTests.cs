@@ -7,6 +7,7 @@ using DorlaNia.Common.AmlSerialization;
 using Evvitor;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -66,6 +67,7 @@ namespace Evvitor.Tests
         public void AmlFile_ReadIntoFileStorage_GivesItemsDiagramAndShapes()
         {
             var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "aml.symx"), noBackup: true);
+            Configure(storage);
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
@@ -86,6 +88,7 @@ namespace Evvitor.Tests
         public void AmlFile_OfUnsupportedVersion_FailsTheImport()
         {
             var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "old.symx"), noBackup: true);
+            Configure(storage);
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
@@ -98,6 +101,7 @@ namespace Evvitor.Tests
         public void ConvertingImport_RunsTheConverterConfigurationBeforeCopying()
         {
             var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "converted.symx"), noBackup: true);
+            Configure(storage);
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
@@ -120,6 +124,13 @@ namespace Evvitor.Tests
         {
             Assert.Null(PluginManager.GetInstance().Plugins["AmlImporter"].GetInstance());
             Assert.Null(PluginManager.GetInstance().Plugins["AmlConvertingImporter"].GetInstance());
+        }
+
+        // The program's storages carry their configuration: a method and a rule set (empty here).
+        private static void Configure(IStorage storage)
+        {
+            storage.SetMethod(new Method());
+            storage.SetObject(new RuleSet());
         }
 
         private string Write(string name, string content)

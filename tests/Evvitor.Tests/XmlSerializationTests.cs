@@ -5,6 +5,7 @@ using System.IO;
 using Evvitor;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -62,6 +63,9 @@ namespace Evvitor.Tests
             File.WriteAllText(xslt, Stylesheet);
 
             var target = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            // The program's storages carry their configuration: a method and a rule set (empty here).
+            target.SetMethod(new Method());
+            target.SetObject(new RuleSet());
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(target))
             {
@@ -88,12 +92,10 @@ namespace Evvitor.Tests
         {
             public void LogEvent(object eventSource, TraceEventType eventType, int eventId, string messageTemplate, params object[] propertyValues)
             {
-                File.AppendAllText("/tmp/t-imp-dbg.txt", eventType + " " + messageTemplate + " " + string.Join("|", propertyValues ?? new object[0]) + "\n");
             }
 
             public void LogEvent(object eventSource, TraceEventType eventType, int eventId, Exception exception, string messageTemplate, params object[] propertyValues)
             {
-                File.AppendAllText("/tmp/t-imp-dbg.txt", eventType + " " + messageTemplate + " " + exception + "\n");
             }
         }
     }

@@ -4,9 +4,11 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Serialization;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Serialization;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
@@ -30,7 +32,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
         /// <summary>
         /// Serializes stored values: by the serializer attribute of their type, by their own
-        /// serialization behaviour, or else as XML.
+        /// serialization behaviour, a method as MXML, or else as XML.
         /// </summary>
         public static ISerializer Serializer { get; } = CreateSerializer();
 
@@ -115,6 +117,8 @@ namespace Evvitor.Base.Framework.FrameworkServices
         {
             var serializer = new AttributeBasedSerializer<DotNetFrameworkXmlSerializerAttribute>();
             serializer.RegisterSerializer(SerializationBehaviourSerializer.IsSerializable, new SerializationBehaviourSerializer());
+            // A storage keeps its method (read back as IMethod) as MXML text.
+            serializer.RegisterSerializer(type => typeof(IMethod).IsAssignableFrom(type), new MethodSerializer());
             return serializer;
         }
     }
