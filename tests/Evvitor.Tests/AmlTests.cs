@@ -7,7 +7,6 @@ using DorlaNia.Common.AmlSerialization;
 using Evvitor;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -67,7 +66,7 @@ namespace Evvitor.Tests
         public void AmlFile_ReadIntoFileStorage_GivesItemsDiagramAndShapes()
         {
             var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "aml.symx"), noBackup: true);
-            Configure(storage);
+            StorageConfiguration.Configure(storage);
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
@@ -88,7 +87,7 @@ namespace Evvitor.Tests
         public void AmlFile_OfUnsupportedVersion_FailsTheImport()
         {
             var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "old.symx"), noBackup: true);
-            Configure(storage);
+            StorageConfiguration.Configure(storage);
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
@@ -101,7 +100,7 @@ namespace Evvitor.Tests
         public void ConvertingImport_RunsTheConverterConfigurationBeforeCopying()
         {
             var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "converted.symx"), noBackup: true);
-            Configure(storage);
+            StorageConfiguration.Configure(storage);
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
@@ -124,13 +123,6 @@ namespace Evvitor.Tests
         {
             Assert.Null(PluginManager.GetInstance().Plugins["AmlImporter"].GetInstance());
             Assert.Null(PluginManager.GetInstance().Plugins["AmlConvertingImporter"].GetInstance());
-        }
-
-        // The program's storages carry their configuration: a method and a rule set (empty here).
-        private static void Configure(IStorage storage)
-        {
-            storage.SetMethod(new Method());
-            storage.SetObject(new RuleSet());
         }
 
         private string Write(string name, string content)
@@ -161,10 +153,12 @@ namespace Evvitor.Tests
         {
             public void LogEvent(object eventSource, TraceEventType eventType, int eventId, string messageTemplate, params object[] propertyValues)
             {
+                File.AppendAllText("/tmp/t-imp-dbg.txt", eventType + " " + messageTemplate + " " + string.Join("|", propertyValues ?? new object[0]) + "\n");
             }
 
             public void LogEvent(object eventSource, TraceEventType eventType, int eventId, Exception exception, string messageTemplate, params object[] propertyValues)
             {
+                File.AppendAllText("/tmp/t-imp-dbg.txt", eventType + " " + messageTemplate + " " + exception + "\n");
             }
         }
     }

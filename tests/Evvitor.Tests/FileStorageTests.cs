@@ -6,7 +6,6 @@ using System.Linq;
 using Evvitor;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -59,7 +58,7 @@ namespace Evvitor.Tests
         {
             var symx = Path.Combine(_folder, "export.symx");
             var source = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
-            Configure(source);
+            StorageConfiguration.Configure(source);
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(source))
             {
@@ -72,7 +71,7 @@ namespace Evvitor.Tests
             Assert.True(File.Exists(symx));
 
             var target = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
-            Configure(target);
+            StorageConfiguration.Configure(target);
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(target))
             {
@@ -88,7 +87,7 @@ namespace Evvitor.Tests
         public void DatabaseStorageImporter_WithoutImportFile_IsRefusedWithItsMessage()
         {
             var target = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
-            Configure(target);
+            StorageConfiguration.Configure(target);
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(target))
             {
@@ -99,13 +98,6 @@ namespace Evvitor.Tests
                 Assert.Contains(Base.Resources.Error_NoImportFilePath, log.Messages);
                 Assert.Empty(((SimpleImporter)importer).ImportedEntities);
             }
-        }
-
-        // The program's storages carry their configuration: a method and a rule set (empty here).
-        private static void Configure(IStorage storage)
-        {
-            storage.SetMethod(new Method());
-            storage.SetObject(new RuleSet());
         }
 
         private static List<IEntity> Fill(IStorage storage)

@@ -5,7 +5,6 @@ using System.IO;
 using Evvitor;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -63,9 +62,7 @@ namespace Evvitor.Tests
             File.WriteAllText(xslt, Stylesheet);
 
             var target = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
-            // The program's storages carry their configuration: a method and a rule set (empty here).
-            target.SetMethod(new Method());
-            target.SetObject(new RuleSet());
+            StorageConfiguration.Configure(target);
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(target))
             {
