@@ -41,9 +41,9 @@ namespace Evvitor.Tests
             "<ObjOcc ObjOcc.ID=\"ObjOcc.E\" ObjDef.IdRef=\"ObjDef.E\" SymbolNum=\"ST_EV\"><Position Pos.X=\"100\" Pos.Y=\"300\"/><Size Size.dX=\"200\" Size.dY=\"100\"/></ObjOcc>" +
             "</Model></Group></AML>";
 
-        // One 013 operation on the imported functions.
+        // One 013 operation on the imported functions (a converter keys its entries by their Id).
         private const string Configuration =
-            "<Converter xmlns=\"http://schemas.vendor.example/configuration/v3\"><SelectItem Type=\"OT_FUNC\">" +
+            "<Converter xmlns=\"http://schemas.vendor.example/configuration/v3\"><SelectItem Id=\"functions\" Type=\"OT_FUNC\">" +
             "<AmlEntityOperation Id=\"origin\"><Settings Implementation=\"SetOriginApp\"><Setting key=\"Value\" value=\"AML-TEST\"/></Settings></AmlEntityOperation>" +
             "</SelectItem></Converter>";
 
@@ -153,12 +153,10 @@ namespace Evvitor.Tests
         {
             public void LogEvent(object eventSource, TraceEventType eventType, int eventId, string messageTemplate, params object[] propertyValues)
             {
-                File.AppendAllText("/tmp/t-imp-dbg.txt", eventType + " " + messageTemplate + " " + string.Join("|", propertyValues ?? new object[0]) + "\n");
             }
 
             public void LogEvent(object eventSource, TraceEventType eventType, int eventId, Exception exception, string messageTemplate, params object[] propertyValues)
             {
-                File.AppendAllText("/tmp/t-imp-dbg.txt", eventType + " " + messageTemplate + " " + exception + "\n");
             }
         }
     }
