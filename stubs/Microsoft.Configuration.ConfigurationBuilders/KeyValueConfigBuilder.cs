@@ -1,14 +1,17 @@
 // Stands in for KeyValueConfigBuilder of Microsoft.Configuration.ConfigurationBuilders.Base (not served): a
 // configuration builder that fills appSettings from GetValue (mode Strict, the default: only keys that exist) or
-// GetAllValues (mode Greedy: every key under the prefix), with the prefix and stripPrefix options.
+// GetAllValues (mode Greedy: every key under the prefix), with the prefix and stripPrefix options. It derives from
+// ProviderBase, the base of System.Configuration.ConfigurationBuilder: Mono's System.Configuration has no
+// ConfigurationBuilder, and a type deriving from it breaks Assembly.GetTypes() of every assembly that holds a subclass.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Configuration;
+using System.Configuration.Provider;
 
 namespace Microsoft.Configuration.ConfigurationBuilders
 {
-    public abstract class KeyValueConfigBuilder : ConfigurationBuilder
+    public abstract class KeyValueConfigBuilder : ProviderBase
     {
         public string KeyPrefix { get; private set; } = "";
 
@@ -30,7 +33,7 @@ namespace Microsoft.Configuration.ConfigurationBuilders
 
         public virtual string MapKey(string key) => key;
 
-        public override ConfigurationSection ProcessConfigurationSection(ConfigurationSection configSection)
+        public virtual ConfigurationSection ProcessConfigurationSection(ConfigurationSection configSection)
         {
             if (!(configSection is AppSettingsSection appSettings))
                 return configSection;

@@ -764,7 +764,7 @@ namespace Evvitor.Plugin.Document.Scapi
 
                     // Any failure of a single element stops the whole run. The original exception
                     // is kept as the inner exception.
-                    throw new Exception(string.Format(Properties.Resources.Message_InterpreterException, ex.Message), ex);
+                    throw new Exception(string.Format(Properties.Resources.Message_InterpreterException, parsedTemplate.OriginalFilePath, position, GetContextString(parsedTemplate.Elements[position]), ex.Message), ex);
                 }
             }
         }
