@@ -8,8 +8,10 @@ using System.Text;
 using System.Threading;
 using Evvitor;
 using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Plugin.Document;
 using Evvitor.Plugin.Document.Importer;
 using Evvitor.Plugin.Document.Scapi;
@@ -64,7 +66,11 @@ namespace Evvitor.Tests
         {
             Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
             PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
-            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            // The exporter runs on a context's storage, which the context wraps in its application layer
+            // and reads the storage's method from (here one that defines no types).
+            var memory = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            memory.SetMethod(new Method());
+            var storage = new FixedContext(memory).Storage;
             var item = storage.CreateTransientItem(ItemKind.OBJ);
             item.Type = "OT_FUNC";
             item.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, "Check order");

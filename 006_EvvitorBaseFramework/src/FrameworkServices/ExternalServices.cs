@@ -115,6 +115,8 @@ namespace Evvitor.Base.Framework.FrameworkServices
         {
             var serializer = new AttributeBasedSerializer<DotNetFrameworkXmlSerializerAttribute>();
             serializer.RegisterSerializer(SerializationBehaviourSerializer.IsSerializable, new SerializationBehaviourSerializer());
+            // A storage's method is read back as IMethod, which the XML fallback cannot create.
+            serializer.RegisterSerializer(typeof(Method.IMethod).IsAssignableFrom, new Serialization.MethodSerializer());
             return serializer;
         }
     }
