@@ -11,8 +11,12 @@ namespace Evvitor.Tests
     public class StartTests
     {
         // The README's start command: Evvitor.Web/start builds and serves the program on 127.0.0.1:8080.
-        // The application's Init opens the system administration storage on the SQL Server of Web.config
-        // (127.0.0.1, absent here) and stops the start with its own error, which the server shows for /.
+        // The first request runs Application_Start and then HttpApplication.Init, which opens the system administration
+        // storage on the SQL Server of Web.config (127.0.0.1, absent here). The SQL Server provider answers an absent
+        // server with its own error handling: CreateStorage logs "Cannot create database ..." and returns null, so
+        // TryCreateSysAdmin returns false and Init returns without the storage ("Error in initializing Evvitor Web" is
+        // only for a TryCreateSysAdmin that throws). The request then goes on: every route of the program starts with
+        // {storagecollection}/{tenant}, so / is the server's 404 (a failing Application_Start would be a 500).
         [Fact]
         public void Start_AnswersRootFromTheApplication()
         {
@@ -22,6 +26,8 @@ namespace Evvitor.Tests
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             }
 
+            var logFile = Path.Combine(root, "Evvitor.Web", "log", "Evvitor.Web.log");
+            var logStart = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
             var output = new StringBuilder();
             var start = new Process
             {
@@ -42,14 +48,25 @@ namespace Evvitor.Tests
             {
                 var (status, body) = GetRoot(start, TimeSpan.FromMinutes(4));
                 Assert.True(status != 0, "no answer on http://127.0.0.1:8080/; start printed:\n" + output);
-                Assert.Equal(500, status);
-                Assert.Contains("Error in initializing Evvitor Web", body);
+                Assert.True(status == 404, "HTTP " + status + " for /:\n" + body);
+                Assert.Contains("Cannot create database with the settings defined below.", ReadFrom(logFile, logStart));
             }
             finally
             {
                 // SIGTERM lets the start script stop nginx and the FastCGI server with it.
                 Process.Start("kill", "-TERM " + start.Id).WaitForExit();
                 start.WaitForExit(30000);
+            }
+        }
+
+        private static string ReadFrom(string file, long offset)
+        {
+            // Serilog keeps the file open for writing.
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                stream.Seek(Math.Min(offset, stream.Length), SeekOrigin.Begin);
+                return reader.ReadToEnd();
             }
         }
 
