@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -24,6 +25,14 @@ namespace Evvitor.Tests
             while (!File.Exists(Path.Combine(root, "Evvitor.Web", "start")))
             {
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
+            }
+
+            // Another server on the start's ports (nginx 8080, FastCGI 9000) would answer in the program's place.
+            foreach (var port in new[] { 8080, 9000 })
+            {
+                var listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                listener.Stop();
             }
 
             var logFile = Path.Combine(root, "Evvitor.Web", "log", "Evvitor.Web.log");
