@@ -251,7 +251,7 @@ namespace Evvitor.Plugin.EntityFilter
 
     private void CheckRelatedEntityAttributesFilters(FilterSettings filterSettings, IEntity entity, List<IItem> connectedItems)
     {
-      foreach (var relatedAttribute in filterSettings.RelatedEntitiesAttributes)
+      foreach (var relatedAttribute in filterSettings.RelatedEntitiesAttributes.CheckNull())
       {
         // Each related attribute yields origin keys. Only keys that load as items of a connected
         // type are added, and only once each.

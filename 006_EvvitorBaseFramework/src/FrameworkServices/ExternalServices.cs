@@ -4,9 +4,11 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Serialization;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Serialization;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
@@ -115,6 +117,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
         {
             var serializer = new AttributeBasedSerializer<DotNetFrameworkXmlSerializerAttribute>();
             serializer.RegisterSerializer(SerializationBehaviourSerializer.IsSerializable, new SerializationBehaviourSerializer());
+            serializer.RegisterSerializer(t => typeof(IMethod).IsAssignableFrom(t), new MethodSerializer());
             return serializer;
         }
     }
