@@ -92,6 +92,7 @@ namespace Evvitor.Tests
             Assert.Equal(new[] { "c-keep", "f-keep", "f-lone", "org-listed", "org-other" }, keys);
         }
 
+        // A storage holding a method and a rule set, as every storage made from a configuration template does.
         private static IStorage NewStorage()
         {
             var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
@@ -100,9 +101,9 @@ namespace Evvitor.Tests
             return storage;
         }
 
-        private static IItem Item(IStorage storage, string originKey, string type, string name = null)
+        private static IItem Item(IStorage storage, string originKey, string type, string name = null, ItemKind kind = ItemKind.OBJ)
         {
-            var item = storage.CreateTransientItem(type == "CT_EXEC_1" ? ItemKind.CXN : ItemKind.OBJ);
+            var item = storage.CreateTransientItem(kind);
             item.Type = type;
             item.OriginKey = originKey;
             storage.StoreWithDependencies(item);
@@ -116,7 +117,7 @@ namespace Evvitor.Tests
 
         private static void Connect(IStorage storage, IItem source, IItem target, string originKey)
         {
-            var connection = Item(storage, originKey, "CT_EXEC_1");
+            var connection = Item(storage, originKey, "CT_EXEC_1", kind: ItemKind.CXN);
             connection.AddSourceItem(source);
             connection.AddTargetItem(target);
             storage.StoreWithDependencies(new List<IStorable> { connection, source, target });
@@ -140,9 +141,7 @@ namespace Evvitor.Tests
                 var token = new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), null, null);
                 var log = new RecordingEventLog();
 
-                var ok = run(plugin, token, builder.ToXml(pluginName), new PluginOptions(log, null));
-                File.AppendAllText("/tmp/t-symx-log.txt", pluginName + "\n" + string.Join("\n", log.Messages) + "\n");
-                Assert.True(ok, string.Join("\n", log.Messages));
+                Assert.True(run(plugin, token, builder.ToXml(pluginName), new PluginOptions(log, null)), string.Join("\n", log.Messages));
             }
         }
 

@@ -1435,7 +1435,7 @@ namespace Evvitor
 				{
 					importStorage.TryGetEvvitorConfigurationTemplate(out var importStorageConfigId);
 					storage.TryGetEvvitorConfigurationTemplate(out var storageConfigId);
-					if ((importStorageConfigId?.Id == null && storageConfigId.Id == null) || 
+					if ((importStorageConfigId?.Id == null && storageConfigId?.Id == null) || 
 					    (importStorageConfigId?.Id == null || importStorageConfigId.Id.Equals(storageConfigId.Id)))
 					{
 						// The target's configuration is copied into the import storage and its
