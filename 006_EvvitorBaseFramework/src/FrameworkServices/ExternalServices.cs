@@ -32,7 +32,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
         /// <summary>
         /// Serializes stored values: by the serializer attribute of their type, by their own
-        /// serialization behaviour, or else as XML.
+        /// serialization behaviour, a method as MXML, or else as XML.
         /// </summary>
         public static ISerializer Serializer { get; } = CreateSerializer();
 
@@ -117,7 +117,8 @@ namespace Evvitor.Base.Framework.FrameworkServices
         {
             var serializer = new AttributeBasedSerializer<DotNetFrameworkXmlSerializerAttribute>();
             serializer.RegisterSerializer(SerializationBehaviourSerializer.IsSerializable, new SerializationBehaviourSerializer());
-            serializer.RegisterSerializer(t => typeof(IMethod).IsAssignableFrom(t), new MethodSerializer());
+            // A storage keeps its method (read back as IMethod) as MXML text.
+            serializer.RegisterSerializer(type => typeof(IMethod).IsAssignableFrom(type), new MethodSerializer());
             return serializer;
         }
     }
