@@ -7,7 +7,6 @@ using System.Linq;
 using Evvitor;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -92,12 +91,10 @@ namespace Evvitor.Tests
             Assert.Equal(new[] { "c-keep", "f-keep", "f-lone", "org-listed", "org-other" }, keys);
         }
 
-        // A storage holding a method and a rule set, as every storage made from a configuration template does.
         private static IStorage NewStorage()
         {
             var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
-            storage.SetMethod(new Method());
-            storage.SetObject(new RuleSet());
+            StorageConfiguration.Configure(storage);
             return storage;
         }
 
