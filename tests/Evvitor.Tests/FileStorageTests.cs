@@ -8,8 +8,10 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Utilities;
 using Evvitor.Plugin.GarleTo.StorageExporterImporter;
 using Evvitor.Plugin.MemoryStorage;
 using Xunit;
@@ -56,9 +58,12 @@ namespace Evvitor.Tests
         {
             var symx = Path.Combine(_folder, "export.symx");
             var source = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
-            var entities = Fill(source);
+            StorageConfiguration.Configure(source);
+            using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(source))
             {
+                // The selection comes from the context's storage, as the program's selections do.
+                var entities = Fill(context.Storage);
                 var exporter = (IExporter)PluginManager.GetInstance().Plugins["DatabaseStorageExporter"].GetInstance();
                 var settings = WithFilePath(exporter, "TargetFilePath", symx);
                 Assert.True(exporter.Export(Token(context), settings, entities, new PluginOptions(new RecordingEventLog(), null)));
@@ -66,6 +71,8 @@ namespace Evvitor.Tests
             Assert.True(File.Exists(symx));
 
             var target = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            StorageConfiguration.Configure(target);
+            using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(target))
             {
                 var importer = (IImporter)PluginManager.GetInstance().Plugins["DatabaseStorageImporter"].GetInstance();
@@ -80,6 +87,8 @@ namespace Evvitor.Tests
         public void DatabaseStorageImporter_WithoutImportFile_IsRefusedWithItsMessage()
         {
             var target = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            StorageConfiguration.Configure(target);
+            using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(target))
             {
                 var importer = (IImporter)PluginManager.GetInstance().Plugins["DatabaseStorageImporter"].GetInstance();
@@ -139,6 +148,8 @@ namespace Evvitor.Tests
         {
             var user = context.Storage.CreateTransientUser("tester");
             context.Storage.StoreWithDependencies(user);
+            // As the program's background operations do: the plugin runs under a context service for its context.
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
             return new ContextToken(context, Role.Administrator, user, null, null);
         }
 
