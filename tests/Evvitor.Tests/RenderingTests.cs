@@ -98,7 +98,7 @@ namespace Evvitor.Tests
             // The configuration that a storage carries: its method with the API names of its types, and a rule set.
             var method = CreateMethod();
             storage.SetObject(CultureInfo.InvariantCulture.TwoLetterISOLanguageName, CreateApiNames(method));
-            storage.SetObject<IMethod>(method);
+            storage.SetMethod(method);
             storage.SetObject(new RuleSet());
             // The program renders the stored diagram as its context's storage gives it.
             var context = new FixedContext(storage);
