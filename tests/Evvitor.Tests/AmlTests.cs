@@ -9,8 +9,10 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Utilities;
 using Evvitor.Plugin.AmlSerialization;
 using Evvitor.Plugin.MemoryStorage;
 using Xunit;
@@ -39,9 +41,9 @@ namespace Evvitor.Tests
             "<ObjOcc ObjOcc.ID=\"ObjOcc.E\" ObjDef.IdRef=\"ObjDef.E\" SymbolNum=\"ST_EV\"><Position Pos.X=\"100\" Pos.Y=\"300\"/><Size Size.dX=\"200\" Size.dY=\"100\"/></ObjOcc>" +
             "</Model></Group></AML>";
 
-        // One 013 operation on the imported functions.
+        // One 013 operation on the imported functions (a converter keys its entries by their Id).
         private const string Configuration =
-            "<Converter xmlns=\"http://schemas.vendor.example/configuration/v3\"><SelectItem Type=\"OT_FUNC\">" +
+            "<Converter xmlns=\"http://schemas.vendor.example/configuration/v3\"><SelectItem Id=\"functions\" Type=\"OT_FUNC\">" +
             "<AmlEntityOperation Id=\"origin\"><Settings Implementation=\"SetOriginApp\"><Setting key=\"Value\" value=\"AML-TEST\"/></Settings></AmlEntityOperation>" +
             "</SelectItem></Converter>";
 
@@ -64,9 +66,11 @@ namespace Evvitor.Tests
         public void AmlFile_ReadIntoFileStorage_GivesItemsDiagramAndShapes()
         {
             var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "aml.symx"), noBackup: true);
+            StorageConfiguration.Configure(storage);
+            using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
-                Assert.True(new AmlImporter((License)null).Import(Token(context), AmlUtility.CreateImporterSettings(Write("model.aml", Aml)), storage, Options()));
+                Assert.True(Import(context, new AmlImporter((License)null), AmlUtility.CreateImporterSettings(Write("model.aml", Aml))));
 
                 Assert.Equal("OT_FUNC", storage.LoadByOriginKey<IItem>(FuncKey).Type);
                 Assert.Equal("OT_EVT", storage.LoadByOriginKey<IItem>(EventKey).Type);
@@ -83,10 +87,12 @@ namespace Evvitor.Tests
         public void AmlFile_OfUnsupportedVersion_FailsTheImport()
         {
             var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "old.symx"), noBackup: true);
+            StorageConfiguration.Configure(storage);
+            using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
                 var settings = AmlUtility.CreateImporterSettings(Write("old.aml", Aml.Replace("ArisExeVersion=\"100\"", "ArisExeVersion=\"50\"")));
-                Assert.Throws<AmlImporterException>(() => new AmlImporter((License)null).Import(Token(context), settings, storage, Options()));
+                Assert.Throws<AmlImporterException>(() => Import(context, new AmlImporter((License)null), settings));
             }
         }
 
@@ -94,6 +100,8 @@ namespace Evvitor.Tests
         public void ConvertingImport_RunsTheConverterConfigurationBeforeCopying()
         {
             var storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "converted.symx"), noBackup: true);
+            StorageConfiguration.Configure(storage);
+            using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
                 var importer = new AmlConvertingImporter((License)null);
@@ -104,7 +112,7 @@ namespace Evvitor.Tests
                 settings.GetSetting("ConverterConfigFilePath").Value = SettingType.EncodeFilePaths(new[] { Write("converter.xml", Configuration) });
                 builder.FromSettingCollection(settings);
 
-                Assert.True(importer.Import(Token(context), builder.ToXml(importer.GetPluginName()), storage, Options()));
+                Assert.True(Import(context, importer, builder.ToXml(importer.GetPluginName())));
                 Assert.Equal("AML-TEST", storage.LoadByOriginKey<IItem>(FuncKey).OriginApp);
                 Assert.Equal("ARIS", storage.LoadByOriginKey<IItem>(EventKey).OriginApp);
             }
@@ -124,10 +132,18 @@ namespace Evvitor.Tests
             return path;
         }
 
+        // As the plugin behaviour runs an importer: begun on the context, whose thread then runs against that context.
+        private static bool Import(FixedContext context, IImporter importer, string settings)
+        {
+            return context.EndImport(importer, context.BeginImport(Token(context), importer, null, settings, Options(), null, null));
+        }
+
         private static ContextToken Token(FixedContext context)
         {
             var user = context.Storage.CreateTransientUser("tester");
             context.Storage.StoreWithDependencies(user);
+            // As the program's background operations do: the import runs under a context service for its context.
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
             return new ContextToken(context, Role.Administrator, user, null, null);
         }
 
