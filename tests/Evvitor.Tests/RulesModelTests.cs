@@ -1,8 +1,22 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.BusinessObjects;
+using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Plugin.MemoryStorage;
 using Xunit;
 
 namespace Evvitor.Tests
@@ -80,6 +94,61 @@ namespace Evvitor.Tests
         public void LatestVersionAttribute_OfAStrategyWithoutOne_IsRefused()
         {
             Assert.Throws<ArgumentOutOfRangeException>(() => StorageAttributes.GetReleaseCycleLatestVersionOriginKeyAttribute(Role.Editor, LastVersionStrategy.Exclude));
+        }
+
+        // A connected-items context of a function lists, as the details view shows it, the units connected to
+        // it through an execution connection, not a unit connected only to another function.
+        [Fact]
+        public void RelatedContext_ListsTheConnectedItemsOfAProxy()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            StorageConfiguration.Configure(storage);
+            // The program's rule sets hold a Users facet, where the user's scope filters are read.
+            var ruleSet = storage.GetObject<RuleSet>();
+            var users = new FacetType { Name = "Users" };
+            users.OrderedFacetViews.Add(new FacetView { Key = "Users", Type = FacetViewType.Grid });
+            ruleSet.OrderedFacetTypes.Add(users);
+            storage.SetObject(ruleSet);
+            var strings = storage.GetObject<Strings>(CultureInfo.InvariantCulture.TwoLetterISOLanguageName);
+            strings.TryAddString(users.TextKey + ".ApiName", "users");
+            storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, strings);
+            var function = Item(storage, "f", "OT_FUNC");
+            Connect(storage, function, Item(storage, "org-a", "OT_ORG"), "c-a");
+            Connect(storage, Item(storage, "f-other", "OT_FUNC"), Item(storage, "org-b", "OT_ORG"), "c-b");
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var facet = context.Facets["Processes"];
+                var token = new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
+                var configuration = new ConnectedItemsContext { Location = ConnectedItemsContext.ShapeLocation.None };
+                configuration.OrderedRelatedFilters.Add(new RelatedFilter { Key = "OT_ORG" });
+                configuration.OrderedRelationFilters.Add(new TypeRef { Key = "CT_EXEC_1" });
+                var proxy = ProxyBase.Get(context, context.Storage.LoadByOriginKey<IItem>("f"));
+
+                var related = new RelatedContext(configuration, proxy, token).ItemsSource.Select(a => a.EntityOriginKey);
+
+                Assert.Equal(new[] { "org-a" }, related);
+            }
+        }
+
+        private static IItem Item(IStorage storage, string originKey, string type, ItemKind kind = ItemKind.OBJ)
+        {
+            var item = storage.CreateTransientItem(kind);
+            item.Type = type;
+            item.OriginKey = originKey;
+            storage.StoreWithDependencies(item);
+            return item;
+        }
+
+        private static void Connect(IStorage storage, IItem source, IItem target, string originKey)
+        {
+            var connection = Item(storage, originKey, "CT_EXEC_1", ItemKind.CXN);
+            connection.AddSourceItem(source);
+            connection.AddTargetItem(target);
+            storage.StoreWithDependencies(new List<IStorable> { connection, source, target });
         }
     }
 }
