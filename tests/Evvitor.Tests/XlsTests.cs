@@ -106,12 +106,15 @@ namespace Evvitor.Tests
             PluginManager.RegisterPlugin(typeof(XlsImporter));
             PluginManager.RegisterPlugin(typeof(PlainXlsImporter));
             // As ServicesConfig registers it at start: compiling a context initializes the data sources of its facet views.
+            // The import compiles on a worker thread, which sees the root locator only: the root gets it, and
+            // Dispose clears the root again, so the other tests' storages compile as they did.
             ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
         }
 
         public void Dispose()
         {
             _storage?.Dispose();
+            ServiceLocator.Current.Cleanup();
             try { Directory.Delete(_folder, true); } catch (IOException) { }
         }
 
