@@ -58,8 +58,9 @@ namespace Evvitor.Tests
             }
             Assert.NotEmpty(units);
 
+            // The framework assemblies that the machine web.config gives every page, and the web root's bin.
             var parameters = new CompilerParameters { GenerateInMemory = true };
-            parameters.ReferencedAssemblies.AddRange(new[] { "System.dll", "System.Core.dll", "System.Web.dll", "System.Xml.dll", "System.Data.dll", "Microsoft.CSharp.dll", "System.ComponentModel.DataAnnotations.dll" });
+            parameters.ReferencedAssemblies.AddRange(new[] { "System.dll", "System.Core.dll", "System.Web.dll", "System.Xml.dll", "System.Data.dll", "System.Configuration.dll", "System.Drawing.dll", "Microsoft.CSharp.dll", "System.ComponentModel.DataAnnotations.dll" });
             parameters.ReferencedAssemblies.AddRange(Directory.GetFiles(Path.Combine(web, "bin"), "*.dll").Where(IsManaged).ToArray());
             var results = new CSharpCodeProvider().CompileAssemblyFromDom(parameters, units.ToArray());
 
