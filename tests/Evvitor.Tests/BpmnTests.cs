@@ -1,9 +1,31 @@
+using System;
+using System.Collections.Generic;
+using TraceEventType = System.Diagnostics.TraceEventType;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Services;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Method;
+using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.Serialization.Bpml.Bpmn20;
 using Evvitor.Base.Serialization.Bpml.Reader;
+using Evvitor.Plugin.BpmlSerialization;
+using Evvitor.Plugin.BpmnSerialization;
+using Evvitor.Plugin.MemoryStorage;
 using Xunit;
+using MethodDefinition = Evvitor.Base.Framework.FrameworkServices.Configuration.Method.Method;
 
 namespace Evvitor.Tests
 {
@@ -64,6 +86,177 @@ namespace Evvitor.Tests
 
             Assert.Equal("AVTX_EV_TRIGGER_INT_SUB", items.OfType<StartEvent>().Single().ToStartEventTrigger(true));
             Assert.Equal("AVTX_EV_TRIGGER_INT_BOUNDARY", items.OfType<BoundaryEvent>().Single().ToIntermediateEventTrigger());
+        }
+
+        // The method of the test storages: a process diagram with start and end events, tasks, XOR gateways and
+        // the control flow between them.
+        private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
+  <AttributeTypes><AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" /><AttributeType Key=""AT_STATE_1"" DataType=""SingleLineText"" /></AttributeTypes>
+  <DiagramTypes><DiagramType Key=""MTX_SUB_PROCESS"" /></DiagramTypes>
+  <ItemTypes>
+    <ItemType Key=""OTX_EV_START"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""ProxyName"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""STX_EV_START"" IsStructureBuilding=""true"" /></DiagramMapping></ItemType>
+    <ItemType Key=""OT_FUNC"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""ProxyName"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""ST_FUNC"" IsStructureBuilding=""true"" /></DiagramMapping></ItemType>
+    <ItemType Key=""OTX_RULE_XOR"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""ProxyName"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""STX_RULE_XOR"" IsStructureBuilding=""true"" /></DiagramMapping></ItemType>
+    <ItemType Key=""OTX_EV_END"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""ProxyName"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""STX_EV_END"" IsStructureBuilding=""true"" /></DiagramMapping></ItemType>
+    <ItemType Key=""CT_ACTIV_1"" Kind=""CXN"">
+      <DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""ETX_FLOW"" /></DiagramMapping>
+      <Connections>
+        <Connection Source=""OTX_EV_START"" Target=""OT_FUNC"" /><Connection Source=""OT_FUNC"" Target=""OTX_RULE_XOR"" />
+        <Connection Source=""OTX_RULE_XOR"" Target=""OTX_EV_END"" /><Connection Source=""OT_FUNC"" Target=""OTX_EV_END"" />
+      </Connections>
+    </ItemType>
+  </ItemTypes>
+  <ShapeTypes>
+    <ShapeType Key=""STX_EV_START"" /><ShapeType Key=""ST_FUNC"" /><ShapeType Key=""STX_RULE_XOR"" /><ShapeType Key=""STX_EV_END"" /><ShapeType Key=""ETX_FLOW"" />
+  </ShapeTypes>
+</MXML>";
+
+        // Imported processes become diagrams of the process facet's unassigned tree.
+        private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <FacetTypes>
+    <FacetType Name=""Processes"" DefaultView=""UnassignedTree"">
+      <FacetViews><FacetView Key=""UnassignedTree"" Type=""TreeList""><DataSource Implementation=""UnassignedDataSource"" /></FacetView></FacetViews>
+      <ElementTypes>
+        <ElementType Name=""SubProcessDiagram""><Mappings><Mapping EntityTypeString=""MTX_SUB_PROCESS"" Type=""Diagram"" /></Mappings></ElementType>
+      </ElementTypes>
+    </FacetType>
+  </FacetTypes>
+</RuleSet>";
+
+        private static IStorage CreateStorage()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            var method = (MethodDefinition)new DotNetFrameworkXmlSerializer().Deserialize(METHOD, typeof(MethodDefinition));
+            storage.SetMethod(method);
+            var ruleSet = (RuleSet)new DotNetFrameworkXmlSerializer().Deserialize(RULE_SET, typeof(RuleSet));
+            storage.SetObject(ruleSet);
+            storage.SetObject(new LayoutConfig());
+            // Every method type, facet and element type has its API name in the storage's invariant strings.
+            var strings = new Strings();
+            foreach (var entry in method.OrderedAttributeTypes.Cast<ILocalizedDisplayName>().Concat(method.OrderedDiagramTypes).Concat(method.OrderedItemTypes).Concat(method.OrderedShapeTypes)
+                .Concat(ruleSet.OrderedFacetTypes).Concat(ruleSet.OrderedFacetTypes.SelectMany(f => f.OrderedElementTypes)))
+            {
+                strings.TryAddString(entry.TextKey + ".ApiName", entry.TextKey.Split('.').Last());
+            }
+            storage.SetObject(CultureInfo.InvariantCulture.TwoLetterISOLanguageName, strings);
+            return storage;
+        }
+
+        private static IShape AddNode(IStorage storage, IDiagram diagram, string itemType, string shapeType, string name, float x)
+        {
+            var shape = storage.CreateTransientShape();
+            shape.Type = shapeType;
+            shape.Item = storage.CreateTransientItem(ItemKind.OBJ);
+            shape.Item.Type = itemType;
+            shape.Item.EnsureOriginKey();
+            shape.Item.SetAttributeValue("AT_NAME", ExternalServices.GetDataCulture(), name);
+            shape.EnsureOriginKey();
+            shape.Diagram = diagram;
+            shape.Position = new System.Drawing.PointF(x, 100);
+            shape.Size = new System.Drawing.SizeF(100, 60);
+            return shape;
+        }
+
+        private static IShape AddFlow(IStorage storage, IDiagram diagram, IShape source, IShape target)
+        {
+            var shape = storage.CreateTransientShape();
+            shape.Type = "ETX_FLOW";
+            shape.Item = storage.CreateTransientItem(ItemKind.CXN);
+            shape.Item.Type = "CT_ACTIV_1";
+            shape.Item.EnsureOriginKey();
+            shape.EnsureOriginKey();
+            shape.Diagram = diagram;
+            shape.AddSourceShape(source);
+            shape.AddTargetShape(target);
+            return shape;
+        }
+
+        // Order received -> Check order -> Complete? -> Order done.
+        private static IDiagram BuildOrderDiagram(IStorage storage)
+        {
+            var diagram = storage.CreateTransientDiagram();
+            diagram.Type = "MTX_SUB_PROCESS";
+            diagram.EnsureOriginKey();
+            diagram.SetAttributeValue("AT_NAME", ExternalServices.GetDataCulture(), "Order");
+            var start = AddNode(storage, diagram, "OTX_EV_START", "STX_EV_START", "Order received", 0);
+            var task = AddNode(storage, diagram, "OT_FUNC", "ST_FUNC", "Check order", 200);
+            task.Item.SetAttributeValue("ATX_FUNC_TYPE", CultureInfo.InvariantCulture, "AVTX_FUNC_TYPE_USER");
+            var gateway = AddNode(storage, diagram, "OTX_RULE_XOR", "STX_RULE_XOR", "Complete?", 400);
+            var end = AddNode(storage, diagram, "OTX_EV_END", "STX_EV_END", "Order done", 600);
+            var storables = new List<IStorable> { diagram, start, task, gateway, end,
+                AddFlow(storage, diagram, start, task), AddFlow(storage, diagram, task, gateway), AddFlow(storage, diagram, gateway, end) };
+            storage.StoreWithDependencies(storables);
+            return diagram;
+        }
+
+        private static ContextToken Token(IContext context)
+        {
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+            var user = context.Storage.CreateTransientUser("tester");
+            context.Storage.StoreWithDependencies(user);
+            return new ContextToken(context, Role.Administrator, user, null, null);
+        }
+
+        private static string WithSetting(IPlugin plugin, string settingName, string value)
+        {
+            var builder = new SettingsBuilder();
+            builder.FromXml(plugin.GetDefaultSettings());
+            var settings = builder.ToSettingCollection();
+            settings.GetSetting(settingName).Value = value;
+            builder.FromSettingCollection(settings);
+            return builder.ToXml(plugin.GetPluginName());
+        }
+
+        private static string Export(string folder)
+        {
+            PluginManager.RegisterPlugin(typeof(BpmlExporter));
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(CreateStorage()))
+            {
+                var diagram = BuildOrderDiagram(context.Storage);
+                var exporter = (IExporter)PluginManager.GetInstance().Plugins["BpmlExporter"].GetInstance();
+                var log = new RecordingEventLog();
+                Assert.True(exporter.Export(Token(context), WithSetting(exporter, "ExportTargetFolderPath", folder), new IEntity[] { diagram }, new PluginOptions(log, null)),
+                    string.Join("\n", log.Messages));
+            }
+            return Directory.GetFiles(folder, "*.bpmn").Single();
+        }
+
+        // BpmlExporter writes a diagram of a file storage to a .bpmn file with its events, task, gateway and flows.
+        [Fact]
+        public void BpmlExporter_WritesTheDiagramsTasksEventsGatewaysAndFlows()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "bpmn-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                var process = Read(File.ReadAllText(Export(folder))).Items.OfType<Process>().Single();
+                var nodes = process.Items.OfType<FlowNode>().ToDictionary(n => n.id, n => n.GetType().Name + ":" + BpmnConverter.GetName(n));
+
+                Assert.Equal(new[] { "StartEvent:Order received", "UserTask:Check order", "ExclusiveGateway:Complete?", "EndEvent:Order done" }, nodes.Values);
+                Assert.Equal(new[] { "StartEvent>UserTask", "UserTask>ExclusiveGateway", "ExclusiveGateway>EndEvent" },
+                    process.Items.OfType<SequenceFlow>().Select(f => nodes[f.sourceRef].Split(':')[0] + ">" + nodes[f.targetRef].Split(':')[0]));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        private sealed class RecordingEventLog : IEventLog
+        {
+            public List<string> Messages { get; } = new List<string>();
+
+            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, string messageTemplate, params object[] propertyValues)
+            {
+                Messages.Add(propertyValues != null && propertyValues.Length > 0 ? messageTemplate + " | " + string.Join(", ", propertyValues) : messageTemplate);
+            }
+
+            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, Exception exception, string messageTemplate, params object[] propertyValues)
+            {
+                LogEvent(eventSource, eventType, eventId, messageTemplate + " " + exception, propertyValues);
+            }
         }
     }
 }
