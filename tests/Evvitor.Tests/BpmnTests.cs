@@ -8,6 +8,7 @@ using System.Xml.Serialization;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
@@ -17,6 +18,7 @@ using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.Serialization.Bpml.Bpmn20;
@@ -24,6 +26,7 @@ using Evvitor.Base.Serialization.Bpml.Reader;
 using Evvitor.Plugin.BpmlSerialization;
 using Evvitor.Plugin.BpmnSerialization;
 using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Web.PluginManagement;
 using Xunit;
 using MethodDefinition = Evvitor.Base.Framework.FrameworkServices.Configuration.Method.Method;
 
@@ -94,10 +97,10 @@ namespace Evvitor.Tests
   <AttributeTypes><AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" /><AttributeType Key=""AT_STATE_1"" DataType=""SingleLineText"" /></AttributeTypes>
   <DiagramTypes><DiagramType Key=""MTX_SUB_PROCESS"" /></DiagramTypes>
   <ItemTypes>
-    <ItemType Key=""OTX_EV_START"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""ProxyName"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""STX_EV_START"" IsStructureBuilding=""true"" /></DiagramMapping></ItemType>
-    <ItemType Key=""OT_FUNC"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""ProxyName"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""ST_FUNC"" IsStructureBuilding=""true"" /></DiagramMapping></ItemType>
-    <ItemType Key=""OTX_RULE_XOR"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""ProxyName"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""STX_RULE_XOR"" IsStructureBuilding=""true"" /></DiagramMapping></ItemType>
-    <ItemType Key=""OTX_EV_END"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""ProxyName"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""STX_EV_END"" IsStructureBuilding=""true"" /></DiagramMapping></ItemType>
+    <ItemType Key=""OTX_EV_START"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""STX_EV_START"" IsStructureBuilding=""true"" /></DiagramMapping></ItemType>
+    <ItemType Key=""OT_FUNC"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""ST_FUNC"" IsStructureBuilding=""true"" /></DiagramMapping></ItemType>
+    <ItemType Key=""OTX_RULE_XOR"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""STX_RULE_XOR"" IsStructureBuilding=""true"" /></DiagramMapping></ItemType>
+    <ItemType Key=""OTX_EV_END"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""STX_EV_END"" IsStructureBuilding=""true"" /></DiagramMapping></ItemType>
     <ItemType Key=""CT_ACTIV_1"" Kind=""CXN"">
       <DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""ETX_FLOW"" /></DiagramMapping>
       <Connections>
@@ -115,7 +118,7 @@ namespace Evvitor.Tests
         private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
   <FacetTypes>
     <FacetType Name=""Processes"" DefaultView=""UnassignedTree"">
-      <FacetViews><FacetView Key=""UnassignedTree"" Type=""TreeList""><DataSource Implementation=""UnassignedDataSource"" /></FacetView></FacetViews>
+      <FacetViews><FacetView Key=""UnassignedTree"" Type=""Grid""><DataSource Implementation=""UnassignedDataSource"" /></FacetView></FacetViews>
       <ElementTypes>
         <ElementType Name=""SubProcessDiagram""><Mappings><Mapping EntityTypeString=""MTX_SUB_PROCESS"" Type=""Diagram"" /></Mappings></ElementType>
       </ElementTypes>
@@ -132,6 +135,8 @@ namespace Evvitor.Tests
             var ruleSet = (RuleSet)new DotNetFrameworkXmlSerializer().Deserialize(RULE_SET, typeof(RuleSet));
             storage.SetObject(ruleSet);
             storage.SetObject(new LayoutConfig());
+            storage.SetObject(new Views());
+            storage.SetObject(new Behaviours());
             // Every method type, facet and element type has its API name in the storage's invariant strings.
             var strings = new Strings();
             foreach (var entry in method.OrderedAttributeTypes.Cast<ILocalizedDisplayName>().Concat(method.OrderedDiagramTypes).Concat(method.OrderedItemTypes).Concat(method.OrderedShapeTypes)
@@ -193,9 +198,7 @@ namespace Evvitor.Tests
         private static ContextToken Token(IContext context)
         {
             ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
-            var user = context.Storage.CreateTransientUser("tester");
-            context.Storage.StoreWithDependencies(user);
-            return new ContextToken(context, Role.Administrator, user, null, null);
+            return new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), null, null);
         }
 
         private static string WithSetting(IPlugin plugin, string settingName, string value)
@@ -241,6 +244,71 @@ namespace Evvitor.Tests
             finally
             {
                 Directory.Delete(folder, true);
+            }
+        }
+
+        private static bool Import(IStorage target, string file, RecordingEventLog log)
+        {
+            WebPluginManager.RegisterFrameworkPlugins();
+            using (ThreadManager.CreateCurrentThreadContext())
+            {
+                // The compilation the web application registers (024 ServicesConfig), which initializes the facet views' data sources.
+                ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
+                using (var context = new FixedContext(target))
+                {
+                    var importer = (IImporter)PluginManager.GetInstance().Plugins["BpmnImporter"].GetInstance();
+                    return importer.Import(Token(context), WithSetting(importer, "InputFilePath", file), context.Storage, new PluginOptions(log, null));
+                }
+            }
+        }
+
+        // The exported file, imported by BpmnImporter into an empty file storage, gives a diagram with the same
+        // events, task, gateway and flows.
+        [Fact]
+        public void BpmnImporter_ReadsTheExportedFileIntoAnEmptyStorage()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "bpmn-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                var target = CreateStorage();
+                var log = new RecordingEventLog();
+                Assert.True(Import(target, Export(folder), log), string.Join("\n", log.Messages));
+
+                var diagram = target.FindEntities<IDiagram>(typeStringFilter: new[] { "MTX_SUB_PROCESS" }, permissionType: PermissionType.None).Single();
+                Assert.Equal(new[] { "OTX_EV_END:Order done", "OTX_EV_START:Order received", "OTX_RULE_XOR:Complete?", "OT_FUNC:Check order" },
+                    diagram.GetShapes().Where(s => s.Item.Kind != ItemKind.CXN)
+                        .Select(s => s.Item.Type + ":" + s.Item.GetAttributeValue<string>("AT_NAME", ExternalServices.GetDataCulture())).OrderBy(v => v, StringComparer.Ordinal));
+                Assert.Equal("AVTX_FUNC_TYPE_USER", diagram.GetShapes().Single(s => s.Item.Type == "OT_FUNC").Item.GetAttributeValue<string>("ATX_FUNC_TYPE", CultureInfo.InvariantCulture));
+                Assert.Equal(new[] { "OTX_EV_START>OT_FUNC", "OTX_RULE_XOR>OTX_EV_END", "OT_FUNC>OTX_RULE_XOR" },
+                    diagram.GetShapes().Where(s => s.Item.Kind == ItemKind.CXN)
+                        .Select(s => s.GetSourceShapes().Single().Item.Type + ">" + s.GetTargetShapes().Single().Item.Type).OrderBy(f => f, StringComparer.Ordinal));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        // A file that is no BPMN document is refused with the converter's error, and nothing is imported.
+        [Fact]
+        public void BpmnImporter_RefusesAMalformedFile_WithTheConvertersError()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "bpmn-tests-" + Guid.NewGuid().ToString("N") + ".bpmn");
+            File.WriteAllText(file, "<definitions xmlns=\"http://www.omg.org/spec/BPMN/20100524/MODEL\"><process id=\"P\">");
+            try
+            {
+                var error = Assert.ThrowsAny<Exception>(() => new BpmnConverter(null, null, null).ConvertBPMN(new StreamReader(file)));
+                var target = CreateStorage();
+                var log = new RecordingEventLog();
+
+                Assert.False(Import(target, file, log));
+                Assert.Contains(error.Message, log.Messages);
+                Assert.Empty(target.FindEntities<IDiagram>(permissionType: PermissionType.None));
+            }
+            finally
+            {
+                File.Delete(file);
             }
         }
 

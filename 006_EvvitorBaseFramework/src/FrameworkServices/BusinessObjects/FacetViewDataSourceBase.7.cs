@@ -176,7 +176,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         /// </summary>
         protected virtual IEnumerable<FacetViewGroup> CreateGroups()
         {
-            return new List<FacetViewGroup>(from g in ContentDefinition?.OrderedGroups.CheckNull()
+            return new List<FacetViewGroup>(from g in (ContentDefinition?.OrderedGroups).CheckNull()
                                             select new
                                                    {
                                                            // Ordered entries may be references, so the group

@@ -447,7 +447,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities {
             if (calculationContext.Mode == PermissionCalculationMode.NoRedirects) return;
             if (calculationContext.AdditionalSlaveToMasterRedirects == null) throw new ArgumentException(nameof(calculationContext.AdditionalSlaveToMasterRedirects));
 
-            var linksAttributeKeys = context.Method.AttributeTypesByDataType.GetValue(AttributeDataType.LinksValue).Select(a => a.Key);
+            var linksAttributeKeys = context.Method.AttributeTypesByDataType.GetValue(AttributeDataType.LinksValue).CheckNull().Select(a => a.Key);
 
             foreach (var attribute in entity.GetAttributes(linksAttributeKeys)) {
                 if (attribute.Value is LinksValue links) {
