@@ -1,0 +1,309 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using Evvitor;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Method;
+using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Plugin.XlsSerialization;
+using Xunit;
+
+namespace Evvitor.Tests
+{
+    // Excel exchange (022): a facet view exported to .xlsx and read back, and the plain Excel import.
+    public class XlsTests : IDisposable
+    {
+        // A method with functions that carry a name and a description (and the links every method has) ...
+        private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
+  <AttributeTypes>
+    <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""AT_DESC"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""AT_LINKS"" DataType=""LinksValue"" LanguageIndependent=""true"" />
+  </AttributeTypes>
+  <ItemTypes>
+    <ItemType Key=""OT_FUNC"" Kind=""OBJ"">
+      <AttributeTypes>
+        <AttributeType Key=""AT_NAME"" />
+        <AttributeType Key=""AT_DESC"" />
+      </AttributeTypes>
+    </ItemType>
+  </ItemTypes>
+</MXML>";
+
+        // ... a facet of functions with a grid ...
+        private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <FacetTypes>
+    <FacetType Name=""Functions"" DefaultView=""Grid"" OrphansView=""Grid"">
+      <FacetViews>
+        <FacetView Key=""Grid"" Type=""Grid"" />
+      </FacetViews>
+      <ElementTypes>
+        <ElementType Name=""Function"">
+          <Mappings>
+            <Mapping EntityTypeString=""OT_FUNC"" Type=""Item"" />
+          </Mappings>
+        </ElementType>
+      </ElementTypes>
+    </FacetType>
+  </FacetTypes>
+</RuleSet>";
+
+        // ... whose columns are both attributes.
+        private const string VIEWS = @"<Views xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <ViewDefinitions>
+    <ViewDefinition Key=""Grid"">
+      <ContentDefinitions>
+        <ContentDefinition Key=""Functions"">
+          <Groups>
+            <Group Key=""General"">
+              <Attribute Key=""AT_NAME"" />
+              <Attribute Key=""AT_DESC"" />
+            </Group>
+          </Groups>
+        </ContentDefinition>
+      </ContentDefinitions>
+    </ViewDefinition>
+  </ViewDefinitions>
+</Views>";
+
+        // The API names that the method and the rules are listed by.
+        private const string STRINGS = @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"">
+  <String Key=""AttributeType.AT_NAME.ApiName"">name</String>
+  <String Key=""AttributeType.AT_DESC.ApiName"">description</String>
+  <String Key=""AttributeType.AT_LINKS.ApiName"">links</String>
+  <String Key=""ItemType.OT_FUNC.ApiName"">function</String>
+  <String Key=""FacetType.Functions.ApiName"">functions</String>
+  <String Key=""ElementType.Function.ApiName"">function</String>
+  <String Key=""FacetView.Grid.ApiName"">grid</String>
+</Strings>";
+
+        private IStorage _storage;
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "xls-tests-" + Guid.NewGuid().ToString("N"));
+
+        public XlsTests()
+        {
+            Directory.CreateDirectory(_folder);
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            PluginManager.RegisterPlugin(typeof(XlsExporter));
+            PluginManager.RegisterPlugin(typeof(XlsImporter));
+            PluginManager.RegisterPlugin(typeof(PlainXlsImporter));
+            // As ServicesConfig registers it at start: compiling a context initializes the data sources of its facet views.
+            // The import compiles on a worker thread, which sees the root locator only: the root gets it, and
+            // Dispose clears the root again, so the other tests' storages compile as they did.
+            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
+        }
+
+        public void Dispose()
+        {
+            _storage?.Dispose();
+            ServiceLocator.Current.Cleanup();
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
+        }
+
+        // The grid of a file storage goes to .xlsx; a description changed in the workbook comes back into the storage.
+        [Fact]
+        public void FacetView_ExportedToXlsx_ReimportsAChangedCell()
+        {
+            var storage = CreateConfiguredStorage();
+            var order = storage.CreateTransientItem(ItemKind.OBJ);
+            order.Type = "OT_FUNC";
+            order.OriginKey = "order";
+            order.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, "Check order");
+            order.SetAttributeValue("AT_DESC", CultureInfo.InvariantCulture, "Checks the order");
+            storage.StoreWithDependencies(order);
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var user = context.Storage.GetSystemUser();
+                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
+                var token = GridToken(context);
+
+                var exporter = (IExporter)PluginManager.GetInstance().Plugins["XlsExporter"].GetInstance();
+                var exportSettings = Settings(exporter, ("SelectedFacetView", "Grid"), ("ExportDirectory", _folder));
+                var exportLog = new RecordingEventLog();
+                // Begun in the context as PluginBehaviour.StartExport and StartImport do, which hand their user and role to the plugin's thread.
+                var export = context.BeginExport(token, exporter, null, exportSettings, Enumerable.Empty<IEntity>, new PluginOptions(exportLog, null), null, null);
+                Assert.True(context.EndExport(exporter, export), string.Join("\n", exportLog.Messages));
+                var workbook = Assert.Single(Directory.GetFiles(_folder, "*.xlsx"));
+
+                ChangeCell(workbook, "order", "Checks the order twice");
+
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["XlsImporter"].GetInstance();
+                var importSettings = Settings(importer, ("IMPORTFILEPATHS", workbook), ("ATPX_IMPORT_SOURCE_EXCEL", bool.TrueString));
+                var log = new RecordingEventLog();
+                var operation = context.BeginImport(token, importer, null, importSettings, new PluginOptions(log, null), null, null);
+                Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
+
+                Assert.Equal("Checks the order twice", context.Storage.LoadByOriginKey<IItem>("order").GetAttributeValue<string>("AT_DESC", CultureInfo.InvariantCulture));
+            }
+        }
+
+        // A configuration workbook of our own maps the columns of a plain sheet onto functions, the name being their
+        // identity: a known function gets the new description, an unknown one is created.
+        [Fact]
+        public void PlainXlsImporter_WithOwnConfiguration_UpdatesAndCreatesFunctions()
+        {
+            var storage = CreateConfiguredStorage();
+            var english = storage.CreateTransientItem(ItemKind.OBJ);
+            english.Type = "OTX_CONFIG_CULTURE";
+            english.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
+            english.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
+            var order = storage.CreateTransientItem(ItemKind.OBJ);
+            order.Type = "OT_FUNC";
+            order.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, "Check order");
+            order.SetAttributeValue("AT_DESC", CultureInfo.InvariantCulture, "old text");
+            storage.StoreWithDependencies(new IStorable[] { english, order });
+
+            var configuration = WriteWorkbook("configuration.xlsx", new[]
+            {
+                new[] { "", "[BOF]" },
+                new[] { "", "[GLOBAL]", "TheValue" },
+                new[] { "", "Version", "5.8" },
+                new[] { "", "ImportName", "Function list" },
+                new[] { "", "DataSheet", "1" },
+                new[] { "", "HeaderRow", "1" },
+                new[] { "", "FirstDataRow", "2" },
+                new[] { "", "ReleaseImportedElements", "false" },
+                new[] { "", "ExpireOldElements", "false" },
+                new[] { "", "[SELECTIONFILTER]", "TheValue" },
+                new[] { "", "ItemClass", "IItem" },
+                new[] { "", "ItemKind", "OBJ" },
+                new[] { "", "ItemType", "OT_FUNC" },
+                new[] { "", "PredecessorItemKind", "OBJ" },
+                new[] { "", "PredecessorItemType", "OT_FUNC" },
+                new[] { "", "SuccessorItemKind", "OBJ" },
+                new[] { "", "SuccessorItemType", "OT_FUNC" },
+                new[] { "", "[COLUMNS]", "ColumnName", "Scheme", "Identity", "RequiredForImport", "AttributeType", "FirstAccessBehaviour", "AdditionalAccessBehaviour" },
+                new[] { "", "Name", "Function", "{0}", "1", "1", "AT_NAME", "OVERRIDE", "OVERRIDE" },
+                new[] { "", "Description", "Description", "{0}", "0", "0", "AT_DESC", "OVERRIDE", "OVERRIDE" },
+                new[] { "", "[EOF]" }
+            });
+            var data = WriteWorkbook("functions.xlsx", new[]
+            {
+                new[] { "Function", "Description" },
+                new[] { "Check order", "Checks the order" },
+                new[] { "Ship goods", "Ships the goods" }
+            });
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var user = context.Storage.GetSystemUser();
+                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
+
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["PlainXlsImporter"].GetInstance();
+                var settings = Settings(importer, ("PlainXlsImportConfigFilePath", configuration), ("ImportFilePath", data));
+                var log = new RecordingEventLog();
+                var operation = context.BeginImport(GridToken(context), importer, null, settings, new PluginOptions(log, null), null, null);
+                Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
+
+                var functions = context.Storage.FindEntities<IItem>(null, new[] { "OT_FUNC" }, null)
+                    .ToDictionary(f => f.GetAttributeValue<string>("AT_NAME"), f => f.GetAttributeValue<string>("AT_DESC"));
+                Assert.Equal(new Dictionary<string, string> { ["Check order"] = "Checks the order", ["Ship goods"] = "Ships the goods" }, functions);
+            }
+        }
+
+        // A workbook of one sheet with the given rows as texts.
+        private string WriteWorkbook(string name, string[][] rows)
+        {
+            var path = Path.Combine(_folder, name);
+            using (var document = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook))
+            {
+                var workbookPart = document.AddWorkbookPart();
+                workbookPart.Workbook = new Workbook(new Sheets());
+                var worksheetPart = workbookPart.AddNewPart<WorksheetPart>();
+                worksheetPart.Worksheet = new Worksheet(new SheetData(rows.Select((cells, r) => new Row(cells.Select(text =>
+                    new Cell { DataType = CellValues.InlineString, InlineString = new InlineString(new Text(text)) })) { RowIndex = (uint)r + 1 })));
+                workbookPart.Workbook.Sheets.AppendChild(new Sheet { Id = workbookPart.GetIdOfPart(worksheetPart), SheetId = 1, Name = "Sheet1" });
+            }
+            return path;
+        }
+
+        private IStorage CreateConfiguredStorage()
+        {
+            _storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "functions.symx"), noBackup: true);
+            var storage = _storage;
+            var serializer = new DotNetFrameworkXmlSerializer();
+            storage.SetObject<IMethod>((Method)serializer.Deserialize(METHOD, typeof(Method)));
+            storage.SetObject((RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet)));
+            storage.SetObject((Views)serializer.Deserialize(VIEWS, typeof(Views)));
+            storage.SetObject(CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
+            return storage;
+        }
+
+        private static ContextToken GridToken(IContext context)
+        {
+            var facet = context.Facets["Functions"];
+            return new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), facet, facet.Type.FacetViews["Grid"]);
+        }
+
+        // The description cell of the row of the given origin key gets a new text, as a user typing into it.
+        private static void ChangeCell(string workbook, string originKey, string text)
+        {
+            using (var document = SpreadsheetDocument.Open(workbook, true))
+            {
+                var workbookPart = document.WorkbookPart;
+                var strings = workbookPart.SharedStringTablePart.SharedStringTable;
+                string Text(Cell c) => c.DataType?.Value == CellValues.SharedString ? XlsImporter.GetSharedString(strings, c.CellValue.Text) : c.CellValue?.Text;
+                var rows = workbookPart.WorksheetParts.Select(w => w.Worksheet.GetFirstChild<SheetData>()).SelectMany(s => s.Elements<Row>()).ToList();
+                var row = rows.First(r => r.RowIndex.Value > 2 && r.Elements<Cell>().Any() && Text(r.Elements<Cell>().First()) == originKey);
+                // Origin key, type and variant come first, then the view's columns: name, description.
+                var cell = row.Elements<Cell>().ElementAt(4);
+                cell.DataType = CellValues.String;
+                cell.CellValue = new CellValue(text);
+            }
+        }
+
+        private static string Settings(IPlugin plugin, params (string Name, string Value)[] values)
+        {
+            var builder = new SettingsBuilder();
+            builder.FromXml(plugin.GetDefaultSettings());
+            var settings = builder.ToSettingCollection();
+            foreach (var (name, value) in values)
+            {
+                settings.GetSetting(name).Value = value;
+            }
+            builder.FromSettingCollection(settings);
+            return builder.ToXml(plugin.GetPluginName());
+        }
+
+        private sealed class RecordingEventLog : IEventLog
+        {
+            public List<string> Messages { get; } = new List<string>();
+
+            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, string messageTemplate, params object[] propertyValues)
+            {
+                lock (Messages)
+                {
+                    Messages.Add(eventType + ": " + messageTemplate + " " + string.Join(", ", propertyValues ?? new object[0]));
+                }
+            }
+
+            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, Exception exception, string messageTemplate, params object[] propertyValues)
+            {
+                LogEvent(eventSource, eventType, eventId, messageTemplate + " " + exception, propertyValues);
+            }
+        }
+    }
+}
