@@ -1287,7 +1287,7 @@ namespace Evvitor.Plugin.MemoryStorage
 			{
 				// The object is deserialized again on every call, so callers get a new instance,
 				// and changes to it are kept only after SetObject.
-				return ExternalServices.Serializer.Deserialize(serializedStorageObject.Item1, serializedStorageObject.Item2);
+				return ExternalServices.Serializer.Deserialize(serializedStorageObject.Item1, objectType);
 			}
 
 			return null;
@@ -1791,11 +1791,11 @@ namespace Evvitor.Plugin.MemoryStorage
 
 			if (this._serializedStorageObjects.ContainsKey(typedKey))
 			{
-				this._serializedStorageObjects[typedKey] = (value, o?.GetType() ?? objectType);
+				this._serializedStorageObjects[typedKey] = (value, objectType);
 			}
 			else
 			{
-				this._serializedStorageObjects.Add(typedKey, (value, o?.GetType() ?? objectType));
+				this._serializedStorageObjects.Add(typedKey, (value, objectType));
 			}
 
 			// The Behaviours object is also kept in a field as given, not as the serialized copy.
