@@ -1,0 +1,277 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Web;
+using System.Web.Http;
+using System.Web.Http.Controllers;
+using System.Web.Http.Dispatcher;
+using System.Web.Http.WebHost;
+using System.Web.Routing;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
+using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Storage.StorageCreation;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.WebUtilities.Security;
+using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Web;
+using Evvitor.Web.Services;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Evvitor.Tests
+{
+    // The data and model Web APIs (024, jobs 1, 2 and 5), requested through Web API's own pipeline over the routes
+    // RouteConfig registers, on a file storage of the test's own, for a user signed in as the authorize services leave
+    // it (HttpContext.User); the context service hands out the tenant's storage context as the binders read it.
+    public class DataApiTests : IDisposable
+    {
+        // Functions with a name (and the links every method has) ...
+        private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
+  <AttributeTypes>
+    <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""AT_LINKS"" DataType=""LinksValue"" LanguageIndependent=""true"" />
+  </AttributeTypes>
+  <ItemTypes>
+    <ItemType Key=""OT_FUNC"" Kind=""OBJ"">
+      <AttributeTypes>
+        <AttributeType Key=""AT_NAME"" />
+      </AttributeTypes>
+    </ItemType>
+  </ItemTypes>
+</MXML>";
+
+        // ... in a process facet: functions below functions, its tree starting at the function "root"; the API reads
+        // and writes through the full data view.
+        private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <FacetTypes>
+    <FacetType Name=""Processes"" DefaultView=""FullData"" OrphansView=""FullData"" HierarchicalView=""Tree"">
+      <FacetViews>
+        <FacetView Key=""FullData"" Type=""Grid"" />
+        <FacetView Key=""Tree"" Type=""TreeList"">
+          <Structure>
+            <RootElement EntityKey=""root"" PrimaryType=""OT_FUNC"" />
+          </Structure>
+        </FacetView>
+      </FacetViews>
+      <ElementTypes>
+        <ElementType Name=""Function"">
+          <Mappings>
+            <Mapping EntityTypeString=""OT_FUNC"" Type=""Item"" />
+          </Mappings>
+        </ElementType>
+      </ElementTypes>
+      <HierarchicalElementRelationTypes>
+        <HierarchicalElementRelationType ParentPrimaryType=""OT_FUNC"" ChildPrimaryType=""OT_FUNC"" />
+      </HierarchicalElementRelationTypes>
+    </FacetType>
+  </FacetTypes>
+</RuleSet>";
+
+        // Both views show the name.
+        private const string VIEWS = @"<Views xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <ViewDefinitions>
+    <ViewDefinition Key=""FullData"">
+      <ContentDefinitions>
+        <ContentDefinition Key=""Processes"">
+          <Groups>
+            <Group Key=""General"">
+              <Attribute Key=""AT_NAME"" />
+            </Group>
+          </Groups>
+        </ContentDefinition>
+      </ContentDefinitions>
+    </ViewDefinition>
+    <ViewDefinition Key=""Tree"">
+      <ContentDefinitions>
+        <ContentDefinition Key=""Processes"">
+          <Groups>
+            <Group Key=""General"">
+              <Attribute Key=""AT_NAME"" />
+            </Group>
+          </Groups>
+        </ContentDefinition>
+      </ContentDefinitions>
+    </ViewDefinition>
+  </ViewDefinitions>
+</Views>";
+
+        private const string STRINGS = @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"">
+  <String Key=""AttributeType.AT_NAME.ApiName"">name</String>
+  <String Key=""AttributeType.AT_LINKS.ApiName"">links</String>
+  <String Key=""ItemType.OT_FUNC.ApiName"">function</String>
+  <String Key=""FacetType.Processes.ApiName"">processes</String>
+  <String Key=""ElementType.Function.ApiName"">function</String>
+  <String Key=""FacetView.FullData.ApiName"">full</String>
+  <String Key=""FacetView.Tree.ApiName"">tree</String>
+</Strings>";
+
+        // The Web API routes as the program registers them, in a route table of their own (GlobalConfiguration does
+        // the same over RouteTable.Routes).
+        private static readonly Lazy<HttpServer> Server = new Lazy<HttpServer>(() =>
+        {
+            var routes = new RouteCollection();
+            RouteConfig.RegisterRoutesBeforePlugins(routes);
+            var hostedRoutes = typeof(HttpControllerHandler).Assembly.GetType("System.Web.Http.WebHost.Routing.HostedHttpRouteCollection");
+            var configuration = new HttpConfiguration((HttpRouteCollection)Activator.CreateInstance(hostedRoutes, routes, "/"))
+            {
+                IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always
+            };
+            // Web API looks for controllers in every loaded assembly; under Mono the Kentor stand-in (Stubs) does not
+            // load (its fields are of System.IdentityModel.Metadata.EntityId, which Mono lacks), so the search stays
+            // in the program's assembly, where all its API controllers are.
+            configuration.Services.Replace(typeof(IHttpControllerTypeResolver), new DefaultHttpControllerTypeResolver(
+                t => t.Assembly == typeof(RouteConfig).Assembly && !t.IsAbstract && typeof(IHttpController).IsAssignableFrom(t) && t.Name.EndsWith("Controller")));
+            return new HttpServer(configuration);
+        });
+
+        private readonly IDisposable _thread = ThreadManager.CreateCurrentThreadContext();
+        private readonly IStorage _storage;
+        private readonly IStorageContext _context;
+
+        public DataApiTests()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            _storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            var serializer = new DotNetFrameworkXmlSerializer();
+            _storage.SetObject(new EvvitorConfigurationTemplate { Id = "tests", Name = "Tests" });
+            _storage.SetMethod((Method)serializer.Deserialize(METHOD, typeof(Method)));
+            _storage.SetObject((RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet)));
+            _storage.SetObject((Views)serializer.Deserialize(VIEWS, typeof(Views)));
+            // The API names are invariant; the data culture has its texts too (the display names are the same here).
+            _storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
+            _storage.SetObject(typeof(Strings), "en", (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
+            // Its one data culture, English, as the storages keep their cultures.
+            var culture = _storage.CreateTransientItem(ItemKind.OBJ);
+            culture.Type = "OTX_CONFIG_CULTURE";
+            culture.EnsureOriginKey();
+            culture.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
+            culture.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
+            _storage.StoreWithDependencies(culture);
+            var root = Function("root");
+            _storage.UpdateHierarchy(null, root, "Processes");
+            _storage.UpdateHierarchy(root, Function("child"), "Processes");
+
+            // As ServicesConfig registers it at start: compiling a context initializes the data sources of its facet views.
+            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
+            _context = new FixedStorageContext(null, StorageMetaData.Empty, _storage);
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(_context, () => Role.Viewer));
+            ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
+        }
+
+        public void Dispose()
+        {
+            HttpContext.Current = null;
+            _context.Dispose();
+            _storage.Dispose();
+            _thread.Dispose();
+        }
+
+        private IItem Function(string originKey)
+        {
+            var item = _storage.CreateTransientItem(ItemKind.OBJ);
+            item.Type = "OT_FUNC";
+            item.OriginKey = originKey;
+            item.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, originKey);
+            _storage.StoreWithDependencies(item);
+            return item;
+        }
+
+        // Signs a user of the storage in, an editor or a viewer.
+        private void SignIn(Role role)
+        {
+            var user = _storage.CreateTransientUser(role + Guid.NewGuid().ToString("N"));
+            user.EnsureOriginKey();
+            user.SetAttributeValue(role == Role.Editor ? "ATX_ROLE_EDITOR" : "ATX_ROLE_VIEWER", CultureInfo.InvariantCulture, true);
+            _storage.StoreWithDependencies(user);
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(new StringWriter()))
+            {
+                User = new EvvitorPrincipal(_context, user)
+            };
+        }
+
+        private static (HttpStatusCode Status, JToken Body) Send(HttpMethod method, string path, object body = null)
+        {
+            var request = new HttpRequestMessage(method, "http://127.0.0.1/tests/tenant/_api/" + path);
+            if (body != null)
+            {
+                request.Content = new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+            }
+
+            using (var response = new HttpMessageInvoker(Server.Value, false).SendAsync(request, default).Result)
+            {
+                var text = response.Content?.ReadAsStringAsync().Result;
+                return (response.StatusCode, string.IsNullOrEmpty(text) ? null : JToken.Parse(text));
+            }
+        }
+
+        // Job 1: the data API lists the elements of a facet; an id that the storage does not hold is not found, and a
+        // user who is no editor may not create an element.
+        [Fact]
+        public void DataApi_ListsTheElements_MissingIdIsNotFound_ViewerMayNotCreate()
+        {
+            SignIn(Role.Viewer);
+
+            var (listed, list) = Send(HttpMethod.Get, "v1/data/elements?facet=processes");
+            var (refused, reason) = Send(HttpMethod.Post, "v1/data/elements", new { properties = new { facetName = "processes", type = "function" } });
+
+            Assert.True(listed == HttpStatusCode.OK, list?.ToString());
+            Assert.Contains("root", list.SelectTokens("$..id").Select(t => (string)t));
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "v1/data/elements/no-such-id").Status);
+            Assert.Equal(HttpStatusCode.BadRequest, refused);
+            Assert.Contains("editor", (string)reason["message"]);
+        }
+
+        // Job 2: the basic API reads one element in one culture.
+        [Fact]
+        public void BasicApi_GetById_GivesTheElement()
+        {
+            SignIn(Role.Viewer);
+
+            var (status, element) = Send(HttpMethod.Get, "v1/basic/elements/child");
+
+            Assert.True(status == HttpStatusCode.OK, element?.ToString());
+            Assert.Equal("child", (string)element["id"]);
+        }
+
+        // Job 5: the hierarchy of a facet starts at the root of its tree; a facet name that the rules do not know is
+        // not found.
+        [Fact]
+        public void HierarchyApi_GivesTheTreeOfTheFacet_UnknownFacetIsNotFound()
+        {
+            SignIn(Role.Viewer);
+
+            var (status, tree) = Send(HttpMethod.Get, "v1/hierarchy/processes");
+
+            Assert.True(status == HttpStatusCode.OK, tree?.ToString());
+            var root = Assert.Single(tree);
+            Assert.Equal("root", (string)root["key"]);
+            Assert.Equal("child", (string)root["children"][0]["key"]);
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "v1/hierarchy/nosuchfacet").Status);
+        }
+
+        // Job 5: the facets API lists the facets by their API name with their default API view.
+        [Fact]
+        public void FacetsApi_ListsTheFacets()
+        {
+            SignIn(Role.Viewer);
+
+            var (status, facets) = Send(HttpMethod.Get, "v1/facets");
+
+            Assert.True(status == HttpStatusCode.OK, facets?.ToString());
+            Assert.Equal("processes", (string)Assert.Single(facets)["name"]);
+        }
+    }
+}
