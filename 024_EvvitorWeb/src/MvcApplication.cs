@@ -5,6 +5,7 @@ using Evvitor.Web.Interfaces;
 using Evvitor.Web.Interfaces.App_Start;
 using Evvitor.Web.PluginManagement;
 using System.Web;
+using System.Web.Http;
 using System.Web.Http.WebHost;
 using System.Web.Mvc;
 using System.Web.Routing;
@@ -30,6 +31,7 @@ namespace Evvitor.Web
 
             // The _api routes first, then the plugins' Web API and area routes, then the page routes that may overwrite them
             RouteConfig.RegisterRoutesBeforePlugins(RouteTable.Routes);
+            RouteConfig.RegisterHttpControllerTypes(GlobalConfiguration.Configuration);
             PluginBootstrapper.InstallPlugins();
             RouteConfig.RegisterRoutesAfterPlugins(RouteTable.Routes);
 

@@ -471,5 +471,18 @@ namespace Evvitor.Web
                 defaults: null,
                 logStatistics: false);
         }
+
+        /// <summary>
+        /// Lets Web API find the controllers of the _api routes with its own checks, the name first: a type that is
+        /// no controller by its name is not loaded further (under Mono the SAML stand-ins do not load, their fields
+        /// being of System.IdentityModel.Metadata types that Mono lacks)
+        /// </summary>
+        /// <param name="configuration">Web API configuration</param>
+        public static void RegisterHttpControllerTypes(System.Web.Http.HttpConfiguration configuration)
+        {
+            configuration.Services.Replace(typeof(System.Web.Http.Dispatcher.IHttpControllerTypeResolver), new System.Web.Http.Dispatcher.DefaultHttpControllerTypeResolver(
+                t => t.Name.Length > "Controller".Length && t.Name.EndsWith("Controller", System.StringComparison.OrdinalIgnoreCase)
+                     && t.IsClass && t.IsVisible && !t.IsAbstract && typeof(System.Web.Http.Controllers.IHttpController).IsAssignableFrom(t)));
+        }
     }
 }

@@ -7,8 +7,6 @@ using System.Net.Http;
 using System.Text;
 using System.Web;
 using System.Web.Http;
-using System.Web.Http.Controllers;
-using System.Web.Http.Dispatcher;
 using System.Web.Http.WebHost;
 using System.Web.Routing;
 using Evvitor.Base.Framework;
@@ -118,8 +116,8 @@ namespace Evvitor.Tests
   <String Key=""FacetView.Tree.ApiName"">tree</String>
 </Strings>";
 
-        // The Web API routes as the program registers them, in a route table of their own (GlobalConfiguration does
-        // the same over RouteTable.Routes).
+        // The Web API routes and controller search as the program registers them at start, with a route table of their
+        // own (GlobalConfiguration does the same over RouteTable.Routes).
         private static readonly Lazy<HttpServer> Server = new Lazy<HttpServer>(() =>
         {
             var routes = new RouteCollection();
@@ -129,11 +127,7 @@ namespace Evvitor.Tests
             {
                 IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always
             };
-            // Web API looks for controllers in every loaded assembly; under Mono the Kentor stand-in (Stubs) does not
-            // load (its fields are of System.IdentityModel.Metadata.EntityId, which Mono lacks), so the search stays
-            // in the program's assembly, where all its API controllers are.
-            configuration.Services.Replace(typeof(IHttpControllerTypeResolver), new DefaultHttpControllerTypeResolver(
-                t => t.Assembly == typeof(RouteConfig).Assembly && !t.IsAbstract && typeof(IHttpController).IsAssignableFrom(t) && t.Name.EndsWith("Controller")));
+            RouteConfig.RegisterHttpControllerTypes(configuration);
             return new HttpServer(configuration);
         });
 
@@ -194,7 +188,12 @@ namespace Evvitor.Tests
         {
             var user = _storage.CreateTransientUser(role + Guid.NewGuid().ToString("N"));
             user.EnsureOriginKey();
-            user.SetAttributeValue(role == Role.Editor ? "ATX_ROLE_EDITOR" : "ATX_ROLE_VIEWER", CultureInfo.InvariantCulture, true);
+            // Roles add up: an editor is a viewer too.
+            user.SetRole(Role.Viewer);
+            if (role == Role.Editor)
+            {
+                user.SetRole(Role.Editor);
+            }
             _storage.StoreWithDependencies(user);
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(new StringWriter()))
             {
@@ -217,19 +216,26 @@ namespace Evvitor.Tests
             }
         }
 
-        // Job 1: the data API lists the elements of a facet; an id that the storage does not hold is not found, and a
-        // user who is no editor may not create an element.
+        // Job 1: an editor creates a function through the data API and finds it in the list of the facet; a viewer
+        // may not create, and an id that the storage does not hold is not found.
         [Fact]
-        public void DataApi_ListsTheElements_MissingIdIsNotFound_ViewerMayNotCreate()
+        public void DataApi_EditorCreatesAnElement_ListHoldsIt_ViewerMayNotCreate_MissingIdIsNotFound()
         {
-            SignIn(Role.Viewer);
+            SignIn(Role.Editor);
+            var element = new { properties = new { facetName = "processes", type = "function" } };
 
+            var (created, createdBody) = Send(HttpMethod.Post, "v1/data/elements", element);
             var (listed, list) = Send(HttpMethod.Get, "v1/data/elements?facet=processes");
-            var (refused, reason) = Send(HttpMethod.Post, "v1/data/elements", new { properties = new { facetName = "processes", type = "function" } });
 
+            Assert.True(created == HttpStatusCode.OK, createdBody?.ToString());
+            var id = (string)createdBody["id"];
+            Assert.NotNull(_storage.LoadByOriginKey<IItem>(id));
             Assert.True(listed == HttpStatusCode.OK, list?.ToString());
-            Assert.Contains("root", list.SelectTokens("$..id").Select(t => (string)t));
+            Assert.Contains(id, list.SelectTokens("$..id").Select(t => (string)t));
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "v1/data/elements/no-such-id").Status);
+
+            SignIn(Role.Viewer);
+            var (refused, reason) = Send(HttpMethod.Post, "v1/data/elements", element);
             Assert.Equal(HttpStatusCode.BadRequest, refused);
             Assert.Contains("editor", (string)reason["message"]);
         }
@@ -262,7 +268,7 @@ namespace Evvitor.Tests
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "v1/hierarchy/nosuchfacet").Status);
         }
 
-        // Job 5: the facets API lists the facets by their API name with their default API view.
+        // Job 5: the facets API lists the facets by their API name.
         [Fact]
         public void FacetsApi_ListsTheFacets()
         {
