@@ -36,11 +36,10 @@ namespace Evvitor.Tests
     // it (HttpContext.User); the context service hands out the tenant's storage context as the binders read it.
     public class DataApiTests : IDisposable
     {
-        // Functions with a name (and the links every method has) ...
+        // Functions with a name ...
         private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
   <AttributeTypes>
     <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
-    <AttributeType Key=""AT_LINKS"" DataType=""LinksValue"" LanguageIndependent=""true"" />
   </AttributeTypes>
   <ItemTypes>
     <ItemType Key=""OT_FUNC"" Kind=""OBJ"">
@@ -78,21 +77,10 @@ namespace Evvitor.Tests
   </FacetTypes>
 </RuleSet>";
 
-        // Both views show the name.
+        // The full data view shows the name.
         private const string VIEWS = @"<Views xmlns=""http://schemas.vendor.example/configuration/v3"">
   <ViewDefinitions>
     <ViewDefinition Key=""FullData"">
-      <ContentDefinitions>
-        <ContentDefinition Key=""Processes"">
-          <Groups>
-            <Group Key=""General"">
-              <Attribute Key=""AT_NAME"" />
-            </Group>
-          </Groups>
-        </ContentDefinition>
-      </ContentDefinitions>
-    </ViewDefinition>
-    <ViewDefinition Key=""Tree"">
       <ContentDefinitions>
         <ContentDefinition Key=""Processes"">
           <Groups>
@@ -108,7 +96,6 @@ namespace Evvitor.Tests
 
         private const string STRINGS = @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"">
   <String Key=""AttributeType.AT_NAME.ApiName"">name</String>
-  <String Key=""AttributeType.AT_LINKS.ApiName"">links</String>
   <String Key=""ItemType.OT_FUNC.ApiName"">function</String>
   <String Key=""FacetType.Processes.ApiName"">processes</String>
   <String Key=""ElementType.Function.ApiName"">function</String>
