@@ -7,6 +7,7 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
+using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Services
@@ -45,6 +46,15 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
         public StorageFileProtocol(FileProtocolSetting setting)
         {
             _setting = setting ?? throw new ArgumentNullException(nameof(setting));
+        }
+
+        /// <summary>
+        /// Created for a context (FileProtocolSetting.GetInstance(context), as the files API does): its storage.
+        /// </summary>
+        public StorageFileProtocol(FileProtocolSetting setting, IContext context)
+            : this(setting)
+        {
+            Storage = context?.Storage;
         }
 
         public bool CanAdd => true;
