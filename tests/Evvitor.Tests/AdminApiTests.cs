@@ -206,10 +206,7 @@ namespace Evvitor.Tests
         [Fact]
         public void PermaLink_MadeForAFunction_ResolvesToIt_UnknownIsNone()
         {
-            var function = _context.Storage.CreateTransientItem(ItemKind.OBJ);
-            function.Type = "OT_FUNC";
-            function.OriginKey = "check-order";
-            _context.Storage.StoreWithDependencies(function);
+            Function("check-order");
 
             var made = Send(HttpMethod.Post, "permalinks?contextKey=check-order&facet=processes&view=full", new StringContent("{\"linkType\":\"independentOfVersion\"}", Encoding.UTF8, "application/json"));
 
@@ -220,6 +217,24 @@ namespace Evvitor.Tests
             // As PermaLinkGoController sends the request on: the link expanded for the user, with the request's query.
             Assert.Contains("/BasePlugin/Facet/Index/Processes.html#/goto/grid/check-order/", link.GetExpandedLinkUrlString("http://127.0.0.1", "files", "tenant", _admin, _context, new Dictionary<string, string>()));
             Assert.Null(_context.Storage.GetPermaLink(GuidUtility.ToShortGuidString(Guid.NewGuid())));
+        }
+
+        // Multi-selection: a selection stored through SelectionInfoV1 lists its elements until it is deleted; then it
+        // is not found.
+        [Fact]
+        public void SelectionInfo_Stored_ListsItsElements_DeletedIsNotFound()
+        {
+            Function("check-order");
+
+            var stored = Send(HttpMethod.Post, "selectioninfo", new StringContent("{\"selectionKeys\":[\"check-order\"]}", Encoding.UTF8, "application/json"));
+
+            Expect(HttpStatusCode.Created, stored);
+            var id = stored.Content.ReadAsAsync<string>().Result;
+            Assert.Equal(BASE + "selectioninfo/" + id, stored.Headers.Location.ToString());
+            var listed = JObject.Parse(Send(HttpMethod.Get, "selectioninfo/" + id).Content.ReadAsStringAsync().Result);
+            Assert.Equal("check-order", (string)listed.SelectToken("$..id"));
+            Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Delete, "selectioninfo/" + id).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "selectioninfo/" + id).StatusCode);
         }
 
         // Files: an upload is stored in the context's "Storage" file protocol and read back as sent; a file that
@@ -234,6 +249,14 @@ namespace Evvitor.Tests
             var read = Send(HttpMethod.Get, "file/" + id);
             Assert.Equal("order list", Encoding.UTF8.GetString(Convert.FromBase64String(read.Content.ReadAsAsync<string>().Result)));
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "file/" + Guid.NewGuid() + ".txt").StatusCode);
+        }
+
+        private void Function(string originKey)
+        {
+            var function = _context.Storage.CreateTransientItem(ItemKind.OBJ);
+            function.Type = "OT_FUNC";
+            function.OriginKey = originKey;
+            _context.Storage.StoreWithDependencies(function);
         }
 
         private static IUser User(IStorage storage, string name, params string[] roles)

@@ -50,6 +50,34 @@ namespace Evvitor.Web.Controllers
         }
 
         /// <summary>
+        /// Stores an item in the selection store (the collection route); it is kept for the configured expiration time
+        /// after its last use and answered with its id, under which the sibling actions read and delete it.
+        /// </summary>
+        /// <param name="context">Evvitor context.</param>
+        /// <param name="model">The keys of the selected elements.</param>
+        [Route("")]
+        [HttpPost]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Invalid authorization")]
+        [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid request")]
+        [SwaggerResponse(HttpStatusCode.Created, typeof(string), Description = "Success")]
+        public IHttpActionResult PostSelectionInfoItem([ModelBinder(typeof(ApiContextBinder))][OpenApiIgnore] IContext context, [FromBody] SelectionInfoV1Model model)
+        {
+            if (HttpContext.Current.User as EvvitorPrincipal == null)
+            {
+                return Unauthorized();
+            }
+
+            if (model?.SelectionKeys == null)
+            {
+                return BadRequest($"{nameof(model.SelectionKeys)} must not be null.");
+            }
+
+            var id = Guid.NewGuid().ToString("N");
+            context.Cache.AddOrUpdate(id, model, TimeSpan.FromSeconds(GetExpirationTime()));
+            return Created(string.Concat(context.EvvitorWebApiBaseUrl.TrimEnd('/'), "/v1/selectioninfo/", id), id);
+        }
+
+        /// <summary>
         /// Deletes an item from the selection store
         /// </summary>
         /// <param name="context">Evvitor context.</param>
