@@ -197,7 +197,9 @@ namespace Evvitor.Tests
             Assert.Equal(id, (string)JObject.Parse(Send(HttpMethod.Get, "users/" + id).Content.ReadAsStringAsync().Result)["id"]);
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "users/" + Guid.NewGuid()).StatusCode);
             SignIn(_viewer);
-            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Get, "users/" + id).StatusCode);
+            var refused = Send(HttpMethod.Get, "users/" + id);
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Contains("at least administrator", refused.Content.ReadAsStringAsync().Result);
         }
 
         // Permalinks: one made for a function resolves as PermaLinkGoController resolves a /go/{id} request (the
