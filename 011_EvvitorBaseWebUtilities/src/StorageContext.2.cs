@@ -305,7 +305,7 @@ namespace Evvitor.Base.WebUtilities
 					FileProtocols = StorageUtility.GetObject<FileProtocols>(Storage) ?? new();
 					Theme = StorageUtility.GetObject<Theme>(Storage) ?? new();
 					Theme.SetContext(this);
-					Behaviours = StorageUtility.GetObject<Behaviours>(Storage) ?? new();
+					Behaviours = StorageUtility.GetObject<Behaviours>(Storage) ?? new() { Storage = Storage };
 					Views = StorageUtility.GetObject<Views>(Storage);
 					TimeZone = Storage.TimeZone;
 					Region = Storage.Region;

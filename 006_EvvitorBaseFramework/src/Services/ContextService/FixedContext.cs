@@ -218,7 +218,7 @@ public class FixedContext : ContextBase
         TextEditorSettings = Storage.GetObject<TextEditor>() ?? new TextEditor();
         FileProtocols = Storage.GetObject<FileProtocols>() ?? new FileProtocols();
         Theme = Storage.GetObject<Theme>() ?? new Theme();
-        Behaviours = Storage.GetObject<Behaviours>() ?? new Behaviours();
+        Behaviours = Storage.GetObject<Behaviours>() ?? new Behaviours { Storage = Storage };
         Views = Storage.GetObject<Views>();
         TimeZone = Storage.GetStorageTimeZone();
         Region = Storage.GetStorageRegion();
