@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
@@ -24,7 +23,6 @@ using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage.StorageCreation;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.WebUtilities;
 using Evvitor.Base.WebUtilities.Security;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web.Binders;
@@ -37,10 +35,9 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    // The MVC jobs, called as the program routes them: the route values the area route sets, the program's binders,
-    // and the context the program's context service (WebApplication.ContextService) hands them. A request whose route
-    // names the system administration application (_sysadmin/_admin) is served by its context, which here is over
-    // a memory storage of the test's own.
+    // The MVC jobs, called as the program routes them: the route values the routes set, the program's binders, and the
+    // tenant's context over a memory storage of the test's own, handed to the binders and the signed-in principal by
+    // the context service.
     public class MvcJobTests : IDisposable
     {
         // A method with functions that carry a name and a description (and the links every method has) ...
@@ -155,14 +152,14 @@ namespace Evvitor.Tests
         [Fact]
         public void FacetData_ListsTheViewsElements_WithoutRoleIsRefused()
         {
-            var controller = Controller(new FacetController(), "Facet", "Data", new { id = "Functions", render = "Grid" });
+            var controller = Controller(new FacetController(), "Facet", "Data", new { data = "viewer", lcid = "1033", id = "Functions", render = "Grid" });
             var selection = Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection");
 
             var json = JObject.Parse(((ContentResult)controller.Data(selection, null, null, null, null)).Content);
 
             Assert.Equal(new[] { "Check order", "Ship goods" }, json["data"]["list"].Select(e => (string)e["AT_NAME"]).OrderBy(n => n));
 
-            var guest = Controller(new FacetController(), "Facet", "Data", new { id = "Functions", render = "Grid" }, _noRole);
+            var guest = Controller(new FacetController(), "Facet", "Data", new { data = "viewer", lcid = "1033", id = "Functions", render = "Grid" }, _noRole);
             Assert.Throws<ParameterException>(() => guest.Data(Bind<FacetViewSelection>(guest, new FacetViewSelectionBinder(), "selection"), null, null, null, null));
         }
 
@@ -170,14 +167,14 @@ namespace Evvitor.Tests
         [Fact]
         public void PropertyGridData_OfAnElement_HoldsItsValues_UnknownElementIsAWarning()
         {
-            var controller = Controller(new DetailsController(), "Details", "PropertyGridData", new { id = "Functions", render = "Grid" }, query: new NameValueCollection { ["contextKey"] = "order" });
+            var controller = Controller(new DetailsController(), "Details", "PropertyGridData", new { data = "viewer", lcid = "1033", id = "Functions", render = "Grid" }, query: new NameValueCollection { ["contextKey"] = "order" });
 
             var json = JObject.Parse(((ContentResult)controller.PropertyGridData(Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"), null)).Content);
 
             Assert.Equal("order", (string)json["key"]);
             Assert.Equal("Check order", (string)json["data"]["AT_NAME"]);
 
-            var unknown = Controller(new DetailsController(), "Details", "PropertyGridData", new { id = "Functions", render = "Grid" }, query: new NameValueCollection { ["contextKey"] = "no-such-element" });
+            var unknown = Controller(new DetailsController(), "Details", "PropertyGridData", new { data = "viewer", lcid = "1033", id = "Functions", render = "Grid" }, query: new NameValueCollection { ["contextKey"] = "no-such-element" });
             var warning = JObject.Parse(((ContentResult)unknown.PropertyGridData(Bind<FacetViewSelection>(unknown, new FacetViewSelectionBinder(), "selection"), null)).Content);
             Assert.Equal((int)OperationResultType.Warning, (int)warning["opResult"]["Type"]);
         }
@@ -207,14 +204,15 @@ namespace Evvitor.Tests
         [Fact]
         public void FooterMenuModel_IsBuiltForTheUser_ToolbarWithoutSelectionIsRefused()
         {
-            var controller = Controller(new MenuController(), "Menu", "Footer", new { });
+            var controller = Controller(new MenuController(), "Menu", "Footer", new { data = "viewer", lcid = "1033" });
+            // A child action of the layout's view, as Html.Action runs it.
             controller.ControllerContext.RouteData.DataTokens["ParentActionViewContext"] = new ViewContext(controller.ControllerContext, new NoView(), new ViewDataDictionary(), new TempDataDictionary(), new StringWriter());
 
             var model = (MenuModel)((ViewResult)controller.Footer(_context, "viewer")).Model;
 
             Assert.Equal(new[] { "Access", "Viewer" }, model.CurrentUserRoles.Select(r => r.ToString()).OrderBy(r => r));
 
-            var refused = Controller(new MenuController(), "Menu", "ToolbarData", new { });
+            var refused = Controller(new MenuController(), "Menu", "ToolbarData", new { data = "viewer", lcid = "1033" });
             var error = JObject.Parse(((ContentResult)refused.ToolbarData(null, null)).Content);
             Assert.Equal((int)OperationResultType.Error, (int)error["opResult"]["Type"]);
             Assert.Equal("No element is selected.", (string)error["opResult"]["Message"]);
@@ -232,14 +230,14 @@ namespace Evvitor.Tests
             return user.OriginKey;
         }
 
-        private T Controller<T>(T controller, string name, string action, object values, string user = null, NameValueCollection query = null, string role = "viewer")
+        // A request of the signed-in user (the viewer unless given) on the route values given; the BasePlugin pages'
+        // routes ({storagecollection}/{tenant}/{data}/{lcid}/BasePlugin/...) carry the role as "data".
+        private T Controller<T>(T controller, string name, string action, object values, string user = null, NameValueCollection query = null)
             where T : Controller
         {
             var routeData = new RouteData();
-            routeData.Values["storagecollection"] = "_sysadmin";
-            routeData.Values["tenant"] = "_admin";
-            routeData.Values["data"] = role;
-            routeData.Values["lcid"] = "1033";
+            routeData.Values["storagecollection"] = "tests";
+            routeData.Values["tenant"] = "tenant";
             routeData.Values["controller"] = name;
             routeData.Values["action"] = action;
             foreach (var pair in new RouteValueDictionary(values))
