@@ -36,7 +36,7 @@ using Xunit;
 namespace Evvitor.Tests
 {
     // The MVC jobs, called as the program routes them: the route values the routes set, the program's binders, and the
-    // tenant's context over a memory storage of the test's own, handed to the binders and the signed-in principal by
+    // tenant's context over a file storage of the test's own, handed to the binders and the signed-in principal by
     // the context service.
     public class MvcJobTests : IDisposable
     {
@@ -104,6 +104,7 @@ namespace Evvitor.Tests
   <String Key=""FacetView.Grid.ApiName"">grid</String>
 </Strings>";
 
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "mvc-tests-" + Guid.NewGuid().ToString("N"));
         private readonly IStorage _storage;
         private readonly IDisposable _thread;
         private readonly FixedStorageContext _context;
@@ -113,7 +114,8 @@ namespace Evvitor.Tests
         public MvcJobTests()
         {
             PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
-            _storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            Directory.CreateDirectory(_folder);
+            _storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "functions.symx"), noBackup: true);
             var serializer = new DotNetFrameworkXmlSerializer();
             _storage.SetObject<IMethod>((Method)serializer.Deserialize(METHOD, typeof(Method)));
             _storage.SetObject((RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet)));
@@ -145,6 +147,8 @@ namespace Evvitor.Tests
         {
             _thread.Dispose();
             _context.Dispose();
+            _storage.Dispose();
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
         }
 
         // A facet view's data as JSON: the selection the program's binder builds from the facet and view in the route.
