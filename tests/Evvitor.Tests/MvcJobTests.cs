@@ -13,6 +13,7 @@ using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -104,6 +105,11 @@ namespace Evvitor.Tests
   <String Key=""FacetView.Grid.ApiName"">grid</String>
 </Strings>";
 
+        // The header of the tenant's pages holds the search.
+        private const string NAVIGATION = @"<Navigation xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <Item Key=""search"" Location=""Header"" Type=""Search"" />
+</Navigation>";
+
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "mvc-tests-" + Guid.NewGuid().ToString("N"));
         private readonly IStorage _storage;
         private readonly IDisposable _thread;
@@ -120,6 +126,7 @@ namespace Evvitor.Tests
             _storage.SetObject<IMethod>((Method)serializer.Deserialize(METHOD, typeof(Method)));
             _storage.SetObject((RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet)));
             _storage.SetObject((Views)serializer.Deserialize(VIEWS, typeof(Views)));
+            _storage.SetObject((Navigation)serializer.Deserialize(NAVIGATION, typeof(Navigation)));
             _storage.SetObject(CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
             foreach (var (key, name) in new[] { ("order", "Check order"), ("ship", "Ship goods") })
             {
@@ -141,6 +148,8 @@ namespace Evvitor.Tests
             // context service hands the binders and the signed-in principal.
             _context = new FixedStorageContext(null, StorageMetaData.Empty, _storage);
             ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(_context, () => Role.Viewer));
+            var viewer = _context.Storage.LoadByOriginKey<IUser>(_viewer);
+            ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(viewer.Name, viewer));
         }
 
         public void Dispose()
@@ -203,18 +212,19 @@ namespace Evvitor.Tests
             Assert.Equal("The requested facet no-such-facet does not exist.", (string)errors["data"][0]["error"]);
         }
 
-        // The menu: the footer child action builds its menu model for the signed-in user; the toolbar data of no
-        // selected element is refused.
+        // The menu: the header child action builds its menu model for the signed-in user from the navigation of the
+        // tenant's configuration; the toolbar data of no selected element is refused.
         [Fact]
-        public void FooterMenuModel_IsBuiltForTheUser_ToolbarWithoutSelectionIsRefused()
+        public void HeaderMenuModel_HoldsTheNavigationsHeaderItems_ToolbarWithoutSelectionIsRefused()
         {
-            var controller = Controller(new MenuController(), "Menu", "Footer", new { data = "viewer", lcid = "1033" });
+            var controller = Controller(new MenuController(), "Menu", "Header", new { data = "viewer", lcid = "1033" });
             // A child action of the layout's view, as Html.Action runs it.
             controller.ControllerContext.RouteData.DataTokens["ParentActionViewContext"] = new ViewContext(controller.ControllerContext, new NoView(), new ViewDataDictionary(), new TempDataDictionary(), new StringWriter());
 
-            var model = (MenuModel)((ViewResult)controller.Footer(_context, "viewer")).Model;
+            var model = (MenuModel)((ViewResult)controller.Header(_context, "viewer")).Model;
 
             Assert.Equal(new[] { "Access", "Viewer" }, model.CurrentUserRoles.Select(r => r.ToString()).OrderBy(r => r));
+            Assert.Equal(new[] { "search" }, model.NavigationItems.Select(i => i.Key));
 
             var refused = Controller(new MenuController(), "Menu", "ToolbarData", new { data = "viewer", lcid = "1033" });
             var error = JObject.Parse(((ContentResult)refused.ToolbarData(null, null)).Content);
