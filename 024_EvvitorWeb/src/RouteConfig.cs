@@ -47,7 +47,7 @@ namespace Evvitor.Web
                 "{storagecollection}/{tenant}/Resources/{action}/{id}.css",
                 new
                 {
-                    data = "Resources",
+                    data = "Resources", controller = "Resources",
                     action = "CssFile",
                     id = UrlParameter.Optional
                 },
@@ -57,14 +57,14 @@ namespace Evvitor.Web
               routes,
                 "ResourcesCss",
                 "{storagecollection}/{tenant}/Resources/{action}.css",
-                new { data = "Resources", action = "CssFile" },
+                new { data = "Resources", controller = "Resources", action = "CssFile" },
                 new[] { typeof(ResourcesController).Namespace });
 
             LayoutHelpers.MapApplicationRoute(
               routes,
                 "ResourcesJs",
                 "{storagecollection}/{tenant}/Resources/{action}.js",
-                new { data = "Resources", action = "JavaFile" },
+                new { data = "Resources", controller = "Resources", action = "JavaFile" },
                 new[] { typeof(ResourcesController).Namespace });
 
             // The render segment sits between id and the fixed .png, for example
@@ -73,7 +73,7 @@ namespace Evvitor.Web
                 routes,
                 "ResourcesAutoImage",
                 "{storagecollection}/{tenant}/Resources/{action}/{id}.{render}.png",
-                new { data = "Resources", action = "AutoImage", id = UrlParameter.Optional },
+                new { data = "Resources", controller = "Resources", action = "AutoImage", id = UrlParameter.Optional },
                 new[] { typeof(ResourcesController).Namespace });
 
             // This is the fallback for resource paths without an extension; it has to stay after
@@ -82,7 +82,7 @@ namespace Evvitor.Web
                  routes,
                 "Resources",
                 "{storagecollection}/{tenant}/Resources/{action}/{id}",
-                new { data = "Resources", action = "CssFile", id = UrlParameter.Optional },
+                new { data = "Resources", controller = "Resources", action = "CssFile", id = UrlParameter.Optional },
                 new[] { typeof(ResourcesController).Namespace });
 
             LayoutHelpers.MapRedirectToHomeApplicationRoute(

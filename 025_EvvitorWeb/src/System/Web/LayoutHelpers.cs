@@ -451,13 +451,13 @@ namespace System.Web
     {
       string clientKey = WebApplication.ExportSubFolderName;
       string defaultRouteName = "default_home";
-      routes.MapApplicationRoute(defaultRouteName, "{storagecollection}/{tenant}/{data}/{lcid}/{controller}/{action}.{extension}", new { Master = "Master", ExportPackage = clientKey, Controller = "Home", Action = "Index", Extension = "html" }, namespaces);
+      routes.MapApplicationRoute(defaultRouteName, "{storagecollection}/{tenant}/{data}/{lcid}/{controller}/{action}.{extension}", new { Master = "Master", data = clientKey, Controller = "Home", Action = "Index", Extension = "html" }, namespaces);
 
       var routeName = string.Format("{0}_empty", defaultRouteName);
       var route = new Route(
         "{storagecollection}/{tenant}",
         new RouteValueDictionary(new { }),
-        new Evvitor.Web.Interfaces.Routing.LocalizationRedirectRouteHandler(new { Master = "Master", ExportPackage = clientKey, Controller = "Home", Action = "Index" }, defaultRouteName))
+        new Evvitor.Web.Interfaces.Routing.LocalizationRedirectRouteHandler(new { Master = "Master", data = clientKey, Controller = "Home", Action = "Index" }, defaultRouteName))
       {
         DataTokens = new RouteValueDictionary(new { UseNamespaceFallback = false, RouteName = routeName, Namespaces = namespaces })
       };
