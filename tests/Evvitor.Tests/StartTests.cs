@@ -59,6 +59,15 @@ namespace Evvitor.Tests
                 Assert.True(status != 0, "no answer on http://127.0.0.1:8080/; start printed:\n" + output);
                 Assert.True(status == 404, "HTTP " + status + " for /:\n" + body);
                 Assert.Contains("Cannot create database with the settings defined below.", ReadFrom(logFile, logStart));
+
+                // A tenant's address goes to its home page (viewer, in the request's culture); the Resources routes
+                // serve the read-me page without a storage.
+                var (home, location, _) = Get("/default/default/");
+                Assert.Equal(302, home);
+                Assert.Contains("/default/default/viewer/", location);
+                var (readme, _, text) = Get("/default/default/Resources/Readme");
+                Assert.Equal(200, readme);
+                Assert.Contains("Evvitor.Base.Framework", text);
             }
             finally
             {
@@ -76,6 +85,25 @@ namespace Evvitor.Tests
             {
                 stream.Seek(Math.Min(offset, stream.Length), SeekOrigin.Begin);
                 return reader.ReadToEnd();
+            }
+        }
+
+        private static (int Status, string Location, string Body) Get(string path)
+        {
+            var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:8080" + path);
+            request.AllowAutoRedirect = false;
+            request.Timeout = 120000;
+            try
+            {
+                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    return ((int)response.StatusCode, response.Headers["Location"], reader.ReadToEnd());
+                }
+            }
+            catch (WebException e) when (e.Response is HttpWebResponse response)
+            {
+                return ((int)response.StatusCode, response.Headers["Location"], null);
             }
         }
 
