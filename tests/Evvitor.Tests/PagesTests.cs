@@ -1,0 +1,309 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Principal;
+using System.Threading;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Storage.StorageCreation;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.WebUtilities.Security;
+using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Web;
+using Evvitor.Web.Controllers;
+using Evvitor.Web.Interfaces.TileModels;
+using Evvitor.Web.Models;
+using Evvitor.Web.Models.Auth;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Evvitor.Tests
+{
+    // The MVC pages of 024 (sign-in, public, home, tiles, resources, administration, help, development), each run as
+    // MVC runs a routed request: the controller's action invoker selects the action, binds its parameters with the
+    // program's binders and runs its filters (role, context checks); the result is taken as the invoker hands it on.
+    // The pages that read the web application's storage see it as the program here starts: without a system
+    // storage (no SQL Server), so WebApplication.Current is the system administration application, not opened.
+    public class PagesTests : IDisposable
+    {
+        private static readonly Lazy<bool> Binders = new Lazy<bool>(() =>
+        {
+            BindersConfig.RegisterBinders();
+            return true;
+        });
+
+        private readonly IStorage _storage;
+        private readonly IDisposable _thread;
+        private readonly FixedStorageContext _context;
+        private readonly string _viewer;
+        private readonly string _admin;
+
+        public PagesTests()
+        {
+            _ = Binders.Value;
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            _storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            _storage.SetMethod(new Evvitor.Base.Framework.FrameworkServices.Configuration.Method.Method());
+            _viewer = User("viewer", "ATX_ROLE_VIEWER");
+            _admin = User("admin", "ATX_ROLE_ADMINISTRATOR", "ATX_ROLE_VIEWER");
+
+            _thread = ThreadManager.CreateCurrentThreadContext();
+            _context = new FixedStorageContext(null, StorageMetaData.Empty, _storage);
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(_context, () => Role.Viewer));
+            var viewer = _context.Storage.LoadByOriginKey<IUser>(_viewer);
+            ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(viewer.Name, viewer));
+        }
+
+        public void Dispose()
+        {
+            _thread.Dispose();
+            _context.Dispose();
+            _storage.Dispose();
+        }
+
+        // Sign-in: without a storage no sign-in is configured, so Index goes to the choice page, which lists none; a
+        // provider id that names no configured provider is not found (no standard fallback is allowed).
+        [Fact]
+        public void Auth_IndexLeadsToTheChoices_UnknownProviderIsNotFound()
+        {
+            var index = (RedirectToRouteResult)Invoke(new AuthController(), "Auth", "Index", new { });
+            Assert.Equal("Select", index.RouteValues["action"]);
+
+            var select = (ViewResult)Invoke(new AuthController(), "Auth", "Select", new { });
+            Assert.Empty((SelectModel)select.Model);
+
+            Assert.IsType<HttpNotFoundResult>(Invoke(new AuthController(), "Auth", "Custom", new { id = "no-such-provider" }));
+        }
+
+        // The public pages: the error page shows its message key and the way back; a permalink request goes on to the
+        // permalink resolver with its id and query, and a HEAD request (link checkers) is answered without it.
+        [Fact]
+        public void Public_ErrorShowsItsKey_PermaLinkGoesToTheResolver_HeadIsAnswered()
+        {
+            var error = (ViewResult)Invoke(new PublicController(), "Public", "Error", new { id = "UnknownPermaLinkId" }, query: new NameValueCollection { ["returnUrl"] = "/tests/tenant/" });
+            var model = (ErrorModel)error.Model;
+            Assert.Equal("UnknownPermaLinkId", model.ResourceKey);
+            Assert.Equal("/tests/tenant/", model.ReturnUrl);
+
+            var link = (GoToPermaLinkResult)Invoke(new PublicController(), "Public", "GoToPermaLink", new { id = "no-such-link" }, query: new NameValueCollection { ["x"] = "1" });
+            Assert.Equal("no-such-link", link.Id);
+            Assert.Equal("?x=1", link.Query);
+
+            Assert.Equal("OK", ((ContentResult)Invoke(new PublicController(), "Public", "GoToPermaLink", new { id = "no-such-link" }, method: "HEAD")).Content);
+        }
+
+        // The home page: without an overview page to go to it is the plain view.
+        [Fact]
+        public void Home_WithoutOverviewPage_IndexIsTheView()
+        {
+            Assert.IsType<ViewResult>(Invoke(new HomeController(), "Home", "Index", new { }));
+        }
+
+        // A tile is a child action whose model the dashboard puts into the route value "model"; without one there is
+        // no tile.
+        [Fact]
+        public void Tiles_LinkTileShowsTheRoutesModel_WithoutModelNotFound()
+        {
+            var tile = new LinkTileModel(new TileItem("Logs", "LogsDesc", "~/Errors/support.html"));
+
+            var view = (PartialViewResult)Invoke(new TilesController(), "Tiles", "LinkTile", new { model = tile, groupId = "admin" });
+            Assert.Same(tile, view.Model);
+            Assert.Equal("admin", (string)view.ViewBag.GroupId);
+
+            Assert.IsType<HttpNotFoundResult>(Invoke(new TilesController(), "Tiles", "LinkTile", new { }));
+        }
+
+        // The style sheets' fonts are served from the program's resources (their bytes are not shipped); a file the program does not have is not
+        // found.
+        [Fact]
+        public void Resources_CssFontIsServed_UnknownFileNotFound()
+        {
+            var font = (FileContentResult)Invoke(new ResourcesController(), "Resources", "CssFile", new { id = "ui-grid.woff" });
+            Assert.Equal("application/font-woff", font.ContentType);
+
+            Assert.IsType<HttpNotFoundResult>(Invoke(new ResourcesController(), "Resources", "CssFile", new { id = "no-such-file.css" }));
+        }
+
+        // Administration: a user without the administrator role is sent to the unauthorized page; for an
+        // administrator of a tenant the content is the tenant's data address.
+        [Fact]
+        public void Admin_WithoutAdministratorRefused_ContentOfATenantIsItsDataUrl()
+        {
+            var refused = (RedirectToRouteResult)Invoke(new AdminController(), "Admin", "Content", new { data = "viewer" });
+            Assert.Equal("UnAuthorized", refused.RouteValues["action"]);
+
+            var admin = Controller(new AdminController(), "Admin", "Content", new { data = "viewer", lcid = "1033" }, _admin);
+            var json = JObject.FromObject(admin.Content(_context).Data);
+            Assert.EndsWith("/tests/tenant/viewer/1033", (string)json["dataUrl"]);
+        }
+
+        // Development: its index page; the JSON export of a diagram the storage does not hold is not found.
+        [Fact]
+        public void Development_IndexIsTheView_UnknownDiagramNotFound()
+        {
+            Assert.IsType<ViewResult>(Invoke(new DevelopmentController(), "Development", "Index", new { }));
+            Assert.IsType<HttpNotFoundResult>(Invoke(new DevelopmentController(), "Development", "DiagramExport", new { id = "no-such-diagram", render = "json" }));
+        }
+
+        private string User(string name, params string[] roles)
+        {
+            var user = _storage.CreateTransientUser(name);
+            user.EnsureOriginKey();
+            foreach (var role in roles)
+            {
+                user.SetAttributeValue(role, CultureInfo.InvariantCulture, true);
+            }
+            _storage.StoreWithDependencies(user);
+            return user.OriginKey;
+        }
+
+        // Runs the routed request through the controller's action invoker and returns the result it hands on.
+        private ActionResult Invoke<T>(T controller, string name, string action, object values, string user = null, NameValueCollection query = null, string method = "GET")
+            where T : Controller
+        {
+            var invoker = new ResultInvoker();
+            Controller(controller, name, action, values, user, query, method).ActionInvoker = invoker;
+            // Request validation (the web host's, on HttpContext.ApplicationInstance) has no host here.
+            controller.ValidateRequest = false;
+            Assert.True(invoker.InvokeAction(controller.ControllerContext, action), action + " not found");
+            return invoker.Result;
+        }
+
+        // A request of the signed-in user (the viewer unless given) on the route {storagecollection}/{tenant}/... with
+        // the route values given (copied from MvcJobTests).
+        private T Controller<T>(T controller, string name, string action, object values, string user = null, NameValueCollection query = null, string method = "GET")
+            where T : Controller
+        {
+            var routeData = new RouteData();
+            routeData.Values["storagecollection"] = "tests";
+            routeData.Values["tenant"] = "tenant";
+            routeData.Values["controller"] = name;
+            routeData.Values["action"] = action;
+            foreach (var pair in new RouteValueDictionary(values))
+            {
+                routeData.Values[pair.Key] = pair.Value;
+            }
+            var http = new FakeHttpContext(new EvvitorPrincipal(_context, _context.Storage.LoadByOriginKey<IUser>(user ?? _viewer)), query ?? new NameValueCollection(), method);
+            controller.ControllerContext = new ControllerContext(http, routeData, controller);
+            controller.Url = new UrlHelper(controller.ControllerContext.RequestContext);
+            return controller;
+        }
+
+        private sealed class ResultInvoker : ControllerActionInvoker
+        {
+            public ActionResult Result { get; private set; }
+
+            protected override void InvokeActionResult(ControllerContext controllerContext, ActionResult actionResult)
+            {
+                Result = actionResult;
+            }
+
+            protected override ResultExecutedContext InvokeActionResultWithFilters(ControllerContext controllerContext, IList<IResultFilter> filters, ActionResult actionResult)
+            {
+                Result = actionResult;
+                return new ResultExecutedContext(controllerContext, actionResult, false, null);
+            }
+        }
+
+        private sealed class FakeHttpContext : HttpContextBase
+        {
+            private readonly FakeRequest _request;
+            private readonly FakeResponse _response = new FakeResponse();
+            private readonly FakeSession _session = new FakeSession();
+
+            public FakeHttpContext(IPrincipal user, NameValueCollection query, string method)
+            {
+                User = user;
+                _request = new FakeRequest(query, method);
+            }
+
+            public override IPrincipal User { get; set; }
+            public override HttpRequestBase Request => _request;
+            public override HttpResponseBase Response => _response;
+            public override System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
+            public override HttpSessionStateBase Session => _session;
+            public override object GetService(Type serviceType) => null;
+        }
+
+        private sealed class FakeRequest : HttpRequestBase
+        {
+            public FakeRequest(NameValueCollection query, string method)
+            {
+                QueryString = query;
+                HttpMethod = method;
+            }
+
+            public override NameValueCollection QueryString { get; }
+            public override NameValueCollection Headers { get; } = new NameValueCollection();
+            public override NameValueCollection Form { get; } = new NameValueCollection();
+            public override HttpCookieCollection Cookies { get; } = new HttpCookieCollection();
+            public override HttpFileCollectionBase Files { get; } = new NoFiles();
+            public override Stream InputStream { get; } = new MemoryStream();
+            public override string HttpMethod { get; }
+            public override string ApplicationPath => "/";
+            public override string RawUrl => "/tests/tenant/" + Url.Query;
+            public override Uri Url => new Uri("http://127.0.0.1/tests/tenant/" + (QueryString.Count == 0 ? "" : "?" + string.Join("&", QueryString.AllKeys.Select(k => k + "=" + QueryString[k]))));
+            public override string this[string key] => QueryString[key] ?? Form[key];
+            public override string ContentType { get; set; } = "";
+            public override UnvalidatedRequestValuesBase Unvalidated => new Values(this);
+        }
+
+        private sealed class Values : UnvalidatedRequestValuesBase
+        {
+            private readonly FakeRequest _request;
+
+            public Values(FakeRequest request)
+            {
+                _request = request;
+            }
+
+            public override NameValueCollection QueryString => _request.QueryString;
+            public override NameValueCollection Form => _request.Form;
+            public override NameValueCollection Headers => _request.Headers;
+            public override HttpFileCollectionBase Files => _request.Files;
+            public override HttpCookieCollection Cookies => _request.Cookies;
+            public override string this[string key] => _request[key];
+        }
+
+        private sealed class NoFiles : HttpFileCollectionBase
+        {
+            public override int Count => 0;
+        }
+
+        private sealed class FakeResponse : HttpResponseBase
+        {
+            public override CancellationToken ClientDisconnectedToken => CancellationToken.None;
+            public override int StatusCode { get; set; } = 200;
+            public override bool TrySkipIisCustomErrors { get; set; }
+            public override HttpCookieCollection Cookies { get; } = new HttpCookieCollection();
+        }
+
+        private sealed class FakeSession : HttpSessionStateBase
+        {
+            private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+
+            public override object this[string name]
+            {
+                get => _values.TryGetValue(name, out var value) ? value : null;
+                set => _values[name] = value;
+            }
+
+            public override void Remove(string name) => _values.Remove(name);
+        }
+    }
+}
