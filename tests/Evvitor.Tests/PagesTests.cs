@@ -41,11 +41,9 @@ namespace Evvitor.Tests
     // storage (no SQL Server), so WebApplication.Current is the system administration application, not opened.
     public class PagesTests : IDisposable
     {
-        private static readonly Lazy<bool> Binders = new Lazy<bool>(() =>
-        {
-            BindersConfig.RegisterBinders();
-            return true;
-        });
+        private const string NAVIGATION = @"<Navigation xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <Zone Key=""news"" Container=""2"" />
+</Navigation>";
 
         private readonly IStorage _storage;
         private readonly IDisposable _thread;
@@ -55,16 +53,23 @@ namespace Evvitor.Tests
 
         public PagesTests()
         {
-            _ = Binders.Value;
             PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
             _storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
-            _storage.SetMethod(new Evvitor.Base.Framework.FrameworkServices.Configuration.Method.Method());
+            // A method, one facet ("Processes") with its tree view, and a zone of the tenant's home page.
+            StorageConfiguration.Configure(_storage);
+            _storage.SetObject(new Views());
+            _storage.SetObject((Navigation)new DotNetFrameworkXmlSerializer().Deserialize(NAVIGATION, typeof(Navigation)));
             _viewer = User("viewer", "ATX_ROLE_VIEWER");
             _admin = User("admin", "ATX_ROLE_ADMINISTRATOR", "ATX_ROLE_VIEWER");
 
             _thread = ThreadManager.CreateCurrentThreadContext();
+            // As ServicesConfig registers it: compiling a context initializes the data sources of its facet views.
+            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
             _context = new FixedStorageContext(null, StorageMetaData.Empty, _storage);
             ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(_context, () => Role.Viewer));
+            // The program's binders, as it registers them at start: they take the context service registered then.
+            ModelBinders.Binders.Clear();
+            BindersConfig.RegisterBinders();
             var viewer = _context.Storage.LoadByOriginKey<IUser>(_viewer);
             ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(viewer.Name, viewer));
         }
@@ -112,6 +117,9 @@ namespace Evvitor.Tests
         public void Home_WithoutOverviewPage_IndexIsTheView()
         {
             Assert.IsType<ViewResult>(Invoke(new HomeController(), "Home", "Index", new { }));
+
+            var zones = JObject.Parse(((ContentResult)new HomeController().Zones("viewer", _context)).Content);
+            Assert.Equal("news", (string)zones.SelectToken("$..Key"));
         }
 
         // A tile is a child action whose model the dashboard puts into the route value "model"; without one there is
@@ -150,6 +158,15 @@ namespace Evvitor.Tests
             var admin = Controller(new AdminController(), "Admin", "Content", new { data = "viewer", lcid = "1033" }, _admin);
             var json = JObject.FromObject(admin.Content(_context).Data);
             Assert.EndsWith("/tests/tenant/viewer/1033", (string)json["dataUrl"]);
+        }
+
+        // Help: the help of the selected facet view, from the web application's storage context (here without a
+        // storage, so without a help index).
+        [Fact]
+        public void Help_HelpIndexOfAFacetView()
+        {
+            var help = (PartialViewResult)Invoke(new HelpController(), "Help", "HelpIndex", new { data = "viewer", lcid = "1033", id = "Processes", render = "Processes" });
+            Assert.Empty((System.Collections.IEnumerable)help.Model);
         }
 
         // Development: its index page; the JSON export of a diagram the storage does not hold is not found.
