@@ -136,13 +136,17 @@ namespace Evvitor.Tests
             Assert.IsType<HttpNotFoundResult>(Invoke(new TilesController(), "Tiles", "LinkTile", new { }));
         }
 
-        // The style sheets' fonts are served from the program's resources (their bytes are not shipped); a file the program does not have is not
+        // The style sheets' fonts are served from the program's resources (their bytes are not shipped) and the client
+        // script bundle from the web plugins' client resources; a file the program does not have is not
         // found.
         [Fact]
-        public void Resources_CssFontIsServed_UnknownFileNotFound()
+        public void Resources_CssFontAndClientAreServed_UnknownFileNotFound()
         {
             var font = (FileContentResult)Invoke(new ResourcesController(), "Resources", "CssFile", new { id = "ui-grid.woff" });
             Assert.Equal("application/font-woff", font.ContentType);
+            var client = (FileContentResult)Invoke(new ResourcesController(), "Resources", "Client", new { compilationId = "1" });
+            Assert.Equal("text/javascript", client.ContentType);
+            Assert.NotEmpty(client.FileContents);
 
             Assert.IsType<HttpNotFoundResult>(Invoke(new ResourcesController(), "Resources", "CssFile", new { id = "no-such-file.css" }));
         }
