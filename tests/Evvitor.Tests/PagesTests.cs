@@ -159,8 +159,8 @@ namespace Evvitor.Tests
             var refused = (RedirectToRouteResult)Invoke(new AdminController(), "Admin", "Content", new { data = "viewer" });
             Assert.Equal("UnAuthorized", refused.RouteValues["action"]);
 
-            var admin = Controller(new AdminController(), "Admin", "Content", new { data = "viewer", lcid = "1033" }, _admin);
-            var json = JObject.FromObject(admin.Content(_context).Data);
+            var content = (JsonResult)Invoke(new AdminController(), "Admin", "Content", new { data = "viewer", lcid = "1033" }, _admin);
+            var json = JObject.FromObject(content.Data);
             Assert.EndsWith("/tests/tenant/viewer/1033", (string)json["dataUrl"]);
         }
 
