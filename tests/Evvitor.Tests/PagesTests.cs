@@ -22,6 +22,7 @@ using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage.StorageCreation;
 using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.WebUtilities;
 using Evvitor.Base.WebUtilities.Security;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web;
@@ -44,6 +45,13 @@ namespace Evvitor.Tests
         private const string NAVIGATION = @"<Navigation xmlns=""http://schemas.vendor.example/configuration/v3"">
   <Zone Key=""news"" Container=""2"" />
 </Navigation>";
+
+        // The program's page routes, as it registers them at start (GoToPermaLinkResult reads RouteTable.Routes).
+        private static readonly Lazy<RouteCollection> Routes = new Lazy<RouteCollection>(() =>
+        {
+            RouteConfig.RegisterRoutesAfterPlugins(RouteTable.Routes);
+            return RouteTable.Routes;
+        });
 
         private readonly IStorage _storage;
         private readonly IDisposable _thread;
@@ -95,8 +103,9 @@ namespace Evvitor.Tests
             Assert.IsType<HttpNotFoundResult>(Invoke(new AuthController(), "Auth", "Custom", new { id = "no-such-provider" }));
         }
 
-        // The public pages: the error page shows its message key and the way back; a permalink request goes on to the
-        // permalink resolver with its id and query, and a HEAD request (link checkers) is answered without it.
+        // The public pages: the error page shows its message key and the way back; a permalink address is routed to
+        // the public permalink action, which sends it on, with its query, to the resolver (PermaLinkGo, which reads the
+        // web application's storage to find the link); a HEAD request (link checkers) is answered without it.
         [Fact]
         public void Public_ErrorShowsItsKey_PermaLinkGoesToTheResolver_HeadIsAnswered()
         {
@@ -105,9 +114,12 @@ namespace Evvitor.Tests
             Assert.Equal("UnknownPermaLinkId", model.ResourceKey);
             Assert.Equal("/tests/tenant/", model.ReturnUrl);
 
-            var link = (GoToPermaLinkResult)Invoke(new PublicController(), "Public", "GoToPermaLink", new { id = "no-such-link" }, query: new NameValueCollection { ["x"] = "1" });
-            Assert.Equal("no-such-link", link.Id);
-            Assert.Equal("?x=1", link.Query);
+            // The permalink route ({storagecollection}/{tenant}/go/{id}) leads to the public permalink action.
+            var routed = Routes.Value.GetRouteData(new FakeHttpContext(null, new NameValueCollection(), "GET", "~/tests/tenant/go/no-such-link"));
+            var controller = new PublicController();
+            var link = Invoke(controller, "Public", (string)routed.Values["action"], routed.Values, query: new NameValueCollection { ["x"] = "1" });
+            link.ExecuteResult(controller.ControllerContext);
+            Assert.Equal($"/tests/tenant/{WebApplication.ExportSubFolderName}/{CultureInfo.CurrentUICulture.LCID}/PermaLinkGo/Index/no-such-link?x=1", controller.Response.RedirectLocation);
 
             Assert.Equal("OK", ((ContentResult)Invoke(new PublicController(), "Public", "GoToPermaLink", new { id = "no-such-link" }, method: "HEAD")).Content);
         }
@@ -215,7 +227,7 @@ namespace Evvitor.Tests
             routeData.Values["tenant"] = "tenant";
             routeData.Values["controller"] = name;
             routeData.Values["action"] = action;
-            foreach (var pair in new RouteValueDictionary(values))
+            foreach (var pair in values as RouteValueDictionary ?? new RouteValueDictionary(values))
             {
                 routeData.Values[pair.Key] = pair.Value;
             }
@@ -247,10 +259,10 @@ namespace Evvitor.Tests
             private readonly FakeResponse _response = new FakeResponse();
             private readonly FakeSession _session = new FakeSession();
 
-            public FakeHttpContext(IPrincipal user, NameValueCollection query, string method)
+            public FakeHttpContext(IPrincipal user, NameValueCollection query, string method, string path = "~/tests/tenant/")
             {
                 User = user;
-                _request = new FakeRequest(query, method);
+                _request = new FakeRequest(query, method, path);
             }
 
             public override IPrincipal User { get; set; }
@@ -263,11 +275,15 @@ namespace Evvitor.Tests
 
         private sealed class FakeRequest : HttpRequestBase
         {
-            public FakeRequest(NameValueCollection query, string method)
+            public FakeRequest(NameValueCollection query, string method, string path)
             {
                 QueryString = query;
                 HttpMethod = method;
+                AppRelativeCurrentExecutionFilePath = path;
             }
+
+            public override string AppRelativeCurrentExecutionFilePath { get; }
+            public override string PathInfo => "";
 
             public override NameValueCollection QueryString { get; }
             public override NameValueCollection Headers { get; } = new NameValueCollection();
@@ -312,6 +328,9 @@ namespace Evvitor.Tests
             public override int StatusCode { get; set; } = 200;
             public override bool TrySkipIisCustomErrors { get; set; }
             public override HttpCookieCollection Cookies { get; } = new HttpCookieCollection();
+            public override string RedirectLocation { get; set; }
+            public override string ApplyAppPathModifier(string virtualPath) => virtualPath;
+            public override void Redirect(string url, bool endResponse) => RedirectLocation = url;
         }
 
         private sealed class FakeSession : HttpSessionStateBase
