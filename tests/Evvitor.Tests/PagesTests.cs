@@ -46,9 +46,14 @@ namespace Evvitor.Tests
   <Zone Key=""news"" Container=""2"" />
 </Navigation>";
 
-        // The program's page routes, as it registers them at start (GoToPermaLinkResult reads RouteTable.Routes).
+        // The program's routes in its order (the _api routes, then the pages'), as it registers them at start, once a
+        // process (AdminApiTests may have registered the _api routes); GoToPermaLinkResult reads RouteTable.Routes.
         private static readonly Lazy<RouteCollection> Routes = new Lazy<RouteCollection>(() =>
         {
+            if (!RouteTable.Routes.OfType<Route>().Any(r => r.DataTokens?.ContainsKey("ControllerType") == true))
+            {
+                RouteConfig.RegisterRoutesBeforePlugins(RouteTable.Routes);
+            }
             RouteConfig.RegisterRoutesAfterPlugins(RouteTable.Routes);
             return RouteTable.Routes;
         });
