@@ -104,7 +104,7 @@ namespace Evvitor.Base.Framework
             {
                 // Attribute text is normalised the same way as the search words: markup removed,
                 // special characters turned into single spaces.
-                var s = $"{entity.GetAttributeValue(a, culture) ?? entity.GetAttributeValue(a, null)}";
+                var s = $"{entity.GetAttributeValue(a, culture) ?? entity.GetAttributeValue(a, CultureInfo.InvariantCulture)}";
                 s = HtmlUtility.HtmlToPlainText(s);
                 s = ReplaceSpecialCharacters(s);
 

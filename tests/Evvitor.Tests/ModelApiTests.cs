@@ -1,0 +1,342 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Web;
+using System.Web.Http;
+using System.Web.Http.WebHost;
+using System.Web.Routing;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Storage.StorageCreation;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.WebUtilities.Security;
+using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Web;
+using Evvitor.Web.Services;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Evvitor.Tests
+{
+    // The Power Platform, reporting, stereotype, API name and feature flag Web APIs (024, jobs 3 to 6), requested
+    // through Web API's own pipeline over the routes RouteConfig registers (as DataApiTests does), on a storage of the
+    // test's own, for a user signed in on HttpContext.User.
+    public class ModelApiTests : IDisposable
+    {
+        // Functions (named by their name) and stereotypes with a name, and feature flags that are activated or disabled.
+        private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
+  <AttributeTypes>
+    <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""AT_ID"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""ATX_FEATURE_ID"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""ATX_FEATURE_IS_OBSOLETE"" DataType=""Boolean"" LanguageIndependent=""true"" />
+    <AttributeType Key=""ATX_FEATURE_ACTIVATION"" DataType=""SelectionValue"" LanguageIndependent=""true"">
+      <Values>
+        <Value Key=""AVTX_FEATURE_ACTIVATION_ACTIVATED"" />
+        <Value Key=""AVTX_FEATURE_ACTIVATION_DISABLED"" />
+      </Values>
+    </AttributeType>
+  </AttributeTypes>
+  <ItemTypes>
+    <ItemType Key=""OT_FUNC"" Kind=""OBJ"">
+      <AttributeTypes>
+        <AttributeType Key=""AT_NAME"" Kind=""Name"" />
+      </AttributeTypes>
+    </ItemType>
+    <ItemType Key=""OTX_STEREO_TYPE"" Kind=""OBJ"">
+      <AttributeTypes>
+        <AttributeType Key=""AT_NAME"" />
+        <AttributeType Key=""AT_ID"" />
+      </AttributeTypes>
+    </ItemType>
+    <ItemType Key=""OTX_FEATURE_FLAG"" Kind=""OBJ"">
+      <AttributeTypes>
+        <AttributeType Key=""AT_NAME"" />
+        <AttributeType Key=""ATX_FEATURE_ID"" />
+        <AttributeType Key=""ATX_FEATURE_IS_OBSOLETE"" />
+        <AttributeType Key=""ATX_FEATURE_ACTIVATION"" />
+      </AttributeTypes>
+    </ItemType>
+  </ItemTypes>
+  <ValueTypes>
+    <ValueType Key=""AVTX_FEATURE_ACTIVATION_ACTIVATED"" />
+    <ValueType Key=""AVTX_FEATURE_ACTIVATION_DISABLED"" />
+  </ValueTypes>
+</MXML>";
+
+        // A process facet with the full data view and the reporting view, and a stereotype facet with the full data and
+        // detail views.
+        private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <FacetTypes>
+    <FacetType Name=""Processes"" DefaultView=""FullData"" OrphansView=""FullData"" HierarchicalView=""Tree"">
+      <FacetViews>
+        <FacetView Key=""FullData"" Type=""Grid"" />
+        <FacetView Key=""Reporting"" Type=""Grid"" />
+        <FacetView Key=""Tree"" Type=""TreeList"">
+          <Structure>
+            <RootElement EntityKey=""root"" PrimaryType=""OT_FUNC"" />
+          </Structure>
+        </FacetView>
+      </FacetViews>
+      <ElementTypes>
+        <ElementType Name=""Function"">
+          <Mappings>
+            <Mapping EntityTypeString=""OT_FUNC"" Type=""Item"" />
+          </Mappings>
+        </ElementType>
+      </ElementTypes>
+    </FacetType>
+    <FacetType Name=""StereoTypes"" DefaultView=""FullData"">
+      <FacetViews>
+        <FacetView Key=""FullData"" Type=""Grid"" />
+        <FacetView Key=""Detail"" Type=""Grid"" />
+      </FacetViews>
+      <ElementTypes>
+        <ElementType Name=""Stereotype"">
+          <Mappings>
+            <Mapping EntityTypeString=""OTX_STEREO_TYPE"" Type=""Item"" />
+          </Mappings>
+        </ElementType>
+      </ElementTypes>
+    </FacetType>
+  </FacetTypes>
+</RuleSet>";
+
+        // The views show the name.
+        private const string VIEWS = @"<Views xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <ViewDefinitions>
+    <ViewDefinition Key=""FullData"">
+      <ContentDefinitions>
+        <ContentDefinition Key=""Processes"">
+          <Groups>
+            <Group Key=""General"">
+              <Attribute Key=""AT_NAME"" />
+            </Group>
+          </Groups>
+        </ContentDefinition>
+        <ContentDefinition Key=""StereoTypes"" />
+      </ContentDefinitions>
+    </ViewDefinition>
+    <ViewDefinition Key=""Reporting"">
+      <ContentDefinitions>
+        <ContentDefinition Key=""Processes"" />
+      </ContentDefinitions>
+    </ViewDefinition>
+    <ViewDefinition Key=""Detail"">
+      <ContentDefinitions>
+        <ContentDefinition Key=""StereoTypes"" />
+      </ContentDefinitions>
+    </ViewDefinition>
+  </ViewDefinitions>
+</Views>";
+
+        private const string STRINGS = @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"">
+  <String Key=""AttributeType.AT_NAME.ApiName"">name</String>
+  <String Key=""AttributeType.AT_ID.ApiName"">externalid</String>
+  <String Key=""AttributeType.ATX_FEATURE_ID.ApiName"">featureid</String>
+  <String Key=""AttributeType.ATX_FEATURE_IS_OBSOLETE.ApiName"">obsolete</String>
+  <String Key=""AttributeType.ATX_FEATURE_ACTIVATION.ApiName"">activation</String>
+  <String Key=""ItemType.OTX_FEATURE_FLAG.ApiName"">featureflag</String>
+  <String Key=""ItemType.OT_FUNC.ApiName"">function</String>
+  <String Key=""ItemType.OTX_STEREO_TYPE.ApiName"">stereotype</String>
+  <String Key=""FacetType.Processes.ApiName"">processes</String>
+  <String Key=""FacetType.StereoTypes.ApiName"">stereotypes</String>
+  <String Key=""ElementType.Function.ApiName"">function</String>
+  <String Key=""ElementType.Stereotype.ApiName"">stereotype</String>
+  <String Key=""FacetView.FullData.ApiName"">full</String>
+  <String Key=""FacetView.Reporting.ApiName"">reporting</String>
+  <String Key=""FacetView.Detail.ApiName"">detail</String>
+  <String Key=""FacetView.Tree.ApiName"">tree</String>
+  <String Key=""ValueType.AVTX_FEATURE_ACTIVATION_ACTIVATED.ApiName"">activated</String>
+  <String Key=""ValueType.AVTX_FEATURE_ACTIVATION_DISABLED.ApiName"">disabled</String>
+</Strings>";
+
+        // The Web API routes and controller search as the program registers them at start (as in DataApiTests).
+        private static readonly Lazy<HttpServer> Server = new Lazy<HttpServer>(() =>
+        {
+            var routes = new RouteCollection();
+            RouteConfig.RegisterRoutesBeforePlugins(routes);
+            var hostedRoutes = typeof(HttpControllerHandler).Assembly.GetType("System.Web.Http.WebHost.Routing.HostedHttpRouteCollection");
+            var configuration = new HttpConfiguration((HttpRouteCollection)Activator.CreateInstance(hostedRoutes, routes, "/"))
+            {
+                IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always
+            };
+            RouteConfig.RegisterHttpControllerTypes(configuration);
+            return new HttpServer(configuration);
+        });
+
+        private readonly IDisposable _thread = ThreadManager.CreateCurrentThreadContext();
+        private readonly IStorage _storage;
+        private readonly IStorageContext _context;
+
+        public ModelApiTests()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            _storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            var serializer = new DotNetFrameworkXmlSerializer();
+            _storage.SetObject(new EvvitorConfigurationTemplate { Id = "tests", Name = "Tests" });
+            _storage.SetMethod((Method)serializer.Deserialize(METHOD, typeof(Method)));
+            _storage.SetObject((RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet)));
+            _storage.SetObject((Views)serializer.Deserialize(VIEWS, typeof(Views)));
+            _storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
+            _storage.SetObject(typeof(Strings), "en", (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
+            var culture = Item("OTX_CONFIG_CULTURE", null);
+            culture.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
+            culture.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
+            _storage.StoreWithDependencies(culture);
+            var root = Item("OT_FUNC", "root");
+            _storage.UpdateHierarchy(null, root, "Processes");
+            _storage.UpdateHierarchy(root, Item("OT_FUNC", "child"), "Processes");
+            Item("OTX_STEREO_TYPE", "strategic");
+            var feature = Item("OTX_FEATURE_FLAG", "feature");
+            feature.SetAttributeValue("ATX_FEATURE_ID", CultureInfo.InvariantCulture, "NewEditor");
+            feature.SetAttributeValue("ATX_FEATURE_ACTIVATION", CultureInfo.InvariantCulture, "AVTX_FEATURE_ACTIVATION_DISABLED");
+            _storage.StoreWithDependencies(feature);
+
+            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
+            _context = new FixedStorageContext(null, StorageMetaData.Empty, _storage);
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(_context, () => Role.Viewer));
+            ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
+        }
+
+        public void Dispose()
+        {
+            HttpContext.Current = null;
+            _context.Dispose();
+            _storage.Dispose();
+            _thread.Dispose();
+        }
+
+        private IItem Item(string type, string originKey)
+        {
+            var item = _storage.CreateTransientItem(ItemKind.OBJ);
+            item.Type = type;
+            item.OriginKey = originKey;
+            item.EnsureOriginKey();
+            item.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, originKey);
+            _storage.StoreWithDependencies(item);
+            return item;
+        }
+
+        // Signs a user of the storage in, an editor or a viewer (roles add up: an editor is a viewer too).
+        private void SignIn(Role role)
+        {
+            var user = _storage.CreateTransientUser(role + Guid.NewGuid().ToString("N"));
+            user.EnsureOriginKey();
+            user.SetRole(Role.Viewer);
+            if (role == Role.Editor)
+            {
+                user.SetRole(Role.Editor);
+            }
+            _storage.StoreWithDependencies(user);
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(new StringWriter()))
+            {
+                User = new EvvitorPrincipal(_context, user)
+            };
+        }
+
+        private static (HttpStatusCode Status, JToken Body) Send(HttpMethod method, string path, JToken body = null)
+        {
+            var request = new HttpRequestMessage(method, "http://127.0.0.1/tests/tenant/_api/" + path);
+            if (body != null)
+            {
+                request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
+            }
+
+            using (var response = new HttpMessageInvoker(Server.Value, false).SendAsync(request, default).Result)
+            {
+                var text = response.Content?.ReadAsStringAsync().Result;
+                return (response.StatusCode, string.IsNullOrEmpty(text) ? null : JToken.Parse(text));
+            }
+        }
+
+        // Job 3: an editor creates a function through the Power Platform API and reads it back (v1); the children of a
+        // function in the tree are listed (v2); a viewer may not create.
+        [Fact]
+        public void PowerPlatformApi_EditorCreatesAnElement_ItIsReadBack_ViewerMayNotCreate()
+        {
+            SignIn(Role.Editor);
+            var element = new JObject { ["name"] = "Order", ["typeKey"] = "function" };
+
+            var (created, createdBody) = Send(HttpMethod.Post, "v1/powerplatform/elements", element);
+
+            Assert.True(created == HttpStatusCode.OK, createdBody?.ToString());
+            var id = (string)createdBody["id"];
+            var (read, readBody) = Send(HttpMethod.Get, "v1/powerplatform/elements/" + id);
+            Assert.True(read == HttpStatusCode.OK, readBody?.ToString());
+            Assert.Equal("Order", (string)readBody["name"]);
+            var (children, childIds) = Send(HttpMethod.Get, "v2/powerplatform/elements/root/children?view=tree");
+            Assert.True(children == HttpStatusCode.OK, children + " " + childIds);
+            // (Children are named by their version id, which only elements of a release cycle have.)
+            Assert.Single(childIds);
+
+            SignIn(Role.Viewer);
+            var (refused, reason) = Send(HttpMethod.Post, "v1/powerplatform/elements", element);
+            Assert.Equal(HttpStatusCode.BadRequest, refused);
+            Assert.Contains("cannot insert", (string)reason["message"]);
+        }
+
+        // Job 4: the reporting API gives a page of the facet's reporting view, its page size held to 1000; an id that
+        // the storage does not hold is refused (the context token binder finds no facet for it).
+        [Fact]
+        public void ReportingApi_GivesAPage_PageSizeAtMost1000_MissingIdIsRefused()
+        {
+            SignIn(Role.Viewer);
+
+            var (status, page) = Send(HttpMethod.Get, "v1/reporting?facet=processes&view=reporting&page=1&pageSize=5000");
+
+            Assert.True(status == HttpStatusCode.OK, page?.ToString());
+            Assert.Equal("reporting", (string)page["view"]);
+            Assert.Equal(1000, (int)page.SelectToken("$..pageSize"));
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Get, "v1/reporting/no-such-id").Status);
+        }
+
+        // Job 5: the stereotypes API lists the stereotypes and the API name API the localized API names; a stereotype
+        // id that the storage does not hold is not found.
+        [Fact]
+        public void StereotypesAndApiNames_AreListed_UnknownStereotypeIsNotFound()
+        {
+            SignIn(Role.Viewer);
+
+            var (listed, stereotypes) = Send(HttpMethod.Get, "v1/stereotypes?facet=stereotypes");
+            var (named, apiNames) = Send(HttpMethod.Get, "v1/apiname");
+
+            Assert.True(listed == HttpStatusCode.OK, stereotypes?.ToString());
+            Assert.Equal("strategic", (string)stereotypes.SelectToken("$..values[0].id"));
+            Assert.True(named == HttpStatusCode.OK, apiNames?.ToString());
+            Assert.Contains("processes", apiNames.SelectTokens("$.values[*].key").Select(t => (string)t));
+            var (missing, reason) = Send(HttpMethod.Get, "v1/stereotypes/no-such-id");
+            Assert.True(missing == HttpStatusCode.NotFound, reason?.ToString());
+        }
+
+        // Job 6: a feature flag is listed with its state and activated by a POST; a POST without flags is refused.
+        [Fact]
+        public void FeatureFlags_AreListedAndActivated_EmptyChangeIsRefused()
+        {
+            SignIn(Role.Editor);
+
+            var (listed, flags) = Send(HttpMethod.Get, "v1/featureflags");
+            var (changed, changedFlags) = Send(HttpMethod.Post, "v1/featureflags", new JArray(new JObject { ["id"] = "NewEditor", ["state"] = "activated" }));
+
+            Assert.True(listed == HttpStatusCode.OK, flags?.ToString());
+            Assert.Equal("disabled", (string)flags.SelectToken("$..values[?(@.id == 'NewEditor')].state"));
+            Assert.True(changed == HttpStatusCode.OK, changedFlags?.ToString());
+            Assert.Equal("activated", (string)changedFlags.SelectToken("$..values[?(@.id == 'NewEditor')].state"));
+            Assert.Contains("NewEditor", _context.ActivatedFeatures);
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "v1/featureflags", new JArray()).Status);
+        }
+    }
+}
