@@ -1,0 +1,389 @@
+using System;
+using System.Collections.Specialized;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Security.Principal;
+using System.Threading;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.Exceptions;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Navigation;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Method;
+using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Storage.StorageCreation;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.WebUtilities.Security;
+using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Web.Binders;
+using Evvitor.Web.Controllers;
+using Evvitor.Web.Interfaces;
+using Evvitor.Web.Models.Menu;
+using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Evvitor.Tests
+{
+    // The BasePlugin area's controllers (diagram editing, dialogs, files, filters, plugin downloads, login), called as
+    // the program routes them: the route values of the area's routes, the program's binders, and the tenant's context
+    // over a file storage of the test's own (set up as MvcJobTests does).
+    public class AreaTests : IDisposable
+    {
+        // A method with functions that carry a name and a description, permalinks (and the links every method has) ...
+        private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
+  <AttributeTypes>
+    <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""AT_DESC"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""AT_LINKS"" DataType=""LinksValue"" LanguageIndependent=""true"" />
+    <AttributeType Key=""AT_ID"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""ATX_LINK_HASH"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""ATX_LINK_PROPERTIES"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+  </AttributeTypes>
+  <ItemTypes>
+    <ItemType Key=""OT_FUNC"" Kind=""OBJ"">
+      <AttributeTypes>
+        <AttributeType Key=""AT_NAME"" />
+        <AttributeType Key=""AT_DESC"" />
+      </AttributeTypes>
+    </ItemType>
+    <ItemType Key=""LNK_PERMANENT"" Kind=""OBJ"">
+      <AttributeTypes>
+        <AttributeType Key=""AT_ID"" />
+        <AttributeType Key=""ATX_LINK_HASH"" />
+        <AttributeType Key=""ATX_LINK_PROPERTIES"" />
+      </AttributeTypes>
+    </ItemType>
+  </ItemTypes>
+</MXML>";
+
+        // ... a facet of functions with a grid ...
+        private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <FacetTypes>
+    <FacetType Name=""Functions"" DefaultView=""Grid"" OrphansView=""Grid"">
+      <FacetViews>
+        <FacetView Key=""Grid"" Type=""Grid"" />
+      </FacetViews>
+      <ElementTypes>
+        <ElementType Name=""Function"">
+          <Mappings>
+            <Mapping EntityTypeString=""OT_FUNC"" Type=""Item"" />
+          </Mappings>
+        </ElementType>
+      </ElementTypes>
+    </FacetType>
+  </FacetTypes>
+</RuleSet>";
+
+        // ... whose columns are both attributes.
+        private const string VIEWS = @"<Views xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <ViewDefinitions>
+    <ViewDefinition Key=""Grid"">
+      <ContentDefinitions>
+        <ContentDefinition Key=""Functions"">
+          <Groups>
+            <Group Key=""General"">
+              <Attribute Key=""AT_NAME"" />
+              <Attribute Key=""AT_DESC"" />
+            </Group>
+          </Groups>
+        </ContentDefinition>
+      </ContentDefinitions>
+    </ViewDefinition>
+  </ViewDefinitions>
+</Views>";
+
+        // The API names that the method and the rules are listed by.
+        private const string STRINGS = @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"">
+  <String Key=""AttributeType.AT_NAME.ApiName"">name</String>
+  <String Key=""AttributeType.AT_DESC.ApiName"">description</String>
+  <String Key=""AttributeType.AT_LINKS.ApiName"">links</String>
+  <String Key=""AttributeType.AT_ID.ApiName"">id</String>
+  <String Key=""AttributeType.ATX_LINK_HASH.ApiName"">linkhash</String>
+  <String Key=""AttributeType.ATX_LINK_PROPERTIES.ApiName"">linkproperties</String>
+  <String Key=""ItemType.OT_FUNC.ApiName"">function</String>
+  <String Key=""ItemType.LNK_PERMANENT.ApiName"">permalink</String>
+  <String Key=""FacetType.Functions.ApiName"">functions</String>
+  <String Key=""ElementType.Function.ApiName"">function</String>
+  <String Key=""FacetView.Grid.ApiName"">grid</String>
+</Strings>";
+
+        // The header of the tenant's pages holds the search.
+        private const string NAVIGATION = @"<Navigation xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <Item Key=""search"" Location=""Header"" Type=""Search"" />
+</Navigation>";
+
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "area-tests-" + Guid.NewGuid().ToString("N"));
+        private readonly IStorage _storage;
+        private readonly IDisposable _thread;
+        private readonly FixedStorageContext _context;
+        private readonly string _viewer;
+        private readonly string _noRole;
+
+        public AreaTests()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            Directory.CreateDirectory(_folder);
+            _storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "functions.symx"), noBackup: true);
+            var serializer = new DotNetFrameworkXmlSerializer();
+            _storage.SetObject<IMethod>((Method)serializer.Deserialize(METHOD, typeof(Method)));
+            _storage.SetObject((RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet)));
+            _storage.SetObject((Views)serializer.Deserialize(VIEWS, typeof(Views)));
+            _storage.SetObject((Navigation)serializer.Deserialize(NAVIGATION, typeof(Navigation)));
+            _storage.SetObject(CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
+            foreach (var (key, name) in new[] { ("order", "Check order"), ("ship", "Ship goods") })
+            {
+                var item = _storage.CreateTransientItem(ItemKind.OBJ);
+                item.Type = "OT_FUNC";
+                item.OriginKey = key;
+                item.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, name);
+                _storage.StoreWithDependencies(item);
+            }
+
+            // The file protocol the storage's files are kept in.
+            var fileProtocols = new FileProtocols();
+            fileProtocols.OrderedSettings.Add(new FileProtocolSetting { Key = "Storage", Implementation = "StorageFileProtocol" });
+            _storage.SetObject(fileProtocols);
+
+            // A viewer, and a user whom no role was given.
+            _viewer = User("viewer", "ATX_ROLE_VIEWER");
+            _noRole = User("guest");
+
+            _thread = ThreadManager.CreateCurrentThreadContext();
+            // As ServicesConfig registers it: compiling a context initializes the data sources of its facet views.
+            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
+            // The tenant's storage context, as FixedCollectionContext.GetStorageContext builds it, is the one the
+            // context service hands the binders and the signed-in principal.
+            _context = new FixedStorageContext(null, StorageMetaData.Empty, _storage);
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(_context, () => Role.Viewer));
+            var viewer = _context.Storage.LoadByOriginKey<IUser>(_viewer);
+            ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(viewer.Name, viewer));
+        }
+
+        public void Dispose()
+        {
+            _thread.Dispose();
+            _context.Dispose();
+            _storage.Dispose();
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
+        }
+
+        // Diagram editing: a shape added to a diagram the storage does not hold is refused (the shape cannot be added).
+        [Fact]
+        public void StorageAdd_ToAMissingDiagram_IsRefused()
+        {
+            var controller = Controller(new StorageController(), "Storage", "Add", new { data = "viewer", lcid = "1033", id = "Functions", render = "Grid" });
+
+            var result = JObject.Parse(((ContentResult)controller.Add("no-such-diagram", "ST_FUNC", "Grid", Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"))).Content);
+
+            Assert.Equal((int)OperationResultType.Error, (int)result["opResult"]["Type"]);
+            Assert.Equal(Evvitor.Base.Resources.OpResult_ShapeCannotBeAdded, (string)result["opResult"]["Message"]);
+        }
+
+        // The copy-link dialog: a permalink made for a function of the facet view; an element the storage does not hold
+        // gets none.
+        [Fact]
+        public void CreatePermaLink_ForAFunction_IsMade_UnknownElementIsAnError()
+        {
+            var controller = Controller(new DialogsController(), "Dialogs", "CreatePermaLink", new { data = "viewer", lcid = "1033", id = "Functions", render = "Grid" }, query: new NameValueCollection { ["contextKey"] = "order" });
+
+            var json = JObject.Parse(((ContentResult)controller.CreatePermaLink(Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"))).Content);
+
+            Assert.Equal((int)OperationResultType.Success, (int)json["opResult"]["Type"]);
+            var url = (string)json["opResult"]["Data"];
+            Assert.NotNull(_context.Storage.GetPermaLink(url.Substring(url.LastIndexOf('/') + 1)));
+
+            var unknown = Controller(new DialogsController(), "Dialogs", "CreatePermaLink", new { data = "viewer", lcid = "1033", id = "Functions", render = "Grid" }, query: new NameValueCollection { ["contextKey"] = "no-such-element" });
+            var error = JObject.Parse(((ContentResult)unknown.CreatePermaLink(Bind<FacetViewSelection>(unknown, new FacetViewSelectionBinder(), "selection"))).Content);
+            Assert.Equal((int)OperationResultType.Error, (int)error["opResult"]["Type"]);
+        }
+
+        // Files (route .../BasePlugin/File/GetFile/{locator}.{protocol}.html): a file of the storage's file protocol is
+        // served as stored; a locator the protocol does not know is an error.
+        [Fact]
+        public void GetFile_ServesAStoredFile_MissingFileIsAnError()
+        {
+            Assert.True(_context.FileProtocols.TryGetProtocol("Storage", out IFileProtocol protocol));
+            var file = protocol.Add("orders.txt", "text/plain", System.Text.Encoding.UTF8.GetBytes("order list"));
+            var controller = Controller(new FileController(), "File", "GetFile", new { data = "viewer", lcid = "1033", id = file.Key, render = "Storage" });
+
+            var result = (FileContentResult)controller.GetFile(file.Key, "Storage", null, _context);
+
+            Assert.Equal("order list", System.Text.Encoding.UTF8.GetString(result.FileContents));
+
+            var missing = JObject.Parse(((ContentResult)controller.GetFile("no-such-file", "Storage", null, _context)).Content);
+            Assert.Equal((int)OperationResultType.Error, (int)missing["opResult"]["Type"]);
+        }
+
+        // View filters: a filter the facet view does not have gives no candidates.
+        [Fact]
+        public void FilterCandidates_OfAnUnknownFilter_AreRefused()
+        {
+            var controller = Controller(new FilterController(), "Filter", "GetCandidates", new { data = "viewer", lcid = "1033", id = "Functions", render = "Grid" });
+
+            var result = JObject.Parse(((ContentResult)controller.GetCandidates(Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"), "no-such-filter", "Check")).Content);
+
+            Assert.Equal((int)OperationResultType.Error, (int)result["opResult"]["Type"]);
+        }
+
+        // Plugin downloads: a file a plugin run left in its downloads folder is served under its name; a folder outside
+        // the downloads folder is not found.
+        [Fact]
+        public void PluginDownload_ServesTheRunsFile_FolderOutsideDownloadsIsNotFound()
+        {
+            var run = Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.Combine(_folder, "downloads", run));
+            File.WriteAllText(Path.Combine(_folder, "downloads", run, "report.txt"), "report");
+            var controller = Controller(new PluginController(), "Plugin", "Download", new { data = "viewer", lcid = "1033" });
+
+            var result = (FilePathResult)controller.Download(run, "report", "txt");
+
+            Assert.Equal(Path.Combine(_folder, "downloads", run, "report.txt"), result.FileName);
+            Assert.IsType<HttpNotFoundResult>(controller.Downloads("../..", "plugin"));
+        }
+
+        // The login page returns to a local address it is given; an address of another host falls back to the tenant's
+        // start page.
+        [Fact]
+        public void Login_ReturnsToALocalAddress_AnotherHostIsRefused()
+        {
+            var controller = Controller(new StorageSecurityController(), "StorageSecurity", "Login", new { data = "viewer", lcid = "1033" });
+
+            controller.Login("/tests/tenant/viewer/1033/BasePlugin/Facet/Index/Functions.html");
+            Assert.Equal("/tests/tenant/viewer/1033/BasePlugin/Facet/Index/Functions.html", (string)controller.ViewBag.RedirectUrl);
+
+            controller.Login("http://elsewhere.example/tests/tenant/");
+            Assert.Equal("/tests/tenant/viewer/1033", (string)controller.ViewBag.RedirectUrl);
+        }
+
+        private string User(string name, params string[] roles)
+        {
+            var user = _storage.CreateTransientUser(name);
+            user.EnsureOriginKey();
+            foreach (var role in roles)
+            {
+                user.SetAttributeValue(role, CultureInfo.InvariantCulture, true);
+            }
+            _storage.StoreWithDependencies(user);
+            return user.OriginKey;
+        }
+
+        // A request of the signed-in user (the viewer unless given) on the route values given; the BasePlugin pages'
+        // routes ({storagecollection}/{tenant}/{data}/{lcid}/BasePlugin/...) carry the role as "data".
+        private T Controller<T>(T controller, string name, string action, object values, string user = null, NameValueCollection query = null)
+            where T : Controller
+        {
+            var routeData = new RouteData();
+            routeData.Values["storagecollection"] = "tests";
+            routeData.Values["tenant"] = "tenant";
+            routeData.Values["controller"] = name;
+            routeData.Values["action"] = action;
+            foreach (var pair in new RouteValueDictionary(values))
+            {
+                routeData.Values[pair.Key] = pair.Value;
+            }
+            routeData.DataTokens["area"] = "BasePlugin";
+            var http = new FakeHttpContext(new EvvitorPrincipal(_context, _context.Storage.LoadByOriginKey<IUser>(user ?? _viewer)), query ?? new NameValueCollection(), _folder);
+            controller.ControllerContext = new ControllerContext(http, routeData, controller);
+            controller.Url = new UrlHelper(controller.ControllerContext.RequestContext);
+            return controller;
+        }
+
+        private static T Bind<T>(Controller controller, IModelBinder binder, string name)
+        {
+            var context = controller.ControllerContext;
+            var bindingContext = new ModelBindingContext
+            {
+                ModelMetadata = ModelMetadataProviders.Current.GetMetadataForType(null, typeof(T)),
+                ModelName = name,
+                ModelState = controller.ViewData.ModelState,
+                ValueProvider = new ValueProviderCollection
+                {
+                    new NameValueCollectionValueProvider(context.HttpContext.Request.QueryString, CultureInfo.InvariantCulture),
+                    new RouteDataValueProvider(context)
+                }
+            };
+            return (T)binder.BindModel(context, bindingContext);
+        }
+
+        private sealed class NoView : IView
+        {
+            public void Render(ViewContext viewContext, TextWriter writer)
+            {
+            }
+        }
+
+        private sealed class FakeHttpContext : HttpContextBase
+        {
+            private readonly FakeRequest _request;
+            private readonly FakeResponse _response = new FakeResponse();
+
+            public FakeHttpContext(IPrincipal user, NameValueCollection query, string folder)
+            {
+                User = user;
+                Server = new FakeServer(folder);
+                _request = new FakeRequest(query);
+            }
+
+            public override IPrincipal User { get; set; }
+            public override HttpRequestBase Request => _request;
+            public override HttpResponseBase Response => _response;
+            public override System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
+            public override HttpSessionStateBase Session => null;
+            public override HttpServerUtilityBase Server { get; }
+            public override object GetService(Type serviceType) => null;
+        }
+
+        // The application's folder is the test's own folder.
+        private sealed class FakeServer : HttpServerUtilityBase
+        {
+            private readonly string _folder;
+
+            public FakeServer(string folder)
+            {
+                _folder = folder;
+            }
+
+            public override string MapPath(string path) => Path.Combine(_folder, path.TrimStart('~', '/').Replace('/', Path.DirectorySeparatorChar));
+        }
+
+        private sealed class FakeRequest : HttpRequestBase
+        {
+            public FakeRequest(NameValueCollection query)
+            {
+                QueryString = query;
+            }
+
+            public override NameValueCollection QueryString { get; }
+            public override NameValueCollection Headers { get; } = new NameValueCollection();
+            public override NameValueCollection Form { get; } = new NameValueCollection();
+            public override NameValueCollection ServerVariables { get; } = new NameValueCollection();
+            public override HttpCookieCollection Cookies { get; } = new HttpCookieCollection();
+            public override Stream InputStream { get; } = new MemoryStream();
+            public override string HttpMethod => "GET";
+            public override string ApplicationPath => "/";
+            public override Uri Url { get; } = new Uri("http://127.0.0.1/tests/tenant/viewer/1033/BasePlugin/StorageSecurity/Login");
+        }
+
+        private sealed class FakeResponse : HttpResponseBase
+        {
+            public override CancellationToken ClientDisconnectedToken => CancellationToken.None;
+            public override int StatusCode { get; set; } = 200;
+            public override bool TrySkipIisCustomErrors { get; set; }
+            public override string ApplyAppPathModifier(string virtualPath) => virtualPath;
+            public override void AppendHeader(string name, string value) => Headers.Add(name, value);
+            public override NameValueCollection Headers { get; } = new NameValueCollection();
+        }
+    }
+}
