@@ -68,12 +68,12 @@ namespace Evvitor.Tests
   </ItemTypes>
 </MXML>";
 
-        // ... a facet of functions with a grid ...
+        // ... a facet of functions with a grid, filtered by name ...
         private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
   <FacetTypes>
     <FacetType Name=""Functions"" DefaultView=""Grid"" OrphansView=""Grid"">
       <FacetViews>
-        <FacetView Key=""Grid"" Type=""Grid"" />
+        <FacetView Key=""Grid"" Type=""Grid"" FacetViewFilterSet=""Names"" />
       </FacetViews>
       <ElementTypes>
         <ElementType Name=""Function"">
@@ -84,6 +84,13 @@ namespace Evvitor.Tests
       </ElementTypes>
     </FacetType>
   </FacetTypes>
+  <FacetViewFilterSets>
+    <FacetViewFilterSet Key=""Names"">
+      <Type Key=""name"" Implementation=""AttributeFilter"">
+        <Setting key=""Attribute"" value=""AT_NAME"" />
+      </Type>
+    </FacetViewFilterSet>
+  </FacetViewFilterSets>
 </RuleSet>";
 
         // ... whose columns are both attributes.
@@ -226,15 +233,20 @@ namespace Evvitor.Tests
             Assert.Equal((int)OperationResultType.Error, (int)missing["opResult"]["Type"]);
         }
 
-        // View filters: a filter the facet view does not have gives no candidates.
+        // View filters: the name filter of the grid offers the names that hold the text typed; a filter the facet view
+        // does not have gives no candidates.
         [Fact]
-        public void FilterCandidates_OfAnUnknownFilter_AreRefused()
+        public void FilterCandidates_AreTheNamesHoldingTheText_UnknownFilterIsRefused()
         {
             var controller = Controller(new FilterController(), "Filter", "GetCandidates", new { data = "viewer", lcid = "1033", id = "Functions", render = "Grid" });
+            var selection = Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection");
 
-            var result = JObject.Parse(((ContentResult)controller.GetCandidates(Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"), "no-such-filter", "Check")).Content);
+            var result = JObject.Parse(((ContentResult)controller.GetCandidates(selection, "name", "order")).Content);
 
-            Assert.Equal((int)OperationResultType.Error, (int)result["opResult"]["Type"]);
+            Assert.Equal(new[] { "Check order" }, result["data"]["Candidates"].Select(c => (string)c["Key"]));
+
+            var unknown = JObject.Parse(((ContentResult)controller.GetCandidates(selection, "no-such-filter", "order")).Content);
+            Assert.Equal((int)OperationResultType.Error, (int)unknown["opResult"]["Type"]);
         }
 
         // Plugin downloads: a file a plugin run left in its downloads folder is served under its name; a folder outside

@@ -69,7 +69,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
     /// <summary>
     /// Creates a new instance of the implementation, or returns the default of T when none is
     /// configured. The constructor with the most parameters that can all be given is used: a
-    /// parameter taking an <see cref="IContext"/> gets the context, one taking this setting gets
+    /// parameter taking an <see cref="IContext"/> gets the context (or the current one), one taking this setting gets
     /// this setting.
     /// </summary>
     public T GetInstance(IContext context = null) {
@@ -140,7 +140,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
       for (var i = 0; i < parameters.Length; i++) {
         var parameterType = parameters[i].ParameterType;
         if (parameterType == typeof(IContext)) {
-          arguments[i] = context;
+          // Without a context given (filters, file protocols), the current one.
+          arguments[i] = context ?? Evvitor.Base.Framework.FrameworkServices.Services.ServiceLocator.Current.GetService<IContextService>()?.Current;
         }
         else if (parameterType.IsInstanceOfType(this)) {
           arguments[i] = this;

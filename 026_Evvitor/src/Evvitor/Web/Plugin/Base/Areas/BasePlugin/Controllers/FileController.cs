@@ -124,7 +124,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             FileProtocolSetting setting;
             if (validatedContext.FileProtocols.Settings.TryGetValue(render, out setting))
             {
-                var provider = setting.GetInstance(validatedContext);
+                var provider = setting.GetInstance();
                 var file = provider.GetFile(id);
 
                 if (file == null)
@@ -288,7 +288,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 return new OperationResult(OperationResultType.Error).AppendFormat(Resources.The_file_service_with_key_0_could_not_be_found, render).SerializeToJson(Role.Administrator);
             }
 
-            var provider = setting.GetInstance(validatedContext);
+            var provider = setting.GetInstance();
             var file = provider.GetFile(id);
 
             if (file == null)
