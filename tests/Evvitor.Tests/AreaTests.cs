@@ -279,6 +279,18 @@ namespace Evvitor.Tests
             Assert.Equal("/tests/tenant/viewer/1033", (string)controller.ViewBag.RedirectUrl);
         }
 
+        // The static export's selection (route BasePlugin/Export/ExpandSelection, which names no tenant, so the web
+        // application of the request is the system administration's): without a valid storage context it is refused.
+        [Fact]
+        public void ExpandSelection_WithoutAValidStorageContext_IsRefused()
+        {
+            var controller = Controller(new ExportController(), "Export", "ExpandSelection", new { });
+
+            var refused = Assert.Throws<System.Web.Http.HttpResponseException>(() => controller.ExpandSelection());
+
+            Assert.Equal(System.Net.HttpStatusCode.InternalServerError, refused.Response.StatusCode);
+        }
+
         private string User(string name, params string[] roles)
         {
             var user = _storage.CreateTransientUser(name);
