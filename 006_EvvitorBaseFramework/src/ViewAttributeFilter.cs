@@ -103,12 +103,12 @@ namespace Evvitor.Base.Framework
                 return _systemFilters[systemKey].Invoke(entity, Key, culture);
             }
 
-            // The culture specific value is tried first, then the value without culture. A null
+            // The culture specific value is tried first, then the value without culture (invariant). A null
             // entity gives a null value instead of throwing.
             var currentValue = entity?.GetAttributeValue(Key, culture);
             if (currentValue == null)
             {
-                currentValue = entity?.GetAttributeValue(Key, null);
+                currentValue = entity?.GetAttributeValue(Key, CultureInfo.InvariantCulture);
             }
 
             // A null Value formats to an empty string.

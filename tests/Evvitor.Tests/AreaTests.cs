@@ -51,6 +51,9 @@ namespace Evvitor.Tests
     <AttributeType Key=""ATX_LINK_HASH"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
     <AttributeType Key=""ATX_LINK_PROPERTIES"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
   </AttributeTypes>
+  <DiagramTypes>
+    <DiagramType Key=""MT_EEPC"" />
+  </DiagramTypes>
   <ItemTypes>
     <ItemType Key=""OT_FUNC"" Kind=""OBJ"">
       <AttributeTypes>
@@ -68,7 +71,7 @@ namespace Evvitor.Tests
   </ItemTypes>
 </MXML>";
 
-        // ... a facet of functions with a grid, filtered by name ...
+        // ... a facet of functions and processes with a grid, filtered by name ...
         private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
   <FacetTypes>
     <FacetType Name=""Functions"" DefaultView=""Grid"" OrphansView=""Grid"">
@@ -79,6 +82,11 @@ namespace Evvitor.Tests
         <ElementType Name=""Function"">
           <Mappings>
             <Mapping EntityTypeString=""OT_FUNC"" Type=""Item"" />
+          </Mappings>
+        </ElementType>
+        <ElementType Name=""Process"">
+          <Mappings>
+            <Mapping EntityTypeString=""MT_EEPC"" Type=""Diagram"" />
           </Mappings>
         </ElementType>
       </ElementTypes>
@@ -121,22 +129,19 @@ namespace Evvitor.Tests
   <String Key=""AttributeType.ATX_LINK_PROPERTIES.ApiName"">linkproperties</String>
   <String Key=""ItemType.OT_FUNC.ApiName"">function</String>
   <String Key=""ItemType.LNK_PERMANENT.ApiName"">permalink</String>
+  <String Key=""DiagramType.MT_EEPC.ApiName"">process</String>
+  <String Key=""ElementType.Process.ApiName"">process</String>
   <String Key=""FacetType.Functions.ApiName"">functions</String>
   <String Key=""ElementType.Function.ApiName"">function</String>
   <String Key=""FacetView.Grid.ApiName"">grid</String>
 </Strings>";
-
-        // The header of the tenant's pages holds the search.
-        private const string NAVIGATION = @"<Navigation xmlns=""http://schemas.vendor.example/configuration/v3"">
-  <Item Key=""search"" Location=""Header"" Type=""Search"" />
-</Navigation>";
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "area-tests-" + Guid.NewGuid().ToString("N"));
         private readonly IStorage _storage;
         private readonly IDisposable _thread;
         private readonly FixedStorageContext _context;
         private readonly string _viewer;
-        private readonly string _noRole;
+        private readonly string _editor;
 
         public AreaTests()
         {
@@ -147,7 +152,6 @@ namespace Evvitor.Tests
             _storage.SetObject<IMethod>((Method)serializer.Deserialize(METHOD, typeof(Method)));
             _storage.SetObject((RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet)));
             _storage.SetObject((Views)serializer.Deserialize(VIEWS, typeof(Views)));
-            _storage.SetObject((Navigation)serializer.Deserialize(NAVIGATION, typeof(Navigation)));
             _storage.SetObject(CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
             foreach (var (key, name) in new[] { ("order", "Check order"), ("ship", "Ship goods") })
             {
@@ -158,14 +162,20 @@ namespace Evvitor.Tests
                 _storage.StoreWithDependencies(item);
             }
 
+            // A diagram of the facet's processes.
+            var diagram = _storage.CreateTransientDiagram();
+            diagram.Type = "MT_EEPC";
+            diagram.OriginKey = "sales";
+            _storage.StoreWithDependencies(diagram);
+
             // The file protocol the storage's files are kept in.
             var fileProtocols = new FileProtocols();
             fileProtocols.OrderedSettings.Add(new FileProtocolSetting { Key = "Storage", Implementation = "StorageFileProtocol" });
             _storage.SetObject(fileProtocols);
 
-            // A viewer, and a user whom no role was given.
+            // A viewer and an editor.
             _viewer = User("viewer", "ATX_ROLE_VIEWER");
-            _noRole = User("guest");
+            _editor = User("editor", "ATX_ROLE_VIEWER", "ATX_ROLE_EDITOR");
 
             _thread = ThreadManager.CreateCurrentThreadContext();
             // As ServicesConfig registers it: compiling a context initializes the data sources of its facet views.
@@ -186,16 +196,22 @@ namespace Evvitor.Tests
             try { Directory.Delete(_folder, true); } catch (IOException) { }
         }
 
-        // Diagram editing: a shape added to a diagram the storage does not hold is refused (the shape cannot be added).
+        // Diagram editing (Add): an editor adds a function from the diagram of the functions' grid, and the answer names
+        // the view to update; a diagram the storage does not hold is refused (the shape cannot be added).
         [Fact]
-        public void StorageAdd_ToAMissingDiagram_IsRefused()
+        public void StorageAdd_OnADiagram_InsertsAFunction_MissingDiagramIsRefused()
         {
-            var controller = Controller(new StorageController(), "Storage", "Add", new { data = "viewer", lcid = "1033", id = "Functions", render = "Grid" });
+            var controller = Controller(new StorageController(), "Storage", "Add", new { data = "editor", lcid = "1033", id = "Functions", render = "Grid" }, _editor);
 
-            var result = JObject.Parse(((ContentResult)controller.Add("no-such-diagram", "ST_FUNC", "Grid", Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"))).Content);
+            var added = JObject.Parse(((ContentResult)controller.Add("sales", "Function", "Grid", Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"))).Content);
 
-            Assert.Equal((int)OperationResultType.Error, (int)result["opResult"]["Type"]);
-            Assert.Equal(Evvitor.Base.Resources.OpResult_ShapeCannotBeAdded, (string)result["opResult"]["Message"]);
+            Assert.Equal((int)OperationResultType.Success, (int)added["opResult"]["Type"]);
+            Assert.Equal("Grid", (string)added["opResult"]["Data"]["Inserts"][0]["view"]);
+            Assert.Equal(3, _context.Storage.FindEntities<IItem>().Count(i => i.Type == "OT_FUNC"));
+
+            var missing = JObject.Parse(((ContentResult)controller.Add("no-such-diagram", "Function", "Grid", Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"))).Content);
+            Assert.Equal((int)OperationResultType.Error, (int)missing["opResult"]["Type"]);
+            Assert.Equal(Evvitor.Base.Resources.OpResult_ShapeCannotBeAdded, (string)missing["opResult"]["Message"]);
         }
 
         // The copy-link dialog: a permalink made for a function of the facet view; an element the storage does not hold
@@ -364,7 +380,7 @@ namespace Evvitor.Tests
             public override HttpRequestBase Request => _request;
             public override HttpResponseBase Response => _response;
             public override System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
-            public override HttpSessionStateBase Session => null;
+            public override HttpSessionStateBase Session { get; } = new FakeSession();
             public override HttpServerUtilityBase Server { get; }
             public override object GetService(Type serviceType) => null;
         }
@@ -382,6 +398,13 @@ namespace Evvitor.Tests
             public override string MapPath(string path) => Path.Combine(_folder, path.TrimStart('~', '/').Replace('/', Path.DirectorySeparatorChar));
         }
 
+        private sealed class FakeSession : HttpSessionStateBase
+        {
+            private readonly System.Collections.Hashtable _values = new System.Collections.Hashtable();
+
+            public override object this[string name] { get => _values[name]; set => _values[name] = value; }
+        }
+
         private sealed class FakeRequest : HttpRequestBase
         {
             public FakeRequest(NameValueCollection query)
@@ -390,6 +413,7 @@ namespace Evvitor.Tests
             }
 
             public override NameValueCollection QueryString { get; }
+            public override string this[string key] => QueryString[key] ?? Form[key];
             public override NameValueCollection Headers { get; } = new NameValueCollection();
             public override NameValueCollection Form { get; } = new NameValueCollection();
             public override NameValueCollection ServerVariables { get; } = new NameValueCollection();
