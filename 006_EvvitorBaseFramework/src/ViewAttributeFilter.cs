@@ -108,7 +108,7 @@ namespace Evvitor.Base.Framework
             var currentValue = entity?.GetAttributeValue(Key, culture);
             if (currentValue == null)
             {
-                currentValue = entity?.GetAttributeValue(Key, null);
+                currentValue = entity?.GetAttributeValue(Key, CultureInfo.InvariantCulture);
             }
 
             // A null Value formats to an empty string.

@@ -34,7 +34,7 @@ namespace Evvitor.Web.Controllers
     [HttpGet]
     [SwaggerResponse(HttpStatusCode.OK, typeof(DetailsModel), Description = "OK.")]
     [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Element not found.")]
-    public IHttpActionResult GetDetails([OpenApiIgnore][ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token, string id, string lcid)
+    public IHttpActionResult GetDetails([OpenApiIgnore][ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token, string id, string lcid = null)
     {
       string correlationId = ControllerHelpers.GetCorrelationId(Request) ?? "n/a";
       if (token == null)
