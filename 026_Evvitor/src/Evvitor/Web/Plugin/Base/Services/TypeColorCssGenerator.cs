@@ -28,6 +28,12 @@ namespace Evvitor.Web.Plugin.Base.Services
         {
             StringBuilder css = new StringBuilder();
 
+            // The system administration application has no storage, so no element types to color.
+            if (context?.Storage == null)
+            {
+                return css.ToString();
+            }
+
             // An element type used by several facets gets a single rule.
             var elementTypes = context.Rules.Facets.Values
                 .SelectMany(f => f.Type.OrderedElementTypes)
