@@ -261,18 +261,19 @@ namespace Evvitor.Tests
             Assert.Empty(units.SelectTokens("$..id"));
         }
 
-        // Job 9: the BPMN export of a process diagram names its function; an id the storage does not hold is
-        // refused.
+        // Job 9: the layout JSON of a diagram holds its function; the BPMN export of it names the function; an id
+        // the storage does not hold is not found (graphic) or refused (BPMN).
         [Fact]
-        public void Bpmn_ExportOfADiagram_MissingIdIsRefused()
+        public void Graphic_And_Bpmn_OfADiagram_MissingIdIsRefused()
         {
             Process();
             SignIn(Role.Viewer);
 
+            Assert.Equal("check-order", (string)Ok(Send(HttpMethod.Get, "graphic/order")).SelectToken("content.nodes[0].elementId"));
             var bpmn = Send(HttpMethod.Get, "bpmn/order");
-
             Assert.True(bpmn.Status == HttpStatusCode.OK, bpmn.Status + ": " + bpmn.Body);
             Assert.Contains("Check order", bpmn.Body);
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Get, "graphic/no-such-id").Status);
             Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Get, "bpmn/no-such-id").Status);
         }
 
