@@ -15,7 +15,6 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
@@ -24,7 +23,6 @@ using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.WebUtilities.Security;
-using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -131,8 +129,7 @@ namespace Evvitor.Tests
 
         public AdminApiTests()
         {
-            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
-            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            var storage = ApiTestHost.CreateStorage();
             StorageConfiguration.Configure(storage);
             storage.SetMethod((Method)new DotNetFrameworkXmlSerializer().Deserialize(METHOD, typeof(Method)));
             storage.SetObject((RuleSet)new DotNetFrameworkXmlSerializer().Deserialize(RULE_SET, typeof(RuleSet)));
@@ -157,11 +154,7 @@ namespace Evvitor.Tests
             fileProtocols.OrderedSettings.Add(new FileProtocolSetting { Key = "Storage", Implementation = "StorageFileProtocol" });
             storage.SetObject(fileProtocols);
             // The storage's one data culture, its default.
-            var culture = storage.CreateTransientItem(ItemKind.OBJ);
-            culture.Type = "OTX_CONFIG_CULTURE";
-            culture.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
-            culture.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
-            storage.StoreWithDependencies(culture);
+            ApiTestHost.AddCulture(storage);
             _admin = User(storage, "admin", "ATX_ROLE_ADMINISTRATOR", "ATX_ROLE_EDITOR", "ATX_ROLE_VIEWER");
             _viewer = User(storage, "viewer", "ATX_ROLE_VIEWER");
 
@@ -279,10 +272,7 @@ namespace Evvitor.Tests
         private void SignIn(IUser user)
         {
             _user = user;
-            HttpContext.Current = new HttpContext(new HttpRequest("", BASE, ""), new HttpResponse(TextWriter.Null))
-            {
-                User = new EvvitorPrincipal(_context, user)
-            };
+            ApiTestHost.SignIn(_context, user, BASE);
         }
 
         // The context the API binds for a tenant: the web application's tenant context answers with its own URL under

@@ -1,31 +1,17 @@
 using System;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
-using System.Web;
-using System.Web.Http;
-using System.Web.Http.WebHost;
-using System.Web.Routing;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Plugins;
-using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.Serialization;
-using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Storage.StorageCreation;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.WebUtilities.Security;
-using Evvitor.Plugin.MemoryStorage;
-using Evvitor.Web;
-using Evvitor.Web.Services;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -103,62 +89,21 @@ namespace Evvitor.Tests
   <String Key=""FacetView.Tree.ApiName"">tree</String>
 </Strings>";
 
-        // The Web API routes and controller search as the program registers them at start, with a route table of their
-        // own (GlobalConfiguration does the same over RouteTable.Routes).
-        private static readonly Lazy<HttpServer> Server = new Lazy<HttpServer>(() =>
-        {
-            var routes = new RouteCollection();
-            RouteConfig.RegisterRoutesBeforePlugins(routes);
-            var hostedRoutes = typeof(HttpControllerHandler).Assembly.GetType("System.Web.Http.WebHost.Routing.HostedHttpRouteCollection");
-            var configuration = new HttpConfiguration((HttpRouteCollection)Activator.CreateInstance(hostedRoutes, routes, "/"))
-            {
-                IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always
-            };
-            RouteConfig.RegisterHttpControllerTypes(configuration);
-            return new HttpServer(configuration);
-        });
-
         private readonly IDisposable _thread = ThreadManager.CreateCurrentThreadContext();
         private readonly IStorage _storage;
         private readonly IStorageContext _context;
 
         public DataApiTests()
         {
-            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
-            _storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
-            var serializer = new DotNetFrameworkXmlSerializer();
-            _storage.SetObject(new EvvitorConfigurationTemplate { Id = "tests", Name = "Tests" });
-            _storage.SetMethod((Method)serializer.Deserialize(METHOD, typeof(Method)));
-            _storage.SetObject((RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet)));
-            _storage.SetObject((Views)serializer.Deserialize(VIEWS, typeof(Views)));
-            // The API names are invariant; the data culture has its texts too (the display names are the same here).
-            _storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
-            _storage.SetObject(typeof(Strings), "en", (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
-            // Its one data culture, English, as the storages keep their cultures.
-            var culture = _storage.CreateTransientItem(ItemKind.OBJ);
-            culture.Type = "OTX_CONFIG_CULTURE";
-            culture.EnsureOriginKey();
-            culture.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
-            culture.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
-            _storage.StoreWithDependencies(culture);
+            _storage = ApiTestHost.CreateStorage();
+            ApiTestHost.Configure(_storage, METHOD, RULE_SET, VIEWS, STRINGS);
             var root = Function("root");
             _storage.UpdateHierarchy(null, root, "Processes");
             _storage.UpdateHierarchy(root, Function("child"), "Processes");
-
-            // As ServicesConfig registers it at start: compiling a context initializes the data sources of its facet views.
-            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
-            _context = new FixedStorageContext(null, StorageMetaData.Empty, _storage);
-            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(_context, () => Role.Viewer));
-            ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
+            _context = ApiTestHost.RegisterServices(_storage);
         }
 
-        public void Dispose()
-        {
-            HttpContext.Current = null;
-            _context.Dispose();
-            _storage.Dispose();
-            _thread.Dispose();
-        }
+        public void Dispose() => ApiTestHost.Dispose(_context, _storage, _thread);
 
         private IItem Function(string originKey)
         {
@@ -171,37 +116,10 @@ namespace Evvitor.Tests
         }
 
         // Signs a user of the storage in, an editor or a viewer.
-        private void SignIn(Role role)
-        {
-            var user = _storage.CreateTransientUser(role + Guid.NewGuid().ToString("N"));
-            user.EnsureOriginKey();
-            // Roles add up: an editor is a viewer too.
-            user.SetRole(Role.Viewer);
-            if (role == Role.Editor)
-            {
-                user.SetRole(Role.Editor);
-            }
-            _storage.StoreWithDependencies(user);
-            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(new StringWriter()))
-            {
-                User = new EvvitorPrincipal(_context, user)
-            };
-        }
+        private void SignIn(Role role) => ApiTestHost.SignIn(_storage, _context, role);
 
-        private static (HttpStatusCode Status, JToken Body) Send(HttpMethod method, string path, object body = null)
-        {
-            var request = new HttpRequestMessage(method, "http://127.0.0.1/tests/tenant/_api/" + path);
-            if (body != null)
-            {
-                request.Content = new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-            }
-
-            using (var response = new HttpMessageInvoker(Server.Value, false).SendAsync(request, default).Result)
-            {
-                var text = response.Content?.ReadAsStringAsync().Result;
-                return (response.StatusCode, string.IsNullOrEmpty(text) ? null : JToken.Parse(text));
-            }
-        }
+        private static (HttpStatusCode Status, JToken Body) Send(HttpMethod method, string path, object body = null) =>
+            ApiTestHost.SendJson(method, path, body == null ? null : JObject.FromObject(body));
 
         // Job 1: an editor creates a function through the data API and finds it in the list of the facet; a viewer
         // may not create, and an id that the storage does not hold is not found.

@@ -1,33 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
-using System.Web;
-using System.Web.Http;
-using System.Web.Http.WebHost;
-using System.Web.Routing;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
-using Evvitor.Base.Framework.FrameworkServices.Plugins;
-using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization;
-using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Storage.StorageCreation;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.WebUtilities.Security;
-using Evvitor.Plugin.MemoryStorage;
-using Evvitor.Web;
-using Evvitor.Web.Services;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -94,28 +80,13 @@ namespace Evvitor.Tests
   </FacetTypes>
 </RuleSet>";
 
-        // As DataApiTests: the program's Web API routes and controller search over a route table of their own.
-        private static readonly Lazy<HttpServer> Server = new Lazy<HttpServer>(() =>
-        {
-            var routes = new RouteCollection();
-            RouteConfig.RegisterRoutesBeforePlugins(routes);
-            var hostedRoutes = typeof(HttpControllerHandler).Assembly.GetType("System.Web.Http.WebHost.Routing.HostedHttpRouteCollection");
-            var configuration = new HttpConfiguration((HttpRouteCollection)Activator.CreateInstance(hostedRoutes, routes, "/"))
-            {
-                IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always
-            };
-            RouteConfig.RegisterHttpControllerTypes(configuration);
-            return new HttpServer(configuration);
-        });
-
         private readonly IDisposable _thread = ThreadManager.CreateCurrentThreadContext();
         private readonly IStorage _storage;
         private readonly IStorageContext _context;
 
         public PortalApiTests()
         {
-            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
-            _storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            _storage = ApiTestHost.CreateStorage();
             var serializer = new DotNetFrameworkXmlSerializer();
             _storage.SetObject(new EvvitorConfigurationTemplate { Id = "tests", Name = "Tests" });
             var method = (Method)serializer.Deserialize(METHOD, typeof(Method));
@@ -137,26 +108,12 @@ namespace Evvitor.Tests
             _storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, strings);
             // Its one data culture, English, has its texts too.
             _storage.SetObject(typeof(Strings), "en", strings);
-            var culture = _storage.CreateTransientItem(ItemKind.OBJ);
-            culture.Type = "OTX_CONFIG_CULTURE";
-            culture.EnsureOriginKey();
-            culture.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
-            culture.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
-            _storage.StoreWithDependencies(culture);
+            ApiTestHost.AddCulture(_storage);
 
-            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
-            _context = new FixedStorageContext(null, StorageMetaData.Empty, _storage);
-            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(_context, () => Role.Viewer));
-            ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
+            _context = ApiTestHost.RegisterServices(_storage);
         }
 
-        public void Dispose()
-        {
-            HttpContext.Current = null;
-            _context.Dispose();
-            _storage.Dispose();
-            _thread.Dispose();
-        }
+        public void Dispose() => ApiTestHost.Dispose(_context, _storage, _thread);
 
         private IItem Item(string type, string originKey)
         {
@@ -190,41 +147,17 @@ namespace Evvitor.Tests
         }
 
         // Signs a web user of the storage in, an editor or a viewer.
-        private IUser SignIn(Role role, string email = null)
-        {
-            var user = _storage.CreateTransientUser(role + Guid.NewGuid().ToString("N"));
-            user.Type = "UTX_WebUser";
-            user.EnsureOriginKey();
-            user.SetRole(Role.Viewer);
-            if (role == Role.Editor)
+        private IUser SignIn(Role role, string email = null) =>
+            ApiTestHost.SignIn(_storage, _context, role, "UTX_WebUser", user =>
             {
-                user.SetRole(Role.Editor);
-            }
-            if (email != null)
-            {
-                user.SetAttributeValue("ATX_PROFILE_EMAIL", CultureInfo.InvariantCulture, email);
-            }
-            _storage.StoreWithDependencies(user);
-            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(new StringWriter()))
-            {
-                User = new EvvitorPrincipal(_context, user)
-            };
-            return user;
-        }
+                if (email != null)
+                {
+                    user.SetAttributeValue("ATX_PROFILE_EMAIL", CultureInfo.InvariantCulture, email);
+                }
+            });
 
-        private static (HttpStatusCode Status, string Body) Send(HttpMethod method, string path, object body = null)
-        {
-            var request = new HttpRequestMessage(method, "http://127.0.0.1/tests/tenant/_api/v1/" + path);
-            if (body != null)
-            {
-                request.Content = new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-            }
-
-            using (var response = new HttpMessageInvoker(Server.Value, false).SendAsync(request, default).Result)
-            {
-                return (response.StatusCode, response.Content?.ReadAsStringAsync().Result);
-            }
-        }
+        private static (HttpStatusCode Status, string Body) Send(HttpMethod method, string path, object body = null) =>
+            ApiTestHost.Send(method, "v1/" + path, body == null ? null : JObject.FromObject(body));
 
         private static JToken Ok((HttpStatusCode Status, string Body) response)
         {

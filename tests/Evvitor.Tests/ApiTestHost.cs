@@ -1,0 +1,157 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Web;
+using System.Web.Http;
+using System.Web.Http.WebHost;
+using System.Web.Routing;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Storage.StorageCreation;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.WebUtilities.Security;
+using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Web;
+using Evvitor.Web.Services;
+using Newtonsoft.Json.Linq;
+
+namespace Evvitor.Tests
+{
+    // The setup the Web API tests share: a memory storage of the test's own with its configuration, the services the
+    // API reads the context and the user from, the signed-in user on HttpContext.User, and the requests sent through
+    // Web API's own pipeline (in memory) over the routes RouteConfig registers.
+    internal static class ApiTestHost
+    {
+        private const string API_URL = "http://127.0.0.1/tests/tenant/_api/";
+
+        // The Web API routes and controller search as the program registers them at start, with a route table of their
+        // own (GlobalConfiguration does the same over RouteTable.Routes).
+        private static readonly Lazy<HttpServer> Server = new Lazy<HttpServer>(() =>
+        {
+            var routes = new RouteCollection();
+            RouteConfig.RegisterRoutesBeforePlugins(routes);
+            var hostedRoutes = typeof(HttpControllerHandler).Assembly.GetType("System.Web.Http.WebHost.Routing.HostedHttpRouteCollection");
+            var configuration = new HttpConfiguration((HttpRouteCollection)Activator.CreateInstance(hostedRoutes, routes, "/"))
+            {
+                IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always
+            };
+            RouteConfig.RegisterHttpControllerTypes(configuration);
+            return new HttpServer(configuration);
+        });
+
+        // A new, temporary memory storage.
+        internal static IStorage CreateStorage()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            return PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+        }
+
+        // The template, method, rules, views and the API names (invariant, and for the data culture English too), and
+        // the one data culture.
+        internal static void Configure(IStorage storage, string method, string ruleSet, string views, string strings)
+        {
+            var serializer = new DotNetFrameworkXmlSerializer();
+            storage.SetObject(new EvvitorConfigurationTemplate { Id = "tests", Name = "Tests" });
+            storage.SetMethod((Method)serializer.Deserialize(method, typeof(Method)));
+            storage.SetObject((RuleSet)serializer.Deserialize(ruleSet, typeof(RuleSet)));
+            storage.SetObject((Views)serializer.Deserialize(views, typeof(Views)));
+            storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(strings, typeof(Strings)));
+            storage.SetObject(typeof(Strings), "en", (Strings)serializer.Deserialize(strings, typeof(Strings)));
+            AddCulture(storage);
+        }
+
+        // The storage's one data culture, English, its default (as the storages keep their cultures).
+        internal static void AddCulture(IStorage storage)
+        {
+            var culture = storage.CreateTransientItem(ItemKind.OBJ);
+            culture.Type = "OTX_CONFIG_CULTURE";
+            culture.EnsureOriginKey();
+            culture.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
+            culture.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
+            storage.StoreWithDependencies(culture);
+        }
+
+        // As ServicesConfig registers it at start: compiling a context initializes the data sources of its facet views;
+        // the context service hands out the storage's context, the web's user service the user on the request.
+        internal static IStorageContext RegisterServices(IStorage storage)
+        {
+            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
+            var context = new FixedStorageContext(null, StorageMetaData.Empty, storage);
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Viewer));
+            ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
+            return context;
+        }
+
+        // Signs a new user of the storage in, an editor or a viewer (roles add up: an editor is a viewer too), of the
+        // given user type, set up further before it is stored.
+        internal static IUser SignIn(IStorage storage, IStorageContext context, Role role, string type = null, Action<IUser> setUp = null)
+        {
+            var user = storage.CreateTransientUser(role + Guid.NewGuid().ToString("N"));
+            if (type != null)
+            {
+                user.Type = type;
+            }
+            user.EnsureOriginKey();
+            user.SetRole(Role.Viewer);
+            if (role == Role.Editor)
+            {
+                user.SetRole(Role.Editor);
+            }
+            setUp?.Invoke(user);
+            storage.StoreWithDependencies(user);
+            SignIn(context, user);
+            return user;
+        }
+
+        // As the authorize services do for a signed-in user: the principal on the request.
+        internal static void SignIn(IContext context, IUser user, string url = "http://127.0.0.1/")
+        {
+            HttpContext.Current = new HttpContext(new HttpRequest("", url, ""), new HttpResponse(new StringWriter()))
+            {
+                User = new EvvitorPrincipal(context, user)
+            };
+        }
+
+        internal static void Dispose(IStorageContext context, IStorage storage, IDisposable thread)
+        {
+            HttpContext.Current = null;
+            context.Dispose();
+            storage.Dispose();
+            thread.Dispose();
+        }
+
+        // Sends a request under the tenant's _api path, a JSON body if any; the answer's status and text.
+        internal static (HttpStatusCode Status, string Body) Send(HttpMethod method, string path, JToken body = null)
+        {
+            var request = new HttpRequestMessage(method, API_URL + path);
+            if (body != null)
+            {
+                request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
+            }
+
+            using (var response = new HttpMessageInvoker(Server.Value, false).SendAsync(request, default).Result)
+            {
+                return (response.StatusCode, response.Content?.ReadAsStringAsync().Result);
+            }
+        }
+
+        // As Send, the answer read as JSON (none for an empty answer).
+        internal static (HttpStatusCode Status, JToken Body) SendJson(HttpMethod method, string path, JToken body = null)
+        {
+            var (status, text) = Send(method, path, body);
+            return (status, string.IsNullOrEmpty(text) ? null : JToken.Parse(text));
+        }
+    }
+}
