@@ -33,6 +33,7 @@ using Evvitor.Web.Models.Menu;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Evvitor.Tests.MvcTestHost;
 
 namespace Evvitor.Tests
 {
@@ -71,7 +72,7 @@ namespace Evvitor.Tests
   </ItemTypes>
 </MXML>";
 
-        // ... a facet of functions and processes with a grid, filtered by name ...
+        // ... a facet of functions and processes with a grid, filtered by name (the views are MvcTestHost's) ...
         private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
   <FacetTypes>
     <FacetType Name=""Functions"" DefaultView=""Grid"" OrphansView=""Grid"">
@@ -100,24 +101,6 @@ namespace Evvitor.Tests
     </FacetViewFilterSet>
   </FacetViewFilterSets>
 </RuleSet>";
-
-        // ... whose columns are both attributes.
-        private const string VIEWS = @"<Views xmlns=""http://schemas.vendor.example/configuration/v3"">
-  <ViewDefinitions>
-    <ViewDefinition Key=""Grid"">
-      <ContentDefinitions>
-        <ContentDefinition Key=""Functions"">
-          <Groups>
-            <Group Key=""General"">
-              <Attribute Key=""AT_NAME"" />
-              <Attribute Key=""AT_DESC"" />
-            </Group>
-          </Groups>
-        </ContentDefinition>
-      </ContentDefinitions>
-    </ViewDefinition>
-  </ViewDefinitions>
-</Views>";
 
         // The API names that the method and the rules are listed by.
         private const string STRINGS = @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"">
@@ -148,19 +131,8 @@ namespace Evvitor.Tests
             PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
             Directory.CreateDirectory(_folder);
             _storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "functions.symx"), noBackup: true);
-            var serializer = new DotNetFrameworkXmlSerializer();
-            _storage.SetObject<IMethod>((Method)serializer.Deserialize(METHOD, typeof(Method)));
-            _storage.SetObject((RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet)));
-            _storage.SetObject((Views)serializer.Deserialize(VIEWS, typeof(Views)));
-            _storage.SetObject(CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
-            foreach (var (key, name) in new[] { ("order", "Check order"), ("ship", "Ship goods") })
-            {
-                var item = _storage.CreateTransientItem(ItemKind.OBJ);
-                item.Type = "OT_FUNC";
-                item.OriginKey = key;
-                item.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, name);
-                _storage.StoreWithDependencies(item);
-            }
+            Configure(_storage, METHOD, RULE_SET, STRINGS);
+            AddFunctions(_storage);
 
             // A diagram of the facet's processes.
             var diagram = _storage.CreateTransientDiagram();
@@ -174,18 +146,12 @@ namespace Evvitor.Tests
             _storage.SetObject(fileProtocols);
 
             // A viewer and an editor.
-            _viewer = User("viewer", "ATX_ROLE_VIEWER");
-            _editor = User("editor", "ATX_ROLE_VIEWER", "ATX_ROLE_EDITOR");
+            _viewer = User(_storage, "viewer", "ATX_ROLE_VIEWER");
+            _editor = User(_storage, "editor", "ATX_ROLE_VIEWER", "ATX_ROLE_EDITOR");
 
             _thread = ThreadManager.CreateCurrentThreadContext();
-            // As ServicesConfig registers it: compiling a context initializes the data sources of its facet views.
-            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
-            // The tenant's storage context, as FixedCollectionContext.GetStorageContext builds it, is the one the
-            // context service hands the binders and the signed-in principal.
-            _context = new FixedStorageContext(null, StorageMetaData.Empty, _storage);
-            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(_context, () => Role.Viewer));
-            var viewer = _context.Storage.LoadByOriginKey<IUser>(_viewer);
-            ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(viewer.Name, viewer));
+            _context = MvcTestHost.Context(_storage);
+            SignIn(_context, _viewer);
         }
 
         public void Dispose()
@@ -307,131 +273,12 @@ namespace Evvitor.Tests
             Assert.Equal(System.Net.HttpStatusCode.InternalServerError, refused.Response.StatusCode);
         }
 
-        private string User(string name, params string[] roles)
-        {
-            var user = _storage.CreateTransientUser(name);
-            user.EnsureOriginKey();
-            foreach (var role in roles)
-            {
-                user.SetAttributeValue(role, CultureInfo.InvariantCulture, true);
-            }
-            _storage.StoreWithDependencies(user);
-            return user.OriginKey;
-        }
-
-        // A request of the signed-in user (the viewer unless given) on the route values given; the BasePlugin pages'
-        // routes ({storagecollection}/{tenant}/{data}/{lcid}/BasePlugin/...) carry the role as "data".
+        // A request of the signed-in user (the viewer unless given) on the route values given, whose server maps
+        // paths into the test's folder.
         private T Controller<T>(T controller, string name, string action, object values, string user = null, NameValueCollection query = null)
             where T : Controller
         {
-            var routeData = new RouteData();
-            routeData.Values["storagecollection"] = "tests";
-            routeData.Values["tenant"] = "tenant";
-            routeData.Values["controller"] = name;
-            routeData.Values["action"] = action;
-            foreach (var pair in new RouteValueDictionary(values))
-            {
-                routeData.Values[pair.Key] = pair.Value;
-            }
-            routeData.DataTokens["area"] = "BasePlugin";
-            var http = new FakeHttpContext(new EvvitorPrincipal(_context, _context.Storage.LoadByOriginKey<IUser>(user ?? _viewer)), query ?? new NameValueCollection(), _folder);
-            controller.ControllerContext = new ControllerContext(http, routeData, controller);
-            controller.Url = new UrlHelper(controller.ControllerContext.RequestContext);
-            return controller;
-        }
-
-        private static T Bind<T>(Controller controller, IModelBinder binder, string name)
-        {
-            var context = controller.ControllerContext;
-            var bindingContext = new ModelBindingContext
-            {
-                ModelMetadata = ModelMetadataProviders.Current.GetMetadataForType(null, typeof(T)),
-                ModelName = name,
-                ModelState = controller.ViewData.ModelState,
-                ValueProvider = new ValueProviderCollection
-                {
-                    new NameValueCollectionValueProvider(context.HttpContext.Request.QueryString, CultureInfo.InvariantCulture),
-                    new RouteDataValueProvider(context)
-                }
-            };
-            return (T)binder.BindModel(context, bindingContext);
-        }
-
-        private sealed class NoView : IView
-        {
-            public void Render(ViewContext viewContext, TextWriter writer)
-            {
-            }
-        }
-
-        private sealed class FakeHttpContext : HttpContextBase
-        {
-            private readonly FakeRequest _request;
-            private readonly FakeResponse _response = new FakeResponse();
-
-            public FakeHttpContext(IPrincipal user, NameValueCollection query, string folder)
-            {
-                User = user;
-                Server = new FakeServer(folder);
-                _request = new FakeRequest(query);
-            }
-
-            public override IPrincipal User { get; set; }
-            public override HttpRequestBase Request => _request;
-            public override HttpResponseBase Response => _response;
-            public override System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
-            public override HttpSessionStateBase Session { get; } = new FakeSession();
-            public override HttpServerUtilityBase Server { get; }
-            public override object GetService(Type serviceType) => null;
-        }
-
-        // The application's folder is the test's own folder.
-        private sealed class FakeServer : HttpServerUtilityBase
-        {
-            private readonly string _folder;
-
-            public FakeServer(string folder)
-            {
-                _folder = folder;
-            }
-
-            public override string MapPath(string path) => Path.Combine(_folder, path.TrimStart('~', '/').Replace('/', Path.DirectorySeparatorChar));
-        }
-
-        private sealed class FakeSession : HttpSessionStateBase
-        {
-            private readonly System.Collections.Hashtable _values = new System.Collections.Hashtable();
-
-            public override object this[string name] { get => _values[name]; set => _values[name] = value; }
-        }
-
-        private sealed class FakeRequest : HttpRequestBase
-        {
-            public FakeRequest(NameValueCollection query)
-            {
-                QueryString = query;
-            }
-
-            public override NameValueCollection QueryString { get; }
-            public override string this[string key] => QueryString[key] ?? Form[key];
-            public override NameValueCollection Headers { get; } = new NameValueCollection();
-            public override NameValueCollection Form { get; } = new NameValueCollection();
-            public override NameValueCollection ServerVariables { get; } = new NameValueCollection();
-            public override HttpCookieCollection Cookies { get; } = new HttpCookieCollection();
-            public override Stream InputStream { get; } = new MemoryStream();
-            public override string HttpMethod => "GET";
-            public override string ApplicationPath => "/";
-            public override Uri Url { get; } = new Uri("http://127.0.0.1/tests/tenant/viewer/1033/BasePlugin/StorageSecurity/Login");
-        }
-
-        private sealed class FakeResponse : HttpResponseBase
-        {
-            public override CancellationToken ClientDisconnectedToken => CancellationToken.None;
-            public override int StatusCode { get; set; } = 200;
-            public override bool TrySkipIisCustomErrors { get; set; }
-            public override string ApplyAppPathModifier(string virtualPath) => virtualPath;
-            public override void AppendHeader(string name, string value) => Headers.Add(name, value);
-            public override NameValueCollection Headers { get; } = new NameValueCollection();
+            return MvcTestHost.Controller(controller, _context, user ?? _viewer, name, action, values, query, _folder);
         }
     }
 }

@@ -32,6 +32,7 @@ using Evvitor.Web.Models;
 using Evvitor.Web.Models.Auth;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Evvitor.Tests.MvcTestHost;
 
 namespace Evvitor.Tests
 {
@@ -72,19 +73,15 @@ namespace Evvitor.Tests
             StorageConfiguration.Configure(_storage);
             _storage.SetObject(new Views());
             _storage.SetObject((Navigation)new DotNetFrameworkXmlSerializer().Deserialize(NAVIGATION, typeof(Navigation)));
-            _viewer = User("viewer", "ATX_ROLE_VIEWER");
-            _admin = User("admin", "ATX_ROLE_ADMINISTRATOR", "ATX_ROLE_VIEWER");
+            _viewer = User(_storage, "viewer", "ATX_ROLE_VIEWER");
+            _admin = User(_storage, "admin", "ATX_ROLE_ADMINISTRATOR", "ATX_ROLE_VIEWER");
 
             _thread = ThreadManager.CreateCurrentThreadContext();
-            // As ServicesConfig registers it: compiling a context initializes the data sources of its facet views.
-            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
-            _context = new FixedStorageContext(null, StorageMetaData.Empty, _storage);
-            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(_context, () => Role.Viewer));
+            _context = MvcTestHost.Context(_storage);
             // The program's binders, as it registers them at start: they take the context service registered then.
             ModelBinders.Binders.Clear();
             BindersConfig.RegisterBinders();
-            var viewer = _context.Storage.LoadByOriginKey<IUser>(_viewer);
-            ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(viewer.Name, viewer));
+            SignIn(_context, _viewer);
         }
 
         public void Dispose()
@@ -196,18 +193,6 @@ namespace Evvitor.Tests
         {
             Assert.IsType<ViewResult>(Invoke(new DevelopmentController(), "Development", "Index", new { }));
             Assert.IsType<HttpNotFoundResult>(Invoke(new DevelopmentController(), "Development", "DiagramExport", new { id = "no-such-diagram", render = "json" }));
-        }
-
-        private string User(string name, params string[] roles)
-        {
-            var user = _storage.CreateTransientUser(name);
-            user.EnsureOriginKey();
-            foreach (var role in roles)
-            {
-                user.SetAttributeValue(role, CultureInfo.InvariantCulture, true);
-            }
-            _storage.StoreWithDependencies(user);
-            return user.OriginKey;
         }
 
         // Runs the routed request through the controller's action invoker and returns the result it hands on.

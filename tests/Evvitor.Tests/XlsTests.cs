@@ -31,70 +31,6 @@ namespace Evvitor.Tests
     // Excel exchange (022): a facet view exported to .xlsx and read back, and the plain Excel import.
     public class XlsTests : IDisposable
     {
-        // A method with functions that carry a name and a description (and the links every method has) ...
-        private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
-  <AttributeTypes>
-    <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
-    <AttributeType Key=""AT_DESC"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
-    <AttributeType Key=""AT_LINKS"" DataType=""LinksValue"" LanguageIndependent=""true"" />
-  </AttributeTypes>
-  <ItemTypes>
-    <ItemType Key=""OT_FUNC"" Kind=""OBJ"">
-      <AttributeTypes>
-        <AttributeType Key=""AT_NAME"" />
-        <AttributeType Key=""AT_DESC"" />
-      </AttributeTypes>
-    </ItemType>
-  </ItemTypes>
-</MXML>";
-
-        // ... a facet of functions with a grid ...
-        private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
-  <FacetTypes>
-    <FacetType Name=""Functions"" DefaultView=""Grid"" OrphansView=""Grid"">
-      <FacetViews>
-        <FacetView Key=""Grid"" Type=""Grid"" />
-      </FacetViews>
-      <ElementTypes>
-        <ElementType Name=""Function"">
-          <Mappings>
-            <Mapping EntityTypeString=""OT_FUNC"" Type=""Item"" />
-          </Mappings>
-        </ElementType>
-      </ElementTypes>
-    </FacetType>
-  </FacetTypes>
-</RuleSet>";
-
-        // ... whose columns are both attributes.
-        private const string VIEWS = @"<Views xmlns=""http://schemas.vendor.example/configuration/v3"">
-  <ViewDefinitions>
-    <ViewDefinition Key=""Grid"">
-      <ContentDefinitions>
-        <ContentDefinition Key=""Functions"">
-          <Groups>
-            <Group Key=""General"">
-              <Attribute Key=""AT_NAME"" />
-              <Attribute Key=""AT_DESC"" />
-            </Group>
-          </Groups>
-        </ContentDefinition>
-      </ContentDefinitions>
-    </ViewDefinition>
-  </ViewDefinitions>
-</Views>";
-
-        // The API names that the method and the rules are listed by.
-        private const string STRINGS = @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"">
-  <String Key=""AttributeType.AT_NAME.ApiName"">name</String>
-  <String Key=""AttributeType.AT_DESC.ApiName"">description</String>
-  <String Key=""AttributeType.AT_LINKS.ApiName"">links</String>
-  <String Key=""ItemType.OT_FUNC.ApiName"">function</String>
-  <String Key=""FacetType.Functions.ApiName"">functions</String>
-  <String Key=""ElementType.Function.ApiName"">function</String>
-  <String Key=""FacetView.Grid.ApiName"">grid</String>
-</Strings>";
-
         private IStorage _storage;
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "xls-tests-" + Guid.NewGuid().ToString("N"));
 
@@ -244,11 +180,7 @@ namespace Evvitor.Tests
         {
             _storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "functions.symx"), noBackup: true);
             var storage = _storage;
-            var serializer = new DotNetFrameworkXmlSerializer();
-            storage.SetObject<IMethod>((Method)serializer.Deserialize(METHOD, typeof(Method)));
-            storage.SetObject((RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet)));
-            storage.SetObject((Views)serializer.Deserialize(VIEWS, typeof(Views)));
-            storage.SetObject(CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
+            MvcTestHost.Configure(storage);
             return storage;
         }
 
