@@ -132,10 +132,11 @@ namespace Evvitor.Tests
             thread.Dispose();
         }
 
-        // Sends a request under the tenant's _api path, a JSON body if any; the answer's status and text.
+        // Sends a request under the tenant's _api path (a path from the root: from there), a JSON body if any; the
+        // answer's status and text.
         internal static (HttpStatusCode Status, string Body) Send(HttpMethod method, string path, JToken body = null)
         {
-            var request = new HttpRequestMessage(method, API_URL + path);
+            var request = new HttpRequestMessage(method, new Uri(new Uri(API_URL), path));
             if (body != null)
             {
                 request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
