@@ -6,12 +6,12 @@ using System.IO.Packaging;
 using System.Net;
 using System.Net.Http;
 using System.Web;
-using System.Web.Routing;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Method;
@@ -21,8 +21,6 @@ using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage.StorageCreation;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.WebUtilities;
-using Evvitor.Base.WebUtilities.Security;
-using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web;
 using Evvitor.Web.Services;
@@ -54,7 +52,11 @@ namespace Evvitor.Tests
     <ItemType Key=""OTX_STORAGE"" Kind=""SYS"" />
     <ItemType Key=""OTX_POOL"" Kind=""SYS"" />
     <ItemType Key=""OTX_CONFIGURATION_TEMPLATE"" Kind=""SYS"" />
-    <ItemType Key=""CTX_USE_TEMPLATE"" Kind=""CXN"" />
+    <ItemType Key=""CTX_USE_TEMPLATE"" Kind=""CXN"">
+      <Connections>
+        <Connection Source=""OTX_STORAGE"" Target=""OTX_CONFIGURATION_TEMPLATE"" />
+      </Connections>
+    </ItemType>
   </ItemTypes>
 </MXML>";
 
@@ -75,7 +77,7 @@ namespace Evvitor.Tests
     </FacetType>
     <FacetType Name=""Storages"" DefaultView=""Grid"">
       <FacetViews>
-        <FacetView Key=""Grid"" Type=""Grid"" />
+        <FacetView Key=""Grid"" Type=""Grid""><DataSource Implementation=""GridDataSource""><Setting key=""MapToEditorMode"" value=""true"" /></DataSource></FacetView>
       </FacetViews>
       <ElementTypes>
         <ElementType Name=""Storage"">
@@ -204,12 +206,35 @@ namespace Evvitor.Tests
             Assert.Equal(HttpStatusCode.NotFound, ApiTestHost.Send(HttpMethod.Get, $"/{_collection}/_admin/_api/v2/storages/beta/creationstatus").Status);
         }
 
-        // A signed-in user of the collection on a request that the storages routes take: the web application of the
-        // routed collection and tenant ("_admin") is the current one.
-        private void SignIn()
+        // Creating a storage: a user whose role does not let him insert a storage is unauthorized; an administrator's
+        // request is refused as the request's role (the storages routes carry none: a viewer's) creates no storage,
+        // and the storage entry it made is removed again.
+        [Fact]
+        public void Create_WithoutRoleIsUnauthorized_ForTheViewersRouteIsRefused()
         {
-            var user = _collectionContext.Storage.CreateTransientUser("admin");
+            var storage = new JObject { ["id"] = "beta", ["title"] = "Beta", ["templateId"] = _template, ["pool"] = _pool };
+            SignIn();
+
+            Assert.Equal(HttpStatusCode.Unauthorized, ApiTestHost.Send(HttpMethod.Post, $"/{_collection}/_admin/_api/v1/storages", storage).Status);
+            SignIn("ATX_ROLE_ADMINISTRATOR", "ATX_ROLE_EDITOR", "ATX_ROLE_VIEWER");
+            var (status, body) = ApiTestHost.SendJson(HttpMethod.Post, $"/{_collection}/_admin/_api/v1/storages", storage);
+
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("Unable to create storage. (The storage could not be created.)", (string)body["message"]);
+            var entries = _collectionContext.Storage.FindEntities<IItem>(null, new[] { "OTX_STORAGE" }, null, null, null, null, PermissionType.None);
+            Assert.Equal("alpha", Assert.Single(entries).GetAttributeValue<string>("AT_ID", CultureInfo.InvariantCulture));
+        }
+
+        // A signed-in user of the collection (in the roles given) on a request with the route values of the storages
+        // routes (the collection, and the tenant default "_admin"): the collection's web application is the current one.
+        private void SignIn(params string[] roles)
+        {
+            var user = _collectionContext.Storage.CreateTransientUser("user" + Guid.NewGuid().ToString("N"));
             user.EnsureOriginKey();
+            foreach (var role in roles)
+            {
+                user.SetAttributeValue(role, CultureInfo.InvariantCulture, true);
+            }
             _collectionContext.Storage.StoreWithDependencies(user);
             ApiTestHost.SignIn(_collectionContext, user, $"http://127.0.0.1/{_collection}/_admin/_api/v1/storages");
             var routeValues = HttpContext.Current.Request.RequestContext.RouteData.Values;
@@ -252,6 +277,7 @@ namespace Evvitor.Tests
             return storage;
         }
 
+        // An entry of the given type; one with an id is a created collection or storage.
         private static IItem Item(IStorage storage, string type, string id, Action<IItem> setUp = null)
         {
             var item = storage.CreateTransientItem(ItemKind.SYS);

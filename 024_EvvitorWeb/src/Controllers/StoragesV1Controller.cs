@@ -62,6 +62,10 @@ namespace Evvitor.Web.Controllers
             var token = ContextToken.CreateContextToken(facet, context);
             var id = GetId(model);
             var storage = token.FacetView.DataSource.Insert(token, null, "Storage", id);
+            if (storage == null)
+            {
+                return Unauthorized();
+            }
             if (storage.PrimaryEntity.IsUnique(context.Method) == false)
             {
                 return DeleteStorageAndReturnActionResult(context, storage, BadRequest($"Unable to create storage. There was already a storage with id {id}."));
