@@ -27,14 +27,16 @@ namespace Evvitor.Web.Interfaces
         /// <summary>
         /// Namespaces of all concrete controllers in the plug-in's assembly. They limit the area's
         /// routes to this assembly's controllers, so a controller with the same name in another
-        /// plug-in is not picked. The assembly is scanned again on every read.
+        /// plug-in is not picked. The assembly is scanned again on every read. Only the namespaces under the
+        /// registration's own count: a plug-in built into the web application's assembly would otherwise also name
+        /// the application's controllers, and a name found in both (Home) would be ambiguous.
         /// </summary>
         public string[] ControllerNamespaces
         {
             get
             {
                 return GetType().Assembly.GetTypes()
-                    .Where((type) => controllerType.IsAssignableFrom(type) && !type.IsAbstract)
+                    .Where((type) => controllerType.IsAssignableFrom(type) && !type.IsAbstract && type.Namespace.StartsWith(GetType().Namespace, StringComparison.Ordinal))
                     .Select((type) => type.Namespace)
                     .Distinct()
                     .ToArray();

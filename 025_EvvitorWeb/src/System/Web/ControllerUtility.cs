@@ -93,9 +93,10 @@ namespace System.Web
             var targetUrl = LayoutHelpers.Url(context, new
             {
                 area = "Public",
-                controller = "Error",
-                resourceKey,
-                return_url = returnUrl,
+                controller = "Public",
+                action = "Error",
+                id = resourceKey,
+                returnUrl,
                 returnUrlResourceKey,
                 exceptionText = GetExceptionText(exception)
             });
