@@ -36,13 +36,13 @@ namespace Evvitor.Web.Controllers
         [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Element not found.")]
         public IHttpActionResult GetSubscribersOfElement([OpenApiIgnore, ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token, string id)
         {
-            IEntity element = StorageUtility.LoadByOriginKey<IEntity>(token.Context.Storage, id);
-            if (element == null)
+            IEntity element = StorageUtility.LoadByOriginKey<IEntity>(token?.Context.Storage, id);
+            Base.Framework.FrameworkServices.Utilities.ElementSubscriptionsExtensions.ElementSubscriptionsInformation subscriptionInformation = Base.Framework.FrameworkServices.Utilities.ElementSubscriptionsExtensions.GetElementSubscriptionsInformation(element, token?.Context);
+            if (subscriptionInformation == null)
             {
                 return this.NotFound();
             }
 
-            Base.Framework.FrameworkServices.Utilities.ElementSubscriptionsExtensions.ElementSubscriptionsInformation subscriptionInformation = Base.Framework.FrameworkServices.Utilities.ElementSubscriptionsExtensions.GetElementSubscriptionsInformation(element, token.Context);
             token = ContextToken.CreateUserDetailViewContextToken(token.Context, token.Role, token.User,
                 subscriptionInformation.Users.Select(p => p.PrimaryEntityType.Name));
             SubscriptionInformationModel data = new SubscriptionInformationModel(token, subscriptionInformation);

@@ -60,12 +60,13 @@ namespace Evvitor.Web.Controllers
             // Must run before any model is built, since it swaps the serializer used for this
             // response.
             this.SetNullvalueHandling(includeNull);
-            SetCulture(token, lcid);
-            var entity = StorageUtility.LoadByOriginKey<IEntity>(token.Context.Storage, id);
+            var entity = StorageUtility.LoadByOriginKey<IEntity>(token?.Context.Storage, id);
             if (entity == null)
             {
                 return this.NotFound();
             }
+
+            SetCulture(token, lcid);
 
             var proxy = ProxyBase.Get(token.Context, entity);
             var settings = new ElementSettings()
@@ -121,12 +122,13 @@ namespace Evvitor.Web.Controllers
            [FromUri]bool includeNull = false)
         {
             this.SetNullvalueHandling(includeNull);
-            SetCulture(token, lcid);
-            var entity = StorageUtility.LoadByOriginKey<IEntity>(token.Context.Storage, id);
+            var entity = StorageUtility.LoadByOriginKey<IEntity>(token?.Context.Storage, id);
             if (entity == null)
             {
                 return this.NotFound();
             }
+
+            SetCulture(token, lcid);
 
             var proxy = ProxyBase.Get(token.Context, entity);
             // The parent is resolved through the token's facet view data source, so what counts as
