@@ -38,7 +38,7 @@ namespace Evvitor.Tests
 
         // The Web API routes and controller search as the program registers them at start, with a route table of their
         // own (GlobalConfiguration does the same over RouteTable.Routes).
-        private static readonly Lazy<HttpServer> Server = new Lazy<HttpServer>(() =>
+        private static readonly Func<HttpServer> NewServer = () =>
         {
             var routes = new RouteCollection();
             RouteConfig.RegisterRoutesBeforePlugins(routes);
@@ -49,7 +49,9 @@ namespace Evvitor.Tests
             };
             RouteConfig.RegisterHttpControllerTypes(configuration);
             return new HttpServer(configuration);
-        });
+        };
+
+        private static Lazy<HttpServer> Server = new Lazy<HttpServer>(NewServer);
 
         // A new, temporary memory storage.
         internal static IStorage CreateStorage()
@@ -91,6 +93,9 @@ namespace Evvitor.Tests
             var context = new FixedStorageContext(null, StorageMetaData.Empty, storage);
             ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Viewer));
             ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
+            // The binders Web API keeps for each action take the context service when they are made: these services get
+            // a server of their own.
+            Server = new Lazy<HttpServer>(NewServer);
             return context;
         }
 
