@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Packaging;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Web;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
@@ -33,7 +34,8 @@ namespace Evvitor.Tests
     // the binder hands the actions the current web application's context, which for the "_admin" tenant is the
     // storage collection's context that WebApplication builds from the system administration storage's collection
     // entry and the storage selection service. Here the storages are memory storages of the test's own, handed out by
-    // a selection service of the test (the program's selection services open SQL Server databases only).
+    // a selection service of the test (the program's selection services open SQL Server databases only), and the
+    // system administration application is one of the test's own while it runs.
     public class StoragesApiTests : IDisposable
     {
         // The types the system administration, the collection and the tenants use: collections and storages with
@@ -126,7 +128,11 @@ namespace Evvitor.Tests
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "storages-tests-" + Guid.NewGuid().ToString("N"));
         private readonly string _collection = "c" + Guid.NewGuid().ToString("N");
         private readonly List<IStorage> _storages = new List<IStorage>();
+        private static readonly FieldInfo SysAdminApplicationField = typeof(WebApplication).GetField("_sysAdminApplication", BindingFlags.NonPublic | BindingFlags.Static);
+
         private readonly IDisposable _thread;
+        private readonly object _formerSysAdminApplication;
+        private readonly SysAdminContext _sysAdminContext;
         private readonly StorageCollectionContext _collectionContext;
         private readonly StorageContext _tenantContext;
         private readonly string _pool;
@@ -162,8 +168,12 @@ namespace Evvitor.Tests
             ServiceLocator.Current.RegisterInstance<IContextService>(WebApplication.ContextService);
             ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
             ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
-            // As the storage selection service does when it creates the system administration storage.
-            ((SysAdminContext)WebApplication.SysAdminApplication.StorageContext).SetStorage(_selection.SysAdmin);
+            // A system administration application of the test's own, made as WebApplication's type initializer makes it,
+            // with its storage set as the storage selection service sets it when it creates the storage.
+            _formerSysAdminApplication = SysAdminApplicationField.GetValue(null);
+            _sysAdminContext = new SysAdminContext();
+            SysAdminApplicationField.SetValue(null, Activator.CreateInstance(typeof(WebApplication), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { "_sysadmin", "_admin", _sysAdminContext, null }, null));
+            _sysAdminContext.SetStorage(_selection.SysAdmin);
             // The collection's web application, and the storage's over its own storage, as the selection service builds
             // it when it creates the storage.
             var application = WebApplication.GetWebApplication(_collection, "_admin");
@@ -178,7 +188,8 @@ namespace Evvitor.Tests
             HttpContext.Current = null;
             _tenantContext.Dispose();
             _collectionContext.Dispose();
-            ((SysAdminContext)WebApplication.SysAdminApplication.StorageContext).SetStorage(null);
+            SysAdminApplicationField.SetValue(null, _formerSysAdminApplication);
+            _sysAdminContext.Dispose();
             StorageCollectionMetaData.TryRemove(_collection, out _);
             _thread.Dispose();
             foreach (var storage in _storages)
