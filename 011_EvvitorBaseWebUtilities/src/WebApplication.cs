@@ -990,14 +990,14 @@ namespace Evvitor.Base.WebUtilities
       StorageCollectionContext storageCollection = storageContext as StorageCollectionContext;
       if (storageCollection != null)
       {
-        Unload(storageCollection.Id);
+        Unload(storageCollection.StorageCollectionId);
         return;
       }
 
       TenantContext tenant = storageContext as TenantContext;
       if (tenant != null)
       {
-        Unload(tenant.StorageCollectionId, tenant.Id);
+        Unload(tenant.StorageCollectionId, tenant.StorageId);
         return;
       }
 

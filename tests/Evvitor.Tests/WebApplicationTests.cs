@@ -128,6 +128,7 @@ namespace Evvitor.Tests
         private readonly IStorage _collection;
         private readonly IStorage _tenant;
         private readonly string _viewer;
+        private readonly StorageContext _context;
 
         public WebApplicationTests()
         {
@@ -171,6 +172,9 @@ namespace Evvitor.Tests
             ServiceLocator.Current.RegisterInstance<IContextService>(WebApplication.ContextService);
             ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
             Assert.True(WebApplication.SysAdminApplication.StorageContext.Open());
+            // The tenant's application, as a first request on its route finds it.
+            Route("viewer", "Home", "Index");
+            _context = WebApplication.Current.StorageContext;
         }
 
         public void Dispose()
@@ -178,7 +182,7 @@ namespace Evvitor.Tests
             HttpContext.Current = null;
             // The tenant's and the collection's applications are unloaded with their contexts; the system administration
             // application is closed again, as the program found it (no system storage).
-            WebApplication.GetWebApplication("tests", "tenant").StorageContext.Dispose();
+            _context.Dispose();
             var collection = WebApplication.GetWebApplication("tests", "_admin").StorageContext;
             StorageMetaData.TryRemove(collection.StorageConnectionString, "tenant", out _);
             collection.Dispose();
@@ -186,8 +190,6 @@ namespace Evvitor.Tests
             var system = (SysAdminContext)WebApplication.SysAdminApplication.StorageContext;
             system.SetStorage(null);
             system.ResetValidity();
-            WebApplication.SysAdminApplication.SelectionContainment = null;
-            WebApplication.SysAdminApplication.SelectedCultures = null;
             _thread.Dispose();
             _tenant.Dispose();
             _collection.Dispose();
@@ -222,26 +224,88 @@ namespace Evvitor.Tests
             Assert.Throws<InvalidOperationException>(() => Invoke(new ConnectController(), "Connect", "RequestConnection", "editor", "POST", JsonConvert.SerializeObject(request), secure: false));
         }
 
+        // The answer to a request sent from here (RespondConnection): the requesting element, proven by the token it
+        // sent, keeps the answer and is accepted; an answer with another token is not taken (the answer is null).
+        [Fact]
+        public void RespondConnection_KeepsTheAnswerOfTheRequestingElement_WrongTokenIsNotTaken()
+        {
+            var slave = _tenant.CreateTransientItem(ItemKind.OBJ);
+            slave.Type = "OTX_SLAVE_STORAGE";
+            slave.OriginKey = "slave";
+            _tenant.StoreWithDependencies(slave);
+            // As ToConnectionRequesting keeps the token it sent.
+            StorageUtility.SetAttributeValue(_context.Storage.LoadByOriginKey<IItem>("slave"), StorageAttributes.CONNECTION_SOURCE_TOKEN, "source-token");
+            var respond = new ConnectionRespond { IsAccepted = true, SourceKey = "slave", SourceToken = "source-token", TargetKey = "master", TargetToken = "target-token" };
+
+            var answer = (JsonResult)Invoke(new ConnectController(), "Connect", "RespondConnection", "editor", "POST", JsonConvert.SerializeObject(respond));
+
+            Assert.Equal("slave", ((ConnectionRespondResponse)answer.Data).SourceKey);
+            slave = _context.Storage.LoadByOriginKey<IItem>("slave");
+            Assert.True(slave.GetAttributeValue<bool>(StorageAttributes.CONNECTION_REQUEST_ACCEPTED));
+            Assert.Equal("target-token", slave.GetAttributeValue<ConnectionRespond>(StorageAttributes.CONNECTION_REQUEST_RESPONSE).TargetToken);
+
+            respond.SourceToken = "another-token";
+            Assert.Null(((JsonResult)Invoke(new ConnectController(), "Connect", "RespondConnection", "editor", "POST", JsonConvert.SerializeObject(respond))).Data);
+        }
+
+        // The signed-in user's information (UserInfo, with the gravatar of the user's name, here answered by a server of
+        // the test's own that the web proxy leads to): the name, the full name and the picture; a user the storage does
+        // not hold is an error.
+        [Fact]
+        public void UserInfo_IsTheUsersNamesAndGravatar_UnknownUserIsAnError()
+        {
+            var user = _tenant.LoadByOriginKey<IUser>(_viewer);
+            user.SetAttributeValue("ATX_FIRST_NAME", CultureInfo.InvariantCulture, "Vera");
+            user.SetAttributeValue("ATX_LAST_NAME", CultureInfo.InvariantCulture, "Viewer");
+            _tenant.StoreWithDependencies(user);
+
+            using (var gravatar = new Gravatar(new byte[] { 1, 2, 3 }))
+            {
+                var info = JObject.Parse(((ContentResult)Invoke(new StorageSecurityController(), "StorageSecurity", "UserInfo", "viewer", query: new NameValueCollection { ["id"] = _viewer })).Content);
+
+                Assert.Equal((int)OperationResultType.Success, (int)info["opResult"]["Type"]);
+                Assert.Equal("http://www.gravatar.com/avatar/" + CommonUtility.GetMD5Hash("viewer"), gravatar.Requested);
+                Assert.Equal(Convert.ToBase64String(new byte[] { 1, 2, 3 }), (string)info["data"]["name"]);
+                Assert.Equal(new[] { "viewer", "Vera Viewer" }, info["data"]["data"].Select(v => (string)v));
+
+                var unknown = JObject.Parse(((ContentResult)Invoke(new StorageSecurityController(), "StorageSecurity", "UserInfo", "viewer", query: new NameValueCollection { ["id"] = "no-such-user" })).Content);
+                Assert.Equal((int)OperationResultType.Error, (int)unknown["opResult"]["Type"]);
+            }
+        }
+
+        // The static export's selection (ExpandSelection, the selected keys posted one a line, the cultures as "lcids"):
+        // selection.xml is answered and the application exports in the cultures asked for; with no selection provider
+        // configured to expand the keys, all the storage's functions (and nothing else) are selected. The raw files
+        // are served from under ~/viewer only.
+        [Fact]
+        public void ExpandSelection_SelectsThePostedFunctions_RawFilesOnlyFromTheExportFolder()
+        {
+            var result = (FileStreamResult)Invoke(new ExportController(), "Export", "ExpandSelection", "viewer", "POST", "order\nno-such-function\n", new NameValueCollection { ["lcids"] = "1031+1033" });
+
+            Assert.Equal("selection.xml", result.FileDownloadName);
+            var application = _context.Application;
+            Assert.True(application.IsInSelection("order"));
+            Assert.True(application.IsInSelection("ship"));
+            Assert.False(application.IsInSelection("no-such-function"));
+            Assert.Equal(new[] { 1031, 1033 }, application.SelectedCultures.Select(c => c.LCID));
+
+            Directory.CreateDirectory(Path.Combine(_folder, "viewer"));
+            File.WriteAllText(Path.Combine(_folder, "viewer", "index.html"), "<html />");
+            var file = (FilePathResult)Invoke(new ExportController(), "Export", "GetRawFileContent", "viewer", query: new NameValueCollection { ["path"] = "~/viewer/index.html" });
+            Assert.Equal(Path.Combine(_folder, "viewer", "index.html"), file.FileName);
+            var refused = Assert.Throws<System.Web.Http.HttpResponseException>(() => Invoke(new ExportController(), "Export", "GetRawFileContent", "viewer", query: new NameValueCollection { ["path"] = "~/web.config" }));
+            Assert.Equal(HttpStatusCode.InternalServerError, refused.Response.StatusCode);
+        }
+
         // Runs the request (on the route {storagecollection}/{tenant}/{data}/{lcid}/BasePlugin/{controller}/{action}) through
         // the controller's action invoker, the route values being the request's as WebApplication.Current reads them.
         private ActionResult Invoke<T>(T controller, string name, string action, string data, string method = "GET", string json = null, NameValueCollection query = null, bool secure = true, string user = null)
             where T : Controller
         {
-            var url = $"{(secure ? "https" : "http")}://127.0.0.1/tests/tenant/{data}/1033/BasePlugin/{name}/{action}";
-            HttpContext.Current = new HttpContext(new HttpRequest("", url, ""), new HttpResponse(new StringWriter()));
-            var requestContext = HttpContext.Current.Request.RequestContext;
-            var routeData = requestContext.RouteData;
-            routeData.Values["storagecollection"] = "tests";
-            routeData.Values["tenant"] = "tenant";
-            routeData.Values["data"] = data;
-            routeData.Values["lcid"] = "1033";
-            routeData.Values["controller"] = name;
-            routeData.Values["action"] = action;
-            routeData.DataTokens["area"] = "BasePlugin";
-
+            var routeData = Route(data, name, action, secure);
             var context = WebApplication.Current.StorageContext;
             HttpContext.Current.User = new EvvitorPrincipal(context, context.Storage.LoadByOriginKey<IUser>(user ?? _viewer));
-            var http = new FakeHttpContext(HttpContext.Current.User, new FakeRequest(new Uri(url), method, json, query ?? new NameValueCollection()), _folder);
+            var http = new FakeHttpContext(HttpContext.Current.User, new FakeRequest(HttpContext.Current.Request.Url, method, json, query ?? new NameValueCollection()), _folder);
             var invoker = new ResultInvoker();
             controller.ControllerContext = new ControllerContext(new RequestContext(http, routeData), controller);
             controller.Url = new UrlHelper(controller.ControllerContext.RequestContext);
@@ -249,6 +313,22 @@ namespace Evvitor.Tests
             controller.ValidateRequest = false;
             Assert.True(invoker.InvokeAction(controller.ControllerContext, action), action + " not found");
             return invoker.Result;
+        }
+
+        // The request of the route as the routing hands it on (HttpContext.Current, its route values).
+        private static RouteData Route(string data, string name, string action, bool secure = true)
+        {
+            var url = $"{(secure ? "https" : "http")}://127.0.0.1/tests/tenant/{data}/1033/BasePlugin/{name}/{action}";
+            HttpContext.Current = new HttpContext(new HttpRequest("", url, ""), new HttpResponse(new StringWriter()));
+            var routeData = HttpContext.Current.Request.RequestContext.RouteData;
+            routeData.Values["storagecollection"] = "tests";
+            routeData.Values["tenant"] = "tenant";
+            routeData.Values["data"] = data;
+            routeData.Values["lcid"] = "1033";
+            routeData.Values["controller"] = name;
+            routeData.Values["action"] = action;
+            routeData.DataTokens["area"] = "BasePlugin";
+            return routeData;
         }
 
         // A memory storage made from the template (its hash), with the method, the rules and their names.
@@ -311,6 +391,44 @@ namespace Evvitor.Tests
                 provider = _provider;
                 storage = found;
                 return found != null;
+            }
+        }
+
+        // The gravatar server: the web proxy of the process leads to it for the time of the test, and it answers every
+        // request with the picture given (the request's address kept).
+        private sealed class Gravatar : IDisposable
+        {
+            private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+            private readonly IWebProxy _proxy = WebRequest.DefaultWebProxy;
+            private readonly Task _serving;
+
+            public Gravatar(byte[] picture)
+            {
+                _listener.Start();
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port);
+                _serving = Task.Run(() =>
+                {
+                    using (var client = _listener.AcceptTcpClient())
+                    using (var stream = client.GetStream())
+                    {
+                        var reader = new StreamReader(stream, Encoding.ASCII);
+                        Requested = reader.ReadLine().Split(' ')[1];
+                        while (!string.IsNullOrEmpty(reader.ReadLine()))
+                        {
+                        }
+                        var head = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: image/png\r\nContent-Length: {picture.Length}\r\nConnection: close\r\n\r\n");
+                        stream.Write(head, 0, head.Length);
+                        stream.Write(picture, 0, picture.Length);
+                    }
+                });
+            }
+
+            public string Requested { get; private set; }
+
+            public void Dispose()
+            {
+                WebRequest.DefaultWebProxy = _proxy;
+                _listener.Stop();
             }
         }
 

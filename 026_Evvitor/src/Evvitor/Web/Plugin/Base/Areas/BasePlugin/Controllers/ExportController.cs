@@ -32,6 +32,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers {
                     throw new HttpResponseException(HttpStatusCode.BadRequest);
                 }
 
+                writer.Flush();
                 memStream.Seek(0, SeekOrigin.Begin);
                 return this.File(memStream, "text/xml", "selection.xml");
             }
