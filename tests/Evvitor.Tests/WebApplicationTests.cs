@@ -9,20 +9,17 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Principal;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Security.Connections;
-using Evvitor.Base.Framework.Serialization;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage;
@@ -149,7 +146,7 @@ namespace Evvitor.Tests
             var collection = Item(_system, "OTX_STORAGE_COLLECTION", "tests");
             collection.SetAttributeValue("ATX_STORAGE_CREATED", CultureInfo.InvariantCulture, true);
             _system.StoreWithDependencies(collection);
-            // ... the collection storage the tenant "tenant" made from the template ...
+            // ... the collection storage its tenant "tenant", made from the template ...
             _collection = Storage(template);
             var tenant = Item(_collection, "OTX_STORAGE", "tenant");
             var templateItem = Item(_collection, "OTX_CONFIGURATION_TEMPLATE", "tests");
