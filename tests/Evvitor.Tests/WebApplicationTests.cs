@@ -7,6 +7,7 @@ using System.IO.Packaging;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
@@ -126,6 +127,7 @@ namespace Evvitor.Tests
         private readonly IStorage _tenant;
         private readonly string _viewer;
         private readonly StorageContext _context;
+        private readonly (FieldInfo Field, object Value)[] _systemState;
 
         public WebApplicationTests()
         {
@@ -164,6 +166,7 @@ namespace Evvitor.Tests
 
             // As the program at start: its services (here the test's storage selection), the context service of the
             // web application, the user of the request; the system administration storage opened.
+            _systemState = State(WebApplication.SysAdminApplication.StorageContext).ToArray();
             _thread = ThreadManager.CreateCurrentThreadContext();
             ServiceLocator.Current.RegisterInstance<IStorageSelectionService>(new StorageSelection(_system, _collection, _tenant));
             ServiceLocator.Current.RegisterInstance<IContextService>(WebApplication.ContextService);
@@ -178,15 +181,17 @@ namespace Evvitor.Tests
         {
             HttpContext.Current = null;
             // The tenant's and the collection's applications are unloaded with their contexts; the system administration
-            // application is closed again, as the program found it (no system storage).
+            // application is put back as the program found it (no system storage): closing a context leaves what it
+            // compiled (strings, help, rules), so its context gets back the state it had.
             _context.Dispose();
             var collection = WebApplication.GetWebApplication("tests", "_admin").StorageContext;
             StorageMetaData.TryRemove(collection.StorageConnectionString, "tenant", out _);
             collection.Dispose();
             StorageCollectionMetaData.TryRemove("tests", out _);
-            var system = (SysAdminContext)WebApplication.SysAdminApplication.StorageContext;
-            system.SetStorage(null);
-            system.ResetValidity();
+            foreach (var (field, value) in _systemState)
+            {
+                field.SetValue(WebApplication.SysAdminApplication.StorageContext, value);
+            }
             _thread.Dispose();
             _tenant.Dispose();
             _collection.Dispose();
@@ -326,6 +331,18 @@ namespace Evvitor.Tests
             routeData.Values["action"] = action;
             routeData.DataTokens["area"] = "BasePlugin";
             return routeData;
+        }
+
+        // The fields of the object and their values.
+        private static IEnumerable<(FieldInfo, object)> State(object value)
+        {
+            for (var type = value.GetType(); type != null; type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    yield return (field, field.GetValue(value));
+                }
+            }
         }
 
         // A memory storage made from the template (its hash), with the method, the rules and their names.
