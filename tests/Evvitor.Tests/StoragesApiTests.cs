@@ -62,7 +62,8 @@ namespace Evvitor.Tests
   </ItemTypes>
 </MXML>";
 
-        // The system administration's storage collections and the collection's storages.
+        // The system administration's storage collections and the collection's storages; the storages' grid checks an
+        // insert in editor mode (MapToEditorMode), so the user's permissions decide it.
         private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
   <FacetTypes>
     <FacetType Name=""StorageCollections"" DefaultView=""Grid"">
