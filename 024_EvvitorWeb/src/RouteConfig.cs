@@ -313,6 +313,12 @@ namespace Evvitor.Web
                 defaults: null,
                 logStatistics: false);
 
+            LayoutHelpers.MapApplicationHttpRoute<OpsServiceFeatureFlagsV1Controller>(
+                routes,
+                "{storagecollection}/{tenant}/_api/v1/opsservice-featureflags",
+                defaults: null,
+                logStatistics: false);
+
             LayoutHelpers.MapApplicationHttpRoute<DistributionPrimaryV1Controller>(
                 routes,
                 "{storagecollection}/{tenant}/_api/v1/distribution/primary",

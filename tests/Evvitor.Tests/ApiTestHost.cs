@@ -147,6 +147,10 @@ namespace Evvitor.Tests
             }
         }
 
+        // Sends a request under the tenant's _api path with content of the test's own (a multipart form); the answer.
+        internal static HttpResponseMessage Send(HttpMethod method, string path, HttpContent content) =>
+            new HttpMessageInvoker(Server.Value, false).SendAsync(new HttpRequestMessage(method, API_URL + path) { Content = content }, default).Result;
+
         // As Send, the answer read as JSON (none for an empty answer).
         internal static (HttpStatusCode Status, JToken Body) SendJson(HttpMethod method, string path, JToken body = null)
         {
