@@ -202,8 +202,7 @@ namespace Evvitor.Tests
 
         // Job 6, ops service: while the feature is not activated the feature flags are not found; once it is, the
         // inputs/outputs of the feature flag stereotype are listed with their English texts (the description as plain
-        // text) and the ids of the applications they are inputs for; another input is not listed. (One test: Web API
-        // keeps the binder of an action, and with it the context service of the test that called the action first.)
+        // text) and the ids of the applications they are inputs for; another input is not listed.
         [Fact]
         public void OpsServiceFeatureFlags_NotFoundUntilActivated_ThenTheStereotypedInputsWithTheirApplications()
         {
