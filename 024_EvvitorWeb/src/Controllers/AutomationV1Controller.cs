@@ -123,7 +123,7 @@ namespace Evvitor.Web.Controllers
         [NSwag.Annotations.SwaggerResponse(HttpStatusCode.Accepted, null, Description = "The automation task run was started. Its status and result are found under the run id.")]
         [NSwag.Annotations.SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid request. Either the storage is not valid, there is no id or the automation task cannot be run.")]
         [NSwag.Annotations.SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Resource not found. An automation task with the given id does not exist.")]
-        public IHttpActionResult Run([NSwag.Annotations.OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))] IContext context, string id, [FromBody] Models.AutomationV1.AutomationParameters parameters = null)
+        public IHttpActionResult Run([NSwag.Annotations.OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))] IContext context, string id, [FromBody] Models.AutomationV1.AutomationParameters parameters)
         {
             if (!(context?.IsValid ?? false))
             {
@@ -146,10 +146,11 @@ namespace Evvitor.Web.Controllers
             }
 
             // Runs in the background with an info task; the info task is the run whose status and
-            // result the other two routes give.
+            // result the other two routes give. The run writes its outcome into the returned result
+            // while it goes on, so only a run without info task counts as not started.
             var result = context.RunAutomation(automation, new AutomationRunOptions(automationParameters: parameters));
             var runId = result.Data?.TaskProxy?.PrimaryEntity?.OriginKey;
-            if (result.Type == OperationResultType.Error || runId == null)
+            if (runId == null)
             {
                 return BadRequest(result.Message ?? "Invalid request. The automation task could not be started.");
             }
