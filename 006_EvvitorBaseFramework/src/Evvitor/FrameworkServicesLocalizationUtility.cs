@@ -101,14 +101,14 @@ namespace Evvitor
             // to the data culture.
             culture = culture ?? System.Globalization.CultureInfo.InvariantCulture;
 
-            // Items without a name are dropped (an API name no strings give is null). For duplicate
-            // names only the first item is kept, so ToDictionary cannot throw. Keys compare
-            // case-insensitively, so "Name" and "name" would clash.
+            // Items whose selected value or name is default are dropped (an API name no strings
+            // give is null). For duplicate names only the first item is kept, so ToDictionary
+            // cannot throw. Keys compare case-insensitively, so "Name" and "name" would clash.
             return source
                 .CheckNull()
                 .ExcludeNullValues()
                 .Select(x => new { ApiName = GetLocalizedDisplayName(x, storage, culture, variant), X = valueSelector(x) })
-                .Where(x => !x.ApiName.IsDefault())
+                .Where(x => !x.X.IsDefault() && !x.ApiName.IsDefault())
                 .DistinctBy(x => x.ApiName)
                 .ToDictionary(x => x.ApiName, x => x.X, StringComparer.OrdinalIgnoreCase)
                 .AsReadOnly();
