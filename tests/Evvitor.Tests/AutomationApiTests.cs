@@ -22,8 +22,8 @@ namespace Evvitor.Tests
     // user signed in on HttpContext.User.
     public class AutomationApiTests : IDisposable
     {
-        // Automations with their link to the automation file, the info task a run creates, the item that names the
-        // info task's item type (its task setting), the users.
+        // Automations with their link to the automation file, the info task a run creates (with the attributes the task
+        // behaviour writes), the item that names the info task's item type (its task setting), the users.
         private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
   <AttributeTypes>
     <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
@@ -46,7 +46,7 @@ namespace Evvitor.Tests
   <UserTypes><UserType Key=""UTX_WebUser""><AttributeTypes><AttributeType Key=""ATX_FIRST_NAME"" /><AttributeType Key=""ATX_LAST_NAME"" /></AttributeTypes></UserType></UserTypes>
 </MXML>";
 
-        // The automation facet, the tasks facet the info tasks are shown in, the users.
+        // The automation facet (what can be run), the tasks facet the info tasks are shown in.
         private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
   <FacetTypes>
     <FacetType Name=""Automation"" DefaultView=""Grid"">
@@ -57,41 +57,22 @@ namespace Evvitor.Tests
       <FacetViews><FacetView Key=""Grid"" Type=""Grid"" /></FacetViews>
       <ElementTypes><ElementType Name=""AutomationInfoTask""><Mappings><Mapping EntityTypeString=""OTX_SYSTASK_INFO_AUTOMATION"" Type=""Item"" /></Mappings></ElementType></ElementTypes>
     </FacetType>
-    <FacetType Name=""Users"" DefaultView=""Grid"">
-      <FacetViews><FacetView Key=""Grid"" Type=""Grid"" /></FacetViews>
-      <ElementTypes><ElementType Name=""User""><Mappings><Mapping EntityTypeString=""UTX_WebUser"" Type=""User"" /></Mappings></ElementType></ElementTypes>
-    </FacetType>
   </FacetTypes>
 </RuleSet>";
 
+        // The info task's name in the tasks' grid view, the view its result is read through.
         private const string VIEWS = @"<Views xmlns=""http://schemas.vendor.example/configuration/v3"">
   <ViewDefinitions>
     <ViewDefinition Key=""Grid""><ContentDefinitions><ContentDefinition Key=""Tasks""><Groups><Group Key=""General""><Attribute Key=""AT_NAME"" /></Group></Groups></ContentDefinition></ContentDefinitions></ViewDefinition>
   </ViewDefinitions>
 </Views>";
 
+        // The API names the result is written with, and the info task type's name, which a new info task is given.
         private const string STRINGS = @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"">
   <String Key=""AttributeType.AT_NAME.ApiName"">name</String>
-  <String Key=""AttributeType.AT_ID.ApiName"">externalid</String>
-  <String Key=""AttributeType.ATX_LINK.ApiName"">link</String>
-  <String Key=""AttributeType.ATX_TASK_DESCRIPTION.ApiName"">description</String>
-  <String Key=""AttributeType.ATX_TASK_TYPE.ApiName"">tasktype</String>
-  <String Key=""AttributeType.ATX_CRT_ON.ApiName"">createdon</String>
-  <String Key=""AttributeType.AT_CRT_BY.ApiName"">createdby</String>
-  <String Key=""AttributeType.ATX_ASSIGNED_TO.ApiName"">assignedto</String>
-  <String Key=""AttributeType.ATX_RELATED_ENTITY.ApiName"">relatedentity</String>
-  <String Key=""AttributeType.ATX_FIRST_NAME.ApiName"">firstname</String>
-  <String Key=""AttributeType.ATX_LAST_NAME.ApiName"">lastname</String>
-  <String Key=""ItemType.OTX_AUTOMATION.ApiName"">automation</String>
   <String Key=""ItemType.OTX_SYSTASK_INFO_AUTOMATION.ApiName"">automationinfotask</String>
   <String Key=""ItemType.OTX_SYSTASK_INFO_AUTOMATION"">Automation run</String>
-  <String Key=""ItemType.OTX_TASK_SETTING.ApiName"">tasksetting</String>
-  <String Key=""UserType.UTX_WebUser.ApiName"">webuser</String>
-  <String Key=""FacetType.Automation.ApiName"">automation</String>
   <String Key=""FacetType.Tasks.ApiName"">tasks</String>
-  <String Key=""FacetType.Users.ApiName"">users</String>
-  <String Key=""ElementType.Automation.ApiName"">automation</String>
-  <String Key=""ElementType.User.ApiName"">user</String>
   <String Key=""ElementType.AutomationInfoTask.ApiName"">automationinfotask</String>
   <String Key=""FacetView.Grid.ApiName"">grid</String>
 </Strings>";
