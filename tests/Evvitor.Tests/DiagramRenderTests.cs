@@ -1,0 +1,256 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Web;
+using Evvitor.Web.Binders;
+using Evvitor.Web.Interfaces;
+using Evvitor.Web.Plugin.Base.Areas.BasePlugin;
+using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static Evvitor.Tests.MvcTestHost;
+
+namespace Evvitor.Tests
+{
+    // A diagram rendered through the legacy REST API (routes API_REST_RENDERED_DIAGRAM*): the URL resolved through the
+    // route table the program builds, the parameters bound by the program's binder, and RestController.Render handing
+    // the drawing to a DiagramController of the same request, over a storage of the test's own.
+    public class DiagramRenderTests : IDisposable
+    {
+        // Functions drawn as rectangles in process diagrams ...
+        private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
+  <AttributeTypes>
+    <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""AT_DESC"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+  </AttributeTypes>
+  <DiagramTypes>
+    <DiagramType Key=""MT_EEPC"" />
+  </DiagramTypes>
+  <ItemTypes>
+    <ItemType Key=""OT_FUNC"" Kind=""OBJ"">
+      <AttributeTypes>
+        <AttributeType Key=""AT_NAME"" />
+      </AttributeTypes>
+      <DiagramMapping DiagramKey=""MT_EEPC""><Shape Key=""ST_FUNC"" IsStructureBuilding=""true"" /></DiagramMapping>
+    </ItemType>
+  </ItemTypes>
+  <ShapeTypes>
+    <ShapeType Key=""ST_FUNC""><Geometry>&lt;rect x=""0"" y=""0"" width=""100"" height=""100"" /&gt;</Geometry></ShapeType>
+  </ShapeTypes>
+</MXML>";
+
+        // ... in a facet of functions and processes ...
+        private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <FacetTypes>
+    <FacetType Name=""Functions"" DefaultView=""Grid"" OrphansView=""Grid"">
+      <FacetViews>
+        <FacetView Key=""Grid"" Type=""Grid"" />
+      </FacetViews>
+      <ElementTypes>
+        <ElementType Name=""Function"">
+          <Mappings>
+            <Mapping EntityTypeString=""OT_FUNC"" Type=""Item"" />
+          </Mappings>
+        </ElementType>
+        <ElementType Name=""Process"">
+          <Mappings>
+            <Mapping EntityTypeString=""MT_EEPC"" Type=""Diagram"" />
+          </Mappings>
+        </ElementType>
+      </ElementTypes>
+    </FacetType>
+  </FacetTypes>
+</RuleSet>";
+
+        // ... and the layouts of the processes, all by their API names.
+        private const string STRINGS = @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"">
+  <String Key=""AttributeType.AT_NAME.ApiName"">name</String>
+  <String Key=""AttributeType.AT_DESC.ApiName"">description</String>
+  <String Key=""ItemType.OT_FUNC.ApiName"">function</String>
+  <String Key=""DiagramType.MT_EEPC.ApiName"">process</String>
+  <String Key=""ShapeType.ST_FUNC.ApiName"">functionshape</String>
+  <String Key=""FacetType.Functions.ApiName"">functions</String>
+  <String Key=""ElementType.Function.ApiName"">function</String>
+  <String Key=""ElementType.Process.ApiName"">process</String>
+  <String Key=""FacetView.Grid.ApiName"">grid</String>
+  <String Key=""Layout.Main.ApiName"">main</String>
+  <String Key=""Layout.Fixed.ApiName"">fixed</String>
+</Strings>";
+
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "diagram-render-tests-" + Guid.NewGuid().ToString("N"));
+        private readonly CultureInfo _uiCulture = CultureInfo.CurrentUICulture;
+        private readonly IStorage _storage;
+        private readonly IDisposable _thread;
+        private readonly FixedStorageContext _context;
+        private readonly string _viewer;
+        private readonly RouteCollection _routes = new RouteCollection();
+
+        public DiagramRenderTests()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            Directory.CreateDirectory(_folder);
+            _storage = PluginExtensions.CreateFileStorage(Path.Combine(_folder, "processes.symx"), noBackup: true);
+            Configure(_storage, METHOD, RULE_SET, STRINGS);
+            AddFunctions(_storage);
+
+            // The processes are drawn in the layout "Main", or as their stored fixed graphic.
+            var layouts = new LayoutConfig();
+            var type = new LayoutType { Key = "MT_EEPC" };
+            foreach (var key in new[] { "Main", "Fixed" })
+            {
+                layouts.OrderedLayouts.Add(new Layout { Key = key });
+                type.OrderedLayouts.Add(new LayoutRef { Key = key });
+            }
+            layouts.OrderedTypes.Add(type);
+            _storage.SetObject(layouts);
+
+            // The process "sales" draws both functions.
+            var diagram = _storage.CreateTransientDiagram();
+            diagram.Type = "MT_EEPC";
+            diagram.OriginKey = "sales";
+            var y = 100;
+            foreach (var function in new[] { "order", "ship" })
+            {
+                var shape = _storage.CreateTransientShape();
+                shape.Type = "ST_FUNC";
+                shape.Item = _storage.LoadByOriginKey<IItem>(function);
+                shape.OriginKey = function + "-shape";
+                shape.Diagram = diagram;
+                shape.Position = new System.Drawing.PointF(100, y += 300);
+                shape.Size = new System.Drawing.SizeF(400, 200);
+                shape.IsVisible = true;
+            }
+            _storage.StoreWithDependencies(diagram);
+
+            _viewer = User(_storage, "viewer", "ATX_ROLE_VIEWER");
+            _thread = ThreadManager.CreateCurrentThreadContext();
+            _context = MvcTestHost.Context(_storage);
+            SignIn(_context, _viewer);
+
+            // The program's route table in its order: the _api routes, the BasePlugin area's, the pages'.
+            RouteConfig.RegisterRoutesBeforePlugins(_routes);
+            new BasePluginAreaRegistration().RegisterArea(new AreaRegistrationContext("BasePlugin", _routes));
+            RouteConfig.RegisterRoutesAfterPlugins(_routes);
+        }
+
+        public void Dispose()
+        {
+            // Render sets the thread's UI culture to the requested one.
+            CultureInfo.CurrentUICulture = _uiCulture;
+            _thread.Dispose();
+            _context.Dispose();
+            _storage.Dispose();
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
+        }
+
+        // A process in its layout "main" goes out as SVG drawing its functions' shapes (DiagramController hands the
+        // drawing out); its fixed graphic, which the storage does not hold, is an empty graphic that DiagramController
+        // refuses, answered with a warning.
+        [Fact]
+        public void Render_DrawsAProcessAsSvg_MissingFixedGraphicIsRefused()
+        {
+            var controller = Render("~/tests/tenant/_api/rest/diagram/sales/render/1033/main.svg", out var result);
+
+            var svg = Assert.IsType<ContentResult>(result);
+            Assert.Equal("image/svg+xml", svg.ContentType);
+            Assert.Contains("data-pz-shape-id=\"order-shape\"", svg.Content);
+            Assert.Contains("data-pz-shape-id=\"ship-shape\"", svg.Content);
+            Assert.Equal(200, controller.Response.StatusCode);
+            // A viewer's request may be cached by proxies.
+            Assert.Equal(HttpCacheability.Public, ((CachePolicy)controller.Response.Cache).Cacheability);
+
+            var refused = Render("~/tests/tenant/_api/rest/diagram/sales/render/1033/fixed", out var warning);
+
+            Assert.Equal(404, refused.Response.StatusCode);
+            var json = JToken.FromObject(((JsonNetResult)warning).Data, Newtonsoft.Json.JsonSerializer.Create(((JsonNetResult)warning).SerializerSettings));
+            Assert.Equal("Warning", (string)json["type"]);
+        }
+
+        // The request of the viewer on the route the program's table gives the path (a Rest route of the BasePlugin
+        // area), with the action's parameters as MVC binds them from the route values.
+        private RestController Render(string path, out ActionResult result)
+        {
+            var routed = _routes.GetRouteData(new RoutingContext(path));
+            Assert.Equal("Rest", routed.Values["controller"]);
+            Assert.Equal("Render", routed.Values["action"]);
+            var controller = Controller(new RestController(), _context, _viewer, "Rest", "Render", null, null, null);
+            // The web host's response, whose cache policy the graphic sets.
+            controller.ControllerContext = new ControllerContext(new CachingHttpContext(controller.HttpContext), controller.RouteData, controller);
+            foreach (var value in routed.Values)
+            {
+                controller.RouteData.Values[value.Key] = value.Value;
+            }
+
+            result = controller.Render(Bind<RestParameters>(controller, new RestParametersBinder(), "parameters"),
+                int.Parse((string)routed.Values["culture"], CultureInfo.InvariantCulture), (string)routed.Values["layoutKey"], (string)routed.Values["extension"], null);
+            return controller;
+        }
+
+        // The request's HTTP context with a response that has a cache policy.
+        private sealed class CachingHttpContext : HttpContextBase
+        {
+            private readonly HttpContextBase _http;
+
+            public CachingHttpContext(HttpContextBase http)
+            {
+                _http = http;
+            }
+
+            public override System.Security.Principal.IPrincipal User { get => _http.User; set => _http.User = value; }
+            public override HttpRequestBase Request => _http.Request;
+            public override HttpResponseBase Response { get; } = new CachingResponse();
+            public override System.Collections.IDictionary Items => _http.Items;
+            public override HttpSessionStateBase Session => _http.Session;
+            public override object GetService(Type serviceType) => null;
+        }
+
+        private sealed class CachingResponse : HttpResponseBase
+        {
+            public override int StatusCode { get; set; } = 200;
+            public override bool TrySkipIisCustomErrors { get; set; }
+            public override System.Threading.CancellationToken ClientDisconnectedToken => System.Threading.CancellationToken.None;
+            public override HttpCachePolicyBase Cache { get; } = new CachePolicy();
+        }
+
+        private sealed class CachePolicy : HttpCachePolicyBase
+        {
+            public HttpCacheability Cacheability { get; private set; }
+
+            public override void SetCacheability(HttpCacheability cacheability) => Cacheability = cacheability;
+        }
+
+        // A request on a path, for routing.
+        private sealed class RoutingContext : HttpContextBase
+        {
+            public RoutingContext(string path)
+            {
+                Request = new RoutingRequest(path);
+            }
+
+            public override HttpRequestBase Request { get; }
+        }
+
+        private sealed class RoutingRequest : HttpRequestBase
+        {
+            public RoutingRequest(string path)
+            {
+                AppRelativeCurrentExecutionFilePath = path;
+            }
+
+            public override string AppRelativeCurrentExecutionFilePath { get; }
+            public override string PathInfo => "";
+        }
+    }
+}
