@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Web;
 using System.Web.Mvc;
@@ -16,7 +15,6 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.WebUtilities;
-using Evvitor.Base.WebUtilities.Security;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web;
 using Evvitor.Web.Binders;
@@ -142,8 +140,7 @@ namespace Evvitor.Tests
         private readonly FixedStorageContext _context;
         private readonly string _viewer;
         private readonly RouteCollection _routes = new RouteCollection();
-        private SysAdminContext _sysAdmin;
-        private Dictionary<FieldInfo, object> _sysAdminFields = new Dictionary<FieldInfo, object>();
+        private Action _restoreSysAdmin = () => { };
         private List<RouteBase> _added = new List<RouteBase>();
 
         public AreaRoutesTests()
@@ -188,10 +185,7 @@ namespace Evvitor.Tests
         public void Dispose()
         {
             HttpContext.Current = null;
-            foreach (var field in _sysAdminFields)
-            {
-                field.Key.SetValue(_sysAdmin, field.Value);
-            }
+            _restoreSysAdmin();
             _added.ForEach(r => RouteTable.Routes.Remove(r));
             _thread.Dispose();
             _context.Dispose();
@@ -285,12 +279,8 @@ namespace Evvitor.Tests
         {
             // A web application's storage takes its configuration from its configuration file; this one is as its file
             // (which holds only the configuration's hash) left it.
-            var file = Path.Combine(_folder, "configuration");
-            Directory.CreateDirectory(file);
-            File.WriteAllText(Path.Combine(file, "[Content_Types].xml"), @"<?xml version=""1.0"" encoding=""utf-8""?><Types xmlns=""http://schemas.openxmlformats.org/package/2006/content-types""><Default Extension=""sha1"" ContentType=""text/plain"" /></Types>");
-            File.WriteAllText(Path.Combine(file, "hash.sha1"), "configured");
-            System.IO.Compression.ZipFile.CreateFromDirectory(file, file + ".symx");
-            _storage.SetObject(new EvvitorConfigurationTemplate { Id = "tests", Name = "Tests", Filename = file + ".symx" });
+            var file = TestHost.WriteTemplateHash(Path.Combine(_folder, "configuration.symx"), "configured");
+            _storage.SetObject(new EvvitorConfigurationTemplate { Id = "tests", Name = "Tests", Filename = file });
             _storage.SetObject("SHA1Hash", "configured");
             // Its data culture.
             var culture = _storage.CreateTransientItem(ItemKind.OBJ);
@@ -299,15 +289,8 @@ namespace Evvitor.Tests
             culture.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
             _storage.StoreWithDependencies(culture);
 
-            _sysAdmin = (SysAdminContext)WebApplication.SysAdminApplication.StorageContext;
-            for (var type = _sysAdmin.GetType(); type != null; type = type.BaseType)
-            {
-                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    _sysAdminFields[field] = field.GetValue(_sysAdmin);
-                }
-            }
-            _sysAdmin.SetStorage(_storage);
+            _restoreSysAdmin = TestHost.KeepSysAdminContext();
+            ((SysAdminContext)WebApplication.SysAdminApplication.StorageContext).SetStorage(_storage);
 
             var before = RouteTable.Routes.ToList();
             if (RouteTable.Routes["PermaLink-GO"] == null)
@@ -337,10 +320,7 @@ namespace Evvitor.Tests
         // The web host's current request of the viewer on the routed values.
         private void Current(RouteData routed)
         {
-            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(new StringWriter()))
-            {
-                User = new EvvitorPrincipal(_context, _storage.LoadByOriginKey<IUser>(_viewer))
-            };
+            ApiTestHost.SignIn(_context, _storage.LoadByOriginKey<IUser>(_viewer));
             foreach (var pair in routed.Values)
             {
                 HttpContext.Current.Request.RequestContext.RouteData.Values[pair.Key] = pair.Value;

@@ -195,16 +195,22 @@ namespace Evvitor.Tests
 
         internal sealed class FakeHttpContext : HttpContextBase
         {
-            private readonly FakeRequest _request;
+            private readonly HttpRequestBase _request;
             private readonly FakeResponse _response = new FakeResponse();
 
             // Without a folder there is no server and no session (MvcJobTests' requests have neither).
             public FakeHttpContext(IPrincipal user, NameValueCollection query, string folder)
+                : this(user, new FakeRequest(query), folder)
+            {
+            }
+
+            // A request of the test's own (WebApplicationTests' carry a method and a body).
+            public FakeHttpContext(IPrincipal user, HttpRequestBase request, string folder)
             {
                 User = user;
                 Server = folder == null ? null : new FakeServer(folder);
                 Session = folder == null ? null : new FakeSession();
-                _request = new FakeRequest(query);
+                _request = request;
             }
 
             public override IPrincipal User { get; set; }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Packaging;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
@@ -268,14 +267,8 @@ namespace Evvitor.Tests
             storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
             storage.Save();
             storage.Dispose();
-            // The hash of the template's content, that a storage made from it keeps: an unchanged template is not
-            // loaded again when a context compiles.
-            using (var package = Package.Open(path, FileMode.Open, FileAccess.ReadWrite))
-            using (var writer = new StreamWriter(package.CreatePart(PackUriHelper.CreatePartUri(new Uri("hash.sha1", UriKind.Relative)), "text/plain").GetStream()))
-            {
-                writer.Write(HASH);
-            }
-            return path;
+            // The hash of the template's content, that a storage made from it keeps.
+            return TestHost.WriteTemplateHash(path, HASH);
         }
 
         // A new memory storage made from the template: its configuration, the template and its hash, a data culture.

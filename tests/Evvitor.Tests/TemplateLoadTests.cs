@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.IO.Packaging;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
@@ -83,12 +82,7 @@ namespace Evvitor.Tests
             storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
             storage.Save();
             storage.Dispose();
-            using (var package = Package.Open(path, FileMode.Open, FileAccess.ReadWrite))
-            using (var writer = new StreamWriter(package.CreatePart(PackUriHelper.CreatePartUri(new Uri("hash.sha1", UriKind.Relative)), "text/plain").GetStream()))
-            {
-                writer.Write(hash);
-            }
-            return path;
+            return TestHost.WriteTemplateHash(path, hash);
         }
     }
 }

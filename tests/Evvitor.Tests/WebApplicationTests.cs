@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
-using System.IO.Packaging;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
@@ -127,7 +124,7 @@ namespace Evvitor.Tests
         private readonly IStorage _tenant;
         private readonly string _viewer;
         private readonly StorageContext _context;
-        private readonly (FieldInfo Field, object Value)[] _systemState;
+        private readonly Action _restoreSystem;
 
         public WebApplicationTests()
         {
@@ -136,12 +133,7 @@ namespace Evvitor.Tests
 
             // The template package the storages were made from: only its hash, which the storages keep, so compiling a
             // storage finds its template unchanged.
-            var template = Path.Combine(_folder, "tests.template");
-            using (var package = Package.Open(template, FileMode.Create))
-            using (var writer = new StreamWriter(package.CreatePart(PackUriHelper.CreatePartUri(new Uri("hash.sha1", UriKind.Relative)), "text/plain").GetStream()))
-            {
-                writer.Write(HASH);
-            }
+            var template = TestHost.WriteTemplateHash(Path.Combine(_folder, "tests.template"), HASH);
 
             // The system administration storage holds the created storage collection "tests" ...
             _system = Storage(template);
@@ -166,7 +158,7 @@ namespace Evvitor.Tests
 
             // As the program at start: its services (here the test's storage selection), the context service of the
             // web application, the user of the request; the system administration storage opened.
-            _systemState = State(WebApplication.SysAdminApplication.StorageContext).ToArray();
+            _restoreSystem = TestHost.KeepSysAdminContext();
             _thread = ThreadManager.CreateCurrentThreadContext();
             ServiceLocator.Current.RegisterInstance<IStorageSelectionService>(new StorageSelection(_system, _collection, _tenant));
             ServiceLocator.Current.RegisterInstance<IContextService>(WebApplication.ContextService);
@@ -188,10 +180,7 @@ namespace Evvitor.Tests
             StorageMetaData.TryRemove(collection.StorageConnectionString, "tenant", out _);
             collection.Dispose();
             StorageCollectionMetaData.TryRemove("tests", out _);
-            foreach (var (field, value) in _systemState)
-            {
-                field.SetValue(WebApplication.SysAdminApplication.StorageContext, value);
-            }
+            _restoreSystem();
             _thread.Dispose();
             _tenant.Dispose();
             _collection.Dispose();
@@ -307,7 +296,7 @@ namespace Evvitor.Tests
             var routeData = Route(data, name, action, secure);
             var context = WebApplication.Current.StorageContext;
             HttpContext.Current.User = new EvvitorPrincipal(context, context.Storage.LoadByOriginKey<IUser>(user ?? _viewer));
-            var http = new FakeHttpContext(HttpContext.Current.User, new FakeRequest(HttpContext.Current.Request.Url, method, json, query ?? new NameValueCollection()), _folder);
+            var http = new MvcTestHost.FakeHttpContext(HttpContext.Current.User, new FakeRequest(HttpContext.Current.Request.Url, method, json, query ?? new NameValueCollection()), _folder);
             var invoker = new ResultInvoker();
             controller.ControllerContext = new ControllerContext(new RequestContext(http, routeData), controller);
             controller.Url = new UrlHelper(controller.ControllerContext.RequestContext);
@@ -331,18 +320,6 @@ namespace Evvitor.Tests
             routeData.Values["action"] = action;
             routeData.DataTokens["area"] = "BasePlugin";
             return routeData;
-        }
-
-        // The fields of the object and their values.
-        private static IEnumerable<(FieldInfo, object)> State(object value)
-        {
-            for (var type = value.GetType(); type != null; type = type.BaseType)
-            {
-                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    yield return (field, field.GetValue(value));
-                }
-            }
         }
 
         // A memory storage made from the template (its hash), with the method, the rules and their names.
@@ -455,26 +432,6 @@ namespace Evvitor.Tests
                 Result = actionResult;
                 return new ResultExecutedContext(controllerContext, actionResult, false, null);
             }
-        }
-
-        private sealed class FakeHttpContext : HttpContextBase
-        {
-            private readonly FakeRequest _request;
-
-            public FakeHttpContext(IPrincipal user, FakeRequest request, string folder)
-            {
-                User = user;
-                _request = request;
-                Server = new MvcTestHost.FakeServer(folder);
-            }
-
-            public override IPrincipal User { get; set; }
-            public override HttpRequestBase Request => _request;
-            public override HttpResponseBase Response { get; } = new MvcTestHost.FakeResponse();
-            public override System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
-            public override HttpSessionStateBase Session { get; } = new MvcTestHost.FakeSession();
-            public override HttpServerUtilityBase Server { get; }
-            public override object GetService(Type serviceType) => null;
         }
 
         // A request of the given method over the URL, its body the JSON or the text given.
