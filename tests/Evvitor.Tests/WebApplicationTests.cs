@@ -160,7 +160,7 @@ namespace Evvitor.Tests
             // web application, the user of the request; the system administration storage opened.
             _restoreSystem = TestHost.KeepSysAdminContext();
             _thread = ThreadManager.CreateCurrentThreadContext();
-            ServiceLocator.Current.RegisterInstance<IStorageSelectionService>(new StorageSelection(_system, _collection, _tenant));
+            ServiceLocator.Current.RegisterInstance<IStorageSelectionService>(new MemoryStorageSelection { SysAdmin = _system, Collections = { ["tests"] = _collection }, Tenants = { ["tenant"] = _tenant } });
             ServiceLocator.Current.RegisterInstance<IContextService>(WebApplication.ContextService);
             ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
             Assert.True(WebApplication.SysAdminApplication.StorageContext.Open());
@@ -340,49 +340,6 @@ namespace Evvitor.Tests
             item.SetAttributeValue("AT_ID", CultureInfo.InvariantCulture, id);
             storage.StoreWithDependencies(item);
             return item;
-        }
-
-        // The storage selection of the test: the three storages, each of the memory storage provider.
-        private sealed class StorageSelection : IStorageSelectionService
-        {
-            private readonly IStorageProvider _provider = PluginExtensions.LoadStorageProvider("MemoryStorageProvider");
-            private readonly IStorage _system;
-            private readonly IStorage _collection;
-            private readonly IStorage _tenant;
-
-            public StorageSelection(IStorage system, IStorage collection, IStorage tenant)
-            {
-                _system = system;
-                _collection = collection;
-                _tenant = tenant;
-            }
-
-            public int Sequence => 100;
-            public string ServiceName => "Storage selection of the tests";
-
-            public bool TryGetSysAdmin(out IStorage storage) => TryGetSysAdmin(out _, out storage);
-            public bool TryGetSysAdmin(out IStorageProvider provider, out IStorage storage) => Hand(_system, out provider, out storage);
-            public bool TryGetStorageCollection(StorageCollectionMetaData storageCollection, out IStorage storage) => TryGetStorageCollection(storageCollection, out _, out storage);
-            public bool TryGetStorageCollection(StorageCollectionMetaData storageCollection, out IStorageProvider provider, out IStorage storage) => Hand(storageCollection.Id == "tests" ? _collection : null, out provider, out storage);
-            public bool TryGetStorage(StorageCollectionMetaData storageCollection, StorageMetaData tenant, out IStorage storage) => TryGetStorage(storageCollection, tenant, out _, out storage);
-            public bool TryGetStorage(StorageCollectionMetaData storageCollection, StorageMetaData tenant, out IStorageProvider provider, out IStorage storage) => Hand(tenant.Id == "tenant" ? _tenant : null, out provider, out storage);
-
-            // Storages are not created or removed here.
-            public bool TryCreateStorage(StorageCollectionMetaData storageCollection, StorageMetaData tenant, out IStorage storage) => Hand(null, out _, out storage);
-            public bool TryCreateStorage(StorageCollectionMetaData storageCollection, StorageMetaData tenant, out IStorageProvider provider, out IStorage storage) => Hand(null, out provider, out storage);
-            public bool TryCreateStorageCollection(StorageCollectionMetaData storageCollection, out IStorageProvider provider, out IStorage storage) => Hand(null, out provider, out storage);
-            public bool TryCreateStorageCollection(StorageCollectionMetaData storageCollection, out IStorage storage) => Hand(null, out _, out storage);
-            public bool TryCreateSysAdmin(out IStorageProvider provider, out IStorage storage) => Hand(null, out provider, out storage);
-            public bool TryCreateSysAdmin(out IStorage storage) => Hand(null, out _, out storage);
-            public bool TryRemoveStorage(StorageCollectionMetaData storageCollection, StorageMetaData tenant) => false;
-            public bool TryRemoveStorageCollection(StorageCollectionMetaData storageCollection) => false;
-
-            private bool Hand(IStorage found, out IStorageProvider provider, out IStorage storage)
-            {
-                provider = _provider;
-                storage = found;
-                return found != null;
-            }
         }
 
         // The gravatar server: the web proxy of the process leads to it for the time of the test, and it answers every
