@@ -271,10 +271,9 @@ namespace Evvitor.Tests
             return Routed(new PermaLinkGoController(), routed).Index((string)routed.Values["id"]);
         }
 
-        // The storage as the system administration application's (WebApplication.Current without a tenant's). Its
-        // context is put back in Dispose as it was, field by field: the program never closes a context but to dispose
-        // it for good, and SetStorage(null) would keep what the storage's configuration compiled. The permalink's addresses are built over the program's route table (RouteTable.Routes): it
-        // gets the pages' routes unless an earlier test left them there, and loses them again in Dispose.
+        // The storage as the system administration application's (WebApplication.Current without a tenant's), whose
+        // context is put back in Dispose as it was. The permalink's addresses are built over the program's route table
+        // (RouteTable.Routes): it gets the pages' routes unless an earlier test left them there, and loses them again in Dispose.
         private void UseAsSystemAdministration()
         {
             // A web application's storage takes its configuration from its configuration file; this one is as its file

@@ -240,14 +240,8 @@ namespace Evvitor.Tests
         // routes (the collection, and the tenant default "_admin"): the collection's web application is the current one.
         private void SignIn(params string[] roles)
         {
-            var user = _collectionContext.Storage.CreateTransientUser("user" + Guid.NewGuid().ToString("N"));
-            user.EnsureOriginKey();
-            foreach (var role in roles)
-            {
-                user.SetAttributeValue(role, CultureInfo.InvariantCulture, true);
-            }
-            _collectionContext.Storage.StoreWithDependencies(user);
-            ApiTestHost.SignIn(_collectionContext, user, $"http://127.0.0.1/{_collection}/_admin/_api/v1/storages");
+            var user = MvcTestHost.User(_collectionContext.Storage, "user" + Guid.NewGuid().ToString("N"), roles);
+            ApiTestHost.SignIn(_collectionContext, _collectionContext.Storage.LoadByOriginKey<IUser>(user), $"http://127.0.0.1/{_collection}/_admin/_api/v1/storages");
             var routeValues = HttpContext.Current.Request.RequestContext.RouteData.Values;
             routeValues["storagecollection"] = _collection;
             routeValues["tenant"] = "_admin";
