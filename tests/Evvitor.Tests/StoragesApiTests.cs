@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Packaging;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
@@ -241,14 +240,8 @@ namespace Evvitor.Tests
         // routes (the collection, and the tenant default "_admin"): the collection's web application is the current one.
         private void SignIn(params string[] roles)
         {
-            var user = _collectionContext.Storage.CreateTransientUser("user" + Guid.NewGuid().ToString("N"));
-            user.EnsureOriginKey();
-            foreach (var role in roles)
-            {
-                user.SetAttributeValue(role, CultureInfo.InvariantCulture, true);
-            }
-            _collectionContext.Storage.StoreWithDependencies(user);
-            ApiTestHost.SignIn(_collectionContext, user, $"http://127.0.0.1/{_collection}/_admin/_api/v1/storages");
+            var user = MvcTestHost.User(_collectionContext.Storage, "user" + Guid.NewGuid().ToString("N"), roles);
+            ApiTestHost.SignIn(_collectionContext, _collectionContext.Storage.LoadByOriginKey<IUser>(user), $"http://127.0.0.1/{_collection}/_admin/_api/v1/storages");
             var routeValues = HttpContext.Current.Request.RequestContext.RouteData.Values;
             routeValues["storagecollection"] = _collection;
             routeValues["tenant"] = "_admin";
@@ -268,14 +261,8 @@ namespace Evvitor.Tests
             storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
             storage.Save();
             storage.Dispose();
-            // The hash of the template's content, that a storage made from it keeps: an unchanged template is not
-            // loaded again when a context compiles.
-            using (var package = Package.Open(path, FileMode.Open, FileAccess.ReadWrite))
-            using (var writer = new StreamWriter(package.CreatePart(PackUriHelper.CreatePartUri(new Uri("hash.sha1", UriKind.Relative)), "text/plain").GetStream()))
-            {
-                writer.Write(HASH);
-            }
-            return path;
+            // The hash of the template's content, that a storage made from it keeps.
+            return TestHost.WriteTemplateHash(path, HASH);
         }
 
         // A new memory storage made from the template: its configuration, the template and its hash, a data culture.
@@ -303,78 +290,6 @@ namespace Evvitor.Tests
             setUp?.Invoke(item);
             storage.StoreWithDependencies(item);
             return item;
-        }
-
-        // The storages of the test by level: the system administration and the collections by id.
-        private sealed class MemoryStorageSelection : IStorageSelectionService
-        {
-            internal IStorage SysAdmin;
-            internal readonly Dictionary<string, IStorage> Collections = new Dictionary<string, IStorage>(StringComparer.OrdinalIgnoreCase);
-
-            public int Sequence => 100;
-            public string ServiceName => "Storage selection of the storages tests";
-
-            private static IStorageProvider Provider => PluginExtensions.LoadStorageProvider("MemoryStorageProvider");
-
-            public bool TryGetSysAdmin(out IStorage storage) => TryGetSysAdmin(out _, out storage);
-
-            public bool TryGetSysAdmin(out IStorageProvider provider, out IStorage storage)
-            {
-                provider = Provider;
-                storage = SysAdmin;
-                return storage != null;
-            }
-
-            public bool TryGetStorageCollection(StorageCollectionMetaData storageCollection, out IStorage storage) => TryGetStorageCollection(storageCollection, out _, out storage);
-
-            public bool TryGetStorageCollection(StorageCollectionMetaData storageCollection, out IStorageProvider provider, out IStorage storage)
-            {
-                provider = Provider;
-                storage = null;
-                return storageCollection != null && Collections.TryGetValue(storageCollection.Id, out storage);
-            }
-
-            public bool TryGetStorage(StorageCollectionMetaData storageCollection, StorageMetaData tenant, out IStorage storage) => TryGetStorage(storageCollection, tenant, out _, out storage);
-
-            // The storages' web applications are built over their storages here (as when they are created); creating
-            // and removing storages is the SQL Server services' part: here none is opened, created or removed.
-            public bool TryGetStorage(StorageCollectionMetaData storageCollection, StorageMetaData tenant, out IStorageProvider provider, out IStorage storage)
-            {
-                provider = null;
-                storage = null;
-                return false;
-            }
-
-            public bool TryCreateStorage(StorageCollectionMetaData storageCollection, StorageMetaData tenant, out IStorage storage) => TryCreateStorage(storageCollection, tenant, out _, out storage);
-
-            public bool TryCreateStorage(StorageCollectionMetaData storageCollection, StorageMetaData tenant, out IStorageProvider provider, out IStorage storage)
-            {
-                provider = null;
-                storage = null;
-                return false;
-            }
-
-            public bool TryCreateStorageCollection(StorageCollectionMetaData storageCollection, out IStorage storage) => TryCreateStorageCollection(storageCollection, out _, out storage);
-
-            public bool TryCreateStorageCollection(StorageCollectionMetaData storageCollection, out IStorageProvider provider, out IStorage storage)
-            {
-                provider = null;
-                storage = null;
-                return false;
-            }
-
-            public bool TryCreateSysAdmin(out IStorage storage) => TryCreateSysAdmin(out _, out storage);
-
-            public bool TryCreateSysAdmin(out IStorageProvider provider, out IStorage storage)
-            {
-                provider = null;
-                storage = null;
-                return false;
-            }
-
-            public bool TryRemoveStorage(StorageCollectionMetaData storageCollection, StorageMetaData tenant) => false;
-
-            public bool TryRemoveStorageCollection(StorageCollectionMetaData storageCollection) => false;
         }
     }
 }
