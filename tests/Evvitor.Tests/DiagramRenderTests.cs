@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Web;
@@ -7,11 +8,13 @@ using System.Web.Routing;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.WebUtilities;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web;
 using Evvitor.Web.Binders;
@@ -96,6 +99,7 @@ namespace Evvitor.Tests
         private readonly FixedStorageContext _context;
         private readonly string _viewer;
         private readonly RouteCollection _routes = new RouteCollection();
+        private Action _restoreSysAdmin = () => { };
 
         public DiagramRenderTests()
         {
@@ -149,6 +153,7 @@ namespace Evvitor.Tests
         {
             // Render sets the thread's UI culture to the requested one.
             CultureInfo.CurrentUICulture = _uiCulture;
+            _restoreSysAdmin();
             _thread.Dispose();
             _context.Dispose();
             _storage.Dispose();
@@ -176,6 +181,45 @@ namespace Evvitor.Tests
             Assert.Equal(404, refused.Response.StatusCode);
             var json = JToken.FromObject(((JsonNetResult)warning).Data, Newtonsoft.Json.JsonSerializer.Create(((JsonNetResult)warning).SerializerSettings));
             Assert.Equal("Warning", (string)json["type"]);
+        }
+
+        // A process drawn for the facet's diagram views and re-rendered by the diagram editing operations
+        // (BasePlugin/Diagram/Diagram/{facet}.svg?contextKey=..., the area's generic route), with the web application's
+        // storage the test's own: the selected process in its layout "Main" goes out as SVG drawing its functions' shapes;
+        // a selection of a process the storage does not hold is refused as not found.
+        [Fact]
+        public void Diagram_DrawsTheSelectedProcessAsSvg_UnknownProcessIsNotFound()
+        {
+            // The web application the request runs in (WebApplication.Current) has the storage, as a tenant's has its own.
+            _restoreSysAdmin = TestHost.KeepSysAdminContext();
+            ((SysAdminContext)WebApplication.SysAdminApplication.StorageContext).SetStorage(_storage);
+
+            var svg = Assert.IsType<ContentResult>(Diagram("sales", out var controller));
+            Assert.Equal("image/svg+xml", svg.ContentType);
+            Assert.Contains("data-pz-shape-id=\"order-shape\"", svg.Content);
+            Assert.Contains("data-pz-shape-id=\"ship-shape\"", svg.Content);
+            Assert.Equal(HttpCacheability.Public, ((CachePolicy)controller.Response.Cache).Cacheability);
+
+            Assert.Equal(404, Assert.IsType<HttpNotFoundResult>(Diagram("no-such-process", out _)).StatusCode);
+        }
+
+        // The viewer's request for the process's diagram in the layout "Main" on the route the program's table gives
+        // it, the selection bound by the program's binder and the other parameters as MVC binds them.
+        private ActionResult Diagram(string process, out DiagramController controller)
+        {
+            var routed = _routes.GetRouteData(new RoutingContext("~/tests/tenant/viewer/1033/BasePlugin/Diagram/Diagram/Functions.svg"));
+            Assert.Equal("Diagram", routed.Values["controller"]);
+            Assert.Equal("Diagram", routed.Values["action"]);
+            controller = Controller(new DiagramController(), _context, _viewer, "Diagram", "Diagram", null,
+                new NameValueCollection { ["contextKey"] = process, ["renderMode"] = "Main" }, null);
+            controller.ControllerContext = new ControllerContext(new CachingHttpContext(controller.HttpContext), controller.RouteData, controller);
+            foreach (var value in routed.Values)
+            {
+                controller.RouteData.Values[value.Key] = value.Value;
+            }
+
+            return controller.Diagram(Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"),
+                Bind<string>(controller, new CustomModelBinder(), "render"), Bind<string>(controller, new CustomModelBinder(), "renderMode"));
         }
 
         // The request of the viewer on the route the program's table gives the path (a Rest route of the BasePlugin

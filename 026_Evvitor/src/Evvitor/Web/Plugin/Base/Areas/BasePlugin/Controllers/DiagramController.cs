@@ -89,8 +89,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
 				using (var reader = new StreamReader(outputStream))
 				{
-					// Only a request of an unknown role (no user) is not public.
-					return GetSVGImage(selection.Token.Role != Role.Unknown, reader.ReadToEnd(), canvas.ContentType, CultureInfo.CurrentUICulture, diagram, selection.Token);
+					// A request of the access role or of an unknown role (no user) is not public, as for the REST rendering.
+					return GetSVGImage(!CommonUtility.In<Role>(selection.Token.Role, Role.Access, Role.Unknown), reader.ReadToEnd(), canvas.ContentType, CultureInfo.CurrentUICulture, diagram, selection.Token);
 				}
 			}
 		}
