@@ -256,7 +256,8 @@ public partial class RestController : Controller
         }
 
         var canHaveOwnPermissions = selectedEntity.CanHaveOwnPermissions(validatedContext, out var masterEntity, null);
-        selectedEntity.HasPermissionForOtherUserSetToSpecificPermissionSet(null, out var permissionSetForOtherUsers);
+        // A reference to something other than a permission set is no permission set for other users.
+        var permissionSetForOtherUsers = selectedEntity.HasPermissionForOtherUserSetToSpecificPermissionSet(null, out var loaded) ? loaded : null;
 
         return new JsonNetResult
         {
