@@ -447,16 +447,6 @@ namespace Evvitor.Base.Framework.Services
 		}
 
 		/// <summary>
-		/// Looks the type up by its own key; an unknown or blank key gives null.
-		/// </summary>
-		public ReleaseCycleElementType GetReleaseCycleElementTypeByKey(string key)
-		{
-			if (string.IsNullOrWhiteSpace(key) || !Types.TryGetValue(key, out var type))
-				return null;
-			return type;
-		}
-
-		/// <summary>
 		/// ermittelt alle Release-Cycle Elemente based on der Eingabe im ProxyBase, ob Artefaktversion, Artefakt, Element Container, Version Container etc ..
 		/// </summary>
 		/// <param name="proxy">ProxyBase des Release-Cycle Elements</param>
