@@ -7,7 +7,6 @@ namespace Evvitor.Base.Framework.Services.Hooks
     /// One event of the Azure Event Grid event schema, as <see cref="EventGridHook"/> posts it
     /// (serialized to JSON inside an array) to an Event Grid topic.
     /// </summary>
-
     public class EventGridEvent
     {
         /// <summary>
