@@ -18,10 +18,7 @@ namespace Evvitor
         /// </summary>
         public static string ToShortGuidStringFromMD5Hash(this string value)
         {
-            using (var md5 = System.Security.Cryptography.MD5.Create())
-            {
-                return new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(value ?? string.Empty))).ToShortGuidString();
-            }
+            return new Guid(Evvitor.Base.Framework.FrameworkServices.Utilities.CommonUtility.GetMD5Hash(value)).ToShortGuidString();
         }
 
         /// <summary>
