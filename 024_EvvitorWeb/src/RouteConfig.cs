@@ -47,7 +47,8 @@ namespace Evvitor.Web
                 "{storagecollection}/{tenant}/Resources/{action}/{id}.css",
                 new
                 {
-                    data = "Resources", controller = "Resources",
+                    data = "Resources",
+                    controller = "Resources",
                     action = "CssFile",
                     id = UrlParameter.Optional
                 },
