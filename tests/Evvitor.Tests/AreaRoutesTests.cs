@@ -139,7 +139,7 @@ namespace Evvitor.Tests
         private readonly IDisposable _thread;
         private readonly FixedStorageContext _context;
         private readonly string _viewer;
-        private readonly RouteCollection _routes = new RouteCollection();
+        private readonly RouteCollection _routes;
         private Action _restoreSysAdmin = () => { };
         private List<RouteBase> _added = new List<RouteBase>();
 
@@ -174,12 +174,7 @@ namespace Evvitor.Tests
             _thread = ThreadManager.CreateCurrentThreadContext();
             _context = MvcTestHost.Context(_storage);
             SignIn(_context, _viewer);
-
-            // The program's route table in its order: the _api routes, the BasePlugin area's (as PluginBase.Install
-            // registers them for the plugin), the pages'.
-            RouteConfig.RegisterRoutesBeforePlugins(_routes);
-            new BasePluginAreaRegistration().RegisterArea(new AreaRegistrationContext("BasePlugin", _routes));
-            RouteConfig.RegisterRoutesAfterPlugins(_routes);
+            _routes = Routes();
         }
 
         public void Dispose()
@@ -303,11 +298,7 @@ namespace Evvitor.Tests
         private T Routed<T>(T controller, RouteData routed, NameValueCollection query = null)
             where T : Controller
         {
-            Controller(controller, _context, _viewer, (string)routed.Values["controller"], (string)routed.Values["action"], null, query, _folder);
-            foreach (var value in routed.Values)
-            {
-                controller.RouteData.Values[value.Key] = value.Value;
-            }
+            MvcTestHost.Routed(controller, _context, _viewer, routed, query, _folder);
             controller.RouteData.DataTokens.Remove("area");
             foreach (var token in routed.DataTokens)
             {
@@ -343,39 +334,6 @@ namespace Evvitor.Tests
         private static JToken Json(JsonNetResult result)
         {
             return JToken.FromObject(result.Data, Newtonsoft.Json.JsonSerializer.Create(result.SerializerSettings));
-        }
-
-        // A request on a path, for routing and for the answers that redirect.
-        private sealed class RoutingContext : HttpContextBase
-        {
-            public RoutingContext(string path)
-            {
-                Request = new RoutingRequest(path);
-            }
-
-            public override HttpRequestBase Request { get; }
-            public override HttpResponseBase Response { get; } = new RedirectResponse();
-            public override System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
-            public override object GetService(Type serviceType) => null;
-        }
-
-        private sealed class RoutingRequest : HttpRequestBase
-        {
-            public RoutingRequest(string path)
-            {
-                AppRelativeCurrentExecutionFilePath = path;
-            }
-
-            public override string AppRelativeCurrentExecutionFilePath { get; }
-            public override string PathInfo => "";
-            public override string ApplicationPath => "/";
-        }
-
-        private sealed class RedirectResponse : HttpResponseBase
-        {
-            public override string RedirectLocation { get; set; }
-            public override string ApplyAppPathModifier(string virtualPath) => virtualPath;
-            public override void Redirect(string url, bool endResponse) => RedirectLocation = url;
         }
     }
 }

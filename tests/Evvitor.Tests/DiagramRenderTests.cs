@@ -98,7 +98,7 @@ namespace Evvitor.Tests
         private readonly IDisposable _thread;
         private readonly FixedStorageContext _context;
         private readonly string _viewer;
-        private readonly RouteCollection _routes = new RouteCollection();
+        private readonly RouteCollection _routes;
         private Action _restoreSysAdmin = () => { };
 
         public DiagramRenderTests()
@@ -142,11 +142,7 @@ namespace Evvitor.Tests
             _thread = ThreadManager.CreateCurrentThreadContext();
             _context = MvcTestHost.Context(_storage);
             SignIn(_context, _viewer);
-
-            // The program's route table in its order: the _api routes, the BasePlugin area's, the pages'.
-            RouteConfig.RegisterRoutesBeforePlugins(_routes);
-            new BasePluginAreaRegistration().RegisterArea(new AreaRegistrationContext("BasePlugin", _routes));
-            RouteConfig.RegisterRoutesAfterPlugins(_routes);
+            _routes = Routes();
         }
 
         public void Dispose()
@@ -210,13 +206,8 @@ namespace Evvitor.Tests
             var routed = _routes.GetRouteData(new RoutingContext("~/tests/tenant/viewer/1033/BasePlugin/Diagram/Diagram/Functions.svg"));
             Assert.Equal("Diagram", routed.Values["controller"]);
             Assert.Equal("Diagram", routed.Values["action"]);
-            controller = Controller(new DiagramController(), _context, _viewer, "Diagram", "Diagram", null,
-                new NameValueCollection { ["contextKey"] = process, ["renderMode"] = "Main" }, null);
+            controller = Routed(new DiagramController(), _context, _viewer, routed, new NameValueCollection { ["contextKey"] = process, ["renderMode"] = "Main" });
             controller.ControllerContext = new ControllerContext(new CachingHttpContext(controller.HttpContext), controller.RouteData, controller);
-            foreach (var value in routed.Values)
-            {
-                controller.RouteData.Values[value.Key] = value.Value;
-            }
 
             return controller.Diagram(Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"),
                 Bind<string>(controller, new CustomModelBinder(), "render"), Bind<string>(controller, new CustomModelBinder(), "renderMode"));
@@ -229,13 +220,9 @@ namespace Evvitor.Tests
             var routed = _routes.GetRouteData(new RoutingContext(path));
             Assert.Equal("Rest", routed.Values["controller"]);
             Assert.Equal("Render", routed.Values["action"]);
-            var controller = Controller(new RestController(), _context, _viewer, "Rest", "Render", null, null, null);
+            var controller = Routed(new RestController(), _context, _viewer, routed);
             // The web host's response, whose cache policy the graphic sets.
             controller.ControllerContext = new ControllerContext(new CachingHttpContext(controller.HttpContext), controller.RouteData, controller);
-            foreach (var value in routed.Values)
-            {
-                controller.RouteData.Values[value.Key] = value.Value;
-            }
 
             result = controller.Render(Bind<RestParameters>(controller, new RestParametersBinder(), "parameters"),
                 int.Parse((string)routed.Values["culture"], CultureInfo.InvariantCulture), (string)routed.Values["layoutKey"], (string)routed.Values["extension"], null);
@@ -273,28 +260,6 @@ namespace Evvitor.Tests
             public HttpCacheability Cacheability { get; private set; }
 
             public override void SetCacheability(HttpCacheability cacheability) => Cacheability = cacheability;
-        }
-
-        // A request on a path, for routing.
-        private sealed class RoutingContext : HttpContextBase
-        {
-            public RoutingContext(string path)
-            {
-                Request = new RoutingRequest(path);
-            }
-
-            public override HttpRequestBase Request { get; }
-        }
-
-        private sealed class RoutingRequest : HttpRequestBase
-        {
-            public RoutingRequest(string path)
-            {
-                AppRelativeCurrentExecutionFilePath = path;
-            }
-
-            public override string AppRelativeCurrentExecutionFilePath { get; }
-            public override string PathInfo => "";
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
@@ -23,6 +24,9 @@ using Evvitor.Base.Framework.Storage.StorageCreation;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.WebUtilities.Security;
 using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Web;
+using Evvitor.Web.Plugin.Base.Areas.BasePlugin;
+using Xunit;
 
 namespace Evvitor.Tests
 {
@@ -169,6 +173,40 @@ namespace Evvitor.Tests
             return controller;
         }
 
+        // The program's route table in its order: the _api routes, the BasePlugin area's (as PluginBase.Install
+        // registers them for the plugin), the pages'.
+        internal static RouteCollection Routes()
+        {
+            var routes = new RouteCollection();
+            RouteConfig.RegisterRoutesBeforePlugins(routes);
+            new BasePluginAreaRegistration().RegisterArea(new AreaRegistrationContext("BasePlugin", routes));
+            RouteConfig.RegisterRoutesAfterPlugins(routes);
+            return routes;
+        }
+
+        // A request of the given user on the route values the program's table gave.
+        internal static T Routed<T>(T controller, FixedStorageContext context, string user, RouteData routed, NameValueCollection query = null, string folder = null)
+            where T : Controller
+        {
+            Controller(controller, context, user, (string)routed.Values["controller"], (string)routed.Values["action"], null, query, folder);
+            foreach (var value in routed.Values)
+            {
+                controller.RouteData.Values[value.Key] = value.Value;
+            }
+            return controller;
+        }
+
+        // Runs the action through MVC's action invoker (with the controller's filters and binders); its result is kept, not executed.
+        internal static ActionResult Invoke(Controller controller, string action)
+        {
+            var invoker = new ResultInvoker();
+            controller.ActionInvoker = invoker;
+            // Request validation (the web host's, on HttpContext.ApplicationInstance) has no host here.
+            controller.ValidateRequest = false;
+            Assert.True(invoker.InvokeAction(controller.ControllerContext, action), action + " not found");
+            return invoker.Result;
+        }
+
         internal static T Bind<T>(Controller controller, IModelBinder binder, string name)
         {
             var context = controller.ControllerContext;
@@ -184,6 +222,78 @@ namespace Evvitor.Tests
                 }
             };
             return (T)binder.BindModel(context, bindingContext);
+        }
+
+        private sealed class ResultInvoker : ControllerActionInvoker
+        {
+            public ActionResult Result { get; private set; }
+
+            protected override void InvokeActionResult(ControllerContext controllerContext, ActionResult actionResult)
+            {
+                Result = actionResult;
+            }
+
+            protected override ResultExecutedContext InvokeActionResultWithFilters(ControllerContext controllerContext, IList<IResultFilter> filters, ActionResult actionResult)
+            {
+                Result = actionResult;
+                return new ResultExecutedContext(controllerContext, actionResult, false, null);
+            }
+        }
+
+        // A request on a path, for routing and for the answers that redirect.
+        internal sealed class RoutingContext : HttpContextBase
+        {
+            public RoutingContext(string path)
+            {
+                Request = new RoutingRequest(path);
+            }
+
+            public override HttpRequestBase Request { get; }
+            public override HttpResponseBase Response { get; } = new RedirectResponse();
+            public override System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
+            public override object GetService(Type serviceType) => null;
+        }
+
+        private sealed class RoutingRequest : HttpRequestBase
+        {
+            public RoutingRequest(string path)
+            {
+                AppRelativeCurrentExecutionFilePath = path;
+            }
+
+            public override string AppRelativeCurrentExecutionFilePath { get; }
+            public override string PathInfo => "";
+            public override string ApplicationPath => "/";
+        }
+
+        private sealed class RedirectResponse : HttpResponseBase
+        {
+            public override string RedirectLocation { get; set; }
+            public override string ApplyAppPathModifier(string virtualPath) => virtualPath;
+            public override void Redirect(string url, bool endResponse) => RedirectLocation = url;
+        }
+
+        // The request's values as request validation's bypass reads them.
+        internal sealed class Values : UnvalidatedRequestValuesBase
+        {
+            private readonly HttpRequestBase _request;
+
+            public Values(HttpRequestBase request)
+            {
+                _request = request;
+            }
+
+            public override NameValueCollection QueryString => _request.QueryString;
+            public override NameValueCollection Form => _request.Form;
+            public override NameValueCollection Headers => _request.Headers;
+            public override HttpFileCollectionBase Files => _request.Files;
+            public override HttpCookieCollection Cookies => _request.Cookies;
+            public override string this[string key] => _request[key];
+        }
+
+        internal sealed class NoFiles : HttpFileCollectionBase
+        {
+            public override int Count => 0;
         }
 
         internal sealed class NoView : IView

@@ -199,12 +199,7 @@ namespace Evvitor.Tests
         private ActionResult Invoke<T>(T controller, string name, string action, object values, string user = null, NameValueCollection query = null, string method = "GET")
             where T : Controller
         {
-            var invoker = new ResultInvoker();
-            Controller(controller, name, action, values, user, query, method).ActionInvoker = invoker;
-            // Request validation (the web host's, on HttpContext.ApplicationInstance) has no host here.
-            controller.ValidateRequest = false;
-            Assert.True(invoker.InvokeAction(controller.ControllerContext, action), action + " not found");
-            return invoker.Result;
+            return MvcTestHost.Invoke(Controller(controller, name, action, values, user, query, method), action);
         }
 
         // A request of the signed-in user (the viewer unless given) on the route {storagecollection}/{tenant}/... with
@@ -225,22 +220,6 @@ namespace Evvitor.Tests
             controller.ControllerContext = new ControllerContext(http, routeData, controller);
             controller.Url = new UrlHelper(controller.ControllerContext.RequestContext);
             return controller;
-        }
-
-        private sealed class ResultInvoker : ControllerActionInvoker
-        {
-            public ActionResult Result { get; private set; }
-
-            protected override void InvokeActionResult(ControllerContext controllerContext, ActionResult actionResult)
-            {
-                Result = actionResult;
-            }
-
-            protected override ResultExecutedContext InvokeActionResultWithFilters(ControllerContext controllerContext, IList<IResultFilter> filters, ActionResult actionResult)
-            {
-                Result = actionResult;
-                return new ResultExecutedContext(controllerContext, actionResult, false, null);
-            }
         }
 
         private sealed class FakeHttpContext : HttpContextBase
@@ -288,28 +267,6 @@ namespace Evvitor.Tests
             public override string this[string key] => QueryString[key] ?? Form[key];
             public override string ContentType { get; set; } = "";
             public override UnvalidatedRequestValuesBase Unvalidated => new Values(this);
-        }
-
-        private sealed class Values : UnvalidatedRequestValuesBase
-        {
-            private readonly FakeRequest _request;
-
-            public Values(FakeRequest request)
-            {
-                _request = request;
-            }
-
-            public override NameValueCollection QueryString => _request.QueryString;
-            public override NameValueCollection Form => _request.Form;
-            public override NameValueCollection Headers => _request.Headers;
-            public override HttpFileCollectionBase Files => _request.Files;
-            public override HttpCookieCollection Cookies => _request.Cookies;
-            public override string this[string key] => _request[key];
-        }
-
-        private sealed class NoFiles : HttpFileCollectionBase
-        {
-            public override int Count => 0;
         }
 
         private sealed class FakeResponse : HttpResponseBase

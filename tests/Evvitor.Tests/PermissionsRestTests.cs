@@ -89,7 +89,7 @@ namespace Evvitor.Tests
         private readonly IDisposable _thread;
         private readonly FixedStorageContext _context;
         private readonly string _admin;
-        private readonly RouteCollection _routes = new RouteCollection();
+        private readonly RouteCollection _routes;
         private readonly List<KeyValuePair<Type, IModelBinder>> _binders = ModelBinders.Binders.ToList();
         private readonly IModelBinder _defaultBinder = ModelBinders.Binders.DefaultBinder;
         private readonly Action _restoreSysAdmin;
@@ -132,9 +132,7 @@ namespace Evvitor.Tests
             // The program's binders and route table, as it registers them at start.
             ModelBinders.Binders.Clear();
             BindersConfig.RegisterBinders();
-            RouteConfig.RegisterRoutesBeforePlugins(_routes);
-            new BasePluginAreaRegistration().RegisterArea(new AreaRegistrationContext("BasePlugin", _routes));
-            RouteConfig.RegisterRoutesAfterPlugins(_routes);
+            _routes = Routes();
         }
 
         public void Dispose()
@@ -175,48 +173,14 @@ namespace Evvitor.Tests
         {
             var routed = _routes.GetRouteData(new RoutingContext(path));
             Assert.Equal("API_REST_PERMISSIONS_FACETS", routed.DataTokens["RouteName"]);
-            var controller = Controller(new RestController(), _context, _admin, "Rest", (string)routed.Values["action"], null, null, null);
-            foreach (var value in routed.Values)
-            {
-                controller.RouteData.Values[value.Key] = value.Value;
-            }
+            var controller = Routed(new RestController(), _context, _admin, routed);
             var http = new FakeHttpContext(controller.HttpContext.User, new Request(path), null);
             controller.ControllerContext = new ControllerContext(http, controller.RouteData, controller);
-            var invoker = new ResultInvoker();
-            controller.ActionInvoker = invoker;
-            controller.ValidateRequest = false;
-            Assert.True(invoker.InvokeAction(controller.ControllerContext, (string)routed.Values["action"]));
-            result = invoker.Result;
+            result = MvcTestHost.Invoke(controller, (string)routed.Values["action"]);
             return controller;
         }
 
-        private sealed class ResultInvoker : ControllerActionInvoker
-        {
-            public ActionResult Result { get; private set; }
-
-            protected override void InvokeActionResult(ControllerContext controllerContext, ActionResult actionResult)
-            {
-                Result = actionResult;
-            }
-
-            protected override ResultExecutedContext InvokeActionResultWithFilters(ControllerContext controllerContext, IList<IResultFilter> filters, ActionResult actionResult)
-            {
-                Result = actionResult;
-                return new ResultExecutedContext(controllerContext, actionResult, false, null);
-            }
-        }
-
-        // A request on a path (for routing, and the GET request the invoker binds from).
-        private sealed class RoutingContext : HttpContextBase
-        {
-            public RoutingContext(string path)
-            {
-                Request = new Request(path);
-            }
-
-            public override HttpRequestBase Request { get; }
-        }
-
+        // The GET request on a path that the invoker binds from.
         private sealed class Request : HttpRequestBase
         {
             public Request(string path)
@@ -235,28 +199,6 @@ namespace Evvitor.Tests
             public override HttpFileCollectionBase Files { get; } = new NoFiles();
             public override UnvalidatedRequestValuesBase Unvalidated => new Values(this);
             public override string this[string key] => null;
-        }
-
-        private sealed class Values : UnvalidatedRequestValuesBase
-        {
-            private readonly Request _request;
-
-            public Values(Request request)
-            {
-                _request = request;
-            }
-
-            public override NameValueCollection QueryString => _request.QueryString;
-            public override NameValueCollection Form => _request.Form;
-            public override NameValueCollection Headers => _request.Headers;
-            public override HttpFileCollectionBase Files => _request.Files;
-            public override HttpCookieCollection Cookies => _request.Cookies;
-            public override string this[string key] => null;
-        }
-
-        private sealed class NoFiles : HttpFileCollectionBase
-        {
-            public override int Count => 0;
         }
     }
 }

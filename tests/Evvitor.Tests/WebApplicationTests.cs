@@ -418,35 +418,13 @@ namespace Evvitor.Tests
             public override NameValueCollection Headers { get; } = new NameValueCollection();
             public override NameValueCollection ServerVariables { get; } = new NameValueCollection();
             public override HttpCookieCollection Cookies { get; } = new HttpCookieCollection();
-            public override HttpFileCollectionBase Files { get; } = new NoFiles();
+            public override HttpFileCollectionBase Files { get; } = new MvcTestHost.NoFiles();
             public override string this[string key] => QueryString[key] ?? Form[key];
             public override string ApplicationPath => "/";
             public override string AppRelativeCurrentExecutionFilePath => "~" + Url.AbsolutePath;
             public override string PathInfo => "";
             public override string RawUrl => Url.PathAndQuery;
-            public override UnvalidatedRequestValuesBase Unvalidated => new Values(this);
-        }
-
-        private sealed class Values : UnvalidatedRequestValuesBase
-        {
-            private readonly FakeRequest _request;
-
-            public Values(FakeRequest request)
-            {
-                _request = request;
-            }
-
-            public override NameValueCollection QueryString => _request.QueryString;
-            public override NameValueCollection Form => _request.Form;
-            public override NameValueCollection Headers => _request.Headers;
-            public override HttpFileCollectionBase Files => _request.Files;
-            public override HttpCookieCollection Cookies => _request.Cookies;
-            public override string this[string key] => _request[key];
-        }
-
-        private sealed class NoFiles : HttpFileCollectionBase
-        {
-            public override int Count => 0;
+            public override UnvalidatedRequestValuesBase Unvalidated => new MvcTestHost.Values(this);
         }
     }
 }
