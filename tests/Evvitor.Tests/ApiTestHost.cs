@@ -99,6 +99,18 @@ namespace Evvitor.Tests
             return context;
         }
 
+        // An item of the given type and origin key, named by its key, set up further before it is stored.
+        internal static IItem Item(IStorage storage, string type, string originKey, Action<IItem> setUp = null)
+        {
+            var item = storage.CreateTransientItem(ItemKind.OBJ);
+            item.Type = type;
+            item.OriginKey = originKey;
+            item.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, originKey);
+            setUp?.Invoke(item);
+            storage.StoreWithDependencies(item);
+            return item;
+        }
+
         // Signs a new user of the storage in, an editor or a viewer (roles add up: an editor is a viewer too), of the
         // given user type, set up further before it is stored.
         internal static IUser SignIn(IStorage storage, IStorageContext context, Role role, string type = null, Action<IUser> setUp = null)

@@ -271,20 +271,7 @@ namespace Evvitor.Tests
         // (RouteTable.Routes): it gets the pages' routes unless an earlier test left them there, and loses them again in Dispose.
         private void UseAsSystemAdministration()
         {
-            // A web application's storage takes its configuration from its configuration file; this one is as its file
-            // (which holds only the configuration's hash) left it.
-            var file = TestHost.WriteTemplateHash(Path.Combine(_folder, "configuration.symx"), "configured");
-            _storage.SetObject(new EvvitorConfigurationTemplate { Id = "tests", Name = "Tests", Filename = file });
-            _storage.SetObject("SHA1Hash", "configured");
-            // Its data culture.
-            var culture = _storage.CreateTransientItem(ItemKind.OBJ);
-            culture.Type = "OTX_CONFIG_CULTURE";
-            culture.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
-            culture.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
-            _storage.StoreWithDependencies(culture);
-
-            _restoreSysAdmin = TestHost.KeepSysAdminContext();
-            ((SysAdminContext)WebApplication.SysAdminApplication.StorageContext).SetStorage(_storage);
+            _restoreSysAdmin = MvcTestHost.UseAsSystemAdministration(_storage, _folder);
 
             var before = RouteTable.Routes.ToList();
             if (RouteTable.Routes["PermaLink-GO"] == null)

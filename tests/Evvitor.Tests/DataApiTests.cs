@@ -105,15 +105,7 @@ namespace Evvitor.Tests
 
         public void Dispose() => ApiTestHost.Dispose(_context, _storage, _thread);
 
-        private IItem Function(string originKey)
-        {
-            var item = _storage.CreateTransientItem(ItemKind.OBJ);
-            item.Type = "OT_FUNC";
-            item.OriginKey = originKey;
-            item.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, originKey);
-            _storage.StoreWithDependencies(item);
-            return item;
-        }
+        private IItem Function(string originKey) => ApiTestHost.Item(_storage, "OT_FUNC", originKey);
 
         // Signs a user of the storage in, an editor or a viewer.
         private void SignIn(Role role) => ApiTestHost.SignIn(_storage, _context, role);

@@ -152,16 +152,7 @@ namespace Evvitor.Tests
 
         public void Dispose() => ApiTestHost.Dispose(_context, _storage, _thread);
 
-        private IItem Item(string type, string originKey, Action<IItem> setUp = null)
-        {
-            var item = _storage.CreateTransientItem(ItemKind.OBJ);
-            item.Type = type;
-            item.OriginKey = originKey;
-            item.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, originKey);
-            setUp?.Invoke(item);
-            _storage.StoreWithDependencies(item);
-            return item;
-        }
+        private IItem Item(string type, string originKey, Action<IItem> setUp = null) => ApiTestHost.Item(_storage, type, originKey, setUp);
 
         // Signs a web user of the storage in, with an e-mail.
         private IUser SignIn(Role role, string email = null) =>

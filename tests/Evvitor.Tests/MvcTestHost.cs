@@ -22,6 +22,7 @@ using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage.StorageCreation;
 using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.WebUtilities;
 using Evvitor.Base.WebUtilities.Security;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web;
@@ -150,6 +151,24 @@ namespace Evvitor.Tests
         {
             var user = context.Storage.LoadByOriginKey<IUser>(originKey);
             ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
+        }
+
+        // The storage as the system administration application's (WebApplication.Current without a tenant's): made from
+        // its configuration template (its file holds only the configuration's hash, unchanged), with its data culture.
+        // Returns what puts the application's context back.
+        internal static Action UseAsSystemAdministration(IStorage storage, string folder)
+        {
+            storage.SetObject(new EvvitorConfigurationTemplate { Id = "tests", Name = "Tests", Filename = TestHost.WriteTemplateHash(Path.Combine(folder, "configuration.symx"), "configured") });
+            storage.SetObject("SHA1Hash", "configured");
+            var culture = storage.CreateTransientItem(ItemKind.OBJ);
+            culture.Type = "OTX_CONFIG_CULTURE";
+            culture.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
+            culture.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
+            storage.StoreWithDependencies(culture);
+
+            var restore = TestHost.KeepSysAdminContext();
+            ((SysAdminContext)WebApplication.SysAdminApplication.StorageContext).SetStorage(storage);
+            return restore;
         }
 
         // A request of the given user on the route values given; the BasePlugin pages' routes

@@ -113,21 +113,10 @@ namespace Evvitor.Tests
 
             _admin = User(_storage, "admin", "ATX_ROLE_ADMINISTRATOR", "ATX_ROLE_VIEWER");
 
-            // The storage as the system administration application's: made from its configuration template (only the
-            // template's hash, unchanged), with its data culture.
-            _storage.SetObject(new EvvitorConfigurationTemplate { Id = "tests", Name = "Tests", Filename = TestHost.WriteTemplateHash(Path.Combine(_folder, "configuration.symx"), "configured") });
-            _storage.SetObject("SHA1Hash", "configured");
-            var culture = _storage.CreateTransientItem(ItemKind.OBJ);
-            culture.Type = "OTX_CONFIG_CULTURE";
-            culture.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
-            culture.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
-            _storage.StoreWithDependencies(culture);
-
             _thread = ThreadManager.CreateCurrentThreadContext();
             _context = MvcTestHost.Context(_storage);
             SignIn(_context, _admin);
-            _restoreSysAdmin = TestHost.KeepSysAdminContext();
-            ((SysAdminContext)WebApplication.SysAdminApplication.StorageContext).SetStorage(_storage);
+            _restoreSysAdmin = UseAsSystemAdministration(_storage, _folder);
 
             // The program's binders and route table, as it registers them at start.
             ModelBinders.Binders.Clear();

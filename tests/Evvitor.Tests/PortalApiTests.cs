@@ -115,15 +115,7 @@ namespace Evvitor.Tests
 
         public void Dispose() => ApiTestHost.Dispose(_context, _storage, _thread);
 
-        private IItem Item(string type, string originKey)
-        {
-            var item = _storage.CreateTransientItem(ItemKind.OBJ);
-            item.Type = type;
-            item.OriginKey = originKey;
-            item.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, originKey);
-            _storage.StoreWithDependencies(item);
-            return item;
-        }
+        private IItem Item(string type, string originKey) => ApiTestHost.Item(_storage, type, originKey);
 
         // A process diagram "order" with the function "check-order" on it.
         private IDiagram Process()
