@@ -9,22 +9,18 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.WebUtilities;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web;
 using Evvitor.Web.Binders;
 using Evvitor.Web.Controllers;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.Models;
-using Evvitor.Web.Plugin.Base.Areas.BasePlugin;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers.Rest;
-using Newtonsoft.Json.Linq;
 using Xunit;
 using static Evvitor.Tests.MvcTestHost;
 using AreaHomeController = Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers.HomeController;
@@ -316,11 +312,6 @@ namespace Evvitor.Tests
                 && string.Equals(t.Name, routed.Values["controller"] + "Controller", StringComparison.OrdinalIgnoreCase)
                 && namespaces.Contains(t.Namespace, StringComparer.OrdinalIgnoreCase)));
             return routed;
-        }
-
-        private static JToken Json(JsonNetResult result)
-        {
-            return JToken.FromObject(result.Data, Newtonsoft.Json.JsonSerializer.Create(result.SerializerSettings));
         }
     }
 }

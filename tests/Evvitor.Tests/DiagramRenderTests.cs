@@ -19,9 +19,7 @@ using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web;
 using Evvitor.Web.Binders;
 using Evvitor.Web.Interfaces;
-using Evvitor.Web.Plugin.Base.Areas.BasePlugin;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
-using Newtonsoft.Json.Linq;
 using Xunit;
 using static Evvitor.Tests.MvcTestHost;
 
@@ -175,7 +173,7 @@ namespace Evvitor.Tests
             var refused = Render("~/tests/tenant/_api/rest/diagram/sales/render/1033/fixed", out var warning);
 
             Assert.Equal(404, refused.Response.StatusCode);
-            var json = JToken.FromObject(((JsonNetResult)warning).Data, Newtonsoft.Json.JsonSerializer.Create(((JsonNetResult)warning).SerializerSettings));
+            var json = Json((JsonNetResult)warning);
             Assert.Equal("Warning", (string)json["type"]);
         }
 

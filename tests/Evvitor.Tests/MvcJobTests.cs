@@ -110,14 +110,14 @@ namespace Evvitor.Tests
             var controller = Controller(new RestController(), "Rest", "Elements", new { methodType = "viewer", facetName = "functions", facetViewKey = "grid" });
 
             var result = controller.Elements(Bind<RestParameters>(controller, new RestParametersBinder(), "parameters"));
-            var json = JToken.FromObject(result.Data, Newtonsoft.Json.JsonSerializer.Create(result.SerializerSettings));
+            var json = Json(result);
 
             Assert.Equal(2, (int)json["count"]);
             Assert.Equal(new[] { "Check order", "Ship goods" }, json["items"].Select(e => (string)e["attributes"]["name"].First.First).OrderBy(n => n));
 
             var refused = Controller(new RestController(), "Rest", "Elements", new { methodType = "viewer", facetName = "no-such-facet", facetViewKey = "grid" });
             var error = refused.Elements(Bind<RestParameters>(refused, new RestParametersBinder(), "parameters"));
-            var errors = JToken.FromObject(error.Data, Newtonsoft.Json.JsonSerializer.Create(error.SerializerSettings));
+            var errors = Json(error);
             Assert.Equal("Error", (string)errors["type"]);
             Assert.Equal("The requested facet no-such-facet does not exist.", (string)errors["data"][0]["error"]);
         }

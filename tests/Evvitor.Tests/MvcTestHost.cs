@@ -27,13 +27,16 @@ using Evvitor.Base.WebUtilities.Security;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin;
+using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Evvitor.Tests
 {
-    // The setup the MVC tests (MvcJobTests, AreaTests, PagesTests, XlsTests) share: a file storage configured with a
-    // method of functions, a facet with a grid and its API names; users; the tenant's context and the signed-in user
-    // in the service locator; and a request on a BasePlugin route over a fake HTTP context.
+    // The setup the MVC tests (MvcJobTests, AreaTests, PagesTests, XlsTests, AreaRoutesTests, DiagramRenderTests,
+    // PermissionsRestTests) share: a file storage configured with a method of functions, a facet with a grid and its API
+    // names; users; the tenant's context and the signed-in user in the service locator; a request on a BasePlugin route
+    // over a fake HTTP context; the program's route table and MVC's action invoker.
     internal static class MvcTestHost
     {
         // A method with functions that carry a name and a description (and the links every method has) ...
@@ -313,6 +316,12 @@ namespace Evvitor.Tests
         internal sealed class NoFiles : HttpFileCollectionBase
         {
             public override int Count => 0;
+        }
+
+        // The JSON answer as the program writes it (with its serializer settings).
+        internal static JToken Json(JsonNetResult result)
+        {
+            return JToken.FromObject(result.Data, Newtonsoft.Json.JsonSerializer.Create(result.SerializerSettings));
         }
 
         internal sealed class NoView : IView
