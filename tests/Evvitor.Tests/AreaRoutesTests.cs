@@ -9,22 +9,18 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
-using Evvitor.Base.WebUtilities;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web;
 using Evvitor.Web.Binders;
 using Evvitor.Web.Controllers;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.Models;
-using Evvitor.Web.Plugin.Base.Areas.BasePlugin;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers.Rest;
-using Newtonsoft.Json.Linq;
 using Xunit;
 using static Evvitor.Tests.MvcTestHost;
 using AreaHomeController = Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers.HomeController;
@@ -139,7 +135,7 @@ namespace Evvitor.Tests
         private readonly IDisposable _thread;
         private readonly FixedStorageContext _context;
         private readonly string _viewer;
-        private readonly RouteCollection _routes = new RouteCollection();
+        private readonly RouteCollection _routes;
         private Action _restoreSysAdmin = () => { };
         private List<RouteBase> _added = new List<RouteBase>();
 
@@ -174,12 +170,7 @@ namespace Evvitor.Tests
             _thread = ThreadManager.CreateCurrentThreadContext();
             _context = MvcTestHost.Context(_storage);
             SignIn(_context, _viewer);
-
-            // The program's route table in its order: the _api routes, the BasePlugin area's (as PluginBase.Install
-            // registers them for the plugin), the pages'.
-            RouteConfig.RegisterRoutesBeforePlugins(_routes);
-            new BasePluginAreaRegistration().RegisterArea(new AreaRegistrationContext("BasePlugin", _routes));
-            RouteConfig.RegisterRoutesAfterPlugins(_routes);
+            _routes = Routes();
         }
 
         public void Dispose()
@@ -276,20 +267,7 @@ namespace Evvitor.Tests
         // (RouteTable.Routes): it gets the pages' routes unless an earlier test left them there, and loses them again in Dispose.
         private void UseAsSystemAdministration()
         {
-            // A web application's storage takes its configuration from its configuration file; this one is as its file
-            // (which holds only the configuration's hash) left it.
-            var file = TestHost.WriteTemplateHash(Path.Combine(_folder, "configuration.symx"), "configured");
-            _storage.SetObject(new EvvitorConfigurationTemplate { Id = "tests", Name = "Tests", Filename = file });
-            _storage.SetObject("SHA1Hash", "configured");
-            // Its data culture.
-            var culture = _storage.CreateTransientItem(ItemKind.OBJ);
-            culture.Type = "OTX_CONFIG_CULTURE";
-            culture.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
-            culture.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
-            _storage.StoreWithDependencies(culture);
-
-            _restoreSysAdmin = TestHost.KeepSysAdminContext();
-            ((SysAdminContext)WebApplication.SysAdminApplication.StorageContext).SetStorage(_storage);
+            _restoreSysAdmin = MvcTestHost.UseAsSystemAdministration(_storage, _folder);
 
             var before = RouteTable.Routes.ToList();
             if (RouteTable.Routes["PermaLink-GO"] == null)
@@ -303,11 +281,7 @@ namespace Evvitor.Tests
         private T Routed<T>(T controller, RouteData routed, NameValueCollection query = null)
             where T : Controller
         {
-            Controller(controller, _context, _viewer, (string)routed.Values["controller"], (string)routed.Values["action"], null, query, _folder);
-            foreach (var value in routed.Values)
-            {
-                controller.RouteData.Values[value.Key] = value.Value;
-            }
+            MvcTestHost.Routed(controller, _context, _viewer, routed, query, _folder);
             controller.RouteData.DataTokens.Remove("area");
             foreach (var token in routed.DataTokens)
             {
@@ -338,44 +312,6 @@ namespace Evvitor.Tests
                 && string.Equals(t.Name, routed.Values["controller"] + "Controller", StringComparison.OrdinalIgnoreCase)
                 && namespaces.Contains(t.Namespace, StringComparer.OrdinalIgnoreCase)));
             return routed;
-        }
-
-        private static JToken Json(JsonNetResult result)
-        {
-            return JToken.FromObject(result.Data, Newtonsoft.Json.JsonSerializer.Create(result.SerializerSettings));
-        }
-
-        // A request on a path, for routing and for the answers that redirect.
-        private sealed class RoutingContext : HttpContextBase
-        {
-            public RoutingContext(string path)
-            {
-                Request = new RoutingRequest(path);
-            }
-
-            public override HttpRequestBase Request { get; }
-            public override HttpResponseBase Response { get; } = new RedirectResponse();
-            public override System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
-            public override object GetService(Type serviceType) => null;
-        }
-
-        private sealed class RoutingRequest : HttpRequestBase
-        {
-            public RoutingRequest(string path)
-            {
-                AppRelativeCurrentExecutionFilePath = path;
-            }
-
-            public override string AppRelativeCurrentExecutionFilePath { get; }
-            public override string PathInfo => "";
-            public override string ApplicationPath => "/";
-        }
-
-        private sealed class RedirectResponse : HttpResponseBase
-        {
-            public override string RedirectLocation { get; set; }
-            public override string ApplyAppPathModifier(string virtualPath) => virtualPath;
-            public override void Redirect(string url, bool endResponse) => RedirectLocation = url;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
@@ -21,14 +22,21 @@ using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Storage.StorageCreation;
 using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.WebUtilities;
 using Evvitor.Base.WebUtilities.Security;
 using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Web;
+using Evvitor.Web.Plugin.Base.Areas.BasePlugin;
+using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
+using Newtonsoft.Json.Linq;
+using Xunit;
 
 namespace Evvitor.Tests
 {
-    // The setup the MVC tests (MvcJobTests, AreaTests, PagesTests, XlsTests) share: a file storage configured with a
-    // method of functions, a facet with a grid and its API names; users; the tenant's context and the signed-in user
-    // in the service locator; and a request on a BasePlugin route over a fake HTTP context.
+    // The setup the MVC tests (MvcJobTests, AreaTests, PagesTests, XlsTests, AreaRoutesTests, DiagramRenderTests,
+    // PermissionsRestTests) share: a file storage configured with a method of functions, a facet with a grid and its API
+    // names; users; the tenant's context and the signed-in user in the service locator; a request on a BasePlugin route
+    // over a fake HTTP context; the program's route table and MVC's action invoker.
     internal static class MvcTestHost
     {
         // A method with functions that carry a name and a description (and the links every method has) ...
@@ -148,6 +156,24 @@ namespace Evvitor.Tests
             ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
         }
 
+        // The storage as the system administration application's (WebApplication.Current without a tenant's): made from
+        // its configuration template (its file holds only the configuration's hash, unchanged), with its data culture.
+        // Returns what puts the application's context back.
+        internal static Action UseAsSystemAdministration(IStorage storage, string folder)
+        {
+            storage.SetObject(new EvvitorConfigurationTemplate { Id = "tests", Name = "Tests", Filename = TestHost.WriteTemplateHash(Path.Combine(folder, "configuration.symx"), "configured") });
+            storage.SetObject("SHA1Hash", "configured");
+            var culture = storage.CreateTransientItem(ItemKind.OBJ);
+            culture.Type = "OTX_CONFIG_CULTURE";
+            culture.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
+            culture.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
+            storage.StoreWithDependencies(culture);
+
+            var restore = TestHost.KeepSysAdminContext();
+            ((SysAdminContext)WebApplication.SysAdminApplication.StorageContext).SetStorage(storage);
+            return restore;
+        }
+
         // A request of the given user on the route values given; the BasePlugin pages' routes
         // ({storagecollection}/{tenant}/{data}/{lcid}/BasePlugin/...) carry the role as "data".
         internal static T Controller<T>(T controller, FixedStorageContext context, string user, string name, string action, object values, NameValueCollection query, string folder)
@@ -169,6 +195,40 @@ namespace Evvitor.Tests
             return controller;
         }
 
+        // The program's route table in its order: the _api routes, the BasePlugin area's (as PluginBase.Install
+        // registers them for the plugin), the pages'.
+        internal static RouteCollection Routes()
+        {
+            var routes = new RouteCollection();
+            RouteConfig.RegisterRoutesBeforePlugins(routes);
+            new BasePluginAreaRegistration().RegisterArea(new AreaRegistrationContext("BasePlugin", routes));
+            RouteConfig.RegisterRoutesAfterPlugins(routes);
+            return routes;
+        }
+
+        // A request of the given user on the route values the program's table gave.
+        internal static T Routed<T>(T controller, FixedStorageContext context, string user, RouteData routed, NameValueCollection query = null, string folder = null)
+            where T : Controller
+        {
+            Controller(controller, context, user, (string)routed.Values["controller"], (string)routed.Values["action"], null, query, folder);
+            foreach (var value in routed.Values)
+            {
+                controller.RouteData.Values[value.Key] = value.Value;
+            }
+            return controller;
+        }
+
+        // Runs the action through MVC's action invoker (with the controller's filters and binders); its result is kept, not executed.
+        internal static ActionResult Invoke(Controller controller, string action)
+        {
+            var invoker = new ResultInvoker();
+            controller.ActionInvoker = invoker;
+            // Request validation (the web host's, on HttpContext.ApplicationInstance) has no host here.
+            controller.ValidateRequest = false;
+            Assert.True(invoker.InvokeAction(controller.ControllerContext, action), action + " not found");
+            return invoker.Result;
+        }
+
         internal static T Bind<T>(Controller controller, IModelBinder binder, string name)
         {
             var context = controller.ControllerContext;
@@ -184,6 +244,84 @@ namespace Evvitor.Tests
                 }
             };
             return (T)binder.BindModel(context, bindingContext);
+        }
+
+        private sealed class ResultInvoker : ControllerActionInvoker
+        {
+            public ActionResult Result { get; private set; }
+
+            protected override void InvokeActionResult(ControllerContext controllerContext, ActionResult actionResult)
+            {
+                Result = actionResult;
+            }
+
+            protected override ResultExecutedContext InvokeActionResultWithFilters(ControllerContext controllerContext, IList<IResultFilter> filters, ActionResult actionResult)
+            {
+                Result = actionResult;
+                return new ResultExecutedContext(controllerContext, actionResult, false, null);
+            }
+        }
+
+        // A request on a path, for routing and for the answers that redirect.
+        internal sealed class RoutingContext : HttpContextBase
+        {
+            public RoutingContext(string path)
+            {
+                Request = new RoutingRequest(path);
+            }
+
+            public override HttpRequestBase Request { get; }
+            public override HttpResponseBase Response { get; } = new RedirectResponse();
+            public override System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
+            public override object GetService(Type serviceType) => null;
+        }
+
+        private sealed class RoutingRequest : HttpRequestBase
+        {
+            public RoutingRequest(string path)
+            {
+                AppRelativeCurrentExecutionFilePath = path;
+            }
+
+            public override string AppRelativeCurrentExecutionFilePath { get; }
+            public override string PathInfo => "";
+            public override string ApplicationPath => "/";
+        }
+
+        private sealed class RedirectResponse : HttpResponseBase
+        {
+            public override string RedirectLocation { get; set; }
+            public override string ApplyAppPathModifier(string virtualPath) => virtualPath;
+            public override void Redirect(string url, bool endResponse) => RedirectLocation = url;
+        }
+
+        // The request's values as request validation's bypass reads them.
+        internal sealed class Values : UnvalidatedRequestValuesBase
+        {
+            private readonly HttpRequestBase _request;
+
+            public Values(HttpRequestBase request)
+            {
+                _request = request;
+            }
+
+            public override NameValueCollection QueryString => _request.QueryString;
+            public override NameValueCollection Form => _request.Form;
+            public override NameValueCollection Headers => _request.Headers;
+            public override HttpFileCollectionBase Files => _request.Files;
+            public override HttpCookieCollection Cookies => _request.Cookies;
+            public override string this[string key] => _request[key];
+        }
+
+        internal sealed class NoFiles : HttpFileCollectionBase
+        {
+            public override int Count => 0;
+        }
+
+        // The JSON answer as the program writes it (with its serializer settings).
+        internal static JToken Json(JsonNetResult result)
+        {
+            return JToken.FromObject(result.Data, Newtonsoft.Json.JsonSerializer.Create(result.SerializerSettings));
         }
 
         internal sealed class NoView : IView
