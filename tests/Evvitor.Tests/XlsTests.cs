@@ -51,16 +51,22 @@ namespace Evvitor.Tests
         }
 
         // The grid of a file storage goes to .xlsx; a description changed in the workbook comes back into the storage.
+        // The storage has three functions and a default data culture (1033) without strings of its own: its texts
+        // fall back to the invariant strings.
         [Fact]
         public void FacetView_ExportedToXlsx_ReimportsAChangedCell()
         {
             var storage = CreateConfiguredStorage();
-            var order = storage.CreateTransientItem(ItemKind.OBJ);
-            order.Type = "OT_FUNC";
-            order.OriginKey = "order";
-            order.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, "Check order");
+            var english = storage.CreateTransientItem(ItemKind.OBJ);
+            english.Type = "OTX_CONFIG_CULTURE";
+            english.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
+            english.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
+            MvcTestHost.AddFunctions(storage);
+            var order = storage.LoadByOriginKey<IItem>("order");
             order.SetAttributeValue("AT_DESC", CultureInfo.InvariantCulture, "Checks the order");
-            storage.StoreWithDependencies(order);
+            var invoice = storage.CreateTransientItem(ItemKind.OBJ);
+            invoice.Type = "OT_FUNC";
+            storage.StoreWithDependencies(new IStorable[] { english, order, invoice });
 
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))

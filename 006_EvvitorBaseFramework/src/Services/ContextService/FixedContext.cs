@@ -270,12 +270,14 @@ public class FixedContext : ContextBase
     public override Strings GetStrings(CultureInfo culture)
     {
         // Returns null before the first Compile and after disposal. When no strings exist for a
-        // culture, the fallback resolves lazily against the default data culture on each use.
+        // culture, the fallback resolves lazily on each use against the default data culture, for the
+        // default data culture against the invariant strings, which fall back to nothing.
         return culture == null || _strings == null
             ? null
             : _strings.GetOrAdd(culture.LCID,
                 _ => Storage.GetObject<Strings>(culture.TwoLetterISOLanguageName) ??
-                     new FallbackStrings(() => GetStrings(DefaultDataCulture)), false, true);
+                     new FallbackStrings(culture.LCID == CultureInfo.InvariantCulture.LCID ? null : () =>
+                         GetStrings(culture.LCID == DefaultDataCulture?.LCID ? CultureInfo.InvariantCulture : DefaultDataCulture)), false, true);
     }
 
     public override void InitializeCultures()
