@@ -28,7 +28,11 @@ namespace Evvitor.Plugin.XmlSerialization
     public class XmlImporter : SimpleImporter
     {
         #region Constructors
-
+        public XmlImporter()
+        {
+            // Throws a LicenseException when XmlLicenseProvider finds no valid key for the "xml" feature.
+            _license = LicenseManager.Validate(typeof(XmlImporter), this);
+        }
         #endregion Constructors
 
         #region Override Methods
@@ -273,6 +277,7 @@ namespace Evvitor.Plugin.XmlSerialization
         #endregion Private Methods
 
         #region Fields
+        private License _license;
         #endregion Fields
 
         #region Properties

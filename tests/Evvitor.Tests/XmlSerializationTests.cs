@@ -1,32 +1,21 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Evvitor;
 using Evvitor.Base.Framework;
-using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
-using Evvitor.Base.Framework.FrameworkServices.Services;
-using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization.BasicXml;
-using Evvitor.Base.Framework.Services.ContextService;
-using Evvitor.Base.Framework.Utilities;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Plugin.XmlSerialization;
 using Xunit;
+using Data = Evvitor.Base.Model.Entities.Data;
 
 namespace Evvitor.Tests
 {
-    // BasicXml (002): the data the XML exporter writes, read back by the XmlImporter plugin through a stylesheet.
+    // BasicXml (002): the data the XML exporter writes, and the XmlImporter plugin refused without its licence.
     public class XmlSerializationTests : IDisposable
     {
-        private const string Stylesheet =
-            "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\">" +
-            "<xsl:template match=\"@*|node()\"><xsl:copy><xsl:apply-templates select=\"@*|node()\"/></xsl:copy></xsl:template>" +
-            "<xsl:template match=\"Entity/@type[.='OT_FUNC']\"><xsl:attribute name=\"type\">OT_EVT</xsl:attribute></xsl:template>" +
-            "</xsl:stylesheet>";
-
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "basicxml-tests-" + Guid.NewGuid().ToString("N"));
 
         public XmlSerializationTests()
@@ -41,8 +30,9 @@ namespace Evvitor.Tests
             try { Directory.Delete(_folder, true); } catch (IOException) { }
         }
 
+        // The exported file holds each selected entity with its type, keyed by its origin key.
         [Fact]
-        public void ExportedXml_ImportedThroughStylesheet_GivesTransformedEntities()
+        public void ExportedXml_HoldsTheSelectedEntities()
         {
             var source = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
             var order = source.CreateTransientItem(ItemKind.OBJ);
@@ -58,42 +48,19 @@ namespace Evvitor.Tests
             {
                 DataUtility.CreateInstance(new IEntity[] { order, invoice }, expandSelection: false).Serialize(stream);
             }
-            var xslt = Path.Combine(_folder, "rename.xslt");
-            File.WriteAllText(xslt, Stylesheet);
 
-            var target = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
-            StorageConfiguration.Configure(target);
-            using (ThreadManager.CreateCurrentThreadContext())
-            using (var context = new FixedContext(target))
+            using (var stream = File.OpenRead(xml))
             {
-                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
-                var importer = (IImporter)PluginManager.GetInstance().Plugins["XmlImporter"].GetInstance();
-                var builder = new SettingsBuilder();
-                builder.FromXml(importer.GetDefaultSettings());
-                var settings = builder.ToSettingCollection();
-                settings.GetSetting("InputFilePath").Value = xml;
-                settings.GetSetting("TransformationFilePath").Value = xslt;
-                builder.FromSettingCollection(settings);
-
-                var user = context.Storage.CreateTransientUser("tester");
-                context.Storage.StoreWithDependencies(user);
-                var token = new ContextToken(context, Role.Administrator, user, null, null);
-
-                Assert.True(importer.Import(token, builder.ToXml(importer.GetPluginName()), context.Storage, new PluginOptions(new NullEventLog(), null)));
-                Assert.Equal("OT_EVT", context.Storage.LoadByOriginKey<IItem>("order").Type);
-                Assert.Equal("OT_INFO", context.Storage.LoadByOriginKey<IItem>("invoice").Type);
+                var entities = Data.Deserialize(stream).Entities.ToDictionary(e => e.EntityKey, e => e.Type);
+                Assert.Equal(new Dictionary<string, string> { ["order"] = "OT_FUNC", ["invoice"] = "OT_INFO" }, entities);
             }
         }
 
-        private sealed class NullEventLog : IEventLog
+        // The importer is created as the program creates its plugins, which refuses it without the "xml" feature.
+        [Fact]
+        public void Importer_CreatedAsPlugin_IsRefusedWithoutLicence()
         {
-            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, string messageTemplate, params object[] propertyValues)
-            {
-            }
-
-            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, Exception exception, string messageTemplate, params object[] propertyValues)
-            {
-            }
+            Assert.Null(PluginManager.GetInstance().Plugins["XmlImporter"].GetInstance());
         }
     }
 }
