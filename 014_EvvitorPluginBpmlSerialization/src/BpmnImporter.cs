@@ -34,8 +34,11 @@ namespace Evvitor.Plugin.BpmnSerialization
         }
 
         /// <summary>
-        /// The whole file is converted in one transaction, so a file the converter refuses leaves
-        /// the storage as it was; the converter's error is logged.
+        /// The whole file is converted in one transaction of the storage, committed only when the
+        /// converter accepts the file; a refused file is rolled back and the converter's error is
+        /// logged. What a rollback takes back is the storage's: a database storage's takes back all
+        /// that the file wrote, a file storage's (MemoryStorage) only deletions, so there what the
+        /// converter stored before it refused the file stays.
         /// </summary>
         protected override bool DoImport()
         {

@@ -312,6 +312,32 @@ namespace Evvitor.Tests
             }
         }
 
+        // A process without a collaboration is refused by the converter after it has stored the process's diagram:
+        // the import fails with the converter's error, and its transaction ends rolled back, not committed (the
+        // commits before it are the context's, when it compiles).
+        [Fact]
+        public void BpmnImporter_RefusedFile_IsRolledBackNotCommitted()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "bpmn-tests-" + Guid.NewGuid().ToString("N") + ".bpmn");
+            File.WriteAllText(file, OrderProcess.Replace(OrderProcess.Substring(OrderProcess.IndexOf("<collaboration"), OrderProcess.IndexOf("<process") - OrderProcess.IndexOf("<collaboration")), ""));
+            try
+            {
+                var target = CreateStorage();
+                var actions = new List<StorageChangedAction>();
+                target.StorageChanged += (sender, args) => actions.Add(args.Action);
+                var log = new RecordingEventLog();
+
+                Assert.False(Import(target, file, log));
+                Assert.Contains(log.Messages, m => m.StartsWith("The parameter 'entity' of 'GetOrCreate' is invalid."));
+                Assert.Equal(StorageChangedAction.Rollback, actions.Last(a => a == StorageChangedAction.Commit || a == StorageChangedAction.Rollback));
+                Assert.False(target.IsInTransaction);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
         private sealed class RecordingEventLog : IEventLog
         {
             public List<string> Messages { get; } = new List<string>();
