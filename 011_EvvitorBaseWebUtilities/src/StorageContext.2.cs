@@ -424,7 +424,7 @@ namespace Evvitor.Base.WebUtilities
 		{
 			return (_strings is null || culture is null) ? null : _strings.GetOrAdd(
 				culture.LCID,
-				lcid => StorageUtility.GetObject<Strings>(Storage, culture.TwoLetterISOLanguageName) ?? new FallbackStrings(() => GetStrings(FrameworkServicesLocalizationUtility.FALLBACK_CULTURE)),
+				lcid => StorageUtility.GetObject<Strings>(Storage, culture.TwoLetterISOLanguageName) ?? new FallbackStrings(culture.LCID == FrameworkServicesLocalizationUtility.FALLBACK_CULTURE.LCID ? null : () => GetStrings(FrameworkServicesLocalizationUtility.FALLBACK_CULTURE)),
 				false,
 				true);
 		}

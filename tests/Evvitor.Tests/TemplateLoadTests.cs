@@ -55,7 +55,9 @@ namespace Evvitor.Tests
         // A storage made from an earlier version of its template (another hash) is opened by its context for the first
         // time, as the storage selection services set the system administration storage: the new version is loaded
         // and the context compiles it, its item type found by its API name. (The load failed on the method's API names,
-        // which the context without strings gave as null.)
+        // which the context without strings gave as null.) Its strings for English, the fallback culture, which the
+        // template does not hold, give the key (they fell back to themselves, and the first lookup recursed until the
+        // process died).
         [Fact]
         public void FirstOpen_LoadsTheChangedTemplate()
         {
@@ -67,6 +69,7 @@ namespace Evvitor.Tests
 
             Assert.True(_context.IsValid);
             Assert.Equal("OT_FUNC", _context.Method.ItemTypesByApiName["function"].Key);
+            Assert.Equal("FacetType.Processes.ApiName", _context.GetStrings(CultureInfo.GetCultureInfo(1033)).Localize("FacetType.Processes.ApiName"));
         }
 
         // The template file (a file storage): its entry, method, rule set and invariant strings, and its hash.
