@@ -1,9 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
+using Microsoft.SqlServer.Server;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations;
+using Evvitor.Plugin.DatabaseStorage.SqlServer;
 using Evvitor.Plugin.DatabaseStorage.SqlServer.Properties;
+using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlClient;
 using Xunit;
 
 namespace Evvitor.Tests
@@ -89,8 +95,7 @@ namespace Evvitor.Tests
             ["evvitor.CopyTenantFromExtern"] = new[] { "@location", "@database", "@passwd", "@user", "@tenant" },
         };
 
-        [Fact]
-        public void SchemaScripts_ParseBatchByBatch_AndCreateEveryObjectTheProgramNames()
+        private static readonly Lazy<Created> Schema = new Lazy<Created>(() =>
         {
             var created = new Created();
             foreach (var script in new[] { Resources.DbSchema, Resources.TryBeforePostTransactionSchema, Resources.PostTransactionSchema })
@@ -103,9 +108,16 @@ namespace Evvitor.Tests
                     fragment.Accept(created);
                 }
             }
+            return created;
+        });
 
-            Assert.Empty(Tables.Except(created.Tables, StringComparer.OrdinalIgnoreCase));
-            Assert.Empty(TableTypes.Except(created.TableTypes, StringComparer.OrdinalIgnoreCase));
+        [Fact]
+        public void SchemaScripts_ParseBatchByBatch_AndCreateEveryObjectTheProgramNames()
+        {
+            var created = Schema.Value;
+
+            Assert.Empty(Tables.Except(created.Tables.Keys, StringComparer.OrdinalIgnoreCase));
+            Assert.Empty(TableTypes.Except(created.TableTypes.Keys, StringComparer.OrdinalIgnoreCase));
             Assert.Empty(Functions.Except(created.Functions, StringComparer.OrdinalIgnoreCase));
             foreach (var procedure in Procedures)
             {
@@ -114,16 +126,54 @@ namespace Evvitor.Tests
             }
         }
 
+        // SqlBulkCopy fills the staging tables and SQL Server reads table-valued parameters by column position: the
+        // bulk import's DataTables (the hierarchy's from HierarchyUtility.CreateBulkHierarchyDataTable) name the staging
+        // table's columns in order, and each mapper sends its table type's columns in order, with their SQL types.
+        [Fact]
+        public void StagingTablesAndTableTypes_TakeTheColumnsTheProgramSends()
+        {
+            var created = Schema.Value;
+            using (var bulkData = new BulkData((IStorage)null))
+            {
+                foreach (var dataTable in bulkData.CreateDataTables("T1", new List<ISetBulkDataKeyMappingsCommand.KeyMapping>()))
+                {
+                    Assert.Equal(created.Tables["evvitor." + dataTable.TableName].Select(c => c.Split(' ')[0]), dataTable.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+                }
+            }
+
+            var key = Guid.NewGuid();
+            var pair = new[] { Tuple.Create(key, key) };
+            var mappers = new IEnumerable<SqlDataRecord>[]
+            {
+                new StringsMapper(new[] { "a" }), new GuidsMapper(new[] { key }), new IntsMapper(new[] { 1 }),
+                new KeyValueJsonMapper(new[] { new KeyValuePair<string, object>("AT_NAME", true) }), new ItemRelationListMapper(pair),
+                new ShapeRelationListMapper(pair), new LinkListMapper(pair), new MembershipListMapper(pair),
+                new OnlyPlainTextAttributeListMapper(new[] { (key, "AT_DESC", 1033, "text") }),
+            };
+            foreach (var mapper in mappers)
+            {
+                var record = mapper.First();
+                var columns = Enumerable.Range(0, record.FieldCount).Select(i => record.GetSqlMetaData(i)).Select(m => m.Name + " " + m.SqlDbType);
+                Assert.Equal(created.TableTypes[((ISqlTypeName)mapper).TypeName], columns, StringComparer.OrdinalIgnoreCase);
+            }
+        }
+
         private sealed class Created : TSqlFragmentVisitor
         {
-            public readonly List<string> Tables = new List<string>(), TableTypes = new List<string>(), Functions = new List<string>();
-            public readonly Dictionary<string, List<string>> Procedures = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+            // each table and table type with its columns ("Name SqlType")
+            public readonly Dictionary<string, List<string>> Tables = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase),
+                TableTypes = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase),
+                Procedures = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+            public readonly List<string> Functions = new List<string>();
 
             private static string Name(SchemaObjectName name) => (name.SchemaIdentifier?.Value ?? "dbo") + "." + name.BaseIdentifier.Value;
 
-            public override void Visit(CreateTableStatement node) => Tables.Add(Name(node.SchemaObjectName));
+            private static List<string> Columns(TableDefinition definition) =>
+                definition.ColumnDefinitions.Select(c => c.ColumnIdentifier.Value + " " + ((SqlDataTypeReference)c.DataType).SqlDataTypeOption).ToList();
 
-            public override void Visit(CreateTypeTableStatement node) => TableTypes.Add(Name(node.Name));
+            public override void Visit(CreateTableStatement node) => Tables[Name(node.SchemaObjectName)] = Columns(node.Definition);
+
+            public override void Visit(CreateTypeTableStatement node) => TableTypes[Name(node.Name)] = Columns(node.Definition);
 
             public override void Visit(ProcedureStatementBody node)
             {
