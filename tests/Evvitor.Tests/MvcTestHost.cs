@@ -176,7 +176,7 @@ namespace Evvitor.Tests
 
         // A request of the given user on the route values given; the BasePlugin pages' routes
         // ({storagecollection}/{tenant}/{data}/{lcid}/BasePlugin/...) carry the role as "data".
-        internal static T Controller<T>(T controller, FixedStorageContext context, string user, string name, string action, object values, NameValueCollection query, string folder)
+        internal static T Controller<T>(T controller, IContext context, string user, string name, string action, object values, NameValueCollection query, string folder)
             where T : Controller
         {
             var routeData = new RouteData();

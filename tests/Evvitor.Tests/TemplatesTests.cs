@@ -1,0 +1,173 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Web.Mvc;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Services;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Storage.StorageCreation;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.WebUtilities;
+using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Web;
+using Evvitor.Web.PluginManagement;
+using Evvitor.Web.Binders;
+using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Evvitor.Tests
+{
+    // The configuration templates that ship in App_Data (_systemAdministration, _storageCollection and
+    // "Evvitor Web Standard (BPMN)"), found by name and applied by the program's storage selection for databases as it
+    // makes the system administration storage, a collection and a tenant (here over memory storages).
+    public class TemplatesTests : IDisposable
+    {
+        // A shop's process (a collaboration's participant, as modelers and the program's exporter write it): Order
+        // received -> Check order -> Order done, drawn.
+        private const string ORDER = @"<?xml version=""1.0"" encoding=""utf-8""?>
+<definitions xmlns=""http://www.omg.org/spec/BPMN/20100524/MODEL"" xmlns:bpmndi=""http://www.omg.org/spec/BPMN/20100524/DI"" xmlns:dc=""http://www.omg.org/spec/DD/20100524/DC"" targetNamespace="""">
+  <collaboration id=""Collaboration_1"" name=""Orders""><participant id=""Participant_1"" name=""Shop"" processRef=""Process_1"" /></collaboration>
+  <process id=""Process_1"" name=""Order"">
+    <startEvent id=""StartEvent_1"" name=""Order received"" />
+    <task id=""Task_1"" name=""Check order"" />
+    <endEvent id=""EndEvent_1"" name=""Order done"" />
+    <sequenceFlow id=""Flow_1"" sourceRef=""StartEvent_1"" targetRef=""Task_1"" />
+    <sequenceFlow id=""Flow_2"" sourceRef=""Task_1"" targetRef=""EndEvent_1"" />
+  </process>
+  <bpmndi:BPMNDiagram id=""Diagram_1"">
+    <bpmndi:BPMNPlane id=""Plane_1"" bpmnElement=""Process_1"">
+      <bpmndi:BPMNShape id=""Shape_1"" bpmnElement=""StartEvent_1""><dc:Bounds x=""0"" y=""100"" width=""36"" height=""36"" /></bpmndi:BPMNShape>
+      <bpmndi:BPMNShape id=""Shape_2"" bpmnElement=""Task_1""><dc:Bounds x=""100"" y=""88"" width=""100"" height=""60"" /></bpmndi:BPMNShape>
+      <bpmndi:BPMNShape id=""Shape_3"" bpmnElement=""EndEvent_1""><dc:Bounds x=""260"" y=""100"" width=""36"" height=""36"" /></bpmndi:BPMNShape>
+    </bpmndi:BPMNPlane>
+  </bpmndi:BPMNDiagram>
+</definitions>";
+
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "templates-tests-" + Guid.NewGuid().ToString("N"));
+        private readonly string _collection = "c" + Guid.NewGuid().ToString("N");
+        private readonly TemplateStorageSelection _selection = new TemplateStorageSelection();
+        private readonly IDisposable _thread;
+        private readonly Action _restoreSysAdmin;
+
+        public TemplatesTests()
+        {
+            Directory.CreateDirectory(_folder);
+            _thread = ThreadManager.CreateCurrentThreadContext();
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            WebPluginManager.RegisterFrameworkPlugins();
+            // As ServicesConfig and the base plugin register them at start.
+            ServiceLocator.Current.RegisterInstance<IStorageSelectionService>(_selection);
+            ServiceLocator.Current.RegisterInstance<IContextService>(WebApplication.ContextService);
+            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
+            _restoreSysAdmin = TestHost.KeepSysAdminContext();
+        }
+
+        public void Dispose()
+        {
+            _restoreSysAdmin();
+            StorageCollectionMetaData.TryRemove(_collection, out _);
+            _thread.Dispose();
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
+        }
+
+        // Each template, applied to a new storage by the selection service, compiles its context: the system
+        // administration's collections, the collection's storages and templates, the tenant's processes, each with its
+        // template's name and English as the data culture. The tenant names no template of its own: the default one that
+        // a new storage is connected to (as StoragesV1.Create connects it) names the standard template's file.
+        [Fact]
+        public void EachTemplate_AppliedToANewStorage_CompilesItsContext()
+        {
+            var tenant = Tenant();
+
+            Assert.Equal(new[] { "Evvitor Web Standard (BPMN)", "_storageCollection", "_systemAdministration" },
+                ExternalServices.GetEvvitorConfigurationTemplates().Select(t => t.Name).OrderBy(n => n, StringComparer.Ordinal));
+            foreach (var (context, template, facet) in new (IContext, string, string)[]
+                {
+                    (WebApplication.SysAdminApplication.StorageContext, "_systemAdministration", "StorageCollections"),
+                    (tenant.BaseContext, "_storageCollection", "StorageTemplates"),
+                    (tenant, "Evvitor Web Standard (BPMN)", "Processes"),
+                })
+            {
+                Assert.True(context.IsValid, template);
+                Assert.Equal(template, context.TemplateName);
+                Assert.True(context.Rules.Facets.ContainsKey(facet), template);
+                Assert.Equal(1033, context.DefaultDataCulture.LCID);
+            }
+        }
+
+        // The tenant made from the standard template takes a BPMN file (its events, task and flows as the importer maps
+        // them), and the facet application's data of its processes lists the imported process and its elements.
+        [Fact]
+        public void StandardTenant_TakesABpmnImport_ListedInItsProcessesFacet()
+        {
+            var context = Tenant();
+            var file = Path.Combine(_folder, "order.bpmn");
+            File.WriteAllText(file, ORDER);
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+            var importer = (IImporter)PluginManager.GetInstance().Plugins["BpmnImporter"].GetInstance();
+            var builder = new SettingsBuilder();
+            builder.FromXml(importer.GetDefaultSettings());
+            var settings = builder.ToSettingCollection();
+            settings.GetSetting("InputFilePath").Value = file;
+            builder.FromSettingCollection(settings);
+
+            Assert.True(importer.Import(new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), null, null),
+                builder.ToXml(importer.GetPluginName()), context.Storage, new PluginOptions(ExternalServices.SystemEventLog, null)));
+
+            var diagram = context.Storage.FindEntities<IDiagram>(typeStringFilter: new[] { "MTX_SUB_PROCESS" }, permissionType: PermissionType.None).Single();
+            Assert.Equal(new[] { "OTX_EV_END", "OTX_EV_START", "OT_FUNC" }, diagram.GetShapes().Where(s => s.Item.Kind != ItemKind.CXN).Select(s => s.Item.Type).OrderBy(t => t, StringComparer.Ordinal));
+            var viewer = MvcTestHost.User(context.Storage, "viewer", "ATX_ROLE_ADMINISTRATOR", "ATX_ROLE_VIEWER");
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+            ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService("viewer", context.Storage.LoadByOriginKey<IUser>(viewer)));
+            var controller = MvcTestHost.Controller(new FacetController(), context, viewer, "Facet", "Data", new { data = "administrator", lcid = "1033", id = "Processes", render = "Grid" }, null, null);
+            var json = JObject.Parse(((ContentResult)controller.Data(MvcTestHost.Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"), null, null, null, null)).Content);
+
+            // The process (named by the importer after the file and the collaboration) and its elements.
+            Assert.Equal(new[] { "Check order", "Order done", "Order received", "order: Orders" }, json["data"]["list"].Select(e => (string)e["AT_NAME"]).OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        // The system administration storage, a collection in it and a tenant of the collection, each made by the
+        // selection service; the tenant's storage context.
+        private StorageContext Tenant()
+        {
+            Assert.True(_selection.TryCreateSysAdmin(out _));
+            var sysAdmin = WebApplication.SysAdminApplication.StorageContext;
+            var collection = Item(sysAdmin.Storage, "OTX_STORAGE_COLLECTION", _collection);
+            // The collection's template is applied as its creating user, an administrator of the system administration.
+            ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService("admin", sysAdmin.Storage.GetSystemUser()));
+            var collectionMetaData = StorageCollectionMetaData.Get(sysAdmin, collection);
+            Assert.True(_selection.TryCreateStorageCollection(collectionMetaData, out _));
+
+            var collectionContext = (StorageCollectionContext)WebApplication.GetWebApplication(_collection, "_admin").StorageContext;
+            var storage = Item(collectionContext.Storage, "OTX_STORAGE", "alpha");
+            var use = collectionContext.Storage.CreateTransientItem(ItemKind.CXN);
+            use.Type = "CTX_USE_TEMPLATE";
+            use.AddSourceItem(storage);
+            use.AddTargetItem(collectionContext.Storage.LoadByOriginKey<IItem>("77595E4F-D265-4BFB-B27C-6C8667C7E6C6"));
+            collectionContext.Storage.StoreWithDependencies(use);
+            var tenant = StorageMetaData.Get(collectionContext, storage);
+            Assert.True(_selection.TryCreateStorage(collectionContext.StorageCollectionMetaData, tenant, out _));
+            return (StorageContext)WebApplication.GetWebApplication(_collection, "alpha").StorageContext;
+        }
+
+        private static IItem Item(IStorage storage, string type, string id)
+        {
+            var item = storage.CreateTransientItem(ItemKind.SYS);
+            item.Type = type;
+            item.EnsureOriginKey();
+            item.SetAttributeValue("AT_ID", CultureInfo.InvariantCulture, id);
+            // In a pool (the database mode of the program's settings).
+            item.SetAttributeValue("ATX_POOL", CultureInfo.InvariantCulture, "pool");
+            storage.StoreWithDependencies(item);
+            return item;
+        }
+    }
+}
