@@ -158,13 +158,13 @@ namespace Evvitor.Tests
             return (StorageContext)WebApplication.GetWebApplication(_collection, "alpha").StorageContext;
         }
 
+        // An entry with its id, in a pool (the database mode of the program's settings).
         private static IItem Item(IStorage storage, string type, string id)
         {
             var item = storage.CreateTransientItem(ItemKind.SYS);
             item.Type = type;
             item.EnsureOriginKey();
             item.SetAttributeValue("AT_ID", CultureInfo.InvariantCulture, id);
-            // In a pool (the database mode of the program's settings).
             item.SetAttributeValue("ATX_POOL", CultureInfo.InvariantCulture, "pool");
             storage.StoreWithDependencies(item);
             return item;
