@@ -140,14 +140,17 @@ namespace Evvitor.Tests
         {
             Assert.True(_selection.TryCreateSysAdmin(out _));
             var sysAdmin = WebApplication.SysAdminApplication.StorageContext;
-            var collection = Item(sysAdmin.Storage, "OTX_STORAGE_COLLECTION", _collection);
-            // The collection's template is applied as its creating user, an administrator of the system administration.
-            ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService("admin", sysAdmin.Storage.GetSystemUser()));
-            var collectionMetaData = StorageCollectionMetaData.Get(sysAdmin, collection);
-            Assert.True(_selection.TryCreateStorageCollection(collectionMetaData, out _));
+            var collection = StoragesApiTests.Item(sysAdmin.Storage, "OTX_STORAGE_COLLECTION", _collection, InPool);
+            // The collection's template is applied as its creating user, an administrator of the system administration who
+            // asks for it on a thread of his own (as his request).
+            ThreadManager.RunInNewThread(() =>
+            {
+                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService("admin", sysAdmin.Storage.GetSystemUser()));
+                Assert.True(_selection.TryCreateStorageCollection(StorageCollectionMetaData.Get(sysAdmin, collection), out _));
+            });
 
             var collectionContext = (StorageCollectionContext)WebApplication.GetWebApplication(_collection, "_admin").StorageContext;
-            var storage = Item(collectionContext.Storage, "OTX_STORAGE", "alpha");
+            var storage = StoragesApiTests.Item(collectionContext.Storage, "OTX_STORAGE", "alpha", InPool);
             var use = collectionContext.Storage.CreateTransientItem(ItemKind.CXN);
             use.Type = "CTX_USE_TEMPLATE";
             use.AddSourceItem(storage);
@@ -158,16 +161,7 @@ namespace Evvitor.Tests
             return (StorageContext)WebApplication.GetWebApplication(_collection, "alpha").StorageContext;
         }
 
-        // An entry with its id, in a pool (the database mode of the program's settings).
-        private static IItem Item(IStorage storage, string type, string id)
-        {
-            var item = storage.CreateTransientItem(ItemKind.SYS);
-            item.Type = type;
-            item.EnsureOriginKey();
-            item.SetAttributeValue("AT_ID", CultureInfo.InvariantCulture, id);
-            item.SetAttributeValue("ATX_POOL", CultureInfo.InvariantCulture, "pool");
-            storage.StoreWithDependencies(item);
-            return item;
-        }
+        // In a pool (the database mode of the program's settings).
+        private static void InPool(IItem item) => item.SetAttributeValue("ATX_POOL", CultureInfo.InvariantCulture, "pool");
     }
 }
