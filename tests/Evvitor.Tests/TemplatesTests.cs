@@ -124,10 +124,10 @@ namespace Evvitor.Tests
 
             var diagram = context.Storage.FindEntities<IDiagram>(typeStringFilter: new[] { "MTX_SUB_PROCESS" }, permissionType: PermissionType.None).Single();
             Assert.Equal(new[] { "OTX_EV_END", "OTX_EV_START", "OT_FUNC" }, diagram.GetShapes().Where(s => s.Item.Kind != ItemKind.CXN).Select(s => s.Item.Type).OrderBy(t => t, StringComparer.Ordinal));
-            var viewer = MvcTestHost.User(context.Storage, "viewer", "ATX_ROLE_ADMINISTRATOR", "ATX_ROLE_VIEWER");
-            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+            var viewer = MvcTestHost.User(context.Storage, "viewer", "ATX_ROLE_VIEWER");
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Viewer));
             ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService("viewer", context.Storage.LoadByOriginKey<IUser>(viewer)));
-            var controller = MvcTestHost.Controller(new FacetController(), context, viewer, "Facet", "Data", new { data = "administrator", lcid = "1033", id = "Processes", render = "Grid" }, null, null);
+            var controller = MvcTestHost.Controller(new FacetController(), context, viewer, "Facet", "Data", new { data = "viewer", lcid = "1033", id = "Processes", render = "Grid" }, null, null);
             var json = JObject.Parse(((ContentResult)controller.Data(MvcTestHost.Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"), null, null, null, null)).Content);
 
             // The process (named by the importer after the file and the collaboration) and its elements.
