@@ -110,10 +110,9 @@ namespace Evvitor.Tests
         }
 
         // Creating a storage (connected to the collection's default template): a user whose role does not let him insert a
-        // storage is unauthorized; an administrator's request is refused as the request's role (the storages routes carry
-        // none: a viewer's) creates no storage, and the storage entry it made is removed again.
+        // storage is unauthorized; an administrator's request creates it from the template, listed as created.
         [Fact]
-        public void Create_WithoutRoleIsUnauthorized_ForTheViewersRouteIsRefused()
+        public void Create_WithoutRoleIsUnauthorized_ByAnAdministratorIsCreated()
         {
             var storage = new JObject { ["id"] = "beta", ["title"] = "Beta", ["pool"] = _pool };
             SignIn();
@@ -122,10 +121,8 @@ namespace Evvitor.Tests
             SignIn("ATX_ROLE_ADMINISTRATOR", "ATX_ROLE_EDITOR", "ATX_ROLE_VIEWER");
             var (status, body) = ApiTestHost.SendJson(HttpMethod.Post, $"/{_collection}/_admin/_api/v1/storages", storage);
 
-            Assert.Equal(HttpStatusCode.BadRequest, status);
-            Assert.Equal("Unable to create storage. (The storage could not be created.)", (string)body["message"]);
-            var entries = _collectionContext.Storage.FindEntities<IItem>(null, new[] { "OTX_STORAGE" }, null, null, null, null, PermissionType.None);
-            Assert.Equal("alpha", Assert.Single(entries).GetAttributeValue<string>("AT_ID", CultureInfo.InvariantCulture));
+            Assert.True(status == HttpStatusCode.OK, status + ": " + body);
+            Assert.True((bool)ApiTestHost.SendJson(HttpMethod.Get, $"/{_collection}/_admin/_api/v2/storages/beta/creationstatus").Body["isCreated"]);
         }
 
         // A signed-in user of the collection (in the roles given) on a request with the route values of the storages

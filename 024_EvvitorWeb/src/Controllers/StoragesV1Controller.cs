@@ -21,6 +21,7 @@ using Evvitor.Web.Helpers;
 using Evvitor.Web.Models;
 using NSwag.Annotations;
 using ContextToken = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.ContextToken;
+using Role = Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Role;
 using Evvitor.Web.Filters;
 
 namespace Evvitor.Web.Controllers
@@ -59,7 +60,8 @@ namespace Evvitor.Web.Controllers
                 return BadRequest("Unable to create storage.");
             }
 
-            var token = ContextToken.CreateContextToken(facet, context);
+            var role = context.Storage.CurrentUserEntity.IsInRole(Role.Administrator) ? Role.Administrator : Role.Viewer;
+            var token = ContextToken.CreateContextToken(facet, context, role);
             var id = GetId(model);
             var storage = token.FacetView.DataSource.Insert(token, null, "Storage", id);
             if (storage == null)
