@@ -110,11 +110,14 @@ namespace Evvitor.Tests
         }
 
         // Creating a storage (connected to the collection's default template): a user whose role does not let him insert a
-        // storage is unauthorized; an administrator's request creates it from the template, listed as created.
+        // storage is unauthorized; an administrator's request creates it from the template, listed as created, with the
+        // cultures (German added to the template's English) and the local user it asks for.
         [Fact]
         public void Create_WithoutRoleIsUnauthorized_ByAnAdministratorIsCreated()
         {
-            var storage = new JObject { ["id"] = "beta", ["title"] = "Beta", ["pool"] = _pool };
+            var user = new JObject { ["type"] = "user", ["email"] = "ann@example.com", ["role"] = "Editor" };
+            var storage = new JObject { ["id"] = "beta", ["title"] = "Beta", ["pool"] = _pool, ["defaultDataCulture"] = 1033,
+                                        ["mandatoryCultures"] = new JArray(1033), ["optionalCultures"] = new JArray(1031), ["users"] = new JArray(user) };
             SignIn();
 
             Assert.Equal(HttpStatusCode.Unauthorized, ApiTestHost.Send(HttpMethod.Post, $"/{_collection}/_admin/_api/v1/storages", storage).Status);
@@ -123,6 +126,9 @@ namespace Evvitor.Tests
 
             Assert.True(status == HttpStatusCode.OK, status + ": " + body);
             Assert.True((bool)ApiTestHost.SendJson(HttpMethod.Get, $"/{_collection}/_admin/_api/v2/storages/beta/creationstatus").Body["isCreated"]);
+            Assert.Equal(new[] { 1033, 1031 }, body["dataCultures"].Values<int>());
+            var beta = (IContext)WebApplication.GetWebApplication(_collection, "beta").StorageContext;
+            Assert.NotNull(beta.Storage.FindEntity<IUser>("ATX_PROFILE_EMAIL", "ann@example.com", CultureInfo.InvariantCulture, PermissionType.None, "UTX_WebUser"));
         }
 
         // A signed-in user of the collection (in the roles given) on a request with the route values of the storages

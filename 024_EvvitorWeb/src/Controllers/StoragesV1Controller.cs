@@ -115,7 +115,7 @@ namespace Evvitor.Web.Controllers
                 return DeleteStorageAndReturnActionResult(context, storage, BadRequest($"Unable to create storage. The users limit is reached."));
             }
 
-            if (!SetCultures(model, newStorageContext))
+            if (!SetCultures(model, newStorageContext, role))
             {
                 return DeleteStorageAndReturnActionResult(context, storage, BadRequest($"Unable to create storage. Cultures facet is missing."));
             }
@@ -182,7 +182,7 @@ namespace Evvitor.Web.Controllers
             return result;
         }
 
-        private static bool SetCultures(CreateStorageModel model, IStorageContext storageContext)
+        private static bool SetCultures(CreateStorageModel model, IStorageContext storageContext, Role role)
         {
             if (!((IContext)storageContext).Rules.Facets.TryGetValue("Cultures", out var facet))
             {
@@ -193,7 +193,7 @@ namespace Evvitor.Web.Controllers
             var cultures = model.OptionalCultures.CheckNull().Select(x => CultureInfo.GetCultureInfo(x)).ToHashSet();
             var mandatoryCultures = model.MandatoryCultures.CheckNull().Select(x => CultureInfo.GetCultureInfo(x)).ToHashSet();
             cultures.UnionWith(mandatoryCultures);
-            var token = ContextToken.CreateContextToken(facet, storageContext);
+            var token = ContextToken.CreateContextToken(facet, storageContext, role);
 
             if (cultures.IsEmpty())
             {
