@@ -4,6 +4,7 @@ using TraceEventType = System.Diagnostics.TraceEventType;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
@@ -319,7 +320,7 @@ namespace Evvitor.Tests
         public void BpmnImporter_RefusedFile_IsRolledBackNotCommitted()
         {
             var file = Path.Combine(Path.GetTempPath(), "bpmn-tests-" + Guid.NewGuid().ToString("N") + ".bpmn");
-            File.WriteAllText(file, OrderProcess.Replace(OrderProcess.Substring(OrderProcess.IndexOf("<collaboration"), OrderProcess.IndexOf("<process") - OrderProcess.IndexOf("<collaboration")), ""));
+            File.WriteAllText(file, Regex.Replace(OrderProcess, "<collaboration.*</collaboration>", ""));
             try
             {
                 var target = CreateStorage();

@@ -30,7 +30,6 @@ namespace Evvitor.Tests
     public class StoragesApiTests : IDisposable
     {
         private readonly string _collection = "c" + Guid.NewGuid().ToString("N");
-        private const string DEFAULT_TEMPLATE = "77595E4F-D265-4BFB-B27C-6C8667C7E6C6";
         private static readonly FieldInfo SysAdminApplicationField = typeof(WebApplication).GetField("_sysAdminApplication", BindingFlags.NonPublic | BindingFlags.Static);
 
         private readonly IDisposable _thread;
@@ -56,29 +55,17 @@ namespace Evvitor.Tests
             SysAdminApplicationField.SetValue(null, Activator.CreateInstance(typeof(WebApplication), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { "_sysadmin", "_admin", _sysAdminContext, null }, null));
 
             // The system administration storage, made from its shipped template by the selection service: a pool and
-            // the collection in that pool; the collection made from its template, asked for by an administrator of the
-            // system on a thread of his own (as his request).
+            // the collection in that pool, made from its template.
             Assert.True(_selection.TryCreateSysAdmin(out var sysAdmin));
             _pool = Item(sysAdmin, "OTX_EVVITOR_DATABASE_POOL", null).OriginKey;
-            var collection = Item(sysAdmin, "OTX_STORAGE_COLLECTION", _collection, i => i.SetAttributeValue("ATX_POOL", CultureInfo.InvariantCulture, _pool));
-            ThreadManager.RunInNewThread(() =>
-            {
-                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService("admin", _sysAdminContext.Storage.GetSystemUser()));
-                Assert.True(_selection.TryCreateStorageCollection(StorageCollectionMetaData.Get(_sysAdminContext, collection), out _));
-            });
+            _selection.CreateStorageCollection(_sysAdminContext, _collection, _pool);
             var application = WebApplication.GetWebApplication(_collection, "_admin");
             // Compiled again here: the context compilation services registered above are this thread's.
             application.Reset();
             _collectionContext = (StorageCollectionContext)application.StorageContext;
 
-            // The collection's storage "alpha", connected to the collection's default template and made from it.
-            var alpha = Item(_collectionContext.Storage, "OTX_STORAGE", "alpha", i => i.SetAttributeValue("ATX_POOL", CultureInfo.InvariantCulture, _pool));
-            var use = _collectionContext.Storage.CreateTransientItem(ItemKind.CXN);
-            use.Type = "CTX_USE_TEMPLATE";
-            use.AddSourceItem(alpha);
-            use.AddTargetItem(_collectionContext.Storage.LoadByOriginKey<IItem>(DEFAULT_TEMPLATE));
-            _collectionContext.Storage.StoreWithDependencies(use);
-            Assert.True(_selection.TryCreateStorage(_collectionContext.StorageCollectionMetaData, StorageMetaData.Get(_collectionContext, alpha), out _));
+            // The collection's storage "alpha", made from the collection's default template.
+            _selection.CreateStorage(_collectionContext, "alpha", _pool);
         }
 
         public void Dispose()
@@ -104,7 +91,7 @@ namespace Evvitor.Tests
             var storage = Assert.Single(body["values"]);
             Assert.Equal($"http://127.0.0.1/{_collection}/alpha/", (string)storage["appUrl"]);
             Assert.Equal(_pool, (string)storage["pool"]);
-            Assert.Equal(DEFAULT_TEMPLATE, (string)storage["templateId"]);
+            Assert.Equal(TemplateStorageSelection.DEFAULT_TEMPLATE, (string)storage["templateId"]);
             Assert.True((bool)ApiTestHost.SendJson(HttpMethod.Get, $"/{_collection}/_admin/_api/v2/storages/alpha/creationstatus").Body["isCreated"]);
             Assert.Equal(HttpStatusCode.NotFound, ApiTestHost.Send(HttpMethod.Get, $"/{_collection}/_admin/_api/v2/storages/beta/creationstatus").Status);
         }

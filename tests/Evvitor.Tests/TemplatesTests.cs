@@ -135,33 +135,14 @@ namespace Evvitor.Tests
         }
 
         // The system administration storage, a collection in it and a tenant of the collection, each made by the
-        // selection service; the tenant's storage context.
+        // selection service (in a pool, the database mode of the program's settings); the tenant's storage context.
         private StorageContext Tenant()
         {
             Assert.True(_selection.TryCreateSysAdmin(out _));
             var sysAdmin = WebApplication.SysAdminApplication.StorageContext;
-            var collection = StoragesApiTests.Item(sysAdmin.Storage, "OTX_STORAGE_COLLECTION", _collection, InPool);
-            // The collection's template is applied as its creating user, an administrator of the system administration who
-            // asks for it on a thread of his own (as his request).
-            ThreadManager.RunInNewThread(() =>
-            {
-                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService("admin", sysAdmin.Storage.GetSystemUser()));
-                Assert.True(_selection.TryCreateStorageCollection(StorageCollectionMetaData.Get(sysAdmin, collection), out _));
-            });
-
-            var collectionContext = (StorageCollectionContext)WebApplication.GetWebApplication(_collection, "_admin").StorageContext;
-            var storage = StoragesApiTests.Item(collectionContext.Storage, "OTX_STORAGE", "alpha", InPool);
-            var use = collectionContext.Storage.CreateTransientItem(ItemKind.CXN);
-            use.Type = "CTX_USE_TEMPLATE";
-            use.AddSourceItem(storage);
-            use.AddTargetItem(collectionContext.Storage.LoadByOriginKey<IItem>("77595E4F-D265-4BFB-B27C-6C8667C7E6C6"));
-            collectionContext.Storage.StoreWithDependencies(use);
-            var tenant = StorageMetaData.Get(collectionContext, storage);
-            Assert.True(_selection.TryCreateStorage(collectionContext.StorageCollectionMetaData, tenant, out _));
+            _selection.CreateStorageCollection(sysAdmin, _collection, "pool");
+            _selection.CreateStorage((StorageCollectionContext)WebApplication.GetWebApplication(_collection, "_admin").StorageContext, "alpha", "pool");
             return (StorageContext)WebApplication.GetWebApplication(_collection, "alpha").StorageContext;
         }
-
-        // In a pool (the database mode of the program's settings).
-        private static void InPool(IItem item) => item.SetAttributeValue("ATX_POOL", CultureInfo.InvariantCulture, "pool");
     }
 }
