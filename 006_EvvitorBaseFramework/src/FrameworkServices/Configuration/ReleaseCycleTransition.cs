@@ -509,7 +509,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 
       // The sync flag picks both the event name and whether the hooks run synchronously: changing
       // before the change, changed after it.
-      ServiceHookUtility.RunServiceHooks(context, user, proxy, sync ? "SYROVIO_EVENT_WORKFLOW_STATE_CHANGING" : "SYROVIO_EVENT_WORKFLOW_STATE_CHANGED", sync);
+      ServiceHookUtility.RunServiceHooks(context, user, proxy, sync ? "AVTX_EVENT_WORKFLOW_STATE_CHANGING" : "AVTX_EVENT_WORKFLOW_STATE_CHANGED", sync);
     }
   }
 }
