@@ -15,10 +15,12 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
+using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Services.Hooks;
 using Evvitor.Base.Framework.Storage.StorageCreation;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.WebUtilities.Security;
@@ -34,7 +36,9 @@ namespace Evvitor.Tests
     // Web API's own pipeline (in memory) over the routes RouteConfig registers.
     internal static class ApiTestHost
     {
-        private const string API_URL = "http://127.0.0.1/tests/tenant/_api/";
+        // The tenant's URL in the program (storage collection "tests", storage "tenant") and its _api path.
+        private const string TENANT_URL = "http://127.0.0.1/tests/tenant/";
+        private const string API_URL = TENANT_URL + "_api/";
 
         // The Web API routes and controller search as the program registers them at start, with a route table of their
         // own (GlobalConfiguration does the same over RouteTable.Routes).
@@ -52,6 +56,36 @@ namespace Evvitor.Tests
         };
 
         private static Lazy<HttpServer> Server = new Lazy<HttpServer>(NewServer);
+
+        // The context the API binds for a tenant, set up as the web's tenant context (TenantContext) is: hooks on, the key
+        // of its storage entry (a GUID, as a new entry's origin key), its API URL the tenant's URL + "_api/"
+        // (ContextBase). The web's needs the web application's system storage; here a fixed context over the test's
+        // storage, whose fixed chain knows no key and no web URL.
+        private sealed class TenantStorageContext : FixedContext, IStorageContext
+        {
+            internal TenantStorageContext(IStorage storage)
+                : base(storage, null, new ApplicationLayerStorageSettings(), false, TENANT_URL)
+            {
+            }
+
+            public override string Key { get; } = Guid.NewGuid().ToString();
+
+            public override string EvvitorWebApiBaseUrl => EvvitorWebAppUrl + "_api/";
+
+            public Role CurrentRole => ServiceLocator.Current.GetService<IContextService>().CurrentRole;
+
+            public IUser CurrentUserEntity => Storage.CurrentUserEntity;
+
+            public string CurrentUserName => Storage.CurrentUserName;
+
+            public string StorageCollectionId => null;
+
+            public StorageCollectionMetaData StorageCollectionMetaData => null;
+
+            public string StorageId => null;
+
+            public StorageMetaData StorageMetaData { get; } = StorageMetaData.Empty;
+        }
 
         // A new, temporary memory storage.
         internal static IStorage CreateStorage()
@@ -85,12 +119,19 @@ namespace Evvitor.Tests
             storage.StoreWithDependencies(culture);
         }
 
-        // As ServicesConfig registers it at start: compiling a context initializes the data sources of its facet views;
-        // the context service hands out the storage's context, the web's user service the user on the request.
+        // As ServicesConfig registers it at start: compiling a context initializes the data sources of its facet views,
+        // the hook services run the storage's hooks; the context service hands out the tenant's context, the web's user
+        // service the user on the request.
         internal static IStorageContext RegisterServices(IStorage storage)
         {
             ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
-            var context = new FixedStorageContext(null, StorageMetaData.Empty, storage);
+            ServiceLocator.Current.RegisterType<IServiceHook, AutomationHook>();
+            ServiceLocator.Current.RegisterType<IServiceHook, InternalAutomationHook>();
+            ServiceLocator.Current.RegisterType<IServiceHook, WebHook>();
+            ServiceLocator.Current.RegisterType<IServiceHook, InternalWebHook>();
+            ServiceLocator.Current.RegisterType<IServiceHook, ReportHook>();
+            ServiceLocator.Current.RegisterType<IServiceHook, EventGridHook>();
+            var context = new TenantStorageContext(storage);
             ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Viewer));
             ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
             // The binders Web API keeps for each action take the context service when they are made: these services get

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
@@ -25,10 +27,12 @@ namespace Evvitor.Tests
     public class PortalApiTests : IDisposable
     {
         // Process diagrams with functions on them (and the state that rendering tailors by), org units, web users
-        // with their e-mail, and webhooks connected to a hook folder.
+        // with their e-mail, and web hooks (of the type the web hook service serves, named and described as hooks are)
+        // connected to a hook folder, called on the events of elements created and updated.
         private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
   <AttributeTypes>
     <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""AT_DESC"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
     <AttributeType Key=""ATX_PROFILE_EMAIL"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
     <AttributeType Key=""AT_STATE_1"" DataType=""SingleLineText"" />
   </AttributeTypes>
@@ -37,15 +41,16 @@ namespace Evvitor.Tests
     <ItemType Key=""OT_FUNC"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_SUB_PROCESS""><Shape Key=""ST_FUNC"" IsStructureBuilding=""true"" /></DiagramMapping></ItemType>
     <ItemType Key=""OTX_ORG_UNIT_CONTAINER"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /></AttributeTypes></ItemType>
     <ItemType Key=""OTX_HOOK_FOLDER"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /></AttributeTypes></ItemType>
-    <ItemType Key=""OTX_WEBHOOK"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /></AttributeTypes></ItemType>
-    <ItemType Key=""CT_HOOK"" Kind=""CXN""><Connections><Connection Source=""OTX_HOOK_FOLDER"" Target=""OTX_WEBHOOK"" /></Connections></ItemType>
+    <ItemType Key=""OTX_WEB_HOOK"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /></AttributeTypes></ItemType>
+    <ItemType Key=""CT_HOOK"" Kind=""CXN""><Connections><Connection Source=""OTX_HOOK_FOLDER"" Target=""OTX_WEB_HOOK"" /></Connections></ItemType>
   </ItemTypes>
   <ShapeTypes><ShapeType Key=""ST_FUNC"" /></ShapeTypes>
+  <ValueTypes><ValueType Key=""AVTX_EVENT_ELEMENT_CREATED"" /><ValueType Key=""AVTX_EVENT_ELEMENT_UPDATED"" /></ValueTypes>
   <UserTypes><UserType Key=""UTX_WebUser""><AttributeTypes><AttributeType Key=""ATX_PROFILE_EMAIL"" /></AttributeTypes></UserType></UserTypes>
 </MXML>";
 
         // Processes (diagrams and functions), the organization (grid and tree of org units), the users and the
-        // service hooks (a tree whose webhooks an editor may insert under the hook folder).
+        // service hooks (a tree whose webhooks an editor may insert under the hook folder, on the hooks' data source).
         private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
   <FacetTypes>
     <FacetType Name=""Processes"" DefaultView=""FullData"" OrphansView=""FullData"">
@@ -68,17 +73,24 @@ namespace Evvitor.Tests
       </ElementTypes>
     </FacetType>
     <FacetType Name=""ServiceHooks"" DefaultView=""TreeList"">
-      <FacetViews><FacetView Key=""TreeList"" Type=""TreeList""><DataSource Implementation=""DetailDataSource""><Setting key=""MapToEditorMode"" value=""true"" /></DataSource></FacetView></FacetViews>
+      <FacetViews><FacetView Key=""TreeList"" Type=""TreeList""><DataSource Implementation=""HooksDataSource""><Setting key=""MapToEditorMode"" value=""true"" /></DataSource></FacetView></FacetViews>
       <ElementTypes>
         <ElementType Name=""HookFolder""><Mappings><Mapping EntityTypeString=""OTX_HOOK_FOLDER"" Type=""Item"" /></Mappings></ElementType>
-        <ElementType Name=""WebHook""><Mappings><Mapping EntityTypeString=""OTX_WEBHOOK"" Type=""Item"" /></Mappings></ElementType>
+        <ElementType Name=""WebHook""><Mappings><Mapping EntityTypeString=""OTX_WEB_HOOK"" Type=""Item"" /></Mappings></ElementType>
       </ElementTypes>
       <HierarchicalElementRelationTypes>
-        <HierarchicalElementRelationType ParentPrimaryType=""OTX_HOOK_FOLDER"" ChildPrimaryType=""OTX_WEBHOOK"" CxnDirection=""FromParentToChild""><Mappings><Mapping Type=""Item"" EntityTypeString=""CT_HOOK"" /></Mappings></HierarchicalElementRelationType>
+        <HierarchicalElementRelationType ParentPrimaryType=""OTX_HOOK_FOLDER"" ChildPrimaryType=""OTX_WEB_HOOK"" CxnDirection=""FromParentToChild""><Mappings><Mapping Type=""Item"" EntityTypeString=""CT_HOOK"" /></Mappings></HierarchicalElementRelationType>
       </HierarchicalElementRelationTypes>
     </FacetType>
   </FacetTypes>
 </RuleSet>";
+
+        // The full data of the processes shows the name.
+        private const string VIEWS = @"<Views xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <ViewDefinitions>
+    <ViewDefinition Key=""FullData""><ContentDefinitions><ContentDefinition Key=""Processes""><Groups><Group Key=""General""><Attribute Key=""AT_NAME"" /></Group></Groups></ContentDefinition></ContentDefinitions></ViewDefinition>
+  </ViewDefinitions>
+</Views>";
 
         private readonly IDisposable _thread = ThreadManager.CreateCurrentThreadContext();
         private readonly IStorage _storage;
@@ -93,12 +105,12 @@ namespace Evvitor.Tests
             _storage.SetMethod(method);
             var ruleSet = (RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet));
             _storage.SetObject(ruleSet);
-            _storage.SetObject(new Views());
+            _storage.SetObject((Views)serializer.Deserialize(VIEWS, typeof(Views)));
             _storage.SetObject(new LayoutConfig());
             // Every method type, facet, view and element type has its API name in the invariant strings.
             var strings = new Strings();
             foreach (var entry in method.OrderedAttributeTypes.Cast<ILocalizedDisplayName>().Concat(method.OrderedDiagramTypes).Concat(method.OrderedItemTypes)
-                .Concat(method.OrderedShapeTypes).Concat(method.OrderedUserTypes)
+                .Concat(method.OrderedShapeTypes).Concat(method.OrderedUserTypes).Concat(method.OrderedValueTypes)
                 .Concat(ruleSet.OrderedFacetTypes).Concat(ruleSet.OrderedFacetTypes.SelectMany(f => f.OrderedElementTypes))
                 .Concat(ruleSet.OrderedFacetTypes.SelectMany(f => f.OrderedFacetViews)))
             {
@@ -219,6 +231,50 @@ namespace Evvitor.Tests
             Assert.Equal("https://hooks.example.org/", _storage.LoadByOriginKey<IItem>(id).GetAttributeValue<string>("ATX_REQUEST_URL", CultureInfo.InvariantCulture));
             Ok(Send(HttpMethod.Delete, "webhooks/" + id));
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Delete, "webhooks/" + id).Status);
+        }
+
+        // Job 11: web hooks registered through the API for the elements created and updated in the processes facet are
+        // called by the program when a function is created and renamed through the data API: a listener at 127.0.0.1
+        // receives the CloudEvent of each, with its event type and the function's full data.
+        [Fact]
+        public void WebHooks_OnElementCreatedAndUpdated_SendTheElementToTheirUrl()
+        {
+            Item("OTX_HOOK_FOLDER", "2EFB7B53-D8C8-448C-80F6-3D0E3DB51CFA");
+            SignIn(Role.Editor);
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
+            port.Stop();
+            using (var listener = new HttpListener { Prefixes = { url } })
+            {
+                listener.Start();
+                foreach (var e in new[] { "avtx_event_element_created", "avtx_event_element_updated" })
+                {
+                    Ok(Send(HttpMethod.Post, "webhooks", new { name = e, url, method = "POST", @event = e, facet = "processes", dataToSend = "full" }));
+                }
+                var function = new { properties = new { facetName = "processes", type = "function" } };
+                var name = new { key = "at_name", values = new[] { new { lcid = 1033, value = "Check order" } } };
+
+                var id = (string)Ok(Send(HttpMethod.Post, "data/elements", function))["id"];
+                var created = Call(listener);
+                Ok(Send(HttpMethod.Post, "data/elements", new { id, function.properties, attributes = new[] { name } }));
+                var updated = Call(listener);
+
+                Assert.Equal("AVTX_EVENT_ELEMENT_CREATED", (string)created["eventType"]);
+                Assert.Equal("AVTX_EVENT_ELEMENT_UPDATED", (string)updated["eventType"]);
+                Assert.Equal(new[] { id, id }, new[] { created, updated }.Select(c => (string)c.SelectToken("data.elements[0].id")));
+                Assert.Equal("Check order", (string)updated.SelectToken("data.elements[0].attributes.at_name.127"));
+            }
+        }
+
+        // The next call the listener receives (answered OK): its CloudEvent.
+        private static JObject Call(HttpListener listener)
+        {
+            var call = listener.GetContextAsync();
+            Assert.True(call.Wait(TimeSpan.FromSeconds(30)), "The web hook was not called.");
+            var cloudEvent = JObject.Parse(new StreamReader(call.Result.Request.InputStream).ReadToEnd());
+            call.Result.Response.Close();
+            return cloudEvent;
         }
 
         // Job 11: whether a function can be consolidated is answered for it; a target the storage does not hold is
