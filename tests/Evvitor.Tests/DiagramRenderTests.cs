@@ -38,6 +38,7 @@ namespace Evvitor.Tests
   </AttributeTypes>
   <DiagramTypes>
     <DiagramType Key=""MT_EEPC"" />
+    <DiagramType Key=""MT_VAL_ADD_CHN_DGM"" />
   </DiagramTypes>
   <ItemTypes>
     <ItemType Key=""OT_FUNC"" Kind=""OBJ"">
@@ -68,6 +69,7 @@ namespace Evvitor.Tests
         <ElementType Name=""Process"">
           <Mappings>
             <Mapping EntityTypeString=""MT_EEPC"" Type=""Diagram"" />
+            <Mapping EntityTypeString=""MT_VAL_ADD_CHN_DGM"" Type=""Diagram"" />
           </Mappings>
         </ElementType>
       </ElementTypes>
@@ -135,6 +137,11 @@ namespace Evvitor.Tests
                 shape.IsVisible = true;
             }
             _storage.StoreWithDependencies(diagram);
+            // The value chain "chain", of a type without layouts.
+            var chain = _storage.CreateTransientDiagram();
+            chain.Type = "MT_VAL_ADD_CHN_DGM";
+            chain.OriginKey = "chain";
+            _storage.StoreWithDependencies(chain);
 
             _viewer = User(_storage, "viewer", "ATX_ROLE_VIEWER");
             _thread = ThreadManager.CreateCurrentThreadContext();
@@ -156,7 +163,7 @@ namespace Evvitor.Tests
 
         // A process in its layout "main" goes out as SVG drawing its functions' shapes (DiagramController hands the
         // drawing out); its fixed graphic, which the storage does not hold, is an empty graphic that DiagramController
-        // refuses, answered with a warning.
+        // refuses, answered with a warning. A diagram whose type has no layouts has no layout "main": the key is invalid.
         [Fact]
         public void Render_DrawsAProcessAsSvg_MissingFixedGraphicIsRefused()
         {
@@ -175,6 +182,11 @@ namespace Evvitor.Tests
             Assert.Equal(404, refused.Response.StatusCode);
             var json = Json((JsonNetResult)warning);
             Assert.Equal("Warning", (string)json["type"]);
+
+            var invalid = Render("~/tests/tenant/_api/rest/diagram/chain/render/1033/main", out var error);
+
+            Assert.Equal(400, invalid.Response.StatusCode);
+            Assert.Equal("layoutKey is invalid!", (string)Json((JsonNetResult)error)["message"]);
         }
 
         // A process drawn for the facet's diagram views and re-rendered by the diagram editing operations
@@ -211,14 +223,16 @@ namespace Evvitor.Tests
                 Bind<string>(controller, new CustomModelBinder(), "render"), Bind<string>(controller, new CustomModelBinder(), "renderMode"));
         }
 
-        // The request of the viewer on the route the program's table gives the path (a Rest route of the BasePlugin
-        // area), with the action's parameters as MVC binds them from the route values.
-        private RestController Render(string path, out ActionResult result)
+        private RestController Render(string path, out ActionResult result) => Render(_routes, _context, _viewer, path, out result);
+
+        // The request of the user on the route the program's table gives the path (a Rest route of the BasePlugin
+        // area), with the action's parameters as MVC binds them from the route values (TemplatesTests' too).
+        internal static RestController Render(RouteCollection routes, IContext context, string user, string path, out ActionResult result)
         {
-            var routed = _routes.GetRouteData(new RoutingContext(path));
+            var routed = routes.GetRouteData(new RoutingContext(path));
             Assert.Equal("Rest", routed.Values["controller"]);
             Assert.Equal("Render", routed.Values["action"]);
-            var controller = Routed(new RestController(), _context, _viewer, routed);
+            var controller = Routed(new RestController(), context, user, routed);
             // The web host's response, whose cache policy the graphic sets.
             controller.ControllerContext = new ControllerContext(new CachingHttpContext(controller.HttpContext), controller.RouteData, controller);
 

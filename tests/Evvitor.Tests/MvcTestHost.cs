@@ -207,7 +207,7 @@ namespace Evvitor.Tests
         }
 
         // A request of the given user on the route values the program's table gave.
-        internal static T Routed<T>(T controller, FixedStorageContext context, string user, RouteData routed, NameValueCollection query = null, string folder = null)
+        internal static T Routed<T>(T controller, IContext context, string user, RouteData routed, NameValueCollection query = null, string folder = null)
             where T : Controller
         {
             Controller(controller, context, user, (string)routed.Values["controller"], (string)routed.Values["action"], null, query, folder);

@@ -464,10 +464,11 @@ public partial class RestController : Controller
         }
 
         // The requested layout key is tried first, then the fallback keys in order. Keys that
-        // match no layout of the diagram by API name are dropped.
+        // match no layout of the diagram by API name are dropped, as are all keys when the
+        // diagram's type has no layouts (GetLayouts gives null).
         var layouts = layoutKey
             .Yield(fallbackLayoutKeys)
-            .Select(k => parameters.Token.Context.LayoutConfig.GetLayouts(diagram).FirstOrDefault(l => l.GetApiName(parameters.Token.Context.Storage) == k))
+            .Select(k => parameters.Token.Context.LayoutConfig.GetLayouts(diagram)?.FirstOrDefault(l => l.GetApiName(parameters.Token.Context.Storage) == k))
             .ExcludeNullValues();
 
         // A 400 is returned only when none of the requested or fallback keys matches a layout.
