@@ -226,9 +226,9 @@ namespace Evvitor.Base.Canvas.BitmapCanvas
 
             try
             {
-                // Pixel factor is floored from the scaling, so the bitmap size below depends on
-                // this rounding.
-                Single pixelFactor = GraphicUtility.ToPixel( scaling, GraphicUtility.RoundingType.Floor );
+                // Pixels per unit (1/10 mm) at the scaling, unrounded as the SVG canvas takes it:
+                // 1 gives 72/254, which a floor would make 0 and the bitmap empty.
+                Single pixelFactor = GraphicUtility.ToPixel( scaling );
 
                 // ensure non-zero width/height for clip bounds
                 // use a suitable default size - 10 millimeters - for a 100% scaled diagram (=1:1 factor:scaling)
