@@ -155,8 +155,8 @@ namespace Evvitor.Base.Framework
         }
 
         /// <summary>
-        /// A non-empty fallback always wins; otherwise the table picks the pen, and unlisted types
-        /// return the empty fallback.
+        /// A non-empty fallback always wins; otherwise the table picks the pen, and the line ends
+        /// after the stored values (the canvases' own names) take the thin pen.
         /// </summary>
         public static PenInfo ToArrowheadPen(ArrowheadType arrowheadType, PenInfo fallback)
         {
@@ -234,11 +234,8 @@ namespace Evvitor.Base.Framework
                     break;
 
                 case ArrowheadType.WhiteFilledClosedSmallArrow:
-                    info2 = new PenInfo(DashStyle.Solid, 1f, Color.Black);
-                    break;
-
                 default:
-                    info2 = fallback;
+                    info2 = new PenInfo(DashStyle.Solid, 1f, Color.Black);
                     break;
             }
             return info2;
