@@ -90,7 +90,12 @@ namespace Evvitor.Tests
         internal static IStorageContext RegisterServices(IStorage storage)
         {
             ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
-            var context = new FixedStorageContext(null, StorageMetaData.Empty, storage);
+            return RegisterServices(new FixedStorageContext(null, StorageMetaData.Empty, storage));
+        }
+
+        // The same with a context of the test's own (TemplatesTests' tenant made from its template).
+        internal static IStorageContext RegisterServices(IStorageContext context)
+        {
             ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Viewer));
             ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
             // The binders Web API keeps for each action take the context service when they are made: these services get
@@ -165,9 +170,10 @@ namespace Evvitor.Tests
             }
         }
 
-        // Sends a request under the tenant's _api path with content of the test's own (a multipart form); the answer.
+        // Sends a request under the tenant's _api path (a path from the root: from there) with content of the test's own (a
+        // multipart form, a file); the answer.
         internal static HttpResponseMessage Send(HttpMethod method, string path, HttpContent content) =>
-            new HttpMessageInvoker(Server.Value, false).SendAsync(new HttpRequestMessage(method, API_URL + path) { Content = content }, default).Result;
+            new HttpMessageInvoker(Server.Value, false).SendAsync(new HttpRequestMessage(method, new Uri(new Uri(API_URL), path)) { Content = content }, default).Result;
 
         // As Send, the answer read as JSON (none for an empty answer).
         internal static (HttpStatusCode Status, JToken Body) SendJson(HttpMethod method, string path, JToken body = null)

@@ -1,7 +1,11 @@
 using System;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Web;
 using System.Web.Mvc;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
@@ -67,12 +71,14 @@ namespace Evvitor.Tests
             ServiceLocator.Current.RegisterInstance<IStorageSelectionService>(_selection);
             ServiceLocator.Current.RegisterInstance<IContextService>(WebApplication.ContextService);
             ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
+            ServiceLocator.Current.RegisterType<ISpellCheckService, SpellCheckService>();
             _restoreSysAdmin = TestHost.KeepSysAdminContext();
         }
 
         public void Dispose()
         {
             _restoreSysAdmin();
+            HttpContext.Current = null;
             StorageCollectionMetaData.TryRemove(_collection, out _);
             _thread.Dispose();
             try { Directory.Delete(_folder, true); } catch (IOException) { }
@@ -109,6 +115,92 @@ namespace Evvitor.Tests
         public void StandardTenant_TakesABpmnImport_ListedInItsProcessesFacet()
         {
             var context = Tenant();
+
+            var diagram = Import(context);
+
+            Assert.Equal(new[] { "OTX_EV_END", "OTX_EV_START", "OT_FUNC" }, diagram.GetShapes().Where(s => s.Item.Kind != ItemKind.CXN).Select(s => s.Item.Type).OrderBy(t => t, StringComparer.Ordinal));
+            var viewer = Viewer(context);
+            var controller = MvcTestHost.Controller(new FacetController(), context, viewer, "Facet", "Data", new { data = "viewer", lcid = "1033", id = "Processes", render = "Grid" }, null, null);
+            var json = JObject.Parse(((ContentResult)controller.Data(MvcTestHost.Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"), null, null, null, null)).Content);
+
+            // The process (named by the importer after the file and the collaboration) and its elements.
+            Assert.Equal(new[] { "Check order", "Order done", "Order received", "order: Orders" }, json["data"]["list"].Select(e => (string)e["AT_NAME"]).OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        // The imported process drawn through the REST route (RestController.Render) in the layout "main" that the template
+        // ships, its shapes placed and its flows' points set as a user draws them in the editor (the importer reads no
+        // positions): the SVG draws each node's symbol (a circle for an event, a box for the task) with its name, and each
+        // flow as a line ending in an arrow head in the line's colour; the PNG is drawn too. A layout key that the process
+        // type does not have is refused.
+        [Fact]
+        public void StandardTenant_RendersAnImportedProcessThroughTheRenderRoute_UnknownLayoutIsRefused()
+        {
+            var context = Tenant();
+            var diagram = Import(context);
+            var shapes = diagram.GetShapes().ToList();
+            var nodes = new[] { "OTX_EV_START", "OT_FUNC", "OTX_EV_END" }.Select(t => shapes.Single(s => s.Item.Type == t)).ToList();
+            for (var i = 0; i < nodes.Count; i++)
+            {
+                nodes[i].Size = context.Method.GetShapeType(nodes[i]).DefaultSize;
+                nodes[i].Position = new PointF(200 + 800 * i, 500 - nodes[i].Size.Height / 2);
+            }
+            var flows = shapes.Where(s => s.Item.Kind == ItemKind.CXN).ToList();
+            foreach (var flow in flows)
+            {
+                var (from, to) = (flow.GetSourceShapes().Single(), flow.GetTargetShapes().Single());
+                flow.Points = new[] { new PointF(from.Position.X + from.Size.Width, 500), new PointF(to.Position.X, 500) };
+            }
+            context.Storage.StoreWithDependencies(diagram);
+            var viewer = Viewer(context);
+            var routes = MvcTestHost.Routes();
+            var path = $"~/{_collection}/alpha/_api/rest/diagram/{diagram.OriginKey}/render/1033/";
+            // The request runs in the tenant's web application (WebApplication.Current, by the request's route).
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/" + path.Substring(2), ""), new HttpResponse(new StringWriter()));
+            HttpContext.Current.Request.RequestContext.RouteData = routes.GetRouteData(new MvcTestHost.RoutingContext(path + "main"));
+
+            var svg = DiagramRenderTests.Render(routes, context, viewer, path + "main", out var result);
+
+            Assert.Equal(200, svg.Response.StatusCode);
+            var content = Assert.IsType<ContentResult>(result).Content;
+            foreach (var (type, symbol, name) in new[] { ("STX_EV_START", "ellipse", "Order received"), ("ST_FUNC", "rect", "Check order"), ("STX_EV_END", "ellipse", "Order done") })
+            {
+                Assert.Matches($@"<!-- {type} [^>]*-->\s*<{symbol} [^>]*stroke:#\w+;[^>]*/>\s*<text [^>]*><tspan [^>]*>{name}</tspan>", content);
+            }
+            foreach (var flow in flows)
+            {
+                Assert.Matches($@"<marker id=""(\w+)""[^>]*><path [^>]*fill:Black;[^>]*/></marker></defs><polyline [^>]*marker-end=""url\(#\1\)"" data-pz-shape-id=""{flow.OriginKey}""", content);
+            }
+            var png = DiagramRenderTests.Render(routes, context, viewer, path + "main.png", out var image);
+            Assert.Equal(200, png.Response.StatusCode);
+            Assert.Equal("image/png", Assert.IsType<FileContentResult>(image).ContentType);
+            var refused = DiagramRenderTests.Render(routes, context, viewer, path + "nosuchlayout", out var warning);
+            Assert.Equal(400, refused.Response.StatusCode);
+            Assert.Equal("layoutKey is invalid!", (string)MvcTestHost.Json((JsonNetResult)warning)["message"]);
+        }
+
+        // The BPMN REST import (POST {storagecollection}/{tenant}/_api/v1/bpmn) of an editor on the standard tenant takes
+        // the file's process and answers with its elements, which the tenant holds; a file that is no BPMN is refused.
+        [Fact]
+        public void StandardTenant_ImportsABpmnFileThroughTheRestRoute_MalformedFileIsRefused()
+        {
+            var context = Tenant();
+            ApiTestHost.RegisterServices(context);
+            ApiTestHost.SignIn(context.Storage, context, Role.Editor);
+
+            var response = ApiTestHost.Send(HttpMethod.Post, $"/{_collection}/alpha/_api/v1/bpmn", new StringContent(ORDER));
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            var process = JObject.Parse(response.Content.ReadAsStringAsync().Result)["values"].Single();
+            Assert.Equal("process", (string)process["properties"]["type"]);
+            Assert.Equal(new[] { "OTX_EV_END:Order done", "OTX_EV_START:Order received", "OT_FUNC:Check order" },
+                context.Storage.LoadByOriginKey<IDiagram>((string)process["id"]).GetShapes().Where(s => s.Item.Kind != ItemKind.CXN)
+                    .Select(s => s.Item.Type + ":" + s.Item.GetAttributeValue<string>("AT_NAME", context.DefaultDataCulture)).OrderBy(v => v, StringComparer.Ordinal));
+            Assert.Equal(HttpStatusCode.BadRequest, ApiTestHost.Send(HttpMethod.Post, $"/{_collection}/alpha/_api/v1/bpmn", new StringContent("<definitions")).StatusCode);
+        }
+
+        // The ORDER file imported into the tenant by the BPMN importer, as its plugin's settings name the file; the process.
+        private IDiagram Import(StorageContext context)
+        {
             var file = Path.Combine(_folder, "order.bpmn");
             File.WriteAllText(file, ORDER);
             ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
@@ -121,28 +213,27 @@ namespace Evvitor.Tests
 
             Assert.True(importer.Import(new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), null, null),
                 builder.ToXml(importer.GetPluginName()), context.Storage, new PluginOptions(ExternalServices.SystemEventLog, null)));
+            return context.Storage.FindEntities<IDiagram>(typeStringFilter: new[] { "MTX_SUB_PROCESS" }, permissionType: PermissionType.None).Single();
+        }
 
-            var diagram = context.Storage.FindEntities<IDiagram>(typeStringFilter: new[] { "MTX_SUB_PROCESS" }, permissionType: PermissionType.None).Single();
-            Assert.Equal(new[] { "OTX_EV_END", "OTX_EV_START", "OT_FUNC" }, diagram.GetShapes().Where(s => s.Item.Kind != ItemKind.CXN).Select(s => s.Item.Type).OrderBy(t => t, StringComparer.Ordinal));
+        // A viewer of the tenant, the user of the requests on the viewer's context.
+        private static string Viewer(StorageContext context)
+        {
             var viewer = MvcTestHost.User(context.Storage, "viewer", "ATX_ROLE_VIEWER");
             ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Viewer));
             ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService("viewer", context.Storage.LoadByOriginKey<IUser>(viewer)));
-            var controller = MvcTestHost.Controller(new FacetController(), context, viewer, "Facet", "Data", new { data = "viewer", lcid = "1033", id = "Processes", render = "Grid" }, null, null);
-            var json = JObject.Parse(((ContentResult)controller.Data(MvcTestHost.Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"), null, null, null, null)).Content);
-
-            // The process (named by the importer after the file and the collaboration) and its elements.
-            Assert.Equal(new[] { "Check order", "Order done", "Order received", "order: Orders" }, json["data"]["list"].Select(e => (string)e["AT_NAME"]).OrderBy(n => n, StringComparer.Ordinal));
+            return viewer;
         }
 
         // The system administration storage, a collection in it and a tenant of the collection, each made by the
         // selection service (in a pool, the database mode of the program's settings); the tenant's storage context.
-        private StorageContext Tenant()
+        private TenantContext Tenant()
         {
             Assert.True(_selection.TryCreateSysAdmin(out _));
             var sysAdmin = WebApplication.SysAdminApplication.StorageContext;
             _selection.CreateStorageCollection(sysAdmin, _collection, "pool");
             _selection.CreateStorage((StorageCollectionContext)WebApplication.GetWebApplication(_collection, "_admin").StorageContext, "alpha", "pool");
-            return (StorageContext)WebApplication.GetWebApplication(_collection, "alpha").StorageContext;
+            return (TenantContext)WebApplication.GetWebApplication(_collection, "alpha").StorageContext;
         }
     }
 }
