@@ -125,13 +125,18 @@ namespace Evvitor.Tests
         internal static IStorageContext RegisterServices(IStorage storage)
         {
             ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
+            return RegisterServices(new TenantStorageContext(storage));
+        }
+
+        // The same with a context of the test's own (TemplatesTests' tenant made from its template).
+        internal static IStorageContext RegisterServices(IStorageContext context)
+        {
             ServiceLocator.Current.RegisterType<IServiceHook, AutomationHook>();
             ServiceLocator.Current.RegisterType<IServiceHook, InternalAutomationHook>();
             ServiceLocator.Current.RegisterType<IServiceHook, WebHook>();
             ServiceLocator.Current.RegisterType<IServiceHook, InternalWebHook>();
             ServiceLocator.Current.RegisterType<IServiceHook, ReportHook>();
             ServiceLocator.Current.RegisterType<IServiceHook, EventGridHook>();
-            var context = new TenantStorageContext(storage);
             ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Viewer));
             ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
             // The binders Web API keeps for each action take the context service when they are made: these services get
@@ -206,9 +211,10 @@ namespace Evvitor.Tests
             }
         }
 
-        // Sends a request under the tenant's _api path with content of the test's own (a multipart form); the answer.
+        // Sends a request under the tenant's _api path (a path from the root: from there) with content of the test's own (a
+        // multipart form, a file); the answer.
         internal static HttpResponseMessage Send(HttpMethod method, string path, HttpContent content) =>
-            new HttpMessageInvoker(Server.Value, false).SendAsync(new HttpRequestMessage(method, API_URL + path) { Content = content }, default).Result;
+            new HttpMessageInvoker(Server.Value, false).SendAsync(new HttpRequestMessage(method, new Uri(new Uri(API_URL), path)) { Content = content }, default).Result;
 
         // As Send, the answer read as JSON (none for an empty answer).
         internal static (HttpStatusCode Status, JToken Body) SendJson(HttpMethod method, string path, JToken body = null)
