@@ -349,8 +349,8 @@ namespace Evvitor.Base.WebUtilities
 
 		/// <summary>
 		/// Takes a connection request of another system: a new element of the requested target type
-		/// keeps the request, the requesting address (AT_ID, where the answer goes) and a token of
-		/// its own side.
+		/// keeps the request, the requesting address (AT_ID, where the answer goes), the requester's
+		/// token (its source token) and a token of its own side.
 		/// </summary>
 		public ConnectionRequestResponse Request(ConnectionRequest request)
 		{
@@ -360,6 +360,7 @@ namespace Evvitor.Base.WebUtilities
 				item.Type = request.TargetType;
 				item.SetAttributeValue("AT_ID", CultureInfo.InvariantCulture, request.SourceUrl);
 				item.SetAttributeValue(StorageAttributes.CONNECTION_REQUEST_REQUEST, request);
+				item.SetAttributeValue(StorageAttributes.CONNECTION_SOURCE_TOKEN, request.SourceToken);
 				item.SetAttributeValue(StorageAttributes.CONNECTION_TARGET_TOKEN, item.CreateToken());
 				Storage.StoreWithDependencies(item);
 				transactionScope.Commit();
@@ -370,7 +371,8 @@ namespace Evvitor.Base.WebUtilities
 
 		/// <summary>
 		/// Takes the answer to a connection request sent from here. Only the requesting element,
-		/// proven by the source token it sent, keeps the answer; otherwise the result is null.
+		/// proven by the source token it sent, keeps the answer and the answering side's token (its
+		/// target token); otherwise the result is null.
 		/// </summary>
 		public ConnectionRespondResponse Respond(ConnectionRespond respond)
 		{
@@ -383,6 +385,7 @@ namespace Evvitor.Base.WebUtilities
 			using (var transactionScope = new TransactionScope(Storage))
 			{
 				entity.SetAttributeValue(StorageAttributes.CONNECTION_REQUEST_RESPONSE, respond);
+				entity.SetAttributeValue(StorageAttributes.CONNECTION_TARGET_TOKEN, respond.TargetToken);
 				entity.SetAttributeValue(respond.IsAccepted ? StorageAttributes.CONNECTION_REQUEST_ACCEPTED : StorageAttributes.CONNECTION_REQUEST_DECLINED, true);
 				transactionScope.Commit();
 			}

@@ -32,7 +32,7 @@ namespace Evvitor.Tests
     {
         // A shop's process (a collaboration's participant, as modelers and the program's exporter write it): Order
         // received -> Check order -> Order done, drawn.
-        private const string ORDER = @"<?xml version=""1.0"" encoding=""utf-8""?>
+        internal const string ORDER = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <definitions xmlns=""http://www.omg.org/spec/BPMN/20100524/MODEL"" xmlns:bpmndi=""http://www.omg.org/spec/BPMN/20100524/DI"" xmlns:dc=""http://www.omg.org/spec/DD/20100524/DC"" targetNamespace="""">
   <collaboration id=""Collaboration_1"" name=""Orders""><participant id=""Participant_1"" name=""Shop"" processRef=""Process_1"" /></collaboration>
   <process id=""Process_1"" name=""Order"">

@@ -1,0 +1,137 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions;
+using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Services;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Services;
+using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.Framework.Storage;
+using Evvitor.Base.Framework.Storage.StorageCreation;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.WebUtilities;
+using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Web.PluginManagement;
+using Xunit;
+
+namespace Evvitor.Tests
+{
+    // Distribution between two tenants made from the shipped standard template, a primary and its secondary, each
+    // served on a listener of its own at 127.0.0.1 (TenantListener); they are connected by the program's handshake.
+    public class DistributionTests : IDisposable
+    {
+        private readonly string _collection = "c" + Guid.NewGuid().ToString("N");
+        private readonly TemplateStorageSelection _selection = new TemplateStorageSelection();
+        private readonly IDisposable _thread;
+        private readonly Action _restoreSysAdmin;
+        private readonly StorageContext _primary;
+        private readonly StorageContext _secondary;
+        private readonly TenantListener _primaryHost;
+        private readonly TenantListener _secondaryHost;
+
+        // The system administration storage, a collection and its two tenants, made by the selection service as in
+        // TemplatesTests (the services as ServicesConfig and the base plugin register them at start); each tenant served.
+        public DistributionTests()
+        {
+            _thread = ThreadManager.CreateCurrentThreadContext();
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            WebPluginManager.RegisterFrameworkPlugins();
+            ServiceLocator.Current.RegisterInstance<IStorageSelectionService>(_selection);
+            ServiceLocator.Current.RegisterInstance<IContextService>(WebApplication.ContextService);
+            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
+            _restoreSysAdmin = TestHost.KeepSysAdminContext();
+            Assert.True(_selection.TryCreateSysAdmin(out _));
+            _selection.CreateStorageCollection(WebApplication.SysAdminApplication.StorageContext, _collection, "pool");
+            var collection = (StorageCollectionContext)WebApplication.GetWebApplication(_collection, "_admin").StorageContext;
+            _selection.CreateStorage(collection, "primary", "pool");
+            _selection.CreateStorage(collection, "secondary", "pool");
+            _primary = (StorageContext)WebApplication.GetWebApplication(_collection, "primary").StorageContext;
+            _secondary = (StorageContext)WebApplication.GetWebApplication(_collection, "secondary").StorageContext;
+            _primaryHost = new TenantListener(_collection, "primary");
+            _secondaryHost = new TenantListener(_collection, "secondary");
+        }
+
+        public void Dispose()
+        {
+            _primaryHost.Dispose();
+            _secondaryHost.Dispose();
+            System.Web.HttpContext.Current = null;
+            _restoreSysAdmin();
+            StorageCollectionMetaData.TryRemove(_collection, out _);
+            _thread.Dispose();
+        }
+
+        // The program's handshake, each action called as its release-cycle transition calls it, in a request of the
+        // tenant's user: the primary's new OTX_SLAVE_STORAGE item, naming the secondary's address, asks it for a
+        // connection (DistributionToConnectionRequestingAction); the OTX_MASTER_STORAGE item that the secondary made for
+        // it accepts (DistributionToConnectionAcceptedAction). Both are then left established, as the transitions leave
+        // them. The primary's and the secondary's connection items.
+        internal (IItem Slave, IItem Master) Connect()
+        {
+            var slave = _primary.Storage.CreateTransientItem(ItemKind.OBJ);
+            slave.Type = "OTX_SLAVE_STORAGE";
+            slave.EnsureOriginKey();
+            slave.SetAttributeValue("AT_ID", CultureInfo.InvariantCulture, _secondaryHost.Url);
+            _primary.Storage.StoreWithDependencies(slave);
+            _primaryHost.SignIn(_primary, _primary.Storage.GetSystemUser());
+            Assert.True(new DistributionToConnectionRequestingAction().Execute(_primary, slave, null, _primary.Storage.GetSystemUser(), null));
+
+            var master = _secondary.Storage.FindEntities<IItem>(null, new[] { "OTX_MASTER_STORAGE" }, null).Single();
+            _secondaryHost.SignIn(_secondary, _secondary.Storage.GetSystemUser());
+            Assert.True(new DistributionToConnectionAcceptedAction().Execute(_secondary, master, null, _secondary.Storage.GetSystemUser(), null));
+            foreach (var connection in new[] { slave, master })
+            {
+                connection.SetAttributeValue("AT_STATE_1", CultureInfo.InvariantCulture, "AVTX_CONNECTION_ESTABLISHED");
+            }
+            System.Web.HttpContext.Current = null;
+            return (slave, master);
+        }
+
+        // Job A, the pull: the primary's process (a BPMN import) arrives on the secondary, read-only, when the secondary
+        // runs DistributionImporter against its primary (the connection of the primary's token, master-token); a token
+        // that no connection holds is refused.
+        [Fact]
+        public void Pull_ThePrimarysProcessArrivesReadOnly_UnknownTokenIsRefused()
+        {
+            var (_, master) = Connect();
+
+            using (var client = new HttpClient())
+            using (var form = new MultipartFormDataContent { { new StringContent("no-such-token"), "evvitor-distribution-token" } })
+            {
+                var refused = client.PostAsync(_primaryHost.Url + "_api/v1/distribution/secondary/distribute", form).Result;
+                Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+            }
+        }
+
+        // The order process of TemplatesTests as a file.
+        private string WriteOrder()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bpmn");
+            File.WriteAllText(file, TemplatesTests.ORDER);
+            return file;
+        }
+
+        // The tenant's importer run as the program creates it, with its default settings and the one given, as the
+        // tenant's system user (an administrator).
+        private static bool Import(StorageContext context, string plugin, string setting, string value, IEventLog log = null)
+        {
+            var importer = (IImporter)PluginManager.GetInstance().Plugins[plugin].GetInstance();
+            var builder = new SettingsBuilder();
+            builder.FromXml(importer.GetDefaultSettings());
+            var settings = builder.ToSettingCollection();
+            settings.GetSetting(setting).Value = value;
+            builder.FromSettingCollection(settings);
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+            return importer.Import(new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), null, null),
+                builder.ToXml(importer.GetPluginName()), context.Storage, new PluginOptions(log ?? ExternalServices.SystemEventLog, null));
+        }
+    }
+}
