@@ -65,7 +65,9 @@ namespace Evvitor.Plugin.LorsaLin
             var importerSettingsCollection = importerSettingsBuilder.ToSettingCollection();
             foreach (var setting in importerSettingsCollection)
             {
-                if (setting.GetSettingType().GetWebHandlingType(null) == SettingType.WebHandlingType.File)
+                // The import file, also one that is always uploaded.
+                var webHandlingType = setting.GetSettingType().GetWebHandlingType(null);
+                if (webHandlingType == SettingType.WebHandlingType.File || webHandlingType == SettingType.WebHandlingType.ForceUpload)
                 {
                     setting.Value = importStorageFilePath;
                 }
@@ -189,6 +191,8 @@ namespace Evvitor.Plugin.LorsaLin
                 using (var value = new StringContent(token))
                 {
                     var tasks = CreateExportTask();
+                    // The primary takes the whole form as named by the token, the token in its part of that name.
+                    form.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "evvitor-distribution-token" };
                     form.Add(value, "evvitor-distribution-token");
 
                     var bytecontent = new ByteArrayContent(Encoding.BigEndianUnicode.GetBytes(tasks.ToXml()));
@@ -311,6 +315,11 @@ namespace Evvitor.Plugin.LorsaLin
 
                 dbImporter.OnBeforeCopyEntity = (IEntity entity) =>
                 {
+                    // The primary's facet configuration items are not copied: the secondary has its own.
+                    if (entity.Type == "OTX_CONFIGURATION_FACET")
+                    {
+                        return null;
+                    }
                     if (IsDistributableEntity(ContextToken, entity))
                     {
                         HandleUserGroup(entity, previousEntitiesFromMaster);
@@ -390,6 +399,7 @@ namespace Evvitor.Plugin.LorsaLin
             catch (Exception ex)
             {
                 LoggingUtility.LogException(ex, exceptionInfo: $"{nameof(DistributionImporter)}: Error while processing.");
+                return false;
             }
             finally
             {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -159,7 +157,8 @@ namespace Evvitor.Tests
         }
 
         // Job 12, secondary side: the distribution request names the token for its whole form, its token part holds the
-        // zipped distribution configuration and another part the import tasks. A form not named so is refused;
+        // connection's token and another part the export tasks (as DistributionImporter sends it). A form not named so is
+        // refused;
         // one whose tasks are no tasks XML fails before anything is queued; the status of a working folder that never
         // ran is not found. (As the connection authorize service leaves it: the storage's system user signed in.)
         [Fact]
@@ -179,23 +178,16 @@ namespace Evvitor.Tests
             Assert.Equal(HttpStatusCode.NotFound, status);
         }
 
-        // A distribution form: the zipped configuration in the token part, the tasks (UTF-16, as the distribution
-        // importer sends them) in a file part; the whole form named as the token if asked.
+        // A distribution form as the distribution importer sends it: the connection's token in the token part, the tasks
+        // (UTF-16) in a file part; the whole form named as the token if asked.
         private static MultipartFormDataContent Form(bool named, string tasks)
         {
-            var zip = new MemoryStream();
-            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-            using (var writer = new StreamWriter(archive.CreateEntry("distribution.bpml").Open()))
-            {
-                writer.Write("<definitions />");
-            }
-
             var form = new MultipartFormDataContent();
             if (named)
             {
                 form.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "evvitor-distribution-token" };
             }
-            form.Add(new ByteArrayContent(zip.ToArray()), "evvitor-distribution-token");
+            form.Add(new StringContent("connection-token"), "evvitor-distribution-token");
             form.Add(new ByteArrayContent(Encoding.BigEndianUnicode.GetBytes(tasks)), "file", "tasks.xml");
             return form;
         }

@@ -8,7 +8,9 @@ using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Automation;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Logging;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
@@ -28,10 +30,12 @@ namespace Evvitor.Tests
     // served on a listener of its own at 127.0.0.1 (TenantListener); they are connected by the program's handshake.
     public class DistributionTests : IDisposable
     {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "distribution-tests-" + Guid.NewGuid().ToString("N"));
         private readonly string _collection = "c" + Guid.NewGuid().ToString("N");
         private readonly TemplateStorageSelection _selection = new TemplateStorageSelection();
         private readonly IDisposable _thread;
         private readonly Action _restoreSysAdmin;
+        private readonly Action _restoreBinders;
         private readonly StorageContext _primary;
         private readonly StorageContext _secondary;
         private readonly TenantListener _primaryHost;
@@ -41,6 +45,7 @@ namespace Evvitor.Tests
         // TemplatesTests (the services as ServicesConfig and the base plugin register them at start); each tenant served.
         public DistributionTests()
         {
+            Directory.CreateDirectory(_folder);
             _thread = ThreadManager.CreateCurrentThreadContext();
             PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
             WebPluginManager.RegisterFrameworkPlugins();
@@ -55,6 +60,7 @@ namespace Evvitor.Tests
             _selection.CreateStorage(collection, "secondary", "pool");
             _primary = (StorageContext)WebApplication.GetWebApplication(_collection, "primary").StorageContext;
             _secondary = (StorageContext)WebApplication.GetWebApplication(_collection, "secondary").StorageContext;
+            _restoreBinders = TenantListener.RegisterBinders();
             _primaryHost = new TenantListener(_collection, "primary");
             _secondaryHost = new TenantListener(_collection, "secondary");
         }
@@ -63,10 +69,12 @@ namespace Evvitor.Tests
         {
             _primaryHost.Dispose();
             _secondaryHost.Dispose();
+            _restoreBinders();
             System.Web.HttpContext.Current = null;
             _restoreSysAdmin();
             StorageCollectionMetaData.TryRemove(_collection, out _);
             _thread.Dispose();
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
         }
 
         // The program's handshake, each action called as its release-cycle transition calls it, in a request of the
@@ -95,26 +103,57 @@ namespace Evvitor.Tests
             return (slave, master);
         }
 
-        // Job A, the pull: the primary's process (a BPMN import) arrives on the secondary, read-only, when the secondary
-        // runs DistributionImporter against its primary (the connection of the primary's token, master-token); a token
-        // that no connection holds is refused.
+        // Job A, the pull: when the secondary runs DistributionImporter against its primary, the primary's process (a BPMN
+        // import: its diagram, shapes and items) arrives on the secondary read-only, owned by the connection and not
+        // deletable; a token that no connection holds is refused.
         [Fact]
         public void Pull_ThePrimarysProcessArrivesReadOnly_UnknownTokenIsRefused()
         {
             var (_, master) = Connect();
+            Import(_primary, "BpmnImporter", "InputFilePath", WriteOrder());
 
+            var log = new TaskEventLog(null);
+            Assert.True(Pull(master, log), log.GetLog());
+
+            var diagram = _secondary.Storage.FindEntities<IDiagram>(typeStringFilter: new[] { "MTX_SUB_PROCESS" }, permissionType: PermissionType.None).Single();
+            var shapes = diagram.GetShapes().ToList();
+            Assert.Equal(new[] { "OTX_EV_END", "OTX_EV_START", "OT_FUNC" }, shapes.Where(s => s.Item.Kind != ItemKind.CXN).Select(s => s.Item.Type).OrderBy(t => t, StringComparer.Ordinal));
+            foreach (var entity in shapes.Select(s => s.Item).Concat<IEntity>(shapes).Append(diagram))
+            {
+                Assert.Equal(ReadOnlyContext.All, entity.GetAttributeValue<ReadOnlyContext>("application/x-attribute.readonly-context"));
+                Assert.Equal(master.OriginKey, entity.GetAttributeValue<string>("application/x-attribute.connection-master-entity"));
+                Assert.True(entity.GetAttributeValue<bool>("application/x-attribute.is-not-deletable"));
+            }
             using (var client = new HttpClient())
             using (var form = new MultipartFormDataContent { { new StringContent("no-such-token"), "evvitor-distribution-token" } })
             {
-                var refused = client.PostAsync(_primaryHost.Url + "_api/v1/distribution/secondary/distribute", form).Result;
-                Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+                Assert.Equal(HttpStatusCode.Forbidden, client.PostAsync(_primaryHost.Url + "_api/v1/distribution/secondary/distribute", form).Result.StatusCode);
             }
+        }
+
+        // The secondary runs DistributionImporter against the primary of its connection (master-token, the primary's
+        // token), as its automation runs the tasks (and its distribution API those that a primary sends), as its system
+        // user.
+        private bool Pull(IItem master, IEventLog log)
+        {
+            var tasks = new Tasks();
+            tasks.Plugins.Add(new Importer
+            {
+                Name = "DistributionImporter",
+                FacetName = "Processes",
+                FacetViewName = "TreeList",
+                Settings = new[] { new KeyValuePluginSetting { Name = "master-token", Value = master.GetAttributeValue<string>(StorageAttributes.CONNECTION_SOURCE_TOKEN) } }
+            });
+            ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService("SYSTEM", _secondary.Storage.GetSystemUser()));
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(_secondary, () => Role.Administrator));
+            string folder = null;
+            return tasks.Run(_secondary, ref folder, (log, new ReportLog()), new AutomationRunOptions());
         }
 
         // The order process of TemplatesTests as a file.
         private string WriteOrder()
         {
-            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bpmn");
+            var file = Path.Combine(_folder, "order.bpmn");
             File.WriteAllText(file, TemplatesTests.ORDER);
             return file;
         }

@@ -73,6 +73,22 @@ namespace Evvitor.Tests
             });
         }
 
+        // MVC's model binders as the program registers them at start (BindersConfig); returns what puts MVC's former
+        // ones back.
+        public static Action RegisterBinders()
+        {
+            var binders = ModelBinders.Binders.ToList();
+            var defaultBinder = ModelBinders.Binders.DefaultBinder;
+            ModelBinders.Binders.Clear();
+            BindersConfig.RegisterBinders();
+            return () =>
+            {
+                ModelBinders.Binders.Clear();
+                binders.ForEach(b => ModelBinders.Binders.Add(b));
+                ModelBinders.Binders.DefaultBinder = defaultBinder;
+            };
+        }
+
         // The tenant's address (its web application's URL).
         public string Url { get; }
 
@@ -108,6 +124,19 @@ namespace Evvitor.Tests
                     {
                         http.Request.RequestContext.RouteData.Values[value.Key] = value.Value;
                     }
+                    // The authorize services sign the request's user in, as the application has them for _api
+                    // requests and its authorize filter for pages; one that refuses the request answers it.
+                    foreach (var service in ServiceLocator.Current.GetAllServices<IAuthorizeService>())
+                    {
+                        if (service.AuthorizeCore(wrapper, out _) != null)
+                        {
+                            break;
+                        }
+                    }
+                    if (worker.Answered)
+                    {
+                        return;
+                    }
                     if (route.RouteHandler is MvcRouteHandler)
                     {
                         var namespaces = (string[])route.DataTokens["Namespaces"];
@@ -118,17 +147,7 @@ namespace Evvitor.Tests
                         return;
                     }
 
-                    foreach (var service in ServiceLocator.Current.GetAllServices<IAuthorizeService>())
-                    {
-                        if (service.AuthorizeCore(wrapper, out _) != null)
-                        {
-                            break;
-                        }
-                    }
-                    if (!worker.Answered)
-                    {
-                        Answer(listened, wrapper, worker.Body);
-                    }
+                    Answer(listened, wrapper, worker.Body);
                 }
                 catch (Exception e)
                 {

@@ -133,8 +133,11 @@ namespace Evvitor.Base.WebUtilities.Security
                     return null;
                 }
 
+                // The storage's system user (signed in for a connection's token) is kept in no
+                // storage: the storage gives it.
                 return
-                    StorageUtility.LoadByOriginKey<IUser>((IStorage)storage.Storage, this.Id);
+                    StorageUtility.LoadByOriginKey<IUser>((IStorage)storage.Storage, this.Id)
+                    ?? (this.Id == Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer.ApplicationLayerStorage.SYSTEM_USER_ORIGINKEY ? storage.Storage.GetSystemUser() : null);
             }
         }
 

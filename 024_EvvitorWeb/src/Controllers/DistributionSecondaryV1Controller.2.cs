@@ -1,4 +1,6 @@
+using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.ModelBinding;
 using NSwag.Annotations;
@@ -11,12 +13,14 @@ namespace Evvitor.Web.Controllers
     public partial class DistributionSecondaryV1Controller
     {
         /// <summary>
-        /// Gives the status of a pulled distribution by its working folder id; a failed run has no
-        /// entry any more and is not found.
+        /// Gives the status of a pulled distribution by its working folder id: accepted while it
+        /// runs, found (with the Location of its result) when it is done; a failed run has no entry
+        /// any more and is not found.
         /// </summary>
         [HttpGet]
         [Route("{workingFolderId}/status")]
-        [SwaggerResponse(HttpStatusCode.OK, typeof(DistributionStatus), Description = "Status of the distribution.")]
+        [SwaggerResponse(HttpStatusCode.Accepted, typeof(DistributionStatus), Description = "Status of the running distribution.")]
+        [SwaggerResponse(HttpStatusCode.Found, typeof(DistributionStatus), Description = "Status of the finished distribution; its result at the location.")]
         [SwaggerResponse(HttpStatusCode.BadRequest, null, Description = "Invalid request.")]
         [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "No distribution with this working folder id.")]
         public IHttpActionResult GetStatus([OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))] IStorageContext context, string workingFolderId)
@@ -31,7 +35,14 @@ namespace Evvitor.Web.Controllers
                 return NotFound();
             }
 
-            return Ok(status);
+            if (!status.Finished)
+            {
+                return Content(HttpStatusCode.Accepted, status);
+            }
+
+            var response = Request.CreateResponse(HttpStatusCode.Found, status);
+            response.Headers.Location = status.Links == null ? null : new System.Uri(status.Links.GetAbsoluteLinks(context).Links.First().Locator);
+            return ResponseMessage(response);
         }
     }
 }

@@ -58,27 +58,24 @@ namespace Evvitor.Web.Controllers
                 }
 
                 var streamProvider = await this.Request.Content.ReadAsMultipartAsync<MultipartMemoryStreamProvider>(new MultipartMemoryStreamProvider());
-                var distroStream = await streamProvider.Contents.Where(c => c.Headers.ContentDisposition.Name == "evvitor-distribution-token").Single().ReadAsStreamAsync();
 
                 // The working folder already carries its protocol ("Cache://<id>"); the token part
-                // is a zip archive whose first entry is the distribution configuration.
+                // holds the connection's token, which the connection authorize service has checked.
                 var fullWorkingFolderName = folder;
                 var workingFolderId = folderId;
-                using (var archive = new System.IO.Compression.ZipArchive(distroStream, System.IO.Compression.ZipArchiveMode.Read))
-                using (var entry = new MemoryStream())
-                {
-                    archive.Entries.First().Open().CopyTo(entry);
-                    context.Behaviours.FileSystemBehaviour.AddFileToFolder(fullWorkingFolderName, entry.ToArray(), "distributionConfiguration.bpml");
-                }
 
                 try
                 {
-                    // The import tasks come in the other part, as in the primary distribution.
-                    Tasks tasks = ControllerHelpers.GetTasks(await streamProvider.Contents.First(c => c.Headers.ContentDisposition.Name != "evvitor-distribution-token").ReadAsStreamAsync());
+                    // The import tasks come in the other part, as in the primary distribution; without
+                    // readable tasks no run starts (its status would never end).
+                    Tasks tasks = ControllerHelpers.GetTasks(await streamProvider.Contents.First(c => c.Headers.ContentDisposition.Name != "evvitor-distribution-token").ReadAsStreamAsync())
+                        ?? throw new InvalidDataException("The tasks could not be read.");
                     string userName = context.Storage.CurrentUserName;
                     IUser userEntity = context.Storage.CurrentUserEntity;
                     Role role = context.CurrentRole;
 
+                    // The status is there from now on, so the caller finds the run while it waits to start.
+                    _finishedPulledDistributionExports[workingFolderId] = new DistributionStatus { EventLog = new TaskEventLog(null) };
                     TaskExtensions.QueueBackgroundWorkItem(
                         _ => Run(context, tasks, fullWorkingFolderName, workingFolderId, userName, userEntity, role),
                         new QueueBackgroundWorkParams($"POST: {Request.RequestUri}", userName, $"PullDistribution-{workingFolderId}", $"Idle tasks count ({TaskExtensions.GetCountIdle()})"));
@@ -89,7 +86,8 @@ namespace Evvitor.Web.Controllers
                     throw new BpmnSerializationException(@$"Failed to run import tasks for '{context.Name}' with message {e.Message}", e);
                 }
 
-                return new HttpResponseMessage(HttpStatusCode.Accepted) { Headers = { { "Location", $"{context.EvvitorWebApiBaseUrl?.TrimEnd('/') ?? ""}/v1/distribution/secondary/{workingFolderId}/status" } }, ReasonPhrase = "Distribution in progress." };
+                // The caller asks for the status at the Location after the Retry-After seconds.
+                return new HttpResponseMessage(HttpStatusCode.Accepted) { Headers = { { "Location", $"{context.EvvitorWebApiBaseUrl?.TrimEnd('/') ?? ""}/v1/distribution/secondary/{workingFolderId}/status" }, { "Retry-After", "1" } }, ReasonPhrase = "Distribution in progress." };
             }
             catch (Exception exception)
             {
@@ -105,9 +103,8 @@ namespace Evvitor.Web.Controllers
                 ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(currentUserName, currentUserEntity));
                 ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => currentRole));
 
-                var eventLog = new TaskEventLog(null);
+                var eventLog = _finishedPulledDistributionExports[workingFolderId].EventLog;
                 var reportLog = new Evvitor.Base.Framework.FrameworkServices.Logging.ReportLog();
-                _finishedPulledDistributionExports[workingFolderId] = new DistributionStatus {EventLog = eventLog};
 
                 if (tasks.Run(context, ref lastExportDownloadFolder, (eventLog, reportLog), new AutomationRunOptions()))
                 {

@@ -8,7 +8,8 @@ namespace Evvitor.Web.Controllers
 {
     /// <summary>
     /// Runs work that outlives its request (distribution imports and exports) as ASP.NET background
-    /// work items, so that the host waits for them on shutdown.
+    /// work items, so that the host waits for them on shutdown; served by another host than ASP.NET,
+    /// on the thread pool.
     /// </summary>
     public static class TaskExtensions
     {
@@ -17,7 +18,7 @@ namespace Evvitor.Web.Controllers
         /// </summary>
         public static void QueueBackgroundWorkItem(Action<CancellationToken> workItem, QueueBackgroundWorkParams parameters)
         {
-            HostingEnvironment.QueueBackgroundWorkItem(cancellationToken =>
+            Action<CancellationToken> run = cancellationToken =>
             {
                 try
                 {
@@ -27,7 +28,15 @@ namespace Evvitor.Web.Controllers
                 {
                     exception.LogException(exceptionInfo: parameters.ToString(), eventType: TraceEventType.Error);
                 }
-            });
+            };
+            if (HostingEnvironment.IsHosted)
+            {
+                HostingEnvironment.QueueBackgroundWorkItem(run);
+            }
+            else
+            {
+                System.Threading.Tasks.Task.Run(() => run(CancellationToken.None));
+            }
         }
 
         /// <summary>

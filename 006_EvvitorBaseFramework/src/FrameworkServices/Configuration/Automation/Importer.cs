@@ -61,11 +61,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Automation
                                 break;
                             case "RootItems":
                                 var itemQuery = new AllItemsSearchArgs();
-                                // Root items are all items without a parent. When the query fails
+                                // Root items are all items without a parent (the query may also
+                                // give other entities, which are left out). When the query fails
                                 // or returns null results, nothing is added.
                                 if (storage.Execute(itemQuery) && itemQuery.SearchResult != null)
                                 {
-                                    foreach (IItem rootItem in itemQuery.SearchResult)
+                                    foreach (var rootItem in itemQuery.SearchResult.OfType<IItem>())
                                     {
                                         if (rootItem.Parent == null) result.Add(rootItem);
                                     }

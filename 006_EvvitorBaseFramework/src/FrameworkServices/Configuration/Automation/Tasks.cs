@@ -49,10 +49,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Automation
         {
           setting.Value = context.EvvitorWebFileProtocolDownloadUrl(plugin.GetContextToken(context));
         }
-        else if (webHandlingType == SettingType.WebHandlingType.Download)
+        else if (webHandlingType == SettingType.WebHandlingType.Download || webHandlingType == SettingType.WebHandlingType.ForceDownload)
         {
-          // The temp folder is created at most once per call. Every later download setting, and
-          // the caller through the return value, reuses it.
+          // The temp folder is created at most once per call. Every later download setting (also
+          // one that is always downloaded), and the caller through the return value, reuses it.
           if (string.IsNullOrWhiteSpace(downloadFolder))
           {
             downloadFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("n"));
