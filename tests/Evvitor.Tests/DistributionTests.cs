@@ -105,7 +105,7 @@ namespace Evvitor.Tests
 
         // Job A, the pull: when the secondary runs DistributionImporter against its primary, the primary's process (a BPMN
         // import: its diagram, shapes and items) arrives on the secondary read-only, owned by the connection and not
-        // deletable; a token that no connection holds is refused.
+        // deletable, and a shape removed on the primary goes at the next pull; a token that no connection holds is refused.
         [Fact]
         public void Pull_ThePrimarysProcessArrivesReadOnly_UnknownTokenIsRefused()
         {
@@ -124,6 +124,14 @@ namespace Evvitor.Tests
                 Assert.Equal(master.OriginKey, entity.GetAttributeValue<string>("application/x-attribute.connection-master-entity"));
                 Assert.True(entity.GetAttributeValue<bool>("application/x-attribute.is-not-deletable"));
             }
+            // A second pull after the task's shape was removed on the primary removes it on the secondary.
+            var task = _primary.Storage.FindEntities<IShape>(permissionType: PermissionType.None).First(s => s.Item.Type == "OT_FUNC");
+            var taskKey = task.OriginKey;
+            _primary.Storage.Delete(task.PrimaryKey);
+            Assert.True(Pull(master, log), log.GetLog());
+            Assert.DoesNotContain(diagram.GetShapes(), s => s.OriginKey == taskKey);
+            Assert.Contains(diagram.GetShapes(), s => s.Item.Type == "OTX_EV_START");
+
             using (var client = new HttpClient())
             using (var form = new MultipartFormDataContent { { new StringContent("no-such-token"), "evvitor-distribution-token" } })
             {
