@@ -25,9 +25,10 @@ using Evvitor.Web.Services;
 namespace Evvitor.Tests
 {
     // A tenant of the program's web applications served on a listener of its own at 127.0.0.1 (a free port), as the web
-    // host serves a request: on the program's route table, with the services ServicesConfig registers at start; an _api
-    // request is first seen by the authorize services (as MvcApplication.Application_PostAcquireRequestState has them
-    // answer), then goes through Web API's pipeline (built as ApiTestHost builds it); a page through its MVC controller.
+    // host serves a request: on the program's route table, with the services ServicesConfig registers at start; a request
+    // is first seen by the authorize services (as MvcApplication.Application_PostAcquireRequestState has them answer for
+    // _api requests, ServiceAuthorizeAttribute for pages), then an _api request goes through Web API's pipeline (built as
+    // ApiTestHost builds it), a page through its MVC controller (with the program's binders, RegisterBinders).
     // The listener speaks plain HTTP (no certificate is trusted on these machines), while the connect actions demand a
     // secure connection: a request counts as one that came through a TLS front end, its URLs keeping the scheme http.
     internal sealed class TenantListener : IDisposable
