@@ -171,70 +171,40 @@ namespace Evvitor.Plugin.LorsaLin
 
         public virtual byte[] GetExportResultFromMaster(Uri uri, IItem masterConnection, out bool success)
         {
-            var handler = new HttpClientHandler()
+            using (var client = DistributionUtils.CreateClient(uri))
             {
-                AllowAutoRedirect = false
-            };
-
-            using (var client = new HttpClient(handler)
-            {
-                Timeout = new TimeSpan(72, 0, 0),
-                BaseAddress = new Uri(uri.AbsoluteUri),
-            })
-            {
-                client.DefaultRequestHeaders.Accept.Clear();
-                client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-
                 var token = masterConnection.GetAttributeValue<string>("application/x-attribute.connection-target-token");
 
-                using (var form = new MultipartFormDataContent())
-                using (var value = new StringContent(token))
+                if (!DistributionUtils.Distribute(client, "_api/v1/distribution/secondary/distribute", token, CreateExportTask(), out var location, out var retryInterval))
                 {
-                    var tasks = CreateExportTask();
-                    // The primary takes the whole form as named by the token, the token in its part of that name.
-                    form.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "evvitor-distribution-token" };
-                    form.Add(value, "evvitor-distribution-token");
+                    success = false;
+                    return HandleFailedResponse();
+                }
 
-                    var bytecontent = new ByteArrayContent(Encoding.BigEndianUnicode.GetBytes(tasks.ToXml()));
-                    form.Add(bytecontent, "file", "tasks.xml");
+                Uri exportResultUri = null;
 
-                    var response = client.PostAsync("_api/v1/distribution/secondary/distribute", form).Result;
-                    if (response.StatusCode == HttpStatusCode.BadRequest || response.Headers.Location == null || response.Headers.RetryAfter == null)
+                exportResultUri = WaitForDistributionFinished(client, token, location, retryInterval, exportResultUri);
+
+                // Get Export result from master
+                if (exportResultUri?.IsAbsoluteUri == true)
+                {
+                    var content = DistributionUtils.Get(client, exportResultUri, token);
+
+                    if (content?.StatusCode == HttpStatusCode.OK)
                     {
-                        success = false;
-                        return HandleFailedResponse();
-                    }
-
-                    var location = response.Headers.Location;
-                    var retryInterval = (int)response.Headers.RetryAfter.Delta.Value.TotalMilliseconds;
-
-                    Uri exportResultUri = null;
-
-                    exportResultUri = WaitForDistributionFinished(client, token, location, retryInterval, exportResultUri);
-
-                    // Get Export result from master
-                    if (exportResultUri?.IsAbsoluteUri == true)
-                    {
-                        var requestMessage = new HttpRequestMessage(HttpMethod.Get, exportResultUri);
-                        requestMessage.Headers.Add("evvitor-distribution-token", token);
-                        var content = client.SendAsync(requestMessage).Result;
-
-                        if (content?.StatusCode == HttpStatusCode.OK)
-                        {
-                            success = true;
-                            return HandleSuccessResponse(content.Content);
-                        }
-                        else
-                        {
-                            success = false;
-                            return HandleFailedResponse();
-                        }
+                        success = true;
+                        return HandleSuccessResponse(content.Content);
                     }
                     else
                     {
                         success = false;
                         return HandleFailedResponse();
                     }
+                }
+                else
+                {
+                    success = false;
+                    return HandleFailedResponse();
                 }
             }
         }
@@ -478,9 +448,7 @@ namespace Evvitor.Plugin.LorsaLin
                 {
                     try
                     {
-                        var requestMessage = new HttpRequestMessage(HttpMethod.Get, location);
-                        requestMessage.Headers.Add("evvitor-distribution-token", connectionTargetToken);
-                        var response = client.SendAsync(requestMessage).Result;
+                        var response = DistributionUtils.Get(client, location, connectionTargetToken);
 
                         if (response.StatusCode == HttpStatusCode.Accepted)
                         {

@@ -69,6 +69,7 @@ namespace Evvitor.Web.PluginManagement
             PluginManager.RegisterPlugin(typeof(XmlImporter));
             PluginManager.RegisterPlugin(typeof(BpmlExporter));
             PluginManager.RegisterPlugin(typeof(DatabaseStorageExporter));
+            PluginManager.RegisterPlugin(typeof(DistributionExporter));
             PluginManager.RegisterPlugin(typeof(SelectionExporter));
             PluginManager.RegisterPlugin(typeof(EvvitorDocumentExporter));
             PluginManager.RegisterPlugin(typeof(XlsExporter));
