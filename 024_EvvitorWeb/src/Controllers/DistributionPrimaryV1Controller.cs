@@ -68,6 +68,8 @@ namespace Evvitor.Web.Controllers
         var role = context.CurrentRole;
         // The run id is the key into the status dictionary and the tail of the Location URI.
         var runId = ""+Guid.NewGuid();
+        // The status is there from now on, so the caller finds the run while it waits to start.
+        _distributionStatus[runId] = new DistributionStatus() { EventLog = new TaskEventLog(null) };
         TaskExtensions.QueueBackgroundWorkItem(
           (cancellationToken) =>
           {
@@ -75,10 +77,12 @@ namespace Evvitor.Web.Controllers
           },
           new QueueBackgroundWorkParams($"POST: {Request.RequestUri}", userName, "Download and export published snapshot", $"Idle tasks count ({TaskExtensions.GetCountIdle()})"));
 
-        // Accepted only means queued; the run may still fail or never start, so callers poll the
-        // status resource.
-        var response = Request.CreateResponse(HttpStatusCode.Accepted, $"Request was accepted. No guaranty that tasks will run (check status).\nYou may start to monitor the status on \"/distribution/primary/status/{runId}\"");
-        response.Headers.Location = new Uri($"/distribution/primary/status/{runId}", UriKind.Relative);
+        // Accepted only means queued; the run may still fail, so callers poll the status resource.
+        var response = Request.CreateResponse(HttpStatusCode.Accepted, $"Request was accepted. No guaranty that tasks will run (check status).\nYou may start to monitor the status on \"{runId}/status\"");
+        // Relative to the distribute request: its status route ({runId}/status) beside it.
+        response.Headers.Location = new Uri($"{runId}/status", UriKind.Relative);
+        // The caller asks for the status at the Location after the Retry-After seconds.
+        response.Headers.RetryAfter = new System.Net.Http.Headers.RetryConditionHeaderValue(TimeSpan.FromSeconds(1));
 
         return response;
       }
@@ -128,14 +132,9 @@ namespace Evvitor.Web.Controllers
         ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(currentUserName, currentUserEntity));
         ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => currentRole));
 
-        var eventLog = new TaskEventLog(null);
-
-        // The entry is created before the tasks run, so progress is visible through the event log
-        // while the run is in progress.
-        _distributionStatus[runId] = new DistributionStatus()
-        {
-          EventLog = eventLog,
-        };
+        // The entry was made with the request, so progress is visible through its event log while
+        // the run is in progress.
+        var eventLog = _distributionStatus[runId].EventLog;
 
         var reportLog = new ReportLog();
 
