@@ -4,11 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Automation;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Logging;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
@@ -22,6 +25,7 @@ using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.WebUtilities;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web.PluginManagement;
+using Evvitor.Web.Services;
 using Xunit;
 
 namespace Evvitor.Tests
@@ -179,6 +183,34 @@ namespace Evvitor.Tests
             ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
             return importer.Import(new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), null, null),
                 builder.ToXml(importer.GetPluginName()), context.Storage, new PluginOptions(log ?? ExternalServices.SystemEventLog, null));
+        }
+
+        // Job B, the push: StartDistributionAction on the primary's established connection to its secondary, run as a
+        // view's content action is (CanExecute, then Execute), has the secondary run DistributionImporter against the
+        // primary; the primary's process arrives there read-only, and the connection's is-executing flag is cleared.
+        [Fact]
+        public void Push_ThePrimarysProcessArrivesReadOnly_TheConnectionIsFreedAgain()
+        {
+            var (slave, _) = Connect();
+            Assert.True(Import(_primary, "BpmnImporter", "InputFilePath", WriteOrder()));
+            _primaryHost.SignIn(_primary, _primary.Storage.GetSystemUser());
+            ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
+            var facet = _primary.Facets["Connections"];
+            var selection = new FacetViewSelection(new ContextToken(_primary, Role.Administrator, _primary.Storage.GetSystemUser(), facet, facet.Type.DefaultView), slave.OriginKey);
+            var action = (IViewContentAction)Activator.CreateInstance(typeof(IViewContentAction).Assembly.GetType("Evvitor.Base.Framework.FrameworkServices.StartDistributionAction"));
+
+            Assert.True(action.CanExecute(selection).Data);
+            var started = action.Execute(selection, null);
+
+            Assert.True(started.Type == OperationResultType.Success, started.Message);
+            var until = DateTime.Now.AddMinutes(2);
+            while (slave.GetAttributeValue<bool>("application/x-attribute.is-executing") && DateTime.Now < until)
+            {
+                Thread.Sleep(200);
+            }
+            Assert.False(slave.GetAttributeValue<bool>("application/x-attribute.is-executing"));
+            var diagram = _secondary.Storage.FindEntities<IDiagram>(typeStringFilter: new[] { "MTX_SUB_PROCESS" }, permissionType: PermissionType.None).Single();
+            Assert.Equal(ReadOnlyContext.All, diagram.GetAttributeValue<ReadOnlyContext>("application/x-attribute.readonly-context"));
         }
     }
 }
