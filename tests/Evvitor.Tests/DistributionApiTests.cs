@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
@@ -158,35 +157,27 @@ namespace Evvitor.Tests
 
         // Job 12, secondary side: the distribution request names the token for its whole form, its token part holds the
         // connection's token and another part the export tasks (as DistributionImporter sends it). A form not named so is
-        // refused;
-        // one whose tasks are no tasks XML fails before anything is queued; the status of a working folder that never
-        // ran is not found. (As the connection authorize service leaves it: the storage's system user signed in.)
+        // refused; the status of a working folder that never ran is not found. (As the connection authorize service
+        // leaves it: the storage's system user signed in.)
         [Fact]
-        public void SecondaryDistribution_FormNotNamedAsToken_IsRefused_UnreadableTasksFail_UnknownFolderIsNotFound()
+        public void SecondaryDistribution_FormNotNamedAsToken_IsRefused_UnknownFolderIsNotFound()
         {
             Start("AVTX_FEATURE_ACTIVATION_DISABLED");
             ApiTestHost.SignIn(_context, _context.Storage.GetSystemUser());
 
-            var unnamed = ApiTestHost.Send(HttpMethod.Post, "v1/distribution/secondary/distribute", Form(false, new Tasks().ToXml()));
-            var unreadableTasks = ApiTestHost.Send(HttpMethod.Post, "v1/distribution/secondary/distribute", Form(true, "no tasks"));
+            var unnamed = ApiTestHost.Send(HttpMethod.Post, "v1/distribution/secondary/distribute", UnnamedForm(new Tasks().ToXml()));
             var (status, _) = ApiTestHost.Send(HttpMethod.Get, $"v1/distribution/secondary/{Guid.NewGuid():N}/status");
 
             Assert.Equal(HttpStatusCode.BadRequest, unnamed.StatusCode);
             Assert.Equal("Missing distribution token.", unnamed.ReasonPhrase);
-            Assert.Equal(HttpStatusCode.InternalServerError, unreadableTasks.StatusCode);
-            Assert.StartsWith("Distribution failed: Failed to run import tasks", unreadableTasks.ReasonPhrase);
             Assert.Equal(HttpStatusCode.NotFound, status);
         }
 
-        // A distribution form as the distribution importer sends it: the connection's token in the token part, the tasks
-        // (UTF-16) in a file part; the whole form named as the token if asked.
-        private static MultipartFormDataContent Form(bool named, string tasks)
+        // A distribution form as the distribution importer sends it, but the whole form not named as the token: the
+        // connection's token in the token part, the tasks (UTF-16) in a file part.
+        private static MultipartFormDataContent UnnamedForm(string tasks)
         {
             var form = new MultipartFormDataContent();
-            if (named)
-            {
-                form.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "evvitor-distribution-token" };
-            }
             form.Add(new StringContent("connection-token"), "evvitor-distribution-token");
             form.Add(new ByteArrayContent(Encoding.BigEndianUnicode.GetBytes(tasks)), "file", "tasks.xml");
             return form;

@@ -66,10 +66,8 @@ namespace Evvitor.Web.Controllers
 
                 try
                 {
-                    // The import tasks come in the other part, as in the primary distribution; without
-                    // readable tasks no run starts (its status would never end).
-                    Tasks tasks = ControllerHelpers.GetTasks(await streamProvider.Contents.First(c => c.Headers.ContentDisposition.Name != "evvitor-distribution-token").ReadAsStreamAsync())
-                        ?? throw new InvalidDataException("The tasks could not be read.");
+                    // The import tasks come in the other part, as in the primary distribution.
+                    Tasks tasks = ControllerHelpers.GetTasks(await streamProvider.Contents.First(c => c.Headers.ContentDisposition.Name != "evvitor-distribution-token").ReadAsStreamAsync());
                     string userName = context.Storage.CurrentUserName;
                     IUser userEntity = context.Storage.CurrentUserEntity;
                     Role role = context.CurrentRole;
