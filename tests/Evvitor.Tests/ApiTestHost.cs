@@ -46,6 +46,12 @@ namespace Evvitor.Tests
         {
             var routes = new RouteCollection();
             RouteConfig.RegisterRoutesBeforePlugins(routes);
+            return CreateServer(routes);
+        };
+
+        // Web API's pipeline over the given route table, with the program's controller search.
+        internal static HttpServer CreateServer(RouteCollection routes)
+        {
             var hostedRoutes = typeof(HttpControllerHandler).Assembly.GetType("System.Web.Http.WebHost.Routing.HostedHttpRouteCollection");
             var configuration = new HttpConfiguration((HttpRouteCollection)Activator.CreateInstance(hostedRoutes, routes, "/"))
             {
@@ -53,7 +59,7 @@ namespace Evvitor.Tests
             };
             RouteConfig.RegisterHttpControllerTypes(configuration);
             return new HttpServer(configuration);
-        };
+        }
 
         private static Lazy<HttpServer> Server = new Lazy<HttpServer>(NewServer);
 

@@ -8,7 +8,6 @@ using System.Threading;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions;
 using Evvitor.Base.Framework.Configuration;
-using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Automation;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
@@ -114,7 +113,7 @@ namespace Evvitor.Tests
         public void Pull_ThePrimarysProcessArrivesReadOnly_UnknownTokenIsRefused()
         {
             var (_, master) = Connect();
-            Import(_primary, "BpmnImporter", "InputFilePath", WriteOrder());
+            TemplatesTests.Import(_primary, _folder);
 
             var log = new TaskEventLog(null);
             Assert.True(Pull(master, log), log.GetLog());
@@ -162,29 +161,6 @@ namespace Evvitor.Tests
             return tasks.Run(_secondary, ref folder, (log, new ReportLog()), new AutomationRunOptions());
         }
 
-        // The order process of TemplatesTests as a file.
-        private string WriteOrder()
-        {
-            var file = Path.Combine(_folder, "order.bpmn");
-            File.WriteAllText(file, TemplatesTests.ORDER);
-            return file;
-        }
-
-        // The tenant's importer run as the program creates it, with its default settings and the one given, as the
-        // tenant's system user (an administrator).
-        private static bool Import(StorageContext context, string plugin, string setting, string value, IEventLog log = null)
-        {
-            var importer = (IImporter)PluginManager.GetInstance().Plugins[plugin].GetInstance();
-            var builder = new SettingsBuilder();
-            builder.FromXml(importer.GetDefaultSettings());
-            var settings = builder.ToSettingCollection();
-            settings.GetSetting(setting).Value = value;
-            builder.FromSettingCollection(settings);
-            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
-            return importer.Import(new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), null, null),
-                builder.ToXml(importer.GetPluginName()), context.Storage, new PluginOptions(log ?? ExternalServices.SystemEventLog, null));
-        }
-
         // Job B, the push: StartDistributionAction on the primary's established connection to its secondary, run as a
         // view's content action is (CanExecute, then Execute), has the secondary run DistributionImporter against the
         // primary; the primary's process arrives there read-only, and the connection's is-executing flag is cleared.
@@ -192,7 +168,7 @@ namespace Evvitor.Tests
         public void Push_ThePrimarysProcessArrivesReadOnly_TheConnectionIsFreedAgain()
         {
             var (slave, _) = Connect();
-            Assert.True(Import(_primary, "BpmnImporter", "InputFilePath", WriteOrder()));
+            TemplatesTests.Import(_primary, _folder);
             _primaryHost.SignIn(_primary, _primary.Storage.GetSystemUser());
             ServiceLocator.Current.RegisterInstance<IUserService>(new WebUserService());
             var facet = _primary.Facets["Connections"];

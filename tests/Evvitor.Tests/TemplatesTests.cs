@@ -36,7 +36,7 @@ namespace Evvitor.Tests
     {
         // A shop's process (a collaboration's participant, as modelers and the program's exporter write it): Order
         // received -> Check order -> Order done, drawn.
-        internal const string ORDER = @"<?xml version=""1.0"" encoding=""utf-8""?>
+        private const string ORDER = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <definitions xmlns=""http://www.omg.org/spec/BPMN/20100524/MODEL"" xmlns:bpmndi=""http://www.omg.org/spec/BPMN/20100524/DI"" xmlns:dc=""http://www.omg.org/spec/DD/20100524/DC"" targetNamespace="""">
   <collaboration id=""Collaboration_1"" name=""Orders""><participant id=""Participant_1"" name=""Shop"" processRef=""Process_1"" /></collaboration>
   <process id=""Process_1"" name=""Order"">
@@ -116,7 +116,7 @@ namespace Evvitor.Tests
         {
             var context = Tenant();
 
-            var diagram = Import(context);
+            var diagram = Import(context, _folder);
 
             Assert.Equal(new[] { "OTX_EV_END", "OTX_EV_START", "OT_FUNC" }, diagram.GetShapes().Where(s => s.Item.Kind != ItemKind.CXN).Select(s => s.Item.Type).OrderBy(t => t, StringComparer.Ordinal));
             var viewer = Viewer(context);
@@ -136,7 +136,7 @@ namespace Evvitor.Tests
         public void StandardTenant_RendersAnImportedProcessThroughTheRenderRoute_UnknownLayoutIsRefused()
         {
             var context = Tenant();
-            var diagram = Import(context);
+            var diagram = Import(context, _folder);
             var shapes = diagram.GetShapes().ToList();
             var nodes = new[] { "OTX_EV_START", "OT_FUNC", "OTX_EV_END" }.Select(t => shapes.Single(s => s.Item.Type == t)).ToList();
             for (var i = 0; i < nodes.Count; i++)
@@ -199,9 +199,9 @@ namespace Evvitor.Tests
         }
 
         // The ORDER file imported into the tenant by the BPMN importer, as its plugin's settings name the file; the process.
-        private IDiagram Import(StorageContext context)
+        internal static IDiagram Import(StorageContext context, string folder)
         {
-            var file = Path.Combine(_folder, "order.bpmn");
+            var file = Path.Combine(folder, "order.bpmn");
             File.WriteAllText(file, ORDER);
             ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
             var importer = (IImporter)PluginManager.GetInstance().Plugins["BpmnImporter"].GetInstance();

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.Http;
-using System.Web.Http.WebHost;
 using System.Web.Mvc;
 using System.Web.Routing;
 using Evvitor.Base.Framework;
@@ -51,10 +50,7 @@ namespace Evvitor.Tests
             var root = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
             probe.Stop();
             Url = $"{root}{storageCollection}/{tenant}/";
-            var hostedRoutes = typeof(HttpControllerHandler).Assembly.GetType("System.Web.Http.WebHost.Routing.HostedHttpRouteCollection");
-            var configuration = new HttpConfiguration((HttpRouteCollection)Activator.CreateInstance(hostedRoutes, Routes, "/"));
-            RouteConfig.RegisterHttpControllerTypes(configuration);
-            _server = new HttpServer(configuration);
+            _server = ApiTestHost.CreateServer(Routes);
             _listener.Prefixes.Add(root);
             _listener.Start();
             Task.Run(() =>

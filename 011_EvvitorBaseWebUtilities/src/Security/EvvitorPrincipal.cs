@@ -6,6 +6,7 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.Services.Authentication;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
@@ -137,7 +138,7 @@ namespace Evvitor.Base.WebUtilities.Security
                 // storage: the storage gives it.
                 return
                     StorageUtility.LoadByOriginKey<IUser>((IStorage)storage.Storage, this.Id)
-                    ?? (this.Id == Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer.ApplicationLayerStorage.SYSTEM_USER_ORIGINKEY ? storage.Storage.GetSystemUser() : null);
+                    ?? (this.Id == ApplicationLayerStorage.SYSTEM_USER_ORIGINKEY ? storage.Storage.GetSystemUser() : null);
             }
         }
 
