@@ -55,6 +55,44 @@ namespace Evvitor.Tests
   </bpmndi:BPMNDiagram>
 </definitions>";
 
+        // A warehouse's delivery (a collaboration's participant) with every kind of element a modeller draws beyond
+        // events, tasks and a plain choice: a decision with named flows, a parallel split and join, an inclusive
+        // gateway, an intermediate catch event, a timer on a task's boundary, a data object a task writes and a call
+        // activity.
+        private const string DELIVERY = @"<?xml version=""1.0"" encoding=""utf-8""?>
+<definitions xmlns=""http://www.omg.org/spec/BPMN/20100524/MODEL"" targetNamespace="""">
+  <collaboration id=""Collaboration_1"" name=""Deliveries""><participant id=""Participant_1"" name=""Warehouse"" processRef=""Process_1"" /></collaboration>
+  <process id=""Process_1"" name=""Delivery"">
+    <startEvent id=""Start"" name=""Order received"" />
+    <exclusiveGateway id=""Valid"" name=""Order valid?"" />
+    <endEvent id=""Rejected"" name=""Order rejected"" />
+    <parallelGateway id=""Split"" name=""Prepare"" />
+    <task id=""Pack"" name=""Pack goods"" />
+    <boundaryEvent id=""Late"" name=""Two days"" attachedToRef=""Pack""><timerEventDefinition /></boundaryEvent>
+    <task id=""Bill"" name=""Write invoice""><dataOutputAssociation id=""Written""><targetRef>InvoiceRef</targetRef></dataOutputAssociation></task>
+    <dataObject id=""InvoiceData"" />
+    <dataObjectReference id=""InvoiceRef"" name=""Invoice"" dataObjectRef=""InvoiceData"" />
+    <parallelGateway id=""Join"" name=""Prepared"" />
+    <intermediateCatchEvent id=""Pickup"" name=""Courier arrived""><messageEventDefinition /></intermediateCatchEvent>
+    <inclusiveGateway id=""Notify"" name=""Notify whom?"" />
+    <callActivity id=""Ship"" name=""Ship goods"" calledElement=""Shipping"" />
+    <endEvent id=""Done"" name=""Order delivered"" />
+    <sequenceFlow id=""F1"" sourceRef=""Start"" targetRef=""Valid"" />
+    <sequenceFlow id=""F2"" name=""no"" sourceRef=""Valid"" targetRef=""Rejected"" />
+    <sequenceFlow id=""F3"" name=""yes"" sourceRef=""Valid"" targetRef=""Split"" />
+    <sequenceFlow id=""F4"" sourceRef=""Split"" targetRef=""Pack"" />
+    <sequenceFlow id=""F5"" sourceRef=""Split"" targetRef=""Bill"" />
+    <sequenceFlow id=""F6"" sourceRef=""Late"" targetRef=""Rejected"" />
+    <sequenceFlow id=""F7"" sourceRef=""Pack"" targetRef=""Join"" />
+    <sequenceFlow id=""F8"" sourceRef=""Bill"" targetRef=""Join"" />
+    <sequenceFlow id=""F9"" sourceRef=""Join"" targetRef=""Pickup"" />
+    <sequenceFlow id=""F10"" sourceRef=""Pickup"" targetRef=""Notify"" />
+    <sequenceFlow id=""F11"" sourceRef=""Notify"" targetRef=""Ship"" />
+    <sequenceFlow id=""F12"" sourceRef=""Notify"" targetRef=""Done"" />
+    <sequenceFlow id=""F13"" sourceRef=""Ship"" targetRef=""Done"" />
+  </process>
+</definitions>";
+
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "templates-tests-" + Guid.NewGuid().ToString("N"));
         private readonly string _collection = "c" + Guid.NewGuid().ToString("N");
         private readonly TemplateStorageSelection _selection = new TemplateStorageSelection();
@@ -198,11 +236,25 @@ namespace Evvitor.Tests
             Assert.Equal(HttpStatusCode.BadRequest, ApiTestHost.Send(HttpMethod.Post, $"/{_collection}/alpha/_api/v1/bpmn", new StringContent("<definitions")).StatusCode);
         }
 
-        // The ORDER file imported into the tenant by the BPMN importer, as its plugin's settings name the file; the process.
-        internal static IDiagram Import(StorageContext context, string folder)
+        // The tenant made from the standard template takes a BPMN file with every kind of element of DELIVERY: each
+        // element is in the tenant as the importer maps it.
+        [Fact]
+        public void StandardTenant_ImportsEveryKindOfBpmnElement()
+        {
+            var context = Tenant();
+
+            var diagram = Import(context, _folder, DELIVERY);
+
+            Assert.Equal(new[] { "Courier arrived", "Notify whom?", "Order delivered", "Order received", "Order rejected", "Order valid?", "Pack goods", "Prepare", "Prepared", "Ship goods", "Two days", "Write invoice" },
+                diagram.GetShapes().Where(s => s.Item.Kind != ItemKind.CXN).Select(s => s.Item.GetAttributeValue<string>("AT_NAME", context.DefaultDataCulture)).Where(n => n != null).Distinct().OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        // A BPMN file (by default ORDER) imported into the tenant by the BPMN importer, as its plugin's settings name the
+        // file; the process.
+        internal static IDiagram Import(StorageContext context, string folder, string bpmn = ORDER)
         {
             var file = Path.Combine(folder, "order.bpmn");
-            File.WriteAllText(file, ORDER);
+            File.WriteAllText(file, bpmn);
             ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
             var importer = (IImporter)PluginManager.GetInstance().Plugins["BpmnImporter"].GetInstance();
             var builder = new SettingsBuilder();
