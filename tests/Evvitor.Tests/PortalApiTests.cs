@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
@@ -28,7 +26,7 @@ namespace Evvitor.Tests
     {
         // Process diagrams with functions on them (and the state that rendering tailors by), org units, web users
         // with their e-mail, and web hooks (of the type the web hook service serves, named and described as hooks are)
-        // connected to a hook folder, called on the events of elements created and updated.
+        // connected to a hook folder.
         private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
   <AttributeTypes>
     <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
@@ -45,7 +43,6 @@ namespace Evvitor.Tests
     <ItemType Key=""CT_HOOK"" Kind=""CXN""><Connections><Connection Source=""OTX_HOOK_FOLDER"" Target=""OTX_WEB_HOOK"" /></Connections></ItemType>
   </ItemTypes>
   <ShapeTypes><ShapeType Key=""ST_FUNC"" /></ShapeTypes>
-  <ValueTypes><ValueType Key=""AVTX_EVENT_ELEMENT_CREATED"" /><ValueType Key=""AVTX_EVENT_ELEMENT_UPDATED"" /></ValueTypes>
   <UserTypes><UserType Key=""UTX_WebUser""><AttributeTypes><AttributeType Key=""ATX_PROFILE_EMAIL"" /></AttributeTypes></UserType></UserTypes>
 </MXML>";
 
@@ -163,7 +160,7 @@ namespace Evvitor.Tests
         private static (HttpStatusCode Status, string Body) Send(HttpMethod method, string path, object body = null) =>
             ApiTestHost.Send(method, "v1/" + path, body == null ? null : JObject.FromObject(body));
 
-        private static JToken Ok((HttpStatusCode Status, string Body) response)
+        internal static JToken Ok((HttpStatusCode Status, string Body) response)
         {
             Assert.True(response.Status == HttpStatusCode.OK, response.Status + ": " + response.Body);
             return string.IsNullOrEmpty(response.Body) ? null : JToken.Parse(response.Body);
@@ -231,50 +228,6 @@ namespace Evvitor.Tests
             Assert.Equal("https://hooks.example.org/", _storage.LoadByOriginKey<IItem>(id).GetAttributeValue<string>("ATX_REQUEST_URL", CultureInfo.InvariantCulture));
             Ok(Send(HttpMethod.Delete, "webhooks/" + id));
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Delete, "webhooks/" + id).Status);
-        }
-
-        // Job 11: web hooks registered through the API for the elements created and updated in the processes facet are
-        // called by the program when a function is created and renamed through the data API: a listener at 127.0.0.1
-        // receives the CloudEvent of each, with its event type and the function's full data.
-        [Fact]
-        public void WebHooks_OnElementCreatedAndUpdated_SendTheElementToTheirUrl()
-        {
-            Item("OTX_HOOK_FOLDER", "2EFB7B53-D8C8-448C-80F6-3D0E3DB51CFA");
-            SignIn(Role.Editor);
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            var url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
-            port.Stop();
-            using (var listener = new HttpListener { Prefixes = { url } })
-            {
-                listener.Start();
-                foreach (var e in new[] { "avtx_event_element_created", "avtx_event_element_updated" })
-                {
-                    Ok(Send(HttpMethod.Post, "webhooks", new { name = e, url, method = "POST", @event = e, facet = "processes", dataToSend = "full" }));
-                }
-                var function = new { properties = new { facetName = "processes", type = "function" } };
-                var name = new { key = "at_name", values = new[] { new { lcid = 1033, value = "Check order" } } };
-
-                var id = (string)Ok(Send(HttpMethod.Post, "data/elements", function))["id"];
-                var created = Call(listener);
-                Ok(Send(HttpMethod.Post, "data/elements", new { id, function.properties, attributes = new[] { name } }));
-                var updated = Call(listener);
-
-                Assert.Equal("AVTX_EVENT_ELEMENT_CREATED", (string)created["eventType"]);
-                Assert.Equal("AVTX_EVENT_ELEMENT_UPDATED", (string)updated["eventType"]);
-                Assert.Equal(new[] { id, id }, new[] { created, updated }.Select(c => (string)c.SelectToken("data.elements[0].id")));
-                Assert.Equal("Check order", (string)updated.SelectToken("data.elements[0].attributes.at_name.127"));
-            }
-        }
-
-        // The next call the listener receives (answered OK): its CloudEvent.
-        private static JObject Call(HttpListener listener)
-        {
-            var call = listener.GetContextAsync();
-            Assert.True(call.Wait(TimeSpan.FromSeconds(30)), "The web hook was not called.");
-            var cloudEvent = JObject.Parse(new StreamReader(call.Result.Request.InputStream).ReadToEnd());
-            call.Result.Response.Close();
-            return cloudEvent;
         }
 
         // Job 11: whether a function can be consolidated is answered for it; a target the storage does not hold is

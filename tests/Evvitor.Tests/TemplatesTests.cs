@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Web;
 using System.Web.Mvc;
 using Evvitor.Base.Framework;
@@ -247,6 +248,53 @@ namespace Evvitor.Tests
 
             Assert.Equal(new[] { "Courier arrived", "Notify whom?", "Order delivered", "Order received", "Order rejected", "Order valid?", "Pack goods", "Prepare", "Prepared", "Ship goods", "Two days", "Write invoice" },
                 diagram.GetShapes().Where(s => s.Item.Kind != ItemKind.CXN).Select(s => s.Item.GetAttributeValue<string>("AT_NAME", context.DefaultDataCulture)).Where(n => n != null).Distinct().OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        // Web hooks registered through the API (POST _api/v1/webhooks) on the standard tenant, under the hook folder that the
+        // template brings, for the elements created and updated in its processes facet are called by the program when a task
+        // is created and renamed through the data API: a listener at 127.0.0.1 receives the CloudEvent of each, with its
+        // event type and the task's data as the processes' grid shows it.
+        [Fact]
+        public void StandardTenant_WebHooks_OnElementCreatedAndUpdated_SendTheElementToTheirUrl()
+        {
+            var context = Tenant();
+            ApiTestHost.RegisterServices(context);
+            ApiTestHost.SignIn(context.Storage, context, Role.Editor);
+            var api = $"/{_collection}/alpha/_api/v1/";
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
+            port.Stop();
+            using (var listener = new HttpListener { Prefixes = { url } })
+            {
+                listener.Start();
+                foreach (var e in new[] { "elementcreated", "elementupdated" })
+                {
+                    PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "webhooks", JObject.FromObject(new { name = e, url, method = "POST", @event = e, facet = "processes", dataToSend = "grid" })));
+                }
+                var task = new { properties = new { facetName = "processes", type = "task" } };
+                var name = new { key = "name", values = new[] { new { lcid = 1033, value = "Check order" } } };
+
+                var id = (string)PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "data/elements", JObject.FromObject(task)))["id"];
+                var created = Call(listener);
+                PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "data/elements", JObject.FromObject(new { id, task.properties, attributes = new[] { name } })));
+                var updated = Call(listener);
+
+                Assert.Equal("AVTX_EVENT_ELEMENT_CREATED", (string)created["eventType"]);
+                Assert.Equal("AVTX_EVENT_ELEMENT_UPDATED", (string)updated["eventType"]);
+                Assert.Equal(new[] { id, id }, new[] { created, updated }.Select(c => (string)c.SelectToken("data.elements[0].id")));
+                Assert.Equal("Check order", (string)updated.SelectToken("data.elements[0].attributes.name.1033"));
+            }
+        }
+
+        // The next call the listener receives (answered OK): its CloudEvent.
+        private static JObject Call(HttpListener listener)
+        {
+            var call = listener.GetContextAsync();
+            Assert.True(call.Wait(TimeSpan.FromSeconds(30)), "The web hook was not called.");
+            var cloudEvent = JObject.Parse(new StreamReader(call.Result.Request.InputStream).ReadToEnd());
+            call.Result.Response.Close();
+            return cloudEvent;
         }
 
         // A BPMN file (by default ORDER) imported into the tenant by the BPMN importer, as its plugin's settings name the
