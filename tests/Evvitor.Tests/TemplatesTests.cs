@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -237,16 +239,28 @@ namespace Evvitor.Tests
         }
 
         // The tenant made from the standard template takes a BPMN file with every kind of element of DELIVERY: each
-        // element is in the tenant as the importer maps it.
+        // element is in the tenant as the importer maps it. The BPMN exporter, run on the imported process as the
+        // program runs an export (PluginExtensions.Export, its default settings with the target folder), writes the
+        // process with each element's name into a .bpmn file and logs no error: the layout HorizontalBpmn it names is
+        // in the template's layout configuration.
         [Fact]
-        public void StandardTenant_ImportsEveryKindOfBpmnElement()
+        public void StandardTenant_ImportsEveryKindOfBpmnElement_AndExportsItWithoutError()
         {
             var context = Tenant();
+            var names = new[] { "Courier arrived", "Notify whom?", "Order delivered", "Order received", "Order rejected", "Order valid?", "Pack goods", "Prepare", "Prepared", "Ship goods", "Two days", "Write invoice" };
 
             var diagram = Import(context, _folder, DELIVERY);
 
-            Assert.Equal(new[] { "Courier arrived", "Notify whom?", "Order delivered", "Order received", "Order rejected", "Order valid?", "Pack goods", "Prepare", "Prepared", "Ship goods", "Two days", "Write invoice" },
-                diagram.GetShapes().Where(s => s.Item.Kind != ItemKind.CXN).Select(s => s.Item.GetAttributeValue<string>("AT_NAME", context.DefaultDataCulture)).Where(n => n != null).Distinct().OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(names,
+                diagram.GetShapes().Where(s => s.Item.Kind != ItemKind.CXN).Select(s => s.Item.GetAttributeValue<string>("AT_NAME", ExternalServices.GetDataCulture())).Where(n => n != null).Distinct().OrderBy(n => n, StringComparer.Ordinal));
+            var exporter = (IExporter)PluginManager.GetInstance().Plugins["BpmlExporter"].GetInstance();
+            var folder = Directory.CreateDirectory(Path.Combine(_folder, "export")).FullName;
+            var log = new RecordingEventLog();
+            Assert.True(exporter.Export(new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), null, null),
+                Settings(exporter, "ExportTargetFolderPath", folder), new IEntity[] { diagram }, new PluginOptions(log, null)), string.Join("\n", log.Events));
+            Assert.DoesNotContain(log.Events, e => e.Type <= TraceEventType.Error);
+            var exported = File.ReadAllText(Directory.GetFiles(folder, "*.bpmn").Single());
+            Assert.All(names, name => Assert.Contains($"name=\"{name}\"", exported));
         }
 
         // A BPMN file (by default ORDER) imported into the tenant by the BPMN importer, as its plugin's settings name the
@@ -257,15 +271,21 @@ namespace Evvitor.Tests
             File.WriteAllText(file, bpmn);
             ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
             var importer = (IImporter)PluginManager.GetInstance().Plugins["BpmnImporter"].GetInstance();
-            var builder = new SettingsBuilder();
-            builder.FromXml(importer.GetDefaultSettings());
-            var settings = builder.ToSettingCollection();
-            settings.GetSetting("InputFilePath").Value = file;
-            builder.FromSettingCollection(settings);
 
             Assert.True(importer.Import(new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), null, null),
-                builder.ToXml(importer.GetPluginName()), context.Storage, new PluginOptions(ExternalServices.SystemEventLog, null)));
+                Settings(importer, "InputFilePath", file), context.Storage, new PluginOptions(ExternalServices.SystemEventLog, null)));
             return context.Storage.FindEntities<IDiagram>(typeStringFilter: new[] { "MTX_SUB_PROCESS" }, permissionType: PermissionType.None).Single();
+        }
+
+        // The plugin's default settings with the one setting given, as a user fills its settings form.
+        private static string Settings(IPlugin plugin, string name, string value)
+        {
+            var builder = new SettingsBuilder();
+            builder.FromXml(plugin.GetDefaultSettings());
+            var settings = builder.ToSettingCollection();
+            settings.GetSetting(name).Value = value;
+            builder.FromSettingCollection(settings);
+            return builder.ToXml(plugin.GetPluginName());
         }
 
         // A viewer of the tenant, the user of the requests on the viewer's context.
@@ -286,6 +306,22 @@ namespace Evvitor.Tests
             _selection.CreateStorageCollection(sysAdmin, _collection, "pool");
             _selection.CreateStorage((StorageCollectionContext)WebApplication.GetWebApplication(_collection, "_admin").StorageContext, "alpha", "pool");
             return (TenantContext)WebApplication.GetWebApplication(_collection, "alpha").StorageContext;
+        }
+
+        // The events a plugin writes to its options' event log, each as its type and message.
+        private sealed class RecordingEventLog : IEventLog
+        {
+            public List<(TraceEventType Type, string Message)> Events { get; } = new List<(TraceEventType, string)>();
+
+            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, string messageTemplate, params object[] propertyValues)
+            {
+                Events.Add((eventType, messageTemplate.FormatLog(propertyValues)));
+            }
+
+            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, Exception exception, string messageTemplate, params object[] propertyValues)
+            {
+                LogEvent(eventSource, eventType, eventId, messageTemplate + " " + exception, propertyValues);
+            }
         }
     }
 }
