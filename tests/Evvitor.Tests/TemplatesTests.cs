@@ -239,20 +239,25 @@ namespace Evvitor.Tests
         }
 
         // The tenant made from the standard template takes a BPMN file with every kind of element of DELIVERY: each
-        // element is in the tenant as the importer maps it. The BPMN exporter, run on the imported process as the
-        // program runs an export (PluginExtensions.Export, its default settings with the target folder), writes the
-        // process with each element's name into a .bpmn file and logs no error: the layout HorizontalBpmn it names is
-        // in the template's layout configuration.
+        // element is in the tenant as the importer maps it, on the process its events, tasks, gateways and the conditions
+        // of the named flows ("no", "yes"), beside it the call activity's global task and the data object (items of their
+        // facets, see README). The BPMN exporter, run on the imported process as the program runs an export
+        // (PluginExtensions.Export, its default settings with the target folder), writes the process with the name of
+        // each element on it (a condition's as its flow's) into a .bpmn file and logs no error: the layout HorizontalBpmn
+        // it names is in the template's layout configuration.
         [Fact]
         public void StandardTenant_ImportsEveryKindOfBpmnElement_AndExportsItWithoutError()
         {
             var context = Tenant();
-            var names = new[] { "Courier arrived", "Notify whom?", "Order delivered", "Order received", "Order rejected", "Order valid?", "Pack goods", "Prepare", "Prepared", "Ship goods", "Two days", "Write invoice" };
+            var names = new[] { "Courier arrived", "Notify whom?", "Order delivered", "Order received", "Order rejected", "Order valid?", "Pack goods", "Prepare", "Prepared", "Two days", "Write invoice", "no", "yes" };
 
             var diagram = Import(context, _folder, DELIVERY);
 
             Assert.Equal(names,
                 diagram.GetShapes().Where(s => s.Item.Kind != ItemKind.CXN).Select(s => s.Item.GetAttributeValue<string>("AT_NAME", ExternalServices.GetDataCulture())).Where(n => n != null).Distinct().OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(new[] { "OTX_FUNC_GLOBAL_CONTAINER:Ship goods", "OTX_TECH_TRM_CONTAINER:" },
+                context.Storage.FindEntities<IItem>(typeStringFilter: new[] { "OTX_FUNC_GLOBAL_CONTAINER", "OTX_TECH_TRM_CONTAINER" }, permissionType: PermissionType.None)
+                    .Select(i => i.Type + ":" + i.GetAttributeValue<string>("AT_NAME", ExternalServices.GetDataCulture())).OrderBy(v => v, StringComparer.Ordinal));
             var exporter = (IExporter)PluginManager.GetInstance().Plugins["BpmlExporter"].GetInstance();
             var folder = Directory.CreateDirectory(Path.Combine(_folder, "export")).FullName;
             var log = new RecordingEventLog();
