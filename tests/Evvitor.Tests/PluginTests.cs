@@ -95,7 +95,7 @@ namespace Evvitor.Tests
             }
         }
 
-        private sealed class RecordingEventLog : IEventLog
+        internal sealed class RecordingEventLog : IEventLog
         {
             public List<(TraceEventType Type, string Template, object[] Values)> Events { get; } = new List<(TraceEventType, string, object[])>();
 

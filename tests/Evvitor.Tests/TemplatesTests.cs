@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
@@ -261,7 +260,7 @@ namespace Evvitor.Tests
                     .Select(i => i.Type + ":" + i.GetAttributeValue<string>("AT_NAME", ExternalServices.GetDataCulture())).OrderBy(v => v, StringComparer.Ordinal));
             var exporter = (IExporter)PluginManager.GetInstance().Plugins["BpmlExporter"].GetInstance();
             var folder = Directory.CreateDirectory(Path.Combine(_folder, "export")).FullName;
-            var log = new RecordingEventLog();
+            var log = new PluginTests.RecordingEventLog();
             Assert.True(exporter.Export(new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), null, null),
                 Settings(exporter, "ExportTargetFolderPath", folder), new IEntity[] { diagram }, new PluginOptions(log, null)), string.Join("\n", log.Events));
             Assert.DoesNotContain(log.Events, e => e.Type <= TraceEventType.Error);
@@ -359,22 +358,6 @@ namespace Evvitor.Tests
             _selection.CreateStorageCollection(sysAdmin, _collection, "pool");
             _selection.CreateStorage((StorageCollectionContext)WebApplication.GetWebApplication(_collection, "_admin").StorageContext, "alpha", "pool");
             return (TenantContext)WebApplication.GetWebApplication(_collection, "alpha").StorageContext;
-        }
-
-        // The events a plugin writes to its options' event log, each as its type and message.
-        private sealed class RecordingEventLog : IEventLog
-        {
-            public List<(TraceEventType Type, string Message)> Events { get; } = new List<(TraceEventType, string)>();
-
-            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, string messageTemplate, params object[] propertyValues)
-            {
-                Events.Add((eventType, messageTemplate.FormatLog(propertyValues)));
-            }
-
-            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, Exception exception, string messageTemplate, params object[] propertyValues)
-            {
-                LogEvent(eventSource, eventType, eventId, messageTemplate + " " + exception, propertyValues);
-            }
         }
     }
 }
