@@ -22,8 +22,6 @@ using Evvitor.Base.Framework.Storage;
 using Evvitor.Base.Framework.Storage.StorageCreation;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.WebUtilities;
-using Evvitor.Plugin.MemoryStorage;
-using Evvitor.Web.PluginManagement;
 using Evvitor.Web.Services;
 using Xunit;
 
@@ -50,11 +48,7 @@ namespace Evvitor.Tests
         {
             Directory.CreateDirectory(_folder);
             _thread = ThreadManager.CreateCurrentThreadContext();
-            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
-            WebPluginManager.RegisterFrameworkPlugins();
-            ServiceLocator.Current.RegisterInstance<IStorageSelectionService>(_selection);
-            ServiceLocator.Current.RegisterInstance<IContextService>(WebApplication.ContextService);
-            ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
+            TemplatesTests.RegisterStartServices(_selection);
             _restoreSysAdmin = TestHost.KeepSysAdminContext();
             Assert.True(_selection.TryCreateSysAdmin(out _));
             _selection.CreateStorageCollection(WebApplication.SysAdminApplication.StorageContext, _collection, "pool");

@@ -105,14 +105,20 @@ namespace Evvitor.Tests
         {
             Directory.CreateDirectory(_folder);
             _thread = ThreadManager.CreateCurrentThreadContext();
+            RegisterStartServices(_selection);
+            _restoreSysAdmin = TestHost.KeepSysAdminContext();
+        }
+
+        // The plugins and services as ServicesConfig and the base plugin register them at start, with the selection
+        // service that makes the storages.
+        internal static void RegisterStartServices(TemplateStorageSelection selection)
+        {
             PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
             WebPluginManager.RegisterFrameworkPlugins();
-            // As ServicesConfig and the base plugin register them at start.
-            ServiceLocator.Current.RegisterInstance<IStorageSelectionService>(_selection);
+            ServiceLocator.Current.RegisterInstance<IStorageSelectionService>(selection);
             ServiceLocator.Current.RegisterInstance<IContextService>(WebApplication.ContextService);
             ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
             ServiceLocator.Current.RegisterType<ISpellCheckService, SpellCheckService>();
-            _restoreSysAdmin = TestHost.KeepSysAdminContext();
         }
 
         public void Dispose()
