@@ -59,13 +59,16 @@ namespace Evvitor.Tests
 
         // A warehouse's delivery (a collaboration's participant) with every kind of element a modeller draws beyond
         // events, tasks and a plain choice: a decision with named flows, a parallel split and join, an inclusive
-        // gateway, an intermediate catch event, a timer on a task's boundary, a data object a task writes and a call
-        // activity.
+        // gateway with a named flow, an intermediate catch event, a timer on a task's boundary, a data object a task
+        // writes, a call activity, a task with a named flow and two more starts (a repeat order goes straight to the
+        // split, a cancelled order straight to its end).
         private const string DELIVERY = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <definitions xmlns=""http://www.omg.org/spec/BPMN/20100524/MODEL"" targetNamespace="""">
   <collaboration id=""Collaboration_1"" name=""Deliveries""><participant id=""Participant_1"" name=""Warehouse"" processRef=""Process_1"" /></collaboration>
   <process id=""Process_1"" name=""Delivery"">
     <startEvent id=""Start"" name=""Order received"" />
+    <startEvent id=""Repeat"" name=""Repeat order"" />
+    <startEvent id=""Cancelled"" name=""Order cancelled""><messageEventDefinition /></startEvent>
     <exclusiveGateway id=""Valid"" name=""Order valid?"" />
     <endEvent id=""Rejected"" name=""Order rejected"" />
     <parallelGateway id=""Split"" name=""Prepare"" />
@@ -76,6 +79,7 @@ namespace Evvitor.Tests
     <dataObjectReference id=""InvoiceRef"" name=""Invoice"" dataObjectRef=""InvoiceData"" />
     <parallelGateway id=""Join"" name=""Prepared"" />
     <intermediateCatchEvent id=""Pickup"" name=""Courier arrived""><messageEventDefinition /></intermediateCatchEvent>
+    <task id=""Hand"" name=""Hand over goods"" />
     <inclusiveGateway id=""Notify"" name=""Notify whom?"" />
     <callActivity id=""Ship"" name=""Ship goods"" calledElement=""Shipping"" />
     <endEvent id=""Done"" name=""Order delivered"" />
@@ -88,10 +92,13 @@ namespace Evvitor.Tests
     <sequenceFlow id=""F7"" sourceRef=""Pack"" targetRef=""Join"" />
     <sequenceFlow id=""F8"" sourceRef=""Bill"" targetRef=""Join"" />
     <sequenceFlow id=""F9"" sourceRef=""Join"" targetRef=""Pickup"" />
-    <sequenceFlow id=""F10"" sourceRef=""Pickup"" targetRef=""Notify"" />
+    <sequenceFlow id=""F10"" sourceRef=""Pickup"" targetRef=""Hand"" />
     <sequenceFlow id=""F11"" sourceRef=""Notify"" targetRef=""Ship"" />
-    <sequenceFlow id=""F12"" sourceRef=""Notify"" targetRef=""Done"" />
+    <sequenceFlow id=""F12"" name=""nobody"" sourceRef=""Notify"" targetRef=""Done"" />
     <sequenceFlow id=""F13"" sourceRef=""Ship"" targetRef=""Done"" />
+    <sequenceFlow id=""F14"" name=""handed over"" sourceRef=""Hand"" targetRef=""Notify"" />
+    <sequenceFlow id=""F15"" sourceRef=""Repeat"" targetRef=""Split"" />
+    <sequenceFlow id=""F16"" sourceRef=""Cancelled"" targetRef=""Rejected"" />
   </process>
 </definitions>";
 
@@ -245,17 +252,19 @@ namespace Evvitor.Tests
         }
 
         // The tenant made from the standard template takes a BPMN file with every kind of element of DELIVERY: each
-        // element is in the tenant as the importer maps it, on the process its events, tasks, gateways and the conditions
-        // of the named flows ("no", "yes"), beside it the call activity's global task and the data object (items of their
-        // facets, see README). The BPMN exporter, run on the imported process as the program runs an export
-        // (PluginExtensions.Export, its default settings with the target folder), writes the process with the name of
-        // each element on it (a condition's as its flow's) into a .bpmn file and logs no error: the layout HorizontalBpmn
-        // it names is in the template's layout configuration.
+        // element is in the tenant as the importer maps it, on the process its events, tasks, gateways and the
+        // conditions of the named flows ("no", "yes", ...), beside it the call activity's global task and the data
+        // object (items of their facets, see README), and each sequence flow of the file but the call activity's is on
+        // the process between the nodes it names (a named flow through its condition: source -> condition -> target).
+        // The BPMN exporter, run on the imported process as the program runs an export (PluginExtensions.Export, its
+        // default settings with the target folder), writes the process with the name of each element on it (a
+        // condition's as its flow's) into a .bpmn file and logs no error: the layout HorizontalBpmn it names is in the
+        // template's layout configuration.
         [Fact]
         public void StandardTenant_ImportsEveryKindOfBpmnElement_AndExportsItWithoutError()
         {
             var context = Tenant();
-            var names = new[] { "Courier arrived", "Notify whom?", "Order delivered", "Order received", "Order rejected", "Order valid?", "Pack goods", "Prepare", "Prepared", "Two days", "Write invoice", "no", "yes" };
+            var names = new[] { "Courier arrived", "Hand over goods", "Notify whom?", "Order cancelled", "Order delivered", "Order received", "Order rejected", "Order valid?", "Pack goods", "Prepare", "Prepared", "Repeat order", "Two days", "Write invoice", "handed over", "no", "nobody", "yes" };
 
             var diagram = Import(context, _folder, DELIVERY);
 
@@ -264,6 +273,13 @@ namespace Evvitor.Tests
             Assert.Equal(new[] { "OTX_FUNC_GLOBAL_CONTAINER:Ship goods", "OTX_TECH_TRM_CONTAINER:" },
                 context.Storage.FindEntities<IItem>(typeStringFilter: new[] { "OTX_FUNC_GLOBAL_CONTAINER", "OTX_TECH_TRM_CONTAINER" }, permissionType: PermissionType.None)
                     .Select(i => i.Type + ":" + i.GetAttributeValue<string>("AT_NAME", ExternalServices.GetDataCulture())).OrderBy(v => v, StringComparer.Ordinal));
+            var file = System.Xml.Linq.XDocument.Parse(DELIVERY).Descendants().ToList();
+            var nodes = file.Where(e => e.Attribute("id") != null && e.Name.LocalName != "callActivity").ToDictionary(e => (string)e.Attribute("id"), e => (string)e.Attribute("name"));
+            var flows = file.Where(e => e.Name.LocalName == "sequenceFlow" && nodes.ContainsKey((string)e.Attribute("sourceRef")) && nodes.ContainsKey((string)e.Attribute("targetRef")))
+                .Select(f => (source: nodes[(string)f.Attribute("sourceRef")], name: (string)f.Attribute("name"), target: nodes[(string)f.Attribute("targetRef")]))
+                .SelectMany(f => f.name == null ? new[] { f.source + " -> " + f.target } : new[] { f.source + " -> " + f.name, f.name + " -> " + f.target });
+            string Name(IShape shape) => shape.Item.GetAttributeValue<string>("AT_NAME", ExternalServices.GetDataCulture());
+            Assert.Empty(flows.Except(diagram.GetShapes().Where(s => s.Item.Type == "CT_ACTIV_1").Select(c => Name(c.GetSourceShapes().Single()) + " -> " + Name(c.GetTargetShapes().Single()))));
             var exporter = (IExporter)PluginManager.GetInstance().Plugins["BpmlExporter"].GetInstance();
             var folder = Directory.CreateDirectory(Path.Combine(_folder, "export")).FullName;
             var log = new PluginTests.RecordingEventLog();
