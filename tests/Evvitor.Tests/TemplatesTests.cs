@@ -173,6 +173,26 @@ namespace Evvitor.Tests
             Assert.Equal(new[] { "Check order", "Order done", "Order received", "order: Orders" }, json["data"]["list"].Select(e => (string)e["AT_NAME"]).OrderBy(n => n, StringComparer.Ordinal));
         }
 
+        // The data API on the standard tenant with no view named takes the view the template gives each facet as "full": a
+        // process created through it is listed in the processes facet and read by its id, and an administrator deletes it.
+        [Fact]
+        public void StandardTenant_DataApiWithoutAView_ListsReadsAndDeletesAProcess()
+        {
+            var context = Tenant();
+            ApiTestHost.RegisterServices(context);
+            ApiTestHost.SignIn(context.Storage, context, Role.Editor);
+            var api = $"/{_collection}/alpha/_api/";
+            var name = new { key = "name", values = new[] { new { lcid = 1033, value = "Invoices" } } };
+            var process = new { properties = new { facetName = "processes", type = "process" }, attributes = new[] { name } };
+
+            var id = (string)PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "v1/data/elements", JObject.FromObject(process)))["id"];
+
+            Assert.Contains(id, PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Get, api + "v1/data/elements?facet=processes"))["values"].Select(e => (string)e["id"]));
+            Assert.Equal("Invoices", (string)PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Get, api + "v1/data/elements/" + id)).SelectToken("attributes[?(@.key == 'name')].values[0].value"));
+            ApiTestHost.SignIn(context.Storage, context, Role.Editor, setUp: u => u.SetRole(Role.Administrator));
+            Assert.Equal(HttpStatusCode.NoContent, ApiTestHost.Send(HttpMethod.Delete, api + "v2/data/elements/" + id).Status);
+        }
+
         // The imported process drawn through the REST route (RestController.Render) in the layout "main" that the template
         // ships, its shapes placed and its flows' points set as a user draws them in the editor (the importer reads no
         // positions): the SVG draws each node's symbol (a circle for an event, a box for the task) with its name, and each
