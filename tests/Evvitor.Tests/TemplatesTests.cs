@@ -277,7 +277,8 @@ namespace Evvitor.Tests
         // Web hooks registered through the API (POST _api/v1/webhooks) on the standard tenant, under the hook folder that the
         // template brings, for the elements created and updated in its processes facet are called by the program when a task
         // is created and renamed through the data API: a listener at 127.0.0.1 receives the CloudEvent of each, with its
-        // event type and the task's data as the processes' grid shows it.
+        // event type and the task's data: as the processes' grid shows it for the hook registered with format "legacy", in
+        // the v1 form (the data API's list of elements) for the one registered with format "v1".
         [Fact]
         public void StandardTenant_WebHooks_OnElementCreatedAndUpdated_SendTheElementToTheirUrl()
         {
@@ -294,7 +295,7 @@ namespace Evvitor.Tests
                 listener.Start();
                 foreach (var e in new[] { "elementcreated", "elementupdated" })
                 {
-                    PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "webhooks", JObject.FromObject(new { name = e, url, method = "POST", @event = e, facet = "processes", dataToSend = "grid" })));
+                    PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "webhooks", JObject.FromObject(new { name = e, url, method = "POST", @event = e, facet = "processes", dataToSend = "grid", format = e == "elementcreated" ? "legacy" : "v1" })));
                 }
                 var task = new { properties = new { facetName = "processes", type = "task" } };
                 var name = new { key = "name", values = new[] { new { lcid = 1033, value = "Check order" } } };
@@ -306,8 +307,8 @@ namespace Evvitor.Tests
 
                 Assert.Equal("AVTX_EVENT_ELEMENT_CREATED", (string)created["eventType"]);
                 Assert.Equal("AVTX_EVENT_ELEMENT_UPDATED", (string)updated["eventType"]);
-                Assert.Equal(new[] { id, id }, new[] { created, updated }.Select(c => (string)c.SelectToken("data.elements[0].id")));
-                Assert.Equal("Check order", (string)updated.SelectToken("data.elements[0].attributes.name.1033"));
+                Assert.Equal(new[] { id, id }, new[] { (string)created.SelectToken("data.elements[0].id"), (string)updated.SelectToken("data.values[0].id") });
+                Assert.Equal("Check order", (string)updated.SelectToken("data.values[0].attributes[?(@.key == 'name')].values[0].value"));
             }
         }
 
