@@ -9,6 +9,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Web;
 using System.Web.Mvc;
+using System.Xml.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices;
@@ -293,7 +294,7 @@ namespace Evvitor.Tests
             Assert.Equal(new[] { "OTX_FUNC_GLOBAL_CONTAINER:Ship goods", "OTX_TECH_TRM_CONTAINER:" },
                 context.Storage.FindEntities<IItem>(typeStringFilter: new[] { "OTX_FUNC_GLOBAL_CONTAINER", "OTX_TECH_TRM_CONTAINER" }, permissionType: PermissionType.None)
                     .Select(i => i.Type + ":" + i.GetAttributeValue<string>("AT_NAME", ExternalServices.GetDataCulture())).OrderBy(v => v, StringComparer.Ordinal));
-            var file = System.Xml.Linq.XDocument.Parse(DELIVERY).Descendants().ToList();
+            var file = XDocument.Parse(DELIVERY).Descendants().ToList();
             var nodes = file.Where(e => e.Attribute("id") != null && e.Name.LocalName != "callActivity").ToDictionary(e => (string)e.Attribute("id"), e => (string)e.Attribute("name"));
             var flows = file.Where(e => e.Name.LocalName == "sequenceFlow" && nodes.ContainsKey((string)e.Attribute("sourceRef")) && nodes.ContainsKey((string)e.Attribute("targetRef")))
                 .Select(f => (source: nodes[(string)f.Attribute("sourceRef")], name: (string)f.Attribute("name"), target: nodes[(string)f.Attribute("targetRef")]))
