@@ -330,9 +330,9 @@ namespace Evvitor.Tests
             using (var listener = new HttpListener { Prefixes = { url } })
             {
                 listener.Start();
-                foreach (var e in new[] { "elementcreated", "elementupdated" })
+                foreach (var (e, format) in new[] { ("elementcreated", "legacy"), ("elementupdated", "v1"), ("elementupdated", "powerplatform") })
                 {
-                    PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "webhooks", JObject.FromObject(new { name = e, url, method = "POST", @event = e, facet = "processes", dataToSend = "grid", format = e == "elementcreated" ? "legacy" : "v1" })));
+                    PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "webhooks", JObject.FromObject(new { name = format, url, method = "POST", @event = e, facet = "processes", dataToSend = "grid", format })));
                 }
                 var task = new { properties = new { facetName = "processes", type = "task" } };
                 var name = new { key = "name", values = new[] { new { lcid = 1033, value = "Check order" } } };
@@ -340,11 +340,14 @@ namespace Evvitor.Tests
                 var id = (string)PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "data/elements", JObject.FromObject(task)))["id"];
                 var created = Call(listener);
                 PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "data/elements", JObject.FromObject(new { id, task.properties, attributes = new[] { name } })));
-                var updated = Call(listener);
+                // The two update hooks are called side by side, in either order.
+                var both = new[] { Call(listener), Call(listener) };
+                var updated = both.Single(u => u.SelectToken("data.values") != null);
+                var powerPlatform = both.Single(u => u != updated);
 
                 Assert.Equal("AVTX_EVENT_ELEMENT_CREATED", (string)created["eventType"]);
                 Assert.Equal("AVTX_EVENT_ELEMENT_UPDATED", (string)updated["eventType"]);
-                Assert.Equal(new[] { id, id }, new[] { (string)created.SelectToken("data.elements[0].id"), (string)updated.SelectToken("data.values[0].id") });
+                Assert.Equal(new[] { id, id, id }, new[] { (string)created.SelectToken("data.elements[0].id"), (string)updated.SelectToken("data.values[0].id"), (string)powerPlatform.SelectToken("data.id") });
                 Assert.Equal("Check order", (string)updated.SelectToken("data.values[0].attributes[?(@.key == 'name')].values[0].value"));
             }
         }

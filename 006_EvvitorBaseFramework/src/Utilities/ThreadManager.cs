@@ -15,7 +15,8 @@ namespace Evvitor.Base.Framework.Utilities
     /// <summary>
     /// Creates the threads of the framework and keeps track of them. Every thread it runs gets a
     /// service locator of its own (a child of the root locator), so the services a thread
-    /// registers (user, context service ...) stay in that thread. Every thread also remembers the
+    /// registers (user, context service ...) stay in that thread; only the workers of
+    /// <see cref="RunParallel{T}"/> resolve those of the thread that waits for them. Every thread also remembers the
     /// thread that started it, so a child finds the transaction and the thread-bound settings of
     /// its parent.
     /// </summary>
@@ -245,11 +246,13 @@ namespace Evvitor.Base.Framework.Utilities
 
         /// <summary>
         /// Runs the action for each item, each in a thread of its own, at most as many at once as
-        /// there are processors, and returns when all have run.
+        /// there are processors, and returns when all have run. While it runs the action, a worker's
+        /// locator is a child of the caller's, so it resolves the services the caller registered.
         /// </summary>
         public static void RunParallel<T>(IEnumerable<T> items, Action<T> action, Func<T, string> threadName = null, string name = null)
         {
             var threads = new List<Thread>();
+            var callerLocator = ServiceLocator.Current;
             using (var slots = new SemaphoreSlim(Environment.ProcessorCount))
             {
                 foreach (var item in items)
@@ -257,12 +260,17 @@ namespace Evvitor.Base.Framework.Utilities
                     slots.Wait();
                     threads.Add(RunInNewThread(() =>
                     {
+                        var ownLocator = _locator;
+                        _locator = new ServiceLocator(callerLocator, null);
                         try
                         {
                             action(item);
                         }
                         finally
                         {
+                            var locator = _locator;
+                            _locator = ownLocator;
+                            locator.Cleanup();
                             slots.Release();
                         }
                     }, false, false, true, null, threadName?.Invoke(item) ?? name));
