@@ -16,9 +16,9 @@ namespace Evvitor.Base.Framework.Utilities
     /// Creates the threads of the framework and keeps track of them. Every thread it runs gets a
     /// service locator of its own (a child of the root locator), so the services a thread
     /// registers (user, context service ...) stay in that thread; only the workers of
-    /// <see cref="RunParallel{T}"/> resolve those of the thread that waits for them. Every thread also remembers the
-    /// thread that started it, so a child finds the transaction and the thread-bound settings of
-    /// its parent.
+    /// <see cref="RunParallel{T}"/> resolve those of the thread that waits for them. Every thread
+    /// also remembers the thread that started it, so a child finds the transaction and the
+    /// thread-bound settings of its parent.
     /// </summary>
     public static class ThreadManager
     {
@@ -261,14 +261,14 @@ namespace Evvitor.Base.Framework.Utilities
                     threads.Add(RunInNewThread(() =>
                     {
                         var ownLocator = _locator;
-                        _locator = new ServiceLocator(callerLocator, null);
+                        var locator = new ServiceLocator(callerLocator, null);
+                        _locator = locator;
                         try
                         {
                             action(item);
                         }
                         finally
                         {
-                            var locator = _locator;
                             _locator = ownLocator;
                             locator.Cleanup();
                             slots.Release();
