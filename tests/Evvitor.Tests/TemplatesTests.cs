@@ -1,18 +1,21 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
 using System.Xml.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -26,6 +29,7 @@ using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web;
 using Evvitor.Web.PluginManagement;
 using Evvitor.Web.Binders;
+using Evvitor.Web.Controllers;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -349,6 +353,41 @@ namespace Evvitor.Tests
                 Assert.Equal("AVTX_EVENT_ELEMENT_UPDATED", (string)updated["eventType"]);
                 Assert.Equal(new[] { id, id, id }, new[] { (string)created.SelectToken("data.elements[0].id"), (string)updated.SelectToken("data.values[0].id"), (string)powerPlatform.SelectToken("data.id") });
                 Assert.Equal("Check order", (string)updated.SelectToken("data.values[0].attributes[?(@.key == 'name')].values[0].value"));
+            }
+        }
+
+        // A web hook registered through the API on the processes facet is run from the menu (Menu/RunHooksOnNavigation, the
+        // toolbar's execute-hook button) on a process selected in the processes' grid: the listener receives the process
+        // while the action runs the hook under the signed-in editor. An id the storage does not hold is an error.
+        [Fact]
+        public void StandardTenant_RunHooksOnNavigation_SendsTheSelectedProcessToTheHooksUrl_UnknownIdIsAnError()
+        {
+            var context = Tenant();
+            ApiTestHost.RegisterServices(context);
+            var editor = ApiTestHost.SignIn(context.Storage, context, Role.Editor);
+            var api = $"/{_collection}/alpha/_api/v1/";
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
+            port.Stop();
+            using (var listener = new HttpListener { Prefixes = { url } })
+            {
+                listener.Start();
+                var hook = (string)PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "webhooks", JObject.FromObject(new { name = "shipping", url, method = "POST", facet = "processes", dataToSend = "grid", format = "v1" })))["id"];
+                var process = new { properties = new { facetName = "processes", type = "process" }, attributes = new[] { new { key = "name", values = new[] { new { lcid = 1033, value = "Shipping" } } } } };
+                var id = (string)PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "data/elements", JObject.FromObject(process)))["id"];
+                int Run(string hookId)
+                {
+                    var controller = MvcTestHost.Controller(new MenuController(), context, editor.OriginKey, "Menu", "RunHooksOnNavigation", new { data = "editor", lcid = "1033", id = "Processes", render = "Grid" }, new NameValueCollection { ["contextKey"] = id }, null);
+                    var selection = MvcTestHost.Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection");
+                    return (int)JObject.Parse(((ContentResult)controller.RunHooksOnNavigation(hookId, selection)).Content)["opResult"]["Type"];
+                }
+
+                // The action waits for its hooks: the listener answers meanwhile.
+                var call = Task.Run(() => Call(listener));
+                Assert.Equal((int)OperationResultType.FacetViewRefresh, Run(hook));
+                Assert.Equal(id, (string)call.Result.SelectToken("data.values[0].id"));
+                Assert.Equal((int)OperationResultType.Error, Run("no-such-hook"));
             }
         }
 

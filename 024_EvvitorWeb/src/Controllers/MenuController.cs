@@ -1,6 +1,7 @@
 namespace Evvitor.Web.Controllers {
     using global::Evvitor.Base.Framework;
     using global::Evvitor.Base.Framework.BusinessObjects;
+    using global::Evvitor.Base.Framework.Services;
     using global::Evvitor.Base.Framework.Services.ContextService;
     using global::Evvitor.Base.Framework.Services.Hooks;
     using global::Evvitor.Base.Framework.Utilities;
@@ -164,8 +165,10 @@ namespace Evvitor.Web.Controllers {
                 openedItem.YieldThis() :
                 openedItem.GetConnectedItems(serviceHookServices.Keys.ToHashSet(), null);
 
+            IUser user = selection.Token.User;
             ThreadManager.RunInNewThread(
                 () => {
+                    ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user?.Name, user));
                     ThreadManager.RunParallel(
                         serviceHookEntities,
                         (IItem serviceHookEntity) => {
