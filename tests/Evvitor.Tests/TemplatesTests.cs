@@ -327,13 +327,8 @@ namespace Evvitor.Tests
             ApiTestHost.RegisterServices(context);
             ApiTestHost.SignIn(context.Storage, context, Role.Editor);
             var api = $"/{_collection}/alpha/_api/v1/";
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            var url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
-            port.Stop();
-            using (var listener = new HttpListener { Prefixes = { url } })
+            using (var listener = Listener(out var url))
             {
-                listener.Start();
                 foreach (var (e, format) in new[] { ("elementcreated", "legacy"), ("elementupdated", "v1"), ("elementupdated", "powerplatform") })
                 {
                     PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "webhooks", JObject.FromObject(new { name = format, url, method = "POST", @event = e, facet = "processes", dataToSend = "grid", format })));
@@ -366,13 +361,8 @@ namespace Evvitor.Tests
             ApiTestHost.RegisterServices(context);
             var editor = ApiTestHost.SignIn(context.Storage, context, Role.Editor);
             var api = $"/{_collection}/alpha/_api/v1/";
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            var url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
-            port.Stop();
-            using (var listener = new HttpListener { Prefixes = { url } })
+            using (var listener = Listener(out var url))
             {
-                listener.Start();
                 var hook = (string)PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "webhooks", JObject.FromObject(new { name = "shipping", url, method = "POST", facet = "processes", dataToSend = "grid", format = "v1" })))["id"];
                 var process = new { properties = new { facetName = "processes", type = "process" }, attributes = new[] { new { key = "name", values = new[] { new { lcid = 1033, value = "Shipping" } } } } };
                 var id = (string)PortalApiTests.Ok(ApiTestHost.Send(HttpMethod.Post, api + "data/elements", JObject.FromObject(process)))["id"];
@@ -389,6 +379,18 @@ namespace Evvitor.Tests
                 Assert.Equal(id, (string)call.Result.SelectToken("data.values[0].id"));
                 Assert.Equal((int)OperationResultType.Error, Run("no-such-hook"));
             }
+        }
+
+        // A listener at 127.0.0.1 on a free port, started; its url.
+        private static HttpListener Listener(out string url)
+        {
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
+            port.Stop();
+            var listener = new HttpListener { Prefixes = { url } };
+            listener.Start();
+            return listener;
         }
 
         // The next call the listener receives (answered OK): its CloudEvent.
