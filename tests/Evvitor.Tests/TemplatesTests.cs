@@ -1,7 +1,7 @@
 using System;
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Drawing;
-using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Linq;
