@@ -61,6 +61,8 @@ namespace Evvitor.Plugin.XmlSerialization
 
             var xmlDoc = new XmlDocument();
             xmlDoc.Load(parsedTransformationFilePath);
+            foreach (XmlNode userScript in xmlDoc.SelectNodes("//*[local-name()='script' and namespace-uri()='urn:schemas-microsoft-com:xslt']").Cast<XmlNode>().ToList())
+                userScript.ParentNode.RemoveChild(userScript);
             var evvitorScriptsDoc = new XmlDocument();
             evvitorScriptsDoc.LoadXml(EvvitorXsltScripts.Replace("##CULTURES", string.Join("", ContextToken.Context.DataCultures.Select(c => string.Format("<lcid>{0}</lcid>", c.LCID)))));
             foreach (XmlNode node in evvitorScriptsDoc.SelectNodes("//*[local-name()='script']"))
@@ -151,7 +153,8 @@ namespace Evvitor.Plugin.XmlSerialization
                 PrepareScripts(tempTransformationPath);
 
                 var xslTransformer = new XslCompiledTransform();
-                xslTransformer.Load(new Uri(tempTransformationPath).ToString(), new XsltSettings(false, true), new XmlUrlResolver());
+                using (var stylesheetReader = XmlReader.Create(tempTransformationPath))
+                    xslTransformer.Load(stylesheetReader, new XsltSettings(false, true), null);
                 xslTransformer.Transform(TempImportFilePath, tempOutputFileName);
             }
             catch (Exception ex)
