@@ -63,6 +63,7 @@ namespace Evvitor.Web.PluginMangement
             script.AppendLine("PZ.Sy = PZ.Sy || {};");
             script.AppendLine("PZ.Sy.Std = PZ.Sy.Std || {};");
             script.AppendLine("PZ.Sy.Std.Features = {");
+            if (context != null)
             foreach (var f in context.ActivatedFeatures)
             {
                 // Feature names are emitted as bare object keys, so they must be valid script
@@ -106,7 +107,7 @@ namespace Evvitor.Web.PluginMangement
             // example, 10 keys and 3 cultures produce 30 addResource calls.
             foreach (var key in ServiceLocator.Current.GetAllServices<IClientResourceService>().SelectMany(s => s.ResourceKeys))
             {
-                foreach (var lcid in context.DataCultures.Select(c => c.LCID))
+                foreach (var lcid in context == null ? Enumerable.Empty<int>() : context.DataCultures.Select(c => c.LCID))
                 {
                     // Only the localized text is escaped. The key is inserted raw inside single
                     // quotes.
@@ -143,9 +144,9 @@ namespace Evvitor.Web.PluginMangement
             script.AppendLine(" };");
             foreach (var key in ServiceLocator.Current.GetAllServices<IClientSettingsService>().SelectMany(s => s.SettingKeys))
             {
-                // The value is written raw inside single quotes, so every setting reaches the
+                // The value is escaped inside single quotes, so every setting reaches the
                 // browser as a string.
-                script.AppendFormat(" addSetting('{0}','{1}');\n", key, properties.GetProperty(key));
+                script.AppendFormat(" addSetting('{0}','{1}');\n", key, HttpUtility.JavaScriptStringEncode(Convert.ToString(properties.GetProperty(key))));
             }
             script.AppendLine(" return new Settings();");
             script.AppendLine("})();");
