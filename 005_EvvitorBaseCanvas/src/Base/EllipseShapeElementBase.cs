@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Canvas.Utilities;
 
@@ -90,7 +91,7 @@ namespace Evvitor.Base.Canvas.Base
             }
             this.ParseBrushColor(strHtmlBrushColor, out _predefinedBrushColorIndex, out _explicitPredefinedBrushColor);
             _predefinedBrushOpacity = 1.0f;
-            if (strHtmlBrushOpacity != "") _predefinedBrushOpacity = Single.Parse(strHtmlBrushOpacity);
+            if (strHtmlBrushOpacity != "") _predefinedBrushOpacity = Single.Parse(strHtmlBrushOpacity, CultureInfo.InvariantCulture);
             // Without a fill-type entry, _fillType keeps its current value.
             if (strFillType != "") this.ParseFillType(strFillType, out _fillType);
             // Gradient settings are read only for non-solid fills. The gradient centre needs both
@@ -104,11 +105,11 @@ namespace Evvitor.Base.Canvas.Base
             }
             // Unlike the rectangle, the second opacity is reset and parsed even for solid fills.
             _predefinedBrushOpacity2 = 1.0f;
-            if (strHtmlBrushOpacity2 != "") _predefinedBrushOpacity2 = Single.Parse(strHtmlBrushOpacity2);
+            if (strHtmlBrushOpacity2 != "") _predefinedBrushOpacity2 = Single.Parse(strHtmlBrushOpacity2, CultureInfo.InvariantCulture);
             this.ParsePenColor(strHtmlPenColor);
             // Pen opacity is reset to 1 on every parse.
             this.PenOpacity = 1.0f;
-            if (strHtmlPenOpacity != "") this.PenOpacity = Single.Parse(strHtmlPenOpacity);
+            if (strHtmlPenOpacity != "") this.PenOpacity = Single.Parse(strHtmlPenOpacity, CultureInfo.InvariantCulture);
             this.ParsePenWidth(strHtmlPenWidth);
             if (strDashArray != "")
             {
