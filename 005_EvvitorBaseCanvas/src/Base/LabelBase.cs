@@ -626,7 +626,7 @@ namespace Evvitor.Base.Canvas.Base
                             portBoundsYOffset = -textSize.Height;
                             shapePortAnchor = new PointF(firstSeg.StartPoint.X - symbolPosition.X, firstSeg.StartPoint.Y - symbolPosition.Y);
                             offsetFromShapePortAnchor = new PointF(-(firstSeg.IsRightDirected ? 0 : textSize.Width), -textSize.Height);
-                            labelAnchorDirections = new AnchorDirections(firstSeg.IsRightDirected ? AnchorDirection.Above : AnchorDirection.Center, AnchorDirection.Below);
+                            labelAnchorDirections = new AnchorDirections(firstSeg.IsRightDirected ? AnchorDirection.Above : AnchorDirection.Below, AnchorDirection.Below);
                         }
                         else
                         {
@@ -652,7 +652,7 @@ namespace Evvitor.Base.Canvas.Base
                             portBoundsYOffset = -textSize.Height;
                             shapePortAnchor = new PointF(middleSeg.MidPoint.X - symbolPosition.X, middleSeg.MidPoint.Y - symbolPosition.Y);
                             offsetFromShapePortAnchor = new PointF(-xOffset, -textSize.Height);
-                            labelAnchorDirections = new AnchorDirections(middleSeg.IsHorizontal ? AnchorDirection.Center : (middleSeg.IsDescending ? AnchorDirection.Below : AnchorDirection.Center), AnchorDirection.Below);
+                            labelAnchorDirections = new AnchorDirections(middleSeg.IsHorizontal ? AnchorDirection.Center : (middleSeg.IsDescending ? AnchorDirection.Below : AnchorDirection.Above), AnchorDirection.Below);
                         }
                         else
                         {
@@ -1029,10 +1029,9 @@ namespace Evvitor.Base.Canvas.Base
 
         private void OnPropertyChanged(string propertyName)
         {
-            // Handlers are started with BeginInvoke, so they run asynchronously on a thread-pool
-            // thread. The setter returns before any handler runs, and a handler may read a value
-            // that has already been changed again.
-            PropertyChanged?.BeginInvoke(this, new PropertyChangedEventArgs(propertyName), null, null);
+            // Handlers are invoked synchronously on the calling thread. The setter returns after
+            // all handlers have run.
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         internal struct LineSegment
