@@ -96,11 +96,11 @@ namespace Evvitor.Base.Canvas.Base
             
             //画笔不透明度,取值0～1
             PenOpacity = 1.0f;//此赋值很重要，默认为不透明。
-            // float.Parse is culture-dependent and throws on bad text, so a malformed
+            // float.Parse reads the value with the invariant culture and throws on bad text, so a malformed
             // stroke-opacity aborts construction of the element.
             if (!string.IsNullOrEmpty(penOpacityString))
             {
-                PenOpacity = float.Parse(penOpacityString);
+                PenOpacity = float.Parse(penOpacityString, System.Globalization.CultureInfo.InvariantCulture);
             }
 
             //线的宽度
