@@ -280,9 +280,8 @@ namespace Evvitor.Base.Canvas.Base
                 }
                 ++cnt;
             }
-            // The leftover buffer is skipped if it equals the last segment already added, so a
-            // path whose final segment repeats the previous one loses that final segment.
-            if (buffer.Length > 0 && buffer != _partialPaths.LastOrDefault())
+            // The leftover buffer holds the final segment, which has not been added yet.
+            if (buffer.Length > 0)
             {
                 _partialPaths.Add(buffer);
             }
