@@ -133,9 +133,9 @@ namespace Evvitor.Base.Canvas.Base
             this._predefinedBrushOpacity = 1.0f;
             if (!string.IsNullOrEmpty(fillPOpacityString))
             {
-                // float.Parse throws on malformed text, and its result depends on the current
+                // float.Parse throws on malformed text; the value is read with the invariant
                 // culture's decimal separator.
-                this._predefinedBrushOpacity = float.Parse(fillPOpacityString);
+                this._predefinedBrushOpacity = float.Parse(fillPOpacityString, System.Globalization.CultureInfo.InvariantCulture);
             }
 
             //填充类型
@@ -159,7 +159,7 @@ namespace Evvitor.Base.Canvas.Base
                 //填充颜色2不透明度
                 if (!string.IsNullOrEmpty(fillSOpacityString))
                 {
-                    this._predefinedBrushOpacity2 = float.Parse(fillSOpacityString);
+                    this._predefinedBrushOpacity2 = float.Parse(fillSOpacityString, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 //光源坐标
                 if (!string.IsNullOrEmpty(fillCxString) && !string.IsNullOrEmpty(fillCyString))
@@ -178,7 +178,7 @@ namespace Evvitor.Base.Canvas.Base
             if (!string.IsNullOrEmpty(penOpacityString))
             {
                 // Unlike the path version, a malformed stroke-opacity throws here.
-                PenOpacity = float.Parse(penOpacityString);
+                PenOpacity = float.Parse(penOpacityString, System.Globalization.CultureInfo.InvariantCulture);
             }
 
             //画笔宽度
