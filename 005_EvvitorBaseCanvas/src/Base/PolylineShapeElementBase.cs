@@ -1,5 +1,6 @@
 using System.Xml.XPath;
 using System;
+using System.Globalization;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Canvas.Utilities;
 using System.Drawing.Drawing2D;
@@ -137,8 +138,8 @@ namespace Evvitor.Base.Canvas.Base
             this._predefinedBrushOpacity = 1.0f;
             if (!string.IsNullOrEmpty(fillPOpacityString))
             {
-                // This throws on malformed text, and the parsing is culture-dependent.
-                this._predefinedBrushOpacity = float.Parse(fillPOpacityString);
+                // This throws on malformed text, and the parsing uses the invariant culture.
+                this._predefinedBrushOpacity = float.Parse(fillPOpacityString, CultureInfo.InvariantCulture);
             }
 
             //填充类型
@@ -160,7 +161,7 @@ namespace Evvitor.Base.Canvas.Base
                 //填充颜色2不透明度
                 if (!string.IsNullOrEmpty(fillSOpacityString))
                 {
-                    this._predefinedBrushOpacity2 = float.Parse(fillSOpacityString);
+                    this._predefinedBrushOpacity2 = float.Parse(fillSOpacityString, CultureInfo.InvariantCulture);
                 }
                 //光源坐标
                 if (!string.IsNullOrEmpty(fillCxString) && !string.IsNullOrEmpty(fillCyString))
@@ -174,7 +175,7 @@ namespace Evvitor.Base.Canvas.Base
             this._predefinedBrushOpacity2 = 1.0f;
             if (!string.IsNullOrEmpty(fillSOpacityString))
             {
-                this._predefinedBrushOpacity2 = float.Parse(fillSOpacityString);
+                this._predefinedBrushOpacity2 = float.Parse(fillSOpacityString, CultureInfo.InvariantCulture);
             }
             //画笔颜色
             ParsePenColor(penColorString);
@@ -184,7 +185,7 @@ namespace Evvitor.Base.Canvas.Base
             if (!string.IsNullOrEmpty(penOpacityString))
             {
                 // A malformed stroke-opacity throws here.
-                PenOpacity = float.Parse(penOpacityString);
+                PenOpacity = float.Parse(penOpacityString, CultureInfo.InvariantCulture);
             }
 
             //画笔宽度
