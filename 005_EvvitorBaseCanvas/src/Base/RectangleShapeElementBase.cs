@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Canvas.Utilities;
 
@@ -166,9 +167,9 @@ namespace Evvitor.Base.Canvas.Base
                 _predefinedBrushOpacity = 1.0f;
                 if (strHtmlBrushOpacity != "")
                 {
-                    // Single.Parse uses the current culture, so the decimal separator in the
-                    // markup must match it.
-                    _predefinedBrushOpacity = Single.Parse(strHtmlBrushOpacity);
+                    // Parsed with the invariant culture, so the markup uses '.' as the decimal
+                    // separator.
+                    _predefinedBrushOpacity = Single.Parse(strHtmlBrushOpacity, CultureInfo.InvariantCulture);
                 }
                 // Without a fill-type entry, _fillType keeps its current value.
                 if (strFillType != "")
@@ -185,7 +186,7 @@ namespace Evvitor.Base.Canvas.Base
                     _predefinedBrushOpacity2 = 1.0f;
                     if (strHtmlBrushOpacity2 != "")
                     {
-                        _predefinedBrushOpacity2 = Single.Parse(strHtmlBrushOpacity2);
+                        _predefinedBrushOpacity2 = Single.Parse(strHtmlBrushOpacity2, CultureInfo.InvariantCulture);
                     }
                     // The gradient centre is set only when both fill-cx and fill-cy are present.
                     // Otherwise the existing centre is kept.
@@ -200,7 +201,7 @@ namespace Evvitor.Base.Canvas.Base
                 this.PenOpacity = 1.0f;
                 if (strHtmlPenOpacity != "")
                 {
-                    this.PenOpacity = Single.Parse(strHtmlPenOpacity);
+                    this.PenOpacity = Single.Parse(strHtmlPenOpacity, CultureInfo.InvariantCulture);
                 }
                 this.ParsePenWidth(strHtmlPenWidth);
                 if (strDashArray != "")
