@@ -393,7 +393,7 @@ namespace Evvitor.Base.Canvas.Base
         internal string PenColorIndexGfxString()
         {
             // The index is written as its numeric short value.
-            return "pen-color-index=\"" + ((short)this.PenColorIndex).ToString() + "}";
+            return "pen-color-index=\"" + ((short)this.PenColorIndex).ToString() + "\"";
         }
 
         /// <summary>
@@ -402,7 +402,7 @@ namespace Evvitor.Base.Canvas.Base
         /// <returns></returns>
         internal string PenWidthIndexGfxString()
         {
-            return "pen-width-index=\"" + ((short)this.PenWidthIndex).ToString() + "}";
+            return "pen-width-index=\"" + ((short)this.PenWidthIndex).ToString() + "\"";
         }
 
         /// <summary>
@@ -613,7 +613,7 @@ namespace Evvitor.Base.Canvas.Base
                         // instead of an exception.
                         try
                         {
-                            this.PenWidth = System.Convert.ToSingle(htmlPenWidth);
+                            this.PenWidth = System.Convert.ToSingle(htmlPenWidth, System.Globalization.CultureInfo.InvariantCulture);
                             this.PenWidthIndex = StandardWidthIndex.SETTELED;
                         }
                         catch
