@@ -272,8 +272,10 @@ namespace Evvitor.Base.Canvas.BitmapCanvas
             }
             // The outline is drawn before the fill, so the fill paints over the inner half of the
             // stroke.
-            g.DrawPath(new Pen(color, width), gp);
-            g.FillPath(new SolidBrush(actualFillColor), gp);
+            using (var pen = new Pen(color, width))
+                g.DrawPath(pen, gp);
+            using (var brush = new SolidBrush(actualFillColor))
+                g.FillPath(brush, gp);
         }
 
     }
