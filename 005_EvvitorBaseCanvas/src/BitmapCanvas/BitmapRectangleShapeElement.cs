@@ -140,7 +140,7 @@ namespace Evvitor.Base.Canvas.BitmapCanvas
                 if (shapeDimension.Equals(RectangleF.Empty))
                     shapeDimension = new RectangleF(OriginX, OriginY, TailX - OriginX, TailY - OriginY);
                 PointF[] points = Points(shapeDimension, 1f);
-                if ((points != null) && (points.Length > 1))
+                if ((points != null) && (points.Length > 2))
                 {
                     // The points are read as a layout: points[0] is the position, points[1] the
                     // corner radii, and points[2] the width and height, not an opposite corner.
