@@ -59,11 +59,11 @@ namespace Evvitor.Base.Canvas
 
         public static Boolean IsKnownFormat(String format)
         {
-            // JSON is absent from this list, so IsKnownFormat returns false for "JSON" even though
-            // CreateCanvas builds a JsonCanvas for it.
+            // This list holds every format name for which CreateCanvas builds a dedicated canvas.
             return new[]
             {
-                PngFormatString, EmfFormatString, SvgFormatString, MxGraphFormatString, MxGraphStencilFormatString
+                PngFormatString, EmfFormatString, SvgFormatString, MxGraphFormatString, MxGraphStencilFormatString,
+                JsonFormatString
             }.Contains(format.ToUpper());
         }
 
