@@ -53,7 +53,7 @@ namespace Evvitor.Base.Canvas.MxGraphCanvas
       private readonly Dictionary<IShape, SymbolBase> _shapeToSymbolMap = new Dictionary<IShape, SymbolBase>();
 
       protected override string LinkSearchRegex { get; set; } =
-         "<data\\s+label=\".*?\"\\s+link=\"javascript:parent.DiagramEditor_ShapeClick\\(&quot;(?<Guid>.*?)&quot;\\)\"\\s+id=\"\\d+\"\\s*>.*?</data>";
+         "<data\\s+label=\".*?\"\\s+link=\"javascript:parent.DiagramEditor_ShapeClick\\(&quot;(?<Guid>.*?)&quot;\\)\"\\s+data-pz-shape-id=\".*?\"\\s+id=\"\\d+\"\\s*>.*?</data>";
 
 #endregion
 
