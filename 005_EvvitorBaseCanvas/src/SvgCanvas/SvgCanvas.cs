@@ -264,11 +264,12 @@ namespace Evvitor.Base.Canvas.SvgCanvas
             float length = (float)(Math.Sqrt(rechtsVector.X * rechtsVector.X + rechtsVector.Y * rechtsVector.Y) *
                                    Math.Sqrt(arrowDirection.Width * arrowDirection.Width + arrowDirection.Height * arrowDirection.Height));
 
-            // The arccosine of the direction against the x axis only yields 0..180°, so 180° is
-            // added when the segment points upward (negative Y). For example, direction (0, -1)
-            // gives acos(0)=90° plus 180° = 270°, and direction (-1, 0) gives 180°. The result is
-            // truncated to whole degrees.
-            int svgAngle = (int)(((Math.Acos(skalarProduct / length) + (arrowDirection.Height < 0 ? Math.PI : 0)) * 180 / Math.PI) % 360);
+            // The arccosine of the direction against the x axis only yields 0..180°, so it is
+            // subtracted from 360° when the segment points upward (negative Y). For example,
+            // direction (0, -1) gives 360° - acos(0)=90° = 270°, and direction (-1, 0) gives 180°.
+            // The result is truncated to whole degrees.
+            double acosAngle = Math.Acos(skalarProduct / length);
+            int svgAngle = (int)(((arrowDirection.Height < 0 ? 2 * Math.PI - acosAngle : acosAngle) * 180 / Math.PI) % 360);
 
             switch (arrowhead.Value.Type)
             {
@@ -989,7 +990,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                             {
                                 var attribData = label.Tag as IAttributeDisplay2;
 
-                                if (attribData != null && !displayedAttributeTypes.Contains(attribData.Type))
+                                if (attribData != null && !displayedAttributeTypes.Contains("'" + attribData.Type + "'"))
                                 {
                                     displayedAttributeTypes = displayedAttributeTypes.Replace(dummyString, attribData.Type);
                                     displayedAttributeTypes += additionString;
@@ -1043,7 +1044,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
 
                         foreach (var type in itemTypes)
                         {
-                            if (!displayedItemTypes.Contains(type))
+                            if (!displayedItemTypes.Contains("'" + type + "'"))
                             {
                                 displayedItemTypes = displayedItemTypes.Replace(dummyString, type);
                                 displayedItemTypes += additionString;
