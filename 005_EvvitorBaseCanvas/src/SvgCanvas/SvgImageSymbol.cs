@@ -48,7 +48,8 @@ namespace Evvitor.Base.Canvas.SvgCanvas
 
                     // The image is resized to the unscaled symbol size before encoding, so the key
                     // does not change with zoom.
-                    Image.ResizeImage((int)Size.Width, (int)Size.Height).Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                    using (var resized = Image.ResizeImage((int)Size.Width, (int)Size.Height))
+                        resized.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                     var posX = GraphicUtility.ToPixel(Position.X * scaling, GraphicUtility.RoundingType.Multiple);
                     var posY = GraphicUtility.ToPixel(Position.Y * scaling, GraphicUtility.RoundingType.Multiple);
                     // The base64 PNG text is the key, so equal pixels share one id; the new short
