@@ -42,10 +42,10 @@ namespace Evvitor.Base.Canvas.Utilities
 
             if (points.Length != 0)
             {
-                // Integer division sets the point count. An odd number of items makes the loop
-                // read points[i + 1] past the end.
+                // Integer division sets the point count. An odd trailing item without a partner
+                // is ignored.
                 rtnPoints = new FormulaPoint[points.Length / 2];
-                for (int i = 0; i < points.Length; i += 2)
+                for (int i = 0; i + 1 < points.Length; i += 2)
                 {
                     rtnPoints[(int)(i / 2)] = FormulaPoint.CreateFromRaw(points[i], points[i + 1]);
                 }
