@@ -85,6 +85,10 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 							entity.SetAttributeValue("application/x-attribute.connection-request-response", result);
 							entity.SetAttributeValue("application/x-attribute.connection-source-token", sourceToken);
 						}
+						else
+						{
+							return false;
+						}
 					}
 				}
 
