@@ -27,6 +27,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
             if (user == null) return false;
 
             var proxy = ProxyBase.Get(context, entity);
+            if (proxy == null) return false;
             // Types without an element type, or without exclusive checkout, hold no lock, so the
             // step counts as done.
             if (proxy.ElementType == null)
