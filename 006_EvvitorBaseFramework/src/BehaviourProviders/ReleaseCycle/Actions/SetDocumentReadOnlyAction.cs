@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
@@ -55,10 +56,20 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 
         /// <summary>
         /// Sets or clears all three protection attributes on this item, then recurses into every
-        /// connected content item; a cycle among the connections would recurse without end.
+        /// connected content item; items already visited are skipped so cycles end.
         /// </summary>
         private void SetReadOnly(IItem contentEntity)
         {
+            SetReadOnly(contentEntity, new HashSet<IItem>());
+        }
+
+        private void SetReadOnly(IItem contentEntity, HashSet<IItem> visited)
+        {
+            if (!visited.Add(contentEntity))
+            {
+                return;
+            }
+
             contentEntity.SetAttributeValue("application/x-attribute.is-not-deletable", _setState);
             contentEntity.SetAttributeValue("application/x-attribute.readonly-context", _setState ? ReadOnlyContext.All : ReadOnlyContext.None);
             contentEntity.SetAttributeValue("application/x-attribute.readonly-collection-context", _setState ? ReadOnlyCollectionContext.All : ReadOnlyCollectionContext.None);
@@ -66,7 +77,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
             var linkedItems = contentEntity.GetConnectedTargetItems(connectionItemType: CONNECTION_TYPE);
             foreach (var item in linkedItems)
             {
-                SetReadOnly(item);
+                SetReadOnly(item, visited);
             }
         }
     }
