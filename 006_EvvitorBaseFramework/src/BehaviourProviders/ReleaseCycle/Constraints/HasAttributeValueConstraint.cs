@@ -79,6 +79,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Constraints {
         // lookup.
         if (attribute.StartsWith("application/x-attribute.", System.StringComparison.Ordinal)) {
           cultureToCheck = StorageUtility.YieldThis(CultureInfo.InvariantCulture);
+          attributesType = null;
         } else {
           attributesType = MethodHelper.GetAttributeType(context.Method, attribute);
           // Attributes unknown to the method are skipped, so they neither pass nor fail the rule.
