@@ -86,13 +86,13 @@ public class ChartWidgetProvider : IWidgetProvider
                     case "AVTX_WIDGET_CHART_DEFAULT_PROCESSES_VALIDITY":
                         {
                             var groupingElementType = "SubProcessDiagram";
-                            // Day ranges that are checked in order; the first match wins. Days 1
-                            // and 2 meet with no gap, and int.MinValue puts anything already
+                            // Day ranges that are checked in order; the first match wins. Days 29
+                            // and 30 meet with no gap, and int.MinValue puts anything already
                             // expired into "<1 M".
                             var ageCategories = new System.Collections.Generic.List<Tuple<int, int, string>>
                         {
-                            Tuple.Create(int.MinValue, 1, "<1 M"),
-                            Tuple.Create(2, 89, "1-3 M"),
+                            Tuple.Create(int.MinValue, 29, "<1 M"),
+                            Tuple.Create(30, 89, "1-3 M"),
                             Tuple.Create(90, 179, "3-6 M"),
                             Tuple.Create(180, int.MaxValue, ">6 M"),
                         };
