@@ -151,10 +151,9 @@ namespace Evvitor.Base.Framework.BehaviourProviders.Widgets
                     if (itemList == null)
                         return new OperationDataResult<ListWidgetData>(new ListWidgetData(proxy, selection, list));
 
-                    // Splitting on both newline characters turns each CRLF into two separators, so
-                    // Windows line endings give an empty entry between lines; empty entries count
-                    // toward the limit.
-                    foreach (var item in itemList.Split(Environment.NewLine.ToCharArray()).Take(maxItems))
+                    // Each CRLF, LF or CR ends one line, so Windows line endings give no extra
+                    // empty entries; empty lines still count toward the limit.
+                    foreach (var item in itemList.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None).Take(maxItems))
                         list.AddLink(item);
 
                     break;
