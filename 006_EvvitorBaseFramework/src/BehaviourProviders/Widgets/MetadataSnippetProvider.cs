@@ -93,10 +93,10 @@ namespace Evvitor.Base.Framework.BehaviourProviders.Widgets
 			switch (attributeDataType)
 			{
 				case AttributeDataType.Date:
-					// A missing date becomes DateTime.MinValue, so it is rendered as that date in
-					// data culture short format rather than as empty.
-					value = ((DateTime?)value
-					         ?? default(DateTime)).ToString("d", ExternalServices.GetDataCulture());
+					// A missing date stays empty; any other date is rendered in data culture short
+					// format.
+					value = ((DateTime?)value)
+					         ?.ToString("d", ExternalServices.GetDataCulture());
 					break;
 				case AttributeDataType.MultiSelectionValue:
 				case AttributeDataType.Value:
