@@ -2480,7 +2480,7 @@ namespace Evvitor.Base.Framework.BusinessObjects
 			LinksValue linksValue = new LinksValue();
 			if (ElementType?.NavigateToDiagramOnSearch == true)
 			{
-				shape = shape ?? GetMappedItem().GetShapes().FirstOrDefault((IShape s) => s.IsStructureBuilding(Context.Method));
+				shape = shape ?? GetMappedItem()?.GetShapes().FirstOrDefault((IShape s) => s.IsStructureBuilding(Context.Method));
 				if (shape != null)
 				{
 					text = shape.Diagram.OriginKey;
@@ -2603,7 +2603,7 @@ namespace Evvitor.Base.Framework.BusinessObjects
 							CombinedFacetViewRef combinedFacetViewRef2 = combinedFacetView.OrderedFacetViewRefs.FirstOrDefault((CombinedFacetViewRef r) => r.IsNavigationTarget);
 							if (combinedFacetViewRef2 != null)
 							{
-								FacetView facetView2 = FacetType.FacetViews[combinedFacetView.Key];
+								FacetView facetView2 = FacetType.FacetViews[combinedFacetViewRef2.Key];
 								if (facetView2.DataSource.GetProxy(ContextToken.CreateContextToken(Context.Rules.Facets[FacetType.Name], Context, null, Context.Storage.CurrentUserEntity, facetView2), id) != null)
 								{
 									combinedFacetViewName = combinedFacetView.Key;
