@@ -41,7 +41,7 @@ namespace Evvitor.Base.WebUtilities
             Func<CultureInfo> currentCultureGetter)
         {
             // No null checks are made here; GetProperty tolerates a null context or site
-            // configuration, but AllKeys dereferences both without a check.
+            // configuration, and AllKeys tolerates both as well.
             _storageContextGetter = storageContextGetter;
             _sitePropertiesGetter = sitePropertiesGetter;
             _currentCultureGetter = currentCultureGetter;
@@ -114,13 +114,13 @@ namespace Evvitor.Base.WebUtilities
 
                 // An invalid context yields no keys at all, even though GetProperty would still
                 // find site and external values for such a context.
-                if (!context.IsValid)
+                if (context == null || !context.IsValid)
                     return Enumerable.Empty<string>();
 
                 // Keys from the external fallback source are not listed here. Union already
                 // removes duplicates; the comparison is ordinal, so keys differing only in case
                 // appear twice.
-                return siteProperties.AllKeys.Union(context.Properties.Properties.Keys).Distinct();
+                return (siteProperties?.AllKeys ?? Enumerable.Empty<string>()).Union(context.Properties.Properties.Keys).Distinct();
             }
         }
 
