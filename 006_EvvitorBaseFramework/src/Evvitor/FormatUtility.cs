@@ -517,7 +517,7 @@ namespace Evvitor
         internal static void GetLinksValueChanges(ContextToken token, ProxyBase baseProxy, ProxyBase proxy, LinksValue newValue, LinksValue oldValue, out IEnumerable<string> unchanged, out IEnumerable<string> added, out IEnumerable<string> removed)
         {
             var olds = new List<string>();
-            var currents = newValue == null ? new Dictionary<string, bool>() : newValue.Links.Select(link => link.Title).ToDictionary(title => title, _ => false);
+            var currents = newValue == null ? new Dictionary<string, bool>() : newValue.Links.Select(link => link.Title).Distinct().ToDictionary(title => title, _ => false);
 
             foreach (var link in oldValue?.Links.Select(link => link.Title) ?? Enumerable.Empty<string>())
             {
