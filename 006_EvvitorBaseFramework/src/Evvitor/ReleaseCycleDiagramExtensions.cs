@@ -71,8 +71,6 @@ namespace Evvitor
 
                 stateShape.ReleaseVersionEntity = releaseCycleDiagram.ReleaseVersionEntity;
 
-                releaseCycleDiagram.Storage.StoreWithDependencies(stateItem, stateShape);
-
                 attributeValueSetter?.Invoke(stateItem);
 
                 // The new event goes one layer above everything present, so a diagram whose
@@ -80,6 +78,8 @@ namespace Evvitor
                 var layerId = GetMaxLayerId(releaseCycleDiagram);
 
                 SetLayerId(releaseCycleDiagram, stateShape, layerId + 1);
+
+                releaseCycleDiagram.Storage.StoreWithDependencies(stateItem, stateShape);
 
                 ts.Commit();
 
@@ -137,6 +137,8 @@ namespace Evvitor
                     {
                         itemShape.ReleaseVersionEntity = releaseCycleDiagram.ReleaseVersionEntity;
 
+                        storables.Add(item);
+                        storables.Add(itemShape);
                         diagramShapes.Add(itemShape);
 
                         SetLayerId(releaseCycleDiagram, itemShape, layerId + 1);
@@ -144,6 +146,7 @@ namespace Evvitor
                         if (constraintInShape != null)
                         {
                             constraintInShape.ReleaseVersionEntity = releaseCycleDiagram.ReleaseVersionEntity;
+                            storables.Add(constraintInShape);
 
                             if (constraintInShape.Item != null)
                                 constraintInShape.Item.ReleaseVersionEntity = releaseCycleDiagram.ReleaseVersionEntity;
@@ -203,13 +206,19 @@ namespace Evvitor
 
             // Keys already reached are skipped. Branches that meet again at a rule shape are then
             // walked once, and a loop in the connections cannot recurse forever.
-            var visited = new HashSet<IPrimaryKey>();
+            return EnumerateFollowingTaskShapes();
 
-            return CollectFollowingTaskShapes(startingEventShape);
+            IEnumerable<IShape> EnumerateFollowingTaskShapes()
+            {
+                var visited = new HashSet<IPrimaryKey>();
+
+                foreach (var s in CollectFollowingTaskShapes(startingEventShape, visited))
+                    yield return s;
+            }
 
             // This is a lazy iterator. The walk and the visited set only run while the result is
             // enumerated.
-            IEnumerable<IShape> CollectFollowingTaskShapes(IShape shape)
+            IEnumerable<IShape> CollectFollowingTaskShapes(IShape shape, HashSet<IPrimaryKey> visited)
             {
                 foreach (var s in shape.GetConnectedTargetShapes())
                 {
@@ -226,7 +235,7 @@ namespace Evvitor
                     }
                     else
                     {
-                        foreach (var ss in CollectFollowingTaskShapes(s))
+                        foreach (var ss in CollectFollowingTaskShapes(s, visited))
                             yield return ss;
                     }
                 }
