@@ -81,12 +81,11 @@ namespace Evvitor.Base.Framework.FrameworkServices
             // set.
             if (!string.IsNullOrWhiteSpace(entityViewApiName) && string.IsNullOrWhiteSpace(entityValidForFacetApiName))
             {
-                // All requires the view name to exist in every business facet type, and
-                // entityFacetView keeps the match from the last one checked. If there are no
-                // business facets at all, All is true while entityFacetView stays null.
+                // Any stops at the first business facet type that has the view name, so
+                // entityFacetView keeps that match. If there are no business facets, Any is false.
                 if (context.Rules.Facets
                     .Where(f => f.Value.Type.Kind == FacetTypeKind.Business)
-                    .All(f => f.Value.Type.FacetViews.TryGetValue(entityViewApiName, out entityFacetView)))
+                    .Any(f => f.Value.Type.FacetViews.TryGetValue(entityViewApiName, out entityFacetView)))
                 {
                     return MethodHelper.AsSelectable(entityFacetView.YieldThis());
                 }
