@@ -214,16 +214,16 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 slaveProxies = slaveProxies.Where(x => !x.IsRootElement);
             }
 
-            // This list is taken before the read-only filter below, so for non-admins it can name
-            // proxies that are then skipped.
-            removedProxies = slaveProxies.Select(p => p.OriginKey).ToList();
-
             if (!UserUtility.IsAdmin(masterToken.User))
             {
                 // Non-admin users cannot consolidate slaves whose readonly-context attribute is
                 // All; admins bypass this filter.
-                slaveProxies = slaveProxies.CheckNull().Where(x => !CommonUtility.In(StorageUtility.GetAttributeValue<ReadOnlyContext>(x.PrimaryEntity, "application/x-attribute.readonly-context", CultureInfo.InvariantCulture), ReadOnlyContext.All));
+                slaveProxies = slaveProxies.CheckNull().Where(x => !CommonUtility.In(StorageUtility.GetAttributeValue<ReadOnlyContext>(x.PrimaryEntity, "application/x-attribute.readonly-context", CultureInfo.InvariantCulture), ReadOnlyContext.All)).ToList();
             }
+
+            // This list is taken after the read-only filter, so it names only proxies that are
+            // consolidated.
+            removedProxies = slaveProxies.Select(p => p.OriginKey).ToList();
 
             if (LinqUtility.IsEmpty(slaveProxies.CheckNull()))
             {
