@@ -166,11 +166,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             foreach (var proxy in proxies)
             {
                 // Children without a name or a resolvable facet are left out of the request.
-                if (!CreateTokens(token, "Detail", proxy, out allFiltersToken, out var proxyName))
+                if (!CreateTokens(token, "Detail", proxy, out var childFiltersToken, out var proxyName))
                 {
                     continue;
                 }
-                var childRelations = GetRelations(baseProxy, allFiltersToken);
+                var childRelations = GetRelations(proxy, childFiltersToken);
                 var children = new ElementBase
                 {
                     Name = proxyName,
@@ -191,9 +191,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 ContentMainType = baseProxy.PrimaryEntity.Type == SystemTypeId.MTX_SUB_PROCESS ? "Task" : "SubProcess"
             };
 
-            // After the loop allFiltersToken is the one from the last child that resolved, or the
-            // element's own if none did; its context supplies the key, company and service
-            // context. A key that is not a GUID leaves Guid.Empty.
+            // allFiltersToken is the element's own token; its context supplies the key, company
+            // and service context. A key that is not a GUID leaves Guid.Empty.
             Guid.TryParse(allFiltersToken.Context.Key, out var microtaskGuid);
             var request = new ElementProposalsRequest(element, allFiltersToken.Context.CompanyId, microtaskGuid);
             var response = service.ElementProposals(allFiltersToken.Context, request);
