@@ -66,6 +66,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         protected override ProxyBase GetProxyInternal(ContextToken token, string id)
         {
             var part = token.Context.Storage.LoadByOriginKey<IEntity>(id);
+            if (part == null)
+                return base.GetProxyInternal(token, id);
             var proxy = ProxyBase.Get(token.Context, part);
 
             // When the part lists a stored item under ATX_DOCUMENT_CONTENT, the first one that
