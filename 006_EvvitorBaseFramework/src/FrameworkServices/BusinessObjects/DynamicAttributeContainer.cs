@@ -224,7 +224,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         }
 
         /// <summary>
-        /// Assumes every attribute has a descriptor and non-null category and display name.
+        /// Assumes every attribute has a descriptor and a non-null display name; a null category sorts first.
         /// </summary>
         private class DynamicAttributeComparer : IComparer<DynamicAttribute>
         {
@@ -232,7 +232,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             {
                 if (x.DynamicProperty.Category != y.DynamicProperty.Category)
                 {
-                    return x.DynamicProperty.Category.CompareTo(y.DynamicProperty.Category);
+                    return string.Compare(x.DynamicProperty.Category, y.DynamicProperty.Category);
                 }
 
                 return x.DynamicProperty.DisplayName.CompareTo(y.DynamicProperty.DisplayName);
