@@ -54,7 +54,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             // The deletion mode is read before anything changes, because it decides whether
             // children are moved up.
             var behaviour = token.Context.Behaviours.ReleaseBehaviour;
-            var deletionMode = behaviour.CanDelete(token, proxy.PrimaryEntity);
+            var deletionMode = behaviour?.CanDelete(token, proxy.PrimaryEntity) ?? ReleaseCycleBehaviourBase.DeletionMode.Single;
             var parentEntity = this.GetParentEntity(token, proxy);
 
             // The detach from the parent, the permalink removal and the storage delete share one
@@ -92,8 +92,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
                 // The set to delete starts from what the release behaviour reports as deletable
                 // for this element, which may be more than the proxy's primary entity when
-                // versions and containers are involved.
-                var deletableReleaseCycleElementTypeEntities = behaviour.GetDeletableReleaseCycleElementTypeEntities(token, proxy);
+                // versions and containers are involved. Without a release behaviour it is the
+                // proxy's primary entity alone.
+                var deletableReleaseCycleElementTypeEntities = behaviour?.GetDeletableReleaseCycleElementTypeEntities(token, proxy) ?? new IEntity[] { proxy.PrimaryEntity };
 
                 primaryEntities.UnionWith(deletableReleaseCycleElementTypeEntities);
 
@@ -471,7 +472,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 return base.GetInsertableDynamicTypesInternal(token, proxy);
             }
 
-            this.GetInsertableStaticTypes(token).TryGetValue(proxy.ElementType.Name, out var candidates);
+            var key = proxy?.ElementType != null ? proxy.ElementType.Name : (this.IsHierarchical ? null : "ALL");
+            IEnumerable<IType> candidates = null;
+            if (key != null)
+            {
+                this.GetInsertableStaticTypes(token).TryGetValue(key, out candidates);
+            }
+
             if (candidates == null)
             {
                 return base.GetInsertableDynamicTypesInternal(token, proxy);
