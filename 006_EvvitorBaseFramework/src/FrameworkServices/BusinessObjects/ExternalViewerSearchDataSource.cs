@@ -122,7 +122,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             {
                 Log.Verbose(
                     "ExternalViewerSearchDataSource.GetProxiesInternal returns base.GetProxiesInternal (given proxy null or not valid)");
-                return base.GetProxiesInternal(token, proxy, paging, sorting, filter);
+                return base.GetProxiesInternal(token, proxy, paging, sorting, filter, lastVersionStrategy);
             }
 
             var searchTerm = proxy.PrimaryEntity.GetAttributeValue<string?>("ATX_SEARCH_EXPRESSION",
