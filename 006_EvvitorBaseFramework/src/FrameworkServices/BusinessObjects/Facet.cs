@@ -366,14 +366,18 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             IItem mappedItem = element.GetMappedItem();
             if (mappedItem != null)
             {
-                // Removal here uses the proxy's own key, whereas AddMappedElement stores entries
-                // under the mapped item's and diagram's keys.
-                _itemMappedElements.Remove(element.PrimaryKey);
+                // Entries are looked up under the mapped item's and diagram's keys, as
+                // AddMappedElement stores them.
+                IDictionary<IPrimaryKey, ProxyBase> proxies;
+                if (_itemMappedElements.TryGetValue(mappedItem.PrimaryKey, out proxies))
+                {
+                    proxies.Remove(element.PrimaryKey);
+                }
             }
             IDiagram mappedDiagram = element.GetMappedDiagram();
             if (mappedDiagram != null)
             {
-                _diagramMappedElements.Remove(element.PrimaryKey);
+                _diagramMappedElements.Remove(mappedDiagram.PrimaryKey);
             }
         }
 
