@@ -712,6 +712,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             }
 
             var proxy = GetProxy(selection);
+            if (proxy == null)
+            {
+                return Enumerable.Empty<ProxyBase>();
+            }
+
             var item = releaseBehaviour.GetElementContainer(proxy.PrimaryEntity);
             if (item == null)
             {
