@@ -384,7 +384,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
       if (newShapeType == null) return false;
 
       // Only shapes of the child's container that use the relation's shape type are moved.
-      List<IShape> relatedShapes = newParentDiagram
+      List<IShape> relatedShapes = parent.GetMappedDiagram()
         .GetShapes().Where(s => s.Item.PrimaryKey.Equals(childItem.PrimaryKey) && relationType.PrimaryMapping.EntityTypeString.Equals(s.Type)).ToList();
       foreach (IShape shape in relatedShapes)
       {
@@ -644,11 +644,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
             break;
 
-          // The attribute name comes from the new relation; the parent's value is cleared and the
-          // child then receives the new parent's id.
+          // The child's old relation attribute is cleared and the child then receives the new
+          // parent's id under the new relation's attribute name.
           case RelationMappingType.Attribute:
             //delete the old relation if there is any
-            parent.SetAttributeValue(newParentRelation.PrimaryMapping.EntityTypeString,
+            child.SetAttributeValue(currentRelationType.PrimaryMapping.EntityTypeString,
               CultureInfo.InvariantCulture, null);
 
             //create the new relation
