@@ -405,7 +405,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
             // The children pass through the view's ordering, attribute filters and required
             // permission, so hidden or unpermitted children are not returned.
-            return Filter(children, token, null);
+            return Filter(children, token, filter);
         }
 
         /// <summary>
