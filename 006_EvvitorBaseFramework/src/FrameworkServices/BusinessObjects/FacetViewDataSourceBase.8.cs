@@ -475,7 +475,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             // Release cycle members with an element container are placed in the hierarchy by that
             // container, so the root is searched from the container; a missing container is
             // treated as an error.
-            if (token.Context.Behaviours.ReleaseBehaviour.TryGetReleaseCycleElementType(
+            if (token.Context.Behaviours.ReleaseBehaviour != null &&
+                    token.Context.Behaviours.ReleaseBehaviour.TryGetReleaseCycleElementType(
                     proxy.PrimaryEntityType.Key, out var releaseType) &&
                     releaseType.HasElementContainerType)
             {
