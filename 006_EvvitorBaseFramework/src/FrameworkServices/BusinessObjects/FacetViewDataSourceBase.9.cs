@@ -559,7 +559,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
                             // An attribute relation is stored on the child, so detaching it clears
                             // that attribute in the invariant culture.
-                            child.SetAttributeValue(relationType.PrimaryMapping.EntityTypeString, CultureInfo.InvariantCulture,
+                            child.SetAttributeValue(relationMapping.EntityTypeString, CultureInfo.InvariantCulture,
                                 value: null);
 
                             break;
