@@ -332,10 +332,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                         && slaveKeys.Any(k => s.Contains("||" + k + "||"));
                 }));
 
-            // Matches any slave key followed by "||", so with slaves {"A","B"} the pattern is
-            // "A\|\||B\|\|"; the keys are joined unescaped, so regex metacharacters in an origin
-            // key change the pattern.
-            var lookOutRegex = new Regex(string.Join(@"\|\||", slaveKeys) + @"\|\|");
+            // Matches any slave key preceded and followed by "||"; only the key and the trailing
+            // "||" are consumed, and the keys are escaped so they match literally.
+            var lookOutRegex = new Regex(@"(?<=\|\|)(?:" + string.Join("|", slaveKeys.Select(Regex.Escape)) + @")\|\|");
             foreach (var m in referencedAttributes)
             {
                 var value = m.Value as string;
