@@ -77,9 +77,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilt
                 }
             }
 
-            // An empty or whitespace text passes this check but CreateOrAddNamingFilters then
-            // returns null, so the result is And(null, roleMappingFilter).
-            if (filterText == null)
+            // An empty or whitespace text gives no naming filter, so only the role mapping
+            // filter is returned.
+            if (string.IsNullOrWhiteSpace(filterText))
             {
                 return roleMappingFilter;
             }
