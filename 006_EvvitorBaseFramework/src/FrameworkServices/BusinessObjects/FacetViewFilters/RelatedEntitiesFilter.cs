@@ -169,7 +169,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilt
             var mappings = token.FacetView.GetElementTypes();
             // The filter applies when at least one element type's primary mapped entity type
             // declares the relation attribute.
-            return mappings.Any(e => RuleSetHelper.GetPrimaryMappedEntityType(e, token.Context).AttributeTypes.ContainsKey(_relationAttributeType));
+            return _relationAttributeType != null && mappings.Any(e => RuleSetHelper.GetPrimaryMappedEntityType(e, token.Context).AttributeTypes.ContainsKey(_relationAttributeType));
         }
     }
 }
