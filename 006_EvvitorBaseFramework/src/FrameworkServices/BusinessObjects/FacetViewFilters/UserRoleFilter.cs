@@ -38,14 +38,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilt
 
 		public ViewFilter GetViewFilter(ContextToken token, string value)
 		{
-			// Null becomes an empty string, which splits into one empty key, so a null value still
-			// yields a single filter rather than null. Filters are rebuilt on each enumeration.
-			var filters = (value ?? string.Empty).Split(',').Select(x => new ViewAttributeFilter(x, true));
+			// Null becomes an empty string and empty keys are dropped, so no selected role yields no
+			// filter. Filters are rebuilt on each enumeration.
+			var filters = (value ?? string.Empty).Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries).Select(x => new ViewAttributeFilter(x, true));
 			if (filters.One())
 			{
 				return filters.First();
 			}
-			// Split always returns at least one element, so this branch is never reached.
+			// Reached when no role is selected.
 			if (filters.IsEmpty())
 			{
 				return null;
