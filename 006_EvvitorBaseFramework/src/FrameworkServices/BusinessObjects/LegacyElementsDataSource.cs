@@ -52,7 +52,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
             //determine all orphanable proxies (and their entities)
 
-            var toBeOrphanedProxies = new HashSet<ProxyBase>();
+            var toBeOrphanedProxies = new HashSet<ProxyBase> { proxy };
 
             // Without release behaviour the version and container relations cannot be worked out,
             // so nothing is removed and the call reports failure even though CanRemove passed.
@@ -63,7 +63,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             }
 
             // Versions and version containers are gathered only when the removed entity is itself
-            // the element container; for any other entity only its facet children are orphaned.
+            // the element container; for any other entity only it and its facet children are orphaned.
             var elementType = releaseCycleBehaviour.GetReleaseCycleElementType(proxy.PrimaryEntity);
             if (elementType != null)
             {
