@@ -107,6 +107,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             }
 
             var receiverEntityType = token.Context.Method.FindEntityType(sender);    
+            if (receiverEntityType == null)
+            {
+                return properties;
+            }
+
             // Keeps the selection's attribute types that the sender's own entity type also
             // declares.
             var matches = senderEntityTypeAttributeTypes.Intersect(receiverEntityType?.AttributeTypes).ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
@@ -375,6 +380,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
                 var receiver = entity;
                 var receiverEntityType = proxy.Method.FindEntityType(entity);
+                if (receiverEntityType == null)
+                {
+                    continue;
+                }
 
                 // If any entity type has no facet or no "Detail" view, the original values are
                 // returned unfiltered.
@@ -489,7 +498,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             // key, the first one found wins.
             var senderEntityTypeAttributeTypes = entities.Select(e => e.Type)
                                          .Distinct()
-                                         .SelectMany(e => token.Context.Method.FindEntityType(e)?.AttributeTypes)
+                                         .Select(e => token.Context.Method.FindEntityType(e)).Where(t => t != null).SelectMany(t => t.AttributeTypes)
                                          .ExcludeNullValues()
                                          .DistinctBy(kvp => kvp.Key)
                                          .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
