@@ -87,9 +87,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 return true;
             }
 
-            // The proxy is replaced by its element container before the parent and container
-            // checks below.
-            proxy = InferElementContainerFromProxy(token, proxy);
+            // The proxy is replaced by its element container, when it has one, before the parent
+            // and container checks below.
+            proxy = InferElementContainerFromProxy(token, proxy) ?? proxy;
 
             var entity = GetParentEntity(token, proxy);
             if (entity != null)
