@@ -58,7 +58,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
     protected override IEnumerable<ProxyBase> GetProxiesInternal(ContextToken token, ProxyBase proxy, Paging paging, IEnumerable<OrderByAttribute> sorting, ViewFilter filter, LastVersionStrategy lastVersionStrategy = LastVersionStrategy.DetectFromRole)
     {
-      IEnumerable<ProxyBase> proxies = base.GetProxiesInternal(token, proxy, paging, sorting, filter);
+      IEnumerable<ProxyBase> proxies = base.GetProxiesInternal(token, proxy, paging, sorting, filter, lastVersionStrategy);
       // The base result may be null. A proxy is kept only if its element type is allowed and its
       // primary type is the parent or child of some hierarchical relation type.
       return proxies?.Where(p => IsAllowedElementType(p) && GetHierarchicalElementRelationTypes().Any(rt => rt.ParentPrimaryType == p.PrimaryEntity.Type || rt.ChildPrimaryType == p.PrimaryEntity.Type));
