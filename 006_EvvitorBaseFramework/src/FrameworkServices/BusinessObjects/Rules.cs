@@ -472,7 +472,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 		/// <param name="newMasterOriginKey">New Master Origin Key</param>
 		private void UpdateConsolidatedOriginKey(string consolidatedOriginKey, string newMasterOriginKey)
 		{
-			if (string.IsNullOrEmpty(consolidatedOriginKey) || string.IsNullOrEmpty(newMasterOriginKey))
+			if (string.IsNullOrEmpty(consolidatedOriginKey) || string.IsNullOrEmpty(newMasterOriginKey) || string.Equals(consolidatedOriginKey, newMasterOriginKey, StringComparison.InvariantCultureIgnoreCase))
 			{
 				return;
 			}
@@ -506,6 +506,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
 				foreach (string linkedKey in linkedKeys.Keys)
 				{
+					if (string.Equals(linkedKey, newMasterOriginKey, StringComparison.InvariantCultureIgnoreCase))
+					{
+						this._consolidatedOriginKeys.Remove(linkedKey);
+						continue;
+					}
+
 					this.UpdateConsolidatedOriginKey(linkedKey, newMasterOriginKey);
 				}
 			}
