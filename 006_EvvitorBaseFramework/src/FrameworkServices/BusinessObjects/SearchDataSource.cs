@@ -24,7 +24,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             // Without a valid search proxy this falls back to the base search.
             if (proxy?.IsValid != true)
             {
-                return base.GetProxiesInternal(token, proxy, paging, sorting, filter);
+                return base.GetProxiesInternal(token, proxy, paging, sorting, filter, lastVersionStrategy);
             }
 
             var databaseExpression = proxy.PrimaryEntity.GetAttributeValue<string>("ATX_SEARCH_COMPILED_EXPRESSION");
