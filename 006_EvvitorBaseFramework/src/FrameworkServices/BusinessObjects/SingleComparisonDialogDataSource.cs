@@ -113,9 +113,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             // whose key equals its value are skipped below, so only copied shapes match.
             Dictionary<String, String> sourceKeyToOriginKeyMapping = sourceDiagram.GetCopySourceOriginKeyToOriginKeyMapping(diagram);
 
-            // First throws when no copied entry maps to this shape, so a shape without a
-            // counterpart in the comparison base raises instead of returning null.
-            KeyValuePair<String, String> sourceOriginKeyToOriginKeyPair = sourceKeyToOriginKeyMapping.First(x => x.Key != x.Value && x.Value == shape.OriginKey);
+            // FirstOrDefault yields a pair with a null key when no copied entry maps to this
+            // shape, so a shape without a counterpart in the comparison base returns null.
+            KeyValuePair<String, String> sourceOriginKeyToOriginKeyPair = sourceKeyToOriginKeyMapping.FirstOrDefault(x => x.Key != x.Value && x.Value == shape.OriginKey);
+            if (sourceOriginKeyToOriginKeyPair.Key == null)
+                return null;
             IShape sourceShape = token.Context.Storage.LoadByOriginKey<IShape>(sourceOriginKeyToOriginKeyPair.Key);
 
             if (sourceShape == null)
