@@ -109,10 +109,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                     }
                 }
 
-                // The transaction is committed even when base removal returns false, so the
-                // detached entities stay detached.
+                // The transaction is committed only when base removal succeeds, so the entities
+                // stay attached to a connection that remains.
                 var success = base.Remove(token, proxy);
-                transaction.Commit();
+                if (success)
+                {
+                    transaction.Commit();
+                }
 
                 return success;
             }
