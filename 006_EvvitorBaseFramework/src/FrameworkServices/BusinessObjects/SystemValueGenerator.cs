@@ -79,13 +79,17 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
                             if (value != null)
                             {
-                                // This chain throws if User or Identity is null during a request.
+                                // When User or Identity is null during a request, the user name of the process is used.
                                 // The name it finds may be null.
                                 var user = value.GetType().GetProperty("User").GetValue(value, null);
-                                var identity = user.GetType().GetProperty("Identity").GetValue(user, null);
-                                var userName = identity.GetType().GetProperty("Name").GetValue(identity, null);
+                                var identity = user == null ? null : user.GetType().GetProperty("Identity").GetValue(user, null);
 
-                                return userName;
+                                if (identity != null)
+                                {
+                                    var userName = identity.GetType().GetProperty("Name").GetValue(identity, null);
+
+                                    return userName;
+                                }
                             }
                         }
 
