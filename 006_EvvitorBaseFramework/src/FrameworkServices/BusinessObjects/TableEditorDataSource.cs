@@ -83,6 +83,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 ProxyBase newProxy = null;
                 var itemType = method.ItemTypes.Values
                     .FirstOrDefault(i => i != null && i.DiagramMappings.TryGetValue(diagram.Type, out var mapping) && mapping.Shapes.ContainsKey(type));
+                if (itemType == null)
+                {
+                    return null;
+                }
+
                 var elementType = ruleSet.GetElementType(itemType);
 
                 var releaseBehaviour = token.Context.Behaviours.ReleaseBehaviour;
