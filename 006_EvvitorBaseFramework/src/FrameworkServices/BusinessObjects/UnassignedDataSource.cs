@@ -172,9 +172,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 				return this.GetOrphans(token);
 			}
 
-			// Structure nodes are left out. The paging is passed on to the base class, but the
-			// lastVersionStrategy is not.
-			return base.GetProxiesInternal(token, proxy, paging, sorting, filter).Where(p => !p.IsStructureNode);
+			// Structure nodes are left out. The paging and the lastVersionStrategy are passed on
+			// to the base class.
+			return base.GetProxiesInternal(token, proxy, paging, sorting, filter, lastVersionStrategy).Where(p => !p.IsStructureNode);
 		}
 
 		#endregion // Protected Methods
