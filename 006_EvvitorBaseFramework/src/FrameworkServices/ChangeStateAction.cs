@@ -210,7 +210,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
             if (resultSelection.FacetView.DataSource.CanRemove(resultSelection.Token, resultProxy))
                 resultSelection.FacetView.DataSource.Remove(resultSelection.Token, resultProxy);
-            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(null, selection.YieldThis()), OperationResultType.Success);
+            return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(null, changedSelection), OperationResultType.Success);
         }
 
         /// <summary>
