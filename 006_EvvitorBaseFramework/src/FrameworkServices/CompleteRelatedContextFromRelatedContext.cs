@@ -55,7 +55,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
             ContextToken contextToken = ContextToken.CreateFacetViewContextToken(selection.Token, "Detail");
 
-            IEnumerable<ProxyBase> relatedContextSources = sourceContexts.Get(contextToken, proxy);
+            IEnumerable<ProxyBase> relatedContextSources = sourceContexts?.Get(contextToken, proxy) ?? Enumerable.Empty<ProxyBase>();
 
             HashSet<IItem> addedItems = new HashSet<IItem>();
 
@@ -102,7 +102,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             // list are not removed first.
             foreach (IItem addedItem in addedItems)
             {
-                targetContext.Add(contextToken, proxy, ProxyBase.Create(selection.Token.Context, addedItem));
+                targetContext?.Add(contextToken, proxy, ProxyBase.Create(selection.Token.Context, addedItem));
             }
 
             return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(null, new[] { selection }));
