@@ -56,7 +56,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
                     var ruleSet = ServiceLocator.Current.GetService<IContextService>()?.Current?.RuleSet;
                     // Both the facet type and the view must exist by name; a missing one leaves
                     // the result empty.
-                    if (ruleSet.FacetTypes.TryGetValue(DialogFacetType, out Rules.FacetType facetType) &&
+                    if (ruleSet != null &&
+                        ruleSet.FacetTypes.TryGetValue(DialogFacetType, out Rules.FacetType facetType) &&
                         facetType.FacetViews.TryGetValue(DialogFacetViewType, out Rules.FacetView facetView))
                         dialogViewType = facetView.Type.ToString();
                 }
