@@ -58,7 +58,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
         /// The max length. Longer values will be trimmed when displaying in views without a <see cref="Grouping"/>.
         /// </summary>
         [XmlAttribute, DefaultValue(int.MaxValue)]
-        public int MaxLength { get; set; }
+        public int MaxLength { get; set; } = int.MaxValue;
 
         ///<inheritdoc/>
         [XmlAttribute("PersonalizationKey")]
