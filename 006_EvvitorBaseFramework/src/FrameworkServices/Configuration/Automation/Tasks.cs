@@ -99,7 +99,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Automation
               {
                 var paths = SettingType.DecodeFilePaths(settingValue, settingType.SubType == "multi-file").OfType<string>().Select(path => Path.Combine(folder, path)).ToList();
 
-                SettingType.EncodeFilePaths(paths);
+                settingValue = SettingType.EncodeFilePaths(paths);
               }
 
               break;
@@ -107,7 +107,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Automation
               {
                 var paths = SettingType.DecodeFolderPaths(settingValue).OfType<string>().Select(path => Path.Combine(folder, path)).ToList();
 
-                SettingType.EncodeFolderPaths(paths);
+                settingValue = SettingType.EncodeFolderPaths(paths);
               }
 
               break;
@@ -116,7 +116,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Automation
           // Do not test for null since the plugin may define new settings that could not be
           // part of the global setting definition
 
-          pluginSetting.Value = setting.Value;
+          pluginSetting.Value = settingValue;
         }
       }
     }
@@ -281,13 +281,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Automation
     {
       var (eventLog, reportLog) = logs;
       var overridePluginSettings = options?.OverridePluginSettings ?? Enumerable.Empty<KeyValuePluginSetting>();
-      var succeededAll = false;
+      var succeededAll = Plugins.Count > 0;
       foreach (var plugin in Plugins)
       {
         var instance = PluginManager.GetInstance().TryCreatePluginInstance(plugin.Name);
         if (instance == null)
         {
           eventLog.LogEvent(this, System.Diagnostics.TraceEventType.Warning, 0, $"Plugin instantiation of {plugin.Name} failed.", Array.Empty<object>());
+          succeededAll = false;
 
           continue;
         }
@@ -311,7 +312,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Automation
           switch (plugin)
           {
             case Importer importer:
-              succeededAll = RunImporter(context, options?.OverrideContextToken, logs, (plugin, instance), xml, importer, taskProxy);
+              succeededAll &= RunImporter(context, options?.OverrideContextToken, logs, (plugin, instance), xml, importer, taskProxy);
               // We must compile those imported entities, because plugin might have inserted new dependencies
               context.Compile();
 
@@ -321,7 +322,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Automation
               // Explicitly selected entities win over the exporter's own selection. With neither,
               // the export gets an empty list.
               var entities = selectedEntities ?? exporter.Selection?.Expand(context.Storage) ?? new List<IEntity>();
-              succeededAll = RunExporter(context, options?.OverrideContextToken, logs, (plugin, instance), xml, exporter, entities);
+              succeededAll &= RunExporter(context, options?.OverrideContextToken, logs, (plugin, instance), xml, exporter, entities);
 
               break;
           }
@@ -329,6 +330,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Automation
         catch (Exception ex)
         {
           eventLog.LogEvent(this, System.Diagnostics.TraceEventType.Error, 0, "Error during plug-in execution of {Name}: {Message}", new object[] { plugin.Name, ex.Message });
+          succeededAll = false;
         }
       }
 
