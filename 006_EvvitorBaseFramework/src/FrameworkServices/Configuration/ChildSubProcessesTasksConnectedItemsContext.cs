@@ -195,12 +195,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             {
                 case ProcessingMode.OriginalFlatEvaluation:
                     // Only sub-process shapes count here; if there is no mapped diagram,
-                    // stepShapes is null and Select on it throws.
+                    // stepShapes is null and is treated as empty.
                     var stepShapes = contextProxy?.GetMappedDiagram()?.GetShapes()
                         .Where(s => s.Type == "STX_SUB_PROCESS"
                                     || s.Type == "STX_SUB_PROCESS_IF");
 
-                    var containers = stepShapes.Select(s => new { Shape = s, s.Item })
+                    var containers = (stepShapes ?? Enumerable.Empty<IShape>()).Select(s => new { Shape = s, s.Item })
                         .Where(t => t.Item != null)
                         .Select(t => ProxyBase.Get(token.Context, t.Item, t.Shape));
 
@@ -250,7 +250,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
                     processAndSubDiagrams, new HashSet<string>());
 
                 var filteredShapes = resultingShapes
-                    .Union((contextProxy?.AssociationDiagram?.GetCenterShape()).YieldThis());
+                    .Union((contextProxy?.AssociationDiagram?.GetCenterShape()).YieldThis())
+                    .Where(pss => pss != null);
 
                 subProcessAndAssociationDiagramCentralShapes = filteredShapes;
             }
@@ -332,6 +333,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
                 .Where(IsRelevantElementType)
                 .Select(p => p.GetMappedDiagram())
                 .ExcludeNullValues()
+                .Where(d => !visited.Contains(d.OriginKey))
                 .ToList();
 
             // Recurses with the shared visited set; each level adds only diagrams not seen before,
