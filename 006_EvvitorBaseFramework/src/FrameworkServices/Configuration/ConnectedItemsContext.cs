@@ -284,8 +284,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             var f = token.Facet;
             var fv = token.FacetView;
 
-            if (!string.IsNullOrWhiteSpace(eA.FacetName) && token.Context.Rules.Facets.TryGetValue(eA.FacetName, out f))
+            if (!string.IsNullOrWhiteSpace(eA.FacetName) && token.Context.Rules.Facets.TryGetValue(eA.FacetName, out var parentFacet))
             {
+                f = parentFacet;
                 if (string.IsNullOrWhiteSpace(eA.FacetViewKey) || !f.Type.FacetViews.TryGetValue(eA.FacetViewKey, out fv))
                 {
                     fv = f.DefaultFacetView;
@@ -452,7 +453,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
         protected IEnumerable<IItem> FetchCandidatesFromStorage(ContextToken token, string filterText, IItem contextItem,
             ReleaseCycleBehaviourBase releaseBehaviour, HashSet<string> adjustedTypes, Paging paging)
         {
-            IEnumerable<IItem> fetchedAllCandidates = null;
+            IEnumerable<IItem> fetchedAllCandidates = Enumerable.Empty<IItem>();
 
             // Without a configured facet view, candidates come straight from storage, filtered on
             // name or key attributes containing filterText, ignoring case. A null filterText
@@ -514,6 +515,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
                         .FindProxies(innerToken, null, adjustedTypes, paging, filterText, LastVersionStrategy.ReleasedOrLastInProcess)
                         .Select(p => releaseBehaviour.GetElementContainer(p.PrimaryEntity) ?? p.GetMappedItem())
                         .OfType<IItem>();
+                }
+                else
+                {
+                    paging.HasProbablyMorePages = false;
                 }
             }
 
@@ -1377,8 +1382,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
                 }
 
                 // The break only runs once more than limit proxies have been yielded. With limit 0
-                // it triggers after the first item that yielded anything.
-                if (count > limit)
+                // there is no limit and it never triggers.
+                if (limit > 0 && count > limit)
                 {
                     break;
                 }
