@@ -260,6 +260,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
     protected override OperationResult OnRemove(ContextToken token, ProxyBase contextProxy, ProxyBase relatedProxy)
     {
       IItem contextItem = StorageUtility.GetItemOfEntity(contextProxy.PrimaryEntity);
+      IItem relatedItem = relatedProxy.GetMappedItem();
       IEnumerable<IDiagram> linkedDiagrams = null;
 
       if (contextProxy.PrimaryEntity is IDiagram diagram2)
@@ -275,10 +276,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
       // linkedDiagrams stays null.
       foreach (IDiagram d in linkedDiagrams.CheckNull())
       {
-        // Every shape that passes the filter is deleted, together with its corona entities. Only
-        // the filter decides which shapes go, so the removal is not limited to shapes of
-        // relatedProxy.
-        IEnumerable<IShape> foundShapes = d.GetShapes().Where(s => FilterShape(token, s, contextItem));
+        // Every shape of relatedProxy's item, or of the item whose version relatedProxy is, that
+        // passes the filter is deleted, together with its corona entities.
+        IEnumerable<IShape> foundShapes = d.GetShapes().Where(s => FilterShape(token, s, contextItem) && (s.Item.Equals(relatedItem)
+          || Equals(this.GetVersionProxyOrSelf(ProxyBase.Get(token.Context, s.Item), token)?.PrimaryEntity, relatedProxy.PrimaryEntity)));
         foreach (IShape shape in foundShapes)
           token.Context.Storage.Delete(shape.Yield(shape.GetCoronaEntitiesToDelete()));
       }
