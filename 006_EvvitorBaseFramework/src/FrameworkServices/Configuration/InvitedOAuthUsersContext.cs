@@ -121,10 +121,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 
             var relatedItem = relatedProxy.GetMappedItem();
             
-            // The invitation's AT_NAME is copied into ATX_PROFILE_EMAIL before any check, so the
-            // write happens even when the add is then rejected.
-            relatedItem.SetAttributeValue("ATX_PROFILE_EMAIL", relatedItem.GetAttributeValue("AT_NAME", CultureInfo.CurrentCulture));
-
             if (AreSemanticallyEquivalent(token, contextProxy, relatedProxy))
             {
                 return new OperationResult(OperationResultType.Warning, Resources.OpResult_OperationNotSupported);
@@ -157,6 +153,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             {
                 return new OperationResult(OperationResultType.Error, Resources.OpResult_InvalidOperation);
             }
+
+            // The invitation's AT_NAME is copied into ATX_PROFILE_EMAIL once the checks have passed.
+            relatedItem.SetAttributeValue("ATX_PROFILE_EMAIL", relatedItem.GetAttributeValue("AT_NAME", CultureInfo.CurrentCulture));
 
             // The filter dictionary is used only as a name set for which connection item types
             // Connect may use.
@@ -237,7 +236,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
                 // parsed address to equal the input keeps only a bare address.
                 if (mail.Address == trimmedTitle)
                 {
-                    return base.OnAddNew(token, proxy, trimmedTitle, relationName, out _);
+                    return base.OnAddNew(token, proxy, trimmedTitle, relationName, out relatedProxy);
                 }
 
                 return new OperationResult(OperationResultType.Error, Resources.InvalidEmailFormat);
