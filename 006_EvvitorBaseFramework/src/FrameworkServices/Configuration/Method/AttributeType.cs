@@ -130,7 +130,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
 			get;
 		} = new HashSet<TypeRef>();
 
-		private readonly Dictionary<CultureKey, String> _localizedFormatStrings;
+		private readonly Dictionary<CultureKey, String> _localizedFormatStrings = new Dictionary<CultureKey, String>();
 		/// <summary>
 		/// Creates the plugin instance and converts its reference value once, then reuses them on
 		/// later calls. A rule name without a dot is taken as a class in the AttributeComparer
@@ -272,8 +272,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
 	}
 
 	/// <summary>
-	/// Orders by LCID only; defines no equality or hash code, so as a dictionary key it compares by
-	/// reference.
+	/// Orders by LCID only; equality and hash code also use the LCID, so as a dictionary key it
+	/// compares by culture.
 	/// </summary>
 	sealed class CultureKey
 		: IComparable<CultureKey>
@@ -292,6 +292,16 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
 			if (other == null)
 				return 1;
 			return _culture.LCID - other._culture.LCID;
+		}
+
+		public override Boolean Equals(Object obj)
+		{
+			return obj is CultureKey other && _culture.LCID == other._culture.LCID;
+		}
+
+		public override Int32 GetHashCode()
+		{
+			return _culture.LCID;
 		}
 	}
 
