@@ -68,7 +68,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
 
 		[XmlAttribute("LaneOrientation")]
 		[DefaultValue(LaneOrientation.Floating)]
-		public LaneOrientation RelationLaneOrientation { get; }
+		public LaneOrientation RelationLaneOrientation { get; set; }
 
 		[XmlIgnore]
 		public ReadOnlyDictionary<String, IShapeType> ShapeTypes
@@ -95,7 +95,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
 						.Where(i => i.DiagramMappings.ContainsKey(Name))
 						.SelectMany(i => i.DiagramMappings[Name].Shapes)
 						.Where(s => method.ShapeTypes.ContainsKey(s.Key))
-						.Select(s => s.Key).Distinct()
+						.Select(s => s.Key).Distinct(method.IsCaseInsensitive ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal)
 						.ToDictionary(
 							s => s,
 							s => method.ShapeTypes[s],
