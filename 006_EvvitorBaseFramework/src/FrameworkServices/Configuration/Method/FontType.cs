@@ -22,6 +22,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
 
         // Storable collection for the associated fonts to appear in order.
         [XmlElement("Font", Order = 0)]
-        public CultureFont[] SerializableFonts { get => Fonts.ToArray(); set => Fonts = value; }
+        public CultureFont[] SerializableFonts { get => Fonts?.ToArray(); set => Fonts = value; }
     }
 }
