@@ -14,14 +14,21 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
     public sealed class LaneType : EntityType, ILaneType
     {
         private ReadOnlyDictionary<string, IShapeType> _shapeTypes;
+        private TypeRef[] _shapeRefs;
 
         [XmlAttribute("Kind")]
-        public LaneKind DefaultKind { get; }
+        public LaneKind DefaultKind { get; set; }
 
         public override string DefaultTextKey => string.Format("LaneType.{0}", this.Name);
 
         // An array of shape references for the ShapeTypes property.
-        public TypeRef[] Shapes => _shapeTypes.Keys.Select(k => new TypeRef { Key = k }).ToArray();
+        [XmlArray("Shapes", Order = 2)]
+        [XmlArrayItem("Shape")]
+        public TypeRef[] Shapes
+        {
+            get => _shapeTypes != null ? _shapeTypes.Keys.Select(k => new TypeRef { Key = k }).ToArray() : _shapeRefs;
+            set => _shapeRefs = value;
+        }
 
         [XmlIgnore] public ReadOnlyDictionary<string, IShapeType> ShapeTypes => _shapeTypes;
 
@@ -38,7 +45,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
             // Unknown shape keys are dropped; with case-insensitive methods, two names that differ
             // only in case make ToDictionary throw.
             this._shapeTypes =
-                    new ReadOnlyDictionary<string, IShapeType>(Shapes.Where(r => method.ShapeTypes.ContainsKey(r.Key))
+                    new ReadOnlyDictionary<string, IShapeType>((Shapes ?? new TypeRef[0]).Where(r => method.ShapeTypes.ContainsKey(r.Key))
                             .Select(r => method.ShapeTypes[r.Key])
                             .ToDictionary(s => s.Name,
                                     method.IsCaseInsensitive ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal));
