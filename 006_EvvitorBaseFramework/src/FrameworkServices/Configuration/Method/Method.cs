@@ -280,7 +280,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method {
 				foreach (var type in notProcessingList) {
 					// The second check stops a type from being added twice on later passes of the
 					// while loop.
-					if (resultDic.ContainsKey(type.BaseType) && !resultDic.ContainsKey(type.Name)) {
+					if (source[type.BaseType] is TEntityType baseType && resultDic.ContainsKey(baseType.Name)
+						&& !resultDic.ContainsKey(type.Name)) {
 						resultList.Add(type);
 						resultDic.Add(type.Name, type);
 					}
