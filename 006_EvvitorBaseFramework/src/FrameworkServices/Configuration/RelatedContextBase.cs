@@ -175,7 +175,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
         /// </summary>
         [XmlAttribute("InputMode")]
         [DefaultValue(Mode.InputBox)]
-        public Mode InputMode { get; set; }
+        public Mode InputMode { get; set; } = Mode.InputBox;
 
         [XmlAttribute]
         [DefaultValue(NavigationType.ByShapeLocation)]
@@ -425,9 +425,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 
         public virtual bool IsOfKindType(IMethod method, IEntity entity, KindType kindType)
         {
-            // The base class ignores method and entity. It is true only when kindType is Optional
-            // or has no flags set.
-            return KindType.Optional.HasFlag(kindType);
+            // The base class ignores method and entity. It is true only when every flag of
+            // kindType is set in the configured Kind.
+            return Kind.HasFlag(kindType);
         }
 
         public virtual string GetLink(ContextToken token, ProxyBase proxy)
