@@ -362,7 +362,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
 
         // Text with no quote or wildcard of its own becomes a quoted prefix search. For example,
         // abc becomes "abc*".
-        if (!(filterText.Contains("\"") || filterText.Contains("*"))) {
+        if (filterText != null && !(filterText.Contains("\"") || filterText.Contains("*"))) {
           filterText = "\"" + filterText + "*\"";
         }
 
@@ -744,7 +744,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
         }
 
         if (!IgnoreScopeFilter && GroupBy == GroupMode.Diagram) {
-          if (!TryGetGroupingDiagram(proxy, out var diagram) || IsValidByPersonalized(token, diagram)) {
+          if (TryGetGroupingDiagram(proxy, out var diagram) && !IsValidByPersonalized(token, diagram)) {
             continue;
           }
         }
