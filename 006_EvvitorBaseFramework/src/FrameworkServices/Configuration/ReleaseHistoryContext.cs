@@ -49,8 +49,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             if (entityAdapter.FacetName != token.Facet.Type.Name || entityAdapter.FacetViewKey != token.FacetView.Key)
             {
                 // An unknown facet name leaves facet and view null; the expired branch below
-                // dereferences facet without a check.
-                facet = token.Context.Rules.Facets[entityAdapter.FacetName];
+                // then skips the expired view.
+                token.Context.Rules.Facets.TryGetValue(entityAdapter.FacetName, out facet);
                 view = facet?.Type.OrderedFacetViews.FirstOrDefault(v => v.Key.Equals(entityAdapter.FacetViewKey));
             }
             else //beware: does not work with custom Facets
@@ -70,7 +70,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
                 if (lastReleased != null)
                 {
                     //mark as expired only for the primary entity (state not for last released entity):
-                    if (!string.IsNullOrWhiteSpace(facet.Type.ExpiredViewName) &&
+                    if (facet != null && !string.IsNullOrWhiteSpace(facet.Type.ExpiredViewName) &&
                        proxy.PrimaryEntity.Equals(lastReleased))
                     {
                         // The expired view must be a CombinedFacetView with the configured key; if
@@ -114,6 +114,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 
             //get all version entities for this primary entity (except the proxy of the currently active entity, which is attached afterwards)
             Evvitor.Base.Framework.Services.ReleaseCycleBehaviourBase releaseBehaviour = token.Context.Behaviours.ReleaseBehaviour;
+            if (releaseBehaviour == null) return Enumerable.Empty<ProxyBase>();
 
             var versionEntities = Enumerable.Empty<IEntity>();
             // Access and viewer roles look in the proxy's own variant first and fall back to the
