@@ -215,11 +215,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
         }
 
         /// <summary>
-        /// The filter Lazy is shared with the source token, so both tokens build and see the same
-        /// HashSet instance.
+        /// The filters are built from the source token's filters, with the source role name
+        /// replaced by the new role name.
         /// </summary>
         public static ContextToken CreateContextToken(ContextToken token, Role role) =>
-            new ContextToken(token.Context, role, token.User, token.Facet, token.FacetView, token._lazyFilters, token.CancellationToken);
+            new ContextToken(token.Context, role, token.User, token.Facet, token.FacetView,
+                             FiltersToLazy(token._lazyFilters, new[] { role.ToString() }, new[] { token.Role.ToString() }), token.CancellationToken);
 
         public static ContextToken CreateContextTokenWithExtendedFilters(ContextToken source, params string[] filtersToAdd) =>
             new ContextToken(source.Context, source.Role, source.User, source.Facet, source.FacetView,
