@@ -176,9 +176,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules {
         }
 
         /// <summary>
-        /// Facet exclusion is checked only once FacetTypes is non-null. During the first Initialize
-        /// pass that happens after the first facet has set it on line 184. The first facet is
-        /// therefore never excluded by feature.
+        /// Facet exclusion is checked only once FacetTypes is non-null. It is therefore set before
+        /// the check when it is still null, so the first facet can be excluded by feature too.
         /// </summary>
         internal void Initialize(FacetType facetType) {
 
@@ -194,6 +193,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules {
 
             // Views and their root-only element types are initialized before this check, so an
             // excluded facet still leaves entries in _rootElementOnlyElementTypes.
+            if (this.FacetTypes == null) {
+                this.FacetTypes = this.SetFacetTypes().AsReadOnly();
+            }
+
             if (this.ExcludeFacetByFeature(facetType)) {
                 // remove from FacetType
                 this.OrderedFacetTypes.Remove(facetType);
