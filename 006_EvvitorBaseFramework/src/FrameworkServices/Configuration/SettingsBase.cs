@@ -48,7 +48,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
 
       // A null culture takes the first entry for the name; otherwise cultures are compared by
       // LCID.
-      setting = settings.FirstOrDefault(s => culture == null || s.Culture.LCID == culture.LCID);
+      setting = settings.FirstOrDefault(s => culture == null || s.Culture?.LCID == culture.LCID);
       return setting != null;
     }
   }
