@@ -217,11 +217,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             {
                 if (this.Async)
                 {
-                    // Every thread writes to the shared result without a lock. The "&& result"
-                    // only keeps an earlier false from being overwritten if no other thread writes
-                    // in between. The value read at return is only settled for threads that were
-                    // joined.
-                    threads.Add(ThreadManager.RunInNewThread(() => result = entry.Run(entities, options) && result, false));
+                    // Every thread writes to the shared result without a lock, but only ever
+                    // writes false, so no thread can overwrite another's failure. The value read
+                    // at return is only settled for threads that were joined.
+                    threads.Add(ThreadManager.RunInNewThread(() => { if (!entry.Run(entities, options)) result = false; }, false));
                 }
                 else
                 {
@@ -253,7 +252,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             {
                 if (this.Async)
                 {
-                    threads.Add(ThreadManager.RunInNewThread(() => result = entry.Run(entity, options) && result, false));
+                    threads.Add(ThreadManager.RunInNewThread(() => { if (!entry.Run(entity, options)) result = false; }, false));
                 }
                 else
                 {
@@ -281,7 +280,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             {
                 if (this.Async)
                 {
-                    threads.Add(ThreadManager.RunInNewThread(() => result = entry.Run(storage, options) && result, false));
+                    threads.Add(ThreadManager.RunInNewThread(() => { if (!entry.Run(storage, options)) result = false; }, false));
                 }
                 else
                 {
