@@ -153,9 +153,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
 
 									++charsInLine;
 								}
-								// Adds the remaining text as a last line unless it equals the line
-								// already added last.
-								if (temp.ToString() != result.LastOrDefault())
+								// Adds the remaining text as a last line unless it is empty.
+								if (temp.Length > 0)
 								{
 									result.Add(temp.ToString());
 								}
