@@ -84,11 +84,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             {
                 return false;
             }
-            // Here a null From is passed on as the single type filter, and the results are
+            // Here a null From selects users of any type; otherwise the results are
             // re-filtered by type in memory.
-            var userTypes = this.From.YieldThis().ToArray();
+            var userTypes = this.From?.YieldThis().ToArray();
             var selection = context.FindEntities<IUser>(null, userTypes)
-                                   .Where((u) => u.Type.In(userTypes));
+                                   .Where((u) => userTypes == null || u.Type.In(userTypes));
             if (selection.IsEmpty())
             {
                 return false;
