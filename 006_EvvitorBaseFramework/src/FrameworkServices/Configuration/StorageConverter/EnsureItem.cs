@@ -250,19 +250,19 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             }
 
             // Here the kind defaults to that of the shape's current item. With shape.Item null
-            // this dereference throws.
+            // it falls back as in EnsureKindN.
             if (!this.KindN.HasValue)
             {
                 if (string.IsNullOrEmpty(type))
                 {
-                    KindN = shape.Item.Kind;
+                    KindN = shape.Item?.Kind ?? ItemKind.OBJ;
                 }
                 else
                 {
                     IItemType itemType = null;
                     this.KindN = (storage.GetFromApplicationLayerStorage(als => als.Context.Method)?.ItemTypes.TryGetValue(type, out itemType) == true ?
                                                                                                                                   itemType.DefaultKind :
-                                                                                                                                  shape.Item.Kind);
+                                                                                                                                  shape.Item?.Kind ?? default(ItemKind));
                 }
             }
 
