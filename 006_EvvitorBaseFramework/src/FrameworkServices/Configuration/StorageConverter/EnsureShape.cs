@@ -4,6 +4,7 @@ using Evvitor.Base.Framework.Utilities;
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Globalization;
 using System.Xml.Serialization;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter
@@ -25,7 +26,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
         /// Import: Shape.Brush.Color = ...
         /// </summary>
         [XmlIgnore]
-        public Color? BrushColor => !String.IsNullOrEmpty(BrushColorString) ? ColorTranslator.FromHtml(BrushColorString) : (Color?)null;
+        public Color? BrushColor => !String.IsNullOrEmpty(BrushColorString) ? ParseColor(BrushColorString) : (Color?)null;
 
         /// <summary>
         /// Identifies the diagram (->Shape.Diagram) to be ensured (by its origin key).
@@ -62,7 +63,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
         /// Import: Shape.Pen.Color = ...
         /// </summary>
         [XmlIgnore]
-        public Color? PenColor => !String.IsNullOrEmpty(PenColorString) ? ColorTranslator.FromHtml(PenColorString) : (Color?)null;
+        public Color? PenColor => !String.IsNullOrEmpty(PenColorString) ? ParseColor(PenColorString) : (Color?)null;
 
         /// <summary>
         /// Gets or sets the optional type.
@@ -238,6 +239,15 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
                 return true;
             }
             return false;
+        }
+
+        private static Color ParseColor(String value)
+        {
+            if (value.Length == 8 && Int32.TryParse(value, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out Int32 argb))
+            {
+                return Color.FromArgb(argb);
+            }
+            return ColorTranslator.FromHtml(value);
         }
 
         /// <summary>
