@@ -22,7 +22,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
 
         [XmlElement("ConvertDiagram", typeof(ConvertDiagram))]
         [XmlElement("ConvertFolderToDiagram", typeof(ConvertFolderToDiagram))]
-        [XmlElement("ConverItem", typeof(ConvertItem))]
+        [XmlElement("ConvertItem", typeof(ConvertItem))]
         [XmlElement("DropDiagram", typeof(DropDiagram))]
         [XmlElement("DropFolder", typeof(DropFolder))]
         [XmlElement("DropItem", typeof(DropItem))]
