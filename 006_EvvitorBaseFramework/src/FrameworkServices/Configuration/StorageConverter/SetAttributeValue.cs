@@ -123,6 +123,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
                 // The storage flag is switched only for the duration of this write and switched
                 // back afterwards to its previous state.
                 bool currentForceValidation = SetForceValidation(applicationLayerStorage);
+                try
+                {
                 if (!LcidN.HasValue)
                 {
                     //Overload for invariant culture
@@ -147,10 +149,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
 
                     entity.SetAttributeValue(this.Type, cultureInfo, value);
                 }
-
-                // Skipped when the write throws, so the catch returns false with the changed
-                // validation setting still in effect.
-                ResetForceValidation(applicationLayerStorage, currentForceValidation);
+                }
+                finally
+                {
+                    // Runs also when the write throws, so the catch returns false with the
+                    // previous validation setting restored.
+                    ResetForceValidation(applicationLayerStorage, currentForceValidation);
+                }
 
                 return true;
             }
