@@ -77,6 +77,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
                 // The previous force-validation state is kept so it can be restored after the
                 // write.
                 var currentForceValidation = SetForceValidation(applicationLayerStorage);
+                try
+                {
                 if(FormatValue)
                 {
                     // Formatting applies only when the value is still a string after conversion.
@@ -89,7 +91,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
                 // Always written in the context's default data culture regardless of the current
                 // culture.
                 StorageUtility.SetAttributeValue(entity, Type, applicationLayerStorage.Context.DefaultDataCulture, value);
-                ResetForceValidation(applicationLayerStorage, currentForceValidation);
+                }
+                finally
+                {
+                    ResetForceValidation(applicationLayerStorage, currentForceValidation);
+                }
 
                 return true;
             }
