@@ -75,7 +75,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 		{
 			var subscription = proxy.DefiningShape;
 			// A null shape passes a null origin key, so no entity loads and the base icon is used.
-			var entity = token.Context.Storage.LoadByOriginKey<IEntity>(subscription != null ? PermaLinkUtility.GetPermaLink(subscription).Properties.ContextKey : null);
+			var entity = token.Context.Storage.LoadByOriginKey<IEntity>(subscription != null ? PermaLinkUtility.GetPermaLink(subscription)?.Properties.ContextKey : null);
 			// Entities whose type ends in CATEGORY, ignoring case, show an open folder icon.
 			if (entity != null && entity.Type.EndsWith("CATEGORY", StringComparison.OrdinalIgnoreCase))
 			{
