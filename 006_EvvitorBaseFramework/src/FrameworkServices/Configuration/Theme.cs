@@ -44,11 +44,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 				return data;
 
 			// A property holding a data URI is decoded from the text after "base64,"; without that
-			// marker IndexOf gives -1 and the skip of 7 drops the first six characters.
+			// marker the whole text is decoded.
 			var property = this[propertyKey];
 			if (property != null)
 			{
-				property = property.Substring(property.IndexOf("base64,") + 7);
+				var markerIndex = property.IndexOf("base64,");
+				if (markerIndex >= 0)
+					property = property.Substring(markerIndex + 7);
 				return Convert.FromBase64String(property);
 			}
 
