@@ -99,7 +99,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 			return relationRelatedTuples
 				.Where(tuple => string.Equals((GroupBy == GroupMode.RelationEntity ? tuple.Related : tuple.Relation).OriginKey, relatedProxy.OriginKey, StringComparison.OrdinalIgnoreCase))
 				.Select(tuple => GroupBy == GroupMode.RelationEntity ? tuple.Relation : tuple.Related)
-				.Select(i => token.Context.Behaviours.ReleaseBehaviour.GetLastVersionEntity(i, token, LastVersionStrategy.DetectFromRole))
+				.Select(i => token.Context.Behaviours.ReleaseBehaviour.GetLastVersionEntity(i, token, LastVersionStrategy.DetectFromRole) ?? i)
 				.DistinctBy(i => i.OriginKey)
 				.Select(i => new ProxyBasedRelatedGroup(ProxyBase.Get(token.Context, i)));
 		}
@@ -190,8 +190,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 					.Select(related => new RelationRelatedTuple(relation, related))
 			)
 			.Where(tuple => !string.Equals(item.OriginKey, tuple.Related.OriginKey, StringComparison.OrdinalIgnoreCase)
-				&& !string.Equals(container?.OriginKey, releaseBehaviour.GetElementContainer(tuple.Related)?.OriginKey,
-					StringComparison.OrdinalIgnoreCase)
+				&& (container == null || !string.Equals(container.OriginKey, releaseBehaviour.GetElementContainer(tuple.Related)?.OriginKey,
+					StringComparison.OrdinalIgnoreCase))
 			);
 		}
 
