@@ -198,7 +198,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             // Users already linked are removed by entity equality. The survivors still go through
             // the deactivation, group and filter checks. The role check is not repeated here
             // because it was applied in the search filter.
-            return GetValidUsers(token, users.Where(u => !existingUsers.Any(x => x.PrimaryEntity.Equals(u))), filterText);
+            return GetValidUsers(token, users.Where(u => !existingUsers.Any(x => x.PrimaryEntity.Equals(u.PrimaryEntity))), filterText);
         }
         /// <summary>
         /// Gets a value indicating whether the related context is Optional, Mandatory, MandatoryCalculated or Suggested.
