@@ -36,9 +36,9 @@ namespace Evvitor.Base.Framework.FrameworkServices
         {
             IFacetViewDataSource dataSource = selection.FacetView.DataSource;
             FacetViewSelection target = dialogResult.FirstOrDefault();
-            // The target is looked up by its context key rather than the selection itself; an
+            // The target is looked up from the picked selection itself; an
             // empty dialog result gives a null target.
-            ProxyBase targetProxy = target?.FacetView.DataSource.GetProxy(target.Token, target.ContextKey);
+            ProxyBase targetProxy = target?.FacetView.DataSource.GetProxy(target);
             ProxyBase sourceProxy = dataSource.GetProxy(selection);
 
             if (targetProxy == null || sourceProxy == null)
