@@ -266,9 +266,9 @@ namespace Evvitor.Base.Framework.FrameworkServices
             // Both last-version pointers of element and version container are set to the moved
             // diagram, so it becomes the current version.
             baseElementContainer.SetAttributeValue("application/x-attribute.release-cycle.version-originkey-released-or-last-in-process", newVersionMappedDiagram.OriginKey);
-            // Unlike line 530, a null baseVersionContainer is not guarded here and throws.
-            baseVersionContainer.SetAttributeValue("application/x-attribute.release-cycle.version-originkey-last-in-process-or-released", newVersionMappedDiagram.OriginKey);
-            baseVersionContainer.SetAttributeValue("application/x-attribute.release-cycle.version-originkey-released-or-last-in-process", newVersionMappedDiagram.OriginKey);
+            // The version container is optional, so it is only updated when present.
+            baseVersionContainer?.SetAttributeValue("application/x-attribute.release-cycle.version-originkey-last-in-process-or-released", newVersionMappedDiagram.OriginKey);
+            baseVersionContainer?.SetAttributeValue("application/x-attribute.release-cycle.version-originkey-released-or-last-in-process", newVersionMappedDiagram.OriginKey);
 
             newVersionMappedDiagram.SetAttributeValue("application/x-attribute.release-cycle.version-container-originkey", baseVersionContainer?.OriginKey);
             newVersionMappedDiagram.SetAttributeValue("application/x-attribute.release-cycle.element-container-originkey", baseElementContainer.OriginKey);
