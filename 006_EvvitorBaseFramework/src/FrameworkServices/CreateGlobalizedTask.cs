@@ -21,13 +21,13 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
         public OperationDataResult<bool> CanExecute(FacetViewSelection selection)
         {
-            if (selection?.Token.Role == Role.Viewer)
+            if (selection == null || selection.Token.Role == Role.Viewer)
             {
                 return false;
             }
 
-            // A null selection passes the viewer check above (the null-conditional yields null,
-            // not Viewer), so this line is where it would throw.
+            // A null selection is rejected by the check above, so the selection can be used
+            // safely from here on.
             if (string.IsNullOrEmpty(selection.SelectionKey)) return false;
             var shape = selection.Token.Context.Storage.LoadByOriginKey<IShape>(selection.SelectionKey);
             if (shape == null) return false;
