@@ -50,7 +50,9 @@ namespace Evvitor.Base.Framework.FrameworkServices
       string text = null;
       if (LinksValue.TryGetFileData(context, linkValue, out byte[] data, out string _, out string _))
         text = Encoding.UTF8.GetString(data);
-      // If file data could not be read, text stays null and is still passed to the XML parser.
+      // If file data could not be read, the upload is ignored.
+      if (text == null)
+        return oldValue;
       Strings localizationData = text.FromXml<Strings>();
       // Storage key example: LCID 1031 gives "de".
       entity.Storage.SetObject(cultureInfo.TwoLetterISOLanguageName, localizationData);
