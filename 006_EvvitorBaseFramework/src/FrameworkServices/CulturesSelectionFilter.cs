@@ -17,9 +17,9 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
         private static Dictionary<string, ISelectableValue> GetAllCultureSelectables()
         {
-            // ToDictionary throws on a duplicate key, so two cultures with the same LCID would
-            // fail here.
-            return ExternalServices.GetAllCultures().OrderBy(c => c.EnglishName).ToDictionary(key => $"{key.LCID}", value => (ISelectableValue)new CultureSelectable(value));
+            // Cultures sharing an LCID are reduced to the first by English name, as the key is the
+            // LCID text.
+            return ExternalServices.GetAllCultures().OrderBy(c => c.EnglishName).GroupBy(c => c.LCID).Select(g => g.First()).ToDictionary(key => $"{key.LCID}", value => (ISelectableValue)new CultureSelectable(value));
         }
 
         public ReadOnlyDictionary<string, ISelectableValue> CompleteSelection(IEntityType entityType, IEntity entity, string type, ReadOnlyDictionary<string, ISelectableValue> baseDictionary)
