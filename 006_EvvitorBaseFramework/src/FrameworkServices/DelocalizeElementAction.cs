@@ -161,6 +161,12 @@ namespace Evvitor.Base.Framework.FrameworkServices
         /// <inheritdoc />
         public OperationDataResult<ViewContentActionResult> Execute(FacetViewSelection selection, IEnumerable<FacetViewSelection> dialogResult)
         {
+            // Viewers never get the action.
+            if (selection?.Token.Role == Role.Viewer)
+            {
+                return new OperationDataResult<ViewContentActionResult>(null, OperationResultType.Error, Resources.OpResult_InvalidOperation);
+            }
+
             var proxy = selection.Token.FacetView.DataSource.GetProxy(selection);
 
             var item = proxy.GetMappedItem();
