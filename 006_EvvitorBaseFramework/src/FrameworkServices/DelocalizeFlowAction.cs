@@ -74,7 +74,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             // Allowed only when no element on the root path and not the proposal itself is a
             // master, the proposal is in process, and its flow is currently localized.
             return new OperationDataResult<bool>(
-                proxy.PrimaryEntity is IDiagram &&
+                proxy.PrimaryEntity is IItem &&
                 newProxy != null &&
                 !newToken.FacetView.DataSource.GetRootPath(newToken, newProxy).Any(p => behaviour.IsMaster(p.PrimaryEntity)) &&
                 !behaviour.IsMaster(mappedUpdatedProposal.PrimaryEntity) && behaviour.IsInStateInProcess(mappedUpdatedProposal.PrimaryEntity) &&
