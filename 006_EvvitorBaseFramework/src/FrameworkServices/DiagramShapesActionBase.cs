@@ -502,6 +502,16 @@ namespace Evvitor.Base.Framework.FrameworkServices
       IShape>                   shapesToMoveCopy, 
       bool                      isCopying)
     {
+      return this.GetPostActionSuccs(predShape, shapesToMoveCopy, isCopying, new HashSet<IPrimaryKey>());
+    }
+
+    private IEnumerable<Tuple<IShape, IShape>> GetPostActionSuccs(
+      IShape                    predShape,
+      Dictionary<IPrimaryKey, 
+      IShape>                   shapesToMoveCopy, 
+      bool                      isCopying,
+      HashSet<IPrimaryKey>      visited)
+    {
       foreach (var cxn in predShape.GetTargetShapes())
       {
         var succShape = cxn.GetTargetShapes().FirstOrDefault();
@@ -513,15 +523,15 @@ namespace Evvitor.Base.Framework.FrameworkServices
           continue;
 
         // Recursion follows the chain through successors that are being moved, so the predecessor
-        // gets joined to the first successor that stays behind. A cycle made only of moved shapes
-        // would never end.
+        // gets joined to the first successor that stays behind. Each moved shape is followed only
+        // once.
         if (isCopying || !shapesToMoveCopy.ContainsKey(succShape.PrimaryKey))
         {
           yield return new Tuple<IShape, IShape>(cxn, succShape);
         }
-        else
+        else if (visited.Add(succShape.PrimaryKey))
         {
-          foreach (var kvp in this.GetPostActionSuccs(succShape, shapesToMoveCopy, isCopying))
+          foreach (var kvp in this.GetPostActionSuccs(succShape, shapesToMoveCopy, isCopying, visited))
           {
             yield return kvp;
           }
