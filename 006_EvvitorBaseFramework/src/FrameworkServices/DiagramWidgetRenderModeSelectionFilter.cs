@@ -37,8 +37,8 @@ public class DiagramWidgetRenderModeSelectionFilter : IAttributeSelectionFilter
         _context = context;
         _contextService = ServiceLocator.Current.GetService<IContextService>(null);
 
-        // Each setting is optional; a missing one stays null, and the else branch in
-        // FilterSelection then returns an empty list.
+        // Each setting is optional; a missing one stays null. Without either attribute setting
+        // the else branch in FilterSelection returns an empty list.
         _selectedElementTypeAttribute = settings.TryGetValue("SelectedElementTypeAttribute",
             out var setting)
             ? setting.Value
@@ -113,8 +113,8 @@ public class DiagramWidgetRenderModeSelectionFilter : IAttributeSelectionFilter
         {
             // If set, diagram attribute will use choices from diagram elements,
             // otherwise element attribute will use all possible elements in all repositories
-            if (string.IsNullOrWhiteSpace(_useElementTypeOfDiagram) ||
-                string.IsNullOrWhiteSpace(_selectedElementTypeAttribute))
+            if (string.IsNullOrWhiteSpace(_selectedElementTypeAttribute) &&
+                string.IsNullOrWhiteSpace(_selectedEntityAttribute))
             {
                 return Enumerable.Empty<RenderModeSelectableValue>();
             }
@@ -127,8 +127,10 @@ public class DiagramWidgetRenderModeSelectionFilter : IAttributeSelectionFilter
 
             entity = diagram ?? entity;
 
-            var elementType = entity.GetAttributeValue<string>(_selectedElementTypeAttribute,
-                CultureInfo.InvariantCulture);
+            var elementType = string.IsNullOrWhiteSpace(_selectedElementTypeAttribute)
+                ? null
+                : entity.GetAttributeValue<string>(_selectedElementTypeAttribute,
+                    CultureInfo.InvariantCulture);
             if (string.IsNullOrWhiteSpace(elementType))
             {
                 if (string.IsNullOrWhiteSpace(_selectedEntityAttribute))
