@@ -50,7 +50,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             {
                 // SAML user groups cannot be edited in system-admin or storage-collection
                 // contexts.
-                if (proxy.ElementType.Name == "SamlUserGroup") return new OperationDataResult<bool>(false);
+                if (proxy.ElementType?.Name == "SamlUserGroup") return new OperationDataResult<bool>(false);
             }
 
             var facet = proxy.RequiresGlobalPermissionScope() ? null : selection.Token.Facet;  
@@ -267,7 +267,8 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 // Only non-deleted dialog controls count. If their number differs from the number
                 // of controls that have a copy source, a control was added or removed, so
                 // permissions changed without comparing any attributes.
-                permissionsChanged = originKeyReferences.Count != editableDialogPermissionControls.Count();
+                permissionsChanged = originKeyReferences.Count != editableDialogPermissionControls.Count()
+                                     || editableDialogPermissionControls.Any(e => !originKeyReferences.ContainsKey(e.OriginKey));
 
                 if (!permissionsChanged)
                 {
