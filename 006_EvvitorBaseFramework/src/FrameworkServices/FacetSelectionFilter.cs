@@ -48,6 +48,12 @@ namespace Evvitor.Base.Framework.FrameworkServices
                                    ? setting.ValuesToEnum<FacetTypeKind>()
                                    : new HashSet<FacetTypeKind> { FacetTypeKind.Business };
       }
+      else
+      {
+        _allowedFacets = new HashSet<string>();
+        _allowedFacetGroups = new HashSet<string>();
+        _allowedFacetTypeKinds = new HashSet<FacetTypeKind> { FacetTypeKind.Business };
+      }
     }
 
     #endregion
