@@ -146,7 +146,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 noSource = true;
             }
 
-            IEntity sourceEntity = selection.FacetView.DataSource.GetProxy(selection.Token, selection.ContextKey).PrimaryEntity;
+            IEntity sourceEntity = selection?.FacetView.DataSource.GetProxy(selection.Token, selection.ContextKey)?.PrimaryEntity;
 
             if (sourceEntity == null)
             {
@@ -161,13 +161,13 @@ namespace Evvitor.Base.Framework.FrameworkServices
             if (newElement == null || newElement.PrimaryEntity is not IItem)
                 return new OperationDataResult<ViewContentActionResult>(default, OperationResultType.Error);
 
-            ReleaseCycleBehaviourBase releaseBehaviour = selection.Token.Context.Behaviours.ReleaseBehaviour;
+            ReleaseCycleBehaviourBase releaseBehaviour = (selection?.Token ?? dialogFacetResult.Token).Context.Behaviours.ReleaseBehaviour;
             if (releaseBehaviour == null)
             {
                 return new OperationDataResult<ViewContentActionResult>(default, OperationResultType.Error);
             }
 
-            FeedbackBehaviour feedbackBehaviour = selection.Token.Context.Behaviours.FeedbackBehaviour;
+            FeedbackBehaviour feedbackBehaviour = (selection?.Token ?? dialogFacetResult.Token).Context.Behaviours.FeedbackBehaviour;
             if (feedbackBehaviour == null)
             {
                 return new OperationDataResult<ViewContentActionResult>(default, OperationResultType.Error);
