@@ -49,9 +49,15 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 return Enumerable.Empty<ISelectableValue>();
             }
 
-            // First throws if no group matches or the group has no items, and the cast yields
-            // null, and then throws, if the first item is not a RelatedContextBase.
-            var filters = (views.OrderedGroupDefinitions.First(FilterGroup).OrderedItems.First() as RelatedContextBase).RelatedFilters;
+            // No values are offered if no group matches, the group has no items, or the first
+            // item is not a RelatedContextBase.
+            var context = views.OrderedGroupDefinitions.FirstOrDefault(FilterGroup)?.OrderedItems.FirstOrDefault() as RelatedContextBase;
+            if (context == null)
+            {
+                return Enumerable.Empty<ISelectableValue>();
+            }
+
+            var filters = context.RelatedFilters;
             // Keyed by element type so that several filters mapping to the same type produce one
             // entry.
             var types = new SortedDictionary<string, ReleaseCycleElementType>();
