@@ -143,12 +143,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Permissions
 				{
 					LoggingUtility.LogVerbose(context.EventLog, 0, nameof(PermissionCalculationQueue) + "." + nameof(EnqueueItem) + ": Have to retry synchronous run (tries {RetryCount}, elapsed time {Elapsed})", retries, stopwatch.Elapsed);
 
-					// Passing maxWait does not stop the loop; every further failed try marks the
-					// elements again and logs another warning.
+					// Passing maxWait marks the elements, logs a warning and stops the loop.
 					if (stopwatch.Elapsed > maxWait)
 					{
 						qItem.SetLastFailedSyncCalcTimestamp(DateTime.Now);
 						LoggingUtility.LogWarning(context.EventLog, 0, "Maximum retries reached while calculating permissions synchronously, the associated elements have been marked; {0}", Resources.OpResult_CalculationInProgress);
+						break;
 					}
 				}
 			}
