@@ -126,8 +126,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities
                 }
 
                 // Assigned only after the loop completes, so a reader never sees a half-filled
-                // copy; two threads writing at once could still each build one.
-                _mutableCopy = mutableCopy;
+                // copy; two threads writing at once may each build one, but only the first stored is kept.
+                System.Threading.Interlocked.CompareExchange(ref _mutableCopy, mutableCopy, null);
             }
             return _mutableCopy;
         }
