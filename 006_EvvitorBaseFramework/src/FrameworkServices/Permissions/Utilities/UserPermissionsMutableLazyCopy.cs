@@ -57,8 +57,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities
         }
 
         /// <summary>
-        /// The check-then-assign is not locked. Two threads writing first at the same time can each
-        /// create a copy, and one copy's writes are lost.
+        /// The copy is published atomically. Two threads writing first at the same time may each
+        /// create a copy, but only one is kept and both write to it.
         /// </summary>
         private UserPermissions<TKey> GetCurrentInstance( bool writeAccess )
         {
@@ -72,7 +72,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities
                 {
                     // The copy is a snapshot. Later changes to the source are not seen once the
                     // copy exists.
-                    _mutableCopy = _sourceAsReadOnly.CreateValueCopy( _concurrent );
+                    System.Threading.Interlocked.CompareExchange( ref _mutableCopy, _sourceAsReadOnly.CreateValueCopy( _concurrent ), null );
                 }
 
                 return _mutableCopy;
