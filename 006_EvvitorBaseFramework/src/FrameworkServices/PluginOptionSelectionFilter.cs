@@ -35,6 +35,11 @@ namespace Evvitor.Base.Framework.FrameworkServices
         public IEnumerable<ISelectableValue> FilterSelection(IEntity entity, string type, IEnumerable<ISelectableValue> baseSelection)
         {
             IContext context = _contextService?.Current;
+            if (context == null)
+            {
+                return [];
+            }
+
             ProxyBase proxy = ProxyBase.Get(context, entity);
             // The plugin, not the base selection, decides which options are shown for this proxy
             // and attribute type.
