@@ -51,9 +51,13 @@ namespace Evvitor.Base.Framework.FrameworkServices
             string proposalName = entity.GetAttributeValue<string>("ATX_AI_PROPOSAL_NAME", CultureInfo.CurrentUICulture);
             var alternativeNames = entity.GetAttributeValue<string>("ATX_AI_ALTERNATIVE_NAMES", CultureInfo.CurrentUICulture)?.Split(',');
             var proposalDescription = entity.GetAttributeValue<string>("ATX_AI_PROPOSAL_DESCRIPTION", CultureInfo.CurrentUICulture);
-            // First throws if no related context has the proposal's relation type, so a proposal
-            // for a type filtered out by CanExecute aborts the whole transaction.
-            var propertyGroup = relatedContexts.First(x => x.GetApiName(baseToken.Context.Storage) == proposalType);
+            // A proposal whose relation type has no related context (filtered out by CanExecute)
+            // is skipped like one whose relation cannot be added.
+            var propertyGroup = relatedContexts.FirstOrDefault(x => x.GetApiName(baseToken.Context.Storage) == proposalType);
+            if (propertyGroup == null)
+            {
+               continue;
+            }
 
             // Proposals whose relation cannot be added are skipped silently but are still deleted
             // below.
