@@ -60,6 +60,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
             // Remove the item
             var success = dataSource.Remove(selection.Token, proxy);
+            if (!success) return new OperationDataResult<ViewContentActionResult>(null, OperationResultType.Error);
 
             // The element that should be selected by default the next time
             var newSelection = GetNewSelection(selection.Token, parentProxy, elementContainerId, versionContainerId);
