@@ -125,7 +125,12 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 {
                     oldDiagram = selection.FacetView.DataSource.GetVersion(selection.Token, replaceProxy)
                         ?.GetMappedDiagram();
-                    oldItem = oldDiagram.GetLinkedObjectItem();
+                    oldItem = oldDiagram?.GetLinkedObjectItem();
+                    if (oldItem == null)
+                    {
+                        return new OperationDataResult<ViewContentActionResult>(null, OperationResultType.Error,
+                            "The version item was null.");
+                    }
                 }
 
                 if (relcycle.IsVersionEntity(oldItem))
