@@ -21,8 +21,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Serialization
             {
                 throw new ArgumentNullException(nameof(valueType));
             }
-            // Blank text reads as null; a value type T in the generic overload then fails on the
-            // cast.
+            // Blank text reads as null; the generic overload turns that into the default of T.
             if (string.IsNullOrWhiteSpace(value))
             {
                 return null;
@@ -39,7 +38,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Serialization
 
         public T Deserialize<T>(string value)
         {
-            return (T)Deserialize(value, typeof(T));
+            var result = Deserialize(value, typeof(T));
+            return result == null ? default(T) : (T)result;
         }
 
         public string Serialize(object obj)
