@@ -138,8 +138,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 				.Replace(Path.AltDirectorySeparatorChar.ToString(), DIR_SEPARATOR);
 
 			// Strips the "__" left by the leading separator, e.g. "\reports\a.pdf" gives
-			// "reports__a.pdf"; underscores at the ends of the name are trimmed too.
-			return key.Trim('_');
+			// "reports__a.pdf".
+			return key.StartsWith(DIR_SEPARATOR) ? key.Substring(DIR_SEPARATOR.Length) : key;
 		}
 
 		private static string ToName(string path)
