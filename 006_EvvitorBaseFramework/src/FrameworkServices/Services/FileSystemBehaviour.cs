@@ -70,9 +70,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 				if (folderPath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || folderPath.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
 					return false;
 				if (Directory.Exists(folderPath)) {
-					// GetExtension strips the leading dot, so this joins name and extension
-					// without one: "report.pdf" becomes "reportpdf".
-					var sfilename = string.Format("{0}{1}", Path.GetFileNameWithoutExtension(filename), GetExtension(filename));
+					// GetExtension strips the leading dot, so the dot is put back between name and
+					// extension: "report.pdf" stays "report.pdf".
+					var sextension = GetExtension(filename);
+					var sfilename = string.IsNullOrEmpty(sextension) ? Path.GetFileNameWithoutExtension(filename) : string.Format("{0}.{1}", Path.GetFileNameWithoutExtension(filename), sextension);
 					var sfile = Path.Combine(folderPath, sfilename);
 					if (File.Exists(sfile))
 						return false;
@@ -153,6 +154,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 					return protocol.Delete(key);
 				if (filename.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || filename.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
 					return false;
+				if (filename.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
+					filename = new Uri(filename).AbsolutePath;
 				File.Delete(filename);
 				return true;
 			}
@@ -212,8 +215,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 					var request = WebRequest.Create(filename);
 					request.Credentials = CredentialCache.DefaultNetworkCredentials;
 					request.Method = "HEAD";
-					var response = request.GetResponse() as HttpWebResponse;
-					return response != null && response.StatusCode == HttpStatusCode.OK;
+					using (var response = request.GetResponse() as HttpWebResponse) {
+						return response != null && response.StatusCode == HttpStatusCode.OK;
+					}
 				}
 				if (filename.StartsWith("base64://", StringComparison.OrdinalIgnoreCase))
 					return true;
@@ -496,6 +500,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 							return true;
 						}
 					}
+					if (filename.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
+						filename = new Uri(filename).AbsolutePath;
 					stream = new MemoryStream(File.ReadAllBytes(filename));
 					return true;
 				}
