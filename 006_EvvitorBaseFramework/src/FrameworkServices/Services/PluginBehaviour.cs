@@ -130,8 +130,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 			builder.FromXml(pluginDefaultSettings);
 			var pluginSettingCollection = builder.ToSettingCollection();
 			var selectionSetting = pluginSettingCollection.GetSetting(selectionName);
-			var selectionSettingType = selectionSetting.GetSettingType();
-			if (selectionSettingType.BaseType != "selection" || selectionSettingType.SubType != "simple")
+			var selectionSettingType = selectionSetting?.GetSettingType();
+			if (selectionSettingType == null || selectionSettingType.BaseType != "selection" ||
+			    selectionSettingType.SubType != "simple")
 			{
 				return options;
 			}
@@ -441,7 +442,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 						catch (Exception ex)
 						{
 							eventLog.LogException(ex);
-							selectionContext.Dispose();
+							if (!ReferenceEquals(selectionContext, settingsProxy.Context))
+							{
+								selectionContext.Dispose();
+							}
 						}
 					}, true, false, true, null, nameof(PluginBehaviour.StartImport));
 
@@ -524,7 +528,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 									catch (Exception ex)
 									{
 										eventLog.LogException(ex);
-										selectionContext.Dispose();
+										if (!ReferenceEquals(selectionContext, settingsProxy.Context))
+										{
+											selectionContext.Dispose();
+										}
 									}
 								}, true, false, true, null, nameof(PluginBehaviour.StartImport));
 							}
@@ -539,8 +546,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 								"After import converter done in importer '{Name}'",
 								importer?.GetType().Name);
 
-							// Unlike the export path and the stateless import path, no report is
+							// As in the export path and the stateless import path, the report is
 							// written here before the task is released.
+							reportLog.WriteReport(taskProxy, ReportLogType.Error, ReportLogType.Warning);
 							taskProxy.SetAttributeValue("application/x-attribute.plugin-operation-in-progress",
 								CultureInfo.InvariantCulture, null);
 							contextToken.Context.Behaviours.ReleaseBehaviour.ExecuteAutoTransitions(taskProxy
@@ -853,7 +861,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 								{
 									setting = new Setting(settingName);
 									setting.SetSettingType(SettingType.CreateNumberType(attributeType.LowerLimit,
-										attributeType.LowerLimit));
+										attributeType.UpperLimit));
 									this.AddSetting(pluginSettingCollection, setting);
 								}
 
