@@ -139,6 +139,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
                     _parent.Cleanup();
             }
 
+            _container.Dispose();
+
             // Clearing the root makes the next access to Current create a fresh one.
             if (this == _current)
                 _current = null;
@@ -237,10 +239,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
             while (container != null && (!limit.HasValue || instances.Count < limit))
             {
                 IEnumerable<ServiceType> queriedInstances = container._container.ResolveAll<ServiceType>();
-                // Fallback for a type registered under the name "ALL": ResolveAll skips unnamed
+                // Fallback for a type registered without a name: ResolveAll skips unnamed
                 // defaults, so the single mapping is resolved directly, at most once along the
                 // chain.
-                if (queriedInstances.IsEmpty() && !autoResolved && container._container.IsRegistered<ServiceType>("ALL"))
+                if (queriedInstances.IsEmpty() && !autoResolved && container._container.IsRegistered<ServiceType>())
                 {
                     IEnumerable<IContainerRegistration> registrations = container._container.Registrations.Where(r => r.RegisteredType == typeof(ServiceType));
                     // SingleOrDefault throws if more than one registration exists for the type.
