@@ -93,7 +93,7 @@ internal class StartDistributionAction : IViewContentAction
                 .SetAttributeValue(IS_EXECUTING, CultureInfo.InvariantCulture, true);
 
             // The callback clears the flag when the export finishes; if StartExport returns a
-            // non-success result, the flag stays set unless that callback has already run.
+            // non-success result, the flag is cleared here as well.
             if (context.Behaviours.PluginBehaviour.StartExport(token, selection.Token,
                     distEx, selectionProxies,
                     () =>
@@ -107,6 +107,9 @@ internal class StartDistributionAction : IViewContentAction
                     new ViewContentActionResult(selection),
                     OperationResultType.Success, Resources.OpResult_DistributionStarted);
             }
+
+            selectionProxies.FirstOrDefault()
+                .SetAttributeValue(IS_EXECUTING, CultureInfo.InvariantCulture, false);
         }
         catch (Exception ex)
         {
