@@ -159,13 +159,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                         if (types == null || types.Contains(typeRef.Key))
                         {
                             var attributeType = method.GetAttributeTypeFromRef(typeRef);
+                            attributes = attributes ?? new Dictionary<(string key, int lcid), IAttribute>();
                             // Invariant-culture types get a single entry. All others get one entry
                             // per requested culture, or per context data culture when none is
                             // given.
                             if (attributeType.IsInvariantCulture)
                             {
-                                // If the stored entity returned null, the dictionary is null and
-                                // indexing it here throws.
+                                // If the stored entity returned null, the dictionary was created
+                                // empty above.
                                 attributes[(typeRef.Key, CultureInfo.InvariantCulture.LCID)] = new CalculatedAttribute(_storage,
                                                                                                     this, attributeType,
                                                                                                     typeRef, CultureInfo.InvariantCulture);
