@@ -120,7 +120,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                 var o = other as FontStyleProxyPrimaryKey;
                 // Any key of another kind sorts before this one, and two proxy keys order by
                 // ordinal comparison of their origin keys.
-                return o == null ? 1 : string.CompareOrdinal(_fontStyleProxy?.OriginKey, o._fontStyleProxy?.OriginKey);
+                return o == null ? 1 : string.CompareOrdinal((_fontStyleProxy as IEntity)?.OriginKey, (o._fontStyleProxy as IEntity)?.OriginKey);
             }
 
             public int CompareTo(object obj)
@@ -142,7 +142,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
             public string ToKeyString()
             {
-                return "FontStyleProxyPrimaryKey-" + _fontStyleProxy?.OriginKey;
+                return "FontStyleProxyPrimaryKey-" + (_fontStyleProxy as IEntity)?.OriginKey;
             }
         }
     }
