@@ -201,6 +201,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
         {
             var originItem = item is ItemProxy ? (item as ItemProxy).OriginItem : item;
             var result = OriginItem.RemoveSourceItem(originItem);
+            ResetDynamicAttributeType();
+            _storage.CreateAttributes(this);
             return result;
         }
 
@@ -208,6 +210,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
         {
             var originItem = item is ItemProxy ? (item as ItemProxy).OriginItem : item;
             var result = OriginItem.RemoveTargetItem(originItem);
+            ResetDynamicAttributeType();
+            _storage.CreateAttributes(this);
             return result;
         }
         #endregion
