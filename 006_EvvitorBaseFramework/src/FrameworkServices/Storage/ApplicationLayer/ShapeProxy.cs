@@ -451,10 +451,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                 return;
             }
 
-            // When the shape's current diagram resolves to an association entity, that entity is
-            // refreshed in place of the given diagram. The call resolves from this.Diagram, not
-            // from the parameter.
-            if (this.Diagram.TryGetEntityFromAssociationDiagram(out var en))
+            // When the given diagram resolves to an association entity, that entity is
+            // refreshed in place of the given diagram. The call resolves from the parameter.
+            if (diagram.TryGetEntityFromAssociationDiagram(out var en))
             {
                 diagram = en as IDiagram;
             }
