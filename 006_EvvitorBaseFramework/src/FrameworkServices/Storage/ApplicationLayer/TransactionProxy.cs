@@ -86,8 +86,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
             if (isCreation && this._eventsToRaise.TryGetValue(entity.PrimaryKey, out var keyValue) && keyValue.IsCreation is false)
             {
-                // The tuple is a copy, so this assignment does not change the stored entry.
+                // The tuple is a copy, so the changed entry is written back to the dictionary.
                 keyValue.IsCreation = isCreation;
+                this._eventsToRaise[entity.PrimaryKey] = keyValue;
             }
         }
     }
