@@ -57,10 +57,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
         public bool RemoveUser(IUser user)
         {
-            // Attributes are refreshed before the user is removed, so they still reflect the old
+            // Attributes are refreshed after the user is removed, so they reflect the new
             // membership.
+            var removed = this.OriginUserGroup.RemoveUser(user is UserProxy up ? up.OriginUser : user);
             this._storage.CreateAttributes(this);
-            return this.OriginUserGroup.RemoveUser(user is UserProxy up ? up.OriginUser : user);
+            return removed;
         }
     }
 }
