@@ -79,10 +79,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
         public bool RemoveUserGroup(IUserGroup userGroup)
         {
-            // Attributes are refreshed before the group is removed, so they still reflect the old
+            // Attributes are refreshed after the group is removed, so they reflect the new
             // membership.
+            var removed = this.OriginUser.RemoveUserGroup(userGroup is UserGroupProxy up ? up.OriginUserGroup : userGroup);
             this._storage.CreateAttributes(this);
-            return this.OriginUser.RemoveUserGroup(userGroup is UserGroupProxy up ? up.OriginUserGroup : userGroup);
+            return removed;
         }
     }
 }
