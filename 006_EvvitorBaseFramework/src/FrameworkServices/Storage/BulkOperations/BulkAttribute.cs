@@ -13,6 +13,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations
         private readonly BulkEntity _entity;
         private readonly BulkPrimaryKey _primaryKey;
         private string _dataType;
+        private string _entityOriginKey;
         private string _serializedValue;
 
         #endregion Private Fields
@@ -78,8 +79,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations
         [XmlAttribute]
         public string EntityOriginKey
         {
-            get { return _entity.OriginKey; }
-            set { _entity.OriginKey = value; }
+            get { return _entity != null ? _entity.OriginKey : _entityOriginKey; }
+            set
+            {
+                _entityOriginKey = value;
+                if (_entity != null)
+                    _entity.OriginKey = value;
+            }
         }
 
         [XmlAttribute]
