@@ -179,7 +179,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations
             // adds an attribute display type, and "BulkImport::I12__T__C" adds an attribute type
             // and a culture string.
             this._getEntityRegex = new Regex("^BulkImport::I(?<KeyIndex>[0-9]*)$");
-            this._getAttributeDisplayRegex = new Regex("^BulkImport::I(?<KeyIndex>[0-9]*)__(?<Type>.*)$");
+            this._getAttributeDisplayRegex = new Regex("^BulkImport::I(?<KeyIndex>[0-9]*)__(?<Type>(?:(?!__).)*)$");
             this._getAttributeRegex = new Regex("^BulkImport::I(?<KeyIndex>[0-9]*)__(?<Type>.*)__(?<Culture>.*)$");
 
             // These indexes are derived from the sets created above, so they must be created after
@@ -2392,7 +2392,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations
                 return attribute.PlainTextValue;
             }
 
-            if (MethodHelper.TryGetAttributeType(this.TargetStorage.Context.Method, attribute.Type, out IAttributeType attributeType) && attributeType.DataType == AttributeDataType.Html && attribute.Value is string stringValue)
+            if (this.TargetStorage != null && MethodHelper.TryGetAttributeType(this.TargetStorage.Context.Method, attribute.Type, out IAttributeType attributeType) && attributeType.DataType == AttributeDataType.Html && attribute.Value is string stringValue)
             {
                 return HtmlUtility.HtmlToPlainText(stringValue);
             }
@@ -2413,7 +2413,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations
             // Origin keys of shapes, connection items (ItemKind.CXN), folders, font styles and
             // lanes are never stripped from relation attributes. Only the keys of the remaining
             // entity kinds are collected, and the set collapses duplicates.
-            var removeKeys = new HashSet<string>(entitiesToRemove.Where(e => !(e is IShape) && !(e is IItem item && item.Kind == ItemKind.CXN) && !(e is IFolder) && !(e is IFontStyle) && !(e is ILane)).Select(u => u.OriginKey));
+            var removeKeys = new HashSet<string>(entitiesToRemove.ExcludeNullValues().Where(e => !(e is IShape) && !(e is IItem item && item.Kind == ItemKind.CXN) && !(e is IFolder) && !(e is IFontStyle) && !(e is ILane)).Select(u => u.OriginKey));
 
             if (removeKeys.Count == 0)
             {
@@ -2448,7 +2448,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations
             // separator after it. For keys K1 and K2 the pattern matches "K1||" or "K2||", so the
             // value "||K1||K3||K2||" becomes "||K3||". Keys are escaped, so characters such as "."
             // or "+" in an origin key match literally.
-            var originKeyRegex = new Regex(string.Join("\\|\\||", removeKeys.Select(Regex.Escape)) + "\\|\\|");
+            var originKeyRegex = new Regex("(?<=\\|\\|)(?:" + string.Join("|", removeKeys.Select(Regex.Escape)) + ")\\|\\|");
             foreach (var attribute in attributes)
             {
                 var stringValue = attribute.Value as string;
@@ -2538,7 +2538,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations
                     }
                 }
 
-                if (searchArgs.ItemKindFilterMode != SearchArgsFilterMode.Ignore && searchArgs.ItemKindFilterMode != SearchArgsFilterMode.Include != searchArgs.ItemKindFilter.Contains(entity.Kind))
+                if (searchArgs.ItemKindFilterMode != SearchArgsFilterMode.Ignore && searchArgs.ItemKindFilterMode == SearchArgsFilterMode.Include != searchArgs.ItemKindFilter.Contains(entity.Kind))
                 {
                     continue;
                 }
