@@ -313,13 +313,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations
             {
                 if (this.BulkData.ItemsByPrimaryKey.ContainsKey(value) == true)
                 {
-                    // This setter assigns the field directly, so it does not update ItemShapes and
-                    // raises no change notifications.
-                    this._Item = this.BulkData.ItemsByPrimaryKey[value];
+                    // This setter assigns through Item, so ItemShapes is updated and change
+                    // notifications are raised.
+                    this.Item = this.BulkData.ItemsByPrimaryKey[value];
                 }
                 else
                 {
-                    this._Item = null;
+                    this.Item = null;
                 }
             }
         }
@@ -336,9 +336,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations
             }
             set
             {
-                // This assigns the field directly, without index updates or notifications. An
+                // This assigns through Item, with index updates and notifications. An
                 // unresolved origin key, or one resolving to a non-item, gives null.
-                this._Item = this.BulkData.GetEntityByOriginKey(value) as BulkItem;
+                this.Item = this.BulkData.GetEntityByOriginKey(value) as BulkItem;
             }
         }
 
