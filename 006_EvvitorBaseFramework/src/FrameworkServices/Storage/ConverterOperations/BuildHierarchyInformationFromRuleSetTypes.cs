@@ -413,7 +413,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                     _context.Rules.DetermineFacetByEntityType(relationType.ParentPrimaryType).Type.ElementTypesByPrimaryType[relationType.ParentPrimaryType].Mappings.ContainsKey(shape.Diagram.Type))
                 .Select(shape => shape.Diagram)
                 .DistinctBy(diagram => diagram.PrimaryKey)
-                .SingleOrDefault();
+                .FirstOrDefault();
         }
 
         private IEntity GetParentEntityForContainerToContainerConnectionMappedRelation(
