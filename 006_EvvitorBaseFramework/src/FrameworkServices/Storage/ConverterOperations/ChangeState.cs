@@ -136,7 +136,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         if (lastVersion == null)
         {
           var et = releaseBehaviour.GetReleaseCycleElementType(subEntity);
-          if (et.IsVersionEntity(subEntity))
+          if (et != null && et.IsVersionEntity(subEntity))
           {
             lastVersion = subEntity;
           }
