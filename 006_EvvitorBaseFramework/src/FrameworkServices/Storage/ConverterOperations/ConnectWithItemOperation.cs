@@ -82,7 +82,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 			// The connection type is matched by name in both directions; linkItem is read below
 			// even when the connect call returns false.
 			bool connected = sourceItem.Connect(item, out _, out _, out IItem linkItem, out _, (IItemType x) => (x.Name == _connectionType), Direction.Both, false);
-			if (!string.IsNullOrEmpty(_connectionKey))
+			if (linkItem != null && !string.IsNullOrEmpty(_connectionKey))
 			{
 				linkItem.OriginKey = _connectionKey;
 			}
