@@ -172,7 +172,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 			{
 				shape.Type = shapeRef.Key;
 			}
-			if (_setShapeAttributes.Count > 0)
+			if (_setShapeAttributes != null && _setShapeAttributes.Count > 0)
 			{
 				foreach (IAttribute item in slave.GetAttributes(_setShapeAttributes))
 				{
