@@ -252,7 +252,7 @@ public class ConsolidateReleaseCycleContainer : CustomOperationBase
 
         return Consolidate(container,
             getElements,
-            e => GetElementContainers(e, releaseBehaviour),
+            e => GetElementContainers(e, releaseBehaviour) ?? Enumerable.Empty<IEntity>(),
             releaseBehaviour);
     }
 
