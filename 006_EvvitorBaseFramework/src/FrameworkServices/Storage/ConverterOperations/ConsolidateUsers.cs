@@ -149,9 +149,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                                                             .Where(a => a.Value is string value
                                                                         && slaveKeys.Any(s => value.Contains($"||{s}||")));
 
-            // The pattern matches any slave key followed by "||". The leading "||" of each entry
-            // stays in place, so removing a match leaves the surrounding separators well formed.
-            Regex regex = new Regex(string.Join(@"\|\||", slaveKeys) + @"\|\|");
+            // The pattern matches any whole slave key between "||" separators. The leading "||" of
+            // each entry stays in place, so removing a match leaves the surrounding separators well formed.
+            Regex regex = new Regex(@"(?<=\|\|)(?:" + string.Join("|", slaveKeys.Select(Regex.Escape)) + @")\|\|");
 
             foreach (IAttribute attrI in attributeInstances)
             {
