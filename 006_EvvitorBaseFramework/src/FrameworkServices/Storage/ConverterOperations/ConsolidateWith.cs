@@ -200,7 +200,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         }
 
         // relink outgoing connectors
-        foreach (IItem itemToConnect in slave.GetSourceItems())
+        foreach (IItem itemToConnect in slave.GetSourceItems().ToList())
         {
           // Items that point at the slave are made to point at the master instead.
           itemToConnect.AddTargetItem(item);
@@ -208,7 +208,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         }
 
         // relink incoming connectors
-        foreach (IItem itemToConnect in slave.GetTargetItems())
+        foreach (IItem itemToConnect in slave.GetTargetItems().ToList())
         {
           // The master now points at the slave's targets; the old link is removed from the target
           // side.
