@@ -42,16 +42,18 @@ internal class ConvertAttributeValue : CustomEntityOperationBase
 
     protected virtual bool ReplaceValue(bool result, IAttribute attr, Regex searchRegex, string replacePattern)
     {
-        // Non-string values become null here, and null, empty or whitespace strings are not run
+        // Null and non-string values are left untouched, and empty or whitespace strings are not run
         // through the regex.
-        var oldValue = attr.Value as string;
+        if (attr.Value is not string oldValue)
+        {
+            return result;
+        }
         if (!string.IsNullOrWhiteSpace(oldValue))
         {
             oldValue = searchRegex.Replace(oldValue, replacePattern);
         }
 
-        // Writes back only when the value changed, so the result reports real changes; a
-        // non-string value is overwritten with null.
+        // Writes back only when the value changed, so the result reports real changes.
         if (attr.Value?.Equals(oldValue) != true)
         {
             attr.Value = oldValue;
