@@ -73,7 +73,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
       // culture only.
       var sourceAttributes = entity.GetAttributes(null, StorageUtility.YieldThis(new System.Globalization.CultureInfo(_sourceLcid)));
       // False tells the converter nothing changed for this entity.
-      if (sourceAttributes.IsEmpty())
+      if (sourceAttributes.IsEmpty() || _sourceLcid == _targetLcid)
       {
         return false;
       }
@@ -88,7 +88,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
           new System.Globalization.CultureInfo(_targetLcid),
           attribute.Value
         );
-        // If source and target LCID are equal, the value just written may be the one deleted here.
+        // Source and target LCID differ here, so the row deleted is always the source row.
         entity.Storage.Delete(attribute.PrimaryKey);
       }
 
