@@ -27,7 +27,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
       // fixed identifier and an optional icon file name, followed by attribute tuples of name,
       // flag and value. Within a group, only the subtype value and the arguments after it change.
       // The first four arguments repeat for every entry of that object type.
-      AddMapping("OT_ORG_UNIT", "OTX_ORG_UNIT_TYPE", "ATX_ORG_UNIT_TYPE", "ATX_STEREO_TYPE", "AVTX_ORG_UNIT_TYPE_COMPANY", "2520e2a7-0acc-491f-9c4a-607c9ff61d47", null, ("AT_NAME", true, "Company"), ("AT_ID", false, "company"), ("AT_ID", false, ""));
+      AddMapping("OT_ORG_UNIT", "OTX_ORG_UNIT_TYPE", "ATX_ORG_UNIT_TYPE", "ATX_STEREO_TYPE", "AVTX_ORG_UNIT_TYPE_COMPANY", "2520e2a7-0acc-491f-9c4a-607c9ff61d47", null, ("AT_NAME", true, "Company"), ("AT_ID", false, "company"));
       AddMapping("OT_ORG_UNIT", "OTX_ORG_UNIT_TYPE", "ATX_ORG_UNIT_TYPE", "ATX_STEREO_TYPE", "AVTX_ORG_UNIT_TYPE_DIVISION", "4de6fb83-43a1-40c9-9364-727a3519a6d5", null, ("AT_NAME", true, "Division"), ("AT_ID", false, "division"));
       AddMapping("OT_ORG_UNIT", "OTX_ORG_UNIT_TYPE", "ATX_ORG_UNIT_TYPE", "ATX_STEREO_TYPE", "AVTX_ORG_UNIT_TYPE_DEPARTMENT", "eba656f4-f482-4455-ba46-235bb2770779", null, ("AT_NAME", true, "Department"), ("AT_ID", false, "department"));
       AddMapping("OT_ORG_UNIT", "OTX_ORG_UNIT_TYPE", "ATX_ORG_UNIT_TYPE", "ATX_STEREO_TYPE", "AVTX_ORG_UNIT_TYPE_TEAM", "4d838164-0ba7-4f2b-8424-203d3f3b645c", null, ("AT_NAME", true, "Team"), ("AT_ID", false, "team"));
