@@ -230,7 +230,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 				_itemKinds?.Count > 0 ? SearchArgsFilterMode.Include : SearchArgsFilterMode.Ignore,
 				_entityTypeStrings?.Count > 0 ? SearchArgsFilterMode.Include : SearchArgsFilterMode.Ignore,
 				SearchArgsFilterMode.Include,
-				_sourceCulture == null ? SearchArgsFilterMode.Include : SearchArgsFilterMode.Ignore,
+				_sourceCulture != null ? SearchArgsFilterMode.Include : SearchArgsFilterMode.Ignore,
 				SearchArgsFilterMode.Ignore,
 				true);
 
