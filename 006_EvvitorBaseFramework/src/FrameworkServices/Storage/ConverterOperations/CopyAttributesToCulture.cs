@@ -184,8 +184,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 						}
 
 						// The source attribute is deleted even when every target already had a
-						// value and nothing was copied.
-						if (_deleteInSourceCulture)
+						// value and nothing was copied, unless the source culture is also a target.
+						if (_deleteInSourceCulture && !_targetCultures.Contains(_sourceCulture))
 						{
 							storage.Delete(sourceAttribute.PrimaryKey);
 						}
