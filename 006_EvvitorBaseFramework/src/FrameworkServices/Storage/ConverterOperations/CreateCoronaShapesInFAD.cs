@@ -111,9 +111,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
 		private bool CreateShapes(IItem item, IDiagram allocationDiagram)
 		{
-			// This may be null when the item has no shape on the diagram yet, and CreateShape uses
-			// it without checking.
+			// This may be null when the item has no shape on the diagram yet; then nothing is
+			// created.
 			IShape sourceShape = allocationDiagram.GetShapesOf(item).FirstOrDefault();
+			if (sourceShape == null)
+			{
+				return false;
+			}
 
 			var result = false;
 
