@@ -129,9 +129,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
                 // Creating a shape may yield further storables, all kept so that they are stored
                 // together.
-                var newShapes = MethodHelper.CreateTransientNewShape(_context.Method, connectedItem.Storage, coronaShapeType, diagram, 0, item).ToList();
+                // A shape of the item already in this diagram, stored or collected, is reused.
+                var existingShape = item.GetShapes().Concat(storables.OfType<IShape>()).FirstOrDefault(s => item.Equals(s.Item) && diagram.Equals(s.Diagram));
+                var newShapes = existingShape == null ? MethodHelper.CreateTransientNewShape(_context.Method, connectedItem.Storage, coronaShapeType, diagram, 0, item).ToList() : new List<IStorable>();
                 // The new shape is the one whose type matches the corona shape type.
-                var newShape = newShapes.Find(s => s is IShape shape && shape.Type == coronaShapeType.Key) as IShape;
+                var newShape = existingShape ?? newShapes.Find(s => s is IShape shape && shape.Type == coronaShapeType.Key) as IShape;
 
                 var coronaConnectedItemShape = connectedItem.Storage.CreateTransientShape().EnsureOriginKey();
                 MethodHelper.SetShapeFromShapeType(_context.Method, coronaConnectedItemShape, coronaItemShapeType);
