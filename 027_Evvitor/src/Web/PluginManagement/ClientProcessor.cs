@@ -51,6 +51,7 @@ namespace Evvitor.Web.PluginManagement
 
             resultBuilder.AppendLine("PZ.Sy.Std.Features = {");
 
+            if (context != null)
             foreach (var feature in context.ActivatedFeatures)
             {
                 // Each feature name is used as both key and value, so a name must be a valid
@@ -95,7 +96,7 @@ namespace Evvitor.Web.PluginManagement
             {
                 // Each key gets one entry per data culture, so the script grows as keys times
                 // cultures.
-                foreach (var lcid in context.DataCultures.Select(c => c.LCID))
+                foreach (var lcid in context == null ? Enumerable.Empty<int>() : context.DataCultures.Select(c => c.LCID))
                 {
                     // Only the text is escaped; keys go into single quotes unescaped, so a key
                     // must not contain a quote or backslash.
