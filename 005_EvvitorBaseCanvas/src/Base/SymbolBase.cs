@@ -183,9 +183,8 @@ namespace Evvitor.Base.Canvas.Base
         {
             if (this.PropertyChanged != null)
             {
-               // BeginInvoke runs the handlers on a thread-pool thread. They therefore run after
-               // this method returns and may see later state.
-               this.PropertyChanged.BeginInvoke(this, new PropertyChangedEventArgs(propertyName), null, null);
+               // The handlers run synchronously on the calling thread, before this method returns.
+               this.PropertyChanged.Invoke(this, new PropertyChangedEventArgs(propertyName));
             }
         }
 
