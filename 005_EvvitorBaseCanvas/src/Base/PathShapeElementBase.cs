@@ -145,7 +145,7 @@ namespace Evvitor.Base.Canvas.Base
             // swallows parse errors.
             if (!string.IsNullOrEmpty(fillPOpacityString))
             {
-                this._predefinedBrushOpacity = float.Parse(fillPOpacityString);
+                this._predefinedBrushOpacity = float.Parse(fillPOpacityString, System.Globalization.CultureInfo.InvariantCulture);
             }
 
             //填充类型
@@ -171,7 +171,7 @@ namespace Evvitor.Base.Canvas.Base
                 this._predefinedBrushOpacity2 = 1.0f;
                 if (!string.IsNullOrEmpty(fillSOpacityString))
                 {
-                    this._predefinedBrushOpacity2 = float.Parse(fillSOpacityString);
+                    this._predefinedBrushOpacity2 = float.Parse(fillSOpacityString, System.Globalization.CultureInfo.InvariantCulture);
                 }
 
                 //光源坐标
@@ -187,7 +187,7 @@ namespace Evvitor.Base.Canvas.Base
             this._predefinedBrushOpacity2 = 1.0f;
             if (!string.IsNullOrEmpty(fillSOpacityString))
             {
-                this._predefinedBrushOpacity2 = float.Parse(fillSOpacityString);
+                this._predefinedBrushOpacity2 = float.Parse(fillSOpacityString, System.Globalization.CultureInfo.InvariantCulture);
             }
 
             //画笔颜色
@@ -200,7 +200,7 @@ namespace Evvitor.Base.Canvas.Base
                 // A bad stroke-opacity is ignored here and leaves the opacity at 1.
                 try
                 {
-                    PenOpacity = float.Parse(penOpacityString);
+                    PenOpacity = float.Parse(penOpacityString, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 catch
                 {
