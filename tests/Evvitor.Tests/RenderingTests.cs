@@ -36,13 +36,13 @@ namespace Evvitor.Tests
 
         // The storage's method, as the program's storages carry one from their configuration template: the diagram
         // type, a symbol for each object type and the structure-building shapes the object types take in the diagram.
-        private static Method CreateMethod()
+        private static Method CreateMethod(string geometry)
         {
             var method = new Method();
             method.OrderedDiagramTypes.Add(new DiagramType { Name = "MT_EEPC" });
             foreach (var (itemTypeName, shapeTypeName) in new[] { ("OT_FUNC", "ST_FUNC"), ("OT_EVT", "ST_EV") })
             {
-                method.OrderedShapeTypes.Add(new ShapeType { Name = shapeTypeName, LocalGeometry = "<rect x=\"0\" y=\"0\" width=\"100\" height=\"100\" />" });
+                method.OrderedShapeTypes.Add(new ShapeType { Name = shapeTypeName, LocalGeometry = geometry });
                 var mapping = new DiagramMapping { DiagramKey = "MT_EEPC" };
                 mapping.OrderedShapes.Add(new ShapeRef { Key = shapeTypeName, IsStructureBuilding = true });
                 var itemType = new ItemType { Name = itemTypeName, LocalDefaultKind = ItemKind.OBJ };
@@ -79,7 +79,7 @@ namespace Evvitor.Tests
             return shape;
         }
 
-        private static Model BuildDiagram()
+        private static Model BuildDiagram(string geometry = "<rect x=\"0\" y=\"0\" width=\"100\" height=\"100\" />")
         {
             PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
             var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
@@ -96,7 +96,7 @@ namespace Evvitor.Tests
 
             storage.StoreWithDependencies(new IStorable[] { diagram, first, second, connection });
             // The configuration that a storage carries: its method with the API names of its types, and a rule set.
-            var method = CreateMethod();
+            var method = CreateMethod(geometry);
             storage.SetObject(CultureInfo.InvariantCulture.TwoLetterISOLanguageName, CreateApiNames(method));
             storage.SetMethod(method);
             storage.SetObject(new RuleSet());
@@ -156,6 +156,27 @@ namespace Evvitor.Tests
             var itemIds = json["symbols"].Select(s => (string)s["ItemId"]).ToList();
             Assert.Contains(model.First.Item.OriginKey, itemIds);
             Assert.Contains(model.Second.Item.OriginKey, itemIds);
+        }
+
+        // The fractional opacities of a shape type's geometry, written with a dot, are read alike under a culture whose
+        // decimal separator is a comma.
+        [Fact]
+        public void Diagram_RendersToSvg_WithItsOpacities_UnderACommaCulture()
+        {
+            var model = BuildDiagram("<rect x=\"0\" y=\"0\" width=\"100\" height=\"100\" style=\"fill:#FF0000;fill-opacity:0.5;stroke:#000000;stroke-opacity:0.5\" />");
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var svg = Render(model, "SVG");
+
+                Assert.Contains("fill-opacity:0.5;", svg);
+                Assert.Contains("stroke-opacity:0.5;", svg);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         // A canvas name that is no known format falls back to the bitmap canvas.
