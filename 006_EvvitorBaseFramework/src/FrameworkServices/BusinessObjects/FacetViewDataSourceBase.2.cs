@@ -592,17 +592,17 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects {
 					.Where(x => !x.IsRootElement && CanConsolidateElementTypes(masterProxy.ElementType, x.ElementType));
 			}
 
-			// The removed keys are captured before the read-only filter below, so they can list
-			// proxies that are filtered out and not actually removed.
-			removedProxies = slaveProxies
-				.Select(p => p.OriginKey)
-				.ToList();
-
 			if (!masterToken.User.IsAdmin()) {
 				// Non-admins cannot consolidate slaves whose read-only context is All; admins keep
 				// them.
 				slaveProxies = slaveProxies.CheckNull().Where(x => !x.PrimaryEntity.GetAttributeValue<ReadOnlyContext>("application/x-attribute.readonly-context", CultureInfo.InvariantCulture).In(ReadOnlyContext.All));
 			}
+
+			// The removed keys are captured after the read-only filter, so they list only the
+			// proxies that are consolidated.
+			removedProxies = slaveProxies
+				.Select(p => p.OriginKey)
+				.ToList();
 
 			// Returns false without touching permalinks or storage when nothing is left to merge,
 			// for example when every slave was a root element, an incompatible type, or read-only.
