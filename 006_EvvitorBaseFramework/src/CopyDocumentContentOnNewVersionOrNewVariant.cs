@@ -50,8 +50,9 @@ namespace Evvitor.Base.Framework
         /// <param name="contentHierarchyName">
         /// The name of the content hierarchy holding the document content information in the storage.
         /// </param>
+        /// <param name="ancestors">The original items on the path down to this one.</param>
         /// <returns>Returns an instance of type <see cref="IItem"/>.</returns>
-        private IItem CreateCopy(IItem originalContentItem, IItemType hierarchicalConnectionType, ProxyBase contextProxy, string contentHierarchyName)
+        private IItem CreateCopy(IItem originalContentItem, IItemType hierarchicalConnectionType, ProxyBase contextProxy, string contentHierarchyName, HashSet<IItem> ancestors)
         {
             // Each copy gets its own origin key, so the new version or variant does not share
             // content items with its source.
@@ -79,16 +80,21 @@ namespace Evvitor.Base.Framework
                 copyTemplateItem.Connect(relatedItem, out _, out _, out _, out _, it => it.Key == "CTX_HAS_TEMPLATE", Method.Direction.Both, false);
             }
 
-            // Recurses depth-first down the content hierarchy. A cycle in the hierarchical
-            // connections would recurse without end.
+            // Recurses depth-first down the content hierarchy. An item already on the path down to
+            // this one is skipped, so a cycle in the hierarchical connections ends.
+            ancestors.Add(originalContentItem);
             foreach (var documentContentItem in originalContentItem.GetConnectedTargetItems(null, hierarchicalConnectionType.Name))
             {
-                var copyContentItem = CreateCopy(documentContentItem, hierarchicalConnectionType, contextProxy, contentHierarchyName);
+                if (ancestors.Contains(documentContentItem))
+                    continue;
+
+                var copyContentItem = CreateCopy(documentContentItem, hierarchicalConnectionType, contextProxy, contentHierarchyName, ancestors);
                 copyTemplateItem.Connect(copyContentItem);
                 // Registers each child copy under its parent in the named content hierarchy so the
                 // copied tree has the same shape as the original.
                 originalContentItem.Storage.UpdateHierarchy(copyTemplateItem, copyContentItem, contentHierarchyName);
             }
+            ancestors.Remove(originalContentItem);
 
             return copyTemplateItem;
         }
@@ -117,7 +123,7 @@ namespace Evvitor.Base.Framework
                     if (originalContentItem == null)
                         continue;
 
-                    var copyContentItem = CreateCopy(originalContentItem, copy.Method.GetItemType("CTX_CONTAINS_CONTENT"), copy, documentContentTypeName);
+                    var copyContentItem = CreateCopy(originalContentItem, copy.Method.GetItemType("CTX_CONTAINS_CONTENT"), copy, documentContentTypeName, new HashSet<IItem>());
 
                     originKeys.Add(copyContentItem.OriginKey);
                 }
