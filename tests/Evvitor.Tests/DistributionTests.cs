@@ -182,5 +182,20 @@ namespace Evvitor.Tests
             var diagram = _secondary.Storage.FindEntities<IDiagram>(typeStringFilter: new[] { "MTX_SUB_PROCESS" }, permissionType: PermissionType.None).Single();
             Assert.Equal(ReadOnlyContext.All, diagram.GetAttributeValue<ReadOnlyContext>("application/x-attribute.readonly-context"));
         }
+
+        // The handshake's request to an address where the target answers with a failed status (a page that the
+        // secondary does not have) is reported as failed, not as a connection requested.
+        [Fact]
+        public void Connect_RequestThatTheTargetFails_IsReportedAsFailed()
+        {
+            var slave = _primary.Storage.CreateTransientItem(ItemKind.OBJ);
+            slave.Type = "OTX_SLAVE_STORAGE";
+            slave.EnsureOriginKey();
+            slave.SetAttributeValue("AT_ID", CultureInfo.InvariantCulture, _secondaryHost.Url + "no-such-page/");
+            _primary.Storage.StoreWithDependencies(slave);
+            _primaryHost.SignIn(_primary, _primary.Storage.GetSystemUser());
+
+            Assert.False(new DistributionToConnectionRequestingAction().Execute(_primary, slave, null, _primary.Storage.GetSystemUser(), null));
+        }
     }
 }
