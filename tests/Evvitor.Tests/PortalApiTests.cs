@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
@@ -54,7 +55,7 @@ namespace Evvitor.Tests
       <FacetViews><FacetView Key=""FullData"" Type=""Grid"" /></FacetViews>
       <ElementTypes>
         <ElementType Name=""Process""><Mappings><Mapping EntityTypeString=""MTX_SUB_PROCESS"" Type=""Diagram"" /></Mappings></ElementType>
-        <ElementType Name=""Function""><Mappings><Mapping EntityTypeString=""OT_FUNC"" Type=""Item"" /></Mappings></ElementType>
+        <ElementType Name=""Function"" IsConsolidatable=""true""><Mappings><Mapping EntityTypeString=""OT_FUNC"" Type=""Item"" /></Mappings></ElementType>
       </ElementTypes>
     </FacetType>
     <FacetType Name=""Organization"" DefaultView=""Grid"">
@@ -240,6 +241,20 @@ namespace Evvitor.Tests
 
             Assert.Equal("check-order", (string)Ok(Send(HttpMethod.Get, "consolidate/check-order"))["id"]);
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "consolidate/no-such-id").Status);
+        }
+
+        // Job 11: a function that is read-only in every context is not consolidated into the target for an editor, nor
+        // reported as removed.
+        [Fact]
+        public void Consolidate_ReadOnlySecondary_IsNotReportedRemoved()
+        {
+            Process();
+            ApiTestHost.Item(_storage, "OT_FUNC", "check-order-copy", i => i.SetAttributeValue("application/x-attribute.readonly-context", ReadOnlyContext.All));
+            SignIn(Role.Editor);
+
+            var result = Ok(Send(HttpMethod.Put, "consolidate/check-order", new { secondaryIds = new[] { "check-order-copy" } }));
+
+            Assert.Empty(result["removedIds"]);
         }
     }
 }
