@@ -177,7 +177,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilt
 			IEnumerable<ElementType> elementTypes = token.FacetView.GetElementTypes();
 			// Applies when at least one element type's primary entity type has the relation
 			// attribute.
-			return elementTypes.Any(e => RuleSetHelper.GetPrimaryMappedEntityType(e, token.Context).AttributeTypes.ContainsKey(_relationAttributeType));
+			return _relationAttributeType != null && elementTypes.Any(e => RuleSetHelper.GetPrimaryMappedEntityType(e, token.Context).AttributeTypes.ContainsKey(_relationAttributeType));
 		}
 	}
 }
