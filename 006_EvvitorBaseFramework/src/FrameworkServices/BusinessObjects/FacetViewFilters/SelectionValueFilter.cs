@@ -77,8 +77,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilt
 		public bool IsApplicable(ContextToken token)
 		{
 			// Applies only if at least one element type's primary entity type declares the
-			// attribute; a null attribute name would reach ContainsKey here.
-			return token.FacetView.GetElementTypes().Any((ElementType e) => RuleSetHelper.GetPrimaryMappedEntityType(e, token.Context).AttributeTypes.ContainsKey(_selectionAttributeType));
+			// attribute; without an attribute name it does not apply.
+			return _selectionAttributeType != null && token.FacetView.GetElementTypes().Any((ElementType e) => RuleSetHelper.GetPrimaryMappedEntityType(e, token.Context).AttributeTypes.ContainsKey(_selectionAttributeType));
 		}
 
 		private IEnumerable<FacetViewFilterCandidate> GetSelectionValueList(FacetViewSelection selection, string filterText)
