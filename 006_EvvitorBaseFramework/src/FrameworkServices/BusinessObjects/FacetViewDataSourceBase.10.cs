@@ -613,13 +613,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 									targetEntity = child.PrimaryEntity;
 								}
 								// The child stores the parent Id in the attribute named by the
-								// primary mapping, whichever mapping is being processed.
-								child.SetAttributeValue(relationType.PrimaryMapping.EntityTypeString, CultureInfo.InvariantCulture, parent.Id);
+								// mapping being processed.
+								child.SetAttributeValue(mapping.EntityTypeString, CultureInfo.InvariantCulture, parent.Id);
 								created = true;
 							}
 							if (attributeRemove)
 							{
-								child.SetAttributeValue(relationType.PrimaryMapping.EntityTypeString, CultureInfo.InvariantCulture, null);
+								child.SetAttributeValue(mapping.EntityTypeString, CultureInfo.InvariantCulture, null);
 								removed = true;
 							}
 							break;
