@@ -186,7 +186,7 @@ namespace Evvitor.Base.Rendering.DataSources
 
             // Child sub-process diagrams and containers feed the next level, where already visited
             // ones are skipped.
-            var subElements = diagrams.Select(d => ProxyBase.Get(token.Context, d)).SelectMany(p => p.FacetType.DefaultAtomicFacetView.DataSource.GetProxies(token, p)).Where(IsRelevantElementType).Select(p => p.GetMappedDiagram()).ExcludeNullValues().ToList();
+            var subElements = diagrams.Select(d => ProxyBase.Get(token.Context, d)).SelectMany(p => p.FacetType.DefaultAtomicFacetView.DataSource.GetProxies(token, p)).Where(IsRelevantElementType).Select(p => p.GetMappedDiagram()).ExcludeNullValues().Where(d => !visited.Contains(d.OriginKey)).ToList();
 
             return shapes.Union(GetProcessStepShapesFromCompleteHierarchy(token, subElements, visited));
         }
