@@ -139,7 +139,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
             // and unknown keys are dropped.
             _shapeTypes =
                     new ReadOnlyDictionary<string, IShapeType>(OrderedDiagramMappings.SelectMany(d => d.Shapes).Select(s => s.Key)
-                            .Distinct()
+                            .Distinct(method.IsCaseInsensitive ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal)
                             .Where(k => method.ShapeTypes.ContainsKey(k))
                             .Select(k => method.ShapeTypes[k])
                             .ToDictionary(s => s.Name,
