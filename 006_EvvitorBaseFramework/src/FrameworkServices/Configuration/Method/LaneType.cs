@@ -43,10 +43,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
             this.AfterSerialization(method, baseLaneType);
 
             // Unknown shape keys are dropped; with case-insensitive methods, two names that differ
-            // only in case make ToDictionary throw.
+            // only in case name one shape type, which is taken once.
             this._shapeTypes =
                     new ReadOnlyDictionary<string, IShapeType>((Shapes ?? new TypeRef[0]).Where(r => method.ShapeTypes.ContainsKey(r.Key))
-                            .Select(r => method.ShapeTypes[r.Key])
+                            .Select(r => method.ShapeTypes[r.Key]).Distinct()
                             .ToDictionary(s => s.Name,
                                     method.IsCaseInsensitive ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal));
         }
