@@ -134,6 +134,41 @@ namespace Evvitor.Tests
             }
         }
 
+        // A displayed-items context of a process diagram: removing one of its functions deletes that function's shape,
+        // not the shapes of the other functions on the diagram.
+        [Fact]
+        public void DisplayedItems_RemovingAnItem_DeletesOnlyItsShape()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            StorageConfiguration.Configure(storage);
+            var diagram = storage.CreateTransientDiagram();
+            diagram.Type = "MT_PROCESS";
+            diagram.OriginKey = "p";
+            foreach (var originKey in new[] { "f-kept", "f-removed" })
+            {
+                var shape = storage.CreateTransientShape();
+                shape.Type = "ST_FUNC";
+                shape.Item = Item(storage, originKey, "OT_FUNC");
+                shape.EnsureOriginKey();
+                shape.Diagram = diagram;
+                storage.StoreWithDependencies(new List<IStorable> { diagram, shape });
+            }
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var facet = context.Facets["Processes"];
+                var token = new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
+                var configuration = new DisplayedItemsContext();
+
+                configuration.Remove(token, ProxyBase.Get(context, context.Storage.LoadByOriginKey<IDiagram>("p")), ProxyBase.Get(context, context.Storage.LoadByOriginKey<IItem>("f-removed")));
+
+                Assert.Equal(new[] { "f-kept" }, storage.LoadByOriginKey<IDiagram>("p").GetShapes().Select(s => s.Item.OriginKey));
+            }
+        }
+
         private static IItem Item(IStorage storage, string originKey, string type, ItemKind kind = ItemKind.OBJ)
         {
             var item = storage.CreateTransientItem(kind);
