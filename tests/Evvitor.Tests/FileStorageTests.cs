@@ -6,10 +6,13 @@ using System.Linq;
 using Evvitor;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Method;
+using Evvitor.Base.Framework.Serialization;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Plugin.GarleTo.StorageExporterImporter;
@@ -49,6 +52,25 @@ namespace Evvitor.Tests
             using (var reopened = PluginExtensions.CreateFileStorage(path))
             {
                 AssertFilled(reopened);
+            }
+        }
+
+        // A method whose lane type names the function shape, saved to .symx and opened again: the lane keeps the shape.
+        [Fact]
+        public void FileStorage_SavedToSymx_ReopensWithTheShapesOfItsLanes()
+        {
+            var path = Path.Combine(_folder, "lanes.symx");
+            var storage = PluginExtensions.CreateFileStorage(path, noBackup: true);
+            storage.SetMethod((Method)new DotNetFrameworkXmlSerializer().Deserialize(@"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
+  <ShapeTypes><ShapeType Key=""ST_FUNC"" /></ShapeTypes>
+  <LaneTypes><LaneType Key=""LT_ROLE""><Shapes><Shape Key=""ST_FUNC"" /></Shapes></LaneType></LaneTypes>
+</MXML>", typeof(Method)));
+            Assert.True(storage.Save());
+            storage.Dispose();
+
+            using (var reopened = PluginExtensions.CreateFileStorage(path))
+            {
+                Assert.Equal(new[] { "ST_FUNC" }, reopened.GetObject<IMethod>().LaneTypes["LT_ROLE"].ShapeTypes.Keys);
             }
         }
 
