@@ -81,8 +81,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
                 return false;
             }
 
-            // Groups are found by From here, so the storage path only reaches groups of that type.
-            IEnumerable<IUserGroup> selection = context.FindEntities<IUserGroup>(typeStringFilter: StorageUtility.YieldThis(this.From));
+            // Groups are found by From here, so the storage path only reaches groups of that type;
+            // a null From finds groups of any type.
+            IEnumerable<IUserGroup> selection = context.FindEntities<IUserGroup>(typeStringFilter: this.From is null ? null : StorageUtility.YieldThis(this.From));
 
             if (selection.IsEmpty())
             {
