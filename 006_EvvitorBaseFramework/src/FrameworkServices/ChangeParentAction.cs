@@ -55,7 +55,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             FacetViewSelection newParentSelection = dialogResult.FirstOrDefault();
             // Only the first dialog selection is used; an empty dialog result leaves newParent
             // null and the action ends in an error.
-            ProxyBase newParent = newParentSelection?.FacetView.DataSource.GetProxy(newParentSelection.Token, newParentSelection.ContextKey);
+            ProxyBase newParent = newParentSelection?.FacetView.DataSource.GetProxy(newParentSelection);
 
             ReleaseCycleBehaviourBase relBehaviour = selection.Token.Context.Behaviours.ReleaseBehaviour;
 
