@@ -85,6 +85,8 @@ namespace Evvitor.Base.Framework.FrameworkServices
         /// <inheritdoc/>
         public OperationDataResult<ViewContentActionResult> Execute(FacetViewSelection selection, IEnumerable<FacetViewSelection> dialogResult)
         {
+            // Viewers never get the action.
+            if (selection?.Token.Role == Role.Viewer) return new OperationDataResult<ViewContentActionResult>(null, OperationResultType.Error, Resources.OpResult_InvalidOperation);
             ProxyBase proxy = selection.Token.FacetView.DataSource.GetProxy(selection);
             IItem proxyItem = proxy.GetMappedItem();
             // The dialog must return exactly one selection, which carries the entered reason.
