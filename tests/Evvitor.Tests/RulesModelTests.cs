@@ -97,7 +97,8 @@ namespace Evvitor.Tests
         }
 
         // A connected-items context of a function lists, as the details view shows it, the units connected to
-        // it through an execution connection, not a unit connected only to another function.
+        // it through an execution connection, not a unit connected only to another function. A transitive
+        // context of the function, which has no versions, lists the functions that share its unit.
         [Fact]
         public void RelatedContext_ListsTheConnectedItemsOfAProxy()
         {
@@ -116,6 +117,7 @@ namespace Evvitor.Tests
             var function = Item(storage, "f", "OT_FUNC");
             Connect(storage, function, Item(storage, "org-a", "OT_ORG"), "c-a");
             Connect(storage, Item(storage, "f-other", "OT_FUNC"), Item(storage, "org-b", "OT_ORG"), "c-b");
+            Connect(storage, Item(storage, "f-same-unit", "OT_FUNC"), storage.LoadByOriginKey<IItem>("org-a"), "c-c");
 
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
@@ -131,6 +133,14 @@ namespace Evvitor.Tests
                 var related = new RelatedContext(configuration, proxy, token).ItemsSource.Select(a => a.EntityOriginKey);
 
                 Assert.Equal(new[] { "org-a" }, related);
+
+                var transitive = new TransitiveConnectedItemsContext { GroupBy = TransitiveConnectedItemsContext.GroupMode.RelationEntity };
+                transitive.OrderedRelationFilters.Add(new TypeRef { Key = "OT_ORG" });
+                transitive.OrderedRelatedFilters.Add(new RelatedFilter { Key = "OT_FUNC" });
+
+                var sharingTheUnit = transitive.Get(token, proxy).Select(p => p.OriginKey);
+
+                Assert.Equal(new[] { "f-same-unit" }, sharingTheUnit);
             }
         }
 
