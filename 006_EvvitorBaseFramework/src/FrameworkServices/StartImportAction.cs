@@ -18,8 +18,8 @@ namespace Evvitor.Base.Framework.FrameworkServices
     {
         public OperationDataResult<bool> CanExecute(FacetViewSelection selection)
         {
-            // A null selection passes this check and then fails on the next dereference of Token.
-            if (selection?.Token.Role == Role.Viewer)
+            // A null selection is refused like a viewer.
+            if (selection == null || selection.Token.Role == Role.Viewer)
             {
                 return false;
             }
