@@ -40,7 +40,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
         public OperationDataResult<bool> CanExecute(FacetViewSelection selection)
         {
             // Viewer has no rights
-            if (selection?.Token.Role == Role.Viewer)
+            if (selection == null || selection.Token.Role == Role.Viewer)
                 return false;
 
             var proxy = selection.GetAllSelectedProxys().FirstOrDefault();
