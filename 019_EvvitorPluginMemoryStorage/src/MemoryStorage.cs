@@ -3386,7 +3386,7 @@ namespace Evvitor.Plugin.MemoryStorage
 		{
 			// Shapes, file items, folders, font styles and lanes are not searched for in relation
 			// attributes.
-			var removeKeys = new HashSet<string>(entitiesToRemove
+			var removeKeys = new HashSet<string>(entitiesToRemove.ExcludeNullValues()
 				// No shapes
 				.Where(e => !(e is IShape))
 				// No file items
@@ -3428,10 +3428,10 @@ namespace Evvitor.Plugin.MemoryStorage
 					});
 
 			// Relation attribute values hold origin keys wrapped in "||", as in "||k1||k2||". For
-			// removed keys {k1, k3} the pattern is "k1\|\||k3\|\|", so "||k1||k2||" becomes
+			// removed keys {k1, k3} the pattern is "(?<=\|\|)(?:k1|k3)\|\|", so "||k1||k2||" becomes
 			// "||k2||". Each match takes a key plus the delimiter after it and leaves the leading
 			// "||" in place.
-			var removeRegex = new Regex(string.Join("\\|\\||", removeKeys) + "\\|\\|");
+			var removeRegex = new Regex("(?<=\\|\\|)(?:" + string.Join("|", removeKeys.Select(Regex.Escape)) + ")\\|\\|");
 			foreach (var attribute in attributesContainingKeysToRemove)
 			{
 				var value = attribute.Value as string;
