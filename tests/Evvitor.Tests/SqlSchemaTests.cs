@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Microsoft.SqlServer.Server;
@@ -135,6 +136,8 @@ namespace Evvitor.Tests
             var created = Schema.Value;
             using (var bulkData = new BulkData((IStorage)null))
             {
+                // An element with an attribute, as an import leaves it: its tables are made without a target storage too.
+                bulkData.StoreWithDependencies(bulkData.CreateTransientAttribute(bulkData.CreateTransientItem(ItemKind.OBJ), "AT_NAME", CultureInfo.InvariantCulture));
                 foreach (var dataTable in bulkData.CreateDataTables("T1", new List<ISetBulkDataKeyMappingsCommand.KeyMapping>()))
                 {
                     Assert.Equal(created.Tables["evvitor." + dataTable.TableName].Select(c => c.Split(' ')[0]), dataTable.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
