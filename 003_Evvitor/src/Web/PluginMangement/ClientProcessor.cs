@@ -146,7 +146,7 @@ namespace Evvitor.Web.PluginMangement
             {
                 // The value is escaped inside single quotes, so every setting reaches the
                 // browser as a string.
-                script.AppendFormat(" addSetting('{0}','{1}');\n", key, HttpUtility.JavaScriptStringEncode(Convert.ToString(properties.GetProperty(key))));
+                script.AppendFormat(" addSetting('{0}','{1}');\n", key, HttpUtility.JavaScriptStringEncode(properties.GetProperty(key)));
             }
             script.AppendLine(" return new Settings();");
             script.AppendLine("})();");
