@@ -46,9 +46,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             IItemType connectionType = method.GetItemType(_connectionType);
             IDiagramType diaramType = method.GetDiagramType(_versionType);
 
-            // diaramType is not checked here, so an unknown VersionType fails later when its Name
-            // is read.
-            if (itemTypeToCreate == null || connectionType == null)
+            // An unknown VersionType is handled like an unknown container or connection type.
+            if (itemTypeToCreate == null || connectionType == null || diaramType == null)
             {
                 return false;
             }
