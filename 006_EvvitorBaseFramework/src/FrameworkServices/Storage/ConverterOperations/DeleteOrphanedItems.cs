@@ -22,6 +22,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         private ComparisonMode _comparisonMode;
         private OperationSetting _settings;
         private string _type;
+        private bool _itemDeleted;
 
         /// <summary>
         /// With null settings every field keeps its default. The type stays null, so no item
@@ -88,10 +89,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             var itemEntities = storage.GetAllObjectItems()
                 .Where(e => e?.Type?.Equals(_type) == true).OfType<IItem>().ToList();
 
+            _itemDeleted = false;
             foreach (var item in itemEntities)
             {
                 HandleItem(storage, hasAttributeType, checkExistanceOnly, attributeType, retrievalCulture, item);
             }
+            modified = _itemDeleted;
 
             return modified;
         }
@@ -136,11 +139,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                 if (isMatch)
                 {
                     storage.Delete(item.PrimaryKey);
+                    _itemDeleted = true;
                 }
             }
             else
             {
                 storage.Delete(item.PrimaryKey);
+                _itemDeleted = true;
             }
         }
 
