@@ -198,9 +198,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
 				foreach (var group in groups.Skip(1))
 				{
-					// An empty group comes from a link, where the relating element is the parent
+					// A group holding its own key comes from a link, where the relating element is the parent
 					// itself, so there is nothing to delete and the link is removed instead.
-					if (group.IsEmpty())
+					if (group.Contains(group.Key))
 					{
 						if (group.Key is IDiagram diagram)
 						{
