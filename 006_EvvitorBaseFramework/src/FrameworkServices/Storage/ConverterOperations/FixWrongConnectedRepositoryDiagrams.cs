@@ -53,17 +53,16 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                 {
                     foreach (var diagram in diagrams)
                     {
-                        // Links are removed from the container before the diagrams are deleted, so
-                        // the container never points at deleted diagrams.
+                        // Links are removed from the container and the diagrams are linked to the
+                        // element, so their content is kept.
                         parentItem.RemoveLinkedDiagram(diagram);
+                        item.AddLinkedDiagram(diagram);
                     }
-                    storage.Delete(diagrams);
                 }
 
                 // A fresh diagram is created for each mapping only if the element has no mapped
-                // diagram yet. The deleted diagrams are not moved over, so their content is not
-                // carried to the element.
-                if (itemProxy.GetMappedDiagram() == null && itemElementTypeDiagramMappings.IsNotEmpty())
+                // diagram yet and none was moved over from the container.
+                if (diagrams.Count == 0 && itemProxy.GetMappedDiagram() == null && itemElementTypeDiagramMappings.IsNotEmpty())
                 {
                     foreach (var itemElementTypeDiagramMapping in itemElementTypeDiagramMappings)
                     {
