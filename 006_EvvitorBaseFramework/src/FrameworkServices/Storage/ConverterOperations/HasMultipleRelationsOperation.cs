@@ -91,15 +91,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                             {
                                 // A shape is counted only if it is structure building and
                                 // StructureBuilding is true. With a mismatched RelatedType and a
-                                // null StructureBuilding, a structure-building shape reaches
-                                // .Value on a null.
+                                // null StructureBuilding, a structure-building shape is skipped.
                                 if (!ShapeUtility.IsStructureBuilding((IShape)pred))
                                 {
                                     continue;
                                 }
                                 else
                                 {
-                                    if (!StructureBuilding.Value)
+                                    if (StructureBuilding != true)
                                     {
                                         continue;
                                     }
@@ -136,7 +135,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                                 }
                                 else
                                 {
-                                    if (!StructureBuilding.Value)
+                                    if (StructureBuilding != true)
                                     {
                                         continue;
                                     }
