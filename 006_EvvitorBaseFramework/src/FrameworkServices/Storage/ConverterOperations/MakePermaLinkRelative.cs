@@ -80,6 +80,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 				// Writes back only when a replacement changed the text, so unchanged attributes
 				// are not touched.
 				if (!svg.Equals(newSvg)) {
+					result = true;
 					if (isRelated) {
 						((IDiagram)entity).SetStringToFileRelatedAttribute(attribute.Type, attribute.Culture, newSvg, "svg");
 					} else {
@@ -88,8 +89,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 				}
 			}
 
-			// The result is never set to true, so this always returns false even when attributes
-			// were rewritten.
+			// The result is true when at least one attribute was rewritten.
 			return result;
 		}
         #endregion
