@@ -95,8 +95,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                 Type = "feedback",
                 Culture = token.Context.DefaultDataCulture.LCID,
                 Title = feedback.GetAttributeValue<string>("ATX_FEEDBACK_NAME", CultureInfo.InvariantCulture),
-                Description = Regex.Replace(feedback.GetAttributeValue<string>("ATX_FEEDBACK_ACTION_DESC", CultureInfo.InvariantCulture),
-                                            @"(<\?xml[^\>]+\?>)|<!--(.*?)-->", ""), // Remove xml declaration and/or html comments
+                Description = feedback.GetAttributeValue<string>("ATX_FEEDBACK_ACTION_DESC", CultureInfo.InvariantCulture) is string description
+                    ? Regex.Replace(description, @"(<\?xml[^\>]+\?>)|<!--(.*?)-->", "") : null, // Remove xml declaration and/or html comments
                 DueDate = feedback.GetAttributeValue<DateTime?>("ATX_DESIRED_FEEDBACK_DATE", CultureInfo.InvariantCulture),
                 RelatedTo = ActionPayload.RelatedToElement.FromEntity(token, relatedToEntity)
             };
