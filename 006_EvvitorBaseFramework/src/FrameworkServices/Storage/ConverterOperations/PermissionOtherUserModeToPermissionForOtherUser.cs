@@ -2,6 +2,7 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
+using System.Collections.Generic;
 using System.Globalization;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
@@ -46,6 +47,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 				.Filter(filter);
 
 			bool converted = false;
+			var matchingEntities = new List<IEntity>();
 			var page = new Paging { HasProbablyMorePages = true, Page = 0, PageSize = 100 };
 			while (page.HasProbablyMorePages)
 			{
@@ -53,10 +55,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 				page.Page++;
 				var entities = options2.WithPaging(page).Execute();
 
-				foreach (var entity in entities)
-				{
-					converted |= ConvertAttribute(entity);
-				}
+				matchingEntities.AddRange(entities);
+			}
+
+			foreach (var entity in matchingEntities)
+			{
+				converted |= ConvertAttribute(entity);
 			}
 
 			return converted;
