@@ -172,8 +172,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
          // caller can reference immediately.
          storage.StoreWithDependencies(newPermissionControl);
 
-         // The group is resolved by origin key; the code does not check the result for null before
-         // reading the name and permission sets from it.
+         // The group is resolved by origin key; when it no longer exists, the name and permission
+         // sets are left empty.
          IEntity permissionGroupEntity = storage.LoadByOriginKey<IEntity>(group);
 
          newPermissionControl.SetAttributeValue("application/x-attribute.is-unmodified-copy", CultureInfo.InvariantCulture, true);
@@ -184,7 +184,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
          /// Set name
          foreach (CultureInfo culture in _context.DataCultures)
          {
-            object name = permissionGroupEntity.GetAttributeValue("AT_NAME", culture);
+            object name = permissionGroupEntity?.GetAttributeValue("AT_NAME", culture);
 
             if (name is not null)
             {
@@ -192,7 +192,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             }
          }
 
-         object permissionSets = permissionGroupEntity.GetAttributeValue("ATX_PERMISSION_SETS", CultureInfo.InvariantCulture);
+         object permissionSets = permissionGroupEntity?.GetAttributeValue("ATX_PERMISSION_SETS", CultureInfo.InvariantCulture);
          
          newPermissionControl.SetAttributeValue("ATX_PERMISSION_SETS", CultureInfo.InvariantCulture, permissionSets);
          // The origin key of the converted entity is written onto the new control, tying each
