@@ -140,9 +140,11 @@ public class PrepareExternalFeedbackUsage : CustomStorageOperationBase
         var feedbackDescriptionValue = oldFeedback.GetAttributeValue<string>("ATX_FEEDBACK_DESC", CultureInfo.InvariantCulture);
         if (attribute != null)
         {
-            // The reference text goes right after the first "?>". If there is none, IndexOf
-            // returns -1 and the text is inserted at position 1.
-            feedbackDescriptionValue = feedbackDescriptionValue.Insert(feedbackDescriptionValue.IndexOf("?>") + 2, $@"<p>{attribute.Value}</p></br>");
+            // The reference text goes right after the first "?>". If there is none, the text is
+            // inserted at the start.
+            feedbackDescriptionValue ??= string.Empty;
+            var markerIndex = feedbackDescriptionValue.IndexOf("?>", StringComparison.Ordinal);
+            feedbackDescriptionValue = feedbackDescriptionValue.Insert(markerIndex < 0 ? 0 : markerIndex + 2, $@"<p>{attribute.Value}</p></br>");
         }
         return feedbackDescriptionValue;
     }
