@@ -71,14 +71,20 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
                /// Prefer diagrams with shapes
                IEnumerable<IDiagram> emptyDiagrams = sortedSequence.Where(d => !d.GetShapes().IsNotEmpty());
-               // Unlike the master-connection step, empty diagrams and diagrams without a center
-               // shape are dropped unconditionally. If all are dropped, Take(1) below yields
-               // nothing and every diagram in the group is deleted.
-               sortedSequence = sortedSequence.Except(emptyDiagrams);
+               // Like the master-connection step, empty diagrams and diagrams without a center
+               // shape are dropped only when another candidate remains, so Take(1) below always
+               // keeps one diagram of the group.
+               if (emptyDiagrams.Count() < sortedSequence.Count())
+               {
+                  sortedSequence = sortedSequence.Except(emptyDiagrams);
+               }
 
                /// Prefer diagrams with a proper center shape
                IEnumerable<IDiagram> diagramsWithoutCenterShape = sortedSequence.Where(d => d.GetCenterShape() == null);
-               sortedSequence = sortedSequence.Except(diagramsWithoutCenterShape);
+               if (diagramsWithoutCenterShape.Count() < sortedSequence.Count())
+               {
+                  sortedSequence = sortedSequence.Except(diagramsWithoutCenterShape);
+               }
 
                /// Prefer diagrams with more than one shape: Handling for old type diagrams without center shape
                IEnumerable<IDiagram> diagramsWithSingleShape = sortedSequence.Where(d => d.GetShapes().Count() == 1);
