@@ -54,6 +54,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                     newShape.IsActive = newShape.IsVisible = true;
                     targetShapes[i].RemoveSourceShape(shape);
                     targetShapes[i].AddSourceShape(newShape);
+                    changed = true;
                 }
 
                 // i continues from the target loop, so subtracting targetShapes.Count maps it to a
@@ -64,6 +65,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                     newShape.IsActive = newShape.IsVisible = true;
                     sourceShapes[i - targetShapes.Count].RemoveTargetShape(shape);
                     sourceShapes[i - targetShapes.Count].AddTargetShape(newShape);
+                    changed = true;
                 }
             }
 
