@@ -356,8 +356,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
             var storage = entity.Storage;
 
-            var releaseBehaviour = storage.GetFromApplicationLayerStorage(als => als.Context.Behaviours).ReleaseBehaviour;
-            var containerItem = releaseBehaviour.GetElementContainer(connectionItem);
+            var releaseBehaviour = storage.GetFromApplicationLayerStorage(als => als.Context.Behaviours)?.ReleaseBehaviour;
+            var containerItem = releaseBehaviour?.GetElementContainer(connectionItem);
 
             // Without a container nothing can be redirected, so the item is logged and skipped.
             if (containerItem == null)
