@@ -176,6 +176,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 							{
 								ex.LogException(0, null, TraceEventType.Error, false);
 							}
+							catch (WebException ex) when (ex.Response is HttpWebResponse)
+							{
+								ex.Response.Dispose();
+								lock (errorData)
+									errorData.Add(new(header, date));
+							}
 						}
 					});
 
