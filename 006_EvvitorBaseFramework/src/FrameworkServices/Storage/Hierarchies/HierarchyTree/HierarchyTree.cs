@@ -183,9 +183,25 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.Hierarchies.Hierarchy
             }
 
             var node = new HierarchyNode<TKey, TValue>(key, value);
-            // A node already stored under this key is replaced, but it stays attached to its old
-            // parent's or the root set's children, and its own children still point to the old
-            // instance.
+            // A node already stored under this key is replaced: it is detached from its old
+            // parent's or the root set's children, and its own children move to the new instance.
+            if (this._nodes.TryGetValue(key, out var existing))
+            {
+                if (existing.Parent == null)
+                {
+                    _rootNodes.TryRemove(key);
+                }
+                else
+                {
+                    existing.Parent.Children.TryRemove(key);
+                }
+
+                foreach (var child in existing.Children.Values)
+                {
+                    child.Parent = node;
+                    node.Children.AddOrUpdate(child.Key, (_) => child, (_, __) => child);
+                }
+            }
             parent.Children.AddOrUpdate(key, (_) => node, (_, __) => node);
             node.Parent = parent;
             // The tree-wide index is written last, so the node only becomes findable by key once
@@ -221,8 +237,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.Hierarchies.Hierarchy
         /// <summary>
         /// Re-parents the node under parentKey and silently does nothing if either key is unknown.
         /// Only the case where the target is a direct child is handled specially: the two nodes
-        /// swap places. Deeper descendants are not checked, so moving a node beneath a grandchild
-        /// would form a cycle.
+        /// swap places. Moving a node beneath a deeper descendant is rejected.
         /// </summary>
         public void Move(TKey key, TKey parentKey)
         {
@@ -240,6 +255,15 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.Hierarchies.Hierarchy
             if (node == parentNode)
             {
                 throw new InvalidOperationException();
+            }
+
+            // Nor can it hang below one of its deeper descendants.
+            for (var ancestor = parentNode.Parent?.Parent; ancestor != null; ancestor = ancestor.Parent)
+            {
+                if (ancestor == node)
+                {
+                    throw new InvalidOperationException();
+                }
             }
 
             // Normal case: detach the node from wherever it sits now, either the root set or its
