@@ -64,7 +64,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.Hierarchies
 
             // A tree is created on the first use of a hierarchy name.
             var tree = this._hierarchy.GetOrAdd(sourceNode.HierarchyName, _ => new HierarchyTree<IPrimaryKey, IHierarchyNode>());
-            if (tree.TryGetValue(targetKey, out _))
+            if (tree.TryGetValue(targetKey, out var existingNode))
             {
                 if (parentTargetKey is not null)
                 {
@@ -72,6 +72,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.Hierarchies
                     // target. The parent's own parent is not followed.
                     this.CloneOrUpdateNode(sourceParent);
                     tree.Move(targetKey, parentTargetKey);
+                    existingNode.ParentKey = parentTargetKey;
                 }
 
                 return true;
