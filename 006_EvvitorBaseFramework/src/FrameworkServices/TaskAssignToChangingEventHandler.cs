@@ -171,7 +171,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 				sb.Append(" <span pz-user-id=\"").Append(WebUtility.HtmlEncode(currentUser.OriginKey)).Append("\">").Append(WebUtility.HtmlEncode(GetUserDisplayName(currentUser))).Append("</span>");
 
 				// append old user
-				sb.Append(" <s class=\"edit-attributes-removed\" pz-user-id=\"").Append(WebUtility.HtmlEncode(oldAssignedTo.OriginKey)).Append("\">").Append(WebUtility.HtmlEncode(GetUserDisplayName(oldAssignedTo))).Append("</s>");
+				sb.Append(" <s class=\"edit-attributes-removed\" pz-user-id=\"").Append(WebUtility.HtmlEncode(oldAssignedTo?.OriginKey)).Append("\">").Append(WebUtility.HtmlEncode(GetUserDisplayName(oldAssignedTo))).Append("</s>");
 
 				// append new user
 				sb.Append(" <span class=\"edit-attributes-added\" pz-user-id=\"").Append(WebUtility.HtmlEncode(newAssignedTo.OriginKey)).Append("\">").Append(WebUtility.HtmlEncode(GetUserDisplayName(newAssignedTo))).Append("</span>");
