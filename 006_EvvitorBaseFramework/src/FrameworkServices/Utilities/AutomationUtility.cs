@@ -47,9 +47,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				return false;
 			}
 
-			// Assumes a non-null entity; unlike RunAutomation there is no null check, so an
-			// unknown origin key from the string overload ends here.
-			if (!automationElementTypeFacet.Type.ElementTypesByTypeString.TryGetValue(automationEntity.Type, out var _))
+			// The entity is null when the string overload is given an unknown origin key.
+			if (automationEntity == null || !automationElementTypeFacet.Type.ElementTypesByTypeString.TryGetValue(automationEntity.Type, out var _))
 			{
 				return false;
 			}
@@ -236,11 +235,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 					new ThreadStart(infoLogic),
 					name: "EVVITOR: AUTOMATION TASK: " + callerMemberName);
 
-				asynOp.Start();
-
 				result
 					.SetType(OperationResultType.Success)
 					.SetMessage(Resources.OpResult_AutomationStarted);
+
+				asynOp.Start();
 			}
 			else
 			{
