@@ -152,9 +152,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
 			var dataPzShapeIdRegex = new DataPzShapeIdRegex();
 			var dataPzLinkIdRegex = new DataPzLinkIdRegex();
-			// Matches attribute type keys starting with AT_ or ATX_, followed by a colon and a
+			// Matches attribute type keys starting with AT_, ATX_ or ATL_, followed by a colon and a
 			// hexadecimal origin key with dashes.
-			var modelReference = new Regex("(?<attributeType>ATX?_[A-Z0-9_]+):(?<originKey>[a-fA-F0-9\\-]+)");
+			var modelReference = new Regex("(?<attributeType>AT[XL]?_[A-Z0-9_]+):(?<originKey>[a-fA-F0-9\\-]+)");
 
 			// replace the data pz shape references first
 			xmlAttributeValue = dataPzShapeIdRegex.Replace(xmlAttributeValue, match => (match.Groups[1].Value + "=\"" + csu(match.Groups[2].Value, context) + "\""));
