@@ -13,7 +13,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         #region Private Fields
 
         private readonly List<IShape> _shapes;
-        private Dictionary<IShape, int> _finalSortPosition;
+        private Dictionary<IShape, int> _finalSortPosition = new Dictionary<IShape, int>();
         private readonly Dictionary<IShape, int> _primarySortPositions = new Dictionary<IShape, int>();
 
         #endregion Private Fields
@@ -87,7 +87,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         #region Public Properties
 
         /// <summary>
-        /// Empty when no structure shapes were found, since the final dictionary is only created
+        /// Empty when no structure shapes were found, since the final dictionary is only filled
         /// when there is something to sort.
         /// </summary>
         public IReadOnlyDictionary<IShape, int> FinalSortPositions => _primarySortPositions.IsEmpty() ? new Dictionary<IShape, int>() : _finalSortPosition.AsReadOnly();
