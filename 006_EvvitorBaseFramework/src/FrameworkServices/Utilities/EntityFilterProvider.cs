@@ -300,7 +300,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
             // A trailing asterisk turns the filter into a prefix match, for example "task*"
             // matches "task.user"; the comparison is culture-sensitive and case-sensitive.
-            if (entityType != null && this.Type.EndsWith("*", StringComparison.Ordinal))
+            if (entityType != null && this.Type != null && this.Type.EndsWith("*", StringComparison.Ordinal))
                 // current type must only match start of given shape type
                 return entityType.StartsWith(this.Type.Substring(0, this.Type.Length - 1));
             // default
