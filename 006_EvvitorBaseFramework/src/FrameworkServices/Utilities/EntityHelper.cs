@@ -355,7 +355,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                         result = diagram;
                     }
 
-                    if (baseFacetView != null)
+                    if (baseFacetView != null && result != null)
                     {
                         // Related views use the selection key as the base. Other views use the
                         // version key, or the context key when there is no version key.
