@@ -316,15 +316,15 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                 token.Context.Rules.Facets.TryGetValue(baseTypeName, out baseType);
             }
 
-            // Only the first entity is queried with the base facet type; the remaining entities
-            // are queried without it. The comparer keys properties by group and item key, ignoring
+            // Every entity is queried with the base facet type. The comparer keys properties by
+            // group and item key, ignoring
             // case, so properties from different entities can be intersected.
             var attributeProperties = new HashSet<FacetViewProperty>(GetPropertiesOfAttributes(token.Context, entities[0], baseType, "Detail"), _facetViewPropertyComparer);
 
             // Intersection leaves only the properties that every selected entity offers.
             foreach (var entity in entities.Skip(1))
             {
-                attributeProperties.IntersectWith(GetPropertiesOfAttributes(token.Context, entity, null, "Detail"));
+                attributeProperties.IntersectWith(GetPropertiesOfAttributes(token.Context, entity, baseType, "Detail"));
             }
 
             // This step runs only for a mixed selection; a selection of one entity type keeps its
@@ -687,12 +687,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
         private static void GetRelatedContextChanges(ProxyBase oldProxy, ContextToken oldToken, Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext oldRelatedContext, ProxyBase newProxy, ContextToken newToken, Evvitor.Base.Framework.FrameworkServices.BusinessObjects.RelatedContext newRelatedContext, out IEnumerable<ProxyBase> unchanged, out IEnumerable<ProxyBase> added, out IEnumerable<ProxyBase> removed)
         {
-            // Both related contexts are dereferenced, so a caller must pass a non-null old value;
-            // GenerateDiffHtml passes oldValue through an "as" cast, which yields null when the
-            // old value is not a RelatedContext.
+            // A null old value counts as an empty old relation; GenerateDiffHtml passes oldValue
+            // through an "as" cast, which yields null when the old value is not a RelatedContext.
             var newConfig = newRelatedContext.Configuration;
 
-            var oldConfig = oldRelatedContext.Configuration;
+            var oldConfig = oldRelatedContext?.Configuration;
 
             var removedProxies = new List<ProxyBase>();
 
@@ -701,7 +700,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             // in the new relation makes ToDictionary throw.
             var addedProxies = newConfig.Get(newToken, newProxy).ToDictionary(p => p, _ => false);
 
-            foreach (var o in oldConfig.Get(oldToken, oldProxy))
+            foreach (var o in oldConfig?.Get(oldToken, oldProxy) ?? Enumerable.Empty<ProxyBase>())
             {
                 if (addedProxies.ContainsKey(o))
                 {
