@@ -1636,9 +1636,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				return null;
 			}
 
-			// The indexer throws on an item type unknown to the method or on a null Type, unlike
-			// the string overload which returns null.
-			return method.ItemTypes[item.Type];
+			// An item type unknown to the method or a null Type yields null via the string
+			// overload.
+			return method.GetItemType(item.Type);
 		}
 
 		/// <summary>
@@ -3299,8 +3299,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			}
 
 			// itemType can still be null here when a known shape type has no item type in this
-			// diagram type, and dereferencing it then throws.
-			if (itemType.DiagramMappings.TryGetValue(diagramTypeString, out var mappings)
+			// diagram type; no shape reference is found then.
+			if (itemType != null
+				&& itemType.DiagramMappings.TryGetValue(diagramTypeString, out var mappings)
 				&& mappings.Shapes.TryGetValue(shapeType.Key, out var shapeRef) )
 			{
 				return shapeRef;
