@@ -696,7 +696,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             // Without the category feature, the container key is added only when the entity is a
             // version entity, so subscriptions to the element container also reach subscribers of
             // each of its versions.
-            if (context != null && !context.ActivatedFeatures.Contains("SubscriptionForCategoryFeature"))
+            if (context == null || !context.ActivatedFeatures.Contains("SubscriptionForCategoryFeature"))
             {
                 var releaseCycleElementType = releaseBehaviour?.GetReleaseCycleElementType(entity);
                 if (releaseCycleElementType?.IsVersionEntity(entity) == true)
@@ -1288,7 +1288,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                 foreach (var permaLinkKey in allPermaLinkKeys)
                 {
                     var permaLinkItem = context.Storage.LoadByOriginKey<IItem>(permaLinkKey);
-                    var linkPropertiesXmlString = permaLinkItem.GetAttributeValue<string>(PermaLink.LinkPropertiesAttributeType);
+                    var linkPropertiesXmlString = permaLinkItem?.GetAttributeValue<string>(PermaLink.LinkPropertiesAttributeType);
                     // Items without stored properties cannot be compared and are skipped rather
                     // than treated as a match.
                     if (string.IsNullOrWhiteSpace(linkPropertiesXmlString))
