@@ -162,8 +162,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                 }
                 else
                 {
-                    // The else branch only recalculates per facet, so user, group and permission
-                    // set proxies get no recalculation task here.
+                    // The else branch recalculates per facet; the imported user, group and
+                    // permission set proxies are queued one by one afterwards.
                     foreach (var perPropFacetNameGroup in allEntitiesWithPermission.ToLookup(p => p?.GetFacetForCalculation()?.Type.Name))
                     {
                         var perPropFacet = perPropFacetNameGroup.Key != null ? targetContext.Facets[perPropFacetNameGroup.Key] : null;
@@ -176,6 +176,16 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                             
                             perPropFacetNameGroup.RecalculatePermissionsForRestrictable(perPropFacet, true);
                         }
+                    }
+
+                    if (contextLog != null)
+                    {
+                        LoggingUtility.LogVerbose(contextLog, 0, "New calculation of permissions for permission proxies");
+                    }
+
+                    foreach (var scopedProxy in scopedProxies)
+                    {
+                        scopedProxy.RecalculatePermissions(targetContext, null, true);
                     }
                 }
 
