@@ -390,9 +390,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             if (permissionCalculationToken == null)
                 throw new ArgumentNullException(nameof(permissionCalculationToken));
 
-            // The indexer throws if the facet has no configuration item, unlike
+            // A facet without a configuration item has no maintained defaults, as in
             // GetFacetConfigProxy which returns null.
-            var facetConfigItem = permissionCalculationToken.Context.Rules.FacetConfigItems[permissionCalculationToken.Facet.Type.Name];
+            if (!permissionCalculationToken.Context.Rules.FacetConfigItems.TryGetValue(permissionCalculationToken.Facet.Type.Name, out var facetConfigItem))
+                return null;
 
             if (HasOwnPermissionSettingsMaintained(facetConfigItem, permissionCalculationToken, out var controls, out var userGroups))
             {
