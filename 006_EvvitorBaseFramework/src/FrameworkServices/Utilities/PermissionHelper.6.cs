@@ -206,9 +206,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                             .ExcludeNullValues();
 
       // Clearing the failure timestamp after the commit marks these objects as successfully
-      // recalculated; note that entries recorded with an exception are cleared too, since all
-      // dictionary keys are included.
-      foreach (var p in finalProxies) {
+      // recalculated; entries recorded with an exception keep their timestamp.
+      foreach (var p in calculationContext.PermissionDict.Where(kvp => kvp.Value.Exception == null)
+                            .Select(kvp => ProxyBase.Get(context, kvp.Key.Load() as IEntity))
+                            .ExcludeNullValues()) {
         p.SetAttributeValue("application/x-attribute.last-failed-permission-calculation-timestamp", CultureInfo.InvariantCulture, null);
       }
       return finalProxies;
@@ -261,17 +262,20 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
       // reset only once.
       var users = primaryEntities.SelectMany(ug => ug.GetUsers()).DistinctBy(u => u.PrimaryKey).ToList();
       // The users' permission strings are locked for the duration of the recalculation and reset
-      // afterwards; an exception in between skips the reset.
+      // afterwards, also when an exception occurs in between.
       UserPermissionHashing.SetPermissionStringToLock(users);
-      // NoRedirects mode with depth 0 is used, and the recalculation is limited to the users of
-      // these groups.
-      var newContext = new PermissionCalculationContext(PermissionCalculationMode.NoRedirects, false);
-      IEnumerable<ProxyBase> affectedProxies = RecalculateAllPermissions_Internal(pag.Values, newContext, 0, users);
-      foreach (var ug in primaryEntities) {
-        StorageUtility.SetAttributeValue(ug, "application/x-attribute.last-failed-permission-calculation-timestamp", CultureInfo.InvariantCulture, null);
+      try {
+        // NoRedirects mode with depth 0 is used, and the recalculation is limited to the users of
+        // these groups.
+        var newContext = new PermissionCalculationContext(PermissionCalculationMode.NoRedirects, false);
+        IEnumerable<ProxyBase> affectedProxies = RecalculateAllPermissions_Internal(pag.Values, newContext, 0, users);
+        foreach (var ug in primaryEntities) {
+          StorageUtility.SetAttributeValue(ug, "application/x-attribute.last-failed-permission-calculation-timestamp", CultureInfo.InvariantCulture, null);
+        }
+        return affectedProxies;
+      } finally {
+        UserPermissionHashing.ResetPermissionString(users, context);
       }
-      UserPermissionHashing.ResetPermissionString(users, context);
-      return affectedProxies;
     }
 
     /// <summary>
