@@ -32,23 +32,22 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             {
                 return false;
             }
-            // The dictionary maps connected item type to connection shape type. DistinctBy removes
-            // repeats by connection type only, so two connections of different types to items of
-            // the same type make ToDictionary throw on the duplicate key.
-            Dictionary<string, string> connectionTypes = shape.GetTargetShapes().Union(shape.GetSourceShapes()).Where(s => s.Item != null).DistinctBy(s => s.Type).ToDictionary(s => s.Item.Type, v => v.Type);
+            // The list pairs connected item type with connection shape type. One item type may
+            // occur with several connection shape types, and each pair is checked below.
+            List<KeyValuePair<string, string>> connectionTypes = shape.GetTargetShapes().Union(shape.GetSourceShapes()).Where(s => s.Item != null).Select(s => new KeyValuePair<string, string>(s.Item.Type, s.Type)).Distinct().ToList();
 
             if (connectedItemsContext != null)
             {
                 foreach (var rel in connectedItemsContext.RelationFilters)
                 {
-                    if (!connectionTypes.ContainsKey(rel.Key))
+                    if (!connectionTypes.Any(c => c.Key == rel.Key))
                     {
                         // Relation filters of the context add item types that are not connected
                         // yet, using the connection shape type the method defines for that
                         // relation on this diagram type.
                         var connectionShape = MethodHelper.GetShapeType(method, diagram.Type, rel.Key);
                         if (connectionShape != null)
-                            connectionTypes[rel.Key] = connectionShape.Key;
+                            connectionTypes.Add(new KeyValuePair<string, string>(rel.Key, connectionShape.Key));
                     }
                 }
             }
@@ -121,9 +120,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                     }
                     else
                     {
-                        // When neither direction is allowed, the new shape is deleted, yet it is
-                        // still stored afterwards and still counts as copied.
+                        // When neither direction is allowed, the new shape is deleted and does
+                        // not count as copied.
                         storage.Delete(newShape.PrimaryKey);
+                        continue;
                     }
                     storage.StoreWithDependencies(newShape);
                     copied = true;
