@@ -220,13 +220,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                 // Both locator and protocol must be non-blank to build a download link.
                 if (locator != null && !string.IsNullOrWhiteSpace(locator) && protocol != null && !string.IsNullOrWhiteSpace(protocol))
                 {
-                    // Without a current context no download url can be built, and null is returned
-                    // here.
+                    // Without a current context no download url can be built, and the short-name
+                    // image is returned here.
                     var ctxService = ServiceLocator.Current?.GetService<IContextService>();
                     var context = ctxService?.Current;
                     if (context == null)
                     {
-                        return null;
+                        return user.GetAutoShortNameUrl(size);
                     }
 
                     var fileProvider = context.EvvitorWebFileProtocolDownloadUrl();
@@ -452,13 +452,17 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         /// </returns>
         public static bool HasRelatedEntity(this IEntity entity, IEntityType type)
         {
+            if (entity == null)
+            {
+                return false;
+            }
+
             if (type == null)
             {
                 return false;
             }
 
-            // Unlike the overload taking a type key, a null entity is not checked here and its
-            // Storage access throws.
+            // Like the overload taking a type key, a null entity gives false.
             IStorage storage = entity.Storage;
             IMethod method = storage?.GetFromApplicationLayerStorage(als => als.Context.Method);
             if (method == null)
