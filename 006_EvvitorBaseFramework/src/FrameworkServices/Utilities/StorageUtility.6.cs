@@ -74,10 +74,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 					.WithPermissionType(PermissionType.None)
 					.Execute().OfType<TEntity>())
 				{
-					// This compares object references, not values, so boxed or freshly loaded
-					// values count as a match only when they are the same instance. The storage
+					// This compares values, not object references, so boxed or freshly loaded
+					// values count as a match when they are equal. The storage
 					// filter above has already matched on the value.
-					if (attributeValue == GetAttributeValue(e, p.Key, p.Value.Item1.IsInvariantCulture ? CultureInfo.InvariantCulture : ExternalServices.GetDataCulture()))
+					if (Object.Equals(attributeValue, GetAttributeValue(e, p.Key, p.Value.Item1.IsInvariantCulture ? CultureInfo.InvariantCulture : ExternalServices.GetDataCulture())))
 					{
 						if (!foundOriginKeys.Contains(e.OriginKey))
 						{
