@@ -911,7 +911,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 						// Strings are parsed as double and rounded with banker's rounding. "2.5"
 						// gives 2 and "3.5" gives 4. Values outside the int range throw and return
 						// false.
-						result = (int) Math.Round(Convert.ToDouble(stringValue, culture ?? CultureInfo.InvariantCulture));
+						result = checked((int) Math.Round(Convert.ToDouble(stringValue, culture ?? CultureInfo.InvariantCulture)));
 					}
 					catch
 					{
