@@ -289,7 +289,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                         if (worked)
                         {
                             workedShapesCount++;
-                            workedShapes.Add(swimLaneShape);
+                            if (!workedShapes.Contains(swimLaneShape)) workedShapes.Add(swimLaneShape);
                         }
                     }
 
