@@ -193,15 +193,19 @@ namespace Evvitor.Base.Framework.FrameworkServices.Web
 			if (combinedFacetView != null)
 			{
 				var combinedFacetViews = combinedFacetView.GetAllFacetViewRefs().Select(fvr => facet.Type.FacetViews[fvr.Key]);
+				var foundProxy = false;
 				// For a combined view, a sub-view that yields no proxy does not fail the check,
 				// but at least one sub-view must have produced a proxy, which is what the final
-				// proxy != null test ensures.
+				// foundProxy test ensures.
 				return combinedFacetViews.All(fv =>
 				{
 					var requestToken = new ContextToken(context, adjustedRole, user, facet, fv);
 					var selection = new FacetViewSelection(requestToken, adjustedContextKey, SelectionKey, null, adjustedVersionKey);
-					return !fv.DataSource.TryGetProxy(selection, out proxy) || (proxy != null && proxy.CanAccess(requestToken));
-				}) && proxy != null;
+					if (!fv.DataSource.TryGetProxy(selection, out proxy))
+						return true;
+					foundProxy = foundProxy || proxy != null;
+					return proxy != null && proxy.CanAccess(requestToken);
+				}) && foundProxy;
 			}
 			var requestToken2 = new ContextToken(context, adjustedRole, user, facet, facetView);
 			var selection2 = new FacetViewSelection(requestToken2, adjustedContextKey, SelectionKey, null, adjustedVersionKey);
