@@ -579,7 +579,7 @@ namespace Evvitor.Base.Framework.Method
 		/// <summary>
 		/// Represents an <see cref="IShapeType"/> that relates a task interface.
 		/// </summary>
-		TaskInterface = Interface | 1 << 2,
+		TaskInterface = Interface | 1ul << 32,
 
 		/// <summary>
 		/// Represents an <see cref="IShapeType"/> that relates a overview process.
