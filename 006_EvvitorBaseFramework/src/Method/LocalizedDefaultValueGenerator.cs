@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Xml.Serialization;
 
@@ -26,7 +27,7 @@ namespace Evvitor.Base.Framework.Method
 		/// </summary>
 		/// <value>The localized value.</value>
 		[XmlIgnore]
-		public override string Value => GetValue(FallbackLcid);
+		public override string Value => GetValue(CultureInfo.CurrentUICulture.LCID);
 
 		/// <summary>
 		/// Gets or sets the localized values.
