@@ -189,11 +189,11 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
 			// Set to true when the item's version type, found either as a diagram type or as an
 			// item type, names an association diagram.
-			if(sourceMethod.DiagramTypes.TryGetValue(itemRelaseCycleElement.VersionType, out var diagramType))
+			if(itemRelaseCycleElement != null && sourceMethod.DiagramTypes.TryGetValue(itemRelaseCycleElement.VersionType, out var diagramType))
 			{
 				hasNoAssociationDiagrams = !string.IsNullOrWhiteSpace(diagramType.AssociationDiagram);
 			}
-			else if(sourceMethod.ItemTypes.TryGetValue(itemRelaseCycleElement.VersionType, out var itemType))
+			else if(itemRelaseCycleElement != null && sourceMethod.ItemTypes.TryGetValue(itemRelaseCycleElement.VersionType, out var itemType))
 			{
 				hasNoAssociationDiagrams = !string.IsNullOrWhiteSpace(itemType.AssociationDiagram);
 			}
@@ -209,7 +209,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 				hasAssociationDiagrams = foundElementsInCurrentCycle.IsNotEmpty();
 			}
 
-			var isElementContainer = itemRelaseCycleElement.IsElementContainer(item);
+			var isElementContainer = itemRelaseCycleElement?.IsElementContainer(item) == true;
 
 			List<string> connectedItems = new();
 
