@@ -46,6 +46,10 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
 				var tenantRegex = new Regex(@"http.*?/go/(\w*)");
 				var tenantMatches = tenantRegex.Matches(href.Value);
+				if (tenantMatches.Count == 0)
+				{
+					continue;
+				}
 				// Takes the first word after "/go/" in the href as the perma link key.
 				var permaLink = PermaLinkUtility.GetPermaLink(storage, tenantMatches[0].Groups[1].Value);
 				if (permaLink != null)
