@@ -67,7 +67,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
             foreach (var e in events)
             {
-                builder.Append("<li>").Append(e).Append("</li>");
+                builder.Append("<li>").Append(System.Net.WebUtility.HtmlEncode(e)).Append("</li>");
             }
 
             builder.Append("</ul>");
