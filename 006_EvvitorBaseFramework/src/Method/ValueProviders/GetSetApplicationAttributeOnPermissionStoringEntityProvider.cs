@@ -84,6 +84,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
             {
                 entity = ep.OriginEntity;
             }
+            attributeType = attributeType ?? type;
 
             // GetValue and SetValue must pick the same target, or written values would not be read
             // back.
@@ -140,7 +141,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
             IItem element = behaviour.GetElementContainer(entity);
             
-            return (element ?? entity).SetAttributeValue(attributeType, culture, value);
+            return (element ?? entity).SetAttributeValue(attributeType ?? type, culture, value);
         }
     }
 }
