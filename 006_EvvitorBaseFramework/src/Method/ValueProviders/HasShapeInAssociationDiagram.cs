@@ -73,7 +73,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
             if (entity.TryGetOrCreateAssociationDiagram(out var associationDiagram))
             {
                 // Shape types are compared ordinally, so case must match exactly.
-                return associationDiagram.GetShapes().Any(s => _type.Equals(s.Type, StringComparison.Ordinal));
+                return _type != null && associationDiagram.GetShapes().Any(s => _type.Equals(s.Type, StringComparison.Ordinal));
             }
 
             return false;
