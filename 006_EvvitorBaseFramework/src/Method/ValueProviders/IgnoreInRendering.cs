@@ -35,10 +35,9 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
         public object GetValue(IContext context, IEntity entity, System.Globalization.CultureInfo culture, string type)
         {
-                                            // An empty type list makes every entity ignored,
-                                            // including non-shapes.
+                                            // An empty type list means no entity is ignored.
                                             if (_connectedShapeTypes.IsEmpty())
-                return true;
+                return false;
 
             if (!(entity is IShape shape))
                 return false;
