@@ -33,8 +33,8 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
                             if (string.IsNullOrWhiteSpace(_imageString))
                 return null;
             // A new Image is returned per call; disposing it is up to the caller.
-            using (var ms = new MemoryStream(Convert.FromBase64String(_imageString)))
-                return Image.FromStream(ms);
+            var ms = new MemoryStream(Convert.FromBase64String(_imageString));
+            return Image.FromStream(ms);
         }
 
         public bool IsEmpty(IContext context, IEntity entity, System.Globalization.CultureInfo culture, string type)
