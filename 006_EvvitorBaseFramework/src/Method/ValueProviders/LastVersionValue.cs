@@ -71,9 +71,9 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
         public bool IsEmpty(IContext context, IEntity entity, CultureInfo culture, string type)
         {
-            // The attribute type is looked up by _type, even when _type is null and GetValue read
-            // the requested type instead.
-            if (!context.Method.TryGetAttributeType(_type, out IAttributeType attributeType))
+            // The attribute type is looked up by _type, or by the requested type when _type is null,
+            // matching the attribute GetValue reads.
+            if (!context.Method.TryGetAttributeType(_type ?? type, out IAttributeType attributeType))
             {
                 return this.GetValue(context, entity, culture, type) == null;
             }
