@@ -58,7 +58,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
             // so later reads see it as stored.
             if(currentValue == null)
             {
-                item.SetAttributeValue(type, culture, this._value);
+                this.SetValue(context, entity, culture, type, null);
             }
 
             return item.GetAttributeValue(type, culture);
