@@ -59,9 +59,9 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
             var baseProcessVersionContainers = rules.GetVersionContainers(baseProcessContainer);
 
-            // Compares connected variant keys with the variant's origin key. When both sides are
-            // null, this also counts as a match.
-            var hasConnectedVariant = baseProcessVersionContainers.Any(vc => VariantMetaData.GetConnectedVariant(context.Storage, vc)?.Key == variant?.OriginKey);
+            // Compares connected variant keys with the variant's origin key. Without a variant
+            // there is no match.
+            var hasConnectedVariant = variant != null && baseProcessVersionContainers.Any(vc => VariantMetaData.GetConnectedVariant(context.Storage, vc)?.Key == variant.OriginKey);
 
             if (!hasConnectedVariant)
             {
