@@ -29,7 +29,7 @@ namespace Evvitor.Base.Framework.Serialization.BasicXml
 {
  public static class DataUtility
   {
-   protected static class ApplicationAttributes
+   private static class ApplicationAttributes
     {
      #region Constants
 
@@ -607,7 +607,7 @@ result.AddRange(diagram.GetLinkedItems());
               // handle version
               CreateNewVersionIfNecessary(token, ref diagram, out var newEntities);
 
-              diagram.ClearDiagram(false, false);
+              diagram?.ClearDiagram(false, false);
 
               storableEntities.AddRange(newEntities);
 
