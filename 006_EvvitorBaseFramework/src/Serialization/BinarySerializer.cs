@@ -13,7 +13,7 @@ namespace Evvitor.Base.Framework.Serialization
         {
             if (value == null) return null;
 
-            byte[] valueBuffer = Encoding.ASCII.GetBytes(value);
+            byte[] valueBuffer = Encoding.GetEncoding(28591).GetBytes(value);
             if (valueBuffer == null) return null;
             if (valueBuffer.IsEmpty<byte>()) return null;
 
@@ -61,7 +61,8 @@ namespace Evvitor.Base.Framework.Serialization
 
                 valueBuffer = stream.GetBuffer();
 
-                return Encoding.ASCII.GetString(valueBuffer);
+                // Latin-1 (code page 28591) maps every byte to one char and back, unlike ASCII.
+                return Encoding.GetEncoding(28591).GetString(valueBuffer);
             }
         }
     }
