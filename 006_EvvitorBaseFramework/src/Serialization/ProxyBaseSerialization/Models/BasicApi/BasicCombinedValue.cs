@@ -10,7 +10,7 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Bas
       FloatPart = combinedValue.FloatPart;
       // If the unit is not a known value type, SelectionValuePart stays null and only the number
       // is carried.
-      if (context.Method.ValueTypes.TryGetValue (combinedValue.SelectionValuePart, out var type))
+      if (combinedValue.SelectionValuePart != null && context.Method.ValueTypes.TryGetValue (combinedValue.SelectionValuePart, out var type))
       {
         SelectionValuePart = BasicTypeRef.FromType (context, type);
       }
