@@ -19,7 +19,7 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Gra
             var shape = proxy.DefiningShape ?? proxy.HierarchicalShape;
             // Only connection shapes get Source and Target; for anything else both stay null and
             // are written as null.
-            if (shape == null || shape.Item.Kind != ItemKind.CXN)
+            if (shape == null || shape.Item == null || shape.Item.Kind != ItemKind.CXN)
             {
                 return;
             }
