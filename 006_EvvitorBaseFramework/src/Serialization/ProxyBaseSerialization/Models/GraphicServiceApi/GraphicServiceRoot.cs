@@ -57,7 +57,7 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Gra
     };
     public const string RENDERING_TOKEN_FILTER = "ExternalLayoutingFeature-0AC2BAD4-C09A-48FD-A443-ECF15ADABDFE";
 
-    private static List<ProxyBase> _contentProxies;
+    private List<ProxyBase> _contentProxies;
 
     [JsonProperty(Order = 2)]
     public List<GraphicServiceConfiguration> Configurations { get; } = new List<GraphicServiceConfiguration>();
@@ -96,12 +96,12 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Gra
       // The expanded token is used for content nodes. Elements, pools and the context use
       // GetExtendedToken instead.
       this.ExpandedToken = ContextToken.CreateContextTokenWithExtendedFilters(token, proxy);
-      this.Configurations.AddRange((IEnumerable<GraphicServiceConfiguration>) configurations);
-      this.LayoutInfos.AddRange((IEnumerable<GraphicServiceLayoutInfo>) GraphicServiceRoot.GetLayoutInfos(configurations));
+      this.Configurations.AddRange((IEnumerable<GraphicServiceConfiguration>) configurations ?? Enumerable.Empty<GraphicServiceConfiguration>());
+      this.LayoutInfos.AddRange((IEnumerable<GraphicServiceLayoutInfo>) GraphicServiceRoot.GetLayoutInfos(this.Configurations));
       this.Context = GraphicServiceRoot.GetContext(this);
       this.Pools.AddRange(GraphicServiceRoot.GetPools(this));
       this.Lanes.AddRange(GraphicServiceRoot.GetLanes(settings.LaneInfo));
-      // Must run before GetElements, because GetContent fills the static _contentProxies list that
+      // Must run before GetElements, because GetContent fills the _contentProxies list that
       // GetElements reads instead of querying the data source again.
       this.Content = GraphicServiceRoot.GetContent(this, settings);
       this.Elements.AddRange(GraphicServiceRoot.GetElements(this, settings));
@@ -271,10 +271,10 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Gra
       var varContext = ContextToken.CreatePrivilegedContextToken(extendedToken);
       // Access and Viewer roles read content with the extended token as it stands. Every other
       // role reads it through a privileged copy of that token.
-      GraphicServiceRoot._contentProxies = root.Token.FacetView.DataSource.GetContentProxies(root.Token.Role.In<Role>(Role.Access, Role.Viewer) ? extendedToken : varContext, root.Proxy).ToList();
+      root._contentProxies = root.Token.FacetView.DataSource.GetContentProxies(root.Token.Role.In<Role>(Role.Access, Role.Viewer) ? extendedToken : varContext, root.Proxy).ToList();
       // Shapes without a defining or hierarchical shape are dropped along with corona shapes.
       // Ordering by Id keeps node order stable for the same content.
-      var proxies = GraphicServiceRoot._contentProxies.Where(FilterCoronaShapes).OrderBy<ProxyBase, string>((Func<ProxyBase, string>) (p => p.Id));
+      var proxies = root._contentProxies.Where(FilterCoronaShapes).OrderBy<ProxyBase, string>((Func<ProxyBase, string>) (p => p.Id));
       return new GraphicServiceContent(root.ExpandedToken, (IEnumerable<ProxyBase>) proxies, settings.LaneInfo);
     }
 
@@ -327,7 +327,7 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Gra
       // Reuses the content proxies fetched by GetContent, so GetContent has to run before this
       // method. The data source is queried again with a privileged token only when that list is
       // null.
-      var contentProxies = (IEnumerable<ProxyBase>) GraphicServiceRoot._contentProxies ?? root.Token.FacetView?.DataSource?.GetContentProxies(ContextToken.CreatePrivilegedContextToken(GraphicServiceRoot.GetExtendedToken(root.Token, root.Proxy)), root.Proxy);
+      var contentProxies = (IEnumerable<ProxyBase>) root._contentProxies ?? root.Token.FacetView?.DataSource?.GetContentProxies(ContextToken.CreatePrivilegedContextToken(GraphicServiceRoot.GetExtendedToken(root.Token, root.Proxy)), root.Proxy);
       var sequence = contentProxies.Select<ProxyBase, GraphicServiceElement>((Func<ProxyBase, GraphicServiceElement>) (contentProxy => GraphicServiceUtility.FromProxy(GraphicServiceRoot.GetExtendedToken(root.Token, contentProxy), contentProxy, GraphicServiceRoot.GetElements_Determine_BestSettings(settings, contentProxy)))).ExcludeNullValues<GraphicServiceElement>();
       // Entities referenced by lane keys are added as elements so lanes can show them. Each one is
       // first resolved to the version visible to the token's role and user, and entities with no
