@@ -97,13 +97,20 @@ namespace Evvitor.Base.Framework.ServiceClients {
                 return Task.FromResult<Task>(null);
             }
 
+            var httpContext = HttpContext.Current;
             return System.Threading.Tasks.Task.Run(() => {
-                if (TryRenderPng(validatedDiagram, culture, role, svg, contextService.Current, userService.CurrentUserEntity, out var bytes, inlineImages)) {
-                    var base64String = Convert.ToBase64String(bytes);
-                    validatedDiagram.SetStringToFileRelatedAttribute("application/x-attribute.rendered-png.related.Fixed", culture, base64String, "png");
+                HttpContext.Current = httpContext;
+                try {
+                    if (TryRenderPng(validatedDiagram, culture, role, svg, contextService.Current, userService.CurrentUserEntity, out var bytes, inlineImages)) {
+                        var base64String = Convert.ToBase64String(bytes);
+                        validatedDiagram.SetStringToFileRelatedAttribute("application/x-attribute.rendered-png.related.Fixed", culture, base64String, "png");
+                    }
+                    else {
+                        validatedDiagram.SetStringToFileRelatedAttribute("application/x-attribute.rendered-png.related.Fixed", culture, null, "svg");
+                    }
                 }
-                else {
-                    validatedDiagram.SetStringToFileRelatedAttribute("application/x-attribute.rendered-png.related.Fixed", culture, null, "svg");
+                finally {
+                    HttpContext.Current = null;
                 }
             });
         }
