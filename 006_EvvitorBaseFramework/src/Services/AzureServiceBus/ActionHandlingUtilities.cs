@@ -250,7 +250,7 @@ namespace Evvitor.Base.Framework.Services.AzureServiceBus
                 var participant = StorageUtility.LoadByOriginKey<IUser>(tenantContext.Storage, originKey);
                 // The sender is never emailed as a participant. Participant emails are queued and
                 // run concurrently.
-                if (participant.OriginKey == sentBy?.OriginKey)
+                if (participant is null || participant.OriginKey == sentBy?.OriginKey)
                 {
                     continue;
                 }
