@@ -501,6 +501,6 @@ namespace Evvitor.Base.Framework.Services.ContextService
 
         #endregion
         
-        private string GetCompanyId() => _lazyOperationsService.Value.GetCompanyId(this, Key);
+        private string GetCompanyId() => _lazyOperationsService.Value?.GetCompanyId(this, Key);
     }
 }
