@@ -164,7 +164,7 @@ namespace Evvitor.Base.Framework.Services.ContextService
       // order is kept.
       return _context.Storage.FindEntities(orderByTypes: new OrderByAttribute("ATX_UNIQUEID_FORMAT", true, Method.AttributeDataType.MultiLineText, false).YieldThis(), entityTypeFilter: typeof(IItem).YieldThis(), typeStringFilter: "OTX_UNIQUEID_CONFIG".YieldThis(), culture:ExternalServices.GetDataCulture()).Select(e =>
           ProxyBase.Get(_context, e)).GroupBy(x => x.PrimaryEntity.GetAttributeValue<string>("ATX_VALID_FOR_ELEMENT_TYPE", CultureInfo.InvariantCulture))
-        .ToDictionary(x => x.Key, x => x.First()).AsReadOnly<string, ProxyBase>();
+        .Where(x => x.Key != null).ToDictionary(x => x.Key, x => x.First()).AsReadOnly<string, ProxyBase>();
     }
   }
 }
