@@ -150,9 +150,11 @@ public class FixedContext : ContextBase
 
     public override string EvvitorWebAppUrl
     {
-        // The default argument is an empty string, not null. The base context's URL is used only
-        // when null is passed explicitly.
-        get => _storageBaseUrl ?? BaseContext?.EvvitorWebAppUrl;
+        // The default argument is an empty string, not null. The base context's URL is used when
+        // the given URL is null or empty.
+        get => string.IsNullOrEmpty(_storageBaseUrl)
+            ? BaseContext?.EvvitorWebAppUrl ?? _storageBaseUrl
+            : _storageBaseUrl;
     }
 
     public override string EvvitorWebViewMode
