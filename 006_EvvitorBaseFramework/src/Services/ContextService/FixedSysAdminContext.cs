@@ -406,8 +406,8 @@ public sealed class FixedSysAdminContext : ISysAdminContext
         var storageCollectionUrl = entity.GetAttributeValue<string>("ATX_BASE_URL");
 
         // Each context is built once per id and reused after that. The plain Dictionary is not
-        // synchronised, so concurrent first calls for one id are not protected here.
-        return _storageCollectionContexts.GetOrAdd(id, _ =>
+        // synchronised by itself, so access to it is serialised with a lock.
+        lock (_storageCollectionContexts) return _storageCollectionContexts.GetOrAdd(id, _ =>
         {
             // The template is applied before compiling, so Compile sees any content the template
             // loaded into the storage.
@@ -441,7 +441,7 @@ public sealed class FixedSysAdminContext : ISysAdminContext
             throw new InvalidOperationException($"The requested storage collection with id {id} was not found in storage collection {Id}.");
         }
 
-        return _storageCollectionContexts.GetOrAdd(id, _ =>
+        lock (_storageCollectionContexts) return _storageCollectionContexts.GetOrAdd(id, _ =>
         {
             // No base URL is given, so the collection context falls back to its own default for
             // the web app URL.
