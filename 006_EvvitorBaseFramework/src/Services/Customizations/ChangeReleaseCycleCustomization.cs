@@ -398,7 +398,9 @@ namespace Evvitor.Base.Framework.Services.Customizations
             // Mapping keys are expanded to their full inheritance hierarchy, so a group-ref filter
             // on a base entity type also matches.
             var expandedEntityTypes = entityTypeKeys
-                .SelectMany(m => context.Method?.FindEntityType(m)?.InheritanceHierarchy)
+                .Select(m => context.Method?.FindEntityType(m)?.InheritanceHierarchy)
+                .Where(h => h != null)
+                .SelectMany(h => h)
                 .ExcludeNullValues()
                 .Distinct();
 
@@ -415,8 +417,9 @@ namespace Evvitor.Base.Framework.Services.Customizations
                             foreach (var filter in contentDefinition.ContentFilters.Select(f => context.RuleSet.GetElementType(f.Key))
                                          .ExcludeNullValues())
                             {
-                                if (context.Method.EntityTypesByTypeString.TryGetValue(
-                                        RuleSetHelper.GetPrimaryMappedEntityType(filter, context).Key, out var entityType))
+                                var primaryEntityType = RuleSetHelper.GetPrimaryMappedEntityType(filter, context);
+                                if (primaryEntityType != null && context.Method.EntityTypesByTypeString.TryGetValue(
+                                        primaryEntityType.Key, out var entityType))
                                 {
                                     entityTypes.Add(entityType);
                                 }
