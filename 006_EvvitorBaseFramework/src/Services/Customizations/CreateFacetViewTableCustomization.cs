@@ -317,8 +317,8 @@ namespace Evvitor.Base.Framework.Services.Customizations
         var validFilters = entityTypes.SelectMany(x => x.Value.GetFilters()).Distinct();
 
         // Only the normal properties fill the group. Inverted properties reach the data source
-        // only through settings. If properties is empty, this step fails.
-        if (!CreateGroup(context, validFilters, properties, viewKey, contentDef))
+        // only through settings. If properties is empty, no group is created.
+        if (properties.IsNotEmpty() && !CreateGroup(context, validFilters, properties, viewKey, contentDef))
         {
           return false;
         }
