@@ -369,7 +369,7 @@ namespace Evvitor.Base.Framework.Services.Customizations
                     itemType.OrderedAttributeTypes.Add(new AttributeTypeRef { Key = "AT_DESC" });
                 }
 
-                // Both audit timestamps, created and changed, are generated on creation only.
+                // Created values are generated on creation; changed values also refresh on each change.
                 if (!itemType.AttributeTypeRefs.ContainsKey("ATX_CRT_ON"))
                 {
                     itemType.OrderedAttributeTypes.Add(new AttributeTypeRef { Key = "ATX_CRT_ON", Kind = KindType.Informative, ValueGenerator = new SystemValueGenerator { OnChange = false, OnCreate = true, Type = SystemValueGeneratorType.CurrentDateTime } });
@@ -382,12 +382,12 @@ namespace Evvitor.Base.Framework.Services.Customizations
 
                 if (!itemType.AttributeTypeRefs.ContainsKey("ATX_CHNG_ON"))
                 {
-                    itemType.OrderedAttributeTypes.Add(new AttributeTypeRef { Key = "ATX_CHNG_ON", Kind = KindType.Informative, ValueGenerator = new SystemValueGenerator { OnChange = false, OnCreate = true, Type = SystemValueGeneratorType.CurrentDateTime } });
+                    itemType.OrderedAttributeTypes.Add(new AttributeTypeRef { Key = "ATX_CHNG_ON", Kind = KindType.Informative, ValueGenerator = new SystemValueGenerator { OnChange = true, OnCreate = true, Type = SystemValueGeneratorType.CurrentDateTime } });
                 }
 
                 if (!itemType.AttributeTypeRefs.ContainsKey("AT_CHNG_BY"))
                 {
-                    itemType.OrderedAttributeTypes.Add(new AttributeTypeRef { Key = "AT_CHNG_BY", Kind = KindType.Informative, ValueGenerator = new SystemValueGenerator() { OnChange = false, OnCreate = true, Type = SystemValueGeneratorType.CurrentUser } });
+                    itemType.OrderedAttributeTypes.Add(new AttributeTypeRef { Key = "AT_CHNG_BY", Kind = KindType.Informative, ValueGenerator = new SystemValueGenerator() { OnChange = true, OnCreate = true, Type = SystemValueGeneratorType.CurrentUser } });
                 }
             }
             else
