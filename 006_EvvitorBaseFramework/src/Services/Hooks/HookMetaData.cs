@@ -197,6 +197,7 @@ namespace Evvitor.Base.Framework.Services.Hooks
 
                 // no facet and no element type = all business elements
                 if (string.IsNullOrWhiteSpace(h.Facet) &&
+                    string.IsNullOrWhiteSpace(h.ElementType) &&
                     proxy.FacetType.Kind == FacetTypeKind.Business)
                 {
                     return true;
