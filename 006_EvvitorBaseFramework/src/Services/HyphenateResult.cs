@@ -127,9 +127,9 @@ namespace Evvitor.Base.Framework.Services
         {
             // An index past the end is clamped to the last cut. A negative index, or an empty
             // list, returns two empty strings.
-            if (index >= this._cutList.Count)
+            if (index >= this.SuggestionCount)
             {
-                index = this._cutList.Count - 1;
+                index = this.SuggestionCount - 1;
             }
 
             if (index < 0)
