@@ -182,7 +182,6 @@ namespace Evvitor.Base.Framework.Services
 					foreach (var attribute in attributes)
 					{
 						// Create the relevant related attribute type if not exists:
-						if (!context.Method.AttributeTypes.ContainsKey(attribute))
 						{
 							// Name and description are built for every data culture so the
 							// generated attribute type is localized like configured ones.
@@ -194,7 +193,7 @@ namespace Evvitor.Base.Framework.Services
 								.GetDataCultures()
 								.ToDictionary(cultureInfo => cultureInfo, cultureInfo => FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(FrameworkServicesLocalizationUtility.AsLocalizable(relatedContext.ConfiguredTextKey), context.Storage, cultureInfo, CultureVariant.Description));
 
-							var attributeType = CustomizationUtility.CreateAttribute(null, context, attribute, name, description, null, null, true, AttributeDataType.Related, null, null, null, null);
+							var attributeType = context.Method.AttributeTypes.TryGetValue(attribute, out var existingAttributeType) ? existingAttributeType : CustomizationUtility.CreateAttribute(null, context, attribute, name, description, null, null, true, AttributeDataType.Related, null, null, null, null);
 
 							if (!itemType.LocalOrderedAttributeTypes.Any(attributeTypeRef => attributeTypeRef.Key == attributeType.Key))
 							{
