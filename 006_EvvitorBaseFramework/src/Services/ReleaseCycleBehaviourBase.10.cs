@@ -190,10 +190,9 @@ namespace Evvitor.Base.Framework.Services
                 .Where(s => s.MasterShape != null)
                 .ToDictionary(s => s.VariantShape, s => s.MasterShape);
 
-            // This reverse map requires each master shape to be the mapping target of only one
-            // variant shape. Two variant shapes sharing a base key and mapping to the same master
-            // would make ToDictionary throw on the duplicate key.
-            var masterToVariant = variantToMaster.ToDictionary(x => x.Value, x => x.Key);
+            // When several variant shapes share a base key and map to the same master shape,
+            // this reverse map keeps the first of those variant shapes.
+            var masterToVariant = variantToMaster.GroupBy(x => x.Value).ToDictionary(g => g.Key, g => g.First().Key);
             foreach (var kv in variantToMaster.OrderByDescending(x => x.Value.Item.Kind))
             {
                 var variantShape = kv.Key;
