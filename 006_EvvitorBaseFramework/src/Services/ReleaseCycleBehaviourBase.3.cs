@@ -58,7 +58,7 @@ namespace Evvitor.Base.Framework.Services {
             // The recursion starts from the association diagram of each shape's child diagram. It
             // runs while the lambda is enumerated, so results can reach allEntities before the
             // shape itself is added.
-            allEntities.AddRange(FindAllFreezableEntities(shape.GetChildDiagram(null, Context, GetCurrentUser()).GetAssociationDiagram(), visitedEntities));
+            allEntities.AddRange(FindAllFreezableEntities(shape.GetChildDiagram(null, Context, GetCurrentUser())?.GetAssociationDiagram(), visitedEntities));
           }
 
           return result;
