@@ -420,9 +420,9 @@ namespace Evvitor.Base.Framework.Services
 			// filter skips this check.
 			if (variantMetaData?.CanAccess(user) == false) return Enumerable.Empty<IEntity>();  //prüfen, ob der User die Proechsuvariante aufrufen darf
 			// Variants hang only on a version-container item. For diagrams no items are gathered.
-			var items = entity as IDiagram == null
+			var items = (entity as IDiagram == null
 				? (entity as IItem)?.GetLinkedDiagrams().Where(d => type.IsVersionEntity(d))
-				: null;
+				: null) ?? Enumerable.Empty<IEntity>();
 			if (variantMetaData != null)
 			{
 				// Operator precedence makes this read (variant or (includeMaster and master)) and
