@@ -432,9 +432,9 @@ namespace Evvitor.Base.Framework.Services
             var currentUser = GetCurrentUser();
             var originKey = RelatedEntitiesContext.GetOriginKey(entity, AttributeProcessOwner);
 
-            // An empty current owner also blocks admins, so the owner can only be replaced once
-            // one is set. Otherwise only the same origin key or an admin may change it.
-            if (string.IsNullOrWhiteSpace(originKey) || (originKey != currentUser.OriginKey && !currentUser.IsAdmin()))
+            // An empty current owner allows the initial assignment. Otherwise only the same origin
+            // key or an admin may change it.
+            if (!string.IsNullOrWhiteSpace(originKey) && originKey != currentUser.OriginKey && !currentUser.IsAdmin())
             {
                 throw new InvalidOperationException("Only the current process owner or an admin can change the attribute.");
             }
@@ -634,8 +634,7 @@ namespace Evvitor.Base.Framework.Services
                                                                  }
 
                                                                  return Enumerable.Empty<IShape>();
-                                                             })
-                                                 .Where(s => ValidateAddingShape(s.Item));
+                                                             });
                 foreach (var shape in currentLevelShapes)
                 {
                     // The shape of the element container itself is not part of the associated
