@@ -136,9 +136,9 @@ namespace Evvitor.Base.Framework.Services
                 && updateAttributesIfMissing)
             {
                 UpdateLatestVersionAttributes(entity);
-                // The retry does not pass returnInvisibleEntity, so it falls back to false even if
-                // the caller asked for invisible entities.
-                return GetLastVersionEntity(entity, role, user, false, strategy);
+                // The retry passes returnInvisibleEntity on, so a request for invisible entities
+                // is kept.
+                return GetLastVersionEntity(entity, role, user, false, strategy, returnInvisibleEntity);
             }
 
             var lastVersionOriginKey =
@@ -177,7 +177,7 @@ namespace Evvitor.Base.Framework.Services
                 if (updateAttributesIfMissing)
                 {
                     UpdateLatestVersionAttributes(container);
-                    return GetLastVersionEntity(entity, role, user, false, strategy);
+                    return GetLastVersionEntity(entity, role, user, false, strategy, returnInvisibleEntity);
                 }
 
                 return null;
