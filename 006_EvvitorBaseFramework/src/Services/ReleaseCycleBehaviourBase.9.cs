@@ -125,9 +125,9 @@ namespace Evvitor.Base.Framework.Services
 					foreach (var masterTargetShape in masterTargetShapes)
 					{
 						// A link to the master shape becomes a link to the variant shape. A link
-						// to a master corona shape that was not copied in this run has no entry in
-						// the map, and the lookup throws.
-						var shape = (masterTargetShape.Equals(masterShape)) ? variantShape : masterShapesByCopiedShapes[masterTargetShape];
+						// to a master corona shape that was not copied in this run goes to the
+						// variant corona shape with the same base shape key.
+						var shape = (masterTargetShape.Equals(masterShape)) ? variantShape : masterShapesByCopiedShapes.TryGetValue(masterTargetShape, out var copiedTargetShape) ? copiedTargetShape : variantCoronaShapesByBaseShapeKey[GetBaseShapeKey(masterTargetShape)];
 
 						// The link is set both between shapes and between their items, so the
 						// diagram and the model stay consistent.
@@ -138,7 +138,7 @@ namespace Evvitor.Base.Framework.Services
 
 					foreach (var masterSourceShape in masterSourceShapes)
 					{
-						var shape = (masterSourceShape.Equals(masterShape)) ? variantShape : masterShapesByCopiedShapes[masterSourceShape];
+						var shape = (masterSourceShape.Equals(masterShape)) ? variantShape : masterShapesByCopiedShapes.TryGetValue(masterSourceShape, out var copiedSourceShape) ? copiedSourceShape : variantCoronaShapesByBaseShapeKey[GetBaseShapeKey(masterSourceShape)];
 
 						copiedShape.AddSourceShape(shape);
 
@@ -372,8 +372,8 @@ namespace Evvitor.Base.Framework.Services
 							UpdateLocalCorona(simulation, variantShape, masterShape);
 					}
 
-					// The recursion passes the master shape, not its child diagram, as the master
-					// proxy for the sub-diagram.
+					// The recursion passes the master shape; ProxyBase.Get resolves a structure
+					// shape to its child diagram as the master proxy for the sub-diagram.
 					if (childDiagram != null)
 						UpdateVariant(token, ProxyBase.Get(token.Context, childDiagram), ProxyBase.Get(token.Context, masterShape), selections, updates, removes, inserts, simulation);
 					else
