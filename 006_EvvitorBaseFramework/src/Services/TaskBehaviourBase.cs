@@ -365,7 +365,8 @@ namespace Evvitor.Base.Framework.Services
 				{
 					taskTitleReplacer = c => string.Format(c, "{0}",
 						settingsObject.GetAttributeValue(AttributeTaskTitleSetting, c));
-					taskDescriptionReplacer = c => string.Empty;
+					taskDescriptionReplacer = c => string.Format(c, "{0}",
+						settingsObject.GetAttributeValue(AttributeTaskDescriptionSetting, c));
 					// The type value is copied per data culture, and blank cultures are skipped so
 					// they stay unset on the new task.
 					foreach (var cultureInfo in Context.DataCultures)
@@ -643,6 +644,11 @@ namespace Evvitor.Base.Framework.Services
 			}
 
 			var releaseCycleElementType = _releaseBehaviour.GetReleaseCycleElementType(entity);
+
+			if (releaseCycleElementType == null)
+			{
+				return;
+			}
 
 			using (var transaction = new TransactionScope(entity.Storage))
 			{
