@@ -51,6 +51,7 @@ namespace Evvitor.Base.Framework.Services
             this.Flush();
             if (this._isDirty && this._update != null)
             {
+                this._isDirty = false;
                 this._update.Invoke();
             }
 
