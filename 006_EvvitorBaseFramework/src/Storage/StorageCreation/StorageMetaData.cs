@@ -494,7 +494,7 @@ namespace Evvitor.Base.Framework.Storage.StorageCreation
                 if (Context.FileProtocols.Settings.TryGetValue(link.FileProtocolKey, out var fileProtocolSetting))
                 {
                     var fileProtocol = fileProtocolSetting.GetInstance();
-                    var stream = fileProtocol.GetAsStream(link.Locator);
+                    using var stream = fileProtocol.GetAsStream(link.Locator);
                     var serializer = new XmlSerializer(typeof(Converter));
                     var converter = (Converter)serializer.Deserialize(stream);
                     converter.Storage = Context.Storage;
