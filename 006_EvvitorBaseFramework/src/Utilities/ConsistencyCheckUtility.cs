@@ -363,6 +363,7 @@ namespace Evvitor.Base.Framework.Utilities
 
 		private static void CheckItemByReleaseBehaviourElementContainerHasVersion(HashSet<IPrimaryKey> changedKeys, List<Exception> exceptions, IMethod method, ReleaseCycleBehaviourBase releaseBehaviour, IItem item, ReleaseCycleElementType type)
 		{
+			if (method == null) return;
 			// If the version type is a diagram type, the element container needs a stored linked
 			// version diagram. Otherwise it needs a stored version item reached through a
 			// container relation. Both the relation and the item are checked.
