@@ -36,8 +36,8 @@ namespace Evvitor.Base.OfficeUtilities.Services
 
                 // Keeps the source base name, so "report.docx" becomes "report.pdf".
                 String pdfName = Path.GetFileNameWithoutExtension(sourceFile.Name) + PDF_EXTENSION;
-                // The PDF stream is handed to the protocol at the position where conversion
-                // finished writing.
+                // The PDF stream is rewound before it is handed to the protocol.
+                pdfStream.Position = 0;
                 pdfFile = protocol.Add(pdfName, MimeTypeUtility.GetMIMEType(PDF_EXTENSION), pdfStream);
                 return true;
             }
