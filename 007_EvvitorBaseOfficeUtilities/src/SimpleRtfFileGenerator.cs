@@ -29,7 +29,7 @@ namespace Evvitor.Base.OfficeUtilities
     /// Opens the document group, whose closing brace is written in Dispose; it defines fonts f0 to
     /// f2, colour 1 used by headers and titles, and list ls1 used by bullet points.
     /// </summary>
-    private const string INITIAL = @"{\rtf1\ansi\ansicpg1252\deff0\nouicompat\deflang1031{\fonttbl{\f0\fswiss\fprq2\fcharset0 Calibri Light;}{\f1\fnil\fcharset0 Calibri;}{\f2\fnil\fcharset2 Symbol;}}{\colortbl ;\red47\green84\blue150;}{\stylesheet{ Normal;}{\s1 heading 1;}{\s2 heading 2;}}{\*\listtable{\list\listhybrid{\listlevel\levelnfc23\levelnfcn23\leveljc0\leveljcn0\levelfollow0\levelstartat1\levelspace360\levelindent0{\leveltext\'01\u-3913 ?;}{\levelnumbers;}\f3\fbias0 \fi-360\li720\lin720 }{\listname ;}\listid1874928120}}{\*\listoverridetable{\listoverride\listid1874928120\listoverridecount0\ls1}}";
+    private const string INITIAL = @"{\rtf1\ansi\ansicpg1252\deff0\nouicompat\deflang1031{\fonttbl{\f0\fswiss\fprq2\fcharset0 Calibri Light;}{\f1\fnil\fcharset0 Calibri;}{\f2\fnil\fcharset2 Symbol;}}{\colortbl ;\red47\green84\blue150;}{\stylesheet{ Normal;}{\s1 heading 1;}{\s2 heading 2;}}{\*\listtable{\list\listhybrid{\listlevel\levelnfc23\levelnfcn23\leveljc0\leveljcn0\levelfollow0\levelstartat1\levelspace360\levelindent0{\leveltext\'01\u-3913 ?;}{\levelnumbers;}\f2\fbias0 \fi-360\li720\lin720 }{\listname ;}\listid1874928120}}{\*\listoverridetable{\listoverride\listid1874928120\listoverridecount0\ls1}}";
     private const string LINEFORMAT = @"\pard {0}\par";
     private const string NORMALFORMAT = @"\pard\fs{1} {0}";
     private const string NORMALNEWLINEFORMAT = @"\pard\fs{1} {0}\par";
