@@ -166,6 +166,15 @@ namespace Evvitor.Base.OfficeUtilities.WdFacade
                 throw new NotSupportedException();
             }
 
+            if (updateTableOfContents && !inputFileStream.CanSeek)
+            {
+                MemoryStream bufferedInput = new MemoryStream();
+                inputFileStream.CopyTo(bufferedInput);
+                bufferedInput.Position = 0;
+                inputFileStream = bufferedInput;
+            }
+            long inputStartPosition = updateTableOfContents ? inputFileStream.Position : 0;
+
             WordDocument document = new WordDocument(inputFileStream, inputType);
             if (updateTableOfContents)
             {
@@ -177,8 +186,9 @@ namespace Evvitor.Base.OfficeUtilities.WdFacade
                 {
                     Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog.LogEvent(this, TraceEventType.Error, 0, "The table of contents could not be updated: {0}", ex.Message);
                     document.Close();
-                    // The retry reads the same input stream again from its current position, which
-                    // has already been advanced by the first read.
+                    // The retry reads the same input stream again from the position where the first
+                    // read started.
+                    inputFileStream.Position = inputStartPosition;
                     this.ConvertFormat(inputFileStream, outputFileStream, inputExtension, outputExtension, false);
                     return false;
                 }
