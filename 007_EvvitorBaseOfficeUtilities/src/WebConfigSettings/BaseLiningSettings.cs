@@ -59,9 +59,9 @@ namespace Evvitor.Base.OfficeUtilities.WebConfigSettings
                 {
                     if (nreader.NodeType.Equals(XmlNodeType.Element))
                     {
-                        // Element names are compared case-sensitively, so only an element spelled
-                        // exactly "BaseLining" is read as the settings element.
-                        if (nreader.Name.Equals("BaseLining")) //Loads the base settings
+                        // Element names are compared ignoring case, so "baseLining" and
+                        // "BaseLining" are both read as the settings element.
+                        if (nreader.Name.Equals("BaseLining", StringComparison.OrdinalIgnoreCase)) //Loads the base settings
                         {
                             // Convert.ToBoolean takes only "True" or "False" text (any case), and
                             // a null attribute gives false. Other text such as "0" throws, which
@@ -75,7 +75,7 @@ namespace Evvitor.Base.OfficeUtilities.WebConfigSettings
                                 new List<String>(extensions.Split(new Char[] { ' ' })) : new List<String>();
                             this.EvaluatedFileExtensions.ConvertAll(delegate(String e) { return e.ToLower(); });
                         }
-                        else if (nreader.Name.Equals("BaseLiningEntry")) //Loads an entry
+                        else if (nreader.Name.Equals("BaseLiningEntry", StringComparison.OrdinalIgnoreCase)) //Loads an entry
                         {
                             // A missing or relative uri, or a depth outside the Int16 range,
                             // throws, and the catch turns the whole feature off.
