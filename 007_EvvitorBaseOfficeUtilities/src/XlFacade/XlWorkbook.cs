@@ -427,8 +427,10 @@ namespace Evvitor.Base.OfficeUtilities.XlFacade {
                 case AttributeDataType.CT_String:
                     value = propertyValue;
                     break;
-                // Float values have no branch, so a null value is stored for them.
+                // A parse failure is ignored, and 0 is stored.
                 case AttributeDataType.CT_FLOAT:
+                    double.TryParse(propertyValue, out double floatValue);
+                    value = floatValue;
                     break;
                 }
                 // Every custom type, including unhandled ones, reaches this assignment. This
