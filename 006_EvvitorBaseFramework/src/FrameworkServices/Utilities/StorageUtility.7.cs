@@ -637,7 +637,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
 			// Entity references that the XML writer produced are turned back into literal
 			// characters. A reference that already stood in the trimmed input, or one in
-			// _keepEncodedCharacters, keeps its encoded form. Vertical tabs (#11 / 0x0b) are
+			// _keepEncodedCharacters, keeps its encoded form. Vertical tabs (#11 / #x0b) are
 			// dropped because they cannot appear in XML 1.0.
 			return regex.Replace(result.ToString(),
 				m =>
@@ -647,7 +647,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 					{
 						string chrCode = m.Groups["chr"].Value;
 						if ((chrCode.Equals("#11", StringComparison.Ordinal) ||
-						     chrCode.Equals("0x0b", StringComparison.OrdinalIgnoreCase)))
+						     chrCode.Equals("#x0b", StringComparison.OrdinalIgnoreCase)))
 						{
 							//Remove the 0x0b(vertical tab) character
 							return string.Empty;
