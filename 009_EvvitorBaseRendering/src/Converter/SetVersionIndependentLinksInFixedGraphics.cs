@@ -60,8 +60,10 @@ namespace Evvitor.Base.Rendering.Converter
                 foreach(IAttribute attribute in diagram.GetAttributes(_attributeType.YieldThis(), null))
                 {
                     var text = attribute.Value?.ToString();
+                    // An attribute with a null value is skipped.
+                    if(text == null)
+                        continue;
 
-                    // An attribute with a null value gives null text here.
                     text = _replaceRegex.Replace(text,
                         m =>
                         {
