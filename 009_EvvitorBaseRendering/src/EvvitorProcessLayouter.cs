@@ -472,7 +472,7 @@ namespace Evvitor.Base.Rendering
                     }
 
                     flowNode = CastComObject<P_und_Z_CL32Lib.FlowNode>(
-                        flowLayout.AddFlowNodePooled(-1, -1, (short)informationShape.Size.Width, (short)informationShape.Size.Height, nodeClass, roleBarSB.ToString().Trim().Replace(' ', ','), "", primaryLaneName, secondaryLaneName));
+                        flowLayout.AddFlowNodePooled(-1, -1, (short)(isVertical ? informationShape.Size.Width : informationShape.Size.Height), (short)(isVertical ? informationShape.Size.Height : informationShape.Size.Width), nodeClass, roleBarSB.ToString().Trim().Replace(' ', ','), "", primaryLaneName, secondaryLaneName));
 
                     flowNode.NodeName = StorageUtility.GetDebuggingName(informationShape, true);
                 }
@@ -629,15 +629,15 @@ namespace Evvitor.Base.Rendering
                 foreach (CoronaLayout layout in sipocLayouts)
                 {
                     // Each cell that holds a corona center grows so that the whole corona plus
-                    // half a lane spacing fits on each side of the center. For example, center X
-                    // 500, bounds left 380, lane spacing 100 give widthLeft = 500 - 380 + 50 =
-                    // 170.
+                    // half a lane spacing fits on each side of the center. The bounds are
+                    // relative to the center, so bounds left -120 and lane spacing 100 give
+                    // widthLeft = 120 + 50 = 170.
                     if (shapeNodeMap.ContainsKey(layout.CenterShape.PrimaryKey))
                     {
-                        float widthLeft = layout.CenterShape.Position.X - layout.CoronaBounds.Left + (_flowLaneSpacing / 2f);
-                        float widthRight = layout.CoronaBounds.Right - layout.CenterShape.Position.X + (_flowLaneSpacing / 2f);
-                        float heightTop = layout.CenterShape.Position.Y - layout.CoronaBounds.Top + (_flowLaneSpacing / 2f);
-                        float heightBottom = layout.CoronaBounds.Bottom - layout.CenterShape.Position.Y + (_flowLaneSpacing / 2f);
+                        float widthLeft = -layout.CoronaBounds.Left + (_flowLaneSpacing / 2f);
+                        float widthRight = layout.CoronaBounds.Right + (_flowLaneSpacing / 2f);
+                        float heightTop = -layout.CoronaBounds.Top + (_flowLaneSpacing / 2f);
+                        float heightBottom = layout.CoronaBounds.Bottom + (_flowLaneSpacing / 2f);
 
                         if (isVertical)
                         {
@@ -930,7 +930,7 @@ namespace Evvitor.Base.Rendering
                         }
 
                         coronaLayout.CoronaOffsets[shape.PrimaryKey].IsSipoc = true;
-                        coronaLayout.CoronaOffsets[shape.PrimaryKey].IsSipocInput = true;
+                        coronaLayout.CoronaOffsets[shape.PrimaryKey].IsSipocInput = false;
                         coronaLayout.CoronaOffsets[shape.PrimaryKey].SipocShape = secondPreShape;
                         corona.CenterWidth = (int)(_settings.CoronaCenterWidth * SipocCoronaFactorParallel);
                         corona.CenterHeight = (int)(_settings.CoronaCenterHeight * SipocCoronaFactorOrthogonal);
@@ -1083,7 +1083,7 @@ namespace Evvitor.Base.Rendering
                 var lanes = new HashSet<int>();
                 for (int lane = 1; lane <= _settings.LeftHalfCoronaLayoutClasses.Length; ++lane)
                 {
-                    if (_settings.LeftHalfCoronaLayoutClasses[lane - 1].Contains(kvp.Item2))
+                    if (_settings.LeftHalfCoronaLayoutClasses[lane - 1]?.Contains(kvp.Item2) == true)
                     {
                         lanes.Add(lane);
                     }
@@ -1091,7 +1091,7 @@ namespace Evvitor.Base.Rendering
 
                 for (int lane = 1; lane <= _settings.RightHalfCoronaLayoutClasses.Length; ++lane)
                 {
-                    if (_settings.RightHalfCoronaLayoutClasses[lane - 1].Contains(kvp.Item2))
+                    if (_settings.RightHalfCoronaLayoutClasses[lane - 1]?.Contains(kvp.Item2) == true)
                     {
                         lanes.Add(-1 * lane);
                     }
