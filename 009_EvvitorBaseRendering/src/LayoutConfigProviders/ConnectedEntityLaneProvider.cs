@@ -480,11 +480,11 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
                 // shape whose item type is one of the configured relation types, and it is
                 // relevant for the current method.
                 if (_relatedTypes.Contains(shape.Item.Type)
-                    && relatedShapes.Select(cs => cs.Item).Any(i => allRelationTypes.Contains(i.Type))
+                    && relatedShapes.Select(cs => cs.Item).Any(i => i != null && allRelationTypes.Contains(i.Type))
                     && shape.CheckLaneRelevanceByMethod(method, diagram))
                 {
                     var globalLaneInfoRelatedEntityTypeKeys = relatedShapes
-                        .Where(s => s.Item.Type.In(allRelationTypes))
+                        .Where(s => s.Item != null && s.Item.Type.In(allRelationTypes))
                         .Select(s => s.Type)
                         .ToHashSet();
                     listOfSourceTargetItems.AddRange(
@@ -519,11 +519,11 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
                 }
                 var relatedShapes = shape.GetSourceShapes().Union(shape.GetTargetShapes());
                 if (_relatedTypes.Contains(shape.Item.Type)
-                    && relatedShapes.Select(cs => cs.Item).Any(i => allRelationTypes.Contains(i.Type))
+                    && relatedShapes.Select(cs => cs.Item).Any(i => i != null && allRelationTypes.Contains(i.Type))
                     && shape.CheckLaneRelevanceByMethod(method, diagram))
                 {
                     var globalLaneInfoRelatedEntityTypeKeys = relatedShapes
-                        .Where(s => s.Item.Type.In(allRelationTypes))
+                        .Where(s => s.Item != null && s.Item.Type.In(allRelationTypes))
                         .Select(s => s.Type)
                         .ToHashSet();
                     listOfSourceTargetItems.AddRange(
