@@ -82,7 +82,7 @@ public class MergedShapesProvider : IShapesProvider, IDiagramHash
 
             // If the two ends are still joined some other way, the restored connection would
             // duplicate that path, so it is deleted again.
-            var path = GetPath(source, target);
+            var path = GetPath(source, target, x => x != renderShape);
             if ( path.IsNotEmpty() )
             {
                 newRenderDiagram.Storage.Delete(renderShape.PrimaryKey);
