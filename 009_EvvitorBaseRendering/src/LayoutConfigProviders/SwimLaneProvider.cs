@@ -160,8 +160,8 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
             }
 
             // The dictionary is built from the working diagram, while the stored order is read
-            // from that same diagram.
-            return EvaluateLaneOrder(laneDictionary, diagram, token);
+            // from the origin diagram.
+            return EvaluateLaneOrder(laneDictionary, originDiagram, token);
         }
 
 
