@@ -390,9 +390,9 @@ namespace Evvitor.Base.Rendering
             settings.TryGetValue("ElementSpacing" + shape, out elementSpacingString);
             try
             {
-                // A missing key gives null, which Convert.ToInt32 turns into 0 rather than the
-                // standard 50. Only text that does not parse falls back to 50.
-                elementSpacing = Convert.ToInt32(elementSpacingString);
+                // A missing key falls back to the standard 50, and so does text that does not
+                // parse.
+                elementSpacing = elementSpacingString == null ? elementSpacingStandard : Convert.ToInt32(elementSpacingString);
             }
             catch (Exception)
             {
