@@ -391,7 +391,7 @@ namespace Evvitor.Base.Rendering.Layouters
             var maxSize = new SizeF(0, 0);
             foreach (var shape in shapes)
             {
-                if (shapeClusterInfos.ContainsKey(shape.PrimaryKey))
+                if (shapeClusterInfos?.ContainsKey(shape.PrimaryKey) == true)
                 {
                     maxSize.Height = Math.Max(maxSize.Height, shape.Size.Height);
                     maxSize.Width = Math.Max(maxSize.Width, shape.Size.Width);
@@ -405,7 +405,7 @@ namespace Evvitor.Base.Rendering.Layouters
             double? minimumLength = null;
             foreach (var shape in shapes)
             {
-                if (shapeClusterInfos.ContainsKey(shape.PrimaryKey))
+                if (shapeClusterInfos?.ContainsKey(shape.PrimaryKey) == true)
                 {
                     var info = shapeClusterInfos[shape.PrimaryKey];
                     var startIndex = clusterInformation?.SecondaryClusterMapping.Keys.ToList().IndexOf(info.StartCluster) ?? -1;
@@ -483,7 +483,7 @@ namespace Evvitor.Base.Rendering.Layouters
             var markers = 0;
             foreach (var graphicalShape in shapes)
             {
-                if (shapeClusterInfos.ContainsKey(graphicalShape.PrimaryKey))
+                if (shapeClusterInfos?.ContainsKey(graphicalShape.PrimaryKey) == true)
                 {
                     if (orientation == Orientation.Horizontal)
                     {
@@ -722,7 +722,7 @@ namespace Evvitor.Base.Rendering.Layouters
             shapeNumber = 0;
             var primaryClusterOffset = 5;
             var zIndex = dimension;
-            foreach (var primaryClusterKvp in clusterInformation.PrimaryClusterMapping)
+            foreach (var primaryClusterKvp in OrEmpty(clusterInformation?.PrimaryClusterMapping))
             {
                 var primaryCluster = primaryClusterKvp.Key;
 
@@ -793,9 +793,9 @@ namespace Evvitor.Base.Rendering.Layouters
             {
                 if (x.Item.Kind == ItemKind.CXN)
                 {
-                    if (x.GetSourceShapes().Any(y => shapeClusterInfos.ContainsKey(y.PrimaryKey)))
+                    if (x.GetSourceShapes().Any(y => shapeClusterInfos?.ContainsKey(y.PrimaryKey) == true))
                     {
-                        return x.GetTargetShapes().Any(y => shapeClusterInfos.ContainsKey(y.PrimaryKey));
+                        return x.GetTargetShapes().Any(y => shapeClusterInfos?.ContainsKey(y.PrimaryKey) == true);
                     }
                 }
 
@@ -916,6 +916,8 @@ namespace Evvitor.Base.Rendering.Layouters
                 }
             }
         }
+
+        private static IEnumerable<T> OrEmpty<T>(IEnumerable<T> source) => source ?? Enumerable.Empty<T>();
 
         /// <summary>
         /// Corona shapes always pass.
