@@ -140,14 +140,14 @@ namespace Evvitor.Base.Rendering
         }
 
         /// <summary>
-        /// The original's hash is mixed with the guid, so keys that are equal by guid and original
-        /// also hash alike.
+        /// A key with an original hashes as that original, so keys that are equal by original,
+        /// including the persistent key itself, also hash alike.
         /// </summary>
         public override int GetHashCode()
         {
             if (OriginalPrimaryKey != null)
             {
-                return OriginalPrimaryKey.GetHashCode() ^ _guid.GetHashCode();
+                return OriginalPrimaryKey.GetHashCode();
             }
             return _guid.GetHashCode();
         }
