@@ -499,7 +499,7 @@ namespace Evvitor.Base.Rendering
       }
 
       // For shapes that are not item-based, this shape's own attribute wins and the item's is the
-      // fallback. Item is dereferenced without a null check here.
+      // fallback when there is an item.
       IAttribute attribute = GetAttribute(type, culture);
       attributeEntity = this;
       if (attribute != null)
@@ -507,7 +507,7 @@ namespace Evvitor.Base.Rendering
         return ParseModelAttribute(string.Format("{0}", attribute.Value), type, culture, ref attributeEntity);
       }
 
-      attribute = Item.GetAttribute(type, culture);
+      attribute = Item?.GetAttribute(type, culture);
       attributeEntity = Item;
       // A missing item attribute is formatted to an empty string, and ParseModelAttribute returns
       // it unchanged, so this path returns an empty string rather than null.
