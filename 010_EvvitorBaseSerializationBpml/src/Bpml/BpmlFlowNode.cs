@@ -85,7 +85,7 @@ namespace Evvitor.Base.Serialization.Bpml.Bpml
             // key.
             get
             {
-                return Container.RetriveIdViaRegisteredOriginKey(this.ReferenceOriginKey);
+                return this.Container?.RetriveIdViaRegisteredOriginKey(this.ReferenceOriginKey);
             }
 
             set
