@@ -92,8 +92,16 @@ namespace Evvitor.Base.Serialization.Bpml.Bpml
             {
                 // Replaces the current contents, and each element passes through the Add methods
                 // so that it is also referenced from the matching set. The existing set references
-                // are not cleared.
+                // are cleared first, so the sets keep their ids but are rebuilt from the new items.
                 this._ioData.Clear();
+                if (InputSet != null)
+                {
+                    InputSet.SerializableIoReferences = new string[0];
+                }
+                if (OutputSet != null)
+                {
+                    OutputSet.SerializableIoReferences = new string[0];
+                }
                 foreach (var element in value)
                 {
                     // A null element matches neither type check, so it reaches the exception below
