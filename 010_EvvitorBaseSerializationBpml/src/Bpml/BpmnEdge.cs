@@ -95,6 +95,10 @@ namespace Evvitor.Base.Serialization.Bpml.Bpml
         {
             get
             {
+                if (_connection == null)
+                {
+                    return new OmgdiWaypoint[0];
+                }
                 // Anything other than a sequence flow is read through the association edge
                 // information, so the connection must be a data association here.
                 if (_connection is BpmlSequenceFlow)
