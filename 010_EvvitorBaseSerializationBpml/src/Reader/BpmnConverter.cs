@@ -71,8 +71,10 @@ namespace Evvitor.Base.Serialization.Bpml.Reader
 
         public void ConvertBPMN(string fileName, string originalFileName = null)
         {
-            var stream = new StreamReader(fileName);
-            ConvertBPMN(stream);
+            using (var stream = new StreamReader(fileName))
+            {
+                ConvertBPMN(stream);
+            }
         }
 
         /// <summary>
