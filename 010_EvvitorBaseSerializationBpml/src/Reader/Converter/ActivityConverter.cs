@@ -170,9 +170,8 @@ namespace Evvitor.Base.Serialization.Bpml.Reader.Converter
 
                 foreach (var input in dataInput)
                 {
-                    // Select maps every association to a bool, so the test is whether any
-                    // associations exist at all, not whether one targets this input.
-                    if (!dataInputAssociation.Select(a => a.targetRef.Equals(input.id)).IsNotEmpty())
+                    // The input counts as associated only when an association targets it.
+                    if (!dataInputAssociation.Any(a => a.targetRef.Equals(input.id)))
                     {
                         var item = ConverterFactory.CreateItemConverter(input, EventLog)?.Convert(token);
                         if (item == null) continue;
@@ -183,7 +182,7 @@ namespace Evvitor.Base.Serialization.Bpml.Reader.Converter
                 }
                 foreach (var output in dataOutput)
                 {
-                    if (!dataOutputAssociation.Select(a => a.sourceRef.Equals(output.id)).IsNotEmpty())
+                    if (!dataOutputAssociation.Any(a => a.sourceRef.Contains(output.id)))
                     {
                         var item = ConverterFactory.CreateItemConverter(output, EventLog)?.Convert(token);
                         if (item == null) continue;
