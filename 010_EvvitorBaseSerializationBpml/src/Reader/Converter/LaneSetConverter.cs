@@ -108,11 +108,16 @@ namespace Evvitor.Base.Serialization.Bpml.Reader.Converter
             ElementType laneRelevantElementType = token.Context.RuleSet.GetElementType(typeToken);
 
             // FirstOrDefault on a dictionary returns a default pair when nothing matches. Value is
-            // then null and the next lines throw.
+            // then null and no lane is processed.
             var placementFacetKeyValuePair = token.Context.Facets.FirstOrDefault(f => f.Value.Type.ElementTypes.ContainsKey(laneRelevantElementType.Key));
 
             // Process elements
             var atomicFacet = placementFacetKeyValuePair.Value;
+            if (atomicFacet is null)
+            {
+                EventLog?.LogEvent(GetType(), System.Diagnostics.TraceEventType.Error, 0, Properties.Resources.Error_UnableToDetermineLaneRelevantElementContainerItemType);
+                return;
+            }
             // Elements are inserted through the orphans view when it has a default atomic view,
             // otherwise through the facet's own default view.
             var atomicView = atomicFacet.Type.OrphansView.DefaultAtomicFacetView ?? atomicFacet.Type.DefaultAtomicFacetView;
