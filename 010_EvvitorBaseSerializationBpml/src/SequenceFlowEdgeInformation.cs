@@ -89,7 +89,24 @@ namespace Evvitor.Base.Serialization.Bpml
 				_itemToEgdeItemDict.Add(key, key); // inEdge
 			}
 
-			if (!_itemToKnownEgdeDict[key].Contains(outEdge))
+			string outKey = outEdge.Item.OriginKey;
+			if (outKey != key && _itemToKnownEgdeDict.TryGetValue(outKey, out List<IShape> outChain)
+				&& _itemToEgdeItemDict.TryGetValue(outKey, out string outRoot) && outRoot == outKey)
+			{
+				// outEdge starts a chain of its own, so that chain is appended to this one.
+				_itemToKnownEgdeDict[key].AddRange(outChain.Where(s => !_itemToKnownEgdeDict[key].Contains(s)).ToList());
+				foreach (string itemKey in _itemToEgdeItemDict.Where(p => p.Value == outKey).Select(p => p.Key).ToList())
+				{
+					_itemToEgdeItemDict[itemKey] = key;
+				}
+				_itemToKnownEgdeDict.Remove(outKey);
+				if (_itemToStructShapeDict.TryGetValue(outKey, out IShape outStructShape))
+				{
+					_itemToStructShapeDict.TryAdd(key, outStructShape);
+					_itemToStructShapeDict.Remove(outKey);
+				}
+			}
+			else if (!_itemToKnownEgdeDict[key].Contains(outEdge))
 			{
 				_itemToKnownEgdeDict[key].Add(outEdge); // outEdge
 				// Throws if outEdge's item is already mapped to another chain.
