@@ -64,6 +64,7 @@ namespace Evvitor.Base.WebUtilities
       { return new OperationDataResult<ViewContentActionResult>(null, OperationResultType.NoChanges, Resources.ConfigurationWasChanged); }
       // configItem is null when no chosen entry is a configuration template item.
       var templateName = GetNewTemplateName(dialogResult, storageCollectionContext, out IItem configItem);
+      if (configItem is null) { return new OperationDataResult<ViewContentActionResult>(null, OperationResultType.NoChanges); }
       var template = new EvvitorConfigurationTemplate(templateName);
 
 
