@@ -72,9 +72,9 @@ namespace Evvitor.Base.WebUtilities.ConverterOperations
 
             foreach (var collectionMetaData in StorageCollectionMetaData.Get(_sysAdminContext))
             {
-                // The collection must be selected by an explicit key or by "*", must already be
-                // created, and must resolve through the selection service.
-                if (parameters.Select(x => x.key).Any(x => x.Equals("*") || x.Equals(collectionMetaData.Id, StringComparison.OrdinalIgnoreCase)) &&
+                // The collection must be selected by an explicit key or by "*" (or the selection
+                // is empty), must already be created, and must resolve through the selection service.
+                if ((parameters.IsEmpty() || parameters.Select(x => x.key).Any(x => x.Equals("*") || x.Equals(collectionMetaData.Id, StringComparison.OrdinalIgnoreCase))) &&
                     collectionMetaData.IsCreated && storageSelectionService.TryGetStorageCollection(collectionMetaData, out var collection))
                 {
                     // Storage contexts are reached through the collection's "_admin" web
