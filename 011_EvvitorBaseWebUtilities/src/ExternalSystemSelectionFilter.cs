@@ -31,6 +31,11 @@ namespace Evvitor.Base.WebUtilities
 
         public ReadOnlyDictionary<string, ISelectableValue> CompleteSelection(IEntityType entityType, IEntity entity, string type, ReadOnlyDictionary<string, ISelectableValue> baseDictionary)
         {
+            if (WebApplication.SysAdminApplication == null || WebApplication.SysAdminApplication.StorageContext == null || WebApplication.SysAdminApplication.StorageContext.Storage == null)
+            {
+                return new ReadOnlyDictionary<string, ISelectableValue>(new Dictionary<string, ISelectableValue>());
+            }
+
             // Display name, short name and description all use the same name; the current value is
             // kept as a fallback so it is not lost from the list.
             return GetExternalSystems(type).AsLocalizedSelectable(t => t.OriginKey,
@@ -48,7 +53,7 @@ namespace Evvitor.Base.WebUtilities
             // nothing is offered.
             if (WebApplication.SysAdminApplication == null || WebApplication.SysAdminApplication.StorageContext == null || WebApplication.SysAdminApplication.StorageContext.Storage == null)
             {
-                // CompleteSelection has no such guard and relies on this storage being available.
+                // CompleteSelection applies the same guard.
                 return Enumerable.Empty<ISelectableValue>();
             }
 
