@@ -113,6 +113,10 @@ namespace Evvitor.Base.WebUtilities
         /// </summary>
         protected virtual string FormatUrl(IEntity entity, CultureInfo culture, Facet facet, FacetView facetView, IContext context)
         {
+            if (context.EvvitorWebAppUrl == null)
+            {
+                return null;
+            }
             return string.Format("{0}/{1}/{2}/{3}/GoTo/{4}/{5}/{6}",
                 context.EvvitorWebAppUrl.TrimEnd('/'),
                 context.EvvitorWebViewMode,
