@@ -751,7 +751,7 @@ namespace Evvitor.Base.WebUtilities
       Facet facet = token?.Facet;
       if (facet == null && StorageContext.Rules != null)
       {
-        StorageContext.Rules.DetermineFacet(diagram);
+        facet = StorageContext.Rules.DetermineFacet(diagram);
       }
 
       Predicate<IEntity> filter = GetChildrenFilter(filterName);
