@@ -197,10 +197,9 @@ namespace DorlaNia.Common.AmlSerialization {
                     // throws an InvalidCastException or NullReferenceException here.
                     return ((DateTime)attributeValue).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
                 case AttributeDataType.Time:
-                    // Export writes four fractional digits but import expects exactly three, so a
-                    // value exported as TimeOnly does not parse back through ConvertFromAmlValue
-                    // and is read as DateTime.MinValue.
-                    return ((DateTime)attributeValue).ToString("HH:mm:ss.ffff", CultureInfo.InvariantCulture);
+                    // Export writes three fractional digits, matching the format that
+                    // ConvertFromAmlValue expects on import.
+                    return ((DateTime)attributeValue).ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture);
                 case AttributeDataType.Timestamp:
                     return ((DateTime)attributeValue).ToString("HH:mm:ss.fff;MM/dd/yyyy", CultureInfo.InvariantCulture);
                 case AttributeDataType.Html:
@@ -526,9 +525,10 @@ namespace DorlaNia.Common.AmlSerialization {
                             modAngle = modAngle + 360;
                         }
 
-                        // convert to 45(degrees) headings ([0, 7]), adding 22 rounds to the nearest heading
+                        // convert to 45(degrees) headings ([0, 7], 8 wraps to 0), adding 22 rounds to the nearest heading
                         switch ((int)((modAngle + 22) / 45)) {
                             case 0:
+                            case 8:
                                 color = gradient.StartingColor;
                                 color2 = gradient.EndingColor;
                                 mode = LinearGradientMode.Horizontal;
