@@ -111,8 +111,8 @@ namespace Evvitor.Plugin.AmlSerialization
             if (Storage is IStorageBulkImport importStorage && tempStorage is BulkData data && importStorage.CanRunBulkImport)
             {
                 var importResult = importStorage.RunBulkImport(data, PluginOptions.EventLog);
-                // A failed bulk import returns an empty sequence rather than throwing.
-                if (importResult.Type != OperationResultType.Success) return Enumerable.Empty<IEntity>();
+                // A failed bulk import throws, so the import is reported as failed.
+                if (importResult.Type != OperationResultType.Success) throw new InvalidOperationException($"Bulk Import failed: {importResult.Message}.");
                 return importResult.Data;
             }
 
@@ -196,7 +196,7 @@ namespace Evvitor.Plugin.AmlSerialization
 
                     // With no path or no existing file, conversion is skipped but the import
                     // continues.
-                    if (!string.IsNullOrEmpty(filePath) && fileSystemBehaviour.Exists(filePath))
+                    if (!string.IsNullOrEmpty(filePath) && fileSystemBehaviour?.Exists(filePath) == true)
                         RunConversion(importContext, fileSystemBehaviour, applicationLayerStorage, filePath);
                     else LogInformation(Resources.NoConfigurationFileFound);
 
