@@ -73,8 +73,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 		/// <returns></returns>
 		private static Dictionary<string, string> ValueToExtensions(string value)
 		{
-			// A null result is stored as the entry's value, so Run would fail enumerating it for a
-			// matching user; settings must hold at least one valid Key:Value pair.
+			// A null result is stored as the entry's value, and Run applies no attributes for it;
+			// settings need at least one valid Key:Value pair to have an effect.
 			if (string.IsNullOrWhiteSpace(value))
 			{
 				return null;
@@ -132,7 +132,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
 					int updateValues = 0;
 
-					foreach (var keyValue in augmentation.Value)
+					foreach (var keyValue in augmentation.Value ?? Enumerable.Empty<KeyValuePair<string, string>>())
 					{
 						// Only these four keys are mapped to known attribute types; any other key
 						// is passed through as a raw attribute type.
