@@ -134,11 +134,11 @@ namespace Evvitor.Plugin.AmlSerialization.Converter {
 
             // Types come out in order of first occurrence. When called from the storage overload,
             // that order is already sorted by type.
-            foreach (var type in ents.Select(d => d.Type).Distinct().ToList())
+            foreach (var type in ents.Where(d => d != null).Select(d => d.Type).Distinct().ToList())
             {
                 // This query is deferred, so it runs twice per type: once for Count() and once for
                 // the detail loop, both over the materialized list.
-                var diagrams = ents.Where(d => d.Type == type);
+                var diagrams = ents.Where(d => d?.Type == type);
 
                 if (_reportCounter)
                 {
@@ -159,9 +159,9 @@ namespace Evvitor.Plugin.AmlSerialization.Converter {
 
                     foreach (var diagram in diagrams)
                     {
-                        // The counter is incremented before the null check, so a null entry still
-                        // uses up a number. For example, diagrams [a, null, b] of one type give
-                        // classifications ending _1 and _3.
+                        // The counter is incremented before the null check. Null entries do not
+                        // match any type, so diagrams [a, b] of one type give classifications
+                        // ending _1 and _2.
                         counter++;
 
                         if (diagram != null)
