@@ -239,11 +239,11 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 }
 
                 float floatPartValue = 0;
-                // Tries the current culture first, then the invariant culture with only a decimal
-                // point allowed, so "12.5" parses under a comma culture; signs and thousands
-                // separators fail the second try.
-                var floatParseSucceeded = (float.TryParse(floatPart, out floatPartValue) || float.TryParse(floatPart, System.Globalization.NumberStyles.AllowDecimalPoint,
-                    System.Globalization.CultureInfo.InvariantCulture, out floatPartValue));
+                // Tries the invariant culture first with only a decimal point allowed, so "12.5"
+                // parses under a comma culture; signs and thousands separators fail that try and
+                // fall back to the current culture.
+                var floatParseSucceeded = (float.TryParse(floatPart, System.Globalization.NumberStyles.AllowDecimalPoint,
+                    System.Globalization.CultureInfo.InvariantCulture, out floatPartValue) || float.TryParse(floatPart, out floatPartValue));
                 if (!floatParseSucceeded)
                 {
                     // On a parse failure the source attribute is kept and the target is not
