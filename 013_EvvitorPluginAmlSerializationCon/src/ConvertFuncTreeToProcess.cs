@@ -101,10 +101,11 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             //remove func. tree shape and the shapes above him (Input Shape, etc...)
             var relatedInputShapes = tmpFuncTreeShape.GetTargetShapes().Union(tmpFuncTreeShape.GetSourceShapes());
             // The tree shape is taken out of the list before deletion so no connection is attached
-            // to it; its neighbours are deleted but stay in the list if they passed the filter.
+            // to it; its neighbours are deleted and taken out of the list as well.
             shapes.Remove(tmpFuncTreeShape);
             foreach (var s in relatedInputShapes)
             {
+                shapes.Remove(s);
                 if (s.Item != null)
                 {
                     // The neighbour's item is deleted together with its shape, not just unlinked.
