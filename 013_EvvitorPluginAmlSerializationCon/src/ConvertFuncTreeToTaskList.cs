@@ -117,6 +117,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                     dgms.Delete(s.Item.PrimaryKey);
                 }
 
+                shapes.Remove(s);
                 dgms.Delete(s.PrimaryKey);
             }
 
@@ -126,7 +127,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             shapes.Sort((s1, s2) => (int)s1.Position.Y - (int)s2.Position.Y);
             
             //create sub task list; iterate through task shapes
-            for (var i = 0; i < shapes.Count - 1; i++)
+            for (var i = 0; i < shapes.Count; i++)
             {
                 var funcTreeShp = shapes[i];
                 // ZIndex follows the Y order, starting at 1.
