@@ -143,13 +143,15 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 var value = testShape.GetAttributeValue<string>(_attributeType, CultureInfo.InvariantCulture);
                 if(!string.IsNullOrWhiteSpace(value))
                 {
-                    testSize = (SizeF)TypeDescriptor.GetConverter(typeof(SizeF)).ConvertFromString(value);
+                    testSize = (SizeF)TypeDescriptor.GetConverter(typeof(SizeF))
+                        .ConvertFromString(null, CultureInfo.InvariantCulture, value);
                 }
 
                 value = surroundingShape.GetAttributeValue<string>(_attributeType, CultureInfo.InvariantCulture);
                 if(!string.IsNullOrWhiteSpace(value))
                 {
-                    surroundingSize = (SizeF)TypeDescriptor.GetConverter(typeof(SizeF)).ConvertFromString(value);
+                    surroundingSize = (SizeF)TypeDescriptor.GetConverter(typeof(SizeF))
+                        .ConvertFromString(null, CultureInfo.InvariantCulture, value);
                 }
             }
 
