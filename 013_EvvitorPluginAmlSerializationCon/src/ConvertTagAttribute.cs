@@ -145,10 +145,10 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             var canAssignTag = false;
 
             var values = entity.GetAttributes(_attributeType.YieldThis(), _cultures);
-            // Values from several cultures are joined with ", ". With the default comma delimiter,
-            // "a,b" and "b" give "a,b, b", which becomes the tokens a, b, b; the duplicate is
+            // Values from several cultures are joined with the delimiter. With the default comma delimiter,
+            // "a,b" and "b" give "a,b,b", which becomes the tokens a, b, b; the duplicate is
             // found again and skipped later.
-            var tagNames = string.Join(", ", values.Select(t => t.Value.ToString()));
+            var tagNames = string.Join(_delimiter, values.Select(t => t.Value.ToString()));
             if(string.IsNullOrWhiteSpace(tagNames))
             {
                 return false;
