@@ -122,8 +122,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 }
             }
 
-            // Always returns false, even when entityChanged was set.
-            return false;
+            // Returns true when any attribute was processed as changed.
+            return entityChanged;
         }
 
         private bool PerformCopy(IEntity entity, IAttribute attribute, ConverterOptions options)
@@ -159,9 +159,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             }
             else
             {
-                // Values that are not strings are reported; a null value throws here when GetType
-                // is called.
-                options?.EventLog?.LogError(0, GROUP__COPY_ATTRIBUTE_ON_LIMIT_OVERFLOW + " Attribute limit undefined or attribute value type (" + value.GetType().Name + ") limit check not supported!");
+                // Values that are not strings are reported; a null value is reported as "null".
+                options?.EventLog?.LogError(0, GROUP__COPY_ATTRIBUTE_ON_LIMIT_OVERFLOW + " Attribute limit undefined or attribute value type (" + (value?.GetType().Name ?? "null") + ") limit check not supported!");
                 return false;
             }
 
