@@ -94,12 +94,17 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             foreach (var preferredCulture in _preferredCultures)
             {
                 // The first preferred culture that has a value wins. When none of them is
-                // maintained, nothing is copied, even if another culture holds a value.
+                // maintained, the first available value of another culture is used.
                 attribute = attributes.FirstOrDefault(a => a.Culture == preferredCulture);
                 if (attribute != null)
                 {
                     break;
                 }
+            }
+
+            if (attribute == null)
+            {
+                attribute = attributes.FirstOrDefault();
             }
 
             if (attribute != null)
