@@ -197,10 +197,12 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                     {
                         options?.EventLog?.LogInformation(0, "CopyAttributeToVersion: Perform string concatenation for attribute '{AttributeType}' from entity '{Entity}' of type '{EntityType}' with OriginKey '{OriginKey}' and from version of type '{VersionType}' with OriginKey '{VersionType}'. - Concatenated value: '{Value}'", entityAttribute.Type, entity.TryGetDebuggingName(true), entity.GetEntityTypeDebuggingName(), entity.OriginKey, version.GetEntityTypeDebuggingName(), version.OriginKey, concatenatedValue);
                     }
+
+                    return;
                 }
 
-                // Without PreventOverride the plain copy below replaces the concatenated value
-                // just written, so concatenation only persists when PreventOverride is set.
+                // Without PreventOverride the plain copy below replaces the version's existing
+                // value.
                 if (_preventOverride)
                 {
                     return;
