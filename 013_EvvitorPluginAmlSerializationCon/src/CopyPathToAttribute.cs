@@ -14,9 +14,9 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
     {
         public const string GROUP__COPY_PATH_TO_ATTRIBUTE = "Copy diagram path to attribute";
 
-        private readonly IEnumerable<CultureInfo> _cultures;
+        private readonly IEnumerable<CultureInfo> _cultures = new[] { CultureInfo.InvariantCulture };
 
-        private readonly string _to;
+        private readonly string _to = string.Empty;
 
         public CopyPathToAttribute(IContext context, AmlOperationSetting settings) : this(context, (OperationSetting)settings) { }
 
