@@ -58,6 +58,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             // Maps each folder's primary key to its grouping item, so a folder shared by several
             // items or reached from several levels yields one grouping item.
             var associatedItems = new Dictionary<IPrimaryKey, IItem>();
+            // Grouping items already linked to the group above them.
+            var linkedGroups = new HashSet<IItem>();
             Evvitor.Base.Framework.Method.IItemType _;
             IItem connection, connection2, connection3;
             // The root element is looked up by origin key first, so repeated runs reuse it instead
@@ -133,7 +135,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                         folderItem.Connect(lastOne, out connection2, out connection, out connection3, out _,
                             itemType => itemType.Key.Equals(_connectionType));
                     }
-                    else
+                    else if (linkedGroups.Add(lastOne))
                     {
                         folderItem.Connect(lastOne, out connection2, out connection, out connection3, out _,
                             itemType => itemType.Key.Equals(_rootConnectionType));
