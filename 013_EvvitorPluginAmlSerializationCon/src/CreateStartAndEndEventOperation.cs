@@ -50,9 +50,9 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             var storage = diagram.Storage;
             var method = storage.GetFromApplicationLayerStorage<IMethod>(als => als.Context.Method);
 
-            // The lookup runs only when neither type came from the settings; if just one was
-            // configured, the other stays empty and the run stops below.
-            if (string.IsNullOrEmpty(_endShapeType) && string.IsNullOrEmpty(_startShapeType))
+            // The lookup runs when either type did not come from the settings and fills only the
+            // missing one.
+            if (string.IsNullOrEmpty(_endShapeType) || string.IsNullOrEmpty(_startShapeType))
             {
                 TryFindStartAndEndShapeType(method, diagram);
             }
@@ -81,7 +81,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 if (sourceShapes.IsEmpty())
                 {
                     var startEventShape = method.CreateNewShape(storage, _startShapeType, diagram);
-                    structureBuilding.Connect(startEventShape, out newShape);
+                    startEventShape.Connect(structureBuilding, out newShape);
                     returnValue = true;
                 }
 
