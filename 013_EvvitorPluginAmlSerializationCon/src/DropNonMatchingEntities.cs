@@ -35,8 +35,12 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 _cxnAutomatic = SettingHelper.GetValueBool(settings, "CxnAutomatic", false);
                 _ignoreRootElements = SettingHelper.GetValueBool(settings, "IgnoreRootElements", false);
             }
-            // The root cache is created even with null settings, but _entityTypes is then null and
-            // IsToBeDeleted fails on typed entities.
+            else
+            {
+                _entityTypes = new HashSet<string>();
+            }
+            // The root cache is created even with null settings, and _entityTypes is then an empty
+            // set.
             _rootProxyOriginKeys = new Dictionary<string, HashSet<string>>();
         }
 
