@@ -128,11 +128,10 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
       var type = entity.Type ?? string.Empty;
       var result = false;
 
-      // Unlike the storage overload, no null check on the method is made before handling the
-      // single entity.
+      // As in the storage overload, the single entity is only handled when a method is present.
       var method = entity.Storage.GetFromApplicationLayerStorage(als => als.Context.Method);
 
-      if (PerformForEntity(context, method, entity, type, options))
+      if (method != null && PerformForEntity(context, method, entity, type, options))
         result = true;
 
       return result;
