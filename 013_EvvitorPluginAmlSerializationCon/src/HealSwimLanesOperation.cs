@@ -74,9 +74,9 @@ namespace Evvitor.Plugin.AmlSerialization.Converter {
         }
 
         public override bool Run(IEntity context, ConverterOptions options) {
-            // This filter uses _diagramTypes directly, with none of the empty-set handling applied
-            // when running over the whole storage.
-            if (!(context is IDiagram) || !context.Type.In(_diagramTypes)) { return false; }
+            // A missing or empty DiagramTypes setting selects every diagram here as well, matching
+            // the whole-storage run.
+            if (!(context is IDiagram) || (_diagramTypes != null && _diagramTypes.Count > 0 && !context.Type.In(_diagramTypes))) { return false; }
 
             var attributes = new List<IStorable>();
 
