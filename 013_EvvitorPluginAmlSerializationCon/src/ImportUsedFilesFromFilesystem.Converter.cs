@@ -222,9 +222,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         }
 
         /// <summary>
-        /// Returns the first mapping whose key contains the extracted key as a case-insensitive
-        /// substring, so a short key like "12" can also match a row keyed "A120"; row order
-        /// decides.
+        /// Returns the first mapping whose key equals the extracted key, compared
+        /// case-insensitively; row order decides between equal keys.
         /// </summary>
         private MappingAndFileLocator FindMapping(string locator)
         {
@@ -241,7 +240,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             }
             foreach (var mappingAndFile in _mappingsAndFiles)
             {
-                if (mappingAndFile.Key.IndexOf(key, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (string.Equals(mappingAndFile.Key, key, StringComparison.OrdinalIgnoreCase))
                 {
                     return mappingAndFile;
                 }
