@@ -164,6 +164,11 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         return false;
       }
 
+      if (oldContainer != null && Equals(oldContainer.PrimaryKey, container.PrimaryKey))
+      {
+        return true;
+      }
+
       if (oldContainer != null)
       {
         // Each collection is copied with ToList before the loop, because relinking changes the
