@@ -180,12 +180,14 @@ namespace Evvitor.Plugin.AmlSerialization.Converter {
             // The old key is used as a regular expression pattern, not matched as literal text, so
             // any regex metacharacters in it change what matches.
             var regex = new Regex(oldOriginKey);
-            foreach (var (attribute, value) in _allAttributesWithValues) {
+            for (var i = 0; i < _allAttributesWithValues.Count; i++) {
+                var (attribute, value) = _allAttributesWithValues[i];
                 var newValue = regex.Replace(value, entity.OriginKey);
                 // Attributes are written only when the replacement changed the text. Unaffected
                 // values are never reassigned.
                 if (!newValue.Equals(value, StringComparison.Ordinal)) {
                     attribute.Value = newValue;
+                    _allAttributesWithValues[i] = (attribute, newValue);
                 }
             }
         }
