@@ -111,7 +111,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
 
             // The custom type is upper-cased before lookup, so CustomShapeTypes must list
             // upper-case values to match.
-            if (_customShapeTypes != null && _customShapeTypes.Contains(shape.GetCustomType().ToUpper() ?? string.Empty) == false)
+            if (_customShapeTypes != null && _customShapeTypes.Contains(shape.GetCustomType()?.ToUpper() ?? string.Empty) == false)
             {
                 return result;
             }
