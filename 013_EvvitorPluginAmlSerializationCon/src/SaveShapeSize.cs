@@ -46,7 +46,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                     // The converter's string is passed together with InvariantCulture, so the
                     // stored value is the same whatever the current culture is.
                     StorageUtility.SetAttributeValue(shape, _attributeType, CultureInfo.InvariantCulture,
-                        TypeDescriptor.GetConverter(typeof(SizeF)).ConvertToString(shape.Size), null);
+                        TypeDescriptor.GetConverter(typeof(SizeF)).ConvertToString(null, CultureInfo.InvariantCulture, shape.Size), null);
                     result = true;
                 }
             }
