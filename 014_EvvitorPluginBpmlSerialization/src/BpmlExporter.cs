@@ -71,6 +71,25 @@ namespace Evvitor.Plugin.BpmlSerialization
 
         protected BpmlElementFactory ObjectFactory { get; set; }
 
+        private static Tuple<Type, Type[], XmlSerializer> cachedSerializer;
+
+        /// <summary>
+        /// Reuses the serializer built for the same factory type and type list, across exports.
+        /// </summary>
+        private XmlSerializer GetBpmlSerializer()
+        {
+            BpmlElementFactory factory = this.ObjectFactory;
+            Type[] types = factory.GetAllTypes().ToArray<Type>();
+            Tuple<Type, Type[], XmlSerializer> cached = cachedSerializer;
+            if (cached != null && cached.Item1 == factory.GetType() && cached.Item2.SequenceEqual(types))
+            {
+                return cached.Item3;
+            }
+            XmlSerializer serializer = new XmlSerializer(typeof(BpmlDefinitions), factory.GetXmlAttributeOverrides(), types, factory.GetXmlRootAttribute(), factory.GetDefaultNamesspace());
+            cachedSerializer = Tuple.Create(factory.GetType(), types, serializer);
+            return serializer;
+        }
+
         /// <summary>
         /// Built fresh for every diagram so one export cannot alter the settings seen by the next;
         /// the values are item type keys and colours read through LegacyProperties.
@@ -267,7 +286,7 @@ namespace Evvitor.Plugin.BpmlSerialization
                         // Always uses the plain file name escaping, never the stronger one.
                         string exportFilename = GetExportFilename(entity, exportCulture, targetFileNameFormat, false);
                         BpmlDefinitions bpmlDefinitions = new BpmlDefinitions(this.ContextToken, base.PluginOptions, legacyProperties, this.ObjectFactory, diagram, exportCulture, flag, this.SvgRenderMode, this.BpmnDiagramLayout);
-                        XmlSerializer xmlSerializer = new XmlSerializer(typeof(BpmlDefinitions), this.ObjectFactory.GetXmlAttributeOverrides(), this.ObjectFactory.GetAllTypes().ToArray<Type>(), this.ObjectFactory.GetXmlRootAttribute(), this.ObjectFactory.GetDefaultNamesspace());
+                        XmlSerializer xmlSerializer = this.GetBpmlSerializer();
                         using (MemoryStream memoryStream = new MemoryStream())
                         {
                             using (new StreamWriter(memoryStream))
