@@ -3,6 +3,7 @@ namespace Evvitor.Plugin.DatabaseStorage.CacheImplementations
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
+    using System.Linq;
     using Evvitor.Base.Framework.FrameworkServices.Utilities;
 
     public class FifoCache<TKey, TValue> : CacheBase<TKey, TValue>
@@ -18,9 +19,8 @@ namespace Evvitor.Plugin.DatabaseStorage.CacheImplementations
             : base(contextId, logInterval)
         {
             this._cacheSize = cacheSize;
-            // The initial capacity grows with the square of cacheSize. For example, 1000 gives
-            // 100000 buckets, and a large cacheSize can overflow int.
-            this._cacheDictionary = new ConcurrentDictionary<TKey, TValue>(10, cacheSize * cacheSize / 10);
+            // The initial capacity matches cacheSize.
+            this._cacheDictionary = new ConcurrentDictionary<TKey, TValue>(10, cacheSize);
             this._fifoQueue = new ConcurrentQueue<TKey>();
             this.IsLoaded = true;
         }
@@ -104,9 +104,9 @@ namespace Evvitor.Plugin.DatabaseStorage.CacheImplementations
                 throw new ArgumentNullException("key");
             }
 
-            // The key stays in the queue. Its later dequeue removes nothing, or removes the entry
-            // if the key was set again in the meantime.
+            // The key is also taken out of the queue, so a later Set queues it afresh.
             _ = this._cacheDictionary.TryRemove(key, out TValue oldValue);
+            this._fifoQueue = new ConcurrentQueue<TKey>(this._fifoQueue.Where(k => !EqualityComparer<TKey>.Default.Equals(k, key)));
             return oldValue;
         }
     }
