@@ -26,6 +26,7 @@ namespace Evvitor.Plugin.DatabaseStorage.CacheImplementations
         readonly Func<bool> _isFillingCache;
         long _insertCount;
         bool _disposed;
+        bool _evicted;
 
         public ThreadedLruCacheCaregiver(ICaredCache<TKey> cache, int maxCapacity, int capacityTarget, Func<TKey, bool> keepInCache, Func<bool> isFillingCache)
         {
@@ -97,11 +98,13 @@ namespace Evvitor.Plugin.DatabaseStorage.CacheImplementations
         void EvictOneValueAndUpdateStatistic()
         {
             (TKey Key, long Insert) entry;
+            _evicted = false;
+            var remaining = _notificationQueue.Count;
             while (true)
             {
-                if (!_notificationQueue.TryDequeue(out entry)) return;
-                // Kept keys go back to the tail of the queue; if every queued key is kept, this
-                // loop never ends.
+                if (remaining-- <= 0 || !_notificationQueue.TryDequeue(out entry)) return;
+                // Kept keys go back to the tail of the queue; the loop gives up after one pass
+                // over the queue.
                 if (_keepInCache?.Invoke(entry.Key) == true)
                 {
                     _notificationQueue.Enqueue(entry);
@@ -113,6 +116,7 @@ namespace Evvitor.Plugin.DatabaseStorage.CacheImplementations
                 if (_notificationIndexes.TryGetValue(entry.Key, out long value) && value == entry.Insert) break;
             }
             _cache.Evict(entry.Key);
+            _evicted = true;
             // A hit can race in between the check above and the eviction; if the index now holds a
             // newer number, it is put back so that the newer queue entry stays valid.
             _notificationIndexes.TryRemove(entry.Key, out long lastValue);
@@ -174,6 +178,7 @@ namespace Evvitor.Plugin.DatabaseStorage.CacheImplementations
                 while (!cancellationToken.IsCancellationRequested && ((_cache.Count() >= _capacityTarget && !_isFillingCache()) || _cache.Count() >= _maxCapacity)) // remove old values when the cache is full => SLRU
                 {
                     EvictOneValueAndUpdateStatistic();
+                    if (!_evicted) break;
                 }
                 if (!cancellationToken.IsCancellationRequested) UpdateHitModulo();
             }
