@@ -41,6 +41,7 @@ namespace Evvitor.Plugin.DatabaseStorage
         private bool _disposedValue;
         private bool _maintainResult;
         private System.Threading.Tasks.Task _maintainTask;
+        private readonly object _maintainLock = new object();
 
         public Guid InstanceId { get; } = Guid.NewGuid();
 
@@ -1210,26 +1211,37 @@ namespace Evvitor.Plugin.DatabaseStorage
         /// </summary>
         public void Maintain()
         {
-            if (_maintainTask != null)
-                return;
+            lock (_maintainLock)
+            {
+                if (_maintainTask != null)
+                    return;
 
-            _maintainTask = Configuration.StorageProvider.MaintainAsync(this)
-                .ContinueWith(t =>
-                {
-                    _maintainResult = t.Result;
-                    if (t.Result == true)
+                _maintainTask = Configuration.StorageProvider.MaintainAsync(this)
+                    .ContinueWith(t =>
                     {
-                        LoggingUtility.LogVerbose(ExternalServices.SystemEventLog, 0,
-                                                  "The database Maintain execution was successful");
-                    }
-                    else
-                    {
-                        LoggingUtility.LogError(ExternalServices.SystemEventLog, 0,
-                                                "The database Maintain execution was faulty");
-                    }
-
-                    _maintainTask = null;
-                });
+                        try
+                        {
+                            _maintainResult = t.Status == System.Threading.Tasks.TaskStatus.RanToCompletion && t.Result;
+                            if (_maintainResult == true)
+                            {
+                                LoggingUtility.LogVerbose(ExternalServices.SystemEventLog, 0,
+                                                          "The database Maintain execution was successful");
+                            }
+                            else
+                            {
+                                LoggingUtility.LogError(ExternalServices.SystemEventLog, 0,
+                                                        "The database Maintain execution was faulty");
+                            }
+                        }
+                        finally
+                        {
+                            lock (_maintainLock)
+                            {
+                                _maintainTask = null;
+                            }
+                        }
+                    });
+            }
         }
 
         /// <summary>
