@@ -772,9 +772,8 @@ namespace Evvitor.Plugin.DatabaseStorage
                 {
                     var entities = GetEntities(storage, originallyFoundEntities, additionallyFoundEntities, transaction, false)
                         .ToDictionary(x => x.EntityKey);
-                    // Throws KeyNotFoundException if a found key was deleted or could not be
-                    // loaded.
-                    return entityKeys.Select(x => entities[x]);
+                    // Keys that were deleted or could not be loaded are skipped.
+                    return entityKeys.Where(x => entities.ContainsKey(x)).Select(x => entities[x]);
                 });
             if (findArgs.Paging != null)
                 findArgs.Paging.TotalCount = totalCount;
