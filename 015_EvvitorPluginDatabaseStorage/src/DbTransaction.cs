@@ -502,9 +502,12 @@ namespace Evvitor.Plugin.DatabaseStorage
             //either because of entity removal or when removing all permissions
             var masterKeysToReset = new HashSet<IPrimaryKey>();
             var keysToRemove = new List<IPrimaryKey>();
-            // A snapshot copy is used because entries are removed from GrantedPermissions inside
-            // the loop.
+            // A snapshot copy is used, and entries are removed from a separate set inside the loop
+            // so GrantedPermissions stays complete for a repeated pass.
             var entitiesToKeep = GrantedPermissions.ToList();
+            var permissionsToSet = EntityUserPermissions<IPrimaryKey>.Create(true);
+            foreach (var pair in entitiesToKeep)
+                permissionsToSet.AddOrUpdate(pair.Key, _ => pair.Value, (_, __) => pair.Value);
             foreach (var pair in entitiesToKeep)
             {
                 // Load may return null or a non-DbEntity, and both are treated like a deleted
@@ -512,7 +515,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 var entity = pair.Key?.Load() as DbEntity;
                 if (entity == null || IsDeleted(entity.EntityKey))
                 {
-                    GrantedPermissions.TryRemove(pair.Key, out _);
+                    permissionsToSet.TryRemove(pair.Key, out _);
                     continue;
                 }
 
@@ -524,10 +527,10 @@ namespace Evvitor.Plugin.DatabaseStorage
                 }
 
                 keysToRemove.Add(pair.Key);
-                GrantedPermissions.TryRemove(pair.Key, out _);
+                permissionsToSet.TryRemove(pair.Key, out _);
             }
 
-            DbStorage.SetPermissions(GrantedPermissions, masterKeysToReset.ExcludeNullValues());
+            DbStorage.SetPermissions(permissionsToSet, masterKeysToReset.ExcludeNullValues());
             DbStorage.ClearPermissions(keysToRemove);
         }
 
