@@ -411,7 +411,6 @@ namespace Evvitor.Plugin.DatabaseStorage
             }
 
             var childNode = PersistNode(childPrimaryKey, parentPrimaryKey);
-            childNode.ParentKey = parentPrimaryKey;
 
             // Returns an existing node unchanged. Only newly created nodes are written to changes
             // and to the flat node set.
@@ -438,6 +437,7 @@ namespace Evvitor.Plugin.DatabaseStorage
 
             if (parentPrimaryKey is null)
             {
+                childNode.ParentKey = parentPrimaryKey;
                 if (parentNodeKey is not null)
                 {
                     tree.UnsetParent(childPrimaryKey);
@@ -451,6 +451,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             // next.
             if (IsContainedInHierarchy(parentPrimaryKey, hierarchyName, childPrimaryKey.YieldThis().ToList())) { return false; }
             if (parentPrimaryKey.Equals(childPrimaryKey)) { return false; }
+            childNode.ParentKey = parentPrimaryKey;
             // Moves only when the parent actually changes, so repeating the same link leaves the
             // tree untouched.
             if (!parentNode.Key.Equals(parentNodeKey?.Key)) {
