@@ -50,7 +50,9 @@ namespace Evvitor.Plugin.DatabaseStorage.StorableTypes
          }
          this._key = new Key(storage, this.StorableType, creationInformation.EntityKey);
          _originApp = creationInformation.OriginApp;
+         var randomOriginKey = _originKey;
          _originKey = creationInformation.OriginKey;
+         storage.UpdateOriginKeyReference(this, randomOriginKey);
          _type = creationInformation.Type;
          _releaseVersionEntityKey = creationInformation.ReleaseVersionEntityEntityKey;
          storage.UpdateType(EntityKey, _type, null);
