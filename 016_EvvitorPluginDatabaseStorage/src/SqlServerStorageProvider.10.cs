@@ -445,6 +445,10 @@ namespace Evvitor.Plugin.DatabaseStorage
                                 Extension = Get<string>(reader, "Extension", string.Empty),
                                 MimeType = Get<string>(reader, "MimeType", string.Empty),
                             };
+                            foreach (var attribute in entityInfo.Attributes)
+                                fileInfo.Attributes.Add(attribute);
+                            foreach (var redirect in entityInfo.PermissionRedirects)
+                                fileInfo.PermissionRedirects.Add(redirect);
                             SelectEntitiesAddOrUpdateEntityCreationInformation(fileInfo, result, additionalEntitiesDict, requestedKeys.Entities, requestedKeys.OriginApps);
                         }
                     },
