@@ -217,9 +217,9 @@ namespace Evvitor.Plugin.DatabaseStorage
                 }
 
                 // Only keys that are not already cached are returned, mapped to their storable
-                // type. ToDictionary throws on a duplicate key, so the final SELECT DISTINCT has
-                // to produce exactly one EntityType for each key.
-                return loadedEntities.Where(x => !IsInCache(dbStorage, x.EntityKey)).ToDictionary(x => x.EntityKey, x => x.EntityType);
+                // type. A key that comes back with more than one EntityType is kept once, with
+                // the first type read for it.
+                return loadedEntities.Where(x => !IsInCache(dbStorage, x.EntityKey)).GroupBy(x => x.EntityKey).ToDictionary(g => g.Key, g => g.First().EntityType);
             }
         }
 
