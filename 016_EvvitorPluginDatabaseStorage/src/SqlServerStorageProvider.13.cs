@@ -305,7 +305,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                     output isnull(s.ItemKey, deleted.ItemKey) as SourceKey, null as ConnectionKey, isnull(s.DiagramKey, deleted.DiagramKey) as TargetKey, $action as Action into #changedLinkRelations;
 
                     select * from #changedLinkRelations
-                        where SourceKey is not null and ConnectionKey is not null and TargetKey is not null;
+                        where SourceKey is not null and TargetKey is not null;
 
                     set nocount off;";
 			using(var c = new SqlCommand(linkSql))
