@@ -85,7 +85,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                     output isnull(s.UserGroupKey, deleted.UserGroupKey) as SourceKey, null as ConnectionKey, isnull(s.UserKey, deleted.UserKey) as TargetKey, $action as Action into #changedMembershipRelations;
 
                     select * from #changedMembershipRelations
-                        where SourceKey is not null and ConnectionKey is not null and TargetKey is not null;
+                        where SourceKey is not null and TargetKey is not null;
 
                     set nocount off;"))
             {
