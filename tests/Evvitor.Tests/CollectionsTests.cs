@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Evvitor.Base.Framework.Exceptions;
+using Evvitor.Base.Framework.FrameworkServices.Storage.Hierarchies.HierarchyTree;
 using Evvitor.Base.Framework.Utilities;
 using Xunit;
 
@@ -155,6 +156,20 @@ namespace Evvitor.Tests
             var states = new OrderedSet<string>("Draft Review Draft Released".Split(' '));
 
             Assert.Equal(new[] { "Draft", "Review", "Released" }, states.ToArray());
+        }
+
+        // A storage import moves existing hierarchy nodes below the parents of the source storage;
+        // a node moved below its own grandchild must be refused, not cut off from the roots in a loop.
+        [Fact]
+        public void HierarchyTree_MoveBelowAGrandchild_IsRefused()
+        {
+            var tree = new HierarchyTree<string, string>();
+            tree.InsertOrUpdate("process", "Process");
+            tree.InsertOrUpdate("process", "function", "Function");
+            tree.InsertOrUpdate("function", "step", "Step");
+
+            Assert.Throws<InvalidOperationException>(() => tree.Move("process", "step"));
+            Assert.Equal(new[] { "function", "process" }, tree.GetAncestorKeys("step"));
         }
     }
 }
