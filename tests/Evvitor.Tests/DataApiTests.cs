@@ -22,15 +22,17 @@ namespace Evvitor.Tests
     // it (HttpContext.User); the context service hands out the tenant's storage context as the binders read it.
     public class DataApiTests : IDisposable
     {
-        // Functions with a name ...
+        // Functions with a name and a cost ...
         private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
   <AttributeTypes>
     <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""AT_COST"" DataType=""CombinedValue"" LanguageIndependent=""true"" />
   </AttributeTypes>
   <ItemTypes>
     <ItemType Key=""OT_FUNC"" Kind=""OBJ"">
       <AttributeTypes>
         <AttributeType Key=""AT_NAME"" />
+        <AttributeType Key=""AT_COST"" />
       </AttributeTypes>
     </ItemType>
   </ItemTypes>
@@ -72,6 +74,7 @@ namespace Evvitor.Tests
           <Groups>
             <Group Key=""General"">
               <Attribute Key=""AT_NAME"" />
+              <Attribute Key=""AT_COST"" />
             </Group>
           </Groups>
         </ContentDefinition>
@@ -82,6 +85,7 @@ namespace Evvitor.Tests
 
         private const string STRINGS = @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"">
   <String Key=""AttributeType.AT_NAME.ApiName"">name</String>
+  <String Key=""AttributeType.AT_COST.ApiName"">cost</String>
   <String Key=""ItemType.OT_FUNC.ApiName"">function</String>
   <String Key=""FacetType.Processes.ApiName"">processes</String>
   <String Key=""ElementType.Function.ApiName"">function</String>
@@ -137,16 +141,18 @@ namespace Evvitor.Tests
             Assert.Contains("editor", (string)reason["message"]);
         }
 
-        // Job 2: the basic API reads one element in one culture.
+        // Job 2: the basic API reads one element in one culture, a combined value without a unit as its number.
         [Fact]
         public void BasicApi_GetById_GivesTheElement()
         {
+            _storage.LoadByOriginKey<IItem>("child").SetAttributeValue("AT_COST", CultureInfo.InvariantCulture, new CombinedValue { FloatPart = 5 });
             SignIn(Role.Viewer);
 
             var (status, element) = Send(HttpMethod.Get, "v1/basic/elements/child");
 
             Assert.True(status == HttpStatusCode.OK, element?.ToString());
             Assert.Equal("child", (string)element["id"]);
+            Assert.Equal(5f, (float)element.SelectToken("$..cost.floatPart"));
         }
 
         // Job 5: the hierarchy of a facet starts at the root of its tree; a facet name that the rules do not know is
