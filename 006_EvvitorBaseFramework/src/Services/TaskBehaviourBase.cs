@@ -670,6 +670,11 @@ namespace Evvitor.Base.Framework.Services
 
 			var releaseCycleElementType = _releaseBehaviour.GetReleaseCycleElementType(entity);
 
+			if (releaseCycleElementType == null)
+			{
+				return;
+			}
+
 			using (var transaction = new TransactionScope(entity.Storage))
 			{
 				entity.SetAttributeValue(releaseCycleElementType.StateAttribute,
