@@ -9,7 +9,9 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
+using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.Serialization;
+using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Newtonsoft.Json.Linq;
@@ -123,6 +125,9 @@ namespace Evvitor.Tests
         public void DataApi_EditorCreatesAnElement_ListHoldsIt_ViewerMayNotCreate_MissingIdIsNotFound()
         {
             SignIn(Role.Editor);
+            // The unique-id service as ServicesConfig registers it, with a unique-id configuration for no element type.
+            ServiceLocator.Current.RegisterType<IUniqueIdService, UniqueIdService>();
+            ApiTestHost.Item(_storage, "OTX_UNIQUEID_CONFIG", "uid-config");
             var element = new { properties = new { facetName = "processes", type = "function" } };
 
             var (created, createdBody) = Send(HttpMethod.Post, "v1/data/elements", element);
