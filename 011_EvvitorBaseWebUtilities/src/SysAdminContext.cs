@@ -80,8 +80,8 @@ namespace Evvitor.Base.WebUtilities {
 			var storageCollectionUrl = entity.GetAttributeValue<string>( "ATX_BASE_URL", CultureInfo.InvariantCulture );
 
 			// Cached by collection id; the first caller's URL wins, and later calls with a
-			// different ATX_BASE_URL reuse the earlier context. The dictionary has no locking.
-			return _storageCollectionContexts.GetOrAdd( storageCollectionId, _=>
+			// different ATX_BASE_URL reuse the earlier context. Access to the dictionary is locked.
+			lock( _storageCollectionContexts ) return _storageCollectionContexts.GetOrAdd( storageCollectionId, _=>
 			{
 				var context = new FixedCollectionContext( storageCollectionInfo, storageCollection, this, true, storageCollectionUrl );
 
@@ -110,7 +110,7 @@ namespace Evvitor.Base.WebUtilities {
 
 			// Shares its cache with the entity overload; whichever overload runs first for an id
 			// decides whether a base URL is set.
-			return _storageCollectionContexts.GetOrAdd( id, _=>
+			lock( _storageCollectionContexts ) return _storageCollectionContexts.GetOrAdd( id, _=>
 			{
 				var context = new FixedCollectionContext(storageCollectionMetaData, storageCollection, this, true);
 
