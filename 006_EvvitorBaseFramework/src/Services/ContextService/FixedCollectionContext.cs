@@ -433,7 +433,7 @@ public sealed class FixedCollectionContext : IStorageCollectionContext
         // hooks setting. A storage is resolved through the selection service on every call, even
         // when a cached context exists, so an unknown storage id still throws here rather than
         // returning a stale entry.
-        return _storageContexts.GetOrAdd(storageId, _ => new FixedStorageContext(StorageCollectionMetaData, storageMetaData, storage, this, hooksDisabled: Storage.HooksDisabled, storageUrl));
+        lock (_storageContexts) return _storageContexts.GetOrAdd(storageId, _ => new FixedStorageContext(StorageCollectionMetaData, storageMetaData, storage, this, hooksDisabled: Storage.HooksDisabled, storageUrl));
     }
 
     /// <summary>
@@ -469,7 +469,7 @@ public sealed class FixedCollectionContext : IStorageCollectionContext
         // dictionary's comparer says otherwise. This overload passes no storage URL, so a context
         // first created here keeps no base URL even if a later entity-based call for the same id
         // would supply one.
-        return _storageContexts.GetOrAdd(tenant, _ => new FixedStorageContext(StorageCollectionMetaData, storageMetaData, storage, this, hooksDisabled: Storage.HooksDisabled));
+        lock (_storageContexts) return _storageContexts.GetOrAdd(tenant, _ => new FixedStorageContext(StorageCollectionMetaData, storageMetaData, storage, this, hooksDisabled: Storage.HooksDisabled));
     }
 
     /// <summary>
