@@ -122,7 +122,7 @@ namespace Evvitor.Base.Rendering.DataSources
                 var i = dt.Item1;
                 var raci = dt.Item2;
                 var resultItem = i;
-                if (rcb?.IsContainer(i) ?? false) resultItem = rcb.GetVersionEntity(i, token.Role, token.User) as IItem;
+                if (rcb?.IsContainer(i) ?? false) resultItem = rcb.GetVersionEntity(i, token.Role, token.User) as IItem ?? i;
                 // Sorted codes, for example {"Ra","A"} gives "ARa".
                 var r = String.Concat(raci.OrderBy(c => c));
                 // The shape exists only to carry the RASIC attributes and is never placed on the
