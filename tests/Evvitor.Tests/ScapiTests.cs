@@ -6,12 +6,14 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using DocumentFormat.OpenXml.Packaging;
 using Evvitor;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services.ContextService;
+using Evvitor.Base.OfficeUtilities.WdFacade;
 using Evvitor.Plugin.Document;
 using Evvitor.Plugin.Document.Importer;
 using Evvitor.Plugin.Document.Scapi;
@@ -108,6 +110,20 @@ namespace Evvitor.Tests
             var rtf = FormatAttribute("<p>Checks <b>the</b> order</p><ul><li>one</li><li>two</li></ul>", 0);
 
             Assert.Equal(@"Checks {\b the} order\par {\fi-284\li284 \'95\tab one\par}{\fi-284\li284 \'95\tab two\par}", rtf);
+        }
+
+        // The RTF of a document converted to DOCX is kept whole, also when the table of contents cannot be updated and
+        // the conversion runs again without it.
+        [Fact]
+        public void RtfDocument_ConvertedToDocx_KeepsItsContent()
+        {
+            var rtf = @"{\rtf1 Name: {\b Check order}\par}";
+            var docx = new MemoryStream();
+            WdApplication.CreateWdApplication().ConvertFormat(new MemoryStream(Encoding.ASCII.GetBytes(rtf)), docx, ".rtf", ".docx");
+
+            using (var document = WordprocessingDocument.Open(new MemoryStream(docx.ToArray()), false))
+            using (var chunk = new StreamReader(document.MainDocumentPart.AlternativeFormatImportParts.Single().GetStream()))
+                Assert.Equal(rtf, chunk.ReadToEnd());
         }
 
         // A table in rich text becomes table rows only outside the document's own tables; inside one its cells are separated by tabs.
