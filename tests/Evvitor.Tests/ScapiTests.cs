@@ -110,6 +110,8 @@ namespace Evvitor.Tests
             var rtf = FormatAttribute("<p>Checks <b>the</b> order</p><ul><li>one</li><li>two</li></ul>", 0);
 
             Assert.Equal(@"Checks {\b the} order\par {\fi-284\li284 \'95\tab one\par}{\fi-284\li284 \'95\tab two\par}", rtf);
+            // A hexadecimal character reference gives the character, as the decimal one does; a vertical tab is dropped.
+            Assert.Equal(FormatAttribute("<p>caf&#233; a&#11;b</p>", 0), FormatAttribute("<p>caf&#xE9; a&#x0B;b</p>", 0));
         }
 
         // The RTF of a document converted to DOCX is kept whole, also when the table of contents cannot be updated and
