@@ -341,11 +341,11 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
             {
                 // A connection counts in two hops: first a connector whose shape type or item type
                 // is one of the relation types, then a shape beyond it of the related type.
-                if (relation.Value.Any(v => connShape.Type.Equals(v) || connShape.Item.Type.Equals(v)))
+                if (relation.Value.Any(v => connShape.Type.Equals(v) || connShape.Item?.Type == v))
                 {
                     foreach (var subOrgShape in relatedShapesGetter.Invoke(connShape))
                     {
-                        if (subOrgShape.Type.Equals(relation.Key) || subOrgShape.Item.Type.Equals(relation.Key))
+                        if (subOrgShape.Type.Equals(relation.Key) || subOrgShape.Item?.Type == relation.Key)
                         {
                             allShapes.Add(subOrgShape);
                         }
