@@ -17,6 +17,9 @@ namespace Evvitor.Base.Serialization.Bpml;
 
 public static class BpmlSerializationExtensions
 {
+    // This serializer constructor is not cached by the framework, so it is built once and reused.
+    private static XmlSerializer _serializer;
+
     /// <summary>
     /// Returns false and leaves bpmn null when there is no context, no diagram can be resolved, or
     /// building or serializing fails; failures are logged, not thrown.
@@ -53,7 +56,7 @@ public static class BpmlSerializationExtensions
 
             // The serializer needs the factory's overrides, extra types, root and namespace, so
             // every element type the factory can create is known up front.
-            XmlSerializer serializer = new(typeof(Bpml.BpmlDefinitions), factory.GetXmlAttributeOverrides(), factory.GetAllTypes().ToArray(), factory.GetXmlRootAttribute(), factory.GetDefaultNamesspace());
+            XmlSerializer serializer = _serializer ??= new(typeof(Bpml.BpmlDefinitions), factory.GetXmlAttributeOverrides(), factory.GetAllTypes().ToArray(), factory.GetXmlRootAttribute(), factory.GetDefaultNamesspace());
 
             using (var stream = new MemoryStream())
             {
