@@ -433,7 +433,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.Hierarchies
             }
 
             var childNode = EnsureNode(childPrimaryKey, parentPrimaryKey);
-            childNode.ParentKey = parentPrimaryKey;
 
             // The current tree parent, compared below to skip a redundant move.
             var changedParentNode = tree.GetParent(childNode.Key);
@@ -441,6 +440,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.Hierarchies
             if (parentPrimaryKey is null)
             {
                 // set to root object
+                childNode.ParentKey = parentPrimaryKey;
                 if (changedParentNode is not null)
                 {
                     // Detaches the child so it becomes a root. A node without a tree parent is
@@ -465,6 +465,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.Hierarchies
                 {
                     return false;
                 }
+                childNode.ParentKey = parentPrimaryKey;
 
                 // parentNode is non-null here because parentPrimaryKey is set. The move happens
                 // only when the parent actually changes.
