@@ -77,6 +77,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                     CloneOrUpdateNode(sourceParent);
 
                     tree.Move(key, parentKey);
+                    existingNode.ParentKey = parentKey;
                 }
                 return true;
             }
