@@ -104,7 +104,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
 			// This stream is only read far enough to find the root element name; the chosen
 			// executor opens the file again to deserialize it.
-			Stream converterStream = fileProtocol.GetAsStream(fileProtocolFile.Key);
+			using Stream converterStream = fileProtocol.GetAsStream(fileProtocolFile.Key);
 			var rootElementName = string.Empty;
 			using (var xReader = XmlReader.Create(converterStream))
 			{
@@ -254,7 +254,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		// Converter
 		private static OperationDataResult<AutomationRunResult> ExecuteConverterTask(IContext context, IFileProtocol fileProtocol, string fileProtocolFileKey, AutomationRunOptions options, IEnumerable<IEntity> selectedEntities = null)
 		{
-			var converterStream = fileProtocol.GetAsStream(fileProtocolFileKey);
+			using var converterStream = fileProtocol.GetAsStream(fileProtocolFileKey);
 			var serializer = new XmlSerializer(typeof(Converter));
 			// Deserialized before the task is created, so a malformed converter file throws to the
 			// caller rather than being logged in the info task.
@@ -291,7 +291,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		// Plugin
 		private static OperationDataResult<AutomationRunResult> ExecutePluginTask(IContext context, IFileProtocol fileProtocol, string fileProtocolFileKey, AutomationRunOptions options, IEnumerable<IEntity> selectedEntities, string inputFileName, byte[] inputFileData, string inputFileContentType)
 		{
-			var atxStream = fileProtocol.GetAsStream(fileProtocolFileKey);
+			using var atxStream = fileProtocol.GetAsStream(fileProtocolFileKey);
 			var serializer = new XmlSerializer(typeof(Tasks));
 			var tasks = (Tasks)serializer.Deserialize(atxStream);
 
