@@ -317,8 +317,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             }
 
             // Every entity is queried with the base facet type. The comparer keys properties by
-            // group and item key, ignoring
-            // case, so properties from different entities can be intersected.
+            // group and item key, ignoring case, so properties from different entities can be
+            // intersected.
             var attributeProperties = new HashSet<FacetViewProperty>(GetPropertiesOfAttributes(token.Context, entities[0], baseType, "Detail"), _facetViewPropertyComparer);
 
             // Intersection leaves only the properties that every selected entity offers.
