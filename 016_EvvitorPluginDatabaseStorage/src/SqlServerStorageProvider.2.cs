@@ -205,9 +205,9 @@ namespace Evvitor.Plugin.DatabaseStorage
                     // of a different attribute type before the pivot.
                     innerConditions = "and (" + string.Join(" or ", innerAttributeConditions) + ")";
                 }
-                if (attributeFilter == null )
+                if ((attributeFilter?.AllKeys).IsEmpty())
                 {
-                    // Pivot needs at least one column in its "for ... in" list. With no filter,
+                    // Pivot needs at least one column in its "for ... in" list. With no filter keys,
                     // the placeholder X keeps the statement valid; it matches no attribute and
                     // yields a null column.
                     innerAttributeTypesQuoted = "'X'";
