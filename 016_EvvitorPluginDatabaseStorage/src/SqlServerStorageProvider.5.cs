@@ -260,11 +260,12 @@ namespace Evvitor.Plugin.DatabaseStorage
                                                 and v.EntityKey = e.EntityKey
                                             {(searchArgs.TypeStringFilterMode == SearchArgsFilterMode.Positive ? "inner join @typeStrings t on (e.Type = t.Value)" : "")}
                                             {(searchArgs.TypeStringFilterMode == SearchArgsFilterMode.Negative
-                                            ? "inner join @typeStrings t on (e.Type <> t.Value)" : "")}
+                                            ? "left outer join @typeStrings t on (e.Type = t.Value)" : "")}
                                             {additionalSearchFilters}
                                             {securityJoinStatement}
                                         where
                                             v.Tenant = @tenant
+                                            {(searchArgs.TypeStringFilterMode == SearchArgsFilterMode.Negative ? "and t.Value is null" : "")}
                                             {(searchArgs.AttributeTypeStringFilterMode == SearchArgsFilterMode.Positive && searchArgs.AttributeTypeStringFilter.IsNotEmpty()
                                             ? $"and v.Type in ({attributeTypeFilterValues})" : "")}
                                             {(searchArgs.AttributeTypeStringFilterMode == SearchArgsFilterMode.Negative && searchArgs.AttributeTypeStringFilter.IsNotEmpty()
@@ -321,11 +322,12 @@ namespace Evvitor.Plugin.DatabaseStorage
                                                     {andSearchExpression}
                                             ) v
                                             {(searchArgs.TypeStringFilterMode == SearchArgsFilterMode.Positive ? "inner join @typeStrings t on (v.Type = t.Value)" : "")}
-                                            {(searchArgs.TypeStringFilterMode == SearchArgsFilterMode.Negative ? "inner join @typeStrings t on (v.Type <> t.Value)" : "")}
+                                            {(searchArgs.TypeStringFilterMode == SearchArgsFilterMode.Negative ? "left outer join @typeStrings t on (v.Type = t.Value)" : "")}
                                             {additionalSearchFilters}
                                             {securityJoinStatement}
                                         where
                                             v.Tenant = @tenant
+                                            {(searchArgs.TypeStringFilterMode == SearchArgsFilterMode.Negative ? "and t.Value is null" : "")}
                                         group by
                                             v.EntityKey,
                                             v.EntityType
@@ -351,7 +353,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                             evvitor.Entity i with (NOLOCK)
                                             {(searchArgs.TypeStringFilterMode == SearchArgsFilterMode.Positive ? "inner join @typeStrings t on (i.Type = t.Value)" : "")}
                                             {(searchArgs.TypeStringFilterMode == SearchArgsFilterMode.Negative
-                                            ? "inner join @typeStrings t on (i.Type <> t.Value)" : "")}
+                                            ? "left outer join @typeStrings t on (i.Type = t.Value)" : "")}
                                             inner join evvitor.Attribute ia with (NOLOCK) on i.Tenant = ia.Tenant and i.EntityKey = ia.EntityKey and ia.Type =  '{itemReleaseCycleAttributeTypeString}'
                                             inner join (
                                                 select s.Tenant, s.EntityKey, s.Type, s.Value, s.LCID, e.OriginKey
@@ -373,6 +375,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                             {securityJoinStatement}
                                         where
                                             i.Tenant = @tenant and i.EntityType = '{nameof(IItem)}'
+                                            {(searchArgs.TypeStringFilterMode == SearchArgsFilterMode.Negative ? "and t.Value is null" : "")}
                                             {(searchArgs.ItemKindFilterMode == SearchArgsFilterMode.Positive && searchArgs.ItemKindFilter.IsNotEmpty()
                                             ? $"and i.Kind in ({itemKindsFilterValues})" : "")}
                                             {(searchArgs.ItemKindFilterMode == SearchArgsFilterMode.Negative && searchArgs.ItemKindFilter.IsNotEmpty()
@@ -394,7 +397,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                             evvitor.Entity i with (NOLOCK)
                                             {(searchArgs.TypeStringFilterMode == SearchArgsFilterMode.Positive ? "inner join @typeStrings t on (i.Type = t.Value)" : "")}
                                             {(searchArgs.TypeStringFilterMode == SearchArgsFilterMode.Negative
-                                            ? "inner join @typeStrings t on (i.Type <> t.Value)" : "")}
+                                            ? "left outer join @typeStrings t on (i.Type = t.Value)" : "")}
                                             inner join evvitor.Attribute ia with (NOLOCK) on i.Tenant = ia.Tenant and i.EntityKey = ia.EntityKey and ia.Type =  '{itemReleaseCycleAttributeTypeString}'
                                             inner join (
                                                 select
@@ -418,6 +421,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                                             {securityJoinStatement}
                                         where
                                             i.Tenant = @tenant and i.EntityType = '{nameof(IItem)}'
+                                            {(searchArgs.TypeStringFilterMode == SearchArgsFilterMode.Negative ? "and t.Value is null" : "")}
                                             {(searchArgs.ItemKindFilterMode == SearchArgsFilterMode.Positive && searchArgs.ItemKindFilter.IsNotEmpty()
                                             ? $"and i.Kind in ({itemKindsFilterValues})" : "")}
                                             {(searchArgs.ItemKindFilterMode == SearchArgsFilterMode.Negative && searchArgs.ItemKindFilter.IsNotEmpty()
@@ -431,6 +435,11 @@ namespace Evvitor.Plugin.DatabaseStorage
                 }
 
                 var query = mainQuery;
+                if (!isPaging && searchArgs.Paging != null && searchArgs.Paging.PageSize > 0)
+                {
+                    query = $@"{mainQuery}
+                                        order by max(v.EntityKey) desc";
+                }
 
                 if (isPaging)
                 {
