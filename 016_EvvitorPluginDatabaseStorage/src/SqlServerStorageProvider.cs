@@ -403,7 +403,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                         return "ltrim(rtrim(isnull(" + attributeName + ", ''))) = ''";
                     }
 
-                    return attributeName + " = '" + value.Replace("'", "''").Replace("[", "[[]") + "'";
+                    return attributeName + " = '" + value.Replace("'", "''") + "'";
                 }
             }
         }
