@@ -135,10 +135,10 @@ namespace
                             var cell1Text = e1.Current.InnerText;
                             if (cell1Text.Contains("<% ") && cell1Text.Contains(" %>")) {
                                 // The text before the first "<% " and after the last " %>" is
-                                // placed into MATCHINGPATTERN unescaped, so regex metacharacters
-                                // in that text act as pattern syntax. For "Total <% x %> EUR", the
+                                // escaped and placed into MATCHINGPATTERN, so regex metacharacters
+                                // in that text match literally. For "Total <% x %> EUR", the
                                 // parts are "Total " and " EUR".
-                                string pattern = string.Format(ImporterConverter.MATCHINGPATTERN, cell1Text.Substring(0, cell1Text.IndexOf("<% ", StringComparison.Ordinal)), cell1Text.Substring(cell1Text.LastIndexOf(" %>", StringComparison.Ordinal) + " %>".Length));
+                                string pattern = string.Format(ImporterConverter.MATCHINGPATTERN, Regex.Escape(cell1Text.Substring(0, cell1Text.IndexOf("<% ", StringComparison.Ordinal))), Regex.Escape(cell1Text.Substring(cell1Text.LastIndexOf(" %>", StringComparison.Ordinal) + " %>".Length)));
 
                                 containsPattern1 = Regex.IsMatch(e2.Current.InnerText, pattern);
                             }
@@ -148,7 +148,7 @@ namespace
 
                             var cell2Text = e2.Current.InnerText;
                             if (cell2Text.Contains("<% ") && cell2Text.Contains(" %>")) {
-                                string pattern = string.Format(ImporterConverter.MATCHINGPATTERN, cell2Text.Substring(0, cell2Text.IndexOf("<% ", StringComparison.Ordinal)), cell2Text.Substring(cell2Text.LastIndexOf(" %>", StringComparison.Ordinal) + " %>".Length));
+                                string pattern = string.Format(ImporterConverter.MATCHINGPATTERN, Regex.Escape(cell2Text.Substring(0, cell2Text.IndexOf("<% ", StringComparison.Ordinal))), Regex.Escape(cell2Text.Substring(cell2Text.LastIndexOf(" %>", StringComparison.Ordinal) + " %>".Length)));
 
                                 containsPattern2 = Regex.IsMatch(e1.Current.InnerText, pattern);
                             }
