@@ -80,6 +80,8 @@ namespace Evvitor.Plugin.Document
 		private const string Setting_TemplateOriginKey = "PrimarySettingsItemOriginKey";
 		private const string Setting_WebDownloadUri = "EvvitorWebFileProtocolDownloadUrl";
 
+		private readonly HashSet<IPrimaryKey> _expandedDiagrams = new HashSet<IPrimaryKey>();
+
 		/// <summary>
 		/// Gets the a string that can be used as a key in the form of: "{PluginName}.{ResourceName}".
 		/// </summary>
@@ -812,6 +814,7 @@ namespace Evvitor.Plugin.Document
 				LogInformation(Resources.Message_StartingExpansion, parsedTemplate.OriginalFilePath, templateIndex + 1, parsedTemplates.Count);
 
 				List<IEntity> expandedSelection = new List<IEntity>();
+				_expandedDiagrams.Clear();
 				foreach (var entity in Selection)
 				{
 					ExpandSelection(
@@ -1242,6 +1245,11 @@ namespace Evvitor.Plugin.Document
 				return;
 			}
 
+			if (!_expandedDiagrams.Add(diagram.PrimaryKey))
+			{
+				return;
+			}
+
 			var method = StorageUtility.GetFromApplicationLayerStorage<IMethod>(diagram.Storage, als => als.Context.Method);
 			foreach (var shape in diagram.GetShapes())
 			{
@@ -1265,8 +1273,8 @@ namespace Evvitor.Plugin.Document
 					}
 
 					// Linked diagrams equal to the current diagram are skipped so a diagram
-					// linking to itself does not recurse forever; longer cycles are not guarded
-					// here.
+					// linking to itself does not recurse forever; longer cycles stop because each
+					// diagram's shapes are followed once per template.
 					foreach (var d in item.GetLinkedDiagrams()
 						.Select(d => d.GetLayoutedDiagram(this.ContextToken))
 						.Where(sd => !sd.Equals(diagram)))
@@ -1708,12 +1716,13 @@ namespace Evvitor.Plugin.Document
 
 					foreach (var linkableDocument in linkableDocuments)
 					{
-						// Dictionary.Add throws on a duplicate key, so this only succeeds for at
-						// most one connected template; a second one makes the whole settings step
-						// fail.
-						this.TemplateFilePathsToTemplateProxy.Add(
-							this.TemplateFilePaths.First().Path,
-							ProxyBase.Create(contextToken.Context, linkableDocument).YieldThis());
+						// Every connected template is collected under the first configured path.
+						var firstPath = this.TemplateFilePaths.First().Path;
+						var proxy = ProxyBase.Create(contextToken.Context, linkableDocument).YieldThis();
+						this.TemplateFilePathsToTemplateProxy[firstPath] =
+							this.TemplateFilePathsToTemplateProxy.TryGetValue(firstPath, out IEnumerable<ProxyBase> existing)
+								? existing.Concat(proxy).ToList()
+								: proxy.ToList();
 					}
 				}
 
