@@ -401,8 +401,8 @@ namespace Evvitor.Plugin.Document.Importer
 							// on its literal prefix and suffix; for "Name: <% x %>." the pattern
 							// is built from "Name: " and ".".
 							string matchingPattern = string.Format(ImporterConverter.MATCHINGPATTERN,
-								xmlElementText.Substring(0, xmlElementText.IndexOf("<% ", StringComparison.Ordinal)),
-								xmlElementText.Substring(xmlElementText.LastIndexOf(" %>", StringComparison.Ordinal) + " %>".Length));
+								Regex.Escape(xmlElementText.Substring(0, xmlElementText.IndexOf("<% ", StringComparison.Ordinal))),
+								Regex.Escape(xmlElementText.Substring(xmlElementText.LastIndexOf(" %>", StringComparison.Ordinal) + " %>".Length)));
 							matches = Regex.IsMatch(inputElement.InnerText, matchingPattern);
 						}
 						else
