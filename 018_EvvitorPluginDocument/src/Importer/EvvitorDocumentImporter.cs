@@ -286,6 +286,9 @@ namespace Evvitor.Plugin.Document.Importer
                             }
                             catch (Exception ex1)
                             {
+                                cntErroresInFiles++;
+                                LogError(Properties.Resources.Error_ImporterUnhandledError,
+                                         ex1.Message);
                                 LoggingUtility.LogException(ex1);
                             }
 
