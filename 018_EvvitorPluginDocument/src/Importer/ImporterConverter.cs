@@ -626,11 +626,10 @@ namespace Evvitor.Plugin.Document.Importer
                     return false;
                 }
                 // Builds "prefix.*?suffix" from the literal text around the tag. The prefix and
-                // suffix are used as regex source unescaped, so special characters in them act as
-                // regex syntax.
+                // suffix are escaped, so they match literally.
                 var resultString = string.Format(MATCHINGPATTERN,
-                    cText.Substring(0, cText.IndexOf(BEGIN_TAG, StringComparison.Ordinal)),
-                    cText.Substring(cText.LastIndexOf(END_TAG, StringComparison.Ordinal) + END_TAG.Length));
+                    Regex.Escape(cText.Substring(0, cText.IndexOf(BEGIN_TAG, StringComparison.Ordinal))),
+                    Regex.Escape(cText.Substring(cText.LastIndexOf(END_TAG, StringComparison.Ordinal) + END_TAG.Length)));
                 if (Regex.IsMatch(inputElement.InnerText, resultString))
                 {
                     return InterpreteMatching(configElement, inputElement, document);
@@ -655,8 +654,8 @@ namespace Evvitor.Plugin.Document.Importer
                             continue;
                         }
                         var resultString = string.Format(MATCHINGPATTERN,
-                            cText.Substring(0, cText.IndexOf(BEGIN_TAG, StringComparison.Ordinal)),
-                            cText.Substring(cText.LastIndexOf(END_TAG, StringComparison.Ordinal) + END_TAG.Length));
+                            Regex.Escape(cText.Substring(0, cText.IndexOf(BEGIN_TAG, StringComparison.Ordinal))),
+                            Regex.Escape(cText.Substring(cText.LastIndexOf(END_TAG, StringComparison.Ordinal) + END_TAG.Length)));
                         if (Regex.IsMatch(input.InnerText, resultString))
                         {
                             // Cells whose text does not match count as neither success nor
@@ -697,9 +696,9 @@ namespace Evvitor.Plugin.Document.Importer
                                     continue;
                                 }
                                 var resultString = string.Format(MATCHINGPATTERN,
-                                    cText.Substring(0, cText.IndexOf(BEGIN_TAG, StringComparison.Ordinal)),
-                                    cText.Substring(cText.LastIndexOf(END_TAG, StringComparison.Ordinal) +
-                                                    END_TAG.Length));
+                                    Regex.Escape(cText.Substring(0, cText.IndexOf(BEGIN_TAG, StringComparison.Ordinal))),
+                                    Regex.Escape(cText.Substring(cText.LastIndexOf(END_TAG, StringComparison.Ordinal) +
+                                                    END_TAG.Length)));
                                 if (Regex.IsMatch(input.InnerText, resultString))
                                 {
                                     success &= InterpreteMatching(config, input, document);
@@ -1001,7 +1000,7 @@ namespace Evvitor.Plugin.Document.Importer
                     // Runs wholly before the start shift both offsets so they stay relative to the
                     // next run. Example: runs "ab","cdef", start 3, end 5 skips "ab" (start 1, end
                     // 3), then takes "cdef".Substring(1, 2) = "de".
-                    if (r.InnerText.Length <= startIndex && r.InnerText.Length < endIndex)
+                    if (r.InnerText.Length <= startIndex && (r.InnerText.Length < endIndex || endIndex < 0))
                     {
                         // run is written before start
                         startIndex -= r.InnerText.Length;
@@ -1020,6 +1019,11 @@ namespace Evvitor.Plugin.Document.Importer
                         // With endIndex < 0 the rest of the run is taken. Every later run also
                         // reaches this branch, so it is appended too.
                         str.AppendFormat(FORMATPATTERN, props, r.InnerText.Substring(startIndex, endIndex >= 0 ? endIndex - startIndex : r.InnerText.Length - startIndex));
+                        if (endIndex >= 0)
+                        {
+                            break;
+                        }
+                        startIndex = 0;
                     }
                 }
             }
@@ -1404,9 +1408,14 @@ namespace Evvitor.Plugin.Document.Importer
                 var imagePart = document.MainDocumentPart.GetPartById(id) as ImagePart;
                 using (var stream = imagePart.GetStream())
                 {
-                    // A single Read call is relied on to fill the whole buffer.
+                    // Reads until the buffer is full or the stream ends.
                     var bytes = new byte[stream.Length];
-                    stream.Read(bytes, 0, bytes.Length);
+                    var total = 0;
+                    int read;
+                    while (total < bytes.Length && (read = stream.Read(bytes, total, bytes.Length - total)) > 0)
+                    {
+                        total += read;
+                    }
 
                     var fileObject = new ReadingObject
                     {
