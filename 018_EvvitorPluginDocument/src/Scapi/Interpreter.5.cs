@@ -772,9 +772,8 @@ namespace Evvitor.Plugin.Document.Scapi
                 throw new ArgumentException("The number of arguments must be 2 or more. (" + nameof(__mathdivide).Substring(2) + ")");
             }
 
-            // Only the first operand is converted without StringToInvariant; the following ones
-            // use invariant parsing.
-            float results = Convert.ToSingle(parameterValues[0]);
+            // Every operand is parsed with invariant rules after StringToInvariant.
+            float results = parameterValues[0] == null ? 0f : Convert.ToSingle(StringToInvariant(parameterValues[0].ToString()), CultureInfo.InvariantCulture);
             for (int i = 1; i < parameterValues.Length; i++)
             {
                 // Float division by zero does not throw and yields infinity or NaN.
@@ -795,7 +794,7 @@ namespace Evvitor.Plugin.Document.Scapi
                 throw new ArgumentException("The number of arguments must be 2 or more. (" + nameof(__mathmultiply).Substring(2) + ")");
             }
 
-            float results = Convert.ToSingle(parameterValues[0]);
+            float results = parameterValues[0] == null ? 0f : Convert.ToSingle(StringToInvariant(parameterValues[0].ToString()), CultureInfo.InvariantCulture);
             for (int i = 1; i < parameterValues.Length; i++)
             {
                 results *= Convert.ToSingle(StringToInvariant(parameterValues[i]?.ToString() ?? ""), CultureInfo.InvariantCulture);
@@ -815,7 +814,7 @@ namespace Evvitor.Plugin.Document.Scapi
                 throw new ArgumentException("The number of arguments must be 2 or more. (" + nameof(__mathround).Substring(2) + ")");
             }
 
-            double results = Convert.ToDouble(parameterValues[0]);
+            double results = parameterValues[0] == null ? 0d : Convert.ToDouble(StringToInvariant(parameterValues[0].ToString()), CultureInfo.InvariantCulture);
             int digits = Convert.ToInt32(parameterValues[1]);
             // Digits are clamped to 0..8, so the format mask takes that many zeros. Example: 2
             // gives "{0:0.00}", so 3.14159 becomes "3.14". With 0 digits the mask is "0.".
@@ -851,7 +850,7 @@ namespace Evvitor.Plugin.Document.Scapi
                 throw new ArgumentException("The number of arguments must be 2 or more. (" + nameof(__mathsubstract).Substring(2) + ")");
             }
 
-            float results = Convert.ToSingle(parameterValues[0]);
+            float results = parameterValues[0] == null ? 0f : Convert.ToSingle(StringToInvariant(parameterValues[0].ToString()), CultureInfo.InvariantCulture);
             for (int i = 1; i < parameterValues.Length; i++)
             {
                 results -= Convert.ToSingle(StringToInvariant(parameterValues[i]?.ToString() ?? ""), CultureInfo.InvariantCulture);
