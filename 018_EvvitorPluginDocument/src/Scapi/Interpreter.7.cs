@@ -646,7 +646,7 @@ namespace Evvitor.Plugin.Document.Scapi
             else if (imageWidth.Item1 != 0 && !imageWidth.Item2)
             {
                 wString = widthPX > 0 ? String.Format(@"\picwgoal{0}", ToTwips((int)(imageWidth.Item1 * 96.0 / resolution), Resolution.Printer)) : "";
-                hString = heightPX > 0 ? String.Format(@"\pichgoal{0}", ToTwips((int)(imageHeight.Item1 * 96.0 / resolution), Resolution.Printer)) : "";
+                hString = heightPX > 0 ? String.Format(@"\pichgoal{0}", ToTwips((int)((imageHeight.Item1 != 0 ? imageHeight.Item1 : (widthPX > 0 ? heightPX * imageWidth.Item1 / widthPX : heightPX)) * 96.0 / resolution), Resolution.Printer)) : "";
 
             }
 
