@@ -79,7 +79,7 @@ namespace Evvitor.Plugin.Document.Utilities
 					{
 						for (var i = 0; i < _columnTypeNames.Count; i++)
 						{
-							if (_columnTypeNames[i].Equals(attributeTypeName))
+							if (_columnTypeNames[i] != null && _columnTypeNames[i].Equals(attributeTypeName))
 							{
 								if (removeLinebreaks)
 								{
