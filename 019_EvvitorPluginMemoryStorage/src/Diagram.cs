@@ -189,7 +189,7 @@ namespace Evvitor.Plugin.MemoryStorage
             {
                 // Lanes are deleted first, then shapes, then item links, and only then does the
                 // base removal of attributes run.
-                foreach (var lane in GetLanes())
+                foreach (var lane in GetLanes().ToList())
                 {
                     Storage.Delete(lane.PrimaryKey);
                 }
