@@ -179,7 +179,7 @@ namespace Evvitor.Plugin.MemoryStorage
                     Storage.Delete(shape.PrimaryKey);
                 }
 
-                foreach (var item in GetSourceItems())
+                foreach (var item in GetSourceItems().ToList())
                 {
                     RemoveSourceItem(item);
 
