@@ -84,6 +84,10 @@ namespace Evvitor.Plugin.MemoryStorage
           if (leftCulture != null && rightCulture != null)
           {
             result = leftCulture.LCID.CompareTo(rightCulture.LCID);
+            if (result == 0)
+            {
+              result = string.CompareOrdinal(leftCulture.Name, rightCulture.Name);
+            }
           }
           else
           {
