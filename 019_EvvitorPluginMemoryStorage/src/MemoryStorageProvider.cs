@@ -150,8 +150,8 @@ namespace Evvitor.Plugin.MemoryStorage
             return ret;
         }
 
-        // Even when the checks fail, an error is logged and creation still proceeds with the
-        // original connection string.
+        // Even when the checks fail, an error is logged and creation still proceeds, with a free
+        // file name when a filename was given.
         public IStorage CreateStorage(string connectionString)
         {
             if (!this.CanCreateStorage(connectionString))
@@ -168,7 +168,7 @@ namespace Evvitor.Plugin.MemoryStorage
                         var newFilename = this.GetRandomFilename(filename);
                         connectionStrings["filename"] = newFilename;
 
-                        string.Join(";", connectionStrings.Select(p => $"{p.Key}={p.Value}"));
+                        connectionString = string.Join(";", connectionStrings.Select(p => $"{p.Key}={p.Value}"));
                     }
                 }
 
