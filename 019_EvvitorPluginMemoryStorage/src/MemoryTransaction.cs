@@ -83,7 +83,7 @@ namespace Evvitor.Plugin.MemoryStorage
       {
         lock (Storage)
         {
-          return _deletedStorables.Count == 0;
+          return _deletedStorables.Count == 0 && _trackedValueChanges.Count == 0;
         }
       }
     }
