@@ -675,20 +675,21 @@ public sealed class SerializationReader : IDisposable
             return;
         }
 
-        while (subTreeReader.Read())
+        using var hierarchiesReader = subTreeReader.ReadSubtree();
+        while (hierarchiesReader.Read())
         {
-            if (subTreeReader.NodeType != XmlNodeType.Element || subTreeReader.Name != "hierarchy")
+            if (hierarchiesReader.NodeType != XmlNodeType.Element || hierarchiesReader.Name != "hierarchy")
             {
                 continue;
             }
 
-            var hierarchyName = subTreeReader.GetAttribute("hierarchyName");
+            var hierarchyName = hierarchiesReader.GetAttribute("hierarchyName");
             if (string.IsNullOrWhiteSpace(hierarchyName))
             {
                 continue;
             }
 
-            var parentEntityKey = subTreeReader.GetAttribute("hierarchyParentKey");
+            var parentEntityKey = hierarchiesReader.GetAttribute("hierarchyParentKey");
             if (!_hierarchyRelations.ContainsKey(hierarchyName))
             {
                 _hierarchyRelations[hierarchyName] = [];
