@@ -152,7 +152,7 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
         {
             var interfaceDepth = currentInterfaceDepth;
             // When the entity was reached via an interface shape, its subjacent versions and
-            // variants are evaluated one level lower, the same as diagrams in EvaluateEntity.
+            // variants are evaluated one level lower.
             if (itemFoundViaInterfaceShape)
                 interfaceDepth--;
 
@@ -327,10 +327,8 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
             var diagram = entity as IDiagram;
             if (diagram != null)
             {
-                // A diagram reached through an interface item takes one more level off the depth
-                // here, so its shapes see the reduced depth.
-                if (itemFoundViaInterfaceShape)
-                    currentInterfaceDepth--;
+                // A diagram reached through an interface item keeps that item's depth, because the
+                // item already took one level off for the hop.
 
                 // Shapes are pulled in only for directly selected diagrams and for association or
                 // release-cycle diagrams. For other indirectly reached diagrams, only the diagram
@@ -646,7 +644,8 @@ namespace Evvitor.Plugin.GarleTo.SelectionExporterImporter
                 var oldShape = oldEntity as IShape;
                 // A shape is marked as a placeholder when the item it shows was collected as an
                 // interface. The lookup uses the item's key, not the shape's own entry.
-                if (oldShape != null && expandedSelection[oldShape.Item.PrimaryKey].CrossStorageSelectionType == "indirect/interface")
+                SelectedEntity itemSelection;
+                if (oldShape != null && expandedSelection.TryGetValue(oldShape.Item.PrimaryKey, out itemSelection) && itemSelection.CrossStorageSelectionType == "indirect/interface")
                 {
                     shape.Type = "STX_PROCESS_INTERFACE_PLACEHOLDER";
                 }
