@@ -90,6 +90,7 @@ public sealed class DatabaseStorageImporter : SimpleImporter
             else
             {
                 LogWarning(Info_ImportFailed, operationDataResult?.Message);
+                return false;
             }
         }
         finally
@@ -98,7 +99,7 @@ public sealed class DatabaseStorageImporter : SimpleImporter
             // copy.
             importStorage?.Dispose();
         }
-        // Returns true even when the import failed. The outcome is reported only through the log.
+        // Reached only when the import succeeded; a failed import has already returned false.
         return true;
     }
 }
