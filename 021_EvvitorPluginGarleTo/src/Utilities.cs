@@ -67,7 +67,7 @@ internal static class Utilities
 
     /// <summary>
     /// Ranks a cross-storage selection type, higher meaning stronger. Unknown values and null fall
-    /// to 0. DirectHierarchyUp has no case, so it also ranks 0, and 6 is not used by any value.
+    /// to 0.
     /// </summary>
     internal static int GetCrossStorageSelectionTypePriority( string crossStorageSelectionType )
     {
@@ -75,6 +75,8 @@ internal static class Utilities
         {
             case AttributeValue_DirectPrimary:
                 return 7;
+            case AttributeValue_DirectHierarchyUp:
+                return 6;
             case AttributeValue_DirectHierarchyDown:
                 return 5;
             case AttributeValue_DirectInterface:
