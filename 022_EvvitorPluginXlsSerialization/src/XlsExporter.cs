@@ -185,6 +185,7 @@ namespace Evvitor.Plugin.XlsSerialization
 				extensions.AppendChild(CreateExtension("TextKey", property.TextKey));
 				extensions.AppendChild(CreateExtension("Key", property.GroupItem.Key));
 				extensions.AppendChild(CreateExtension("LCID", property.Culture.LCID.ToString()));
+				var valueCell = cell;
 
 				// For combined values, we need to add another column 
 				if (property.IsCombinedValue)
@@ -214,18 +215,17 @@ namespace Evvitor.Plugin.XlsSerialization
 					// The unit column records the current culture's LCID rather than the property
 					// culture.
 					unitExtensions.AppendChild(CreateExtension("LCID", CultureInfo.CurrentCulture.LCID.ToString()));
-					// Added to the value column's list, which is attached only after the unit
-					// cell, so the value part ends up on the unit cell while the unit cell gets
-					// both lists.
+					// Added to the value column's list, which is attached to the value cell
+					// after the unit cell is created.
 					extensions.AppendChild(CreateExtension("CombinedValue", "Float"));
 					unitExtensions.AppendChild(CreateExtension("CombinedValue", "SelectionValue"));
 
 					cell.AppendChild(unitExtensions);
 				}
 
-				// For a combined value, cell refers to the unit column at this point, not the
-				// value column.
-				cell.AppendChild(extensions);
+				// For a combined value, cell refers to the unit column at this point, so the
+				// list is attached to the saved value column cell.
+				valueCell.AppendChild(extensions);
 			}
 
 			return nextFreeRowIndex;
