@@ -240,6 +240,7 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
 						this.LogWarning(message);
 						troubleMessages.Add(message);
 
+						combinedValueProcessingResult = CombinedValueProcessingResult.FloatPartDifferent;
 						return;
 					}
 
@@ -367,6 +368,7 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
 					this.LogWarning(message);
 					troubleMessages.Add(message);
 
+					combinedValueProcessingResult = CombinedValueProcessingResult.Undefined;
 					return;
 				}
 
@@ -436,9 +438,7 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
 				}
 				else
 				{
-					// Neither part changed, and the attribute is deleted outright. This also
-					// happens when the number pass returned early after a conversion failure,
-					// since the state then stays Undefined.
+					// Neither part changed, and the attribute is deleted outright.
 					StorageUtility.DeleteAttribute(this._currentEntity, this._currentEntity.Storage, currentAttributeType.Name, localizedDisplayTextCulture);
 
 					combinedValueProcessingResult = CombinedValueProcessingResult.Undefined;
