@@ -64,8 +64,7 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
       var uniqueAttributes = new HashSet<String>();
       var combinedProcessingRestult = CombinedValueProcessingResult.Undefined;
       // Only Cell children are taken, so the array index is the position among written cells, not
-      // the spreadsheet column letter; a row whose empty cells were omitted shifts every later
-      // column.
+      // the spreadsheet column letter; value columns are located by each cell's reference.
       var cells = row.ChildElements.OfType<Cell>().ToArray();
       // Rows with fewer than three cells carry no editable column and are ignored without a
       // trouble message.
@@ -131,12 +130,16 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
 
       ProxyBase sourceStorageEntityProxy = GetSourceStorageEntityProxy(troubleMessages, row, bufferStorageCurrentEntity);
 
-      // Starts at 3 and is incremented before use, so the fourth cell is looked up as column 4 in
-      // ColumnMetaDataList; the first three cells are never treated as values.
-      int colimnCounter = 3;
-      foreach (Cell cell in cells.Skip(3))
+      // Taken from the cell reference, or incremented when a cell has none, so the fourth column is
+      // looked up as column 4 in ColumnMetaDataList; the first three columns are never treated as values.
+      int colimnCounter = 0;
+      foreach (Cell cell in cells)
       {
-        colimnCounter++;
+        colimnCounter = cell.CellReference != null && cell.CellReference.HasValue ? GetColumnIndex(cell.CellReference.Value) : colimnCounter + 1;
+        if (colimnCounter <= 3)
+        {
+          continue;
+        }
         ColumnMetaData columnMetaData;
         FacetViewProperty adjustedSourceFacetViewProperty;
         if (!VerifyCell(troubleMessages, row, sourceStorageEntityProxy, colimnCounter, out columnMetaData, out adjustedSourceFacetViewProperty))
@@ -366,6 +369,20 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
       _log(TraceEventType.Error, troubleMessage, null);
     }
 
+    private static int GetColumnIndex(string cellReference)
+    {
+      int index = 0;
+      foreach (char c in cellReference)
+      {
+        if (!char.IsLetter(c))
+        {
+          break;
+        }
+        index = index * 26 + (char.ToUpperInvariant(c) - 'A' + 1);
+      }
+      return index;
+    }
+
     private void LogWarning(string troubleMessage)
     {
       _log(TraceEventType.Warning, troubleMessage, null);
@@ -412,7 +429,7 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
     private bool VerifyCell(List<string> troubleMessages, Row row, ProxyBase sourceStorageEntityProxy, int cellIndexer, out ColumnMetaData columnMetaData, out FacetViewProperty adjustedSourceFacetViewProperty)
     {
       adjustedSourceFacetViewProperty = null;
-      // Columns are keyed by the 1-based counter passed in, not by the cell's reference.
+      // Columns are keyed by the 1-based column number passed in.
       if (!_excelFileImportConfiguration.ColumnMetaDataList.TryGetValue(cellIndexer, out columnMetaData))
       {
         string troubleMessage =
