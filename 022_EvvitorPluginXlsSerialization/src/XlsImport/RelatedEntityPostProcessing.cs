@@ -148,7 +148,19 @@ namespace Evvitor.Plugin.XlsSerialization.XlsImport
                 // entirely on this path.
                 if (relatedEntityAdapters.One() && !relatedEntityTitlesToAdd.Contains(relatedEntityAdapters.Single().Title, StringComparer.OrdinalIgnoreCase) && relatedEntityOriginKeysToRemove.IsNotEmpty())
                 {
-                    managedRelatedContext.Remove(targetStorageContextToken, newTargetProxy, relatedEntityAdapters.Single().Proxy);
+                    EntityAdapter singleAdapterToRemove = relatedEntityAdapters.Single();
+                    if (!relatedContextCanRemove)
+                    {
+                        troubleMessages.Add($"Prohibited to remove connection from entity with origin key '{singleAdapterToRemove.EntityOriginKey}' to entity with origin key '{newTargetProxy.PrimaryEntity.OriginKey}' in target storage.");
+                    }
+                    else if (managedRelatedContext.Remove(targetStorageContextToken, newTargetProxy, singleAdapterToRemove.Proxy).Type == OperationResultType.Success)
+                    {
+                        relatedContextChanged = true;
+                    }
+                    else
+                    {
+                        troubleMessages.Add($"Can not remove connection from entity with origin key '{singleAdapterToRemove.EntityOriginKey}' to entity with origin key '{newTargetProxy.PrimaryEntity.OriginKey}' in target storage.");
+                    }
                 }
             }
             else
