@@ -224,7 +224,8 @@ namespace Evvitor.Plugin.XlsSerialization
                 catch (Exception ex)
                 {
                     // An exception while opening or importing is logged and the loop goes on; it
-                    // does not change the returned result.
+                    // turns the overall result false.
+                    allReadable = false;
                     LogError("ERROR: Error importing file '{ImportFilePath}': {Message}", importFilePath, ex.Message);
                     LogVerbose(ex.StackTrace);
                 }
