@@ -633,8 +633,8 @@ namespace Evvitor.Web
         {
           var body = await request.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-          body = body.Replace(CLIENT_ID_PLACEHOLDER, AuthenticationHelper.GetOAuthClientId(authProvider))
-            .Replace(CLIENT_SECRET_PLACEHOLDER, AuthenticationHelper.GetOAuthClientSecret(authProvider));
+          body = body.Replace(CLIENT_ID_PLACEHOLDER, Uri.EscapeDataString(AuthenticationHelper.GetOAuthClientId(authProvider) ?? string.Empty))
+            .Replace(CLIENT_SECRET_PLACEHOLDER, Uri.EscapeDataString(AuthenticationHelper.GetOAuthClientSecret(authProvider) ?? string.Empty));
 
           request.Content = new StringContent(body, Encoding.UTF8,
             "application/x-www-form-urlencoded");
