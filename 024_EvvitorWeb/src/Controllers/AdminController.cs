@@ -280,10 +280,10 @@ namespace Evvitor.Web.Controllers
                 // the menu, and when it has no role filters or has one for Administrator.
                 foreach (var f in context.RuleSet.OrderedFacetTypes.Where(f => ((string.IsNullOrWhiteSpace(groupKey) && string.IsNullOrWhiteSpace(f.GroupKey)) || StringComparer.OrdinalIgnoreCase.Equals(groupKey, f.GroupKey)) && ((f.DefaultView is null || f.DefaultView.ShowInMenu) && (f.RoleFilters.Any(r => r.Role == Evvitor.Base.Framework.FrameworkServices.Configuration.Rules.Role.Administrator) || f.RoleFilters.IsEmpty()))))
                 {
-                    // The icon URL reads f.DefaultView.Key, while the filter above also admits
-                    // facets whose DefaultView is null. Each tile gets a new Guid on every
-                    // request.
-                    yield return new Tile(Guid.NewGuid(), zone, null, "Tiles", "LinkTile", new LinkTileModel(new Evvitor.Web.Interfaces.TileModels.TileItem(f.TextKey, f.TextKey, string.Format("~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Index/{0}.html", f.Name), string.Format("~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Icon/{0}.{1}.png", f.Name, f.DefaultView.Key)), string.Format("metro-1x1 PZ-LinkTile_{0}", f.Name)), counter++);
+                    // The icon URL uses the default view key when there is one, since the filter
+                    // above also admits facets whose DefaultView is null. Each tile gets a new
+                    // Guid on every request.
+                    yield return new Tile(Guid.NewGuid(), zone, null, "Tiles", "LinkTile", new LinkTileModel(new Evvitor.Web.Interfaces.TileModels.TileItem(f.TextKey, f.TextKey, string.Format("~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Index/{0}.html", f.Name), string.Format("~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Icon/{0}.{1}.png", f.Name, f.DefaultView?.Key)), string.Format("metro-1x1 PZ-LinkTile_{0}", f.Name)), counter++);
                 }
             }
         }
