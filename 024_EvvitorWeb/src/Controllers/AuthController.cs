@@ -86,7 +86,7 @@ namespace Evvitor.Web.Controllers
             // PNG.
             if (authenticationService == null) return DefaultResult();
 
-            var picsValue = configItem.GetAttributeValue<LinksValue>("ATX_AUTH_PICTURE", CultureInfo.InvariantCulture);
+            var picsValue = configItem?.GetAttributeValue<LinksValue>("ATX_AUTH_PICTURE", CultureInfo.InvariantCulture);
             var pic = picsValue?.Links?.FirstOrDefault();
             if (!pic.HasValue) return DefaultResult();
 
