@@ -310,7 +310,7 @@ namespace Evvitor.Web.Controllers
         {
             // VersionId takes precedence over Id when choosing the element to update. When both
             // are null, empty or whitespace, the request creates a new element instead.
-            var correlationId = element.Properties.VersionId ?? element.Id;
+            var correlationId = string.IsNullOrWhiteSpace(element.Properties.VersionId) ? element.Id : element.Properties.VersionId;
             ProxyBase proxy;
             if (string.IsNullOrWhiteSpace(correlationId))
             {
