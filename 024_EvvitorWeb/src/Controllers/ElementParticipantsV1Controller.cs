@@ -57,7 +57,7 @@ namespace Evvitor.Web.Controllers
       ContextToken tokenWithProjectViewOfUser = token;
       // The responsible wins; otherwise the first user is used, and with neither the original
       // token is kept.
-      var theSelectedProxy = elementInformation.Responsible ?? elementInformation.Users.FirstOrDefault();
+      var theSelectedProxy = elementInformation.Responsible ?? elementInformation.Users?.FirstOrDefault();
       if (theSelectedProxy?.FacetType.Name is var facetName && (facetName != null))
       {
         // The token is rebuilt with the selected participant's facet and its "FullData" view,
