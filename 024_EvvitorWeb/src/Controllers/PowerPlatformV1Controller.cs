@@ -297,21 +297,26 @@ namespace Evvitor.Web.Controllers
 			return Ok(usePowerPlatformElement);
 		}
 
+		private static readonly object FormatterLock = new object();
+
 		private void SetNullvalueHandling(bool includeNull)
 		{
-			// Setting NullValueHandling = NullValueHandling.Include - if 'includeNull' is true. For example to force include null in 'BprElement.Ulid'.
-			var jsonFormatter = Configuration.Formatters.JsonFormatter;
-			Configuration.Formatters.Remove(jsonFormatter);
-
-			var jsonSettings = DefaultJsonSerializerSettings.Instance;
-			jsonSettings.NullValueHandling = includeNull ? NullValueHandling.Include : jsonSettings.NullValueHandling;
-
-			jsonFormatter = new JsonMediaTypeFormatter
+			lock (FormatterLock)
 			{
-				SerializerSettings = jsonSettings
-			};
+				// Setting NullValueHandling = NullValueHandling.Include - if 'includeNull' is true. For example to force include null in 'BprElement.Ulid'.
+				var jsonFormatter = Configuration.Formatters.JsonFormatter;
+				Configuration.Formatters.Remove(jsonFormatter);
 
-			Configuration.Formatters.Insert(0, jsonFormatter);
+				var jsonSettings = DefaultJsonSerializerSettings.Instance;
+				jsonSettings.NullValueHandling = includeNull ? NullValueHandling.Include : NullValueHandling.Ignore;
+
+				jsonFormatter = new JsonMediaTypeFormatter
+				{
+					SerializerSettings = jsonSettings
+				};
+
+				Configuration.Formatters.Insert(0, jsonFormatter);
+			}
 		}
 
 		private bool TryInsertProxy(ContextToken token, ProxyBase parent, PowerPlatformElement element, ElementType elementType, out ProxyBase proxy)
