@@ -145,26 +145,31 @@ namespace Evvitor.Web.Controllers
             return this.Ok(element);
         }
 
+        private static readonly object FormatterLock = new object();
+
         /// <summary>
         /// Replaces the JSON formatter on the configuration this controller sees with one whose
         /// null handling follows the request.
         /// </summary>
         private void SetNullvalueHandling(bool includeNull)
         {
-            var old = this.Configuration.Formatters.JsonFormatter;
-            this.Configuration.Formatters.Remove(old);
-
-            // The shared default settings instance is modified in place, so Include set by one
-            // request stays in effect for later requests on the same instance.
-            var settings = DefaultJsonSerializerSettings.Instance;
-            settings.NullValueHandling = includeNull ? Newtonsoft.Json.NullValueHandling.Include : settings.NullValueHandling;
-            var currentFormatter = new System.Net.Http.Formatting.JsonMediaTypeFormatter()
+            lock (FormatterLock)
             {
-                SerializerSettings = settings,
-            };
+                var old = this.Configuration.Formatters.JsonFormatter;
+                this.Configuration.Formatters.Remove(old);
 
-            // Inserted at index 0 so content negotiation picks this formatter first.
-            this.Configuration.Formatters.Insert(0, currentFormatter);
+                // The shared default settings instance is modified in place, so null handling is set
+                // explicitly on every request.
+                var settings = DefaultJsonSerializerSettings.Instance;
+                settings.NullValueHandling = includeNull ? Newtonsoft.Json.NullValueHandling.Include : Newtonsoft.Json.NullValueHandling.Ignore;
+                var currentFormatter = new System.Net.Http.Formatting.JsonMediaTypeFormatter()
+                {
+                    SerializerSettings = settings,
+                };
+
+                // Inserted at index 0 so content negotiation picks this formatter first.
+                this.Configuration.Formatters.Insert(0, currentFormatter);
+            }
         }
         #endregion
     }
