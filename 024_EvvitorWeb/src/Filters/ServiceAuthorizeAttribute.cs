@@ -73,6 +73,10 @@ namespace Evvitor.Web.Filters
                 filterContext.HttpContext.Response.Cache.SetCacheability(HttpCacheability.NoCache);
                 filterContext.HttpContext.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
             }
+            else
+            {
+                base.HandleUnauthorizedRequest(filterContext);
+            }
         }
 
         /// <summary>
