@@ -73,7 +73,10 @@ namespace Evvitor.Web.Helpers
                         // No Convert.ToLocalTime must be called. If a time shift should occur, such a mechanism must be available directly in call or the effect
                         // must be accepted or compensated by other means. Common approach is to use the platform time zone here first to generate
                         // according DateTime for conversion.
-                        return TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(timeValue, DateTimeKind.Unspecified), WebApplication.Current.StorageContext.TimeZone);
+                        // A one-day offset keeps the conversion within range; only the time-of-day
+                        // is kept, on the date 0001-01-01.
+                        var storageTime = TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(timeValue.AddDays(1), DateTimeKind.Unspecified), WebApplication.Current.StorageContext.TimeZone);
+                        return new DateTime(storageTime.TimeOfDay.Ticks, storageTime.Kind);
                     }
                     return null;
 
@@ -105,7 +108,7 @@ namespace Evvitor.Web.Helpers
                     if (nameof(combined.FloatPart).Equals(attributeOptions.AttributePart, StringComparison.InvariantCultureIgnoreCase))
                     {
                         // In case the value transfered is convertible to a float set it to the combined value
-                        if (float.TryParse(attributeValue, out var floatPartValue) || attributeValue == null)
+                        if (float.TryParse(attributeValue, NumberStyles.Float | NumberStyles.AllowThousands, ExternalServices.GetDataCulture(), out var floatPartValue) || attributeValue == null)
                             combined.FloatPart = attributeValue != null ? floatPartValue : default;
                     }
                     else if (nameof(combined.SelectionValuePart).Equals(attributeOptions.AttributePart, StringComparison.InvariantCultureIgnoreCase))
