@@ -324,9 +324,9 @@ namespace Evvitor.Web.Helpers
                                 resolvedNavigation = $"~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Index/{item.GetSetting("Facet")}.html";
                                 break;
                             case NavigationCommand.Open3D:
-                                // Unlike the toolbar case, a missing FacetView setting here throws
-                                // on ToLowerInvariant.
-                                resolvedNavigation = $"~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Index/{item.GetSetting("Facet")}.html#/{item.GetSetting("FacetView").ToLowerInvariant()}";
+                                // Unlike the toolbar case, the view fragment is always added; a
+                                // missing FacetView setting leaves it empty.
+                                resolvedNavigation = $"~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Index/{item.GetSetting("Facet")}.html#/{item.GetSetting("FacetView")?.ToLowerInvariant()}";
                                 break;
                             case NavigationCommand.Freecall:
                             case NavigationCommand.OpenReport:
