@@ -113,7 +113,7 @@ namespace Evvitor.Web.Models.ReportingV1
                 IsRootNode = options.HierarchyToken.FacetView.DataSource.IsRootNode(options.HierarchyToken, proxy);
                 // Skip(1) leaves out the first entry of the root path.
                 RootPath = options.HierarchyToken.FacetView.DataSource.GetRootPath(options.HierarchyToken, proxy).Skip(1).Select(p => new ElementRef(p.PrimaryEntity, options.HierarchyToken)).ToList();
-                Children = options.HierarchyToken.FacetView.DataSource.GetProxies(options.HierarchyToken, proxy).Select(p => new ElementRef(p.PrimaryEntity, token)).ToList();
+                Children = options.HierarchyToken.FacetView.DataSource.GetProxies(options.HierarchyToken, proxy).Select(p => new ElementRef(p.PrimaryEntity, options.HierarchyToken)).ToList();
             }
         }
 
