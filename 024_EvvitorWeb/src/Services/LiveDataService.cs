@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
@@ -31,6 +33,7 @@ namespace Evvitor.Web.Services
         private const string LIVE_DATA_SERVICE_URL_CACHE_KEY = "LIVE_DATA_SERVICE_URL_CACHE_KEY";
 
         private readonly IOperationsService _operationsService;
+        private readonly ConcurrentDictionary<string, ILiveDataServiceApi> _apisByUrl = new ConcurrentDictionary<string, ILiveDataServiceApi>();
 
         public LiveDataService()
         {
@@ -110,11 +113,14 @@ namespace Evvitor.Web.Services
         {
             // The message handler adds a bearer token to every request, using the base URL as the
             // token audience.
-            var httpClient = new HttpClient(new LiveDataMessageHandler(_operationsService, baseUrl))
+            return _apisByUrl.GetOrAdd(baseUrl, url =>
             {
-                BaseAddress = new Uri(baseUrl)
-            };
-            return RestService.For<ILiveDataServiceApi>(httpClient);
+                var httpClient = new HttpClient(new LiveDataMessageHandler(_operationsService, url))
+                {
+                    BaseAddress = new Uri(url)
+                };
+                return RestService.For<ILiveDataServiceApi>(httpClient);
+            });
         }
 
         /// <summary>
@@ -192,11 +198,11 @@ namespace Evvitor.Web.Services
 
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
-                // Returns a null task when no token can be obtained, instead of sending the
-                // request without authorization.
+                // Returns an unauthorized response when no token can be obtained, instead of
+                // sending the request without authorization.
                 if (!_operationsService.TryGetInteropTokenWithAuthToken(out var jwtString, _audience))
                 {
-                    return null;
+                    return Task.FromResult(new HttpResponseMessage(HttpStatusCode.Unauthorized) { RequestMessage = request });
                 }
                 
                 request.Headers.Add("Authorization", $"Bearer {jwtString}");
