@@ -299,7 +299,6 @@ namespace Evvitor.Web
                             AuthProviderData authProvider = AuthenticationHelper.GetAuthProvider(context.OwinContext, (IContext)storageContext);
                             string oidcAuthority = authProvider.GetOidcAuthority();
                             string oidcClientId = authProvider.GetOidcClientId();
-                            string oidcClientSecret = authProvider.GetOidcClientSecret();
                             string requestBaseUri = AuthenticationHelper.GetRequestBaseUri(context.OwinContext);
                             bool isOperatorAttempt = context.OwinContext.Request.Query["operator"] != null;
                             string str = storageContext.EvvitorWebAppUrl.TrimEnd('/');
@@ -307,7 +306,6 @@ namespace Evvitor.Web
                                 str = "operator:" + str;
                             context.ProtocolMessage.IssuerAddress = oidcAuthority + "/connect/authorize";
                             context.ProtocolMessage.ClientId = oidcClientId;
-                            context.ProtocolMessage.ClientSecret = oidcClientSecret;
                             context.ProtocolMessage.RedirectUri = requestBaseUri + "/signin-evvitor";
                             context.ProtocolMessage.SetParameter("team", str);
                             return Task.CompletedTask;
