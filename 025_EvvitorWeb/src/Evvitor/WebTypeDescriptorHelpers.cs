@@ -271,7 +271,8 @@ namespace Evvitor
                             {
                                 // Without attribute metadata the DateTime has no declared format,
                                 // so null is returned. The fallback lookup by last path segment
-                                // then runs, and if that fails too the value is omitted.
+                                // then runs, and if that fails too the value is omitted (written
+                                // as null after a property name).
                                 if (at == null)
                                 {
                                     return null;
@@ -413,10 +414,13 @@ namespace Evvitor
                                 .LastOrDefault());
                     }
 
-                    // A null result from both selector calls writes nothing at all. Inside an
-                    // object that can leave a property name without a value, so selectors should
-                    // return null only where that is acceptable.
-                    if (proxyValue != null)
+                    // A null result from both selector calls writes nothing, except after a
+                    // property name, where it is written as JSON null so the name has a value.
+                    if (proxyValue == null && value is T && writer.WriteState == WriteState.Property)
+                    {
+                        writer.WriteNull();
+                    }
+                    else if (proxyValue != null)
                     {
                         // The proxy is re-serialized with the same converters. A converted value
                         // nested inside another one, such as an IEntity inside an anonymous
