@@ -74,8 +74,10 @@ namespace Evvitor.Web.Helpers
                     if (DateTime.TryParseExact(attributeValue, "HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.NoCurrentDateDefault, out time))
                     {
                         // The value is marked Unspecified and then converted with the storage
-                        // context's time zone.
-                        return TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(time, DateTimeKind.Unspecified), WebApplication.Current.StorageContext.TimeZone);
+                        // context's time zone. A one-day offset keeps the conversion within range,
+                        // and only the time of day is kept, on the date 0001-01-01.
+                        var storageTime = TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(time.AddDays(1), DateTimeKind.Unspecified), WebApplication.Current.StorageContext.TimeZone);
+                        return new DateTime(storageTime.TimeOfDay.Ticks, storageTime.Kind);
                     }
                     return null;
 
