@@ -59,11 +59,11 @@ namespace Evvitor.Web.Interfaces
             var context = WebApplication.Current.StorageContext;
             if (context != null && context.IsValid && context.RuleSet != null)
             {
-                // Ungrouped facets need a default view shown in the menu; one without a default
-                // view passes the filter but its icon path then reads a null view.
+                // Ungrouped facets are shown when their default view is shown in the menu or when
+                // they have no default view; the icon path of the latter names no view.
                 foreach (var f in context.RuleSet.OrderedFacetTypes.Where(f => (_additionalFilter == null || _additionalFilter(f)) && string.IsNullOrWhiteSpace(f.GroupKey) && (f.DefaultView == null || f.DefaultView.ShowInMenu) && (_filteredRoles.Count == 0 || f.RoleFilters.Any(r => _filteredRoles.Contains(r.Role)))))
                 {
-                    yield return new Tile(Guid.NewGuid(), _zone, null, "Tiles", "LinkTile", new Interfaces.TileModels.LinkTileModel(new Interfaces.TileModels.TileItem(f.TextKey, f.TextKey, string.Format("~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Index/{0}.html", f.Name), string.Format("~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Icon/{0}.{1}.png", f.Name, f.DefaultView.Key)), "metro-1x1 ELROTIX-LinkTile_" + f.Name), counter++, 100);
+                    yield return new Tile(Guid.NewGuid(), _zone, null, "Tiles", "LinkTile", new Interfaces.TileModels.LinkTileModel(new Interfaces.TileModels.TileItem(f.TextKey, f.TextKey, string.Format("~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Index/{0}.html", f.Name), string.Format("~/{{storagecollection}}/{{tenant}}/{{data}}/{{lcid}}/BasePlugin/Facet/Icon/{0}.{1}.png", f.Name, f.DefaultView?.Key)), "metro-1x1 ELROTIX-LinkTile_" + f.Name), counter++, 100);
                 }
 
                 // Each group becomes one list tile, labelled with the "FacetGroup.<key>" text and
