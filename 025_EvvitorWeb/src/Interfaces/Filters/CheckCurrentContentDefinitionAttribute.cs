@@ -36,9 +36,9 @@ namespace Evvitor.Web.Interfaces.Filters
                     
                 object viewDefinitionNameObject;
                 ViewDefinition viewDef;
-                var contentDefinition = (filterContext.RouteData.Values.TryGetValue("viewDefinitionName", out viewDefinitionNameObject)
-                || filterContext.ActionParameters.TryGetValue("viewDefinitionName", out viewDefinitionNameObject)
-                || filterContext.ActionParameters.TryGetValue("facetViewKey", out viewDefinitionNameObject))
+                var contentDefinition = ((filterContext.RouteData.Values.TryGetValue("viewDefinitionName", out viewDefinitionNameObject) && (viewDefinitionNameObject as string) != null)
+                || (filterContext.ActionParameters.TryGetValue("viewDefinitionName", out viewDefinitionNameObject) && (viewDefinitionNameObject as string) != null)
+                || (filterContext.ActionParameters.TryGetValue("facetViewKey", out viewDefinitionNameObject) && (viewDefinitionNameObject as string) != null))
                 && rules.ViewDefinitions.TryGetValue(viewDefinitionNameObject as string, out viewDef) ?
                     viewDef.FindContentDefinition(typeName) : null;
 
