@@ -41,13 +41,13 @@ namespace Evvitor.Web.Interfaces.Filters
                 var rules = context.Rules;
                 var facetName = filterContext.ActionParameters["id"] as string;
                 var facetViewName = filterContext.ActionParameters[ParameterName] as string;
-                if (string.IsNullOrWhiteSpace(facetName) || string.IsNullOrWhiteSpace(facetViewName))
+                if (string.IsNullOrWhiteSpace(facetName))
                 {
                     facetName = "Processes";
                 }
                 var facet = rules.Facets.ContainsKey(facetName) ? rules.Facets[facetName] : null;
                 FacetView facetView;
-                if (facet == null || !facet.Type.FacetViews.TryGetValue(facetViewName, out facetView))
+                if (facet == null || string.IsNullOrWhiteSpace(facetViewName) || !facet.Type.FacetViews.TryGetValue(facetViewName, out facetView))
                 {
                     SetError(filterContext);
                     return;
