@@ -248,13 +248,13 @@ namespace Evvitor.Web.Interfaces
                 {
                     var value = propertyDescriptor.GetValue(values);
 
-                    // Falls back to a case-insensitive string comparison. That cast throws
-                    // InvalidCastException when a value that is not a string fails the Equals
-                    // check.
+                    // Falls back to a case-insensitive string comparison. That comparison applies
+                    // only when both values are strings; otherwise a failed Equals check makes it
+                    // false.
                     if (!context.RequestContext.RouteData.Values.ContainsKey(propertyDescriptor.Name)
                         || value == null
                         || (!value.Equals(context.RequestContext.RouteData.Values[propertyDescriptor.Name])
-                            && !((string)value).Equals((string)context.RequestContext.RouteData.Values[propertyDescriptor.Name], StringComparison.InvariantCultureIgnoreCase)))
+                            && !(value is string && String.Equals((string)value, context.RequestContext.RouteData.Values[propertyDescriptor.Name] as string, StringComparison.InvariantCultureIgnoreCase))))
                     {
                         return false;
                     }
