@@ -34,8 +34,13 @@ namespace Evvitor.Web.Interfaces
         public string Localize(IContext context, string name, CultureInfo culture)
         {
             // GetString throws when name is null and throws InvalidOperationException for a
-            // resource that is not a string. Neither call is caught here.
-            var result = mgr.GetString(name, culture);
+            // resource that is not a string. Only the latter is caught, so the stream is tried.
+            string result = null;
+            try
+            {
+                result = mgr.GetString(name, culture);
+            }
+            catch (InvalidOperationException) { }
 
             if (result == null)
             {
