@@ -33,7 +33,14 @@ namespace Evvitor.Web.Interfaces.Routing
             else if (cookie != null)
             {
                 value = cookie.Value;
-                culture = CultureInfo.GetCultureInfo(value);
+                try
+                {
+                    culture = CultureInfo.GetCultureInfo(value);
+                }
+                catch (CultureNotFoundException)
+                {
+                    culture = null;
+                }
             }
             else if (httpContext.Request.UserLanguages != null
                 && httpContext.Request.UserLanguages.Length > 0)
