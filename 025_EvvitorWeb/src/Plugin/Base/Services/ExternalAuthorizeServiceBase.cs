@@ -93,8 +93,8 @@ namespace Evvitor.Web.Plugin.Base.Services
                 }
 
                 // This goes to the response cookie collection, which holds the expired copy added
-                // above. It sets the value to the new username.
-                httpContext.Response.Cookies[USERNAME_COOKIE_ID].Value = evvitorPrincipal.UserName;
+                // above. It replaces that copy with a cookie holding the new username.
+                httpContext.Response.Cookies.Set(new HttpCookie(USERNAME_COOKIE_ID) { Value = evvitorPrincipal.UserName, HttpOnly = true, Secure = true });
             }
 
             UserUtility.UpdateUserAttributes(user);
