@@ -183,8 +183,8 @@ namespace Evvitor.Web.Plugin.Base.Services
 
             foreach (var c in claimsIdentity.Claims)
             {
-                // Logs every claim value at verbose level.
-                eventLog.LogVerbose(0, "...received OAuth claim of type '{0}' with value '{1}' issued by '{2}'", c.Type, c.Value, c.Issuer);
+                // Logs every claim type and issuer at verbose level.
+                eventLog.LogVerbose(0, "...received OAuth claim of type '{0}' issued by '{1}'", c.Type, c.Issuer);
             }
         }
 
