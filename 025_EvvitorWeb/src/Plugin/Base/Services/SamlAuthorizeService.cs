@@ -102,13 +102,19 @@ namespace Evvitor.Web.Plugin.Base.Services
             // hooks have run.
             var iuser = _userCreationMutex.GetOrAdd(upn, upnArg => FindOrCreateSamlIUser(context, upnArg, claimsIdentity, authProvider, out wasNewlyCreated),
                 true, true);
-            if (iuser == null)
-                return null;
+            try
+            {
+                if (iuser == null)
+                    return null;
 
-            TriggerExternalAuthorizationServiceLoginEvent(context, iuser, wasNewlyCreated, authProvider);
-            // The entry is removed only after the hooks have run, so a later login looks the user
-            // up again and is never served a stale cached user.
-            _userCreationMutex.TryRemove(upn);
+                TriggerExternalAuthorizationServiceLoginEvent(context, iuser, wasNewlyCreated, authProvider);
+            }
+            finally
+            {
+                // The entry is removed only after the hooks have run, so a later login looks the user
+                // up again and is never served a stale cached user.
+                _userCreationMutex.TryRemove(upn);
+            }
 
             // A user without any role, or one flagged inactive, is turned away. The session marker
             // tells later requests why.
@@ -263,10 +269,11 @@ namespace Evvitor.Web.Plugin.Base.Services
         private static IEnumerable<string> RemoveUserFromAllCurrentSamlGroupsAndPermissionSets(IUser samlIUser, IEnumerable<Claim> groupClaims,
             bool isAdminAccess)
         {
-            // ToDictionary throws on duplicate claim values that differ only in case, so the same
-            // group must not be claimed twice.
+            // Duplicate claim values, including those that differ only in case, collapse to the
+            // first claim of each group.
             var groupClaimsById = groupClaims
-                .ToDictionary(g => g.Value, g => g, StringComparer.OrdinalIgnoreCase);
+                .GroupBy(g => g.Value, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
             var userGroups = new SortedDictionary<string, IUserGroup>(StringComparer.OrdinalIgnoreCase);
             foreach (var userGroup in samlIUser.GetUserGroups().Where(g =>
