@@ -160,6 +160,8 @@ namespace System.Web
                  opResult.Type == OperationResultType.Critical))
             {
                 result = WebTypeDescriptorHelpers.SerializeToJson(opResult, roleData);
+                context.HttpContext.Response.StatusCode = (int)status;
+                context.HttpContext.Response.TrySkipIisCustomErrors = true;
                 return true;
             }
             result = null;
