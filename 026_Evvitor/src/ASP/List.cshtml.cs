@@ -105,14 +105,14 @@ WriteLiteral(">\r\n                <span");
 WriteLiteral(" class=\"PZ-ListItem-Title\"");
 
 WriteLiteral(" data-pz-url=\"{{getUrl( \'~/{storagecollection}/{tenant}/{data}/{lcid}/BasePlugin/Fa" +
-"cet/Index/{id}.html#/goto/\' + (clickTargetFacetViewKey || ");
+"cet/Index/{id}.html#/goto/\' + (clickTargetFacetViewKey || \'");
     
 #line 10 "..\..\..\Tenant\Areas\BasePlugin\Views\Facet\List.cshtml"
 Write(Model.Type.DefaultView.Key.ToLower());
 
 #line default
 #line hidden
-WriteLiteral(") + \'/\' + item.__Info.Id)}}\"");
+WriteLiteral("\') + \'/\' + item.__Info.Id)}}\"");
 
 WriteLiteral(" data-pz-action=\"Navigate\"");
 
