@@ -133,7 +133,7 @@ WriteLiteral("\r\n");
     "\"facetViewKey\": \"" + (Model.FacetView ?? string.Empty) + "\" }";
 
     var toolTipIcon = FrameworkServicesLocalizationUtility.GetLocalizedToolTip(Model, WebApplication.Current.StorageContext.Storage, null);
-    string toolTipText = String.IsNullOrWhiteSpace(toolTipIcon) ? string.Empty : "<i class=\"glyphicon glyphicon-info-sign\" title=\"" + toolTipIcon + "\"></i>";
+    string toolTipText = String.IsNullOrWhiteSpace(toolTipIcon) ? string.Empty : "<i class=\"glyphicon glyphicon-info-sign\" title=\"" + System.Web.HttpUtility.HtmlEncode(toolTipIcon) + "\"></i>";
 
 #line default
 #line hidden
