@@ -56,7 +56,7 @@ namespace ASP
     var currentUser=ServiceLocator.Current.GetService<IUserService>()?.CurrentUserEntity;
 
     var localizedToolTip = Model.GetLocalizedToolTip(WebApplication.Current.StorageContext.Storage);
-    var toolTip = string.IsNullOrWhiteSpace(localizedToolTip) ? string.Empty : "<i class=\"glyphicon glyphicon-info-sign\" title=\"" + localizedToolTip + "\"></i>";
+    var toolTip = string.IsNullOrWhiteSpace(localizedToolTip) ? string.Empty : "<i class=\"glyphicon glyphicon-info-sign\" title=\"" + HttpUtility.HtmlAttributeEncode(localizedToolTip) + "\"></i>";
 
     var format = Model.Format;
 
@@ -1925,7 +1925,7 @@ namespace ASP
 
             
             #line 163 "..\..\Areas\BasePlugin\Views\Details\ApplicationAttribute.cshtml"
-                                                 Write(Html.Raw(HttpUtility.JavaScriptStringEncode(Model.GetLocalizedDescription(WebApplication.Current.StorageContext.Storage).Trim())));
+                                                 Write(HttpUtility.JavaScriptStringEncode(Model.GetLocalizedDescription(WebApplication.Current.StorageContext.Storage).Trim()));
 
             
             #line default
