@@ -1172,6 +1172,11 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
         public ActionResult SaveAttributeValue(FacetViewSelection selection, string groupKey, string attributeTypeName, string newAttributeValue, string oldAttributeValue, AttributeOptions attributeOptions)
         {
             var method = selection.Token.Context.Method;
+            var forceRefreshProxy = selection.FacetView.DataSource.GetProxy(selection);
+            if (forceRefreshProxy != null && selection.FacetView.DataSource.GetProperty(CreateContextTokenWithExtendedFilters(selection.Token, forceRefreshProxy), attributeTypeName)?.ForceRefresh == true)
+            {
+                groupKey = null; //Force refresh will cause the property grid to reload all data
+            }
             return GetPropertyGridData(selection, groupKey, p =>
             {
                 var opResult = new OperationResult();
