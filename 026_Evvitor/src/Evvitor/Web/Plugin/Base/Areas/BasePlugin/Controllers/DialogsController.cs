@@ -141,7 +141,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers {
             var filesList = new List<Tuple<string, string>>();
 
             foreach (var file in files) {
-                var fileName = this.Request.UrlReferrer.AbsoluteUri + outputFolder + "/" + file.Name;
+                var fileName = new Uri(this.Request.Url, this.Url.Content(path + "/" + file.Name)).AbsoluteUri;
                 var filesTuple = Tuple.Create(file.Name, fileName);
 
                 filesList.Add(filesTuple);
