@@ -19,11 +19,11 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
     public partial class FacetController:Controller
     {
         /// <summary>
-        /// Cached for a day on server and client, keyed only by id, render and compilationId, so
+        /// Cached for a day on the client only, keyed only by id, render and compilationId, so
         /// the role checks and localized names below are computed once per key and reused for later
-        /// callers with the same parameters.
+        /// requests from the same client with the same parameters.
         /// </summary>
-        [OutputCache(Duration = 86400, VaryByParam = "id;render;compilationId", Location=System.Web.UI.OutputCacheLocation.ServerAndClient)]
+        [OutputCache(Duration = 86400, VaryByParam = "id;render;compilationId", Location=System.Web.UI.OutputCacheLocation.Client)]
         [Compression]
         public ActionResult Configuration(ContextToken token)
         {
@@ -114,10 +114,9 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                             // Built from the view token's parts but with the view v passed
                             // explicitly, so the data source sees this specific view.
                             var selectableTypes=v.DataSource?.GetSelectableTypes(new ContextToken(viewToken.Context, viewToken.Role, viewToken.User, viewToken.Facet, v, viewToken.Filters, viewToken.CancellationToken)).Select(t=>t.Key);
-                            // Unlike the filter above, this indexer has no ContainsKey guard, so a
-                            // relation naming a primary type absent from the area will throw.
-                            // Distinct removes repeated parent/child key pairs.
-                            var hierarchicalElementRelationTypes=v.DataSource?.GetHierarchicalElementRelationTypes().Select(h=>new { Parent=viewToken.Facet.Type.ElementTypesByPrimaryType[h.ParentPrimaryType]?.Key, Child=viewToken.Facet.Type.ElementTypesByPrimaryType[h.ChildPrimaryType]?.Key }).Distinct();
+                            // As in the filter above, a primary type absent from the area maps to
+                            // null. Distinct removes repeated parent/child key pairs.
+                            var hierarchicalElementRelationTypes=v.DataSource?.GetHierarchicalElementRelationTypes().Select(h=>new { Parent=viewToken.Facet.Type.ElementTypesByPrimaryType.ContainsKey(h.ParentPrimaryType) ? viewToken.Facet.Type.ElementTypesByPrimaryType[h.ParentPrimaryType]?.Key : null, Child=viewToken.Facet.Type.ElementTypesByPrimaryType.ContainsKey(h.ChildPrimaryType) ? viewToken.Facet.Type.ElementTypesByPrimaryType[h.ChildPrimaryType]?.Key : null }).Distinct();
 
                             var filters=v.GetFacetViewFilters(viewToken).Select(t=>new
                             {
