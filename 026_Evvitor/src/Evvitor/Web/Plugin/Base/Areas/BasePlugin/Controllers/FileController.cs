@@ -210,7 +210,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                                 return result.SetType(OperationResultType.Error).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, requestFile.FileName)).SerializeToJson(Role.Administrator);
                             }
 
-                            if (requestFile.ContentType == "application/x-zip-compressed" && !UpdatingZipArchive(requestFile, out forbiddenFile) || CheckIfFileIsExecutable(requestFile.FileName, requestFile.InputStream, out forbiddenFile))
+                            var isZipArchive = requestFile.ContentType == "application/x-zip-compressed" || requestFile.ContentType == "application/zip" || string.Equals(Path.GetExtension(requestFile.FileName), ".zip", StringComparison.OrdinalIgnoreCase);
+                            if (isZipArchive && !UpdatingZipArchive(requestFile, out forbiddenFile) || CheckIfFileIsExecutable(requestFile.FileName, requestFile.InputStream, out forbiddenFile))
                             {
                                 return result.SetType(OperationResultType.Error).SetMessage(string.Format(Resources.OpResult_ForbiddenFile, forbiddenFile)).SerializeToJson(Role.Administrator);
                             }
