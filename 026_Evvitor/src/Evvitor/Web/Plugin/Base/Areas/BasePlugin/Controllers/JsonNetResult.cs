@@ -90,6 +90,11 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 {
                     // if nothing was selected for the full path, retry with its last segment
                     serialized = serialized ?? _selector?.Invoke((T)value, writer.Path?.Split('.').LastOrDefault());
+
+                    if (serialized == null)
+                    {
+                        writer.WriteNull();
+                    }
                 }
 
                 if (serialized != null)
