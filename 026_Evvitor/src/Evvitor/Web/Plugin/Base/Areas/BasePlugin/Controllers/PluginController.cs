@@ -103,8 +103,9 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
         [OutputCache(CacheProfile = "NoCache")]
         public ActionResult Download(string folderGuid, string id, string extension)
         {
-            // Put header outlining the original content
-            string fileName = string.Format("{0}.{1}", id, extension);
+            // Put header outlining the original content. A file without an extension is listed
+            // with an empty extension and keeps its bare name.
+            string fileName = string.IsNullOrEmpty(extension) ? id : string.Format("{0}.{1}", id, extension);
             Response.AppendHeader("Content-Disposition",
                 string.Format("attachment; filename={0}", fileName));
             Response.AppendHeader("Public-Extension", "http://schemas.microsoft.com/repl-2");
@@ -152,8 +153,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             {
                 // Each link splits the file name back into id and extension for Download.
                 // Substring(1) drops the leading dot, so "report.xlsx" gives id "report" and
-                // extension "xlsx".
-                var item = Tuple.Create(file.Name, Url.Action("Download", new { id = Path.GetFileNameWithoutExtension(file.Name), extension = file.Extension.Substring(1), folderGuid }));
+                // extension "xlsx"; a file without an extension gets an empty one.
+                var item = Tuple.Create(file.Name, Url.Action("Download", new { id = Path.GetFileNameWithoutExtension(file.Name), extension = file.Extension.Length > 0 ? file.Extension.Substring(1) : string.Empty, folderGuid }));
                 downloads.Add(item);
             }
 
