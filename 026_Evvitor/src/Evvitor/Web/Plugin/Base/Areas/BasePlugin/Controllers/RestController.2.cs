@@ -397,9 +397,9 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 case 2:
                     return ContentV2(parameters);
                 default:
-                    // Major 3 and zero or negative majors fall through to ContentV1 below; only
-                    // majors above 3 go to Content3Controller.
-                    if (parameters.ApiVersion.Major > 3)
+                    // Zero or negative majors fall through to ContentV1 below; majors of 3 and
+                    // above go to Content3Controller.
+                    if (parameters.ApiVersion.Major >= 3)
                     {
                         var controller = new Content3Controller();
                         // The verb is taken from the live request, so a GET runs the controller's
