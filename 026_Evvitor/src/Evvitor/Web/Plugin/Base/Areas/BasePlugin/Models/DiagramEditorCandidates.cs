@@ -48,8 +48,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
                                        FacetViewSelection selection, 
                                        CultureInfo requestCulture)
         {
-            // With no selection, the candidate list stays null, and the Candidates property cannot
-            // wrap a null list.
+            // With no selection, the candidate list stays null, and the Candidates property then
+            // returns an empty collection.
             if (selection == null)
             {
                 return;
@@ -103,7 +103,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
             _candidates = GetCandidates(render, planeInformation, selection, readOnly, requestCulture, isVertical).ToList();
         }
 
-        public ReadOnlyCollection<DiagramEditorCandidate> Candidates => new ReadOnlyCollection<DiagramEditorCandidate>(_candidates);
+        public ReadOnlyCollection<DiagramEditorCandidate> Candidates => new ReadOnlyCollection<DiagramEditorCandidate>(_candidates ?? new List<DiagramEditorCandidate>());
 
         private static bool IsValidNewShape(IEnumerable<IShape> diagramShapes, 
                                             IDiagramType diagramType, 
