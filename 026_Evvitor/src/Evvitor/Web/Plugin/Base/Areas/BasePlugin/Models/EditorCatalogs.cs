@@ -74,12 +74,12 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
 
             // Picks the diagram that shape templates are cut from. Hierarchical element types go
             // through the layouting helper. Otherwise the first layout flagged for editor content
-            // is used, or the unlayouted diagram if no layout has that flag.
+            // is used when a proxy exists, or else the unlayouted diagram.
             if (proxy is not null && CommonUtility.In(proxy.ElementType.LayoutName, RuleSetHelper.HIERARCHICAL_LAYOUTS))
             {
                 layoutedDiagram = LayoutingHelper.GetLayoutedDiagram(diagram, token, null) as RenderDiagram;
             }
-            else if (referenceLayout is not null)
+            else if (referenceLayout is not null && proxy is not null)
             {
                 // Ansicht besitzt ein eindeutiges Referenz-Layout.
                 var layout = token.Context.LayoutConfig.Layouts[referenceLayout.Key];
