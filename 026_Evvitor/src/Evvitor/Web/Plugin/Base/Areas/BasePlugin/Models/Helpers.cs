@@ -62,7 +62,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models
                                         // Looks at the character right after the one-character
                                         // newline. A lower-case continuation becomes a soft
                                         // hyphen, and the newline itself is dropped either way.
-                                        if (char.IsUpper(delimitedValues[i][newLineDelimiter.Length]) == false)
+                                        if (delimitedValues[i].Length > newLineDelimiter.Length && char.IsUpper(delimitedValues[i][newLineDelimiter.Length]) == false)
                                             result += "&shy;" + delimitedValues[i].Substring(1); // substring in order to remove the \n character
                                         else
                                             result += delimiter + delimitedValues[i].Substring(1);
