@@ -1758,9 +1758,16 @@ namespace Evvitor.Plugin.MemoryStorage
 				this._backupCreated = true;
 			}
 
-			// SaveToFile logs and swallows its own exceptions, so this method returns true whether
-			// or not the write succeeded.
-			this.SaveToFile();
+			// SaveToFile logs and rethrows its exceptions, so a failed write returns false.
+			try
+			{
+				this.SaveToFile();
+			}
+			catch (Exception)
+			{
+				this._backupCreated = false;
+				return false;
+			}
 
 			this._backupCreated = false;
 			return true;
@@ -3044,9 +3051,10 @@ namespace Evvitor.Plugin.MemoryStorage
 			}
 			catch (Exception ex)
 			{
-				// Write errors are only logged. SaveToFile still clears IsDirty afterwards, so the
-				// data is not written again on the next save.
+				// Write errors are logged and the file is marked dirty again, so the data is
+				// written again on the next save.
 				LoggingUtility.LogException(ExternalServices.SystemEventLog, ex, 0, null, TraceEventType.Error,false);
+				storageFile.IsDirty = true;
 			}
 		}
 
@@ -3505,6 +3513,11 @@ namespace Evvitor.Plugin.MemoryStorage
 		{
 			foreach (var currentObject in storageObjects)
 			{
+				if (currentObject.Value == null)
+				{
+					continue;
+				}
+
 				// Mappings are keyed by part URI. If writing an object fails, its mapping is
 				// removed again and the loop moves on to the next object.
 				var mapping = new ObjectPartMapping
@@ -3594,8 +3607,9 @@ namespace Evvitor.Plugin.MemoryStorage
 						{
 							if (storable.IsDirty)
 							{
-								this.SetFile(package, storable, storable.GetData());
+								var data = storable.GetData();
 								storable.IsDirty = false;
+								this.SetFile(package, storable, data);
 							}
 						}
 					}
@@ -3607,9 +3621,10 @@ namespace Evvitor.Plugin.MemoryStorage
 			}
 			catch (Exception ex)
 			{
-				// Every failure ends up here and is logged, and nothing is rethrown to the caller.
+				// Every failure ends up here, is logged and is rethrown to the caller.
 				ExternalServices.SystemEventLog.LogEvent(this, TraceEventType.Warning, 0, "Error saving generic storage to stream: {0}", ex.Message);
 				LoggingUtility.LogException(ex, 0, Evvitor.Plugin.MemoryStorage.Properties.Resources.SaveFailure, TraceEventType.Error, false);
+				throw;
 			}
 #pragma warning restore IDE0002
 		}
@@ -4283,7 +4298,7 @@ namespace Evvitor.Plugin.MemoryStorage
 											// master) key pairs.
 											foreach (var redirect in SerializationUtility.FromJson<ConcurrentHashSet<(string SlavePrimaryKey, string MasterPrimaryKey)>>(reader.ReadToEnd()))
 											{
-												r.AddRedirect(redirect.MasterPrimaryKey, redirect.SlavePrimaryKey);
+												r.AddRedirect(redirect.SlavePrimaryKey, redirect.MasterPrimaryKey);
 											}
 
 											this._permissionRedirects = r;
@@ -4351,14 +4366,26 @@ namespace Evvitor.Plugin.MemoryStorage
 			return key.Load() as TValue;
 		}
 
+		private bool HasStoredPermissions()
+		{
+			lock (this.HoldedPackage)
+			{
+				using (var fileStream = this.HoldedPackage.GetPackageStream())
+				using (var package = this.HoldedPackage.GetPackage(fileStream))
+				{
+					return this.HoldedPackage.PartExists(package, PermissionsUri);
+				}
+			}
+		}
+
 		/// <summary>
 		/// Writes the permissions.
 		/// </summary>
 		private void WritePermissions()
 		{
-			// Redirects are written only together with permissions. With no permissions neither
-			// part is rewritten.
-			if (this._permissions.IsEmpty())
+			// Redirects are written only together with permissions. With no permissions and no
+			// stored permissions part neither part is rewritten.
+			if (this._permissions.IsEmpty() && !this.HasStoredPermissions())
 			{
 				return;
 			}
