@@ -96,6 +96,56 @@ namespace Evvitor.Tests
             }
         }
 
+        // A spreadsheet writer leaves out the empty cells of a row (here the variant) and names each cell's column in
+        // its reference: the description typed into column E still goes to the description, not to the name.
+        [Fact]
+        public void FacetView_ReimportedRowWithoutItsEmptyCells_ChangesTheCellsOwnColumn()
+        {
+            var storage = CreateConfiguredStorage();
+            MvcTestHost.AddFunctions(storage);
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var user = context.Storage.GetSystemUser();
+                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
+                var token = GridToken(context);
+
+                var exporter = (IExporter)PluginManager.GetInstance().Plugins["XlsExporter"].GetInstance();
+                var exportLog = new RecordingEventLog();
+                var export = context.BeginExport(token, exporter, null, Settings(exporter, ("SelectedFacetView", "Grid"), ("ExportDirectory", _folder)), Enumerable.Empty<IEntity>, new PluginOptions(exportLog, null), null, null);
+                Assert.True(context.EndExport(exporter, export), string.Join("\n", exportLog.Messages));
+                var workbook = Assert.Single(Directory.GetFiles(_folder, "*.xlsx"));
+
+                ChangeCell(workbook, "order", "Checks the order twice");
+                using (var document = SpreadsheetDocument.Open(workbook, true))
+                {
+                    var strings = document.WorkbookPart.SharedStringTablePart.SharedStringTable;
+                    var row = document.WorkbookPart.WorksheetParts.SelectMany(w => w.Worksheet.Descendants<Row>())
+                        .First(r => r.RowIndex.Value > 2 && r.Elements<Cell>().Any(c => c.CellValue?.Text == "Checks the order twice"));
+                    foreach (var (cell, column) in row.Elements<Cell>().Select((c, i) => (c, i)).ToList())
+                    {
+                        cell.CellReference = (char)('A' + column) + row.RowIndex.Value.ToString();
+                        if (column > 0 && string.IsNullOrEmpty(cell.DataType?.Value == CellValues.SharedString ? XlsImporter.GetSharedString(strings, cell.InnerText) : cell.InnerText))
+                        {
+                            cell.Remove();
+                        }
+                    }
+                    Assert.Equal(new[] { "A", "B", "D", "E" }, row.Elements<Cell>().Select(c => c.CellReference.Value.Substring(0, 1)));
+                }
+
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["XlsImporter"].GetInstance();
+                var log = new RecordingEventLog();
+                var operation = context.BeginImport(token, importer, null, Settings(importer, ("IMPORTFILEPATHS", workbook), ("ATPX_IMPORT_SOURCE_EXCEL", bool.TrueString)), new PluginOptions(log, null), null, null);
+                Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
+
+                var order = context.Storage.LoadByOriginKey<IItem>("order");
+                Assert.Equal("Check order", order.GetAttributeValue<string>("AT_NAME", CultureInfo.InvariantCulture));
+                Assert.Equal("Checks the order twice", order.GetAttributeValue<string>("AT_DESC", CultureInfo.InvariantCulture));
+            }
+        }
+
         // A configuration workbook of our own maps the columns of a plain sheet onto functions, the name being their
         // identity: a known function gets the new description, an unknown one is created.
         [Fact]
