@@ -146,6 +146,27 @@ namespace Evvitor.Tests
             }
         }
 
+        // A file that is no workbook is not imported, and the import says so.
+        [Fact]
+        public void XlsImporter_FileThatIsNoWorkbook_ReportsFailure()
+        {
+            var storage = CreateConfiguredStorage();
+            var file = Path.Combine(_folder, "notes.xlsx");
+            File.WriteAllText(file, "plain text, not a workbook");
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var user = context.Storage.GetSystemUser();
+                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
+
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["XlsImporter"].GetInstance();
+                var operation = context.BeginImport(GridToken(context), importer, null, Settings(importer, ("IMPORTFILEPATHS", file)), new PluginOptions(new RecordingEventLog(), null), null, null);
+                Assert.False(context.EndImport(importer, operation));
+            }
+        }
+
         // A configuration workbook of our own maps the columns of a plain sheet onto functions, the name being their
         // identity: a known function gets the new description, an unknown one is created.
         [Fact]
