@@ -6,6 +6,7 @@ using System.Linq;
 using Evvitor;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
@@ -101,6 +102,28 @@ namespace Evvitor.Tests
                 var settings = WithFilePath(importer, "ImportFilePath", symx);
                 Assert.True(importer.Import(Token(context), settings, target, new PluginOptions(new RecordingEventLog(), null)));
                 AssertFilled(target);
+            }
+        }
+
+        // A file of another configuration template is not copied into a filled storage: the import reports failure.
+        [Fact]
+        public void DatabaseStorageImporter_FileOfAnotherTemplate_Fails()
+        {
+            var symx = Path.Combine(_folder, "other.symx");
+            var source = PluginExtensions.CreateFileStorage(symx, noBackup: true);
+            source.SetObject(new EvvitorConfigurationTemplate { Id = "other", Name = "Other" });
+            Assert.True(source.Save());
+            source.Dispose();
+
+            var target = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            StorageConfiguration.Configure(target);
+            Fill(target);
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(target))
+            {
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["DatabaseStorageImporter"].GetInstance();
+                var settings = WithFilePath(importer, "ImportFilePath", symx);
+                Assert.False(importer.Import(Token(context), settings, target, new PluginOptions(new RecordingEventLog(), null)));
             }
         }
 
