@@ -220,6 +220,20 @@ namespace Evvitor.Tests
             Assert.Equal(HttpStatusCode.NotFound, Status("v2/data/elements/no-such-id"));
         }
 
+        // Job 1: an element posted with its id and an empty version id updates that element; none is inserted.
+        [Fact]
+        public void DataV2_PostWithIdAndEmptyVersionId_UpdatesTheElement()
+        {
+            SignIn(Role.Editor);
+            var element = new JObject { ["id"] = "other", ["properties"] = new JObject { ["facetName"] = "processes", ["type"] = "function", ["versionId"] = "" } };
+
+            var (status, body) = ApiTestHost.SendJson(HttpMethod.Post, "v2/data/elements", element);
+
+            Assert.True(status == HttpStatusCode.OK, status + ": " + body);
+            Assert.Equal("other", (string)body["id"]);
+            Assert.Equal(3, Ok("v2/data/elements?facet=processes&pageSize=10").Body["values"].Count());
+        }
+
         // Job 3: the parent of a function in the process tree (v2); an id the storage does not hold is not found (parent
         // and children).
         [Fact]
