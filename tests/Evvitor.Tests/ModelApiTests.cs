@@ -215,6 +215,20 @@ namespace Evvitor.Tests
             Assert.Contains("cannot insert", (string)reason["message"]);
         }
 
+        // Job 3: nulls asked for by one request (v1) stay out of the next one, which does not ask for them.
+        [Fact]
+        public void PowerPlatformApi_IncludeNullHoldsForItsRequestOnly()
+        {
+            SignIn(Role.Viewer);
+
+            var (_, withNulls) = Send(HttpMethod.Get, "v1/powerplatform/elements/root?includeNull=true");
+            var (read, plain) = Send(HttpMethod.Get, "v1/powerplatform/elements/root");
+
+            Assert.Equal(JTokenType.Null, withNulls["responsibleId"]?.Type);
+            Assert.True(read == HttpStatusCode.OK, plain?.ToString());
+            Assert.Null(plain["responsibleId"]);
+        }
+
         // Job 4: the reporting API gives a page of the facet's reporting view, its page size held to 1000; an id that
         // the storage does not hold is refused (the context token binder finds no facet for it).
         [Fact]
