@@ -206,7 +206,7 @@ namespace Evvitor.Web.Controllers
 
         private IHttpActionResult WriteElement(Element element, ElementType elementType, ContextToken token, ContextToken orphanedToken, ProxyBase parent)
         {
-            string id = element.Properties.VersionId ?? element.Id;
+            string id = string.IsNullOrWhiteSpace(element.Properties.VersionId) ? element.Id : element.Properties.VersionId;
 
             ProxyBase proxy;
             // New element
