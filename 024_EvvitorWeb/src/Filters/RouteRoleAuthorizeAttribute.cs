@@ -86,11 +86,15 @@ namespace Evvitor.Web.Filters
 
         protected override void HandleUnauthorizedRequest(AuthorizationContext filterContext)
         {
-            // Not written to the event log. The filter result is set only when TrySetError
-            // succeeds.
+            // Not written to the event log. When TrySetError gives no result, the base sets its
+            // unauthorized result.
             if (ControllerUtility.TrySetError(OperationResultUtility.AppendFormat(new OperationResult(OperationResultType.UnAuthorized), "The request was not authorized!"), filterContext, out var result, isAuthenticated: filterContext.HttpContext.User is EvvitorPrincipal, isAuthorized: false))
             {
                 filterContext.Result = result;
+            }
+            else
+            {
+                base.HandleUnauthorizedRequest(filterContext);
             }
         }
 
