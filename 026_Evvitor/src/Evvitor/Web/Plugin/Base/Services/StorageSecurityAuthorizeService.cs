@@ -116,7 +116,7 @@ namespace Evvitor.Web.Plugin.Base.Services
 					httpContext.Response.Cookies[key].Expires = DateTime.Now.AddDays(-1);
 				}
 
-				httpContext.Response.Cookies[USERNAME_COOKIE_ID].Value = principal.UserName;
+				httpContext.Response.Cookies.Set(new HttpCookie(USERNAME_COOKIE_ID) { Value = principal.UserName });
 			}
 
 			// User attributes are updated only when the principal was changed.
