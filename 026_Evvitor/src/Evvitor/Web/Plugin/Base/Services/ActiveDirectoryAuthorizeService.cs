@@ -97,8 +97,8 @@ namespace Evvitor.Web.Plugin.Base.Services
                             httpContext.Response.Cookies[key].Expires = DateTime.Now.AddDays(-1);
                         }
                     }
-                    // Sets the username cookie to the username of the new user.
-                    httpContext.Response.Cookies[USERNAME_COOKIE_ID].Value = principal.UserName;
+                    // Replaces the username cookie, expired above, with one holding the new user's name.
+                    httpContext.Response.Cookies.Set(new HttpCookie(USERNAME_COOKIE_ID) { Value = principal.UserName });
                 }
             }
 
