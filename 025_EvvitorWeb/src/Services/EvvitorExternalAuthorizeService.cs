@@ -108,9 +108,9 @@ namespace Evvitor.Web.Services
         private static IEnumerable<string> RemoveUserFromAllCurrentSamlGroupsAndPermissionSets(IUser samlIUser,
             IEnumerable<Claim> groupClaims)
         {
-            // ToDictionary throws on duplicate values, and case is ignored, so two group claims
-            // differing only in case make sign-in fail.
-            var claimedAppGroupsOrDefaultPermissionSets = groupClaims.ToDictionary(g => g.Value, g => g, StringComparer.OrdinalIgnoreCase);
+            // Duplicate claim values, including those that differ only in case, collapse to the
+            // first claim of each group.
+            var claimedAppGroupsOrDefaultPermissionSets = groupClaims.GroupBy(g => g.Value, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             var userGroups = new SortedDictionary<string, IUserGroup>(StringComparer.OrdinalIgnoreCase);
             // Only groups of the SAML type are reconciled; groups assigned some other way are
             // never removed here.
