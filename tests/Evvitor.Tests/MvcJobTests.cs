@@ -86,6 +86,17 @@ namespace Evvitor.Tests
             Assert.Throws<ParameterException>(() => guest.Data(Bind<FacetViewSelection>(guest, new FacetViewSelectionBinder(), "selection"), null, null, null, null));
         }
 
+        // A JSON answer whose data holds a date that no attribute of a view formats (here there is no view) gives that
+        // date as null and goes on with the next property.
+        [Fact]
+        public void JsonAnswer_DateWithoutAttribute_IsNull()
+        {
+            var json = JObject.Parse(WebTypeDescriptorHelpers.SerializeToJson(new OperationResult(), new { changed = new DateTime(2024, 3, 5), name = "order" }).Content);
+
+            Assert.Equal(JTokenType.Null, json["data"]["changed"].Type);
+            Assert.Equal("order", (string)json["data"]["name"]);
+        }
+
         // The property grid of an element: its attribute values; an element the storage does not hold gives a warning.
         [Fact]
         public void PropertyGridData_OfAnElement_HoldsItsValues_UnknownElementIsAWarning()
