@@ -178,6 +178,20 @@ namespace Evvitor.Tests
             Assert.EndsWith("/tests/tenant/viewer/1033", (string)json["dataUrl"]);
         }
 
+        // Administration asked for by the program's client (an API request): a user without the administrator role gets
+        // the refusal as JSON, with the status 401.
+        [Fact]
+        public void Admin_ApiRequestWithoutAdministrator_IsRefusedWith401()
+        {
+            var controller = Controller(new AdminController(), "Admin", "Content", new { data = "viewer" });
+            controller.Request.Headers["evvitor-api-request"] = bool.TrueString;
+
+            var refused = (ContentResult)MvcTestHost.Invoke(controller, "Content");
+
+            Assert.Equal((int)OperationResultType.UnAuthorized, (int)JObject.Parse(refused.Content)["opResult"]["Type"]);
+            Assert.Equal(401, controller.Response.StatusCode);
+        }
+
         // Help: the help of the selected facet view, from the web application's storage context (here without a
         // storage, so without a help index).
         [Fact]
