@@ -27,6 +27,7 @@ using Evvitor.Base.WebUtilities.Security;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web;
 using Evvitor.Web.Controllers;
+using Evvitor.Web.Interfaces.Routing;
 using Evvitor.Web.Interfaces.TileModels;
 using Evvitor.Web.Models;
 using Evvitor.Web.Models.Auth;
@@ -192,6 +193,20 @@ namespace Evvitor.Tests
             Assert.Equal(401, controller.Response.StatusCode);
         }
 
+        // A language cookie that names no culture (a stale or edited one) fails no page: the request takes the current
+        // culture, whose name replaces the cookie's.
+        [Fact]
+        public void Page_UnknownLanguageCookie_TakesTheCurrentCulture()
+        {
+            var http = new FakeHttpContext(null, new NameValueCollection(), "GET");
+            http.Request.Cookies.Add(new HttpCookie("PZ.Sy.Std.LCID", "xx-no-such-culture"));
+
+            var culture = new RequestContext(http, Routes.Value.GetRouteData(http)).SetLcid();
+
+            Assert.Equal(CultureInfo.CurrentUICulture, culture);
+            Assert.Equal(culture.Name, http.Response.Cookies["PZ.Sy.Std.LCID"].Value);
+        }
+
         // Help: the help of the selected facet view, from the web application's storage context (here without a
         // storage, so without a help index).
         [Fact]
@@ -289,6 +304,7 @@ namespace Evvitor.Tests
             public override int StatusCode { get; set; } = 200;
             public override bool TrySkipIisCustomErrors { get; set; }
             public override HttpCookieCollection Cookies { get; } = new HttpCookieCollection();
+            public override void SetCookie(HttpCookie cookie) => Cookies.Set(cookie);
             public override string RedirectLocation { get; set; }
             public override string ApplyAppPathModifier(string virtualPath) => virtualPath;
             public override void Redirect(string url, bool endResponse) => RedirectLocation = url;
