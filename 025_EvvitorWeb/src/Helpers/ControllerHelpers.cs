@@ -238,8 +238,8 @@ namespace Evvitor.Web.Helpers
             if ("FloatPart".Equals(attributeOptions.AttributePart, StringComparison.InvariantCultureIgnoreCase))
             {
                 // A null input resets FloatPart to 0. Text that is not a number leaves FloatPart
-                // unchanged. float.TryParse here uses the current culture.
-                if (float.TryParse(attributeValue, out var floatValue) || attributeValue == null)
+                // unchanged. The number is read in the data culture, as in the Float case.
+                if (float.TryParse(attributeValue, NumberStyles.Float | NumberStyles.AllowThousands, ExternalServices.GetDataCulture(), out var floatValue) || attributeValue == null)
                 {
                     value.FloatPart = attributeValue == null ? 0 : floatValue;
                 }
