@@ -78,7 +78,7 @@ Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute attribute = Mod
     var toolTipText = Evvitor.Base.Framework.FrameworkServices.Utilities.UserUtility.IsAdmin(context.User) && Evvitor.FrameworkServicesLocalizationUtility.TryGetApiName(attribute, context.Context.Storage, out caption)
             ? Evvitor.FrameworkServicesLocalizationUtility.GetLocalizedToolTip(Model, Evvitor.Base.WebUtilities.WebApplication.Current.StorageContext.Storage) + " [api-name: " + caption + "]"
             : Evvitor.FrameworkServicesLocalizationUtility.GetLocalizedToolTip(Model, Evvitor.Base.WebUtilities.WebApplication.Current.StorageContext.Storage);
-    var hintImageTag = string.IsNullOrWhiteSpace(toolTipText) ? string.Empty : @"<i class=""glyphicon glyphicon-info-sign"" title=""" + toolTipText + @"""></i>";
+    var hintImageTag = string.IsNullOrWhiteSpace(toolTipText) ? string.Empty : @"<i class=""glyphicon glyphicon-info-sign"" title=""" + System.Web.HttpUtility.HtmlAttributeEncode(toolTipText) + @"""></i>";
 
     string classesAttributeContainer = attributeType != null && (attributeType.DataType == Evvitor.Base.Framework.Method.AttributeDataType.MultiLineText || 
         attributeType.DataType == Evvitor.Base.Framework.Method.AttributeDataType.LongText || 
