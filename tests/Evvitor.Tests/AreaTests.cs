@@ -264,6 +264,42 @@ namespace Evvitor.Tests
             Assert.Equal(System.Net.HttpStatusCode.InternalServerError, refused.Response.StatusCode);
         }
 
+        // Saving in the property grid: an attribute that forces a refresh answers with the values of every group, not
+        // only of the group it was saved from.
+        [Fact]
+        public void SaveAttributeValue_OfAForceRefreshAttribute_AnswersEveryGroup()
+        {
+            _storage.SetObject((Views)new DotNetFrameworkXmlSerializer().Deserialize(@"<Views xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <ViewDefinitions>
+    <ViewDefinition Key=""Grid"">
+      <ContentDefinitions>
+        <ContentDefinition Key=""Functions"">
+          <Groups>
+            <Group Key=""Name"">
+              <Attribute Key=""AT_NAME"" ForceRefresh=""true"" />
+            </Group>
+            <Group Key=""Description"">
+              <Attribute Key=""AT_DESC"" />
+            </Group>
+          </Groups>
+        </ContentDefinition>
+      </ContentDefinitions>
+    </ViewDefinition>
+  </ViewDefinitions>
+</Views>", typeof(Views)));
+            _context.Compile();
+            var order = _storage.LoadByOriginKey<IItem>("order");
+            order.SetAttributeValue("AT_DESC", CultureInfo.InvariantCulture, "Checks the order");
+            _storage.StoreWithDependencies(order);
+            var controller = Controller(new DetailsController(), "Details", "SaveAttributeValue", new { data = "editor", lcid = "1033", id = "Functions", render = "Grid" }, _editor, new NameValueCollection { ["contextKey"] = "order" });
+
+            var saved = JObject.Parse(((ContentResult)controller.SaveAttributeValue(Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"), "Name", "AT_NAME", "Check orders", "Check order", null)).Content);
+
+            Assert.Equal((int)OperationResultType.Success, (int)saved["opResult"]["Type"]);
+            Assert.Equal("Check orders", (string)saved["data"]["AT_NAME"]);
+            Assert.Equal("Checks the order", (string)saved["data"]["AT_DESC"]);
+        }
+
         // A request of the signed-in user (the viewer unless given) on the route values given, whose server maps
         // paths into the test's folder.
         private T Controller<T>(T controller, string name, string action, object values, string user = null, NameValueCollection query = null)
