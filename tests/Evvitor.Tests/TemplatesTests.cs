@@ -185,6 +185,33 @@ namespace Evvitor.Tests
             Assert.Equal(new[] { "Check order", "Order done", "Order received", "order: Orders" }, json["data"]["list"].Select(e => (string)e["AT_NAME"]).OrderBy(n => n, StringComparer.Ordinal));
         }
 
+        // The configuration of the processes' area that its page loads (each view with the hierarchy relations between
+        // the area's element types) is served when a relation names a primary type that no element type of the area has,
+        // here the web hooks of another area: that side of the relation is left empty.
+        [Fact]
+        public void StandardTenant_FacetConfiguration_RelationToATypeOfAnotherArea_IsServed()
+        {
+            var context = Tenant();
+            var viewer = Viewer(context);
+            context.Rules.Facets["Processes"].Type.OrderedHierarchicalElementRelationTypes.Add(new HierarchicalElementRelationType { ParentPrimaryType = "MTX_SUB_PROCESS", ChildPrimaryType = "OTX_WEB_HOOK" });
+            var controller = MvcTestHost.Controller(new FacetController(), context, viewer, "Facet", "Configuration", new { data = "viewer", lcid = "1033", id = "Processes", render = "Grid" }, null, null);
+            // The data culture the program's culture service gives: English.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                var json = JObject.Parse(((ContentResult)controller.Configuration(MvcTestHost.Bind<ContextToken>(controller, new ContextTokenBinder(), "token"))).Content);
+
+                var relation = json["data"]["FacetViews"].Single(v => (string)v["k"] == "Grid")["t"]["hierarchicalElementRelationTypes"].Single();
+                Assert.Equal("SubProcessDiagram", (string)relation["Parent"]);
+                Assert.Null(relation["Child"]);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         // The data API on the standard tenant with no view named takes the view the template gives each facet as "full": a
         // process created through it is listed in the processes facet and read by its id, and an administrator deletes it.
         [Fact]
