@@ -208,6 +208,11 @@ namespace Evvitor.Tests
 
             var unknown = Routed(new Content3Controller(), routed, new NameValueCollection { ["selectedOriginKey"] = "no-such-process" });
             Assert.Throws<NullReferenceException>(() => unknown.Get(Bind<RestParameters>(unknown, new RestParametersBinder(), "parameters")));
+
+            // The REST API's content route hands a request of API version 3 to Content3.
+            var rest = Routed(new RestController(), Route("~/tests/tenant/_api/rest/facets/functions/views/grid/elements/sales/content", typeof(RestController)), new NameValueCollection { ["apiVersion"] = "3.0" });
+            var content = Json(rest.Content(Bind<RestParameters>(rest, new RestParametersBinder(), "parameters")));
+            Assert.Equal(2, (int)content["count"]);
         }
 
         // Permalinks (/{storagecollection}/{tenant}/go/{id}, sent on by the public permalink action to PermaLinkGo,
