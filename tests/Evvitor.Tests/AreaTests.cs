@@ -22,6 +22,7 @@ using Evvitor.Web.Controllers;
 using Evvitor.Web.Interfaces;
 using Evvitor.Web.Models.Menu;
 using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
+using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Evvitor.Tests.MvcTestHost;
@@ -223,19 +224,24 @@ namespace Evvitor.Tests
         }
 
         // Plugin downloads: a file a plugin run left in its downloads folder is served under its name; a folder outside
-        // the downloads folder is not found.
+        // the downloads folder is not found. The run's files are listed, one without an extension too.
         [Fact]
         public void PluginDownload_ServesTheRunsFile_FolderOutsideDownloadsIsNotFound()
         {
             var run = Guid.NewGuid().ToString("N");
             Directory.CreateDirectory(Path.Combine(_folder, "downloads", run));
             File.WriteAllText(Path.Combine(_folder, "downloads", run, "report.txt"), "report");
+            File.WriteAllText(Path.Combine(_folder, "downloads", run, "README"), "readme");
             var controller = Controller(new PluginController(), "Plugin", "Download", new { data = "viewer", lcid = "1033" });
 
             var result = (FilePathResult)controller.Download(run, "report", "txt");
 
             Assert.Equal(Path.Combine(_folder, "downloads", run, "report.txt"), result.FileName);
             Assert.IsType<HttpNotFoundResult>(controller.Downloads("../..", "plugin"));
+
+            var listed = (PluginDownloadModel)((ViewResult)controller.Downloads(run, "plugin")).Model;
+            Assert.Equal(new[] { "README", "report.txt" }, listed.DownloadItems.Select(i => i.Item1).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(Path.Combine(_folder, "downloads", run, "README"), ((FilePathResult)controller.Download(run, "README", "")).FileName);
         }
 
         // The login page returns to a local address it is given; an address of another host falls back to the tenant's
