@@ -172,6 +172,18 @@ namespace Evvitor.Tests
             Assert.Equal(Evvitor.Base.Resources.OpResult_ShapeCannotBeAdded, (string)missing["opResult"]["Message"]);
         }
 
+        // The diagram editor's candidates: a selected element that is no diagram (a function) gets none.
+        [Fact]
+        public void StorageGetCandidates_OfAnElementThatIsNoDiagram_AreNone()
+        {
+            var controller = Controller(new StorageController(), "Storage", "GetCandidates", new { data = "editor", lcid = "1033", id = "Functions", render = "Grid" }, _editor, new NameValueCollection { ["contextKey"] = "order" });
+
+            var json = JObject.Parse(((ContentResult)controller.GetCandidates("order", "Grid", new DiagramEditorCandidates.PlaneInformation(), Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection"))).Content);
+
+            Assert.Equal((int)OperationResultType.NoChanges, (int)json["opResult"]["Type"]);
+            Assert.Empty(json["data"]);
+        }
+
         // The copy-link dialog: a permalink made for a function of the facet view; an element the storage does not hold
         // gets none.
         [Fact]
