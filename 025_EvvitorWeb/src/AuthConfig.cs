@@ -502,7 +502,7 @@ namespace Evvitor.Web
                 AuthProviderData authProvider = user;
                 if (request.Content != null)
                 {
-                    string s = (await request.Content.ReadAsStringAsync().ConfigureAwait(false)).Replace("__CLIENT_ID__", authProvider.GetOAuthClientId()).Replace("__CLIENT_SECRET__", authProvider.GetOAuthClientSecret());
+                    string s = (await request.Content.ReadAsStringAsync().ConfigureAwait(false)).Replace("__CLIENT_ID__", Uri.EscapeDataString(authProvider.GetOAuthClientId() ?? string.Empty)).Replace("__CLIENT_SECRET__", Uri.EscapeDataString(authProvider.GetOAuthClientSecret() ?? string.Empty));
                     request.Content = (HttpContent)new StringContent(s, Encoding.UTF8, "application/x-www-form-urlencoded");
                 }
                 return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
