@@ -175,10 +175,11 @@ namespace Evvitor.Web.Plugin.Base.Services
     {
       var claimedGroupsAvailable = 
         groupClaims
+          .GroupBy(g => g.Value, StringComparer.OrdinalIgnoreCase)
           .ToDictionary(
-            g => g.Value, 
-            g => g, 
-            StringComparer.OrdinalIgnoreCase); // all current claims ignoring case
+            g => g.Key, 
+            g => g.First(), 
+            StringComparer.OrdinalIgnoreCase); // all current claims ignoring case; a group claimed twice counts once
       // current samlGroups preprared for changing
       var userGroups = new SortedDictionary<string, IUserGroup>(StringComparer.OrdinalIgnoreCase);
       foreach (var ug
@@ -522,21 +523,26 @@ namespace Evvitor.Web.Plugin.Base.Services
                 context, key, claimsIdentity, 
                   authProvider, out newUserWasCreated),
               waitIfInProgress: true);
-      if (iuser == null)
+      try
       {
-        return null;
-      }
+        if (iuser == null)
+        {
+          return null;
+        }
 
-      if (upn is { } loginIdentifier && !string.IsNullOrWhiteSpace(loginIdentifier))
+        if (upn is { } loginIdentifier && !string.IsNullOrWhiteSpace(loginIdentifier))
+        {
+          TriggerExternalAuthorizationServiceLoginEvent(
+              context, iuser, 
+              newUserWasCreated, authProvider);
+        }
+      }
+      finally
       {
-        TriggerExternalAuthorizationServiceLoginEvent(
-            context, iuser, 
-            newUserWasCreated, authProvider);
+        // The entry is removed only after the login event has been triggered, so the next request
+        // for this UPN runs find-or-update again and does not reuse a cached user.
+        _userCreationMutex.TryRemove(upn);
       }
-
-      // The entry is removed only after the login event has been triggered, so the next request
-      // for this UPN runs find-or-update again and does not reuse a cached user.
-      _userCreationMutex.TryRemove(upn);
 
       if (
           iuser.GetRoles().IsEmpty() 
