@@ -1,5 +1,5 @@
 // Stands in for BinaryOperationNode of Irony.Interpreter (the Irony package serves Irony.dll only): the AST node
-// type that the OData filter grammar (006 FilterParsingUtility) names for its logical expressions. That grammar
+// type that the OData filter grammar (FilterParsingUtility) names for its logical expressions. That grammar
 // does not set LanguageFlags.CreateAst, so Irony never creates the node; the parse tree is read directly.
 namespace Irony.Interpreter.Ast
 {

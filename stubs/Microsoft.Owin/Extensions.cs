@@ -1,5 +1,5 @@
 // Stands in for Microsoft.Owin.Extensions (not served): the pipeline stages of the OWIN integrated pipeline,
-// which 025's AuthConfig imports.
+// which AuthConfig imports.
 namespace Microsoft.Owin.Extensions
 {
     public enum PipelineStage

@@ -1,5 +1,5 @@
 // Stands in for the COM interop library P_und_Z_CL32Lib of the native licensed layouter P_und_Z_CL32.dll (no package
-// serves it): the interfaces and members that 009 calls, each I-interface with its coclass interface as the type
+// serves it): the interfaces and members that Evvitor.Base.Rendering calls, each I-interface with its coclass interface as the type
 // library import makes them. Plain stand-in: the objects come only from the native library (EvvitorProcessLayouter's
 // P/Invoke calls, its licence check included), which is not on this machine; the members are late-bound (dynamic),
 // as the values are the native engine's.

@@ -1,5 +1,5 @@
 // Stands in for System.Activities (Workflow Foundation 4), which Mono does not have: the activities that
-// 024 WF4Runtime builds (Sequence, Parallel, CodeActivity) and the WorkflowApplication that runs them on a
+// WF4Runtime builds (Sequence, Parallel, CodeActivity) and the WorkflowApplication that runs them on a
 // worker thread and reports Idle/Completed/Aborted like WF4 does.
 using System.Collections.ObjectModel;
 

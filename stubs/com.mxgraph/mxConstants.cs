@@ -1,5 +1,5 @@
 // Stands in for mxConstants of the mxGraph .NET port (namespace com.mxgraph), which no registry serves: the style
-// keys and values that the MxGraph canvas (005) writes into the cells' style strings, with mxGraph's spellings.
+// keys and values that the MxGraph canvas writes into the cells' style strings, with mxGraph's spellings.
 namespace com.mxgraph
 {
     public static class mxConstants

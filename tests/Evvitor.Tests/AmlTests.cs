@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    // AML import (012, with 013's converter operations) asks for its licence ("am"): created the program's way, both
+    // AML import (with the AML converter's operations) asks for its licence ("am"): created the program's way, both
     // importers are refused, and no test reaches past that check.
     public class AmlTests
     {

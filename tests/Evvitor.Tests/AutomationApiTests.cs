@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    // The automation API and the primary distribution API (024, jobs 11 and 12), requested through Web API's own
+    // The automation API and the primary distribution API, requested through Web API's own
     // pipeline over the routes RouteConfig registers (as DataApiTests does), on a memory storage of the test's own for a
     // user signed in on HttpContext.User.
     public class AutomationApiTests : IDisposable

@@ -253,7 +253,7 @@ namespace Evvitor.Tests
             WebPluginManager.RegisterFrameworkPlugins();
             using (ThreadManager.CreateCurrentThreadContext())
             {
-                // The compilation the web application registers (024 ServicesConfig), which initializes the facet views' data sources.
+                // The compilation the web application registers (ServicesConfig), which initializes the facet views' data sources.
                 ServiceLocator.Current.RegisterType<IContextCompilation, GenerateAutoElementTypesContextCompilation>();
                 using (var context = new FixedContext(target))
                 {

@@ -19,7 +19,7 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    // The data and model Web APIs (024, jobs 1, 2 and 5), requested through Web API's own pipeline over the routes
+    // The data and model Web APIs, requested through Web API's own pipeline over the routes
     // RouteConfig registers, on a file storage of the test's own, for a user signed in as the authorize services leave
     // it (HttpContext.User); the context service hands out the tenant's storage context as the binders read it.
     public class DataApiTests : IDisposable

@@ -16,8 +16,8 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    // The distribution API of a secondary storage (024, job 12) and the ops service's feature flags as a storage models
-    // them (job 6), requested through Web API's own pipeline over the routes RouteConfig registers (as DataApiTests
+    // The distribution API of a secondary storage and the ops service's feature flags as a storage models
+    // them, requested through Web API's own pipeline over the routes RouteConfig registers (as DataApiTests
     // does), on a memory storage of the test's own for a user signed in on HttpContext.User.
     public class DistributionApiTests : IDisposable
     {

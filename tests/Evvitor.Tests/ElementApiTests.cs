@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    // The element subscriptions, leaders, data (v2) and Power Platform (v2 parent) Web APIs (024, jobs 1, 3 and 7),
+    // The element subscriptions, leaders, data (v2) and Power Platform (v2 parent) Web APIs,
     // requested through Web API's own pipeline over the routes RouteConfig registers (ApiTestHost), on a memory storage
     // of the test's own, for a user signed in on HttpContext.User.
     public class ElementApiTests : IDisposable

@@ -22,7 +22,7 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    // .symx file storages (019) and their exchange through the registered plugins (021).
+    // .symx file storages and their exchange through the registered plugins.
     public class FileStorageTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "symx-tests-" + Guid.NewGuid().ToString("N"));

@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    // The Power Platform, reporting, stereotype, API name and feature flag Web APIs (024, jobs 3 to 6), requested
+    // The Power Platform, reporting, stereotype, API name and feature flag Web APIs, requested
     // through Web API's own pipeline over the routes RouteConfig registers (as DataApiTests does), on a storage of the
     // test's own, for a user signed in on HttpContext.User.
     public class ModelApiTests : IDisposable

@@ -37,7 +37,7 @@ using static Evvitor.Tests.MvcTestHost;
 
 namespace Evvitor.Tests
 {
-    // The MVC pages of 024 (sign-in, public, home, tiles, resources, administration, help, development), each run as
+    // The MVC pages (sign-in, public, home, tiles, resources, administration, help, development), each run as
     // MVC runs a routed request: the controller's action invoker selects the action, binds its parameters with the
     // program's binders and runs its filters (role, context checks); the result is taken as the invoker hands it on.
     // The pages that read the web application's storage see it as the program here starts: without a system

@@ -20,7 +20,7 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    // The portal element views, the diagram interchange and the hook and consolidation APIs (024, jobs 7, 9 and 11),
+    // The portal element views, the diagram interchange and the hook and consolidation APIs,
     // requested through Web API's own pipeline over the routes RouteConfig registers (as DataApiTests does), on a
     // file storage of the test's own for a signed-in user.
     public class PortalApiTests : IDisposable

@@ -19,7 +19,7 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    // Selections exchanged as .symx (021) and the entity filter pruning a storage (001), through the plugins
+    // Selections exchanged as .symx and the entity filter pruning a storage, through the plugins
     // registered by name as RegisterFrameworkPlugins does.
     public class SelectionTests : IDisposable
     {

@@ -17,7 +17,7 @@ namespace Evvitor.Tests
 {
     // SQL Server can't run here: the schema scripts that bring a new database to the storage's version are parsed,
     // batch by batch as SqlServerStorageProvider.UpdateSchemaIfNeeded splits them, and must create every object the
-    // program's SQL names (the names below are taken from the callers in 006 and 015-017).
+    // program's SQL names (the names below are taken from their callers).
     public class SqlSchemaTests
     {
         private static readonly string[] Tables =
@@ -44,7 +44,7 @@ namespace Evvitor.Tests
         // Each procedure with the parameters its callers pass.
         private static readonly Dictionary<string, string[]> Procedures = new Dictionary<string, string[]>
         {
-            // 016 SqlServerStorageProvider
+            // SqlServerStorageProvider
             ["evvitor.AddPermissionRedirects"] = new[] { "@tenant", "@permissionRedirectList" },
             ["evvitor.ClearPermissions"] = new[] { "@tenant", "@entityKeys" },
             ["evvitor.CopyPermissionsFromUserToUser"] = new[] { "@tenant", "@sourceUserKey", "@targetUserKey" },
@@ -85,7 +85,7 @@ namespace Evvitor.Tests
             ["evvitor.RemoveAllButOneParentRelations"] = new[] { "@tenant", "@orderByAttribute", "@relations" },
             ["evvitor.ClearStorage"] = new[] { "@tenant" },
             ["evvitor.Maintain"] = new string[0],
-            // 015 DbStorage and the 006 converter operations and data sources
+            // DbStorage and the framework's converter operations and data sources
             ["evvitor.BuildFullHierarchyInformation"] = new[] { "@tenant", "@mappings", "@rootnodes" },
             ["evvitor.UpdateAttributeValues"] = new[] { "@tenant", "@AttributeType", "@AttributeValue", "@EntityTypes", "@EntityTypeStrings", "@SourceAttributeValues", "@cultures" },
             ["evvitor.ConvertAttributeToPermissionControls"] = new[] { "@tenant" },

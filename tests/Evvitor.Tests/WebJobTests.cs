@@ -7,9 +7,6 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    /// <summary>
-    /// Waits in Evvitor.Tests.csproj (Compile Remove) until 024-026 build (they need the framework core).
-    /// </summary>
     public class WebJobTests
     {
         // Workflow runtime: a definition runs to its end; a name that is no activity starts nothing.

@@ -6,9 +6,6 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    /// <summary>
-    /// Waits in Evvitor.Tests.csproj (Compile Remove) until 011 WebApplication and EvvitorPrincipal build.
-    /// </summary>
     public class WebUtilitiesTests
     {
         // A request whose route names no storage collection and tenant is served by the system administration application.

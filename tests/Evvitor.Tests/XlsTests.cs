@@ -24,7 +24,7 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    // Excel exchange (022): a facet view exported to .xlsx and read back, and the plain Excel import.
+    // Excel exchange: a facet view exported to .xlsx and read back, and the plain Excel import.
     public class XlsTests : IDisposable
     {
         private IStorage _storage;

@@ -13,7 +13,7 @@ using Data = Evvitor.Base.Model.Entities.Data;
 
 namespace Evvitor.Tests
 {
-    // BasicXml (002): the data the XML exporter writes, and the XmlImporter plugin refused without its licence.
+    // BasicXml: the data the XML exporter writes, and the XmlImporter plugin refused without its licence.
     public class XmlSerializationTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "basicxml-tests-" + Guid.NewGuid().ToString("N"));
