@@ -9,9 +9,6 @@ using Evvitor.Base.Framework.Storage;
 
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 {
-    /// <summary>
-    /// se_os_29433
-    /// </summary>
     public class HealConnectionShapeTypes : CustomOperationBase
     {
         private static ItemKind[] ITEMKINDARRAY = { ItemKind.CXN };
