@@ -8,7 +8,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
     using FrameworkServices.Utilities;
 
     /// <summary>
-    /// se_os_28210, se_os_28294
     /// Sollen verschiedene Items mehr als eine Predecessor-Relation haben können?
     /// </summary>
     public class HasMultipleRelationsOperation : CustomEntityOperationBase
