@@ -8,7 +8,6 @@ using Evvitor.Base.Framework.Configuration;
 namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 {
     /// <summary>
-    // se_os_31026
     /// Storagecollectionpfad in Daten für Attribute-Images korrigieren
     /// </summary>
     [System.Obsolete("Old converter should not be used anymore")]
