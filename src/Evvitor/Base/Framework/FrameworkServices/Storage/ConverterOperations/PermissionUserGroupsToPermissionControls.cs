@@ -203,7 +203,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
       }
 
       /// <summary>
-      /// TMS #7735 - This entity has no permission-groups but it can have permission-control set in a diffrent way.
+      /// This entity has no permission-groups but it can have permission-control set in a diffrent way.
       /// </summary>
 
       void SetAttributesForEntityWithoutPermissionGroups(IEntity entity)
@@ -296,7 +296,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
          }
          else
          {
-            // if the old attribute exist, but has another value - delete it (re ticket 7313 - ALM evvitor.core#9273)
+            // if the old attribute exist, but has another value - delete it
             entityToUse.SetAttributeValue(ELEMENT_OLD_PERMISSION_OTHER_USER_MODE,
                                           CultureInfo.InvariantCulture,
                                           null);
