@@ -20,7 +20,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         /// <summary>
         /// Initializes a new instance of the <see cref="AddMissingEntitiesAsOrphanedInHierarchy"/> class.
         /// </summary>
-        /// <param name="context">DEV-14520: Update functionality to rebuild the hierarchy up to the last root element, even if versioned elements.
+        /// <param name="context">Update functionality to rebuild the hierarchy up to the last root element, even if versioned elements.
         /// Context is needed to have access to release behaviour.</param>
         /// <param name="settings">Settings of the converter</param>
         public AddMissingEntitiesAsOrphanedInHierarchy(IContext context, StorageConverter.OperationSetting settings)
@@ -50,7 +50,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         /// </summary>
         private static void AddHierarchyType(ReleaseCycleBehaviourBase releaseBehaviour, HashSet<string> hierarchyTypes, string type)
         {
-            // DEV-14520: If type is a version element, replace it with its element container type.
+            // If type is a version element, replace it with its element container type.
             if (releaseBehaviour.IsVersionEntity(type, false))
             {
                 hierarchyTypes.Add(releaseBehaviour.GetReleaseCycleElementType(type).ElementContainerType ?? type);
@@ -70,7 +70,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             // Find the hierarchy type by its name
             var facetType = _context.RuleSet.FacetTypes.FirstOrDefault(x => x.Key == _hierarchyName).Value;
 
-            // DEV-14520: If hierarchy contains VersionEntityTypes, replace them with their element container type.
+            // If hierarchy contains VersionEntityTypes, replace them with their element container type.
             var typesInHierarchy = new HashSet<string>();
 
             if (facetType.IsHierarchical)
