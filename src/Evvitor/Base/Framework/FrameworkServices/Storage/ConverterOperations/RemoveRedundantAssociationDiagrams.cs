@@ -19,7 +19,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
    public class RemoveRedundantAssociationDiagrams : CustomStorageOperationBase
    {
       /// <summary>
-      /// Deletes redundant association diagrams that may be created multiple times because of TMS 11827.
+      /// Deletes redundant association diagrams that may be created multiple times.
       /// </summary>
 
       public override
