@@ -114,7 +114,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             var facet = _context.Rules.DetermineFacetByEntityType(facetEntity.Type);
             if (facet == null) return false;
 
-            // Layout shall not be sharpened off if it is there, and the render mode shall not be sharpened off to the default state. (DIA-1762)
+            // Layout shall not be sharpened off if it is there, and the render mode shall not be sharpened off to the default state.
             if (string.IsNullOrEmpty(renderMode))
             {
                 var layoutConfig = _context.LayoutConfig;
