@@ -246,7 +246,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
             IItem item1 = proxy.GetMappedItem();
 
-            // Bugfix #10795
             // As a consequence of the refactorings for code duplication AssociationBehaviour.EnsureAssociationDiagram started
             // to actually create association diagrams (before it created temp diagrams unless we dragged/dropped an element to the
             // diagram. Deletion of an association may thus result in deletion of association diagrams. If there are still association 
