@@ -91,7 +91,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 {
                     var tenant = attribute.Type.Substring("application/x-attribute.used-by-storage-".Length);
 
-                    // #20145: Write the data of the tenant (database pool slave) to the target database
+                    // Write the data of the tenant (database pool slave) to the target database
                     CopyTenantFromSlaveToMaster(masterConnectionString, slaveConnectionString, tenant);
                 }
 
