@@ -187,7 +187,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         //     A List of InsertableElementTypes.
         protected override IDictionary<CandidateDirection, IEnumerable<IType>> GetInsertableDynamicTypesInternal(ContextToken token, ProxyBase proxy)
         {
-            // #14237: special handling for PCD, insert candidates should always include the item type, no matter what the item type's properties are
+            // special handling for PCD, insert candidates should always include the item type, no matter what the item type's properties are
             var type = token.Context.Method.ItemTypes["OTX_PERMISSION_CONTROL"];
 
             return new Dictionary<CandidateDirection, IEnumerable<IType>> { { CandidateDirection.New, type.YieldThis<IType>() } };
