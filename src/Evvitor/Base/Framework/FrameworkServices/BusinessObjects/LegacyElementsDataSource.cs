@@ -435,7 +435,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
             // In hierarchical views with relation types, only the types named in those relations
             // count as mapped types; otherwise all element types of the view are used.
-            var facetElementTypes = FacetView.IsHierarchical && FacetView.FacetType.OrderedHierarchicalElementRelationTypes.IsNotEmpty() //TFS 30284
+            var facetElementTypes = FacetView.IsHierarchical && FacetView.FacetType.OrderedHierarchicalElementRelationTypes.IsNotEmpty()
                     ? FacetView.FacetType.OrderedHierarchicalElementRelationTypes
                         .SelectMany(r => r.ParentPrimaryType.Yield(r.ChildPrimaryType)).Distinct()
                         .Select(t => Facet.Type.ElementTypesByPrimaryType[t]) //restore elementTypes contained in relation Helper
@@ -610,7 +610,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             {
                 // A hierarchical view with a structure but no nodes falls back to root entities
                 // rather than returning an empty list.
-                if (FacetView.Structure?.Nodes.Count > 0) //TFS 26762
+                if (FacetView.Structure?.Nodes.Count > 0)
                 {
                     return
                         FacetView.Structure.Nodes.Select(
@@ -641,7 +641,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
             // If the entity cannot be resolved to a mapped type, the loaded entity is used as it
             // is, so a non-empty id for a stored entity always yields a proxy.
-            entity = FindMappedEntity(token, entity) ?? entity;  //TFS 31143 Auto-correct the entity if facetView is in previous mode
+            entity = FindMappedEntity(token, entity) ?? entity;  //Auto-correct the entity if facetView is in previous mode
             return ProxyBase.Get(token.Context, entity);
 
         }
