@@ -157,14 +157,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			var modelReference = new Regex("(?<attributeType>AT[XL]?_[A-Z0-9_]+):(?<originKey>[a-fA-F0-9\\-]+)");
 
 			// replace the data pz shape references first
-			xmlAttributeValue = dataPzShapeIdRegex.Replace(xmlAttributeValue, match => (match.Groups[1].Value + "=\"" + csu(match.Groups[2].Value, context) + "\""));
+			xmlAttributeValue = dataPzShapeIdRegex.Replace(xmlAttributeValue, match => (match.Groups[1].Value + "=\"" + ToElementContainerOriginKey(match.Groups[2].Value, context) + "\""));
 
 			// then replace the link references
-			xmlAttributeValue = dataPzLinkIdRegex.Replace(xmlAttributeValue, match => (match.Groups[1].Value + "=\"" + csu(match.Groups[2].Value, context) + "\""));
+			xmlAttributeValue = dataPzLinkIdRegex.Replace(xmlAttributeValue, match => (match.Groups[1].Value + "=\"" + ToElementContainerOriginKey(match.Groups[2].Value, context) + "\""));
 
 			// now replace the model references
 			xmlAttributeValue = modelReference.Replace(xmlAttributeValue, match =>
-				match.Groups["attributeType"].Value + ":" + csu(match.Groups["originKey"].Value, context));
+				match.Groups["attributeType"].Value + ":" + ToElementContainerOriginKey(match.Groups["originKey"].Value, context));
 
 			return xmlAttributeValue;
 		}
@@ -173,7 +173,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		/// Gives the origin key of the entity's element container, or the key unchanged when the
 		/// entity or container cannot be found.
 		/// </summary>
-		internal static string csu(string originKey, IContext context)
+		internal static string ToElementContainerOriginKey(string originKey, IContext context)
 		{
 			var storable = StorageUtility.LoadByOriginKey<IEntity>(context.Storage, originKey);
 			if (storable == null)
