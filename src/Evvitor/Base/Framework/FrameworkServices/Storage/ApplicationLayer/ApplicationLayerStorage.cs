@@ -311,11 +311,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                                                                 pk =>
                                                                 pk is PrimaryKeyProxy
                                                                     ? pk
-                                                                    : ctz(pk)
+                                                                    : ToPrimaryKeyProxy(pk)
                                                                 )
                                          );
 
-            PrimaryKeyProxy ctz(IPrimaryKey pk)
+            PrimaryKeyProxy ToPrimaryKeyProxy(IPrimaryKey pk)
             {
                 if (pk == null) { return null; }
                 return PrimaryKeyProxy.Get(this, pk);
