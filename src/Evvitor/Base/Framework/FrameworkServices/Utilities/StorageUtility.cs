@@ -522,10 +522,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                 if (allFreeTexts.Contains(originKey)) continue;
 
                 // First load and verify that the reference is a free text.
-                var referek = LoadByOriginKey<IItem>(storage, originKey);
+                var referencedItem = LoadByOriginKey<IItem>(storage, originKey);
                 // A reference that does not resolve, or that resolves to an item of another type,
                 // is dropped. Only confirmed OTX_TEXT items are returned.
-                if ("OTX_TEXT".Equals(referek?.Type, StringComparison.OrdinalIgnoreCase)) allFreeTexts.Add(originKey);
+                if ("OTX_TEXT".Equals(referencedItem?.Type, StringComparison.OrdinalIgnoreCase)) allFreeTexts.Add(originKey);
             }
 
             return allFreeTexts;
