@@ -236,7 +236,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                             // characters in it affect the match.
                             if (types.Contains(group.Type))
                             {
-                                var found222 = group.Storage.FindEntities(
+                                var matchingEntities = group.Storage.FindEntities(
                                     group.GetType().YieldThis(),
                                     itemKindFilter: null,
                                     typeStringFilter: group.Type.YieldThis(),
@@ -249,18 +249,18 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                                     lastVersionStrategy: LastVersionStrategy.DetectFromRole,
                                     permissionType: PermissionType.None);
                                 // One or no match means there is nothing to merge.
-                                if (found222.OneOrEmpty())
+                                if (matchingEntities.OneOrEmpty())
                                 {
                                     continue;
                                 }
 
-                                var master = found222.FirstOrDefault(x => x.OriginApp == _originApp) ?? found222.FirstOrDefault();
+                                var master = matchingEntities.FirstOrDefault(x => x.OriginApp == _originApp) ?? matchingEntities.FirstOrDefault();
                                 if (master == null)
                                 {
                                     continue;
                                 }
 
-                                foreach (var entity in found222)
+                                foreach (var entity in matchingEntities)
                                 {
                                     if (entity.Equals(master))
                                     {
