@@ -62,29 +62,29 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
             IEnumerable<IDiagram> linkedDiagrams = item.GetLinkedDiagrams().Where(x=> x.Type == diaramType.Name);
 
-            IItem item0 = null;
-            item0 = originalStorage.CreateTransientItem(itemTypeToCreate.DefaultKind);
-            item0.Type = itemTypeToCreate.Name;
+            IItem versionContainer = null;
+            versionContainer = originalStorage.CreateTransientItem(itemTypeToCreate.DefaultKind);
+            versionContainer.Type = itemTypeToCreate.Name;
             // The container is stored before copying attributes and linking diagrams so those
             // calls operate on a persisted item.
-            originalStorage.StoreWithDependencies(item0);
+            originalStorage.StoreWithDependencies(versionContainer);
 
             // Copies the attributes of the versioned item to the new container within the same
             // storage.
-            originalStorage.CopyAttributes(originalStorage, item, item0, false, null);
+            originalStorage.CopyAttributes(originalStorage, item, versionContainer, false, null);
 
             foreach (var iDiagram in linkedDiagrams)
             {
-                iDiagram.AddLinkedItem(item0);
+                iDiagram.AddLinkedItem(versionContainer);
             }
             // The release-cycle limits are set after the copy so these two values are written
             // explicitly as ints.
-            item0.SetAttributeValue("application/x-attribute.release-cycle.max-major-version", item.GetAttributeValue<int>("application/x-attribute.release-cycle.max-major-version"));
-            item0.SetAttributeValue("application/x-attribute.release-cycle.max-minor-version", item.GetAttributeValue<int>("application/x-attribute.release-cycle.max-minor-version"));
+            versionContainer.SetAttributeValue("application/x-attribute.release-cycle.max-major-version", item.GetAttributeValue<int>("application/x-attribute.release-cycle.max-major-version"));
+            versionContainer.SetAttributeValue("application/x-attribute.release-cycle.max-minor-version", item.GetAttributeValue<int>("application/x-attribute.release-cycle.max-minor-version"));
 
             // The result of Connect decides the return value, even though the container was
             // already created and stored.
-            return item.Connect(item0, out _, out _, out _, out _, (x) => x.Equals(connectionType), Direction.Both, false);
+            return item.Connect(versionContainer, out _, out _, out _, out _, (x) => x.Equals(connectionType), Direction.Both, false);
         }
     }
 }
