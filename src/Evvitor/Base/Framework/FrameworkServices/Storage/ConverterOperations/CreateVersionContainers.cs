@@ -44,10 +44,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             var method = StorageUtility.GetFromApplicationLayerStorage(originalStorage,als=>als.Context.Method);
             IItemType itemTypeToCreate = method.GetItemType(_versionContainerType);
             IItemType connectionType = method.GetItemType(_connectionType);
-            IDiagramType diaramType = method.GetDiagramType(_versionType);
+            IDiagramType diagramType = method.GetDiagramType(_versionType);
 
             // An unknown VersionType is handled like an unknown container or connection type.
-            if (itemTypeToCreate == null || connectionType == null || diaramType == null)
+            if (itemTypeToCreate == null || connectionType == null || diagramType == null)
             {
                 return false;
             }
@@ -60,7 +60,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                 return false;
             }
 
-            IEnumerable<IDiagram> linkedDiagrams = item.GetLinkedDiagrams().Where(x=> x.Type == diaramType.Name);
+            IEnumerable<IDiagram> linkedDiagrams = item.GetLinkedDiagrams().Where(x=> x.Type == diagramType.Name);
 
             IItem versionContainer = null;
             versionContainer = originalStorage.CreateTransientItem(itemTypeToCreate.DefaultKind);
