@@ -245,15 +245,15 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
       if (groupProxies.IsEmpty()) return Enumerable.Empty<ProxyBase>();
       var context = groupProxies.First().Context;
       var primaryEntities = new List<IUserGroup>();
-      var pag = new Dictionary<string, ProxyBase>();
+      var referencedProxies = new Dictionary<string, ProxyBase>();
       foreach (var group in groupProxies.Select(p => p.PrimaryEntity as IUserGroup).ExcludeNullValues()) {
         primaryEntities.Add(group);
         foreach (var entity in GetPermissableEntitiesReferencedByPermissionUserGroup(group, context)) {
           var proxy = ProxyBase.Get(context, entity);
           // The dictionary de-duplicates proxies by Id across all groups.
-          if (pag?.ContainsKey(proxy.Id) == false) {
+          if (referencedProxies?.ContainsKey(proxy.Id) == false) {
             if (excludeProxiesIds?.Contains(proxy.Id) != true) {
-              pag.Add(proxy.Id, proxy);
+              referencedProxies.Add(proxy.Id, proxy);
             }
           }
         }
@@ -268,7 +268,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         // NoRedirects mode with depth 0 is used, and the recalculation is limited to the users of
         // these groups.
         var newContext = new PermissionCalculationContext(PermissionCalculationMode.NoRedirects, false);
-        IEnumerable<ProxyBase> affectedProxies = RecalculateAllPermissions_Internal(pag.Values, newContext, 0, users);
+        IEnumerable<ProxyBase> affectedProxies = RecalculateAllPermissions_Internal(referencedProxies.Values, newContext, 0, users);
         foreach (var ug in primaryEntities) {
           StorageUtility.SetAttributeValue(ug, "application/x-attribute.last-failed-permission-calculation-timestamp", CultureInfo.InvariantCulture, null);
         }
