@@ -694,11 +694,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
                         // A string that is not a JSON array is returned as a one-element array,
                         // the same as on write.
-                        if (value is string piKomaSepariran)
+                        if (value is string text)
                         {
-                            var js = SerializationUtility.TryFromJson<string[]>(piKomaSepariran, out var nizX);
-                            if (!js) return new[] { piKomaSepariran };
-                            return nizX;
+                            var js = SerializationUtility.TryFromJson<string[]>(text, out var values);
+                            if (!js) return new[] { text };
+                            return values;
                         }
                         return value;
                     }
