@@ -323,8 +323,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				if (item == null)
 				{
 					// Create a new connection
-					newConnectionShape = MethodHelper.CreateTransientNewConnectionShape(method, storage, method.ItemTypes[connectionType], shape.Diagram, out System.Collections.Generic.IEnumerable<IStorable> newStorables1);
-					foreach (IStorable newStorable in newStorables1)
+					newConnectionShape = MethodHelper.CreateTransientNewConnectionShape(method, storage, method.ItemTypes[connectionType], shape.Diagram, out System.Collections.Generic.IEnumerable<IStorable> connectionStorables);
+					foreach (IStorable newStorable in connectionStorables)
 					{
 						newStorables.Add(newStorable);
 					}
@@ -361,15 +361,15 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 						shape.Diagram).Name;
 				}
 
-				System.Collections.Generic.IEnumerable<IStorable> newStorables2 = MethodHelper.CreateTransientNewShape(method: method, storage: storage, shapeType: method.ShapeTypes[shapeType1], diagram: shape.Diagram, zIndex: 0, item: biggerItem).ToList();
-				foreach (IStorable newStorable in newStorables2)
+				System.Collections.Generic.IEnumerable<IStorable> shapeStorables = MethodHelper.CreateTransientNewShape(method: method, storage: storage, shapeType: method.ShapeTypes[shapeType1], diagram: shape.Diagram, zIndex: 0, item: biggerItem).ToList();
+				foreach (IStorable newStorable in shapeStorables)
 				{
 					newStorables.Add(newStorable);
 				}
 
 				// The new shape representing biggerItem is the first IShape among the created
 				// storables.
-				IShape smallShape = (IShape)newStorables2.FirstOrDefault(x => (object)x is IShape);
+				IShape smallShape = (IShape)shapeStorables.FirstOrDefault(x => (object)x is IShape);
 
 				/*
 					smallItem <-- outbound if true  -->  connectionItem <--- !outbound if true ---> biggerItem
