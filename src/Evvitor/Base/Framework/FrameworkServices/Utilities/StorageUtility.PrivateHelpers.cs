@@ -369,7 +369,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
 				// The new shape representing biggerItem is the first IShape among the created
 				// storables.
-				IShape smallShape = (IShape)shapeStorables.FirstOrDefault(x => (object)x is IShape);
+				IShape smallShape = (IShape)shapeStorables.FirstOrDefault(x => x is IShape);
 
 				/*
 					smallItem <-- outbound if true  -->  connectionItem <--- !outbound if true ---> biggerItem
