@@ -348,20 +348,20 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
 				// Get connection shapes
 				IShape diagramShape = biggerItem.GetShapes().FirstOrDefault(x => x.Diagram != null && x.Diagram.Type == shape.Diagram.Type);
-				string shapeType1;
+				string biggerItemShapeType;
 				if (diagramShape != null)
 				{
-					shapeType1 = diagramShape.Type;
+					biggerItemShapeType = diagramShape.Type;
 				}
 				else
 				{
-					shapeType1 = MethodHelper.FindShapeType(
+					biggerItemShapeType = MethodHelper.FindShapeType(
 						method,
 						StorageUtility.GetFromApplicationLayerStorage<Evvitor.Base.Framework.Method.IMethod>(storage, als => als.Context.Method).ItemTypes[biggerItem.Type],
 						shape.Diagram).Name;
 				}
 
-				System.Collections.Generic.IEnumerable<IStorable> shapeStorables = MethodHelper.CreateTransientNewShape(method: method, storage: storage, shapeType: method.ShapeTypes[shapeType1], diagram: shape.Diagram, zIndex: 0, item: biggerItem).ToList();
+				System.Collections.Generic.IEnumerable<IStorable> shapeStorables = MethodHelper.CreateTransientNewShape(method: method, storage: storage, shapeType: method.ShapeTypes[biggerItemShapeType], diagram: shape.Diagram, zIndex: 0, item: biggerItem).ToList();
 				foreach (IStorable newStorable in shapeStorables)
 				{
 					newStorables.Add(newStorable);
