@@ -32,7 +32,7 @@ public class RemoveInEffectStateHint : CustomStorageOperationBase
         }
         var inEffectEntities = _context.Storage.UseFindArgs()
             .AppendEntityTypes(new[] { typeof(IItem), typeof(IDiagram) })
-            .WithTypeStrings(releaseBehaviour.Types.Select(x => x.Value).Select(x => (string)x.VersionType))
+            .WithTypeStrings(releaseBehaviour.Types.Select(x => x.Value).Select(x => x.VersionType))
             .WithCulture(CultureInfo.InvariantCulture)
             .Filter(new ViewAttributeFilter(
                 "AT_STATE_1",
