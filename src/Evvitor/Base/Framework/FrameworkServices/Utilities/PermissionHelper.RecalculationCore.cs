@@ -178,7 +178,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities {
                 // A permission base that loads as an item may be an element container, whose
                 // version containers and subjacent versions must be redirected to this item's
                 // master.
-                if ((object) permissionBaseKey.Load() is IItem item) {
+                if (permissionBaseKey.Load() is IItem item) {
                     item.RecalculatePermissionRedirectsForElementContainerContent(proxy.Context, calculationContext, visitedOriginKeys);
                 }
                 // A proxy whose own key differs from its permission base key, while the base has
