@@ -57,7 +57,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
                 case AttributeDataType.Timestamp:
                     return ((DateTime?)value ?? default(DateTime)).ToString("G", dataCulture);
                 case AttributeDataType.SelectionValue:
-                    var currentValue = (string)value ?? null;
+                    var currentValue = (string)value;
                     return GetDisplayOfSelectionValue(method, attributeType, dataCulture, entity, currentValue);
                 case AttributeDataType.MultiSelectionValue:
                     string result = string.Empty;
