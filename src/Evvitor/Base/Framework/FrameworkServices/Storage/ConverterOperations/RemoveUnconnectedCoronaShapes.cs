@@ -15,8 +15,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
         public override bool Run(IStorage context, FrameworkServices.Configuration.StorageConverter.ConverterOptions options)
         {
             var shapes = context.FindEntities<IShape>();
-            var changed = Perform(context, shapes);
-            return changed;
+            return Perform(context, shapes);
         }
 
         private bool Perform(IStorage storage, IEnumerable<IShape> shapes)
