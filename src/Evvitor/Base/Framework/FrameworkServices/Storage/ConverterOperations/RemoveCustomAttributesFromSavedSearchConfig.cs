@@ -13,8 +13,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 		{
 			var searchConfig = storage.GetFromApplicationLayerStorage(als =>
 			{
-				var cfg = als.Context.Configuration.Search;
-				return cfg;
+				return als.Context.Configuration.Search;
 			});
 
 			// Matches the prefix ignoring case; the list is copied first so removing entries does
