@@ -442,8 +442,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
                 case AttributeDataType.CombinedValue:
                     {
-                        var combinedValue = StorageUtility.ToCombinedValue(culture, value);
-                        return combinedValue;
+                        return StorageUtility.ToCombinedValue(culture, value);
                     }
 
                 case AttributeDataType.PhoneNumber:
@@ -481,8 +480,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
                 case AttributeDataType.LinksValue:
                     {
-                        var linksValue = StorageUtility.ToLinksValue(value);
-                        return linksValue;
+                        return StorageUtility.ToLinksValue(value);
                     }
 
                 default:
@@ -585,8 +583,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
             {
                 case AttributeDataType.Boolean:
                     {
-                        var boolValue = StorageUtility.ToBoolean(value);
-                        return boolValue;
+                        return StorageUtility.ToBoolean(value);
                     }
 
                 case AttributeDataType.Integer:
@@ -625,20 +622,17 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
                 case AttributeDataType.Time:
                     {
-                        var timeValue = TimeZoneInfo.ConvertTime(StorageUtility.ToTime(culture: CultureInfo.InvariantCulture, value: value), _storage.TimeZone);
-                        return timeValue;
+                        return TimeZoneInfo.ConvertTime(StorageUtility.ToTime(culture: CultureInfo.InvariantCulture, value: value), _storage.TimeZone);
                     }
 
                 case AttributeDataType.Timespan:
                     {
-                        var timespanValue = StorageUtility.ToTimeSpan(value);
-                        return timespanValue;
+                        return StorageUtility.ToTimeSpan(value);
                     }
 
                 case AttributeDataType.Timestamp:
                     {
-                        var timestamp = TimeZoneInfo.ConvertTime(StorageUtility.ToTimeStamp(culture: CultureInfo.InvariantCulture, value: value), _storage.TimeZone);
-                        return timestamp;
+                        return TimeZoneInfo.ConvertTime(StorageUtility.ToTimeStamp(culture: CultureInfo.InvariantCulture, value: value), _storage.TimeZone);
                     }
 
                 case AttributeDataType.MultiLineText:
@@ -705,8 +699,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
                 case AttributeDataType.CombinedValue:
                     {
-                        var combinedValue = StorageUtility.ToCombinedValue(culture: CultureInfo.InvariantCulture, value: value);
-                        return combinedValue;
+                        return StorageUtility.ToCombinedValue(culture: CultureInfo.InvariantCulture, value: value);
                     }
 
                 case AttributeDataType.LinksValue:
