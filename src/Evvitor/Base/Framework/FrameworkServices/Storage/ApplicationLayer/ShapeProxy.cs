@@ -433,15 +433,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
         public bool RemoveSourceShape(IShape shape)
         {
             var s = shape is ShapeProxy shapeProxy ? shapeProxy.OriginShape : shape;
-            var result = this.OriginShape.RemoveSourceShape(s);
-            return result;
+            return this.OriginShape.RemoveSourceShape(s);
         }
 
         public bool RemoveTargetShape(IShape shape)
         {
             var s = shape is ShapeProxy shapeProxy ? shapeProxy.OriginShape : shape;
-            var result = this.OriginShape.RemoveTargetShape(s);
-            return result;
+            return this.OriginShape.RemoveTargetShape(s);
         }
 
         private void UpdateDiagram(IDiagram? diagram)
