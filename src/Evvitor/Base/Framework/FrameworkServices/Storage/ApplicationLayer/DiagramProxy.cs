@@ -224,8 +224,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
         public bool RemoveLinkedItem(IItem item)
         {
             var originItem = item is ItemProxy ? ((ItemProxy)item).OriginItem : item;
-            var result = OriginDiagram.RemoveLinkedItem(originItem);
-            return result;
+            return OriginDiagram.RemoveLinkedItem(originItem);
         }
 
         protected override void CalculateDynamicAttributeTypes()
