@@ -193,8 +193,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
         public bool RemoveLinkedDiagram(IDiagram diagram)
         {
             var originDiagram = diagram is DiagramProxy ? (diagram as DiagramProxy).OriginDiagram : diagram;
-            var result = OriginItem.RemoveLinkedDiagram(originDiagram);
-            return result;
+            return OriginItem.RemoveLinkedDiagram(originDiagram);
         }
 
         public bool RemoveSourceItem(IItem item)
