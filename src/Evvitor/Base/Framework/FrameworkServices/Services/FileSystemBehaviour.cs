@@ -394,8 +394,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 					return protocol?.GetAsBytes(key);
 				if (filename.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || filename.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) {
 					using (var client = new WebClient { Credentials = CredentialCache.DefaultNetworkCredentials }) {
-						var result = client.DownloadData(filename);
-						return result;
+						return client.DownloadData(filename);
 					}
 				}
 				if (filename.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
