@@ -118,8 +118,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 			{
 				var lastVersionEntity = releaseBehaviour.GetLastVersionEntity(p.PrimaryEntity, token.Role, token.User, LastVersionStrategy.DetectFromRole);
 
-				var proxy = lastVersionEntity != null ? ProxyBase.Get(token.Context, lastVersionEntity) : null;
-				return proxy;
+				return lastVersionEntity != null ? ProxyBase.Get(token.Context, lastVersionEntity) : null;
 			});
 			return versionProxies.Union(versions).ExcludeNullValues().Distinct();
         }
