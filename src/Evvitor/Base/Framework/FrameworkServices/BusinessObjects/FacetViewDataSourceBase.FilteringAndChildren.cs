@@ -380,8 +380,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             }
 
             // The author is read as the origin key of the entity related through ATX_AUTHOR.
-            var author = RelatedEntitiesContext.GetOriginKey(proxy.PrimaryEntity, "ATX_AUTHOR", null);
-            return author;
+            return RelatedEntitiesContext.GetOriginKey(proxy.PrimaryEntity, "ATX_AUTHOR", null);
         }
 
         /// <summary>
