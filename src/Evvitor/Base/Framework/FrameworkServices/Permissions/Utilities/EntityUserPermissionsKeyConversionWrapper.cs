@@ -78,8 +78,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Permissions.Utilities
             Func<TKeyAtSource, UserPermissions<TKeyAtSource>> sourceValueFactory =
                 k => valueFactory(_keyConverter(k)).ApplyKeyConverter(_reverseKeyConverter, _keyConverter);
             var sourceResult = _source.GetOrAdd(_reverseKeyConverter(key), sourceValueFactory);
-            var newResult = sourceResult?.ApplyKeyConverter(_keyConverter, _reverseKeyConverter);
-            return newResult;
+            return sourceResult?.ApplyKeyConverter(_keyConverter, _reverseKeyConverter);
         }
 
         public override bool IsEmpty()
