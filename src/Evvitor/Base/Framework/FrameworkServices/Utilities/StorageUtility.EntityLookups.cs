@@ -277,8 +277,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
         // the rest are joined with ", ", e.g. "Order, 4711". If no attribute has a value, the
         // result is an empty string, not AT_NAME.
         var visualAttributeTypes = entityType.OrderedAttributeTypes.Where(a => a.Kind.HasFlag(KindType.ProxyName)).ToArray();
-        var name = string.Join(", ", visualAttributeTypes.Select(a => entity.GetAttributeValue(a.Key, culture)).Select(v => string.Format("{0}", v)).Where(v => !string.IsNullOrWhiteSpace(v)));
-        return name;
+        return string.Join(", ", visualAttributeTypes.Select(a => entity.GetAttributeValue(a.Key, culture)).Select(v => string.Format("{0}", v)).Where(v => !string.IsNullOrWhiteSpace(v)));
       }
 
       return entity.GetAttributeValue<string>("AT_NAME", culture);
