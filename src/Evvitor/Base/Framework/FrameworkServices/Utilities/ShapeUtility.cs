@@ -905,8 +905,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
       // The shape references an interface when its item's parent container has a different origin
       // key than the diagram's container. A missing container also counts as different.
-      var refsInterface = srcDiag?.OriginKey.Equals(referencedDiag?.OriginKey) != true;
-      return refsInterface;
+      return srcDiag?.OriginKey.Equals(referencedDiag?.OriginKey) != true;
     }
 
     /// <summary>
