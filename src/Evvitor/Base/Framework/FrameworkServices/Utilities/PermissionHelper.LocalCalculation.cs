@@ -417,8 +417,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             var behaviors = proxy.Context.Behaviours.ReleaseBehaviour;
             // An element inside a container takes its permissions from the container; otherwise
             // the entity itself is the base.
-            var container = behaviors.GetElementContainer(proxy.PrimaryEntity) ?? proxy.PrimaryEntity;
-            return container;
+            return behaviors.GetElementContainer(proxy.PrimaryEntity) ?? proxy.PrimaryEntity;
         }
 
         [CanBeNull]
