@@ -1035,8 +1035,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				return null;
 			}
 
-			var shapeType = method.FindShapeType(itemType, diagram.Type);
-			return shapeType;
+			return method.FindShapeType(itemType, diagram.Type);
 		}
 
 		/// <summary>
@@ -1054,8 +1053,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			}
 
 			var itemType = method.ItemTypes[item.Type];
-			var shapeType = method.FindShapeType(itemType, diagram.Type);
-			return shapeType;
+			return method.FindShapeType(itemType, diagram.Type);
 		}
 
 		/// <summary>
@@ -1085,8 +1083,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 			}
 
 			var itemType = method.ItemTypes[item.Type];
-			var shapeType = method.FindShapeTypes(itemType, diagram.Type);
-			return shapeType;
+			return method.FindShapeTypes(itemType, diagram.Type);
 		}
 
 		/// <summary>
@@ -2462,9 +2459,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				return null;
 			}
 
-			var returnValue = method.DiagramTypes[shape.Diagram.Type].GetShapeType(
+			return method.DiagramTypes[shape.Diagram.Type].GetShapeType(
 				method.ItemTypes[shape.Item.Type]);
-			return returnValue;
 		}
 
 		/// <summary>
@@ -2486,8 +2482,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				return null;
 			}
 
-			var returnValue = method.ShapeTypes[shapeType];
-			return returnValue;
+			return method.ShapeTypes[shapeType];
 		}
 
 		/// <summary>
