@@ -46,8 +46,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Serialization
             {
                 using (var memoryStream = new MemoryStream())
                 {
-                    string data = MethodLoader.ToXml(method);
-                    return data;
+                    return MethodLoader.ToXml(method);
                 }
             }
 
