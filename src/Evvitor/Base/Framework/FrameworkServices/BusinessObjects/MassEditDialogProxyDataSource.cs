@@ -496,13 +496,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
             // Entity types that cannot be resolved are skipped; where types share an attribute
             // key, the first one found wins.
-            var senderEntityTypeAttributeTypes = entities.Select(e => e.Type)
+            return entities.Select(e => e.Type)
                                          .Distinct()
                                          .Select(e => token.Context.Method.FindEntityType(e)).Where(t => t != null).SelectMany(t => t.AttributeTypes)
                                          .ExcludeNullValues()
                                          .DistinctBy(kvp => kvp.Key)
                                          .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
-            return senderEntityTypeAttributeTypes;
         }
 
         /// <summary>
