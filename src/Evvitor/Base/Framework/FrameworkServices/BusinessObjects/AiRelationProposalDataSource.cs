@@ -372,9 +372,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
             // only asked when none exist; a non-empty page means no new request.
             if (entities.Any())
             {
-                var proposals = entities.Select(e => ProxyBase.Get(token.Context, e))
+                return entities.Select(e => ProxyBase.Get(token.Context, e))
                     .ToList();
-                return proposals;
             }
 
             return GetProposals(token, proxy, _openAiService);
