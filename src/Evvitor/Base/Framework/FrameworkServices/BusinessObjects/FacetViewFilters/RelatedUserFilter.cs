@@ -93,10 +93,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects.FacetViewFilt
 															   Evvitor.Base.Framework.Storage.LastVersionStrategy.DetectFromRole);
 			// Take runs after the link check, so up to 15 linked users are returned in the order
 			// the user query yields them.
-			var candidates = proxies.Where(u => originKeys.Contains(u.OriginKey)).Take(_numberOfCandidates).Select(u => u.PrimaryEntity)
+			return proxies.Where(u => originKeys.Contains(u.OriginKey)).Take(_numberOfCandidates).Select(u => u.PrimaryEntity)
 										.OfType<Evvitor.Base.Framework.IUser>()
 										.Select(u => new FacetViewFilterCandidate(u.OriginKey, StorageUtility.GetDisplayName(u, null), StorageUtility.GetUserProfileImageUrl(u, 24)));
-			return candidates;
 		}
 
 		/// <summary>
