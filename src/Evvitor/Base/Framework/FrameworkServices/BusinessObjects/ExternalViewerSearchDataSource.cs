@@ -234,7 +234,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 // The setting is a JSON array of element type API names; unknown names are
                 // skipped, and a type with a release cycle element type is replaced by its version
                 // type.
-                var result = JsonConvert
+                return JsonConvert
                     .DeserializeObject<IEnumerable<string>>(ExternalSearchForViewersRestApiElementTypeFilter)
                     .CheckNull()
                     .Select(key => elementTypesByApiName.TryGetValue(key, out var value) ? value : null)
@@ -246,7 +246,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                         : Context.RuleSet.GetElementType(releaseCycleElementType.VersionType))
                     .SelectMany(IncludeStructureBuildingContent)
                     .Select(value => value.Name).ToHashSet();
-                return result;
             }
             // this would be bad but we should never ever block anything.
             catch (Exception e)
