@@ -22,9 +22,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 
             // The second body is rewritten to use the first lambda's parameters, because a lambda
             // whose body refers to foreign parameter objects fails when compiled or translated.
-            var compositeExpression = Expression.Lambda<Func<T, bool>>(
+            return Expression.Lambda<Func<T, bool>>(
                 Expression.AndAlso(expr1.Body, expr2.Body.ReplaceParameter(expr2.Parameters, expr1.Parameters)), expr1.Parameters);
-            return compositeExpression;
         }
 
         /// <summary>
@@ -39,9 +38,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             if (expr1 == null) return expr2;
             if (expr2 == null) return expr1;
 
-            var compositeExpression = Expression.Lambda<Func<T1, T2, bool>>(
+            return Expression.Lambda<Func<T1, T2, bool>>(
                 Expression.AndAlso(expr1.Body, expr2.Body.ReplaceParameter(expr2.Parameters, expr1.Parameters)), expr1.Parameters);
-            return compositeExpression;
         }
 
 
@@ -53,9 +51,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             if (expr1 == null) return expr2;
             if (expr2 == null) return expr1;
 
-            var compositeExpression = Expression.Lambda<Func<T, bool>>(
+            return Expression.Lambda<Func<T, bool>>(
                 Expression.OrElse(expr1.Body, expr2.Body.ReplaceParameter(expr2.Parameters, expr1.Parameters)), expr1.Parameters);
-            return compositeExpression;
         }
 
         public static Expression<Func<T1, T2, bool>> Or<T1, T2>(this Expression<Func<T1, T2, bool>> expr1, Expression<Func<T1, T2, bool>> expr2)
@@ -66,9 +63,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             if (expr1 == null) return expr2;
             if (expr2 == null) return expr1;
 
-            var compositeExpression = Expression.Lambda<Func<T1, T2, bool>>(
+            return Expression.Lambda<Func<T1, T2, bool>>(
                 Expression.OrElse(expr1.Body, expr2.Body.ReplaceParameter(expr2.Parameters, expr1.Parameters)), expr1.Parameters);
-            return compositeExpression;
         }
 
         /// <summary>
