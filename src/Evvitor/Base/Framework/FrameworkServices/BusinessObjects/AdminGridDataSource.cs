@@ -468,8 +468,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 var entitiesToDelete = new HashSet<IEntity>();
                 // Shapes are remapped before connections, and deletion happens only after both, so
                 // the checks still see the complete slave graph.
-                RemapShapeItems((IItem)mappingTargetItem, shapes.Values, entitiesToDelete);
-                ReconnectItems((IItem)mappingTargetItem, sourceCxnItems.Values, targetCxnItems.Values, entitiesToDelete);
+                RemapShapeItems(mappingTargetItem, shapes.Values, entitiesToDelete);
+                ReconnectItems(mappingTargetItem, sourceCxnItems.Values, targetCxnItems.Values, entitiesToDelete);
                 storage.Delete(entitiesToDelete);
             };
 
