@@ -167,7 +167,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects.Base
       item.Type = itemType;
       if (name != null)
       {
-        ((IEntity)item).SetAttributeValue("AT_NAME", name);
+        item.SetAttributeValue("AT_NAME", name);
       }
 
       return CreateShape(diagram, shapeType, item);
