@@ -377,7 +377,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
 			foreach (FacetViewProperty item in this.GetProperties(token))
 			{
-				string apiName = ((ILocalizedDisplayName)item.GroupItem).GetLocalizedDisplayName(token.Context.Storage, CultureInfo.InvariantCulture, CultureVariant.ApiName);
+				string apiName = item.GroupItem.GetLocalizedDisplayName(token.Context.Storage, CultureInfo.InvariantCulture, CultureVariant.ApiName);
 
 				// Properties without an API name are simply left out of the API.
 				if (string.IsNullOrWhiteSpace(apiName))
