@@ -140,7 +140,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                             return diagram.GetShapes()
                                 .Where(shape => shape.Type == relationType.PrimaryMapping.EntityTypeString && shape.IsActive && CompareElementTypesByTypeString(shape.Item?.Type,childItemType))
                                 .Select(shape => shape.Item)
-                                .Select(item => releaseBehaviour.GetLastVersionEntity((IEntity)item, token, LastVersionStrategy.DetectFromRole))
+                                .Select(item => releaseBehaviour.GetLastVersionEntity(item, token, LastVersionStrategy.DetectFromRole))
                                 .ExcludeNullValues()
                                 .Select(entity => new EntityWithRelation(entity, relationType));
                         }
