@@ -216,7 +216,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects {
 		}
 
 		private static bool IsValidProperty(ContextToken token, FacetViewProperty property) {
-			if (!UserUtility.IsValidByTags((IFilters)property.GroupItem, token.Filters)) {
+			if (!UserUtility.IsValidByTags(property.GroupItem, token.Filters)) {
 				return false;
 			}
 
