@@ -123,9 +123,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
       {
         // Container items are swapped for their last version entity. A container without one
         // yields no proxy, so the result can have fewer entries than shapes.
-        if (releaseBehaviour.TryGetReleaseCycleElementType(shape.Item?.Type, out var releaseCycleElementType) && releaseCycleElementType.IsElementContainer((IEntity)shape.Item))
+        if (releaseBehaviour.TryGetReleaseCycleElementType(shape.Item?.Type, out var releaseCycleElementType) && releaseCycleElementType.IsElementContainer(shape.Item))
         {
-          IEntity entity = token.Context.Behaviours.ReleaseBehaviour.GetLastVersionEntity((IEntity)shape.Item, token);
+          IEntity entity = token.Context.Behaviours.ReleaseBehaviour.GetLastVersionEntity(shape.Item, token);
           if (entity != null)
           {
             result.Add(ProxyBase.Get(token.Context, entity, shape));
