@@ -50,7 +50,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
 			// An unknown or missing variant key falls back to the master variant, so a variant is
 			// always supplied to the release behaviour.
-			VariantMetaData variant = VariantMetaData.Get((IStorage)selection.Token.Context.Storage, selection.VariantKey) ?? VariantMetaData.GetMaster(selection.Token.Context.Storage);
+			VariantMetaData variant = VariantMetaData.Get(selection.Token.Context.Storage, selection.VariantKey) ?? VariantMetaData.GetMaster(selection.Token.Context.Storage);
 
 			IEntity versionContainer = behaviour.GetVersionContainersFromElementContainer(elementContainer, selection.Token.User, variant, false).FirstOrDefault();
 			IEntity supplied = versionContainer ?? elementContainer;
