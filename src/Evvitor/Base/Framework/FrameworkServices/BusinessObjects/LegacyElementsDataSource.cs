@@ -410,7 +410,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 else
                 {
                     var clonedItem = StorageCopyUtility.CopyTo(Context.Storage, Context.Storage, proxy.GetMappedItem(), null);
-                    copiedProxy = ProxyBase.GetOrCreate(token.Context, (IEntity)clonedItem);
+                    copiedProxy = ProxyBase.GetOrCreate(token.Context, clonedItem);
                 }
 
                 // The copy and its re-parenting commit together, so a failed ChangeParent leaves
