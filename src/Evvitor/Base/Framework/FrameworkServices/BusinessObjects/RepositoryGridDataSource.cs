@@ -126,7 +126,7 @@ public class RepositoryGridDataSource : LegacyElementsDataSource
         // Unlimited results (-1), only IItem entities of container kinds, filtered by OpenElement
         // permission.
         IEnumerable<IEntity> entities = StorageFindEntitiesUtility.FindEntities(applicationLayerStorage, sorting1, selectMax, types, entityTypes,
-            GetAttributeFilters(token, filter), (CultureInfo)null, paging, StorageUtility.Yield(ItemKind.ElementContainer, ItemKind.VersionContainer), (IContextToken)token, 
+            GetAttributeFilters(token, filter), (CultureInfo)null, paging, StorageUtility.Yield(ItemKind.ElementContainer, ItemKind.VersionContainer), token, 
             LastVersionStrategy.DetectFromRole, PermissionType.OpenElement);
         return entities.Select(c =>
             {
