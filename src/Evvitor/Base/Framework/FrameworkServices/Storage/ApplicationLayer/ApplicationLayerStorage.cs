@@ -2527,7 +2527,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                                                                                attrType.Name,
                                                                                CultureInfo.CurrentUICulture,
                                                                                FrameworkServicesLocalizationUtility.GetLocalizedDisplayName(
-                                                                                                                                             (ILocalizedDisplayName)entityType,
+                                                                                                                                             entityType,
                                                                                                                                              this,
                                                                                                                                              CultureInfo.CurrentUICulture,
                                                                                                                                              CultureVariant.Standard
@@ -2745,7 +2745,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
                     interfaceShape.Item = placeholder;
                     interfaceShape.Type = "STX_PROCESS_INTERFACE_PLACEHOLDER";
 
-                    StoreWithDependencies((IStorable)placeholder);
+                    StoreWithDependencies(placeholder);
 
                     placeholderShapes.Add(interfaceShape);
                 }
