@@ -137,7 +137,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
             {
                 // Loading needs no storage round trip, because the key already holds the proxy it
                 // was made from.
-                return (IStorable) _fontStyleProxy;
+                return _fontStyleProxy;
             }
 
             public string ToKeyString()
