@@ -116,7 +116,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 				newItem.OriginKey = _itemKey;
 			}
 			newItem.Type = _itemType;
-			storage.StoreWithDependencies((IStorable)newItem);
+			storage.StoreWithDependencies(newItem);
 			// An existing diagram with DiagramKey is reused; a new one is created only when
 			// DiagramType is set.
 			IDiagram diagram = storage.LoadByOriginKey<IDiagram>(_diagramKey);
@@ -129,7 +129,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 					diagram.OriginKey = _diagramKey;
 				}
 				diagram.Type = _diagramType;
-				storage.StoreWithDependencies((IStorable)diagram);
+				storage.StoreWithDependencies(diagram);
 			}
 			if (diagram != null)
 			{
