@@ -54,7 +54,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
             // -1 is passed as the result limit, so all feedback objects are returned in the grid
             // view's order.
-            var feedbacks = ((IStorage)_context.Storage).FindEntities(facetView.OrderBy, -1, typeof(IItem).YieldThis(),
+            var feedbacks = _context.Storage.FindEntities(facetView.OrderBy, -1, typeof(IItem).YieldThis(),
                 FEEDBACK_ACTION_TYPE.YieldThis(), itemKindFilter: ItemKind.OBJ.YieldThis(), contextToken: token);
 
             foreach (var feedback in feedbacks)
