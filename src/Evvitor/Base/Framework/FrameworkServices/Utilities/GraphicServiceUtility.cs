@@ -468,10 +468,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				return null;
 
 			// Is value null?
-			if (((JValue)jRaw).Value == null)
+			if (jRaw.Value == null)
 				return null;
 
-			return ((JValue)jRaw).Value.ToString();
+			return jRaw.Value.ToString();
 		}
 
 		/// <summary>
