@@ -790,7 +790,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				// the naming attribute shared by item type and shape type, or the fallback from
 				// GetDefaultAttributeType.
 				string attributeType = shapeType.GetDefaultAttributeType(itemType);
-				foreach (var storable in ((IEntity)item).SetTransientAttributeValue(attributeType, culture: null,
+				foreach (var storable in item.SetTransientAttributeValue(attributeType, culture: null,
 					value: shapeType.GetLocalizedDisplayName(storage, CultureInfo.CurrentUICulture)))
 				{
 					yield return storable;
