@@ -317,7 +317,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities {
             var releaseBehaviour = context.Behaviours.ReleaseBehaviour;
             // Only element containers have version containers and subjacent versions to redirect;
             // any other item is left unchanged.
-            if (!releaseBehaviour.IsElementContainer((IEntity) item)) return;
+            if (!releaseBehaviour.IsElementContainer(item)) return;
 
             // A container that cannot hold its own permissions is left alone here, since its
             // permissions come from somewhere else.
@@ -380,7 +380,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities {
             file);
             // The command fills SearchResult with the entities linked to the file; the file then
             // takes the masters of those entities.
-            context.Storage.Execute((ICommandArgs) linkedToFileArgs);
+            context.Storage.Execute(linkedToFileArgs);
 
             var relatedPrimaryKeys = linkedToFileArgs.SearchResult.Select(e => {
                 e.CanHaveOwnPermissions(context, out var permissionEditableEntity, calculationContext.PermissionCalculationToken);
