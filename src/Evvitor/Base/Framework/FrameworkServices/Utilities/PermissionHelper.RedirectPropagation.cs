@@ -170,7 +170,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
             }
 
             IEntity referencingEntity = proxy.DefiningShape;
-            var startEntities = (referencingEntity ?? proxy.PrimaryEntity).Yield((IEntity)proxy.HierarchicalShape).ExcludeNullValues();
+            var startEntities = (referencingEntity ?? proxy.PrimaryEntity).Yield(proxy.HierarchicalShape).ExcludeNullValues();
             foreach (var referenceEntity in startEntities)
             {
                 RecalculatePermissionRedirectsForSlave(referenceEntity, calculationContext, visitedOriginKeys);
