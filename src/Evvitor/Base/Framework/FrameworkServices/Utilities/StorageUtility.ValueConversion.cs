@@ -367,7 +367,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 		/// <param name="transientStorables">The transient storable's.</param>
 		public static void StoreWithDependencies(this IStorage storage, params IStorable[] transientStorables)
 		{
-			storage.StoreWithDependencies((IEnumerable<IStorable>) transientStorables);
+			storage.StoreWithDependencies(transientStorables);
 		}
 
 		public static bool SupportBulkImport(this IStorage storage)
