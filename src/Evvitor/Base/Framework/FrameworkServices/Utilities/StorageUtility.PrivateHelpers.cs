@@ -110,7 +110,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 				throw new Evvitor.Base.Framework.Exceptions.ParameterException("diagram", nameof(VersionNumber));
 			}
 
-			object majorVersion = GetAttributeValue((IEntity)diagram, "AT_MAJOR_VERSION", System.Globalization.CultureInfo.InvariantCulture);
+			object majorVersion = GetAttributeValue(diagram, "AT_MAJOR_VERSION", System.Globalization.CultureInfo.InvariantCulture);
 			int versionNumber = 0;
 			if (majorVersion != null)
 			{
