@@ -93,7 +93,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Utilities
 						diagramLaneInfos.Add(LAYOUT_TYPE_SWIMLANE_APPLICATIONS, applicationLaneConfig);
 					}
 
-					// Prepare settings providing diagram dependent5 information
+					// Prepare settings providing diagram dependent information
 					var settings = GraphicServiceRoot.GetSettings("json", LAYOUT_TYPE_FLOW, diagramLaneInfos);
 
 					// Get additional configurations and build graphic service request
