@@ -195,8 +195,8 @@ namespace Evvitor.Base.Framework.Utilities.Search
 
                 if (previousToken == null || previousToken is SearchOrToken || previousToken is SearchAndToken)
                 {
-                    previousToken = Add(result, new SearchExpressionToken(cnn(searchTerm, false)));
-                    attributes.Add(cnn(searchTerm, false));
+                    previousToken = Add(result, new SearchExpressionToken(Tokenize(searchTerm, false)));
+                    attributes.Add(Tokenize(searchTerm, false));
                 }
                 else if (IsToken(searchTerm, "AND", Resources.AND, "+"))
                 {
@@ -223,8 +223,8 @@ namespace Evvitor.Base.Framework.Utilities.Search
                 else
                 {
                     Add(result, new SearchAndToken());
-                    previousToken = Add(result, new SearchExpressionToken(cnn(searchTerm, false)));
-                    attributes.Add(cnn(searchTerm, false));
+                    previousToken = Add(result, new SearchExpressionToken(Tokenize(searchTerm, false)));
+                    attributes.Add(Tokenize(searchTerm, false));
                 }
             }
 
@@ -257,7 +257,7 @@ namespace Evvitor.Base.Framework.Utilities.Search
 
                 if (result.IsNotEmpty())
                     Add(result, new SearchAndToken());
-                // Keywords lose the quote and wildcard decoration added by cnn, since the keyword
+                // Keywords lose the quote and wildcard decoration added by Tokenize, since the keyword
                 // filter takes bare words.
                 Add(result, new SearchKeywordToken(context, attributes.Except(typedTokens).Select(x => x.Item2.Trim('"', '*')).ToArray()));
             }
@@ -445,7 +445,7 @@ namespace Evvitor.Base.Framework.Utilities.Search
         /// Same term encoding as the tokenizer in Compile, with the leading-wildcard choice passed
         /// per call.
         /// </summary>
-        internal static (string, string) cnn(string token, bool prependWildcardForToken)
+        internal static (string, string) Tokenize(string token, bool prependWildcardForToken)
         {
             string attributeType = null;
             if (!token.StartsWith("\x01") && token.IndexOf(':') > 0)
