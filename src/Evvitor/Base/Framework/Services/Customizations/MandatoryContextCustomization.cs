@@ -41,12 +41,12 @@ namespace Evvitor.Base.Framework.Services.Customizations
                         // Contexts that are already mandatory or of any kind other than
                         // overridable are left unchanged.
                         if (context != null && !string.IsNullOrWhiteSpace(relation) &&
-                        context.Views.GroupDefinitions.TryGetValue(groupDefinition, out GroupDefinition gddef) &&
-                        gddef.Items.TryGetValue(groupItemKey, out GroupItem gdts) &&
-                        gdts is RelatedContextBase rcon &&
-                        rcon.Kind == KindType.Overridable)
+                        context.Views.GroupDefinitions.TryGetValue(groupDefinition, out GroupDefinition definition) &&
+                        definition.Items.TryGetValue(groupItemKey, out GroupItem groupItem) &&
+                        groupItem is RelatedContextBase relatedContext &&
+                        relatedContext.Kind == KindType.Overridable)
                         {
-                            rcon.Kind = KindType.Mandatory;
+                            relatedContext.Kind = KindType.Mandatory;
                         }
                     }
                 }
