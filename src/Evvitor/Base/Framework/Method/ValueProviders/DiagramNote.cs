@@ -101,15 +101,15 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
                 return string.Empty;
             }
 
-            var tdfFacet = context.Rules.DetermineFacet(diagram);
-            if (tdfFacet == null)
+            var facet = context.Rules.DetermineFacet(diagram);
+            if (facet == null)
             {
                 return string.Empty;
             }
 
             // The token is built with the administrator role and the default view of the diagram's
             // element type, so the parent lookup does not depend on the caller's own view.
-            var contextToken = ContextToken.CreateDiagramViewContextToken(context, Role.Administrator, context.Storage.CurrentUserEntity, tdfFacet, proxy.ElementType.DefaultView);
+            var contextToken = ContextToken.CreateDiagramViewContextToken(context, Role.Administrator, context.Storage.CurrentUserEntity, facet, proxy.ElementType.DefaultView);
 
             var notes = new LinkedList<string>();
             // The flow note comes first and the element note second. Either may be null, and null
