@@ -228,11 +228,11 @@ namespace Evvitor.Base.Framework.Services.Hooks
             var subject = null as string;
 
             // obtain JSON for embedding in the "data" event grid element
-            var fwbFacetView = configurationEntity.GetAttributeValue<string>("ATX_REQUEST_FACETVIEW") ?? "Detail";
+            var facetViewName = configurationEntity.GetAttributeValue<string>("ATX_REQUEST_FACETVIEW") ?? "Detail";
 
-            if (!string.IsNullOrWhiteSpace(fwbFacetView))
+            if (!string.IsNullOrWhiteSpace(facetViewName))
             {
-                if (facet.Type.FacetViews.TryGetValue(fwbFacetView, out var facetView))
+                if (facet.Type.FacetViews.TryGetValue(facetViewName, out var facetView))
                 {
                     var token = ContextToken.CreateContextToken(facet, context, Role.Editor, context.Storage.CurrentUserEntity, facetView, default);
                     token = ContextToken.CreateContextTokenWithExtendedFilters(token, proxy, new[] { "EventGridHook" });
@@ -242,15 +242,15 @@ namespace Evvitor.Base.Framework.Services.Hooks
             }
 
             // invoke the hook
-            var fwbHookEventType = configurationEntity.GetAttributeValue<string>("ATX_HOOK_EVENT_TYPE") ?? "AVTX_EVENT_MANUAL";
+            var hookEventType = configurationEntity.GetAttributeValue<string>("ATX_HOOK_EVENT_TYPE") ?? "AVTX_EVENT_MANUAL";
 
             // A known event type value is swapped for its API name when it has one; otherwise the
             // configured key is sent unchanged.
-            if (context.Method.ValueTypes.TryGetValue(fwbHookEventType, out var valueType))
+            if (context.Method.ValueTypes.TryGetValue(hookEventType, out var valueType))
             {
                 if (valueType.TryGetApiName(context.Storage, out var apiName))
                 {
-                    fwbHookEventType = apiName;
+                    hookEventType = apiName;
                 }
             }
 
@@ -261,15 +261,15 @@ namespace Evvitor.Base.Framework.Services.Hooks
             // value, or a missing one, uses 0.1.
             if (dataVersion == "AVTX_CLOUD_EVENT_VERSION_10")
             {
-                var jsonNode = WebRequestUtility.SerializeCloudEvent(context, fwbHookEventType, json, CloudEventsSpecVersion.V1_0, out _);
+                var jsonNode = WebRequestUtility.SerializeCloudEvent(context, hookEventType, json, CloudEventsSpecVersion.V1_0, out _);
                 // In the 1.0 branch the data content type is passed as null, and the content type
                 // returned by serialization is discarded.
-                eventGridEvent = new EventGridEvent(GetEventGridSubject(proxy), fwbHookEventType, null, jsonNode, subject);
+                eventGridEvent = new EventGridEvent(GetEventGridSubject(proxy), hookEventType, null, jsonNode, subject);
             }
             else
             {
-                var payload = WebRequestUtility.SerializeCloudEvent(context, fwbHookEventType, json, null, out var dataContentType);
-                eventGridEvent = new EventGridEvent(GetEventGridSubject(proxy), fwbHookEventType, dataContentType, payload, subject);
+                var payload = WebRequestUtility.SerializeCloudEvent(context, hookEventType, json, null, out var dataContentType);
+                eventGridEvent = new EventGridEvent(GetEventGridSubject(proxy), hookEventType, dataContentType, payload, subject);
             }
 
             return CreateAndSendEvent(context, proxy, eventGridEvent, configurationEntity);
