@@ -203,9 +203,9 @@ namespace Evvitor.Base.Framework.Services.Hooks
                 return false;
             }
 
-            var compInst = proxy.PrimaryEntity as IItem;
+            var item = proxy.PrimaryEntity as IItem;
             // Containers are skipped so that only the modelled elements themselves raise hooks.
-            if (compInst != null && compInst.Kind.In(ItemKind.ElementContainer, ItemKind.VersionContainer))
+            if (item != null && item.Kind.In(ItemKind.ElementContainer, ItemKind.VersionContainer))
             {
                 return false;
             }
@@ -229,14 +229,14 @@ namespace Evvitor.Base.Framework.Services.Hooks
                 case "OTX_HOOKS_FILTER_ATTRIBUTE_BOOL":
                     return entity.GetAttributeValue<bool>("ATX_HOOK_BOOL", System.Globalization.CultureInfo.InvariantCulture).Equals(proxy.PrimaryEntity.GetAttributeValue<bool>(attribute, System.Globalization.CultureInfo.InvariantCulture));
                 case "OTX_HOOKS_FILTER_ATTRIBUTE_SINGLELINETEXT":
-                    var istr = entity.GetAttributeValue<string>("ATX_HOOK_SINGLELINETEXT", token.Context.DefaultDataCulture);
-                    if (istr == null)
+                    var filterText = entity.GetAttributeValue<string>("ATX_HOOK_SINGLELINETEXT", token.Context.DefaultDataCulture);
+                    if (filterText == null)
                     {
                         // A filter with no text matches only when the element's attribute is null
                         // or empty.
                         return string.IsNullOrEmpty(proxy.PrimaryEntity.GetAttributeValue<string>(attribute, token.Context.DefaultDataCulture));
                     }
-                    return istr.Equals(proxy.PrimaryEntity.GetAttributeValue<string>(attribute, token.Context.DefaultDataCulture));
+                    return filterText.Equals(proxy.PrimaryEntity.GetAttributeValue<string>(attribute, token.Context.DefaultDataCulture));
                 case "OTX_HOOKS_FILTER_ATTRIBUTE_INTEGER":
                     return entity.GetAttributeValue<int>("ATX_HOOK_INTEGER", System.Globalization.CultureInfo.InvariantCulture).Equals(proxy.PrimaryEntity.GetAttributeValue<int>(attribute, System.Globalization.CultureInfo.InvariantCulture));
                 case "OTX_HOOKS_FILTER_OR":
