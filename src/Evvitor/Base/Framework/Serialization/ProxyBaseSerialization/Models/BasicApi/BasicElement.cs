@@ -57,7 +57,7 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models.Bas
                         ApiName = x.Key,
                         Property = x.Value,
                         AttributeType = x.Value.IsAttribute(proxyToken.Context, out var attribute) ? attribute : null,
-                        RelatedContext = x.Value.IsRelatedContext(proxyToken.Context, out var nrdContext) ? nrdContext : null
+                        RelatedContext = x.Value.IsRelatedContext(proxyToken.Context, out var relatedContext) ? relatedContext : null
                     }
                 );
 
