@@ -810,8 +810,8 @@ namespace Evvitor.Base.Framework.BusinessObjects
 						if (proxyBase != null && boundProxies.ContainsKey(proxyBase.Id))
 						{
 							boundProxies[proxyBase.Id] = null;
-							ProxyBase proxyBase2 = CopyElementCompleteIntern(token, proxyBase, proxies, entities, copyOptions);
-							IItem mappedItem = proxyBase2.GetMappedItem();
+							ProxyBase copiedLinkedProxy = CopyElementCompleteIntern(token, proxyBase, proxies, entities, copyOptions);
+							IItem mappedItem = copiedLinkedProxy.GetMappedItem();
 							if (mappedItem != null)
 							{
 								wasDetected = true;
@@ -833,33 +833,33 @@ namespace Evvitor.Base.Framework.BusinessObjects
 					{
 						storage.Delete(oldAssociationDiagram.PrimaryKey);
 					}
-					IDiagram value2 = storage.CopyAssociationDiagram(storage, associationDiagram, proxy.EventLog, new Tuple<IItem, IItem>(diagram.GetLinkedObjectItem(), newDiagram.GetLinkedObjectItem()), associationDiagram.GetAttributeValue("application/x-attribute.is-child-readonly-collection-on-assignment", proxy.ElementType?.IsChildReadOnlyCollectionOnAssignment ?? false), associationDiagram.GetAttributeValue("application/x-attribute.is-child-readonly-on-assignment", proxy.ElementType?.IsChildReadOnlyOnAssignment ?? false), associationDiagram.GetAttributeValue("application/x-attribute.readonly-collection-context", proxy.ElementType?.ReadOnlyCollectionContext ?? ReadOnlyCollectionContext.None), associationDiagram.GetAttributeValue("application/x-attribute.readonly-context", proxy.ElementType?.ReadOnlyContext ?? ReadOnlyContext.None));
-					entities.Add(value2);
-					entities.AddRange(value2.GetShapes());
+					IDiagram copiedAssociationDiagram = storage.CopyAssociationDiagram(storage, associationDiagram, proxy.EventLog, new Tuple<IItem, IItem>(diagram.GetLinkedObjectItem(), newDiagram.GetLinkedObjectItem()), associationDiagram.GetAttributeValue("application/x-attribute.is-child-readonly-collection-on-assignment", proxy.ElementType?.IsChildReadOnlyCollectionOnAssignment ?? false), associationDiagram.GetAttributeValue("application/x-attribute.is-child-readonly-on-assignment", proxy.ElementType?.IsChildReadOnlyOnAssignment ?? false), associationDiagram.GetAttributeValue("application/x-attribute.readonly-collection-context", proxy.ElementType?.ReadOnlyCollectionContext ?? ReadOnlyCollectionContext.None), associationDiagram.GetAttributeValue("application/x-attribute.readonly-context", proxy.ElementType?.ReadOnlyContext ?? ReadOnlyContext.None));
+					entities.Add(copiedAssociationDiagram);
+					entities.AddRange(copiedAssociationDiagram.GetShapes());
 					// The copied association diagram is stamped with the new diagram's origin key,
 					// not the source's.
-					value2.SetAttributeValue("application/x-attribute.originkey", newDiagram.OriginKey);
-					newDiagram.GetLinkedObjectItem().AddLinkedDiagram(value2);
+					copiedAssociationDiagram.SetAttributeValue("application/x-attribute.originkey", newDiagram.OriginKey);
+					newDiagram.GetLinkedObjectItem().AddLinkedDiagram(copiedAssociationDiagram);
 				}
 				// Recursive copies made for linked items above are already in `proxies`; those
 				// made for shapes below are added after this one.
-				ProxyBase orCreate = GetOrCreate(token.Context, newDiagram);
-				proxies.Add(orCreate);
-				Dictionary<string, IShape> dictionary = diagram.GetShapes().Select((IShape s) => s.EnsureOriginKey()).ToDictionary((IShape s) => s.OriginKey);
-				Dictionary<string, IShape> dictionary2 = new Dictionary<string, IShape>();
+				ProxyBase newDiagramProxy = GetOrCreate(token.Context, newDiagram);
+				proxies.Add(newDiagramProxy);
+				Dictionary<string, IShape> shapesByOriginKey = diagram.GetShapes().Select((IShape s) => s.EnsureOriginKey()).ToDictionary((IShape s) => s.OriginKey);
+				Dictionary<string, IShape> newShapesByOriginKey = new Dictionary<string, IShape>();
 				Dictionary<string, IItem> items = new Dictionary<string, IItem>();
 				// Shapes are visited by item kind, highest enum value first. The order matters
 				// because `items` keeps only the first copy recorded for each source origin key,
 				// so it decides which copy later item relations point to.
-				foreach (IShape item2 in from x in dictionary.Values
+				foreach (IShape shape in from x in shapesByOriginKey.Values
 					orderby x.Item.Kind descending
 					select x)
 				{
 					IShape newShape = null;
-					if (item2.Item != null)
+					if (shape.Item != null)
 					{
-						ProxyBase proxyBase3 = null;
-						IItem val = item2.Item;
+						ProxyBase copiedShapeProxy = null;
+						IItem val = shape.Item;
 						// Connection items are copied once per shape, so two shapes of the same
 						// connection get separate copies; only the first is mapped from the source
 						// item's key.
@@ -875,22 +875,22 @@ namespace Evvitor.Base.Framework.BusinessObjects
 							});
 							entities.Add(val);
 						}
-						else if (item2.IsStructureBuilding() && !item2.IsInterfaceShape())
+						else if (shape.IsStructureBuilding() && !shape.IsInterfaceShape())
 						{
-							ProxyBase proxyBase4 = Get(token.Context, item2);
-							if (proxyBase4 != null)
+							ProxyBase shapeProxy = Get(token.Context, shape);
+							if (shapeProxy != null)
 							{
-								proxyBase3 = CopyElementCompleteIntern(token, proxyBase4, proxies, entities, copyOptions);
-								val = proxyBase3.GetMappedItem();
-								newShape = proxyBase3.HierarchicalShape;
-								if (boundProxies.ContainsKey(proxyBase4.Id))
+								copiedShapeProxy = CopyElementCompleteIntern(token, shapeProxy, proxies, entities, copyOptions);
+								val = copiedShapeProxy.GetMappedItem();
+								newShape = copiedShapeProxy.HierarchicalShape;
+								if (boundProxies.ContainsKey(shapeProxy.Id))
 								{
-									boundProxies[proxyBase4.Id] = null;
+									boundProxies[shapeProxy.Id] = null;
 								}
 							}
 							else
 							{
-								val = storage.CopyTo(storage, item2.Item, new StorageCopyOptions(copyOptions)
+								val = storage.CopyTo(storage, shape.Item, new StorageCopyOptions(copyOptions)
 								{
 									IsChildReadOnlyCollectionOnAssignment = val.GetAttributeValue("application/x-attribute.is-child-readonly-collection-on-assignment", proxy.ElementType?.IsChildReadOnlyCollectionOnAssignment ?? false),
 									IsChildReadOnlyOnAssignment = val.GetAttributeValue("application/x-attribute.is-child-readonly-on-assignment", proxy.ElementType?.IsChildReadOnlyOnAssignment ?? false),
@@ -911,54 +911,54 @@ namespace Evvitor.Base.Framework.BusinessObjects
 						// one.
 						if (newShape == null)
 						{
-							newShape = storage.CopyTo(storage, item2, val, newDiagram, copyOptions);
+							newShape = storage.CopyTo(storage, shape, val, newDiagram, copyOptions);
 							entities.Add(newShape);
 						}
 						// Maps the source item's origin key to the item the new shape shows, so
 						// the item relations below can be translated. An item that was not copied
 						// maps to itself.
-						if (!items.ContainsKey(item2.Item.OriginKey))
+						if (!items.ContainsKey(shape.Item.OriginKey))
 						{
-							items.Add(item2.Item.OriginKey, newShape.Item);
+							items.Add(shape.Item.OriginKey, newShape.Item);
 						}
-						dictionary2.Add(item2.OriginKey, newShape);
+						newShapesByOriginKey.Add(shape.OriginKey, newShape);
 					}
 				}
 				// Connections are rewired only after every shape has a copy, because both ends
-				// must already be in dictionary2. Each source and target shape must lie on this
-				// diagram and have an item; otherwise the dictionary indexer throws
+				// must already be in newShapesByOriginKey. Each source and target shape must lie on this
+				// diagram and have an item; otherwise the shapesByOriginKey indexer throws
 				// KeyNotFoundException.
-				foreach (IShape value3 in dictionary.Values)
+				foreach (IShape shape in shapesByOriginKey.Values)
 				{
-					foreach (IShape sourceShape in value3.GetSourceShapes())
+					foreach (IShape sourceShape in shape.GetSourceShapes())
 					{
-						dictionary2[value3.OriginKey].AddSourceShape(dictionary2[sourceShape.OriginKey]);
+						newShapesByOriginKey[shape.OriginKey].AddSourceShape(newShapesByOriginKey[sourceShape.OriginKey]);
 					}
-					foreach (IShape targetShape in value3.GetTargetShapes())
+					foreach (IShape targetShape in shape.GetTargetShapes())
 					{
-						dictionary2[value3.OriginKey].AddTargetShape(dictionary2[targetShape.OriginKey]);
+						newShapesByOriginKey[shape.OriginKey].AddTargetShape(newShapesByOriginKey[targetShape.OriginKey]);
 					}
-					if (value3.Item.Kind != ItemKind.CXN)
+					if (shape.Item.Kind != ItemKind.CXN)
 					{
 						continue;
 					}
 					// Item-level source and target relations are copied only for connection items,
 					// and only when both ends were mapped; relations to unmapped items are
 					// dropped.
-					foreach (IItem item3 in from i in value3.Item.GetSourceItems()
-						where items.ContainsKey(value3.Item.OriginKey) && items.ContainsKey(i.OriginKey)
+					foreach (IItem sourceItem in from i in shape.Item.GetSourceItems()
+						where items.ContainsKey(shape.Item.OriginKey) && items.ContainsKey(i.OriginKey)
 						select i)
 					{
-						items[value3.Item.OriginKey].AddSourceItem(items[item3.OriginKey]);
+						items[shape.Item.OriginKey].AddSourceItem(items[sourceItem.OriginKey]);
 					}
-					foreach (IItem item4 in from i in value3.Item.GetTargetItems()
-						where items.ContainsKey(value3.Item.OriginKey) && items.ContainsKey(i.OriginKey)
+					foreach (IItem targetItem in from i in shape.Item.GetTargetItems()
+						where items.ContainsKey(shape.Item.OriginKey) && items.ContainsKey(i.OriginKey)
 						select i)
 					{
-						items[value3.Item.OriginKey].AddTargetItem(items[item4.OriginKey]);
+						items[shape.Item.OriginKey].AddTargetItem(items[targetItem.OriginKey]);
 					}
 				}
-				return orCreate;
+				return newDiagramProxy;
 			}
 		}
 
@@ -1008,7 +1008,7 @@ namespace Evvitor.Base.Framework.BusinessObjects
 				foreach (IDiagram linkedDiagram in item.GetLinkedDiagrams())
 				{
 					bool wasDetected = false;
-					foreach (IEntity item2 in proxy.SecondaryEntities.Where((IEntity e) => linkedDiagram.PrimaryKey.Equals(e.PrimaryKey)))
+					foreach (IEntity secondaryEntity in proxy.SecondaryEntities.Where((IEntity e) => linkedDiagram.PrimaryKey.Equals(e.PrimaryKey)))
 					{
 						wasDetected = true;
 						IDiagram value = linkedDiagram.Storage.CopyTo(linkedDiagram.Storage, linkedDiagram, new StorageCopyOptions(copyOptions)
@@ -1027,27 +1027,27 @@ namespace Evvitor.Base.Framework.BusinessObjects
 						ProxyBase proxyBase = Get(token.Context, linkedDiagram);
 						if (proxyBase != null && token.FacetView.DataSource.GetProxies(token, proxy).Any((ProxyBase p) => p.Id == proxyBase.Id))
 						{
-							ProxyBase proxyBase2 = CopyElementCompleteIntern(token, proxyBase, proxies, entities, copyOptions);
-							IDiagram mappedDiagram = proxyBase2.GetMappedDiagram();
+							ProxyBase copiedChildProxy = CopyElementCompleteIntern(token, proxyBase, proxies, entities, copyOptions);
+							IDiagram mappedDiagram = copiedChildProxy.GetMappedDiagram();
 							if (mappedDiagram != null)
 							{
 								wasDetected = true;
-								if (!mappedDiagram.TryGetOrCreateAssociationDiagram(out IDiagram iDiagram))
+								if (!mappedDiagram.TryGetOrCreateAssociationDiagram(out IDiagram mappedAssociationDiagram))
 								{
-									iDiagram = null;
+									mappedAssociationDiagram = null;
 								}
 								// The child's copy still links to the source item. Swapping that
 								// link, the link of its association diagram, and the shapes there
 								// that show the source item moves the child under the new item.
 								mappedDiagram.RemoveLinkedItem(item);
 								mappedDiagram.AddLinkedItem(newPrimaryItem);
-								if (iDiagram != null)
+								if (mappedAssociationDiagram != null)
 								{
-									iDiagram.RemoveLinkedItem(item);
-									iDiagram.AddLinkedItem(newPrimaryItem);
-									foreach (IShape item3 in iDiagram.GetShapes().Where((IShape s) => item.PrimaryKey.Equals(s.Item.PrimaryKey)).ToList())
+									mappedAssociationDiagram.RemoveLinkedItem(item);
+									mappedAssociationDiagram.AddLinkedItem(newPrimaryItem);
+									foreach (IShape shape in mappedAssociationDiagram.GetShapes().Where((IShape s) => item.PrimaryKey.Equals(s.Item.PrimaryKey)).ToList())
 									{
-										item3.Item = newPrimaryItem;
+										shape.Item = newPrimaryItem;
 									}
 								}
 							}
@@ -1055,7 +1055,7 @@ namespace Evvitor.Base.Framework.BusinessObjects
 						else if (proxyBase?.Equals(proxy) == true && linkedDiagram.Equals(proxyBase.GetMappedDiagram()))
 						{
 							wasDetected = true;
-							IDiagram value2 = linkedDiagram.Storage.CopyTo(linkedDiagram.Storage, linkedDiagram, new StorageCopyOptions(copyOptions)
+							IDiagram copiedMappedDiagram = linkedDiagram.Storage.CopyTo(linkedDiagram.Storage, linkedDiagram, new StorageCopyOptions(copyOptions)
 							{
 								IsChildReadOnlyCollectionOnAssignment = linkedDiagram.GetAttributeValue("application/x-attribute.is-child-readonly-collection-on-assignment", proxy.ElementType?.IsChildReadOnlyCollectionOnAssignment ?? false),
 								IsChildReadOnlyOnAssignment = linkedDiagram.GetAttributeValue("application/x-attribute.is-child-readonly-on-assignment", proxy.ElementType?.IsChildReadOnlyOnAssignment ?? false),
@@ -1063,8 +1063,8 @@ namespace Evvitor.Base.Framework.BusinessObjects
 								ReadOnlyContext = linkedDiagram.GetAttributeValue("application/x-attribute.readonly-context", proxy.ElementType?.ReadOnlyContext ?? ReadOnlyContext.None),
 								EventLog = token.Context.EventLog
 							});
-							entities.Add(value2);
-							newPrimaryItem.AddLinkedDiagram(value2);
+							entities.Add(copiedMappedDiagram);
+							newPrimaryItem.AddLinkedDiagram(copiedMappedDiagram);
 						}
 					}
 					if (!wasDetected && proxy.PrimaryEntity.Equals(item))
@@ -1076,9 +1076,9 @@ namespace Evvitor.Base.Framework.BusinessObjects
 							{
 								storage.Delete(oldAssociationDiagram.PrimaryKey);
 							}
-							IDiagram iDiagram2 = storage.CopyAssociationDiagram(storage, associationDiagram, proxy.EventLog, new Tuple<IItem, IItem>(item, newPrimaryItem), associationDiagram.GetAttributeValue("application/x-attribute.is-child-readonly-collection-on-assignment", proxy.ElementType?.IsChildReadOnlyCollectionOnAssignment ?? false), associationDiagram.GetAttributeValue("application/x-attribute.is-child-readonly-on-assignment", proxy.ElementType?.IsChildReadOnlyOnAssignment ?? false), associationDiagram.GetAttributeValue("application/x-attribute.readonly-collection-context", proxy.ElementType?.ReadOnlyCollectionContext ?? ReadOnlyCollectionContext.None), associationDiagram.GetAttributeValue("application/x-attribute.readonly-context", proxy.ElementType?.ReadOnlyContext ?? ReadOnlyContext.None));
-							entities.Add(iDiagram2);
-							entities.AddRange(iDiagram2.GetShapes());
+							IDiagram copiedAssociationDiagram = storage.CopyAssociationDiagram(storage, associationDiagram, proxy.EventLog, new Tuple<IItem, IItem>(item, newPrimaryItem), associationDiagram.GetAttributeValue("application/x-attribute.is-child-readonly-collection-on-assignment", proxy.ElementType?.IsChildReadOnlyCollectionOnAssignment ?? false), associationDiagram.GetAttributeValue("application/x-attribute.is-child-readonly-on-assignment", proxy.ElementType?.IsChildReadOnlyOnAssignment ?? false), associationDiagram.GetAttributeValue("application/x-attribute.readonly-collection-context", proxy.ElementType?.ReadOnlyCollectionContext ?? ReadOnlyCollectionContext.None), associationDiagram.GetAttributeValue("application/x-attribute.readonly-context", proxy.ElementType?.ReadOnlyContext ?? ReadOnlyContext.None));
+							entities.Add(copiedAssociationDiagram);
+							entities.AddRange(copiedAssociationDiagram.GetShapes());
 							wasDetected = true;
 						}
 						if (item.TryGetReleaseCycleDiagram(out IDiagram _))
@@ -1096,15 +1096,15 @@ namespace Evvitor.Base.Framework.BusinessObjects
 				// Each tuple is (direction, middle item, far item). Children that the data source
 				// places directly under this element are deep-copied and reparented under the
 				// copy, unless their type is a release-cycle element type.
-				foreach (var item4 in proxy.GetConnectedItems())
+				foreach (var connection in proxy.GetConnectedItems())
 				{
-					ProxyBase proxyBase3 = Get(token.Context, item4.Item3);
-					if (proxyBase3 != null)
+					ProxyBase farProxy = Get(token.Context, connection.Item3);
+					if (farProxy != null)
 					{
-						if (token.FacetView.DataSource.GetParentProxy(token, proxyBase3)?.Id == proxy.Id && !token.Context.Behaviours.ReleaseBehaviour.TryGetReleaseCycleElementType(proxyBase3.PrimaryEntity.Type, out _))
+						if (token.FacetView.DataSource.GetParentProxy(token, farProxy)?.Id == proxy.Id && !token.Context.Behaviours.ReleaseBehaviour.TryGetReleaseCycleElementType(farProxy.PrimaryEntity.Type, out _))
 						{
-							ProxyBase newProxy2 = CopyElementCompleteIntern(token, proxyBase3, proxies, entities, copyOptions);
-							token.FacetView.DataSource.ChangeParent(ContextToken.CreatePrivilegedContextToken(token), newProxy2, newProxy);
+							ProxyBase newChildProxy = CopyElementCompleteIntern(token, farProxy, proxies, entities, copyOptions);
+							token.FacetView.DataSource.ChangeParent(ContextToken.CreatePrivilegedContextToken(token), newChildProxy, newProxy);
 							continue;
 						}
 					}
@@ -1113,13 +1113,13 @@ namespace Evvitor.Base.Framework.BusinessObjects
 					// Relations drawn on a diagram are not recreated here, and neither is the
 					// relation to this element's parent. Predecessor maps to Direction.Up and
 					// successor to Direction.Down.
-					if (!item4.Item2.GetShapes().IsNotEmpty())
+					if (!connection.Item2.GetShapes().IsNotEmpty())
 					{
-						if (proxyBase3 != null && token.FacetView.DataSource.GetParentProxy(token, proxy)?.Id == proxyBase3.Id)
+						if (farProxy != null && token.FacetView.DataSource.GetParentProxy(token, proxy)?.Id == farProxy.Id)
 						{
 							continue;
 						}
-						StorageUtility.Connect(newPrimaryItem, item4.Item3, out IItem _, out IItem _, out IItem _, out IItemType _, (IItemType it) => it.Key.Equals(item4.Item2.Type), (item4.Item1 == RelationTypes.Predecessor) ? Direction.Target : Direction.Source, false);
+						StorageUtility.Connect(newPrimaryItem, connection.Item3, out IItem _, out IItem _, out IItem _, out IItemType _, (IItemType it) => it.Key.Equals(connection.Item2.Type), (connection.Item1 == RelationTypes.Predecessor) ? Direction.Target : Direction.Source, false);
 					}
 				}
 				return newProxy;
@@ -1285,8 +1285,8 @@ namespace Evvitor.Base.Framework.BusinessObjects
 					{
 						// ElementTypesByPrimaryType throws KeyNotFoundException for an unknown
 						// parent type.
-						ElementType elementType2 = elementType.FacetType.ElementTypesByPrimaryType[item.ParentPrimaryType];
-						elementMapping = elementType2.OrderedMappings.FirstOrDefault((ElementMapping m) => searchForType.IsAssignableFrom(m.EntityType));
+						ElementType parentElementType = elementType.FacetType.ElementTypesByPrimaryType[item.ParentPrimaryType];
+						elementMapping = parentElementType.OrderedMappings.FirstOrDefault((ElementMapping m) => searchForType.IsAssignableFrom(m.EntityType));
 						if (elementMapping != null)
 						{
 							break;
@@ -1294,12 +1294,12 @@ namespace Evvitor.Base.Framework.BusinessObjects
 					}
 					if (elementMapping == null)
 					{
-						foreach (HierarchicalElementRelationType item2 in from r in elementType.GetOutgoingHierarchicalElementRelationTypes()
+						foreach (HierarchicalElementRelationType outgoingRelationType in from r in elementType.GetOutgoingHierarchicalElementRelationTypes()
 							where r.RelationMapping.Type == RelationMappingType.Link
 							select r)
 						{
-							ElementType elementType3 = elementType.FacetType.ElementTypesByPrimaryType[item2.ParentPrimaryType];
-							elementMapping = elementType3.OrderedMappings.FirstOrDefault((ElementMapping m) => searchForType.IsAssignableFrom(m.EntityType));
+							ElementType parentElementType = elementType.FacetType.ElementTypesByPrimaryType[outgoingRelationType.ParentPrimaryType];
+							elementMapping = parentElementType.OrderedMappings.FirstOrDefault((ElementMapping m) => searchForType.IsAssignableFrom(m.EntityType));
 							if (elementMapping != null)
 							{
 								break;
@@ -1322,8 +1322,8 @@ namespace Evvitor.Base.Framework.BusinessObjects
 			};
 			primaryMappedEntity = null;
 			// First() throws InvalidOperationException for an element type without mappings.
-			ElementMapping elementMapping2 = elementType.OrderedMappings.First();
-			Type entityType = elementMapping2.EntityType;
+			ElementMapping firstMapping = elementType.OrderedMappings.First();
+			Type entityType = firstMapping.EntityType;
 			if (entity is IShape iShape && entityType == typeof(IItem))
 			{
 				primaryMappedEntity = context.Method.EnsureShapeItem(iShape).Item;
@@ -1459,19 +1459,19 @@ namespace Evvitor.Base.Framework.BusinessObjects
 				throw new ParameterException("token", "CopyElementComplete");
 			}
 			using TransactionScope transactionScope = new TransactionScope(token.Context.Storage);
-			List<ProxyBase> list = new List<ProxyBase>();
-			List<IEntity> list2 = new List<IEntity>();
-			ProxyBase proxyBase = CopyElementCompleteIntern(token, this, list, list2, copyOptions);
-			newProxies = list;
-			newEntities = list2;
+			List<ProxyBase> copiedProxies = new List<ProxyBase>();
+			List<IEntity> copiedEntities = new List<IEntity>();
+			ProxyBase copy = CopyElementCompleteIntern(token, this, copiedProxies, copiedEntities, copyOptions);
+			newProxies = copiedProxies;
+			newEntities = copiedEntities;
 			ProxyBase parentProxy = token?.FacetView?.DataSource?.GetParentProxy(token, this);
 			if (parentProxy != null)
 			{
-				token.FacetView.DataSource.ChangeParent(ContextToken.CreatePrivilegedContextToken(token), proxyBase, parentProxy);
+				token.FacetView.DataSource.ChangeParent(ContextToken.CreatePrivilegedContextToken(token), copy, parentProxy);
 			}
-			PermissionHelper.SetPermissionRedirectForNewProxies(list);
+			PermissionHelper.SetPermissionRedirectForNewProxies(copiedProxies);
 			transactionScope.Commit();
-			return proxyBase;
+			return copy;
 		}
 
 		/// <summary>
@@ -1608,25 +1608,25 @@ namespace Evvitor.Base.Framework.BusinessObjects
 					return result;
 				case "ShapeConnectionRole":
 				{
-					IShape defininngOrHierarchicalShape = DefiningShape ?? HierarchicalShape;
+					IShape definingOrHierarchicalShape = DefiningShape ?? HierarchicalShape;
 					// Returns "?" when there is no shape or the shape has no role.
-					return defininngOrHierarchicalShape?.GetAttributeValue("AT_CXN_ROLE", culture) ?? "?";
+					return definingOrHierarchicalShape?.GetAttributeValue("AT_CXN_ROLE", culture) ?? "?";
 				}
 				case "ZIndex":
 				{
-					IShape defininngOrHierarchicalShape2 = DefiningShape ?? HierarchicalShape;
-					return defininngOrHierarchicalShape2?.ZIndex ?? 0;
+					IShape definingOrHierarchicalShape = DefiningShape ?? HierarchicalShape;
+					return definingOrHierarchicalShape?.ZIndex ?? 0;
 				}
 				case "StructureShapeIndex":
 				{
-					IShape defininngOrHierarchicalShape3 = DefiningShape ?? HierarchicalShape;
+					IShape definingOrHierarchicalShape = DefiningShape ?? HierarchicalShape;
 					// Shapes that are not structure-building give 0; others use the custom data
 					// "StructureShapeIndex" and fall back to the shape's ZIndex.
-					if (!(defininngOrHierarchicalShape3?.IsStructureBuilding(Method, false) == true))
+					if (!(definingOrHierarchicalShape?.IsStructureBuilding(Method, false) == true))
 					{
 						return 0;
 					}
-					return defininngOrHierarchicalShape3?.GetCustomData("StructureShapeIndex") ?? (defininngOrHierarchicalShape3?.ZIndex).GetValueOrDefault();
+					return definingOrHierarchicalShape?.GetCustomData("StructureShapeIndex") ?? (definingOrHierarchicalShape?.ZIndex).GetValueOrDefault();
 				}
 				case "PrimaryEntity":
 					return PrimaryEntity;
@@ -1906,8 +1906,8 @@ namespace Evvitor.Base.Framework.BusinessObjects
 		public string GetName(string info = null, bool evaluateVariantAttribute = true, CultureInfo culture = null, ContextToken contextToken = null)
 		{
 			string text = string.Empty;
-			string text2 = string.Empty;
-			text2 = TypeDisplayName ?? Id ?? "";
+			string fallbackName = string.Empty;
+			fallbackName = TypeDisplayName ?? Id ?? "";
 			if (Type != ElementProxyType.Element && Type != ElementProxyType.RootElement)
 			{
 				text = string.Empty;
@@ -1916,32 +1916,32 @@ namespace Evvitor.Base.Framework.BusinessObjects
 			{
 				if (PrimaryEntity == null)
 				{
-					return text2;
+					return fallbackName;
 				}
 				if (PrimaryEntityType == null)
 				{
-					return text2;
+					return fallbackName;
 				}
 				if (PrimaryEntityType.OrderedAttributeTypes == null)
 				{
-					return text2;
+					return fallbackName;
 				}
 				string nameFormat = PrimaryEntityType.NameFormat;
-				string text3 = (string.IsNullOrWhiteSpace(info) ? null : (" (" + info + ")"));
+				string infoSuffix = (string.IsNullOrWhiteSpace(info) ? null : (" (" + info + ")"));
 				// Variant attributes must also exist in the method's attribute types; when none
 				// qualify, the ProxyName attributes are used.
-				IEnumerable<IAttributeType> enumerable = (evaluateVariantAttribute ? from a in PrimaryEntityType.OrderedAttributeTypes
+				IEnumerable<IAttributeType> variantAttributeTypes = (evaluateVariantAttribute ? from a in PrimaryEntityType.OrderedAttributeTypes
 					where (a.Kind & KindType.Hidden) != 0 && a.ValueProviderDefinition != null && Context.Method.AttributeTypes.ContainsKey(a.Key)
 					select a into attribute
 					select Context.Method.AttributeTypes[attribute.Key] : Enumerable.Empty<IAttributeType>());
-				IEnumerable<IAttributeType> source = (enumerable.IsNotEmpty() ? enumerable : (from a in PrimaryEntityType.OrderedAttributeTypes
+				IEnumerable<IAttributeType> nameAttributeTypes = (variantAttributeTypes.IsNotEmpty() ? variantAttributeTypes : (from a in PrimaryEntityType.OrderedAttributeTypes
 					where (a.Kind & KindType.ProxyName) != 0 && Context.Method.AttributeTypes.ContainsKey(a.Key)
 					select a into attribute
 					select Context.Method.AttributeTypes[attribute.Key]));
-				IEnumerable<object> source2 = ((culture != null) ? from a in source
-					select GetAttributeValueAdjustingCultureAsNecessary(a, culture) : ((IEnumerable<object>)from a in source
+				IEnumerable<object> values = ((culture != null) ? from a in nameAttributeTypes
+					select GetAttributeValueAdjustingCultureAsNecessary(a, culture) : ((IEnumerable<object>)from a in nameAttributeTypes
 					select GetAttributeValue(a)));
-				IEnumerable<string> enumerable2 = from v in source2.Select((object v) => $"{v}")
+				IEnumerable<string> names = from v in values.Select((object v) => $"{v}")
 					where !string.IsNullOrWhiteSpace(v)
 					select v;
 				if (string.IsNullOrWhiteSpace(nameFormat))
@@ -1949,24 +1949,24 @@ namespace Evvitor.Base.Framework.BusinessObjects
 					// When the requested culture yields nothing, the default data culture is
 					// tried, then the first data culture with a value. A null culture counts as
 					// different from the default.
-					if (enumerable2.IsEmpty() && culture != Context.DefaultDataCulture)
+					if (names.IsEmpty() && culture != Context.DefaultDataCulture)
 					{
-						enumerable2 = from v in source.Select((IAttributeType a) => $"{GetAttributeValueAdjustingCultureAsNecessary(a, Context.DefaultDataCulture)}")
+						names = from v in nameAttributeTypes.Select((IAttributeType a) => $"{GetAttributeValueAdjustingCultureAsNecessary(a, Context.DefaultDataCulture)}")
 							where !string.IsNullOrWhiteSpace(v)
 							select v;
 					}
-					if (enumerable2.IsEmpty())
+					if (names.IsEmpty())
 					{
-						enumerable2 = from v in source.Select(GetAnyCulturesAttributeValue)
+						names = from v in nameAttributeTypes.Select(GetAnyCulturesAttributeValue)
 							where !string.IsNullOrWhiteSpace(v)
 							select v;
 					}
-					text = string.Join(", ", enumerable2) + text3;
+					text = string.Join(", ", names) + infoSuffix;
 				}
 				else
 				{
 					string value = FormatUtility.Format(this, culture, nameFormat);
-					text = value + text3;
+					text = value + infoSuffix;
 				}
 				// Users of type UTX_AUTH_TOKEN are always named by their user name.
 				if (PrimaryEntity is IUser user && "UTX_AUTH_TOKEN".Equals(PrimaryEntityType.Name, StringComparison.OrdinalIgnoreCase))
@@ -1985,24 +1985,24 @@ namespace Evvitor.Base.Framework.BusinessObjects
 					Role contextRole = (contextToken?.Role).GetValueOrDefault(_contextService.CurrentRole);
 					IUser person = contextToken?.User ?? releaseBehaviour.GetCurrentUser();
 					IEntity version = releaseBehaviour.GetVersionEntity(PrimaryEntity, contextRole, person);
-					IEnumerable<object> source3 = ((culture != null) ? from a in source
-						select version.GetAttributeValue(a, a.IsInvariantCulture ? CultureInfo.InvariantCulture : culture) : from a in source
+					IEnumerable<object> versionValues = ((culture != null) ? from a in nameAttributeTypes
+						select version.GetAttributeValue(a, a.IsInvariantCulture ? CultureInfo.InvariantCulture : culture) : from a in nameAttributeTypes
 						select version.GetAttributeValue(a));
-					enumerable2 = from v in source3.Select((object v) => $"{v}")
+					names = from v in versionValues.Select((object v) => $"{v}")
 						where !string.IsNullOrWhiteSpace(v)
 						select v;
-					if (enumerable2.IsEmpty())
+					if (names.IsEmpty())
 					{
-						enumerable2 = from v in source.Select((IAttributeType a) => GetAnyCulturesAttributeValue(a, version))
+						names = from v in nameAttributeTypes.Select((IAttributeType a) => GetAnyCulturesAttributeValue(a, version))
 							where !string.IsNullOrWhiteSpace(v)
 							select v;
 					}
-					text = string.Join(", ", enumerable2) + text3;
+					text = string.Join(", ", names) + infoSuffix;
 				}
 			}
 			if (string.IsNullOrWhiteSpace(text))
 			{
-				return text2;
+				return fallbackName;
 			}
 			return text;
 		}
@@ -2146,12 +2146,12 @@ namespace Evvitor.Base.Framework.BusinessObjects
 				{
 					throw new ApplicationException("User is not valid!");
 				}
-				IEnumerable<string> originKeys2 = RelatedEntitiesContext.GetOriginKeys(originKeys);
-				if (!originKeys2.One())
+				IEnumerable<string> userOriginKeys = RelatedEntitiesContext.GetOriginKeys(originKeys);
+				if (!userOriginKeys.One())
 				{
 					throw new ApplicationException("User is not valid!");
 				}
-				Context.Behaviours.TaskBehaviour.AssignedTo(PrimaryEntity, Context.Storage.LoadByOriginKey<IUser>(originKeys2.FirstOrDefault()));
+				Context.Behaviours.TaskBehaviour.AssignedTo(PrimaryEntity, Context.Storage.LoadByOriginKey<IUser>(userOriginKeys.FirstOrDefault()));
 				return;
 			}
 			}
@@ -2198,9 +2198,9 @@ namespace Evvitor.Base.Framework.BusinessObjects
 				}
 				if (dictionary.Count > 0)
 				{
-					foreach (IEntity value2 in dictionary.Values)
+					foreach (IEntity changedEntity in dictionary.Values)
 					{
-						Get(Context, value2)?.OnPropertyChanged(string.Empty);
+						Get(Context, changedEntity)?.OnPropertyChanged(string.Empty);
 					}
 				}
 				else
@@ -2456,8 +2456,8 @@ namespace Evvitor.Base.Framework.BusinessObjects
 		/// </summary>
 		private object GetAttributeValueAdjustingCultureAsNecessary(IAttributeType a, CultureInfo culture)
 		{
-			CultureInfo culture2 = (a.IsInvariantCulture ? CultureInfo.InvariantCulture : culture);
-			return GetAttributeValue(a, culture2);
+			CultureInfo effectiveCulture = (a.IsInvariantCulture ? CultureInfo.InvariantCulture : culture);
+			return GetAttributeValue(a, effectiveCulture);
 		}
 
 		/// <summary>
@@ -2474,18 +2474,18 @@ namespace Evvitor.Base.Framework.BusinessObjects
 			{
 				return null;
 			}
-			string text = PrimaryEntity.OriginKey;
+			string originKey = PrimaryEntity.OriginKey;
 			IShape shape = PrimaryEntity as IShape;
-			string text2 = "/" + Id + shape.TryGet((IShape s) => "/" + s.OriginKey, string.Empty);
+			string gotoPath = "/" + Id + shape.TryGet((IShape s) => "/" + s.OriginKey, string.Empty);
 			LinksValue linksValue = new LinksValue();
 			if (ElementType?.NavigateToDiagramOnSearch == true)
 			{
 				shape = shape ?? GetMappedItem()?.GetShapes().FirstOrDefault((IShape s) => s.IsStructureBuilding(Context.Method));
 				if (shape != null)
 				{
-					text = shape.Diagram.OriginKey;
+					originKey = shape.Diagram.OriginKey;
 					IEntity elementContainer = Context.Behaviours.ReleaseBehaviour.GetElementContainer(shape.Diagram);
-					text2 = "/" + (elementContainer?.OriginKey ?? shape.Diagram.OriginKey) + "/" + shape.Diagram.OriginKey + "/" + shape.OriginKey;
+					gotoPath = "/" + (elementContainer?.OriginKey ?? shape.Diagram.OriginKey) + "/" + shape.Diagram.OriginKey + "/" + shape.OriginKey;
 				}
 			}
 			foreach (FacetView item in FacetType.FacetViews.Values.Where((FacetView f) => f.Locations.Contains(LocationType.Navigation)))
@@ -2502,9 +2502,9 @@ namespace Evvitor.Base.Framework.BusinessObjects
 						continue;
 					}
 					FacetView facetView = FacetType.FacetViews[iFacetViewRef.Key];
-					if (facetView.DataSource.GetProxy(ContextToken.CreateContextToken(Context.Rules.Facets[FacetType.Name], Context, null, Context.Storage.CurrentUserEntity, facetView), text) != null)
+					if (facetView.DataSource.GetProxy(ContextToken.CreateContextToken(Context.Rules.Facets[FacetType.Name], Context, null, Context.Storage.CurrentUserEntity, facetView), originKey) != null)
 					{
-						linksValue.AddLink(combinedFacetView.GetLocalizedDisplayName(Context.Storage, culture), FacetType.Name + ".html#/goto/" + combinedFacetView.Key.ToLowerInvariant() + text2, "text/html");
+						linksValue.AddLink(combinedFacetView.GetLocalizedDisplayName(Context.Storage, culture), FacetType.Name + ".html#/goto/" + combinedFacetView.Key.ToLowerInvariant() + gotoPath, "text/html");
 						return linksValue;
 					}
 					break;
@@ -2515,19 +2515,19 @@ namespace Evvitor.Base.Framework.BusinessObjects
 					string facetViewName = null;
 					// For layout views, the search below decides on its own; the link uses the
 					// layout's key and the found view's display name.
-					GetNavigationTargetFacetViewName(text, layoutFacetView.Layout, ref combinedFacetViewName, ref facetViewName);
+					GetNavigationTargetFacetViewName(originKey, layoutFacetView.Layout, ref combinedFacetViewName, ref facetViewName);
 					if (string.IsNullOrWhiteSpace(combinedFacetViewName) || string.IsNullOrWhiteSpace(facetViewName))
 					{
 						continue;
 					}
-					FacetView facetView2 = FacetType.FacetViews[facetViewName];
-					linksValue.AddLink(facetView2.GetLocalizedDisplayName(Context.Storage, culture), FacetType.Name + ".html#/goto/" + layoutFacetView.Key.ToLowerInvariant() + text2, "text/html");
+					FacetView targetFacetView = FacetType.FacetViews[facetViewName];
+					linksValue.AddLink(targetFacetView.GetLocalizedDisplayName(Context.Storage, culture), FacetType.Name + ".html#/goto/" + layoutFacetView.Key.ToLowerInvariant() + gotoPath, "text/html");
 					return linksValue;
 				}
 				default:
-					if (item.DataSource.GetProxy(ContextToken.CreateContextToken(Context.Rules.Facets[FacetType.Name], Context, null, Context.Storage.CurrentUserEntity, item), text) != null)
+					if (item.DataSource.GetProxy(ContextToken.CreateContextToken(Context.Rules.Facets[FacetType.Name], Context, null, Context.Storage.CurrentUserEntity, item), originKey) != null)
 					{
-						linksValue.AddLink(item.GetLocalizedDisplayName(Context.Storage, culture), FacetType.Name + ".html#/goto/" + item.Key.ToLowerInvariant() + text2, "text/html");
+						linksValue.AddLink(item.GetLocalizedDisplayName(Context.Storage, culture), FacetType.Name + ".html#/goto/" + item.Key.ToLowerInvariant() + gotoPath, "text/html");
 						return linksValue;
 					}
 					break;
@@ -2543,9 +2543,9 @@ namespace Evvitor.Base.Framework.BusinessObjects
 				}
 				foreach (FacetView value in FacetType.FacetViews.Values)
 				{
-					if (value.DataSource.GetProxy(ContextToken.CreateContextToken(Context.Rules.Facets[FacetType.Name], Context, null, Context.Storage.CurrentUserEntity, value), text) != null)
+					if (value.DataSource.GetProxy(ContextToken.CreateContextToken(Context.Rules.Facets[FacetType.Name], Context, null, Context.Storage.CurrentUserEntity, value), originKey) != null)
 					{
-						linksValue.AddLink(value.GetLocalizedDisplayName(Context.Storage, culture), FacetType.Name + ".html#/goto/" + value.Key.ToLowerInvariant() + text2, "text/html");
+						linksValue.AddLink(value.GetLocalizedDisplayName(Context.Storage, culture), FacetType.Name + ".html#/goto/" + value.Key.ToLowerInvariant() + gotoPath, "text/html");
 						return linksValue;
 					}
 				}
@@ -2580,9 +2580,9 @@ namespace Evvitor.Base.Framework.BusinessObjects
 			switch (layout)
 			{
 			case LayoutFacetViewColumnLayout layoutFacetViewColumnLayout:
-				foreach (LayoutFacetViewPartOfLayout item2 in layoutFacetViewColumnLayout.Items)
+				foreach (LayoutFacetViewPartOfLayout part in layoutFacetViewColumnLayout.Items)
 				{
-					if (item2 is LayoutFacetViewRef layoutFacetViewRef)
+					if (part is LayoutFacetViewRef layoutFacetViewRef)
 					{
 						if (FacetType.FacetViews[layoutFacetViewRef.Key] is TabbedCombinedFacetView tabbedCombinedFacetView)
 						{
@@ -2600,61 +2600,61 @@ namespace Evvitor.Base.Framework.BusinessObjects
 						}
 						if (FacetType.FacetViews[layoutFacetViewRef.Key] is CombinedFacetView combinedFacetView)
 						{
-							CombinedFacetViewRef combinedFacetViewRef2 = combinedFacetView.OrderedFacetViewRefs.FirstOrDefault((CombinedFacetViewRef r) => r.IsNavigationTarget);
-							if (combinedFacetViewRef2 != null)
+							CombinedFacetViewRef combinedFacetViewRef = combinedFacetView.OrderedFacetViewRefs.FirstOrDefault((CombinedFacetViewRef r) => r.IsNavigationTarget);
+							if (combinedFacetViewRef != null)
 							{
-								FacetView facetView2 = FacetType.FacetViews[combinedFacetViewRef2.Key];
-								if (facetView2.DataSource.GetProxy(ContextToken.CreateContextToken(Context.Rules.Facets[FacetType.Name], Context, null, Context.Storage.CurrentUserEntity, facetView2), id) != null)
+								FacetView facetView = FacetType.FacetViews[combinedFacetViewRef.Key];
+								if (facetView.DataSource.GetProxy(ContextToken.CreateContextToken(Context.Rules.Facets[FacetType.Name], Context, null, Context.Storage.CurrentUserEntity, facetView), id) != null)
 								{
 									combinedFacetViewName = combinedFacetView.Key;
-									facetViewName = combinedFacetViewRef2.Key;
+									facetViewName = combinedFacetViewRef.Key;
 									return;
 								}
 							}
 						}
 					}
-					GetNavigationTargetFacetViewName(id, item2, ref combinedFacetViewName, ref facetViewName);
+					GetNavigationTargetFacetViewName(id, part, ref combinedFacetViewName, ref facetViewName);
 				}
 				break;
 			case LayoutFacetViewRowLayout layoutFacetViewRowLayout:
-				foreach (LayoutFacetViewPartOfLayout item3 in layoutFacetViewRowLayout.Items)
+				foreach (LayoutFacetViewPartOfLayout part in layoutFacetViewRowLayout.Items)
 				{
-					if (item3 is LayoutFacetViewRef layoutFacetViewRef2)
+					if (part is LayoutFacetViewRef layoutFacetViewRef)
 					{
-						if (layoutFacetViewRef2.IsNavigationTarget || layoutFacetViewRef2.IsDefault)
+						if (layoutFacetViewRef.IsNavigationTarget || layoutFacetViewRef.IsDefault)
 						{
-							combinedFacetViewName = layoutFacetViewRef2.Key;
-							facetViewName = layoutFacetViewRef2.Key;
+							combinedFacetViewName = layoutFacetViewRef.Key;
+							facetViewName = layoutFacetViewRef.Key;
 							return;
 						}
-						if (FacetType.FacetViews[layoutFacetViewRef2.Key] is TabbedCombinedFacetView tabbedCombinedFacetView2)
+						if (FacetType.FacetViews[layoutFacetViewRef.Key] is TabbedCombinedFacetView tabbedCombinedFacetView)
 						{
-							if (layoutFacetViewRef2.IsNavigationTarget || layoutFacetViewRef2.IsDefault)
+							if (layoutFacetViewRef.IsNavigationTarget || layoutFacetViewRef.IsDefault)
 							{
-								combinedFacetViewName = layoutFacetViewRef2.Key;
-								facetViewName = layoutFacetViewRef2.Key;
+								combinedFacetViewName = layoutFacetViewRef.Key;
+								facetViewName = layoutFacetViewRef.Key;
 								return;
 							}
-							CombinedFacetViewRef combinedFacetViewRef3 = tabbedCombinedFacetView2.OrderedFacetViewRefs.FirstOrDefault((CombinedFacetViewRef r) => r.IsNavigationTarget) ?? tabbedCombinedFacetView2.OrderedFacetViewRefs.FirstOrDefault((CombinedFacetViewRef r) => r.IsDefault);
-							if (combinedFacetViewRef3 != null)
+							CombinedFacetViewRef combinedFacetViewRef = tabbedCombinedFacetView.OrderedFacetViewRefs.FirstOrDefault((CombinedFacetViewRef r) => r.IsNavigationTarget) ?? tabbedCombinedFacetView.OrderedFacetViewRefs.FirstOrDefault((CombinedFacetViewRef r) => r.IsDefault);
+							if (combinedFacetViewRef != null)
 							{
-								combinedFacetViewName = tabbedCombinedFacetView2.Key;
-								facetViewName = combinedFacetViewRef3.Key;
+								combinedFacetViewName = tabbedCombinedFacetView.Key;
+								facetViewName = combinedFacetViewRef.Key;
 								return;
 							}
 						}
-						if (FacetType.FacetViews[layoutFacetViewRef2.Key] is CombinedFacetView combinedFacetView2)
+						if (FacetType.FacetViews[layoutFacetViewRef.Key] is CombinedFacetView combinedFacetView)
 						{
-							CombinedFacetViewRef combinedFacetViewRef4 = combinedFacetView2.OrderedFacetViewRefs.FirstOrDefault((CombinedFacetViewRef r) => r.IsNavigationTarget) ?? combinedFacetView2.OrderedFacetViewRefs.FirstOrDefault((CombinedFacetViewRef r) => r.IsDefault);
-							if (combinedFacetViewRef4 != null)
+							CombinedFacetViewRef combinedFacetViewRef = combinedFacetView.OrderedFacetViewRefs.FirstOrDefault((CombinedFacetViewRef r) => r.IsNavigationTarget) ?? combinedFacetView.OrderedFacetViewRefs.FirstOrDefault((CombinedFacetViewRef r) => r.IsDefault);
+							if (combinedFacetViewRef != null)
 							{
-								combinedFacetViewName = combinedFacetView2.Key;
-								facetViewName = combinedFacetViewRef4.Key;
+								combinedFacetViewName = combinedFacetView.Key;
+								facetViewName = combinedFacetViewRef.Key;
 								return;
 							}
 						}
 					}
-					GetNavigationTargetFacetViewName(id, item3, ref combinedFacetViewName, ref facetViewName);
+					GetNavigationTargetFacetViewName(id, part, ref combinedFacetViewName, ref facetViewName);
 				}
 				break;
 			}
