@@ -79,7 +79,7 @@ namespace Evvitor.Base.Framework
             {
                 return fallback;
             }
-            BrushInfo brush2;
+            BrushInfo brush;
             switch (arrowheadType)
             {
                 case ArrowheadType.ByMethod:
@@ -103,12 +103,12 @@ namespace Evvitor.Base.Framework
                 case ArrowheadType.BoldOrangeOpenArrow:
                     // Open and stroked heads get an empty-colour brush, meaning no fill colour of
                     // their own.
-                    brush2 = new BrushInfo(BrushType.SolidBrush, null, Color.Empty, null);
+                    brush = new BrushInfo(BrushType.SolidBrush, null, Color.Empty, null);
                     break;
 
                 case ArrowheadType.BlackFilledSmallCircle:
                 case ArrowheadType.BlackFilledDiamond:
-                    brush2 = new BrushInfo(BrushType.SolidBrush, null, Color.Black, null);
+                    brush = new BrushInfo(BrushType.SolidBrush, null, Color.Black, null);
                     break;
 
                 case ArrowheadType.FilledClosedSmallArrow:
@@ -121,7 +121,7 @@ namespace Evvitor.Base.Framework
                 case ArrowheadType.FilledBigRhomb:
                     // Filled heads also get an empty colour, which is left for the line colour to
                     // supply.
-                    brush2 = new BrushInfo(BrushType.SolidBrush, null, Color.Empty, null);
+                    brush = new BrushInfo(BrushType.SolidBrush, null, Color.Empty, null);
                     break;
 
                 case ArrowheadType.WhiteFilledBlackDiamond:
@@ -134,7 +134,7 @@ namespace Evvitor.Base.Framework
                 case ArrowheadType.WhiteFilledBigClosedDovetail:
                 case ArrowheadType.WhiteFilledClosedDoubleArrow:
                 case ArrowheadType.WhiteFilledClosedSmallArrow:
-                    brush2 = new BrushInfo(BrushType.SolidBrush, null, Color.White, null);
+                    brush = new BrushInfo(BrushType.SolidBrush, null, Color.White, null);
                     break;
 
                 case ArrowheadType.GreyFilledClosedMediumArrow:
@@ -144,14 +144,14 @@ namespace Evvitor.Base.Framework
                 case ArrowheadType.GreyFilledBigRhomb:
                 case ArrowheadType.GreyFilledBigCircle:
                     // Light grey fill, 0xcc in each channel.
-                    brush2 = new BrushInfo(BrushType.SolidBrush, null, Color.FromArgb(0xcc, 0xcc, 0xcc), null);
+                    brush = new BrushInfo(BrushType.SolidBrush, null, Color.FromArgb(0xcc, 0xcc, 0xcc), null);
                     break;
 
                 default:
-                    brush2 = fallback;
+                    brush = fallback;
                     break;
             }
-            return brush2;
+            return brush;
         }
 
         /// <summary>
@@ -164,13 +164,13 @@ namespace Evvitor.Base.Framework
             {
                 return fallback;
             }
-            PenInfo info2;
+            PenInfo pen;
             switch (arrowheadType)
             {
                 case ArrowheadType.FilledClosedSmallArrow:
                     // Width 0 for the small filled arrow, unlike the width 1 used by the other
                     // types.
-                    info2 = new PenInfo(DashStyle.Solid, 0f, Color.Black);
+                    pen = new PenInfo(DashStyle.Solid, 0f, Color.Black);
                     break;
 
                 case ArrowheadType.ByMethod:
@@ -212,33 +212,33 @@ namespace Evvitor.Base.Framework
                 case ArrowheadType.StrokedBigClosedDovetail:
                 case ArrowheadType.GreyFilledBigCircle:
                 case ArrowheadType.WhiteFilledClosedDoubleArrow:
-                    info2 = new PenInfo(DashStyle.Solid, 1f, Color.Black);
+                    pen = new PenInfo(DashStyle.Solid, 1f, Color.Black);
                     break;
 
                 case ArrowheadType.BoldBlueOpenArrow:
                     // The bold coloured arrows carry fixed colours, though the constructor still
                     // clears them.
-                    info2 = new PenInfo(DashStyle.Solid, 1f, Color.FromArgb(0, 0, 0xff));
+                    pen = new PenInfo(DashStyle.Solid, 1f, Color.FromArgb(0, 0, 0xff));
                     break;
 
                 case ArrowheadType.BoldGreenOpenArrow:
-                    info2 = new PenInfo(DashStyle.Solid, 1f, Color.FromArgb(0, 0xff, 0));
+                    pen = new PenInfo(DashStyle.Solid, 1f, Color.FromArgb(0, 0xff, 0));
                     break;
 
                 case ArrowheadType.BoldLightBlueOpenArrow:
-                    info2 = new PenInfo(DashStyle.Solid, 1f, Color.FromArgb(0x88, 0x88, 0xff));
+                    pen = new PenInfo(DashStyle.Solid, 1f, Color.FromArgb(0x88, 0x88, 0xff));
                     break;
 
                 case ArrowheadType.BoldOrangeOpenArrow:
-                    info2 = new PenInfo(DashStyle.Solid, 1f, Color.FromArgb(0xff, 0x88, 0x44));
+                    pen = new PenInfo(DashStyle.Solid, 1f, Color.FromArgb(0xff, 0x88, 0x44));
                     break;
 
                 case ArrowheadType.WhiteFilledClosedSmallArrow:
                 default:
-                    info2 = new PenInfo(DashStyle.Solid, 1f, Color.Black);
+                    pen = new PenInfo(DashStyle.Solid, 1f, Color.Black);
                     break;
             }
-            return info2;
+            return pen;
         }
     }
 
