@@ -107,11 +107,11 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models
 		{
 			// A value with no matching value type is passed through unchanged rather than
 			// rejected.
-			if (!context.Method.ValueTypes.TryGetValue(value, out var value2))
+			if (!context.Method.ValueTypes.TryGetValue(value, out var valueType))
 			{
 				return value;
 			}
-			return FrameworkServicesLocalizationUtility.GetApiName(value2, context.Storage);
+			return FrameworkServicesLocalizationUtility.GetApiName(valueType, context.Storage);
 		}
 
 		/// <summary>
@@ -301,11 +301,11 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models
 					resolveAttributes = true;
 				}
 				reference.ResolveAttributes = resolveAttributes;
-				IEnumerable<Element> enumerable2 = from p in item.RelatedContext.Get(_expandedToken, _proxy)
+				IEnumerable<Element> relatedElements = from p in item.RelatedContext.Get(_expandedToken, _proxy)
 					select FromProxy(_token, p, settings);
-				if (enumerable2.Any())
+				if (relatedElements.Any())
 				{
-					list.Add(new ElementRelated(item.ApiName, enumerable2.ToArray()));
+					list.Add(new ElementRelated(item.ApiName, relatedElements.ToArray()));
 				}
 			}
 			return list;
@@ -326,35 +326,35 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models
 		{
 			// Maps each LCID in the incoming values to its culture, keeping only the context's
 			// data cultures. Values in other cultures are skipped later.
-			Dictionary<int, CultureInfo> dictionary = (from x in (from x in Attributes.SelectMany((ElementAttribute x) => x.Values)
+			Dictionary<int, CultureInfo> culturesByLcid = (from x in (from x in Attributes.SelectMany((ElementAttribute x) => x.Values)
 					select CultureInfo.GetCultureInfo(x.Lcid)).Distinct()
 				where token.Context.DataCultures.Contains(x)
 				select x).ToDictionary((CultureInfo x) => x.LCID);
 			foreach (ElementAttribute attribute in Attributes)
 			{
-				if (!apiProperties.TryGetValue(attribute.Key, out var value))
+				if (!apiProperties.TryGetValue(attribute.Key, out var property))
 				{
 					continue;
 				}
-				foreach (ElementAttributeValue value2 in attribute.Values)
+				foreach (ElementAttributeValue attributeValue in attribute.Values)
 				{
 					// Keys that are not attributes are ignored.
-					if (!value.IsAttribute(token.Context, out var attributeType))
+					if (!property.IsAttribute(token.Context, out var attributeType))
 					{
 						continue;
 					}
-					CultureInfo value3 = null;
+					CultureInfo culture = null;
 					// Invariant attributes are written to the invariant culture whatever Lcid the
 					// value carries.
 					if (attributeType.IsInvariantCulture)
 					{
-						value3 = CultureInfo.InvariantCulture;
+						culture = CultureInfo.InvariantCulture;
 					}
-					else if (!dictionary.TryGetValue(value2.Lcid, out value3))
+					else if (!culturesByLcid.TryGetValue(attributeValue.Lcid, out culture))
 					{
 						continue;
 					}
-					proxy.SetAttributeValue(value.GroupItem.Key, value3, value2.Value);
+					proxy.SetAttributeValue(property.GroupItem.Key, culture, attributeValue.Value);
 				}
 			}
 		}
