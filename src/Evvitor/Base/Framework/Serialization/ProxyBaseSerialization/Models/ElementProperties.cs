@@ -59,17 +59,17 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models
 			{
 				return false;
 			}
-			if (!FrameworkServicesLocalizationUtility.TryGetApiName(proxy.FacetType, proxy.Storage, out var apiName))
+			if (!FrameworkServicesLocalizationUtility.TryGetApiName(proxy.FacetType, proxy.Storage, out var facetApiName))
 			{
 				return false;
 			}
-			if (!FrameworkServicesLocalizationUtility.TryGetApiName((ILocalizedDisplayName)proxy.ElementType ?? proxy.PrimaryEntityType, proxy.Storage, out var apiName2))
+			if (!FrameworkServicesLocalizationUtility.TryGetApiName((ILocalizedDisplayName)proxy.ElementType ?? proxy.PrimaryEntityType, proxy.Storage, out var typeApiName))
 			{
 				return false;
 			}
-			FacetName = apiName;
+			FacetName = facetApiName;
 			StereoType = CommonUtility.TryGet(proxy.GetStereoType(), (ProxyBase s) => StorageUtility.GetAttributeValue<string>(s.PrimaryEntity, "AT_ID", s.OriginKey, CultureInfo.InvariantCulture));
-			Type = apiName2;
+			Type = typeApiName;
 			if (settings.ResolveCreationId)
 			{
 				CreationId = StorageUtility.GetAttributeValue<string>(proxy.PrimaryEntity, "application/x-attribute.creation-id", proxy.PrimaryEntity.OriginKey, CultureInfo.InvariantCulture);
@@ -77,22 +77,22 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models
 			ReleaseCycleBehaviourBase releaseBehaviour = proxy.Context.Behaviours.ReleaseBehaviour;
 			// Without a release cycle the element is still valid, only with no state, version or
 			// permalink.
-			if (releaseBehaviour == null || !releaseBehaviour.TryGetReleaseCycleElementType(proxy.PrimaryEntityType.Name, out var value))
+			if (releaseBehaviour == null || !releaseBehaviour.TryGetReleaseCycleElementType(proxy.PrimaryEntityType.Name, out var releaseCycleElementType))
 			{
 				return true;
 			}
 			string currentState = releaseBehaviour.GetCurrentState(proxy.PrimaryEntity);
 			// A missing state is looked up as an empty string. A state that has no API name fails
 			// the whole read.
-			if (!proxy.Method.ValueTypes.TryGetValue(currentState ?? string.Empty, out var value2) || !FrameworkServicesLocalizationUtility.TryGetApiName(value2, proxy.Storage, out var key))
+			if (!proxy.Method.ValueTypes.TryGetValue(currentState ?? string.Empty, out var stateValueType) || !FrameworkServicesLocalizationUtility.TryGetApiName(stateValueType, proxy.Storage, out var stateApiName))
 			{
 				return false;
 			}
-			VersionId = GetVersionId(proxy, role, user, releaseBehaviour, value);
-			State = key;
-			if (PermaLinkUtility.TryGetPermaLinkUrlString(proxy, out var text, true))
+			VersionId = GetVersionId(proxy, role, user, releaseBehaviour, releaseCycleElementType);
+			State = stateApiName;
+			if (PermaLinkUtility.TryGetPermaLinkUrlString(proxy, out var permaLink, true))
 			{
-				PermaLink = text;
+				PermaLink = permaLink;
 			}
 			return true;
 		}
@@ -101,21 +101,21 @@ namespace Evvitor.Base.Framework.Serialization.ProxyBaseSerialization.Models
 		{
 			// Any StereoType that matches no stereotype, including null, clears ATX_STEREO_TYPE on
 			// the proxy.
-			ProxyBase proxyBase = (from x in token.Context.Configuration.GetStereoTypes(proxy.ElementType)
+			ProxyBase stereoTypeProxy = (from x in token.Context.Configuration.GetStereoTypes(proxy.ElementType)
 				where StorageUtility.GetAttributeValue<string>(x.PrimaryEntity, "AT_ID", CultureInfo.InvariantCulture) == StereoType
 				select x).FirstOrDefault();
-			StorageUtility.SetAttributeValue(proxy.PrimaryEntity, "ATX_STEREO_TYPE", CultureInfo.InvariantCulture, proxyBase?.OriginKey, null);
+			StorageUtility.SetAttributeValue(proxy.PrimaryEntity, "ATX_STEREO_TYPE", CultureInfo.InvariantCulture, stereoTypeProxy?.OriginKey, null);
 			ReleaseCycleBehaviourBase releaseBehaviour = proxy.Context.Behaviours.ReleaseBehaviour;
-			if (releaseBehaviour == null || !releaseBehaviour.TryGetReleaseCycleElementType(proxy.PrimaryEntityType.Name, out var value))
+			if (releaseBehaviour == null || !releaseBehaviour.TryGetReleaseCycleElementType(proxy.PrimaryEntityType.Name, out var releaseCycleElementType))
 			{
 				return;
 			}
 			string currentState = releaseBehaviour.GetCurrentState(proxy.PrimaryEntity);
 			// State is written only when it is non-null, differs from the current state and is a
 			// known API name. Unknown names are ignored.
-			if (proxy.Method.ValueTypes.TryGetValue(currentState ?? string.Empty, out var value2) && FrameworkServicesLocalizationUtility.TryGetApiName(value2, proxy.Storage, out var key) && key != State && State != null && proxy.Method.ValueTypesByApiName.TryGetValue(State, out var value3))
+			if (proxy.Method.ValueTypes.TryGetValue(currentState ?? string.Empty, out var stateValueType) && FrameworkServicesLocalizationUtility.TryGetApiName(stateValueType, proxy.Storage, out var stateApiName) && stateApiName != State && State != null && proxy.Method.ValueTypesByApiName.TryGetValue(State, out var newStateValueType))
 			{
-				StorageUtility.SetAttributeValue(proxy.PrimaryEntity, value.StateAttribute, CultureInfo.InvariantCulture, value3.Name, null);
+				StorageUtility.SetAttributeValue(proxy.PrimaryEntity, releaseCycleElementType.StateAttribute, CultureInfo.InvariantCulture, newStateValueType.Name, null);
 			}
 		}
 	}
