@@ -192,16 +192,16 @@ namespace Evvitor.Base.Framework.Services
                versionProxy.PrimaryEntity.SetInitialNamingAttributeValue(title, versionProxy.SecondaryEntities, context);
             }
 
-            var retProxy1 = ProxyBase.Get(context, versionProxy.PrimaryEntity, shape);
-            if (retProxy1 == null)
+            var retProxy = ProxyBase.Get(context, versionProxy.PrimaryEntity, shape);
+            if (retProxy == null)
             {
                return null;
             }
 
             // The permalink outcome is ignored; creating the element does not depend on it.
-            retProxy1.TryCreatePermaLink(out var _, false);
+            retProxy.TryCreatePermaLink(out var _, false);
 
-            return retProxy1;
+            return retProxy;
          }
          else
          {
