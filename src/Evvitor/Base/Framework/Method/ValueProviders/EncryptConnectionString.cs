@@ -75,7 +75,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders {
             // A non-proxy entity is not written, but parsing and encryption still run.
             result.AddRange(item == null
                 ? Enumerable.Empty<IStorable>()
-                : StorageUtility.SetAttributeValue(item.OriginItem, type, culture, (object)CommonUtility.BuildConnectionString(parts)));
+                : StorageUtility.SetAttributeValue(item.OriginItem, type, culture, CommonUtility.BuildConnectionString(parts)));
             return result;
         }
 
