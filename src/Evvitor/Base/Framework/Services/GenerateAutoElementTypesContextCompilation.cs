@@ -65,7 +65,7 @@ namespace Evvitor.Base.Framework.Services
     public void OnConfiguring(IContext context)
     {
       // Only a concrete method supplies the diagram mappings needed below.
-      if (!((object)context.Method is FrameworkServices.Configuration.Method.Method method))
+      if (!(context.Method is FrameworkServices.Configuration.Method.Method method))
       {
         return;
       }
