@@ -68,7 +68,7 @@ namespace Evvitor.Base.Framework.Services {
             (!s.IsInterfaceShape() || IsFreezableType(s.Item)));
         foreach (var shape in objectShapes) {
           if (IsFreezableType(shape.Item)) {
-            allEntities.Add((IEntity)shape.Item);
+            allEntities.Add(shape.Item);
           }
 
           // The container of the starting diagram is not descended into. Following it would lead
