@@ -54,8 +54,7 @@ namespace Evvitor.Base.Framework.Method
 				return null;
 			}
 
-			var attrRef = attr.AttributeType;
-			return attrRef;
+			return attr.AttributeType;
 		}
 	}
 }
