@@ -35,8 +35,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
 			// The stored value is converted into the storage time zone before the time part is
 			// dropped, so the calendar day follows that zone.
-			var dateTime = TimeZoneInfo.ConvertTime(StorageUtility.ToDate(null, date), context.Storage.TimeZone).Date;
-			return dateTime;
+			return TimeZoneInfo.ConvertTime(StorageUtility.ToDate(null, date), context.Storage.TimeZone).Date;
 		}
 
 		/// <inheritdoc />
