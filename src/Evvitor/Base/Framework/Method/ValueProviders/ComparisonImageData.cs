@@ -88,8 +88,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 			try
 			{
 				var fileResource = fileSystemBehaviour.Open(linksValue.Links.First().ToString());
-				var image = Image.FromStream(fileResource);
-				return image;
+				return Image.FromStream(fileResource);
 			}
 			catch (Exception)
 			{
