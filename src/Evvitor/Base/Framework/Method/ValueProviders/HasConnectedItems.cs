@@ -80,8 +80,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
                                             ci, currentRole, currentUserEntity,
                                             LastVersionStrategy.DetectFromRole);
                     // An item is kept only when a last version exists for this role and user.
-                    var isValid = versionEntity != null;
-                    return isValid;
+                    return versionEntity != null;
                 });
         }
 
