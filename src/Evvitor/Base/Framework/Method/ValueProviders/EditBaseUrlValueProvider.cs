@@ -34,8 +34,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 			// For proxies the URL lives on the origin entity.
 			if (entity is EntityProxy proxy)
 			{
-				var url = proxy.OriginEntity.GetAttributeValue<string>(type, culture);
-				return url;
+				return proxy.OriginEntity.GetAttributeValue<string>(type, culture);
 			}
 
 			return entity.GetAttributeValue<string>(type, culture);
