@@ -218,8 +218,7 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 
 			// Unlike ProcessVariantName, no variant is passed; with null settings the format is
 			// null.
-			var formattedRelVersionName = version.Format(_formatString, context, culture, null, true);
-			return formattedRelVersionName;
+			return version.Format(_formatString, context, culture, null, true);
 		}
 
 		/// <inheritdoc />
