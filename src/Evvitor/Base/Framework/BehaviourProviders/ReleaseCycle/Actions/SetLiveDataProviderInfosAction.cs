@@ -102,8 +102,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 
             // The id is compared as a string, so it must match the provider id in the same form,
             // including case and braces.
-            var result = liveDataProviders.FirstOrDefault(x => x.Id.Equals(liveDataProviderId));
-            return result;
+            return liveDataProviders.FirstOrDefault(x => x.Id.Equals(liveDataProviderId));
         }
 
         /// <summary>
