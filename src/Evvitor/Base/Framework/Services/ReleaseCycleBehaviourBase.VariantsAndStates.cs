@@ -673,8 +673,7 @@ namespace Evvitor.Base.Framework.Services
             {
                 return false;
             }
-            bool attributeValue = StorageUtility.GetAttributeValue<bool>(entity, "application/x-attribute.release-cycle.is-element-localized");
-            return attributeValue;
+            return StorageUtility.GetAttributeValue<bool>(entity, "application/x-attribute.release-cycle.is-element-localized");
         }
 
         /// <summary>
@@ -698,8 +697,7 @@ namespace Evvitor.Base.Framework.Services
             {
                 return false;
             }
-            bool attributeValue = StorageUtility.GetAttributeValue<bool>(entity, "application/x-attribute.release-cycle.is-flow-localized");
-            return attributeValue;
+            return StorageUtility.GetAttributeValue<bool>(entity, "application/x-attribute.release-cycle.is-flow-localized");
         }
 
         /// <summary>
