@@ -466,8 +466,7 @@ namespace Evvitor.Base.Framework.Services {
         return null;
       }
 
-      var state = entity.GetAttributeValue<string>(type.StateAttribute);
-      return state;
+      return entity.GetAttributeValue<string>(type.StateAttribute);
 
     }
 
@@ -481,8 +480,7 @@ namespace Evvitor.Base.Framework.Services {
         return null;
       }
 
-      var state = entity.GetAttributeValueForDisplay(type.StateAttribute);
-      return state;
+      return entity.GetAttributeValueForDisplay(type.StateAttribute);
 
     }
 
