@@ -23,8 +23,7 @@ namespace Evvitor.Base.Framework.Serialization
             {
                 try
                 {
-                    object obj = formatter.Deserialize(stream);
-                    return obj;
+                    return formatter.Deserialize(stream);
                 }
                 catch
                 {
