@@ -195,8 +195,7 @@ namespace Evvitor.Base.Framework.ServiceClients {
                                 else {
                                     return $"<image x=\"{x}\" y=\"{y}\" width=\"{width}\" height=\"{height}\" xlink:href=\"{imageUrl}\"/>";
                                 }
-                                var value = $"<image x=\"{x}\" y=\"{y}\" width=\"{width}\" height=\"{height}\" xlink:href=\"data:{mediaType};base64,{base64}\"/>";
-                                return value;
+                                return $"<image x=\"{x}\" y=\"{y}\" width=\"{width}\" height=\"{height}\" xlink:href=\"data:{mediaType};base64,{base64}\"/>";
                             }
                         }
                     }
