@@ -85,11 +85,11 @@ namespace Evvitor.Base.Framework.Method.ValueProviders
 				return null;
 			}
 
-			var type2 = entity.Type;
+			var entityType = entity.Type;
 			// Access and Viewer roles always use the configured format, whatever the entity type.
 			var forceVersionVariantName = CommonUtility.In(_contextService.CurrentRole, Role.Access, Role.Viewer);
-			var isVariantContainer = type2 == releaseCycleType.VersionContainerType;
-			var isVersion = type2 == releaseCycleType.VersionType;
+			var isVariantContainer = entityType == releaseCycleType.VersionContainerType;
+			var isVersion = entityType == releaseCycleType.VersionType;
 
 			// try to get version entity via entity (can be version entity or not be an version entity)
 			var versionEntityToCalcVariantName = releaseCycleType.IsVersionEntity(entity) ? entity : releaseBehaviour.GetLastVersionEntity(entity, _contextService.CurrentRole, userService.CurrentUserEntity, LastVersionStrategy.DetectFromRole, false);
