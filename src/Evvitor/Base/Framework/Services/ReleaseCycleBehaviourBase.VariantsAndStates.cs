@@ -965,10 +965,10 @@ namespace Evvitor.Base.Framework.Services
             {
                 return false;
             }
-            string type2 = entity.Type;
+            string entityType = entity.Type;
             // Version containers themselves are never under release management, even when their
             // type is.
-            if (type2 == type.VersionContainerType)
+            if (entityType == type.VersionContainerType)
             {
                 return false;
             }
