@@ -17,11 +17,11 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Constraints {
     public TransitionFailedConstraint(ConstraintSetting settings) {
       if (settings == null) { return; }
 
-      KeyValueSetting setting;
-      _sourceState = settings.TryGetValue("SourceState", out setting) ? setting.Value : null;
+      KeyValueSetting sourceStateSetting;
+      _sourceState = settings.TryGetValue("SourceState", out sourceStateSetting) ? sourceStateSetting.Value : null;
 
-      KeyValueSetting setting2;
-      _targetState = settings.TryGetValue("TargetState", out setting2) ? setting2.Value : null;
+      KeyValueSetting targetStateSetting;
+      _targetState = settings.TryGetValue("TargetState", out targetStateSetting) ? targetStateSetting.Value : null;
     }
 
     protected override bool IsMatched(ReleaseCycleTransition transition, IEntity entity, IUser user, out string message) {
