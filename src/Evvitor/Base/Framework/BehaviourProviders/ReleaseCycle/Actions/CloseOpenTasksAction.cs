@@ -39,9 +39,9 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
 
       // If CloseOpenTasksMode is missing or does not parse as an enum name, _mode keeps the
       // default value of CloseOpenTasksMode.
-      if (settings.TryGetValue("CloseOpenTasksMode", out var setting2))
+      if (settings.TryGetValue("CloseOpenTasksMode", out var modeSetting))
       {
-        if (Enum.TryParse(setting2.Value, out CloseOpenTasksMode mode))
+        if (Enum.TryParse(modeSetting.Value, out CloseOpenTasksMode mode))
         {
           _mode = mode;
         }
