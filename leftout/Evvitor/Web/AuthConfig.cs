@@ -543,8 +543,8 @@ namespace Evvitor.Web
       authProvider = authProvider2 ??
         (httpContext != null ? AuthenticationHelper.GetAuthProvider(httpContext.Session, context, throwOnInvalidContext: false) : null) ??
         (httpContext != null ? AuthenticationHelper.GetAuthProvider(httpContext.Request.Cookies, context) : null) ??
-        (httpContext != null ? AuthenticationHelper.GetAuthProvider(httpContext.Session, BackchannelHttpMessageHandler.GetCurrentContextFromyEvvitorAppUrl, throwOnInvalidContext: false) : null) ??
-        (httpContext != null ? AuthenticationHelper.GetAuthProvider(httpContext.Request.Cookies, BackchannelHttpMessageHandler.GetCurrentContextFromyEvvitorAppUrl) : null);
+        (httpContext != null ? AuthenticationHelper.GetAuthProvider(httpContext.Session, BackchannelHttpMessageHandler.GetCurrentContextFromEvvitorAppUrl, throwOnInvalidContext: false) : null) ??
+        (httpContext != null ? AuthenticationHelper.GetAuthProvider(httpContext.Request.Cookies, BackchannelHttpMessageHandler.GetCurrentContextFromEvvitorAppUrl) : null);
     }
 
     private static EntityId SPOptions_GetEntityIdDynamically()
@@ -602,7 +602,7 @@ namespace Evvitor.Web
 
     private class BackchannelHttpMessageHandler : HttpClientHandler
     {
-      internal static IContext GetCurrentContextFromyEvvitorAppUrl(string evvitorAppUrl)
+      internal static IContext GetCurrentContextFromEvvitorAppUrl(string evvitorAppUrl)
       {
         evvitorAppUrl = evvitorAppUrl?.TrimEnd('/');
 
@@ -622,11 +622,11 @@ namespace Evvitor.Web
       {
         var authProvider =
           (HttpContext.Current?.Session is HttpSessionState session
-            ? AuthenticationHelper.GetAuthProvider(session, GetCurrentContextFromyEvvitorAppUrl,
+            ? AuthenticationHelper.GetAuthProvider(session, GetCurrentContextFromEvvitorAppUrl,
               throwOnInvalidContext: false)
             : null) ??
           (HttpContext.Current?.Request?.Cookies is HttpCookieCollection cookies
-            ? AuthenticationHelper.GetAuthProvider(cookies, GetCurrentContextFromyEvvitorAppUrl)
+            ? AuthenticationHelper.GetAuthProvider(cookies, GetCurrentContextFromEvvitorAppUrl)
             : null);
 
         if (request.Content != null)

@@ -432,7 +432,7 @@ namespace Evvitor.Web
             authProvider = System.Web.HttpContext.Current?.User is IEvvitorPrincipal user ? AuthenticationHelper.GetAuthProvider(user, (IContext)context) : null;
             System.Web.HttpContext httpContext = System.Web.HttpContext.Current;
             if (authProvider == null && httpContext != null)
-                authProvider = AuthenticationHelper.GetAuthProvider(httpContext.Session, (IContext)context, false) ?? AuthenticationHelper.GetAuthProvider(httpContext.Request.Cookies, (IContext)context, (HttpCookieCollection)null) ?? AuthenticationHelper.GetAuthProvider(httpContext.Session, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromyEvvitorAppUrl), false) ?? AuthenticationHelper.GetAuthProvider(httpContext.Request.Cookies, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromyEvvitorAppUrl), (HttpCookieCollection)null);
+                authProvider = AuthenticationHelper.GetAuthProvider(httpContext.Session, (IContext)context, false) ?? AuthenticationHelper.GetAuthProvider(httpContext.Request.Cookies, (IContext)context, (HttpCookieCollection)null) ?? AuthenticationHelper.GetAuthProvider(httpContext.Session, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromEvvitorAppUrl), false) ?? AuthenticationHelper.GetAuthProvider(httpContext.Request.Cookies, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromEvvitorAppUrl), (HttpCookieCollection)null);
         }
 
         private static IdentityProvider SelectIdentityProvider(
@@ -480,7 +480,7 @@ namespace Evvitor.Web
 
         private sealed class BackchannelHttpMessageHandler : HttpClientHandler
         {
-            internal static IContext GetCurrentContextFromyEvvitorAppUrl(string evvitorAppUrl)
+            internal static IContext GetCurrentContextFromEvvitorAppUrl(string evvitorAppUrl)
             {
                 evvitorAppUrl = evvitorAppUrl?.TrimEnd('/');
                 string[] strArray = evvitorAppUrl?.Split('/');
@@ -493,11 +493,11 @@ namespace Evvitor.Web
               HttpRequestMessage request,
               CancellationToken cancellationToken)
             {
-                AuthProviderData user = HttpContext.Current?.Session == null ? null : AuthenticationHelper.GetAuthProvider(HttpContext.Current?.Session, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromyEvvitorAppUrl), false);
+                AuthProviderData user = HttpContext.Current?.Session == null ? null : AuthenticationHelper.GetAuthProvider(HttpContext.Current?.Session, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromEvvitorAppUrl), false);
                 if (user == null)
                 {
                     HttpRequest request1 = HttpContext.Current?.Request;
-                    user = request1?.Cookies == null ? null : AuthenticationHelper.GetAuthProvider(request1.Cookies, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromyEvvitorAppUrl), (HttpCookieCollection)null);
+                    user = request1?.Cookies == null ? null : AuthenticationHelper.GetAuthProvider(request1.Cookies, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromEvvitorAppUrl), (HttpCookieCollection)null);
                 }
                 AuthProviderData authProvider = user;
                 if (request.Content != null)

@@ -21,7 +21,7 @@ namespace Evvitor.Web
         /// Reads the last two path segments of the app URL as database name and key, e.g.
         /// ".../db1/app7/" gives "db1" and "app7". Returns null if fewer than two segments remain.
         /// </summary>
-        private static IContext GetCurrentContextFromyEvvitorAppUrl(string evvitorAppUrl)
+        private static IContext GetCurrentContextFromEvvitorAppUrl(string evvitorAppUrl)
         {
             evvitorAppUrl = evvitorAppUrl.TrimEnd('/');
             var parts = evvitorAppUrl.Split('/');
@@ -40,8 +40,8 @@ namespace Evvitor.Web
         {
             // The session is tried first and the request cookies second. With no current
             // HttpContext both are null and the URI is sent unchanged.
-            var authProvider = HttpContext.Current?.Session.GetAuthProvider((Func<string, IContext>)GetCurrentContextFromyEvvitorAppUrl)
-                            ?? HttpContext.Current?.Request.Cookies.GetAuthProvider((Func<string, IContext>)GetCurrentContextFromyEvvitorAppUrl);
+            var authProvider = HttpContext.Current?.Session.GetAuthProvider((Func<string, IContext>)GetCurrentContextFromEvvitorAppUrl)
+                            ?? HttpContext.Current?.Request.Cookies.GetAuthProvider((Func<string, IContext>)GetCurrentContextFromEvvitorAppUrl);
             if (authProvider is not null)
             {
                 // Only the placeholder text is replaced, so requests that do not contain it go out
