@@ -88,7 +88,7 @@ namespace Evvitor.Web
             if (configItem == null)
                 return false;
             IContext cacheContext = (configItem as ItemProxy)?.Storage.Context ?? context;
-            object obj = cacheContext.Cache.GetOrAdd(configItem.GetMetadataCacheKey(), (Func<string, object>)(_ =>
+            object metadata = cacheContext.Cache.GetOrAdd(configItem.GetMetadataCacheKey(), (Func<string, object>)(_ =>
             {
                 ApplicationLayerStorage storage = cacheContext?.Storage;
                 IReadOnlyDictionary<string, FileProtocolSetting> settings = cacheContext?.FileProtocols?.Settings;
@@ -106,32 +106,32 @@ namespace Evvitor.Web
                     return (IFileProtocolFile)null; IFileProtocol fileProtocol = providerSetting.GetInstance((IContext)null); if (fileProtocol == null)
                     return (IFileProtocolFile)null; return fileProtocol.GetFile(i.Locator); })).CheckNull<IFileProtocolFile>().Select<IFileProtocolFile, byte[]>((Func<IFileProtocolFile, byte[]>)(i => i.Owner.GetAsBytes(i.Key))).FirstOrDefault<byte[]>() ?? new byte[0]) : (object)link.Locator;
             }));
-            byte[] numArray;
-            if ((numArray = obj as byte[]) != null)
+            byte[] bytes;
+            if ((bytes = metadata as byte[]) != null)
             {
-                metadataBytes = numArray;
+                metadataBytes = bytes;
                 return true;
             }
-            if (!(obj is string str))
+            if (!(metadata is string locator))
                 return false;
-            redirectLocator = str;
+            redirectLocator = locator;
             return true;
         }
 
         public static X509Certificate2 LoadRequestSigningCertificate(IContext context, IItem item)
         {
             LinksValue attributeValue = item == null ? (LinksValue)null : item.GetAttributeValue<LinksValue>("ATX_SAML_AUTH_REQ_SIGN_CERT", (CultureInfo)null);
-            Link? nullable;
+            Link? certificateLink;
             if (attributeValue == null)
             {
-                nullable = new Link?();
+                certificateLink = new Link?();
             }
             else
             {
                 Link link = attributeValue.Links.FirstOrDefault<Link>();
-                nullable = new Link?(link);
+                certificateLink = new Link?(link);
             }
-            Link? link1 = nullable;
+            Link? link1 = certificateLink;
             IReadOnlyDictionary<string, FileProtocolSetting> dictionary = context?.FileProtocols?.Settings;
             if (link1.HasValue && link1.GetValueOrDefault().FileProtocolKey != null && dictionary != null)
             {
@@ -150,17 +150,17 @@ namespace Evvitor.Web
             {
                 AuthProviderData authProvider = AuthenticationHelper.GetAuthProvider(c, (IContext)WebApplication.Current.StorageContext);
                 IContextService service = ServiceLocator.Current.GetService<IContextService>((Func<IContextService, bool>)null);
-                string str;
+                string authenticationMode;
                 if (service == null)
                 {
-                    str = null;
+                    authenticationMode = null;
                 }
                 else
                 {
                     IContext current = service.Current;
-                    str = current == null ? null : current.GetEvvitorAuthenticationMode(authProvider);
+                    authenticationMode = current == null ? null : current.GetEvvitorAuthenticationMode(authProvider);
                 }
-                return str == "OAuth" || c.Request.Uri.LocalPath.EndsWith("/signin-linkedin", StringComparison.OrdinalIgnoreCase) || c.Request.Uri.LocalPath.EndsWith("/signin-microsoft", StringComparison.OrdinalIgnoreCase);
+                return authenticationMode == "OAuth" || c.Request.Uri.LocalPath.EndsWith("/signin-linkedin", StringComparison.OrdinalIgnoreCase) || c.Request.Uri.LocalPath.EndsWith("/signin-microsoft", StringComparison.OrdinalIgnoreCase);
             }), (Action<IAppBuilder>)(a =>
             {
                 a.SetDefaultSignInAsAuthenticationType("ExternalCookie");
@@ -188,7 +188,7 @@ namespace Evvitor.Web
                     BackchannelHttpHandler = (HttpMessageHandler)new BackchannelHttpMessageHandler()
                 };
                 a.UseLinkedInAuthentication(options);
-                MicrosoftAccountAuthenticationOptions options1 = new MicrosoftAccountAuthenticationOptions()
+                MicrosoftAccountAuthenticationOptions microsoftAccountOptions = new MicrosoftAccountAuthenticationOptions()
                 {
                     AuthenticationMode = AuthenticationMode.Active,
                     ClientId = CLIENT_ID_PLACEHOLDER,
@@ -204,23 +204,23 @@ namespace Evvitor.Web
                     },
                     BackchannelHttpHandler = (HttpMessageHandler)new BackchannelHttpMessageHandler()
                 };
-                a.UseMicrosoftAccountAuthentication(options1);
+                a.UseMicrosoftAccountAuthentication(microsoftAccountOptions);
             }));
             app.MapWhen((Func<IOwinContext, bool>)(c =>
             {
                 AuthProviderData authProvider = AuthenticationHelper.GetAuthProvider(c, (IContext)WebApplication.Current.StorageContext);
                 IContextService service = ServiceLocator.Current.GetService<IContextService>((Func<IContextService, bool>)null);
-                string str;
+                string authenticationMode;
                 if (service == null)
                 {
-                    str = null;
+                    authenticationMode = null;
                 }
                 else
                 {
                     IContext current = service.Current;
-                    str = current == null ? null : current.GetEvvitorAuthenticationMode(authProvider);
+                    authenticationMode = current == null ? null : current.GetEvvitorAuthenticationMode(authProvider);
                 }
-                return str == "SAML" || c.Request.Uri.LocalPath.EndsWith("/AuthServices/Acs", StringComparison.OrdinalIgnoreCase);
+                return authenticationMode == "SAML" || c.Request.Uri.LocalPath.EndsWith("/AuthServices/Acs", StringComparison.OrdinalIgnoreCase);
             }), (Action<IAppBuilder>)(a =>
             {
                 a.SetDefaultSignInAsAuthenticationType("Cookies");
@@ -262,17 +262,17 @@ namespace Evvitor.Web
             {
                 AuthProviderData authProvider = AuthenticationHelper.GetAuthProvider(c, (IContext)WebApplication.Current.StorageContext);
                 IContextService service = ServiceLocator.Current.GetService<IContextService>((Func<IContextService, bool>)null);
-                string str;
+                string authenticationMode;
                 if (service == null)
                 {
-                    str = null;
+                    authenticationMode = null;
                 }
                 else
                 {
                     IContext current = service.Current;
-                    str = current == null ? null : current.GetEvvitorAuthenticationMode(authProvider);
+                    authenticationMode = current == null ? null : current.GetEvvitorAuthenticationMode(authProvider);
                 }
-                return str == "Evvitor" || c.Request.Uri.LocalPath.EndsWith("/signin-evvitor", StringComparison.OrdinalIgnoreCase);
+                return authenticationMode == "Evvitor" || c.Request.Uri.LocalPath.EndsWith("/signin-evvitor", StringComparison.OrdinalIgnoreCase);
             }), (Action<IAppBuilder>)(a =>
             {
                 a.SetDefaultSignInAsAuthenticationType("ExternalCookie");
@@ -301,13 +301,13 @@ namespace Evvitor.Web
                             string oidcClientId = authProvider.GetOidcClientId();
                             string requestBaseUri = AuthenticationHelper.GetRequestBaseUri(context.OwinContext);
                             bool isOperatorAttempt = context.OwinContext.Request.Query["operator"] != null;
-                            string str = storageContext.EvvitorWebAppUrl.TrimEnd('/');
+                            string team = storageContext.EvvitorWebAppUrl.TrimEnd('/');
                             if (isOperatorAttempt)
-                                str = "operator:" + str;
+                                team = "operator:" + team;
                             context.ProtocolMessage.IssuerAddress = oidcAuthority + "/connect/authorize";
                             context.ProtocolMessage.ClientId = oidcClientId;
                             context.ProtocolMessage.RedirectUri = requestBaseUri + "/signin-evvitor";
-                            context.ProtocolMessage.SetParameter("team", str);
+                            context.ProtocolMessage.SetParameter("team", team);
                             return Task.CompletedTask;
                         }),
                         SecurityTokenValidated = (Func<SecurityTokenValidatedNotification<OpenIdConnectMessage, OpenIdConnectAuthenticationOptions>, Task>)(notification =>
@@ -315,9 +315,9 @@ namespace Evvitor.Web
                     ClaimsIdentity identity = notification.AuthenticationTicket.Identity;
                     if (identity == null)
                         return Task.CompletedTask;
-                    Claim any = identity.FindFirst("access_token");
-                    if (any != null)
-                        identity.RemoveClaim(any);
+                    Claim accessTokenClaim = identity.FindFirst("access_token");
+                    if (accessTokenClaim != null)
+                        identity.RemoveClaim(accessTokenClaim);
                     identity.AddClaim(new Claim("access_token", notification.ProtocolMessage.AccessToken));
                     HttpContext.Current.GetOwinContext().Authentication.AuthenticationResponseGrant = new AuthenticationResponseGrant(new ClaimsPrincipal((IIdentity)identity), new AuthenticationProperties()
                     {
@@ -378,23 +378,23 @@ namespace Evvitor.Web
                 return (IdentityProvider)null;
             string storageId = (context as IStorageContext)?.StorageId ?? "_admin";
             string storageCollectionId = (context as IStorageContext)?.StorageCollectionId ?? (context as IStorageCollectionContext)?.StorageCollectionId ?? "_sysadmin";
-            string str1 = "/" + storageCollectionId + "/" + storageId;
+            string storagePath = "/" + storageCollectionId + "/" + storageId;
             HttpRequest request = HttpContext.Current.Request;
             string appDomainAppVirtualPath = HttpRuntime.AppDomainAppVirtualPath;
-            string str2 = request.Url.Scheme + "://" + request.Url.Authority + appDomainAppVirtualPath + str1;
+            string storageUrl = request.Url.Scheme + "://" + request.Url.Authority + appDomainAppVirtualPath + storagePath;
             IItem configItem = authProvider?.ConfigItem;
-            string attributeValue1 = configItem?.GetAttributeValue<string>("ATX_SAML_SP_ENTITY_ID", (CultureInfo)null);
-            string attributeValue2 = configItem?.GetAttributeValue<string>("ATX_SAML_IDP_ENTITY_ID", (CultureInfo)null);
-            string attributeValue3 = configItem?.GetAttributeValue<string>("ATX_SAML_IDP_SINGLESIGNONURL", (CultureInfo)null);
-            if (attributeValue3 == null)
-                attributeValue3 = attributeValue2;
-            string str3 = attributeValue3;
+            string spEntityId = configItem?.GetAttributeValue<string>("ATX_SAML_SP_ENTITY_ID", (CultureInfo)null);
+            string idpEntityId = configItem?.GetAttributeValue<string>("ATX_SAML_IDP_ENTITY_ID", (CultureInfo)null);
+            string singleSignOnUrl = configItem?.GetAttributeValue<string>("ATX_SAML_IDP_SINGLESIGNONURL", (CultureInfo)null);
+            if (singleSignOnUrl == null)
+                singleSignOnUrl = idpEntityId;
+            string str3 = singleSignOnUrl;
             X509Certificate2 signingCertificate = AuthConfig.LoadRequestSigningCertificate(context, (IItem)configItem);
-            string str4 = str2 + "/";
-            if (string.IsNullOrWhiteSpace(attributeValue2) || string.IsNullOrWhiteSpace(str3))
+            string returnUrl = storageUrl + "/";
+            if (string.IsNullOrWhiteSpace(idpEntityId) || string.IsNullOrWhiteSpace(str3))
                 return (IdentityProvider)null;
             claimsMapping = AuthConfig.GetSamlClaimsIdentityMapping(context, authProvider);
-            IdentityProvider identityProvider = new IdentityProvider(new EntityId(attributeValue2), AuthConfig.CreateServiceProviderOptions(attributeValue1, str4, signingCertificate))
+            IdentityProvider identityProvider = new IdentityProvider(new EntityId(idpEntityId), AuthConfig.CreateServiceProviderOptions(spEntityId, returnUrl, signingCertificate))
             {
                 SingleSignOnServiceUrl = new Uri(str3),
                 Binding = Saml2BindingType.HttpRedirect,
@@ -483,10 +483,10 @@ namespace Evvitor.Web
             internal static IContext GetCurrentContextFromEvvitorAppUrl(string evvitorAppUrl)
             {
                 evvitorAppUrl = evvitorAppUrl?.TrimEnd('/');
-                string[] strArray = evvitorAppUrl?.Split('/');
-                if (strArray == null || strArray.Length < 2)
+                string[] segments = evvitorAppUrl?.Split('/');
+                if (segments == null || segments.Length < 2)
                     return (IContext)null;
-                return WebApplication.GetWebApplication(strArray[strArray.Length - 2], strArray[strArray.Length - 1])?.StorageContext;
+                return WebApplication.GetWebApplication(segments[segments.Length - 2], segments[segments.Length - 1])?.StorageContext;
             }
 
             protected override async Task<HttpResponseMessage> SendAsync(
@@ -496,8 +496,8 @@ namespace Evvitor.Web
                 AuthProviderData user = HttpContext.Current?.Session == null ? null : AuthenticationHelper.GetAuthProvider(HttpContext.Current?.Session, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromEvvitorAppUrl), false);
                 if (user == null)
                 {
-                    HttpRequest request1 = HttpContext.Current?.Request;
-                    user = request1?.Cookies == null ? null : AuthenticationHelper.GetAuthProvider(request1.Cookies, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromEvvitorAppUrl), (HttpCookieCollection)null);
+                    HttpRequest httpRequest = HttpContext.Current?.Request;
+                    user = httpRequest?.Cookies == null ? null : AuthenticationHelper.GetAuthProvider(httpRequest.Cookies, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromEvvitorAppUrl), (HttpCookieCollection)null);
                 }
                 AuthProviderData authProvider = user;
                 if (request.Content != null)
