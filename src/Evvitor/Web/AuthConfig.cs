@@ -131,11 +131,10 @@ namespace Evvitor.Web
                 Link link = attributeValue.Links.FirstOrDefault<Link>();
                 certificateLink = new Link?(link);
             }
-            Link? link1 = certificateLink;
             IReadOnlyDictionary<string, FileProtocolSetting> dictionary = context?.FileProtocols?.Settings;
-            if (link1.HasValue && link1.GetValueOrDefault().FileProtocolKey != null && dictionary != null)
+            if (certificateLink.HasValue && certificateLink.GetValueOrDefault().FileProtocolKey != null && dictionary != null)
             {
-                IFileProtocolFile fileProtocolFile = dictionary[link1.GetValueOrDefault().FileProtocolKey]?.GetInstance((IContext)null)?.GetFile(link1.GetValueOrDefault().Locator);
+                IFileProtocolFile fileProtocolFile = dictionary[certificateLink.GetValueOrDefault().FileProtocolKey]?.GetInstance((IContext)null)?.GetFile(certificateLink.GetValueOrDefault().Locator);
                 byte[] bytes = fileProtocolFile?.Owner.GetAsBytes(fileProtocolFile.Key);
                 new CertManager().VerifyRequestSigningCertificate(bytes, out X509Certificate2 certificate, true);
                 return certificate;
@@ -388,15 +387,14 @@ namespace Evvitor.Web
             string singleSignOnUrl = configItem?.GetAttributeValue<string>("ATX_SAML_IDP_SINGLESIGNONURL", (CultureInfo)null);
             if (singleSignOnUrl == null)
                 singleSignOnUrl = idpEntityId;
-            string str3 = singleSignOnUrl;
             X509Certificate2 signingCertificate = AuthConfig.LoadRequestSigningCertificate(context, (IItem)configItem);
             string returnUrl = storageUrl + "/";
-            if (string.IsNullOrWhiteSpace(idpEntityId) || string.IsNullOrWhiteSpace(str3))
+            if (string.IsNullOrWhiteSpace(idpEntityId) || string.IsNullOrWhiteSpace(singleSignOnUrl))
                 return (IdentityProvider)null;
             claimsMapping = AuthConfig.GetSamlClaimsIdentityMapping(context, authProvider);
             IdentityProvider identityProvider = new IdentityProvider(new EntityId(idpEntityId), AuthConfig.CreateServiceProviderOptions(spEntityId, returnUrl, signingCertificate))
             {
-                SingleSignOnServiceUrl = new Uri(str3),
+                SingleSignOnServiceUrl = new Uri(singleSignOnUrl),
                 Binding = Saml2BindingType.HttpRedirect,
                 AllowUnsolicitedAuthnResponse = true,
                 WantAuthnRequestsSigned = signingCertificate != null
@@ -445,9 +443,8 @@ namespace Evvitor.Web
                 HttpRequest request = System.Web.HttpContext.Current?.Request;
                 user = request == null ? null : AuthenticationHelper.GetAuthProvider(request.Cookies, (IContext)WebApplication.Current?.StorageContext, (HttpCookieCollection)null);
             }
-            AuthProviderData user1 = user;
             SamlClaimsIdentityMapping claimsMapping;
-            IdentityProvider identityProvider = AuthConfig.GetIdentityProvider(user1, out claimsMapping);
+            IdentityProvider identityProvider = AuthConfig.GetIdentityProvider(user, out claimsMapping);
             if (identityProvider == null)
                 return (IdentityProvider)null;
             if (AuthConfig._authOptions != null)
@@ -493,13 +490,12 @@ namespace Evvitor.Web
               HttpRequestMessage request,
               CancellationToken cancellationToken)
             {
-                AuthProviderData user = HttpContext.Current?.Session == null ? null : AuthenticationHelper.GetAuthProvider(HttpContext.Current?.Session, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromEvvitorAppUrl), false);
-                if (user == null)
+                AuthProviderData authProvider = HttpContext.Current?.Session == null ? null : AuthenticationHelper.GetAuthProvider(HttpContext.Current?.Session, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromEvvitorAppUrl), false);
+                if (authProvider == null)
                 {
                     HttpRequest httpRequest = HttpContext.Current?.Request;
-                    user = httpRequest?.Cookies == null ? null : AuthenticationHelper.GetAuthProvider(httpRequest.Cookies, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromEvvitorAppUrl), (HttpCookieCollection)null);
+                    authProvider = httpRequest?.Cookies == null ? null : AuthenticationHelper.GetAuthProvider(httpRequest.Cookies, new Func<string, IContext>(AuthConfig.BackchannelHttpMessageHandler.GetCurrentContextFromEvvitorAppUrl), (HttpCookieCollection)null);
                 }
-                AuthProviderData authProvider = user;
                 if (request.Content != null)
                 {
                     string s = (await request.Content.ReadAsStringAsync().ConfigureAwait(false)).Replace("__CLIENT_ID__", Uri.EscapeDataString(authProvider.GetOAuthClientId() ?? string.Empty)).Replace("__CLIENT_SECRET__", Uri.EscapeDataString(authProvider.GetOAuthClientSecret() ?? string.Empty));
