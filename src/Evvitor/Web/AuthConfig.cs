@@ -64,10 +64,10 @@ namespace Evvitor.Web
         public static IAuthenticationService GetFallbackAuthenticationService()
         {
             if (!AuthConfig.AllowStandardAuthenticationFallback)
-                return (IAuthenticationService)null;
+                return null;
             if (((IEnumerable<AuthProviderData>)AuthenticationHelper.GetConfiguredAuthProviders(WebApplication.ContextService.Current, true, false)).ToList<AuthProviderData>().Count == 0)
-                return (IAuthenticationService)new StandardAuthentication();
-            return (IAuthenticationService)null;
+                return new StandardAuthentication();
+            return null;
         }
 
         public static IdentityProvider GetIdentityProvider(AuthProviderData authProvider, out SamlClaimsIdentityMapping claimsMapping) => AuthConfig.GetIdentityProvider((IContext)WebApplication.Current.StorageContext, authProvider, out claimsMapping);
@@ -80,8 +80,8 @@ namespace Evvitor.Web
           out byte[] metadataBytes,
           out string redirectLocator)
         {
-            metadataBytes = (byte[])null;
-            redirectLocator = (string)null;
+            metadataBytes = null;
+            redirectLocator = null;
             if (context == null)
                 return false;
             IItem configItem = authProvider?.ConfigItem;
@@ -139,7 +139,7 @@ namespace Evvitor.Web
                 new CertManager().VerifyRequestSigningCertificate(bytes, out X509Certificate2 certificate, true);
                 return certificate;
             }
-            return (X509Certificate2)null;
+            return null;
         }
 
         public static void RegisterAuth(IAppBuilder app)
@@ -175,7 +175,7 @@ namespace Evvitor.Web
                     AuthenticationMode = AuthenticationMode.Active,
                     ClientId = CLIENT_ID_PLACEHOLDER,
                     ClientSecret = CLIENT_SECRET_PLACEHOLDER,
-                    Provider = (ILinkedInAuthenticationProvider)new LinkedInAuthenticationProvider()
+                    Provider = new LinkedInAuthenticationProvider()
                     {
                         OnApplyRedirect = (Action<LinkedInApplyRedirectContext>)(context =>
                         {
@@ -184,7 +184,7 @@ namespace Evvitor.Web
                         }),
                         OnAuthenticated = (Func<LinkedInAuthenticatedContext, Task>)((LinkedInAuthenticatedContext context) => Task.CompletedTask)
                     },
-                    BackchannelHttpHandler = (HttpMessageHandler)new BackchannelHttpMessageHandler()
+                    BackchannelHttpHandler = new BackchannelHttpMessageHandler()
                 };
                 a.UseLinkedInAuthentication(options);
                 MicrosoftAccountAuthenticationOptions microsoftAccountOptions = new MicrosoftAccountAuthenticationOptions()
@@ -192,7 +192,7 @@ namespace Evvitor.Web
                     AuthenticationMode = AuthenticationMode.Active,
                     ClientId = CLIENT_ID_PLACEHOLDER,
                     ClientSecret = CLIENT_SECRET_PLACEHOLDER,
-                    Provider = (IMicrosoftAccountAuthenticationProvider)new MicrosoftAccountAuthenticationProvider()
+                    Provider = new MicrosoftAccountAuthenticationProvider()
                     {
                         OnApplyRedirect = (Action<MicrosoftAccountApplyRedirectContext>)(context =>
                 {
@@ -201,7 +201,7 @@ namespace Evvitor.Web
                 }),
                         OnAuthenticated = (Func<MicrosoftAccountAuthenticatedContext, Task>)(context => Task.CompletedTask)
                     },
-                    BackchannelHttpHandler = (HttpMessageHandler)new BackchannelHttpMessageHandler()
+                    BackchannelHttpHandler = new BackchannelHttpMessageHandler()
                 };
                 a.UseMicrosoftAccountAuthentication(microsoftAccountOptions);
             }));
@@ -289,7 +289,7 @@ namespace Evvitor.Web
                     Authority = "https://vendor.example",
                     ClientId = "evvitor",
                     ResponseType = "id_token token",
-                    BackchannelHttpHandler = (HttpMessageHandler)new EvvitorBackchannelHttpMessageHandler(),
+                    BackchannelHttpHandler = new EvvitorBackchannelHttpMessageHandler(),
                     Notifications = new OpenIdConnectAuthenticationNotifications()
                     {
                         RedirectToIdentityProvider = (Func<RedirectToIdentityProviderNotification<OpenIdConnectMessage, OpenIdConnectAuthenticationOptions>, Task>)(context =>
@@ -363,7 +363,7 @@ namespace Evvitor.Web
             options.SystemIdentityModelIdentityConfiguration.AudienceRestriction.AudienceMode = AudienceUriMode.Never;
             if (requestSigningCertificate != null)
                 options.ServiceCertificates.Add(requestSigningCertificate);
-            options.Contacts.Add((ContactPerson)contactPerson);
+            options.Contacts.Add(contactPerson);
             return options;
         }
 
@@ -372,9 +372,9 @@ namespace Evvitor.Web
           AuthProviderData authProvider,
           out SamlClaimsIdentityMapping claimsMapping)
         {
-            claimsMapping = (SamlClaimsIdentityMapping)null;
+            claimsMapping = null;
             if (context == null || !context.IsValid)
-                return (IdentityProvider)null;
+                return null;
             string storageId = (context as IStorageContext)?.StorageId ?? "_admin";
             string storageCollectionId = (context as IStorageContext)?.StorageCollectionId ?? (context as IStorageCollectionContext)?.StorageCollectionId ?? "_sysadmin";
             string storagePath = "/" + storageCollectionId + "/" + storageId;
@@ -387,10 +387,10 @@ namespace Evvitor.Web
             string singleSignOnUrl = configItem?.GetAttributeValue<string>("ATX_SAML_IDP_SINGLESIGNONURL", (CultureInfo)null);
             if (singleSignOnUrl == null)
                 singleSignOnUrl = idpEntityId;
-            X509Certificate2 signingCertificate = AuthConfig.LoadRequestSigningCertificate(context, (IItem)configItem);
+            X509Certificate2 signingCertificate = AuthConfig.LoadRequestSigningCertificate(context, configItem);
             string returnUrl = storageUrl + "/";
             if (string.IsNullOrWhiteSpace(idpEntityId) || string.IsNullOrWhiteSpace(singleSignOnUrl))
-                return (IdentityProvider)null;
+                return null;
             claimsMapping = AuthConfig.GetSamlClaimsIdentityMapping(context, authProvider);
             IdentityProvider identityProvider = new IdentityProvider(new EntityId(idpEntityId), AuthConfig.CreateServiceProviderOptions(spEntityId, returnUrl, signingCertificate))
             {
@@ -446,7 +446,7 @@ namespace Evvitor.Web
             SamlClaimsIdentityMapping claimsMapping;
             IdentityProvider identityProvider = AuthConfig.GetIdentityProvider(user, out claimsMapping);
             if (identityProvider == null)
-                return (IdentityProvider)null;
+                return null;
             if (AuthConfig._authOptions != null)
                 AuthConfig._authOptions.IdentityProviders[identityProvider.EntityId] = identityProvider;
             return identityProvider;
@@ -469,9 +469,9 @@ namespace Evvitor.Web
         private static ServiceCertificateCollection SPOptions_ServiceCertificatesGetter()
         {
             AuthConfig.GetStorageContextAndAuthProvider(out Evvitor.Base.WebUtilities.StorageContext context, out AuthProviderData user);
-            X509Certificate2 signingCertificate = AuthConfig.LoadRequestSigningCertificate((IContext)context, (IItem)user?.ConfigItem);
+            X509Certificate2 signingCertificate = AuthConfig.LoadRequestSigningCertificate((IContext)context, user?.ConfigItem);
             if (signingCertificate == null)
-                return (ServiceCertificateCollection)null;
+                return null;
             return new ServiceCertificateCollection() { signingCertificate };
         }
 
@@ -482,7 +482,7 @@ namespace Evvitor.Web
                 evvitorAppUrl = evvitorAppUrl?.TrimEnd('/');
                 string[] segments = evvitorAppUrl?.Split('/');
                 if (segments == null || segments.Length < 2)
-                    return (IContext)null;
+                    return null;
                 return WebApplication.GetWebApplication(segments[segments.Length - 2], segments[segments.Length - 1])?.StorageContext;
             }
 
@@ -499,7 +499,7 @@ namespace Evvitor.Web
                 if (request.Content != null)
                 {
                     string s = (await request.Content.ReadAsStringAsync().ConfigureAwait(false)).Replace("__CLIENT_ID__", Uri.EscapeDataString(authProvider.GetOAuthClientId() ?? string.Empty)).Replace("__CLIENT_SECRET__", Uri.EscapeDataString(authProvider.GetOAuthClientSecret() ?? string.Empty));
-                    request.Content = (HttpContent)new StringContent(s, Encoding.UTF8, "application/x-www-form-urlencoded");
+                    request.Content = new StringContent(s, Encoding.UTF8, "application/x-www-form-urlencoded");
                 }
                 return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
             }
