@@ -243,15 +243,15 @@ namespace Evvitor.Web
                                 };
                                 authRequest.AssertionConsumerServiceUrl = uriBuilder.Uri;
                             }
-                            dictionary["_EVVITOR_REDIRECT_PATH"] = HttpContext.Current.Request.Path;
-                            dictionary["_EVVITOR_REDIRECT_URL_QUERY"] = HttpContext.Current.Request.Url.Query;
+                            dictionary[EvvitorRedirectPath] = HttpContext.Current.Request.Path;
+                            dictionary[EvvitorRedirectUrlQuery] = HttpContext.Current.Request.Url.Query;
                             dictionary["RedirectUri"] = HttpContext.Current.Request.Url.AbsoluteUri;
                         }),
                         SignInCommandResultCreated = (Action<CommandResult, IDictionary<string, string>>)((cmdResult, dictionary) => { }),
                         AcsCommandResultCreated = (Action<CommandResult, Saml2Response>)((cmdResult, _) =>
                 {
-                    if ((cmdResult.RelayData?.ContainsKey("_EVVITOR_REDIRECT_PATH")).GetValueOrDefault())
-                        cmdResult.Location = new Uri(cmdResult.Location, cmdResult.RelayData["_EVVITOR_REDIRECT_PATH"] + cmdResult.RelayData["_EVVITOR_REDIRECT_URL_QUERY"]);
+                    if ((cmdResult.RelayData?.ContainsKey(EvvitorRedirectPath)).GetValueOrDefault())
+                        cmdResult.Location = new Uri(cmdResult.Location, cmdResult.RelayData[EvvitorRedirectPath] + cmdResult.RelayData[EvvitorRedirectUrlQuery]);
                 })
                     }
                 };
@@ -498,7 +498,7 @@ namespace Evvitor.Web
                 }
                 if (request.Content != null)
                 {
-                    string s = (await request.Content.ReadAsStringAsync().ConfigureAwait(false)).Replace("__CLIENT_ID__", Uri.EscapeDataString(authProvider.GetOAuthClientId() ?? string.Empty)).Replace("__CLIENT_SECRET__", Uri.EscapeDataString(authProvider.GetOAuthClientSecret() ?? string.Empty));
+                    string s = (await request.Content.ReadAsStringAsync().ConfigureAwait(false)).Replace(CLIENT_ID_PLACEHOLDER, Uri.EscapeDataString(authProvider.GetOAuthClientId() ?? string.Empty)).Replace(CLIENT_SECRET_PLACEHOLDER, Uri.EscapeDataString(authProvider.GetOAuthClientSecret() ?? string.Empty));
                     request.Content = new StringContent(s, Encoding.UTF8, "application/x-www-form-urlencoded");
                 }
                 return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
