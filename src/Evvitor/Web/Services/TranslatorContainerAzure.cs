@@ -127,8 +127,7 @@ namespace Evvitor.Web.Services
             }
 
             // Request to retrieve an access token.
-            const string uri = "https://api.cognitive.microsoft.com/sts/v1.0/issueToken";
-            WebRequest webRequest = WebRequest.CreateHttp(uri);
+            WebRequest webRequest = WebRequest.CreateHttp(IssueTokenApiEndpoint);
             webRequest.Method = "POST";
             webRequest.Headers.Add("Ocp-Apim-Subscription-Key", this._authorizationKey);
             // The token endpoint takes no body, so the POST sets ContentLength to zero explicitly.
