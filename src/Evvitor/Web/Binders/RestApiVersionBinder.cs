@@ -44,8 +44,7 @@ namespace Evvitor.Web.Binders
 		/// </summary>
 		protected static Role GetRole(EvvitorPrincipal user)
 		{
-			var role = UserUtility.IsInRole(user.User, Role.Editor) ? Role.Editor : Role.Viewer;
-			return role;
+			return UserUtility.IsInRole(user.User, Role.Editor) ? Role.Editor : Role.Viewer;
 		}
 
 		/// <summary>
