@@ -47,8 +47,7 @@ namespace Evvitor.Web.Binders
 						{
 							// Parsing ignores case and accepts names or numbers. On failure the
 							// exception is logged and default binding runs instead.
-							object enumValue = Enum.Parse(bindingContext.ModelType, value.AttemptedValue, true);
-							return enumValue;
+							return Enum.Parse(bindingContext.ModelType, value.AttemptedValue, true);
 						}
 						catch (Exception ex)
 						{
