@@ -73,8 +73,7 @@ namespace Evvitor.Web.Services
                     .Handle<Exception>()
                     .WaitAndRetry(3, retryAttempt =>
                     {
-                        var timeToWait = TimeSpan.FromSeconds(retryAttempt * 2);
-                        return timeToWait;
+                        return TimeSpan.FromSeconds(retryAttempt * 2);
                     });
 
                 // Also retries non-success responses three times with the same 2, 4 and 6 second
@@ -83,8 +82,7 @@ namespace Evvitor.Web.Services
                 var responsePolicy = Policy.HandleResult<ApiResponse<HttpContent>>(x => !x.IsSuccessStatusCode)
                     .WaitAndRetry(3, retryAttempt =>
                     {
-                        var timeToWait = TimeSpan.FromSeconds(retryAttempt * 2);
-                        return timeToWait;
+                        return TimeSpan.FromSeconds(retryAttempt * 2);
                     });
 
                 // Blocks on the async call, so the calling thread is held for every attempt and
