@@ -156,8 +156,7 @@ namespace Evvitor.Web.Helpers
                 return Enumerable.Empty<Role>();
             }
 
-            var currentUserRoles = currentUser.GetRoles();
-            return currentUserRoles;
+            return currentUser.GetRoles();
         }
 
         public static string GetImageUrl(Item item, System.Web.Mvc.ViewContext parentViewContext)
