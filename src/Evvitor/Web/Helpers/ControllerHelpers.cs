@@ -199,8 +199,7 @@ namespace Evvitor.Web.Helpers
                 using (var reader = new StringReader(tasksAsString))
                 using (var xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
                 {
-                    var tasks = (Tasks)serializer.Deserialize(xmlReader);
-                    return tasks;
+                    return (Tasks)serializer.Deserialize(xmlReader);
                 }
             }
             catch (Exception e)
