@@ -231,7 +231,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             var views = facet.FacetViewsByApiName.Select(x => new
             {
                 Name = x.Key,
-                DisplayName = context.DataCultures.ToDictionary(c => c.LCID, c => (string)x.Value.GetLocalizedDisplayName(context.Storage, culture: c)),
+                DisplayName = context.DataCultures.ToDictionary(c => c.LCID, c => x.Value.GetLocalizedDisplayName(context.Storage, culture: c)),
                 x.Value.DataSource.IsHierarchical,
                 RestUrl = $"{context.EvvitorWebApiBaseUrl}rest/facets/{facet.GetApiName(context.Storage)}/views/{x.Key}/elements"
             })
