@@ -15,7 +15,7 @@ namespace Evvitor.Web.Services.Deepl
     {
         #region Private Fields
 
-        private readonly string _deelpAuthorizationKey;
+        private readonly string _deeplAuthorizationKey;
 
         private readonly ITranslatorContainerDeepL _service;
 
@@ -23,9 +23,9 @@ namespace Evvitor.Web.Services.Deepl
 
         #region Public Constructors
 
-        public DeeplTranslationService(string deelpAuthorizationKey)
+        public DeeplTranslationService(string deeplAuthorizationKey)
         {
-            _deelpAuthorizationKey = deelpAuthorizationKey;
+            _deeplAuthorizationKey = deeplAuthorizationKey;
 
             // The client targets the API host of the appSetting TranslationServiceDeepL.BaseAddress,
             // else the public one. The key is passed with each call rather than held by the client.
@@ -60,7 +60,7 @@ namespace Evvitor.Web.Services.Deepl
         {
             // .Result blocks the calling thread until the call ends. Failures surface wrapped in
             // an AggregateException.
-            var response = this._service.GetSupportedSourceLanguagesAsync(_deelpAuthorizationKey).Result;
+            var response = this._service.GetSupportedSourceLanguagesAsync(_deeplAuthorizationKey).Result;
             // Each returned code must be a culture name known to .NET, or GetCultureInfo throws
             // CultureNotFoundException.
             return response.Select(l => CultureInfo.GetCultureInfo(l.Language));
@@ -71,7 +71,7 @@ namespace Evvitor.Web.Services.Deepl
             try
             {
                 // Only two-letter codes are sent, so en-GB and en-US both go out as "en".
-                var task = this._service.TranslateAsync(_deelpAuthorizationKey, text, from.TwoLetterISOLanguageName, to.TwoLetterISOLanguageName);
+                var task = this._service.TranslateAsync(_deeplAuthorizationKey, text, from.TwoLetterISOLanguageName, to.TwoLetterISOLanguageName);
                 var response = task.Result;
                 // Null when the response holds no translations.
                 return response?.Translations?.FirstOrDefault()?.Text;
