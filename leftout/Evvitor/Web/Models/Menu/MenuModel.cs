@@ -19,7 +19,7 @@ namespace Evvitor.Web.Models.Menu
     {
         private const string PRIVACY_SETTINGS_OBJECT_GLOBAL_FEEDBACK_ATTRIBUTE = "ATX_GLOBAL_FEEDBACK_ENABLED";
 
-        private const string PRIVACY_SETTINGS_OJBECT_ORIGINKEY = "5D23934F-E463-44A7-9EEA-4B10D58A368E";
+        private const string PRIVACY_SETTINGS_OBJECT_ORIGINKEY = "5D23934F-E463-44A7-9EEA-4B10D58A368E";
 
         public MenuModel(System.Web.Mvc.ViewContext parentViewContext, IEnumerable<IMenuItem> items,
             IEnumerable<Role> currentUserRoles, IContext context, IEnumerable<Item> navigationItems = null, HashSet<string> filters = null)
@@ -111,7 +111,7 @@ namespace Evvitor.Web.Models.Menu
             // items are removed.
             var isFeedbackEnabled = true;
 
-            var privacySettingsObject = StorageUtility.LoadByOriginKey<Base.Framework.IEntity>(Context.Storage, PRIVACY_SETTINGS_OJBECT_ORIGINKEY);
+            var privacySettingsObject = StorageUtility.LoadByOriginKey<Base.Framework.IEntity>(Context.Storage, PRIVACY_SETTINGS_OBJECT_ORIGINKEY);
 
             if (privacySettingsObject != null)
             {

@@ -26,7 +26,7 @@ namespace Evvitor.Web.Models.Menu
     public class MenuModel
     {
         private const string PRIVACY_SETTINGS_OBJECT_GLOBAL_FEEDBACK_ATTRIBUTE = "ATX_GLOBAL_FEEDBACK_ENABLED";
-        private const string PRIVACY_SETTINGS_OJBECT_ORIGINKEY = "5D23934F-E463-44A7-9EEA-4B10D58A368E";
+        private const string PRIVACY_SETTINGS_OBJECT_ORIGINKEY = "5D23934F-E463-44A7-9EEA-4B10D58A368E";
 
         public MenuModel(ViewContext parentViewContext, IEnumerable<IMenuItem> items, IEnumerable<Role> currentUserRoles, IContext context, IEnumerable<Item> navigationItems = null, HashSet<string> filters = null)
         {
@@ -126,7 +126,7 @@ namespace Evvitor.Web.Models.Menu
             
             IEntity privacySettings = Evvitor.Base.Framework.FrameworkServices.Utilities.StorageUtility.LoadByOriginKey<IEntity>(
                 Context.Storage,
-                PRIVACY_SETTINGS_OJBECT_ORIGINKEY);
+                PRIVACY_SETTINGS_OBJECT_ORIGINKEY);
             if (privacySettings != null)
             {
                 globalSettings = StorageUtility.GetAttributeValue<bool>(
