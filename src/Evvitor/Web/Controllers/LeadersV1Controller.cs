@@ -154,9 +154,9 @@ namespace Evvitor.Web.Controllers
 				attributeFilter: new ViewAttributeFilter(ATTRIBUTE_TYPE_EMAIL, id, ViewAttributeFilter.ViewAttributeFilterOperator.Equals));
 			// An unknown e-mail yields an empty list, which makes every endpoint return an empty
 			// collection.
-			var user1 = users.FirstOrDefault();
+			var leader = users.FirstOrDefault();
 
-			if (user1 == null)
+			if (leader == null)
 			{
 				return Array.Empty<ProxyBase>();
 			}
@@ -174,7 +174,7 @@ namespace Evvitor.Web.Controllers
 				Enumerable.Empty<OrderByAttribute>(),
 				entityTypeFilter: new[] { typeof(IItem) },
 				typeStringFilter: new[] { ITEM_TYPE_ORGUNIT },
-				attributeFilter: new ViewAttributeFilter(ATTRIBUTE_TYPE_LEADER, "||" + user1.OriginKey + "||", ViewAttributeFilter.ViewAttributeFilterOperator.Contains),
+				attributeFilter: new ViewAttributeFilter(ATTRIBUTE_TYPE_LEADER, "||" + leader.OriginKey + "||", ViewAttributeFilter.ViewAttributeFilterOperator.Contains),
 				itemKindFilter: new[] { ItemKind.OBJ },
 				contextToken: token).OfType<IItem>(); // the token is important for facet preferences
 
