@@ -22,9 +22,9 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers.Rest
             var proxyHierarchy = proxy.PrimaryEntityType.InheritanceHierarchy;
             // The child query runs under a token whose filters are extended with the item's entity
             // inheritance hierarchy, so content typed by base entity types is included.
-            var extededToken = ContextToken.CreateContextTokenWithExtendedFilters(parameters.Token, proxyHierarchy);
+            var extendedToken = ContextToken.CreateContextTokenWithExtendedFilters(parameters.Token, proxyHierarchy);
 
-            var children = extededToken.FacetView.DataSource.GetContentProxies(extededToken, proxy);
+            var children = extendedToken.FacetView.DataSource.GetContentProxies(extendedToken, proxy);
 
             // Count() and Select each enumerate children, so a lazily evaluated source is queried
             // twice.
