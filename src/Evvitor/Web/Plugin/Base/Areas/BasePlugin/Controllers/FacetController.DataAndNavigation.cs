@@ -245,9 +245,9 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                 selection.Facet.Type.OrphansView != null) {
 
                 var token = ContextToken.CreateOrphanedViewContextToken(selection.Token);
-                var selectionOrfan = selection.WithContextToken(token);
+                var selectionOrphan = selection.WithContextToken(token);
 
-                redirectResult = GoToCurrentElement(selectionOrfan);
+                redirectResult = GoToCurrentElement(selectionOrphan);
                 if (redirectResult is RedirectResult) {
                     return redirectResult;
                 }
