@@ -45,10 +45,10 @@ namespace Evvitor.Web.Controllers
         public IHttpActionResult GetById([OpenApiIgnore][ModelBinder(typeof(ApiContextTokenBinder))] ContextToken token, string id, [FromUri] DataV2QueryParameters parameters = null)
         {
             // "n/a" keeps the log lines readable when the request carries no correlation id.
-            var correalationId = ControllerHelpers.GetCorrelationId(Request) ?? "n/a";
+            var correlationId = ControllerHelpers.GetCorrelationId(Request) ?? "n/a";
             if (token is null)
             {
-                LoggingUtility.LogInformation(global::Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog, 0, $"DataV2Controller.GetById. Correlation id: {correalationId}: No token found for {id}");
+                LoggingUtility.LogInformation(global::Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog, 0, $"DataV2Controller.GetById. Correlation id: {correlationId}: No token found for {id}");
                 return NotFound();
             }
 
@@ -75,7 +75,7 @@ namespace Evvitor.Web.Controllers
             // If no proxy was found and a view were specified, the entity is not present in the view and we should return not found.
             if (proxy is null && parameters?.View is not null)
             {
-                LoggingUtility.LogInformation(global::Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog, 0, $"DataV2Controller.GetById. Correlation id: {correalationId}: No data found for {id}");
+                LoggingUtility.LogInformation(global::Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog, 0, $"DataV2Controller.GetById. Correlation id: {correlationId}: No data found for {id}");
                 return NotFound();
             }
 
@@ -90,7 +90,7 @@ namespace Evvitor.Web.Controllers
                     proxy = token.FacetView.DataSource.GetProxy(orphanedToken, id);
                     if (proxy is null)
                     {
-                        LoggingUtility.LogInformation(global::Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog, 0, $"DataV2Controller.GetById. Correlation id: {correalationId}: No data found for {id}");
+                        LoggingUtility.LogInformation(global::Evvitor.Base.Framework.FrameworkServices.ExternalServices.SystemEventLog, 0, $"DataV2Controller.GetById. Correlation id: {correlationId}: No data found for {id}");
                         return NotFound();
                     }
                 }
