@@ -76,7 +76,7 @@ namespace Evvitor.Web.Models
             }
 
             var token = ContextToken.CreateContextToken(facet, storageContext);
-            var proxyToBeInserted = token.FacetView.DataSource.GetProxy(token, "771799E7-04F5-4532-B5FC-81375E994BB0");
+            var proxyToBeInserted = token.FacetView.DataSource.GetProxy(token, KnownRuleSetEntities.RootElementOriginKey);
             var proxy = token.FacetView.DataSource.Insert(token, proxyToBeInserted, "AuthToken", "Primary Token");
 
             // Returns false when the insert fails or the inserted entity is not a user.
