@@ -79,7 +79,7 @@ namespace Evvitor.Base.Canvas.BitmapCanvas
                     // are we a labelHolder
                     if ( Symbol != null )
                     {
-                        // better would be this.Parent.Position -> changes a lot r66360, so keep severance package compatibility
+                        // better would be this.Parent.Position -> changes a lot, so keep severance package compatibility
                         Symbol.ParentSymbol = parentSymbol;
                         // The sub-symbol is placed at the label's top left corner before drawing.
                         Symbol.Position = new PointF( bounds.X, bounds.Y );
@@ -108,7 +108,6 @@ namespace Evvitor.Base.Canvas.BitmapCanvas
             measuringFont = this.Font.ToFont();
 
             // the FenviraConformingFontSizeCorrectionFactor replicates the degredation of font sizes within the Modellit UIs
-            // see Bug r44397 for a description
             FontInfo modifiedFontInfo;
             modifiedFontInfo = new FontInfo();
             using ( Font tmpFont = this.Font.ToFont() )
