@@ -107,7 +107,7 @@ namespace Evvitor.Base.Canvas.BitmapCanvas
             // and converted.
             measuringFont = this.Font.ToFont();
 
-            // the FenviraConformingFontSizeCorrectionFactor replicates the degredation of font sizes within the Modellit UIs
+            // the ArisConformingFontSizeCorrectionFactor replicates the degredation of font sizes within the Modellit UIs
             FontInfo modifiedFontInfo;
             modifiedFontInfo = new FontInfo();
             using ( Font tmpFont = this.Font.ToFont() )
