@@ -142,9 +142,8 @@ namespace Evvitor.Base.Canvas.JsonCanvas
       jsonWriter.WriteValue(referenceDiagram.OriginKey);
 
       jsonWriter.WritePropertyName("columnCount");
-      // When the width attribute is not set, the column count falls back to 8, the same value as
-      // COLUMN_COUNT.
-      jsonWriter.WriteValue(referenceDiagram.GetAttributeValue(WIDTH_ATTRIBUTE_TYPE, 8, System.Globalization.CultureInfo.InvariantCulture));
+      // When the width attribute is not set, the column count falls back to COLUMN_COUNT.
+      jsonWriter.WriteValue(referenceDiagram.GetAttributeValue(WIDTH_ATTRIBUTE_TYPE, COLUMN_COUNT, System.Globalization.CultureInfo.InvariantCulture));
 
       jsonWriter.WritePropertyName("cellSize");
       jsonWriter.WriteValue(CELL_SIZE.ToPixel(GraphicUtility.RoundingType.Round));
