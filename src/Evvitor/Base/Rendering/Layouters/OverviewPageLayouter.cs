@@ -1,3 +1,4 @@
+using Evvitor.Base.Canvas.JsonCanvas;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
@@ -63,7 +64,7 @@ namespace Evvitor.Base.Rendering.Layouters
             }
 
             // The grid width in cells comes from the diagram, defaulting to 8.
-            int columnCount = primaryDiagram.GetAttributeValue("ATX_OVERVIEW_PAGE_WIDTH", 8, CultureInfo.InvariantCulture);
+            int columnCount = primaryDiagram.GetAttributeValue("ATX_OVERVIEW_PAGE_WIDTH", JsonCanvas.COLUMN_COUNT, CultureInfo.InvariantCulture);
 
             RenderDiagram diagram = providers?.ShapesProvider != null
                 ? new RenderDiagram(primaryDiagram,
@@ -114,15 +115,15 @@ namespace Evvitor.Base.Rendering.Layouters
 
                 // A cell pitch is 599.7222, a cell of 564.44446 plus a gap of 35.27778, and the
                 // grid is offset by one gap.
-                float x = 35.27778f + nextCell.Item1 * 599.7222f;
-                float y = 35.27778f + nextCell.Item2 * 599.7222f;
+                float x = JsonCanvas.CELL_BORDER_SIZE + nextCell.Item1 * 599.7222f;
+                float y = JsonCanvas.CELL_BORDER_SIZE + nextCell.Item2 * 599.7222f;
 
                 shape.Position = new PointF(x, y);
 
                 // A widget spans its cells and the gaps between them, so width 2 gives 2 *
                 // 564.44446 + 35.27778 = 1164.1667.
-                float width = 564.44446f * widgetWidth + 35.27778f * (widgetWidth - 1);
-                float height = 564.44446f * widgetHeight + 35.27778f * (widgetHeight - 1);
+                float width = JsonCanvas.CELL_SIZE * widgetWidth + JsonCanvas.CELL_BORDER_SIZE * (widgetWidth - 1);
+                float height = JsonCanvas.CELL_SIZE * widgetHeight + JsonCanvas.CELL_BORDER_SIZE * (widgetHeight - 1);
 
                 shape.Size = new SizeF(width, height);
 
