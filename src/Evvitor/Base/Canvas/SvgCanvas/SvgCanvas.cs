@@ -839,11 +839,11 @@ namespace Evvitor.Base.Canvas.SvgCanvas
         /// <param name="fillAngle">The fill angle.</param>
         /// <param name="radialCenter">The radial center.</param>
         /// <param name="brushInfo2">The brush info2.</param>
-        /// <param name="opacy2">The opacy2.</param>
+        /// <param name="opacity2">The opacity2.</param>
         /// <param name="fillDefinition">The fill definition.</param>
         /// <returns>System.String.</returns>
         internal static string ToSvgFill(BrushInfo brushInfo1, float opacity, FillType fillType, FillMethod fillMethod, float fillAngle, PointF radialCenter, BrushInfo brushInfo2,
-            float opacy2, out string fillDefinition)
+            float opacity2, out string fillDefinition)
         {
             fillDefinition = null;
 
@@ -869,10 +869,10 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                 defs.Append(string.Format(CultureInfo.InvariantCulture, "<linearGradient id=\"{0}\" x1=\"{1}%\" y1=\"{2}%\" x2=\"{3}%\" y2=\"{4}%\">", id, bounds.Left, bounds.Top,
                     bounds.Right, bounds.Bottom));
                 // The second brush colour is the 0% stop and the first is the 100% stop. The start
-                // stop uses opacity, while the end stop uses opacy2.
+                // stop uses opacity, while the end stop uses opacity2.
                 defs.Append("<stop offset=\"0%\" style=\"stop-color:" + BrushInfoTriple.ColorToHTM(brushInfo2.Color) + "; stop-opacity:" + opacity.ToString(CultureInfo.InvariantCulture) +
                             ";\" />");
-                defs.Append("<stop offset=\"100%\" style=\"stop-color:" + BrushInfoTriple.ColorToHTM(brushInfo1.Color) + "; stop-opacity:" + opacy2.ToString(CultureInfo.InvariantCulture) +
+                defs.Append("<stop offset=\"100%\" style=\"stop-color:" + BrushInfoTriple.ColorToHTM(brushInfo1.Color) + "; stop-opacity:" + opacity2.ToString(CultureInfo.InvariantCulture) +
                             ";\" />");
                 defs.Append("</linearGradient>");
                 defs.Append("</defs>");
@@ -894,7 +894,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                     radialCenter.Y));
                 defs.Append("<stop offset=\"0%\" style=\"stop-color:" + BrushInfoTriple.ColorToHTM(brushInfo2.Color) + "; stop-opacity:" + opacity.ToString(CultureInfo.InvariantCulture) +
                             ";\" />");
-                defs.Append("<stop offset=\"100%\" style=\"stop-color:" + BrushInfoTriple.ColorToHTM(brushInfo1.Color) + "; stop-opacity:" + opacy2.ToString(CultureInfo.InvariantCulture) +
+                defs.Append("<stop offset=\"100%\" style=\"stop-color:" + BrushInfoTriple.ColorToHTM(brushInfo1.Color) + "; stop-opacity:" + opacity2.ToString(CultureInfo.InvariantCulture) +
                             ";\" />");
                 defs.Append("</radialGradient>");
                 defs.Append("</defs>");
@@ -940,7 +940,7 @@ namespace Evvitor.Base.Canvas.SvgCanvas
                         defs.Append(string.Format(CultureInfo.InvariantCulture, "<linearGradient id=\"{0}\" x1=\"{1}%\" y1=\"{2}%\" x2=\"{3}%\" y2=\"{4}%\">", id, bounds.Left, bounds.Top,
                             bounds.Right, bounds.Bottom));
                         // This path takes its colours from the gradient itself and always uses
-                        // full stop opacity, ignoring opacity and opacy2.
+                        // full stop opacity, ignoring opacity and opacity2.
                         defs.Append("<stop offset=\"0%\" style=\"stop-color:" + BrushInfoTriple.ColorToHTM(linearGradient.StartingColor) + "; stop-opacity:1.0;\" />");
                         defs.Append("<stop offset=\"100%\" style=\"stop-color:" + BrushInfoTriple.ColorToHTM(linearGradient.EndingColor) + "; stop-opacity:1.0;\" />");
                         defs.Append("</linearGradient>");
