@@ -1560,7 +1560,7 @@ namespace Evvitor.Base.Rendering
                             }
                         }
 
-                        label.Tag = (object)attributeDisplay;
+                        label.Tag = attributeDisplay;
 
                         if (!options.IgnoreLabelSize)
                             LayoutModule.AdjustLabel(label, diagramDisplayFlags ?? diagram?.DisplayFlags ?? DiagramDisplayFlags.None, symbol.Size);
