@@ -476,7 +476,7 @@ namespace Evvitor.Base.OfficeUtilities.XlFacade {
             // write assignment
             target.Value = escapedValue;
             // fallback if the value has changed in transit
-            if ((string)target.Value != escapedValue)
+            if (target.Value != escapedValue)
             {
                 target.Text = escapedValue;
             }
@@ -530,7 +530,7 @@ namespace Evvitor.Base.OfficeUtilities.XlFacade {
                         // restores it afterwards. The Text fallback can therefore still change the
                         // format.
                         source.NumberFormat = formatBackup;
-                        if ((string)source.Value != escapedValue)
+                        if (source.Value != escapedValue)
                         {
                             source.Text = escapedValue;
                         }
