@@ -92,8 +92,7 @@ namespace Evvitor.Base.Rendering
                             {
                                 diagramModeDict.Item1.TryGetValue(renderTuple, out string renderAttempt);
 
-                                string retval = GetOrRenderDiagram(diagram, renderTuple, isInEditingMode, true, render, updateGraphicAttributes);
-                                return retval;
+                                return GetOrRenderDiagram(diagram, renderTuple, isInEditingMode, true, render, updateGraphicAttributes);
                             }
                             finally
                             {
