@@ -153,8 +153,7 @@ namespace Evvitor.Base.Rendering
                 // RenderAttribute value is null, and its Value getter then reads the entity's own
                 // attribute.
                 var str = Name ?? baseProxy?.GetName(null, false);
-                var attr = new RenderAttribute(releaseVersionEntity, baseProxy, type, culture, str);
-                return attr;
+                return new RenderAttribute(releaseVersionEntity, baseProxy, type, culture, str);
             }
             return null;
         }
@@ -388,8 +387,7 @@ namespace Evvitor.Base.Rendering
                 {
                     // A null override falls back to the entity's current value, so setting Value
                     // to null restores the entity's value.
-                    object attributeValue = _value ?? Entity?.GetAttribute(_type, Culture)?.Value;
-                    return attributeValue;
+                    return _value ?? Entity?.GetAttribute(_type, Culture)?.Value;
                 }
                 set { _value = value; }
             }
