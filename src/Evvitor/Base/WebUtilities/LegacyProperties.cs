@@ -1344,8 +1344,7 @@ namespace Evvitor.Base.WebUtilities
 
             // If the key cannot be resolved, the original, untrimmed placeholder text is returned
             // as the fallback.
-            var result = GetProperty(keyName, value);
-            return result;
+            return GetProperty(keyName, value);
         }
 
         #endregion
