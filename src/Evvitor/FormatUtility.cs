@@ -243,8 +243,7 @@ namespace Evvitor
                                 return null;
                             }
 
-                            var displayName = e.GetDisplayName(culture);
-                            return displayName;
+                            return e.GetDisplayName(culture);
                         })
                         .ExcludeNullValues());
                     break;
