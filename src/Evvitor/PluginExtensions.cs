@@ -328,8 +328,7 @@ namespace Evvitor
                 throw new ArgumentException("The specified plugin for storage provider don't implement the interface 'IStorageProvider'.", nameof(provider));
             }
 
-            IStorageProvider storageProvider = instance as IStorageProvider;
-            return storageProvider;
+            return instance as IStorageProvider;
         }
 
         /// <summary>
