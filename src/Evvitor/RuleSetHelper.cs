@@ -191,9 +191,7 @@ namespace Evvitor
         {
             // Refs are kept only when their tags pass the context's current filters, so the result
             // can vary between contexts.
-            IEnumerable<IFacetViewRef> fvrs = combinedFacetView.GetAllFacetViewRefs().GetValidByTags(context.GetFilters());
-
-            return fvrs;
+            return combinedFacetView.GetAllFacetViewRefs().GetValidByTags(context.GetFilters());
         }
 
         /// <summary>
@@ -246,8 +244,7 @@ namespace Evvitor
 
             // Only a diagram among the mapped entities counts; items and users are ignored and
             // null is returned when none is a diagram.
-            var diagram = mappedEntities.OfType<IDiagram>().FirstOrDefault();
-            return diagram;
+            return mappedEntities.OfType<IDiagram>().FirstOrDefault();
         }
 
         /// <summary>
@@ -266,8 +263,7 @@ namespace Evvitor
             var mapping = ruleSet.ElementTypes.Values.SelectMany(x => x.OrderedMappings)
                 .FirstOrDefault(x =>
                 {
-                    var correctType = x.EntityTypeString.Equals(entity.Type);
-                    return correctType;
+                    return x.EntityTypeString.Equals(entity.Type);
                 });
 
             return mapping;
