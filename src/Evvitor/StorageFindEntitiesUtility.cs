@@ -205,8 +205,7 @@ namespace Evvitor
                 // container's latest-version attribute. If nothing loads, the entity is kept.
                 getConditionEntity = e =>
                 {
-                    var originKey = StorageUtility.LoadByOriginKey<IEntity>(e.Storage, StorageUtility.GetAttributeValue<string>(e, versionAttribute, CultureInfo.InvariantCulture));
-                    return originKey;
+                    return StorageUtility.LoadByOriginKey<IEntity>(e.Storage, StorageUtility.GetAttributeValue<string>(e, versionAttribute, CultureInfo.InvariantCulture));
                 };
             }
 
@@ -699,8 +698,7 @@ namespace Evvitor
                 getAttributeConditionEntity = e =>
                 {
                     var releaseCycleHeadAttribute = e.GetAttributeValue<string>(versionAttribute, CultureInfo.InvariantCulture);
-                    var originKey = StorageUtility.LoadByOriginKey<IEntity>(e.Storage, releaseCycleHeadAttribute);
-                    return originKey;
+                    return StorageUtility.LoadByOriginKey<IEntity>(e.Storage, releaseCycleHeadAttribute);
                 };
             }
 
