@@ -535,15 +535,15 @@ namespace Evvitor.Base.Rendering.Layouters
                         graphicalShape.Position = new PointF((float)(lanePrimaryOffset * resizeFactor * maxSize.Width + markers * _connectionMinimumOrthogonalDistance), _laneOrthogonalDistance / 2 + lanePositionalOffset * (maxSize.Width + _laneOrthogonalDistance));
                     }
 
-                    var temp = laneInfo.GetLaneInfo(graphicalShape);
-                    if (!usedLaneInfos.Contains(temp))
+                    var shapeLane = laneInfo.GetLaneInfo(graphicalShape);
+                    if (!usedLaneInfos.Contains(shapeLane))
                     {
-                        usedLaneInfos.Add(temp);
+                        usedLaneInfos.Add(shapeLane);
                     }
 
-                    if (!shapesByLane.ContainsKey(temp))
+                    if (!shapesByLane.ContainsKey(shapeLane))
                     {
-                        shapesByLane[temp] = new List<RectangleF>();
+                        shapesByLane[shapeLane] = new List<RectangleF>();
                     }
 
                     // Within one lane, a bar that would overlap an earlier bar moves one slot
@@ -552,23 +552,23 @@ namespace Evvitor.Base.Rendering.Layouters
                     if (orientation == Orientation.Horizontal)
                     {
                         var rect = new RectangleF(graphicalShape.Position, graphicalShape.Size);
-                        while (shapesByLane[temp].Any(r => r.IntersectsWith(rect)))
+                        while (shapesByLane[shapeLane].Any(r => r.IntersectsWith(rect)))
                         {
                             rect = new RectangleF(rect.X + graphicalShape.Size.Width + _laneOrthogonalDistance, rect.Y, rect.Width, rect.Height);
                         }
 
-                        shapesByLane[temp].Add(rect);
+                        shapesByLane[shapeLane].Add(rect);
                         graphicalShape.Position = new PointF(rect.X, rect.Y);
                     }
                     else
                     {
                         var rect = new RectangleF(graphicalShape.Position, graphicalShape.Size);
-                        while (shapesByLane[temp].Any(r => r.IntersectsWith(rect)))
+                        while (shapesByLane[shapeLane].Any(r => r.IntersectsWith(rect)))
                         {
                             rect = new RectangleF(rect.X, rect.Y + graphicalShape.Size.Height + _laneOrthogonalDistance, rect.Width, rect.Height);
                         }
 
-                        shapesByLane[temp].Add(rect);
+                        shapesByLane[shapeLane].Add(rect);
                         graphicalShape.Position = new PointF(rect.X, rect.Y);
                     }
                 }
@@ -599,12 +599,12 @@ namespace Evvitor.Base.Rendering.Layouters
             // ones. Otherwise only lanes that received shapes are laid out, in first-use order.
             var keys = providers.LaneDetectionProvider.SortLanesByName ? laneInfo.LaneInfos.Keys.ToList() : usedLaneInfos;
             var dimension = orientation == Orientation.Horizontal ? 120f : 360f;
-            var test = 0f;
-            var temp2 = _connectionMinimumOrthogonalDistance * (float)markers;
-            var temp3 = (orientation == Orientation.Horizontal ? maxSize.Height : maxSize.Width) * resizeFactor * (float)(clusterInformation?.PrimaryClusterMapping.Count ?? 0);
+            var laneLength = 0f;
+            var markersLength = _connectionMinimumOrthogonalDistance * (float)markers;
+            var primaryClustersLength = (orientation == Orientation.Horizontal ? maxSize.Height : maxSize.Width) * resizeFactor * (float)(clusterInformation?.PrimaryClusterMapping.Count ?? 0);
             // The common lane length is total markers * distance + scaled cell * primary count *
             // secondary count of the first primary.
-            test = (float)(temp2 + temp3 * (clusterInformation?.PrimaryClusterMapping.FirstOrDefault().Value?.Count ?? 0));
+            laneLength = (float)(markersLength + primaryClustersLength * (clusterInformation?.PrimaryClusterMapping.FirstOrDefault().Value?.Count ?? 0));
             foreach (var key in keys)
             {
                 var primaryClusterShapeWidth = 0f;
@@ -620,7 +620,7 @@ namespace Evvitor.Base.Rendering.Layouters
                     }
 
                     primaryClusterShapeWidth += _laneOrthogonalDistance / 2f;
-                    var lanePosition = new RectangleF(positionalShift, dimension, primaryClusterShapeWidth, test);
+                    var lanePosition = new RectangleF(positionalShift, dimension, primaryClusterShapeWidth, laneLength);
                     lanes[key] = lanePosition;
                     positionalShift += primaryClusterShapeWidth;
 
@@ -634,7 +634,7 @@ namespace Evvitor.Base.Rendering.Layouters
                     }
 
                     primaryClusterShapeWidth += _laneOrthogonalDistance / 2f;
-                    var lanePosition = new RectangleF(dimension, positionalShift, test, primaryClusterShapeWidth);
+                    var lanePosition = new RectangleF(dimension, positionalShift, laneLength, primaryClusterShapeWidth);
                     lanes[key] = lanePosition;
                     positionalShift += primaryClusterShapeWidth;
                 }
@@ -684,28 +684,28 @@ namespace Evvitor.Base.Rendering.Layouters
                     textItem.Name = laneInfoKvp.Key.Name;
                 }
 
-                var temp22 = renderDiagram.Storage.CreateTransientShape();
-                temp22.Diagram = renderDiagram;
+                var laneTextShape = renderDiagram.Storage.CreateTransientShape();
+                laneTextShape.Diagram = renderDiagram;
 
-                temp22.Item = laneText;
-                temp22.Size = baseLane.Size;
-                temp22.Position = baseLane.Position;
-                temp22.ZIndex = 2;
-                var temp12 = renderDiagram.Storage.CreateTransientAttributeDisplay(temp22, "AT_NAME");
-                temp12.DisplayFlags = AttributeDisplayFlags.SeparatorTop;
-                temp12.Alignment = AttributeDisplayAlignment.Center;
-                temp12.Port = AttributeDisplayPort.Header;
-                temp12.FontStyle = MethodHelper.GetPersistentFontStyle(renderDiagram.Storage.GetFromApplicationLayerStorage((ApplicationLayerStorage als) => als.Context.Method), renderDiagram.Storage, "DarkOnLight");
+                laneTextShape.Item = laneText;
+                laneTextShape.Size = baseLane.Size;
+                laneTextShape.Position = baseLane.Position;
+                laneTextShape.ZIndex = 2;
+                var laneNameDisplay = renderDiagram.Storage.CreateTransientAttributeDisplay(laneTextShape, "AT_NAME");
+                laneNameDisplay.DisplayFlags = AttributeDisplayFlags.SeparatorTop;
+                laneNameDisplay.Alignment = AttributeDisplayAlignment.Center;
+                laneNameDisplay.Port = AttributeDisplayPort.Header;
+                laneNameDisplay.FontStyle = MethodHelper.GetPersistentFontStyle(renderDiagram.Storage.GetFromApplicationLayerStorage((ApplicationLayerStorage als) => als.Context.Method), renderDiagram.Storage, "DarkOnLight");
                 var laneBackground = renderDiagram.Storage.CreateTransientShape();
                 laneBackground.Item = renderDiagram.Storage.CreateTransientItem(ItemKind.GFX);
                 laneBackground.Size = new SizeF(laneInfoKvp.Value.Size);
                 laneBackground.Position = new PointF(laneInfoKvp.Value.X, laneInfoKvp.Value.Y);
                 laneBackground.Pen = new PenInfo(DashStyle.Solid, 5, Color.White);
-                var temp23 = new BrushInfo
+                var laneBackgroundBrush = new BrushInfo
                 {
                     Color = colors[flipColors ? 0 : 1]
                 };
-                laneBackground.Brush = temp23;
+                laneBackground.Brush = laneBackgroundBrush;
                 flipColors = !flipColors;
                 laneBackground.ZIndex = 0;
             }
@@ -777,13 +777,13 @@ namespace Evvitor.Base.Rendering.Layouters
 
                 // Even-numbered bands get a white outline and odd ones get none, so adjacent bands
                 // stay visually distinct over a transparent fill.
-                var temp2s = shapeNumber % 2 != 0 ? Color.Transparent : Color.White;
-                primaryClusterShape.Pen = new PenInfo(DashStyle.Solid, 6, temp2s);
-                var temp32 = new BrushInfo
+                var primaryClusterPenColor = shapeNumber % 2 != 0 ? Color.Transparent : Color.White;
+                primaryClusterShape.Pen = new PenInfo(DashStyle.Solid, 6, primaryClusterPenColor);
+                var primaryClusterBrush = new BrushInfo
                 {
                     Color = Color.Transparent
                 };
-                primaryClusterShape.Brush = temp32;
+                primaryClusterShape.Brush = primaryClusterBrush;
                 shapeNumber++;
             }
 
