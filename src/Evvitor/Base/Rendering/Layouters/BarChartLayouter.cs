@@ -720,8 +720,8 @@ namespace Evvitor.Base.Rendering.Layouters
             }
 
             shapeNumber = 0;
-            var primaryClusterOffset = 5;
-            var zIndex = dimension;
+            var primaryClusterZIndex = 5;
+            var primaryClusterPosition = dimension;
             foreach (var primaryClusterKvp in OrEmpty(clusterInformation?.PrimaryClusterMapping))
             {
                 var primaryCluster = primaryClusterKvp.Key;
@@ -750,29 +750,29 @@ namespace Evvitor.Base.Rendering.Layouters
                 primaryClusterShape.Item = renderDiagram.Storage.CreateTransientItem(ItemKind.GFX);
                 // Band Z indices start at 5, above lane shapes and headers. The zIndexOffset keeps
                 // the diagram shapes above the bands.
-                primaryClusterShape.ZIndex = primaryClusterOffset + shapeNumber;
+                primaryClusterShape.ZIndex = primaryClusterZIndex + shapeNumber;
                 if (orientation == Orientation.Horizontal)
                 {
                     primaryClusterShape.Size = new SizeF(updateSize.Width, (float)(markers * _connectionMinimumOrthogonalDistance + (maxSize.Height * resizeFactor * primaryClusterKvp.Value.Count)));
                     // Bands are stacked along the cluster axis starting at 'dimension'. The
-                    // running total is stored in zIndex and holds a coordinate, not a Z order.
-                    primaryClusterShape.Position = new PointF(0, zIndex);
-                    CreateLabel(primaryClusterShape, renderDiagram, (shapeNumber + 1).ToString(), primaryClusterOffset + shapeNumber);
+                    // running total is stored in primaryClusterPosition.
+                    primaryClusterShape.Position = new PointF(0, primaryClusterPosition);
+                    CreateLabel(primaryClusterShape, renderDiagram, (shapeNumber + 1).ToString(), primaryClusterZIndex + shapeNumber);
 
-                    zIndex += primaryClusterShape.Size.Height;
+                    primaryClusterPosition += primaryClusterShape.Size.Height;
                 }
                 else
                 {
                     primaryClusterShape.Size = new SizeF((float)(markers * _connectionMinimumOrthogonalDistance + (maxSize.Width * resizeFactor * primaryClusterKvp.Value.Count)), updateSize.Height);
-                    primaryClusterShape.Position = new PointF(zIndex, 0);
-                    zIndex += primaryClusterShape.Size.Width;
+                    primaryClusterShape.Position = new PointF(primaryClusterPosition, 0);
+                    primaryClusterPosition += primaryClusterShape.Size.Width;
                 }
 
                 // Only the first band carries the overall cluster caption, placed in the header
                 // band above it.
                 if (primaryCluster == clusterInformation.PrimaryClusterMapping.ElementAt(0).Key)
                 {
-                    CreateLabel(primaryClusterShape, renderDiagram, clusterInformation.PrimaryClusterText, primaryClusterOffset + shapeNumber, new PointF(primaryClusterShape.Position.X + 20, primaryClusterShape.Position.Y - dimension));
+                    CreateLabel(primaryClusterShape, renderDiagram, clusterInformation.PrimaryClusterText, primaryClusterZIndex + shapeNumber, new PointF(primaryClusterShape.Position.X + 20, primaryClusterShape.Position.Y - dimension));
                 }
 
                 // Even-numbered bands get a white outline and odd ones get none, so adjacent bands
