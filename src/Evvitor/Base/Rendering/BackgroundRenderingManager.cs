@@ -102,8 +102,8 @@ namespace Evvitor.Base.Rendering
                     }
                 }
 
-                diagramModeDict.Item1.TryGetValue(renderTuple, out string temp2);
-                diagramModeDict.Item1.TryRemove(renderTuple, out string temp3);
+                diagramModeDict.Item1.TryGetValue(renderTuple, out string _);
+                diagramModeDict.Item1.TryRemove(renderTuple, out string _);
                 return GetOrRenderDiagram(diagram, renderTuple, isInEditingMode, false, render, updateGraphicAttributes);
             }
 
