@@ -415,9 +415,9 @@ namespace Evvitor.Base.Rendering
                 foreach (Evvitor.Base.Framework.IShape connectionShape in informationShape.GetSourceShapes())
                 {
                     Evvitor.Base.Framework.IShape input = null;
-                    foreach (Evvitor.Base.Framework.IShape temp in connectionShape.GetSourceShapes())
+                    foreach (Evvitor.Base.Framework.IShape sourceShape in connectionShape.GetSourceShapes())
                     {
-                        input = temp;
+                        input = sourceShape;
                         break;
                     }
 
