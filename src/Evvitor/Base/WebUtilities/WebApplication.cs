@@ -582,12 +582,12 @@ namespace Evvitor.Base.WebUtilities
       {
         // A hint "x" reads keys such as "CustomRendererFactory:x". A null or empty hint reads the
         // bare keys.
-        string tmp = hint ?? string.Empty;
-        if (!string.IsNullOrEmpty(tmp))
-          tmp = ":" + tmp;
+        string keySuffix = hint ?? string.Empty;
+        if (!string.IsNullOrEmpty(keySuffix))
+          keySuffix = ":" + keySuffix;
 
         // get supported diagram types
-        string configValue = Properties.GetProperty(providerListKey + tmp, null);
+        string configValue = Properties.GetProperty(providerListKey + keySuffix, null);
         if (configValue != null)
         {
           // The type list may be separated by commas, spaces or both; empty parts are dropped.
@@ -600,7 +600,7 @@ namespace Evvitor.Base.WebUtilities
         }
 
         // create custom renderer
-        string customRendererFactoryType = Properties.GetProperty(providerKey + tmp, null);
+        string customRendererFactoryType = Properties.GetProperty(providerKey + keySuffix, null);
         if (customRendererFactoryType != null && !string.IsNullOrEmpty(customRendererFactoryType))
         {
           // Type.GetType resolves a name without an assembly only from the calling assembly or
