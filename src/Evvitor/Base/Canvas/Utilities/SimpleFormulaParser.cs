@@ -103,14 +103,14 @@ namespace Evvitor.Base.Canvas.Utilities
             {
                 items = formula.Split(new char[] { Convert.ToChar("/") });
                 rtn = Parse(items[0]);
-                float tmp = 0f;
+                float divisor = 0f;
                 for (i = 1; i < items.Length; i++)
                 {
-                    tmp = Parse(items[i]);
+                    divisor = Parse(items[i]);
                     // A divisor of zero is skipped instead of dividing, so "8/0" returns 8.
-                    if (tmp != 0)
+                    if (divisor != 0)
                     {
-                        rtn /= tmp;
+                        rtn /= divisor;
                     }
                 }
 
