@@ -537,9 +537,9 @@ namespace Evvitor.Base.Rendering
                                                 }
 
                                                 var prevElement = childrenInCategory[firstIndex - 1];
-                                                var tmpValue = lastElement.Position.X - (prevElement.Position.X +
+                                                var gapWidth = lastElement.Position.X - (prevElement.Position.X +
                                                     prevElement.Size.Width) - gap;
-                                                tmpValue = tmpValue / (centeredCount + 1);
+                                                gapWidth = gapWidth / (centeredCount + 1);
 
                                                 var currentValue = lastElement.Position.X;
                                                 // Middle elements are placed from right to left.
@@ -550,7 +550,7 @@ namespace Evvitor.Base.Rendering
                                                     var centeredElement = childrenInCategory[index - 1];
 
                                                     centeredElement.Position =
-                                                        new PointF(currentValue - tmpValue -
+                                                        new PointF(currentValue - gapWidth -
                                                                    centeredElement.Size.Width,
                                                             centeredElement.Position.Y);
                                                     currentValue = centeredElement.Position.X;
@@ -618,9 +618,9 @@ namespace Evvitor.Base.Rendering
 
                                             var firstElement = childrenInCategory[startIndex];
 
-                                            var tmpValue = lastElement.Position.X -
+                                            var gapWidth = lastElement.Position.X -
                                                 (firstElement.Position.X + firstElement.Size.Width) - gap;
-                                            tmpValue = tmpValue / (centeredCount + 1);
+                                            gapWidth = gapWidth / (centeredCount + 1);
 
                                             var currentValue = lastElement.Position.X;
 
@@ -629,7 +629,7 @@ namespace Evvitor.Base.Rendering
                                             {
                                                 var centeredElement = childrenInCategory[index];
                                                 centeredElement.Position =
-                                                    new PointF(currentValue - tmpValue -
+                                                    new PointF(currentValue - gapWidth -
                                                                centeredElement.Size.Width, centeredElement.Position.Y);
                                                 currentValue = centeredElement.Position.X;
                                             }
@@ -686,7 +686,7 @@ namespace Evvitor.Base.Rendering
                                                 elementCountInRow;
                                             firstElement.Size = new SizeF(elementWidth, firstElement.Size.Height);
 
-                                            var tmpValue = firstElement.Position.X;
+                                            var previousX = firstElement.Position.X;
 
                                             // The first element keeps its X. Each later element
                                             // starts spacing past the previous one's new right
@@ -696,11 +696,11 @@ namespace Evvitor.Base.Rendering
                                                 var centeredElement = childrenInCategory[index - 1];
                                                 centeredElement.Position =
                                                     new PointF(
-                                                        tmpValue + elementWidth + _elementSpacing,
+                                                        previousX + elementWidth + _elementSpacing,
                                                         centeredElement.Position.Y);
                                                 centeredElement.Size = new SizeF(elementWidth,
                                                     centeredElement.Size.Height);
-                                                tmpValue = centeredElement.Position.X;
+                                                previousX = centeredElement.Position.X;
                                             }
                                         }
 
@@ -747,7 +747,7 @@ namespace Evvitor.Base.Rendering
                                                 (_elementSpacing * (elementCountInRow - 1))) / elementCountInRow;
                                             firstElement.Size = new SizeF(elementWidth, firstElement.Size.Height);
 
-                                            var tmpValue = firstElement.Position.X;
+                                            var previousX = firstElement.Position.X;
 
                                             // Only the elements of this column group are resized
                                             // and moved, stepping one row at a time.
@@ -757,11 +757,11 @@ namespace Evvitor.Base.Rendering
                                                 var centeredElement = childrenInCategory[index];
                                                 centeredElement.Position =
                                                     new PointF(
-                                                        tmpValue + elementWidth + _elementSpacing,
+                                                        previousX + elementWidth + _elementSpacing,
                                                         centeredElement.Position.Y);
                                                 centeredElement.Size = new SizeF(elementWidth,
                                                     centeredElement.Size.Height);
-                                                tmpValue = centeredElement.Position.X;
+                                                previousX = centeredElement.Position.X;
                                             }
                                         }
 
