@@ -1347,7 +1347,7 @@ namespace Evvitor.Base.Rendering
 			#region Private Fields
 
 			private readonly RenderPrimaryKey _primaryKey;
-			private readonly VirtualStorage _strorage;
+			private readonly VirtualStorage _storage;
 			/// <summary>
 			/// Keyed by CultureInfo with CultureInfo's own equality, unlike the LCID keys used for
 			/// virtual attributes.
@@ -1364,7 +1364,7 @@ namespace Evvitor.Base.Rendering
 			/// <param name="storage">The virtual storage to be used.</param>
 			public VirtualFontStyle(VirtualStorage storage)
 			{
-				_strorage = storage;
+				_storage = storage;
 				// As with attributes, the font style gets its own RenderPrimaryKey built from this
 				// instance.
 				_primaryKey = new RenderPrimaryKey(this);
@@ -1550,7 +1550,7 @@ namespace Evvitor.Base.Rendering
 			/// <summary>
 			/// Gets a reference to the <see cref="IStorage"/> containing the <see cref="IEntity"/>.
 			/// </summary>
-			public IStorage Storage => _strorage;
+			public IStorage Storage => _storage;
 
 			/// <summary>
 			/// Gets the type of the <see cref="IEntity"/> derived from
