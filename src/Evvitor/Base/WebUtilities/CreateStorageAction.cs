@@ -165,8 +165,8 @@ namespace Evvitor.Base.WebUtilities
                     // item and the collection serialized together.
                     if (data.PoolKey != null)
                     {
-                        var collectionKey = collectionInfo.Context.Storage.LoadByOriginKey<IEntity>(data.PoolKey);
-                        collectionKey.SetAttributeValue(
+                        var poolEntry = collectionInfo.Context.Storage.LoadByOriginKey<IEntity>(data.PoolKey);
+                        poolEntry.SetAttributeValue(
                             $"application/x-attribute.used-by-storage-{data.Key}",
                             ProxyBaseJsonSerializer.ToJson(
                                 selection.Token,

@@ -107,9 +107,9 @@ namespace Evvitor.Base.WebUtilities
 
                 if (poolKey != null)
                 {
-                    var collectionKey = collectionInfo.Context.Storage.LoadByOriginKey<IEntity>(poolKey);
+                    var poolEntry = collectionInfo.Context.Storage.LoadByOriginKey<IEntity>(poolKey);
                     // Setting null clears the pool entry's usage record for this storage key.
-                    collectionKey.SetAttributeValue($"application/x-attribute.used-by-storage-{key}", null);
+                    poolEntry.SetAttributeValue($"application/x-attribute.used-by-storage-{key}", null);
                 }
 
                 return new OperationDataResult<ViewContentActionResult>(
