@@ -86,7 +86,7 @@ namespace Evvitor.Base.WebUtilities
                         StorageCouldNotBeCreated);
                 }
 
-                var base2 = ProxyBase.Get(context, item, null);
+                var itemProxy = ProxyBase.Get(context, item, null);
                 var facet = context.Rules.DetermineFacet(item);
 
                 // Each data culture with no name gets the invariant-culture ID as its name.
@@ -170,7 +170,7 @@ namespace Evvitor.Base.WebUtilities
                             $"application/x-attribute.used-by-storage-{data.Key}",
                             ProxyBaseJsonSerializer.ToJson(
                                 selection.Token,
-                                new[] { base2, ProxyBase.Get(collectionInfo.Context, collectionInfo.Context.Storage.LoadByOriginKey<IEntity>(collectionInfo.Key), null) },
+                                new[] { itemProxy, ProxyBase.Get(collectionInfo.Context, collectionInfo.Context.Storage.LoadByOriginKey<IEntity>(collectionInfo.Key), null) },
                                 null,
                                 null,
                                 false,
@@ -187,7 +187,7 @@ namespace Evvitor.Base.WebUtilities
 
                     // The base URL is written back onto the selected item before the commit, so it
                     // is saved with the other changes.
-                    var baseUrl = ApplicationLayerStorageUtility.GetStorageBaseUrl(base2);
+                    var baseUrl = ApplicationLayerStorageUtility.GetStorageBaseUrl(itemProxy);
                     item.SetAttributeValue("ATX_BASE_URL", baseUrl);
 
                     // External systems are linked only after the commit, so a failed link cannot
@@ -203,13 +203,13 @@ namespace Evvitor.Base.WebUtilities
                         selection.Token.Role,
                         selection.Token.User,
                         facet,
-                        base2.ElementType.DefaultView,
+                        itemProxy.ElementType.DefaultView,
                         selection.Token.CancellationToken);
 
                     return new OperationDataResult<ViewContentActionResult>(
                     new ViewContentActionResult(
                         null,
-                        new[] { new FacetViewSelection(requestToken, base2.Id) },
+                        new[] { new FacetViewSelection(requestToken, itemProxy.Id) },
                         null,
                         null,
                         false,
