@@ -29,16 +29,16 @@ namespace Evvitor.Base.Rendering.LayoutConfigProviders
             {
                 // Builds a new dictionary on every read, so changes to the result never reach
                 // LaneInfos.
-                var xDict = new Dictionary<ILaneInfo, IEnumerable<IShape>>();
+                var shapesByLaneInfo = new Dictionary<ILaneInfo, IEnumerable<IShape>>();
 
                 foreach (var kvp in LaneInfos)
                 {
                     // The Select is lazy, so each sequence follows later changes to that lane's
                     // inner dictionary.
-                    xDict[kvp.Key] = kvp.Value.Values.Select(shape => shape);
+                    shapesByLaneInfo[kvp.Key] = kvp.Value.Values.Select(shape => shape);
                 }
 
-                return xDict;
+                return shapesByLaneInfo;
             }
         }
 
