@@ -759,7 +759,7 @@ namespace Evvitor.Base.Rendering.CustomRenderer
                         // order. The headers therefore come before the content.
                         rowPoolList.SetOrder(
                             $"{HeadLane};{BodyLane}",
-                            0);
+                            VBA_FALSE);
                     }
                     finally
                     {
@@ -797,7 +797,7 @@ namespace Evvitor.Base.Rendering.CustomRenderer
                         flowConfiguration.LaneSpacing = _flowCfgInfo.LaneSpacing;
                         flowConfiguration.PoolSpacing = _flowCfgInfo.PoolSpacing;
                         // -1 is the VBA-style true that the layouter expects for flags.
-                        flowConfiguration.UseVerticalLayout = -1;
+                        flowConfiguration.UseVerticalLayout = VBA_TRUE;
                         flowConfiguration.EdgeSeparationSpace = 8;
 
                         #endregion
