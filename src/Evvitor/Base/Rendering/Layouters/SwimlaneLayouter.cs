@@ -412,13 +412,13 @@ namespace Evvitor.Base.Rendering.Layouters
         var columns = (IFlowPoolList)flow.FlowColumnPoolList();
         var rows = (IFlowPoolList)flow.FlowRowPoolList();
         // The head lane is ordered before the body lane, so headers come first in every layout.
-        rows.SetOrder($"{HEAD_LANE};{BODY_LANE}", 0);
+        rows.SetOrder($"{HEAD_LANE};{BODY_LANE}", VBA_FALSE);
         if (diagramLaneInfo != null && diagramLaneInfo.IsSorted)
         {
           // sort all non-default lanes (default lanes need to be protected, otherwise free form placement is broken
           var allLaneNames = laneShapes.Values.Select(v => v.InternalName)
               .Where(n => !n.In(HEAD_LANE, BODY_LANE));
-          columns.SetOrder(string.Join(";", allLaneNames), 0);
+          columns.SetOrder(string.Join(";", allLaneNames), VBA_FALSE);
         }
 
         // prepare layouting
