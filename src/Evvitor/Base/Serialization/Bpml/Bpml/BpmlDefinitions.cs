@@ -75,7 +75,7 @@ namespace Evvitor.Base.Serialization.Bpml.Bpml
 			LayoutedDiagram = layout?.Layouter?.GetInstance()?.Layout(diagram, token, layout.Layouter?.Providers) ?? diagram;
 
 			// Layouts other than the horizontal one get a scale of 0.265.
-			ResolutionScale = bpmnLayout == "HorizontalBpmn" ? 1.0f : 0.265f;
+			ResolutionScale = bpmnLayout == "HorizontalBpmn" ? 1.0f : OmgdcGeometry.SCALE_TO_RESOLUTION_96DPI;
 			
 			// The factory has to be set before the process is created, since the process comes
 			// from it.
