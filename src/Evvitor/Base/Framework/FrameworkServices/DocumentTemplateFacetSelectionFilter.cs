@@ -44,13 +44,13 @@ namespace Evvitor.Base.Framework.FrameworkServices
     {
       IContext context = this._contextService?.Current;
       if (context == null)
-        return Enumerable.Empty<ISelectableValue>().ToDictionary<ISelectableValue, string>((Func<ISelectableValue, string>) (x => x.Key)).AsReadOnly<string, ISelectableValue>();
+        return Enumerable.Empty<ISelectableValue>().ToDictionary<ISelectableValue, string>(x => x.Key).AsReadOnly<string, ISelectableValue>();
       Rules rules = context.Rules;
       if (rules == null)
-        return (ReadOnlyDictionary<string, ISelectableValue>) null;
+        return null;
       // Display name, description and tooltip are resolved per culture from the context storage
       // when read; entries are not sorted here.
-      return rules.Facets.Select<KeyValuePair<string, Facet>, FacetType>((Func<KeyValuePair<string, Facet>, FacetType>) (f => f.Value.Type)).Where<FacetType>((Func<FacetType, bool>) (ft => ft.OrderedElementTypes.Any<ElementType>((Func<ElementType, bool>) (e => e.DigitalDocumentEnabled)))).AsLocalizedSelectable<FacetType>((Func<FacetType, string>) (ft => ft.Name), (Func<FacetType, System.Globalization.CultureInfo, string>) ((ft, c) => ft.GetLocalizedDisplayName(context.Storage, c)), (Func<FacetType, System.Globalization.CultureInfo, string>) ((ft, c) => ft.GetLocalizedDescription(context.Storage, c)), (Func<FacetType, System.Globalization.CultureInfo, string>) ((ft, c) => ft.GetLocalizedToolTip(context.Storage, c))).ToDictionary<ISelectableValue, string>((Func<ISelectableValue, string>) (x => x.Key)).AsReadOnly<string, ISelectableValue>();
+      return rules.Facets.Select<KeyValuePair<string, Facet>, FacetType>(f => f.Value.Type).Where<FacetType>(ft => ft.OrderedElementTypes.Any<ElementType>(e => e.DigitalDocumentEnabled)).AsLocalizedSelectable<FacetType>(ft => ft.Name, (ft, c) => ft.GetLocalizedDisplayName(context.Storage, c), (ft, c) => ft.GetLocalizedDescription(context.Storage, c), (ft, c) => ft.GetLocalizedToolTip(context.Storage, c)).ToDictionary<ISelectableValue, string>(x => x.Key).AsReadOnly<string, ISelectableValue>();
     }
 
     /// <summary>
@@ -71,15 +71,15 @@ namespace Evvitor.Base.Framework.FrameworkServices
       {
         Rules rules = context.Rules;
         if (rules == null)
-          return (IEnumerable<ISelectableValue>) null;
-        return rules.Facets.Select<KeyValuePair<string, Facet>, FacetType>((Func<KeyValuePair<string, Facet>, FacetType>) (f => f.Value.Type)).Where<FacetType>((Func<FacetType, bool>) (ft => ft.Name == currentValue)).AsLocalizedSelectable<FacetType>((Func<FacetType, string>) (ft => ft.Name), (Func<FacetType, System.Globalization.CultureInfo, string>) ((ft, c) => ft.GetLocalizedDisplayName(context.Storage, c)), (Func<FacetType, System.Globalization.CultureInfo, string>) ((ft, c) => ft.GetLocalizedDescription(context.Storage, c)), (Func<FacetType, System.Globalization.CultureInfo, string>) ((ft, c) => ft.GetLocalizedToolTip(context.Storage, c)));
+          return null;
+        return rules.Facets.Select<KeyValuePair<string, Facet>, FacetType>(f => f.Value.Type).Where<FacetType>(ft => ft.Name == currentValue).AsLocalizedSelectable<FacetType>(ft => ft.Name, (ft, c) => ft.GetLocalizedDisplayName(context.Storage, c), (ft, c) => ft.GetLocalizedDescription(context.Storage, c), (ft, c) => ft.GetLocalizedToolTip(context.Storage, c));
       }
       Rules rules1 = context.Rules;
       if (rules1 == null)
-        return (IEnumerable<ISelectableValue>) null;
+        return null;
       // With no value yet, the qualifying facet types are sorted by display name from the context
       // storage before being offered.
-      return rules1.Facets.Select<KeyValuePair<string, Facet>, FacetType>((Func<KeyValuePair<string, Facet>, FacetType>) (f => f.Value.Type)).Where<FacetType>((Func<FacetType, bool>) (ft => ft.OrderedElementTypes.Any<ElementType>((Func<ElementType, bool>) (e => e.DigitalDocumentEnabled)))).OrderBy<FacetType, string>((Func<FacetType, string>) (ft => ft.GetLocalizedDisplayName(context.Storage))).AsLocalizedSelectable<FacetType>((Func<FacetType, string>) (ft => ft.Name), (Func<FacetType, System.Globalization.CultureInfo, string>) ((ft, c) => ft.GetLocalizedDisplayName(context.Storage, c)), (Func<FacetType, System.Globalization.CultureInfo, string>) ((ft, c) => ft.GetLocalizedDescription(context.Storage, c)), (Func<FacetType, System.Globalization.CultureInfo, string>) ((ft, c) => ft.GetLocalizedToolTip(context.Storage, c)));
+      return rules1.Facets.Select<KeyValuePair<string, Facet>, FacetType>(f => f.Value.Type).Where<FacetType>(ft => ft.OrderedElementTypes.Any<ElementType>(e => e.DigitalDocumentEnabled)).OrderBy<FacetType, string>(ft => ft.GetLocalizedDisplayName(context.Storage)).AsLocalizedSelectable<FacetType>(ft => ft.Name, (ft, c) => ft.GetLocalizedDisplayName(context.Storage, c), (ft, c) => ft.GetLocalizedDescription(context.Storage, c), (ft, c) => ft.GetLocalizedToolTip(context.Storage, c));
     }
   }
 }
