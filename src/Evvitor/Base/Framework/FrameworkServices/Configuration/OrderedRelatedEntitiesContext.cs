@@ -15,18 +15,18 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
     {
         public bool CanMoveDown(ProxyBase contextProxy, ProxyBase relatedProxy, out string relatedOriginKey)
         {
-            int index = this.GetIndex(contextProxy, relatedProxy, out relatedOriginKey, out var list);
+            int index = this.GetIndex(contextProxy, relatedProxy, out relatedOriginKey, out var originKeys);
             if (index == -1)
             {
                 return false;
             }
 
-            return index < list.Count - 1;
+            return index < originKeys.Count - 1;
         }
 
         public bool CanMoveUp(ProxyBase contextProxy, ProxyBase relatedProxy, out string relatedOriginKey)
         {
-            int index = this.GetIndex(contextProxy, relatedProxy, out relatedOriginKey, out var list);
+            int index = this.GetIndex(contextProxy, relatedProxy, out relatedOriginKey, out var originKeys);
             if (index == -1)
             {
                 return false;
@@ -76,13 +76,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
                 return -1;
             }
 
-            string text = GetRelatedProxyOriginKey(relatedProxy);
-            if (string.IsNullOrEmpty(text))
+            string originKey = GetRelatedProxyOriginKey(relatedProxy);
+            if (string.IsNullOrEmpty(originKey))
             {
                 return -1;
             }
 
-            relatedOriginKey = text;
+            relatedOriginKey = originKey;
             originKeys = this.GetOriginKeys(contextProxy).ToList<string>();
             // Lists with fewer than two keys return -1, so no move is offered. A key that is not
             // in the list also yields -1 through IndexOf.
@@ -91,8 +91,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
                 return -1;
             }
 
-            int num = originKeys.IndexOf(text);
-            return num;
+            int index = originKeys.IndexOf(originKey);
+            return index;
         }
 
         private string GetRelatedProxyOriginKey(ProxyBase relatedProxy)
@@ -108,28 +108,28 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
         }
 
         /// <summary>
-        /// Callers first check the move with CanMoveUp or CanMoveDown, which keeps num ± 1 within
+        /// Callers first check the move with CanMoveUp or CanMoveDown, which keeps index ± 1 within
         /// the list.
         /// </summary>
         private OperationResult PerformMove(ProxyBase contextProxy, string relatedProxyOriginKey, MoveAction moveAction)
         {
-            ArrayList arrayList = this.GetOriginKeys(contextProxy).ToArrayList();
-            int num = arrayList.IndexOf(relatedProxyOriginKey);
+            ArrayList originKeys = this.GetOriginKeys(contextProxy).ToArrayList();
+            int index = originKeys.IndexOf(relatedProxyOriginKey);
             // Remove, then insert at the shifted index. Moving B down in A,B,C gives A,C and then
             // A,C,B.
-            arrayList.RemoveAt(num);
+            originKeys.RemoveAt(index);
             switch (moveAction)
             {
                 case MoveAction.Up:
-                    num--;
+                    index--;
                     break;
                 case MoveAction.Down:
-                    num++;
+                    index++;
                     break;
             }
 
-            arrayList.Insert(num, relatedProxyOriginKey);
-            this.SetOriginKeys(contextProxy, CommonUtility.AsEnumerable<string>(arrayList));
+            originKeys.Insert(index, relatedProxyOriginKey);
+            this.SetOriginKeys(contextProxy, CommonUtility.AsEnumerable<string>(originKeys));
             return new OperationResult(OperationResultType.Success);
         }
     }
