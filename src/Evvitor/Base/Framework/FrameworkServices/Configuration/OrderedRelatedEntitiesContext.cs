@@ -91,8 +91,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
                 return -1;
             }
 
-            int index = originKeys.IndexOf(originKey);
-            return index;
+            return originKeys.IndexOf(originKey);
         }
 
         private string GetRelatedProxyOriginKey(ProxyBase relatedProxy)
