@@ -318,13 +318,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
         {
             // The query is lazy; each enumeration, such as the Count and Any calls in OnAddNew,
             // runs it again.
-            var invitations = StorageFindEntitiesUtility.UseFindArgs(token.Context.Storage)
+            return StorageFindEntitiesUtility.UseFindArgs(token.Context.Storage)
                 .AppendEntityType<IItem>()
                 .WithTypeStrings("OTX_USER_INVITATION")
                 .WithCulture(CultureInfo.InvariantCulture)
                 .Execute()
                 .OfType<IItem>();
-            return invitations;
         }
     }
 }
