@@ -88,8 +88,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Method
 
 		private static XmlWriterSettings CreateWriterSettings()
 		{
-			var writerSettings = new XmlWriterSettings();
-			return writerSettings;
+			return new XmlWriterSettings();
 		}
 
 		private static XmlSerializer CreateXmlSerializer()
