@@ -367,9 +367,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.Rules
             if (proxy == null)
                 return null;
 
-            var ctToken = CreateContextTokenWithExtendedFilters(baseToken, proxy);
-
-            return ctToken;
+            return CreateContextTokenWithExtendedFilters(baseToken, proxy);
         }
 
         public static ContextToken CreateDiagramViewContextToken(IContext context, Role role, IUser user, Facet facet, FacetView facetView,
