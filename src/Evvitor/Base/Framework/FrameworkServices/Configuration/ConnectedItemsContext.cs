@@ -1077,11 +1077,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
         {
             // Without relation filters, every item type whose connections touch the item's type
             // counts. A configured key that is not a known item type maps to null.
-            var relationFilters = RelationFilters.Count == 0
+            return RelationFilters.Count == 0
                 ? method.ItemTypes.Values.Where(i => i.OrderedConnections.Count > 0 && i.OrderedConnections.Any(c => c.SourceKey == item.Type || c.TargetKey == item.Type)).ToDictionary(i => i.Name, i => i)
                 : RelationFilters.ToDictionary(f => f.Key, f => method.ItemTypes.ContainsKey(f.Key) ? method.ItemTypes[f.Key] : null);
-
-            return relationFilters;
         }
 
         private IEnumerable<ProxyBase> GetCandidates(ProxyBase contextProxy, ContextToken token, Dictionary<IPrimaryKey, ProxyBase> existingRelatedEntities, IDiagram diagram = null, string filterText = null)
