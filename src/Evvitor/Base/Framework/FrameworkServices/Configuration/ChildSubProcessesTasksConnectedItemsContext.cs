@@ -264,15 +264,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 
             // Connected items are de-duplicated by origin key, so one task linked from several
             // steps appears once.
-            var relatedTaskConnections = subProcessAndAssociationDiagramCentralShapes
+            return subProcessAndAssociationDiagramCentralShapes
                 .SelectMany(pss => pss.GetConnectedShapes(IsValidRelatedItem))
                 .Select(s => s.Item)
                 .DistinctBy(i => i.OriginKey)
                 // ReSharper disable once ArrangeMethodOrOperatorBody
                 .Where(r => IsValidByPersonalized(token, rcb.GetVersionEntity(r, token.Role, token.User)))
                 .Select(i => ProxyBase.Get(token.Context, i, null));
-
-            return relatedTaskConnections;
         }
 
         /// <inheritdoc />
@@ -327,8 +325,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             var newDiagrams = diagrams.Select(d => ProxyBase.Get(token.Context, d, null))
                 .SelectMany(p =>
                 {
-                    IEnumerable<ProxyBase> r = p.FacetType.DefaultAtomicFacetView.DataSource.GetProxies(token, p);
-                    return r;
+                    return p.FacetType.DefaultAtomicFacetView.DataSource.GetProxies(token, p);
                 })
                 .Where(IsRelevantElementType)
                 .Select(p => p.GetMappedDiagram())
