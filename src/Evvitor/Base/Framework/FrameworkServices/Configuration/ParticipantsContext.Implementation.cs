@@ -233,8 +233,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 
     public override bool IsOfKindType(IMethod method, IEntity entity, KindType kindType)
     {
-      var result = MethodHelper.ValidateAttributesOfKindType(method, entity, kindType, out _, onlyAttributeType: RelationAttribute);
-      return result;
+      return MethodHelper.ValidateAttributesOfKindType(method, entity, kindType, out _, onlyAttributeType: RelationAttribute);
     }
 
     protected override IDictionary<string, DialogFacetViewRef> GetDialogFacetViewsInternal(IContext context, ProxyBase contextProxy = null)
