@@ -73,7 +73,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 			var diagramProxy = GetDiagramProxy(token, proxy);
 			// The link opens the diagram as context with the item selected; without a diagram the
 			// item itself is the context.
-			var url = new PermaLinkProperties
+			return new PermaLinkProperties
 			{
 				RoleId = token.Role.ToString(),
 				AreaId = "BasePlugin",
@@ -85,8 +85,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 				SelectionKey = proxy.OriginKey,
 				LinkToLatestVersion = true
 			}.GetExpandedLinkUrlString("~", "{storagecollection}", "{tenant}", token.User, token.Context);
-
-			return url;
 		}
 
 		public override IEnumerable<IRelatedContextGroup> GetRelatedGroups(ContextToken token, ProxyBase contextProxy,
