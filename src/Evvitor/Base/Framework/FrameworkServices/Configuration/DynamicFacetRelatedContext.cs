@@ -92,7 +92,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
             var filter = SearchExpression.CompileViewFilterByUsingKeywords(token, filterText,
                 token.Context.Configuration.Search?.OrderedIndexAttributes.CheckNull());
 
-            var candidates = StorageFindEntitiesUtility.UseFindArgs(token.Context.Storage)
+            return StorageFindEntitiesUtility.UseFindArgs(token.Context.Storage)
                 .WithContextToken(token)
                 .WithCulture(ExternalServices.GetDataCulture())
                 .WithLimit(limit > 0 ? limit : 20)
@@ -100,8 +100,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
                 .Filter(filter)
                 .Execute()
                 .Select(e => ProxyBase.Get(token.Context, e));
-
-            return candidates;
         }
 
         /// <summary>
