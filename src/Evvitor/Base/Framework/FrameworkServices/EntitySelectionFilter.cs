@@ -50,8 +50,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
             if (storage == null) return Enumerable.Empty<ISelectableValue>();
             // Only elements the user may open are listed; each is keyed by origin key and shows
             // AT_ID, falling back to the origin key.
-            var entities = storage.FindEntities(_entityType.YieldThis(), null, LastVersionStrategy.DetectFromRole, PermissionType.OpenElement).AsLocalizedSelectable(e => e.OriginKey, (e, c) => StorageUtility.GetAttributeValue(e, "AT_ID", CultureInfo.InvariantCulture) as string ?? e.OriginKey);
-            return entities;
+            return storage.FindEntities(_entityType.YieldThis(), null, LastVersionStrategy.DetectFromRole, PermissionType.OpenElement).AsLocalizedSelectable(e => e.OriginKey, (e, c) => StorageUtility.GetAttributeValue(e, "AT_ID", CultureInfo.InvariantCulture) as string ?? e.OriginKey);
         }
     }
 }
