@@ -63,9 +63,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 		/// <inheritdoc/>
 		public OperationDataResult<bool> CanExecute(FacetViewSelection selection)
 		{
-			var canExecute = CanExecute(selection, out _, out _, out _, out _);
-
-			return canExecute;
+			return CanExecute(selection, out _, out _, out _, out _);
 		}
 
 		/// <inheritdoc/>
@@ -186,9 +184,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 		/// <returns>The newly created shape of the predecessor.</returns>
 		private IShape AppendEnd(IShape predecessor, string name = null)
 		{
-			var shape = Append(predecessor, "OTX_EV_END", "STX_EV_END", name);
-
-			return shape;
+			return Append(predecessor, "OTX_EV_END", "STX_EV_END", name);
 		}
 
 		/// <summary>
@@ -241,9 +237,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 		/// <returns>The newly created shape of the predecessor.</returns>
 		private IShape AppendTask(IShape predecessor, ProcessTask task)
 		{
-			var shape = Append(predecessor, "OT_FUNC", "ST_FUNC", task.Title, task.Description);
-
-			return shape;
+			return Append(predecessor, "OT_FUNC", "ST_FUNC", task.Title, task.Description);
 		}
 
 		/// <summary>
