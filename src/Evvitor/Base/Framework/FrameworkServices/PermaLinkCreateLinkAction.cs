@@ -104,7 +104,7 @@ namespace Evvitor.Base.Framework.FrameworkServices {
                 }
             }
  
-            PermaLinkProperties properties = new PermaLinkProperties {
+            return new PermaLinkProperties {
                 RoleId = roleId,
                 AreaId = areaId ?? "BasePlugin",
                 ControllerId = controllerId ?? "Facet",
@@ -115,7 +115,6 @@ namespace Evvitor.Base.Framework.FrameworkServices {
                 SelectionKey = selectionKey,
                 LinkToLatestVersion = linkToLatestVersion
             };
-            return properties;
         }
 
         // CanExecute helper
