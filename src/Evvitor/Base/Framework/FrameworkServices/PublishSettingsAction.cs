@@ -216,9 +216,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
 			// Settings are written under the id into the "navigator" table, replacing any earlier
 			// entry for that id.
-			var result = await tableStorageService.AddOrUpdate(context, id, SETTINGS_TABLE_NAME, jsonString);
-
-			return result;
+			return await tableStorageService.AddOrUpdate(context, id, SETTINGS_TABLE_NAME, jsonString);
 		}
 	}
 }
