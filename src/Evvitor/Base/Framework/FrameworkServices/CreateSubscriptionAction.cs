@@ -90,16 +90,12 @@ namespace Evvitor.Base.Framework.FrameworkServices
       var httpContext = HttpContext.Current;
       // The request runs on a thread-pool thread and blocks on Result. HttpContext.Current does
       // not flow there by itself, so it is captured before and set again inside.
-      bool result = Task.Run(async () =>
+      return Task.Run(async () =>
       {
         HttpContext.Current = httpContext;
 
-        bool attempt = await _subscriptionService.AddSubscription(context, requestBody);
-
-        return attempt;
+        return await _subscriptionService.AddSubscription(context, requestBody);
       }).Result;
-    
-      return result;
     }
 
     private bool TryGetValidElementId(ReleaseCycleBehaviourBase releaseBehaviour, IEntity entity, out string elementId)
