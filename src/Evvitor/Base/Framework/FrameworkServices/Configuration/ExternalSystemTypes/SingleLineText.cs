@@ -8,6 +8,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.ExternalSystemT
 
 		[XmlAttribute]
 		[System.ComponentModel.DefaultValue(MAX_TEXT_LENGTH)]
-		public int MaxTextLength { get; set; } = 1000;
+		public int MaxTextLength { get; set; } = MAX_TEXT_LENGTH;
 	}
 }
