@@ -142,7 +142,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             // calculated one that was left as it is.
             foreach (var attribute in attributes)
             {
-                // FS-65079 Calculated attributes must not be deleted, but nulled
+                // Calculated attributes must not be deleted, but nulled
                 // We cannot use TryGetOriginAttribute, because that must be applied to an attribute the dynamic attribute proxy does not provide
                 if (((attribute as FrameworkServices.Storage.ApplicationLayer.AttributeProxy)?.OriginAttribute ?? attribute) is FrameworkServices.Storage.ApplicationLayer.CalculatedAttribute calculatedAttribute)
                 {
