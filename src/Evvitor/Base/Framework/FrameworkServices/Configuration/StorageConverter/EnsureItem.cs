@@ -206,7 +206,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
                         {
                             try
                             {
-                                // FS-64164 Fall back to ApplicationLayerStorage.ChangeType does not transfer the attributes, so we have to do that manually for now
+                                // Fall back to ApplicationLayerStorage.ChangeType does not transfer the attributes, so we have to do that manually for now
                                 item.SetAttributeValue(attribute.Type, attribute.Culture, attribute.Value);
                             }
                             catch (Exception exc)
@@ -337,7 +337,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
                     {
                         try
                         {
-                            // FS-64164 Fall back to ApplicationLayerStorage.ChangeType does not transfer the attributes, so we have to do that manually for now
+                            // Fall back to ApplicationLayerStorage.ChangeType does not transfer the attributes, so we have to do that manually for now
                             newItem.SetAttributeValue(attribute.Type, attribute.Culture, attribute.Value);
                         }
                         catch (Exception exc)
@@ -358,7 +358,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
                     {
                         try
                         {
-                            // FS-64164 Fall back to ApplicationLayerStorage.ChangeType does not transfer the attributes, so we have to do that manually for now
+                            // Fall back to ApplicationLayerStorage.ChangeType does not transfer the attributes, so we have to do that manually for now
                             newItem.SetAttributeValue(attribute.Type, attribute.Culture, attribute.Value);
                         }
                         catch (Exception exc)
