@@ -263,9 +263,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
       IItem relatedItem = relatedProxy.GetMappedItem();
       IEnumerable<IDiagram> linkedDiagrams = null;
 
-      if (contextProxy.PrimaryEntity is IDiagram diagram2)
+      if (contextProxy.PrimaryEntity is IDiagram contextDiagram)
       {
-        linkedDiagrams = diagram2.YieldThis();
+        linkedDiagrams = contextDiagram.YieldThis();
       }
       else if (contextItem != null)
       {
