@@ -599,7 +599,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
       var values = userAttributeValueOriginKeys.Select(ok => contextToken.Context.Storage.LoadByOriginKey<IEntity>(ok))
                                                .Select(e => ProxyBase.Get(contextToken.Context, e, null));
       var initFacet = contextToken.Context.Rules.DetermineFacet(values.FirstOrDefault()?.PrimaryEntity);
-      IEnumerable<string> values2;
+      IEnumerable<string> originKeys;
       if (initFacet != null) {
         var rcb = contextToken.Context.Behaviours.ReleaseBehaviour;
         // The root paths are resolved with a privileged token over the hierarchical view, so each
@@ -609,17 +609,17 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
           ContextToken.CreateContextToken(initFacet, contextToken.Context, null, contextToken.User,
                                           initFacet.Type.HierarchicalView, contextToken.CancellationToken));
         values = adjustedToken.FacetView.DataSource.GetProxiesOfRootPaths(adjustedToken, values);
-        values2 = values.Select(p => p.PrimaryEntity)
+        originKeys = values.Select(p => p.PrimaryEntity)
                         .Select(e => rcb.GetElementContainer(e) ?? e)
                         .Select(e => e.OriginKey);
       } else {
         // When no facet is found, the user's raw keys are used as they are.
-        values2 = userAttributeValueOriginKeys;
+        originKeys = userAttributeValueOriginKeys;
       }
 
       // Each key is wrapped in the same separators as the stored value, so a Contains match hits a
       // whole key only. For key "X" the filter text is "||X||".
-      var filters = values2.Select(f => new ViewAttributeFilter(RelationAttribute,
+      var filters = originKeys.Select(f => new ViewAttributeFilter(RelationAttribute,
                                                                 "||" + f + "||",
                                                                 ViewAttributeFilter
                                                                 .ViewAttributeFilterOperator.Contains));
