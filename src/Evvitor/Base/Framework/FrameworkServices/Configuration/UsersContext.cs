@@ -322,8 +322,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
                             entity.SetOriginKeys(RelationAttribute, CultureInfo.InvariantCulture, originKeys);
                     }
                 }
-                IEnumerable<string> originKeys2 = entity.GetOriginKeys(RelationAttribute);
-                foreach (var relatedOriginKey in originKeys2)
+                IEnumerable<string> relatedOriginKeys = entity.GetOriginKeys(RelationAttribute);
+                foreach (var relatedOriginKey in relatedOriginKeys)
                 {
                     // Keys that no longer load to a user, or that produce no proxy, are skipped
                     // rather than reported.
