@@ -32,7 +32,7 @@ namespace Evvitor.Base.Framework.FrameworkServices
 			// A fixed setting takes precedence over the attribute that names where to read the
 			// value from at filter time.
 			this._selectedFacetAttribute = settings.TryGetValue("SelectedFacetAttribute", out var selectedFacetAttribute) ? selectedFacetAttribute.Value : null;
-			this._facet = settings.TryGetValue("Facet", out var fasadView) ? fasadView.Value : null;
+			this._facet = settings.TryGetValue("Facet", out var facet) ? facet.Value : null;
 			// At least one source for the facet is required, otherwise FilterSelection could never
 			// resolve a facet.
 			if (string.IsNullOrEmpty(this._selectedFacetAttribute) && string.IsNullOrEmpty(this._facet))
