@@ -649,8 +649,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
       // succeeded. It also reports true when there was nothing to remove.
       var proxiesToRemove = Get(token, proxy);
       var operationResults = new List<OperationResult>();
-      foreach (var proxiesToRemovet in proxiesToRemove) {
-        operationResults.Add(Remove(token, proxy, proxiesToRemovet));
+      foreach (var proxyToRemove in proxiesToRemove) {
+        operationResults.Add(Remove(token, proxy, proxyToRemove));
       }
 
       return operationResults.All(r => r.Type == OperationResultType.Success);
