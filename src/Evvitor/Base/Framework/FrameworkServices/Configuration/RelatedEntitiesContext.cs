@@ -857,9 +857,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration {
           return new UnassignedRelatedContextGroup(token.Context.Storage).YieldThis();
         }
         case GroupMode.Stereotype: {
-          var core = relatedProxy.GetStereoType();
-          if (core != null) {
-            return new ProxyBasedRelatedGroup(core).YieldThis();
+          var stereoType = relatedProxy.GetStereoType();
+          if (stereoType != null) {
+            return new ProxyBasedRelatedGroup(stereoType).YieldThis();
           }
 
           return new UnassignedRelatedContextGroup(token.Context.Storage).YieldThis();
