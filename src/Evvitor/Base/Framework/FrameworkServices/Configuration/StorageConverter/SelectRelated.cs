@@ -153,11 +153,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             var success = false;
             // Every nested entry runs on every selected entity. The step succeeds if any single
             // run returned true.
-            foreach (IEntity rent in selectedEntities)
+            foreach (IEntity selectedEntity in selectedEntities)
             {
                 foreach (ConverterEntry entry in this.OrderedEntries)
                 {
-                    if (entry.Run(rent, options))
+                    if (entry.Run(selectedEntity, options))
                         success = true;
                 }
             }
