@@ -195,13 +195,13 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(null, selection.YieldThis()), OperationResultType.Warning, Resources.OpResult_StateCouldNotChanged);
             }
 
-            var deep = selection.Token;
+            var selectionToken = selection.Token;
             var contextKey = selection.ContextKey;
             var selectionKey = (selection.FacetView.Type & FacetViewType.Related) != 0 ? selection.SelectionKey : null;
             var versionKey = selection.VersionKey;
 
             IEnumerable<FacetViewSelection> changedSelection =
-                new FacetViewSelection(deep, contextKey, selectionKey, selection.VariantKey, versionKey).YieldThis();
+                new FacetViewSelection(selectionToken, contextKey, selectionKey, selection.VariantKey, versionKey).YieldThis();
             var container = releaseCycleBehaviour.GetElementContainer(element);
             if (container != null)
             {
