@@ -144,14 +144,14 @@ namespace Evvitor.Base.Framework.FrameworkServices
                         // minus the removed ones. For example, old {A,B} with added {C} and
                         // removed {B} gives {A,C}. Except runs after Union, so a key that is both
                         // added and removed ends up absent.
-                        var newRelatedX = oldValue.ItemsSource.Select(a => a.EntityOriginKey)
+                        var newOriginKeys = oldValue.ItemsSource.Select(a => a.EntityOriginKey)
                             .Union(addedEntities.Select(a => a.EntityOriginKey))
                             .Except(removedEntities.Select(r => r.EntityOriginKey)).ToHashSet();
                         // The computed target set is stored on the dialog entity under a second
                         // derived attribute ending in "_NEW". It becomes the "new" side of the
                         // change record.
                         FS.Configuration.RelatedEntitiesContext.SetOriginKeys(dialogProxy.PrimaryEntity,
-                            newRelationAttribute, newRelatedX);
+                            newRelationAttribute, newOriginKeys);
                         var relatedDialogContextAdd = new FS.BusinessObjects.RelatedContext(newRelationContextAdd, dialogProxy,
                             token);
 
