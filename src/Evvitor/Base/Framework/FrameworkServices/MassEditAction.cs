@@ -179,21 +179,21 @@ namespace Evvitor.Base.Framework.FrameworkServices
         {
             // Load relation context
             var baseKey = FS.Utilities.MassEditUtility.GetBaseIdFromCustomMassEditAttribute(property.GroupItem.Key);
-            var relatedX = (FS.Configuration.RelatedContextBase)dataSource
+            var groupItem = (FS.Configuration.RelatedContextBase)dataSource
                 .GetProperties(
                     FS.Configuration.Rules.ContextToken.CreateContextTokenWithExtendedFilters(token, proxy,
                         Array.Empty<string>()), property.Group.Key).FirstOrDefault(p =>
                     p.GroupItem.Key.Equals(baseKey, StringComparison.OrdinalIgnoreCase))?.GroupItem;
 
             // A null delegate makes SetRelatedContexts skip this entity for this property.
-            if (relatedX == null)
+            if (groupItem == null)
             {
                 return null;
             }
 
             // The delegates act on a clone, so IgnoreEventHandlers is switched off only on the
             // copy and not on the group item the data source returned.
-            var clone = relatedX.Clone();
+            var clone = groupItem.Clone();
             var relatedContext = clone as FS.Configuration.RelatedContextBase;
             relatedContext!.IgnoreEventHandlers = true;
 
