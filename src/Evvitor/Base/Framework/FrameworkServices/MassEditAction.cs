@@ -537,8 +537,8 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
 
             // Early exit: Not release cycle related shape (all no early exist necessary)
-            var arv = releaseCycleHolder.GetShapes().ToList();
-            if (!selectionShapes.All(arv.Contains))
+            var holderShapes = releaseCycleHolder.GetShapes().ToList();
+            if (!selectionShapes.All(holderShapes.Contains))
             {
                 return null;
             }
