@@ -153,23 +153,23 @@ namespace Evvitor.Plugin.DatabaseStorage
       string parameterName,
       SearchArgsFilterMode mode)
     {
-      bool? nullable;
+      bool? filterValue;
       switch (mode)
       {
         case SearchArgsFilterMode.Include:
-          nullable = new bool?(true);
+          filterValue = new bool?(true);
           break;
         case SearchArgsFilterMode.Exclude:
-          nullable = new bool?(false);
+          filterValue = new bool?(false);
           break;
         case SearchArgsFilterMode.Ignore:
-          nullable = new bool?();
+          filterValue = new bool?();
           break;
         default:
-          nullable = new bool?();
+          filterValue = new bool?();
           break;
       }
-      this.AddNullableParameter<bool>(command, parameterName, nullable);
+      this.AddNullableParameter<bool>(command, parameterName, filterValue);
     }
 
     private void ClearBulkImportData(DbStorage storage, string importId, string tenant)
@@ -237,8 +237,8 @@ namespace Evvitor.Plugin.DatabaseStorage
     /// </summary>
     private void CreateLockTable(SqlConnection connection)
     {
-      bool flag = true;
-      int num = 0;
+      bool lockPending = true;
+      int retries = 0;
       do
       {
         try
@@ -252,19 +252,19 @@ namespace Evvitor.Plugin.DatabaseStorage
             try
             {
               command.ExecuteNonQuery();
-              flag = false;
+              lockPending = false;
             }
-            catch (SqlException ex) when (ex.Number == 2714 && num < 180)
+            catch (SqlException ex) when (ex.Number == 2714 && retries < 180)
             {
               Thread.Sleep(10000);
-              ++num;
+              ++retries;
             }
           }
         }
-        catch (SqlException ex) when (ex.Number == -2 && num < 180)
+        catch (SqlException ex) when (ex.Number == -2 && retries < 180)
         {
           Thread.Sleep(10000);
-          ++num;
+          ++retries;
         }
         finally
         {
@@ -272,7 +272,7 @@ namespace Evvitor.Plugin.DatabaseStorage
           connection.Close();
         }
       }
-      while (flag && num <= 180);
+      while (lockPending && retries <= 180);
     }
 
     /// <summary>
@@ -288,19 +288,19 @@ namespace Evvitor.Plugin.DatabaseStorage
       DataTable dataTable = new DataTable("BulkPermission");
       dataTable.Columns.Add("BulkImportId", typeof (Guid)).DefaultValue = (object) bulkImportId;
       dataTable.Columns.Add("Tenant", typeof (string)).DefaultValue = (object) tenant;
-      DataColumn column1 = dataTable.Columns.Add("EntityKey", typeof (Guid));
-      DataColumn column2 = dataTable.Columns.Add("UserKey", typeof (Guid));
-      Dictionary<PermissionType, DataColumn> dictionary = new Dictionary<PermissionType, DataColumn>();
-      foreach (PermissionType allPermissionType in SqlServerStorageProvider.GetAllPermissionTypes())
+      DataColumn entityKeyColumn = dataTable.Columns.Add("EntityKey", typeof (Guid));
+      DataColumn userKeyColumn = dataTable.Columns.Add("UserKey", typeof (Guid));
+      Dictionary<PermissionType, DataColumn> permissionColumns = new Dictionary<PermissionType, DataColumn>();
+      foreach (PermissionType permissionType in SqlServerStorageProvider.GetAllPermissionTypes())
       {
-        if (allPermissionType != PermissionType.None)
+        if (permissionType != PermissionType.None)
         {
-          dictionary.Add(allPermissionType, dataTable.Columns.Add(SqlServerStorageProvider.GetPermissionTypeColumnName(allPermissionType), typeof (bool)));
-          dictionary[allPermissionType].DefaultValue = (object) false;
+          permissionColumns.Add(permissionType, dataTable.Columns.Add(SqlServerStorageProvider.GetPermissionTypeColumnName(permissionType), typeof (bool)));
+          permissionColumns[permissionType].DefaultValue = (object) false;
         }
       }
       foreach (KeyValuePair<Guid, UserPermissions<Guid>> grantedPermission in grantedPermissions)
-        SqlServerStorageProvider.AddPermissionEntryToDataTable(dataTable, column1, column2, dictionary, grantedPermission);
+        SqlServerStorageProvider.AddPermissionEntryToDataTable(dataTable, entityKeyColumn, userKeyColumn, permissionColumns, grantedPermission);
       return dataTable;
     }
 
@@ -467,22 +467,22 @@ namespace Evvitor.Plugin.DatabaseStorage
       if (onExecuteSqlCommand != null)
         onExecuteSqlCommand(command.CommandText, CommonUtility.AsEnumerable(command.Parameters).ToDictionary<SqlParameter, string, object>((Func<SqlParameter, string>) (p => p.ParameterName), (Func<SqlParameter, object>) (p => p.Value)));
       DbTransaction transaction = storage.GetTransaction();
-      SqlTransaction transaction1;
+      SqlTransaction sqlTransaction;
       // The command has to join both the transaction's connection and the transaction itself. A
       // command on a connection that has an open transaction cannot run without it.
-      if (transaction != null && this._sqlTransactionsByEvvitorTransaction.TryGetValue(transaction.Id, out transaction1))
+      if (transaction != null && this._sqlTransactionsByEvvitorTransaction.TryGetValue(transaction.Id, out sqlTransaction))
       {
         // The text is captured before execution so the error below can name the command that left
         // the transaction dead.
         string commandText = command.CommandText;
-        SqlServerStorageProvider.SetCommandConnection(command, transaction1.Connection);
-        command.Transaction = transaction1;
-        int num = CommonUtility.ExecuteNonQuery(command, WaitAndRetry.Common, warningThreshold);
+        SqlServerStorageProvider.SetCommandConnection(command, sqlTransaction.Connection);
+        command.Transaction = sqlTransaction;
+        int affectedRows = CommonUtility.ExecuteNonQuery(command, WaitAndRetry.Common, warningThreshold);
         // A SqlTransaction whose Connection is null has been rolled back or committed, for example
         // after a severe server error. Later commands must not reuse it.
-        if (transaction1.Connection == null)
+        if (sqlTransaction.Connection == null)
           throw new TransactionZombiedException("Transaction is zombie after: " + commandText);
-        return num;
+        return affectedRows;
       }
       using (new ImpersonationScope(storage.Configuration.ImpersonationDomain, storage.Configuration.ImpersonationUser, storage.Configuration.ImpersonationPassword))
       {
@@ -490,9 +490,9 @@ namespace Evvitor.Plugin.DatabaseStorage
         {
           connection.Open();
           SqlServerStorageProvider.SetCommandConnection(command, connection);
-          int num = CommonUtility.ExecuteNonQuery(command, WaitAndRetry.Common, warningThreshold);
+          int affectedRows = CommonUtility.ExecuteNonQuery(command, WaitAndRetry.Common, warningThreshold);
           connection.Close();
-          return num;
+          return affectedRows;
         }
       }
     }
@@ -512,11 +512,11 @@ namespace Evvitor.Plugin.DatabaseStorage
       if (onExecuteSqlCommand != null)
         onExecuteSqlCommand(command.CommandText, CommonUtility.AsEnumerable(command.Parameters).ToDictionary<SqlParameter, string, object>((Func<SqlParameter, string>) (p => p.ParameterName), (Func<SqlParameter, object>) (p => p.Value)));
       DbTransaction transaction = storage.GetTransaction();
-      SqlTransaction transaction1;
-      if (transaction != null && this._sqlTransactionsByEvvitorTransaction.TryGetValue(transaction.Id, out transaction1))
+      SqlTransaction sqlTransaction;
+      if (transaction != null && this._sqlTransactionsByEvvitorTransaction.TryGetValue(transaction.Id, out sqlTransaction))
       {
-        SqlServerStorageProvider.SetCommandConnection(command, transaction1.Connection);
-        command.Transaction = transaction1;
+        SqlServerStorageProvider.SetCommandConnection(command, sqlTransaction.Connection);
+        command.Transaction = sqlTransaction;
         CommonUtility.ExecuteReader(command, readMethod, onRestartReaderMethod, WaitAndRetry.Common);
       }
       else
