@@ -32,7 +32,7 @@ namespace Evvitor.Plugin.DatabaseStorage
       // An empty set returns early, with no call to the database.
       if (entities.IsEmpty<DbEntity>())
         return;
-      IEnumerable<Guid> guids = entities.Select<DbEntity, Guid>((Func<DbEntity, Guid>) (e => e.EntityKey));
+      IEnumerable<Guid> guids = entities.Select<DbEntity, Guid>(e => e.EntityKey);
       string tenant = SqlServerStorageProvider.GetTenant(dbStorage.Configuration);
       using (SqlCommand command = new SqlCommand("evvitor.WithdrawAllSpecialPermissionsForEntities"))
       {
@@ -55,7 +55,7 @@ namespace Evvitor.Plugin.DatabaseStorage
       // Returns an empty result without a round trip when there are no users.
       if (users.IsEmpty<DbUser>())
         return Enumerable.Empty<(Guid, string)>();
-      IEnumerable<Guid> guids = users.Select<DbUser, Guid>((Func<DbUser, Guid>) (e => ((DbEntity) e).EntityKey));
+      IEnumerable<Guid> guids = users.Select<DbUser, Guid>(e => e.EntityKey);
       string tenant = SqlServerStorageProvider.GetTenant(dbStorage.Configuration);
       using (SqlCommand command = new SqlCommand("evvitor.WithdrawAllSpecialPermissionsForUsers"))
       {
@@ -65,12 +65,12 @@ namespace Evvitor.Plugin.DatabaseStorage
         this.AddClassParameter<string>(command, "@tenant", tenant);
         // The command is disposed when this block exits, so the result must be read during
         // ExecuteReader, not deferred.
-        return this.ExecuteReader<(Guid EntityKey, string EntityType)>(dbStorage, command, (Func<SqlDataReader, (Guid EntityKey, string EntityType)>) (r =>
+        return this.ExecuteReader<(Guid EntityKey, string EntityType)>(dbStorage, command, r =>
         {
           Guid key = SqlServerStorageProvider.Get<Guid>(r, "EntityKey");
           string type = SqlServerStorageProvider.Get<string>(r, "EntityType");
           return (key, type);
-        }));
+        });
       }
     }
 
@@ -86,47 +86,47 @@ namespace Evvitor.Plugin.DatabaseStorage
     {
       if (value.HasValue)
       {
-        command.Parameters.AddWithValue(parameterName, (object) value);
+        command.Parameters.AddWithValue(parameterName, value);
       }
       else
       {
         if (typeof (int).Equals(typeof (T)))
           command.Parameters.Add(new SqlParameter(parameterName, SqlDbType.Int)
           {
-            Value = (object) DBNull.Value
+            Value = DBNull.Value
           });
         else if (typeof (long).Equals(typeof (T)))
           command.Parameters.Add(new SqlParameter(parameterName, SqlDbType.BigInt)
           {
-            Value = (object) DBNull.Value
+            Value = DBNull.Value
           });
         else if (typeof (bool).Equals(typeof (T)))
           command.Parameters.Add(new SqlParameter(parameterName, SqlDbType.Bit)
           {
-            Value = (object) DBNull.Value
+            Value = DBNull.Value
           });
         else if (typeof (double).Equals(typeof (T)))
           command.Parameters.Add(new SqlParameter(parameterName, SqlDbType.Float)
           {
-            Value = (object) DBNull.Value
+            Value = DBNull.Value
           });
         else if (typeof (float).Equals(typeof (T)))
           command.Parameters.Add(new SqlParameter(parameterName, SqlDbType.Real)
           {
-            Value = (object) DBNull.Value
+            Value = DBNull.Value
           });
         else if (typeof (short).Equals(typeof (T)))
           command.Parameters.Add(new SqlParameter(parameterName, SqlDbType.SmallInt)
           {
-            Value = (object) DBNull.Value
+            Value = DBNull.Value
           });
         else if (typeof (byte).Equals(typeof (T)))
           command.Parameters.Add(new SqlParameter(parameterName, SqlDbType.TinyInt)
           {
-            Value = (object) DBNull.Value
+            Value = DBNull.Value
           });
         else
-          command.Parameters.AddWithValue(parameterName, (object) DBNull.Value);
+          command.Parameters.AddWithValue(parameterName, DBNull.Value);
       }
     }
 
@@ -197,19 +197,19 @@ namespace Evvitor.Plugin.DatabaseStorage
       DbEntityCreationInformation dbEntityCreationInformation)
     {
       if (dbEntityCreationInformation == null)
-        return (DbEntity) null;
+        return null;
       switch (dbEntityCreationInformation.EntityType)
       {
         case "IItem":
-          return dbStorage.GetEntity<DbItem, DbEntityCreationInformation>(dbEntityCreationInformation, (Func<DbStorage, DbEntityCreationInformation, DbItem>) ((ss, cc) => new DbItem(ss, cc)));
+          return dbStorage.GetEntity<DbItem, DbEntityCreationInformation>(dbEntityCreationInformation, (ss, cc) => new DbItem(ss, cc));
         case "IShape":
-          return dbStorage.GetEntity<DbShape, DbEntityCreationInformation>(dbEntityCreationInformation, (Func<DbStorage, DbEntityCreationInformation, DbShape>) ((ss, cc) => new DbShape(ss, cc)));
+          return dbStorage.GetEntity<DbShape, DbEntityCreationInformation>(dbEntityCreationInformation, (ss, cc) => new DbShape(ss, cc));
         case "IUser":
-          return dbStorage.GetEntity<DbUser, DbEntityCreationInformation>(dbEntityCreationInformation, (Func<DbStorage, DbEntityCreationInformation, DbUser>) ((ss, cc) => new DbUser(ss, cc)));
+          return dbStorage.GetEntity<DbUser, DbEntityCreationInformation>(dbEntityCreationInformation, (ss, cc) => new DbUser(ss, cc));
         case "IUserGroup":
-          return dbStorage.GetEntity<DbUserGroup, DbEntityCreationInformation>(dbEntityCreationInformation, (Func<DbStorage, DbEntityCreationInformation, DbUserGroup>) ((ss, cc) => new DbUserGroup(ss, cc)));
+          return dbStorage.GetEntity<DbUserGroup, DbEntityCreationInformation>(dbEntityCreationInformation, (ss, cc) => new DbUserGroup(ss, cc));
         case "IDiagram":
-          return dbStorage.GetEntity<DbDiagram, DbEntityCreationInformation>(dbEntityCreationInformation, (Func<DbStorage, DbEntityCreationInformation, DbDiagram>) ((ss, cc) => new DbDiagram(ss, cc)));
+          return dbStorage.GetEntity<DbDiagram, DbEntityCreationInformation>(dbEntityCreationInformation, (ss, cc) => new DbDiagram(ss, cc));
         default:
           DbEntity entity;
           // Types not named above are matched by the runtime class of the information. A cached
@@ -217,7 +217,7 @@ namespace Evvitor.Plugin.DatabaseStorage
           switch (dbEntityCreationInformation)
           {
             case DbFileCreationInformation creationInformation:
-              entity = dbStorage.GetEntity<DbFile, DbFileCreationInformation>(creationInformation, (Func<DbStorage, DbFileCreationInformation, DbFile>) ((ss, cc) => new DbFile(ss, cc)));
+              entity = dbStorage.GetEntity<DbFile, DbFileCreationInformation>(creationInformation, (ss, cc) => new DbFile(ss, cc));
               break;
             case DbEntityFromCacheCreationInformation cacheCreationInformation:
               entity = cacheCreationInformation.Entity;
@@ -286,8 +286,8 @@ namespace Evvitor.Plugin.DatabaseStorage
       EntityUserPermissions<Guid> grantedPermissions)
     {
       DataTable dataTable = new DataTable("BulkPermission");
-      dataTable.Columns.Add("BulkImportId", typeof (Guid)).DefaultValue = (object) bulkImportId;
-      dataTable.Columns.Add("Tenant", typeof (string)).DefaultValue = (object) tenant;
+      dataTable.Columns.Add("BulkImportId", typeof (Guid)).DefaultValue = bulkImportId;
+      dataTable.Columns.Add("Tenant", typeof (string)).DefaultValue = tenant;
       DataColumn entityKeyColumn = dataTable.Columns.Add("EntityKey", typeof (Guid));
       DataColumn userKeyColumn = dataTable.Columns.Add("UserKey", typeof (Guid));
       Dictionary<PermissionType, DataColumn> permissionColumns = new Dictionary<PermissionType, DataColumn>();
@@ -296,7 +296,7 @@ namespace Evvitor.Plugin.DatabaseStorage
         if (permissionType != PermissionType.None)
         {
           permissionColumns.Add(permissionType, dataTable.Columns.Add(SqlServerStorageProvider.GetPermissionTypeColumnName(permissionType), typeof (bool)));
-          permissionColumns[permissionType].DefaultValue = (object) false;
+          permissionColumns[permissionType].DefaultValue = false;
         }
       }
       foreach (KeyValuePair<Guid, UserPermissions<Guid>> grantedPermission in grantedPermissions)
@@ -310,12 +310,12 @@ namespace Evvitor.Plugin.DatabaseStorage
     /// </summary>
     private IEnumerable<Tuple<Guid, string>> ExecuteBulkImportCommand(SqlCommand cmd)
     {
-      return CommonUtility.ExecuteReader<Tuple<Guid, string>>(cmd, (Func<SqlDataReader, Tuple<Guid, string>>) (reader =>
+      return CommonUtility.ExecuteReader<Tuple<Guid, string>>(cmd, reader =>
       {
         Guid key = SqlServerStorageProvider.Get<Guid>(reader, "EntityKey");
         string entityType = SqlServerStorageProvider.Get<string>(reader, "EntityType");
         return Tuple.Create<Guid, string>(key, entityType);
-      }), WaitAndRetry.Common);
+      }, WaitAndRetry.Common);
     }
 
     /// <summary>
@@ -381,7 +381,7 @@ namespace Evvitor.Plugin.DatabaseStorage
       int innerTotalCount = 0;
       // The out values are set from variables the reader callback fills in. They are only valid if
       // ExecuteReader reads all the rows before it returns.
-      IEnumerable<Tuple<Guid, string>> source = this.ExecuteReader<Tuple<Guid, string>>(storage, command, (Func<SqlDataReader, Tuple<Guid, string>>) (r =>
+      IEnumerable<Tuple<Guid, string>> source = this.ExecuteReader<Tuple<Guid, string>>(storage, command, r =>
       {
         Guid key = SqlServerStorageProvider.Get<Guid>(r, "EntityKey");
         string entityType = SqlServerStorageProvider.Get<string>(r, "EntityType");
@@ -404,9 +404,9 @@ namespace Evvitor.Plugin.DatabaseStorage
             localAdditionalEntities.Add(guid, name);
         }
         return Tuple.Create<Guid, string>(key, entityType);
-      }));
+      });
       page = innerPage;
-      additionalEntities = (IDictionary<Guid, string>) localAdditionalEntities;
+      additionalEntities = localAdditionalEntities;
       totalCount = innerTotalCount;
       hasSelectedEntity = findArgs.Paging?.SelectedEntity != null;
       return source;
@@ -427,7 +427,7 @@ namespace Evvitor.Plugin.DatabaseStorage
       Dictionary<Guid, string> localAdditionalEntities = new Dictionary<Guid, string>();
       int innerTotalCount = 0;
       bool innerHasSelectedEntity = viewArgs.Paging?.SelectedEntity != null;
-      IEnumerable<Tuple<Guid, string>> source = this.ExecuteReader<Tuple<Guid, string>>(storage, command, (Func<SqlDataReader, Tuple<Guid, string>>) (r =>
+      IEnumerable<Tuple<Guid, string>> source = this.ExecuteReader<Tuple<Guid, string>>(storage, command, r =>
       {
         Guid key = SqlServerStorageProvider.Get<Guid>(r, "EntityKey");
         string entityType = SqlServerStorageProvider.Get<string>(r, "EntityType");
@@ -446,9 +446,9 @@ namespace Evvitor.Plugin.DatabaseStorage
             localAdditionalEntities.Add(guid, name);
         }
         return Tuple.Create<Guid, string>(key, entityType);
-      }));
+      });
       page = innerPage;
-      additionalEntities = (IDictionary<Guid, string>) localAdditionalEntities;
+      additionalEntities = localAdditionalEntities;
       totalCount = innerTotalCount;
       hasSelectedEntity = innerHasSelectedEntity;
       return source;
@@ -465,7 +465,7 @@ namespace Evvitor.Plugin.DatabaseStorage
       // runs.
       Action<string, Dictionary<string, object>> onExecuteSqlCommand = storage.OnExecuteSqlCommand;
       if (onExecuteSqlCommand != null)
-        onExecuteSqlCommand(command.CommandText, CommonUtility.AsEnumerable(command.Parameters).ToDictionary<SqlParameter, string, object>((Func<SqlParameter, string>) (p => p.ParameterName), (Func<SqlParameter, object>) (p => p.Value)));
+        onExecuteSqlCommand(command.CommandText, CommonUtility.AsEnumerable(command.Parameters).ToDictionary<SqlParameter, string, object>(p => p.ParameterName, p => p.Value));
       DbTransaction transaction = storage.GetTransaction();
       SqlTransaction sqlTransaction;
       // The command has to join both the transaction's connection and the transaction itself. A
@@ -510,7 +510,7 @@ namespace Evvitor.Plugin.DatabaseStorage
     {
       Action<string, Dictionary<string, object>> onExecuteSqlCommand = storage.OnExecuteSqlCommand;
       if (onExecuteSqlCommand != null)
-        onExecuteSqlCommand(command.CommandText, CommonUtility.AsEnumerable(command.Parameters).ToDictionary<SqlParameter, string, object>((Func<SqlParameter, string>) (p => p.ParameterName), (Func<SqlParameter, object>) (p => p.Value)));
+        onExecuteSqlCommand(command.CommandText, CommonUtility.AsEnumerable(command.Parameters).ToDictionary<SqlParameter, string, object>(p => p.ParameterName, p => p.Value));
       DbTransaction transaction = storage.GetTransaction();
       SqlTransaction sqlTransaction;
       if (transaction != null && this._sqlTransactionsByEvvitorTransaction.TryGetValue(transaction.Id, out sqlTransaction))
