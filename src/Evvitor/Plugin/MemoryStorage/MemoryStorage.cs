@@ -3718,7 +3718,7 @@ namespace Evvitor.Plugin.MemoryStorage
 		[MethodImpl(MethodImplOptions.Synchronized)]
 		private bool Search(ISearchArgs args)
 		{
-			if (((object)args == null) || args.SearchPattern == null)
+			if ((args == null) || args.SearchPattern == null)
 			{
 				throw new ArgumentNullException("args", "The search arguments where null or the search pattern was null.");
 			}
