@@ -127,7 +127,7 @@ namespace Evvitor.Plugin.MemoryStorage
             var connectionStrings = connectionString.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(a => a.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries)).Where(a => a.Length == 2).ToDictionary(a => a[0], a => a[1], StringComparer.InvariantCultureIgnoreCase);
             if (connectionStrings.ContainsKey("filename"))
             {
-                var filename = (string)connectionStrings["filename"];
+                var filename = connectionStrings["filename"];
 
                 var context = ServiceLocator.Current.GetService<IContextService>()?.Current;
                 // Uses the file system behaviour of the current context when there is one, falling
@@ -161,7 +161,7 @@ namespace Evvitor.Plugin.MemoryStorage
                     var connectionStrings = connectionString.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(a => a.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries)).Where(a => a.Length == 2).ToDictionary(a => a[0], a => a[1], StringComparer.InvariantCultureIgnoreCase);
                     if (connectionStrings.ContainsKey("filename"))
                     {
-                        var filename = (string)connectionStrings["filename"];
+                        var filename = connectionStrings["filename"];
                         FileInfo oldFile = new FileInfo(filename);
 
                         // Picks the first free name such as "plan_1.symx", "plan_2.symx".
