@@ -199,8 +199,7 @@ namespace Evvitor.Plugin.DatabaseStorage.StorableTypes
             // A null culture means the invariant culture.
             culture = CultureInfo.InvariantCulture;
          }
-         var result = _attributesByType.TryGetValue(Tuple.Create(type, culture.LCID), out var attribute) ? attribute : null;
-         return result;
+         return _attributesByType.TryGetValue(Tuple.Create(type, culture.LCID), out var attribute) ? attribute : null;
       }
 
       /// <inheritdoc/>
