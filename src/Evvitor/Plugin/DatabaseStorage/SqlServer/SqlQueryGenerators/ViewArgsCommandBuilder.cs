@@ -779,15 +779,13 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
             if (fstring == "[ME]")  // Requests the current user.
             {
                 // Note that OriginKey can contain any record separating (default RecordSeparatorSign "||") transaction keys, therefore a contains operator is chosen here.
-                var result = attributeName + " like N'%||" + currentUserOriginKey?.Replace("'", "''") + "||%'";
-                return result;
+                return attributeName + " like N'%||" + currentUserOriginKey?.Replace("'", "''") + "||%'";
             }
             if (fstring == "[ISNEW]")
             {
                 // Matches values less than two days old. Style 101 reads the stored text as
                 // mm/dd/yyyy.
-                var result = $"datediff(dd, convert(datetime, {attributeName}, 101), getdate()) < 2";
-                return result;
+                return $"datediff(dd, convert(datetime, {attributeName}, 101), getdate()) < 2";
             }
 
             switch (k.Operator)
