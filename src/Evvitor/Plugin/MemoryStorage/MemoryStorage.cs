@@ -268,8 +268,7 @@ namespace Evvitor.Plugin.MemoryStorage
 				// The extension is replaced, not appended, so "plant.symx" gives "plant.sybx" in
 				// the same directory. A name without an extension just gets ".sybx" added. The
 				// filename property must be present.
-				var backupFilename = string.Format("{0}{1}", fullName.Substring(0, fullName.Length - fi.Extension.Length), ".sybx");
-				return backupFilename;
+				return string.Format("{0}{1}", fullName.Substring(0, fullName.Length - fi.Extension.Length), ".sybx");
 			}
 		}
 
@@ -3695,12 +3694,10 @@ namespace Evvitor.Plugin.MemoryStorage
 				groupArgs.Result = searchArgs.SearchResult
 					.ToLookup(e =>
 					{
-						var key = groupArgs.GroupByAttributes.Select(a =>
+						return groupArgs.GroupByAttributes.Select(a =>
 						{
-							var value = StorageUtility.GetAttributeValue(e, a, groupArgs.Culture)?.ToString();                            
-							return value;
+							return StorageUtility.GetAttributeValue(e, a, groupArgs.Culture)?.ToString();
 						}).ToArray();
-						return key;
 					}, comparer)
 					.Where(x => !groupArgs.ExcludeNullValues || !x.Key.All(y => y == null))
 					.Select(e => new Tuple<object, int>(e.Key, e.Count()));
