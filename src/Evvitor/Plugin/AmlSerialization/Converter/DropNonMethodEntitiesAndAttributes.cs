@@ -322,8 +322,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
       string details = null) where T : IEntity
     {
       var entityType = entity.Type;
-      if (string.IsNullOrWhiteSpace(entityType) && entity is IShape campForEntity)
-        entityType = ShapeTypeInfo(campForEntity);
+      if (string.IsNullOrWhiteSpace(entityType) && entity is IShape shape)
+        entityType = ShapeTypeInfo(shape);
       if (string.IsNullOrWhiteSpace(entityType) && entity is IItem item)
         entityType = ItemTypeInfo(item);
       if (string.IsNullOrWhiteSpace(entityType))
@@ -371,8 +371,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
       try
       {
         var entityType = typedStorable.Type;
-        if (string.IsNullOrWhiteSpace(entityType) && typedStorable is IShape campForEntity)
-          entityType = ShapeTypeInfo(campForEntity);
+        if (string.IsNullOrWhiteSpace(entityType) && typedStorable is IShape shape)
+          entityType = ShapeTypeInfo(shape);
         if (string.IsNullOrWhiteSpace(entityType) && typedStorable is IItem item)
           entityType = ItemTypeInfo(item);
         if (string.IsNullOrWhiteSpace(entityType))
