@@ -255,9 +255,9 @@ namespace Evvitor.Plugin.Document.Scapi
                             try
                             {
                                 StringBuilder imgData = new StringBuilder();
-                                foreach (var pardus in tile.GetImageBytes())
+                                foreach (var imageByte in tile.GetImageBytes())
                                 {
-                                    imgData.Append(pardus.ToString("x2")); // In hexadecimal
+                                    imgData.Append(imageByte.ToString("x2")); // In hexadecimal
                                 }
                                 // Tile bounds are divided by 254 and multiplied by 1440 twips.
                                 // Example: 254 units become 1440 twips, one inch.
