@@ -1022,7 +1022,7 @@ public sealed partial class Interpreter
 		// InvalidCastException.
 		string[] arr = (string[])row.ToArray(typeof(string));
 		System.Text.StringBuilder body= new System.Text.StringBuilder();
-        System.Text.StringBuilder fooder= new System.Text.StringBuilder();
+        System.Text.StringBuilder footer= new System.Text.StringBuilder();
         int counter = 0;
         // Skips the first and last elements, so at least two elements are required; an empty list
         // fails when arr[0] is read.
@@ -1038,7 +1038,7 @@ public sealed partial class Interpreter
             }
             if (counter > 1)
             {
-                fooder.Append("\n" + arr[i]);
+                footer.Append("\n" + arr[i]);
             }
             counter = counter + 1;
             // Ending in "\cell" closes the group, so the next entry again starts a new body line.
@@ -1051,12 +1051,12 @@ public sealed partial class Interpreter
 		// end.
 		if(!arr[0].Contains("\\trhdr"))
 		{
-		    return new Pre(arr[0] + body.ToString() + fooder.ToString() + "\n"+ arr[arr.Length - 1] + (resetContext ? "\\pard" : ""));
+		    return new Pre(arr[0] + body.ToString() + footer.ToString() + "\n"+ arr[arr.Length - 1] + (resetContext ? "\\pard" : ""));
 		}
 		
 		// For a header row the definition and body are written a second time after the footer, so
 		// the header text appears twice before the closing entry.
-		return new Pre(arr[0] + body.ToString() + fooder.ToString() + arr[0]+ body.ToString() +  "\n" + arr[arr.Length - 1] + (resetContext ? "\\pard" : ""));
+		return new Pre(arr[0] + body.ToString() + footer.ToString() + arr[0]+ body.ToString() +  "\n" + arr[arr.Length - 1] + (resetContext ? "\\pard" : ""));
 	}
 	
 	#endregion __rowwrite
