@@ -356,13 +356,13 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             // The locator is cached before the write, so if writing throws, later links still
             // point to this key.
             mapping.Locator = newLocator;
-            string adin = "storage://" + newLocator;
+            string storagePath = "storage://" + newLocator;
             // FileShare.ReadWrite allows reading files that another process still has open for
             // writing.
             using (var fileStream = new FileStream(fileSystemPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 var byteArray = fileStream.ToByteArray();
-                using (var fileStreamWriter = _context.Behaviours.FileSystemBehaviour.Create(adin, newMimeType, newTitle))
+                using (var fileStreamWriter = _context.Behaviours.FileSystemBehaviour.Create(storagePath, newMimeType, newTitle))
                 {
                     fileStreamWriter.Write(byteArray, 0, byteArray.Count());
                 }
