@@ -552,9 +552,9 @@ namespace Evvitor.Plugin.Document.Scapi
             {
                 // The indentation of four spaces per call depth makes nested calls readable in the
                 // verbose log.
-                this.LogEvent(TraceEventType.Verbose, 0, "{0}{1} at {2} (so={3})", new string(' ', callDepth * 4), expression.ToTraceString(), currentPosition, suppressOutput);
-                this.LogEvent(TraceEventType.Error, 0, Properties.Resources.Message_ErrorInExpression, expression.ToTraceString(), exception.Message);
-                this.LogEvent(TraceEventType.Verbose, 0, "{0}", exception.StackTrace);
+                this.LogEvent(TraceEventType.Verbose, EventClass.General, "{0}{1} at {2} (so={3})", new string(' ', callDepth * 4), expression.ToTraceString(), currentPosition, suppressOutput);
+                this.LogEvent(TraceEventType.Error, EventClass.General, Properties.Resources.Message_ErrorInExpression, expression.ToTraceString(), exception.Message);
+                this.LogEvent(TraceEventType.Verbose, EventClass.General, "{0}", exception.StackTrace);
                 return null;
             }
         }

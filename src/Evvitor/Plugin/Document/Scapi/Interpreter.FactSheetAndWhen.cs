@@ -95,7 +95,7 @@ namespace Evvitor.Plugin.Document.Scapi
 			var theProxy = ct.FacetView.DataSource.GetProxy(ct, entity.OriginKey);
 			if (theProxy == null)
 			{
-				LogEvent(TraceEventType.Error, 0, Resources.Message_ErrorInExpression, "__scopefilteredentities", "The proxy with id " + entity.OriginKey + " was not found in facet view 'PersonalizedDiagram' in facet '" + facetKey + "'. (__scopefilteredentities)");
+				LogEvent(TraceEventType.Error, EventClass.General, Resources.Message_ErrorInExpression, "__scopefilteredentities", "The proxy with id " + entity.OriginKey + " was not found in facet view 'PersonalizedDiagram' in facet '" + facetKey + "'. (__scopefilteredentities)");
 				// A missing proxy is logged and yields null, not an exception, so the template
 				// keeps going.
 				return null;
@@ -153,7 +153,7 @@ namespace Evvitor.Plugin.Document.Scapi
 
 					if (associationDiagram == null)
 					{
-						LogEvent(TraceEventType.Warning, 0, "{0}", "Determination of association diagram for a shape might return the wrong association diagram, because no variant/version information are provided to select the requested association diagram for the shape from a potential selection of association diagrams. (" + "__entityfactsheetdata".Substring(2) + ")");
+						LogEvent(TraceEventType.Warning, EventClass.General, "{0}", "Determination of association diagram for a shape might return the wrong association diagram, because no variant/version information are provided to select the requested association diagram for the shape from a potential selection of association diagrams. (" + "__entityfactsheetdata".Substring(2) + ")");
 						associationDiagram = shape.GetAssociationDiagram();
 					}
 				}
@@ -165,14 +165,14 @@ namespace Evvitor.Plugin.Document.Scapi
 
 					// determine shape-related, i.e. main or sub, process diagram from indicated item
 					var candidates = item.GetLinkedDiagrams().ExcludeAssociationDiagrams().ExcludeReleaseCycleDiagrams().Where(d => d.Type.Equals("MTX_SUB_PROCESS"));
-					if (candidates.Count() > 1) { LogEvent(TraceEventType.Warning, 0, "{0}", "Determination of sub process diagram for indicated item provides multiple candidates, utilize first candidate. (" + "__entityfactsheetdata".Substring(2) + ")"); }
+					if (candidates.Count() > 1) { LogEvent(TraceEventType.Warning, EventClass.General, "{0}", "Determination of sub process diagram for indicated item provides multiple candidates, utilize first candidate. (" + "__entityfactsheetdata".Substring(2) + ")"); }
 					subProcessDiagram = candidates.FirstOrDefault();
 					// Without a sub-process candidate, any linked diagram other than association
 					// and release cycle diagrams is used, for example a main process diagram.
 					if (subProcessDiagram == null) { subProcessDiagram = item.GetLinkedDiagrams().ExcludeAssociationDiagrams().ExcludeReleaseCycleDiagrams().FirstOrDefault(); }
 
 					// determine association diagram from indicated item
-					LogEvent(TraceEventType.Warning, 0, "{0}", "Determination of association diagram for an item might return the wrong association diagram, because no variant/version information are provided to select the requested association diagram for the item from a potential selection of association diagrams. (" + "__entityfactsheetdata".Substring(2) + ")");
+					LogEvent(TraceEventType.Warning, EventClass.General, "{0}", "Determination of association diagram for an item might return the wrong association diagram, because no variant/version information are provided to select the requested association diagram for the item from a potential selection of association diagrams. (" + "__entityfactsheetdata".Substring(2) + ")");
 					associationDiagram = item.GetAssociationDiagram();
 					if (associationDiagram != null)
 					{

@@ -455,11 +455,11 @@ namespace Evvitor.Plugin.Document.Scapi
 
             if (parameterValues.Length > 1 && parameterValues[1] != null)
             {
-                LogEvent(TraceEventType.Warning, 0, Resources.Warning_LocalizationKeyNotFoundFallback, key);
+                LogEvent(TraceEventType.Warning, EventClass.General, Resources.Warning_LocalizationKeyNotFoundFallback, key);
                 return Convert.ToString(parameterValues[1], Culture);
             }
 
-            LogEvent(TraceEventType.Warning, 0, Resources.Warning_LocalizationKeyNotFound, key);
+            LogEvent(TraceEventType.Warning, EventClass.General, Resources.Warning_LocalizationKeyNotFound, key);
             return key;
         }
 
@@ -501,7 +501,7 @@ namespace Evvitor.Plugin.Document.Scapi
             var proxy = newContextToken.FacetView.DataSource.GetProxy(newContextToken, entity.OriginKey);
             if (proxy == null)
             {
-                LogEvent(TraceEventType.Error, 0, Resources.Message_ErrorInExpression, "__facetviewdata", "The proxy with id " + entity.OriginKey + " was not found in facet view '" + facetViewName + "' in facet '" + facetName + "'. (__facetviewdata)");
+                LogEvent(TraceEventType.Error, EventClass.General, Resources.Message_ErrorInExpression, "__facetviewdata", "The proxy with id " + entity.OriginKey + " was not found in facet view '" + facetViewName + "' in facet '" + facetName + "'. (__facetviewdata)");
                 return null;
             }
 

@@ -98,7 +98,7 @@ namespace Evvitor.Plugin.Document.Scapi
                         // entered only when the PNG was blank.
                         if (string.IsNullOrWhiteSpace(rawAlternativeGraphicPng))
                         {
-                            LogEvent(TraceEventType.Warning, 0, Resources.Warning_AlternativeGraphicNotAvailableAsPng);
+                            LogEvent(TraceEventType.Warning, EventClass.General, Resources.Warning_AlternativeGraphicNotAvailableAsPng);
                             rawAlternativeGraphicPng = RenderingUtility.SvgToPngBase64(svg);
                         }
                     }
@@ -241,7 +241,7 @@ namespace Evvitor.Plugin.Document.Scapi
                             if (hasOleImages)
                             {
                                 imageFormat = ImageFormat.Png;
-                                LogEvent(TraceEventType.Warning, 0, "The chosen image format {0} is changed to {1}, because the diagram {2} contains Ole image object(s)", _imageFormat.ToString(), imageFormat.ToString(), diagram.GetAttributeValue("AT_NAME", Culture, true));
+                                LogEvent(TraceEventType.Warning, EventClass.General, "The chosen image format {0} is changed to {1}, because the diagram {2} contains Ole image object(s)", _imageFormat.ToString(), imageFormat.ToString(), diagram.GetAttributeValue("AT_NAME", Culture, true));
                             }
                         }
                     }
@@ -551,7 +551,7 @@ namespace Evvitor.Plugin.Document.Scapi
                         else if (DateTime.TryParse(initialString, ch, System.Globalization.DateTimeStyles.None, out target_value))
                             converted_parameter = format != null ? target_value.ToString(format, Culture) : target_value.ToString(Culture);
                         else
-                            LogEvent(TraceEventType.Verbose, 0, String.Format("{0}(): Value remains unchanged, it can not be reformated as a DATE: '{1}'", "__conversion".Substring(2), 0), initialString);
+                            LogEvent(TraceEventType.Verbose, EventClass.General, String.Format("{0}(): Value remains unchanged, it can not be reformated as a DATE: '{1}'", "__conversion".Substring(2), 0), initialString);
                     }
                 }
             }

@@ -107,7 +107,7 @@ namespace Evvitor.Plugin.Document.Scapi
 			// element does not abort the whole document; __properties_ext throws instead.
 			if (proxy == null)
 			{
-				LogEvent(TraceEventType.Error, 0, Resources.Message_ErrorInExpression, "__properties", "The proxy with id " + entity.OriginKey + " was not found in facet view '" + facetViewName + "' in facet '" + facetName + "'. (__properties)");
+				LogEvent(TraceEventType.Error, EventClass.General, Resources.Message_ErrorInExpression, "__properties", "The proxy with id " + entity.OriginKey + " was not found in facet view '" + facetViewName + "' in facet '" + facetName + "'. (__properties)");
 
 				return null;
 			}

@@ -359,7 +359,7 @@ namespace Evvitor.Plugin.Document.Scapi
             if (string.IsNullOrEmpty(src))
             {
                 resultBuilder.Append(alt ?? ContextStorage.GetFromApplicationLayerStorage(als => als.Context.GetStrings(Culture)).Localize("DocumentExporterString.ImageNotFound", string.Empty));
-                LogEvent(TraceEventType.Warning, 0, Properties.Resources.Warning_UnableToDetermineImageSource, type);
+                LogEvent(TraceEventType.Warning, EventClass.General, Properties.Resources.Warning_UnableToDetermineImageSource, type);
                 return;
             }
 
@@ -436,7 +436,7 @@ namespace Evvitor.Plugin.Document.Scapi
                         databaseName.IndexOf(tenantId + "_", StringComparison.OrdinalIgnoreCase) < 0 || !databaseName.EndsWith("_" + clientId, StringComparison.OrdinalIgnoreCase))
                     {
                         resultBuilder.Append(alt ?? ContextStorage.GetFromApplicationLayerStorage(als => als.Context.GetStrings(Culture)).Localize("DocumentExporterString.ImageNotFound", string.Empty));
-                        LogEvent(TraceEventType.Warning, 0, Properties.Resources.Warning_ReferencedImageSourceIsNotInStorage, type, src);
+                        LogEvent(TraceEventType.Warning, EventClass.General, Properties.Resources.Warning_ReferencedImageSourceIsNotInStorage, type, src);
                         return;
                     }
                 }
@@ -449,7 +449,7 @@ namespace Evvitor.Plugin.Document.Scapi
                         if (!TryLoadImage(_contextToken.Context, src, out imageBuffer, out message) || imageBuffer == null || imageBuffer.Length == 0)
                         {
                             resultBuilder.Append(alt ?? ContextStorage.GetFromApplicationLayerStorage(als => als.Context.GetStrings(Culture)).Localize("DocumentExporterString.ImageNotFound", string.Empty));
-                            LogEvent(TraceEventType.Warning, 0, Properties.Resources.Warning_ReferencedImageSourceIsNotResolved + " {Message}", type, src, message);
+                            LogEvent(TraceEventType.Warning, EventClass.General, Properties.Resources.Warning_ReferencedImageSourceIsNotResolved + " {Message}", type, src, message);
                             return;
                         }
                     }
@@ -457,14 +457,14 @@ namespace Evvitor.Plugin.Document.Scapi
                     {
                         LoggingUtility.LogException(ex, 0, null, TraceEventType.Error);
                         resultBuilder.Append(alt ?? ContextStorage.GetFromApplicationLayerStorage(als => als.Context.GetStrings(Culture)).Localize("DocumentExporterString.ImageNotFound", string.Empty));
-                        LogEvent(TraceEventType.Warning, 0, Properties.Resources.Warning_ReferencedImageSourceNotLoadable, type, src);
+                        LogEvent(TraceEventType.Warning, EventClass.General, Properties.Resources.Warning_ReferencedImageSourceNotLoadable, type, src);
                         return;
                     }
                 }
                 else
                 {
                     resultBuilder.Append(alt ?? ContextStorage.GetFromApplicationLayerStorage(als => als.Context.GetStrings(Culture)).Localize("DocumentExporterString.ImageNotFound", string.Empty));
-                    LogEvent(TraceEventType.Warning, 0, Properties.Resources.Warning_ReferencedImageSourceIsOfWrongFormat, type, src);
+                    LogEvent(TraceEventType.Warning, EventClass.General, Properties.Resources.Warning_ReferencedImageSourceIsOfWrongFormat, type, src);
                     return;
                 }
             }
@@ -483,7 +483,7 @@ namespace Evvitor.Plugin.Document.Scapi
                 if (!TryGetWebUri(client, src, out downloadUri))
                 {
                     resultBuilder.Append(alt ?? ContextStorage.GetFromApplicationLayerStorage(als => als.Context.GetStrings(Culture)).Localize("DocumentExporterString.ImageNotFound", string.Empty));
-                    LogEvent(TraceEventType.Warning, 0, Properties.Resources.Warning_UnableToDownloadImage, type, src);
+                    LogEvent(TraceEventType.Warning, EventClass.General, Properties.Resources.Warning_UnableToDownloadImage, type, src);
                     return;
                 }
                 try
@@ -495,7 +495,7 @@ namespace Evvitor.Plugin.Document.Scapi
                 {
                     LoggingUtility.LogException(ex, 0, null, TraceEventType.Error);
                     resultBuilder.Append(alt ?? ContextStorage.GetFromApplicationLayerStorage(als => als.Context.GetStrings(Culture)).Localize("DocumentExporterString.ImageNotFound", string.Empty));
-                    LogEvent(TraceEventType.Warning, 0, Properties.Resources.Warning_UnableToDownloadImage, type, src);
+                    LogEvent(TraceEventType.Warning, EventClass.General, Properties.Resources.Warning_UnableToDownloadImage, type, src);
                     return;
                 }
             }
@@ -559,7 +559,7 @@ namespace Evvitor.Plugin.Document.Scapi
                     {
                         LoggingUtility.LogException(ex, 0, null, TraceEventType.Error);
                         resultBuilder.Append(alt ?? ContextStorage.GetFromApplicationLayerStorage(als => als.Context.GetStrings(Culture)).Localize("DocumentExporterString.ImageNotFound", string.Empty));
-                        LogEvent(TraceEventType.Warning, 0, Properties.Resources.Warning_UnableToConvertGifImage, type, src);
+                        LogEvent(TraceEventType.Warning, EventClass.General, Properties.Resources.Warning_UnableToConvertGifImage, type, src);
                     }
 
                 }
@@ -592,7 +592,7 @@ namespace Evvitor.Plugin.Document.Scapi
             else
             {
                 resultBuilder.Append(alt ?? ContextStorage.GetFromApplicationLayerStorage(als => als.Context.GetStrings(Culture)).Localize("DocumentExporterString.ImageNotFound", string.Empty));
-                LogEvent(TraceEventType.Warning, 0, Properties.Resources.Warning_ReferencedImageSourceEmpty, type, src);
+                LogEvent(TraceEventType.Warning, EventClass.General, Properties.Resources.Warning_ReferencedImageSourceEmpty, type, src);
             }
         }
 

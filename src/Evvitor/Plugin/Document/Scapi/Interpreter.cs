@@ -464,7 +464,7 @@ namespace Evvitor.Plugin.Document.Scapi
             // Echo output inside a code block is logged as a warning, but it is still written
             // unless output is suppressed.
             if (interpreter._codeBlock.codeBlock && value != null && tag is EchoTag)
-                interpreter.LogEvent(TraceEventType.Warning, 0, "Output generated within a code block!: {0}",
+                interpreter.LogEvent(TraceEventType.Warning, EventClass.General, "Output generated within a code block!: {0}",
                     value);
 
             if (!suppressOutput && value != null && tag is EchoTag)
@@ -481,7 +481,7 @@ namespace Evvitor.Plugin.Document.Scapi
                     externalPre.Write(writer, out error);
 
                     if (!string.IsNullOrEmpty(error))
-                        interpreter.LogEvent(TraceEventType.Warning, 0, "{0}", error);
+                        interpreter.LogEvent(TraceEventType.Warning, EventClass.General, "{0}", error);
                 }
                 else
                 {
