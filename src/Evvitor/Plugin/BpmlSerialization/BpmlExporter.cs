@@ -250,14 +250,13 @@ namespace Evvitor.Plugin.BpmlSerialization
             }
             base.LogInformation(@Evvitor.Plugin.BpmlSerialization.Properties.Resources.Info_StartingExport, Array.Empty<object>());
             IFileSystemBehaviour fileSystemBehaviour = context.Behaviours.FileSystemBehaviour;
-            string path;
+            string exportFolderPath;
             string targetFileNameFormat;
-            bool flag;
+            bool exportEvvitorAttributes;
             CultureInfo exportCulture;
-            string targetFolder;
-            // Despite their names, targetFolder holds the XSLT path (null when none is set) and
-            // path holds the export folder.
-            if (!TryGetSettings(fileSystemBehaviour, out path, out targetFileNameFormat, out flag, out exportCulture, out targetFolder))
+            string transformationFilePath;
+            // transformationFilePath is null when no XSLT is set.
+            if (!TryGetSettings(fileSystemBehaviour, out exportFolderPath, out targetFileNameFormat, out exportEvvitorAttributes, out exportCulture, out transformationFilePath))
             {
                 return false;
             }
@@ -285,7 +284,7 @@ namespace Evvitor.Plugin.BpmlSerialization
                         IFileSystemBehaviour fileSystemBehaviour2 = context.Behaviours.FileSystemBehaviour;
                         // Always uses the plain file name escaping, never the stronger one.
                         string exportFilename = GetExportFilename(entity, exportCulture, targetFileNameFormat, false);
-                        BpmlDefinitions bpmlDefinitions = new BpmlDefinitions(this.ContextToken, base.PluginOptions, legacyProperties, this.ObjectFactory, diagram, exportCulture, flag, this.SvgRenderMode, this.BpmnDiagramLayout);
+                        BpmlDefinitions bpmlDefinitions = new BpmlDefinitions(this.ContextToken, base.PluginOptions, legacyProperties, this.ObjectFactory, diagram, exportCulture, exportEvvitorAttributes, this.SvgRenderMode, this.BpmnDiagramLayout);
                         XmlSerializer xmlSerializer = this.GetBpmlSerializer();
                         using (MemoryStream memoryStream = new MemoryStream())
                         {
@@ -295,20 +294,20 @@ namespace Evvitor.Plugin.BpmlSerialization
                                 // Without an XSLT the serialized bytes are saved directly;
                                 // ToByteArray is called after Close, which MemoryStream allows for
                                 // reading its buffer.
-                                if (targetFolder == null)
+                                if (transformationFilePath == null)
                                 {
                                     memoryStream.Close();
-                                    fileSystemBehaviour2.AddFileToFolder(path, StreamUtility.ToByteArray(memoryStream), exportFilename);
+                                    fileSystemBehaviour2.AddFileToFolder(exportFolderPath, StreamUtility.ToByteArray(memoryStream), exportFilename);
                                 }
                                 else
                                 {
                                     // Rewound so the transformation reads the document from its
                                     // start instead of from the end left by serialization.
                                     memoryStream.Position = 0L;
-                                    MemoryStream memoryStream2 = this.ApplyTransformation(memoryStream, fileSystemBehaviour, targetFolder);
+                                    MemoryStream memoryStream2 = this.ApplyTransformation(memoryStream, fileSystemBehaviour, transformationFilePath);
                                     memoryStream.Close();
                                     memoryStream2.Close();
-                                    fileSystemBehaviour2.AddFileToFolder(path, StreamUtility.ToByteArray(memoryStream2), exportFilename);
+                                    fileSystemBehaviour2.AddFileToFolder(exportFolderPath, StreamUtility.ToByteArray(memoryStream2), exportFilename);
                                 }
                             }
                         }
