@@ -186,37 +186,37 @@ namespace Evvitor.Plugin.BpmlSerialization
         public override string GetDefaultSettings()
         {
             SettingsBuilder settingsBuilder = new SettingsBuilder();
-            Setting setting = settingsBuilder.AddNewSetting("ExportTargetFolderPath");
-            setting.SetSettingType(SettingType.CreateFolderPathType(SettingType.WebHandlingType.Download));
-            setting.IsRequired = true;
-            setting.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
-            setting.DisplayName = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_ExportTargetFolderPathDisplayName;
-            setting.Description = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_ExportTargetFolderPathDescription;
-            Setting setting2 = settingsBuilder.AddNewSetting("ExportTargetFileNameFormat");
-            setting2.SetSettingType(SettingType.CreateTextType(false, null));
-            setting2.IsRequired = true;
-            setting2.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
-            setting2.DisplayName = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_ExportTargetFileNameFormatDisplayName;
+            Setting exportFolderSetting = settingsBuilder.AddNewSetting("ExportTargetFolderPath");
+            exportFolderSetting.SetSettingType(SettingType.CreateFolderPathType(SettingType.WebHandlingType.Download));
+            exportFolderSetting.IsRequired = true;
+            exportFolderSetting.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
+            exportFolderSetting.DisplayName = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_ExportTargetFolderPathDisplayName;
+            exportFolderSetting.Description = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_ExportTargetFolderPathDescription;
+            Setting fileNameFormatSetting = settingsBuilder.AddNewSetting("ExportTargetFileNameFormat");
+            fileNameFormatSetting.SetSettingType(SettingType.CreateTextType(false, null));
+            fileNameFormatSetting.IsRequired = true;
+            fileNameFormatSetting.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
+            fileNameFormatSetting.DisplayName = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_ExportTargetFileNameFormatDisplayName;
             // Same pattern as DEFAULT_EXPORT_TARGET_FILENAME_FORMAT; keep the two in step.
-            setting2.Value = "{name}_{date}_{time}.bpmn";
-            Setting setting3 = settingsBuilder.AddNewSetting("AdvancedSettings");
-            setting3.SetSettingType(SettingType.CreateSelectionType(true));
-            setting3.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
-            setting3.DisplayName = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.AdvancedSettingsCaption;
-            setting3.IsRequired = false;
+            fileNameFormatSetting.Value = "{name}_{date}_{time}.bpmn";
+            Setting advancedSettings = settingsBuilder.AddNewSetting("AdvancedSettings");
+            advancedSettings.SetSettingType(SettingType.CreateSelectionType(true));
+            advancedSettings.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
+            advancedSettings.DisplayName = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.AdvancedSettingsCaption;
+            advancedSettings.IsRequired = false;
             // ExportEvvitorAttributes is an option under the AdvancedSettings selection, tied by
             // that key.
             SettingType settingType = SettingType.CreateOptionType("AdvancedSettings");
-            Setting setting4 = settingsBuilder.AddNewSetting("ExportEvvitorAttributes");
-            setting4.SetSettingType(settingType);
-            setting4.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
-            setting4.DisplayName = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.ExportEvvitorAttributesCaption;
-            setting4.IsRequired = false;
-            Setting setting5 = settingsBuilder.AddNewSetting("TransformationFilePath");
-            setting5.SetSettingType(SettingType.CreateFilePathType(false, null, "Xslt|*.xsl;*.xslt", SettingType.WebHandlingType.Upload));
-            setting5.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
-            setting5.DisplayName = @Evvitor.Base.Resources.Settings_TransformationFileName;
-            setting5.IsRequired = false;
+            Setting exportEvvitorAttributesSetting = settingsBuilder.AddNewSetting("ExportEvvitorAttributes");
+            exportEvvitorAttributesSetting.SetSettingType(settingType);
+            exportEvvitorAttributesSetting.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
+            exportEvvitorAttributesSetting.DisplayName = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.ExportEvvitorAttributesCaption;
+            exportEvvitorAttributesSetting.IsRequired = false;
+            Setting transformationFileSetting = settingsBuilder.AddNewSetting("TransformationFilePath");
+            transformationFileSetting.SetSettingType(SettingType.CreateFilePathType(false, null, "Xslt|*.xsl;*.xslt", SettingType.WebHandlingType.Upload));
+            transformationFileSetting.CategoryPath = @Evvitor.Plugin.BpmlSerialization.Properties.Resources.Settings_GeneralCategoryPath;
+            transformationFileSetting.DisplayName = @Evvitor.Base.Resources.Settings_TransformationFileName;
+            transformationFileSetting.IsRequired = false;
             return settingsBuilder.ToXml("BpmlExporterSettings");
         }
 
@@ -228,13 +228,13 @@ namespace Evvitor.Plugin.BpmlSerialization
         /// </summary>
         internal static string GetExportFilename(IEntity entity, CultureInfo culture, string targetFileNameFormat, bool usesStrongerFileNameEscaping)
         {
-            string text = targetFileNameFormat.Replace("{name}", Utilities.GetAttributeValueString(entity, "AT_NAME", culture));
+            string namedFileName = targetFileNameFormat.Replace("{name}", Utilities.GetAttributeValueString(entity, "AT_NAME", culture));
             DateTime now = DateTime.Now;
-            string text2 = text.Replace("{date}", string.Format("{0:yyyy}-{0:MM}-{0:dd}", now));
+            string datedFileName = namedFileName.Replace("{date}", string.Format("{0:yyyy}-{0:MM}-{0:dd}", now));
             // The clock is read a second time for the time, so an export just past midnight can
             // pair the old date with the new day's time.
             now = DateTime.Now;
-            return BpmlExporter.EscapeFilename(text2.Replace("{time}", string.Format("{0:HH}-{0:mm}-{0:ss}", now)).Replace("{guid}", entity.OriginKey), usesStrongerFileNameEscaping);
+            return BpmlExporter.EscapeFilename(datedFileName.Replace("{time}", string.Format("{0:HH}-{0:mm}-{0:ss}", now)).Replace("{guid}", entity.OriginKey), usesStrongerFileNameEscaping);
         }
 
         /// <summary>
@@ -260,15 +260,15 @@ namespace Evvitor.Plugin.BpmlSerialization
             {
                 return false;
             }
-            int num = 0;
+            int failedCount = 0;
             // Several selected items can lead to the same diagram; the primary key set makes sure
             // each diagram is written only once.
-            HashSet<IPrimaryKey> hashSet = new HashSet<IPrimaryKey>();
-            IEnumerable<IEntity> enumerable = ExpandSelection();
-            foreach (IEntity entity in enumerable)
+            HashSet<IPrimaryKey> exportedDiagramKeys = new HashSet<IPrimaryKey>();
+            IEnumerable<IEntity> entities = ExpandSelection();
+            foreach (IEntity entity in entities)
             {
                 IDiagram diagram = GetDiagram(context, entity);
-                if (diagram != null && !hashSet.Contains(diagram.PrimaryKey))
+                if (diagram != null && !exportedDiagramKeys.Contains(diagram.PrimaryKey))
                 {
                     this.LogInformation(@Evvitor.Plugin.BpmlSerialization.Properties.Resources.Info_Exporting, new object[]
                     {
@@ -276,12 +276,12 @@ namespace Evvitor.Plugin.BpmlSerialization
                     });
                     // Marked before the attempt, so a diagram that fails is not tried again
                     // through another selected item.
-                    hashSet.Add(diagram.PrimaryKey);
+                    exportedDiagramKeys.Add(diagram.PrimaryKey);
                     try
                     {
                         KeyValueConfigurationCollection config = CreateKeyValueConfig();
                         LegacyProperties legacyProperties = new LegacyProperties(() => context, () => config, () => exportCulture);
-                        IFileSystemBehaviour fileSystemBehaviour2 = context.Behaviours.FileSystemBehaviour;
+                        IFileSystemBehaviour exportFileSystem = context.Behaviours.FileSystemBehaviour;
                         // Always uses the plain file name escaping, never the stronger one.
                         string exportFilename = GetExportFilename(entity, exportCulture, targetFileNameFormat, false);
                         BpmlDefinitions bpmlDefinitions = new BpmlDefinitions(this.ContextToken, base.PluginOptions, legacyProperties, this.ObjectFactory, diagram, exportCulture, exportEvvitorAttributes, this.SvgRenderMode, this.BpmnDiagramLayout);
@@ -297,24 +297,24 @@ namespace Evvitor.Plugin.BpmlSerialization
                                 if (transformationFilePath == null)
                                 {
                                     memoryStream.Close();
-                                    fileSystemBehaviour2.AddFileToFolder(exportFolderPath, StreamUtility.ToByteArray(memoryStream), exportFilename);
+                                    exportFileSystem.AddFileToFolder(exportFolderPath, StreamUtility.ToByteArray(memoryStream), exportFilename);
                                 }
                                 else
                                 {
                                     // Rewound so the transformation reads the document from its
                                     // start instead of from the end left by serialization.
                                     memoryStream.Position = 0L;
-                                    MemoryStream memoryStream2 = this.ApplyTransformation(memoryStream, fileSystemBehaviour, transformationFilePath);
+                                    MemoryStream transformedStream = this.ApplyTransformation(memoryStream, fileSystemBehaviour, transformationFilePath);
                                     memoryStream.Close();
-                                    memoryStream2.Close();
-                                    fileSystemBehaviour2.AddFileToFolder(exportFolderPath, StreamUtility.ToByteArray(memoryStream2), exportFilename);
+                                    transformedStream.Close();
+                                    exportFileSystem.AddFileToFolder(exportFolderPath, StreamUtility.ToByteArray(transformedStream), exportFilename);
                                 }
                             }
                         }
                     }
                     catch (Exception e)
                     {
-                        num++;
+                        failedCount++;
                         this.LogError(@Evvitor.Plugin.BpmlSerialization.Properties.Resources.Error_ExportError, new object[]
                         {
                             Utilities.GetAttributeValueString(entity, "AT_NAME", exportCulture)
@@ -323,14 +323,14 @@ namespace Evvitor.Plugin.BpmlSerialization
                     }
                 }
             }
-            if (num == 0)
+            if (failedCount == 0)
             {
                 this.LogInformation(@Evvitor.Plugin.BpmlSerialization.Properties.Resources.Info_ExportSuccess, Array.Empty<object>());
                 return true;
             }
             this.LogWarning(@Evvitor.Plugin.BpmlSerialization.Properties.Resources.Warning_ExportErrors, new object[]
             {
-                num
+                failedCount
             });
             return false;
         }
@@ -433,12 +433,12 @@ namespace Evvitor.Plugin.BpmlSerialization
                 });
                 return false;
             }
-            Setting setting2 = settingCollection.GetSetting("TransformationFilePath");
+            Setting transformationFileSetting = settingCollection.GetSetting("TransformationFilePath");
             // An empty value means no transformation; a value that is set but cannot be found
             // stops the whole export.
-            if (setting2 != null && !string.IsNullOrEmpty(setting2.Value))
+            if (transformationFileSetting != null && !string.IsNullOrEmpty(transformationFileSetting.Value))
             {
-                transformationFilePath = SettingType.DecodeFirstFilePath(setting2.Value, false);
+                transformationFilePath = SettingType.DecodeFirstFilePath(transformationFileSetting.Value, false);
                 if (string.IsNullOrEmpty(transformationFilePath) || !fileSystem.Exists(transformationFilePath))
                 {
                     this.LogError(@Evvitor.Base.Resources.TransformationFileNotFound, new object[]
