@@ -472,8 +472,6 @@ namespace Evvitor.Plugin.XlsSerialization
             {
                 Count = 3
             });
-            Fonts fonts1 = fonts;
-
             FontSize fontSize = new FontSize
             {
                 Val = standardFont?.Size ?? 11
@@ -489,7 +487,7 @@ namespace Evvitor.Plugin.XlsSerialization
             };
 
 
-            fonts1.AppendChild<Font>(new Font
+            fonts.AppendChild<Font>(new Font
             {
                 FontSize = fontSize,
                 Color = color,
@@ -498,15 +496,13 @@ namespace Evvitor.Plugin.XlsSerialization
                 FontScheme = new FontScheme() { Val = FontSchemeValues.Minor }
             });
 
-            Fonts fonts2 = fonts;
-
             FontSize fontSize1 = new FontSize() { Val = headlineFont?.Size ?? 18 };
 
             Color color1 = new Color() { Theme = (UInt32Value)3U };
 
             FontName fontName1 = new FontName() { Val = headlineFont?.FontName ?? "Calibri" };
 
-            fonts2.AppendChild<Font>(new Font
+            fonts.AppendChild<Font>(new Font
             {
                 FontSize = fontSize1,
                 Color = color1,
@@ -514,8 +510,6 @@ namespace Evvitor.Plugin.XlsSerialization
                 FontFamilyNumbering = new FontFamilyNumbering() { Val = 2 },
                 FontScheme = new FontScheme() { Val = FontSchemeValues.Major }
             });
-
-            Fonts fonts3 = fonts;
 
             FontSize fontSize2 = new FontSize
             {
@@ -536,7 +530,7 @@ namespace Evvitor.Plugin.XlsSerialization
             };
 
 
-            fonts3.AppendChild<Font>(new Font
+            fonts.AppendChild<Font>(new Font
             {
                 FontSize = fontSize2,
                 Color = color2,
