@@ -126,7 +126,7 @@ public sealed class SerializationReader : IDisposable
             return;
         }
 
-        // CHA-64804: Storage hierarchies could be very big, very slow with LINQ -> .IsEmpty() from LinqUtility 
+        // Storage hierarchies could be very big, very slow with LINQ -> .IsEmpty() from LinqUtility 
         if (_hierarchyRelations.IsEmpty())
         {
             return;
@@ -361,7 +361,7 @@ public sealed class SerializationReader : IDisposable
         var hatchStyleString = subTreeReader.GetAttribute("hatch");
         var brushTypeString = subTreeReader.GetAttribute("type");
 
-        // New (empty) storages don't have a default brush type, yet ('sa/a1' -> #979).
+        // New (empty) storages don't have a default brush type, yet ('sa/a1').
         // Just add a proper brush if none is present.
         if (string.IsNullOrWhiteSpace(solidColorString) ||
             string.IsNullOrWhiteSpace(hatchStyleString) ||
@@ -842,7 +842,7 @@ public sealed class SerializationReader : IDisposable
         var widthString = subTreeReader.GetAttribute("width");
         var colorString = subTreeReader.GetAttribute("color");
 
-        // New (empty) storages don't have a default pen, yet ('CHA-41187').
+        // New (empty) storages don't have a default pen, yet.
         // Just add a proper pen if none is present.
         if (string.IsNullOrWhiteSpace(dashStyleString) ||
             string.IsNullOrWhiteSpace(widthString) ||
