@@ -331,7 +331,7 @@ namespace Evvitor.Plugin.Document.Utilities
 
 		#region Shared private methods
 
-		#region Evvitor Document Phase 2
+		#region Evvitor Document
 		/// <summary>
 		/// A property whose display name cannot be read gets a null header cell, so the column
 		/// count still matches.
@@ -391,7 +391,7 @@ namespace Evvitor.Plugin.Document.Utilities
 		}
 		#endregion
 
-		#region Evvitor Document Phase 2
+		#region Evvitor Document
 		static void AddPropertiesToArrayList(ArrayList item, List<EvvitorDocumentPropertyInfo> properties, object listItem, 
 			Func<EvvitorDocumentPropertyAttribute.TypeHandlingMode, object, object> typeHandler)
 		{
