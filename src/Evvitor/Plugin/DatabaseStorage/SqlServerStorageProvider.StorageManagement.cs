@@ -126,19 +126,19 @@ namespace Evvitor.Plugin.DatabaseStorage
             {
                 try
                 {
-                    var connectionString2 = new SqlConnectionStringBuilder(configuration.SystemSpecificConnectionString);
-                    var initialCatalog = connectionString2.InitialCatalog;
+                    var serverConnectionString = new SqlConnectionStringBuilder(configuration.SystemSpecificConnectionString);
+                    var initialCatalog = serverConnectionString.InitialCatalog;
                     // The catalog is cleared so the connection does not open inside the database
                     // that is about to be dropped. A database that is in use cannot be dropped.
-                    connectionString2.InitialCatalog = string.Empty;
-                    connectionString2.MultipleActiveResultSets = true;
+                    serverConnectionString.InitialCatalog = string.Empty;
+                    serverConnectionString.MultipleActiveResultSets = true;
                     // A closing bracket is doubled so the name stays one bracketed identifier,
                     // e.g. "a]b" becomes [a]]b].
                     var quotedCatalog = initialCatalog.Replace("]", "]]");
 
                     using (new ImpersonationScope(configuration.ImpersonationDomain, configuration.ImpersonationUser, configuration.ImpersonationPassword))
                     {
-                        using (var connection = new SqlConnection(connectionString2.ConnectionString))
+                        using (var connection = new SqlConnection(serverConnectionString.ConnectionString))
                         {
                             connection.Open();
                             // Switching to single_user with rollback immediate ends other sessions
