@@ -95,7 +95,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
         String generalText = String.Format(MESSAGE__INCOMPLETE, StorageUtility.TryGetDebuggingName(diagram), diagram.Type, linkedItems.Count());
 
         Int32 ctr = 0;
-        Int32 ctr2 = 0;
+        Int32 slaveCounter = 0;
         foreach (IItem i in linkedItems)
           {
           // An item that is neither a slave nor the master is logged as unassignable, with its own
@@ -107,8 +107,8 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
             }
           else if (i != masterItem)
             {
-            ctr2++;
-            options?.ReportLog?.Log(ReportLogType.Warning, GROUP__CHECK_CONSOLIDATABLE_LINKED_ITEMS, generalText, new ReportLogMessageProperty("Classification", $"LinkedItemIsSlaveOrInvalid_{ctr2}"), new ReportLogMessageProperty("RunTimeType", StorageUtility.GetEntityTypeDebuggingName(diagram)), new ReportLogMessageProperty("EntityType", diagram.Type), new ReportLogMessageProperty("Kind", "[missing]"), new ReportLogMessageProperty("OriginKey", diagram.OriginKey), new ReportLogMessageProperty("OriginApp", diagram.OriginApp), new ReportLogMessageProperty("Name", StorageUtility.GetDebuggingName(diagram)), new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(diagram)), new ReportLogMessageProperty("MasterType", masterItem.Type), new ReportLogMessageProperty("MasterKind", masterItem.Kind.ToString()), new ReportLogMessageProperty("MasterOriginKey", masterItem.OriginKey), new ReportLogMessageProperty("MasterName", StorageUtility.TryGetDebuggingName(masterItem)), new ReportLogMessageProperty("SlaveType", i.Type), new ReportLogMessageProperty("SlaveKind", i.Kind.ToString()), new ReportLogMessageProperty("SlaveOriginKey", i.OriginKey), new ReportLogMessageProperty("SlaveName", StorageUtility.TryGetDebuggingName(i)));
+            slaveCounter++;
+            options?.ReportLog?.Log(ReportLogType.Warning, GROUP__CHECK_CONSOLIDATABLE_LINKED_ITEMS, generalText, new ReportLogMessageProperty("Classification", $"LinkedItemIsSlaveOrInvalid_{slaveCounter}"), new ReportLogMessageProperty("RunTimeType", StorageUtility.GetEntityTypeDebuggingName(diagram)), new ReportLogMessageProperty("EntityType", diagram.Type), new ReportLogMessageProperty("Kind", "[missing]"), new ReportLogMessageProperty("OriginKey", diagram.OriginKey), new ReportLogMessageProperty("OriginApp", diagram.OriginApp), new ReportLogMessageProperty("Name", StorageUtility.GetDebuggingName(diagram)), new ReportLogMessageProperty("Diagram path", MountUnallocatedProcess.Path(diagram)), new ReportLogMessageProperty("MasterType", masterItem.Type), new ReportLogMessageProperty("MasterKind", masterItem.Kind.ToString()), new ReportLogMessageProperty("MasterOriginKey", masterItem.OriginKey), new ReportLogMessageProperty("MasterName", StorageUtility.TryGetDebuggingName(masterItem)), new ReportLogMessageProperty("SlaveType", i.Type), new ReportLogMessageProperty("SlaveKind", i.Kind.ToString()), new ReportLogMessageProperty("SlaveOriginKey", i.OriginKey), new ReportLogMessageProperty("SlaveName", StorageUtility.TryGetDebuggingName(i)));
             }
           }
         }
