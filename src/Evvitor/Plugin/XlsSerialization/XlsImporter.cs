@@ -268,16 +268,16 @@ namespace Evvitor.Plugin.XlsSerialization
                         // for the row import.
                         IUser user = ((ApplicationLayerStorage)excelFileImportConfiguration.ToCopyDataStorage)
                             .GetSystemUser();
-                        FixedUserService serviceObject2 = new FixedUserService(user.Name, user);
-                        ServiceLocator.Current.RegisterInstance<IUserService>(serviceObject2);
+                        FixedUserService userService = new FixedUserService(user.Name, user);
+                        ServiceLocator.Current.RegisterInstance<IUserService>(userService);
 
                         Role currentRoleProvider()
                         {
                             return ContextToken.Role;
                         }
 
-                        FixedContextService serviceObject = new FixedContextService(configuration.SourceContext, currentRoleProvider);
-                        ServiceLocator.Current.RegisterInstance<IContextService>(serviceObject);
+                        FixedContextService contextService = new FixedContextService(configuration.SourceContext, currentRoleProvider);
+                        ServiceLocator.Current.RegisterInstance<IContextService>(contextService);
                         try
                         {
                             ImportSheetRows(configuration, excelFileImportConfiguration, createdEntities, troubleMessages);
@@ -656,16 +656,16 @@ namespace Evvitor.Plugin.XlsSerialization
                 ThreadManager.RunInNewThread(delegate
                 {
                     IUser user = toCopyDataContext.Storage.GetSystemUser();
-                    FixedUserService serviceObject = new FixedUserService(user.Name, user);
-                    ServiceLocator.Current.RegisterInstance<IUserService>(serviceObject);
+                    FixedUserService userService = new FixedUserService(user.Name, user);
+                    ServiceLocator.Current.RegisterInstance<IUserService>(userService);
 
                     Role currentRoleProvider()
                     {
                         return ContextToken.Role;
                     }
 
-                    FixedContextService serviceObject2 = new FixedContextService(toCopyDataContext, currentRoleProvider);
-                    ServiceLocator.Current.RegisterInstance<IContextService>(serviceObject2);
+                    FixedContextService contextService = new FixedContextService(toCopyDataContext, currentRoleProvider);
+                    ServiceLocator.Current.RegisterInstance<IContextService>(contextService);
                     toCopyDataContext.Compile();
                     configuration.SourceContextToken = ContextToken.CreatePrivilegedMasterContextToken(toCopyDataContext, targetStorageFacet.Type.Name, targetStorageFacetViewKey, ContextUtility.GetFilters(ContextToken.Context, filters));
                 });
