@@ -118,15 +118,15 @@ namespace Evvitor.Plugin.Document.Scapi
 
             // The order from graphnodesort is kept because listfilter only removes entries. The
             // meaning of the second argument (true) is defined by graphnodesort.
-            object _ = __graphnodesort(new object[] { diagram, true });            
-            _ = __listfilter(new object[] { _, new Predicate<object>(shape => {
+            object sortedShapes = __graphnodesort(new object[] { diagram, true });            
+            sortedShapes = __listfilter(new object[] { sortedShapes, new Predicate<object>(shape => {
                 var shape2 = shape as IShape;
                 // The type test comes first so that shape2 is never dereferenced when the entry is
                 // not an IShape.
                 return shape is IShape && shape2.IsStructureBuilding();
             })});
 
-            return _;
+            return sortedShapes;
         }
 
         /// <summary>
