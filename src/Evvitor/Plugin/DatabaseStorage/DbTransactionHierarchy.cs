@@ -432,14 +432,13 @@ namespace Evvitor.Plugin.DatabaseStorage
                 return persistedNode;
             }
 
-            // Despite its name this holds the current parent node, not a key; the comparison below
-            // uses its Key.
-            var parentNodeKey = tree.GetParent(childNode.Key);
+            // This holds the current parent node, not a key; the comparison below uses its Key.
+            var currentParentNode = tree.GetParent(childNode.Key);
 
             if (parentPrimaryKey is null)
             {
                 childNode.ParentKey = parentPrimaryKey;
-                if (parentNodeKey is not null)
+                if (currentParentNode is not null)
                 {
                     tree.UnsetParent(childPrimaryKey);
                 }
@@ -455,7 +454,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             childNode.ParentKey = parentPrimaryKey;
             // Moves only when the parent actually changes, so repeating the same link leaves the
             // tree untouched.
-            if (!parentNode.Key.Equals(parentNodeKey?.Key)) {
+            if (!parentNode.Key.Equals(currentParentNode?.Key)) {
                 tree.Move(childPrimaryKey, parentPrimaryKey);
             }
 
