@@ -293,16 +293,16 @@ namespace Evvitor.Plugin.Document.Utilities
 			{
 				foreach (var group in grouped)
 				{
-					// Despite its name, this flag becomes true after the first item. Later rows of
+					// This flag becomes true after the first item. Later rows of
 					// a group get null key cells, so the key appears only once per group.
-					var first = false;
+					var keyWritten = false;
 
 					foreach (var item in group)
 					{
 						var matrixRow = new ArrayList(keyPropertiesCount + properties.Count);
 
 						// Padding keeps the item columns aligned under the header.
-						if (first)
+						if (keyWritten)
 						{
 							for (var i = 0; i < keyPropertiesCount; i++)
 							{
@@ -315,7 +315,7 @@ namespace Evvitor.Plugin.Document.Utilities
 								matrixRow.Add(group.Key);
 							else
 								AddPropertiesToArrayList(matrixRow, keyProperties, group.Key, typeHandler);
-							first = true;
+							keyWritten = true;
 						}
 
 						AddPropertiesToArrayList(matrixRow, properties, item, typeHandler);
