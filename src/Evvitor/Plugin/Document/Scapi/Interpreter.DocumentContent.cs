@@ -309,11 +309,11 @@ namespace Evvitor.Plugin.Document.Scapi
         /// <param name="columnCount">number of columns</param>
         private void CreateCellForSnippet(ProxyBase snippetProxy, object row, int currentColumn, int columnCount)
         {            
-            // Despite its name, width is the cell's right edge, accumulated across the row. For
+            // rightEdge is the cell's right edge, accumulated across the row. For
             // example, with 4 columns, column 2 ends at 10625 / 4 * 2 = 5312, because the integer
             // division gives 2656, which is then doubled. The last column therefore lands up to
             // columnCount-1 units short of 10625.
-            int width = 10625 / columnCount * currentColumn;
+            int rightEdge = 10625 / columnCount * currentColumn;
 
             //Snippet content
             // DocumentContent for search in info content model
@@ -323,7 +323,7 @@ namespace Evvitor.Plugin.Document.Scapi
             { // no relationship found
                 // An empty cell is still added so that the column count and edge positions stay
                 // aligned with the other snippets.
-                __columnadd(new object[] { row, width, string.Empty });
+                __columnadd(new object[] { row, rightEdge, string.Empty });
                 return;
             }
 
@@ -331,7 +331,7 @@ namespace Evvitor.Plugin.Document.Scapi
 
             if (relatedEntity == null)
             { // if related entity does not exist but the relation to it - e.g. deleted entity, a delete event did not occur
-                __columnadd(new object[] { row, width, string.Empty });
+                __columnadd(new object[] { row, rightEdge, string.Empty });
                 return;
             }
 
@@ -360,7 +360,7 @@ namespace Evvitor.Plugin.Document.Scapi
             if (string.IsNullOrEmpty(localizedPropertyString))
             {
                 // With no label, the value fills the cell directly.
-                __columnadd(new object[] { row, width, searchResult, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, true });
+                __columnadd(new object[] { row, rightEdge, searchResult, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, true });
             }
             else
             {
@@ -368,7 +368,7 @@ namespace Evvitor.Plugin.Document.Scapi
                 // is passed with size "12", a line break follows, and then the value is appended.
                 var cell = new Pre("{" + RtfEscape(localizedPropertyString) + " \\par}");
 
-                var c = __columnadd(new object[] { row, width, cell, string.Empty, string.Empty, string.Empty, "12", string.Empty, string.Empty, true });
+                var c = __columnadd(new object[] { row, rightEdge, cell, string.Empty, string.Empty, string.Empty, "12", string.Empty, string.Empty, true });
                 __appendcolumntext(new object[] { c, Environment.NewLine, string.Empty, 6 });
                 __appendcolumntext(new object[] { c, searchResult });
             }            
