@@ -313,7 +313,7 @@ namespace Evvitor.Plugin.Document.Scapi
             // example, with 4 columns, column 2 ends at 10625 / 4 * 2 = 5312, because the integer
             // division gives 2656, which is then doubled. The last column therefore lands up to
             // columnCount-1 units short of 10625.
-            int rightEdge = 10625 / columnCount * currentColumn;
+            int rightEdge = RichTextTableWidthTWIPS / columnCount * currentColumn;
 
             //Snippet content
             // DocumentContent for search in info content model
