@@ -142,9 +142,7 @@ namespace Evvitor.Plugin.DatabaseStorage
 
             // Once the parent exists locally, only the local copy answers; saved children are not
             // merged in.
-            var list = GetChildEntitiesFromStorage(parentPrimaryKey, hierarchyName, depth, new HashSet<IPrimaryKey>());
-
-            return list;
+            return GetChildEntitiesFromStorage(parentPrimaryKey, hierarchyName, depth, new HashSet<IPrimaryKey>());
         }
 
         public IEnumerable<IPrimaryKey> GetEntitiesByHierarchyName(string hierarchyName)
@@ -154,10 +152,8 @@ namespace Evvitor.Plugin.DatabaseStorage
             // saved hierarchy.
             if (!_hierarchy.TryGetValue(hierarchyName, out var tree)) { return null; }
 
-            var result = tree.Nodes
+            return tree.Nodes
                 .Select(n => n.Key);
-
-            return result;
         }
 
         public IHierarchyNode GetNode(IPrimaryKey key, string hierarchyName)
@@ -168,9 +164,7 @@ namespace Evvitor.Plugin.DatabaseStorage
 
             IHierarchyNode GetBaseNode()
             {
-                var node = BaseHierarchy.GetNode(key, hierarchyName);
-
-                return node;
+                return BaseHierarchy.GetNode(key, hierarchyName);
             }
 
             if (!_hierarchy.TryGetValue(hierarchyName, out var tree)) { return GetBaseNode();}
@@ -205,10 +199,8 @@ namespace Evvitor.Plugin.DatabaseStorage
                 return BaseHierarchy.GetNodesByHierarchyName(hierarchyName);
             }
 
-            var result = tree.Nodes
+            return tree.Nodes
                 .Select(tn => tn.Value);
-
-            return result;
         }
 
         public IEnumerable<IPrimaryKey> GetOrphans(string hierarchyName)
@@ -232,9 +224,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 return BaseHierarchy.GetParentNode(key, hierarchyName);
             }
 
-            var node = tree.GetParent(key);
-
-            return node;
+            return tree.GetParent(key);
         }
 
         public IEnumerable<IPrimaryKey> GetRootEntities(string hierarchyName)
@@ -248,20 +238,16 @@ namespace Evvitor.Plugin.DatabaseStorage
                 return BaseHierarchy.GetRootEntities(hierarchyName);
             }
 
-            var list = tree.RootNodes
+            return tree.RootNodes
                 .Select(tn => tn.Key)
                 .ToList();
-
-            return list;
         }
 
         public IEnumerable<IPrimaryKey> GetRootPathEntityPrimaryKeys(IPrimaryKey childPrimaryKey, string hierarchyName)
         {
-            var result = GetRootPathNodes(childPrimaryKey, hierarchyName)
+            return GetRootPathNodes(childPrimaryKey, hierarchyName)
                 .Select(node => node.Key)
                 .ToList();
-
-            return result;
         }
 
         public IEnumerable<IHierarchyNode> GetRootPathNodes(IPrimaryKey key, string hierarchyName)
@@ -275,9 +261,7 @@ namespace Evvitor.Plugin.DatabaseStorage
             }
 
             // Reversed to give the path in the opposite order from GetAncestors.
-            var r = tree.GetAncestors(key).Reverse().ToList();
-
-            return r;
+            return tree.GetAncestors(key).Reverse().ToList();
         }
 
         public void ImportHierarchy(IReadonlyStorageHierarchy sourceHierarchy, HashSet<IPrimaryKey> relevantKeys = null)
@@ -308,9 +292,7 @@ namespace Evvitor.Plugin.DatabaseStorage
 
             // True when any given root key is among the ancestor keys; an empty root list gives
             // false.
-            var result = rootNodePrimaryKeys.Any(r => ancestorKeys.Contains(r));
-
-            return result;
+            return rootNodePrimaryKeys.Any(r => ancestorKeys.Contains(r));
         }
 
         public bool IsContainedInTransactionHierarchy(IEntity entity, string hierarchyName)
@@ -427,9 +409,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 if (changes is not null) { changes[genericNode.Key] = genericNode; }
                 _hierarchyNodes.Add(genericNode);
 
-                var persistedNode = tree.InsertOrUpdate(genericNode.Key, genericNode);
-
-                return persistedNode;
+                return tree.InsertOrUpdate(genericNode.Key, genericNode);
             }
 
             // This holds the current parent node, not a key; the comparison below uses its Key.
