@@ -592,9 +592,7 @@ namespace Evvitor.Plugin.Document.Scapi
                 var folder = (parameterValues.First() as IFolder);
 
                 // Wenn das erste Argument ein Modell oder ein Ordner ist
-                var containedFoldersList = new ArrayList(folder.GetChildFolders().AsReadOnly());
-
-                return containedFoldersList;
+                return new ArrayList(folder.GetChildFolders().AsReadOnly());
             }
             throw new ArgumentException($"First parameter is null or can't be converted to IFolder. ({nameof(__containedfolder).Substring(2)})");
         }

@@ -650,13 +650,11 @@ namespace Evvitor.Plugin.Document.Scapi
 
             }
 
-            var tag =
+            return
                 @"{\pict" + imageformat + @"\picscalex100\picscaley100" +
                 pWidthString + pHeightString + wString + hString +
                 @"\hex " + imageString +
                 @"}";
-
-            return tag;
         }
 
         #region rich text
