@@ -965,10 +965,9 @@ namespace Evvitor.Plugin.XlsSerialization
 
 			worksheetPart.Worksheet.Save();
 
-			var attributeProperties = properties
+			return properties
 				.Where(property => property.IsAttribute || property.IsAttributeOfRelatedContext)
 				.Select(property => property.AttributeType.Name);
-			return attributeProperties;
 		}
 
 		private bool ExportFacetViewContent(ContextToken originalContextToken, ContextToken adjustedContextToken, IEnumerable<CultureInfo> exportCultures, string directoryPath, bool baseExportOnExpandedSelection)
