@@ -96,10 +96,10 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 // types.
                 copiedShape.Type = CheckDiagramMappings(token.Context, sourceShape, targetDiagram);
 
-                //Detach newly copied shape from any building it might be added to, Dev 49283
+                //Detach newly copied shape from any building it might be added to
                 token.Context.Behaviours.ReleaseBehaviour.DetachBaseShape(copiedShape);
 
-                //reset the copy-source attribute of the new shape //Dev 50369
+                //reset the copy-source attribute of the new shape
                 copiedShape.SetAttributeValue("application/x-attribute.copy-source", CultureInfo.InvariantCulture, null);
 
                 // Add throws if connectedComponentList holds the same shape twice.
