@@ -926,7 +926,7 @@ namespace Evvitor.Base.Framework.BusinessObjects
 				}
 				// Connections are rewired only after every shape has a copy, because both ends
 				// must already be in newShapesByOriginKey. Each source and target shape must lie on this
-				// diagram and have an item; otherwise the shapesByOriginKey indexer throws
+				// diagram and have an item; otherwise the newShapesByOriginKey indexer throws
 				// KeyNotFoundException.
 				foreach (IShape shape in shapesByOriginKey.Values)
 				{
