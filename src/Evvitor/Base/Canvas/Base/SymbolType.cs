@@ -226,12 +226,9 @@ namespace Evvitor.Base.Canvas.Base
             // the canvas's name-keyed table.
             Initialize("##ATS##_" + attributeSymbolType.Name, attributeSymbolType.Geometry, attributeSymbolType.DefaultSize, attributeSymbolType.DefaultPens, attributeSymbolType.DefaultBrushes);
         }
-        /// <summary>
-        /// This overload leaves the canvas unset, so the renderer creation in Initialize depends on
-        /// a canvas that is null here.
-        /// </summary>
-        internal SymbolType(string name, string geometry, SizeF defaultSize, IEnumerable<PenInfo> defaultPens, IEnumerable<BrushInfo> defaultBrushes)
+        internal SymbolType(CanvasBase canvas, string name, string geometry, SizeF defaultSize, IEnumerable<PenInfo> defaultPens, IEnumerable<BrushInfo> defaultBrushes)
         {
+            _canvas = canvas;
             Initialize(name, geometry, defaultSize, defaultPens, defaultBrushes);
         }
 
