@@ -90,12 +90,12 @@ namespace Evvitor.Base.Framework.BehaviourProviders.ReleaseCycle.Actions
                 additionalTags["[Link:Review]"] =
                     (c) => PermaLinkUtility.GetOrCreatePermaLink(context, taskRelatedProxy.PrimaryEntity, viewMode, "Index", taskRelatedProxy.FacetType.Name, reviewFacetViewName);
 
-                //FeedbackText = Description-Attribut
-                additionalTags["[FEEDBACKTEXT]"] =
-                    (c) => StorageUtility.GetAttributeValue<string>(taskRelatedProxy.PrimaryEntity, feedbackBehavior.AttributeDescription, c);
-
                 if (feedbackBehavior != null)
                 {
+                    //FeedbackText = Description-Attribut
+                    additionalTags["[FEEDBACKTEXT]"] =
+                        (c) => StorageUtility.GetAttributeValue<string>(taskRelatedProxy.PrimaryEntity, feedbackBehavior.AttributeDescription, c);
+
                     //FeedbackNote    
                     additionalTags["[FEEDBACKNOTE]"] =
                         (c) => StorageUtility.GetAttributeValue<string>(taskRelatedProxy.PrimaryEntity, feedbackBehavior.AttributeFeedbackNote, c);
