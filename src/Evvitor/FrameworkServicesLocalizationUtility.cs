@@ -102,14 +102,14 @@ namespace Evvitor
             culture = culture ?? System.Globalization.CultureInfo.InvariantCulture;
 
             // Items whose selected value or name is default are dropped (an API name no strings
-            // give is null). For duplicate names only the first item is kept, so ToDictionary
-            // cannot throw. Keys compare case-insensitively, so "Name" and "name" would clash.
+            // give is null). For duplicate names, "Name" and "name" alike, only the first item is
+            // kept, so ToDictionary, whose keys compare case-insensitively, cannot throw.
             return source
                 .CheckNull()
                 .ExcludeNullValues()
                 .Select(x => new { ApiName = GetLocalizedDisplayName(x, storage, culture, variant), X = valueSelector(x) })
                 .Where(x => !x.X.IsDefault() && !x.ApiName.IsDefault())
-                .DistinctBy(x => x.ApiName)
+                .DistinctBy(x => x.ApiName.ToUpperInvariant())
                 .ToDictionary(x => x.ApiName, x => x.X, StringComparer.OrdinalIgnoreCase)
                 .AsReadOnly();
         }

@@ -72,17 +72,33 @@ namespace Evvitor.Tests
             Assert.Equal("FacetType.Processes.ApiName", _context.GetStrings(CultureInfo.GetCultureInfo(1033)).Localize("FacetType.Processes.ApiName"));
         }
 
+        // Two item types whose API names differ only in letter case: the first one keeps the name, found in either case.
+        [Fact]
+        public void ApiNamesDifferingInCase_KeepTheFirstType()
+        {
+            var template = Template("2", METHOD.Replace("</ItemTypes>", @"  <ItemType Key=""OT_FUNC_2"" Kind=""OBJ"" />
+  </ItemTypes>"), STRINGS.Replace("</Strings>", @"  <String Key=""ItemType.OT_FUNC_2.ApiName"">Function</String>
+</Strings>"));
+            _storage.SetObject(new EvvitorConfigurationTemplate { Id = "processes", Name = "Processes", Filename = template });
+            _storage.SetObject("SHA1Hash", "1");
+
+            _context.SetStorage(_storage);
+
+            Assert.True(_context.IsValid);
+            Assert.Equal("OT_FUNC", _context.Method.ItemTypesByApiName["Function"].Key);
+        }
+
         // The template file (a file storage): its entry, method, rule set and invariant strings, and its hash.
-        private string Template(string hash)
+        private string Template(string hash, string method = METHOD, string strings = STRINGS)
         {
             Directory.CreateDirectory(_folder);
             var path = Path.Combine(_folder, "processes.symx");
             var storage = PluginExtensions.CreateFileStorage(path, noBackup: true);
             var serializer = new DotNetFrameworkXmlSerializer();
             storage.SetObject(new EvvitorConfigurationTemplate { Id = "processes", Name = "Processes", Filename = path });
-            storage.SetMethod((Method)serializer.Deserialize(METHOD, typeof(Method)));
+            storage.SetMethod((Method)serializer.Deserialize(method, typeof(Method)));
             storage.SetObject((RuleSet)serializer.Deserialize(RULE_SET, typeof(RuleSet)));
-            storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(STRINGS, typeof(Strings)));
+            storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, (Strings)serializer.Deserialize(strings, typeof(Strings)));
             storage.Save();
             storage.Dispose();
             return TestHost.WriteTemplateHash(path, hash);

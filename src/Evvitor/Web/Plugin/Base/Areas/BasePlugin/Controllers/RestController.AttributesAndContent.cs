@@ -41,7 +41,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     where apiName == null ||
                           string.Equals(apiName, wrapper.ApiName, StringComparison.OrdinalIgnoreCase)
                     select wrapper)
-                .DistinctBy(wrapper => wrapper.ApiName)
+                .DistinctBy(wrapper => wrapper.ApiName?.ToUpperInvariant())
                 .OrderBy(wrapper => wrapper.ApiName)
                 .Select(wrapper => new
                 {

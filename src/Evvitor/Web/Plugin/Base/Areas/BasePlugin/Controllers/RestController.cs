@@ -100,9 +100,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
             Evvitor.Base.Framework.BusinessObjects.ProxyBase proxy, string apiName = null)
         {
             // An empty apiName or a null parameters.Select means no filtering on that side.
-            // DistinctBy keeps the first attribute for each API name using case-sensitive
-            // comparison, but the dictionary below is case-insensitive, so names that differ only
-            // in case make ToDictionary throw.
+            // DistinctBy keeps the first attribute for each API name ignoring case, as the
+            // dictionary below compares its keys.
             return token.FacetView.DataSource.GetApiProperties(token)
                 .Select(property => property.Value.GroupItem)
                 .OfType<Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute>()
@@ -113,7 +112,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
                     Attribute = attribute
                 })
                 .Where(wrapper => (string.IsNullOrWhiteSpace(apiName) || wrapper.ApiName == apiName) && (parameters.Select?.Contains(wrapper.ApiName) ?? true))
-                .DistinctBy(wrapper => wrapper.ApiName)
+                .DistinctBy(wrapper => wrapper.ApiName?.ToUpperInvariant())
                 .OrderBy(wrapper => wrapper.ApiName)
                 .Select(wrapper => new
                 {
