@@ -167,10 +167,22 @@ public class GetGraphicResultOperation : CustomOperationBase
         var filter = GetAttributeFilters();
         var paging = _batchSize <= 0 ? null : new Paging
         {
+            Page = 1,
             PageSize = _batchSize
         };
         var permissionType = PermissionType.None;
-        var entities = q.FindEntities(orderBy, maxResults, null, entityTypeStrings, filter, null, paging, null, null, LastVersionStrategy.DetectFromRole, permissionType);
+        // Every page is read before any entity is processed: a processed entity gets a layout and
+        // would drop out of the filter, so later pages would skip entities.
+        var entities = new List<IEntity>();
+        do
+        {
+            entities.AddRange(q.FindEntities(orderBy, maxResults, null, entityTypeStrings, filter, null, paging, null, null, LastVersionStrategy.DetectFromRole, permissionType));
+            if (paging != null)
+            {
+                paging.Page++;
+            }
+        }
+        while (paging?.HasProbablyMorePages == true);
 
         foreach (var entity in entities)
         {
