@@ -104,6 +104,22 @@ namespace Evvitor.Tests
                 .Select(m => m.Substring(m.LastIndexOf(' ') + 1)).OrderBy(k => k, StringComparer.Ordinal));
         }
 
+        // Without a state filter, the storage-wide run takes the processes of the type in any state: each shown version
+        // whose container is gone is reported.
+        [Fact]
+        public void UpdateReferencedCoronaToContainer_WithoutAStateFilter_TakesEveryState()
+        {
+            Process("order", "released");
+            Process("delivery");
+            var operation = new UpdateReferencedCoronaToContainer(_context, Settings(("TypeStringFilter", "MTX_PROCESS")));
+
+            Assert.False(operation.Run(_context.Storage, new ConverterOptions(_log)));
+
+            Assert.Equal(new[] { "delivery-version", "order-version" }, _log.Messages
+                .Where(m => m.StartsWith("Missing container entity for version entity ", StringComparison.Ordinal))
+                .Select(m => m.Split('\'')[1]).OrderBy(k => k, StringComparer.Ordinal));
+        }
+
         // The messages logged, their templates filled in with the values given.
         private sealed class RecordingEventLog : IEventLog
         {

@@ -98,7 +98,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 
         /// <summary>
         /// The storage-wide run requires a type filter and searches only entities whose state
-        /// equals one of the state filter values.
+        /// equals one of the state filter values; without a state filter, every state is searched.
         /// </summary>
         public override bool Run(IStorage storage, ConverterOptions options)
         {
@@ -110,7 +110,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             return base.Run(storage.FindEntities(
                 orderByTypes: StorageUtility.YieldThis(new OrderByAttribute(_stateAttribute, true, AttributeDataType.SelectionValue, true)),
                 typeStringFilter: _entityTypeStringFilter,
-                attributeFilter: new Or(_entityStateFilter.Select(f => new ViewAttributeFilter(_stateAttribute, f, ViewAttributeFilter.ViewAttributeFilterOperator.Equals))), culture: CultureInfo.InvariantCulture, lastVersionStrategy: LastVersionStrategy.DetectFromRole).ToList(),
+                attributeFilter: _entityStateFilter == null ? null : new Or(_entityStateFilter.Select(f => new ViewAttributeFilter(_stateAttribute, f, ViewAttributeFilter.ViewAttributeFilterOperator.Equals))), culture: CultureInfo.InvariantCulture, lastVersionStrategy: LastVersionStrategy.DetectFromRole).ToList(),
                 options);
         }
 
