@@ -165,14 +165,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
 				IEnumerable<IEntity> enumerable2 = storage?.FindEntities<IItem, IDiagram>(null, enumerable, null, null, null, null, paging, null, PermissionType.None);
 				IEnumerable<ProxyBase> enumerable3 = (from e in enumerable2
 					select ProxyBase.Get(_context, e)).CheckNull().ExcludeNullValues();
-				// The page advances only when it yields at least one proxy.
+				// Only a page that yields at least one proxy is recalculated; the page advances either way.
 				if (!enumerable3.IsEmpty())
 				{
 					PermissionCalculationQueueItemBase permissionCalculationQueueItemBase = PermissionHelper.RecalculatePermissionsForRestrictable(enumerable3, facet, true);
 					LoggingUtility.LogInformation(options?.EventLog ?? ExternalServices.SystemEventLog, 0, "RecalcPermissions.Run() for storage {Storage} => FLAT facet {Facet} => {Count} entities => qItem {QueueItem} via paging (page {Page}) => took {Elapsed}", GetLogText(storage), GetLogText(facet), enumerable2.Count(), GetLogText(permissionCalculationQueueItemBase), paging.Page, stopwatch.Elapsed);
-					// With page size 100, page 0 covers entities 0-99 and page 1 covers 100-199.
-					paging.Page++;
 				}
+				// With page size 100, page 1 covers entities 0-99 and page 2 covers 100-199.
+				paging.Page++;
 			}
 			while (paging.HasProbablyMorePages);
 		}
