@@ -193,6 +193,22 @@ namespace Evvitor.Tests
             Assert.Equal(401, controller.Response.StatusCode);
         }
 
+        // The editor pages' role filter takes a principal kept in the session only while it is valid: once the user is
+        // renamed after signing in, the kept principal no longer admits the request.
+        [Fact]
+        public void EditorRole_SessionPrincipalOfARenamedUser_IsRefused()
+        {
+            var editor = _storage.LoadByOriginKey<IUser>(User(_storage, "editor", "ATX_ROLE_VIEWER", "ATX_ROLE_EDITOR"));
+            var http = new FakeHttpContext(null, new NameValueCollection(), "GET");
+            http.Session[typeof(EvvitorPrincipal).FullName] = new EvvitorPrincipal(_context, editor);
+
+            editor.Name = "former editor";
+            _storage.StoreWithDependencies(editor);
+
+            Assert.False(new EditorRole().Authorize(http));
+            Assert.Null(http.User);
+        }
+
         // A language cookie that names no culture (a stale or edited one) fails no page: the request takes the current
         // culture, whose name replaces the cookie's.
         [Fact]
@@ -249,6 +265,16 @@ namespace Evvitor.Tests
             controller.ControllerContext = new ControllerContext(http, routeData, controller);
             controller.Url = new UrlHelper(controller.ControllerContext.RequestContext);
             return controller;
+        }
+
+        // The role filter of the editor pages, as FilterConfig registers it.
+        private sealed class EditorRole : Evvitor.Web.Filters.RouteRoleAuthorizeAttribute
+        {
+            public EditorRole() : base("editor")
+            {
+            }
+
+            public bool Authorize(HttpContextBase httpContext) => AuthorizeCore(httpContext);
         }
 
         private sealed class FakeHttpContext : HttpContextBase

@@ -27,7 +27,7 @@ namespace Evvitor.Web.Filters
         /// UTX_WebUser accounts are refused when the storage context is valid and no standard login
         /// is enabled. An absent or invalid context never blocks them.
         /// </summary>
-        private bool IsDisallowedAuthMethodsUser(IUser user)
+        internal static bool IsDisallowedAuthMethodsUser(IUser user)
         {
             if (string.Equals(user.Type, "UTX_WebUser", StringComparison.InvariantCulture))
             {

@@ -70,11 +70,14 @@ namespace Evvitor.Web.Filters
         protected override bool AuthorizeCore(System.Web.HttpContextBase httpContext)
         {
             // A principal already on the request wins. A principal stored in session is used only
-            // when the request has none, and it is then copied onto the request.
+            // when the request has none and it passes the principal filter's checks (valid, and not
+            // a web user whose login method is disallowed); it is then copied onto the request.
             EvvitorPrincipal principal = httpContext.User as EvvitorPrincipal;
             if (principal == null)
             {
                 principal = httpContext.Session[typeof(EvvitorPrincipal).FullName] as EvvitorPrincipal;
+                if (principal?.IsValid != true || EvvitorPrincipalFilterAttribute.IsDisallowedAuthMethodsUser(principal.User))
+                    principal = null;
                 if (principal != null)
                     httpContext.User = principal;
             }
