@@ -256,6 +256,24 @@ namespace Evvitor.Tests
             Assert.Equal(Path.Combine(_folder, "downloads", run, "README"), ((FilePathResult)controller.Download(run, "README", "")).FileName);
         }
 
+        // The dialogs' list of a run's output: the files of a folder inside the downloads folder are listed with their
+        // addresses; another folder of the application (its data) is not found.
+        [Fact]
+        public void DialogsDownloads_ListsARunsFiles_AnotherFolderIsNotFound()
+        {
+            var run = Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.Combine(_folder, "downloads", run));
+            File.WriteAllText(Path.Combine(_folder, "downloads", run, "report.txt"), "report");
+            Directory.CreateDirectory(Path.Combine(_folder, "App_Data"));
+            File.WriteAllText(Path.Combine(_folder, "App_Data", "settings.xml"), "<settings />");
+            var controller = Controller(new DialogsController(), "Dialogs", "Downloads", new { data = "viewer", lcid = "1033" });
+
+            var listed = (System.Collections.Generic.List<Tuple<string, string>>)((PartialViewResult)controller.Downloads("downloads/" + run)).Model;
+
+            Assert.Equal(new[] { Tuple.Create("report.txt", "http://127.0.0.1/downloads/" + run + "/report.txt") }, listed);
+            Assert.IsType<HttpNotFoundResult>(controller.Downloads("App_Data"));
+        }
+
         // The login page returns to a local address it is given; an address of another host falls back to the tenant's
         // start page.
         [Fact]

@@ -136,6 +136,10 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers {
         [OutputCache(CacheProfile = "NoCache")]
         public ActionResult Downloads(string outputFolder) {
             var path = "~/" + outputFolder;
+            // Only a folder inside the downloads folder, where the runs leave their output, is listed.
+            if (!PluginController.IsWithinFolder(this.Server.MapPath("~/downloads"), this.Server.MapPath(path))) {
+                return this.HttpNotFound();
+            }
             var directory = new System.IO.DirectoryInfo(this.Server.MapPath(path));
             var files = directory.GetFiles("*.*");
             var filesList = new List<Tuple<string, string>>();

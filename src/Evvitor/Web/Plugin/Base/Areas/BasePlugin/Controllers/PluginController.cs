@@ -128,7 +128,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
         /// True when the path is the base folder itself, or lies inside it. Case is ignored. Adding
         /// the separator stops a sibling such as "downloads2" from matching "downloads".
         /// </summary>
-        private static bool IsWithinFolder(string baseFolder, string path)
+        internal static bool IsWithinFolder(string baseFolder, string path)
         {
             var basePath = Path.GetFullPath(baseFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var fullPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
