@@ -193,17 +193,23 @@ namespace Evvitor.Tests
             Assert.Equal(401, controller.Response.StatusCode);
         }
 
-        // The editor pages' role filter takes a principal kept in the session only while it is valid: once the user is
-        // renamed after signing in, the kept principal no longer admits the request.
+        // The editor pages' role filter takes a principal kept in the session only while it is valid: the signed-in
+        // editor is admitted and put on the request; once the user is renamed, the kept principal no longer admits it.
         [Fact]
-        public void EditorRole_SessionPrincipalOfARenamedUser_IsRefused()
+        public void EditorRole_SessionPrincipal_AdmitsOnlyWhileValid()
         {
             var editor = _storage.LoadByOriginKey<IUser>(User(_storage, "editor", "ATX_ROLE_VIEWER", "ATX_ROLE_EDITOR"));
+            var principal = new EvvitorPrincipal(_context, editor);
             var http = new FakeHttpContext(null, new NameValueCollection(), "GET");
-            http.Session[typeof(EvvitorPrincipal).FullName] = new EvvitorPrincipal(_context, editor);
+            http.Session[typeof(EvvitorPrincipal).FullName] = principal;
+
+            Assert.True(new EditorRole().Authorize(http));
+            Assert.Same(principal, http.User);
 
             editor.Name = "former editor";
             _storage.StoreWithDependencies(editor);
+            http = new FakeHttpContext(null, new NameValueCollection(), "GET");
+            http.Session[typeof(EvvitorPrincipal).FullName] = principal;
 
             Assert.False(new EditorRole().Authorize(http));
             Assert.Null(http.User);

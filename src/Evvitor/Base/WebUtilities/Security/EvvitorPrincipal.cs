@@ -74,7 +74,7 @@ namespace Evvitor.Base.WebUtilities.Security
 
         /// <summary>
         /// A session is valid only while the reloaded user still matches what was captured at
-        /// sign-in; any failed check ends it. A missing user or a user in the Public role is never
+        /// sign-in; any failed check ends it. A missing user or a deactivated user is never
         /// valid.
         /// </summary>
         public bool IsValid
@@ -86,7 +86,7 @@ namespace Evvitor.Base.WebUtilities.Security
                 {
                     return false;
                 }
-                else if (UserUtility.IsInRole(user, Role.Access))
+                else if (UserUtility.IsInRole(user, Role.Deactivated))
                 {
                     return false;
                 }
