@@ -8,6 +8,7 @@ using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -176,6 +177,64 @@ namespace Evvitor.Tests
                 configuration.Remove(token, ProxyBase.Get(context, context.Storage.LoadByOriginKey<IDiagram>("p")), ProxyBase.Get(context, context.Storage.LoadByOriginKey<IItem>("f-removed")));
 
                 Assert.Equal(new[] { "f-kept" }, storage.LoadByOriginKey<IDiagram>("p").GetShapes().Select(s => s.Item.OriginKey));
+            }
+        }
+
+        // A diagram-shapes and a table editor view of processes drawn as process or as value chain diagrams: each offers
+        // a function's structure-building shape for insertion on either diagram type, not only on the primary one.
+        [Fact]
+        public void DiagramShapes_OfferInsertableShapes_OnEachDiagramTypeOfAnElementType()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            StorageConfiguration.Configure(storage);
+            var serializer = new DotNetFrameworkXmlSerializer();
+            storage.SetMethod((Method)serializer.Deserialize(@"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
+  <DiagramTypes><DiagramType Key=""MT_EEPC"" /><DiagramType Key=""MT_VAC"" /></DiagramTypes>
+  <ItemTypes>
+    <ItemType Key=""OT_FUNC"" Kind=""OBJ"">
+      <DiagramMapping DiagramKey=""MT_EEPC""><Shape Key=""ST_FUNC"" IsStructureBuilding=""true"" /></DiagramMapping>
+      <DiagramMapping DiagramKey=""MT_VAC""><Shape Key=""ST_VAC_FUNC"" IsStructureBuilding=""true"" /></DiagramMapping>
+    </ItemType>
+  </ItemTypes>
+  <ShapeTypes><ShapeType Key=""ST_FUNC"" /><ShapeType Key=""ST_VAC_FUNC"" /></ShapeTypes>
+</MXML>", typeof(Method)));
+            var ruleSet = (RuleSet)serializer.Deserialize(@"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <FacetTypes>
+    <FacetType Name=""Processes"" DefaultView=""Shapes"">
+      <FacetViews>
+        <FacetView Key=""Shapes"" Type=""TreeList""><DataSource Implementation=""DiagramShapesDataSource"" /></FacetView>
+        <FacetView Key=""Table"" Type=""Grid""><DataSource Implementation=""TableEditorDataSource"" /></FacetView>
+      </FacetViews>
+      <ElementTypes>
+        <ElementType Name=""Process"">
+          <Mappings>
+            <Mapping EntityTypeString=""MT_EEPC"" Type=""Diagram"" />
+            <Mapping EntityTypeString=""MT_VAC"" Type=""Diagram"" />
+          </Mappings>
+        </ElementType>
+      </ElementTypes>
+    </FacetType>
+  </FacetTypes>
+</RuleSet>", typeof(RuleSet));
+            storage.SetObject(ruleSet);
+            storage.SetObject(new Views());
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var facet = context.Facets["Processes"];
+                foreach (var view in facet.Type.OrderedFacetViews)
+                {
+                    var token = new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), facet, view);
+                    view.DataSource.Initialize(context, view);
+
+                    var types = view.DataSource.GetInsertableStaticTypes(token);
+
+                    Assert.Equal(new[] { "ST_FUNC" }, types["MT_EEPC"].Select(t => t.Key));
+                    Assert.Equal(new[] { "ST_VAC_FUNC" }, types["MT_VAC"].Select(t => t.Key));
+                }
             }
         }
 

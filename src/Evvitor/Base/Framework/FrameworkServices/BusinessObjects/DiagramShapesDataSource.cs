@@ -539,14 +539,14 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
                 foreach (var matchingTypeName in matchingTypesForPrimaryType)
                 {
-                    // Only the first matching type name fills the entry. The later names in
-                    // matchingTypesForPrimaryType leave it unchanged.
-                    if (!types.ContainsKey(primaryType))
+                    // Each matching type name gets its own entry; a name already filled by an
+                    // earlier element type keeps its entry.
+                    if (!types.ContainsKey(matchingTypeName))
                     {
-                        types[primaryType] = method.ItemTypes.Values
+                        types[matchingTypeName] = method.ItemTypes.Values
                             .Where(itemType => !allNonCreatableMappedTypeStringsOfCurrentFacet.Contains(itemType.Name) 
-                                               && itemType.DiagramMappings.ContainsKey(primaryType))
-                            .SelectMany(itemType => itemType.DiagramMappings[primaryType].OrderedShapes)
+                                               && itemType.DiagramMappings.ContainsKey(matchingTypeName))
+                            .SelectMany(itemType => itemType.DiagramMappings[matchingTypeName].OrderedShapes)
                             .Where(shapeRef => shapeRef.GetMinInbound() == 0 && shapeRef.IsStructureBuilding && shapeRef.IsAvailableInModelling)
                             .Select(shapeRef => method.ShapeTypes[shapeRef.Key]);
                     }

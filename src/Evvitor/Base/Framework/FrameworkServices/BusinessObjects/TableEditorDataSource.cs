@@ -373,7 +373,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                 if (UserUtility.IsValidByRoles(elementType.Value, token, true, true) ||
                     token.Context.ActivatedFeatures.Contains("ArchitecturalPermissionsFeature") && elementType.Value.IsArchitectural)
                 {
-                    string primaryType = elementType.Key;
                     var mappings = elementType.Value.OrderedMappings
                                                     .Where(m => m.Type.Equals(ElementMappingType.Diagram))
                                                     .Select(m => m.EntityTypeString)
@@ -383,8 +382,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                         // Only shape types that build structure, are available in modelling and
                         // need no inbound connection (MinInbound 0) are offered, since such a
                         // shape can start a chain on its own.
-                        result[primaryType] = method.ItemTypes.Values.Where(itemType => itemType.DiagramMappings.ContainsKey(primaryType))
-                                            .SelectMany(itemType => itemType.DiagramMappings[primaryType].OrderedShapes)
+                        result[mapping] = method.ItemTypes.Values.Where(itemType => itemType.DiagramMappings.ContainsKey(mapping))
+                                            .SelectMany(itemType => itemType.DiagramMappings[mapping].OrderedShapes)
                                             .Where(shapeRef => shapeRef.IsStructureBuilding && shapeRef.IsAvailableInModelling && shapeRef.MinInbound == 0)
                                             .Select(shapeRef => method.ShapeTypes[shapeRef.Key]);
                     }
