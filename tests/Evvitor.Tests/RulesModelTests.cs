@@ -180,6 +180,44 @@ namespace Evvitor.Tests
             }
         }
 
+        // The subscriptions and the favorites of a user are links drawn as shapes in the user's link diagrams: by default
+        // (GroupBy None) they are listed flat, grouped under their diagram only when GroupBy asks for it.
+        [Fact]
+        public void SubscriptionsAndFavorites_GroupByDiagram_OnlyWhenConfigured()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            StorageConfiguration.Configure(storage);
+            var ruleSet = storage.GetObject<RuleSet>();
+            var links = new ElementType { Name = "Links" };
+            links.OrderedMappings.Add(new ElementMapping { EntityTypeString = "MT_LINKS", Type = ElementMappingType.Diagram });
+            ruleSet.OrderedFacetTypes.First().OrderedElementTypes.Add(links);
+            storage.SetObject(ruleSet);
+            var diagram = storage.CreateTransientDiagram();
+            diagram.Type = "MT_LINKS";
+            diagram.OriginKey = "links";
+            var shape = storage.CreateTransientShape();
+            shape.Type = "ST_LINK";
+            shape.Item = Item(storage, "link", "OT_LINK");
+            shape.OriginKey = "link-shape";
+            shape.Diagram = diagram;
+            storage.StoreWithDependencies(new List<IStorable> { diagram, shape });
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var facet = context.Facets["Processes"];
+                var token = new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
+                var link = ProxyBase.Get(context, context.Storage.LoadByOriginKey<IShape>("link-shape"));
+
+                Assert.Empty(new SubscriptionsContext().GetRelatedGroups(token, null, link));
+                Assert.Empty(new FavoritesContext().GetRelatedGroups(token, null, link));
+                Assert.Equal("links", ((ProxyBasedRelatedGroup)new SubscriptionsContext { GroupBy = SubscriptionsContext.GroupMode.Diagram }.GetRelatedGroups(token, null, link).Single()).Proxy.OriginKey);
+                Assert.Equal("links", ((ProxyBasedRelatedGroup)new FavoritesContext { GroupBy = FavoritesContext.GroupMode.Diagram }.GetRelatedGroups(token, null, link).Single()).Proxy.OriginKey);
+            }
+        }
+
         // A diagram-shapes and a table editor view of processes drawn as process or as value chain diagrams: each offers
         // a function's structure-building shape for insertion on either diagram type, not only on the primary one.
         [Fact]

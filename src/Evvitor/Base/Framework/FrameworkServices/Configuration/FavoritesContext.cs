@@ -162,6 +162,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 		/// <inheritdoc />
 		public override IEnumerable<IRelatedContextGroup> GetRelatedGroups(ContextToken token, ProxyBase contextProxy, ProxyBase relatedProxy)
 		{
+			// Without grouping the favorites form a flat list; grouped by diagram, each is listed
+			// under the diagram that holds its link shape.
+			if (GroupBy == GroupMode.None)
+			{
+				return base.GetRelatedGroups(token, contextProxy, relatedProxy);
+			}
+
 			return new ProxyBasedRelatedGroup(ProxyBase.Get(token.Context, relatedProxy.DefiningShape.DiagramKey.Load() as IEntity)).YieldThis();
 		}
 

@@ -66,7 +66,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration
 		/// <inheritdoc />
 		public override IEnumerable<IRelatedContextGroup> GetRelatedGroups(ContextToken token, ProxyBase contextProxy, ProxyBase relatedProxy)
 		{
-			// Each subscription is grouped under the diagram that holds its link shape.
+			// Without grouping the subscriptions form a flat list; grouped by diagram, each is listed
+			// under the diagram that holds its link shape.
+			if (GroupBy == GroupMode.None)
+			{
+				return base.GetRelatedGroups(token, contextProxy, relatedProxy);
+			}
+
 			return new ProxyBasedRelatedGroup(ProxyBase.Get(token.Context, relatedProxy.DefiningShape.DiagramKey.Load() as IEntity)).YieldThis();
 		}
 
