@@ -104,11 +104,10 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
             using (TransactionScope ts = new TransactionScope(selection.Token.Context.Storage))
             {
-                // The merge runs inside one storage transaction; it is committed on failure too,
-                // so whatever the data source wrote before returning false is kept.
+                // The merge runs inside one storage transaction; on failure it is left without
+                // Commit, so whatever the data source wrote before returning false is rolled back.
                 if (!dialogResult.First().FacetView.DataSource.Consolidate(selection.Token, proxy, contextToken, candidates, out IEnumerable<string> addedSelection))
                 {
-                    ts.Commit();
                     return new OperationDataResult<ViewContentActionResult>(null, OperationResultType.Error, Resources.OpResult_InvalidOperation);
                 }
 
