@@ -262,6 +262,24 @@ namespace Evvitor.Tests
             Assert.True(missing == HttpStatusCode.NotFound, reason?.ToString());
         }
 
+        // Job 5: the stereotypes API deletes a stereotype; the id of an element that is no stereotype is not found and
+        // the element stays.
+        [Fact]
+        public void StereotypesApi_DeletesAStereotype_OtherElementIsNotFound()
+        {
+            SignIn(Role.Editor);
+            var stereotype = Item("OTX_STEREO_TYPE", Guid.NewGuid().ToString()).OriginKey;
+            var function = Item("OT_FUNC", Guid.NewGuid().ToString()).OriginKey;
+
+            var (kept, reason) = Send(HttpMethod.Delete, "v1/stereotypes/" + function);
+            var (deleted, _) = Send(HttpMethod.Delete, "v1/stereotypes/" + stereotype);
+
+            Assert.True(kept == HttpStatusCode.NotFound, kept + " " + reason);
+            Assert.NotNull(_storage.LoadByOriginKey<IItem>(function));
+            Assert.Equal(HttpStatusCode.NoContent, deleted);
+            Assert.Null(_storage.LoadByOriginKey<IItem>(stereotype));
+        }
+
         // Job 6: a feature flag is listed with its state and activated by a POST; a POST without flags is refused.
         [Fact]
         public void FeatureFlags_AreListedAndActivated_EmptyChangeIsRefused()

@@ -68,7 +68,7 @@ namespace Evvitor.Web.Controllers
         public IHttpActionResult Delete([OpenApiIgnore][ModelBinder(typeof(ApiContextBinder))] Evvitor.Base.Framework.Services.ContextService.IContext context, string id)
         {
             var item = context.Storage.LoadByOriginKey<IEntity>(id);
-            if (item == null)
+            if (item == null || context.Method.FindEntityType(item)?.InheritanceHierarchy.Contains("OTX_STEREO_TYPE") != true)
             {
                 return NotFound();
             }
