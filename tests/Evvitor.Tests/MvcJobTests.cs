@@ -86,6 +86,16 @@ namespace Evvitor.Tests
             Assert.Throws<ParameterException>(() => guest.Data(Bind<FacetViewSelection>(guest, new FacetViewSelectionBinder(), "selection"), null, null, null, null));
         }
 
+        // Moving an element of a grid changes the order, so a GET request (a link or an image of another page) does not
+        // reach the move.
+        [Fact]
+        public void FacetMove_IsNotReachedByAGetRequest()
+        {
+            var controller = Controller(new FacetController(), "Facet", "Move", new { data = "viewer", lcid = "1033", id = "Functions", render = "Grid" }, query: new NameValueCollection { ["contextKey"] = "order", ["moveAction"] = "Down" });
+
+            Assert.False(new ControllerActionInvoker().InvokeAction(controller.ControllerContext, "Move"));
+        }
+
         // A JSON answer whose data holds a date that no attribute of a view formats (here there is no view) gives that
         // date as null and goes on with the next property.
         [Fact]

@@ -133,7 +133,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
         // Called to swap element from Grid; One element can be moved up or down each time.
         [OutputCache(CacheProfile = "NoCache")]
-        [HttpGet]
+        [HttpPost]
         [UserInRole(Role.Administrator)]
         public ActionResult Move(MoveAction moveAction, FacetViewSelection selection)
         {
