@@ -86,6 +86,23 @@ namespace Evvitor.Tests
             Assert.Throws<ParameterException>(() => guest.Data(Bind<FacetViewSelection>(guest, new FacetViewSelectionBinder(), "selection"), null, null, null, null));
         }
 
+        // A viewer edits no cell of a grid, nor one of a column of related elements.
+        [Fact]
+        public void FacetColumns_ViewerEditsNoRelatedColumn()
+        {
+            Configure(_storage, METHOD.Replace(@"Key=""AT_DESC"" DataType=""SingleLineText""", @"Key=""AT_DESC"" DataType=""Related"""));
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = MvcTestHost.Context(_storage))
+            {
+                var controller = MvcTestHost.Controller(new FacetController(), context, _viewer, "Facet", "Data", new { data = "viewer", lcid = "1033", id = "Functions", render = "Grid" }, null, null);
+
+                var related = controller.GetColumns(Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection")).Single(c => (string)c.name == "AT_DESC");
+
+                Assert.Equal("related", (string)related.type);
+                Assert.False((bool)related.enableCellEdit);
+            }
+        }
+
         // Moving an element of a grid changes the order, so a GET request (a link or an image of another page) does not
         // reach the move.
         [Fact]

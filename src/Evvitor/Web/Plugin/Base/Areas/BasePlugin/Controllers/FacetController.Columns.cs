@@ -58,8 +58,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 
 				c.displayName = displayName;
 
-				// Restricted users never edit; later branches may only turn editing off, except
-				// the related-item branch, which recomputes it.
+				// Restricted users never edit; later branches may only turn editing off.
 				c.enableCellEdit = selection.Token.Role != Role.Viewer && !p.IsReadOnly;
 
 				c.enablePinning = true;
@@ -339,9 +338,9 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers
 							c.type = "related";
 							c.enableFiltering = enableFiltering;
 							c.enableSorting = false;
-							// Attributes stay editable; user, user group and participant contexts
-							// that are not attributes are read-only in the grid.
-							c.enableCellEdit = transpose || !(p.GroupItem is UsersContext || p.GroupItem is UserGroupsContext || p.GroupItem is ParticipantsContext);
+							// Attributes keep their edit flag; user, user group and participant
+							// contexts that are not attributes are read-only in the grid.
+							c.enableCellEdit = c.enableCellEdit && (transpose || !(p.GroupItem is UsersContext || p.GroupItem is UserGroupsContext || p.GroupItem is ParticipantsContext));
 
 							FacetType filterChildFacetType = null;
 							RelatedContextBase relatedContext = null;
