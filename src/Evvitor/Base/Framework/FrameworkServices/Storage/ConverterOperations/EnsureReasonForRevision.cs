@@ -66,9 +66,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                              && releaseBehaviour.GetReleaseCycleElementType(it.Key).VersionType == it.Key);
 
             var diagrams = applicationLayerStorage.FindEntities<IDiagram>(typeStringFilter: applicableDiagramTypes.Select(dt => dt.Key));
-            // Item types are also searched as IDiagram, so only entities of those types that are
-            // diagrams come back here.
-            var items = applicationLayerStorage.FindEntities<IDiagram>(typeStringFilter: applicableItemTypes.Select(it => it.Key));
+            var items = applicationLayerStorage.FindEntities<IItem>(typeStringFilter: applicableItemTypes.Select(it => it.Key));
 
             foreach (var diagram in diagrams)
             {
