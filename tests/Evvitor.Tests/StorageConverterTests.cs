@@ -58,6 +58,29 @@ namespace Evvitor.Tests
 
         private IItem Item(string type, string originKey, Action<IItem> setUp = null) => ApiTestHost.Item(_storage, type, originKey, setUp);
 
+        private string Mark(string originKey) =>
+            _context.Storage.FindEntities<IItem>(typeStringFilter: new[] { "OT_FUNC" }).Single(i => i.OriginKey == originKey).GetAttributeValue<string>("AT_MARK", CultureInfo.InvariantCulture);
+
+        // A storage-wide selection by an attribute without culture picks the functions that have a description, and
+        // with IsInverse those that have none.
+        [Fact]
+        public void SelectWithAttribute_OnTheStorage_SelectsByValueOrItsLack()
+        {
+            Item("OT_FUNC", "described", i => i.SetAttributeValue("AT_DESC", CultureInfo.InvariantCulture, "Checks the order"));
+            Item("OT_FUNC", "bare");
+            var withValue = new SelectWithAttribute { AttributeType = "AT_DESC", Type = "OT_FUNC" };
+            withValue.OrderedEntries.Add(new SetAttributeValue { Type = "AT_MARK", ValueFromAttribute = "with" });
+            var withoutValue = new SelectWithAttribute { AttributeType = "AT_DESC", Type = "OT_FUNC", IsInverse = true };
+            withoutValue.OrderedEntries.Add(new SetAttributeValue { Type = "AT_MARK", ValueFromAttribute = "without" });
+
+            Assert.True(withValue.Run(_context.Storage, null));
+            Assert.Equal("with", Mark("described"));
+            Assert.Null(Mark("bare"));
+            Assert.True(withoutValue.Run(_context.Storage, null));
+            Assert.Equal("without", Mark("bare"));
+            Assert.Equal("with", Mark("described"));
+        }
+
         // A released version (an item) whose mandatory reason for revision is blank gets "Initial"; a reason given
         // stays.
         [Fact]

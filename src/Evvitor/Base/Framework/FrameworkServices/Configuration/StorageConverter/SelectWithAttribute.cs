@@ -83,13 +83,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverte
             // empty string; other attributes are loaded and filtered in memory.
             if (method is not null && method.TryGetAttributeType(this.AttributeType, out IAttributeType attributeType) && attributeType.IsInvariantCulture)
             {
-                // Equal to empty selects entities without a value and NotEqual those with one, so
-                // IsInverse flips the operator.
+                // Equal to empty selects entities without a value, so IsInverse takes it; without
+                // IsInverse IsNotNullOrWhitespace selects those with one.
                 selection = storage.FindEntities(StorageUtility.YieldThis(new OrderByAttribute(this.AttributeType)),
                     typeStringFilter: this.Type is null ? null : StorageUtility.YieldThis(this.Type),
                     attributeFilter: new ViewAttributeFilter(this.AttributeType,
                         string.Empty,
-                        this.IsInverse ? ViewAttributeFilter.ViewAttributeFilterOperator.NotEqual : ViewAttributeFilter.ViewAttributeFilterOperator.Equals));
+                        this.IsInverse ? ViewAttributeFilter.ViewAttributeFilterOperator.Equals : ViewAttributeFilter.ViewAttributeFilterOperator.IsNotNullOrWhitespace));
             }
             else
             {
