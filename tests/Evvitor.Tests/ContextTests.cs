@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using Evvitor;
 using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.BusinessObjects;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Permissions;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.FrameworkServices.Services;
@@ -98,6 +101,44 @@ namespace Evvitor.Tests
             Assert.IsType<FixedContextService>(seenInThread);
             Assert.DoesNotContain(ServiceLocator.Current.GetAllServices<IContextService>(), s => s == seenInThread);
             Assert.Throws<InvalidOperationException>(() => ThreadManager.RunInNewThread(() => throw new InvalidOperationException()));
+        }
+
+        // A recalculation deferring scope that outlives the one it was opened in keeps what is raised after that one
+        // closed and releases it itself: the user's recalculation runs and writes his permission string.
+        [Fact]
+        public void DeferringScope_OutlivingItsParent_ReleasesTheRecalculationsItCollects()
+        {
+            using (ThreadManager.CreateCurrentThreadContext())
+            {
+                var storage = ApiTestHost.CreateStorage();
+                ApiTestHost.Configure(storage, @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
+  <AttributeTypes><AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" /></AttributeTypes>
+  <UserTypes><UserType Key=""UTX_WebUser""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /></AttributeTypes></UserType></UserTypes>
+</MXML>", @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <FacetTypes>
+    <FacetType Name=""Users"" DefaultView=""Grid"">
+      <FacetViews><FacetView Key=""Grid"" Type=""Grid"" /></FacetViews>
+      <ElementTypes><ElementType Name=""User""><Mappings><Mapping EntityTypeString=""UTX_WebUser"" Type=""User"" /></Mappings></ElementType></ElementTypes>
+    </FacetType>
+  </FacetTypes>
+</RuleSet>", @"<Views xmlns=""http://schemas.vendor.example/configuration/v3"" />", @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"" />");
+                var user = storage.CreateTransientUser("reader");
+                user.Type = "UTX_WebUser";
+                user.EnsureOriginKey();
+                user.SetRole(Role.Viewer);
+                storage.StoreWithDependencies(user);
+                using (var context = new FixedContext(storage))
+                {
+                    var outer = new PermissionRecalculationDeferringScope(context, false);
+                    var inner = new PermissionRecalculationDeferringScope(context, true);
+                    outer.Dispose();
+                    ProxyBase.Get(context, context.Storage.LoadByOriginKey<IUser>(user.OriginKey)).RecalculatePermissions(context, null);
+                    inner.Dispose();
+
+                    Assert.NotNull(context.Storage.LoadByOriginKey<IUser>(user.OriginKey).GetPermissionString());
+                }
+                storage.Dispose();
+            }
         }
 
         private sealed class RecordingCompilation : IContextCompilation

@@ -28,8 +28,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Permissions
 
 		internal override void AddTask(TaskBasePermissionRecalculation calculationTask)
 		{
-			// Nested scopes pass their tasks up, so only the outermost scope releases them.
-			if (ParentScope != null)
+			// Nested scopes pass their tasks up while the parent is open, so only the outermost
+			// open scope releases them.
+			if (ParentScope?.IsClosed == false)
 			{
 				ParentScope.AddTask(calculationTask);
 			}
@@ -42,7 +43,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Permissions
 
 		protected override void EvaluateCollectedTasks()
 		{
-			if (ParentScope != null)
+			if (ParentScope?.IsClosed == false)
 			{//We are a child scope. Our parent has to evaluate this.
 				return;
 			}
