@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Xml.Serialization;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.Exceptions;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Storage;
+using Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Plugin.DatabaseStorage;
 using Evvitor.Plugin.DatabaseStorage.SqlServer.SqlClient;
@@ -85,6 +88,20 @@ namespace Evvitor.Tests
             Assert.Contains("Hello", rows[0].GetString(5));
             Assert.DoesNotContain("<", rows[0].GetString(5));
             Assert.True(rows[1].IsDBNull(5));
+        }
+
+        // A key mapping of the bulk import read back from its XML keeps the type of its value, here a number.
+        [Fact]
+        public void BulkMappingAttribute_ReadBackFromXml_KeepsTheTypeOfItsValue()
+        {
+            var serializer = new XmlSerializer(typeof(BulkMappingAttribute));
+            var xml = new StringWriter();
+            serializer.Serialize(xml, new BulkMappingAttribute { AttributeType = "AT_ID", EntityType = "OT_FUNC", OriginKey = "order", Value = 42 });
+
+            var mapping = (BulkMappingAttribute)serializer.Deserialize(new StringReader(xml.ToString()));
+
+            Assert.Equal(42, mapping.Value);
+            Assert.Equal("order", mapping.OriginKey);
         }
 
         // A view's page 2 with a type filter and the user's permission: quotes in the tenant and the type are doubled.

@@ -6,6 +6,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations
     #region BulkMapping
     public class BulkMappingAttribute
     {
+        #region Private Fields
+
+        private string _dataType;
+        private string _serializedValue;
+
+        #endregion Private Fields
+
         #region Properties
 
         /// <summary>
@@ -16,6 +23,23 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations
 
         [XmlAttribute("Culture")]
         public int Culture { get; set; }
+
+        /// <summary>
+        /// The type of Value, which SerializedValue is read back as.
+        /// </summary>
+        [XmlAttribute("DataType")]
+        public string DataType
+        {
+            get
+            {
+                return Value != null ? Value.GetType().AssemblyQualifiedName : null;
+            }
+            set
+            {
+                _dataType = value;
+                TryDeserialize();
+            }
+        }
 
         /// <summary>
         /// May be null when not used for database operations.
@@ -35,8 +59,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations
             }
             set
             {
-                if (value != null)
-                    Value = ExternalServices.Serializer.Deserialize(value, CommonUtility.LoadType(value.GetType().AssemblyQualifiedName));
+                _serializedValue = value;
+                TryDeserialize();
             }
         }
 
@@ -44,6 +68,16 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.BulkOperations
         public object Value { get; set; }
 
         #endregion Properties
+
+        #region Private Methods
+
+        private void TryDeserialize()
+        {
+            if (_serializedValue != null && _dataType != null)
+                Value = ExternalServices.Serializer.Deserialize(_serializedValue, CommonUtility.LoadType(_dataType));
+        }
+
+        #endregion Private Methods
     }
     #endregion BulkMapping
 }
