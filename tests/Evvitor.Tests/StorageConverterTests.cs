@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
@@ -13,12 +17,13 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    // The storage converter's steps and operations, run on a memory storage of the test's own with its method (as
-    // ApiTestHost configures it) through the application layer of its context.
+    // The storage converter's steps and operations over a whole storage, as a configured conversion runs them: on a memory
+    // storage of the test's own with its method and release cycle (as ApiTestHost configures a storage), through its
+    // context, with an event log of the test's own.
     public class StorageConverterTests : IDisposable
     {
-        // Functions with a description and a mark; the versions of a release cycle element, whose reason for revision
-        // is mandatory.
+        // Functions with a description and a mark; processes (with their layouts) whose shapes show versions of a release
+        // cycle element kept in a container; the versions' reason for revision is mandatory.
         private const string METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
   <AttributeTypes>
     <AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
@@ -26,11 +31,17 @@ namespace Evvitor.Tests
     <AttributeType Key=""AT_MARK"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
     <AttributeType Key=""AT_STATE_1"" DataType=""SelectionValue"" LanguageIndependent=""true""><Values><Value Key=""AVT_RELEASED"" /></Values></AttributeType>
     <AttributeType Key=""ATX_REASON_FOR_REVISION"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""ATX_COMPRESSED_LAYOUTS"" DataType=""MultiLineText"" LanguageIndependent=""true"" />
   </AttributeTypes>
+  <DiagramTypes>
+    <DiagramType Key=""MTX_PROCESS""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /><AttributeType Key=""AT_STATE_1"" /><AttributeType Key=""ATX_COMPRESSED_LAYOUTS"" /></AttributeTypes></DiagramType>
+  </DiagramTypes>
   <ItemTypes>
     <ItemType Key=""OT_FUNC"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /><AttributeType Key=""AT_DESC"" /><AttributeType Key=""AT_MARK"" /></AttributeTypes></ItemType>
     <ItemType Key=""OTX_VERSION"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /><AttributeType Key=""AT_STATE_1"" /><AttributeType Key=""ATX_REASON_FOR_REVISION"" Kind=""Mandatory"" /></AttributeTypes></ItemType>
+    <ItemType Key=""OTX_CONTAINER"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /></AttributeTypes></ItemType>
   </ItemTypes>
+  <ShapeTypes><ShapeType Key=""ST_VERSION"" /></ShapeTypes>
   <ValueTypes><ValueType Key=""AVT_RELEASED"" /></ValueTypes>
 </MXML>";
 
@@ -43,13 +54,14 @@ namespace Evvitor.Tests
         private readonly IDisposable _thread = ThreadManager.CreateCurrentThreadContext();
         private readonly IStorage _storage;
         private readonly IStorageContext _context;
+        private readonly RecordingEventLog _log = new RecordingEventLog();
 
         public StorageConverterTests()
         {
             _storage = ApiTestHost.CreateStorage();
             ApiTestHost.Configure(_storage, METHOD, RULE_SET, VIEWS, STRINGS);
             var behaviours = new Behaviours();
-            behaviours.ReleaseBehaviourSetting.OrderedTypes.Add(new ReleaseCycleElementType { Key = "Version", VersionType = "OTX_VERSION", StateAttribute = "AT_STATE_1" });
+            behaviours.ReleaseBehaviourSetting.OrderedTypes.Add(new ReleaseCycleElementType { Key = "Element", VersionType = "OTX_VERSION", ElementContainerType = "OTX_CONTAINER", StateAttribute = "AT_STATE_1" });
             _storage.SetObject(behaviours);
             _context = ApiTestHost.RegisterServices(_storage);
         }
@@ -98,6 +110,82 @@ namespace Evvitor.Tests
             var versions = _context.Storage.FindEntities<IItem>(typeStringFilter: new[] { "OTX_VERSION" }).ToDictionary(i => i.OriginKey);
             Assert.Equal("Initial", versions["blank"].GetAttributeValue<string>("ATX_REASON_FOR_REVISION", CultureInfo.InvariantCulture));
             Assert.Equal("Reworked", versions["given"].GetAttributeValue<string>("ATX_REASON_FOR_REVISION", CultureInfo.InvariantCulture));
+        }
+
+        // A process in the given state that shows a version whose container is gone.
+        private void Process(string originKey, string state = null)
+        {
+            var version = ApiTestHost.Item(_storage, "OTX_VERSION", originKey + "-version");
+            var diagram = _storage.CreateTransientDiagram();
+            diagram.Type = "MTX_PROCESS";
+            diagram.OriginKey = originKey;
+            diagram.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, originKey);
+            diagram.SetAttributeValue("AT_STATE_1", CultureInfo.InvariantCulture, state);
+            var shape = _storage.CreateTransientShape();
+            shape.Type = "ST_VERSION";
+            shape.Item = _storage.LoadByOriginKey<IItem>(version.OriginKey);
+            shape.Diagram = diagram;
+            _storage.StoreWithDependencies(diagram);
+        }
+
+        private static OperationSetting Settings(params (string Name, string Value)[] settings)
+        {
+            var setting = new OperationSetting();
+            foreach (var (name, value) in settings)
+            {
+                setting.Settings.Add(new KeyValueSetting(name, value));
+            }
+            return setting;
+        }
+
+        // With a batch size, the processes without a layout are read page by page: every one of them is handled (here,
+        // with no graphic service connected, each is logged as getting no graphic), not only the first page.
+        [Fact]
+        public void GetGraphicResultOperation_WithABatchSize_HandlesEveryPage()
+        {
+            Process("order");
+            Process("delivery");
+            Process("invoice");
+            var operation = new GetGraphicResultOperation(_context, Settings(("EntityTypeStrings", "MTX_PROCESS"), ("BatchSize", "2")));
+
+            Assert.True(operation.Run(_context.Storage, new ConverterOptions(_log)));
+
+            Assert.Equal(new[] { "delivery", "invoice", "order" }, _log.Messages
+                .Where(m => m.StartsWith("GetGraphicResultOperation: No graphic (ResultJSON) created for: ", StringComparison.Ordinal))
+                .Select(m => m.Substring(m.LastIndexOf(' ') + 1)).OrderBy(k => k, StringComparer.Ordinal));
+        }
+
+        // Without a state filter, the storage-wide run takes the processes of the type in any state: each shown version
+        // whose container is gone is reported.
+        [Fact]
+        public void UpdateReferencedCoronaToContainer_WithoutAStateFilter_TakesEveryState()
+        {
+            Process("order", "released");
+            Process("delivery");
+            var operation = new UpdateReferencedCoronaToContainer(_context, Settings(("TypeStringFilter", "MTX_PROCESS")));
+
+            Assert.False(operation.Run(_context.Storage, new ConverterOptions(_log)));
+
+            Assert.Equal(new[] { "delivery-version", "order-version" }, _log.Messages
+                .Where(m => m.StartsWith("Missing container entity for version entity ", StringComparison.Ordinal))
+                .Select(m => m.Split('\'')[1]).OrderBy(k => k, StringComparer.Ordinal));
+        }
+
+        // The messages logged, their templates filled in with the values given.
+        private sealed class RecordingEventLog : IEventLog
+        {
+            public List<string> Messages { get; } = new List<string>();
+
+            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, string messageTemplate, params object[] propertyValues)
+            {
+                var values = new Queue<object>(propertyValues ?? new object[0]);
+                Messages.Add(Regex.Replace(messageTemplate, @"\{\w+\}", m => values.Count > 0 ? Convert.ToString(values.Dequeue(), CultureInfo.InvariantCulture) : m.Value));
+            }
+
+            public void LogEvent(object eventSource, TraceEventType eventType, int eventId, Exception exception, string messageTemplate, params object[] propertyValues)
+            {
+                LogEvent(eventSource, eventType, eventId, messageTemplate, propertyValues);
+            }
         }
     }
 }
