@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Evvitor.Base.Canvas;
 using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Method;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
@@ -16,6 +17,7 @@ using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Evvitor.Base.Rendering;
+using Evvitor.Base.Rendering.CustomRenderer;
 using Evvitor.Plugin.MemoryStorage;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -156,6 +158,53 @@ namespace Evvitor.Tests
             var itemIds = json["symbols"].Select(s => (string)s["ItemId"]).ToList();
             Assert.Contains(model.First.Item.OriginKey, itemIds);
             Assert.Contains(model.Second.Item.OriginKey, itemIds);
+        }
+
+        // The swimlane renderer looks for lane-defining objects in the association diagram of a function's item. A free
+        // text there is a shape without an item, which it passes over.
+        [Fact]
+        public void SwimLaneRenderer_PassesOverAShapeWithoutItem_InTheAssociationDiagram()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            var method = new Method();
+            method.OrderedDiagramTypes.Add(new DiagramType { Name = "MT_EEPC" });
+            method.OrderedDiagramTypes.Add(new DiagramType { Name = "MT_FUNC_ALLOC_DGM" });
+            method.OrderedShapeTypes.Add(new ShapeType { Name = "ST_FUNC", LocalGeometry = "<rect x=\"0\" y=\"0\" width=\"100\" height=\"100\" />" });
+            var mapping = new DiagramMapping { DiagramKey = "MT_EEPC" };
+            mapping.OrderedShapes.Add(new ShapeRef { Key = "ST_FUNC", IsStructureBuilding = true, Type = ShapeRefType.Function });
+            var itemType = new ItemType { Name = "OT_FUNC", LocalDefaultKind = ItemKind.OBJ, AssociationDiagram = "MT_FUNC_ALLOC_DGM" };
+            itemType.OrderedDiagramMappings.Add(mapping);
+            method.OrderedItemTypes.Add(itemType);
+
+            var diagram = storage.CreateTransientDiagram();
+            diagram.Type = "MT_EEPC";
+            diagram.EnsureOriginKey();
+            var function = AddShape(storage, diagram, ItemKind.OBJ, "OT_FUNC", "ST_FUNC", new PointF(100, 100), new SizeF(400, 200));
+            var allocation = storage.CreateTransientDiagram();
+            allocation.Type = "MT_FUNC_ALLOC_DGM";
+            allocation.EnsureOriginKey();
+            var freeText = storage.CreateTransientShape();
+            freeText.EnsureOriginKey();
+            freeText.Diagram = allocation;
+            freeText.Position = new PointF(100, 100);
+            freeText.Size = new SizeF(400, 200);
+            storage.StoreWithDependencies(new IStorable[] { diagram, function, allocation, freeText });
+            allocation.SetAttributeValue("application/x-attribute.originkey", CultureInfo.InvariantCulture, function.Item.OriginKey);
+            function.Item.AddLinkedDiagram(allocation);
+            storage.SetObject(CultureInfo.InvariantCulture.TwoLetterISOLanguageName, CreateApiNames(method));
+            storage.SetMethod(method);
+            storage.SetObject(new RuleSet());
+            var context = new FixedContext(storage);
+            var user = context.Storage.GetSystemUser();
+            var options = new RenderingOptions { ContextToken = new ContextToken(context, Role.Viewer, user, null, null) };
+
+            var renderer = new SwimLaneCreatingCustomLayoutRenderer("CT_ACTIV_1,OT_FUNC", true);
+            var error = Record.Exception(() => renderer.Render(CanvasFactory.CreateCanvas("SVG"), context.Storage.LoadByOriginKey<IDiagram>(diagram.OriginKey),
+                context.Method, FontInfo.Empty, CultureInfo.InvariantCulture, true, out _, options));
+
+            // The lane-defining objects are gathered before the layout, which needs the native layouter that is not here.
+            Assert.False(error is NullReferenceException, error?.ToString());
         }
 
         // The fractional opacities of a shape type's geometry, written with a dot, are read alike under a culture whose

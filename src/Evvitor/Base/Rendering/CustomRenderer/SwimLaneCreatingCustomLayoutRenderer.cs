@@ -333,7 +333,7 @@ namespace Evvitor.Base.Rendering.CustomRenderer
                         // Only connection items of the child diagram are considered. Their source
                         // and target objects count when the connection type and object type match
                         // a configured pair.
-                        IEnumerable<IShape> cxnsInChildDiagram = associatedDiagram.GetShapes().Where(s => s.Item.Kind == ItemKind.CXN);
+                        IEnumerable<IShape> cxnsInChildDiagram = associatedDiagram.GetShapes().Where(s => s.Item != null && s.Item.Kind == ItemKind.CXN);
 
                         foreach (var cxnInChildDiagram in cxnsInChildDiagram)
                         {
