@@ -824,14 +824,14 @@ namespace Evvitor.Base.Rendering.Layouters
         _bodyLaneColor1 = setting.Value.ToColor(Color.Transparent);
 
       if (!settings.TryGetValue("OddLaneColor", out setting))
-        _headerLaneColor2 = "#F8F8F8".ToColor(Color.Transparent);
-      else
-        _headerLaneColor2 = setting.Value.ToColor(Color.Transparent);
-
-      if (!settings.TryGetValue("OddLaneHeaderColor", out setting))
         _bodyLaneColor2 = "#F8F8F8".ToColor(Color.Transparent);
       else
         _bodyLaneColor2 = setting.Value.ToColor(Color.Transparent);
+
+      if (!settings.TryGetValue("OddLaneHeaderColor", out setting))
+        _headerLaneColor2 = "#F8F8F8".ToColor(Color.Transparent);
+      else
+        _headerLaneColor2 = setting.Value.ToColor(Color.Transparent);
 
       if (!settings.TryGetValue("BorderColor", out setting))
         _borderColor = "#FFFFFF".ToColor(Color.Transparent);
