@@ -874,7 +874,7 @@ namespace Evvitor.Base.Rendering.Layouters
         PoolSpacing = intraLaneSpace,
       };
 
-      if (!settings.TryGetValue("ConnectionColor", out setting) || !bool.TryParse(setting.Value, out value) || !value)
+      if (!settings.TryGetValue("UseHighestCompressionLevel", out setting) || !bool.TryParse(setting.Value, out value) || !value)
       {
         return;
       }
