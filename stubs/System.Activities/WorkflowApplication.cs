@@ -1,9 +1,18 @@
 // Stands in for WorkflowApplication and its event arguments of System.Activities (see Activity.cs): Run starts the
-// workflow on a worker thread and returns at once; Completed or Aborted (with the exception) fires at the end.
+// workflow on a worker thread and returns at once; Completed fires at the end, with the completion state Faulted when
+// an activity threw (WF4's default for an unhandled exception: the workflow is terminated, not aborted).
 using System.Threading.Tasks;
 
 namespace System.Activities
 {
+    public enum ActivityInstanceState
+    {
+        Executing = 0,
+        Closed = 1,
+        Canceled = 2,
+        Faulted = 3,
+    }
+
     public class WorkflowApplicationEventArgs : EventArgs
     {
         internal WorkflowApplicationEventArgs(Guid instanceId)
@@ -23,9 +32,12 @@ namespace System.Activities
 
     public class WorkflowApplicationCompletedEventArgs : WorkflowApplicationEventArgs
     {
-        internal WorkflowApplicationCompletedEventArgs(Guid instanceId) : base(instanceId)
+        internal WorkflowApplicationCompletedEventArgs(Guid instanceId, ActivityInstanceState completionState) : base(instanceId)
         {
+            CompletionState = completionState;
         }
+
+        public ActivityInstanceState CompletionState { get; }
     }
 
     public class WorkflowApplicationAbortedEventArgs : WorkflowApplicationEventArgs
@@ -63,12 +75,12 @@ namespace System.Activities
                 {
                     _workflowDefinition.Run(new CodeActivityContext(Id));
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    Aborted?.Invoke(new WorkflowApplicationAbortedEventArgs(Id, e));
+                    Completed?.Invoke(new WorkflowApplicationCompletedEventArgs(Id, ActivityInstanceState.Faulted));
                     return;
                 }
-                Completed?.Invoke(new WorkflowApplicationCompletedEventArgs(Id));
+                Completed?.Invoke(new WorkflowApplicationCompletedEventArgs(Id, ActivityInstanceState.Closed));
             });
         }
     }

@@ -25,5 +25,20 @@ namespace Evvitor.Tests
             Assert.Null(runtime.StartWorkflow("No.Such.Workflow"));
             Assert.Equal(WorkflowState.Unknown, runtime.GetState("no-such-id"));
         }
+
+        // A workflow whose action throws ends faulted, which is no successful completion.
+        [Fact]
+        public void Workflow_WhoseActionThrows_IsNotCompleted()
+        {
+            var runtime = new WF4Runtime();
+
+            var id = runtime.StartSequentialWorkflow(() => throw new InvalidOperationException());
+            for (var i = 0; i < 100 && runtime.GetState(id) == WorkflowState.Running; i++)
+            {
+                Thread.Sleep(20);
+            }
+
+            Assert.Equal(WorkflowState.Aborted, runtime.GetState(id));
+        }
     }
 }

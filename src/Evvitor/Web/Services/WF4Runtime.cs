@@ -73,10 +73,11 @@ namespace Evvitor.Web.Services
             {
                 _app = app;
                 // These callbacks fire on workflow threads, so State can change after Run has
-                // returned.
+                // returned. A workflow that ends faulted or cancelled also ends through Completed;
+                // only one that closed counts as completed, the others as aborted.
                 _app.Idle = (s) => State = WorkflowState.Idle;
                 _app.Aborted = (s) => State = WorkflowState.Aborted;
-                _app.Completed = (s) => State = WorkflowState.Completed;
+                _app.Completed = (s) => State = s.CompletionState == ActivityInstanceState.Closed ? WorkflowState.Completed : WorkflowState.Aborted;
             }
 
             #endregion Public Constructors
