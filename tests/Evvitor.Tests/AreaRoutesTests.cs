@@ -215,6 +215,26 @@ namespace Evvitor.Tests
             Assert.Equal(2, (int)content["count"]);
         }
 
+        // The REST API's element routes: ".../elements/info" lists the view's element infos (ElementInfo), while
+        // ".../elements/{key}" stays the single element (Elements) and ".../elements/{key}/info" its info.
+        [Fact]
+        public void RestElementRoutes_InfoListReachesElementInfo_SingleElementStaysElements()
+        {
+            const string ELEMENTS = "~/tests/tenant/_api/rest/facets/functions/views/grid/elements/";
+
+            var infos = Route(ELEMENTS + "info", typeof(RestController));
+            Assert.Equal("ElementInfo", infos.Values["action"]);
+            Assert.False(infos.Values.ContainsKey("selectedOriginKey"));
+
+            var element = Route(ELEMENTS + "order", typeof(RestController));
+            Assert.Equal("Elements", element.Values["action"]);
+            Assert.Equal("order", element.Values["selectedOriginKey"]);
+
+            var elementInfo = Route(ELEMENTS + "order/info", typeof(RestController));
+            Assert.Equal("ElementInfo", elementInfo.Values["action"]);
+            Assert.Equal("order", elementInfo.Values["selectedOriginKey"]);
+        }
+
         // Permalinks (/{storagecollection}/{tenant}/go/{id}, sent on by the public permalink action to PermaLinkGo,
         // which reads the web application's storage; here the system administration's, the one application that
         // this machine has without SQL Server): a permalink of a function redirects to the function in its facet

@@ -185,6 +185,8 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin
                 },
                 controllerNamespaces: new string[] { typeof(RestController).Namespace }
             );
+            // The constraint leaves ".../elements/info" to API_REST_FACETS_FACETVIEWS_ELEMENT_INFOS
+            // below, which has the same shape with the literal "info" in place of the key.
             context.MapApplicationRoute(
                 "API_REST_FACETS_FACETVIEWS_ELEMENT",
                 "{storagecollection}/{tenant}/_api/rest/facets/{facetName}/views/{facetViewKey}/elements/{selectedOriginKey}",
@@ -202,7 +204,7 @@ namespace Evvitor.Web.Plugin.Base.Areas.BasePlugin
                     includeTaskPanes = UrlParameter.Optional
                 },
                 controllerNamespaces: new string[] { typeof(RestController).Namespace }
-            );
+            ).Constraints["selectedOriginKey"] = "(?!info$).*";
             //Config
             context.MapApplicationRoute(
                 "API_REST_FACETS_FACETVIEWS_ELEMENTTYPES_HELP",
