@@ -1,5 +1,16 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security.Claims;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Security;
+using Evvitor.Base.Framework.Services.Authentication;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Web.Services;
 using Xunit;
 
 namespace Evvitor.Tests
@@ -57,6 +68,60 @@ namespace Evvitor.Tests
             + "uyHRbj3twDmLuiPiGVKOSV5X0A6wC3GD2DPCkyVZ16OXuOitiXXQQEzoEumf3CAKjLxLtbDfxlaHs8xDS5/RUtzF5wICyprdLVez"
             + "f3XdK50iMTgKI2pO8Q+p9tR2eZ0OlWiKbkAoJzoRAKVAZNqmCxL+gQSNE9IQOiY8hrBIuv0ofzIxJTAjBgkqhkiG9w0BCRUxFgQU"
             + "eUI8PElR+12qyISTL/7ZJKW7RVcwMTAhMAkGBSsOAwIaBQAEFEJ0Xu8FwpBS1pi//Rm8hjRdM0cpBAiljgJaUwOSlAICCAA=";
+
+        // The users' attributes that a sign-in's claims set.
+        private const string USER_METHOD = @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
+  <AttributeTypes>
+    <AttributeType Key=""ATX_FIRST_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""ATX_LAST_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+    <AttributeType Key=""ATX_PROFILE_EMAIL"" DataType=""SingleLineText"" LanguageIndependent=""true"" />
+  </AttributeTypes>
+</MXML>";
+
+        // A sign-in through the Evvitor provider without group management (EvvitorExternalAuthorizeService.AuthorizeCore:
+        // the claims onto the stored user, then the membership update): the name and e-mail the claims bring are in the
+        // .symx file afterwards.
+        [Fact]
+        public void EvvitorSignIn_WithoutGroupManagement_SavesTheClaimedNameAndEmail()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var folder = Path.Combine(Path.GetTempPath(), "auth-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var path = Path.Combine(folder, "users.symx");
+            try
+            {
+                var storage = PluginExtensions.CreateFileStorage(path, noBackup: true);
+                MvcTestHost.Configure(storage, USER_METHOD);
+                var key = MvcTestHost.User(storage, "jane", "ATX_ROLE_VIEWER");
+                Assert.True(storage.Save());
+                using (storage)
+                using (ThreadManager.CreateCurrentThreadContext())
+                using (var context = MvcTestHost.Context(storage))
+                {
+                    var user = context.Storage.LoadByOriginKey<IUser>(key);
+                    var claims = new ClaimsIdentity(new[] { new Claim(ClaimTypes.Email, "jane@example.com"), new Claim(ClaimTypes.Surname, "Doe") });
+                    var service = new EvvitorExternalAuthorizeService();
+                    Call(service, "ApplyClaims", claims, user);
+                    Call(service, "UpdateMembershipAndAppRoles", user, claims.Claims.ToList(), new AuthProviderData(null, new EvvitorAuthentication()), context);
+                }
+
+                using (var reopened = PluginExtensions.CreateFileStorage(path))
+                {
+                    var user = reopened.LoadByOriginKey<IUser>(key);
+                    Assert.Equal("Doe", user.GetAttributeValue<string>("ATX_LAST_NAME"));
+                    Assert.Equal("jane@example.com", user.GetAttributeValue<string>("ATX_PROFILE_EMAIL"));
+                }
+            }
+            finally
+            {
+                try { Directory.Delete(folder, true); } catch (IOException) { }
+            }
+        }
+
+        private static void Call(object service, string method, params object[] arguments)
+        {
+            service.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(service, arguments);
+        }
 
         // The SAML request-signing certificate (ATX_SAML_AUTH_REQ_SIGN_CERT) is taken with the private key that signs.
         [Fact]

@@ -51,8 +51,10 @@ namespace Evvitor.Web.Services
                 {
                     PermissionHelper.RecalculatePermissionsForUser(user, context, false);
                 }
-                storage.Save();
             }
+            // Saved with or without group management: the caller's claims on the user are kept
+            // by this save.
+            storage.Save();
         }
 
         private bool IsGroupManagementActivated(AuthProviderData authProvider)
