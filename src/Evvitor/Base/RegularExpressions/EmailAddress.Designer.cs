@@ -11,7 +11,7 @@ namespace Evvitor.Base.RegularExpressions
         /// Initializes a new instance of the Evvitor.Base.RegularExpressions.EmailAddress class.
         /// </summary>
         public EmailAddress() :
-                base(@"(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9A-Z][-\w]*[0-9A-Z]\.)+[A-Z]{2,6}))$",
+                base(@"^(?("")("".+?""@)|(([0-9A-Z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9A-Z])@))(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9A-Z][-\w]*[0-9A-Z]\.)+[A-Z]{2,6}))$",
                     (System.Text.RegularExpressions.RegexOptions.Multiline | (System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.IgnoreCase)))
         {
             this.internalMatchTimeout = System.TimeSpan.FromTicks(-10000L);
