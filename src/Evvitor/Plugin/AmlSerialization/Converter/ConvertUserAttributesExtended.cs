@@ -82,7 +82,7 @@ namespace Evvitor.Plugin.AmlSerialization.Converter
                 user.SetRole(Role.None);
             }
 
-            if (_reportSuccess)
+            if (user != null && _reportSuccess)
             {
                 options?.ReportLog?.Log(ReportLogType.Information, (!string.IsNullOrWhiteSpace(_protocolPrefix) ? (_protocolPrefix + GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED) : GROUP__CONVERT_USER_ATTRIBUTES_EXTENDED), string.Format(MESSAGE__USER_CREATED, user.Name, userType), new ReportLogMessageProperty("Classification", "CreateUser"), new ReportLogMessageProperty("OriginKey", user.OriginKey), new ReportLogMessageProperty("EntityType", userType), new ReportLogMessageProperty("Name", user.Name));
             }
