@@ -154,6 +154,19 @@ namespace Evvitor.Tests
             Assert.Contains("(configstringvalue)", error.Message);
         }
 
+        // A null sorts after any value whichever side it stands on, so lt and gt agree when their sides swap.
+        [Fact]
+        public void Comparisons_WithNull_SortTheNullLast()
+        {
+            bool Compare(string name, object left, object right) =>
+                (bool)typeof(Interpreter).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new[] { left, right } });
+
+            Assert.True(Compare("__lt", "a", null));
+            Assert.False(Compare("__gt", "a", null));
+            Assert.True(Compare("__gt", null, "a"));
+            Assert.False(Compare("__lt", null, "a"));
+        }
+
         private static string FormatAttribute(string html, int tableNestingLevel)
         {
             Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;

@@ -236,12 +236,13 @@ namespace Evvitor.Plugin.Document.Scapi
         /// <returns>The result of the comparison.</returns>
         private static int CompareIntern(IComparable left, IComparable right)
         {
-            // Null sorts after any non-null value. A null on the right only is left to the left
-            // value's CompareTo.
+            // Null sorts after any non-null value, on either side.
             if (left == null && right == null)
                 return 0;
             if (left == null)
                 return 1;
+            if (right == null)
+                return -1;
             return left.CompareTo(right);
         }
 
