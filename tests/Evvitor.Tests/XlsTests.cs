@@ -233,6 +233,28 @@ namespace Evvitor.Tests
             }
         }
 
+        // An import that fails before it has copied the user's files (here: no storage to import into) keeps them.
+        [Fact]
+        public void PlainXlsImporter_FailingBeforeItsCopies_KeepsTheUsersFiles()
+        {
+            var storage = CreateConfiguredStorage();
+            var configuration = WriteWorkbook("configuration.xlsx", new[] { new[] { "", "[BOF]" } });
+            var data = WriteWorkbook("functions.xlsx", new[] { new[] { "Function" } });
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["PlainXlsImporter"].GetInstance();
+                var settings = Settings(importer, ("PlainXlsImportConfigFilePath", configuration), ("ImportFilePath", data));
+                var operation = importer.BeginImport(GridToken(context), settings, null, new PluginOptions(new RecordingEventLog(), null), null, null);
+                Assert.False(importer.EndImport(operation));
+            }
+
+            Assert.True(File.Exists(configuration));
+            Assert.True(File.Exists(data));
+        }
+
         // A workbook of one sheet with the given rows as texts.
         private string WriteWorkbook(string name, string[][] rows)
         {

@@ -209,6 +209,10 @@ namespace Evvitor.Plugin.XlsSerialization
 				return false;
 			}
 
+			// The paths of the user's own files, which the finally block must not delete.
+			string sourceConfigurationFilePath = configurationFilePath;
+			string sourceImportFilePath = importFilePath;
+
 			// need priviliged token to get fancy items
 			ContextToken = ContextToken.CreatePrivilegedContextToken(ContextToken);
 
@@ -227,7 +231,7 @@ namespace Evvitor.Plugin.XlsSerialization
 				using (XlApplication configApplication = XlApplication.CreateXlApplication(true))
 				{
 					// Both paths are passed by ref and come back as local temporary copies. The
-					// finally block deletes whatever they point to at that time.
+					// finally block deletes them once they no longer name the user's files.
 					IEnumerable<XlWorksheet> wrkSheetCfgs = PrepareImportFilesAndGetConfiguration(configApplication, ref configurationFilePath, ref importFilePath);
 					if (wrkSheetCfgs == null)
 					{
@@ -557,10 +561,10 @@ namespace Evvitor.Plugin.XlsSerialization
 			{
 				try
 				{
-					// Removes the temporary copies made during preparation. A failure here is
-					// logged and never changes the result.
-					if (!string.IsNullOrEmpty(configurationFilePath) && File.Exists(configurationFilePath)) File.Delete(configurationFilePath);
-					if (!string.IsNullOrEmpty(importFilePath) && File.Exists(importFilePath)) File.Delete(importFilePath);
+					// Removes the temporary copies made during preparation; a path not yet replaced by
+					// its copy is left alone. A failure here is logged and never changes the result.
+					if (!string.IsNullOrEmpty(configurationFilePath) && configurationFilePath != sourceConfigurationFilePath && File.Exists(configurationFilePath)) File.Delete(configurationFilePath);
+					if (!string.IsNullOrEmpty(importFilePath) && importFilePath != sourceImportFilePath && File.Exists(importFilePath)) File.Delete(importFilePath);
 				}
 				catch (Exception e)
 				{
