@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Specialized;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
+using Evvitor.Base.Canvas;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
@@ -14,6 +18,7 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.Rendering;
 using Evvitor.Base.WebUtilities;
 using Evvitor.Plugin.MemoryStorage;
 using Evvitor.Web;
@@ -187,6 +192,45 @@ namespace Evvitor.Tests
 
             Assert.Equal(400, invalid.Response.StatusCode);
             Assert.Equal("layoutKey is invalid!", (string)Json((JsonNetResult)error)["message"]);
+        }
+
+        // A shape without an item that toggles a group and has a hover title (a lane header of a plugin's layout) gets a
+        // click area at its own place, with its title, that toggles the group on a click.
+        [Fact]
+        public void SaveImage_ItemlessGroupShape_GetsAClickAreaThatTogglesTheGroup()
+        {
+            var canvas = CanvasFactory.CreateCanvas("SVG");
+            var header = canvas.CreateRectangle(new PointF(1000, 2000), new SizeF(500, 300), SizeF.Empty, PenInfo.Empty, BrushInfo.Empty);
+            header.Tag = new LaneHeader();
+            var sales = _context.Storage.LoadByOriginKey<IDiagram>("sales");
+            var token = new ContextToken(_context, Role.Viewer, _context.Storage.LoadByOriginKey<IUser>(_viewer), null, null);
+
+            string svg;
+            using (var stream = new MemoryStream())
+            {
+                StandardDiagramRenderer.SaveImage(canvas, stream, 1f, new RectangleF(0, 0, 3000, 3000), sales, CultureInfo.InvariantCulture,
+                    new RenderingOptions { ContextToken = token });
+                svg = Encoding.UTF8.GetString(stream.ToArray());
+            }
+
+            var area = Regex.Match(svg, "<rect id=\"G[^\"]*\" onclick=\"([^\"]*)\" title=\"Lane A\"[^>]*>");
+            Assert.True(area.Success, svg);
+            Assert.StartsWith("parent.Symbol_GroupToggleClick(this, 'G", area.Groups[1].Value);
+            Assert.Contains("x=\"" + GraphicUtility.ToPixel(1000f, GraphicUtility.RoundingType.Floor).ToString(CultureInfo.InvariantCulture) + "\"", area.Value);
+            Assert.Contains("y=\"" + GraphicUtility.ToPixel(2000f, GraphicUtility.RoundingType.Floor).ToString(CultureInfo.InvariantCulture) + "\"", area.Value);
+        }
+
+        // A plugin's lane header: a drawn shape of no item that controls the group "lane-a".
+        private sealed class LaneHeader : IGroupShape
+        {
+            public RectangleF ControlledArea => new RectangleF(1000, 2300, 500, 1000);
+            public string ControlledGroupName => "lane-a";
+            public string[] GroupNames => null;
+            public string HoverTitle => "Lane A";
+            public PointF[] NewPoints => null;
+            public PointF NewPosition => PointF.Empty;
+            public SizeF NewSize => SizeF.Empty;
+            public IShape OriginalShape => null;
         }
 
         // A process drawn for the facet's diagram views and re-rendered by the diagram editing operations

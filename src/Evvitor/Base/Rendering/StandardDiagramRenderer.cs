@@ -2415,11 +2415,11 @@ namespace Evvitor.Base.Rendering
 
             // Transparent clickable area in the .svg-file
             // Attribute order: id-, y-, x-, width-, height-, z-index-, title-text
-            private const string SvgApiClickArea = "<rect id=\"{0}\" title=\"{6}\" data-pz-id=\"{7}\" data-pz-type=\"{8}\" data-pz-shape-id=\"{9}\" data-pz-diagram-id=\"{10}\" data-pz-facet=\"{12}\" class=\"{11}\" x=\"{2}\" y=\"{1}\" width=\"{4}\" height=\"{5}\" style=\"z-index:{3}; stroke:#000; stroke-opacity:0.0; fill:#000; fill-opacity:0.0; cursor:pointer;\"></rect>";
+            private const string SvgApiClickArea = "<rect id=\"{0}\" onclick=\"{14}\" title=\"{6}\" data-pz-id=\"{7}\" data-pz-type=\"{8}\" data-pz-shape-id=\"{9}\" data-pz-diagram-id=\"{10}\" data-pz-facet=\"{12}\" class=\"{11}\" x=\"{2}\" y=\"{1}\" width=\"{4}\" height=\"{5}\" style=\"z-index:{3}; stroke:#000; stroke-opacity:0.0; fill:#000; fill-opacity:0.0; cursor:pointer;\"></rect>";
 
             // Transparent clickable area in the .svg-file
             // Attribute order: id-, y-, x-, width-, height-, z-index-, title-text
-            private const string SvgClickArea = "<rect id=\"{0}\" title=\"{6}\" data-pz-guid=\"{7}\" data-pz-type=\"{8}\" data-pz-shape-id=\"{9}\" data-pz-diagram-id=\"{10}\" class=\"{11}\" data-pz-grouped-shape-item-origin-keys=\"{13}\" x=\"{2}\" y=\"{1}\" width=\"{4}\" height=\"{5}\" style=\"z-index:{3}; stroke:#000; stroke-opacity:0.0; fill:#000; fill-opacity:0.0; cursor:pointer;\"></rect>";
+            private const string SvgClickArea = "<rect id=\"{0}\" onclick=\"{14}\" title=\"{6}\" data-pz-guid=\"{7}\" data-pz-type=\"{8}\" data-pz-shape-id=\"{9}\" data-pz-diagram-id=\"{10}\" class=\"{11}\" data-pz-grouped-shape-item-origin-keys=\"{13}\" x=\"{2}\" y=\"{1}\" width=\"{4}\" height=\"{5}\" style=\"z-index:{3}; stroke:#000; stroke-opacity:0.0; fill:#000; fill-opacity:0.0; cursor:pointer;\"></rect>";
 
             // Double clickable area in the .svg-file
             // Attribute order: href-, onclick-, y-, x-, z-index-, width;, height-text
@@ -2554,7 +2554,7 @@ namespace Evvitor.Base.Rendering
 
                 // With the RestApi filter the click area carries an id and a facet attribute;
                 // otherwise it carries a guid and the grouped origin keys. Both templates use the
-                // same positional arguments up to index 11.
+                // same positional arguments up to index 11, and index 14 for the click script.
                 string clickAreaFormat = _token.Filters.Contains("RestApi") ? SvgApiClickArea : SvgClickArea;
 
                 // Coordinates are floored and lengths are ceiled. A click area therefore starts on
@@ -2700,7 +2700,8 @@ namespace Evvitor.Base.Rendering
                         childDiagramKey,
                         cssClass,
                         facetApiName,
-                        (shape as RenderShape)?.GroupedShapeItemOriginKeys);
+                        (shape as RenderShape)?.GroupedShapeItemOriginKeys,
+                        string.Empty);
 
                     // The method is taken from the item's application-layer storage only when
                     // PrepareForNextRun received none; once set, it is kept for the rest of the
@@ -2991,11 +2992,8 @@ namespace Evvitor.Base.Rendering
                         CultureInfo.InvariantCulture,
                         clickAreaFormat,
                         clickAreaId,
-                        groupToggleScript,
                         ToCoordinate(args.Symbol.Position.Y),
                         ToCoordinate(args.Symbol.Position.X),
-                        ToVmlLength(1000f),
-                        ToVmlLength(1000f),
                         ++_currentRenderZIndex,
                         ToLength(args.Symbol.Size.Width),
                         ToLength(args.Symbol.Size.Height),
@@ -3005,7 +3003,9 @@ namespace Evvitor.Base.Rendering
                         shapeKey,
                         childDiagramKey,
                         cssClass,
-                        facetApiName);
+                        facetApiName,
+                        (shape as RenderShape)?.GroupedShapeItemOriginKeys,
+                        groupToggleScript);
                     Write(clickArea);
                 }
 
