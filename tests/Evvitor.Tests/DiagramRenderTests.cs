@@ -3,12 +3,14 @@ using System.Collections.Specialized;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using Evvitor.Base.Canvas;
+using Evvitor.Base.Canvas.Base;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
@@ -218,6 +220,31 @@ namespace Evvitor.Tests
             Assert.StartsWith("parent.Symbol_GroupToggleClick(this, 'G", area.Groups[1].Value);
             Assert.Contains("x=\"" + GraphicUtility.ToPixel(1000f, GraphicUtility.RoundingType.Floor).ToString(CultureInfo.InvariantCulture) + "\"", area.Value);
             Assert.Contains("y=\"" + GraphicUtility.ToPixel(2000f, GraphicUtility.RoundingType.Floor).ToString(CultureInfo.InvariantCulture) + "\"", area.Value);
+        }
+
+        // A picture shown on a function's shape (at y 400, 200 high) at a lower port sits at the shape's lower edge, at an
+        // upper port at its upper edge.
+        [Fact]
+        public void Render_PictureAtAnUpperOrLowerPort_SitsAtThatEdgeOfTheShape()
+        {
+            var token = new ContextToken(_context, Role.Viewer, _context.Storage.LoadByOriginKey<IUser>(_viewer), null, null);
+            foreach (var (port, top) in new[] { (AttributeDisplayPort.LowerLeft, 400f + 200f - 50f), (AttributeDisplayPort.UpperRight, 400f) })
+            {
+                var sales = new RenderDiagram(_context.Storage.LoadByOriginKey<IDiagram>("sales"), _context.Method, "MT_EEPC", token, isLayouted: true);
+                var order = sales.GetShapes().Single(s => s.OriginKey == "order-shape");
+                order.SetAttributeValue("AT_DESC", CultureInfo.InvariantCulture, new Bitmap(4, 4));
+                var picture = (IAttributeDisplay2)order.AddAttributeDisplay("AT_DESC");
+                picture.DisplayFlags = AttributeDisplayFlags.Image;
+                picture.Port = port;
+                picture.Size = new SizeF(100, 50);
+                var canvas = CanvasFactory.CreateCanvas("SVG");
+
+                Assert.True(new StandardDiagramRenderer(new RenderingOptions { ContextToken = token }).Render(canvas, sales, _context.Method, FontInfo.Empty,
+                    CultureInfo.InvariantCulture, false, out _));
+
+                var label = canvas.Symbols.Single(s => s.Tag == order).Labels.OfType<LabelBase>().Single(l => l.Symbol != null);
+                Assert.Equal(top, label.Symbol.Position.Y);
+            }
         }
 
         // A plugin's lane header: a drawn shape of no item that controls the group "lane-a".

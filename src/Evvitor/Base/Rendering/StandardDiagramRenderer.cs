@@ -1435,11 +1435,11 @@ namespace Evvitor.Base.Rendering
                             x = shape.Position.X + shape.Size.Width - attributeDisplay2.Size.Width;
                         }
 
-                        if (attributeDisplay2.Port == AttributeDisplayPort.LowerLeft ||
-                            attributeDisplay2.Port == AttributeDisplayPort.LowerRight ||
-                            attributeDisplay2.Port == AttributeDisplayPort.LowerMiddle)
+                        if (attributeDisplay2.Port == AttributeDisplayPort.UpperLeft ||
+                            attributeDisplay2.Port == AttributeDisplayPort.UpperRight ||
+                            attributeDisplay2.Port == AttributeDisplayPort.UpperMiddle)
                         {
-                            y = shape.Position.Y + shape.Size.Height;
+                            y = shape.Position.Y;
                         }
                         if (attributeDisplay2.Port == AttributeDisplayPort.Left ||
                             attributeDisplay2.Port == AttributeDisplayPort.Right ||
@@ -1452,7 +1452,7 @@ namespace Evvitor.Base.Rendering
                             attributeDisplay2.Port == AttributeDisplayPort.LowerLeft ||
                             attributeDisplay2.Port == AttributeDisplayPort.LowerMiddle)
                         {
-                            y = shape.Position.Y + shape.Size.Width - attributeDisplay2.Size.Width;
+                            y = shape.Position.Y + shape.Size.Height - attributeDisplay2.Size.Height;
                         }
                         ILabel label = symbol.CreateLabel();
                         label.Port = attributeDisplay.Port;
