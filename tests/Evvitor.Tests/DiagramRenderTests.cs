@@ -260,6 +260,26 @@ namespace Evvitor.Tests
             public IShape OriginalShape => null;
         }
 
+        // A bar chart layout of the process whose functions are clustered by their start and duration (none set, so one
+        // slot each) but which has no lane detection provider lays the functions out as bars, in no lane.
+        [Fact]
+        public void BarChartLayout_WithoutLaneDetection_LaysOutTheFunctions()
+        {
+            var clusters = new LayoutConfigProviderSetting<IClusterProvider> { Implementation = "AttributeBasedClusterProvider" };
+            foreach (var name in new[] { "DiagramTimeScaleAttribute", "DiagramPrimaryClusterAttribute", "ShapePrimaryStartAttribute", "ShapeSecondaryStartAttribute",
+                "ShapePrimaryDurationAttribute", "ShapeSecondaryDurationAttribute" })
+            {
+                clusters.AddOrUpdateValue(name, "AT_DESC");
+            }
+            var layouter = new Layouter { Implementation = "BarChartLayouter", Providers = new LayouterProviders { ClusterProviderSetting = clusters } };
+            layouter.AddOrUpdateValue("ShapeIntralaneOffsetAttribute", "AT_DESC");
+            var token = new ContextToken(_context, Role.Viewer, _context.Storage.LoadByOriginKey<IUser>(_viewer), null, null);
+
+            var bars = layouter.GetInstance(_context).Layout(_context.Storage.LoadByOriginKey<IDiagram>("sales"), token, layouter.Providers);
+
+            Assert.Equal(new[] { "order-shape", "ship-shape" }, bars.GetShapes().Where(s => s.Type == "ST_FUNC").Select(s => s.OriginKey).OrderBy(k => k));
+        }
+
         // A process drawn for the facet's diagram views and re-rendered by the diagram editing operations
         // (BasePlugin/Diagram/Diagram/{facet}.svg?contextKey=..., the area's generic route), with the web application's
         // storage the test's own: the selected process in its layout "Main" goes out as SVG drawing its functions' shapes;

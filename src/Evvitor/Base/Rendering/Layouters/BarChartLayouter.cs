@@ -535,7 +535,14 @@ namespace Evvitor.Base.Rendering.Layouters
                         graphicalShape.Position = new PointF((float)(lanePrimaryOffset * resizeFactor * maxSize.Width + markers * _connectionMinimumOrthogonalDistance), _laneOrthogonalDistance / 2 + lanePositionalOffset * (maxSize.Width + _laneOrthogonalDistance));
                     }
 
-                    var shapeLane = laneInfo.GetLaneInfo(graphicalShape);
+                    // Without a lane detection provider, or for a shape in no lane, the shape
+                    // keeps its place and takes part in no lane.
+                    var shapeLane = laneInfo?.GetLaneInfo(graphicalShape);
+                    if (shapeLane == null)
+                    {
+                        continue;
+                    }
+
                     if (!usedLaneInfos.Contains(shapeLane))
                     {
                         usedLaneInfos.Add(shapeLane);
@@ -597,7 +604,7 @@ namespace Evvitor.Base.Rendering.Layouters
             var lanes = new Dictionary<ILaneInfo, RectangleF>();
             // When lanes are sorted by name, every detected lane is laid out, including empty
             // ones. Otherwise only lanes that received shapes are laid out, in first-use order.
-            var keys = providers.LaneDetectionProvider.SortLanesByName ? laneInfo.LaneInfos.Keys.ToList() : usedLaneInfos;
+            var keys = providers.LaneDetectionProvider?.SortLanesByName == true ? laneInfo.LaneInfos.Keys.ToList() : usedLaneInfos;
             var dimension = orientation == Orientation.Horizontal ? 120f : 360f;
             var laneLength = 0f;
             var markersLength = _connectionMinimumOrthogonalDistance * (float)markers;
