@@ -125,6 +125,19 @@ namespace Evvitor.Tests
             Assert.Contains("isnull(m.Permitted, 0) = 1", commandText);
         }
 
+        // A hierarchical view asked without a user: the permission is dropped, the hierarchy join stays.
+        [Fact]
+        public void ViewCommand_InHierarchyWithoutUser_KeepsTheHierarchyJoin()
+        {
+            var view = new EntityViewQuery(Enumerable.Empty<OrderByAttribute>(), typeStringFilter: new[] { "OT_FUNC" }, culture: CultureInfo.InvariantCulture,
+                                           permissionType: PermissionType.OpenElement, hierarchy: new Hierarchy { Name = "Processes", Depth = 2 });
+
+            ViewArgsCommandBuilder.GetViewArgsSearchCommand(null, "T1", view, new HashSet<string>(), out DbEntity _, out bool _, out bool _, out string commandText);
+
+            Assert.Contains("h.Name = @hierarchyName", commandText);
+            Assert.DoesNotContain("pt.UserKey", commandText);
+        }
+
         // A find in a hierarchy: the command is marked as a find and takes tenant, hierarchy name and depth as parameters.
         [Fact]
         public void FindCommand_InHierarchy_TakesTenantNameAndDepthAsParameters()

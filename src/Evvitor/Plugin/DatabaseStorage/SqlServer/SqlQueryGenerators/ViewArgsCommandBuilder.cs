@@ -78,7 +78,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                     viewArgs.ContextToken,
                     viewArgs.LastVersionStrategy,
                     Evvitor.Base.Framework.PermissionType.None,
-                    null);
+                    viewArgs.Hierarchy);
             }
 
             Role currentRole = viewArgs.ContextToken?.Role ?? default(Role);
