@@ -138,6 +138,20 @@ namespace Evvitor.Tests
             Assert.DoesNotContain("pt.UserKey", commandText);
         }
 
+        // Users asked along with containers only: the plain part keeps the entities without a kind and drops the containers.
+        [Fact]
+        public void ViewCommand_OtherTypesWithContainerKinds_KeepsEntitiesWithoutKind()
+        {
+            var view = new EntityViewQuery(Enumerable.Empty<OrderByAttribute>(), entityTypeFilter: new[] { typeof(IItem), typeof(IUser) }, culture: CultureInfo.InvariantCulture,
+                                           itemKindFilter: new[] { ItemKind.ElementContainer }, permissionType: PermissionType.None);
+
+            ViewArgsCommandBuilder.GetViewArgsSearchCommand(view, "T1", new HashSet<string>(), null, false, Guid.Empty, Guid.Empty, Role.Editor,
+                                                            out DbEntity _, out bool searchNonContainer, out bool searchContainer, out string commandText);
+
+            Assert.True(searchNonContainer && searchContainer);
+            Assert.Contains("and not isnull(m1.Kind, -1) in (100, 101)", commandText);
+        }
+
         // A find in a hierarchy: the command is marked as a find and takes tenant, hierarchy name and depth as parameters.
         [Fact]
         public void FindCommand_InHierarchy_TakesTenantNameAndDepthAsParameters()

@@ -310,7 +310,7 @@ namespace Evvitor.Plugin.DatabaseStorage.SqlServer.SqlQueryGenerators
                                                             " + (viewArgs.EntityTypeFilter.IsEmpty() ? "" : "and m1.EntityType in (" + entityTypeFilterListQuoted + ")") + @"
                                                             " + (viewArgs.TypeStringFilter.IsEmpty() ? "" : "and m1.Type in (" + typeStringFilterListQuoted + ")") + @"
                                                             " + (string.IsNullOrEmpty(itemKindStringFilterNonContainerList) ? "" : "and isnull(m1.Kind, -1) in (" + itemKindStringFilterNonContainerList + ")") + @"
-                                                            " + (string.IsNullOrEmpty(itemKindStringFilterNonContainerList) & searchContainer ? $"and not m1.Kind in ({(int)ItemKind.VersionContainer}, {(int)ItemKind.ElementContainer})" : "" ) + @"
+                                                            " + (string.IsNullOrEmpty(itemKindStringFilterNonContainerList) & searchContainer ? $"and not isnull(m1.Kind, -1) in ({(int)ItemKind.VersionContainer}, {(int)ItemKind.ElementContainer})" : "" ) + @"
                                                             " + (currentRole != Role.Viewer ? "" : $@"and ((m1.Is{releaseOrLifecycle} = 1 and m1.ElementContainerKey is not null) -- VERSIONS
                                                             or ((m1.ReleaseVersionKey is null or m2.Tenant is not null) and m1.ElementContainerKey is null and isnull(m2.Is{releaseOrLifecycle}, 1) = 1)) -- Elements displayed/related to versions") + @"
                                                          group by
