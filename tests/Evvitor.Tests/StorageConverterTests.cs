@@ -112,6 +112,21 @@ namespace Evvitor.Tests
             Assert.Equal("Reworked", versions["given"].GetAttributeValue<string>("ATX_REASON_FOR_REVISION", CultureInfo.InvariantCulture));
         }
 
+        // Two functions with the same mark are merged into one; a function whose mark only begins with it stays.
+        [Fact]
+        public void ConsolidateRootElements_MergesOnlyTheSameKey()
+        {
+            Item("OT_FUNC", "first", i => i.SetAttributeValue("AT_MARK", CultureInfo.InvariantCulture, "Order"));
+            Item("OT_FUNC", "second", i => i.SetAttributeValue("AT_MARK", CultureInfo.InvariantCulture, "Order"));
+            Item("OT_FUNC", "other", i => i.SetAttributeValue("AT_MARK", CultureInfo.InvariantCulture, "Orders"));
+            var functions = _context.Storage.FindEntities<IItem>(typeStringFilter: new[] { "OT_FUNC" }).Where(i => i.OriginKey != "other").ToList();
+
+            Assert.True(new ConsolidateRootElements(Settings(("RootAttributeTypes", "AT_MARK"))).Run(functions, null));
+
+            Assert.Equal(new[] { "Order", "Orders" }, _context.Storage.FindEntities<IItem>(typeStringFilter: new[] { "OT_FUNC" })
+                .Select(i => i.GetAttributeValue<string>("AT_MARK", CultureInfo.InvariantCulture)).OrderBy(m => m, StringComparer.Ordinal));
+        }
+
         // A process in the given state that shows a version whose container is gone.
         private void Process(string originKey, string state = null)
         {

@@ -231,13 +231,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                         foreach (var group in values[key])
                         {
                             // A merge starts at the second entity with the same type and key; the
-                            // storage is then searched for all entities whose attribute matches
-                            // the key. The key is used as a regular expression, so special
-                            // characters in it affect the match.
+                            // storage is then searched for the key, and of the entities found only
+                            // those whose attribute equals the key are kept, since the search also
+                            // matches values that merely contain it.
                             if (types.Contains(group.Type))
                             {
                                 var matchingEntities = group.Storage.FindEntities(
-                                    group.GetType().YieldThis(),
+                                    group.GetEntityType().YieldThis(),
                                     itemKindFilter: null,
                                     typeStringFilter: group.Type.YieldThis(),
                                     attributeTypeStringFilter: attributeType.YieldThis(),
@@ -247,7 +247,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                                     contextToken: null,
                                     prependWildcard: null,
                                     lastVersionStrategy: LastVersionStrategy.DetectFromRole,
-                                    permissionType: PermissionType.None);
+                                    permissionType: PermissionType.None)
+                                    .Where(e => key.Equals(e.GetAttributeValue(attributeType, System.Globalization.CultureInfo.InvariantCulture))).ToList();
                                 // One or no match means there is nothing to merge.
                                 if (matchingEntities.OneOrEmpty())
                                 {
