@@ -9,8 +9,10 @@ using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.StorageConverter;
+using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
 using Xunit;
@@ -39,13 +41,15 @@ namespace Evvitor.Tests
   <ItemTypes>
     <ItemType Key=""OT_FUNC"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /><AttributeType Key=""AT_DESC"" /><AttributeType Key=""AT_MARK"" /></AttributeTypes></ItemType>
     <ItemType Key=""OTX_VERSION"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /><AttributeType Key=""AT_STATE_1"" /><AttributeType Key=""ATX_REASON_FOR_REVISION"" Kind=""Mandatory"" /></AttributeTypes></ItemType>
-    <ItemType Key=""OTX_CONTAINER"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /></AttributeTypes></ItemType>
+    <ItemType Key=""OTX_CONTAINER"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name"" /></AttributeTypes><DiagramMapping DiagramKey=""MTX_PROCESS""><Shape Key=""ST_VERSION"" /></DiagramMapping></ItemType>
   </ItemTypes>
   <ShapeTypes><ShapeType Key=""ST_VERSION"" /></ShapeTypes>
   <ValueTypes><ValueType Key=""AVT_RELEASED"" /></ValueTypes>
 </MXML>";
 
-        private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"" />";
+        private const string RULE_SET = @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"">
+  <FacetTypes><FacetType Name=""Processes"" DefaultView=""Grid""><FacetViews><FacetView Key=""Grid"" Type=""Grid"" /></FacetViews></FacetType></FacetTypes>
+</RuleSet>";
 
         private const string VIEWS = @"<Views xmlns=""http://schemas.vendor.example/configuration/v3"" />";
 
@@ -184,6 +188,25 @@ namespace Evvitor.Tests
             Assert.Equal(new[] { "delivery-version", "order-version" }, _log.Messages
                 .Where(m => m.StartsWith("Missing container entity for version entity ", StringComparison.Ordinal))
                 .Select(m => m.Split('\'')[1]).OrderBy(k => k, StringComparer.Ordinal));
+        }
+
+        // A shape showing a version whose container has no released version yet: the shape now shows the container and the
+        // process counts as changed.
+        [Fact]
+        public void UpdateReferencedCoronaToContainer_ContainerWithoutReleasedVersion_CountsTheChange()
+        {
+            var container = _storage.CreateTransientItem(ItemKind.ElementContainer);
+            container.Type = "OTX_CONTAINER";
+            container.OriginKey = "order-container";
+            _storage.StoreWithDependencies(container);
+            Process("order");
+            _storage.LoadByOriginKey<IItem>("order-version").SetAttributeValue("application/x-attribute.release-cycle.element-container-originkey", CultureInfo.InvariantCulture, "order-container");
+            ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService("SYSTEM", _context.Storage.GetSystemUser()));
+            var operation = new UpdateReferencedCoronaToContainer(_context, Settings(("TypeStringFilter", "MTX_PROCESS")));
+
+            Assert.True(operation.Run(_context.Storage.LoadByOriginKey<IDiagram>("order"), new ConverterOptions(_log)));
+
+            Assert.Equal("order-container", _context.Storage.LoadByOriginKey<IDiagram>("order").GetShapes().Single().Item.OriginKey);
         }
 
         // The messages logged, their templates filled in with the values given.

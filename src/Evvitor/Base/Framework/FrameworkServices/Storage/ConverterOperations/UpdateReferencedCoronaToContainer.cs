@@ -171,8 +171,10 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                     continue;
                 }
 
-                // An item already recorded through another diagram is not compared again but still
-                // marks this diagram as changed.
+                // The shape now holds the container, so the diagram has changed, whether or not a
+                // released version is there to report. An item already recorded through another
+                // diagram is not compared again.
+                changed = true;
                 if (!changedItems.ContainsKey(item))
                 {
                     if (!(
@@ -189,8 +191,6 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
                         changedItems.Add(item, lastReleasedItem);
                     }
                 }
-
-                changed = true;
             }
 
             return changed;
