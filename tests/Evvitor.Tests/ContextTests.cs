@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
 using Evvitor;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
@@ -7,6 +9,7 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Permissions;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Method;
 using Evvitor.Base.Framework.FrameworkServices.Services;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
@@ -138,6 +141,53 @@ namespace Evvitor.Tests
                     Assert.NotNull(context.Storage.LoadByOriginKey<IUser>(user.OriginKey).GetPermissionString());
                 }
                 storage.Dispose();
+            }
+        }
+
+        // The storage of a context serves every request: a change of an attribute that another thread is handling at the
+        // same time still runs its change handler, on its own thread.
+        [Fact]
+        public void AttributeChange_WhileAnotherThreadHandlesIt_RunsItsOwnHandler()
+        {
+            using (ThreadManager.CreateCurrentThreadContext())
+            {
+                var storage = ApiTestHost.CreateStorage();
+                ApiTestHost.Configure(storage, @"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
+  <AttributeTypes><AttributeType Key=""AT_NAME"" DataType=""SingleLineText"" LanguageIndependent=""true"" /></AttributeTypes>
+  <UserTypes><UserType Key=""UTX_WebUser""><AttributeTypes><AttributeType Key=""AT_NAME"" Kind=""Name""><ChangingEventHandler Implementation=""Evvitor.Tests.ContextTests+CountingChangingEventHandler"" /></AttributeType></AttributeTypes></UserType></UserTypes>
+</MXML>", @"<RuleSet xmlns=""http://schemas.vendor.example/configuration/v3"" />", @"<Views xmlns=""http://schemas.vendor.example/configuration/v3"" />", @"<Strings xmlns=""http://schemas.symbioworld.com/configuration/v3"" />");
+                var user = storage.CreateTransientUser("reader");
+                user.Type = "UTX_WebUser";
+                user.EnsureOriginKey();
+                storage.StoreWithDependencies(user);
+                using (var context = new FixedContext(storage))
+                {
+                    context.Storage.EnableForceValidation();
+                    var reader = context.Storage.LoadByOriginKey<IUser>(user.OriginKey);
+                    CountingChangingEventHandler.Calls = 0;
+                    CountingChangingEventHandler.OnFirstCall = () => ThreadManager.RunInNewThread(() => reader.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, "Second"));
+
+                    reader.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, "First");
+
+                    Assert.Equal(2, CountingChangingEventHandler.Calls);
+                }
+                storage.Dispose();
+            }
+        }
+
+        // Counts its calls; the first call runs the given action before it returns.
+        private sealed class CountingChangingEventHandler : IAttributeChangingEventHandler
+        {
+            internal static int Calls;
+            internal static Action OnFirstCall;
+
+            public object OnValueChange(IEntity entity, string type, CultureInfo culture, object oldValue, object inputValue, HashSet<IEntity> changedEntities = null)
+            {
+                if (Interlocked.Increment(ref Calls) == 1)
+                {
+                    OnFirstCall();
+                }
+                return inputValue;
             }
         }
 

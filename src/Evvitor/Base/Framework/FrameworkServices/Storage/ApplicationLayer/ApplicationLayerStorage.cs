@@ -41,10 +41,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
         /// <summary>
         /// Guards OnAttributeChange against re-entry, keyed by entity primary key and then
-        /// attribute type. It is a plain Dictionary created lazily, so it is not synchronized
-        /// across threads.
+        /// attribute type. The storage is shared by the requests of its context, so each thread
+        /// has its own Dictionary, created lazily; a change on another thread is no re-entry.
         /// </summary>
-        private Dictionary<IPrimaryKey, HashSet<string>> _workingChangingEventHandlerSempaphore;
+        private readonly ThreadLocal<Dictionary<IPrimaryKey, HashSet<string>>> _workingChangingEventHandlerSempaphore
+            = new ThreadLocal<Dictionary<IPrimaryKey, HashSet<string>>>();
 
         /// <summary>
         /// Keyed by managed thread id. While a thread has an entry, CreateAttributes only records
@@ -1935,15 +1936,15 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
             // store dependecy information to prevent loop
 
-            if (_workingChangingEventHandlerSempaphore is null)
+            if (_workingChangingEventHandlerSempaphore.Value is null)
             {
-                _workingChangingEventHandlerSempaphore
+                _workingChangingEventHandlerSempaphore.Value
                     = new Dictionary<IPrimaryKey, HashSet<string>>();
             }
 
-            if (!_workingChangingEventHandlerSempaphore.ContainsKey(entity.PrimaryKey))
+            if (!_workingChangingEventHandlerSempaphore.Value.ContainsKey(entity.PrimaryKey))
             {
-                _workingChangingEventHandlerSempaphore.Add(
+                _workingChangingEventHandlerSempaphore.Value.Add(
                                                             entity.PrimaryKey,
                                                             new HashSet<string>()
                                                             );
@@ -1951,13 +1952,13 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
 
             // If this entity and attribute type is already inside its handler, a nested change
             // returns the input unchanged instead of recursing.
-            if (_workingChangingEventHandlerSempaphore[entity.PrimaryKey].Contains(attribute.Type))
+            if (_workingChangingEventHandlerSempaphore.Value[entity.PrimaryKey].Contains(attribute.Type))
             {
                 return inputValue;
             }
             else
             {
-                _workingChangingEventHandlerSempaphore[entity.PrimaryKey].Add(attribute.Type);
+                _workingChangingEventHandlerSempaphore.Value[entity.PrimaryKey].Add(attribute.Type);
             }
 
             // delegate where the loop may exists
@@ -1978,7 +1979,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer
             {
                 // Cleared in finally so that a throwing handler does not block later changes to
                 // the same attribute.
-                _workingChangingEventHandlerSempaphore[entity.PrimaryKey].Remove(attribute.Type);
+                _workingChangingEventHandlerSempaphore.Value[entity.PrimaryKey].Remove(attribute.Type);
             }
         }
 
