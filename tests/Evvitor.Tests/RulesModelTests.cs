@@ -5,6 +5,7 @@ using System.Linq;
 using Evvitor.Base.Framework;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Configuration;
+using Evvitor.Base.Framework.FrameworkServices;
 using Evvitor.Base.Framework.FrameworkServices.BusinessObjects;
 using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Localization;
@@ -180,6 +181,28 @@ namespace Evvitor.Tests
             }
         }
 
+        // Updating the non-localized data of a process under no release cycle, so no variant in process: the release behaviour
+        // updates nothing, and the action reports an error, not success.
+        [Fact]
+        public void UpdateNonLocalized_WhatTheReleaseBehaviourCannotUpdate_IsAnError()
+        {
+            var storage = ProcessStorage(FacetViewType.Grid);
+            Item(storage, "p", "OT_PROCESS");
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Editor));
+                var facet = context.Facets["Processes"];
+                var token = new ContextToken(context, Role.Editor, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
+                facet.DefaultFacetView.DataSource.Initialize(context, facet.DefaultFacetView);
+
+                var result = new UpdateNonLocalizedAction().Execute(new FacetViewSelection(token, "p"), null);
+
+                Assert.Equal(OperationResultType.Error, result.Type);
+            }
+        }
+
         // The subscriptions and the favorites of a user are links drawn as shapes in the user's link diagrams: by default
         // (GroupBy None) they are listed flat, grouped under their diagram only when GroupBy asks for it.
         [Fact]
@@ -274,6 +297,25 @@ namespace Evvitor.Tests
                     Assert.Equal(new[] { "ST_VAC_FUNC" }, types["MT_VAC"].Select(t => t.Key));
                 }
             }
+        }
+
+        // A memory storage whose processes facet lists processes (OT_PROCESS items) in its one view, of the given type.
+        private static IStorage ProcessStorage(FacetViewType viewType)
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            StorageConfiguration.Configure(storage);
+            storage.SetMethod((Method)new DotNetFrameworkXmlSerializer().Deserialize(@"<MXML xmlns=""http://schemas.minofen.example/configuration/v3"">
+  <ItemTypes><ItemType Key=""OT_PROCESS"" Kind=""OBJ"" /></ItemTypes>
+</MXML>", typeof(Method)));
+            var ruleSet = storage.GetObject<RuleSet>();
+            var process = new ElementType { Name = "Process" };
+            process.OrderedMappings.Add(new ElementMapping { EntityTypeString = "OT_PROCESS", Type = ElementMappingType.Item });
+            ruleSet.OrderedFacetTypes.First().OrderedElementTypes.Add(process);
+            ruleSet.OrderedFacetTypes.First().OrderedFacetViews.First().Type = viewType;
+            storage.SetObject(ruleSet);
+            storage.SetObject(new Views());
+            return storage;
         }
 
         private static IItem Item(IStorage storage, string originKey, string type, ItemKind kind = ItemKind.OBJ)

@@ -84,9 +84,14 @@ namespace Evvitor.Base.Framework.FrameworkServices
 
             using (var transaction = new TransactionScope(storage))
             {
-                // The result of UpdateVariant is not inspected; success is reported whenever the
-                // commit is reached.
+                // UpdateVariant gives null when it could not update (a master, a variant not in
+                // process or no valid master); the transaction is then left without commit.
                 var result = releaseCycle.UpdateVariant(selection.Token, proxy);
+                if (result == null)
+                {
+                    return new OperationDataResult<ViewContentActionResult>(null, OperationResultType.Error, Resources.OpResult_ActionCouldNotBePerformed);
+                }
+
                 transaction.Commit();
                 // Names the selection as the one to refresh, with nothing to reopen.
                 return new OperationDataResult<ViewContentActionResult>(
