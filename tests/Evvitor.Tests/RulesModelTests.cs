@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.BehaviourProviders.Widgets;
+using Evvitor.Base.Framework.BehaviourProviders.Widgets.BusinessObjects;
 using Evvitor.Base.Framework.BusinessObjects;
 using Evvitor.Base.Framework.Configuration;
 using Evvitor.Base.Framework.FrameworkServices;
@@ -200,6 +202,39 @@ namespace Evvitor.Tests
                 var result = new UpdateNonLocalizedAction().Execute(new FacetViewSelection(token, "p"), null);
 
                 Assert.Equal(OperationResultType.Error, result.Type);
+            }
+        }
+
+        // A list widget whose limit is not set lists every entry of its stored links and of its free text, as a facet view's
+        // list does: a limit of 0 is no limit.
+        [Fact]
+        public void ListWidget_WithoutALimit_ListsEveryLinkAndLine()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            StorageConfiguration.Configure(storage);
+            var links = new LinksValue();
+            links.AddLink("Handbook", "http://127.0.0.1/handbook");
+            links.AddLink("Glossary", "http://127.0.0.1/glossary");
+            var linkList = Item(storage, "links", "OTX_WIDGET_LIST");
+            linkList.SetAttributeValue("ATX_WIDGET_LIST_TYPE", CultureInfo.InvariantCulture, "AVTX_WIDGET_LIST_TYPE_LINK");
+            linkList.SetAttributeValue("ATX_WIDGET_LIST_LINK_LIST", CultureInfo.InvariantCulture, links);
+            var custom = Item(storage, "custom", "OTX_WIDGET_LIST");
+            custom.SetAttributeValue("ATX_WIDGET_LIST_TYPE", CultureInfo.InvariantCulture, "AVTX_WIDGET_LIST_TYPE_CUSTOM");
+            custom.SetAttributeValue("ATX_WIDGET_LIST_CUSTOM_LIST", CultureInfo.InvariantCulture, "Plan\r\nDo\r\nCheck");
+            storage.StoreWithDependencies(new List<IStorable> { linkList, custom });
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Viewer));
+                var facet = context.Facets["Processes"];
+                var selection = new FacetViewSelection(new ContextToken(context, Role.Viewer, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView), null);
+                IEnumerable<string> Titles(string originKey) =>
+                    ((ListWidgetData)new ListWidgetProvider().GetData(ProxyBase.Get(context, context.Storage.LoadByOriginKey<IItem>(originKey)), selection).Data).Data.Links.Select(l => l.Title);
+
+                Assert.Equal(new[] { "Handbook", "Glossary" }, Titles("links"));
+                Assert.Equal(new[] { "Plan", "Do", "Check" }, Titles("custom"));
             }
         }
 

@@ -40,7 +40,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.Widgets
             if (context.Rules == null)
                 return new OperationDataResult<LinksValue>(null, OperationResultType.Error, Resources.OpResult_InvalidOperation);
 
-            // A limit of 0 means no limit in the facet view branch, which loads every proxy in one
+            // A limit of 0 means no limit; the facet view branch then loads every proxy in one
             // pass.
             int maxItems = widgetEntity.GetAttributeValue<int>("ATX_WIDGET_LIST_LIMIT", CultureInfo.InvariantCulture);
             IEntity originEntity = (widgetEntity as EntityProxy)?.OriginEntity;
@@ -137,9 +137,8 @@ namespace Evvitor.Base.Framework.BehaviourProviders.Widgets
                     if (links == null)
                         return new OperationDataResult<ListWidgetData>(new ListWidgetData(proxy, selection, list));
 
-                    // Take(0) yields nothing, so unlike the facet view branch a limit of 0 gives
-                    // an empty list here.
-                    foreach (var link in links.Links.Take(maxItems))
+                    // As in the facet view branch, a limit of 0 takes every link.
+                    foreach (var link in links.Links.Take(maxItems == 0 ? int.MaxValue : maxItems))
                         list.AddLink(link.Title, link.Locator, link.MimeType);
 
                     break;
@@ -153,7 +152,7 @@ namespace Evvitor.Base.Framework.BehaviourProviders.Widgets
 
                     // Each CRLF, LF or CR ends one line, so Windows line endings give no extra
                     // empty entries; empty lines still count toward the limit.
-                    foreach (var item in itemList.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None).Take(maxItems))
+                    foreach (var item in itemList.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None).Take(maxItems == 0 ? int.MaxValue : maxItems))
                         list.AddLink(item);
 
                     break;
