@@ -205,6 +205,34 @@ namespace Evvitor.Tests
             }
         }
 
+        // The fields of a process in a grid: an editor may edit a field not flagged always editable, as he may edit the
+        // process; a viewer, for whom the process is read-only, may still edit a field flagged always editable, since he
+        // holds the permission to edit the process.
+        [Fact]
+        public void Field_IsEditableAsItsElement_AlwaysEditableOneAlsoWhereTheElementIsReadOnly()
+        {
+            var storage = ProcessStorage(FacetViewType.Grid);
+            Item(storage, "p", "OT_PROCESS");
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Editor));
+                var facet = context.Facets["Processes"];
+                var dataSource = facet.DefaultFacetView.DataSource;
+                dataSource.Initialize(context, facet.DefaultFacetView);
+                var editor = new ContextToken(context, Role.Editor, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
+                var viewer = new ContextToken(context, Role.Viewer, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
+                var proxy = ProxyBase.Get(context, context.Storage.LoadByOriginKey<IItem>("p"));
+
+                Assert.False(dataSource.IsReadOnly(editor, proxy));
+                Assert.False(dataSource.IsReadOnly(editor, proxy, new Base.Framework.FrameworkServices.Configuration.Attribute { Key = "AT_NAME" }));
+                Assert.True(dataSource.IsReadOnly(viewer, proxy));
+                Assert.True(dataSource.IsReadOnly(viewer, proxy, new Base.Framework.FrameworkServices.Configuration.Attribute { Key = "AT_NAME" }));
+                Assert.False(dataSource.IsReadOnly(viewer, proxy, new Base.Framework.FrameworkServices.Configuration.Attribute { Key = "AT_NAME", IsAlwaysEditable = true }));
+            }
+        }
+
         // A list widget whose limit is not set lists every entry of its stored links and of its free text, as a facet view's
         // list does: a limit of 0 is no limit.
         [Fact]

@@ -302,7 +302,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
 
 		private bool IsReadOnlyByAlwaysEditableGroupItemAndMode(ContextToken token, ProxyBase proxy, IEditorCanBeAlwaysEditable alwaysEditableItem)
 		{
-			return this.MapToEditorMode || (this.IsReadOnly(token, proxy) || !alwaysEditableItem.IsAlwaysEditable);
+			return this.MapToEditorMode || (this.IsReadOnly(token, proxy) || alwaysEditableItem.IsAlwaysEditable);
 		}
 
 		private bool IsReadOnlyByGroupItemsAndMode(ContextToken token, ProxyBase proxy, FacetViewGroup group)
