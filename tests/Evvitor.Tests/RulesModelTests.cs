@@ -233,6 +233,34 @@ namespace Evvitor.Tests
             }
         }
 
+        // A page of the children of a process in the processes' tree: the first page of two holds two of its three
+        // sub-processes, the second page the third.
+        [Fact]
+        public void ChildProxies_AreReadOneRequestedPageAtATime()
+        {
+            var storage = ProcessStorage(FacetViewType.TreeList);
+            var parent = Item(storage, "p", "OT_PROCESS");
+            storage.UpdateHierarchy(null, parent, "Processes");
+            foreach (var child in new[] { "p1", "p2", "p3" })
+            {
+                storage.UpdateHierarchy(parent, Item(storage, child, "OT_PROCESS"), "Processes");
+            }
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Editor));
+                var facet = context.Facets["Processes"];
+                var dataSource = facet.DefaultFacetView.DataSource;
+                dataSource.Initialize(context, facet.DefaultFacetView);
+                var token = new ContextToken(context, Role.Editor, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
+                var proxy = dataSource.GetProxy(token, "p");
+
+                Assert.Equal(2, dataSource.GetProxies(token, proxy, new Paging { Page = 1, PageSize = 2 }).Count());
+                Assert.Single(dataSource.GetProxies(token, proxy, new Paging { Page = 2, PageSize = 2 }));
+            }
+        }
+
         // A list widget whose limit is not set lists every entry of its stored links and of its free text, as a facet view's
         // list does: a limit of 0 is no limit.
         [Fact]

@@ -95,7 +95,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                     return last ?? e;
                 });
             }
-            return Filter(entities, token);
+            return Filter(entities, token, paging: paging);
         }
 
         protected override ProxyBase GetProxyInternal(ContextToken token, string id)

@@ -202,11 +202,12 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
         /// <summary>
         /// Filters the respective elements.
         /// </summary>
-        protected IEnumerable<IEntity> Filter(IEnumerable<IEntity> entities, ContextToken token, ViewFilter filter = null)
+        protected IEnumerable<IEntity> Filter(IEnumerable<IEntity> entities, ContextToken token, ViewFilter filter = null, Paging paging = null)
         {
             // The permission comes from the view's NeededAccessPermission, not from a parameter,
             // so it matches what the view requires.
             return entities.FindEntities(new EntityViewQuery(token.FacetView.OrderBy,
+                                                             paging: paging,
                                                              contextToken: token,
                                                              attributeFilter: GetAttributeFilters(token, filter),
                                                              culture: ExternalServices.GetDataCulture(), 
@@ -403,8 +404,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                                 .ExcludeNullValues();
 
             // The children pass through the view's ordering, attribute filters and required
-            // permission, so hidden or unpermitted children are not returned.
-            return Filter(children, token, filter);
+            // permission, so hidden or unpermitted children are not returned, and are then paged.
+            return Filter(children, token, filter, paging);
         }
 
         /// <summary>

@@ -88,7 +88,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.BusinessObjects
                                     select (ent.Item1, ent.Item2.Select((RelationMapping m) => m.EntityTypeString)) into x
                                     from m in x.Item2
                                     select (StorageUtility.GetConnectionItem(item, StorageUtility.GetItemOfEntity(releaseBehaviour.GetElementContainer(x.Item1)), m) != null || StorageUtility.GetConnectionItem(item, StorageUtility.GetItemOfEntity(x.Item1), m) != null) ? x.Item1 : null;
-      return Filter(source.ExcludeNullValues(), token);
+      return Filter(source.ExcludeNullValues(), token, paging: paging);
     }
 
     /// <summary>
