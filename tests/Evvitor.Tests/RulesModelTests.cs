@@ -194,10 +194,7 @@ namespace Evvitor.Tests
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
-                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Editor));
-                var facet = context.Facets["Processes"];
-                var token = new ContextToken(context, Role.Editor, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
-                facet.DefaultFacetView.DataSource.Initialize(context, facet.DefaultFacetView);
+                var token = EditorToken(context);
 
                 var result = new UpdateNonLocalizedAction().Execute(new FacetViewSelection(token, "p"), null);
 
@@ -217,12 +214,9 @@ namespace Evvitor.Tests
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
-                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Editor));
-                var facet = context.Facets["Processes"];
-                var dataSource = facet.DefaultFacetView.DataSource;
-                dataSource.Initialize(context, facet.DefaultFacetView);
-                var editor = new ContextToken(context, Role.Editor, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
-                var viewer = new ContextToken(context, Role.Viewer, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
+                var editor = EditorToken(context);
+                var dataSource = editor.FacetView.DataSource;
+                var viewer = new ContextToken(context, Role.Viewer, editor.User, editor.Facet, editor.FacetView);
                 var proxy = ProxyBase.Get(context, context.Storage.LoadByOriginKey<IItem>("p"));
 
                 Assert.False(dataSource.IsReadOnly(editor, proxy));
@@ -249,11 +243,8 @@ namespace Evvitor.Tests
             using (ThreadManager.CreateCurrentThreadContext())
             using (var context = new FixedContext(storage))
             {
-                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Editor));
-                var facet = context.Facets["Processes"];
-                var dataSource = facet.DefaultFacetView.DataSource;
-                dataSource.Initialize(context, facet.DefaultFacetView);
-                var token = new ContextToken(context, Role.Editor, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
+                var token = EditorToken(context);
+                var dataSource = token.FacetView.DataSource;
                 var proxy = dataSource.GetProxy(token, "p");
 
                 Assert.Equal(2, dataSource.GetProxies(token, proxy, new Paging { Page = 1, PageSize = 2 }).Count());
@@ -407,6 +398,15 @@ namespace Evvitor.Tests
             storage.SetObject(ruleSet);
             storage.SetObject(new Views());
             return storage;
+        }
+
+        // The system user as an editor of the processes facet's view, its data source initialized.
+        private static ContextToken EditorToken(FixedContext context)
+        {
+            ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Editor));
+            var facet = context.Facets["Processes"];
+            facet.DefaultFacetView.DataSource.Initialize(context, facet.DefaultFacetView);
+            return new ContextToken(context, Role.Editor, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
         }
 
         private static IItem Item(IStorage storage, string originKey, string type, ItemKind kind = ItemKind.OBJ)
