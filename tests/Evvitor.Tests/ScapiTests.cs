@@ -167,6 +167,17 @@ namespace Evvitor.Tests
             Assert.False(Compare("__lt", null, "a"));
         }
 
+        // A number with a dot grouping the thousands and a comma as decimal mark is read as such, as is the other way round.
+        [Fact]
+        public void NumberString_WithCommaDecimalMark_IsMadeInvariant()
+        {
+            string ToInvariant(string value) =>
+                (string)typeof(Interpreter).GetMethod("StringToInvariant", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { value });
+
+            Assert.Equal("1234.5", ToInvariant("1.234,5"));
+            Assert.Equal("1,234.5", ToInvariant("1,234.5"));
+        }
+
         private static string FormatAttribute(string html, int tableNestingLevel)
         {
             Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;

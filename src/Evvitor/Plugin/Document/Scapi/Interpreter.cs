@@ -521,9 +521,9 @@ namespace Evvitor.Plugin.Document.Scapi
                 }
             }
 
-            // Returns the value unchanged when it has no separators, exactly one dot, or several
-            // commas with at most one dot. "1.234,5" has one dot, so it also comes back unchanged.
-            if ((dotCount == 0 && commaCount == 0) || (dotCount == 1 || commaCount > 1 && dotCount <= 1))
+            // Returns the value unchanged when it has no separators, exactly one dot after any comma
+            // (the decimal mark, as in "1,234.5"), or several commas with at most one dot.
+            if ((dotCount == 0 && commaCount == 0) || (dotCount == 1 && value.IndexOf('.') > value.IndexOf(',') || commaCount > 1 && dotCount <= 1))
                 return value; // nothing to do
 
             // One comma is read as the decimal mark, and the dots as thousands groups:
