@@ -242,9 +242,10 @@ namespace Evvitor.Plugin.Document.Importer
                                 file2Process = targetFile;
                                 bool isAccessableResult = true;
                                 FileStream stream = null;
-                                // Polls every 200 ms until the converted file can be opened. There
-                                // is no upper limit, so a file that never becomes readable blocks
-                                // this loop.
+                                int attempts = 0;
+                                // Polls every 200 ms until the converted file can be opened, at
+                                // most 150 times (30 s); a file still unreadable then fails to open
+                                // below and is counted and logged as an error of this file.
                                 do
                                 {
                                     try
@@ -262,7 +263,7 @@ namespace Evvitor.Plugin.Document.Importer
                                         stream?.Close();
                                     }
                                 }
-                                while (!isAccessableResult);
+                                while (!isAccessableResult && ++attempts < 150);
                             }
 
                             // The number logged is the error count plus one, not the position of
