@@ -1124,9 +1124,9 @@ namespace Evvitor
 			if (source == null) throw new ParameterException("source", "CopyTo");
 			if (target == null) throw new ParameterException("target", "CopyTo");
 			if (user == null) throw new ParameterException("user", "CopyTo");
-			// Copying a user within the same storage under the same name is refused, because the
-			// two users would have the same name.
-			if (ReferenceEquals(source, target) && user.Name == userName)
+			// Copying a user within the same storage under the same name, or with no name (which
+			// keeps the original's), is refused, because the two users would have the same name.
+			if (ReferenceEquals(source, target) && user.Name == (userName ?? user.Name))
 				throw new InvalidOperationException();
 
 			using (var ts = new TransactionScope(target))

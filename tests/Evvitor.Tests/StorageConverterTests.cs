@@ -131,6 +131,16 @@ namespace Evvitor.Tests
                 .Select(i => i.GetAttributeValue<string>("AT_MARK", CultureInfo.InvariantCulture)).OrderBy(m => m, StringComparer.Ordinal));
         }
 
+        // A user copied within its storage with no name given would keep the original's name; the copy is refused.
+        [Fact]
+        public void UserCopy_WithinItsStorageWithoutAName_IsRefused()
+        {
+            var user = _storage.CreateTransientUser("reviewer");
+            _storage.StoreWithDependencies(user);
+
+            Assert.Throws<InvalidOperationException>(() => _storage.CopyTo(_storage, user));
+        }
+
         // A process in the given state that shows a version whose container is gone.
         private void Process(string originKey, string state = null)
         {
