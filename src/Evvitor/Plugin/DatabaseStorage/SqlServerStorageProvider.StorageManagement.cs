@@ -44,8 +44,8 @@ namespace Evvitor.Plugin.DatabaseStorage
                 var tenant = GetTenant(storage.Configuration);
                 var hierarchy = new PrimaryKeyHierarchy(storage);
                 AddClassParameter(command, "@tenant", tenant);
-                // A failure while reading is only logged. The caller then receives whatever part
-                // of the hierarchy was built before the failure.
+                // A failure while reading is logged and passed on, so no partly built hierarchy is
+                // returned as if it were complete.
                 try
                 {
                     ExecuteReader(
@@ -75,6 +75,7 @@ namespace Evvitor.Plugin.DatabaseStorage
                 catch (Exception ex)
                 {
                     ex.LogException();
+                    throw;
                 }
 
                 return hierarchy;
