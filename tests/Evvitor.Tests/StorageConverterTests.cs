@@ -131,6 +131,18 @@ namespace Evvitor.Tests
                 .Select(i => i.GetAttributeValue<string>("AT_MARK", CultureInfo.InvariantCulture)).OrderBy(m => m, StringComparer.Ordinal));
         }
 
+        // Without settings no attribute type names a root key: two functions with the same mark both stay.
+        [Fact]
+        public void ConsolidateRootElements_WithoutSettings_MergesNothing()
+        {
+            Item("OT_FUNC", "first", i => i.SetAttributeValue("AT_MARK", CultureInfo.InvariantCulture, "Order"));
+            Item("OT_FUNC", "second", i => i.SetAttributeValue("AT_MARK", CultureInfo.InvariantCulture, "Order"));
+
+            Assert.True(new ConsolidateRootElements(null).Run(_context.Storage.FindEntities<IItem>(typeStringFilter: new[] { "OT_FUNC" }).ToList(), null));
+
+            Assert.Equal(2, _context.Storage.FindEntities<IItem>(typeStringFilter: new[] { "OT_FUNC" }).Count());
+        }
+
         // A user copied within its storage with no name given would keep the original's name; the copy is refused.
         [Fact]
         public void UserCopy_WithinItsStorageWithoutAName_IsRefused()

@@ -17,7 +17,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
     {
         private string _originApp;
         private bool _overwriteAttributes;
-        private HashSet<string> _rootAttributeTypes;
+        private HashSet<string> _rootAttributeTypes = new HashSet<string>();
         private OperationSetting _settings;
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             }
 
             // RootAttributeTypes is a split list of attribute types. With no settings it stays
-            // null, so the Run overloads cannot loop over it.
+            // empty, so the Run overloads merge nothing.
             _rootAttributeTypes = _settings.TryGetValue("RootAttributeTypes", out var setting) ? setting.SplitValueToHashSet() : new HashSet<string>();
             _originApp = _settings.TryGetValue("OriginApp", out setting) ? setting.Value : string.Empty;
             // OverwriteAttributes defaults to false when the setting is missing and to true when
