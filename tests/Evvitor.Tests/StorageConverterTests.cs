@@ -15,6 +15,7 @@ using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Services;
 using Evvitor.Base.Framework.Services.ContextService;
 using Evvitor.Base.Framework.Utilities;
+using Evvitor.Base.WebUtilities;
 using Xunit;
 
 namespace Evvitor.Tests
@@ -194,6 +195,24 @@ namespace Evvitor.Tests
             Assert.Equal(new[] { "delivery", "invoice", "order" }, _log.Messages
                 .Where(m => m.StartsWith("GetGraphicResultOperation: No graphic (ResultJSON) created for: ", StringComparison.Ordinal))
                 .Select(m => m.Substring(m.LastIndexOf(' ') + 1)).OrderBy(k => k, StringComparer.Ordinal));
+        }
+
+        // Run on a tenant's storage, the pools are looked for in the administrator context's storage: its pool without a
+        // connection string is reported as left unchanged.
+        [Fact]
+        public void ChangeDatabasePoolToAzurePool_OnATenantStorage_ChecksThePoolsOfTheAdministratorContext()
+        {
+            using (var adminStorage = ApiTestHost.CreateStorage())
+            using (var adminContext = new SysAdminContext())
+            {
+                ApiTestHost.Item(adminStorage, "OTX_EVVITOR_DATABASE_POOL", "pool");
+                adminContext.SetStorage(adminStorage);
+                var operation = new OperationSetting { Implementation = "ChangeDatabasePoolToAzurePool" }.GetInstance(adminContext);
+
+                Assert.False(operation.Run(_context.Storage, new ConverterOptions(_log)));
+
+                Assert.Single(_log.Messages, m => m.StartsWith("Don't change database pool \"", StringComparison.Ordinal) && m.EndsWith("No connection string maintained.", StringComparison.Ordinal));
+            }
         }
 
         // Without a state filter, the storage-wide run takes the processes of the type in any state: each shown version

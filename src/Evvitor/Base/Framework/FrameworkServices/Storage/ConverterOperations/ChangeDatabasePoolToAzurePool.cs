@@ -39,7 +39,7 @@ namespace Evvitor.Base.Framework.FrameworkServices.Storage.ConverterOperations
             // устанавливается флаг в соответствии с результатами работы, если хоть что-то поменялось, флаг инвертируется
             var result = false;
 
-            foreach (var pool in storage.FindEntities<IItem>(null, "OTX_EVVITOR_DATABASE_POOL".YieldThis(), null, null, null, null, PermissionType.OpenElement))
+            foreach (var pool in _sysadminContext.Storage.FindEntities<IItem>(null, "OTX_EVVITOR_DATABASE_POOL".YieldThis(), null, null, null, null, PermissionType.OpenElement))
             {
                 // значение атрибута строки соединения пула
                 var connectionString =
