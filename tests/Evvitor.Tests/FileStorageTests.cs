@@ -145,6 +145,23 @@ namespace Evvitor.Tests
             }
         }
 
+        // A base64 name, which the file system behaviour counts as present, opens with the bytes it encodes.
+        [Fact]
+        public void FileSystemBehaviour_Base64Name_OpensWithItsBytes()
+        {
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                var files = new FileSystemBehaviour(context, null);
+                var name = "base64://" + Convert.ToBase64String(new byte[] { 1, 2, 3 });
+
+                Assert.True(files.Exists(name));
+                Assert.True(files.TryOpen(name, out var stream));
+                Assert.Equal(new byte[] { 1, 2, 3 }, ((MemoryStream)stream).ToArray());
+            }
+        }
+
         private static List<IEntity> Fill(IStorage storage)
         {
             var order = storage.CreateTransientItem(ItemKind.OBJ);

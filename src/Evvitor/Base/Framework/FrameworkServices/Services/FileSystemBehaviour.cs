@@ -12,8 +12,9 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 {
 	/// <summary>
 	/// Routes each path in a fixed order: a registered file protocol from a valid context first,
-	/// then http/https addresses, then the local disk. Most members log failures and return false,
-	/// null or an empty result; Create, Open and OpenData log and rethrow instead.
+	/// then http/https addresses, then the local disk; Exists and the open members take a base64
+	/// name's bytes from the name itself. Most members log failures and return false, null or an
+	/// empty result; Create, Open and OpenData log and rethrow instead.
 	/// </summary>
 	public class FileSystemBehaviour : BehaviourBase, IFileSystemBehaviour
 	{
@@ -373,6 +374,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 					// The caller owns the response stream and must dispose it.
 					return request.GetResponse().GetResponseStream() ?? Stream.Null;
 				}
+				if (filename.StartsWith("base64://", StringComparison.OrdinalIgnoreCase))
+					return new MemoryStream(Convert.FromBase64String(filename.Substring("base64://".Length)));
 				if (filename.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
 					filename = new Uri(filename).AbsolutePath;
 				// FileMode.Open with default access opens the file read-write, so read-only files
@@ -397,6 +400,8 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 						return client.DownloadData(filename);
 					}
 				}
+				if (filename.StartsWith("base64://", StringComparison.OrdinalIgnoreCase))
+					return Convert.FromBase64String(filename.Substring("base64://".Length));
 				if (filename.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
 					filename = new Uri(filename).AbsolutePath;
 				return File.ReadAllBytes(filename);
@@ -498,6 +503,11 @@ namespace Evvitor.Base.Framework.FrameworkServices.Services
 							stream = new MemoryStream(data);
 							return true;
 						}
+					}
+					// A base64 name carries its bytes itself, so it is decoded rather than read from disk.
+					if (filename.StartsWith("base64://", StringComparison.OrdinalIgnoreCase)) {
+						stream = new MemoryStream(Convert.FromBase64String(filename.Substring("base64://".Length)));
+						return true;
 					}
 					if (filename.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
 						filename = new Uri(filename).AbsolutePath;
