@@ -247,6 +247,34 @@ namespace Evvitor.Tests
             }
         }
 
+        // An inactive graphic rectangle on the process, drawn with a single brush and pen, is greyed in the inactive
+        // colours.
+        [Fact]
+        public void Render_InactiveGraphicRectangle_IsGreyed()
+        {
+            var frame = _storage.CreateTransientItem(ItemKind.GFX);
+            frame.Type = "RECTANGLE";
+            var shape = _storage.CreateTransientShape();
+            shape.Item = frame;
+            shape.OriginKey = "frame-shape";
+            shape.Diagram = _storage.LoadByOriginKey<IDiagram>("sales");
+            shape.Position = new PointF(100, 1000);
+            shape.Size = new SizeF(400, 200);
+            shape.IsVisible = true;
+            shape.IsActive = false;
+            _storage.StoreWithDependencies(shape);
+            var token = new ContextToken(_context, Role.Viewer, _context.Storage.LoadByOriginKey<IUser>(_viewer), null, null);
+            var sales = new RenderDiagram(_context.Storage.LoadByOriginKey<IDiagram>("sales"), _context.Method, "MT_EEPC", token, isLayouted: true);
+            var canvas = CanvasFactory.CreateCanvas("SVG");
+
+            Assert.True(new StandardDiagramRenderer(new RenderingOptions { ContextToken = token, InactiveColor = "#C0C0C0", InactiveBorderColor = "#808080" })
+                .Render(canvas, sales, _context.Method, FontInfo.Empty, CultureInfo.InvariantCulture, false, out _));
+
+            var rectangle = canvas.Symbols.Single(s => (s.Tag as IShape)?.OriginKey == "frame-shape");
+            Assert.Equal(Color.FromArgb(0xC0, 0xC0, 0xC0).ToArgb(), rectangle.Brushes[0].Color.ToArgb());
+            Assert.Equal(Color.FromArgb(0x80, 0x80, 0x80).ToArgb(), rectangle.Pens[0].Color.ToArgb());
+        }
+
         // A plugin's lane header: a drawn shape of no item that controls the group "lane-a".
         private sealed class LaneHeader : IGroupShape
         {

@@ -2012,8 +2012,8 @@ namespace Evvitor.Base.Rendering
 
         private void SetInactiveColors(ISymbol symbol)
         {
-            // The replacement below keeps the brush and pen at index 1, so symbols need at least
-            // two of each.
+            // The replacement below keeps the brush and pen at index 1 where the symbol has one;
+            // a symbol with a single brush or pen gets the inactive colour in that slot too.
             if (symbol == null || symbol.Brushes.Length == 0)
                 return;
 
@@ -2024,7 +2024,7 @@ namespace Evvitor.Base.Rendering
                 symbol.Brushes = new BrushInfo[]
                 {
                     new BrushInfo(null, null,inactiveColor),
-                    symbol.Brushes[1],
+                    symbol.Brushes.Length > 1 ? symbol.Brushes[1] : new BrushInfo(null, null,inactiveColor),
                     new BrushInfo(null, null,inactiveColor)
                 };
             }
@@ -2034,7 +2034,7 @@ namespace Evvitor.Base.Rendering
                 symbol.Pens = new PenInfo[]
                 {
                     new PenInfo(null,null, inactiveBorderColor),
-                    symbol.Pens[1],
+                    symbol.Pens.Length > 1 ? symbol.Pens[1] : new PenInfo(null,null, inactiveBorderColor),
                     new PenInfo(null,null, inactiveBorderColor)
                 };
             }
