@@ -16,6 +16,7 @@ using Evvitor.Base.Framework.FrameworkServices.Configuration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.LayoutConfiguration;
 using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
 using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Storage.ApplicationLayer;
 using Evvitor.Base.Framework.FrameworkServices.Utilities;
 using Evvitor.Base.Framework.Serialization;
 using Evvitor.Base.Framework.Services.ContextService;
@@ -220,6 +221,28 @@ namespace Evvitor.Tests
             Assert.StartsWith("parent.Symbol_GroupToggleClick(this, 'G", area.Groups[1].Value);
             Assert.Contains("x=\"" + GraphicUtility.ToPixel(1000f, GraphicUtility.RoundingType.Floor).ToString(CultureInfo.InvariantCulture) + "\"", area.Value);
             Assert.Contains("y=\"" + GraphicUtility.ToPixel(2000f, GraphicUtility.RoundingType.Floor).ToString(CultureInfo.InvariantCulture) + "\"", area.Value);
+        }
+
+        // A function's shape saved for a process whose storage supplies no release behaviour (a context not compiled yet,
+        // so without behaviours) still gets its click area.
+        [Fact]
+        public void SaveImage_ShapeOfADiagramWithoutReleaseBehaviour_GetsAClickArea()
+        {
+            var canvas = CanvasFactory.CreateCanvas("SVG");
+            var symbol = canvas.CreateRectangle(new PointF(100, 400), new SizeF(400, 200), SizeF.Empty, PenInfo.Empty, BrushInfo.Empty);
+            symbol.Tag = _context.Storage.LoadByOriginKey<IDiagram>("sales").GetShapes().Single(s => s.OriginKey == "order-shape");
+            var token = new ContextToken(_context, Role.Viewer, _context.Storage.LoadByOriginKey<IUser>(_viewer), null, null);
+
+            string svg;
+            using (var uncompiled = new FixedContext(_storage, null, new ApplicationLayerStorageSettings(), skipCompile: true))
+            using (var stream = new MemoryStream())
+            {
+                StandardDiagramRenderer.SaveImage(canvas, stream, 1f, new RectangleF(0, 0, 3000, 3000), uncompiled.Storage.LoadByOriginKey<IDiagram>("sales"),
+                    CultureInfo.InvariantCulture, new RenderingOptions { ContextToken = token });
+                svg = Encoding.UTF8.GetString(stream.ToArray());
+            }
+
+            Assert.Contains("data-pz-shape-id=\"order-shape\"", svg);
         }
 
         // A picture shown on a function's shape (at y 400, 200 high) at a lower port sits at the shape's lower edge, at an

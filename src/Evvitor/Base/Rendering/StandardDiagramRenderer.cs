@@ -2720,7 +2720,7 @@ namespace Evvitor.Base.Rendering
 
                         if (!isTailored && !args.IsInEditingMode)
                         {
-                            isTailored = IsInactive(releaseBehaviour.GetReleaseCycleElementType(shape.Item), releaseBehaviour, shape.Item, _token);
+                            isTailored = IsInactive(releaseBehaviour?.GetReleaseCycleElementType(shape.Item), releaseBehaviour, shape.Item, _token);
                         }
                     }
 
@@ -2820,9 +2820,9 @@ namespace Evvitor.Base.Rendering
 
                         if (!isInactive)
                         {
-                            // releaseBehaviour is dereferenced here without a null check, so this
-                            // path expects the storage to supply release behaviours.
-                            ReleaseCycleElementType releaseCycleType = releaseBehaviour.GetReleaseCycleElementType(shape.Item);
+                            // Without a release behaviour from the storage the shape has no
+                            // release cycle type, so only the empty model check below applies.
+                            ReleaseCycleElementType releaseCycleType = releaseBehaviour?.GetReleaseCycleElementType(shape.Item);
                             if (releaseCycleType != null && IsInactive(releaseCycleType, releaseBehaviour, shape.Item, _token))
                             {
                                 isInactive = true;
