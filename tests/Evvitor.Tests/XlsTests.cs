@@ -233,6 +233,65 @@ namespace Evvitor.Tests
             }
         }
 
+        // A root item that cannot be connected to the row's successor (no connection type of the method joins them): the
+        // row is reported and left out, the import goes on.
+        [Fact]
+        public void PlainXlsImporter_RootThatCannotBeConnected_ReportsTheRowAndImports()
+        {
+            var storage = CreateConfiguredStorage();
+            var english = storage.CreateTransientItem(ItemKind.OBJ);
+            english.Type = "OTX_CONFIG_CULTURE";
+            english.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
+            english.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
+            storage.StoreWithDependencies(english);
+            MvcTestHost.AddFunctions(storage);
+            var configuration = WriteWorkbook("configuration.xlsx", new[]
+            {
+                new[] { "", "[BOF]" },
+                new[] { "", "[GLOBAL]", "TheValue" },
+                new[] { "", "Version", "5.8" },
+                new[] { "", "ImportName", "Function list" },
+                new[] { "", "DataSheet", "1" },
+                new[] { "", "HeaderRow", "1" },
+                new[] { "", "FirstDataRow", "2" },
+                new[] { "", "ReleaseImportedElements", "false" },
+                new[] { "", "ExpireOldElements", "false" },
+                new[] { "", "[SELECTIONFILTER]", "TheValue" },
+                new[] { "", "RootItemClass", "IItem" },
+                new[] { "", "RootItemType", "OT_FUNC" },
+                new[] { "", "RootItemOriginKey", "order" },
+                new[] { "", "RootItemConnection", "CT_FOLLOWS" },
+                new[] { "", "RootItemConnectedChild", "SUCCESSOR" },
+                new[] { "", "ItemClass", "IItem" },
+                new[] { "", "ItemKind", "OBJ" },
+                new[] { "", "ItemType", "OT_FUNC" },
+                new[] { "", "PredecessorItemKind", "OBJ" },
+                new[] { "", "PredecessorItemType", "OT_FUNC" },
+                new[] { "", "SuccessorItemKind", "OBJ" },
+                new[] { "", "SuccessorItemType", "OT_FUNC" },
+                new[] { "", "[COLUMNS]", "ColumnName", "Scheme", "Identity", "RequiredForImport", "AttributeType", "FirstAccessBehaviour", "AdditionalAccessBehaviour", "UnderlayingItem" },
+                new[] { "", "Name", "Function", "{0}", "1", "1", "AT_NAME", "OVERRIDE", "OVERRIDE", "SUCCESSOR" },
+                new[] { "", "[EOF]" }
+            });
+            var data = WriteWorkbook("functions.xlsx", new[] { new[] { "Function" }, new[] { "Pay invoice" } });
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var user = context.Storage.GetSystemUser();
+                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
+
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["PlainXlsImporter"].GetInstance();
+                var settings = Settings(importer, ("PlainXlsImportConfigFilePath", configuration), ("ImportFilePath", data));
+                var log = new RecordingEventLog();
+                var operation = context.BeginImport(GridToken(context), importer, null, settings, new PluginOptions(log, null), null, null);
+                Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
+
+                Assert.Contains(log.Messages, m => m.Contains("Unable to create CXN for ROOT and 'SUCCESSOR' in import row 2."));
+            }
+        }
+
         // An import that fails before it has copied the user's files (here: no storage to import into) keeps them.
         [Fact]
         public void PlainXlsImporter_FailingBeforeItsCopies_KeepsTheUsersFiles()

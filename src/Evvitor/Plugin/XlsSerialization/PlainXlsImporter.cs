@@ -1824,16 +1824,15 @@ namespace Evvitor.Plugin.XlsSerialization
 						out IItem sourceItem, out IItem targetItem, out IItem connectionItem, out IItemType _,
 						x => x.Name == rootItemInfo.Connection);
 
-					// The triple is added before the null check, so a failed connection is still
-					// listed with a null connection item.
-					connections.Add(new ObjCxnObjTriple(sourceItem, connectionItem, targetItem, true));
-
 					if (connectionItem == null)
 					{
 						LogError(Resources.MSG_NO_ITEMS_FOUND + "Unable to create CXN for ROOT and '" + rootItemInfo.ConnectedChildIndicator + @"' in import row " + rowCounter + @".");
 						troubleItems.Add(Resources.MSG_NO_ITEMS_FOUND + "Unable to create CXN for ROOT and '" + rootItemInfo.ConnectedChildIndicator + @"' in import row " + rowCounter + @".");
 						return false;
 					}
+
+					// Only a connection that was made is listed as a triple.
+					connections.Add(new ObjCxnObjTriple(sourceItem, connectionItem, targetItem, true));
 
 					AddImportedEntities(new[] { connectionItem });
 				}
