@@ -245,34 +245,7 @@ namespace Evvitor.Tests
             english.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
             storage.StoreWithDependencies(english);
             MvcTestHost.AddFunctions(storage);
-            var configuration = WriteWorkbook("configuration.xlsx", new[]
-            {
-                new[] { "", "[BOF]" },
-                new[] { "", "[GLOBAL]", "TheValue" },
-                new[] { "", "Version", "5.8" },
-                new[] { "", "ImportName", "Function list" },
-                new[] { "", "DataSheet", "1" },
-                new[] { "", "HeaderRow", "1" },
-                new[] { "", "FirstDataRow", "2" },
-                new[] { "", "ReleaseImportedElements", "false" },
-                new[] { "", "ExpireOldElements", "false" },
-                new[] { "", "[SELECTIONFILTER]", "TheValue" },
-                new[] { "", "RootItemClass", "IItem" },
-                new[] { "", "RootItemType", "OT_FUNC" },
-                new[] { "", "RootItemOriginKey", "order" },
-                new[] { "", "RootItemConnection", "CT_FOLLOWS" },
-                new[] { "", "RootItemConnectedChild", "SUCCESSOR" },
-                new[] { "", "ItemClass", "IItem" },
-                new[] { "", "ItemKind", "OBJ" },
-                new[] { "", "ItemType", "OT_FUNC" },
-                new[] { "", "PredecessorItemKind", "OBJ" },
-                new[] { "", "PredecessorItemType", "OT_FUNC" },
-                new[] { "", "SuccessorItemKind", "OBJ" },
-                new[] { "", "SuccessorItemType", "OT_FUNC" },
-                new[] { "", "[COLUMNS]", "ColumnName", "Scheme", "Identity", "RequiredForImport", "AttributeType", "FirstAccessBehaviour", "AdditionalAccessBehaviour", "UnderlayingItem" },
-                new[] { "", "Name", "Function", "{0}", "1", "1", "AT_NAME", "OVERRIDE", "OVERRIDE", "SUCCESSOR" },
-                new[] { "", "[EOF]" }
-            });
+            var configuration = WriteRootConfiguration("SUCCESSOR");
             var data = WriteWorkbook("functions.xlsx", new[] { new[] { "Function" }, new[] { "Pay invoice" } });
 
             using (ThreadManager.CreateCurrentThreadContext())
@@ -289,6 +262,40 @@ namespace Evvitor.Tests
                 Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
 
                 Assert.Contains(log.Messages, m => m.Contains("Unable to create CXN for ROOT and 'SUCCESSOR' in import row 2."));
+            }
+        }
+
+        // The root's connected child is accepted in any case: "successor" connects the root to each row's successor.
+        [Fact]
+        public void PlainXlsImporter_RootConnectedChildInLowerCase_ConnectsTheRootToTheSuccessor()
+        {
+            var storage = CreateConfiguredStorage();
+            MvcTestHost.Configure(storage, MvcTestHost.METHOD.Replace("</ItemTypes>",
+                @"<ItemType Key=""CT_FOLLOWS"" Kind=""CXN""><Connections><Connection Source=""OT_FUNC"" Target=""OT_FUNC"" /></Connections></ItemType></ItemTypes>"));
+            var english = storage.CreateTransientItem(ItemKind.OBJ);
+            english.Type = "OTX_CONFIG_CULTURE";
+            english.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
+            english.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
+            storage.StoreWithDependencies(english);
+            MvcTestHost.AddFunctions(storage);
+            var configuration = WriteRootConfiguration("successor");
+            var data = WriteWorkbook("functions.xlsx", new[] { new[] { "Function" }, new[] { "Pay invoice" } });
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var user = context.Storage.GetSystemUser();
+                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
+
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["PlainXlsImporter"].GetInstance();
+                var settings = Settings(importer, ("PlainXlsImportConfigFilePath", configuration), ("ImportFilePath", data));
+                var log = new RecordingEventLog();
+                var operation = context.BeginImport(GridToken(context), importer, null, settings, new PluginOptions(log, null), null, null);
+                Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
+
+                var successors = context.Storage.LoadByOriginKey<IItem>("order").GetConnectedTargetItems("OT_FUNC", "CT_FOLLOWS");
+                Assert.Equal(new[] { "Pay invoice" }, successors.Select(f => f.GetAttributeValue<string>("AT_NAME")));
             }
         }
 
@@ -328,6 +335,40 @@ namespace Evvitor.Tests
                 workbookPart.Workbook.Sheets.AppendChild(new Sheet { Id = workbookPart.GetIdOfPart(worksheetPart), SheetId = 1, Name = "Sheet1" });
             }
             return path;
+        }
+
+        // A configuration importing functions by their name as the successor of each row, with the function "order" as
+        // the root item, connected by CT_FOLLOWS to the row's item as given.
+        private string WriteRootConfiguration(string connectedChild)
+        {
+            return WriteWorkbook("configuration.xlsx", new[]
+            {
+                new[] { "", "[BOF]" },
+                new[] { "", "[GLOBAL]", "TheValue" },
+                new[] { "", "Version", "5.8" },
+                new[] { "", "ImportName", "Function list" },
+                new[] { "", "DataSheet", "1" },
+                new[] { "", "HeaderRow", "1" },
+                new[] { "", "FirstDataRow", "2" },
+                new[] { "", "ReleaseImportedElements", "false" },
+                new[] { "", "ExpireOldElements", "false" },
+                new[] { "", "[SELECTIONFILTER]", "TheValue" },
+                new[] { "", "RootItemClass", "IItem" },
+                new[] { "", "RootItemType", "OT_FUNC" },
+                new[] { "", "RootItemOriginKey", "order" },
+                new[] { "", "RootItemConnection", "CT_FOLLOWS" },
+                new[] { "", "RootItemConnectedChild", connectedChild },
+                new[] { "", "ItemClass", "IItem" },
+                new[] { "", "ItemKind", "OBJ" },
+                new[] { "", "ItemType", "OT_FUNC" },
+                new[] { "", "PredecessorItemKind", "OBJ" },
+                new[] { "", "PredecessorItemType", "OT_FUNC" },
+                new[] { "", "SuccessorItemKind", "OBJ" },
+                new[] { "", "SuccessorItemType", "OT_FUNC" },
+                new[] { "", "[COLUMNS]", "ColumnName", "Scheme", "Identity", "RequiredForImport", "AttributeType", "FirstAccessBehaviour", "AdditionalAccessBehaviour", "UnderlayingItem" },
+                new[] { "", "Name", "Function", "{0}", "1", "1", "AT_NAME", "OVERRIDE", "OVERRIDE", "SUCCESSOR" },
+                new[] { "", "[EOF]" }
+            });
         }
 
         private IStorage CreateConfiguredStorage()

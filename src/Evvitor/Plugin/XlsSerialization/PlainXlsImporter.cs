@@ -1001,7 +1001,8 @@ namespace Evvitor.Plugin.XlsSerialization
 				LogError(Resources.MSG_UNABLE_TO_CLASSIFY_CFGVALUE, $"SELECTIONFILTER//RootItemConnectedChild='{entryValue}'");
 				return null;
 			}
-			return entryValue;
+			// Accepted in any case; the root connection compares the upper-case spelling.
+			return entryValue.ToUpperInvariant();
 		}
 
 		/// <summary>
