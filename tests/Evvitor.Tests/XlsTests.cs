@@ -233,6 +233,62 @@ namespace Evvitor.Tests
             }
         }
 
+        // A type that no facet maps is imported all the same: its items are created without a facet view.
+        [Fact]
+        public void PlainXlsImporter_TypeOfNoFacet_CreatesItsItems()
+        {
+            var storage = CreateConfiguredStorage();
+            MvcTestHost.Configure(storage, MvcTestHost.METHOD.Replace("</ItemTypes>",
+                @"<ItemType Key=""OT_PROC"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" /></AttributeTypes></ItemType></ItemTypes>"));
+            var english = storage.CreateTransientItem(ItemKind.OBJ);
+            english.Type = "OTX_CONFIG_CULTURE";
+            english.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
+            english.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
+            storage.StoreWithDependencies(english);
+
+            var configuration = WriteWorkbook("configuration.xlsx", new[]
+            {
+                new[] { "", "[BOF]" },
+                new[] { "", "[GLOBAL]", "TheValue" },
+                new[] { "", "Version", "5.8" },
+                new[] { "", "ImportName", "Process list" },
+                new[] { "", "DataSheet", "1" },
+                new[] { "", "HeaderRow", "1" },
+                new[] { "", "FirstDataRow", "2" },
+                new[] { "", "ReleaseImportedElements", "false" },
+                new[] { "", "ExpireOldElements", "false" },
+                new[] { "", "[SELECTIONFILTER]", "TheValue" },
+                new[] { "", "ItemClass", "IItem" },
+                new[] { "", "ItemKind", "OBJ" },
+                new[] { "", "ItemType", "OT_PROC" },
+                new[] { "", "PredecessorItemKind", "OBJ" },
+                new[] { "", "PredecessorItemType", "OT_PROC" },
+                new[] { "", "SuccessorItemKind", "OBJ" },
+                new[] { "", "SuccessorItemType", "OT_PROC" },
+                new[] { "", "[COLUMNS]", "ColumnName", "Scheme", "Identity", "RequiredForImport", "AttributeType", "FirstAccessBehaviour", "AdditionalAccessBehaviour" },
+                new[] { "", "Name", "Process", "{0}", "1", "1", "AT_NAME", "OVERRIDE", "OVERRIDE" },
+                new[] { "", "[EOF]" }
+            });
+            var data = WriteWorkbook("processes.xlsx", new[] { new[] { "Process" }, new[] { "Order to cash" } });
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var user = context.Storage.GetSystemUser();
+                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
+
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["PlainXlsImporter"].GetInstance();
+                var settings = Settings(importer, ("PlainXlsImportConfigFilePath", configuration), ("ImportFilePath", data));
+                var log = new RecordingEventLog();
+                var operation = context.BeginImport(GridToken(context), importer, null, settings, new PluginOptions(log, null), null, null);
+                Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
+
+                var process = Assert.Single(context.Storage.FindEntities<IItem>(null, new[] { "OT_PROC" }, null));
+                Assert.Equal("Order to cash", process.GetAttributeValue<string>("AT_NAME"));
+            }
+        }
+
         // A root item that cannot be connected to the row's successor (no connection type of the method joins them): the
         // row is reported and left out, the import goes on.
         [Fact]

@@ -2479,7 +2479,8 @@ namespace Evvitor.Plugin.XlsSerialization
 
 		/// <summary>
 		/// Finds the facet whose element types map this item type. The view falls back from the
-		/// orphans view to the default view, then to the first view.
+		/// orphans view to the default view, then to the first view. With no such facet, the view,
+		/// element type and data source are null.
 		/// </summary>
 		private IFacetViewDataSource GetDataSource(string itemType, out FacetView view, out string elementTypeName)
 		{
@@ -2488,10 +2489,10 @@ namespace Evvitor.Plugin.XlsSerialization
 												y => y.Value.OrderedMappings.Any(
 													z => z.EntityTypeString == itemType)));
 
-			elementTypeName = facet.Type.ElementTypes.FirstOrDefault(x => x.Value.OrderedMappings.Any(y => y.EntityTypeString == itemType)).Key;
+			elementTypeName = facet?.Type.ElementTypes.FirstOrDefault(x => x.Value.OrderedMappings.Any(y => y.EntityTypeString == itemType)).Key;
 			
-			view = facet.Type.OrphansView.DefaultAtomicFacetView;
-			return view?.DataSource ?? (view = facet.Type.DefaultAtomicFacetView)?.DataSource ?? (view = facet.Type.OrderedFacetViews.FirstOrDefault())?.DataSource;
+			view = facet?.Type.OrphansView.DefaultAtomicFacetView;
+			return view?.DataSource ?? (view = facet?.Type.DefaultAtomicFacetView)?.DataSource ?? (view = facet?.Type.OrderedFacetViews.FirstOrDefault())?.DataSource;
 		}
 
 		/// <summary>
