@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Evvitor.Tests
 {
-    // The element subscriptions, leaders, data (v2) and Power Platform (v2 parent) Web APIs,
+    // The element subscriptions, leaders, data (v2) and Power Platform (v2 parent, v1 element) Web APIs,
     // requested through Web API's own pipeline over the routes RouteConfig registers (ApiTestHost), on a memory storage
     // of the test's own, for a user signed in on HttpContext.User.
     public class ElementApiTests : IDisposable
@@ -246,6 +246,22 @@ namespace Evvitor.Tests
             Assert.Equal("root", (string)parent["id"]);
             Assert.Equal(HttpStatusCode.NotFound, Status("v2/powerplatform/elements/no-such-id/parent"));
             Assert.Equal(HttpStatusCode.NotFound, Status("v2/powerplatform/elements/no-such-id/children"));
+        }
+
+        // Job 3: nulls asked for from the Power Platform API (v2 and v1) are in its responses only: the JSON settings the
+        // other APIs share stay as they are, so the data API (v2) still leaves null members out.
+        [Fact]
+        public void PowerPlatform_IncludeNullLeavesTheOtherApisWithoutNulls()
+        {
+            SignIn(Role.Viewer);
+
+            var (_, parent) = Ok("v2/powerplatform/elements/child/parent?view=tree&includeNull=true");
+            var (_, root) = Ok("v1/powerplatform/elements/root?includeNull=true");
+            var (_, element) = Ok("v2/data/elements/root");
+
+            Assert.Equal(JTokenType.Null, parent["responsibleId"]?.Type);
+            Assert.Equal(JTokenType.Null, root["responsibleId"]?.Type);
+            Assert.Null(element["properties"]["versionId"]);
         }
     }
 }

@@ -210,7 +210,7 @@ namespace Evvitor.Web.Controllers
 			var rootElements = proxies.CheckNull().Select(p => new PowerPlatformElement(token, p, includeNull));
 			var basicCollection = new PowerPlatformCollection<PowerPlatformElement>(rootElements);
 
-			return Ok(basicCollection);
+			return Content(HttpStatusCode.OK, basicCollection, jsonFormatter);
 		}
 
 		/// <summary>
@@ -247,7 +247,7 @@ namespace Evvitor.Web.Controllers
 			var proxy = ProxyBase.Get(token.Context, entity);
 			var element = new PowerPlatformElement(token, proxy, includeNull);
 
-			return Ok(element);
+			return Content(HttpStatusCode.OK, element, jsonFormatter);
 		}
 
 		/// <summary>
@@ -297,26 +297,21 @@ namespace Evvitor.Web.Controllers
 			return Ok(usePowerPlatformElement);
 		}
 
-		private static readonly object FormatterLock = new object();
+		private JsonMediaTypeFormatter jsonFormatter;
 
+		// Makes this request's own JSON formatter; the configuration's formatters and the shared default settings stay as they are, as other requests read them.
 		private void SetNullvalueHandling(bool includeNull)
 		{
-			lock (FormatterLock)
+			// Setting NullValueHandling = NullValueHandling.Include - if 'includeNull' is true. For example to force include null in 'BprElement.Ulid'.
+			var jsonSettings = new DefaultJsonSerializerSettings
 			{
-				// Setting NullValueHandling = NullValueHandling.Include - if 'includeNull' is true. For example to force include null in 'BprElement.Ulid'.
-				var jsonFormatter = Configuration.Formatters.JsonFormatter;
-				Configuration.Formatters.Remove(jsonFormatter);
+				NullValueHandling = includeNull ? NullValueHandling.Include : NullValueHandling.Ignore
+			};
 
-				var jsonSettings = DefaultJsonSerializerSettings.Instance;
-				jsonSettings.NullValueHandling = includeNull ? NullValueHandling.Include : NullValueHandling.Ignore;
-
-				jsonFormatter = new JsonMediaTypeFormatter
-				{
-					SerializerSettings = jsonSettings
-				};
-
-				Configuration.Formatters.Insert(0, jsonFormatter);
-			}
+			jsonFormatter = new JsonMediaTypeFormatter
+			{
+				SerializerSettings = jsonSettings
+			};
 		}
 
 		private bool TryInsertProxy(ContextToken token, ProxyBase parent, PowerPlatformElement element, ElementType elementType, out ProxyBase proxy)

@@ -57,8 +57,7 @@ namespace Evvitor.Web.Controllers
             [FromUri] string view = null,
             [FromUri]bool includeNull = false)
         {
-            // Must run before any model is built, since it swaps the serializer used for this
-            // response.
+            // Makes the formatter this action's response is written with.
             this.SetNullvalueHandling(includeNull);
             var entity = StorageUtility.LoadByOriginKey<IEntity>(token?.Context.Storage, id);
             if (entity == null)
@@ -107,7 +106,7 @@ namespace Evvitor.Web.Controllers
                 items.Add(res);
             }
 
-           return this.Ok(items);
+           return this.Content(System.Net.HttpStatusCode.OK, items, this.jsonFormatter);
         }
 
         [HttpGet]
@@ -142,34 +141,26 @@ namespace Evvitor.Web.Controllers
 
             var element = new PowerPlatformElement(token, parent, includeNull);
 
-            return this.Ok(element);
+            return this.Content(System.Net.HttpStatusCode.OK, element, this.jsonFormatter);
         }
 
-        private static readonly object FormatterLock = new object();
+        private System.Net.Http.Formatting.JsonMediaTypeFormatter jsonFormatter;
 
         /// <summary>
-        /// Replaces the JSON formatter on the configuration this controller sees with one whose
-        /// null handling follows the request.
+        /// Makes this request's own JSON formatter, whose null handling follows the request; the
+        /// configuration's formatters and the shared default settings are left as they are, as
+        /// other requests read them.
         /// </summary>
         private void SetNullvalueHandling(bool includeNull)
         {
-            lock (FormatterLock)
+            var settings = new DefaultJsonSerializerSettings
             {
-                var old = this.Configuration.Formatters.JsonFormatter;
-                this.Configuration.Formatters.Remove(old);
-
-                // The shared default settings instance is modified in place, so null handling is set
-                // explicitly on every request.
-                var settings = DefaultJsonSerializerSettings.Instance;
-                settings.NullValueHandling = includeNull ? Newtonsoft.Json.NullValueHandling.Include : Newtonsoft.Json.NullValueHandling.Ignore;
-                var currentFormatter = new System.Net.Http.Formatting.JsonMediaTypeFormatter()
-                {
-                    SerializerSettings = settings,
-                };
-
-                // Inserted at index 0 so content negotiation picks this formatter first.
-                this.Configuration.Formatters.Insert(0, currentFormatter);
-            }
+                NullValueHandling = includeNull ? Newtonsoft.Json.NullValueHandling.Include : Newtonsoft.Json.NullValueHandling.Ignore,
+            };
+            this.jsonFormatter = new System.Net.Http.Formatting.JsonMediaTypeFormatter()
+            {
+                SerializerSettings = settings,
+            };
         }
         #endregion
     }
