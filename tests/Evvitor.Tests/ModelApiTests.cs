@@ -244,6 +244,23 @@ namespace Evvitor.Tests
             Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Get, "v1/reporting/no-such-id").Status);
         }
 
+        // Job 4: with the feature that enables version ids for non-releasable elements on, a function (no release cycle,
+        // so no versions) is its own version: its version id is its id.
+        [Fact]
+        public void ReportingApi_VersionIdFeatureOn_NonReleasableElementIsItsOwnVersion()
+        {
+            var feature = Item("OTX_FEATURE_FLAG", "version-ids");
+            feature.SetAttributeValue("ATX_FEATURE_ID", CultureInfo.InvariantCulture, "EnableVersionIdForNonReleasableElementsFeature");
+            feature.SetAttributeValue("ATX_FEATURE_ACTIVATION", CultureInfo.InvariantCulture, "AVTX_FEATURE_ACTIVATION_ACTIVATED");
+            _storage.StoreWithDependencies(feature);
+            SignIn(Role.Viewer);
+
+            var (status, element) = Send(HttpMethod.Get, "v1/reporting/root");
+
+            Assert.True(status == HttpStatusCode.OK, element?.ToString());
+            Assert.Equal("root", (string)element.SelectToken("$..values[0].versionId"));
+        }
+
         // Job 5: the stereotypes API lists the stereotypes and the API name API the localized API names; a stereotype
         // id that the storage does not hold is not found.
         [Fact]

@@ -75,8 +75,8 @@ namespace Evvitor.Web.Models.ReportingV1
                 token.Context.Storage.GetActivatedFeatureIds().Contains(
                     "EnableVersionIdForNonReleasableElementsFeature");
 
-            // With the feature on, VersionId is null whether or not the type supports versions;
-            // with it off, it depends on that support below.
+            // VersionId is null for a type that supports versions; for one without version support
+            // it is the element's origin key only with the feature on, and null with it off.
             if (isEnableVersionIdForNonReleasableElementsFeature) VersionId = null;
 
             if (elementType?.SupportsVersions == true)
@@ -87,7 +87,7 @@ namespace Evvitor.Web.Models.ReportingV1
             }
             else
             {
-                if (!isEnableVersionIdForNonReleasableElementsFeature)
+                if (isEnableVersionIdForNonReleasableElementsFeature)
                     VersionId = adjustedEntity.OriginKey;
                 SupportsVersions = false;
                 // Elements without version support have no version objects to carry their data, so
