@@ -118,6 +118,20 @@ namespace Evvitor.Tests
             Assert.NotNull(beta.Storage.FindEntity<IUser>("ATX_PROFILE_EMAIL", "ann@example.com", CultureInfo.InvariantCulture, PermissionType.None, "UTX_WebUser"));
         }
 
+        // A storage asked for with a culture that does not exist is refused, and the storage entry already made for it is
+        // deleted again.
+        [Fact]
+        public void Create_WithUnknownCulture_IsRefusedAndTheStorageDeleted()
+        {
+            var storage = new JObject { ["id"] = "gamma", ["title"] = "Gamma", ["pool"] = _pool, ["defaultDataCulture"] = 1033, ["optionalCultures"] = new JArray(4242) };
+            SignIn("ATX_ROLE_ADMINISTRATOR", "ATX_ROLE_EDITOR", "ATX_ROLE_VIEWER");
+
+            var (status, body) = ApiTestHost.SendJson(HttpMethod.Post, $"/{_collection}/_admin/_api/v1/storages", storage);
+
+            Assert.True(status == HttpStatusCode.BadRequest, status + ": " + body);
+            Assert.Null(_collectionContext.Storage.FindEntity<IItem>("AT_ID", "gamma", CultureInfo.InvariantCulture, PermissionType.None, "OTX_STORAGE"));
+        }
+
         // A signed-in user of the collection (in the roles given) on a request with the route values of the storages
         // routes (the collection, and the tenant default "_admin"): the collection's web application is the current one.
         private void SignIn(params string[] roles)

@@ -115,7 +115,17 @@ namespace Evvitor.Web.Controllers
                 return DeleteStorageAndReturnActionResult(context, storage, BadRequest($"Unable to create storage. The users limit is reached."));
             }
 
-            if (!SetCultures(model, newStorageContext, role))
+            bool culturesSet;
+            try
+            {
+                culturesSet = SetCultures(model, newStorageContext, role);
+            }
+            catch (CultureNotFoundException e)
+            {
+                return DeleteStorageAndReturnActionResult(context, storage, BadRequest($"Unable to create storage. ({e.Message})"));
+            }
+
+            if (!culturesSet)
             {
                 return DeleteStorageAndReturnActionResult(context, storage, BadRequest($"Unable to create storage. Cultures facet is missing."));
             }
