@@ -2,6 +2,7 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web.Mvc;
 using System.Web.Routing;
 using Evvitor.Base.Framework;
@@ -100,6 +101,26 @@ namespace Evvitor.Tests
 
                 Assert.Equal("related", (string)related.type);
                 Assert.False((bool)related.enableCellEdit);
+            }
+        }
+
+        // The dialog of a column of related elements in a related view gets the column's title as JSON in a single-quoted
+        // attribute: a title with an apostrophe and quotes reaches it whole.
+        [Fact]
+        public void FacetColumns_RelatedColumnsDialog_GetsItsTitleWhole()
+        {
+            Configure(_storage, METHOD.Replace(@"Key=""AT_DESC"" DataType=""SingleLineText""", @"Key=""AT_DESC"" DataType=""Related"""),
+                RULE_SET.Replace(@"Type=""Grid""", @"Type=""Related"""),
+                STRINGS.Replace("</Strings>", @"<String Key=""AttributeType.AT_DESC"">Owner's &quot;unit&quot;</String></Strings>"));
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = MvcTestHost.Context(_storage))
+            {
+                var controller = MvcTestHost.Controller(new FacetController(), context, _viewer, "Facet", "Data", new { data = "viewer", lcid = "1033", id = "Functions", render = "Grid" }, null, null);
+
+                var related = controller.GetColumns(Bind<FacetViewSelection>(controller, new FacetViewSelectionBinder(), "selection")).Single(c => (string)c.name == "AT_DESC");
+                var information = Regex.Match((string)related.editableCellTemplate, "data-pz-dialog-information='([^']*)'").Groups[1].Value;
+
+                Assert.Equal("Owner's \"unit\"", (string)JObject.Parse(information)["title"]);
             }
         }
 
