@@ -202,6 +202,43 @@ namespace Evvitor.Tests
             }
         }
 
+        // Copying an edit dialog's connected items onto its function: the dialog connects the function to itself, which the
+        // function's context refuses to add, and the copy reports that failure instead of success.
+        [Fact]
+        public void CopyProperties_ARelatedItemThatCannotBeAdded_IsReported()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            StorageConfiguration.Configure(storage);
+            // The program's rule sets hold a Users facet, where the user's scope filters are read.
+            var ruleSet = storage.GetObject<RuleSet>();
+            var users = new FacetType { Name = "Users" };
+            users.OrderedFacetViews.Add(new FacetView { Key = "Users", Type = FacetViewType.Grid });
+            ruleSet.OrderedFacetTypes.Add(users);
+            storage.SetObject(ruleSet);
+            var strings = storage.GetObject<Strings>(CultureInfo.InvariantCulture.TwoLetterISOLanguageName);
+            strings.TryAddString(users.TextKey + ".ApiName", "users");
+            storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, strings);
+            var function = Item(storage, "f", "OT_FUNC");
+            Connect(storage, Item(storage, "f-dialog", "OT_FUNC"), function, "c-self");
+
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var facet = context.Facets["Processes"];
+                var token = new ContextToken(context, Role.Administrator, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
+                var configuration = new ConnectedItemsContext { Key = "connected", Location = ConnectedItemsContext.ShapeLocation.None };
+                configuration.OrderedRelatedFilters.Add(new RelatedFilter { Key = "OT_FUNC" });
+                configuration.OrderedRelationFilters.Add(new TypeRef { Key = "CT_EXEC_1" });
+                var properties = new Dictionary<GroupItem, FacetViewProperty> { [configuration] = new FacetViewProperty(configuration, (p, t) => new RelatedContext(configuration, p, t)) };
+
+                var result = new CopyingAction().CopyProperties(ProxyBase.Get(context, context.Storage.LoadByOriginKey<IItem>("f")), ProxyBase.Get(context, context.Storage.LoadByOriginKey<IItem>("f-dialog")), token, properties);
+
+                Assert.Equal(OperationResultType.Warning, result.Type);
+            }
+        }
+
         // The fields of a process in a grid: an editor may edit a field not flagged always editable, as he may edit the
         // process; a viewer, for whom the process is read-only, may still edit a field flagged always editable, since he
         // holds the permission to edit the process.
@@ -407,6 +444,17 @@ namespace Evvitor.Tests
             var facet = context.Facets["Processes"];
             facet.DefaultFacetView.DataSource.Initialize(context, facet.DefaultFacetView);
             return new ContextToken(context, Role.Editor, context.Storage.GetSystemUser(), facet, facet.DefaultFacetView);
+        }
+
+        // The editing actions' copy of a dialog's values onto the element, on one token for both.
+        private sealed class CopyingAction : ValidatingViewContentActionBase
+        {
+            public override OperationDataResult<bool> CanExecute(FacetViewSelection selection) => throw new NotSupportedException();
+
+            public override OperationDataResult<ViewContentActionResult> Execute(FacetViewSelection selection, IEnumerable<FacetViewSelection> dialogResult) => throw new NotSupportedException();
+
+            public OperationResult CopyProperties(ProxyBase proxy, ProxyBase dialogProxy, ContextToken token, Dictionary<GroupItem, FacetViewProperty> properties)
+                => CopyProperties(proxy, token, properties, dialogProxy, token, properties, out _);
         }
 
         private static IItem Item(IStorage storage, string originKey, string type, ItemKind kind = ItemKind.OBJ)

@@ -287,8 +287,9 @@ public class EditAttributesAction : ValidatingViewContentActionBase
             false);
 
         // oldNewProperties receives old/new value pairs per property, and the auto transition
-        // check below reads it after the commit.
-        CopyProperties(
+        // check below reads it after the commit. A related item that could not be added or
+        // removed fails the action, and the transaction is left without commit.
+        var copyResult = CopyProperties(
             oldProxy,
             oldToken,
             oldProperties,
@@ -296,6 +297,13 @@ public class EditAttributesAction : ValidatingViewContentActionBase
             newPrivilegedToken,
             newProperties,
             out var oldNewProperties);
+        if (copyResult.Type != OperationResultType.Success)
+        {
+            return new OperationDataResult<ViewContentActionResult>(
+                new ViewContentActionResult(),
+                copyResult.Type,
+                copyResult.Message);
+        }
 
         var oldSelection = selection;
         var newSelection = new[]

@@ -138,7 +138,11 @@ namespace Evvitor.Base.Framework.FrameworkServices
                     GenericEqualityComparer<GroupItem>.Create(g => g.Key, StringComparison.OrdinalIgnoreCase));
                 var oldassignedToOriginKey = RelatedEntitiesContext.GetOriginKeys(sourceOfModifications.PrimaryEntity, ASSIGNEDTO_ATTRIBUTE_TYPE).FirstOrDefault();
  
-                CopyProperties(sourceOfModifications, newToken, newProperties, currentModifyingFeedbackAction, oldToken, properties, out var changedValues);
+                var copyResult = CopyProperties(sourceOfModifications, newToken, newProperties, currentModifyingFeedbackAction, oldToken, properties, out var changedValues);
+                if (copyResult.Type != OperationResultType.Success)
+                {
+                    return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(), copyResult.Type, copyResult.Message);
+                }
  
                 // generate history entry for the original feedback action from the modifications
                 GenerateHistoryEntry(sourceOfModifications, currentModifyingFeedbackAction, oldToken, changedValues, selection.Token.User);

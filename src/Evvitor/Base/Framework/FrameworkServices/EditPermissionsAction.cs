@@ -166,7 +166,8 @@ namespace Evvitor.Base.Framework.FrameworkServices
                 // recalculation that throws leaves nothing committed.
                 using (var ts = new TransactionScope(selection.Token.Context.Storage))
                 {
-                    CopyProperties(originProxy, originToken, originProperties, originDialogProxy, privilegedDialogToken, newProperties, out var changedProperties); 
+                    var copyResult = CopyProperties(originProxy, originToken, originProperties, originDialogProxy, privilegedDialogToken, newProperties, out var changedProperties); 
+                    if (copyResult.Type != OperationResultType.Success) return new OperationDataResult<ViewContentActionResult>(new ViewContentActionResult(), copyResult.Type, copyResult.Message);
 
                     // Re-assign own permission control to origin
                     changedPermissionControls = CopyPermissionControls(selection.Token.Context, originDialogProxy, originProxy);

@@ -256,10 +256,10 @@ namespace Evvitor.Base.Framework.FrameworkServices
             sb.AppendFormat("</{0}></td></tr>", isNew ? "span" : "s");
         }
 
-        private static void CopyRelatedContext(ProxyBase oldProxy, ContextToken oldToken, RelatedContext oldRelatedContext, ProxyBase newProxy, ContextToken newToken, RelatedContext newRelatedContext)
+        private static OperationResult CopyRelatedContext(ProxyBase oldProxy, ContextToken oldToken, RelatedContext oldRelatedContext, ProxyBase newProxy, ContextToken newToken, RelatedContext newRelatedContext)
         {
             // Removals are applied before additions. Both act on the record through the record's
-            // own configuration, not the dialog's.
+            // own configuration, not the dialog's. The first failed result is returned, or a success.
             GetRelatedContextChanges(oldProxy, oldToken, oldRelatedContext, newProxy, newToken, newRelatedContext, out _, out IEnumerable<ProxyBase> added, out IEnumerable<ProxyBase> removed);
             List<OperationResult> operationResult = new List<OperationResult>();
             foreach (ProxyBase oldItem in removed)
@@ -271,6 +271,8 @@ namespace Evvitor.Base.Framework.FrameworkServices
             {
                 operationResult.Add(oldRelatedContext.Configuration.Add(oldToken, oldProxy, newItem));
             }
+
+            return operationResult.FirstOrDefault(r => r.Type != OperationResultType.Success) ?? new OperationResult();
         }
 
         private static void GetLinksValueChanges(ProxyBase oldProxy, ContextToken oldToken, LinksValue oldValue, ProxyBase newProxy, ContextToken newToken, LinksValue newValue, out IEnumerable<Link> unchanged, out IEnumerable<Link> added, out IEnumerable<Link> removed)
@@ -338,13 +340,13 @@ namespace Evvitor.Base.Framework.FrameworkServices
             removed = removedItems;
         }
 
-        private static void HandleValueChange(ProxyBase oldProxy, ContextToken oldToken, Dictionary<GroupItem, FacetViewProperty> oldProperties, ProxyBase newProxy, ContextToken newToken, KeyValuePair<GroupItem, FacetViewProperty> kvp, object newValue, object oldValue)
+        private static OperationResult HandleValueChange(ProxyBase oldProxy, ContextToken oldToken, Dictionary<GroupItem, FacetViewProperty> oldProperties, ProxyBase newProxy, ContextToken newToken, KeyValuePair<GroupItem, FacetViewProperty> kvp, object newValue, object oldValue)
         {
             if (newValue is RelatedContext newRelatedContext)
             {
                 // A RelatedContext in the dialog is assumed to face a RelatedContext on the
                 // record; any other old value makes this cast throw.
-                CopyRelatedContext(oldProxy, oldToken, (RelatedContext)oldValue, newProxy, newToken, newRelatedContext);
+                return CopyRelatedContext(oldProxy, oldToken, (RelatedContext)oldValue, newProxy, newToken, newRelatedContext);
             }
             else
             {
@@ -359,13 +361,16 @@ namespace Evvitor.Base.Framework.FrameworkServices
                     oldProxy.PrimaryEntity.CopyLinks(oldProxy.Context, oldProxy.Context.Storage.CurrentUserEntity, null, "ATX_LINKS", "ATX_VIEWER_LINKS", false);
                 }
             }
+
+            return new OperationResult();
         }
 
-        private static void HandleValueRemoval(ProxyBase oldProxy, ContextToken oldToken, Dictionary<GroupItem, FacetViewProperty> oldProperties, Dictionary<GroupItem, (object newValue, object oldValue)> changedValues, KeyValuePair<GroupItem, FacetViewProperty> kvp, object newValue, object oldValue)
+        private static OperationResult HandleValueRemoval(ProxyBase oldProxy, ContextToken oldToken, Dictionary<GroupItem, FacetViewProperty> oldProperties, Dictionary<GroupItem, (object newValue, object oldValue)> changedValues, KeyValuePair<GroupItem, FacetViewProperty> kvp, object newValue, object oldValue)
         {
             // Removals are recorded before any change is applied, so the caller sees them even if
             // a later step throws.
             changedValues[kvp.Key] = (newValue, oldValue);
+            OperationResult result = new OperationResult();
             if (oldValue is RelatedContext oldRelatedContext)
             {
                 foreach (ProxyBase item in oldRelatedContext.Configuration.Get(oldToken, oldProxy))
@@ -374,7 +379,11 @@ namespace Evvitor.Base.Framework.FrameworkServices
                     // so either every item is removed or none is.
                     if (oldRelatedContext.Configuration.CanRemove(oldToken, oldProxy))
                     {
-                        oldRelatedContext.Configuration.Remove(oldToken, oldProxy, item);
+                        OperationResult removed = oldRelatedContext.Configuration.Remove(oldToken, oldProxy, item);
+                        if (result.Type == OperationResultType.Success)
+                        {
+                            result = removed;
+                        }
                     }
                 }
             }
@@ -388,13 +397,16 @@ namespace Evvitor.Base.Framework.FrameworkServices
                     oldProxy.PrimaryEntity.CopyLinks(oldProxy.Context, oldProxy.Context.Storage.CurrentUserEntity, null, "ATX_LINKS", "ATX_VIEWER_LINKS", true);
                 }
             }
+
+            return result;
         }
 
         /// <summary>
         /// Copies the dialog's values onto the record in the order of newProperties and reports
-        /// each changed key as a (new, old) pair.
+        /// each changed key as a (new, old) pair. Returns the first failed result of adding or
+        /// removing a related item, at which the copy stops, or a success.
         /// </summary>
-        protected void CopyProperties(ProxyBase oldProxy, ContextToken oldToken, Dictionary<GroupItem, FacetViewProperty> oldProperties, ProxyBase newProxy, ContextToken newToken, Dictionary<GroupItem, FacetViewProperty> newProperties, out Dictionary<GroupItem, (object newValue, object oldValue)> changedValues)
+        protected OperationResult CopyProperties(ProxyBase oldProxy, ContextToken oldToken, Dictionary<GroupItem, FacetViewProperty> oldProperties, ProxyBase newProxy, ContextToken newToken, Dictionary<GroupItem, FacetViewProperty> newProperties, out Dictionary<GroupItem, (object newValue, object oldValue)> changedValues)
         {
             changedValues = new Dictionary<GroupItem, (object, object)>();
             foreach (KeyValuePair<GroupItem, FacetViewProperty> kvp in newProperties)
@@ -413,7 +425,11 @@ namespace Evvitor.Base.Framework.FrameworkServices
                     {
                         if (!isOldEmpty)
                         {
-                            HandleValueRemoval(oldProxy, oldToken, oldProperties, changedValues, kvp, newValue, oldValue);
+                            OperationResult result = HandleValueRemoval(oldProxy, oldToken, oldProperties, changedValues, kvp, newValue, oldValue);
+                            if (result.Type != OperationResultType.Success)
+                            {
+                                return result;
+                            }
                         }
                     }
                     else
@@ -426,10 +442,16 @@ namespace Evvitor.Base.Framework.FrameworkServices
                         // This runs even when the values compare equal, so the setter and any
                         // related-item sync always run for non-empty dialog values. Only differing
                         // values are recorded in changedValues.
-                        HandleValueChange(oldProxy, oldToken, oldProperties, newProxy, newToken, kvp, newValue, oldValue);
+                        OperationResult result = HandleValueChange(oldProxy, oldToken, oldProperties, newProxy, newToken, kvp, newValue, oldValue);
+                        if (result.Type != OperationResultType.Success)
+                        {
+                            return result;
+                        }
                     }
                 }
             }
+
+            return new OperationResult();
         }
         private delegate void GetChangesAction<in TValue, TResult>(ProxyBase oldProxy, ContextToken oldToken, TValue oldValue, ProxyBase newProxy, ContextToken newToken, TValue newValue, out IEnumerable<TResult> unchanged, out IEnumerable<TResult> added, out IEnumerable<TResult> removed);
     }
