@@ -82,7 +82,7 @@ Evvitor.Base.Framework.FrameworkServices.Configuration.Attribute attribute = Mod
 
     string classesAttributeContainer = attributeType != null && (attributeType.DataType == Evvitor.Base.Framework.Method.AttributeDataType.MultiLineText || 
         attributeType.DataType == Evvitor.Base.Framework.Method.AttributeDataType.LongText || 
-        (attributeType.DataType == Evvitor.Base.Framework.Method.AttributeDataType.CombinedValue && !propertyGridItemModel.IsEditorDisabled && !((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))) ? "ELROTIX-Details-Label-BlockDisplay" : string.Empty;
+        (attributeType.DataType == Evvitor.Base.Framework.Method.AttributeDataType.CombinedValue && !propertyGridItemModel.IsEditorDisabled && attributeTypeRef != null && !((Evvitor.Base.Framework.Method.KindType)attributeTypeRef.Kind).HasFlag(Evvitor.Base.Framework.Method.KindType.ForceConfigurationView))) ? "ELROTIX-Details-Label-BlockDisplay" : string.Empty;
     string dataBinding = propertyGridItemModel.IsEditorDisabled ? "editordisabledandnotempty" : "iseditorornotempty";
 
     Evvitor.Base.Framework.Configuration.DisplayFormat format = Model.Format;

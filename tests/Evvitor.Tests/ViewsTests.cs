@@ -5,9 +5,22 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Web;
+using System.Web.Mvc;
 using System.Web.Razor;
 using System.Xml.Linq;
+using Evvitor.Base.Framework;
+using Evvitor.Base.Framework.BusinessObjects;
+using Evvitor.Base.Framework.FrameworkServices.Configuration;
+using Evvitor.Base.Framework.FrameworkServices.Configuration.Rules;
+using Evvitor.Base.Framework.FrameworkServices.Plugins;
+using Evvitor.Base.Framework.FrameworkServices.Utilities;
+using Evvitor.Base.Framework.Utilities;
+using Evvitor.Plugin.MemoryStorage;
+using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Controllers;
+using Evvitor.Web.Plugin.Base.Areas.BasePlugin.Models;
 using Microsoft.CSharp;
+using RazorGenerator.Mvc;
 using Xunit;
 
 namespace Evvitor.Tests
@@ -68,6 +81,51 @@ namespace Evvitor.Tests
             Assert.False(results.Errors.HasErrors, string.Join("\n", results.Errors.Cast<CompilerError>().Where(e => !e.IsWarning)));
         }
 
+        // The details view of an attribute that the element's type does not hold: an architect's combined value, whose
+        // editor is on, renders nothing for it, as for any attribute the type lacks.
+        [Fact]
+        public void AttributeView_CombinedValueTheElementsTypeLacks_RendersNothing()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "views-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.CreateFileStorage(Path.Combine(folder, "functions.symx"), noBackup: true);
+            MvcTestHost.Configure(storage, MvcTestHost.METHOD.Replace(@"<AttributeType Key=""AT_LINKS""", @"<AttributeType Key=""AT_SCORE"" DataType=""CombinedValue"" /><AttributeType Key=""AT_LINKS"""),
+                MvcTestHost.RULE_SET.Replace(@"Type=""Grid""", @"Type=""Document"""));
+            MvcTestHost.AddFunctions(storage);
+            var architect = MvcTestHost.User(storage, "architect", "ATX_ROLE_ARCHITECT");
+            var restore = MvcTestHost.UseAsSystemAdministration(storage, folder);
+            try
+            {
+                using (ThreadManager.CreateCurrentThreadContext())
+                using (var context = MvcTestHost.Context(storage))
+                {
+                    MvcTestHost.SignIn(context, architect);
+                    var facet = context.Facets["Functions"];
+                    var token = new ContextToken(context, Role.Architect, context.Storage.LoadByOriginKey<IUser>(architect), facet, facet.DefaultFacetView);
+                    var attribute = new Base.Framework.FrameworkServices.Configuration.Attribute { Key = "AT_SCORE" };
+                    var group = new PropertyGridGroupModel(token, new FacetViewGroup(Enumerable.Empty<FacetViewProperty>(), new GroupDefinition { Key = "General" }), ProxyBase.Get(context, context.Storage.LoadByOriginKey<IItem>("order")));
+                    var viewData = group.CreateViewDictionary(attribute);
+                    viewData.Model = attribute;
+                    var controller = MvcTestHost.Controller(new DetailsController(), context, architect, "Details", "Attribute", new { data = "architect", lcid = "1033" }, null, null);
+                    var http = new MvcTestHost.FakeHttpContext(controller.HttpContext.User, new PageRequest(), null);
+                    var writer = new StringWriter();
+                    Assert.False(group.IsEditorDisabled);
+
+                    new PrecompiledMvcView("~/Areas/BasePlugin/Views/Details/Attribute.cshtml", null, typeof(ASP._Areas_BasePlugin_Views_Details_Attribute_cshtml), false)
+                        .Render(new ViewContext(new ControllerContext(http, controller.RouteData, controller), new MvcTestHost.NoView(), viewData, new TempDataDictionary(), writer), writer);
+
+                    Assert.Equal("", writer.ToString().Trim());
+                }
+            }
+            finally
+            {
+                restore();
+                storage.Dispose();
+                try { Directory.Delete(folder, true); } catch (IOException) { }
+            }
+        }
+
         // The namespaces of the system.web.webPages.razor section in the web.config nearest to the view.
         private static IEnumerable<string> RazorNamespaces(string web, string folder)
         {
@@ -81,6 +139,12 @@ namespace Evvitor.Tests
                 }
             }
             return Enumerable.Empty<string>();
+        }
+
+        // A request as the page asks it: a remote one.
+        private sealed class PageRequest : HttpRequestBase
+        {
+            public override bool IsLocal => false;
         }
 
         private static bool IsManaged(string file)
