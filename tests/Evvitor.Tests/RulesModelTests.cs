@@ -106,18 +106,7 @@ namespace Evvitor.Tests
         [Fact]
         public void RelatedContext_ListsTheConnectedItemsOfAProxy()
         {
-            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
-            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
-            StorageConfiguration.Configure(storage);
-            // The program's rule sets hold a Users facet, where the user's scope filters are read.
-            var ruleSet = storage.GetObject<RuleSet>();
-            var users = new FacetType { Name = "Users" };
-            users.OrderedFacetViews.Add(new FacetView { Key = "Users", Type = FacetViewType.Grid });
-            ruleSet.OrderedFacetTypes.Add(users);
-            storage.SetObject(ruleSet);
-            var strings = storage.GetObject<Strings>(CultureInfo.InvariantCulture.TwoLetterISOLanguageName);
-            strings.TryAddString(users.TextKey + ".ApiName", "users");
-            storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, strings);
+            var storage = StorageWithUsersFacet();
             var function = Item(storage, "f", "OT_FUNC");
             Connect(storage, function, Item(storage, "org-a", "OT_ORG"), "c-a");
             Connect(storage, Item(storage, "f-other", "OT_FUNC"), Item(storage, "org-b", "OT_ORG"), "c-b");
@@ -207,18 +196,7 @@ namespace Evvitor.Tests
         [Fact]
         public void CopyProperties_ARelatedItemThatCannotBeAdded_IsReported()
         {
-            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
-            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
-            StorageConfiguration.Configure(storage);
-            // The program's rule sets hold a Users facet, where the user's scope filters are read.
-            var ruleSet = storage.GetObject<RuleSet>();
-            var users = new FacetType { Name = "Users" };
-            users.OrderedFacetViews.Add(new FacetView { Key = "Users", Type = FacetViewType.Grid });
-            ruleSet.OrderedFacetTypes.Add(users);
-            storage.SetObject(ruleSet);
-            var strings = storage.GetObject<Strings>(CultureInfo.InvariantCulture.TwoLetterISOLanguageName);
-            strings.TryAddString(users.TextKey + ".ApiName", "users");
-            storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, strings);
+            var storage = StorageWithUsersFacet();
             var function = Item(storage, "f", "OT_FUNC");
             Connect(storage, Item(storage, "f-dialog", "OT_FUNC"), function, "c-self");
 
@@ -455,6 +433,24 @@ namespace Evvitor.Tests
 
             public OperationResult CopyProperties(ProxyBase proxy, ProxyBase dialogProxy, ContextToken token, Dictionary<GroupItem, FacetViewProperty> properties)
                 => CopyProperties(proxy, token, properties, dialogProxy, token, properties, out _);
+        }
+
+        // A temporary memory storage that holds, as the program's rule sets do, a Users facet, where the user's scope
+        // filters are read.
+        private static IStorage StorageWithUsersFacet()
+        {
+            PluginManager.RegisterPlugin(typeof(MemoryStorageProvider));
+            var storage = PluginExtensions.LoadStorage("MemoryStorageProvider", $"temporary=true;identity={Guid.NewGuid()}");
+            StorageConfiguration.Configure(storage);
+            var ruleSet = storage.GetObject<RuleSet>();
+            var users = new FacetType { Name = "Users" };
+            users.OrderedFacetViews.Add(new FacetView { Key = "Users", Type = FacetViewType.Grid });
+            ruleSet.OrderedFacetTypes.Add(users);
+            storage.SetObject(ruleSet);
+            var strings = storage.GetObject<Strings>(CultureInfo.InvariantCulture.TwoLetterISOLanguageName);
+            strings.TryAddString(users.TextKey + ".ApiName", "users");
+            storage.SetObject(typeof(Strings), CultureInfo.InvariantCulture.TwoLetterISOLanguageName, strings);
+            return storage;
         }
 
         private static IItem Item(IStorage storage, string originKey, string type, ItemKind kind = ItemKind.OBJ)

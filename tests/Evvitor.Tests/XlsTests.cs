@@ -57,10 +57,7 @@ namespace Evvitor.Tests
         public void FacetView_ExportedToXlsx_ReimportsAChangedCell()
         {
             var storage = CreateConfiguredStorage();
-            var english = storage.CreateTransientItem(ItemKind.OBJ);
-            english.Type = "OTX_CONFIG_CULTURE";
-            english.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
-            english.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
+            var english = English(storage);
             MvcTestHost.AddFunctions(storage);
             var order = storage.LoadByOriginKey<IItem>("order");
             order.SetAttributeValue("AT_DESC", CultureInfo.InvariantCulture, "Checks the order");
@@ -173,40 +170,16 @@ namespace Evvitor.Tests
         public void PlainXlsImporter_WithOwnConfiguration_UpdatesAndCreatesFunctions()
         {
             var storage = CreateConfiguredStorage();
-            var english = storage.CreateTransientItem(ItemKind.OBJ);
-            english.Type = "OTX_CONFIG_CULTURE";
-            english.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
-            english.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
             var order = storage.CreateTransientItem(ItemKind.OBJ);
             order.Type = "OT_FUNC";
             order.SetAttributeValue("AT_NAME", CultureInfo.InvariantCulture, "Check order");
             order.SetAttributeValue("AT_DESC", CultureInfo.InvariantCulture, "old text");
-            storage.StoreWithDependencies(new IStorable[] { english, order });
+            storage.StoreWithDependencies(new IStorable[] { English(storage), order });
 
-            var configuration = WriteWorkbook("configuration.xlsx", new[]
-            {
-                new[] { "", "[BOF]" },
-                new[] { "", "[GLOBAL]", "TheValue" },
-                new[] { "", "Version", "5.8" },
-                new[] { "", "ImportName", "Function list" },
-                new[] { "", "DataSheet", "1" },
-                new[] { "", "HeaderRow", "1" },
-                new[] { "", "FirstDataRow", "2" },
-                new[] { "", "ReleaseImportedElements", "false" },
-                new[] { "", "ExpireOldElements", "false" },
-                new[] { "", "[SELECTIONFILTER]", "TheValue" },
-                new[] { "", "ItemClass", "IItem" },
-                new[] { "", "ItemKind", "OBJ" },
-                new[] { "", "ItemType", "OT_FUNC" },
-                new[] { "", "PredecessorItemKind", "OBJ" },
-                new[] { "", "PredecessorItemType", "OT_FUNC" },
-                new[] { "", "SuccessorItemKind", "OBJ" },
-                new[] { "", "SuccessorItemType", "OT_FUNC" },
+            var configuration = WriteConfiguration("OT_FUNC", new string[0][],
                 new[] { "", "[COLUMNS]", "ColumnName", "Scheme", "Identity", "RequiredForImport", "AttributeType", "FirstAccessBehaviour", "AdditionalAccessBehaviour" },
                 new[] { "", "Name", "Function", "{0}", "1", "1", "AT_NAME", "OVERRIDE", "OVERRIDE" },
-                new[] { "", "Description", "Description", "{0}", "0", "0", "AT_DESC", "OVERRIDE", "OVERRIDE" },
-                new[] { "", "[EOF]" }
-            });
+                new[] { "", "Description", "Description", "{0}", "0", "0", "AT_DESC", "OVERRIDE", "OVERRIDE" });
             var data = WriteWorkbook("functions.xlsx", new[]
             {
                 new[] { "Function", "Description" },
@@ -214,23 +187,12 @@ namespace Evvitor.Tests
                 new[] { "Ship goods", "Ships the goods" }
             });
 
-            using (ThreadManager.CreateCurrentThreadContext())
-            using (var context = new FixedContext(storage))
+            ImportPlain(storage, configuration, data, (imported, messages) =>
             {
-                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
-                var user = context.Storage.GetSystemUser();
-                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
-
-                var importer = (IImporter)PluginManager.GetInstance().Plugins["PlainXlsImporter"].GetInstance();
-                var settings = Settings(importer, ("PlainXlsImportConfigFilePath", configuration), ("ImportFilePath", data));
-                var log = new RecordingEventLog();
-                var operation = context.BeginImport(GridToken(context), importer, null, settings, new PluginOptions(log, null), null, null);
-                Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
-
-                var functions = context.Storage.FindEntities<IItem>(null, new[] { "OT_FUNC" }, null)
+                var functions = imported.FindEntities<IItem>(null, new[] { "OT_FUNC" }, null)
                     .ToDictionary(f => f.GetAttributeValue<string>("AT_NAME"), f => f.GetAttributeValue<string>("AT_DESC"));
                 Assert.Equal(new Dictionary<string, string> { ["Check order"] = "Checks the order", ["Ship goods"] = "Ships the goods" }, functions);
-            }
+            });
         }
 
         // A type that no facet maps is imported all the same: its items are created without a facet view.
@@ -240,53 +202,18 @@ namespace Evvitor.Tests
             var storage = CreateConfiguredStorage();
             MvcTestHost.Configure(storage, MvcTestHost.METHOD.Replace("</ItemTypes>",
                 @"<ItemType Key=""OT_PROC"" Kind=""OBJ""><AttributeTypes><AttributeType Key=""AT_NAME"" /></AttributeTypes></ItemType></ItemTypes>"));
-            var english = storage.CreateTransientItem(ItemKind.OBJ);
-            english.Type = "OTX_CONFIG_CULTURE";
-            english.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
-            english.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
-            storage.StoreWithDependencies(english);
+            storage.StoreWithDependencies(English(storage));
 
-            var configuration = WriteWorkbook("configuration.xlsx", new[]
-            {
-                new[] { "", "[BOF]" },
-                new[] { "", "[GLOBAL]", "TheValue" },
-                new[] { "", "Version", "5.8" },
-                new[] { "", "ImportName", "Process list" },
-                new[] { "", "DataSheet", "1" },
-                new[] { "", "HeaderRow", "1" },
-                new[] { "", "FirstDataRow", "2" },
-                new[] { "", "ReleaseImportedElements", "false" },
-                new[] { "", "ExpireOldElements", "false" },
-                new[] { "", "[SELECTIONFILTER]", "TheValue" },
-                new[] { "", "ItemClass", "IItem" },
-                new[] { "", "ItemKind", "OBJ" },
-                new[] { "", "ItemType", "OT_PROC" },
-                new[] { "", "PredecessorItemKind", "OBJ" },
-                new[] { "", "PredecessorItemType", "OT_PROC" },
-                new[] { "", "SuccessorItemKind", "OBJ" },
-                new[] { "", "SuccessorItemType", "OT_PROC" },
+            var configuration = WriteConfiguration("OT_PROC", new string[0][],
                 new[] { "", "[COLUMNS]", "ColumnName", "Scheme", "Identity", "RequiredForImport", "AttributeType", "FirstAccessBehaviour", "AdditionalAccessBehaviour" },
-                new[] { "", "Name", "Process", "{0}", "1", "1", "AT_NAME", "OVERRIDE", "OVERRIDE" },
-                new[] { "", "[EOF]" }
-            });
+                new[] { "", "Name", "Process", "{0}", "1", "1", "AT_NAME", "OVERRIDE", "OVERRIDE" });
             var data = WriteWorkbook("processes.xlsx", new[] { new[] { "Process" }, new[] { "Order to cash" } });
 
-            using (ThreadManager.CreateCurrentThreadContext())
-            using (var context = new FixedContext(storage))
+            ImportPlain(storage, configuration, data, (imported, messages) =>
             {
-                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
-                var user = context.Storage.GetSystemUser();
-                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
-
-                var importer = (IImporter)PluginManager.GetInstance().Plugins["PlainXlsImporter"].GetInstance();
-                var settings = Settings(importer, ("PlainXlsImportConfigFilePath", configuration), ("ImportFilePath", data));
-                var log = new RecordingEventLog();
-                var operation = context.BeginImport(GridToken(context), importer, null, settings, new PluginOptions(log, null), null, null);
-                Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
-
-                var process = Assert.Single(context.Storage.FindEntities<IItem>(null, new[] { "OT_PROC" }, null));
+                var process = Assert.Single(imported.FindEntities<IItem>(null, new[] { "OT_PROC" }, null));
                 Assert.Equal("Order to cash", process.GetAttributeValue<string>("AT_NAME"));
-            }
+            });
         }
 
         // A root item that cannot be connected to the row's successor (no connection type of the method joins them): the
@@ -295,30 +222,13 @@ namespace Evvitor.Tests
         public void PlainXlsImporter_RootThatCannotBeConnected_ReportsTheRowAndImports()
         {
             var storage = CreateConfiguredStorage();
-            var english = storage.CreateTransientItem(ItemKind.OBJ);
-            english.Type = "OTX_CONFIG_CULTURE";
-            english.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
-            english.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
-            storage.StoreWithDependencies(english);
+            storage.StoreWithDependencies(English(storage));
             MvcTestHost.AddFunctions(storage);
             var configuration = WriteRootConfiguration("SUCCESSOR");
             var data = WriteWorkbook("functions.xlsx", new[] { new[] { "Function" }, new[] { "Pay invoice" } });
 
-            using (ThreadManager.CreateCurrentThreadContext())
-            using (var context = new FixedContext(storage))
-            {
-                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
-                var user = context.Storage.GetSystemUser();
-                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
-
-                var importer = (IImporter)PluginManager.GetInstance().Plugins["PlainXlsImporter"].GetInstance();
-                var settings = Settings(importer, ("PlainXlsImportConfigFilePath", configuration), ("ImportFilePath", data));
-                var log = new RecordingEventLog();
-                var operation = context.BeginImport(GridToken(context), importer, null, settings, new PluginOptions(log, null), null, null);
-                Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
-
-                Assert.Contains(log.Messages, m => m.Contains("Unable to create CXN for ROOT and 'SUCCESSOR' in import row 2."));
-            }
+            ImportPlain(storage, configuration, data, (imported, messages) =>
+                Assert.Contains(messages, m => m.Contains("Unable to create CXN for ROOT and 'SUCCESSOR' in import row 2.")));
         }
 
         // The root's connected child is accepted in any case: "successor" connects the root to each row's successor.
@@ -328,31 +238,16 @@ namespace Evvitor.Tests
             var storage = CreateConfiguredStorage();
             MvcTestHost.Configure(storage, MvcTestHost.METHOD.Replace("</ItemTypes>",
                 @"<ItemType Key=""CT_FOLLOWS"" Kind=""CXN""><Connections><Connection Source=""OT_FUNC"" Target=""OT_FUNC"" /></Connections></ItemType></ItemTypes>"));
-            var english = storage.CreateTransientItem(ItemKind.OBJ);
-            english.Type = "OTX_CONFIG_CULTURE";
-            english.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
-            english.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
-            storage.StoreWithDependencies(english);
+            storage.StoreWithDependencies(English(storage));
             MvcTestHost.AddFunctions(storage);
             var configuration = WriteRootConfiguration("successor");
             var data = WriteWorkbook("functions.xlsx", new[] { new[] { "Function" }, new[] { "Pay invoice" } });
 
-            using (ThreadManager.CreateCurrentThreadContext())
-            using (var context = new FixedContext(storage))
+            ImportPlain(storage, configuration, data, (imported, messages) =>
             {
-                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
-                var user = context.Storage.GetSystemUser();
-                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
-
-                var importer = (IImporter)PluginManager.GetInstance().Plugins["PlainXlsImporter"].GetInstance();
-                var settings = Settings(importer, ("PlainXlsImportConfigFilePath", configuration), ("ImportFilePath", data));
-                var log = new RecordingEventLog();
-                var operation = context.BeginImport(GridToken(context), importer, null, settings, new PluginOptions(log, null), null, null);
-                Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
-
-                var successors = context.Storage.LoadByOriginKey<IItem>("order").GetConnectedTargetItems("OT_FUNC", "CT_FOLLOWS");
+                var successors = imported.LoadByOriginKey<IItem>("order").GetConnectedTargetItems("OT_FUNC", "CT_FOLLOWS");
                 Assert.Equal(new[] { "Pay invoice" }, successors.Select(f => f.GetAttributeValue<string>("AT_NAME")));
-            }
+            });
         }
 
         // An import that fails before it has copied the user's files (here: no storage to import into) keeps them.
@@ -393,38 +288,84 @@ namespace Evvitor.Tests
             return path;
         }
 
-        // A configuration importing functions by their name as the successor of each row, with the function "order" as
-        // the root item, connected by CT_FOLLOWS to the row's item as given.
-        private string WriteRootConfiguration(string connectedChild)
+        // A configuration of the plain importer for items of the given type, whose predecessors and successors are of
+        // that type too: the given rows of the selection filter come before the item's rows, then the column rows.
+        private string WriteConfiguration(string itemType, string[][] selection, params string[][] columns)
         {
-            return WriteWorkbook("configuration.xlsx", new[]
+            var rows = new List<string[]>
             {
                 new[] { "", "[BOF]" },
                 new[] { "", "[GLOBAL]", "TheValue" },
                 new[] { "", "Version", "5.8" },
-                new[] { "", "ImportName", "Function list" },
+                new[] { "", "ImportName", "Element list" },
                 new[] { "", "DataSheet", "1" },
                 new[] { "", "HeaderRow", "1" },
                 new[] { "", "FirstDataRow", "2" },
                 new[] { "", "ReleaseImportedElements", "false" },
                 new[] { "", "ExpireOldElements", "false" },
-                new[] { "", "[SELECTIONFILTER]", "TheValue" },
-                new[] { "", "RootItemClass", "IItem" },
-                new[] { "", "RootItemType", "OT_FUNC" },
-                new[] { "", "RootItemOriginKey", "order" },
-                new[] { "", "RootItemConnection", "CT_FOLLOWS" },
-                new[] { "", "RootItemConnectedChild", connectedChild },
+                new[] { "", "[SELECTIONFILTER]", "TheValue" }
+            };
+            rows.AddRange(selection);
+            rows.AddRange(new[]
+            {
                 new[] { "", "ItemClass", "IItem" },
                 new[] { "", "ItemKind", "OBJ" },
-                new[] { "", "ItemType", "OT_FUNC" },
+                new[] { "", "ItemType", itemType },
                 new[] { "", "PredecessorItemKind", "OBJ" },
-                new[] { "", "PredecessorItemType", "OT_FUNC" },
+                new[] { "", "PredecessorItemType", itemType },
                 new[] { "", "SuccessorItemKind", "OBJ" },
-                new[] { "", "SuccessorItemType", "OT_FUNC" },
-                new[] { "", "[COLUMNS]", "ColumnName", "Scheme", "Identity", "RequiredForImport", "AttributeType", "FirstAccessBehaviour", "AdditionalAccessBehaviour", "UnderlayingItem" },
-                new[] { "", "Name", "Function", "{0}", "1", "1", "AT_NAME", "OVERRIDE", "OVERRIDE", "SUCCESSOR" },
-                new[] { "", "[EOF]" }
+                new[] { "", "SuccessorItemType", itemType }
             });
+            rows.AddRange(columns);
+            rows.Add(new[] { "", "[EOF]" });
+            return WriteWorkbook("configuration.xlsx", rows.ToArray());
+        }
+
+        // A configuration importing functions by their name as the successor of each row, with the function "order" as
+        // the root item, connected by CT_FOLLOWS to the row's item as given.
+        private string WriteRootConfiguration(string connectedChild)
+        {
+            return WriteConfiguration("OT_FUNC", new[]
+                {
+                    new[] { "", "RootItemClass", "IItem" },
+                    new[] { "", "RootItemType", "OT_FUNC" },
+                    new[] { "", "RootItemOriginKey", "order" },
+                    new[] { "", "RootItemConnection", "CT_FOLLOWS" },
+                    new[] { "", "RootItemConnectedChild", connectedChild }
+                },
+                new[] { "", "[COLUMNS]", "ColumnName", "Scheme", "Identity", "RequiredForImport", "AttributeType", "FirstAccessBehaviour", "AdditionalAccessBehaviour", "UnderlayingItem" },
+                new[] { "", "Name", "Function", "{0}", "1", "1", "AT_NAME", "OVERRIDE", "OVERRIDE", "SUCCESSOR" });
+        }
+
+        // Runs the plain importer on the storage as its administrator, as the import dialog does, and hands the imported
+        // storage and the import's messages to the check once the import succeeded.
+        private void ImportPlain(IStorage storage, string configuration, string data, Action<IStorage, List<string>> check)
+        {
+            using (ThreadManager.CreateCurrentThreadContext())
+            using (var context = new FixedContext(storage))
+            {
+                ServiceLocator.Current.RegisterInstance<IContextService>(new FixedContextService(context, () => Role.Administrator));
+                var user = context.Storage.GetSystemUser();
+                ServiceLocator.Current.RegisterInstance<IUserService>(new FixedUserService(user.Name, user));
+
+                var importer = (IImporter)PluginManager.GetInstance().Plugins["PlainXlsImporter"].GetInstance();
+                var settings = Settings(importer, ("PlainXlsImportConfigFilePath", configuration), ("ImportFilePath", data));
+                var log = new RecordingEventLog();
+                var operation = context.BeginImport(GridToken(context), importer, null, settings, new PluginOptions(log, null), null, null);
+                Assert.True(context.EndImport(importer, operation), string.Join("\n", log.Messages));
+
+                check(context.Storage, log.Messages);
+            }
+        }
+
+        // The default data culture (1033), without strings of its own; the caller stores it.
+        private static IItem English(IStorage storage)
+        {
+            var english = storage.CreateTransientItem(ItemKind.OBJ);
+            english.Type = "OTX_CONFIG_CULTURE";
+            english.SetAttributeValue("ATX_LCID", CultureInfo.InvariantCulture, 1033);
+            english.SetAttributeValue("ATX_CULTURE_IS_DEFAULT", CultureInfo.InvariantCulture, true);
+            return english;
         }
 
         private IStorage CreateConfiguredStorage()
