@@ -167,15 +167,16 @@ namespace Evvitor.Tests
             Assert.False(Compare("__lt", null, "a"));
         }
 
-        // A number with a dot grouping the thousands and a comma as decimal mark is read as such, as is the other way round.
+        // A number with a dot grouping the thousands and a comma as decimal mark is added as such, as is the other way round.
         [Fact]
-        public void NumberString_WithCommaDecimalMark_IsMadeInvariant()
+        public void MathAdd_NumberWithCommaDecimalMark_IsReadAsSuch()
         {
-            string ToInvariant(string value) =>
-                (string)typeof(Interpreter).GetMethod("StringToInvariant", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { value });
+            var interpreter = Interpreter.PrepareForUnitTest(null, CultureInfo.InvariantCulture, null, null, out _);
+            float Add(string left, string right) =>
+                (float)typeof(Interpreter).GetMethod("__mathadd", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(interpreter, new object[] { new object[] { left, right } });
 
-            Assert.Equal("1234.5", ToInvariant("1.234,5"));
-            Assert.Equal("1,234.5", ToInvariant("1,234.5"));
+            Assert.Equal(1235.5f, Add("1.234,5", "1"));
+            Assert.Equal(1235.5f, Add("1,234.5", "1"));
         }
 
         private static string FormatAttribute(string html, int tableNestingLevel)
